@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LandscapeSuite.UI
+{
+    public partial class AssemblerWindow : Window
+    {
+    }
+}
