@@ -53,10 +53,44 @@ namespace Autodesk.AutoCAD.Internal
 }
 namespace Autodesk.AutoCAD.Runtime
 {
-    public enum CommandFlags { Modal, NoHistory, NoUndoMarker, Redraw, Session, Transparent, UsePickSet }
+    [System.Flags]
+    public enum CommandFlags
+    {
+        Modal = 0, Transparent = 0x1, UsePickSet = 0x2, Redraw = 0x4, NoPerspective = 0x8, NoMultiple = 0x10,
+        NoTileMode = 0x20, NoPaperSpace = 0x40, NoOem = 0x100, Undefined = 0x200, InProgress = 0x400, Defun = 0x800,
+        NoInternalLock = 0x1000, DocReadLock = 0x80000, DocExclusiveLock = 0x100000, Session = 0x200000,
+        Interruptible = 0x400000, NoHistory = 0x800000, NoUndoMarker = 0x1000000, NoBlockEditor = 0x2000000
+    }
     public partial class CommandMethodAttribute : System.Attribute { }
     public partial class DisposableWrapper { }
-    public enum ErrorStatus { UserBreak, WasErased }
+    public enum ErrorStatus
+    {
+        OK = 0, NotImplementedYet, NotApplicable, InvalidInput, AmbiguousInput, AmbiguousOutput, OutOfMemory, BufferTooSmall,
+        InvalidOpenState, EntityInInactiveLayout, HandleExists, NullHandle, BrokenHandle, UnknownHandle, HandleInUse,
+        NullObjectPointer, NullObjectId, NullBlockName, ContainerNotEmpty, NullEntityPointer, IllegalEntityType,
+        KeyNotFound, DuplicateKey, InvalidIndex, DuplicateIndex, AlreadyInDb, OutOfDisk, DeletedEntry, NegativeValueNotAllowed,
+        InvalidExtents, InvalidAdsName, InvalidSymbolTableName, InvalidKey, WrongObjectType, WrongDatabase, ObjectToBeDeleted,
+        InvalidDwgVersion, AnonymousEntry, IllegalReplacement, EndOfObject, EndOfFile, IsReading, IsWriting, NotOpenForRead,
+        NotOpenForWrite, NotThatKindOfClass, InvalidBlockName, MissingDxfField, DuplicateDxfField, InvalidGroupCode,
+        InvalidResBuf, BadDxfSequence, FilerError, VertexAfterFace, InvalidFaceVertexIndex, InvalidMeshVertexIndex,
+        OtherObjectsBusy, MustFirstAddBlockToDb, CannotNestBlockDefs, DwgRecoveredOK, DwgNotRecoverable, DxfPartiallyRead,
+        DxfReadAborted, DxbPartiallyRead, DwgCRCDoesNotMatch, DwgSentinelDoesNotMatch, DwgObjectImproperlyRead,
+        NoInputFiler, DwgNeedsAFullSave, DxbReadAborted, FileLockedByACAD, FileAccessErr, FileSystemErr, FileInternalErr,
+        FileTooManyOpen, FileNotFound, DwkLockFileFound, WasErased, PermanentlyErased, WasOpenForRead, WasOpenForWrite,
+        WasOpenForUndo, WasNotifying, WasOpenForNotify, OnLockedLayer, MustOpenThruOwner, SubentitiesStillOpen,
+        AtMaxReaders, IsWriteProtected, IsXRefObject, NotAnEntity, HadMultipleReaders, DuplicateRecordName, XRefDependent,
+        SelfReference, MissingSymbolTable, MissingSymbolTableRec, WasNotOpenForWrite, CloseWasNotifying, CloseModifyAborted,
+        ClosePartialFailure, CloseFailObjectDamaged, CannotBeErasedByCaller, CannotBeResurrected, WasNotErased,
+        InsertAfter, FixedAllErrors, LeftErrorsUnfixed, UnrecoverableErrors, NoDatabase, XdataSizeExceeded, RegappIdNotFound,
+        RepeatEntity, RecordNotInTable, IteratorDone, NullIterator, NotInBlock, OwnerNotInDatabase, OwnerNotOpenForRead,
+        OwnerNotOpenForWrite, ExplodeBeforeTransform, CannotScaleNonUniformly, NotInDatabase, NotCurrentDatabase,
+        IsAnEntity, CannotChangeActiveViewport, NotInPaperspace, CommandWasInProgress, GeneralModelingFailure,
+        OutOfRange, NonCoplanarGeometry, DegenerateGeometry, InvalidAxis, PointNotOnEntity, SingularPoint, InvalidOffset,
+        NonPlanarEntity, CannotExplodeEntity, StringTooLong, InvalidSymTableFlag, UndefinedLineType, InvalidTextStyle,
+        TooFewLineTypeElements, TooManyLineTypeElements, ExcessiveItemCount, IgnoredLinetypeRedef, BadUCS, BadPaperspaceView,
+        SomeInputDataLeftUnread, NoInternalSpace, InvalidDimStyle, InvalidLayer, UserBreak, UserInputError, InvalidContext,
+        LockViolation, LockConflict, NoDocument, InvalidPlotArea, NotInitializedYet, InvalidObjectId, Failed
+    }
     public partial class Exception { }
     public partial interface IExtensionApplication { }
     public partial class Overrule : global::Autodesk.AutoCAD.Runtime.RXObject { }

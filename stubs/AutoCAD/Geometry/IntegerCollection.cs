@@ -1,0 +1,16 @@
+// Stand-in for the AutoCAD API: a growable list of int values.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    public partial class IntegerCollection : Collection<int>
+    {
+        public IntegerCollection() { }
+        public IntegerCollection(int[] items) : base(new List<int>(items)) { }
+        public IntegerCollection(int capacity) : base(new List<int>(capacity)) { }
+
+        public void AddRange(IntegerCollection items) { foreach (var x in items) Add(x); }
+        public int[] ToArray() { var a = new int[Count]; CopyTo(a, 0); return a; }
+    }
+}
