@@ -3,11 +3,11 @@
 namespace Autodesk.AutoCAD.Colors
 {
     public partial class Color { }
-    public enum ColorMethod { ByAci, ByBlock, ByColor, ByLayer, None }
+    public enum ColorMethod { ByLayer = 0xC0, ByBlock = 0xC1, ByColor = 0xC2, ByAci = 0xC3, ByPen = 0xC4, Foreground = 0xC5, None = 0xC8 }
     public partial struct EntityColor { }
     public partial class GradientColor { }
     public partial struct Transparency { }
-    public enum TransparencyMethod { ByLayer }
+    public enum TransparencyMethod { ByLayer = 0, ByBlock = 1, ByAlpha = 2 }
 }
 namespace Autodesk.AutoCAD.Geometry
 {
@@ -88,7 +88,7 @@ namespace Autodesk.AutoCAD.Runtime
         OutOfRange, NonCoplanarGeometry, DegenerateGeometry, InvalidAxis, PointNotOnEntity, SingularPoint, InvalidOffset,
         NonPlanarEntity, CannotExplodeEntity, StringTooLong, InvalidSymTableFlag, UndefinedLineType, InvalidTextStyle,
         TooFewLineTypeElements, TooManyLineTypeElements, ExcessiveItemCount, IgnoredLinetypeRedef, BadUCS, BadPaperspaceView,
-        SomeInputDataLeftUnread, NoInternalSpace, InvalidDimStyle, InvalidLayer, UserBreak, UserInputError, InvalidContext,
+        SomeInputDataLeftUnread, NoInternalSpace, InvalidDimStyle, InvalidLayer, UserBreak = 180, UserInputError, InvalidContext,
         LockViolation, LockConflict, NoDocument, InvalidPlotArea, NotInitializedYet, InvalidObjectId, Failed
     }
     public partial class Exception { }
