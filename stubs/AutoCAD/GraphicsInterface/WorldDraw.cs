@@ -35,7 +35,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public short Color { get => _color; set { _color = value; _trueColor = null; } }
         public EntityColor TrueColor
         {
-            get => _trueColor ?? new EntityColor(ColorMethod.ByAci, _color);
+            get => _trueColor ?? new EntityColor(_color == 256 ? ColorMethod.ByLayer : _color == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, _color);
             set { _trueColor = value; if (value.IsByAci || value.IsByLayer || value.IsByBlock) _color = value.ColorIndex; }
         }
         public FillType FillType { get; set; } = FillType.FillNever;
