@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         ObjectId _linetypeId;
         Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         Transparency _transparency = new Transparency(TransparencyMethod.ByLayer);
-        bool _highlighted;
+        [NonSerialized] bool _highlighted;
 
         public bool Visible { get; set; } = true;
         public double LinetypeScale { get; set; } = 1.0;

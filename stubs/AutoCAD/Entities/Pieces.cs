@@ -129,6 +129,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static Vector3d OcsY(Vector3d n) => n.GetNormal().CrossProduct(OcsX(n));
         public static Point3d OcsToWcs(double x, double y, double z, Vector3d n) =>
             Point3d.Origin + OcsX(n) * x + OcsY(n) * y + n.GetNormal() * z;
+        /// <summary>The matrix taking world coordinates to those of the OCS of normal n.</summary>
+        public static Matrix3d ToOcs(Vector3d n)
+        {
+            Vector3d x = OcsX(n), y = OcsY(n), z = n.GetNormal();
+            return new Matrix3d(new[] { x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0, 0, 0, 0, 1.0 });
+        }
         public static Point3d WcsToOcs(Point3d p, Vector3d n)
         {
             var v = p.GetAsVector();
