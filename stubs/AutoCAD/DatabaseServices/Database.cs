@@ -234,8 +234,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MLeaderstyle { get => H("CMLEADERSTYLE", ObjectId.Null); set => H("CMLEADERSTYLE", value); }
         public LineWeight Celweight { get => H("CELWEIGHT", LineWeight.ByLayer); set => H("CELWEIGHT", value); }
         public bool TileMode { get => H("TILEMODE", true); set => H("TILEMODE", value); }
-        public Point3d Extmin { get => H("EXTMIN", new Point3d(1e20, 1e20, 1e20)); set => H("EXTMIN", value); }
-        public Point3d Extmax { get => H("EXTMAX", new Point3d(-1e20, -1e20, -1e20)); set => H("EXTMAX", value); }
+        // The extents of what model space holds now; the stored values when it holds nothing measurable.
+        public Point3d Extmin { get => ModelExtents()?.MinPoint ?? H("EXTMIN", new Point3d(1e20, 1e20, 1e20)); set => H("EXTMIN", value); }
+        public Point3d Extmax { get => ModelExtents()?.MaxPoint ?? H("EXTMAX", new Point3d(-1e20, -1e20, -1e20)); set => H("EXTMAX", value); }
+
+        private Extents3d? ModelExtents()
+        {
+            var ms = SymbolId(BlockTableIdField, BlockTableRecord.ModelSpace).Target as BlockTableRecord;
+            Extents3d? all = null;
+            foreach (var e in ms.Entities.Where(i => !i.IsErased).Select(i => i.Target).OfType<Entity>())
+            {
+                Extents3d x;
+                try { x = e.GeometricExtents; }
+                catch (Runtime.Exception) { continue; }
+                if (all == null) all = x; else { var a = all.Value; a.AddExtents(x); all = a; }
+            }
+            return all;
+        }
         public Point3d Insbase { get => H("INSBASE", Point3d.Origin); set => H("INSBASE", value); }
         public Point3d Ucsorg { get => H("UCSORG", Point3d.Origin); set => H("UCSORG", value); }
         public Vector3d Ucsxdir { get => H("UCSXDIR", Vector3d.XAxis); set => H("UCSXDIR", value); }

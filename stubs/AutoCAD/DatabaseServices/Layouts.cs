@@ -101,13 +101,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new ObjectIdCollection(block.Entities.Where(e => !e.IsErased && e.Target is Viewport).ToArray());
         }
 
-        // A paper layout gets its overall viewport when it has none.
+        // A paper layout with no viewports gets its overall (paper) viewport and one viewport onto model space
+        // filling the printable area.
         public void Initialize()
         {
-            if (ModelType) return;
+            if (ModelType || GetViewports().Count > 0) return;
             var block = (BlockTableRecord)BlockTableRecordId.Target;
-            if (GetViewports().Count > 0) return;
-            block.AppendEntity(new Viewport());
+            var paper = PlotRotation == PlotRotation.Degrees090 || PlotRotation == PlotRotation.Degrees270
+                ? new Point2d(PlotPaperSize.Y, PlotPaperSize.X) : PlotPaperSize;
+            var overall = new Viewport { CenterPoint = new Point3d(paper.X / 2, paper.Y / 2, 0), Width = paper.X, Height = paper.Y };
+            overall.ViewCenter = new Point2d(paper.X / 2, paper.Y / 2);
+            overall.ViewHeight = paper.Y;
+            block.AppendEntity(overall);
+            var m = PlotPaperMargins;
+            double w = paper.X - m.MinPoint.X - m.MaxPoint.X, h = paper.Y - m.MinPoint.Y - m.MaxPoint.Y;
+            var model = new Viewport { CenterPoint = new Point3d(m.MinPoint.X + w / 2, m.MinPoint.Y + h / 2, 0), Width = w, Height = h };
+            var db = Db;
+            if (db != null && db.Extmax.X >= db.Extmin.X)
+            {
+                model.ViewCenter = new Point2d((db.Extmin.X + db.Extmax.X) / 2, (db.Extmin.Y + db.Extmax.Y) / 2);
+                model.ViewHeight = System.Math.Max(db.Extmax.Y - db.Extmin.Y, (db.Extmax.X - db.Extmin.X) * h / w);
+            }
+            else model.ViewHeight = h;
+            block.AppendEntity(model);
         }
     }
 

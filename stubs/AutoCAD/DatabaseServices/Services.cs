@@ -144,6 +144,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 data.Add(new TypedValue(420, (l.Color.Red << 16) | (l.Color.Green << 8) | l.Color.Blue));
                 data.Add(new TypedValue(370, (int)l.LineWeight));
                 data.Add(new TypedValue(440, l.Transparency.IsByAlpha ? (int)l.Transparency.Alpha : -1 - (int)l.Transparency.TransparencyMethod));
+                if (viewportId.Target is Viewport vp) data.Add(new TypedValue(294, vp.IsLayerFrozenInViewport(l.ObjectId) ? 1 : 0));
                 if (!viewportId.IsNull && l.HasViewportOverrides(viewportId))
                 {
                     var o = l.GetViewportOverrides(viewportId);
@@ -197,6 +198,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     case 64: vpIndex = v; break;
                     case 421: vpRgb = v; break;
                     case 65: vpMethod = v; break;
+                    case 294:
+                        if (layer != null && (mask & LayerStateMasks.CurrentViewport) != 0 && viewportId.Target is Viewport vp)
+                        {
+                            var one = new ObjectId[] { layer.ObjectId }.GetEnumerator();
+                            if (v != 0) vp.FreezeLayersInViewport(one); else vp.ThawLayersInViewport(one);
+                        }
+                        break;
                     case 441: if (layer != null && (mask & LayerStateMasks.CurrentViewport) != 0 && !viewportId.IsNull) layer.GetViewportOverrides(viewportId).Transparency = Tr(v); break;
                 }
             }
