@@ -1,0 +1,119 @@
+// Stand-in for the AutoCAD API: jigs and the point monitor. Nothing is drawn: each answer line is where the
+// cursor goes and clicks. Drag asks the jig's sampler once per answer; the sampler's AcquirePoint reads the
+// line as a point prompt would; an EntityJig's entity is then updated, and the click ends the drag.
+using System;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.EditorInput
+{
+    public abstract class Jig
+    {
+        protected abstract SamplerStatus Sampler(JigPrompts prompts);
+        internal SamplerStatus RunSampler(JigPrompts prompts) => Sampler(prompts);
+        internal virtual void AfterSample() { }
+    }
+
+    public partial class EntityJig : Jig
+    {
+        protected EntityJig(Entity entity) { Entity = entity; }
+        protected Entity Entity { get; }
+        protected abstract bool Update();
+        internal override void AfterSample() => Update();
+    }
+
+    public partial class DrawJig : Jig
+    {
+        protected abstract bool WorldDraw(GraphicsInterface.WorldDraw draw);
+    }
+
+    public class JigPromptOptions
+    {
+        protected JigPromptOptions(string message) { Message = message; }
+        public string Message { get; set; }
+        public KeywordCollection Keywords { get; } = new KeywordCollection();
+        public bool AppendKeywordsToMessage { get; set; } = true;
+        public UserInputControls UserInputControls { get; set; }
+
+        internal string Shown
+        {
+            get
+            {
+                if (!AppendKeywordsToMessage || Keywords.Count == 0) return Message ?? "";
+                string m = (Message ?? "").TrimEnd();
+                bool colon = m.EndsWith(":", StringComparison.Ordinal);
+                if (colon) m = m.Substring(0, m.Length - 1).TrimEnd();
+                return m + " " + Keywords.Display() + (colon ? ": " : " ");
+            }
+        }
+    }
+
+    public class JigPromptGeometryOptions : JigPromptOptions
+    {
+        protected JigPromptGeometryOptions(string message) : base(message) { }
+        public Point3d BasePoint { get; set; }
+        public bool UseBasePoint { get; set; }
+    }
+
+    public partial class JigPromptPointOptions : JigPromptGeometryOptions
+    {
+        public JigPromptPointOptions(string message) : base(message) { }
+    }
+
+    public partial class JigPrompts
+    {
+        readonly Editor _editor;
+        internal JigPrompts(Editor editor) { _editor = editor; }
+
+        /// <summary>The answer the sampler last acquired; null until it asks.</summary>
+        internal PromptResult Last { get; private set; }
+
+        public PromptPointResult AcquirePoint(JigPromptPointOptions options)
+        {
+            bool none = (options.UserInputControls & UserInputControls.NullResponseAccepted) != 0;
+            var r = _editor.AskPoint(options.Shown, options.Keywords, none);
+            Last = r;
+            return r;
+        }
+    }
+
+    public partial class Editor
+    {
+        /// <summary>Runs a jig: one answer line is one cursor position and click.</summary>
+        public PromptResult Drag(Jig jig)
+        {
+            var prompts = new JigPrompts(this);
+            SamplerStatus s = jig.RunSampler(prompts);
+            PromptResult last = prompts.Last;
+            if (last == null) return new PromptResult(PromptStatus.Error, null);
+            if (s == SamplerStatus.Cancel || last.Status == PromptStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            if (last.Status != PromptStatus.OK) return new PromptResult(last.Status, last.StringResult);
+            jig.AfterSample();
+            return new PromptResult(PromptStatus.OK, null);
+        }
+    }
+
+    public partial class InputPointContext
+    {
+        readonly FullSubentityPath[] _picked;
+
+        internal InputPointContext(Point3d computed, Point3d raw, FullSubentityPath[] picked)
+        {
+            ComputedPoint = computed; RawPoint = raw; _picked = picked;
+        }
+
+        public Point3d ComputedPoint { get; }
+        public Point3d RawPoint { get; }
+        /// <summary>No viewport is drawn in the stand-in, so there is no drawing context to draw into.</summary>
+        public GraphicsInterface.ViewportDraw DrawContext => null;
+        public FullSubentityPath[] GetPickedEntities() => (FullSubentityPath[])_picked.Clone();
+    }
+
+    public partial class PointMonitorEventArgs : EventArgs
+    {
+        internal PointMonitorEventArgs(InputPointContext context) { Context = context; }
+        public InputPointContext Context { get; }
+        internal string ToolTip { get; private set; } = "";
+        public void AppendToolTipText(string value) { ToolTip += value; }
+    }
+}
