@@ -1,6 +1,7 @@
 // Stand-in for the AutoCAD API: jigs and the point monitor. Nothing is drawn: each answer line is where the
 // cursor goes and clicks. Drag asks the jig's sampler once per answer; the sampler's AcquirePoint reads the
-// line as a point prompt would; an EntityJig's entity is then updated, and the click ends the drag.
+// line as a point prompt would; an EntityJig's entity is then updated (a DrawJig draws its preview into a kept
+// context), and the click ends the drag.
 using System;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -11,10 +12,10 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         protected abstract SamplerStatus Sampler(JigPrompts prompts);
         internal SamplerStatus RunSampler(JigPrompts prompts) => Sampler(prompts);
-        internal virtual void AfterSample() { }
+        internal abstract void AfterSample();
     }
 
-    public partial class EntityJig : Jig
+    public abstract partial class EntityJig : Jig
     {
         protected EntityJig(Entity entity) { Entity = entity; }
         protected Entity Entity { get; }
@@ -22,9 +23,11 @@ namespace Autodesk.AutoCAD.EditorInput
         internal override void AfterSample() => Update();
     }
 
-    public partial class DrawJig : Jig
+    public abstract partial class DrawJig : Jig
     {
         protected abstract bool WorldDraw(GraphicsInterface.WorldDraw draw);
+        /// <summary>The jig draws its preview into a fresh context, which keeps what it drew.</summary>
+        internal override void AfterSample() => WorldDraw(new GraphicsInterface.WorldDraw());
     }
 
     public class JigPromptOptions
@@ -104,8 +107,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Point3d ComputedPoint { get; }
         public Point3d RawPoint { get; }
-        /// <summary>No viewport is drawn in the stand-in, so there is no drawing context to draw into.</summary>
-        public GraphicsInterface.ViewportDraw DrawContext => null;
+        /// <summary>The context the monitor's cursor graphics go into (kept, not shown).</summary>
+        public GraphicsInterface.ViewportDraw DrawContext { get; } = new GraphicsInterface.ViewportDraw();
         public FullSubentityPath[] GetPickedEntities() => (FullSubentityPath[])_picked.Clone();
     }
 

@@ -42,8 +42,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void SwitchToPaperSpace()
         {
-            Core.Application.SetSystemVariable("TILEMODE", 0);
-            Core.Application.SetSystemVariable("CVPORT", 1);
+            ApplicationServices.Core.Application.SetSystemVariable("TILEMODE", 0);
+            ApplicationServices.Core.Application.SetSystemVariable("CVPORT", 1);
         }
 
         /// <summary>

@@ -71,7 +71,7 @@ namespace StandIn.Host
         }
 
         /// <summary>The next answer, and whether it should be echoed; null when input is exhausted.</summary>
-        internal string Next(out bool echo)
+        public string Next(out bool echo)
         {
             echo = true;
             if (_keys.Count > 0) return TakeKey();

@@ -18,12 +18,11 @@ namespace Autodesk.Windows
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
 
         /// <summary>Makes the ribbon (the host does, once its window is up) and tells the listeners it is ready.</summary>
-        public static RibbonControl CreateRibbon()
+        public static void CreateRibbon()
         {
             var rib = new RibbonControl();
             _ribbon = rib;
             ItemInitialized?.Invoke(null, new RibbonItemEventArgs(null));
-            return rib;
         }
     }
 

@@ -14,7 +14,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public partial class DocumentDestroyedEventArgs { }
     public partial class DocumentExtension { }
     public partial class DocumentLock { }
-    public enum DocumentLockMode { NotLocked, Read }
+    public enum DocumentLockMode { NotLocked, Read, Write }
     public partial class DocumentLockModeChangedEventArgs { }
     public partial class DocumentWindow { }
     public partial class PreTranslateMessageEventArgs { }
@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class SelectedObject { }
     public partial class SelectionFilter { }
     public partial class SelectionSet { }
-    public enum UserInputControls { Accept3dCoordinates, GovernedByOrthoMode, NullResponseAccepted }
+    [System.Flags] public enum UserInputControls { GovernedByOrthoMode = 0x1, NullResponseAccepted = 0x2, Accept3dCoordinates = 0x4 }
 }
 namespace Autodesk.AutoCAD.Publishing
 {
@@ -102,7 +102,7 @@ namespace Autodesk.Windows
     public partial class RibbonPanelCollection { }
     public partial class RibbonPanelSource { }
     public partial class RibbonPropertyChangedEventArgs { }
-    public enum RibbonResizeStyles { NoFadeOverride, NoImageTextSwapForVertical, NoResize }
+    [System.Flags] public enum RibbonResizeStyles { NoResize = 0x1, NoImageTextSwapForVertical = 0x2, NoFadeOverride = 0x4 }
     public partial class RibbonRowBreak : global::Autodesk.Windows.RibbonItem { }
     public partial class RibbonRowPanel : global::Autodesk.Windows.RibbonItem { }
     public enum RibbonRowPanelResizeStyle { NoResize }
