@@ -143,7 +143,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             var ids = Candidates(null, e => TryExtents(e, out Extents3d x)
                 && w.X >= x.MinPoint.X && w.X <= x.MaxPoint.X && w.Y >= x.MinPoint.Y && w.Y <= x.MaxPoint.Y);
-            return ids.Select(i => new FullSubentityPath(new[] { i }, new SubentityId(SubentityType.Null, IntPtr.Zero))).ToArray();
+            return ids.Select(i => new FullSubentityPath(new[] { i })).ToArray();
         }
     }
 }

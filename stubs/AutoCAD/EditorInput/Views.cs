@@ -40,8 +40,74 @@ namespace Autodesk.AutoCAD.EditorInput
             _doc.RaiseViewChanged();
         }
 
+        /// <summary>The viewport the editor works in: the tiled "*Active" record in model space, else the layout's paper viewport.</summary>
+        public ObjectId ActiveViewportId
+        {
+            get
+            {
+                Database db = _doc.Database;
+                using (var tr = db.TransactionManager.StartOpenCloseTransaction())
+                {
+                    if (db.TileMode) return ActiveRecordId(tr, db);
+                    var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
+                    foreach (ObjectId id in space)
+                        if (!id.IsErased && tr.GetObject(id, OpenMode.ForRead) is Viewport) return id;
+                }
+                return ObjectId.Null;
+            }
+        }
+
+        static ObjectId ActiveRecordId(Transaction tr, Database db)
+        {
+            var table = (ViewportTable)tr.GetObject(db.ViewportTableId, OpenMode.ForRead);
+            return table.Has("*Active") ? table["*Active"] : ObjectId.Null;
+        }
+
+        /// <summary>Writes the editor's view and UCS into the tiled "*Active" viewport record.</summary>
+        public void UpdateTiledViewportsInDatabase()
+        {
+            Database db = _doc.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                ObjectId id = ActiveRecordId(tr, db);
+                if (id.IsNull) return;
+                var vp = (ViewportTableRecord)tr.GetObject(id, OpenMode.ForWrite);
+                vp.CenterPoint = ViewCenter;
+                vp.Height = ViewHeight;
+                vp.Width = ViewHeight * Views.Aspect();
+                vp.Target = ViewTarget;
+                vp.ViewDirection = ViewDirection;
+                vp.ViewTwist = ViewTwist;
+                CoordinateSystem3d ucs = CurrentUserCoordinateSystem.CoordinateSystem3d;
+                vp.SetUcs(ucs.Origin, ucs.Xaxis, ucs.Yaxis);
+                tr.Commit();
+            }
+        }
+
+        /// <summary>Takes the editor's view and UCS from the tiled "*Active" viewport record.</summary>
+        public void UpdateTiledViewportsFromDatabase()
+        {
+            Database db = _doc.Database;
+            using (var tr = db.TransactionManager.StartOpenCloseTransaction())
+            {
+                ObjectId id = ActiveRecordId(tr, db);
+                if (id.IsNull) return;
+                var vp = (ViewportTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                ViewCenter = vp.CenterPoint;
+                ViewHeight = vp.Height;
+                ViewTarget = vp.Target;
+                ViewDirection = vp.ViewDirection;
+                ViewTwist = vp.ViewTwist;
+                CoordinateSystem3d ucs = vp.Ucs;
+                CurrentUserCoordinateSystem = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
+                    ucs.Origin, ucs.Xaxis, ucs.Yaxis, ucs.Zaxis);
+            }
+            _doc.RaiseViewChanged();
+        }
+
         public void SwitchToPaperSpace()
         {
+            _doc.Database.TileMode = false;
             ApplicationServices.Core.Application.SetSystemVariable("TILEMODE", 0);
             ApplicationServices.Core.Application.SetSystemVariable("CVPORT", 1);
         }
