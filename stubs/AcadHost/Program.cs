@@ -52,7 +52,9 @@ namespace AcadHost
                     if (doc != null) DrawingList.Write(doc.Database, Console.Out);
                     continue;
                 }
-                Session.Dispatcher.Run(word);
+                // An exception no handler caught is reported and the program goes on, as the host does.
+                try { Session.Dispatcher.Run(word); }
+                catch (Exception ex) { Console.WriteLine("\nUnhandled exception: " + ex); }
             }
         }
     }

@@ -30,14 +30,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         internal static void RaiseBeginQuit() => BeginQuit?.Invoke(null, EventArgs.Empty);
         internal static void RaiseQuitAborted() => QuitAborted?.Invoke(null, EventArgs.Empty);
 
-        /// <summary>Hands a window message to the PreTranslateMessage handlers; true when one handled it.</summary>
-        internal static bool RaisePreTranslateMessage(System.Windows.Interop.MSG msg)
-        {
-            var e = new PreTranslateMessageEventArgs(msg);
-            PreTranslateMessage?.Invoke(null, e);
-            return e.Handled;
-        }
-
         public static object GetSystemVariable(string name) => SystemVariables.Get(name);
 
         public static void SetSystemVariable(string name, object value)

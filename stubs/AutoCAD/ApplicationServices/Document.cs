@@ -2,6 +2,7 @@
 // its command events), the lock a caller holds, and the document's window.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 
@@ -38,6 +39,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         /// <summary>The global name of the command running in this document; empty when none runs.</summary>
         public string CommandInProgress => _commands.Count == 0 ? "" : _commands.Peek();
+        /// <summary>The running commands, outermost first, joined by "'" (a transparent one runs inside another).</summary>
+        internal string CommandNames => string.Join("'", _commands.Reverse());
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;

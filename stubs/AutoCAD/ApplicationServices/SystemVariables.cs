@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             switch ((name ?? "").ToUpperInvariant())
             {
                 case "CMDACTIVE": return (short)(doc != null && doc.CommandInProgress.Length > 0 ? 1 : 0);
-                case "CMDNAMES": return doc?.CommandInProgress ?? "";
+                case "CMDNAMES": return doc?.CommandNames ?? "";
                 case "DBMOD": return (short)(doc != null && doc.Modified ? 1 : 0);
                 case "TILEMODE": if (doc != null) return (short)(doc.Database.TileMode ? 1 : 0); break;
                 case "INSUNITS": if (doc != null) return (short)doc.Database.Insunits; break;

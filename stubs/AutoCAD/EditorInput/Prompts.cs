@@ -10,20 +10,20 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public sealed class Keyword
+    internal sealed class Keyword
     {
         internal Keyword(string global, string local, string display, bool visible, bool enabled)
         {
             GlobalName = global; LocalName = local; DisplayName = display; Visible = visible; Enabled = enabled;
         }
-        public string GlobalName { get; }
-        public string LocalName { get; }
-        public string DisplayName { get; }
-        public bool Visible { get; }
-        public bool Enabled { get; }
+        internal string GlobalName { get; }
+        internal string LocalName { get; }
+        internal string DisplayName { get; }
+        internal bool Visible { get; }
+        internal bool Enabled { get; }
     }
 
-    public partial class KeywordCollection : IEnumerable<Keyword>
+    public partial class KeywordCollection
     {
         readonly List<Keyword> _list = new List<Keyword>();
 
@@ -33,11 +33,8 @@ namespace Autodesk.AutoCAD.EditorInput
             => _list.Add(new Keyword(globalName, localName, displayName, visible, enabled));
 
         public string Default { get; set; }
-        public int Count => _list.Count;
-        public Keyword this[int i] => _list[i];
-        public void Clear() => _list.Clear();
-        public IEnumerator<Keyword> GetEnumerator() => _list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal int Count => _list.Count;
+        internal void Clear() => _list.Clear();
 
         /// <summary>"[A/B/C]" as the command line shows the visible keywords.</summary>
         internal string Display()
@@ -128,10 +125,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptPointOptions
     {
         public PromptPointOptions(string message) : base(message) { }
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base("")
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        }
     }
 
     public class PromptNumericalOptions : PromptEditorOptions
@@ -187,10 +180,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptKeywordOptions : PromptOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
-        public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base("")
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        }
         public bool AllowNone { get; set; }
     }
 
