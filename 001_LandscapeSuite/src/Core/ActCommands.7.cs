@@ -214,7 +214,7 @@ namespace LandscapeSuite.Core
             if (km.Status != PromptStatus.OK && km.Status != PromptStatus.None) return false;
             // Enter gives None and takes Dimensions; an unknown word also falls to Dimensions.
             var word = km.Status == PromptStatus.None ? "Dimensions" : km.StringResult;
-            q.Mode = word == "Labels" ? DimMode.Labels : word == "Point" ? DimMode.Point : DimMode.Dimensions;
+            q.Mode = word == "Labels" ? DimMode.Labels : word == "Point" ? DimMode.PointOnly : DimMode.Dimensions;
             var sk = new PromptKeywordOptions("\n" + Brand.LinePrefix +
                 " Chainage starts at [Start/Point] <Start>: ");
             sk.Keywords.Add("Start");

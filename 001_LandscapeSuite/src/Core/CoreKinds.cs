@@ -1,7 +1,5 @@
 namespace LandscapeSuite.Core
 {
-    public enum BedLook { Leader, Box }
-
     public enum ChipTone { None, Red, Amber, Grey }
 
     public enum DrawingRead { NotYet, NoDrawing, Failed, Read }

@@ -8,7 +8,7 @@ namespace LandscapeSuite.Core.Borders
     // Where a band sits on an area's outline: inside it, outside it, or
     // centred on it. This holds the stored code for each choice and the
     // arithmetic that goes with it.
-    public enum BandSits { Inside, Outside, Centred }
+    public enum BandSits { Inside, Outside, Centred, None }
 
     // The sit's arithmetic, with no AutoCAD in it.
     public static class BandSit

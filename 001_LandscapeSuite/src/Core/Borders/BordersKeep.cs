@@ -7,8 +7,6 @@ namespace LandscapeSuite.Core.Borders
 
     public enum BorderCorner { Mitre, Butt, Piece }
 
-    public enum BandSits { Inside, Outside, Centred }
-
     public enum CurveRule { ByUnit, Whole, Tapered }
 
     public enum ConnKind { Free, Same, Different }

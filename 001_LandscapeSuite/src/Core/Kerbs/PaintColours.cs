@@ -5,9 +5,6 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.Kerbs
 {
-    /// <summary>A colour the faces of a wall get painted in.</summary>
-    public sealed class PaintColour { public string Id; public string Name; public string Hex; }
-
     /// <summary>
     /// Reads and writes the paint colour list as tab-separated text, one colour per line, and keeps
     /// its names unique.

@@ -8,8 +8,6 @@ namespace LandscapeSuite.Core.Laying
 
     public enum CellKind { Key, Seg, Box, Drop, Btn, Step, Gap, Text }
 
-    public enum EdgeHitKind { None, Corner, Edge, Inside }
-
     public enum EdgeHold { Nothing, Band, Kerb, Edging }
 
     public enum EdgePickFor { Band, Kerb }

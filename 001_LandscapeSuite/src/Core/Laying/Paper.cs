@@ -11,9 +11,6 @@ namespace LandscapeSuite.Core.Laying {
     /// What the check found.
     public enum PaperProblemKind { Touching, TooClose, LeaderTooLong, SmallText, GreyHatch }
 
-    /// A step of the sheet check.
-    public enum PaperStep { Nothing, Wait, Hold, Read, Update, Skip }
-
     /// What a shape is filled with.
     public enum ShapeFill { AnotherTile, Rings, LeftEmpty, Planting }
 

@@ -4,8 +4,6 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.Parts {
 
-public enum PartLevel { Coarse, Medium, Fine }
-
 // a kind's number box
 public sealed class PartNum {
     public string Key;

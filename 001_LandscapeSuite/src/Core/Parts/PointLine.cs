@@ -6,7 +6,9 @@ namespace LandscapeSuite.Core.Parts {
     public enum PartView { Plan, Front, Section }
 
     /// How much detail a piece is drawn with.
-    public enum PartLevel { Coarse, Medium, Fine }
+    ///   None (also Lowest)  no parts, only the outline
+    ///   Drawing             the drawing's own level, read as Medium
+    public enum PartLevel { Coarse, Medium, Fine, None, Lowest = None, Drawing }
 
     /// How a piece is given.
     public enum PartForm {

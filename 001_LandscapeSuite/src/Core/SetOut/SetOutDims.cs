@@ -4,20 +4,6 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.SetOut
 {
-    /// <summary>One dimension in the drawing: between two points, reading its Value,
-    /// at an angle, with the dimension line placed at LX, LY.</summary>
-    public sealed class DimLine
-    {
-        public double X1, Y1, X2, Y2;   // the two extension-line origins, in drawing units
-        public double Value;            // the distance to write, in drawing units
-        public double Angle;            // radians — follows the line
-        public double LX, LY;           // where the dimension LINE itself sits, off the line
-        public string Kind;             // "along" | "off"
-    }
-
-    /// <summary>What to put down for a batch of things: the distances, and the words.</summary>
-    public enum DimMode { MarkAndLabel, Labels, PointOnly }
-
     public static class SetOutDims
     {
         public static string ModeWord(DimMode m)
@@ -90,7 +76,7 @@ namespace LandscapeSuite.Core.SetOut
 
             // Label-only and point-only modes still get the station, along and label, but no
             // dimensions.
-            if (mode != DimMode.MarkAndLabel) return pl;
+            if (mode != DimMode.Dimensions) return pl;
 
             // Two dimensions, down each arm of the L — but the along one ONLY when the
             // run from the basis is straight.

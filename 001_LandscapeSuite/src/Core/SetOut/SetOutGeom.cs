@@ -4,16 +4,6 @@ using System.Globalization;
 
 namespace LandscapeSuite.Core.SetOut
 {
-    /// <summary>One civil question, answered once: where along a picked line is this
-    /// spot, and how far off it.</summary>
-    public struct Station
-    {
-        public double Along, Off;
-        public double FootX, FootY;
-        public double DirX, DirY;
-        public bool Found;
-    }
-
     /// <summary>What a set-out thing remembers about where it was put: the line, its along
     /// and off, the basis it ran from, and the line's two ends at the time.</summary>
     public sealed class FromStamp

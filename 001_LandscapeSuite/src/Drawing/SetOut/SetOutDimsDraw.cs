@@ -99,7 +99,7 @@ namespace LandscapeSuite.Drawing.SetOut
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             ObjectId layer = LayerState.Ensure(db, tr, CoordFormat.Layer, 0);
 
-            if (mode == DimMode.Full)
+            if (mode == DimMode.Dimensions)
             {
                 // The style is made or refreshed only when dimensions are drawn, so Labels mode
                 // leaves it untouched.

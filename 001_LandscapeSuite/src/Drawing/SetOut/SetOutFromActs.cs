@@ -341,14 +341,4 @@ namespace LandscapeSuite.Drawing.SetOut
                 mode, turn, out d, out f);
         }
     }
-
-    /// <summary>One thing, judged against its line: what it is, where the line
-    /// stands now, and why it is flagged.</summary>
-    internal sealed class FromJudged
-    {
-        public string Handle, What, LineName, Why;
-        public FromVerdict Verdict;
-        public FromStamp Stamp;
-        public Station Now;
-    }
 }

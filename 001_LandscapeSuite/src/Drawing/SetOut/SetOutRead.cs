@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.ScheduleBuilder;
+using static LandscapeSuite.Core.ScheduleBuilder;
 using LandscapeSuite.Core.SetOut;
 using LandscapeSuite.Core.SiteUse;
 using LandscapeSuite.Data;
