@@ -188,18 +188,6 @@ namespace LandscapeSuite.UI
         private static readonly DWinMedia.Brush PBad = Hex("#E08A7E");
         private static readonly string[] FactWords = new string[] { "Size", "Laying Pattern", "Finish", "Colour", "Application" };
 
-        private sealed class CardSnapshot
-        {
-            public string Name;
-            public string Desc;
-            public string Cat;
-            public string Units;
-            public string Attrs;
-            public string Sizes;
-            public string Photos;
-            public Dictionary<string, string> Props;
-        }
-
         private class CardCat
         {
             public string Id;

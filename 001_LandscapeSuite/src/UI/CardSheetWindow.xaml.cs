@@ -70,7 +70,6 @@ namespace LandscapeSuite.UI
         private string _hvLaysKept;
         private List<VariantBuildUp> _hvBus;
         private Dictionary<string, int> _hvKept;
-        private List<HvPlace> _hvWhere;
         private string _hatchTabSig;
         private bool _angleSync;
         private AllocatedHatch _a1;
@@ -180,11 +179,7 @@ namespace LandscapeSuite.UI
         private readonly bool _placementMode;
         private string _variantKey;
         private ImageSource _photoSource;
-        private CategorySymbol _ssym;
         private CategorySymbol _softHatchSeed;
-        private DispatcherTimer _ssDebounce;
-        private bool _ssSync;
-        private bool _ssLoaded;
         private Grid _specGrid;
         public Action<BlockDef, string> SheetRequested;
         private bool _shown;

@@ -19,12 +19,6 @@ namespace LandscapeSuite.UI
     /// </summary>
     public partial class TypePropertiesWindow : Window
     {
-        private bool _lib;                   // the one flag a library editor passes
-        private Action<BlockDef> _libSaved;  // the library's reload after a write
-        private System.Collections.Generic.Dictionary<string, string> _libRows;
-                                             // the library type's rows, read ONCE for the state's compare
-        private string _siteCard;
-
         /// <summary>The types on this type's library shelf: this one first, then the
         /// others of its category by name.</summary>
         private List<StripType> LibraryShelfTypes()

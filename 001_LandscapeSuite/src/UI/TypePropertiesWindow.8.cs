@@ -63,14 +63,6 @@ namespace LandscapeSuite.UI
             public string Name = "";
         }
 
-        bool IsCoping => _def.Cat == Cats.Shape.Coping;
-        bool IsFlight => _def.Cat == Cats.Shape.StepFlight;
-        bool IsLook => ThisOneGroup.Look(_def);
-        /// <summary>A planter piece that stands alone: the foot counts the boxes drawn.</summary>
-        bool IsPlanter => LandscapeSuite.Core.SiteElements.KerbType.Planter(_def);
-        /// <summary>Shed, bin enclosure, planter box: a half of its own, with no Family of runs.</summary>
-        bool IsSite => LandscapeSuite.Core.SiteElements.KerbType.SiteFixture(_def);
-
         /// <summary>The section of a piece, drawn to fit, with its measures written above it.</summary>
         UIElement SectionPicture(KerbSpec s, string code)
         {

@@ -204,9 +204,6 @@ namespace LandscapeSuite.Drawing.Laying
             return f == null ? null : f.Spec;
         }
 
-        /// <summary>a shape's rings memo, rebuilt only when the key made from the parts the walk reads changes</summary>
-        private sealed class RingMemo { public string Key; public RingsPlan Plan; public List<IList<LayPt>> Joints; public List<LayPt> Base; }
-
         internal RingsPlan RingPlanOf(LayShapeValues s)
         {
             List<List<LayPt[]>> joints; List<LayPt> baseOut;
