@@ -2,6 +2,7 @@ using System;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
+using Exception = System.Exception;
 
 namespace LandscapeSuite
 {

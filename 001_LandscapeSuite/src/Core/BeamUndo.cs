@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Core
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using LandscapeSuite.Data;
-using LandscapeSuite.Data.Db;
+using static LandscapeSuite.Data.Db;
 
 namespace LandscapeSuite.Core
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Core
 {

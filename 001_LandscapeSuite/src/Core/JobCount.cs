@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Core
 {

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Snapshots;
+using static LandscapeSuite.Core.Snapshots;
 using LandscapeSuite.Data;
 
 namespace LandscapeSuite.Drawing

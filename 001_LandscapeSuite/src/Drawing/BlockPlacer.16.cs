@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
-using LandscapeSuite.Core.Placing.KeepClear;
+using static LandscapeSuite.Core.Placing.KeepClear;
 using LandscapeSuite.UI;
 using acadApp = Autodesk.AutoCAD.ApplicationServices;
 

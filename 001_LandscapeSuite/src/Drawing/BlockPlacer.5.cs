@@ -13,6 +13,7 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Data;
 using ACApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing
 {

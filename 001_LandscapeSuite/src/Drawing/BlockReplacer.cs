@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing
 {

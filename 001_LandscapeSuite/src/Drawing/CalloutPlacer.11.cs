@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Annotation;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing
 {

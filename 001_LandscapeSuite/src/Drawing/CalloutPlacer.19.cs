@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing
 {

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using LandscapeSuite.Annotation;
-using LandscapeSuite.Core.TagRuns;
+using static LandscapeSuite.Core.TagRuns;
 
 namespace LandscapeSuite.Drawing
 {

@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Comments;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing
 {

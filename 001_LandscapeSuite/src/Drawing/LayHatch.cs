@@ -1,4 +1,5 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Text; using Autodesk.AutoCAD.DatabaseServices; using Autodesk.AutoCAD.Geometry; using Autodesk.AutoCAD.Runtime; using LandscapeSuite.Core; using LandscapeSuite.Core.Follow; using LandscapeSuite.Core.Lay; using LandscapeSuite.Core.Types;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing {
 

@@ -6,7 +6,7 @@ using System;
 
 using System.Collections.Generic;
 
-using LandscapeSuite.Core.ScheduleBuilder;
+using static LandscapeSuite.Core.ScheduleBuilder;
 
 using Autodesk.AutoCAD.Runtime;
 

@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Internal;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.ScheduleBuilder;
+using static LandscapeSuite.Core.ScheduleBuilder;
 using LandscapeSuite.Core.Tables;
 using LandscapeSuite.UI;
 

@@ -12,6 +12,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using AcCore = Autodesk.AutoCAD.ApplicationServices.Core;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing
 {

@@ -14,6 +14,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Parts;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.UI
 {

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.AssemblerDoors;
+using static LandscapeSuite.Core.AssemblerDoors;
 using LandscapeSuite.Core.Parts;
 using LandscapeSuite.Data;
 

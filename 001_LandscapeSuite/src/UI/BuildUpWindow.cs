@@ -12,7 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Perf;
+using static LandscapeSuite.Core.Perf;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 

@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
 using Types = LandscapeSuite.Core.Types;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.UI
 {

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Licence;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.UI
 {

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using LandscapeSuite.Core;
 using static LandscapeSuite.Core.IssueName;
 using static LandscapeSuite.Core.Nrn;
-using LandscapeSuite.Core.SheetSet;
+using static LandscapeSuite.Core.SheetSet;
 using LandscapeSuite.Data;
 
 namespace LandscapeSuite.UI

@@ -5,7 +5,7 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Snapshots;
+using static LandscapeSuite.Core.Snapshots;
 
 namespace LandscapeSuite.UI
 {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.UI
 {

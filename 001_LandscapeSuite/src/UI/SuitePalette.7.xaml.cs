@@ -14,7 +14,7 @@ using System.Windows.Input;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Comments;
 using LandscapeSuite.Data;
-using LandscapeSuite.Drawing.CalloutPlacer;
+using static LandscapeSuite.Drawing.CalloutPlacer;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.UI

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using LandscapeSuite.Core.ScheduleBuilder;
+using static LandscapeSuite.Core.ScheduleBuilder;
 using LandscapeSuite.Core.Tables;
 using LandscapeSuite.Drawing;
 

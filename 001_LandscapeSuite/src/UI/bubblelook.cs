@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.CalloutLibrary;
+using static LandscapeSuite.Core.CalloutLibrary;
 
 namespace LandscapeSuite.UI
 {

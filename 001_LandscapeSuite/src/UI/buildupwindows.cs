@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
-using LandscapeSuite.Data.Db;
+using static LandscapeSuite.Data.Db;
 using LandscapeSuite.Data.Detection;
 
 namespace LandscapeSuite.UI

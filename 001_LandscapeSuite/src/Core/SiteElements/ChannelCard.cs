@@ -47,7 +47,7 @@ namespace LandscapeSuite.Core.SiteElements
         /// <summary>The rows the family is read by.</summary>
         public override string[] FamilyFields => new[] { "chan_load", "chan_kind", "chan_grate", "chan_fall", "chan_leaves", "chan_strip", "chan_rain", "kerb_w", "kerb_h" };
 
-        public override KerbNum? Num(string field)
+        public override KerbNum Num(string field)
         {
             // Spec is built anew on each read, so it is taken once here and the three body cases
             // share it.

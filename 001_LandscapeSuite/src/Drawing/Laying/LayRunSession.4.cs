@@ -13,6 +13,7 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Data;
 using Point3d = Autodesk.AutoCAD.Geometry.Point3d;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing.Laying
 {

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.EditorInput;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Parts;
-using LandscapeSuite.Core.PlacementDefs;
+using static LandscapeSuite.Core.PlacementDefs;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Types;

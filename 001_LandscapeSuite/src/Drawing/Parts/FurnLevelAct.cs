@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Parts;
-using LandscapeSuite.Core.PlacementDefs;
+using static LandscapeSuite.Core.PlacementDefs;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Types;

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Access;
-using LandscapeSuite.Core.HealthLive;
+using static LandscapeSuite.Core.HealthLive;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.SiteUse;
 using LandscapeSuite.Data;

@@ -6,6 +6,7 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
+using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing.Types
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.PlacementDefs;
+using static LandscapeSuite.Core.PlacementDefs;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.PlacementDefs;
+using static LandscapeSuite.Core.PlacementDefs;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Core.Lighting;
 using LandscapeSuite.Data;
