@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Windows;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Tables;
 using LandscapeSuite.UI;
-using LandscapeSuite.Core.Trees;
 using System;
 /* purpose                   Right-click a table → update it / send it to Excel / open it in Schedules. Every
  *                           entry acts on the picked table; a tool that needs a choice makes it in its own

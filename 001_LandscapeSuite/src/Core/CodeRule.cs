@@ -49,7 +49,7 @@ namespace LandscapeSuite.Core
                 else if (string.Equals(category.Name, "Lighting", System.StringComparison.OrdinalIgnoreCase)) roots.Lt = category.Id;
                 else if (string.Equals(category.Name, "Softscape", System.StringComparison.OrdinalIgnoreCase)) roots.Ss = category.Id;
                 else if (string.Equals(category.Name, "Furniture", System.StringComparison.OrdinalIgnoreCase)) roots.Fn = category.Id;
-                else if (LandscapeSuite.Data.Libraries.IsSiteRoot(category.Name)) roots.Se = category.Id;
+                else if (LandscapeSuite.Core.Libraries.IsSiteRoot(category.Name)) roots.Se = category.Id;
             }
             return roots;
         }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using LandscapeSuite.Core;
 using Microsoft.Data.Sqlite;
+using SiteUse = LandscapeSuite.Core.SiteUse;
 
 namespace LandscapeSuite.Data
 {

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Materials;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Drawing.Types;

@@ -306,7 +306,7 @@ namespace LandscapeSuite.Drawing
                 if (existing == null) return;
                 TypedValue[] v = existing.AsArray();
                 var kept = v.Where(x => x.TypeCode != (int)DxfCode.ExtendedDataAsciiString
-                    || !SiteUse.UsageTag.Is(x.Value as string)).ToArray();
+                    || !Core.SiteUse.UsageTag.Is(x.Value as string)).ToArray();
                 if (kept.Length != v.Length) e.XData = new ResultBuffer(kept);
             }
             catch (System.Exception ex) { Fault.Note("PanelSet — the copied piece's usage", ex); }

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.UI;
+using Lay = LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Drawing
 {

@@ -15,7 +15,6 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Placing;
-using LandscapeSuite.Core.Plan;
 using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;

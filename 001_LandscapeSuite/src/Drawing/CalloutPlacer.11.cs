@@ -93,12 +93,12 @@ namespace LandscapeSuite.Drawing
                         bool isAreaTag = false;
                         try { isAreaTag = IsAreaTag(ml); } catch { isAreaTag = false; }
                         // a leader that is neither a callout nor an area tag may be a coordinate tag
-                        SetOut.CoordStampData coord = null;
+                        Core.SetOut.CoordStampData coord = null;
                         // Only leaders that are neither callouts nor area tags are tried as
                         // coordinate tags, so a callout is never renamed by coordinates.
                         if (!ok && !isAreaTag)
                         {
-                            try { coord = SetOut.CoordStamp.Decode(ReadCoordWords(ml, "LS_COORDTAG")); }
+                            try { coord = Core.SetOut.CoordStamp.Decode(ReadCoordWords(ml, "LS_COORDTAG")); }
                             catch { coord = null; }
                         }
                         if (!TagSpacing.Judged(ok, isAreaTag, coord != null)) continue;
@@ -480,7 +480,7 @@ namespace LandscapeSuite.Drawing
         /// </summary>
         internal static ComputedTagSession BeginCoordTags(Document doc, Database db, CoordLook look, out string bubbleName)
         {
-            bubbleName = SetOut.CoordFormat.Resolve(ProjectAccess.ActiveProjectId()).ChosenBubbleName;
+            bubbleName = Core.SetOut.CoordFormat.Resolve(ProjectAccess.ActiveProjectId()).ChosenBubbleName;
 
             var p = LoadPrefs();
             p.SizeMm = look != null ? look.InkMm : 2;
@@ -636,7 +636,7 @@ namespace LandscapeSuite.Drawing
             {
                 Bubble = bubble, CodeAttDef = codeAttDef, QtyAttDef = qtyAttDef, Owner = db
                 ,
-                Layer = LayerState.Ensure(db, tr, SetOut.CoordFormat.Layer),
+                Layer = LayerState.Ensure(db, tr, Core.SetOut.CoordFormat.Layer),
                 Style = EnsureStyle(db, tr, p, sizeMm, bubble, blockScale, "LS_COORDTAG"),
                 Th = sizeMm,
                 LandingDwg = Math.Max(sizeMm * 0.02, InkMm(db, p.LandingMm)),

@@ -79,10 +79,10 @@ namespace LandscapeSuite.Drawing
         {
             Walked r = new Walked();
             Stopwatch sw = Stopwatch.StartNew();
-            List<Laying.InsideLoop> loops = new List<Laying.InsideLoop>();
+            List<Core.Laying.InsideLoop> loops = new List<Core.Laying.InsideLoop>();
             List<KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.Extents3d>> boxed =
                 new List<KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.Extents3d>>();
-            Dictionary<long, Laying.InsideLoop> flat = new Dictionary<long, Laying.InsideLoop>();
+            Dictionary<long, Core.Laying.InsideLoop> flat = new Dictionary<long, Core.Laying.InsideLoop>();
             // The Z each loop was drawn at, by handle.
             Dictionary<long, double> zOf = new Dictionary<long, double>();
             double x = wcs.X, y = wcs.Y;
@@ -137,8 +137,8 @@ namespace LandscapeSuite.Drawing
                                 // Every loop of one hatch shares the hatch's handle as its key.
                                 // The index k tells them apart, while Ids and zOf hold a single
                                 // entry per hatch.
-                                Laying.InsideLoop m = Laying.ClickInside.Make(h, Laying.InsideKind.HatchLoop, parts[k], k);
-                                if (m == null || !Laying.ClickInside.Holds(m, x, y)) continue;
+                                Core.Laying.InsideLoop m = Core.Laying.ClickInside.Make(h, Core.Laying.InsideKind.HatchLoop, parts[k], k);
+                                if (m == null || !Core.Laying.ClickInside.Holds(m, x, y)) continue;
                                 loops.Add(m);
                                 r.Ids[h] = id;
                                 // The hatch's elevation stands as the Z of every loop taken from
@@ -155,7 +155,7 @@ namespace LandscapeSuite.Drawing
                         boxed.Add(new KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.Extents3d>(id, e));
                         if (!hits) continue;
                         var c = (Autodesk.AutoCAD.DatabaseServices.Curve)ent;
-                        Laying.InsideLoop l = Laying.ClickInside.Make(h, Laying.InsideKind.Curve,
+                        Core.Laying.InsideLoop l = Core.Laying.ClickInside.Make(h, Core.Laying.InsideKind.Curve,
                             Flat(c), 0);
                         if (l == null) continue;
                         // A loop is kept in flat, with its id and Z, even when Holds says the
@@ -166,13 +166,13 @@ namespace LandscapeSuite.Drawing
                         // the Z of its start point.
                         try { zOf[h] = c is Autodesk.AutoCAD.DatabaseServices.Polyline lw ? lw.Elevation : c.StartPoint.Z; }
                         catch { zOf[h] = 0d; }
-                        if (!Laying.ClickInside.Holds(l, x, y)) continue;
+                        if (!Core.Laying.ClickInside.Holds(l, x, y)) continue;
                         loops.Add(l);
                     }
 
                     if (!r.Stopped)
                     {
-                        Laying.InsideLoop best = Laying.ClickInside.Outer(loops, x, y);
+                        Core.Laying.InsideLoop best = Core.Laying.ClickInside.Outer(loops, x, y);
                         if (best != null)
                         {
                             // Only the loops inside the chosen one's box can be its holes; one
@@ -186,22 +186,22 @@ namespace LandscapeSuite.Drawing
                                 if (pe.MinPoint.X < best.MinX || pe.MaxPoint.X > best.MaxX
                                     || pe.MinPoint.Y < best.MinY || pe.MaxPoint.Y > best.MaxY) continue;
                                 long ph = p.Key.Handle.Value;
-                                Laying.InsideLoop lp;
+                                Core.Laying.InsideLoop lp;
                                 if (!flat.TryGetValue(ph, out lp))
                                 {
                                     var c = tr.GetObject(p.Key, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)
                                             as Autodesk.AutoCAD.DatabaseServices.Curve;
-                                    lp = c == null ? null : Laying.ClickInside.Make(ph, Laying.InsideKind.Curve, Flat(c), 0);
+                                    lp = c == null ? null : Core.Laying.ClickInside.Make(ph, Core.Laying.InsideKind.Curve, Flat(c), 0);
                                     if (lp == null) continue;
                                     flat[ph] = lp;
                                 }
                                 r.Ids[ph] = p.Key;
                                 r.Curves.Add(lp);
                             }
-                            r.Find = new Laying.InsideFind
+                            r.Find = new Core.Laying.InsideFind
                             {
                                 Outer = best,
-                                Holes = Laying.ClickInside.HolesOf(best, r.Curves, x, y),
+                                Holes = Core.Laying.ClickInside.HolesOf(best, r.Curves, x, y),
                             };
                             double z;
                             // OuterElevation stays at 0 when no Z was recorded for the winner.
@@ -215,26 +215,26 @@ namespace LandscapeSuite.Drawing
             r.Ms = sw.ElapsedMilliseconds;
             HatchTagLog.Line(r.Stopped
                 ? "click inside › the walk stopped (" + (r.Esc ? "Esc" : "its clock") + ") after " + r.Read + " read in " + r.Ms + " ms"
-                : Laying.ClickInside.LogLine("the suite's walk", r.Find, r.Read, r.Ms));
+                : Core.Laying.ClickInside.LogLine("the suite's walk", r.Find, r.Read, r.Ms));
             return r;
         }
 
         /// <summary>The closed curves inside a traced outline that stand as its holes, each with the
         /// entity it came off.</summary>
-        internal static List<KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Laying.InsideLoop>> HolesIn(
+        internal static List<KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Core.Laying.InsideLoop>> HolesIn(
             Autodesk.AutoCAD.DatabaseServices.Database db,
             IList<Lay.LayPt> outline, Autodesk.AutoCAD.Geometry.Point3d wcs)
         {
-            var made = new List<KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Laying.InsideLoop>>();
+            var made = new List<KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Core.Laying.InsideLoop>>();
             // The traced outline stands in as the outer loop under key -1, which no handle in Ids
             // uses. It serves both as the box limit and as the outer for HolesOf.
-            Laying.InsideLoop box = Laying.ClickInside.Make(-1, Laying.InsideKind.HatchLoop, outline, 0);
+            Core.Laying.InsideLoop box = Core.Laying.ClickInside.Make(-1, Core.Laying.InsideKind.HatchLoop, outline, 0);
             // An outline Make rejects gives no holes at all.
             if (box == null) return made;
             var stop = Stopwatch.StartNew();
             try
             {
-                var loops = new List<Laying.InsideLoop>();
+                var loops = new List<Core.Laying.InsideLoop>();
                 var ids = new Dictionary<long, Autodesk.AutoCAD.DatabaseServices.ObjectId>();
                 using (var tx = db.TransactionManager.StartTransaction())
                 {
@@ -257,16 +257,16 @@ namespace LandscapeSuite.Drawing
                             || !SafeExtents.TryGet(c, out e)) continue;
                         if (e.MinPoint.X < box.MinX || e.MaxPoint.X > box.MaxX
                             || e.MinPoint.Y < box.MinY || e.MaxPoint.Y > box.MaxY) continue;
-                        Laying.InsideLoop l = Laying.ClickInside.Make(id.Handle.Value,
-                            Laying.InsideKind.Curve, Flat(c), 0);
+                        Core.Laying.InsideLoop l = Core.Laying.ClickInside.Make(id.Handle.Value,
+                            Core.Laying.InsideKind.Curve, Flat(c), 0);
                         if (l == null) continue;
                         loops.Add(l);
                         ids[l.Key] = id;
                     }
                     tx.Commit();
                 }
-                foreach (Laying.InsideLoop h in Laying.ClickInside.HolesOf(box, loops, wcs.X, wcs.Y))
-                    made.Add(new KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Laying.InsideLoop>(ids[h.Key], h));
+                foreach (Core.Laying.InsideLoop h in Core.Laying.ClickInside.HolesOf(box, loops, wcs.X, wcs.Y))
+                    made.Add(new KeyValuePair<Autodesk.AutoCAD.DatabaseServices.ObjectId, Core.Laying.InsideLoop>(ids[h.Key], h));
             }
             catch (Exception ex) { Fault.Note("Click Inside — the holes inside the traced outline", ex); }
             return made;
@@ -370,9 +370,9 @@ namespace LandscapeSuite.Drawing
         /// <summary>
         /// Counts what is on and in view in the current space, with nothing written.
         /// </summary>
-        internal static Laying.InsideLoad Load(Autodesk.AutoCAD.EditorInput.Editor ed, Autodesk.AutoCAD.DatabaseServices.Database db)
+        internal static Core.Laying.InsideLoad Load(Autodesk.AutoCAD.EditorInput.Editor ed, Autodesk.AutoCAD.DatabaseServices.Database db)
         {
-            Laying.InsideLoad r = new Laying.InsideLoad();
+            Core.Laying.InsideLoad r = new Core.Laying.InsideLoad();
             double x0, y0, x1, y1; bool inView = ViewBox(ed, out x0, out y0, out x1, out y1);
             Stopwatch sw = Stopwatch.StartNew();
             try
@@ -478,7 +478,7 @@ namespace LandscapeSuite.Drawing
         /// <summary>What the walk round the click gave back, and how far it got.</summary>
         internal sealed class Walked
         {
-            public Laying.InsideFind Find;
+            public Core.Laying.InsideFind Find;
             public bool Stopped;
 
             /// <summary>True when Esc is what stopped the walk, which says why there is no outside.</summary>
@@ -490,7 +490,7 @@ namespace LandscapeSuite.Drawing
             public double OuterElevation;
 
             /// <summary>Which drawn loop a chosen one came off, when one came off a drawn loop.</summary>
-            public Autodesk.AutoCAD.DatabaseServices.ObjectId IdOf(Laying.InsideLoop l)
+            public Autodesk.AutoCAD.DatabaseServices.ObjectId IdOf(Core.Laying.InsideLoop l)
             {
                 Autodesk.AutoCAD.DatabaseServices.ObjectId id;
                 // Gives ObjectId.Null for a null loop or a key that was never recorded, such as
@@ -501,7 +501,7 @@ namespace LandscapeSuite.Drawing
             /// <summary>Why the walk stopped, or null when it ran to its end.</summary>
             public string Why
             {
-                get { return Stopped ? Laying.ClickInside.WalkStopped(Esc, Read) : null; }
+                get { return Stopped ? Core.Laying.ClickInside.WalkStopped(Esc, Read) : null; }
             }
 
             /// <summary>The entity each loop came off, keyed by its handle.</summary>
@@ -509,7 +509,7 @@ namespace LandscapeSuite.Drawing
                 new Dictionary<long, Autodesk.AutoCAD.DatabaseServices.ObjectId>();
 
             /// <summary>The closed curves inside the outermost loop's box.</summary>
-            public readonly List<Laying.InsideLoop> Curves = new List<Laying.InsideLoop>();
+            public readonly List<Core.Laying.InsideLoop> Curves = new List<Core.Laying.InsideLoop>();
         }
     }
 }

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
+using Lay = LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Drawing
 {

@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 using WinTimer = System.Windows.Forms.Timer;
+using LightCase = LandscapeSuite.Core.LightCase;
 
 namespace LandscapeSuite.Drawing
 {

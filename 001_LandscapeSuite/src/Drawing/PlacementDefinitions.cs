@@ -10,6 +10,7 @@ using LandscapeSuite.Core.Presentation;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using static LandscapeSuite.Core.PlacementDefs;
+using Verdict = LandscapeSuite.Core.PlacementDefs.Verdict;
 
 namespace LandscapeSuite.Drawing
 {

@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
-using LandscapeSuite.UI.Library;
 using App = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using DBObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
 using DBDictionary = Autodesk.AutoCAD.DatabaseServices.DBDictionary;

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
+using Lay = LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.UI
 {

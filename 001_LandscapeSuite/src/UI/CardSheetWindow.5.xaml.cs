@@ -10,6 +10,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using MessageBox = System.Windows.MessageBox;
+using Lay = LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.UI
 {

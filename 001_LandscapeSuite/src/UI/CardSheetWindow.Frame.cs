@@ -9,8 +9,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
-using MathTextBox = LandscapeSuite.Core.MathTextBox;
-using LandscapeSuite.Core.Draws;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.UI;

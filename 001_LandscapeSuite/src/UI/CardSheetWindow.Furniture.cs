@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Draws;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;

@@ -5,9 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Options;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
+using Lay = LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.UI
 {

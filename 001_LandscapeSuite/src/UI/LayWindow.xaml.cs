@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;
-using LandscapeSuite.Core.Picker;
 using LandscapeSuite.Drawing;
 
 namespace LandscapeSuite.UI

@@ -25,7 +25,7 @@ namespace LandscapeSuite.UI
     {
         private static LayingTabHost _host;
         private static string _shownId;
-        private static RibbonTab _before;
+        private static Autodesk.Windows.RibbonTab _before;
         private static bool _queued;
         private static bool _quiet;
         private static DateTime _reshowWindow;
@@ -40,7 +40,7 @@ namespace LandscapeSuite.UI
 
         private sealed class TabState
         {
-            public RibbonTab Tab;
+            public Autodesk.Windows.RibbonTab Tab;
             public readonly List<string> Sigs = new List<string>();
             public readonly List<Action<TabPanel>> Ups = new List<Action<TabPanel>>();
         }
@@ -112,7 +112,7 @@ namespace LandscapeSuite.UI
                 }
                 if (st.Tab == null)
                 {
-                    st.Tab = new RibbonTab
+                    st.Tab = new Autodesk.Windows.RibbonTab
                     {
                         Id = built.TabId,
                         // Shown as a contextual tab
@@ -256,7 +256,7 @@ namespace LandscapeSuite.UI
         {
             try
             {
-                RibbonTab t = s as RibbonTab;
+                Autodesk.Windows.RibbonTab t = s as Autodesk.Windows.RibbonTab;
                 // Only the tab now being shown, going invisible, is handled; other tabs and a
                 // change to visible are ignored.
                 if (e == null || e.PropertyName != "IsVisible" || t == null
@@ -301,7 +301,7 @@ namespace LandscapeSuite.UI
 
         private static void Fill(TabState st, LayingTabHost host)
         {
-            RibbonTab tab = st.Tab;
+            Autodesk.Windows.RibbonTab tab = st.Tab;
             List<TabPanel> wanted = host.Panels ?? new List<TabPanel>();
 
             // Panels keep their place: one with the same build is rewritten in

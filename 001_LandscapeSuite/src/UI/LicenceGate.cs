@@ -45,7 +45,7 @@ namespace LandscapeSuite.UI
             CommandBridge.Refused = () =>
             {
                 // Only the fully licensed state passes; every other state refuses.
-                if (Licence.State() == LicenceState.Licensed)
+                if (Licence.State() == LicenceState.Ok)
                     return false;
                 Queue();
                 return true;
@@ -64,7 +64,7 @@ namespace LandscapeSuite.UI
                 // Commands outside the suite, and the listed open ones, run whatever the licence.
                 if (!g.StartsWith("LS", StringComparison.Ordinal) ||
                     Array.IndexOf(Open, g) >= 0) return;
-                if (Licence.State() == LicenceState.Licensed) return;
+                if (Licence.State() == LicenceState.Ok) return;
 
                 // The veto comes at the lock, before the command body runs.
                 e.Veto();

@@ -8,6 +8,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Autodesk.Windows;
 using WpfImage = System.Windows.Controls.Image;
+using PanelPicture = LandscapeSuite.Core.Placing.PanelPicture;
+using PicDot = LandscapeSuite.Core.Placing.PicDot;
 
 namespace LandscapeSuite.UI
 {

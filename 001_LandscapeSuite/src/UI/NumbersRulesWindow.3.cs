@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
-using LandscapeSuite.Util;
 
 namespace LandscapeSuite.UI
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using LandscapeSuite.Core;
 
 namespace LandscapeSuite.UI
 {

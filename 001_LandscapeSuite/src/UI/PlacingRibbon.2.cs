@@ -6,6 +6,7 @@ using Autodesk.Windows;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Drawing;
+using PlacingKinds = LandscapeSuite.Core.Placing.PlacingKinds;
 namespace LandscapeSuite.UI
 {
     // Place Landscape Items rides WayPane. These are the ribbon's bones: the frame (What | Where |

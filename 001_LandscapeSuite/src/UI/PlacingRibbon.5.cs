@@ -15,8 +15,6 @@ using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Kerbs;
-using LandscapeSuite.Drawing.Matching;
-using LandscapeSuite.Drawing.Placing;
 using LandscapeSuite.UI;
 using ms = System.Windows.Controls;
 using mi = System.Windows.Input;

@@ -5,7 +5,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.Windows;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Drawing;
 using LandscapeSuite.Core.Placing;
 using System;
 using System.Collections.Generic;

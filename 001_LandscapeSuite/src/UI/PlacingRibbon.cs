@@ -7,6 +7,7 @@ using Autodesk.Windows;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Drawing;
+using PlacingKinds = LandscapeSuite.Core.Placing.PlacingKinds;
 
 namespace LandscapeSuite.UI
 {

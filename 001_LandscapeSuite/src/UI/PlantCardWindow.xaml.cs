@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using LandscapeSuite.Commands;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;

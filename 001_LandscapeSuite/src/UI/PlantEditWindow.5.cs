@@ -9,7 +9,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Autodesk.AutoCAD.ApplicationServices;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Lib;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 namespace LandscapeSuite.UI

@@ -10,7 +10,6 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.SiteElements;
 using LandscapeSuite.Core.Types;
-using LandscapeSuite.Core.Planting;
 using LandscapeSuite.Drawing;
 
 namespace LandscapeSuite.UI

@@ -8,12 +8,12 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using LandscapeSuite.App;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
+using PlacingKinds = LandscapeSuite.Core.Placing.PlacingKinds;
 using MessageBox = System.Windows.MessageBox;
 
 namespace LandscapeSuite.UI

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using static LandscapeSuite.Core.SheetSet;
 using static LandscapeSuite.Core.SheetSite;
+using Frame = LandscapeSuite.Core.SheetSet.Frame;
 namespace LandscapeSuite.UI
 {
     // The paper of one sheet: the title block's white face with its inked rules and its

@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
+using SiteElements = LandscapeSuite.Core.SiteElements;
 
 namespace LandscapeSuite.UI
 {

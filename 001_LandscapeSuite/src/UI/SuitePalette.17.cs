@@ -13,8 +13,6 @@ using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.Runtime;
 using Acad = Autodesk.AutoCAD.ApplicationServices.Application;
 using LandscapeSuite.Data;
-using LandscapeSuite.Converter;
-using LandscapeSuite.Features;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Laying;
 using LandscapeSuite.Core;

@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Data;
-using LandscapeSuite.Dialogs;
 
 namespace LandscapeSuite.UI
 {

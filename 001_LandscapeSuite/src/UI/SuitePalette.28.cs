@@ -22,7 +22,6 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using static LandscapeSuite.Core.ScheduleBuilder;
-using CedGeom = LandscapeSuite.Core.Geom;
 
 namespace LandscapeSuite.UI
 {

@@ -9,6 +9,7 @@ using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Core.Presentation;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
+using PlacingKinds = LandscapeSuite.Core.Placing.PlacingKinds;
 using LandscapeSuite.Drawing.Laying;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 

@@ -9,17 +9,13 @@ using System.Windows.Media;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Drawing.Edge;
 using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.SiteElements;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
-using LandscapeSuite.Drawing.Drawings;
-using LandscapeSuite.Drawing.Edge;
 using LandscapeSuite.Drawing.Kerbs;
-using LandscapeSuite.Drawing.Script;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using Polygon = System.Windows.Shapes.Polygon;
 

@@ -10,7 +10,6 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using static LandscapeSuite.Data.Db;
-using LandscapeSuite.Data.Detection;
 
 namespace LandscapeSuite.UI
 {

@@ -208,7 +208,7 @@ namespace LandscapeSuite.UI
                 try
                 {
                     // The command line is only told; a failure to say it never stops the binding.
-                    var v = LandscapeSuite.UI.PluginEntry.View;
+                    var v = LandscapeSuite.PluginEntry.View;
                     if (v != null) v.SayLine("comments › " + said);
                 }
                 catch { }

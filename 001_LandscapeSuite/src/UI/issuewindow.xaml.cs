@@ -625,7 +625,7 @@ namespace LandscapeSuite.UI
         /// issuing again is one click.</summary>
         void ProposeClouds()
         {
-            var view = LandscapeSuite.UI.PluginEntry.View;
+            var view = LandscapeSuite.PluginEntry.View;
             if (view == null || _clouds.Count == 0) return;
             var paths = new System.Collections.Generic.List<string>();
             foreach (var kv in _clouds) paths.Add(kv.Key);
@@ -874,7 +874,7 @@ namespace LandscapeSuite.UI
         /// left saved and closed.</summary>
         void FillThem()
         {
-            var view = LandscapeSuite.UI.PluginEntry.View;
+            var view = LandscapeSuite.PluginEntry.View;
             if (view == null || _tbc == null || _tbc.ToFill.Count == 0) return;
             // Copied before the window closes, so the batch keeps its own list.
             var paths = new List<string>(_tbc.ToFill);
@@ -955,7 +955,7 @@ namespace LandscapeSuite.UI
         /// batch.</summary>
         void StartWrites(string letter, string purpose, string note, bool snapTaken)
         {
-            var view = LandscapeSuite.UI.PluginEntry.View;
+            var view = LandscapeSuite.PluginEntry.View;
             if (view == null) return;
             // Only writable targets are saved; ArmBinding may add comment drawings to this same
             // list.

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using DbItems = LandscapeSuite.Data.Db;
+using SiteElements = LandscapeSuite.Core.SiteElements;
 
 namespace LandscapeSuite.UI
 {

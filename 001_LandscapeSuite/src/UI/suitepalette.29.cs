@@ -9,7 +9,7 @@ namespace LandscapeSuite.UI {
                 if (string.IsNullOrEmpty(blockId)) {
                     return;
                 }
-                if (!LandscapeSuite.UI.PluginEntry.RequireJob("Open the card")) {
+                if (!LandscapeSuite.PluginEntry.RequireJob("Open the card")) {
                     return;
                 }
                 LandscapeSuite.Data.Project pj = LandscapeSuite.Data.Db.GetCurrentProject();

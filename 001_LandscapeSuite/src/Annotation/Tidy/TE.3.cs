@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LandscapeSuite.Core;
-using G = LandscapeSuite.Annotation.Tidy.Geom;
+using G = LandscapeSuite.Annotation.Tidy.G;
 
 namespace LandscapeSuite.Annotation.Tidy
 {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Threading;
 using LandscapeSuite.Annotation.Tidy;
 using LandscapeSuite.Core;
+using SetOut = LandscapeSuite.Core.SetOut;
 
 namespace LandscapeSuite.Annotation.Tidy
 {

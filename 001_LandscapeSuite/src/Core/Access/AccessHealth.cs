@@ -13,7 +13,6 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Access;
 using LandscapeSuite.Drawing.CarParks;
-using LandscapeSuite.Drawing.Helpers;
 
 namespace LandscapeSuite.Core.Access
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.Access
 {

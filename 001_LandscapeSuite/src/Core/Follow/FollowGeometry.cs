@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.Quantities;
 using Clipper2Lib;
 
 namespace LandscapeSuite.Core.Follow {

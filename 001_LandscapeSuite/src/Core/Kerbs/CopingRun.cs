@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using LandscapeSuite.Core.Access;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.Paved;
 using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.Kerbs

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Windows;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;
-using LandscapeSuite.Core.Map;
 using LandscapeSuite.Core.Types;
-using LandscapeSuite.Data.Catalogue;
 
 namespace LandscapeSuite.Core.Kerbs
 {

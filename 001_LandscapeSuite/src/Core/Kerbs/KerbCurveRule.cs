@@ -6,7 +6,6 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Core.SetOut;
 using LandscapeSuite.Core.Types;
-using LandscapeSuite.Data.Catalogue;
 
 namespace LandscapeSuite.Core.Kerbs
 {

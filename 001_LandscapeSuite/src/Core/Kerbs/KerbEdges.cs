@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;
-using LandscapeSuite.Core.Map;
 using LandscapeSuite.Core.SetOut;
 
 namespace LandscapeSuite.Core.Kerbs

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LandscapeSuite.Core.Types;
-using LandscapeSuite.Data.Catalogue;
 
 namespace LandscapeSuite.Core.Kerbs
 {

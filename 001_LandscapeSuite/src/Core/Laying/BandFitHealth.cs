@@ -44,7 +44,7 @@ public static class BandFitHealth
     /// drawing key to its path; without it, or when it answers null, the
     /// drawing key itself is used.
     /// </summary>
-    public static Core.Types.Problem FromRecord(string key, string value,
+    public static Core.Problem FromRecord(string key, string value,
                                                  Func<string, string> pathOf = null)
     {
         if (string.IsNullOrEmpty(key) || !key.StartsWith(KeyPrefix, StringComparison.Ordinal)
@@ -100,16 +100,16 @@ public static class BandFitHealth
 
     /// <summary>The band note's row; its body is the fit's own Text. The fix is
     /// offered only when the band can be made.</summary>
-    public static Core.Types.Problem Row(string path, string handle, Core.Follow.BandNearFit f)
+    public static Core.Problem Row(string path, string handle, Core.Follow.BandNearFit f)
     {
         if (f == null || string.IsNullOrEmpty(handle)) return null;
         // The card path|handle makes each band's key and doors distinct.
         var card = path + "|" + handle;
-        var row = new Core.Types.Problem
+        var row = new Core.Problem
         {
             Producer = Producer, Key = KeyHead + card,
             Family = "setup", Kind = Producer,
-            Sev = Core.Types.Severity.Know, Rank = 47,
+            Sev = Core.Severity.Know, Rank = 47,
             Icon = "ℹ", Subject = Subject,
             What = Core.Follow.BandCourses.N1(f.Width) + " wide in "
                  + Core.Follow.BandCourses.N1(f.Unit) + " tiles",
@@ -118,7 +118,7 @@ public static class BandFitHealth
                 + (f.CanMake ? MakeWord(f) + " re-lays the border at "
                    + Core.Types.MadeUnits.Said(f.Suggest) + "." :
                     "The band's width is your outline's: the suite does not change it."),
-            Locates = Core.Types.Locates.Entity,
+            Locates = Core.Locates.Entity,
             Path = path, Times = 1,
             Go = ShowWord, Door = DoorShow + card,
             Consequence = f.CanMake ? MakeWord(f) + ": the border is laid again at "

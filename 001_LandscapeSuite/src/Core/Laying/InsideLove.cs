@@ -3,7 +3,6 @@ namespace LandscapeSuite.Core.Laying;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LandscapeSuite.Core.Adapters;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Types;
 

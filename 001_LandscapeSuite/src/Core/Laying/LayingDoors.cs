@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.Modeling;
 
 namespace LandscapeSuite.Core.Laying
 {

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.Laying.Shapes;
 using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.Laying

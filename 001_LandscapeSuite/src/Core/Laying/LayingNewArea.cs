@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.Placement;
 
 namespace LandscapeSuite.Core.Laying
 {

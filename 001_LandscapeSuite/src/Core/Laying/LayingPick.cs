@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using LandscapeSuite.Core.Placement;
 
 namespace LandscapeSuite.Core.Laying
 {

@@ -1,4 +1,3 @@
-using LandscapeSuite.Core.Geometry;
 
 namespace LandscapeSuite.Core.Laying {
     /// One thing to judge, already pulled out of the drawing.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using LandscapeSuite.Core.Generation;
 using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.Parts

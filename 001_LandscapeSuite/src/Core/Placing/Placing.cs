@@ -1,4 +1,3 @@
-using LandscapeSuite.Core.Geometry;
 using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.Placing {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
-using LandscapeSuite.Core.Drawing;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 

@@ -1,7 +1,6 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
-using LandscapeSuite.Core.Units;
 
 namespace LandscapeSuite.Core.Placing
 {

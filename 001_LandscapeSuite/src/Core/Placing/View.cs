@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Schedule;
 using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.Placing

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LandscapeSuite.Core;
-using LandscapeSuite.Backend;
 namespace LandscapeSuite.Core.SetOut
 {
     public sealed class CoordJudged

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using LandscapeSuite.Core.Geometry;
 
 namespace LandscapeSuite.Core.SiteElements {
     /// What a picture element is.

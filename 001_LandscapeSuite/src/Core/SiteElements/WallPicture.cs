@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using LandscapeSuite.Core.Geo;
 using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.SlabEngine;
 using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.SiteElements

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using LandscapeSuite.Core.Access;
-using LandscapeSuite.Core.GroundGen;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.SiteSurvey;
-using LandscapeSuite.Core.Survey;
 
 namespace LandscapeSuite.Core.SiteUse
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LandscapeSuite.Core.Access;
-using LandscapeSuite.Core.GroundGen;
 using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.SiteUse

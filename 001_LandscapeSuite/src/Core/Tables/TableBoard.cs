@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using ScheduleBuilder = LandscapeSuite.Core.Types.ScheduleBuilder;
+using ScheduleBuilder = LandscapeSuite.Core.ScheduleBuilder;
 
 namespace LandscapeSuite.Core.Tables
 {

@@ -10,7 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using ScheduleBuilder;
+using static LandscapeSuite.Core.ScheduleBuilder;
 using Autodesk.AutoCAD.Runtime;
 
 namespace LandscapeSuite.Core.Tables

@@ -5,7 +5,6 @@ using System.Text;
 using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.CarParks;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.Paving;
 using LandscapeSuite.Data;
 using static LandscapeSuite.Data.Db;
 

@@ -5,6 +5,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Access;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Drawing.CarParks;
+using LandscapeSuite.Core.CarParks;
 
 namespace LandscapeSuite.Drawing.Access
 {

@@ -20,7 +20,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             double den = 0;
             // An unreadable plot scale becomes 0, and the level is then whatever KerbLevel gives
             // for 0.
-            try { den = Ink.PlotDenominatorOf(db, out basis); } catch { den = 0; }
+            try { den = Core.Ink.PlotDenominatorOf(db, out basis); } catch { den = 0; }
             return KerbLevel.Of(den);
         }
 

@@ -11,7 +11,6 @@ using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Data;
-using LandscapeSuite.Lay;
 
 namespace LandscapeSuite.Drawing.Kerbs
 {

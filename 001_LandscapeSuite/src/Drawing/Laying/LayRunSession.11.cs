@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;
+using ShapeKind = LandscapeSuite.Core.Laying.ShapeKind;
 using LandscapeSuite.Data;
 using AcColors = Autodesk.AutoCAD.Colors;
 

@@ -10,6 +10,7 @@ using Placing = LandscapeSuite.Core.Placing;
 using Borders = LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Laying;
+using ShapeKind = LandscapeSuite.Core.Laying.ShapeKind;
 using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Drawing.Laying

@@ -8,6 +8,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Follow;
 using LandscapeSuite.Core.Laying;
+using ShapeKind = LandscapeSuite.Core.Laying.ShapeKind;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Data;

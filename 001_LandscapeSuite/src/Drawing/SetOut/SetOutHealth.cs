@@ -141,7 +141,7 @@ namespace LandscapeSuite.Drawing.SetOut
                     // count adds the "take out" door to the untagged row.
                     if (Shows.HasTags(h.Reading.Shows))
                     {
-                        var tagged = LandscapeSuite.Drawing.SetOut.CoordTags.Tagged(doc.Database, tr);
+                        var tagged = LandscapeSuite.Drawing.CoordTags.Tagged(doc.Database, tr);
                         foreach (var a in SetOutActs.Anchors(tr, h.Reading))
                             if (!tagged.Contains(a.Handle)) h.Untagged.Add(a.Handle);
                         foreach (var t in h.Reading.Things)

@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.SiteUse;
+using LandscapeSuite.Core.SiteElements;
 using System;
 
 namespace LandscapeSuite.Drawing.SiteUse {

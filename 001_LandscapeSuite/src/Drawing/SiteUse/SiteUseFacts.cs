@@ -12,6 +12,7 @@ using LandscapeSuite.Core.SiteUse;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.CarParks;
 using LandscapeSuite.Drawing.Parts;
+using LandscapeSuite.Core.SiteElements;
 
 namespace LandscapeSuite.Drawing.SiteUse
 {

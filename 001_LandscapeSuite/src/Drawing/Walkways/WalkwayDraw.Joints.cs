@@ -8,6 +8,7 @@ using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Walkways;
 using LandscapeSuite.Drawing.Access;
+using LandscapeSuite.Drawing.CarParks;
 
 namespace LandscapeSuite.Drawing.Walkways
 {
