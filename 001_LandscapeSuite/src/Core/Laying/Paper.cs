@@ -1,4 +1,3 @@
-using LandscapeSuite.Core.Geometry;
 
 namespace LandscapeSuite.Core.Laying {
     /// One thing to judge, already pulled out of the drawing.
@@ -10,9 +9,6 @@ namespace LandscapeSuite.Core.Laying {
 
     /// What the check found.
     public enum PaperProblemKind { Touching, TooClose, LeaderTooLong, SmallText, GreyHatch }
-
-    /// A step of the sheet check.
-    public enum PaperStep { Nothing, Wait, Hold, Read, Update, Skip }
 
     /// What a shape is filled with.
     public enum ShapeFill { AnotherTile, Rings, LeftEmpty, Planting }
