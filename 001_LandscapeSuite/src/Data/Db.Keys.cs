@@ -137,7 +137,7 @@ namespace LandscapeSuite.Data
         /// <summary>The planter shelves' code before it became Libraries.PlanterCode.</summary>
         private const string OldPlanterPrefix = "PL";
         /// <summary>The layer the Site Elements root inserts on.</summary>
-        private const string SiteLayer = "LS-SITE";
+        private const string SiteLayer = "L-SITE";
         /// <summary>How many Lately rows a project keeps.</summary>
         private const int LatelyKeep = 200;
         /// <summary>The ids and fingerprints Bring In hides behind plain words.</summary>
