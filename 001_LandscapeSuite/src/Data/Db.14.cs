@@ -419,7 +419,7 @@ namespace LandscapeSuite.Data
                 if (isScratch)
                     SQLitePCL.raw.sqlite3_set_authorizer(h, ScratchAuthorizer, null);
                 else
-                    SQLitePCL.raw.sqlite3_set_authorizer(h, null, null);
+                    SQLitePCL.raw.sqlite3_set_authorizer(h, (SQLitePCL.strdelegate_authorizer)null, null);
             }
             catch (Exception ex)
             {

@@ -380,7 +380,7 @@ namespace LandscapeSuite.Data
             HomeLook look = HomeLook.Gone;
             if (!string.IsNullOrEmpty(s.Home))
                 look = ServerAway(s.Pid) ? HomeLook.Unreachable
-                    : File.Exists(s.Home) ? HomeLook.Ok : LookAtHome(s.Home);
+                    : File.Exists(s.Home) ? HomeLook.Fine : LookAtHome(s.Home);
             if (look == HomeLook.Unreachable)
             {
                 o.Result = WriteBackResult.ServerAway;

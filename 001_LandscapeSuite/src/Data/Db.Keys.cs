@@ -42,9 +42,9 @@ namespace LandscapeSuite.Data
         private static readonly string[] NotOfficeDefaults =
         {
             "catcode_", "catlayer_", "hs_appcode_",
-            "pj_laying_patterns", "pj_finishes", "pj_ltedit_", "pj_ltadd_", "pj_ltmount_", "pj_variant_symbol_",
+            "pj_laying_patterns", "pj_finishes", "pj_ltedit_", "pj_ltadd_", "pj_ltmount_", "pj_varsym_",
             "pj_items", "pj_item_overrides", "pj_own_", "pj_beamthrow_", "pj_beamdeg_", "pj_assign_",
-            "pj_match_", "pj_sizeblock_", "pj_kc_", "pj_turneach_", "pj_burnt_", "pj_issue_",
+            "pj_match_", "pj_sizeblk_", "pj_kc_", "pj_turneach_", "pj_burnt_", "pj_issue_",
             "pj_fzhide_", "pj_fzoff_", "pj_bed_rule", "pj_applications", "pj_anno_standard", "pj_dwg_title_"
         };
 
@@ -56,7 +56,7 @@ namespace LandscapeSuite.Data
         private const string JobEditKey = "pj_ltedit_";
         private const string JobAddKey = "pj_ltadd_";
         private const string MountKey = "pj_ltmount_";
-        private const string VarSymKey = "pj_variant_symbol_";
+        private const string VarSymKey = "pj_varsym_";
         private const string BeamThrowPrefix = "pj_beamthrow_";
         private const string JobItemsKey = "pj_items";
         private const string JobItemsOffKey = "pj_items_off";
@@ -70,7 +70,7 @@ namespace LandscapeSuite.Data
         private const string AssignHatchPrefix = "pj_assign_hatch_";
         private const string MatchNamePrefix = "pj_match_name_";
         private const string MatchIdPrefix = "pj_match_id_";
-        private const string SizeBlockPrefix = "pj_sizeblock_";
+        private const string SizeBlockPrefix = "pj_sizeblk_";
         /// <summary>A kept kerb cut name ("pj_kc_last_" keys share it and are skipped).</summary>
         private const string KerbCutPrefix = "pj_kc_";
         private const string TurnEachPrefix = "pj_turneach_";
@@ -99,10 +99,10 @@ namespace LandscapeSuite.Data
 
         // ---------------- the work copy (library table, per project id) ----------------
 
-        private const string KWork = "work_copy_";
-        private const string KHome = "work_home_";
-        private const string KBase = "work_base_";
-        private const string KSync = "work_sync_";
+        private const string KWork = "projwork_";
+        private const string KHome = "projhome_";
+        private const string KBase = "projbase_";
+        private const string KSync = "projsync_";
 
         // ---------------- done-once markers ----------------
 
