@@ -50,25 +50,6 @@ namespace LandscapeSuite.UI
         private string _sticky;
         private CloseGuard _guard;
         private BlockDef _made;
-        internal StackPanel ModeHost;
-        internal TextBlock ModeCap;
-        internal Border TierChip;
-        internal TextBlock TierText;
-        internal Border ShelfChip;
-        internal TextBlock ShelfText;
-        internal TextBlock HeadName;
-        internal Button BackBtn;
-        internal Button NextBtn;
-        internal Button CancelBtn;
-        internal Button SaveBtn;
-        internal Ellipse StateDot;
-        internal TextBlock FootLine;
-        internal ScrollViewer GuideBox;
-        internal TextBlock GuideLine;
-        internal ScrollViewer LeftScroll;
-        internal StackPanel LeftCol;
-        internal ScrollViewer RightScroll;
-        internal StackPanel RightCol;
 
         /// <summary>The parts count: pieces when there are no parts, otherwise the slots that have a kind.</summary>
         private string PartsCount()

@@ -13,9 +13,6 @@ namespace LandscapeSuite.UI
 {
     public partial class LibraryFinderWindow : Window
     {
-        internal TextBlock HeadChip;
-        internal TextBlock SearchHint;
-
         /// <summary>The values any card has under a facet, counted, alphabetical
         /// on a tie.</summary>
         FacetOpt[] Seen(string facetId, Func<string, string> label)

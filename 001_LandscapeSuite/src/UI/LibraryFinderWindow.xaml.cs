@@ -46,16 +46,6 @@ namespace LandscapeSuite.UI
         private CardVM _litVm;
         private BlockDef _changeFrom;        // the block whose change has been asked for
         private Action<string> _onChange;    // where the chosen name is handed
-        internal StackPanel SortHost, ActHost;
-        internal TextBlock ShelfBack, HeadChip, HeadNote, FootLine, SearchHint, CountLine;
-        internal System.Windows.Shapes.Ellipse StateDot;
-        internal Button GoBtn;
-        internal Grid BodyGrid;
-        internal TextBox SearchBox;
-        internal WrapPanel ActiveHost, ShelfHost;
-        internal ScrollViewer FacetScroll, ShelfWall;
-        internal ListBox Rows;
-        internal StackPanel FacetHost;
 
         private void BuildFacets()
         {
