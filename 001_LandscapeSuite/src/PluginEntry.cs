@@ -179,14 +179,14 @@ namespace LandscapeSuite
             {
                 EnsurePalette();
                 if (RequireJob("Snapshots"))
-                    UI.SnapshotUi.Open(View == null ? null : View.Resources, null);
+                    UI.SnapshotUi.Open(View == null ? null : View.Resources, null, false);
             };
             Core.ActCommands.TypedSnapRestore = () =>
             {
                 EnsurePalette();
                 if (RequireJob("Restore"))
                     UI.SnapshotUi.Open(View == null ? null : View.Resources, null,
-                                        restoreMode: true);
+                                        restoreFirst: true);
             };
 
             // What changed on a sheet since its last issue, from three sources.
@@ -457,7 +457,7 @@ namespace LandscapeSuite
 
                 // force: true repaints the tabs even if the painter sees nothing new. View has
                 // just gone from null to set, and the painter's predicate from Install reads that.
-                try { UI.TabPainter.Kick("engine ready", force: true); } catch { }
+                try { UI.TabPainter.Kick("engine ready", facts: true); } catch { }
 
                 try
                 {
@@ -713,7 +713,7 @@ namespace LandscapeSuite
         public static void ShowCodeDefaults()
         {
             EnsurePalette();
-            try { if (View != null) View.OpenCodesWindow(null, defaults: true); }
+            try { if (View != null) View.OpenCodesWindow(null, libraryDefaults: true); }
             catch (Exception ex) { Core.Fault.Note("PluginEntry.LSCODEDEFAULTS - the window did not open", ex); }
         }
 
@@ -802,7 +802,7 @@ namespace LandscapeSuite
 
         internal static void OpenSendTo(Core.Tables.WayOut way)
         {
-            try { if (View != null) View.OpenSendTo(way); }
+            try { if (View != null) View.OpenSendTo(way, null); }
             catch (Exception ex) { Core.Fault.Note("PluginEntry — Send To did not open", ex); }
         }
 
@@ -815,7 +815,7 @@ namespace LandscapeSuite
             {
                 // Open returns true when the info was changed. Only then is the palette told, so a
                 // cancelled window refreshes nothing.
-                if (UI.ProjectInfoWindow.Open() && View != null)
+                if (UI.ProjectInfoWindow.Open(null) && View != null)
                 {
                     View.AfterProjectInfoChanged();
                 }
@@ -910,7 +910,7 @@ namespace LandscapeSuite
         public static void ShowStandard()
         {
             EnsurePalette();
-            try { if (View != null) View.ShowStandard(); }
+            try { if (View != null) View.ShowStandard(0, null); }
             catch (Exception ex)
             { Core.Fault.Note("PluginEntry.LSSTANDARD - The Standard did not open", ex); }
         }

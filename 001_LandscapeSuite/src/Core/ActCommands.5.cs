@@ -371,9 +371,9 @@ namespace LandscapeSuite.Core
         [CommandMethod("LSEDGE")] public static void CmdEdge() => Placing("LSEDGE");
 
         [CommandMethod("LSACCDOOR", CommandFlags.UsePickSet)]
-        public static void CmdAccDoor() => CarParkRun(AccDoor, Drawing.Access.EntrancePlacer.Typed);
+        public static void CmdAccDoor() => CarParkRun(AccDoor, Drawing.Access.EntrancePlacer.Typed, false);
 
-        [CommandMethod("LSROUTES")] public static void CmdRoutes() => CarParkRun(Routes, Drawing.Access.RouteShow.Typed);
+        [CommandMethod("LSROUTES")] public static void CmdRoutes() => CarParkRun(Routes, Drawing.Access.RouteShow.Typed, false);
 
         [CommandMethod("LSRELAYRUN", CommandFlags.UsePickSet)]
         public static void CmdRelayRun()

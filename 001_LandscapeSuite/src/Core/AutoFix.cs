@@ -102,7 +102,7 @@ namespace LandscapeSuite.Core
         }
 
         // Logs one applied change, unsaved until its drawing is saved or discarded.
-        public static void Record(string rule, string path, string what, IEnumerable<string> handles)
+        public static void Record(string rule, string path, string what, IEnumerable<string> handles = null)
         {
             try
             {

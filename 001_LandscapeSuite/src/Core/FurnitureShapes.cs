@@ -419,7 +419,7 @@ namespace LandscapeSuite.Core
         /// <summary>A fresh spec for a chosen kind: its home fields from the current one's box,
         /// the rest at their defaults. An irregular or a sweep keeps the points of one of its own
         /// kind, or starts from a sample. If that does not validate, every field goes to its default.</summary>
-        public static ShapeSpec Fresh(string kindId, ShapeSpec from)
+        public static ShapeSpec Fresh(string kindId, ShapeSpec from = null)
         {
             var kind = Find(kindId);
             if (kind == null) return null;

@@ -183,7 +183,7 @@ namespace LandscapeSuite.Core
                 // A second plant of the same name on the same shelf is told apart by its page.
                 if (!claimed.Add(shelf.Id + "|" + p.Name)) p.Name = p.Name + " (p. " + p.Page.ToString(CultureInfo.InvariantCulture) + ")";
 
-                p.Props = PropsOf(n, gCell, sCell, p.Name, PlantFields.Join(gRest, sRest), out p.Cm);
+                p.Props = PropsOf(n, gCell, sCell, p.Name, PlantFields.Join(new[] { gRest, sRest }), out p.Cm);
                 p.Photos = PhotosOf(photos, p.Page);
 
                 // A card is found by shelf and name first. Only when that fails is the page tried,
@@ -310,7 +310,7 @@ namespace LandscapeSuite.Core
             p["common_name"] = Str(n, "common");
             p["arabic_name"] = Str(n, "arabic");
             p["code"] = Str(n, "abbreviation");
-            p["synonym"] = PlantFields.Join(Str(n, "synonym"), synonymsFromTheCells);
+            p["synonym"] = PlantFields.Join(new[] { Str(n, "synonym"), synonymsFromTheCells });
             p["mature_height_min_m"] = Num(n, "height_m_min");
             p["mature_height_m"] = Num(n, "height_m_max");
             p["mature_spread_min_m"] = Num(n, "width_m_min");

@@ -19,7 +19,7 @@ namespace LandscapeSuite.Core
         public static bool IsDwg(string path, out string why) { EnsureMax(); return DwgHeader.IsDwg(path, out why); }
         public static bool IsDwg(string path) { string w; return IsDwg(path, out w); }
 
-        public static void Read(Database db, string path, FileOpenMode mode, bool allowCPConversion, string password,
+        public static void Read(Database db, string path, FileOpenMode mode, bool allowCPConversion = true, string password = null,
                                 [CallerFilePath] string file = null, [CallerMemberName] string member = null, [CallerLineNumber] int line = 0)
         { Gatekeep(path, Who(file, member, line)); db.ReadDwgFile(path, mode, allowCPConversion, password); }
 

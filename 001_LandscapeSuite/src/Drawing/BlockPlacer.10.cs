@@ -137,7 +137,7 @@ namespace LandscapeSuite.Drawing
                     // without waiting for the mouse to move.
                     last = c;
                     spots = lay(c);
-                    ghost.Draw(spots, null, v.Wire);
+                    ghost.Draw(spots, null, v.Wire, false);
                     panel.SetTreesAct(spots.Count);
                     panel.SetReadout(spots.Count + " " + PieceReadout.Noun(t.Piece, spots.Count) + " · " +
                                      PieceReadout.Len(v.TrunkMm, pr.Unit) + " from each trunk, aimed at it\n" +

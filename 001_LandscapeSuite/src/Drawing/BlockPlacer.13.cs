@@ -98,8 +98,8 @@ namespace LandscapeSuite.Drawing
                 // mm and MPerU 0.001 (millimetre drawings) this gives 1500 units; with MPerU 1 it
                 // gives 1.5.
                 double spacing0 = v.SpacingMm / 1000.0 / pr.MPerU;
-                s = new PathPlaceSession(path, 0.0, spacing0, pr.GhostR, closed: false,
-                    worldUnitsPerDrawingUnit: pr.MPerU, keepAtLeastOne: false, editor: ed,
+                s = new PathPlaceSession(path, 0.0, spacing0, pr.GhostR, drawGuide: false,
+                    metersPerUnit: pr.MPerU, skipAnchor: false, ed: ed,
                     even: v.Even)
                 {
                     Unit = pr.Unit,

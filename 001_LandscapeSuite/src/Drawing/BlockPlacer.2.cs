@@ -229,11 +229,11 @@ namespace LandscapeSuite.Drawing
                 {
                     panel = new LandscapeSuite.UI.SpacingToolWindow(
                         sess.SpacingMeters,
-                        onApply: m => s.SetSpacingMeters(m));
+                        onChanged: m => s.SetSpacingMeters(m));
                     panel.TitleWay = _liveTitle ?? "Along a Path";
                     panel.EnableEven(evenNow,
-                        onEvenChanged: b => s.SetEven(b),
-                        onNudgeCount: d => s.NudgeCount(d));
+                        onEven: b => s.SetEven(b),
+                        onCount: d => s.NudgeCount(d));
                     panel.Show();
                     var pnl = panel;
                     sess.Readout = (txt, warn) => { try { pnl.SetReadout(txt, warn); } catch { } };

@@ -262,7 +262,7 @@ namespace LandscapeSuite.Drawing
         public bool Clicked { get; private set; }
 
         public MouseTurnJig(BlockReference bref, Point3d atWcs, Point3d baseUcs, string name,
-            double seedDeg, double offsetDeg)
+            double seedDeg, double offsetDeg = 0)
             : base(bref)
         {
             _at = atWcs;

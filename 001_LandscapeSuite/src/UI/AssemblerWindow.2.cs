@@ -27,7 +27,7 @@ namespace LandscapeSuite.UI
         UIElement KidPicker()
         {
             StackPanel c = new StackPanel();
-            TextBox find = Box(_kidFind, 220);
+            TextBox find = Box(_kidFind, 220, null);
             StackPanel list = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
             Action fill = delegate
             {

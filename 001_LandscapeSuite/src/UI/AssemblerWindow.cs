@@ -165,7 +165,7 @@ namespace LandscapeSuite.UI
                     if (shelf == null)
                     {
                         _picker = "pshelf";
-                        Render();
+                        Render(false);
                         Guide("pshelf");
                         return;
                     }
@@ -258,7 +258,7 @@ namespace LandscapeSuite.UI
                         if (c.Shelf == sh.Id)
                         {
                             _picker = null;
-                            Render();
+                            Render(false);
                             return;
                         }
                         // A different shelf has different slots, so the parts are rebuilt from
@@ -378,7 +378,7 @@ namespace LandscapeSuite.UI
                     SetCons(r, true);
                     Refuse(r.IsBought(slot.Id)
                         ? slot.Name + " is bought on its own: a line under the size in the schedule."
-                        : slot.Name + " stays inside its size.", gkey);
+                        : slot.Name + " stays inside its size.", gkey, true);
                 }));
                 if (!string.IsNullOrEmpty(slot.Source))
                     bought.Children.Add(new TextBlock

@@ -55,7 +55,7 @@ namespace LandscapeSuite.UI
                 var box = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 0, 0, 0) };
                 box.Children.Add(new TextBlock { Text = lab, FontSize = 11.5, Foreground = B("HnInk2"),
                     VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
-                var tb = Box(FurnitureShapes.Show(v, _unit), 64);
+                var tb = Box(FurnitureShapes.Show(v, _unit), 64, null);
                 tb.TextAlignment = TextAlignment.Right;
                 tb.TextChanged += (a, b) =>
                 {
@@ -101,7 +101,7 @@ namespace LandscapeSuite.UI
         {
             string why;
             var rows = FurnitureAssembler.Run(Sel(), _runKey, _runFrom, _runTo, _runStep, _sizes, out why);
-            if (rows == null) { Refuse(why, "run"); return; }
+            if (rows == null) { Refuse(why, "run", false); return; }
             // Closes the run picker before the canvas is repainted.
             _picker = null;
             _sizes.AddRange(rows);
@@ -133,7 +133,7 @@ namespace LandscapeSuite.UI
                 // for duplicates.
                 bool on = _fins.Any(x => string.Equals(x, f, StringComparison.OrdinalIgnoreCase));
                 var c = Opt(f + (IsOwn(f) ? " · yours" : ""), on,
-                    () => { if (on) FurnitureAssembler.UntickFinish(_fins, f); else FurnitureAssembler.TickFinish(_sizes, _fins, f); Changed("fin"); Render(false); Guide("fin"); }, own: IsOwn(f));
+                    () => { if (on) FurnitureAssembler.UntickFinish(_fins, f); else FurnitureAssembler.TickFinish(_sizes, _fins, f); Changed("fin"); Render(false); Guide("fin"); }, amber: IsOwn(f));
                 SetG(c, "fin");
                 chips.Children.Add(c);
             }
@@ -264,18 +264,18 @@ namespace LandscapeSuite.UI
         {
             v = (v ?? "").Trim();
             // Blank or whitespace-only names are refused.
-            if (v.Length == 0) { Refuse("Type the finish's name first.", "ownfin"); return; }
+            if (v.Length == 0) { Refuse("Type the finish's name first.", "ownfin", false); return; }
             // Names already in the maker's list or among the office's own are refused, whatever
             // their case.
             if (FinList().Any(f => string.Equals(f, v, StringComparison.OrdinalIgnoreCase)))
-            { Refuse("“" + v + "” is in the list already.", "ownfin"); return; }
+            { Refuse("“" + v + "” is in the list already.", "ownfin", false); return; }
             _own.Add(v);
             // A new finish of the office's own is ticked straight away, so it appears in the grid
             // without another click.
             FurnitureAssembler.TickFinish(_sizes, _fins, v);
             _ownTyped = ""; _picker = null;
             Changed("fin"); Render(false);
-            Refuse(v + " is yours (amber): the maker does not list it.", "fin", gossip: true);
+            Refuse(v + " is yours (amber): the maker does not list it.", "fin", amber: true);
         }
 
         // ── the photographs, one per labelled slot ──

@@ -132,7 +132,7 @@ namespace LandscapeSuite.UI
                     try
                     {
                         w.Tell("<b>Added a size:</b> what was drawn, scale " + ratio.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " — "
-                            + FurnitureAssembler.Label(made, w.ShelfName()) + ". Save keeps it in the library; Update From the Library then brings it to the project.");
+                            + FurnitureAssembler.Label(made, w.ShelfName()) + ". Save keeps it in the library; Update From the Library then brings it to the project.", "addsz");
                     }
                     catch (System.Exception ex) { Fault.Note("AssemblerWindow.OpenToMakeASize — the guide did not say it", ex); }
                 };

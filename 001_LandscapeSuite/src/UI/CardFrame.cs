@@ -1161,7 +1161,7 @@ namespace LandscapeSuite.UI
         /// <summary>A ledger row: key, value and, with a <paramref name="door"/>,
         /// a › — clicking the row (except in a text box) opens the door.</summary>
         public CardRowCells LedgerRow(Panel host, string key, string label, UIElement value,
-                                      Action door, UIElement dot = null)
+                                      Action door = null, UIElement dot = null)
         {
             // The key column is LedgerKey wide, and the › column is always reserved even without a
             // door, so values line up from row to row.

@@ -63,7 +63,7 @@ public partial class CardSheetWindow {
                 FurnitureSizes.Title(s) + ((s.Finish ?? "").Trim().Length > 0 ? " · " + s.Finish.Trim() : ""),
                 note, unit,
                 () => { _fzSel = ify.Id; ApplyCardMode(); },
-                () => { try { SizeCardWindow.ForProject(_def, ify).Show(); } catch (Exception e) { Fault.Note("CardSheetWindow — the Size Card did not open", e); } }, _def, true));
+                () => { try { SizeCardWindow.ForProject(_def, ify, CatText == null ? "" : CatText.Text).Show(); } catch (Exception e) { Fault.Note("CardSheetWindow — the Size Card did not open", e); } }, _def, true));
         }
         StackPanel body = new StackPanel();
         body.Children.Add(cards);

@@ -43,7 +43,7 @@ namespace LandscapeSuite.UI
 			BlockSize s = FzSel(); if (s == null) return;
 			var inner = new StackPanel();
 			var sg = MadeShapeView.GeomOf(s);
-			inner.Children.Add(MadeShapeView.Picture(this, _def, s, 248, 118, 0, 34, 2.4, showEdges: true, unit: SizeCardWindow.ResolveUnit(), showLegend: true));
+			inner.Children.Add(MadeShapeView.Picture(this, _def, s, 248, 118, 0, 34, 2.4, dims: true, unit: SizeCardWindow.ResolveUnit()));
 			var g = Hn.Table(this, 90);
 			if (sg != null && !sg.Empty)
 			{

@@ -674,7 +674,7 @@ namespace LandscapeSuite.UI
                 // failure is logged and this window carries on.
                 edits.Click += (s, e) =>
                 {
-                    try { WalkwayWindow.OpenType(wt); }
+                    try { WalkwayWindow.OpenType(wt, null); }
                     catch (System.Exception ex) { Fault.Note("EditTypeWindow — the walkway type did not open", ex); }
                 };
                 Hn.RowCell(this, tbl, "Its Parts", edits);

@@ -375,13 +375,13 @@ namespace LandscapeSuite.UI
             });
             Hn.RowCell(this, t, "Went Out", wodSub);
             string note = NoteOf(r.Description);
-            if (note.Length > 0) Hn.Row(this, t, "Note", note, wrap: true);
+            if (note.Length > 0) Hn.Row(this, t, "Note", note);
             // When the reply is owed and how long it has waited — shown while
             // it is still owed.
             if (!string.IsNullOrEmpty(r.ResponseDue) && string.IsNullOrEmpty(r.ResponseReceived))
                 Hn.Row(this, t, "Reply Due", Iso.Short(r.ResponseDue)
                     + (r.WaitingDays >= 0 ? " · " + r.WaitingDays + " day" + (r.WaitingDays == 1 ? "" : "s") + ", no reply" : ""),
-                    tone: r.WaitingDays >= 0 ? "amber" : null);
+                    false, r.WaitingDays >= 0 ? "amber" : null);
             return Hn.Group(this, r.Label,
                 r.IsOwn ? "each sheet its own letter" : (r.IsPartial ? "partial" : "full set"), null, t);
         }

@@ -131,7 +131,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>An editable number. Tabular figures so a column of these lines up.</summary>
-        public static TextBox NumBox(FrameworkElement o, string text, Action<string> onChanged)
+        public static TextBox NumBox(FrameworkElement o, string text, Action<string> onChanged = null)
             => Number(Box(o, text, onChanged));
 
         /// <summary>A calm help line under a field. It explains; it does not warn.</summary>
@@ -172,7 +172,7 @@ namespace LandscapeSuite.UI
         /// collapse the body. <paramref name="headAct"/> puts one small control on the right of the header.
         /// </summary>
         public static Border Titled(FrameworkElement o, string title, string count, string countTone,
-                                    UIElement content, UIElement headAct)
+                                    UIElement content, UIElement headAct = null)
             => Box(o, title, count, countTone, content, false, false, null, headAct, false);
 
         private static Border Box(FrameworkElement o, string title, string count, string countTone,
@@ -291,7 +291,7 @@ namespace LandscapeSuite.UI
         /// Add one key/value row. Rows are separated with the hairline; an empty value adds no row.
         /// <paramref name="shared"/> greys the value - a fact read from another record.
         /// </summary>
-        public static void Row(FrameworkElement o, Grid g, string key, string val, bool shared, string valueTone)
+        public static void Row(FrameworkElement o, Grid g, string key, string val, bool shared, string valueTone = null)
         {
             // A null or empty value adds no row at all, not even its key.
             if (String.IsNullOrEmpty(val)) return;
@@ -402,7 +402,7 @@ namespace LandscapeSuite.UI
         /// grids. It commits as the user types (<paramref name="onChanged"/> may write a property
         /// straight onto the model).
         /// </summary>
-        public static TextBox Box(FrameworkElement o, string text, Action<string> onChanged)
+        public static TextBox Box(FrameworkElement o, string text, Action<string> onChanged = null)
         {
             TextBox t = new TextBox
             {
@@ -514,7 +514,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>Apply widths a user has set, to the spec an opener builds fresh each time.</summary>
-        public static Col[] Widths(string listId, Col[] cols)
+        public static Col[] Widths(string listId, params Col[] cols)
         {
             if (String.IsNullOrEmpty(listId) || cols == null) return cols;
             try
@@ -1084,7 +1084,7 @@ namespace LandscapeSuite.UI
                                Fill = Br(o, "HnDivider") };
 
         // ------------------------------------------------------------- chip / badge
-        public static Border Chip(FrameworkElement o, string text, bool mono)
+        public static Border Chip(FrameworkElement o, string text, bool mono = false)
         {
             // A small bordered chip on the sunken fill, in quiet ink.
             return new Border

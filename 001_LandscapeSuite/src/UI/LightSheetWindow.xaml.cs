@@ -121,7 +121,7 @@ public partial class LightSheetWindow : Window {
 		int n;
 		UIElement docs = DocRows(out n);
 		Body.Children.Add(CFrame.Group("Documents", "data sheet · .ldt",
-			docs ?? new TextBlock { Text = "—", Margin = new Thickness(8), Foreground = Br("HnInk3") }, last: true));
+			docs ?? new TextBlock { Text = "—", Margin = new Thickness(8), Foreground = Br("HnInk3") }));
 	}
 
 	/// <summary>The gloss line's words for the row under the pointer, with this card's

@@ -56,14 +56,14 @@ namespace LandscapeSuite.UI
             eKey.ToolTip = "How far from the line you click the first row stands, on the cursor's side (each side with Both Sides); 0: on the line.";
             flow.Items.Add(eKey);
             Box off = TextBox(44, "How far from the line you click the first row stands, on the cursor's side (each side with Both Sides); 0: on the line.",
-                t => _pane.TypeLength(t, minus: true, v => _pane.PathV.SetEdgeOffset(v)));
+                t => _pane.TypeLength(t, zeroOk: true, v => _pane.PathV.SetEdgeOffset(v)));
             off.Item.KeyTip = "G";
             flow.Items.Add(off.Item);
             flow.Items.Add(Small(p.Unit));
             RibbonLabel gapKey = Key("Rows Apart", 62);
             flow.Items.Add(gapKey);
             Box gap = TextBox(44, "How far apart the rows stand, centre to centre.",
-                t => _pane.TypeLength(t, minus: false, v => _pane.PathV.SetRowGap(v)));
+                t => _pane.TypeLength(t, zeroOk: false, v => _pane.PathV.SetRowGap(v)));
             flow.Items.Add(gap.Item);
             RibbonLabel gapCap = Small(p.Unit);
             flow.Items.Add(gapCap);
@@ -175,7 +175,7 @@ namespace LandscapeSuite.UI
             startRow.Items.Add(key);
             startRow.Items.Add(new RibbonRowBreak());
             Box first = TextBox(48, "From the Start: how far along the line the first one stands (0: on the line's start).",
-                t => _pane.TypeLength(t, minus: true, v => { if (pieces) _pane.PieceV.SetFirstAt(v); else _pane.PathV.SetFirstAt(v); }));
+                t => _pane.TypeLength(t, zeroOk: true, v => { if (pieces) _pane.PieceV.SetFirstAt(v); else _pane.PathV.SetFirstAt(v); }));
             startRow.Items.Add(first.Item);
             RibbonLabel cap = Small(p.Unit);
             startRow.Items.Add(cap);

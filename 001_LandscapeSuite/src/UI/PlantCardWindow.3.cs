@@ -106,8 +106,8 @@ namespace LandscapeSuite.UI
             Grid g = new Grid();
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            KvRow(g, "In This Drawing", _placed.InThisDrawing.ToString(System.Globalization.CultureInfo.InvariantCulture), null);
-            KvRow(g, "In the Project", _placed.InTheProject > 0 ? _placed.InTheProject + " · " + PlantCardLaw.DrawingsWord(_placed) : PlantCardLaw.DrawingsWord(_placed), null);
+            KvRow(g, "In This Drawing", _placed.InThisDrawing.ToString(System.Globalization.CultureInfo.InvariantCulture), null, false);
+            KvRow(g, "In the Project", _placed.InTheProject > 0 ? _placed.InTheProject + " · " + PlantCardLaw.DrawingsWord(_placed) : PlantCardLaw.DrawingsWord(_placed), null, false);
             List<string> which = new List<string>();
             // Quantities are rounded for display. Null entries and drawings holding none are left
             // out of the tooltip.

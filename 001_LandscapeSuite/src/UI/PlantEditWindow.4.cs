@@ -512,7 +512,7 @@ namespace LandscapeSuite.UI
             return t;
         }
 
-        private TextBlock Note(string text, string tone)
+        private TextBlock Note(string text, string tone = null)
         {
             return new TextBlock
             {

@@ -243,7 +243,7 @@ namespace LandscapeSuite.UI
                 bool mixWay = pw.Id == "fill";
                 var v = new Verb(pw.Id, pw.Glyph, pw.Name, mixWay ? "The Mix, at even shares" : "one at a time");
                 setGrid.Children.Add(WayTile("plant", v, mixWay && mixable, mixWay && mixable,
-                    mixWay && mixable ? ("The Mix opens with the " + _picks.Count + " picked at even shares; change them in The Mix.") : (mixWay ? why : "Drawing is one at a time: pick one to draw it."), (mixWay && mixable) ? (Action)DrawMany : null));
+                    mixWay && mixable ? ("The Mix opens with the " + _picks.Count + " picked at even shares; change them in The Mix.") : (mixWay ? why : "Drawing is one at a time: pick one to draw it."), (mixWay && mixable) ? (Action)DrawMany : null, false, null));
             }
             box.Children.Add(setGrid);
             VerbHost.Children.Add(Hn.Titled(this, "How You Draw It", null, null, box));

@@ -347,7 +347,7 @@ namespace LandscapeSuite.UI
                 _picks.Clear();
                 // The saved selection is replayed one by one. The main pick is then added if the
                 // replay did not include it.
-                foreach (var id in _ownPicks) _picks.Click(id, true);
+                foreach (var id in _ownPicks) _picks.Click(id, true, false, null);
                 if (_pickId != null && !_picks.Contains(_pickId)) _picks.Set(_pickId);
                 _scrollToPick = _pickId != null;
             }

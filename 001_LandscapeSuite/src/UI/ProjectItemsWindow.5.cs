@@ -495,7 +495,7 @@ namespace LandscapeSuite.UI
                 tileCode,
                 TileSizeWords(def.Id, vk, metaSize) + (string.IsNullOrEmpty(metaFinish) ? "" : " · " + metaFinish) + (string.IsNullOrEmpty(metaPeril) ? "" : " · " + metaPeril),
                 metaBox, placedSqft, placedText, on, ChildDelta(def, vk),
-                () => TileMenu(def, vk), () => VariantPeek(def, vk));
+                () => TileMenu(def, vk, null), () => VariantPeek(def, vk));
         }
 
         // The last tile in a group: a + and New Variant, which makes a new variant of
@@ -604,7 +604,7 @@ namespace LandscapeSuite.UI
         {
             PlacedOf(def, null, out var placedSqft, out var placedText);
             var sym = SymbolOf(def);
-            var words = DrawsWords(def, sym);
+            var words = DrawsWords(def, sym, false);
             var code = ItemProp(def, "code");
             var t = new TileRef
             {
@@ -618,7 +618,7 @@ namespace LandscapeSuite.UI
                 def.Name,
                 words,
                 new System.Windows.Controls.TextBlock { Text = code, FontSize = 9.5, Foreground = B("HnInk3"), FontFamily = new FontFamily("Consolas") },
-                placedSqft, placedText, def.Id == _pickId, null, () => TileMenu(def, null), () => SelfPeek(def, sym));
+                placedSqft, placedText, def.Id == _pickId, null, () => TileMenu(def, null, null), () => SelfPeek(def, sym));
         }
 
         // The height two lines of text take at this size.

@@ -398,7 +398,7 @@ namespace LandscapeSuite.UI
             foreach (var p in parts)
             {
                 var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0), LastChildFill = true };
-                var chip = Hn.Chip(w, p.Chip, moved: false);
+                var chip = Hn.Chip(w, p.Chip, mono: false);
                 if (p.Faults.Count > 0) chip.BorderBrush = B("HnAmber");
                 DockPanel.SetDock(chip, Dock.Right);
                 row.Children.Add(chip);
@@ -2094,7 +2094,7 @@ namespace LandscapeSuite.UI
                     BorderBrush = B(c == _chapter ? "HnSelEdge" : "HnEdge"), Background = B(c == _chapter ? "HnSel" : "HnPanel") };
                 var st = new StackPanel();
                 var head = new DockPanel { LastChildFill = true };
-                var badge = Hn.Chip(this, chip, moved: false);
+                var badge = Hn.Chip(this, chip, mono: false);
                 if (warn) badge.BorderBrush = B("HnAmber");
                 ImportOnPress(badge, chip);
                 DockPanel.SetDock(badge, Dock.Right);
@@ -2170,7 +2170,7 @@ namespace LandscapeSuite.UI
             DockPanel.SetDock(seg, Dock.Left); bar.Children.Add(seg);
             int moved = meta ? TotalDiffers() : 0;
             var badge = Hn.Chip(this, !_project ? AsOffice(_office, "Every project starts here")
-                                  : moved == 0 ? AsOffice(_office, code + " is as the office") : code + " differs in " + moved, moved: false);
+                                  : moved == 0 ? AsOffice(_office, code + " is as the office") : code + " differs in " + moved, mono: false);
             if (_project && moved > 0) badge.BorderBrush = B("HnAmber");
             // The same words are worked out again so that only the no-office chip opens the
             // import.

@@ -94,7 +94,7 @@ namespace LandscapeSuite.UI
                         break;
                     case "book": ShowStandard(0, StandardBook.BareLayer(extra)); break;
                     case "pens": ShowStandard(1, null); break;
-                    case "import": ShowStandard(0, null, scrollToSheet: true); break;
+                    case "import": ShowStandard(0, null, import: true); break;
                     case "looks": ShowStandard(2, null); break;
                     case "fix":
                         RunWhenActive(path, "Bring to Standard", "LSLAYERFIX",

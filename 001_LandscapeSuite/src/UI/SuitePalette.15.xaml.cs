@@ -99,7 +99,7 @@ namespace LandscapeSuite.UI
         /// The sheet-file problems of a job, as a list.
         internal List<Problem> SheetFileRows(Project p)
         {
-            ProblemList list = new ProblemList();
+            ProblemList list = new ProblemList(MuteKeys());
             try { SheetFileProblems(p, list); }
             catch (Exception ex) { Fault.Note("SuitePalette.SheetFileRows", ex); }
             // Null rows are dropped, so callers can walk the list without a check.

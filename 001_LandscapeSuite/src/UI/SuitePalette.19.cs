@@ -211,7 +211,7 @@ namespace LandscapeSuite.UI
             CategorySymbol s;
             if (PlantHatchPick.PicksHatch(b, _cats))
                 s = PickPlantHatchNow(b, copies, here);
-            else if (copies.Count == 0) s = PickSymbolNow(b, copies, here, allowNoSymbol: true);
+            else if (copies.Count == 0) s = PickSymbolNow(b, copies, here, blocksOnly: true);
             else
             {
                 var w = new SymbolPickerWindow(b, _cats, copies, here, BorrowCats(b.CategoryId));

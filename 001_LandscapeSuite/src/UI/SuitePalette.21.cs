@@ -94,7 +94,7 @@ namespace LandscapeSuite.UI
                 long swRescan = sw.ElapsedMilliseconds;
                 // And the Δ pass, whose answer the Project Health facts line
                 // reports in red.
-                try { RefreshDeltaMap(alsoRescan: true); }
+                try { RefreshDeltaMap(force: true); }
                 catch (Exception ex) { LandscapeSuite.Core.Fault.Note("SuitePalette.LoadHealth — the Δ pass did not run", ex); }
                 sw.Stop();
                 using (var pp = LandscapeSuite.Core.Perf.Watch("health pass prep"))
@@ -256,7 +256,7 @@ namespace LandscapeSuite.UI
             {
                 // ON.28 — refresh the Δ findings BEFORE the window builds,
                 // so the warnings appear on the recipe the user just opened.
-                try { RefreshDeltaMap(alsoRescan: true); }
+                try { RefreshDeltaMap(force: true); }
                 catch (Exception ex) { LandscapeSuite.Core.Fault.Note("SuitePalette.ShowProjectItems — the Δ pass did not run", ex); }
 
                 // An open window is reused, never doubled; IsLoaded also catches a window that has

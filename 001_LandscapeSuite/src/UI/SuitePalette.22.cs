@@ -70,7 +70,7 @@ namespace LandscapeSuite.UI
                 var snaps = new List<DrawingCountRow>();
                 var fromSnap = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var drew = DirtyOpenPaths();
-                foreach (var s in Db.GetDrawingCounts())
+                foreach (var s in Db.GetDrawingCounts(null))
                 {
                     string k = BillKey(s.Path);
                     if (registered.Contains(k))
@@ -140,7 +140,7 @@ namespace LandscapeSuite.UI
                     {
                         DrawingScanner.RescanProject(p.Id, CountBlocks(), CountCats(), false);
                         Log("project › read " + fresh.Count + " registered drawing(s) that had never been counted" + (missing > 0 ? " (" + missing + " missing from disk: not counted until it is back)" : "") + ".");
-                        foreach (var s in Db.GetDrawingCounts())
+                        foreach (var s in Db.GetDrawingCounts(null))
                         {
                             string k = BillKey(s.Path);
                             // Only rows the rescan added are taken: rows already judged in the

@@ -26,7 +26,7 @@ namespace LandscapeSuite.UI
             try { ctx = CalloutPlacer.LoadCodeCtx(); } catch { }
             if (dom == "hard")
             {
-                var ht = HardTypesOf(def, ctx).FirstOrDefault(x => string.Equals(x.Pick, pick ?? "", StringComparison.Ordinal));
+                var ht = HardTypesOf(def, ctx, null).FirstOrDefault(x => string.Equals(x.Pick, pick ?? "", StringComparison.Ordinal));
                 // A pick with no stored hard type still gets a type built from the item and the
                 // pick, so hard items can always be routed. A null pick becomes an empty Pick, and
                 // DrawRoad then asks for a variant.
@@ -178,16 +178,16 @@ namespace LandscapeSuite.UI
             if (list.Muted("plantsm2:nodensity")) return;
             var rows = SchedRows();
             if (rows == null || rows.Count == 0) return;
-            var faults = PlantBedsHealth.Gather(rows, PlantBeds.ForRow);
+            var faults = PlantBedsHealth.Gather(rows, PlantBeds.ForRow, null);
             if (faults.Count == 0) return;
             try
             {
                 var ctx = ScheduleBuilder.CodeMap(ScheduleBuilder.ScheduleType.Softscape,
-                    rows, CountBlocks(), CountCats(), countPlantsBeds: true);
+                    rows, CountBlocks(), CountCats(), readOnly: true);
                 // Codes are only added on top of the faults. If the code map fails, the row still
                 // lists the plants by name, without codes.
                 foreach (var f in faults)
-                    if (ctx.TryGetValue(PlantCode.CodeKey(f.ItemId), out var c)
+                    if (ctx.TryGetValue(PlantCode.CodeKey(f.ItemId, ""), out var c)
                         && !string.IsNullOrEmpty(c)) f.Code = c;
             }
             catch (Exception ex) { Fault.Note("SuitePalette.PlantCountProblems — the codes were not read; the row names the plants", ex); }
@@ -211,7 +211,7 @@ namespace LandscapeSuite.UI
                 {
                     var picks = new List<string>();
                     if (kind == "leave") picks.Add(val);
-                    else foreach (var f in PlantBedsHealth.Gather(SchedRows(), PlantBeds.ForRow)) picks.Add(f.ItemId);
+                    else foreach (var f in PlantBedsHealth.Gather(SchedRows(), PlantBeds.ForRow, null)) picks.Add(f.ItemId);
                     int done = 0;
                     // Counts only the plants whose flag was set. Zero is reported as no open
                     // project, and then the schedules are not refreshed.

@@ -35,7 +35,7 @@ namespace LandscapeSuite.UI
                 using (SwitchLog.Time("the recent projects list")) NoteRecentProject(id);
                 using (SwitchLog.Time("the old project's cards closed")) CloseJobCards("the project switched");
                 using (SwitchLog.Time("the project's caches forgotten (palette)")) InvalidateJobCaches();
-                using (SwitchLog.Time("the project button")) RefreshProjectPill();
+                using (SwitchLog.Time("the project button")) RefreshProjectPill(false);
                 using (SwitchLog.Time("the library reloaded (ReloadLibrary)")) ReloadLibrary();
                 using (SwitchLog.Time("the schedules queued for Idle (RefreshSchedulesNow after the switch)")) QueueSchedulesAfterSwitch();
                 // A failure after the project changed is swallowed, so the switch still logs and
@@ -294,7 +294,7 @@ namespace LandscapeSuite.UI
                 if (!BecameCurrent(_wrongJobStamp)) return;
                 CloseJobCards("the project switched");
                 InvalidateJobCaches();
-                RefreshProjectPill();
+                RefreshProjectPill(false);
                 ReloadLibrary();
                 RefreshSchedulesNow();
                 try { AfterJobChanged(); } catch { }

@@ -412,7 +412,7 @@ namespace LandscapeSuite.UI
                 }
                 // Counts and schedules are refreshed only after a change that went through; a
                 // failure there is swallowed so the fix still counts as done.
-                if (n >= 0) { try { Core.LiveCount.MarkSuspect(); RunCount(); RefreshSchedulesNow(); } catch { } }
+                if (n >= 0) { try { Core.LiveCount.MarkSuspect(); RunCount(false); RefreshSchedulesNow(); } catch { } }
                 return n;
             }
             catch (Exception ex)

@@ -75,7 +75,7 @@ namespace LandscapeSuite.UI
             var pickBed = TestUi.Btn("Pick bed boundary…");
             pickBed.Click += (s, e) =>
             {
-                var v = TestUi.Picking(this, () => SpecTest.PickCurve("closed bed boundary"));
+                var v = TestUi.Picking(this, () => SpecTest.PickCurve("closed bed boundary", true));
                 if (!v.IsNull) { _region = v; _regionSay.Text = "bed ✓"; }
             };
             root.Children.Add(TestUi.Row(pickBed, _regionSay));
@@ -97,7 +97,7 @@ namespace LandscapeSuite.UI
                 _preview.Clear(); int n = 0;
                 for (int i = 0; i < 3; i++)
                     if (_sp[i] != null && _byspecies[i].Count > 0)
-                        n += SpecTest.PlaceClones(_sp[i], _byspecies[i]);
+                        n += SpecTest.PlaceClones(_sp[i], _byspecies[i], null);
                 _status.Text = n + " placed · seed " + _seed.Text + " (write it down to reproduce).";
                 _byspecies = null;
             };

@@ -70,7 +70,7 @@ namespace LandscapeSuite.UI
             return cb;
         }
 
-        public static Button Btn(string t, bool primary) => new Button
+        public static Button Btn(string t, bool primary = false) => new Button
         {
             Content = t, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0),
             Background = primary ? Leaf : Card, Foreground = primary ? LeafInk : Ink,

@@ -109,7 +109,7 @@ namespace LandscapeSuite.UI
             if (rows == null || rows.Count == 0) return this;
             var g = Hn.Table(this, 120);
             foreach (var r in rows) Hn.Row(this, g, r.Key, r.Value);
-            List.Children.Add(Hn.Group(this, title ?? "Gone With It", content: g));
+            List.Children.Add(Hn.Group(this, title ?? "Gone With It", null, null, g));
             List.Visibility = Visibility.Visible;
             return this;
         }

@@ -177,7 +177,7 @@ namespace LandscapeSuite.UI
             catch { }
             // On the Look form of a site Type the name box is built by the rebuild, which then
             // focuses it through _focusName.
-            if (IsLook && IsSite) { Build(); Say(line ?? ""); return; }
+            if (IsLook && IsSite) { Build(); Say(line ?? "", false); return; }
             // Otherwise the box already on screen is focused directly, without a rebuild.
             if (_nameBox != null)
             {
@@ -187,7 +187,7 @@ namespace LandscapeSuite.UI
                     try { box.Focus(); box.SelectAll(); } catch { }
                 }), DispatcherPriority.Input);
             }
-            Say(line ?? "");
+            Say(line ?? "", false);
         }
 
         /// <summary>One measured Attribute's box: a number typed in any unit,

@@ -2482,7 +2482,7 @@ namespace LandscapeSuite.UI
 
         public void ShowSpacing() { SayShown(); }
 
-        public void SetReadout(string run, bool warn, string extra)
+        public void SetReadout(string run, bool warn = false, string extra = null)
         {
             LastReadout = run ?? "";
             LastWarn = warn;
@@ -2549,7 +2549,7 @@ namespace LandscapeSuite.UI
         public bool FootAmber { get; private set; }
         public event Action<string, bool> FootSaid;
 
-        public void SetFoot(string line, bool amber)
+        public void SetFoot(string line, bool amber = false)
         {
             FootText = line ?? "";
             FootAmber = amber;

@@ -208,7 +208,7 @@ namespace LandscapeSuite.UI
         private UIElement Tile(CarParkType t)
         {
             bool on = t.Id == _sel;
-            var plan = t.IsIsland ? TypePictures.IslandPlan(t, _profile, 136, 106) : TypePictures.BayPlan(t, _profile, 136, 106);
+            var plan = t.IsIsland ? TypePictures.IslandPlan(t, _profile, 136, 106) : TypePictures.BayPlan(t, _profile, 136, 106, null);
             var body = new StackPanel();
             body.Children.Add(new Border { Height = 108, Background = Hn.Br(this, "HnShot"), BorderBrush = Hn.Br(this, "HnEdge"), BorderThickness = new Thickness(1), Child = plan, ClipToBounds = true });
             body.Children.Add(new TextBlock { Text = t.Name, FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0), Foreground = Hn.Br(this, on ? "HnSelInk" : "HnInk"), TextTrimming = TextTrimming.CharacterEllipsis });

@@ -119,7 +119,7 @@ namespace LandscapeSuite.UI
                 // or digits, uppercase).
                 if (_cats.Any(c => c != null && c.ParentId == _rootId &&
                         string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
-                { Say("\"" + name + "\" is already a category here.", error: true); BuildFacets(); return; }
+                { Say("\"" + name + "\" is already a category here.", bad: true); BuildFacets(); return; }
                 // Goes after the last sibling; with no siblings the Max is taken over a default 0,
                 // so the first one gets 1.
                 int sort = _cats.Where(c => c != null && c.ParentId == _rootId).Select(c => c.Sort).DefaultIfEmpty(0).Max() + 1;
@@ -143,7 +143,7 @@ namespace LandscapeSuite.UI
                 PickCategory(new Category { Id = newId, Name = name, ParentId = _rootId });
                 Say("\"" + name + "\" added.");
             }
-            catch (Exception ex) { Fault.Note("LibraryFinder — the category was not added", ex); Say("Could not add it: " + ex.Message, error: true); }
+            catch (Exception ex) { Fault.Note("LibraryFinder — the category was not added", ex); Say("Could not add it: " + ex.Message, bad: true); }
             // Runs on success and on failure, so the add box always closes.
             Build();
         }
@@ -157,7 +157,7 @@ namespace LandscapeSuite.UI
                 // The phrase " on this project" is cut because this sets the library shelf, not
                 // the project.
                 Say(HardKind.NewVariantsSaid(c.Name, kind).Replace(" on this project", "")); }
-            catch (Exception ex) { Fault.Note("LibraryFinder — the shelf's kind was not set", ex); Say("Could not set it: " + ex.Message, error: true); }
+            catch (Exception ex) { Fault.Note("LibraryFinder — the shelf's kind was not set", ex); Say("Could not set it: " + ex.Message, bad: true); }
             Build();
         }
 
@@ -178,7 +178,7 @@ namespace LandscapeSuite.UI
                 // clash with itself.
                 if (_cats.Any(x => x != null && x.ParentId == _rootId && x.Id != c.Id &&
                         string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
-                { Say("\"" + name + "\" is already a category here.", error: true); BuildFacets(); return; }
+                { Say("\"" + name + "\" is already a category here.", bad: true); BuildFacets(); return; }
                 Db.RenameCategory(c.Id, name);
                 var set = Sel(CatFacet);                    // keep a named filter a name
                 // Swaps the name only if the old one was selected, so the selection is not
@@ -187,7 +187,7 @@ namespace LandscapeSuite.UI
                 CategoriesWereChanged();
                 Say("Renamed to \"" + name + "\".");
             }
-            catch (Exception ex) { Fault.Note("LibraryFinder — the category was not renamed", ex); Say("Could not rename it: " + ex.Message, error: true); }
+            catch (Exception ex) { Fault.Note("LibraryFinder — the category was not renamed", ex); Say("Could not rename it: " + ex.Message, bad: true); }
             Build();
         }
 
@@ -208,7 +208,7 @@ namespace LandscapeSuite.UI
                     // The refusal is both shown in a box and left in the status line, and the view
                     // is not rebuilt because nothing changed.
                     MessageBox.Show(this, refused, Brand.Product, MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    Say(refused, error: true);
+                    Say(refused, bad: true);
                     return;
                 }
                 // The removed name is dropped from the category filter so it cannot filter on a
@@ -217,7 +217,7 @@ namespace LandscapeSuite.UI
                 CategoriesWereChanged();
                 Say("\"" + c.Name + "\" removed.");
             }
-            catch (Exception ex) { Fault.Note("LibraryFinder — the category was not removed", ex); Say("Could not remove it: " + ex.Message, error: true); }
+            catch (Exception ex) { Fault.Note("LibraryFinder — the category was not removed", ex); Say("Could not remove it: " + ex.Message, bad: true); }
             Build();
         }
 

@@ -377,7 +377,7 @@ namespace LandscapeSuite.Annotation.Tidy
                     foreach (KeyValuePair<Pt, int> vs in ord)
                     {
                         Pt v = vs.Key;
-                        Anc an = Extreme(t, v, vertRun: true);
+                        Anc an = Extreme(t, v, centred: true);
                         double rl = an.R + len2;
                         Ev r = EvalTag(c, t, an.X + v.X * rl, an.Y + v.Y * rl, an, (Math.Abs(v.Y) >= Math.Abs(v.X)) ? "v" : "h", new Head
                         {
@@ -519,7 +519,7 @@ namespace LandscapeSuite.Annotation.Tidy
                 })
                 {
                     Pt v = vs.Key;
-                    Anc an = Extreme(t, v, vertRun: true);
+                    Anc an = Extreme(t, v, centred: true);
                     double rl = an.R + c.Stub;
                     if (EvalTag(c, t, an.X + v.X * rl, an.Y + v.Y * rl, an, "v", new Head
                     {
@@ -769,7 +769,7 @@ namespace LandscapeSuite.Annotation.Tidy
                 bool hit2 = G.GapSeg(fp, s.A, s.B) < 0.0;
                 for (int i = 0; i + 1 < L.Count && !hit2; i++)
                 {
-                    if (SegMeets(c, L[i], L[i + 1], i + 2 == L.Count, s, nearEnd: false))
+                    if (SegMeets(c, L[i], L[i + 1], i + 2 == L.Count, s, stacked: false))
                         hit2 = true;
                 }
                 if (hit2)

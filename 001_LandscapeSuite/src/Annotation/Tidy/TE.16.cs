@@ -624,7 +624,7 @@ namespace LandscapeSuite.Annotation.Tidy
             }
 
             // More than `most` plants (and, for an area target, areas) met by the leader, leaving out its own plant
-            internal bool TouchesPlants(SkT t, double m, int most)
+            internal bool TouchesPlants(SkT t, double m, int most = 0)
             {
                 Anc anc = t.Anchor;
                 List<Pt> lg = t.Leader;

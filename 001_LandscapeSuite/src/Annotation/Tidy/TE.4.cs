@@ -13,7 +13,7 @@ internal static partial class TE
 {
     // -------------------------------------------- scoring
 
-    public static ScoreRes ScoreOf(Ctx c, List<TTag> tags, Stab stab)
+    public static ScoreRes ScoreOf(Ctx c, List<TTag> tags, Stab stab = null)
     {
         // Score is a sum of named rows: positive rows reward leader length, spread, alignment,
         // spacing, edge fit and stability, negative rows charge plants, range, landing and

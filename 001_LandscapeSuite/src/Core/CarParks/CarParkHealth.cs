@@ -878,7 +878,7 @@ namespace LandscapeSuite.Core.CarParks
             if (plants == null || plants.Count == 0) return 0;
             // The car park's own pieces, read by the drawing's reader.
             LandscapeSuite.Drawing.CarParks.CarParkDraw.Drawn d0 = new LandscapeSuite.Drawing.CarParks.CarParkDraw.Drawn();
-            if (own != null) foreach (Mine m0 in own) LandscapeSuite.Drawing.CarParks.CarParkDraw.ReadOne(tr, m0.Id, m0.Ent, m0.Tag, mmPerU, d0);
+            if (own != null) foreach (Mine m0 in own) LandscapeSuite.Drawing.CarParks.CarParkDraw.ReadOne(tr, m0.Id, m0.Ent, m0.Tag, mmPerU, d0, false);
             var bays = new List<IList<LayPt>>();
             var beds = new List<List<LayPt>>();
             foreach (LandscapeSuite.Drawing.CarParks.CarParkDraw.TypedPiece pc in d0.Pieces)

@@ -103,7 +103,7 @@ namespace LandscapeSuite.Core.Lay
             return parts.ToArray();
         }
 
-        public static List<VariantRule> Rules(string label, IList<int> shares)
+        public static List<VariantRule> Rules(string label, IList<int> shares = null)
         {
             var rules = new List<VariantRule>();
             double width, thick; List<double> lengths; bool same;

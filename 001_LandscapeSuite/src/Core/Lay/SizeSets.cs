@@ -446,7 +446,7 @@ namespace LandscapeSuite.Core.Lay
         /// A set's place RULES in the chief's order (guide §32.7.1), as rules so Make a
         /// Variant reads the same list as the card, at the size boxes and the saving line.
         /// </summary>
-        public static List<VariantRule> Rules(SetKind k, IList<string> parts, Func<string, bool> onProject)
+        public static List<VariantRule> Rules(SetKind k, IList<string> parts, Func<string, bool> onProject = null)
         {
             var outp = new List<VariantRule>();
             // None yields an empty rule list rather than an ok line.

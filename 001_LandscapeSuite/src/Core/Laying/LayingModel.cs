@@ -233,7 +233,7 @@ namespace LandscapeSuite.Core.Laying
 
         /// <summary>What the shape's rings read in its panel, from the rings the plan
         /// found, and the items still to pick.</summary>
-        public static string Summary(LayShapeValues s, RingsPlan plan)
+        public static string Summary(LayShapeValues s, RingsPlan plan = null)
         {
             if (s == null || s.RingList == null || s.RingList.Count == 0)
                 return "no ring yet: ＋ Ring in the slide-out";

@@ -49,7 +49,7 @@ namespace LandscapeSuite.Core.Laying {
         /// <summary>The stepper: − value +, in the field's own units.</summary>
         public static TabCell Step(string t) { return new TabCell { Kind = CellKind.Step, Text = t }; }
         public static TabCell Gap(double w) { return new TabCell { Kind = CellKind.Gap, Width = w }; }
-        public static TabCell Line(string t, double w, bool amber = false) { return new TabCell { Kind = CellKind.Text, Text = t, Width = w, Amber = amber }; }
+        public static TabCell Line(string t, double w = 0, bool amber = false) { return new TabCell { Kind = CellKind.Text, Text = t, Width = w, Amber = amber }; }
 
         /// <summary>Whether the cell says something of its own, for the diagram tally.</summary>
         public bool Says;

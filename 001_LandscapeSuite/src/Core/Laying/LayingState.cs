@@ -32,7 +32,7 @@ namespace LandscapeSuite.Core.Laying
         /// A null text becomes "", so ToString and width measuring never meet a null; Button stays
         /// null when the line has no button, and callers test for that null.
         /// </summary>
-        public LiveLine(string text, LiveTone tone, string button = null) { Text = text ?? ""; Tone = tone; Button = button; }
+        public LiveLine(string text, LiveTone tone = LiveTone.Plain, string button = null) { Text = text ?? ""; Tone = tone; Button = button; }
         /// <summary>
         /// The button's caption is shown in brackets after the text, so a test can read a line and
         /// its button as one string.

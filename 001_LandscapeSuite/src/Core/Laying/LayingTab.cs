@@ -741,7 +741,7 @@ namespace LandscapeSuite.Core.Laying
             return new TabPanel { Title = Way, Rows = { new List<TabCell> { way } }, FixedWidth = PlacingFrame.Content(150) };
         }
 
-        public static List<TabPanel> Framed(List<TabPanel> o, bool border, Func<string, double> measure = null)
+        public static List<TabPanel> Framed(List<TabPanel> o, bool border = false, Func<string, double> measure = null)
         {
             if (o == null || o.Count == 0) return o;
             // What always gets 182 of content. A Way panel is inserted second unless one is

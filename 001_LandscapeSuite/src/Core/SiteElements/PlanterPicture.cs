@@ -127,7 +127,7 @@ namespace LandscapeSuite.Core.SiteElements
             parts.Add(G("base", baseShapes));
             if (onSlab)
             {
-                parts.Add(G("base", S(PicKit.Body("concrete", 4, topY + 0.004 * pxPer, 352, 0.2 * pxPer, pxPer, 9), PicKit.R(inl, topY - 3, inr - inl, 3, "#2b2b2b", "#bdbdbd", 0.5), PicKit.OL(4, topY, 352, 0.2 * pxPer), PicKit.Tx(10, topY + 0.2 * pxPer + 12, "the slab (a podium)", "sm", "start"))));
+                parts.Add(G("base", S(PicKit.Body("concrete", 4, topY + 0.004 * pxPer, 352, 0.2 * pxPer, pxPer, 9, true), PicKit.R(inl, topY - 3, inr - inl, 3, "#2b2b2b", "#bdbdbd", 0.5), PicKit.OL(4, topY, 352, 0.2 * pxPer), PicKit.Tx(10, topY + 0.2 * pxPer + 12, "the slab (a podium)", "sm", "start"))));
             }
             double aggBottom = bedTop - drainM * pxPer;
             double soilStart = bottom + topSoilM * pxPer;
@@ -161,13 +161,13 @@ namespace LandscapeSuite.Core.SiteElements
             // the bed's own walls.
             var mat = p.BuiltOf;
             parts.Add(G("mat t", S(
-                PicKit.Body(mat, inLo, mouth, stPx, bedTop - mouth, pxPer, 31), PicKit.Body(mat, inHi - stPx, mouth, stPx, bedTop - mouth, pxPer, 37),
+                PicKit.Body(mat, inLo, mouth, stPx, bedTop - mouth, pxPer, 31, true), PicKit.Body(mat, inHi - stPx, mouth, stPx, bedTop - mouth, pxPer, 37, true),
                 PicKit.OL(inLo, mouth, stPx, bedTop - mouth), PicKit.OL(inHi - stPx, mouth, stPx, bedTop - mouth))));
             // the clad or painted face outside each leg.
             if (m > 0)
             {
                 parts.Add(G("face", S(
-                    WallPicture.Skin(f, inLo - m * pxPer, mouth, m * pxPer, topY - mouth, pxPer, 41), WallPicture.Skin(f, inHi, mouth, m * pxPer, topY - mouth, pxPer, 43),
+                    WallPicture.Skin(f, inLo - m * pxPer, mouth, m * pxPer, topY - mouth, pxPer, 41, true), WallPicture.Skin(f, inHi, mouth, m * pxPer, topY - mouth, pxPer, 43, true),
                     PicKit.OL(inLo - m * pxPer, mouth, m * pxPer, topY - mouth), PicKit.OL(inHi, mouth, m * pxPer, topY - mouth))));
             }
             else parts.Add(G("face", S(Ol(PicKit.R(inLo - 2, mouth, 3, topY - mouth, null, "#8FC1FF", 2)), Ol(PicKit.R(inHi - 1, mouth, 3, topY - mouth, null, "#8FC1FF", 2)))));

@@ -174,7 +174,7 @@ namespace LandscapeSuite.Core.SiteElements
             // The fixed angle prints invariant with at most one decimal, so 45.25 shows as "45.3";
             // the box is off for a round planter.
             var num = LayingTab.NumberBox(v.FixedDeg.ToString("0.#", CultureInfo.InvariantCulture),
-                44, AngleAct, 90, enabled: !round, tip: round ? NoFrontRound : FacingFixedTip);
+                44, AngleAct, 90, disabled: round, tip: round ? NoFrontRound : FacingFixedTip);
             var angle = new List<TabCell> { TabCell.Key("Angle", 56) };
             angle.AddRange(num);
             angle.Add(TabCell.Line("\u00b0", 0, false));

@@ -635,7 +635,7 @@ namespace LandscapeSuite.Drawing.CarParks
         /// <summary>
         /// The same mirror, from inside a transaction that is already open.
         /// </summary>
-        public static void MirrorIn(Database db, Transaction tr, string id, CarParkResult res)
+        public static void MirrorIn(Database db, Transaction tr, string id, CarParkResult res = null)
         {
             try
             {

@@ -119,7 +119,7 @@ namespace LandscapeSuite.Drawing.CarParks
             // mirror the side to keep bays on the side asked for.
             if (s1 < s0) { sub.Reverse(); s = -side; }      // bays square to the walk direction: flip the side
             int bayNo = 1;
-            foreach (var slot in CurveBays.Lay(sub, p.BayL, s, p, every, ghost: true))
+            foreach (var slot in CurveBays.Lay(sub, p.BayL, s, p, every, follow: true))
             {
                 if (slot.T == "bay")
                 {
@@ -203,7 +203,7 @@ namespace LandscapeSuite.Drawing.CarParks
             var parBays = new List<CarParkPiece>();
             // Bays are laid only on the full-depth stretch between the taper ends, at the layby
             // depth, with no islands (every = 0).
-            foreach (var slot in CurveBays.Lay(Slice(k, cum, a + taper, b - taper), depth, side, prof, 0, ghost: false))
+            foreach (var slot in CurveBays.Lay(Slice(k, cum, a + taper, b - taper), depth, side, prof, 0, follow: false))
             {
                 if (slot.T == "bay")
                 {

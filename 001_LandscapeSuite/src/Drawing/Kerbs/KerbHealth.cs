@@ -250,7 +250,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         /// can be located or selected.
         /// </summary>
         internal static Problem Row(string kind, Severity sev, string text, string subject,
-            string what, string path, string fix, string fixDoor)
+            string what, string path, string fix = null, string fixDoor = null)
         {
             return new Problem
             {

@@ -185,7 +185,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             // pieces, and a leftover width would show over them.
             try { keep.ConstantWidth = 0; keep.LinetypeId = db.ByLayerLinetype; } catch { }
             var ask = new KerbEdgeRun.Ask { Item = def, VariantKey = vk, Layer = keep.Layer, Spec = spec };
-            return KerbRun.LayNew(db, tr, keep, ask, savedMode: null, "path", side);
+            return KerbRun.LayNew(db, tr, keep, ask, host: null, "path", side);
         }
 
         /// <summary>Assign To's line offer: the picked lines, arcs and polylines
@@ -298,8 +298,8 @@ namespace LandscapeSuite.Drawing.Kerbs
                     }
                     var ask = new KerbEdgeRun.Ask { Item = def, VariantKey = pick.Pick,
                         Layer = string.IsNullOrEmpty(layer) ? poly.Layer : layer, Spec = spec };
-                    if (KerbRun.LayNew(d.Database, tr, poly, ask, savedMode: null, colour: "path",
-                        backSide: c.Back >= 0 ? c.BackSide : 1)) made++;
+                    if (KerbRun.LayNew(d.Database, tr, poly, ask, host: null, way: "path",
+                        side: c.Back >= 0 ? c.BackSide : 1)) made++;
                 }
             });
             HostedRuns.Say(ed, "Assign To · " + made + (made == 1 ? " kerb run" : " kerb runs") + " of " + pick.Name

@@ -997,10 +997,10 @@ namespace LandscapeSuite.Drawing.Laying
             CloseChooser();
             CloseList();
             string work = PathOf(doc);
-            ChooserPage page = SheetIndex.ForDrawing(work, SheetCatalog.Entries(deep: true));
+            ChooserPage page = SheetIndex.ForDrawing(work, SheetCatalog.Entries(fresh: true));
             var win = new SheetChooser(KitDict, page);
             // The toggle: the whole project without leaving the drawing.
-            win.AllPage = () => SheetIndex.AllSheets(SheetCatalog.ProjectName(), work, SheetCatalog.Entries(deep: false));
+            win.AllPage = () => SheetIndex.AllSheets(SheetCatalog.ProjectName(), work, SheetCatalog.Entries(fresh: false));
             win.Open = e => OpenSheet(work, e);
             win.MakeSheets = () => MakeSheets(doc);
             // Only the chooser still on record is cleared, so closing an old window never forgets
@@ -1189,7 +1189,7 @@ namespace LandscapeSuite.Drawing.Laying
             Document doc = Active();
             // On a layout the pane has no standing words from here.
             if (doc == null || !InModel(doc)) return null;   // on a sheet the pane speaks of the drawing only (the marks are its count)
-            if (IsWorkNow(doc)) return SheetIndex.StatusWords(PathOf(doc), SheetCatalog.Entries(deep: false));   // a work drawing's standing words are its sheets
+            if (IsWorkNow(doc)) return SheetIndex.StatusWords(PathOf(doc), SheetCatalog.Entries(fresh: false));   // a work drawing's standing words are its sheets
             return LayoutMarks.StatusWords(Result(doc));
         }
 

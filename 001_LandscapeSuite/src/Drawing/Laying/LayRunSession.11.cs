@@ -101,7 +101,7 @@ namespace LandscapeSuite.Drawing.Laying
             // converted to radians. For example, ang 0.5 rad with gRot 90 gives 0.5 − π/2.
             if (string.IsNullOrEmpty(pat)
                 || !HatchLook.SetPattern(h, pat, scale, ang - gRot * Math.PI / 180.0))
-                HatchLook.SetPattern(h, "SOLID");
+                HatchLook.SetPattern(h, "SOLID", 0d, null);
         }
 
         /// <summary>A new pavement's plan hatch: its recipe with the one

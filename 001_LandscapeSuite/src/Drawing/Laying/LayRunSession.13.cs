@@ -317,10 +317,10 @@ namespace LandscapeSuite.Drawing.Laying
                 // An item with no readable size is refused here, before the ring's With is
                 // changed.
                 if (SpecOf(k) == null)
-                { _flash = (nm ?? "That item") + " has no size: a ring needs a variant with a size"; Refresh(); return; }
+                { _flash = (nm ?? "That item") + " has no size: a ring needs a variant with a size"; Refresh(false); return; }
                 if (!LayingRings.SetWith(Run, i, k, nm)) return;
                 _flash = "ring " + (i + 1).ToString(Inv) + " is " + (nm ?? "the picked item") + (sh.Placed ? ": Lay lays it again" : "");
-                Refresh();
+                Refresh(false);
             });
         }
     }

@@ -64,7 +64,7 @@ namespace LandscapeSuite.Drawing.Laying
                 if (!LayingMotifs.SetStone(Run, forLayer, BorderItem.KeyOf(blockId, vk), name)) return;
                 string more = LayingMotifs.NextLayer(LayingShapes.Picked(Run));
                 _flash = forLayer + " is " + (name ?? "the picked paving") + (more != null ? " · next: " + more + " (With)" : " · every layer has its stone");
-                Refresh(save: false);
+                Refresh(false);
             });
         }
 
@@ -82,7 +82,7 @@ namespace LandscapeSuite.Drawing.Laying
             {
                 if (!Live) return;
                 string draws; double perM2;
-                if (!PlantHow(itemId, size, name, out draws, out perM2)) { Refresh(save: false); return; }
+                if (!PlantHow(itemId, size, name, out draws, out perM2)) { Refresh(false); return; }
                 if (!LayingMotifs.SetPlant(Run, BorderItem.KeyOf(itemId, size ?? ""), name, draws, perM2)) return;
                 LayShapeValues sh = LayingShapes.Picked(Run);
                 // A plant left undrawable keeps the message PlantHow set, unless it found a way to
@@ -91,7 +91,7 @@ namespace LandscapeSuite.Drawing.Laying
                     _flash = (sh == null ? "the shape" : sh.Name ?? "the shape") + " is planted with " + (name ?? "the picked plant")
                            + (draws == "area" ? ": a bed drawn as an area" : draws == "plants" ? ": a bed drawn as plants" : "")
                            + (sh != null && sh.Changed ? " · Lay draws it again" : "");
-                Refresh(save: false);
+                Refresh(false);
             });
         }
 

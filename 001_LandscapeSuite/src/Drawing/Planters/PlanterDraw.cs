@@ -179,7 +179,7 @@ namespace LandscapeSuite.Drawing.Planters
             string vk = null;
             try { vk = VariantCode.Of(_def, _armed.VariantKey); } catch { vk = null; }
             _shown.Panels = PlanterTab.Panels(_def.Name, (string.IsNullOrEmpty(vk) ? "" : vk + " · ") + "Planters",
-                how, _card.Shape == "round", dims, Tab, 0);
+                how, _card.Shape == "round", dims, Tab, 0, null);
         }
 
         private static void Pressed(string act, double? number, double step)

@@ -144,7 +144,7 @@ namespace LandscapeSuite.Drawing.Presentation
         /// <summary>Draw the hand <paramref name="record"/>, at <paramref name="set"/>'s options. Without a
         /// record the shipped pencil dresses the species and the stock working state is applied.</summary>
         /// <returns>What the Look did; or nothing when it could not run in the document.</returns>
-        public static PresLookReport Look(PresRecord record, PresSettings set, bool redress)
+        public static PresLookReport Look(PresRecord record, PresSettings set, bool redress = false)
         {
             var rep = new PresLookReport();
             var palette = PresPalette.Read();

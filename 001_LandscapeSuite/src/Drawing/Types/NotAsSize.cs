@@ -61,7 +61,7 @@ namespace LandscapeSuite.Drawing.Types
             var book = new SizePieces.SizeBook();
             double exp = Expected(db);
             var per = new Dictionary<string, NotAsSize.Found>(StringComparer.OrdinalIgnoreCase);
-            foreach (var a in SizeBlockDefs.MarkedOf(tr, bt))
+            foreach (var a in SizeBlockDefs.MarkedOf(tr, bt, null, null))
             {
                 PlacementDefs.Mark m = a.Value.Mark;
                 string sizeId = SizeBlocks.SizeIdOf(m.Look);
