@@ -14,9 +14,7 @@ namespace LandscapeSuite.Drawing.Access
     using Dispatch = Autodesk.AutoCAD.Runtime.DisposableWrapper;
     using LandscapeSuite.Core;
     using LandscapeSuite.Core.Access;
-    using LandscapeSuite.Core.IO;
     using LandscapeSuite.Core.Lay;
-    using LandscapeSuite.Core.Pricing;
     using LandscapeSuite.Core.Types;
     using LandscapeSuite.Drawing.CarParks;
     using ACad = Autodesk.AutoCAD.ApplicationServices.Application;

@@ -11,7 +11,6 @@ namespace LandscapeSuite.Drawing.Access
     using LandscapeSuite.Core;
     using LandscapeSuite.Core.Access;
     using LandscapeSuite.Core.Lay;
-    using LandscapeSuite.Core.Pricing;
     using LandscapeSuite.Core.Types;
     using LandscapeSuite.Drawing.CarParks;
     using LandscapeSuite.UI;
