@@ -344,6 +344,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (at.OwnerIdField != _src.NamedObjectsDictionaryId) return ObjectId.Null;
             path.Insert(0, _src.Nod.NameAt(at.ObjectId));
+            // Layouts belong to their drawing: a reference to another drawing's layout is dropped.
+            if (string.Equals(path[0], "ACAD_LAYOUT", StringComparison.OrdinalIgnoreCase)) return ObjectId.Null;
             var dict = _dest.Nod;
             for (int i = 0; i < path.Count - 1; i++)
                 dict = (DBDictionary)(dict.Contains(path[i]) ? dict.GetAt(path[i]) : dict.SetAt(path[i], new DBDictionary())).Target;

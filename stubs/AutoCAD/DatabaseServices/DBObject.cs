@@ -98,7 +98,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 AssertWriteEnabled();
                 if (value == null) return;
-                var given = value.AsArray();
+                var given = value.AsArray().Select(tv => tv.Stored()).ToArray();
                 int i = 0;
                 while (i < given.Length && given[i].TypeCode != (short)DxfCode.ExtendedDataRegAppName) i++;
                 while (i < given.Length)

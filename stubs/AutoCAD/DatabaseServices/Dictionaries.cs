@@ -112,7 +112,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ResultBuffer Data
         {
             get => _data.Count == 0 ? null : new ResultBuffer(_data.ToArray());
-            set { AssertWriteEnabled(); _data = value == null ? new List<TypedValue>() : value.AsArray().ToList(); }
+            set { AssertWriteEnabled(); _data = value == null ? new List<TypedValue>() : value.AsArray().Select(tv => tv.Stored()).ToList(); }
         }
 
         public bool XlateReferences { get => GetVar("Xlate", true); set => SetVar("Xlate", value); }

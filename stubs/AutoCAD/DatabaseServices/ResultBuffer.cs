@@ -19,6 +19,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Equals(object o) => o is TypedValue t && t.TypeCode == TypeCode && Equals(t.Value, Value);
         public override int GetHashCode() => TypeCode ^ (Value?.GetHashCode() ?? 0);
         public override string ToString() => "(" + TypeCode + "," + Value + ")";
+
+        // The value in the type the group code keeps (as a drawing stores it): 16-bit, 32-bit, 64-bit or real numbers.
+        internal TypedValue Stored()
+        {
+            if (!(Value is IConvertible) || Value is string || Value is bool) return this;
+            int c = TypeCode;
+            Type t = (c >= 60 && c <= 79) || (c >= 170 && c <= 179) || (c >= 270 && c <= 289) || (c >= 370 && c <= 389) || (c >= 400 && c <= 409) || (c >= 1060 && c <= 1070) ? typeof(short)
+                : (c >= 90 && c <= 99) || (c >= 420 && c <= 429) || (c >= 440 && c <= 459) || c == 1071 ? typeof(int)
+                : c >= 160 && c <= 169 ? typeof(long)
+                : (c >= 40 && c <= 59) || (c >= 140 && c <= 149) || (c >= 460 && c <= 469) || (c >= 1040 && c <= 1042) ? typeof(double)
+                : null;
+            return t == null || Value.GetType() == t ? this : new TypedValue(c, Convert.ChangeType(Value, t, System.Globalization.CultureInfo.InvariantCulture));
+        }
     }
 
     public partial class ResultBuffer : IEnumerable<TypedValue>

@@ -56,7 +56,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name
         {
             get => _name;
-            set { AssertWriteEnabled(); _name = value ?? ""; }
+            set
+            {
+                if (OwnerIdField.Target is SymbolTable t && Db != null && !Erased && !string.Equals(value, _name, StringComparison.OrdinalIgnoreCase) && t.Has(value))
+                    throw new Runtime.Exception(ErrorStatus.DuplicateRecordName, "'" + value + "' is already in the table");
+                AssertWriteEnabled();
+                _name = value ?? "";
+            }
         }
 
         // Records brought in from an external reference carry the xref's name and a bar: "XREF|NAME".

@@ -122,7 +122,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var o in _written)
             {
                 o.WriteOpens--;
-                if (o.WriteTx == this) o.WriteTx = null;
+                if (o.WriteTx == this) o.WriteTx = _manager.HolderOf(o, this);
             }
             _manager.Pop(this);
         }
@@ -189,6 +189,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!_stack.Remove(t)) _openClose.Remove(t);
         }
+
+        // The innermost other open transaction keeping an undo record of obj.
+        internal Transaction HolderOf(DBObject obj, Transaction except) =>
+            _stack.Concat(_openClose).Reverse().FirstOrDefault(t => t != except && !t.IsDone && t.RecordOf(obj) != null);
 
         internal bool IsNew(DBObject obj) => _stack.Any(t => t.Added(obj)) || _openClose.Any(t => t.Added(obj));
 
