@@ -21,11 +21,15 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Database = database; Name = name; IsNamedDrawing = named; IsReadOnly = readOnly;
             Window = new DocumentWindow(this);
             // The drawing counts as changed once anything in it is added, changed or erased, and as
-            // unchanged again once it is saved.
+            // unchanged again once it is saved under its own name (a copy saved elsewhere leaves it as it was).
             database.ObjectAppended += (s, e) => Modified = true;
             database.ObjectModified += (s, e) => Modified = true;
             database.ObjectErased += (s, e) => Modified = true;
-            database.SaveComplete += (s, e) => { Modified = false; Name = e.FileName; IsNamedDrawing = true; };
+            database.SaveComplete += (s, e) =>
+            {
+                if (IsNamedDrawing && string.Equals(System.IO.Path.GetFullPath(e.FileName), Name, StringComparison.OrdinalIgnoreCase))
+                    Modified = false;
+            };
         }
 
         public Database Database { get; }

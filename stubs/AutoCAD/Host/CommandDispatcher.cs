@@ -197,6 +197,8 @@ namespace StandIn.Host
                 if (r.Status != PromptStatus.OK) return CommandOutcome.Cancelled;
                 path = System.IO.Path.GetFullPath(string.IsNullOrEmpty(r.StringResult) ? doc.Name : r.StringResult);
             }
+            doc.Name = path;
+            doc.IsNamedDrawing = true;
             doc.Database.SaveAs(path, DwgVersion.Current);
             return CommandOutcome.Ended;
         }
