@@ -98,6 +98,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 MdiActiveDocument = _docs.Count > 0 ? _docs[_docs.Count - 1] : null;
             }
             doc.Database.Dispose();
+            doc.Dispose();
             DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(file));
             return true;
         }
