@@ -155,6 +155,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Point3d At(double p) => Center + MajorAxis * Math.Cos(p) + MinorAxis * Math.Sin(p);
 
         public override Point3d GetPointAtParameter(double value) => At(value);
+        public override double Area => IsClosedCurve ? Math.PI * MajorRadius * MinorRadius : base.Area;
 
         // walked as short chords, each covering an even step of the parameter
         internal override List<Piece> Pieces()

@@ -12,8 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Point3d[] _p;          // the defining points, named by each kind of dimension
         Point3d? _textPos;
-        ObjectId _block;
-        string _drawn;                  // what the block was drawn from
+        [NonSerialized] ObjectId _block;
+        [NonSerialized] string _drawn;  // what the block was drawn from
 
         internal Dimension(int points) { _p = new Point3d[points]; }
         protected Dimension() : this(0) { }

@@ -24,12 +24,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string Layer
         {
-            get { var id = LayerId; return id.IsNull ? _layer : Symbols.NameOf(id) ?? _layer; }
+            get { var id = Resolved(_layerId, Symbols.Table.Layer, _layer); return id.IsNull ? _layer : Symbols.NameOf(id) ?? _layer; }
             set { _layer = value; _layerId = Symbols.IdOf(DbOrWorking, Symbols.Table.Layer, value); }
         }
+        /// <summary>The layer's record (layer 0 while the named layer is not in the entity's database).</summary>
         public ObjectId LayerId
         {
-            get { if (_layerId.IsNull && _layer != null) _layerId = Symbols.IdOf(DbOrWorking, Symbols.Table.Layer, _layer); return _layerId; }
+            get
+            {
+                var id = Resolved(_layerId, Symbols.Table.Layer, _layer);
+                return id.IsNull && Database != null ? Database.LayerZero : id;
+            }
             set { _layerId = value; _layer = Symbols.NameOf(value) ?? _layer; }
         }
         public string Linetype
@@ -39,7 +44,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public ObjectId LinetypeId
         {
-            get { if (_linetypeId.IsNull && _linetype != null) _linetypeId = Symbols.IdOf(DbOrWorking, Symbols.Table.Linetype, _linetype); return _linetypeId; }
+            get => Resolved(_linetypeId, Symbols.Table.Linetype, _linetype);
             set { _linetypeId = value; _linetype = Symbols.NameOf(value) ?? _linetype; }
         }
         public Color Color { get => _color; set => _color = value ?? Color.FromColorIndex(ColorMethod.ByLayer, 256); }
@@ -51,6 +56,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transparency Transparency { get => _transparency; set => _transparency = value; }
 
         Database DbOrWorking => Database ?? HostApplicationServices.WorkingDatabase;
+
+        /// <summary>A kept record id, or (when it was kept from another database, before the entity was
+        /// added to its own) the record of that name looked up again.</summary>
+        ObjectId Resolved(ObjectId kept, Symbols.Table table, string name)
+        {
+            if (!kept.IsNull && !kept.IsErased && (Database == null || kept.Database == Database)) return kept;
+            return Symbols.IdOf(DbOrWorking, table, name);
+        }
 
         /// <summary>The current layer, linetype and plain ByLayer properties of a database.</summary>
         public void SetDatabaseDefaults() => SetDatabaseDefaults(DbOrWorking);
@@ -82,8 +95,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Highlight() => _highlighted = true;
         public void Unhighlight() => _highlighted = false;
         internal bool IsHighlighted => _highlighted;
-        /// <summary>Asks for a redraw; the stand-in draws nothing, so it only marks the object changed.</summary>
-        public void RecordGraphicsModified(bool setModified) { if (setModified && IsWriteEnabled) AssertWriteEnabled(); }
+        /// <summary>Asks for a redraw. The stand-in draws nothing: the object is only opened for write, so
+        /// that the transaction finds it changed from its fields when it commits.</summary>
+        public void RecordGraphicsModified(bool setModified) { if (setModified) AssertWriteEnabled(); }
+
+        internal override bool IsOnLockedLayer => (Symbols.Open(LayerId) as LayerTableRecord)?.IsLocked ?? false;
+
 
         // ---- geometry shared by all entities ----
 

@@ -86,8 +86,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             r.SetPaths(Clipper.BooleanOp(ClipType.Union, r.Paths(), new PathsD(), FillRule.NonZero, Precision));
             return r;
         }
-        // enough chords that none strays more than a thousandth of the radius from the arc
-        static int Chords(ArcPiece a) => Math.Max(4, (int)Math.Ceiling(Math.Abs(a.Sweep * (a.F1 - a.F0)) / (2 * Math.Acos(1 - 1e-3))));
+        // enough chords that none strays more than a hundred-thousandth of the radius from the arc
+        static int Chords(ArcPiece a) => Math.Max(4, (int)Math.Ceiling(Math.Abs(a.Sweep * (a.F1 - a.F0)) / (2 * Math.Acos(1 - 1e-5))));
 
         PathsD Paths()
         {
