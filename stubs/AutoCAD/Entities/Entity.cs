@@ -99,7 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// that the transaction finds it changed from its fields when it commits.</summary>
         public void RecordGraphicsModified(bool setModified) { if (setModified) AssertWriteEnabled(); }
 
-        internal override bool IsOnLockedLayer => (Symbols.Open(LayerId) as LayerTableRecord)?.IsLocked ?? false;
 
 
         // ---- geometry shared by all entities ----
