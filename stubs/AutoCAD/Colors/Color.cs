@@ -24,14 +24,11 @@ namespace Autodesk.AutoCAD.Colors
         }
 
         public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, 0, red, green, blue);
-        public static Color FromColor(System.Drawing.Color c) => FromRgb(c.R, c.G, c.B);
 
         public ColorMethod ColorMethod { get; }
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsNone => ColorMethod == ColorMethod.None;
 
         // The index; a true colour gives the nearest index in the palette.
         public short ColorIndex => ColorMethod == ColorMethod.ByColor ? Aci.Nearest(_r, _g, _b) : _index;
@@ -39,24 +36,19 @@ namespace Autodesk.AutoCAD.Colors
         public byte Green => _g;
         public byte Blue => _b;
         public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(_r, _g, _b);
-        public EntityColor EntityColor => ColorMethod == ColorMethod.ByColor ? new EntityColor(_r, _g, _b) : new EntityColor(ColorMethod, _index);
 
-        public string ColorNameForDisplay
+        public override string ToString()
         {
-            get
+            switch (ColorMethod)
             {
-                switch (ColorMethod)
-                {
-                    case ColorMethod.ByLayer: return "BYLAYER";
-                    case ColorMethod.ByBlock: return "BYBLOCK";
-                    case ColorMethod.None: return "None";
-                    case ColorMethod.ByColor: return _r + "," + _g + "," + _b;
-                    default: return _index.ToString();
-                }
+                case ColorMethod.ByLayer: return "BYLAYER";
+                case ColorMethod.ByBlock: return "BYBLOCK";
+                case ColorMethod.None: return "None";
+                case ColorMethod.ByColor: return _r + "," + _g + "," + _b;
+                default: return _index.ToString();
             }
         }
 
-        public override string ToString() => ColorNameForDisplay;
         public override bool Equals(object o) =>
             o is Color c && c.ColorMethod == ColorMethod && (ColorMethod == ColorMethod.ByColor ? c._r == _r && c._g == _g && c._b == _b : c._index == _index);
         public override int GetHashCode() => ((int)ColorMethod << 24) ^ (ColorMethod == ColorMethod.ByColor ? (_r << 16 | _g << 8 | _b) : _index);

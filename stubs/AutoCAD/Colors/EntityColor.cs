@@ -19,13 +19,9 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
 
         // 0x00RRGGBB of a colour index.
         public static int LookUpRgb(byte colorIndex) => Aci.Rgb(colorIndex);
-        public static byte LookUpAci(byte red, byte green, byte blue) => (byte)Aci.Nearest(red, green, blue);
     }
 }

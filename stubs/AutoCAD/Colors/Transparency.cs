@@ -11,8 +11,6 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
         public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
-        public bool IsClear => IsByAlpha && Alpha == 0;
-        public bool IsSolid => IsByAlpha && Alpha == 255;
 
         public static bool operator ==(Transparency a, Transparency b) => a.TransparencyMethod == b.TransparencyMethod && (!a.IsByAlpha || a.Alpha == b.Alpha);
         public static bool operator !=(Transparency a, Transparency b) => !(a == b);

@@ -2,16 +2,12 @@
 // clockwise for an anticlockwise arc and clockwise for a clockwise one; the parameter is that angle, from
 // StartAngle to EndAngle (EndAngle - StartAngle is the sweep, 0 < sweep <= 2pi).
 using System;
-using System.Collections.Generic;
 
 namespace Autodesk.AutoCAD.Geometry
 {
     public partial class CircularArc2d : Curve2d
     {
         private Vector2d _ref;
-
-        public CircularArc2d() : this(Point2d.Origin, 1) { }
-        public CircularArc2d(Point2d center, double radius) : this(center, radius, 0, 2 * Math.PI, Vector2d.XAxis, false) { }
 
         public CircularArc2d(Point2d center, double radius, double startAngle, double endAngle, Vector2d referenceVector, bool isClockWise)
         {
@@ -79,71 +75,6 @@ namespace Autodesk.AutoCAD.Geometry
             var v = p - Center;
             var a = Math.Atan2(Geo2d.Cross(_ref, v), _ref.DotProduct(v));
             return Geo2d.Norm(IsClockWise ? -a : a);
-        }
-
-        private bool OnSweep(Point2d p)
-        {
-            var a = AngleOf(p);
-            while (a < StartAngle - 1e-9) a += 2 * Math.PI;
-            return a <= EndAngle + 1e-9;
-        }
-
-        internal override Point2d[] Chords() => GetSamplePoints(Math.Max(9, (int)Math.Ceiling((EndAngle - StartAngle) / (Math.PI / 180)) + 1));
-
-        public override Point2d GetClosestPointTo(Point2d p)
-        {
-            var v = p - Center;
-            if (v.Length > 0)
-            {
-                var q = Center + v.GetNormal() * Radius;
-                if (OnSweep(q)) return q;
-            }
-            var s = StartPoint; var e = EndPoint;
-            return s.GetDistanceTo(p) <= e.GetDistanceTo(p) ? s : e;
-        }
-
-        public override Point2d[] IntersectWith(Curve2d other)
-        {
-            var hits = new List<Point2d>();
-            if (other is LineSegment2d l)
-            {
-                foreach (var p in CircleLine(l.StartPoint, l.EndPoint))
-                {
-                    var t = l.GetParameterOf(p);
-                    if (t >= -1e-12 && t <= 1 + 1e-12 && OnSweep(p)) Geo2d.AddDistinct(hits, p);
-                }
-            }
-            else if (other is CircularArc2d a)
-            {
-                foreach (var p in CircleCircle(a))
-                    if (OnSweep(p) && a.OnSweep(p)) Geo2d.AddDistinct(hits, p);
-            }
-            else return base.IntersectWith(other);
-            return hits.Count == 0 ? null : hits.ToArray();
-        }
-
-        // Where the full circle meets the unbounded line through p0 and p1.
-        private IEnumerable<Point2d> CircleLine(Point2d p0, Point2d p1)
-        {
-            var d = p1 - p0; var f = p0 - Center;
-            double a = d.DotProduct(d), b = 2 * f.DotProduct(d), c = f.DotProduct(f) - Radius * Radius;
-            if (a == 0) yield break;
-            double disc = b * b - 4 * a * c;
-            if (disc < -1e-12 * Math.Max(1, b * b)) yield break;
-            disc = Math.Sqrt(Math.Max(0, disc));
-            yield return p0 + d * ((-b - disc) / (2 * a));
-            if (disc > 0) yield return p0 + d * ((-b + disc) / (2 * a));
-        }
-
-        private IEnumerable<Point2d> CircleCircle(CircularArc2d o)
-        {
-            var v = o.Center - Center; double d = v.Length;
-            if (d == 0 || d > Radius + o.Radius + 1e-12 || d < Math.Abs(Radius - o.Radius) - 1e-12) yield break;
-            double a = (Radius * Radius - o.Radius * o.Radius + d * d) / (2 * d);
-            double h = Math.Sqrt(Math.Max(0, Radius * Radius - a * a));
-            var m = Center + v * (a / d); var n = v.GetPerpendicularVector() / d;
-            yield return m + n * h;
-            if (h > 0) yield return m - n * h;
         }
     }
 }

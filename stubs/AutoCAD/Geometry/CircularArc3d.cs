@@ -7,8 +7,6 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public partial class CircularArc3d
     {
-        public CircularArc3d(Point3d center, Vector3d normal, double radius) : this(center, normal, new Plane(center, normal).GetCoordinateSystem().Xaxis, radius, 0, 2 * Math.PI) { }
-
         public CircularArc3d(Point3d center, Vector3d normal, Vector3d referenceVector, double radius, double startAngle, double endAngle)
         {
             Center = center; Normal = normal.GetNormal(); Radius = radius;
@@ -45,7 +43,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Point3d StartPoint => EvaluatePoint(StartAngle);
         public Point3d EndPoint => EvaluatePoint(EndAngle);
-        public double Length => Radius * (EndAngle - StartAngle);
 
         public Point3d EvaluatePoint(double parameter) =>
             Center + (ReferenceVector * Math.Cos(parameter) + Normal.CrossProduct(ReferenceVector) * Math.Sin(parameter)) * Radius;
@@ -57,18 +54,6 @@ namespace Autodesk.AutoCAD.Geometry
             while (a < StartAngle - 1e-12) a += 2 * Math.PI;
             while (a > StartAngle + 2 * Math.PI) a -= 2 * Math.PI;
             return a;
-        }
-
-        public Point3d GetClosestPointTo(Point3d point)
-        {
-            var v = point - Center;
-            v -= Normal * v.DotProduct(Normal);
-            if (v.Length > 0)
-            {
-                var q = Center + v.GetNormal() * Radius;
-                if (GetParameterOf(q) <= EndAngle + 1e-9) return q;
-            }
-            return StartPoint.DistanceTo(point) <= EndPoint.DistanceTo(point) ? StartPoint : EndPoint;
         }
     }
 }

@@ -8,9 +8,5 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public Curve2dCollection() { }
         public Curve2dCollection(Curve2d[] items) : base(new List<Curve2d>(items)) { }
-        public Curve2dCollection(int capacity) : base(new List<Curve2d>(capacity)) { }
-
-        public void AddRange(Curve2dCollection items) { foreach (var x in items) Add(x); }
-        public Curve2d[] ToArray() { var a = new Curve2d[Count]; CopyTo(a, 0); return a; }
     }
 }

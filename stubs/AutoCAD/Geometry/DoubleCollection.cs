@@ -8,9 +8,5 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public DoubleCollection() { }
         public DoubleCollection(double[] items) : base(new List<double>(items)) { }
-        public DoubleCollection(int capacity) : base(new List<double>(capacity)) { }
-
-        public void AddRange(DoubleCollection items) { foreach (var x in items) Add(x); }
-        public double[] ToArray() { var a = new double[Count]; CopyTo(a, 0); return a; }
     }
 }

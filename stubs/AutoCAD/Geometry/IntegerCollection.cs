@@ -8,9 +8,5 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public IntegerCollection() { }
         public IntegerCollection(int[] items) : base(new List<int>(items)) { }
-        public IntegerCollection(int capacity) : base(new List<int>(capacity)) { }
-
-        public void AddRange(IntegerCollection items) { foreach (var x in items) Add(x); }
-        public int[] ToArray() { var a = new int[Count]; CopyTo(a, 0); return a; }
     }
 }

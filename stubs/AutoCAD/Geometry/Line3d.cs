@@ -3,15 +3,10 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public partial class Line3d
     {
-        public Line3d() : this(Point3d.Origin, Vector3d.XAxis) { }
         public Line3d(Point3d p1, Point3d p2) : this(p1, p2 - p1) { }
         public Line3d(Point3d point, Vector3d direction) { PointOnLine = point; Direction = direction.GetNormal(); }
 
         public Point3d PointOnLine { get; private set; }
         public Vector3d Direction { get; private set; }
-
-        public Point3d GetClosestPointTo(Point3d p) => PointOnLine + Direction * (p - PointOnLine).DotProduct(Direction);
-        public double GetDistanceTo(Point3d p) => p.DistanceTo(GetClosestPointTo(p));
-        public bool IsOn(Point3d p) => GetDistanceTo(p) <= GeTol.Point;
     }
 }

@@ -84,8 +84,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
         public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
 
-        public static Matrix3d WorldToAligned(CoordinateSystem3d cs) => FromAxes(cs.Origin, cs.Xaxis, cs.Yaxis, cs.Zaxis).Inverse();
-
         private static Matrix3d AboutPoint(Matrix3d linear, Point3d center)
         {
             var c = center.GetAsVector();
@@ -96,13 +94,6 @@ namespace Autodesk.AutoCAD.Geometry
             new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]),
                 new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]),
                 new Vector3d(this[0, 2], this[1, 2], this[2, 2]));
-
-        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
-
-        public double Determinant =>
-            this[0, 0] * (this[1, 1] * this[2, 2] - this[1, 2] * this[2, 1])
-            - this[0, 1] * (this[1, 0] * this[2, 2] - this[1, 2] * this[2, 0])
-            + this[0, 2] * (this[1, 0] * this[2, 1] - this[1, 1] * this[2, 0]);
 
         // Inverse by Gauss-Jordan elimination with partial pivoting; a singular matrix throws.
         public Matrix3d Inverse()
@@ -133,16 +124,6 @@ namespace Autodesk.AutoCAD.Geometry
             }
             return new Matrix3d(inv);
         }
-
-        public Matrix3d Transpose()
-        {
-            var t = new double[16];
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[c * 4 + r] = this[r, c];
-            return new Matrix3d(t);
-        }
-
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         public bool IsEqualTo(Matrix3d m) => IsEqualTo(m, GeTol.Point);
         public bool IsEqualTo(Matrix3d m, double tolerance)

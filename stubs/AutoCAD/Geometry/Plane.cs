@@ -31,10 +31,5 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Normal { get; private set; }
 
         public CoordinateSystem3d GetCoordinateSystem() => new CoordinateSystem3d(PointOnPlane, _u, _v, Normal);
-
-        public double SignedDistanceTo(Point3d p) => (p - PointOnPlane).DotProduct(Normal);
-        public double DistanceTo(Point3d p) => Math.Abs(SignedDistanceTo(p));
-        public bool IsOn(Point3d p) => DistanceTo(p) <= GeTol.Point;
-        public Point3d ClosestPointTo(Point3d p) => p - Normal * SignedDistanceTo(p);
     }
 }

@@ -8,9 +8,5 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public Point2dCollection() { }
         public Point2dCollection(Point2d[] items) : base(new List<Point2d>(items)) { }
-        public Point2dCollection(int capacity) : base(new List<Point2d>(capacity)) { }
-
-        public void AddRange(Point2dCollection items) { foreach (var x in items) Add(x); }
-        public Point2d[] ToArray() { var a = new Point2d[Count]; CopyTo(a, 0); return a; }
     }
 }

@@ -6,12 +6,10 @@ namespace Autodesk.AutoCAD.Geometry
     public partial struct Point3d
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
 
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
 
         public static Point3d Origin => new Point3d(0, 0, 0);
 
@@ -21,14 +19,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetVectorTo(Point3d p) => p - this;
         public bool IsEqualTo(Point3d p) => DistanceTo(p) <= GeTol.Point;
         public bool IsEqualTo(Point3d p, double tolerance) => DistanceTo(p) <= tolerance;
-        public Point2d Convert2d(Plane plane)
-        {
-            var q = TransformBy(Matrix3d.WorldToPlane(plane));
-            return new Point2d(q.X, q.Y);
-        }
-        public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
-        public double[] ToArray() => new[] { X, Y, Z };
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);

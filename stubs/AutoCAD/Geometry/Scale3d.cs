@@ -9,12 +9,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
-
-        public bool IsProportional() => System.Math.Abs(X - Y) <= GeTol.Point && System.Math.Abs(X - Z) <= GeTol.Point;
-        public bool IsEqualTo(Scale3d s) => System.Math.Abs(X - s.X) <= GeTol.Point && System.Math.Abs(Y - s.Y) <= GeTol.Point && System.Math.Abs(Z - s.Z) <= GeTol.Point;
         public Matrix3d GetMatrix() => new Matrix3d(new[] { X, 0, 0, 0, 0, Y, 0, 0, 0, 0, Z, 0, 0, 0, 0, 1.0 });
-        public double[] ToArray() => new[] { X, Y, Z };
 
         public static Scale3d operator *(Scale3d a, double k) => new Scale3d(a.X * k, a.Y * k, a.Z * k);
         public static bool operator ==(Scale3d a, Scale3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;

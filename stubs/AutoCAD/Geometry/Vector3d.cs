@@ -6,7 +6,6 @@ namespace Autodesk.AutoCAD.Geometry
     public partial struct Vector3d
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vector3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
 
         public double X { get; }
         public double Y { get; }
@@ -18,7 +17,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double LengthSqrd => X * X + Y * Y + Z * Z;
 
         public Vector3d GetNormal() { var l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
         public Vector3d TransformBy(Matrix3d m) => m.ApplyVector(this);
@@ -29,28 +27,10 @@ namespace Autodesk.AutoCAD.Geometry
             var l = Length * v.Length;
             return l == 0 || CrossProduct(v).Length <= GeTol.Angle * l;
         }
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(DotProduct(v)) <= GeTol.Angle * Length * v.Length;
         public bool IsEqualTo(Vector3d v) => (this - v).Length <= GeTol.Vector;
-        public bool IsEqualTo(Vector3d v, double tolerance) => (this - v).Length <= tolerance;
-        public bool IsZeroLength() => Length <= GeTol.Vector;
-        public bool IsUnitLength() => Math.Abs(Length - 1) <= GeTol.Vector;
         public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
         // Rotation by the right-hand rule about the given axis.
         public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
-        // Unsigned angle between the two vectors, in [0, pi].
-        public double GetAngleTo(Vector3d v)
-        {
-            var l = Length * v.Length;
-            if (l == 0) return 0;
-            return Math.Atan2(CrossProduct(v).Length, DotProduct(v));
-        }
-        // Angle from this vector to v, counter-clockwise seen from the tip of the reference vector, in [0, 2pi).
-        public double GetAngleTo(Vector3d v, Vector3d reference)
-        {
-            var a = GetAngleTo(v);
-            if (CrossProduct(v).DotProduct(reference) < 0) a = 2 * Math.PI - a;
-            return a >= 2 * Math.PI ? 0 : a;
-        }
         // A unit vector perpendicular to this one (the arbitrary-axis choice).
         public Vector3d GetPerpendicularVector()
         {
@@ -58,12 +38,6 @@ namespace Autodesk.AutoCAD.Geometry
             var a = Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? YAxis.CrossProduct(n) : ZAxis.CrossProduct(n);
             return a.GetNormal();
         }
-        public Vector2d Convert2d(Plane plane)
-        {
-            var v = TransformBy(Matrix3d.WorldToPlane(plane));
-            return new Vector2d(v.X, v.Y);
-        }
-        public double[] ToArray() => new[] { X, Y, Z };
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);

@@ -13,7 +13,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
         // The object's own graphics; true when complete (no per-viewport pass wanted). A bare drawable has none.
         protected internal virtual bool SubWorldDraw(WorldDraw wd) => true;
-        protected internal virtual void SubViewportDraw(ViewportDraw vd) { }
 
         // Draws the object into wd: the first applicable drawable overrule draws in its place (and may call
         // base.WorldDraw to get the object's own graphics); without one the object draws itself.
@@ -28,6 +27,5 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public partial class DrawableOverrule
     {
         public virtual bool WorldDraw(Drawable drawable, WorldDraw wd) => drawable.SubWorldDraw(wd);
-        public virtual void ViewportDraw(Drawable drawable, ViewportDraw vd) => drawable.SubViewportDraw(vd);
     }
 }

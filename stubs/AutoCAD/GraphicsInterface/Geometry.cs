@@ -40,9 +40,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, string message, bool raw, TextStyle textStyle) =>
             Keep("text", new[] { position }, normal, textStyle?.TextSize ?? 0, message, direction, textStyle);
 
-        public bool Text(Point3d position, Vector3d normal, Vector3d direction, string message, bool raw, TextStyle textStyle, int length) =>
-            Text(position, normal, direction, length >= 0 && length < message.Length ? message.Substring(0, length) : message, raw, textStyle);
-
         // A whole object drawn into this context (through any overrule on it), its primitives kept here.
         public bool Draw(Drawable value)
         {

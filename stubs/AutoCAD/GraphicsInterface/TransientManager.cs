@@ -44,9 +44,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
             return true;
         }
 
-        public bool EraseTransients(TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) =>
-            _entries.RemoveAll(e => e.Mode == mode && e.SubMode == subDrawingMode) > 0;
-
         public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers)
         {
             var i = IndexOf(drawable);

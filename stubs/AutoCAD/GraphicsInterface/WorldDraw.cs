@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public EntityColor TrueColor
         {
             get => _trueColor ?? new EntityColor(_color == 256 ? ColorMethod.ByLayer : _color == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, _color);
-            set { _trueColor = value; if (value.IsByAci || value.IsByLayer || value.IsByBlock) _color = value.ColorIndex; }
+            set { _trueColor = value; if (value.ColorMethod != ColorMethod.ByColor) _color = value.ColorIndex; }
         }
         public FillType FillType { get; set; } = FillType.FillNever;
         public Transparency Transparency { get; set; } = new Transparency(TransparencyMethod.ByLayer);

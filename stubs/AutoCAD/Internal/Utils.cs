@@ -5,12 +5,10 @@ namespace Autodesk.AutoCAD.Internal
     public partial class Utils
     {
         internal static bool DwgViewHasFocus { get; set; }
-        internal static int FocusRequests { get; private set; }
 
         public static void SetFocusToDwgView()
         {
             DwgViewHasFocus = true;
-            FocusRequests++;
         }
     }
 }

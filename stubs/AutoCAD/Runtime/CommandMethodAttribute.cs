@@ -6,20 +6,15 @@ namespace Autodesk.AutoCAD.Runtime
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public partial class CommandMethodAttribute
     {
-        public CommandMethodAttribute(string globalName) : this(null, globalName, null, CommandFlags.Modal) { }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, null, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) : this(groupName, globalName, null, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName, string localizedNameId, CommandFlags flags)
+        public CommandMethodAttribute(string globalName) : this(null, globalName, CommandFlags.Modal) { }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, flags) { }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
         {
-            GroupName = groupName; GlobalName = globalName; LocalizedNameId = localizedNameId; Flags = flags;
+            GroupName = groupName; GlobalName = globalName; Flags = flags;
         }
 
         public string GroupName { get; }
         public string GlobalName { get; }
-        public string LocalizedNameId { get; }
         public CommandFlags Flags { get; }
-        public Type ContextMenuExtensionType { get; set; }
-        public string HelpFileName { get; set; }
-        public string HelpTopic { get; set; }
     }
 }

@@ -9,10 +9,9 @@ namespace Autodesk.AutoCAD.Runtime
     {
         private static long _next;
 
-        protected DisposableWrapper() { UnmanagedObject = new IntPtr(Interlocked.Increment(ref _next)); AutoDelete = true; }
+        protected DisposableWrapper() { UnmanagedObject = new IntPtr(Interlocked.Increment(ref _next)); }
 
         public IntPtr UnmanagedObject { get; private set; }
-        public bool AutoDelete { get; set; }
         public bool IsDisposed { get; private set; }
 
         public void Dispose()

@@ -1,6 +1,6 @@
 // Stand-in for the AutoCAD API: the run-time class of a host object. One RXClass per .NET type, made on first
 // use: Name is the class name ("AcDb" + type name), DxfName the name the object has in a drawing exchange file
-// (the table below for the drawing objects; upper-case type name otherwise), MyParent the base type's class.
+// (the table below for the drawing objects; upper-case type name otherwise).
 using System;
 using System.Collections.Generic;
 
@@ -39,7 +39,6 @@ namespace Autodesk.AutoCAD.Runtime
             var n = type.Name;
             Name = "AcDb" + (n.StartsWith("DB") && n.Length > 2 && char.IsUpper(n[2]) ? n.Substring(2) : n);
             DxfName = _dxf.TryGetValue(n, out var d) ? d : n.ToUpperInvariant();
-            AppName = type.Assembly.GetName().Name;
         }
 
         internal static RXClass Of(Type type)
@@ -54,12 +53,7 @@ namespace Autodesk.AutoCAD.Runtime
 
         public string Name { get; }
         public string DxfName { get; }
-        public string AppName { get; }
-        public RXClass MyParent => _type.BaseType == null || _type.BaseType == typeof(object) ? null : Of(_type.BaseType);
 
         public bool IsDerivedFrom(RXClass other) => other != null && other._type.IsAssignableFrom(_type);
-
-        // The .NET type this class stands for (the stand-in's own link; the parts use it to make objects of a class).
-        internal Type ManagedType => _type;
     }
 }
