@@ -1,6 +1,7 @@
 // Stand-in for the AutoCAD API: the transient graphics of the session. Each transient (a drawable, its drawing
-// mode, sub-mode and viewport numbers) is kept until erased; nothing is shown. DrawAll draws every kept
-// transient (through any overrule) into a fresh WorldDraw, as a screen update would.
+// mode, sub-mode and viewport numbers) is kept until erased; nothing is shown. A transient is drawn (through
+// any overrule) into a fresh WorldDraw when it is added or updated, and DrawAll draws them all again, as a
+// screen update would; the last drawing of each is kept with it.
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
 
@@ -32,7 +33,9 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
         {
             if (drawable == null || IndexOf(drawable) >= 0) return false;
-            _entries.Add(new Entry { Drawable = drawable, Mode = mode, SubMode = subDrawingMode, Viewports = Numbers(viewportNumbers) });
+            var e = new Entry { Drawable = drawable, Mode = mode, SubMode = subDrawingMode, Viewports = Numbers(viewportNumbers) };
+            _entries.Add(e);
+            Redraw(e);
             return true;
         }
 
@@ -54,11 +57,12 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
         internal void DrawAll() { foreach (var e in _entries.ToArray()) Redraw(e); }
 
+        // A fault while drawing stays in the graphics system, as on screen: the transient is kept, undrawn.
         private static void Redraw(Entry e)
         {
             var wd = new WorldDraw();
-            Drawable.Draw(e.Drawable, wd);
-            e.LastDraw = wd;
+            try { Drawable.Draw(e.Drawable, wd); e.LastDraw = wd; }
+            catch (System.Exception) { e.LastDraw = null; }
         }
     }
 }
