@@ -40,13 +40,18 @@ namespace Autodesk.AutoCAD.Runtime
         // IsApplicable decides for each object.
         public void SetCustomFilter() => _custom = true;
 
-        public virtual bool IsApplicable(RXObject overruledSubject)
+        // With a custom filter set, the overrule's own IsApplicable decides for each object.
+        public virtual bool IsApplicable(RXObject overruledSubject) => true;
+
+        // The filters set on this overrule, passed by the subject.
+        private bool Passes(RXObject subject) => (_xdataApp == null || HasXData(subject, _xdataApp)) && (!_custom || IsApplicable(subject));
+
+        // The XData is read through the object's own GetXDataForApplication (a drawing object's member).
+        private static bool HasXData(RXObject subject, string app)
         {
-            if (_xdataApp == null) return true;
-            // The XData is read through the object's own GetXDataForApplication (a drawing object's member).
-            var m = overruledSubject?.GetType().GetMethod("GetXDataForApplication", new[] { typeof(string) });
+            var m = subject.GetType().GetMethod("GetXDataForApplication", new[] { typeof(string) });
             if (m == null) return false;
-            var rb = m.Invoke(overruledSubject, new object[] { _xdataApp }) as System.IDisposable;
+            var rb = m.Invoke(subject, new object[] { app }) as System.IDisposable;
             rb?.Dispose();
             return rb != null;
         }
@@ -62,7 +67,7 @@ namespace Autodesk.AutoCAD.Runtime
         internal static IEnumerable<T> Applicable<T>(RXObject subject) where T : Overrule
         {
             if (!Overruling || subject == null) return Enumerable.Empty<T>();
-            return Registered(subject).OfType<T>().Where(o => o.IsApplicable(subject)).ToList();
+            return Registered(subject).OfType<T>().Where(o => o.Passes(subject)).ToList();
         }
     }
 }
