@@ -35,6 +35,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal bool Erased;
         internal int WriteOpens;
         internal Transaction WriteTx;       // innermost transaction holding an undo record of this object
+        internal Transaction OpenedBy;      // the last transaction that handed it out
         internal bool Closing;
         internal bool Undoing;
         private List<TypedValue> _xdata = new List<TypedValue>();
@@ -63,9 +64,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsModifiedXData => IsModified;
         public bool IsPersistent => Db != null;
 
+        // Opens for write in the transaction that opened it (or, failing that, the top transaction).
         public void UpgradeOpen()
         {
-            var tr = Db?.TransactionManager.TopTransaction;
+            var tr = OpenedBy != null && !OpenedBy.IsDone ? OpenedBy : Db?.TransactionManager.TopTransaction;
             if (tr != null) tr.OpenForWrite(this);
         }
 

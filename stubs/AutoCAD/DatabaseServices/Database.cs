@@ -257,7 +257,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Ucsydir { get => H("UCSYDIR", Vector3d.YAxis); set => H("UCSYDIR", value); }
         public DateTime Tdcreate { get => H("TDCREATE", DateTime.MinValue); set => H("TDCREATE", value); }
         public DateTime Tdupdate { get => H("TDUPDATE", DateTime.MinValue); set => H("TDUPDATE", value); }
-        public TimeSpan Tdindwg { get => new TimeSpan(H("TDINDWG", 0L)); set => H("TDINDWG", value.Ticks); }
+        // Editing time: what the file had plus the time since it was made or read.
+        internal DateTime OpenedAt = DateTime.Now;
+        public TimeSpan Tdindwg
+        {
+            get => new TimeSpan(H("TDINDWG", 0L)) + (DateTime.Now - OpenedAt);
+            set { H("TDINDWG", value.Ticks); OpenedAt = DateTime.Now; }
+        }
         internal string CurrentLayoutName { get => H("CTAB", "Model"); set => H("CTAB", value); }
 
         public AnnotationScale Cannoscale

@@ -33,6 +33,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             fileName = Path.GetFullPath(fileName);
             RaiseBeginSave(fileName);
             Tdupdate = DateTime.Now;
+            Tdindwg = Tdindwg;
+            Header.Set("HANDSEED", NextHandle);
             var info = SummaryInfo;
             info.LastSavedBy = Environment.UserName;
             SummaryInfo = info;
@@ -65,6 +67,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _filename = _originalFileName = Path.GetFullPath(fileName);
             _inputClosed = false;
             _summary = null;
+            NextHandle = Math.Max(NextHandle, Header.Get("HANDSEED", 1L));
+            OpenedAt = DateTime.Now;
         }
 
         // Empties the database before a read.

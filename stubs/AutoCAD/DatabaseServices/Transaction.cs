@@ -40,6 +40,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (!forceOpenOnLockedLayer && obj.IsOnLockedLayer) throw new Runtime.Exception(ErrorStatus.OnLockedLayer);
                 OpenForWrite(obj);
             }
+            obj.OpenedBy = this;
             return obj;
         }
 
