@@ -218,25 +218,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // --- header values ---
         private T H<T>(string key, T fallback) => Header.Get(key, fallback);
-        private void H(string key, object value) => Header.Set(key, value);
+        private void HSet(string key, object value) => Header.Set(key, value);
 
-        public UnitsValue Insunits { get => H("INSUNITS", UnitsValue.Millimeters); set => H("INSUNITS", value); }
-        public MeasurementValue Measurement { get => H("MEASUREMENT", MeasurementValue.Metric); set => H("MEASUREMENT", value); }
-        public double Ltscale { get => H("LTSCALE", 1.0); set => H("LTSCALE", value); }
-        public double Psltscale { get => H("PSLTSCALE", 1.0); set => H("PSLTSCALE", value); }
-        public double Celtscale { get => H("CELTSCALE", 1.0); set => H("CELTSCALE", value); }
-        public double Textsize { get => H("TEXTSIZE", 2.5); set => H("TEXTSIZE", value); }
-        public ObjectId Clayer { get => H("CLAYER", LayerZero); set => H("CLAYER", value); }
-        public ObjectId Celtype { get => H("CELTYPE", ByLayerLinetype); set => H("CELTYPE", value); }
-        public ObjectId Textstyle { get => H("TEXTSTYLE", ObjectId.Null); set => H("TEXTSTYLE", value); }
-        public ObjectId Dimstyle { get => H("DIMSTYLE", ObjectId.Null); set => H("DIMSTYLE", value); }
-        public ObjectId Tablestyle { get => H("CTABLESTYLE", ObjectId.Null); set => H("CTABLESTYLE", value); }
-        public ObjectId MLeaderstyle { get => H("CMLEADERSTYLE", ObjectId.Null); set => H("CMLEADERSTYLE", value); }
-        public LineWeight Celweight { get => H("CELWEIGHT", LineWeight.ByLayer); set => H("CELWEIGHT", value); }
-        public bool TileMode { get => H("TILEMODE", true); set => H("TILEMODE", value); }
+        public UnitsValue Insunits { get => H("INSUNITS", UnitsValue.Millimeters); set => HSet("INSUNITS", value); }
+        public MeasurementValue Measurement { get => H("MEASUREMENT", MeasurementValue.Metric); set => HSet("MEASUREMENT", value); }
+        public double Ltscale { get => H("LTSCALE", 1.0); set => HSet("LTSCALE", value); }
+        public double Psltscale { get => H("PSLTSCALE", 1.0); set => HSet("PSLTSCALE", value); }
+        public double Celtscale { get => H("CELTSCALE", 1.0); set => HSet("CELTSCALE", value); }
+        public double Textsize { get => H("TEXTSIZE", 2.5); set => HSet("TEXTSIZE", value); }
+        public ObjectId Clayer { get => H("CLAYER", LayerZero); set => HSet("CLAYER", value); }
+        public ObjectId Celtype { get => H("CELTYPE", ByLayerLinetype); set => HSet("CELTYPE", value); }
+        public ObjectId Textstyle { get => H("TEXTSTYLE", ObjectId.Null); set => HSet("TEXTSTYLE", value); }
+        public ObjectId Dimstyle { get => H("DIMSTYLE", ObjectId.Null); set => HSet("DIMSTYLE", value); }
+        public ObjectId Tablestyle { get => H("CTABLESTYLE", ObjectId.Null); set => HSet("CTABLESTYLE", value); }
+        public ObjectId MLeaderstyle { get => H("CMLEADERSTYLE", ObjectId.Null); set => HSet("CMLEADERSTYLE", value); }
+        public LineWeight Celweight { get => H("CELWEIGHT", LineWeight.ByLayer); set => HSet("CELWEIGHT", value); }
+        public bool TileMode { get => H("TILEMODE", true); set => HSet("TILEMODE", value); }
         // The extents of what model space holds now; the stored values when it holds nothing measurable.
-        public Point3d Extmin { get => ModelExtents()?.MinPoint ?? H("EXTMIN", new Point3d(1e20, 1e20, 1e20)); set => H("EXTMIN", value); }
-        public Point3d Extmax { get => ModelExtents()?.MaxPoint ?? H("EXTMAX", new Point3d(-1e20, -1e20, -1e20)); set => H("EXTMAX", value); }
+        public Point3d Extmin { get => ModelExtents()?.MinPoint ?? H("EXTMIN", new Point3d(1e20, 1e20, 1e20)); set => HSet("EXTMIN", value); }
+        public Point3d Extmax { get => ModelExtents()?.MaxPoint ?? H("EXTMAX", new Point3d(-1e20, -1e20, -1e20)); set => HSet("EXTMAX", value); }
 
         private Extents3d? ModelExtents()
         {
@@ -251,25 +251,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return all;
         }
-        public Point3d Insbase { get => H("INSBASE", Point3d.Origin); set => H("INSBASE", value); }
-        public Point3d Ucsorg { get => H("UCSORG", Point3d.Origin); set => H("UCSORG", value); }
-        public Vector3d Ucsxdir { get => H("UCSXDIR", Vector3d.XAxis); set => H("UCSXDIR", value); }
-        public Vector3d Ucsydir { get => H("UCSYDIR", Vector3d.YAxis); set => H("UCSYDIR", value); }
-        public DateTime Tdcreate { get => H("TDCREATE", DateTime.MinValue); set => H("TDCREATE", value); }
-        public DateTime Tdupdate { get => H("TDUPDATE", DateTime.MinValue); set => H("TDUPDATE", value); }
+        public Point3d Insbase { get => H("INSBASE", Point3d.Origin); set => HSet("INSBASE", value); }
+        public Point3d Ucsorg { get => H("UCSORG", Point3d.Origin); set => HSet("UCSORG", value); }
+        public Vector3d Ucsxdir { get => H("UCSXDIR", Vector3d.XAxis); set => HSet("UCSXDIR", value); }
+        public Vector3d Ucsydir { get => H("UCSYDIR", Vector3d.YAxis); set => HSet("UCSYDIR", value); }
+        public DateTime Tdcreate { get => H("TDCREATE", DateTime.MinValue); set => HSet("TDCREATE", value); }
+        public DateTime Tdupdate { get => H("TDUPDATE", DateTime.MinValue); set => HSet("TDUPDATE", value); }
         // Editing time: what the file had plus the time since it was made or read.
         internal DateTime OpenedAt = DateTime.Now;
         public TimeSpan Tdindwg
         {
             get => new TimeSpan(H("TDINDWG", 0L)) + (DateTime.Now - OpenedAt);
-            set { H("TDINDWG", value.Ticks); OpenedAt = DateTime.Now; }
+            set { HSet("TDINDWG", value.Ticks); OpenedAt = DateTime.Now; }
         }
-        internal string CurrentLayoutName { get => H("CTAB", "Model"); set => H("CTAB", value); }
+        internal string CurrentLayoutName { get => H("CTAB", "Model"); set => HSet("CTAB", value); }
 
         public AnnotationScale Cannoscale
         {
             get => ObjectContextManager.Scales.Find(H("CANNOSCALE", "1:1")) ?? (AnnotationScale)ObjectContextManager.Scales.First();
-            set => H("CANNOSCALE", value.Name);
+            set => HSet("CANNOSCALE", value.Name);
         }
 
         private ObjectContextManager _contexts;

@@ -204,24 +204,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         private T Dash<T>(int i, string key, T fallback) => _dashes[i].Get(key, fallback);
-        private void Dash(int i, string key, object value) { AssertWriteEnabled(); _dashes[i].Set(key, value); }
+        private void SetDash(int i, string key, object value) { AssertWriteEnabled(); _dashes[i].Set(key, value); }
 
         public double DashLengthAt(int index) => Dash(index, "Length", 0.0);
-        public void SetDashLengthAt(int index, double value) => Dash(index, "Length", value);
+        public void SetDashLengthAt(int index, double value) => SetDash(index, "Length", value);
         public int ShapeNumberAt(int index) => Dash(index, "Shape", 0);
-        public void SetShapeNumberAt(int index, int value) => Dash(index, "Shape", value);
+        public void SetShapeNumberAt(int index, int value) => SetDash(index, "Shape", value);
         public ObjectId ShapeStyleAt(int index) => Dash(index, "Style", ObjectId.Null);
-        public void SetShapeStyleAt(int index, ObjectId value) => Dash(index, "Style", value);
+        public void SetShapeStyleAt(int index, ObjectId value) => SetDash(index, "Style", value);
         public Vector2d ShapeOffsetAt(int index) => Dash(index, "Offset", new Vector2d(0, 0));
-        public void SetShapeOffsetAt(int index, Vector2d value) => Dash(index, "Offset", value);
+        public void SetShapeOffsetAt(int index, Vector2d value) => SetDash(index, "Offset", value);
         public double ShapeScaleAt(int index) => Dash(index, "Scale", 1.0);
-        public void SetShapeScaleAt(int index, double value) => Dash(index, "Scale", value);
+        public void SetShapeScaleAt(int index, double value) => SetDash(index, "Scale", value);
         public double ShapeRotationAt(int index) => Dash(index, "Rotation", 0.0);
-        public void SetShapeRotationAt(int index, double value) => Dash(index, "Rotation", value);
+        public void SetShapeRotationAt(int index, double value) => SetDash(index, "Rotation", value);
         public bool ShapeIsUcsOrientedAt(int index) => Dash(index, "UcsOriented", false);
-        public void SetShapeIsUcsOrientedAt(int index, bool value) => Dash(index, "UcsOriented", value);
+        public void SetShapeIsUcsOrientedAt(int index, bool value) => SetDash(index, "UcsOriented", value);
         public string TextAt(int index) => Dash(index, "Text", "");
-        public void SetTextAt(int index, string value) => Dash(index, "Text", value);
+        public void SetTextAt(int index, string value) => SetDash(index, "Text", value);
 
         internal override void WriteFields(ObjectFields f) { base.WriteFields(f); f.SetList("Dashes", _dashes); }
         internal override void ReadFields(ObjectFields f) { base.ReadFields(f); _dashes = f.GetList<ObjectFields>("Dashes"); }
