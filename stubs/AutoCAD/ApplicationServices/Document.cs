@@ -173,7 +173,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static partial class DocumentCollectionExtension
     {
         public static Document Add(this DocumentCollection docs, string templateFileName) => docs.AddFrom(templateFileName);
-        public static Document Open(this DocumentCollection docs, string fileName, bool forReadOnly, string password)
+        public static Document Open(this DocumentCollection docs, string fileName, bool forReadOnly, string password = null)
             => docs.Open(fileName, forReadOnly);
     }
 }

@@ -44,8 +44,8 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         /// <summary>
-        /// The keyword a typed answer names: its local or global name (a leading '_' forces the global one),
-        /// or the start of exactly one of them, in any case. Null when none or several fit.
+        /// The keyword a typed answer names: its local or global name (a leading '_' forces the global one), the
+        /// capitals of exactly one name, or the start of exactly one, in any case. Null when none or several fit.
         /// </summary>
         internal Keyword Match(string input)
         {
@@ -58,6 +58,9 @@ namespace Autodesk.AutoCAD.EditorInput
             var exact = live.FirstOrDefault(k => string.Equals(name(k), t, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(k.GlobalName, t, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
+            // The capitals of a name are its short form ("eXit" is X).
+            var shortForm = live.Where(k => string.Equals(new string(name(k).Where(char.IsUpper).ToArray()), t, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (shortForm.Count == 1) return shortForm[0];
             var starts = live.Where(k => name(k).StartsWith(t, StringComparison.OrdinalIgnoreCase)).ToList();
             return starts.Count == 1 ? starts[0] : null;
         }
