@@ -36,8 +36,14 @@ namespace AcadHost
             {
                 Console.Write("\nCommand: ");
                 string line = HostIO.Input.Next(out bool echo);
-                if (line == null) line = "QUIT";
-                else if (echo) Console.WriteLine(line);
+                if (line == null)
+                {
+                    // The input is over: the program ends as QUIT ends it, and ends even when the quit is held.
+                    Console.WriteLine();
+                    if (!Session.Quit()) Session.Extension?.Terminate();
+                    return 0;
+                }
+                if (echo) Console.WriteLine(line);
                 string word = line.Trim();
                 if (word.Length == 0) continue;
                 if (string.Equals(word, "QUIT", StringComparison.OrdinalIgnoreCase))
