@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public partial class Plane
     {
-        private Vector3d _u, _v;
+        private readonly Vector3d _u, _v;
 
         public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
 
@@ -17,14 +17,6 @@ namespace Autodesk.AutoCAD.Geometry
             var n = Normal;
             _u = (Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? Vector3d.YAxis.CrossProduct(n) : Vector3d.ZAxis.CrossProduct(n)).GetNormal();
             _v = n.CrossProduct(_u).GetNormal();
-        }
-
-        public Plane(Point3d origin, Vector3d uAxis, Vector3d vAxis)
-        {
-            PointOnPlane = origin;
-            Normal = uAxis.CrossProduct(vAxis).GetNormal();
-            _u = uAxis.GetNormal();
-            _v = Normal.CrossProduct(_u);
         }
 
         public Point3d PointOnPlane { get; private set; }
