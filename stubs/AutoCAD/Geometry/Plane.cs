@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public partial class Plane
     {
-        private Vector3d _u, _v;
+        private readonly Vector3d _u, _v;
 
         public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
 
@@ -19,22 +19,9 @@ namespace Autodesk.AutoCAD.Geometry
             _v = n.CrossProduct(_u).GetNormal();
         }
 
-        public Plane(Point3d origin, Vector3d uAxis, Vector3d vAxis)
-        {
-            PointOnPlane = origin;
-            Normal = uAxis.CrossProduct(vAxis).GetNormal();
-            _u = uAxis.GetNormal();
-            _v = Normal.CrossProduct(_u);
-        }
-
         public Point3d PointOnPlane { get; private set; }
         public Vector3d Normal { get; private set; }
 
         public CoordinateSystem3d GetCoordinateSystem() => new CoordinateSystem3d(PointOnPlane, _u, _v, Normal);
-
-        public double SignedDistanceTo(Point3d p) => (p - PointOnPlane).DotProduct(Normal);
-        public double DistanceTo(Point3d p) => Math.Abs(SignedDistanceTo(p));
-        public bool IsOn(Point3d p) => DistanceTo(p) <= GeTol.Point;
-        public Point3d ClosestPointTo(Point3d p) => p - Normal * SignedDistanceTo(p);
     }
 }
