@@ -16,16 +16,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Database
     {
         public void DeepCloneObjects(ObjectIdCollection objectIds, ObjectId owner, IdMapping idMap, bool deferXlation) =>
-            new Cloner(this, this, idMap, DuplicateRecordCloning.Ignore, DeepCloneType.Copy).Run(objectIds, owner);
+            new Cloner(this, this, idMap, DuplicateRecordCloning.Ignore).Run(objectIds, owner);
 
         public void WblockCloneObjects(ObjectIdCollection objectIds, ObjectId owner, IdMapping idMap, DuplicateRecordCloning cloning, bool deferTranslation) =>
-            new Cloner(this, owner.Database, idMap, cloning, DeepCloneType.Wblock).Run(objectIds, owner);
+            new Cloner(this, owner.Database, idMap, cloning).Run(objectIds, owner);
 
         // A new database with the given entities in its model space, based at basePoint.
         public Database Wblock(ObjectIdCollection outObjIds, Point3d basePoint)
         {
             var db = new Database(true, true);
-            new Cloner(this, db, new IdMapping(), DuplicateRecordCloning.Ignore, DeepCloneType.Wblock)
+            new Cloner(this, db, new IdMapping(), DuplicateRecordCloning.Ignore)
                 .Run(outObjIds, SymbolUtilityServices.GetBlockModelSpaceId(db));
             db.Insbase = basePoint;
             db.Insunits = Insunits;
@@ -61,7 +61,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 bt.Add(block);
             }
             var ms = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(dataBase).Target;
-            new Cloner(dataBase, this, new IdMapping(), DuplicateRecordCloning.Ignore, DeepCloneType.Insert)
+            new Cloner(dataBase, this, new IdMapping(), DuplicateRecordCloning.Ignore)
                 .Run(new ObjectIdCollection(ms.Entities.Where(e => !e.IsErased).ToArray()), block.ObjectId);
             block.Origin = dataBase.Insbase;
             block.Units = dataBase.Insunits;
@@ -120,7 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 x.AssertWriteEnabled();
                 foreach (var e in x.Entities.Where(e => !e.IsErased).ToList()) e.Target.Erase();
                 var ms = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(src).Target;
-                new Cloner(src, this, new IdMapping(), DuplicateRecordCloning.Ignore, DeepCloneType.Xref)
+                new Cloner(src, this, new IdMapping(), DuplicateRecordCloning.Ignore)
                     .Run(new ObjectIdCollection(ms.Entities.Where(e => !e.IsErased).ToArray()), x.ObjectId);
             }
             x.SetXrefStatus(XrefStatus.Resolved);
@@ -230,10 +230,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly DuplicateRecordCloning _drc;
         private readonly List<DBObject> _made = new List<DBObject>();
 
-        public Cloner(Database src, Database dest, IdMapping map, DuplicateRecordCloning drc, DeepCloneType type)
+        public Cloner(Database src, Database dest, IdMapping map, DuplicateRecordCloning drc)
         {
             _src = src; _dest = dest; _map = map; _drc = drc;
-            map.OriginalDatabase = src; map.DestinationDatabase = dest; map.DeepCloneContext = type; map.DuplicateRecordCloning = drc;
         }
 
         public void Run(ObjectIdCollection ids, ObjectId owner)

@@ -64,24 +64,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IdMapping() { }
 
-        public Database OriginalDatabase { get; internal set; }
-        public Database DestinationDatabase { get; internal set; }
-        public DeepCloneType DeepCloneContext { get; internal set; }
-        public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; }
-
         public IdPair this[ObjectId key] => _pairs.TryGetValue(key, out var p) ? p : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
 
         public void Add(IdPair pair) => _pairs[pair.Key] = pair;
-        public bool Lookup(IdPair pair) => _pairs.ContainsKey(pair.Key);
-        public bool Contains(ObjectId key) => _pairs.ContainsKey(key);
+        internal bool Contains(ObjectId key) => _pairs.ContainsKey(key);
         internal bool TryGet(ObjectId key, out IdPair pair) => _pairs.TryGetValue(key, out pair);
-        public void Delete(ObjectId key) => _pairs.Remove(key);
 
         public IEnumerator<IdPair> GetEnumerator() => _pairs.Values.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
-
-    public enum DeepCloneType { Copy = 1, Explode = 2, Block = 3, Xref = 4, Symbol = 5, Insert = 6, Wblock = 7, Object = 8, XrefInsert = 9, InsertCopy = 10, WblkObject = 11 }
 
     public partial struct IdPair
     {

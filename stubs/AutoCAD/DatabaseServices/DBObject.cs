@@ -54,15 +54,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => Db;
         public bool IsErased => Erased;
         public bool IsWriteEnabled => Db == null || WriteOpens > 0;
-        public bool IsReadEnabled => true;
-        public bool IsNotifyEnabled => false;
         public bool IsNewObject => Db != null && Db.TransactionManager.IsNew(this);
         public bool IsUndoing => Undoing;
         public bool IsReallyClosing => Closing;
         public bool IsModified => WriteTx != null && !WriteTx.RecordOf(this).SameAs(Fields());
         public bool IsModifiedGraphics => IsModified;
-        public bool IsModifiedXData => IsModified;
-        public bool IsPersistent => Db != null;
 
         // Opens for write in the transaction that opened it (or, failing that, the top transaction).
         public void UpgradeOpen()
@@ -70,8 +66,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var tr = OpenedBy != null && !OpenedBy.IsDone ? OpenedBy : Db?.TransactionManager.TopTransaction;
             if (tr != null) tr.OpenForWrite(this);
         }
-
-        public void DowngradeOpen() { }
 
         // Called by setters: a stored object changed outside a write open is opened for write in the top transaction.
         protected internal void AssertWriteEnabled()
@@ -145,17 +139,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
             var d = new DBDictionary();
             Db.AddObject(d, ObjectId);
-            d.TreatElementsAsHard = true;
             _xdict = d.ObjectId;
-        }
-
-        public void ReleaseExtensionDictionary()
-        {
-            var d = ExtensionDictionary;
-            if (d.IsNull || ((DBDictionary)d.Target).Count > 0) return;
-            AssertWriteEnabled();
-            d.Target.Erase();
-            _xdict = ObjectId.Null;
         }
 
         public AnnotativeStates Annotative
@@ -171,12 +155,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (_annotative != AnnotativeStates.True) _annotative = AnnotativeStates.True;
         }
 
-        public void RemoveContext(ObjectContext context) { AssertWriteEnabled(); _contexts.RemoveAll(n => string.Equals(n, context.Name, StringComparison.OrdinalIgnoreCase)); }
         public bool HasContext(ObjectContext context) => context != null && _contexts.Any(n => string.Equals(n, context.Name, StringComparison.OrdinalIgnoreCase));
 
-        public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection(_reactors.Where(r => !r.IsErased).ToArray());
+        // The objects that follow this one: those added as reactors, and associative hatches on it as a boundary.
+        public ObjectIdCollection GetPersistentReactorIds()
+        {
+            if (Db == null) return new ObjectIdCollection();
+            var me = ObjectId;
+            var hatches = this is SymbolTableRecord ? Enumerable.Empty<ObjectId>()
+                : Db.Live.Where(o => o is Hatch h && h.Associative && o.Fields().Ids().Contains(me)).Select(o => o.ObjectId);
+            return new ObjectIdCollection(_reactors.Where(r => !r.IsErased).Union(hatches).ToArray());
+        }
+
         public void AddPersistentReactor(ObjectId id) { AssertWriteEnabled(); if (!_reactors.Contains(id)) _reactors.Add(id); }
-        public void RemovePersistentReactor(ObjectId id) { AssertWriteEnabled(); _reactors.Remove(id); }
 
         // A copy that is not in any database (same type, same fields, no extension dictionary).
         public virtual object Clone()
@@ -217,7 +208,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _xdata = f.GetList<TypedValue>("~xdata");
             _xdict = f.Get<ObjectId>("~xdict");
             _contexts = f.GetList<string>("~contexts");
-            _reactors = f.GetList<ObjectId>("~reactors");
+            _reactors = f.GetList<ObjectId>("~reactors").Where(r => !r.IsNull).ToList();
             _annotative = f.Get("~annotative", AnnotativeStates.False);
             _vars = f.GetFields("~vars").Copy();
         }

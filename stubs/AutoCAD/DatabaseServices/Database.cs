@@ -38,7 +38,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event EventHandler DatabaseToBeDestroyed;
 
         internal void RaiseModified(DBObject o) => ObjectModified?.Invoke(this, new ObjectEventArgs(o));
-        internal void RaiseErased(DBObject o, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(o, erased));
+        internal void RaiseErased(DBObject o, bool erased)
+        {
+            ObjectErased?.Invoke(this, new ObjectErasedEventArgs(o, erased));
+            if (erased && o is Layout lay) LayoutManager.Current.Removed(lay);
+        }
         internal void RaiseBeginSave(string path) => BeginSave?.Invoke(this, new DatabaseIOEventArgs(path));
         internal void RaiseSaveComplete(string path) => SaveComplete?.Invoke(this, new DatabaseIOEventArgs(path));
 
@@ -102,8 +106,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { if (value.Value > NextHandle) NextHandle = value.Value; }
         }
 
-        public int ApproxNumObjects => Objects.Count;
-
         // --- tables and dictionaries ---
         internal ObjectId BlockTableIdField, LayerTableIdField, LinetypeTableIdField, TextStyleTableIdField, DimStyleTableIdField,
             RegAppTableIdField, UcsTableIdField, ViewTableIdField, ViewportTableIdField, NodIdField;
@@ -115,7 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DimStyleTableId => DimStyleTableIdField;
         public ObjectId RegAppTableId => RegAppTableIdField;
         public ObjectId UcsTableId => UcsTableIdField;
-        public ObjectId ViewTableId => ViewTableIdField;
         public ObjectId ViewportTableId => ViewportTableIdField;
         public ObjectId NamedObjectsDictionaryId => NodIdField;
         public ObjectId LayoutDictionaryId => NodEntry("ACAD_LAYOUT");
@@ -145,9 +146,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public ObjectId LayerZero => SymbolId(LayerTableIdField, "0");
-        public ObjectId ContinuousLinetype => SymbolId(LinetypeTableIdField, "Continuous");
+        internal ObjectId ContinuousLinetype => SymbolId(LinetypeTableIdField, "Continuous");
         public ObjectId ByLayerLinetype => SymbolId(LinetypeTableIdField, "ByLayer");
-        public ObjectId ByBlockLinetype => SymbolId(LinetypeTableIdField, "ByBlock");
+        internal ObjectId ByBlockLinetype => SymbolId(LinetypeTableIdField, "ByBlock");
 
         // The space new entities go to: model space with TILEMODE on, else the current layout's block.
         public ObjectId CurrentSpaceId
@@ -210,7 +211,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Header.Set("CLAYER", layer0.ObjectId);
             Header.Set("TEXTSTYLE", SymbolId(TextStyleTableIdField, "Standard"));
             Header.Set("DIMSTYLE", SymbolId(DimStyleTableIdField, "Standard"));
-            Header.Set("CELTYPE", ByLayerLinetype);
             Header.Set("CTABLESTYLE", tsId);
             Header.Set("CMLEADERSTYLE", mlsId);
             Header.Set("CTAB", "Model");
@@ -224,15 +224,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public MeasurementValue Measurement { get => H("MEASUREMENT", MeasurementValue.Metric); set => HSet("MEASUREMENT", value); }
         public double Ltscale { get => H("LTSCALE", 1.0); set => HSet("LTSCALE", value); }
         public double Psltscale { get => H("PSLTSCALE", 1.0); set => HSet("PSLTSCALE", value); }
-        public double Celtscale { get => H("CELTSCALE", 1.0); set => HSet("CELTSCALE", value); }
         public double Textsize { get => H("TEXTSIZE", 2.5); set => HSet("TEXTSIZE", value); }
         public ObjectId Clayer { get => H("CLAYER", LayerZero); set => HSet("CLAYER", value); }
-        public ObjectId Celtype { get => H("CELTYPE", ByLayerLinetype); set => HSet("CELTYPE", value); }
         public ObjectId Textstyle { get => H("TEXTSTYLE", ObjectId.Null); set => HSet("TEXTSTYLE", value); }
         public ObjectId Dimstyle { get => H("DIMSTYLE", ObjectId.Null); set => HSet("DIMSTYLE", value); }
         public ObjectId Tablestyle { get => H("CTABLESTYLE", ObjectId.Null); set => HSet("CTABLESTYLE", value); }
         public ObjectId MLeaderstyle { get => H("CMLEADERSTYLE", ObjectId.Null); set => HSet("CMLEADERSTYLE", value); }
-        public LineWeight Celweight { get => H("CELWEIGHT", LineWeight.ByLayer); set => HSet("CELWEIGHT", value); }
         public bool TileMode { get => H("TILEMODE", true); set => HSet("TILEMODE", value); }
         // The extents of what model space holds now; the stored values when it holds nothing measurable.
         public Point3d Extmin { get => ModelExtents()?.MinPoint ?? H("EXTMIN", new Point3d(1e20, 1e20, 1e20)); set => HSet("EXTMIN", value); }
@@ -252,7 +249,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return all;
         }
         public Point3d Insbase { get => H("INSBASE", Point3d.Origin); set => HSet("INSBASE", value); }
-        public Point3d Ucsorg { get => H("UCSORG", Point3d.Origin); set => HSet("UCSORG", value); }
         public Vector3d Ucsxdir { get => H("UCSXDIR", Vector3d.XAxis); set => HSet("UCSXDIR", value); }
         public Vector3d Ucsydir { get => H("UCSYDIR", Vector3d.YAxis); set => HSet("UCSYDIR", value); }
         public DateTime Tdcreate { get => H("TDCREATE", DateTime.MinValue); set => HSet("TDCREATE", value); }
@@ -290,6 +286,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override void Dispose(bool disposing)
         {
             DatabaseToBeDestroyed?.Invoke(this, EventArgs.Empty);
+            CloseInput(true);
             if (HostApplicationServices.WorkingDatabase == this) HostApplicationServices.WorkingDatabase = null;
             base.Dispose(disposing);
         }

@@ -12,9 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private SortedList<string, ObjectId> _entries = new SortedList<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
-        public bool TreatElementsAsHard { get => GetVar("Hard", false); set => SetVar("Hard", value); }
-        public DuplicateRecordCloning MergeStyle { get => GetVar("MergeStyle", DuplicateRecordCloning.Ignore); set => SetVar("MergeStyle", value); }
-
         private IEnumerable<KeyValuePair<string, ObjectId>> Live => _entries.Where(e => !e.Value.IsErased);
 
         public int Count => Live.Count();
@@ -27,7 +24,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return _entries[entryName];
         }
 
-        public string NameAt(ObjectId id) => Live.Where(e => e.Value == id).Select(e => e.Key).FirstOrDefault();
+        internal string NameAt(ObjectId id) => Live.Where(e => e.Value == id).Select(e => e.Key).FirstOrDefault();
 
         public ObjectId SetAt(string searchKey, DBObject newValue)
         {
@@ -115,35 +112,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { AssertWriteEnabled(); _data = value == null ? new List<TypedValue>() : value.AsArray().Select(tv => tv.Stored()).ToList(); }
         }
 
-        public bool XlateReferences { get => GetVar("Xlate", true); set => SetVar("Xlate", value); }
-
         internal override void WriteFields(ObjectFields f) { base.WriteFields(f); f.SetList("Data", _data); }
         internal override void ReadFields(ObjectFields f) { base.ReadFields(f); _data = f.GetList<TypedValue>("Data"); }
     }
 
     // A named set of entities, kept in the group dictionary.
-    public partial class Group : IEnumerable<ObjectId>
+    public partial class Group
     {
-        private List<ObjectId> _ids = new List<ObjectId>();
-
-        public Group() { }
-        public Group(string description, bool selectable) { Description = description; Selectable = selectable; }
-
         public string Description { get => GetVar("Description", ""); set => SetVar("Description", value ?? ""); }
-        public bool Selectable { get => GetVar("Selectable", true); set => SetVar("Selectable", value); }
-        public string Name => Db == null || OwnerIdField.IsNull ? "" : ((DBDictionary)OwnerIdField.Target).NameAt(ObjectId) ?? "";
-        public int NumEntities => _ids.Count(i => !i.IsErased);
-
-        public void Append(ObjectId id) { AssertWriteEnabled(); if (!_ids.Contains(id)) _ids.Add(id); }
-        public void Append(ObjectIdCollection ids) { foreach (ObjectId id in ids) Append(id); }
-        public void Remove(ObjectId id) { AssertWriteEnabled(); _ids.Remove(id); }
-        public bool Has(Entity entity) => _ids.Contains(entity.ObjectId);
-        public ObjectId[] GetAllEntityIds() => _ids.Where(i => !i.IsErased).ToArray();
-
-        public IEnumerator<ObjectId> GetEnumerator() => ((IEnumerable<ObjectId>)GetAllEntityIds()).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        internal override void WriteFields(ObjectFields f) { base.WriteFields(f); f.SetList("Ids", _ids); }
-        internal override void ReadFields(ObjectFields f) { base.ReadFields(f); _ids = f.GetList<ObjectId>("Ids").Where(i => !i.IsNull).ToList(); }
     }
 }

@@ -22,16 +22,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private string _filename = "";
         private string _originalFileName = "";
-        private bool _inputClosed = true;
+        private FileStream _input;
 
         public string Filename => _filename;
         public string OriginalFileName => _originalFileName;
-        public bool IsInputClosed => _inputClosed;
 
         public void SaveAs(string fileName, DwgVersion version)
         {
             fileName = Path.GetFullPath(fileName);
             RaiseBeginSave(fileName);
+            if (string.Equals(fileName, _filename, StringComparison.OrdinalIgnoreCase)) CloseInput(true);
             Tdupdate = DateTime.Now;
             Tdindwg = Tdindwg;
             Header.Set("HANDSEED", NextHandle);
@@ -44,28 +44,42 @@ namespace Autodesk.AutoCAD.DatabaseServices
             RaiseSaveComplete(fileName);
         }
 
-        public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security)
+        // The file stays open (shared as the mode says) until CloseInput or Dispose, as the host keeps it.
+        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
-            if (bBakAndRename && File.Exists(fileName)) File.Copy(fileName, Path.ChangeExtension(fileName, ".bak"), true);
-            SaveAs(fileName, version);
+            bool write = mode == FileOpenMode.OpenForReadAndWriteNoShare || mode == FileOpenMode.OpenForReadAndWriteShare;
+            var share = mode == FileOpenMode.OpenForReadAndAllShare ? FileShare.ReadWrite : mode == FileOpenMode.OpenForReadAndWriteNoShare ? FileShare.None : FileShare.Read;
+            Read(fileName, write ? FileAccess.ReadWrite : FileAccess.Read, share);
         }
 
-        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) => Read(fileName);
-        public void ReadDwgFile(string fileName, FileShare fileSharing, bool allowCPConversion, string password) => Read(fileName);
+        public void ReadDwgFile(string fileName, FileShare fileSharing, bool allowCPConversion, string password) => Read(fileName, FileAccess.Read, fileSharing);
 
-        // The file is read whole at once, so closing the input only records that the file is no longer held.
-        public void CloseInput(bool closeFile) => _inputClosed = true;
+        public void CloseInput(bool closeFile)
+        {
+            if (!closeFile || _input == null) return;
+            _input.Dispose();
+            _input = null;
+        }
 
         // Reads a drawing exchange file into this database; the stand-in reads its own drawing format here as well.
-        public void DxfIn(string fileName, string logFilename) => Read(fileName);
+        public void DxfIn(string fileName, string logFilename)
+        {
+            Read(fileName, FileAccess.Read, FileShare.Read);
+            CloseInput(true);
+        }
 
-        private void Read(string fileName)
+        private void Read(string fileName, FileAccess access, FileShare share)
         {
             if (!File.Exists(fileName)) throw new Runtime.Exception(ErrorStatus.FileNotFound, fileName);
-            var text = File.ReadAllText(fileName, Encoding.UTF8);
-            DwgFile.Read(this, text);
+            CloseInput(true);
+            var input = new FileStream(fileName, FileMode.Open, access, share);
+            string text;
+            try { text = new StreamReader(input, Encoding.UTF8).ReadToEnd(); }
+            catch { input.Dispose(); throw; }
+            try { DwgFile.Read(this, text); }
+            catch { input.Dispose(); throw; }
+            _input = input;
             _filename = _originalFileName = Path.GetFullPath(fileName);
-            _inputClosed = false;
             _summary = null;
             NextHandle = Math.Max(NextHandle, Header.Get("HANDSEED", 1L));
             OpenedAt = DateTime.Now;

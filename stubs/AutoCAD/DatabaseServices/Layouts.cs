@@ -19,26 +19,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool ModelType => GetVar("ModelType", false);
         internal void SetModelType(bool model) => SetVar("ModelType", model);
 
-        public string PlotSettingsName { get => GetVar("Name", ""); set => SetVar("Name", value); }
-        public string PlotConfigurationName { get => GetVar("Device", "None"); internal set => SetVar("Device", value); }
-        public string CanonicalMediaName { get => GetVar("Media", "ISO_full_bleed_A3_(420.00_x_297.00_MM)"); internal set => SetVar("Media", value); }
+        public string CanonicalMediaName => GetVar("Media", "ISO_full_bleed_A3_(420.00_x_297.00_MM)");
         public string CurrentStyleSheet { get => GetVar("StyleSheet", ""); internal set => SetVar("StyleSheet", value); }
-        public Point2d PlotPaperSize { get => GetVar("PaperSize", new Point2d(420, 297)); internal set => SetVar("PaperSize", value); }
-        public PlotPaperUnit PlotPaperUnits { get => GetVar("PaperUnits", PlotPaperUnit.Millimeters); internal set => SetVar("PaperUnits", value); }
-        public Point2d PlotOrigin { get => GetVar("Origin", Point2d.Origin); internal set => SetVar("Origin", value); }
-        public PlotRotation PlotRotation { get => GetVar("Rotation", PlotRotation.Degrees000); internal set => SetVar("Rotation", value); }
-        public Extents2d PlotPaperMargins
-        {
-            get => new Extents2d(GetVar("MarginMin", Point2d.Origin), GetVar("MarginMax", Point2d.Origin));
-            internal set { SetVar("MarginMin", value.MinPoint); SetVar("MarginMax", value.MaxPoint); }
-        }
+        public Point2d PlotPaperSize => GetVar("PaperSize", new Point2d(420, 297));
+        public PlotPaperUnit PlotPaperUnits => GetVar("PaperUnits", PlotPaperUnit.Millimeters);
+        public Point2d PlotOrigin => GetVar("Origin", Point2d.Origin);
+        public PlotRotation PlotRotation => GetVar("Rotation", PlotRotation.Degrees000);
+        public Extents2d PlotPaperMargins => new Extents2d(GetVar("MarginMin", Point2d.Origin), GetVar("MarginMax", Point2d.Origin));
         public bool PlotPlotStyles { get => GetVar("PlotStyles", true); set => SetVar("PlotStyles", value); }
-        public bool ShowPlotStyles { get => GetVar("ShowPlotStyles", false); set => SetVar("ShowPlotStyles", value); }
         public bool PlotTransparency { get => GetVar("PlotTransparency", false); set => SetVar("PlotTransparency", value); }
-        public bool PrintLineweights { get => GetVar("PrintLineweights", true); set => SetVar("PrintLineweights", value); }
-        public bool ScaleLineweights { get => GetVar("ScaleLineweights", false); set => SetVar("ScaleLineweights", value); }
-        public bool DrawViewportsFirst { get => GetVar("ViewportsFirst", true); set => SetVar("ViewportsFirst", value); }
-        public bool PlotViewportBorders { get => GetVar("ViewportBorders", false); set => SetVar("ViewportBorders", value); }
 
         // Takes over the other page setup's plot settings (not its name or what it belongs to).
         public void CopyFrom(PlotSettings source)
@@ -47,15 +36,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var key in PageKeys) SetVar(key, source.GetVar<object>(key, null));
         }
 
-        private static readonly string[] PageKeys = { "Device", "Media", "StyleSheet", "PaperSize", "PaperUnits", "Origin", "Rotation", "MarginMin", "MarginMax",
-            "PlotStyles", "ShowPlotStyles", "PlotTransparency", "PrintLineweights", "ScaleLineweights", "ViewportsFirst", "ViewportBorders" };
-
-        // Keeps a named page setup in the database's ACAD_PLOTSETTINGS dictionary.
-        public void AddToPlotSettingsDictionary(Database db)
-        {
-            var d = (DBDictionary)db.PlotSettingsDictionaryId.Target;
-            d.SetAt(PlotSettingsName, this);
-        }
+        private static readonly string[] PageKeys = { "Media", "StyleSheet", "PaperSize", "PaperUnits", "Origin", "Rotation", "MarginMin", "MarginMax",
+            "PlotStyles", "PlotTransparency" };
     }
 
     public partial class Layout
@@ -64,17 +46,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string LayoutName { get => GetVar("LayoutName", ""); set => SetVar("LayoutName", value); }
         public int TabOrder { get => GetVar("TabOrder", 0); set => SetVar("TabOrder", value); }
-        public bool TabSelected { get => GetVar("TabSelected", false); set => SetVar("TabSelected", value); }
         public ObjectId BlockTableRecordId => GetVar("Block", ObjectId.Null);
         public Extents2d Limits
         {
             get => new Extents2d(GetVar("LimMin", Point2d.Origin), GetVar("LimMax", PlotPaperSize));
             set { SetVar("LimMin", value.MinPoint); SetVar("LimMax", value.MaxPoint); }
-        }
-        public Extents3d Extents
-        {
-            get => new Extents3d(GetVar("ExtMin", Point3d.Origin), GetVar("ExtMax", Point3d.Origin));
-            set { SetVar("ExtMin", value.MinPoint); SetVar("ExtMax", value.MaxPoint); }
         }
 
         internal void AttachTo(ObjectId layoutId, BlockTableRecord block)
@@ -151,7 +127,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event LayoutEventHandler LayoutCreated;
         public event LayoutEventHandler LayoutRemoved;
         public event LayoutEventHandler LayoutSwitched;
-        public event LayoutEventHandler LayoutToBeRemoved;
         public event LayoutRenamedEventHandler LayoutRenamed;
 
         private static Database Db => HostApplicationServices.WorkingDatabase ?? throw new Runtime.Exception(ErrorStatus.NoDatabase);
@@ -162,7 +137,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return d.Contains(name) ? d.GetAt(name) : ObjectId.Null;
         }
 
-        public int LayoutCount => ((DBDictionary)Db.LayoutDictionaryId.Target).Count;
         public bool LayoutExists(string name) => !LayoutIdIn(Db, name).IsNull;
         public ObjectId GetLayoutId(string name) => LayoutIdIn(Db, name);
 
@@ -226,19 +200,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             LayoutRenamed?.Invoke(this, new LayoutRenamedEventArgs(id, oldName, newName));
         }
 
-        public void DeleteLayout(string name)
-        {
-            var db = Db;
-            var id = LayoutIdIn(db, name);
-            if (id.IsNull) throw new Runtime.Exception(ErrorStatus.KeyNotFound, "No layout '" + name + "'");
-            var lay = (Layout)id.Target;
-            if (lay.ModelType) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Model cannot be deleted");
-            LayoutToBeRemoved?.Invoke(this, new LayoutEventArgs(id, name));
-            if (string.Equals(db.CurrentLayoutName, name, StringComparison.OrdinalIgnoreCase)) CurrentLayout = "Model";
-            lay.BlockTableRecordId.Target.Erase();
-            lay.Erase();
-            LayoutRemoved?.Invoke(this, new LayoutEventArgs(id, name));
-        }
+        // A layout object erased: the host tells the layout's watchers.
+        internal void Removed(Layout lay) => LayoutRemoved?.Invoke(this, new LayoutEventArgs(lay.ObjectId, lay.LayoutName));
     }
 
     // Checks and sets page setup values against the plot devices and style sheets known here: the style
@@ -267,15 +230,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copy;
         }
 
-        public void SetCurrentStyleSheet(PlotSettings plotSettings, string styleSheetName) { plotSettings.AssertWriteEnabled(); plotSettings.CurrentStyleSheet = styleSheetName ?? ""; }
-        public void SetPlotConfigurationName(PlotSettings plotSettings, string plotDeviceName, string mediaName)
-        {
-            plotSettings.PlotConfigurationName = plotDeviceName;
-            if (mediaName != null) plotSettings.CanonicalMediaName = mediaName;
-        }
-        public void SetCanonicalMediaName(PlotSettings plotSettings, string mediaName) => plotSettings.CanonicalMediaName = mediaName;
-        public void SetPlotRotation(PlotSettings plotSettings, PlotRotation rotation) => plotSettings.PlotRotation = rotation;
-        public void SetPlotOrigin(PlotSettings plotSettings, Point2d origin) => plotSettings.PlotOrigin = origin;
-        public void SetPlotPaperUnits(PlotSettings plotSettings, PlotPaperUnit units) => plotSettings.PlotPaperUnits = units;
+        public void SetCurrentStyleSheet(PlotSettings plotSettings, string styleSheetName) => plotSettings.CurrentStyleSheet = styleSheetName ?? "";
     }
 }

@@ -17,11 +17,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => _obj == null;
         public bool IsValid => _obj != null && _obj.Db != null && !_obj.Db.IsDisposed;
         public bool IsErased => _obj != null && (_obj.Erased || _obj.Db == null);
-        public bool IsEffectivelyErased => IsErased || (!_obj.OwnerIdField.IsNull && _obj.OwnerIdField.IsEffectivelyErased);
-        public bool IsResident => _obj != null && _obj.Db != null;
         public Handle Handle => _obj == null ? default(Handle) : _obj.HandleField;
         public Database Database => _obj?.Db;
-        public Database OriginalDatabase => _obj?.Db;
         public RXClass ObjectClass => _obj == null ? null : RXObject.GetClass(_obj.GetType());
 
         // Opens the object in the database's top transaction (as the host does); with none running it is handed out as it is.

@@ -33,7 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get => GetVar("Origin", Point3d.Origin); set => SetVar("Origin", value); }
         public UnitsValue Units { get => GetVar("Units", UnitsValue.Undefined); set => SetVar("Units", value); }
         public BlockScaling BlockScaling { get => GetVar("BlockScaling", default(BlockScaling)); set => SetVar("BlockScaling", value); }
-        public bool Explodable { get => GetVar("Explodable", true); set => SetVar("Explodable", value); }
         public ObjectId LayoutId { get => GetVar("LayoutId", ObjectId.Null); set => SetVar("LayoutId", value); }
         public bool IsLayout => !LayoutId.IsNull && !LayoutId.IsErased;
         public bool IsAnonymous => Name.StartsWith("*") && !Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) && !Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
@@ -109,7 +108,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get => GetVar("Off", false); set => SetVar("Off", value); }
         public bool IsLocked { get => GetVar("Locked", false); set => SetVar("Locked", value); }
         public bool IsPlottable { get => GetVar("Plottable", true); set => SetVar("Plottable", value); }
-        public bool IsHidden { get => GetVar("Hidden", false); set => SetVar("Hidden", value); }
         public Color Color { get => GetVar<Color>("Color", null) ?? Color.FromColorIndex(ColorMethod.ByAci, 7); set => SetVar("Color", value); }
         public LineWeight LineWeight { get => GetVar("LineWeight", LineWeight.ByLineWeightDefault); set => SetVar("LineWeight", value); }
         public Transparency Transparency { get => GetVar("Transparency", new Transparency((byte)255)); set => SetVar("Transparency", value); }
@@ -167,8 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal bool IsAnyOverridden => IsColorOverridden || IsTransparencyOverridden || IsPlotStyleOverridden;
 
         public void RemoveOverrides() { _layer.AssertWriteEnabled(); _color = null; _transparency = null; _plotStyle = null; }
-        public void RemoveColorOverride() { _layer.AssertWriteEnabled(); _color = null; }
-        public void RemoveTransparencyOverride() { _layer.AssertWriteEnabled(); _transparency = null; }
 
         internal ObjectFields ToFields()
         {
@@ -190,9 +186,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class LinetypeTableRecord
     {
         public string AsciiDescription { get => GetVar("Description", ""); set => SetVar("Description", value); }
-        public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
         public double PatternLength { get => GetVar("PatternLength", 0.0); set => SetVar("PatternLength", value); }
-        public bool IsScaledToFit { get => GetVar("ScaledToFit", false); set => SetVar("ScaledToFit", value); }
 
         // The dashes: length (negative for a gap, 0 for a dot) and the shape or text drawn on it.
         private List<ObjectFields> _dashes = new List<ObjectFields>();
@@ -234,9 +228,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TextSize { get => GetVar("TextSize", 0.0); set => SetVar("TextSize", value); }
         public double XScale { get => GetVar("XScale", 1.0); set => SetVar("XScale", value); }
         public double ObliquingAngle { get => GetVar("Oblique", 0.0); set => SetVar("Oblique", value); }
-        public double PriorSize { get => GetVar("PriorSize", 2.5); set => SetVar("PriorSize", value); }
         public bool IsShapeFile { get => GetVar("IsShapeFile", false); set => SetVar("IsShapeFile", value); }
-        public bool IsVertical { get => GetVar("IsVertical", false); set => SetVar("IsVertical", value); }
 
         // A TrueType face; an empty TypeFace means the style uses the font file in FileName.
         public FontDescriptor Font
@@ -286,8 +278,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Target { get => GetVar("Target", Point3d.Origin); set => SetVar("Target", value); }
         public Vector3d ViewDirection { get => GetVar("ViewDirection", Vector3d.ZAxis); set => SetVar("ViewDirection", value); }
         public double ViewTwist { get => GetVar("ViewTwist", 0.0); set => SetVar("ViewTwist", value); }
-        public double LensLength { get => GetVar("LensLength", 50.0); set => SetVar("LensLength", value); }
-        public bool PerspectiveEnabled { get => GetVar("Perspective", false); set => SetVar("Perspective", value); }
 
         // The view's UCS.
         public void SetUcs(Point3d origin, Vector3d xAxis, Vector3d yAxis) { SetVar("UcsOrigin", origin); SetVar("UcsX", xAxis); SetVar("UcsY", yAxis); }
@@ -296,7 +286,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var u = (UcsTableRecord)ucsId.Target;
             SetUcs(u.Origin, u.XAxis, u.YAxis);
         }
-        public void SetUcsToWorld() => SetUcs(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public CoordinateSystem3d Ucs => new CoordinateSystem3d(GetVar("UcsOrigin", Point3d.Origin), GetVar("UcsX", Vector3d.XAxis), GetVar("UcsY", Vector3d.YAxis));
     }
 

@@ -77,10 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.SymbolId(db.BlockTableId, BlockTableRecord.ModelSpace);
-        public static ObjectId GetBlockPaperSpaceId(Database db) => db.SymbolId(db.BlockTableId, BlockTableRecord.PaperSpace);
-        public static ObjectId GetLinetypeContinuousId(Database db) => db.ContinuousLinetype;
-        public static ObjectId GetLayerZeroId(Database db) => db.LayerZero;
-        public static bool IsBlockModelSpaceName(string name) => string.Equals(name, BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase);
 
         private const string Forbidden = "<>/\\\":;?*|,=`";
 
@@ -91,9 +87,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 || name.Any(c => c < ' ' || (Forbidden.IndexOf(c) >= 0 && !(allowVerticalBar && c == '|'))))
                 throw new Runtime.Exception(ErrorStatus.InvalidSymbolTableName, "'" + name + "' is not a valid name");
         }
-
-        public static string RepairSymbolName(string name, bool allowVerticalBar) =>
-            new string((name ?? "").Select(c => c < ' ' || (Forbidden.IndexOf(c) >= 0 && !(allowVerticalBar && c == '|')) ? '_' : c).ToArray()).Trim();
     }
 
     // Layer states: kept as Xrecords in the layer table's extension dictionary, under ACAD_LAYERSTATES.
@@ -262,29 +255,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (next != null) next.MoveGripPointsAt(entity, grips, offset, bitFlags);
             else entity.MoveGripPointsAtCore(grips, offset, bitFlags);
         }
-
-        // What the host does when it shows an entity's grips and when the user drags some of them.
-        internal static GripDataCollection GripsOf(Entity entity, double viewUnitSize, int gripSize, Vector3d viewDir)
-        {
-            var grips = new GripDataCollection();
-            Run(entity, r => r.GetGripPoints(entity, grips, viewUnitSize, gripSize, viewDir, default(GetGripPointsFlags)),
-                () => entity.GetGripPointsCore(grips, viewUnitSize, gripSize, viewDir, default(GetGripPointsFlags)));
-            return grips;
-        }
-
-        internal static void MoveGrips(Entity entity, GripDataCollection grips, Vector3d offset) =>
-            Run(entity, r => r.MoveGripPointsAt(entity, grips, offset, default(MoveGripPointsFlags)),
-                () => entity.MoveGripPointsAtCore(grips, offset, default(MoveGripPointsFlags)));
-
-        private static void Run(Entity entity, Action<GripOverrule> first, Action own)
-        {
-            var rules = Overrule.Applicable<GripOverrule>(entity).ToList();
-            if (rules.Count == 0) { own(); return; }
-            var outer = _chain;
-            _chain = rules;
-            try { first(rules[0]); }
-            finally { _chain = outer; }
-        }
     }
 
     public partial class DBObject
@@ -320,7 +290,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         protected GripData() { }
         public virtual Point3d GripPoint { get; set; }
-        public object AppData { get; set; }
         public virtual string GetTooltip() => null;
     }
 

@@ -81,10 +81,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public RasterImageDef() { }
 
         public string SourceFileName { get => GetVar("SourceFileName", ""); set => SetVar("SourceFileName", value ?? ""); }
-        public string ActiveFileName => SourceFileName;
         public bool IsLoaded => GetVar("Loaded", false);
         public Vector2d Size => GetVar("Size", new Vector2d(0, 0));
-        public Vector2d ResolutionMMPerPixel => new Vector2d(1, 1);
 
         // Reads the image's size in pixels from its file.
         public void Load()
@@ -96,8 +94,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             SetVar("Loaded", true);
         }
 
-        public void Unload(bool modifyDatabase) => SetVar("Loaded", false);
-
         public static ObjectId GetImageDictionary(Database db) =>
             db.Nod.Contains("ACAD_IMAGE_DICT") ? db.Nod.GetAt("ACAD_IMAGE_DICT") : ObjectId.Null;
 
@@ -108,8 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class UnderlayDefinition
     {
         public string SourceFileName { get => GetVar("SourceFileName", ""); set => SetVar("SourceFileName", value ?? ""); }
-        public string ActiveFileName => SourceFileName;
-        public string ItemName { get => GetVar("ItemName", ""); set => SetVar("ItemName", value ?? ""); }
     }
 
     // The draw order of one block's entities: the kept order first, then the entities it does not list yet
@@ -140,10 +134,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void MoveToBottom(ObjectIdCollection ids) => Place(ids, f => 0);
-        public void MoveToTop(ObjectIdCollection ids) => Place(ids, f => f.Count);
         public void MoveBelow(ObjectIdCollection ids, ObjectId target) => Place(ids, f => f.IndexOf(target));
-        public void MoveAbove(ObjectIdCollection ids, ObjectId target) => Place(ids, f => f.IndexOf(target) + 1);
-        public void SetRelativeDrawOrder(ObjectIdCollection ids) { AssertWriteEnabled(); _order = ids.Concat(_order.Where(i => !ids.Contains(i))).ToList(); }
 
         internal override void WriteFields(ObjectFields f) { base.WriteFields(f); f.SetList("Order", _order); }
         internal override void ReadFields(ObjectFields f) { base.ReadFields(f); _order = f.GetList<ObjectId>("Order").Where(i => !i.IsNull).ToList(); }
@@ -152,7 +143,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class ObjectContext
     {
         public virtual string Name { get; set; }
-        public string CollectionName { get; internal set; }
     }
 
     public partial class AnnotationScale
@@ -161,7 +151,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PaperUnits { get; set; } = 1;
         public double DrawingUnits { get; set; } = 1;
         public double Scale => DrawingUnits == 0 ? 0 : PaperUnits / DrawingUnits;
-        public bool IsTemporaryScale => false;
     }
 
     // The database's contexts by collection; annotation scales (ACDB_ANNOTATIONSCALES) are kept in the header.
@@ -211,26 +200,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private AnnotationScale Make(ObjectFields f) => new AnnotationScale
         {
-            Name = f.Get("Name", ""), PaperUnits = f.Get("Paper", 1.0), DrawingUnits = f.Get("Drawing", 1.0), CollectionName = Name,
+            Name = f.Get("Name", ""), PaperUnits = f.Get("Paper", 1.0), DrawingUnits = f.Get("Drawing", 1.0),
         };
 
         internal AnnotationScale Find(string name) => Stored().Where(f => string.Equals(f.Get("Name", ""), name, StringComparison.OrdinalIgnoreCase)).Select(Make).FirstOrDefault();
-
-        public bool HasContext(string name) => Find(name) != null;
-        public ObjectContext GetContext(string name) => Find(name);
-        public ObjectContext CurrentContext => _db.Cannoscale;
-
-        public void AddContext(ObjectContext context)
-        {
-            if (HasContext(context.Name)) throw new Runtime.Exception(ErrorStatus.DuplicateKey, context.Name);
-            var s = context as AnnotationScale;
-            var list = Stored();
-            list.Add(ToFields(context.Name, s?.PaperUnits ?? 1, s?.DrawingUnits ?? 1));
-            _db.Header.SetList("SCALELIST", list);
-        }
-
-        public void RemoveContext(string name) =>
-            _db.Header.SetList("SCALELIST", Stored().Where(f => !string.Equals(f.Get("Name", ""), name, StringComparison.OrdinalIgnoreCase)));
 
         public IEnumerator<ObjectContext> GetEnumerator() => Stored().Select(f => (ObjectContext)Make(f)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -274,10 +247,10 @@ namespace Autodesk.AutoCAD.DatabaseServices.Filters
         }
 
         public Point2dCollection GetPoints() => new Point2dCollection(_points.ToArray());
-        public Vector3d Normal { get; }
-        public double Elevation { get; }
-        public double FrontClip { get; }
-        public double BackClip { get; }
+        internal Vector3d Normal { get; }
+        internal double Elevation { get; }
+        internal double FrontClip { get; }
+        internal double BackClip { get; }
         public bool Enabled { get; }
     }
 }
