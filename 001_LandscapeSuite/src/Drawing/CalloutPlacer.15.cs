@@ -278,7 +278,7 @@ namespace LandscapeSuite.Drawing
                         try
                         {
                             Point3d bc = ml.BlockPosition;
-                            int[] ia = ml.GetLeaderIndexes();
+                            int[] ia = (int[])ml.GetLeaderIndexes().ToArray(typeof(int));
                             foreach (int i in ia)
                             {
                                 foreach (int slIdx in ml.GetLeaderLineIndexes(i))

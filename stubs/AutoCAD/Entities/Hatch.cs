@@ -19,15 +19,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Bulge { get; set; }
     }
 
-    public partial class BulgeVertexCollection : IEnumerable<BulgeVertex>
+    /// <summary>The vertices of a polyline loop (an untyped collection underneath, typed at its edges).</summary>
+    public partial class BulgeVertexCollection
     {
-        readonly List<BulgeVertex> _items = new List<BulgeVertex>();
         public BulgeVertexCollection() { }
-        public int Count => _items.Count;
-        public BulgeVertex this[int index] { get => _items[index]; set => _items[index] = value; }
-        public int Add(BulgeVertex value) { _items.Add(value); return _items.Count - 1; }
-        public IEnumerator<BulgeVertex> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+        public BulgeVertex this[int index] { get => (BulgeVertex)List[index]; set => List[index] = value; }
+        public int Add(BulgeVertex value) => List.Add(value);
     }
 
     public partial class HatchLoop
@@ -45,7 +42,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal HatchLoop Copy()
         {
             var l = new HatchLoop(LoopType);
-            foreach (var v in Polyline) l.Polyline.Add(new BulgeVertex(v.Vertex, v.Bulge));
+            foreach (BulgeVertex v in Polyline) l.Polyline.Add(new BulgeVertex(v.Vertex, v.Bulge));
             foreach (var c in Curves) l.Curves.Add(c);
             return l;
         }
@@ -150,7 +147,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new ObjectIdCollection()); }
 
-        /// <summary>A polyline loop from vertices and their bulges.</summary>
+        /// <summary>A polyline loop from vertices and their bulges (the loop type given as its flag bits or as the enum).</summary>
+        public void AppendLoop(int loopType, Point2dCollection vertices, DoubleCollection bulges) => AppendLoop((HatchLoopTypes)loopType, vertices, bulges);
         public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertices, DoubleCollection bulges)
         {
             var l = new HatchLoop(loopType | HatchLoopTypes.Polyline);
@@ -279,7 +277,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var l in _loops)
             {
                 var ps = l.Curves.Count > 0 ? l.Pieces(Elevation, Normal) : null;
-                foreach (var v in l.Polyline) { v.Vertex = Move(v.Vertex); if (mirror) v.Bulge = -v.Bulge; }
+                foreach (BulgeVertex v in l.Polyline) { v.Vertex = Move(v.Vertex); if (mirror) v.Bulge = -v.Bulge; }
                 if (ps == null) continue;
                 l.Curves.Clear();
                 foreach (var p in ps) { var t = p.Transformed(transform); l.Curves.Add(Edge(t, n2)); z2 = Geo.WcsToOcs(t.Start, n2).Z; }

@@ -14,7 +14,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum BlockScaling { Any = 0, Uniform = 1 }
     public enum BooleanOperationType { BoolUnite = 0, BoolIntersect = 1, BoolSubtract = 2 }
     public partial class BulgeVertex { }
-    public partial class BulgeVertexCollection { }
+    public partial class BulgeVertexCollection : System.Collections.CollectionBase { }
     public enum CellAlignment { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
     public partial class CellBorder { }
     public partial class CellBorders { }
