@@ -36,6 +36,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         internal override void ForgetOwned(ObjectId id) { base.ForgetOwned(id); _attributes.Remove(id); }
 
+        /// <summary>A copy outside the database: the attributes stay with the original (they are owned objects).</summary>
+        public override object Clone()
+        {
+            var c = (BlockReference)base.Clone();
+            c._attributes = new List<ObjectId>();
+            return c;
+        }
+
         Point3d BlockOrigin => (Symbols.Open(_btr) as BlockTableRecord)?.Origin ?? Point3d.Origin;
 
         /// <summary>Block coordinates to world: the block's origin to the position, scaled, turned and

@@ -311,7 +311,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     r.Add(new PatternDefinition(a, 0, 0, -Math.Sin(a) * sp, Math.Cos(a) * sp, new double[0]));
                 return r;
             }
-            var lines = PatLines(PatternType, PatternName);
+            var lines = PatLines(PatternType, PatternName, Database);
             if (lines == null) return null;
             double c = Math.Cos(PatternAngle), s = Math.Sin(PatternAngle), k = PatternScale;
             foreach (var l in lines)
@@ -330,16 +330,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The lines of a named pattern: a custom one from NAME.pat, a predefined one from the
         /// host's own pattern files, found through the host's file search. Null when the pattern is
         /// not in the files found; empty when no pattern file could be found at all.</summary>
-        static List<double[]> PatLines(HatchPatternType type, string name)
+        static List<double[]> PatLines(HatchPatternType type, string name, Database db)
         {
             var files = type == HatchPatternType.CustomDefined ? new[] { name + ".pat" } : new[] { "acadiso.pat", "acad.pat", name + ".pat" };
             bool anyFile = false;
             foreach (var f in files)
             {
-                string path = null;
-                try { path = HostApplicationServices.Current.FindFile(f, HostApplicationServices.WorkingDatabase, FindFileHint.PatternFile); }
-                catch { path = null; }
-                if (string.IsNullOrEmpty(path) || !File.Exists(path)) continue;
+                var path = HostApplicationServices.Find(f, db ?? HostApplicationServices.WorkingDatabase, FindFileHint.PatternFile);
+                if (path == null) continue;
                 anyFile = true;
                 var lines = ReadPat(path, name);
                 if (lines != null) return lines;
