@@ -204,20 +204,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void Removed(Layout lay) => LayoutRemoved?.Invoke(this, new LayoutEventArgs(lay.ObjectId, lay.LayoutName));
     }
 
-    // Checks and sets page setup values against the plot devices and style sheets known here: the style
-    // sheets are the .ctb/.stb files in StyleSheetFolders (the host's plot styles folder).
+    // Page setup values against what the host has: the style sheets are the .ctb/.stb files in the folders of
+    // the host's printer style sheet path.
     public partial class PlotSettingsValidator
     {
         private static readonly PlotSettingsValidator _current = new PlotSettingsValidator();
         private readonly StringCollection _sheets = new StringCollection();
 
         public static PlotSettingsValidator Current => _current;
-        public static List<string> StyleSheetFolders { get; } = new List<string>();
 
         public void RefreshLists(PlotSettings plotSettings)
         {
             _sheets.Clear();
-            foreach (var dir in StyleSheetFolders.Where(Directory.Exists))
+            foreach (var dir in HostApplicationServices.Folders(HostApplicationServices.Files.PrinterStyleSheetPath).Where(Directory.Exists))
                 foreach (var f in Directory.GetFiles(dir).Where(f => f.EndsWith(".ctb", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".stb", StringComparison.OrdinalIgnoreCase)))
                     if (!_sheets.Contains(Path.GetFileName(f))) _sheets.Add(Path.GetFileName(f));
         }

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
@@ -20,18 +21,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // The database commands work on; the host sets it to the active document's.
         public static Database WorkingDatabase { get; set; }
 
-        // Folders searched after the drawing's own folder and the current folder (the host's support path).
-        public static List<string> SupportFolders { get; } = new List<string>();
+        // The host's options: Files.SupportPath and Files.PrinterStyleSheetPath, lists of folders split by ';'.
+        internal static PreferencesFiles Files => ((Preferences)ApplicationServices.Application.Preferences).Files;
+        internal static IEnumerable<string> Folders(string list) => (list ?? "").Split(';').Select(f => f.Trim()).Where(f => f.Length > 0);
 
-        // Set by the host when the user asks to stop (Esc); read once by UserBreak.
-        internal static bool BreakRequested;
-
-        public bool UserBreak()
-        {
-            bool b = BreakRequested;
-            BreakRequested = false;
-            return b;
-        }
+        // The user has asked to stop: the running command's prompts were answered with Esc (cancel).
+        public bool UserBreak() => ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.CancelSeen ?? false;
 
         public string FindFile(string fileName, Database database, FindFileHint hint)
         {
@@ -54,7 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var folders = new List<string>();
             if (!string.IsNullOrEmpty(database?.Filename)) folders.Add(Path.GetDirectoryName(database.Filename));
             folders.Add(Directory.GetCurrentDirectory());
-            folders.AddRange(SupportFolders);
+            folders.AddRange(Folders(Files.SupportPath));
             if (hint == FindFileHint.TrueTypeFontFile) folders.Add(Environment.GetFolderPath(Environment.SpecialFolder.Fonts));
             folders.Add(AppDomain.CurrentDomain.BaseDirectory);
             foreach (var dir in folders.Where(d => !string.IsNullOrEmpty(d)))
