@@ -175,6 +175,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     sb.Append(key).Append("\tZ\t").Append(l.Count).Append('\n');
                     foreach (var x in l) WriteValue(sb, "", x, db);
                     return;
+                case IntPtr _: tag = "N"; text = ""; break;    // a native handle means nothing in another process
+                case IConvertible n when v.GetType().IsPrimitive: tag = "I64"; text = Convert.ToInt64(n, Inv).ToString(Inv); break;
                 default: throw new NotSupportedException("The stand-in's drawing file cannot keep a " + v.GetType().FullName + " (" + key + ")");
             }
             sb.Append(key).Append('\t').Append(tag).Append('\t').Append(text).Append('\n');
