@@ -108,13 +108,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return found;
         }
 
-        // Every point the record keeps (not under "~" keys), as a place to read and write it: an object's grips.
+        private static readonly string[] NoGrips = { "~xdata", "~xdict", "~contexts", "~reactors" };
+
+        // Every point the record keeps (not its XData and links), as a place to read and write it: an object's grips.
         public List<KeyValuePair<Func<object>, Action<object>>> PointSlots()
         {
             var slots = new List<KeyValuePair<Func<object>, Action<object>>>();
             for (int i = 0; i < _items.Count; i++)
             {
-                if (_items[i].Key.StartsWith("~")) continue;
+                if (NoGrips.Contains(_items[i].Key)) continue;
                 int at = i;
                 Collect(_items[i].Value, () => _items[at].Value, v => _items[at] = new KeyValuePair<string, object>(_items[at].Key, v), slots);
             }
