@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNewObject => Db != null && Db.TransactionManager.IsNew(this);
         public bool IsUndoing => Undoing;
         public bool IsReallyClosing => Closing;
-        public bool IsModified => WriteTx != null && !WriteTx.RecordOf(this).SameAs(Fields());
+        internal bool IsModified => WriteTx != null && !WriteTx.RecordOf(this).SameAs(Fields());
         public bool IsModifiedGraphics => IsModified;
 
         // Opens for write in the transaction that opened it (or, failing that, the top transaction).

@@ -56,7 +56,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.OwnerIdField = owner;
             obj.Erased = false;
             Objects[obj.HandleField.Value] = obj;
-            _tm.TrackAppended(obj);
+            _tm.TrackAppended(obj, owner.Target);
             if (notify) RaiseAppended(obj);
             return obj.ObjectId;
         }

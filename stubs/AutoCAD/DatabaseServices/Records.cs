@@ -185,7 +185,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class LinetypeTableRecord
     {
-        public string AsciiDescription { get => GetVar("Description", ""); set => SetVar("Description", value); }
+        internal string AsciiDescription { get => GetVar("Description", ""); set => SetVar("Description", value); }
         public double PatternLength { get => GetVar("PatternLength", 0.0); set => SetVar("PatternLength", value); }
 
         // The dashes: length (negative for a gap, 0 for a dot) and the shape or text drawn on it.

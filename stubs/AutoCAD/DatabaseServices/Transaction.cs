@@ -197,10 +197,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal bool IsNew(DBObject obj) => _stack.Any(t => t.Added(obj)) || _openClose.Any(t => t.Added(obj));
 
-        // A newly appended object belongs to the top transaction (or the last open-close one), so abort takes it out.
-        internal void TrackAppended(DBObject obj)
+        // A newly appended object belongs to the transaction its owner is open for write in (else the top one, else
+        // the last open-close one), so that transaction's abort takes it out again.
+        internal void TrackAppended(DBObject obj, DBObject owner)
         {
-            var t = TopTransaction ?? (_openClose.Count > 0 ? _openClose[_openClose.Count - 1] : null);
+            var t = owner?.WriteTx != null && !owner.WriteTx.IsDone ? owner.WriteTx
+                : TopTransaction ?? (_openClose.Count > 0 ? _openClose[_openClose.Count - 1] : null);
             t?.TrackNew(obj);
         }
     }
