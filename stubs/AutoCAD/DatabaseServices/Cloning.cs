@@ -3,7 +3,8 @@
 // A clone is a new object of the same type reading the source's field record (see DBObject.cs) with its
 // ObjectIds mapped: objects cloned in the same operation map to their clones; within one database other
 // references stay; into another database a symbol table record or a named-dictionary entry maps to the one of
-// the same name there (cloned across when missing), anything else is dropped.
+// the same name there (cloned across when missing), anything else is dropped. A table record cloned into a table
+// that already has one of its name maps to that one (DuplicateRecordCloning.Ignore, the one mode there is).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,16 +17,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Database
     {
         public void DeepCloneObjects(ObjectIdCollection objectIds, ObjectId owner, IdMapping idMap, bool deferXlation) =>
-            new Cloner(this, this, idMap, DuplicateRecordCloning.Ignore).Run(objectIds, owner);
+            new Cloner(this, this, idMap).Run(objectIds, owner);
 
         public void WblockCloneObjects(ObjectIdCollection objectIds, ObjectId owner, IdMapping idMap, DuplicateRecordCloning cloning, bool deferTranslation) =>
-            new Cloner(this, owner.Database, idMap, cloning).Run(objectIds, owner);
+            new Cloner(this, owner.Database, idMap).Run(objectIds, owner);
 
         // A new database with the given entities in its model space, based at basePoint.
         public Database Wblock(ObjectIdCollection outObjIds, Point3d basePoint)
         {
             var db = new Database(true, true);
-            new Cloner(this, db, new IdMapping(), DuplicateRecordCloning.Ignore)
+            new Cloner(this, db, new IdMapping())
                 .Run(outObjIds, SymbolUtilityServices.GetBlockModelSpaceId(db));
             db.Insbase = basePoint;
             db.Insunits = Insunits;
@@ -61,7 +62,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 bt.Add(block);
             }
             var ms = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(dataBase).Target;
-            new Cloner(dataBase, this, new IdMapping(), DuplicateRecordCloning.Ignore)
+            new Cloner(dataBase, this, new IdMapping())
                 .Run(new ObjectIdCollection(ms.Entities.Where(e => !e.IsErased).ToArray()), block.ObjectId);
             block.Origin = dataBase.Insbase;
             block.Units = dataBase.Insunits;
@@ -120,7 +121,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 x.AssertWriteEnabled();
                 foreach (var e in x.Entities.Where(e => !e.IsErased).ToList()) e.Target.Erase();
                 var ms = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(src).Target;
-                new Cloner(src, this, new IdMapping(), DuplicateRecordCloning.Ignore)
+                new Cloner(src, this, new IdMapping())
                     .Run(new ObjectIdCollection(ms.Entities.Where(e => !e.IsErased).ToArray()), x.ObjectId);
             }
             x.SetXrefStatus(XrefStatus.Resolved);
@@ -227,12 +228,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Database _src, _dest;
         private readonly IdMapping _map;
-        private readonly DuplicateRecordCloning _drc;
         private readonly List<DBObject> _made = new List<DBObject>();
 
-        public Cloner(Database src, Database dest, IdMapping map, DuplicateRecordCloning drc)
+        public Cloner(Database src, Database dest, IdMapping map)
         {
-            _src = src; _dest = dest; _map = map; _drc = drc;
+            _src = src; _dest = dest; _map = map;
         }
 
         public void Run(ObjectIdCollection ids, ObjectId owner)
@@ -246,7 +246,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 {
                     var existing = table[rec.Name];
                     _map.Add(new IdPair(id, existing, false, true, true));
-                    if (_drc == DuplicateRecordCloning.Replace) _pendingReplace.Add(new KeyValuePair<DBObject, DBObject>(o, existing.Target));
                     continue;
                 }
                 var c = Make(o, owner, true);
@@ -254,8 +253,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             Finish();
         }
-
-        private readonly List<KeyValuePair<DBObject, DBObject>> _pendingReplace = new List<KeyValuePair<DBObject, DBObject>>();
 
         // A new object (and new objects for all it owns) in the destination, without fields yet.
         private DBObject Make(DBObject source, ObjectId owner, bool primary)
@@ -292,13 +289,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var c = _made[i];
                 var source = _map.First(p => p.Value == c.ObjectId).Key.Target;
                 c.ReadFields(source.Fields().MapIds(Translate));
-            }
-            foreach (var r in _pendingReplace)
-            {
-                r.Value.AssertWriteEnabled();
-                var f = r.Key.Fields().MapIds(Translate);
-                if (r.Value is SymbolTableRecord) f.Set("Name", ((SymbolTableRecord)r.Value).Name);
-                r.Value.ReadFields(f);
             }
             foreach (var c in _made.ToList()) _dest.RaiseAppended(c);
         }

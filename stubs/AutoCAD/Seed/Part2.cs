@@ -18,7 +18,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class DimStyleTable : global::Autodesk.AutoCAD.DatabaseServices.SymbolTable { }
     public partial class DimStyleTableRecord : global::Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord { }
     public partial class DrawOrderTable : global::Autodesk.AutoCAD.DatabaseServices.DBObject { }
-    public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2 }
+    public enum DuplicateRecordCloning { Ignore = 1 }
     public enum DwgVersion { AC1032, Current }
     public enum DxfCode { Start = 0, Text = 1, XCoordinate = 10, Int16 = 70, Int32 = 90, SoftPointerId = 330, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataControlString = 1002, ExtendedDataLayerName = 1003, ExtendedDataBinaryChunk = 1004, ExtendedDataHandle = 1005, ExtendedDataXCoordinate = 1010, ExtendedDataWorldXCoord = 1011, ExtendedDataReal = 1040, ExtendedDataDist = 1041, ExtendedDataScale = 1042, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071 }
     public partial struct Extents2d { }
