@@ -72,7 +72,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var me = ObjectId;
             var ids = Db == null ? new ObjectId[0] : Db.Live.OfType<BlockReference>()
-                .Where(r => r.Fields().Ids().Contains(me) && !r.OwnerIdField.IsNull).Select(r => r.ObjectId).ToArray();
+                .Where(r => r.BlockTableRecord == me && !r.OwnerIdField.IsNull).Select(r => r.ObjectId).ToArray();
             return new ObjectIdCollection(ids);
         }
 

@@ -18,6 +18,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<DBObject> _written = new List<DBObject>();
         private readonly Dictionary<DBObject, Record> _records = new Dictionary<DBObject, Record>();
         private readonly List<DBObject> _added = new List<DBObject>();
+        private readonly HashSet<DBObject> _addedSet = new HashSet<DBObject>();
         private bool _done;
 
         internal Transaction(TransactionManager manager) { _manager = manager; }
@@ -54,12 +55,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal ObjectFields RecordOf(DBObject obj) => _records.TryGetValue(obj, out var r) ? r.Fields : null;
-        internal bool Added(DBObject obj) => _added.Contains(obj);
+        internal bool Added(DBObject obj) => _addedSet.Contains(obj);
+
+        private void Add(DBObject obj) { if (_addedSet.Add(obj)) _added.Add(obj); }
 
         // Called by the database when an object is appended while this is the top transaction.
         internal void TrackNew(DBObject obj)
         {
-            if (!_added.Contains(obj)) _added.Add(obj);
+            Add(obj);
             OpenForWrite(obj);
         }
 
@@ -68,17 +71,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (add)
             {
                 if (obj.Db == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-                if (!_added.Contains(obj) && !_manager.IsNew(obj)) _added.Add(obj);
+                if (!_manager.IsNew(obj)) Add(obj);
                 OpenForWrite(obj);
             }
-            else _added.Remove(obj);
+            else if (_addedSet.Remove(obj)) _added.Remove(obj);
         }
 
         public virtual void Commit()
         {
             if (_done) throw new Runtime.Exception(ErrorStatus.InvalidOpenState);
             var parent = _manager.ParentOf(this);
-            var changed = _written.Where(o => o.Db != null && !_added.Contains(o) && !_records[o].Fields.SameAs(o.Fields())).ToList();
+            var changed = _written.Where(o => o.Db != null && !Added(o) && !_records[o].Fields.SameAs(o.Fields())).ToList();
             foreach (var o in _written.Where(o => o.Db != null)) CloseObject(o);
             Finish();
             if (parent != null)
@@ -86,7 +89,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (var o in _written)
                     if (parent._records.ContainsKey(o)) continue;
                     else { parent._records[o] = _records[o]; parent._written.Add(o); o.WriteOpens++; o.WriteTx = parent; }
-                foreach (var o in _added) if (!parent._added.Contains(o)) parent._added.Add(o);
+                foreach (var o in _added) parent.Add(o);
             }
             foreach (var o in changed) if (o.Db != null && !o.Erased) o.Db.RaiseModified(o);
         }
@@ -106,7 +109,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = _written.Count - 1; i >= 0; i--)
             {
                 var o = _written[i];
-                if (_added.Contains(o) || o.Db == null) continue;
+                if (Added(o) || o.Db == null) continue;
                 var r = _records[o];
                 o.Undoing = true;
                 try { o.ReadFields(r.Fields); }
