@@ -31,7 +31,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (Known.TryGetValue(t, out var fs)) return fs;
                 var list = new List<FieldInfo>();
                 foreach (var fi in t.GetFields(Own))
-                    if (!fi.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi);
+                    if (!fi.IsNotSerialized && fi.FieldType != typeof(IntPtr) && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi);
                 return Known[t] = list.ToArray();
             }
         }

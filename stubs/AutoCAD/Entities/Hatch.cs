@@ -99,7 +99,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Hatch
     {
         readonly List<HatchLoop> _loops = new List<HatchLoop>();
-        readonly List<ObjectIdCollection> _assoc = new List<ObjectIdCollection>();
+        readonly List<List<ObjectId>> _assoc = new List<List<ObjectId>>();
         GradientColor[] _gradientColors = new GradientColor[0];
 
         public Hatch() { }
@@ -145,7 +145,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RemoveLoopAt(int loopIndex) { CheckLoop(loopIndex); _loops.RemoveAt(loopIndex); _assoc.RemoveAt(loopIndex); }
         void CheckLoop(int i) { if (i < 0 || i >= _loops.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex); }
 
-        public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new ObjectIdCollection()); }
+        public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new List<ObjectId>()); }
 
         /// <summary>A polyline loop from vertices and their bulges (the loop type given as its flag bits or as the enum).</summary>
         public void AppendLoop(int loopType, Point2dCollection vertices, DoubleCollection bulges) => AppendLoop((HatchLoopTypes)loopType, vertices, bulges);
@@ -153,7 +153,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var l = new HatchLoop(loopType | HatchLoopTypes.Polyline);
             for (int i = 0; i < vertices.Count; i++) l.Polyline.Add(new BulgeVertex(vertices[i], i < bulges.Count ? bulges[i] : 0));
-            _loops.Add(l); _assoc.Add(new ObjectIdCollection());
+            _loops.Add(l); _assoc.Add(new List<ObjectId>());
         }
 
         /// <summary>A loop from boundary entities: one polyline gives a polyline loop, other curves
@@ -187,9 +187,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (curves.Count > 0) Elevation = Geo.WcsToOcs(curves[0].StartPoint, Normal).Z;
             _loops.Add(loop);
-            _assoc.Add(Associative ? new ObjectIdCollection(ToArray(dbObjIds)) : new ObjectIdCollection());
+            var ids = new List<ObjectId>();
+            if (Associative) foreach (ObjectId id in dbObjIds) ids.Add(id);
+            _assoc.Add(ids);
         }
-        static ObjectId[] ToArray(ObjectIdCollection ids) { var a = new ObjectId[ids.Count]; for (int i = 0; i < ids.Count; i++) a[i] = ids[i]; return a; }
 
         /// <summary>A piece as an edge of a curve loop, in the plane of normal n.</summary>
         static Curve2d Edge(Piece p, Vector3d n)
@@ -213,11 +214,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection GetAssociatedObjectIds()
         {
             var r = new ObjectIdCollection();
-            foreach (var ids in _assoc) foreach (ObjectId id in ids) r.Add(id);
+            foreach (var ids in _assoc) foreach (var id in ids) r.Add(id);
             return r;
         }
-        public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(ToArray(_assoc[loopIndex])); }
-        public void RemoveAssociatedObjectIds() { for (int i = 0; i < _assoc.Count; i++) _assoc[i] = new ObjectIdCollection(); Associative = false; }
+        public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(_assoc[loopIndex].ToArray()); }
+        public void RemoveAssociatedObjectIds() { foreach (var ids in _assoc) ids.Clear(); Associative = false; }
 
         /// <summary>Works out the pattern over the loops; the stand-in checks that the loops close an area.</summary>
         public void EvaluateHatch(bool underEstimateNumLines)

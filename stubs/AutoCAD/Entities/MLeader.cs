@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<LeaderData> _leaders = new List<LeaderData>();
         List<LineData> _lines = new List<LineData>();
         List<AttValue> _atts = new List<AttValue>();
-        int _next;
+        int _nextLeader, _nextLine;   // leaders and leader lines are numbered apart, each from 0
         MText _mtext;
         Point3d _blockPos;
         ObjectId _style;
@@ -82,14 +82,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int LeaderCount => _leaders.Count;
         public int AddLeader()
         {
-            var l = new LeaderData { Index = _next++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
+            var l = new LeaderData { Index = _nextLeader++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
             _leaders.Add(l);
             return l.Index;
         }
         public int AddLeaderLine(int leaderIndex)
         {
             Leader(leaderIndex);
-            var ln = new LineData { Index = _next++, Leader = leaderIndex };
+            var ln = new LineData { Index = _nextLine++, Leader = leaderIndex };
             _lines.Add(ln);
             return ln.Index;
         }
