@@ -329,21 +329,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>The lines of a named pattern: a custom one from NAME.pat, a predefined one from the
-        /// host's own pattern files, found through the host's file search. Null when the pattern is
-        /// not in the files found; empty when no pattern file could be found at all.</summary>
+        /// host's own pattern files (acadiso.pat, acad.pat), found through the host's file search. Null
+        /// when the pattern is not there. Where the host has no pattern files of its own, a predefined
+        /// name is taken with no lines, unless it names a custom pattern file.</summary>
         static List<double[]> PatLines(HatchPatternType type, string name, Database db)
         {
-            var files = type == HatchPatternType.CustomDefined ? new[] { name + ".pat" } : new[] { "acadiso.pat", "acad.pat", name + ".pat" };
+            db = db ?? HostApplicationServices.WorkingDatabase;
+            var custom = HostApplicationServices.Find(name + ".pat", db, FindFileHint.PatternFile);
+            if (type == HatchPatternType.CustomDefined) return custom == null ? null : ReadPat(custom, name);
             bool anyFile = false;
-            foreach (var f in files)
+            foreach (var f in new[] { "acadiso.pat", "acad.pat" })
             {
-                var path = HostApplicationServices.Find(f, db ?? HostApplicationServices.WorkingDatabase, FindFileHint.PatternFile);
+                var path = HostApplicationServices.Find(f, db, FindFileHint.PatternFile);
                 if (path == null) continue;
                 anyFile = true;
                 var lines = ReadPat(path, name);
                 if (lines != null) return lines;
             }
-            return anyFile || type == HatchPatternType.CustomDefined ? null : new List<double[]>();
+            return anyFile || custom != null ? null : new List<double[]>();
         }
         static readonly Dictionary<string, List<double[]>> _patCache = new Dictionary<string, List<double[]>>();
         internal static List<double[]> ReadPat(string path, string name)
