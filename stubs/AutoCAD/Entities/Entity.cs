@@ -99,8 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// that the transaction finds it changed from its fields when it commits.</summary>
         public void RecordGraphicsModified(bool setModified) { if (setModified) AssertWriteEnabled(); }
 
-
-
         // ---- geometry shared by all entities ----
 
         /// <summary>The outline this entity reads as: the curve itself, a hatch's loops, a text's box, ...</summary>
@@ -119,9 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Adds the simpler entities this one is made of to the collection (the entity stays).</summary>
         public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(Runtime.ErrorStatus.CannotExplodeEntity);
-
-        public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker) =>
-            IntersectWith(entityPointer, intersectType, new Plane(), points, thisGraphicSystemMarker, otherGraphicSystemMarker);
 
         /// <summary>The points where the two entities cross, worked out in plan; the points lie on this entity.</summary>
         public void IntersectWith(Entity entityPointer, Intersect intersectType, Plane projectionPlane, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
