@@ -93,11 +93,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Position = AlignmentPoint - Along * o.X - Up * o.Y;
         }
 
-        /// <summary>The text's box: base line from the position, one height up.</summary>
+        /// <summary>The text's box: base line from where the text starts (the position for left/base text,
+        /// else worked back from the alignment point), one height up.</summary>
         internal List<Point3d> Box()
         {
             var a = Along * TextWidth; var u = Up * Height;
-            return new List<Point3d> { Position, Position + a, Position + a + u, Position + u };
+            var start = Position;
+            if (!IsDefaultAlignment && HorizontalMode != TextHorizontalMode.TextAlign && HorizontalMode != TextHorizontalMode.TextFit)
+            {
+                var o = AnchorOffset();
+                start = AlignmentPoint - Along * o.X - Up * o.Y;
+            }
+            return new List<Point3d> { start, start + a, start + a + u, start + u };
         }
         internal override List<Piece> Pieces()
         {
