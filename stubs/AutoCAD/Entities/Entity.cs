@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Layer
         {
             get { var id = Resolved(_layerId, Symbols.Table.Layer, _layer); return id.IsNull ? _layer : Symbols.NameOf(id) ?? _layer; }
-            set { _layer = value; _layerId = Symbols.IdOf(DbOrWorking, Symbols.Table.Layer, value); }
+            set { _layerId = Named(Symbols.Table.Layer, value); _layer = value; }
         }
         /// <summary>The layer's record (layer 0 while the named layer is not in the entity's database).</summary>
         public ObjectId LayerId
@@ -40,7 +40,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Linetype
         {
             get { var id = LinetypeId; return id.IsNull ? _linetype : Symbols.NameOf(id) ?? _linetype; }
-            set { _linetype = value; _linetypeId = Symbols.IdOf(DbOrWorking, Symbols.Table.Linetype, value); }
+            set { _linetypeId = Named(Symbols.Table.Linetype, value); _linetype = value; }
         }
         public ObjectId LinetypeId
         {
@@ -56,6 +56,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transparency Transparency { get => _transparency; set => _transparency = value; }
 
         Database DbOrWorking => Database ?? HostApplicationServices.WorkingDatabase;
+
+        /// <summary>The record a name is set to: a name the database (the entity's, else the working one)
+        /// does not hold is refused, as the host refuses it; with no database at all the name is kept alone.</summary>
+        ObjectId Named(Symbols.Table table, string name)
+        {
+            var db = DbOrWorking;
+            if (db == null) return ObjectId.Null;
+            var id = Symbols.IdOf(db, table, name);
+            if (id.IsNull) throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, "'" + name + "' is not in the drawing.");
+            return id;
+        }
 
         /// <summary>A kept record id, or (when it was kept from another database, before the entity was
         /// added to its own) the record of that name looked up again.</summary>
