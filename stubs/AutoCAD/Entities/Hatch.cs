@@ -182,8 +182,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             else
             {
                 loop = new HatchLoop(loopType & ~HatchLoopTypes.Polyline);
-                foreach (var c in curves)
-                    foreach (var piece in c.Pieces()) loop.Curves.Add(Edge(piece, Normal));
+                // the edges in order round the loop, each running on from the one before
+                var runs = new List<List<Piece>>();
+                foreach (var c in curves) { var ps = c.Pieces(); if (ps.Count > 0) runs.Add(ps); }
+                foreach (var chain in Geo.Chains(runs, 1e-6))
+                    foreach (var piece in chain) loop.Curves.Add(Edge(piece, Normal));
             }
             if (curves.Count > 0) Elevation = Geo.WcsToOcs(curves[0].StartPoint, Normal).Z;
             _loops.Add(loop);

@@ -349,6 +349,43 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (h > 0) yield return new Point3d(mx + dy * h / d, my - dx * h / d, a.C.Z);
         }
 
+        /// <summary>Runs of pieces joined end to end into chains (a run turned round where it fits that
+        /// way); each chain grows until it closes or nothing more meets its end.</summary>
+        public static List<List<Piece>> Chains(List<List<Piece>> runs, double tol = 1e-8)
+        {
+            var left = new List<List<Piece>>(runs); var chains = new List<List<Piece>>();
+            while (left.Count > 0)
+            {
+                var chain = new List<Piece>(left[0]); left.RemoveAt(0);
+                bool grew = true;
+                while (grew && chain[0].Start.DistanceTo(chain[chain.Count - 1].End) > tol)
+                {
+                    grew = false;
+                    var end = chain[chain.Count - 1].End;
+                    for (int i = 0; i < left.Count; i++)
+                    {
+                        var ps = left[i];
+                        if (ps[0].Start.DistanceTo(end) <= tol) chain.AddRange(ps);
+                        else if (ps[ps.Count - 1].End.DistanceTo(end) <= tol) chain.AddRange(Reversed(ps));
+                        else continue;
+                        left.RemoveAt(i); grew = true; break;
+                    }
+                }
+                chains.Add(chain);
+            }
+            return chains;
+        }
+        /// <summary>A run of pieces walked the other way.</summary>
+        public static IEnumerable<Piece> Reversed(List<Piece> ps)
+        {
+            for (int i = ps.Count - 1; i >= 0; i--)
+            {
+                var p = ps[i];
+                if (p is ArcPiece a) yield return new ArcPiece(a.C, a.X, a.Y, a.R, a.AngleAt(a.F1), -a.Sweep * (a.F1 - a.F0));
+                else yield return new LinePiece(p.End, p.Start);
+            }
+        }
+
         /// <summary>Arcs that do not lie flat in plan, as chords (intersections are worked in plan).</summary>
         public static List<Piece> InPlan(List<Piece> ps)
         {

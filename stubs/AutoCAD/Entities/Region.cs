@@ -37,35 +37,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 else open.Add(ps);
             }
             // open curves chained end to end; a chain that comes back to its start makes a region
-            while (open.Count > 0)
-            {
-                var chain = new List<Piece>(open[0]); var first = open[0]; open.RemoveAt(0);
-                bool grew = true;
-                while (grew && chain[0].Start.DistanceTo(chain[chain.Count - 1].End) > 1e-8)
-                {
-                    grew = false;
-                    var end = chain[chain.Count - 1].End;
-                    for (int i = 0; i < open.Count; i++)
-                    {
-                        var ps = open[i];
-                        if (ps[0].Start.DistanceTo(end) < 1e-8) { chain.AddRange(ps); }
-                        else if (ps[ps.Count - 1].End.DistanceTo(end) < 1e-8) chain.AddRange(Reversed(ps));
-                        else continue;
-                        open.RemoveAt(i); grew = true; break;
-                    }
-                }
+            foreach (var chain in Geo.Chains(open))
                 if (chain[0].Start.DistanceTo(chain[chain.Count - 1].End) <= 1e-8) result.Add(FromLoop(chain, Vector3d.ZAxis, null));
-            }
             return result;
-        }
-        static IEnumerable<Piece> Reversed(List<Piece> ps)
-        {
-            for (int i = ps.Count - 1; i >= 0; i--)
-            {
-                var p = ps[i];
-                if (p is ArcPiece a) yield return new ArcPiece(a.C, a.X, a.Y, a.R, a.AngleAt(a.F1), -a.Sweep * (a.F1 - a.F0));
-                else yield return new LinePiece(p.End, p.Start);
-            }
         }
 
         static Region FromLoop(List<Piece> ps, Vector3d normal, Entity look)
