@@ -123,7 +123,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public GradientPatternType GradientType { get; private set; }
         public string GradientName { get; private set; } = "";
         public double GradientAngle { get; set; }
-        internal bool Evaluated { get; private set; }
 
         public void SetHatchPattern(HatchPatternType patType, string patName)
         {
@@ -223,11 +222,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(_assoc[loopIndex].ToArray()); }
         public void RemoveAssociatedObjectIds() { foreach (var ids in _assoc) ids.Clear(); Associative = false; }
 
-        /// <summary>Works out the pattern over the loops; the stand-in checks that the loops close an area.</summary>
+        /// <summary>Works out the hatch over its loops (the stand-in lays the pattern when asked, in
+        /// Explode): here every loop of edges must close on itself.</summary>
         public void EvaluateHatch(bool underEstimateNumLines)
         {
             if (_loops.Count == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The hatch has no loops.");
-            Evaluated = true;
+            foreach (var l in _loops)
+            {
+                if (l.IsPolyline || l.Curves.Count == 0) continue;
+                var ps = l.Pieces(Elevation, Normal);
+                double size = 0; foreach (var p in ps) size += p.Length;
+                var gap = ps[0].Start.DistanceTo(ps[ps.Count - 1].End);
+                for (int i = 0; i + 1 < ps.Count; i++) gap = Math.Max(gap, ps[i].End.DistanceTo(ps[i + 1].Start));
+                if (gap > 1e-6 * Math.Max(1, size)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "A hatch boundary does not close.");
+            }
         }
 
         // ---- area and geometry ----
