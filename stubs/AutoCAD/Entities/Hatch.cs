@@ -388,8 +388,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return r;
         }
 
-        /// <summary>The pattern's lines clipped to the loops, as Line entities (a solid fill or a
-        /// gradient gives nothing).</summary>
+        /// <summary>The pattern's lines clipped to the loops, as lines (and points for its dots); a solid
+        /// fill or a gradient gives nothing.</summary>
         public override void Explode(DBObjectCollection entitySet)
         {
             var fams = Families();
@@ -428,9 +428,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         {
                             var a = Geo.OcsToWcs(px + dx * seg[0], py + dy * seg[0], Elevation, Normal);
                             var b = Geo.OcsToWcs(px + dx * seg[1], py + dy * seg[1], Elevation, Normal);
-                            var line = new Line(a, b) { Normal = Normal };
-                            line.SetPropertiesFrom(this);
-                            entitySet.Add(line); made++;
+                            // a dot of the pattern comes out as a point, a dash as a line
+                            Entity e = seg[1] - seg[0] < 1e-12 ? (Entity)new DBPoint(a) { Normal = Normal } : new Line(a, b) { Normal = Normal };
+                            e.SetPropertiesFrom(this);
+                            entitySet.Add(e); made++;
                         }
                 }
             }
