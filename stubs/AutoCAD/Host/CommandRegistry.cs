@@ -1,6 +1,6 @@
 // Stand-in for the AutoCAD API, host side: the command table. Every method marked [CommandMethod] in a loaded
-// assembly is found the way the host finds them, by walking the assembly's types and their methods in
-// definition (metadata) order.
+// assembly is found the way the host finds them, by walking the assembly's methods in definition (metadata)
+// order.
 //
 // A global name defined twice (the suite has LSLAY and LSLAYPIECES twice each) keeps the FIRST definition met
 // in that order. The host adds a loaded assembly's commands to one command group, and a name already in the
@@ -45,25 +45,26 @@ namespace StandIn.Host
             return e;
         }
 
-        /// <summary>Registers the assembly's commands; returns how many were added.</summary>
+        /// <summary>
+        /// Registers the assembly's commands; returns how many were added. The methods are taken one by one in
+        /// their definition order (method table order: type by type, and within a type as written), so one
+        /// method whose signature names what cannot load here does not hide the others.
+        /// </summary>
         public int Register(Assembly assembly)
         {
-            Type[] types;
-            try { types = assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
             int added = 0;
-            foreach (Type type in types.OrderBy(t => t.MetadataToken))
-            {
-                MethodInfo[] methods;
-                try { methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly); }
-                catch (SystemException) { continue; }   // a type whose signatures name what cannot load here
-                foreach (MethodInfo m in methods.OrderBy(x => x.MetadataToken))
+            foreach (Module module in assembly.GetModules())
+                for (int row = 1; ; row++)
                 {
+                    MethodBase m;
+                    try { m = module.ResolveMethod(0x06000000 | row); }
+                    catch (ArgumentOutOfRangeException) { break; }     // past the last method
+                    catch (SystemException) { continue; }              // its type or signature cannot load here
                     CommandMethodAttribute attr;
                     try { attr = m.GetCustomAttributes(typeof(CommandMethodAttribute), false).OfType<CommandMethodAttribute>().FirstOrDefault(); }
                     catch (SystemException) { continue; }
-                    if (attr == null) continue;
-                    var entry = new CommandEntry(Normalize(attr.GlobalName), attr.Flags, m);
+                    if (attr == null || !(m is MethodInfo method)) continue;
+                    var entry = new CommandEntry(Normalize(attr.GlobalName), attr.Flags, method);
                     if (_byName.TryGetValue(entry.GlobalName, out CommandEntry kept))
                     {
                         Refused.Add(new KeyValuePair<CommandEntry, CommandEntry>(entry, kept));
@@ -72,7 +73,6 @@ namespace StandIn.Host
                     _byName.Add(entry.GlobalName, entry);
                     added++;
                 }
-            }
             return added;
         }
     }
