@@ -20,8 +20,8 @@ namespace Autodesk.Windows
         /// <summary>Makes the ribbon (the host does, once its window is up) and tells the listeners it is ready.</summary>
         public static void CreateRibbon()
         {
-            var rib = new RibbonControl();
-            _ribbon = rib;
+            if (_ribbon != null) return;
+            _ribbon = new RibbonControl();
             ItemInitialized?.Invoke(null, new RibbonItemEventArgs(null));
         }
     }
