@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
             if (activate) Core.Application.DocumentManager.MdiActiveDocument = this;
-            StandIn.Host.Session.Dispatcher.Queue(this, command, echoCommand);
+            StandIn.Host.Session.Dispatcher.Queue(command, echoCommand);
         }
 
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);

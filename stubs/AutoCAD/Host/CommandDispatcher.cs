@@ -4,7 +4,8 @@
 //   2. CommandWillStart; the command's method (a static one, or one on the document's own object of its class);
 //   3. CommandEnded, or CommandCancelled when a prompt was answered with Esc (or UserBreak was thrown), or
 //      CommandFailed when it threw; the lock is let go;
-//   4. Idle, then what SendStringToExecute queued meanwhile runs, command by command, with Idle after each.
+//   4. Idle; then each string SendStringToExecute queued meanwhile is typed in (its commands echoed when asked),
+//      with Idle again after each.
 // Commands that do not take the pickfirst set (no UsePickSet flag) start with it emptied.
 using System;
 using System.Collections.Generic;
@@ -24,7 +25,8 @@ namespace StandIn.Host
 
     public sealed class CommandDispatcher
     {
-        readonly Queue<string> _pending = new Queue<string>();
+        // What SendStringToExecute queued: each string's keystrokes, and whether its commands are echoed.
+        readonly Queue<KeyValuePair<List<string>, bool>> _pending = new Queue<KeyValuePair<List<string>, bool>>();
         // The few host commands the suite calls by name.
         readonly Dictionary<string, Func<Document, CommandOutcome>> _builtIn;
 
@@ -41,9 +43,9 @@ namespace StandIn.Host
         public System.Exception LastFailure { get; private set; }
 
         /// <summary>Queues keystrokes (SendStringToExecute); they run when the command line is next idle.</summary>
-        internal void Queue(Document doc, string text, bool echo)
+        internal void Queue(string text, bool echo)
         {
-            foreach (string t in AnswerInput.Keystrokes(text)) _pending.Enqueue(t);
+            _pending.Enqueue(new KeyValuePair<List<string>, bool>(AnswerInput.Keystrokes(text), echo));
         }
 
         /// <summary>
@@ -133,16 +135,17 @@ namespace StandIn.Host
         /// <summary>The command line falls idle: Idle is raised, and queued keystrokes run as commands until none are left.</summary>
         public void Idle()
         {
-            for (int round = 0; round < 100; round++)
+            for (int round = 0; round < 1000; round++)
             {
                 AcCore.RaiseIdle();
                 if (_pending.Count == 0) return;
-                HostIO.Input.QueueKeys(_pending);
-                _pending.Clear();
+                var sent = _pending.Dequeue();
+                HostIO.Input.QueueKeys(sent.Key);
                 while (HostIO.Input.HasKeys)
                 {
                     string name = HostIO.Input.TakeKey();
                     if (name.Length == 0) continue;
+                    if (sent.Value) HostIO.Out.WriteLine("\nCommand: " + name);
                     Execute(AcCore.DocumentManager.MdiActiveDocument, name);
                 }
             }
