@@ -29,7 +29,6 @@ namespace StandIn.Host
         /// <summary>Scripted answer lines, taken after any queued keystrokes.</summary>
         public void Add(params string[] lines) { foreach (var l in lines) _lines.AddLast(l); }
         public void Clear() { _keys.Clear(); _lines.Clear(); }
-        public int QueuedLines => _lines.Count;
         internal bool HasKeys => _keys.Count > 0;
 
         /// <summary>
