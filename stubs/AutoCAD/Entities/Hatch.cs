@@ -99,7 +99,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Hatch
     {
         readonly List<HatchLoop> _loops = new List<HatchLoop>();
-        readonly List<ObjectIdCollection> _assoc = new List<ObjectIdCollection>();
+        readonly List<List<ObjectId>> _assoc = new List<List<ObjectId>>();
         GradientColor[] _gradientColors = new GradientColor[0];
 
         public Hatch() { }
@@ -145,7 +145,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RemoveLoopAt(int loopIndex) { CheckLoop(loopIndex); _loops.RemoveAt(loopIndex); _assoc.RemoveAt(loopIndex); }
         void CheckLoop(int i) { if (i < 0 || i >= _loops.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex); }
 
-        public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new ObjectIdCollection()); }
+        public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new List<ObjectId>()); }
 
         /// <summary>A polyline loop from vertices and their bulges (the loop type given as its flag bits or as the enum).</summary>
         public void AppendLoop(int loopType, Point2dCollection vertices, DoubleCollection bulges) => AppendLoop((HatchLoopTypes)loopType, vertices, bulges);
@@ -153,7 +153,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var l = new HatchLoop(loopType | HatchLoopTypes.Polyline);
             for (int i = 0; i < vertices.Count; i++) l.Polyline.Add(new BulgeVertex(vertices[i], i < bulges.Count ? bulges[i] : 0));
-            _loops.Add(l); _assoc.Add(new ObjectIdCollection());
+            _loops.Add(l); _assoc.Add(new List<ObjectId>());
         }
 
         /// <summary>A loop from boundary entities: one polyline gives a polyline loop, other curves
@@ -187,9 +187,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (curves.Count > 0) Elevation = Geo.WcsToOcs(curves[0].StartPoint, Normal).Z;
             _loops.Add(loop);
-            _assoc.Add(Associative ? new ObjectIdCollection(ToArray(dbObjIds)) : new ObjectIdCollection());
+            var ids = new List<ObjectId>();
+            if (Associative) foreach (ObjectId id in dbObjIds) ids.Add(id);
+            _assoc.Add(ids);
         }
-        static ObjectId[] ToArray(ObjectIdCollection ids) { var a = new ObjectId[ids.Count]; for (int i = 0; i < ids.Count; i++) a[i] = ids[i]; return a; }
 
         /// <summary>A piece as an edge of a curve loop, in the plane of normal n.</summary>
         static Curve2d Edge(Piece p, Vector3d n)
@@ -213,11 +214,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection GetAssociatedObjectIds()
         {
             var r = new ObjectIdCollection();
-            foreach (var ids in _assoc) foreach (ObjectId id in ids) r.Add(id);
+            foreach (var ids in _assoc) foreach (var id in ids) r.Add(id);
             return r;
         }
-        public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(ToArray(_assoc[loopIndex])); }
-        public void RemoveAssociatedObjectIds() { for (int i = 0; i < _assoc.Count; i++) _assoc[i] = new ObjectIdCollection(); Associative = false; }
+        public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(_assoc[loopIndex].ToArray()); }
+        public void RemoveAssociatedObjectIds() { foreach (var ids in _assoc) ids.Clear(); Associative = false; }
 
         /// <summary>Works out the pattern over the loops; the stand-in checks that the loops close an area.</summary>
         public void EvaluateHatch(bool underEstimateNumLines)
@@ -311,7 +312,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     r.Add(new PatternDefinition(a, 0, 0, -Math.Sin(a) * sp, Math.Cos(a) * sp, new double[0]));
                 return r;
             }
-            var lines = PatLines(PatternType, PatternName);
+            var lines = PatLines(PatternType, PatternName, Database);
             if (lines == null) return null;
             double c = Math.Cos(PatternAngle), s = Math.Sin(PatternAngle), k = PatternScale;
             foreach (var l in lines)
@@ -328,23 +329,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>The lines of a named pattern: a custom one from NAME.pat, a predefined one from the
-        /// host's own pattern files, found through the host's file search. Null when the pattern is
-        /// not in the files found; empty when no pattern file could be found at all.</summary>
-        static List<double[]> PatLines(HatchPatternType type, string name)
+        /// host's own pattern files (acadiso.pat, acad.pat), found through the host's file search. Null
+        /// when the pattern is not there. Where the host has no pattern files of its own, a predefined
+        /// name is taken with no lines, unless it names a custom pattern file.</summary>
+        static List<double[]> PatLines(HatchPatternType type, string name, Database db)
         {
-            var files = type == HatchPatternType.CustomDefined ? new[] { name + ".pat" } : new[] { "acadiso.pat", "acad.pat", name + ".pat" };
+            db = db ?? HostApplicationServices.WorkingDatabase;
+            var custom = HostApplicationServices.Find(name + ".pat", db, FindFileHint.PatternFile);
+            if (type == HatchPatternType.CustomDefined) return custom == null ? null : ReadPat(custom, name);
             bool anyFile = false;
-            foreach (var f in files)
+            foreach (var f in new[] { "acadiso.pat", "acad.pat" })
             {
-                string path = null;
-                try { path = HostApplicationServices.Current.FindFile(f, HostApplicationServices.WorkingDatabase, FindFileHint.PatternFile); }
-                catch { path = null; }
-                if (string.IsNullOrEmpty(path) || !File.Exists(path)) continue;
+                var path = HostApplicationServices.Find(f, db, FindFileHint.PatternFile);
+                if (path == null) continue;
                 anyFile = true;
                 var lines = ReadPat(path, name);
                 if (lines != null) return lines;
             }
-            return anyFile || type == HatchPatternType.CustomDefined ? null : new List<double[]>();
+            return anyFile || custom != null ? null : new List<double[]>();
         }
         static readonly Dictionary<string, List<double[]>> _patCache = new Dictionary<string, List<double[]>>();
         internal static List<double[]> ReadPat(string path, string name)
