@@ -48,7 +48,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (key == "CMDACTIVE" || key == "CMDNAMES" || key == "DBMOD" || key == "ACADVER")
                 throw new ArgumentException("System variable " + key + " is read-only.", nameof(name));
             var db = Core.Application.DocumentManager.MdiActiveDocument?.Database;
-            if (db != null && key == "TILEMODE") { db.TileMode = Convert.ToInt32(value) == 1; return key; }
+            if (db != null && key == "TILEMODE") { EditorInput.Views.TileMode(db, Convert.ToInt32(value) == 1); return key; }
             if (db != null && key == "INSUNITS") { db.Insunits = (DatabaseServices.UnitsValue)Convert.ToInt32(value); return key; }
             if (Values.TryGetValue(key, out object old) && old != null && value is IConvertible && old is IConvertible)
                 value = Convert.ChangeType(value, old.GetType(), System.Globalization.CultureInfo.InvariantCulture);

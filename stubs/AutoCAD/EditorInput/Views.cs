@@ -105,10 +105,10 @@ namespace Autodesk.AutoCAD.EditorInput
             _doc.RaiseViewChanged();
         }
 
+        /// <summary>Works on the paper of the layout (the first layout when the Model tab is current).</summary>
         public void SwitchToPaperSpace()
         {
-            _doc.Database.TileMode = false;
-            ApplicationServices.Core.Application.SetSystemVariable("TILEMODE", 0);
+            if (_doc.Database.TileMode) Views.TileMode(_doc.Database, false);
             ApplicationServices.Core.Application.SetSystemVariable("CVPORT", 1);
         }
 
@@ -142,6 +142,22 @@ namespace Autodesk.AutoCAD.EditorInput
 
     internal static class Views
     {
+        /// <summary>TILEMODE: on makes the Model tab current, off the first paper layout (in tab order).</summary>
+        internal static void TileMode(Database db, bool on)
+        {
+            string name = "Model";
+            if (!on)
+                using (var tr = db.TransactionManager.StartOpenCloseTransaction())
+                {
+                    var dict = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
+                    name = dict.Cast<DBDictionaryEntry>().Select(e => (Layout)tr.GetObject(e.Value, OpenMode.ForRead))
+                        .Where(l => !l.ModelType).OrderBy(l => l.TabOrder).Select(l => l.LayoutName).FirstOrDefault();
+                }
+            if (name == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The drawing has no paper layout.");
+            LayoutManager.Current.CurrentLayout = name;
+            SystemVariables.Set("CVPORT", on ? 2 : 1);
+        }
+
         internal static Point2d ScreenSize()
         {
             object s = SystemVariables.Get("SCREENSIZE");
