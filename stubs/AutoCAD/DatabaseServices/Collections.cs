@@ -81,8 +81,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Key = key; Value = value; IsCloned = isCloned; IsPrimary = isPrimary; IsOwnerXlated = isOwnerXlated;
         }
 
-        public IdPair(ObjectId key, ObjectId value, bool isCloned) : this(key, value, isCloned, false, true) { }
-
         public ObjectId Key { get; }
         public ObjectId Value { get; }
         public bool IsCloned { get; }

@@ -57,7 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool _set;
 
         public Extents2d(Point2d min, Point2d max) { _min = min; _max = max; _set = true; }
-        public Extents2d(double minX, double minY, double maxX, double maxY) : this(new Point2d(minX, minY), new Point2d(maxX, maxY)) { }
 
         public Point2d MinPoint => _set ? _min : new Point2d(1e20, 1e20);
         public Point2d MaxPoint => _set ? _max : new Point2d(-1e20, -1e20);

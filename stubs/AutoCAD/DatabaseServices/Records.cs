@@ -288,7 +288,4 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public CoordinateSystem3d Ucs => new CoordinateSystem3d(GetVar("UcsOrigin", Point3d.Origin), GetVar("UcsX", Vector3d.XAxis), GetVar("UcsY", Vector3d.YAxis));
     }
-
-    public partial class ViewTableRecord { }
-    public partial class ViewportTableRecord { }
 }

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial struct TypedValue
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
 
         public short TypeCode { get; }
         public object Value { get; }

@@ -86,12 +86,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public partial class LayerTable { }
-    public partial class LinetypeTable { }
-    public partial class TextStyleTable { }
-    public partial class DimStyleTable { }
-    public partial class RegAppTable { }
-    public partial class UcsTable { }
     public partial class ViewTable : SymbolTable { }
     public partial class ViewportTable : SymbolTable { }
 }
