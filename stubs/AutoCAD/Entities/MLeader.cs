@@ -53,7 +53,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 _style = value;
                 if (!(Symbols.Open(value) is MLeaderStyle s)) return;
-                ContentType = s.ContentType; ArrowSize = s.ArrowSize; ArrowSymbolId = s.ArrowSymbolId; BlockContentId = s.BlockId;
+                ContentType = s.ContentType; ArrowSize = s.ArrowSize; ArrowSymbolId = s.ArrowSymbolId;
+                if (!s.BlockId.IsNull) BlockContentId = s.BlockId;
                 BlockScale = s.BlockScale; BlockConnectionType = s.BlockConnectionType; DoglegLength = s.DoglegLength; EnableDogleg = s.EnableDogleg;
                 EnableLanding = s.EnableLanding; LandingGap = s.LandingGap; LeaderLineType = s.LeaderLineType; Scale = s.Scale;
                 TextHeight = s.TextHeight; TextStyleId = s.TextStyleId;
