@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Layer
         {
             get { var id = Resolved(_layerId, Symbols.Table.Layer, _layer); return id.IsNull ? _layer : Symbols.NameOf(id) ?? _layer; }
-            set { _layer = value; _layerId = Symbols.IdOf(DbOrWorking, Symbols.Table.Layer, value); }
+            set { _layerId = Named(Symbols.Table.Layer, value); _layer = value; }
         }
         /// <summary>The layer's record (layer 0 while the named layer is not in the entity's database).</summary>
         public ObjectId LayerId
@@ -40,7 +40,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Linetype
         {
             get { var id = LinetypeId; return id.IsNull ? _linetype : Symbols.NameOf(id) ?? _linetype; }
-            set { _linetype = value; _linetypeId = Symbols.IdOf(DbOrWorking, Symbols.Table.Linetype, value); }
+            set { _linetypeId = Named(Symbols.Table.Linetype, value); _linetype = value; }
         }
         public ObjectId LinetypeId
         {
@@ -56,6 +56,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transparency Transparency { get => _transparency; set => _transparency = value; }
 
         Database DbOrWorking => Database ?? HostApplicationServices.WorkingDatabase;
+
+        /// <summary>The record a name is set to: a name the database (the entity's, else the working one)
+        /// does not hold is refused, as the host refuses it; with no database at all the name is kept alone.</summary>
+        ObjectId Named(Symbols.Table table, string name)
+        {
+            var db = DbOrWorking;
+            if (db == null) return ObjectId.Null;
+            var id = Symbols.IdOf(db, table, name);
+            if (id.IsNull) throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, "'" + name + "' is not in the drawing.");
+            return id;
+        }
 
         /// <summary>A kept record id, or (when it was kept from another database, before the entity was
         /// added to its own) the record of that name looked up again.</summary>
@@ -99,8 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// that the transaction finds it changed from its fields when it commits.</summary>
         public void RecordGraphicsModified(bool setModified) { if (setModified) AssertWriteEnabled(); }
 
-
-
         // ---- geometry shared by all entities ----
 
         /// <summary>The outline this entity reads as: the curve itself, a hatch's loops, a text's box, ...</summary>
@@ -119,9 +128,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Adds the simpler entities this one is made of to the collection (the entity stays).</summary>
         public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(Runtime.ErrorStatus.CannotExplodeEntity);
-
-        public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker) =>
-            IntersectWith(entityPointer, intersectType, new Plane(), points, thisGraphicSystemMarker, otherGraphicSystemMarker);
 
         /// <summary>The points where the two entities cross, worked out in plan; the points lie on this entity.</summary>
         public void IntersectWith(Entity entityPointer, Intersect intersectType, Plane projectionPlane, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)

@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<LeaderData> _leaders = new List<LeaderData>();
         List<LineData> _lines = new List<LineData>();
         List<AttValue> _atts = new List<AttValue>();
-        int _next;
+        int _nextLeader, _nextLine;   // leaders and leader lines are numbered apart, each from 0
         MText _mtext;
         Point3d _blockPos;
         ObjectId _style;
@@ -53,7 +53,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 _style = value;
                 if (!(Symbols.Open(value) is MLeaderStyle s)) return;
-                ContentType = s.ContentType; ArrowSize = s.ArrowSize; ArrowSymbolId = s.ArrowSymbolId; BlockContentId = s.BlockId;
+                ContentType = s.ContentType; ArrowSize = s.ArrowSize; ArrowSymbolId = s.ArrowSymbolId;
+                if (!s.BlockId.IsNull) BlockContentId = s.BlockId;
                 BlockScale = s.BlockScale; BlockConnectionType = s.BlockConnectionType; DoglegLength = s.DoglegLength; EnableDogleg = s.EnableDogleg;
                 EnableLanding = s.EnableLanding; LandingGap = s.LandingGap; LeaderLineType = s.LeaderLineType; Scale = s.Scale;
                 TextHeight = s.TextHeight; TextStyleId = s.TextStyleId;
@@ -82,14 +83,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int LeaderCount => _leaders.Count;
         public int AddLeader()
         {
-            var l = new LeaderData { Index = _next++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
+            var l = new LeaderData { Index = _nextLeader++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
             _leaders.Add(l);
             return l.Index;
         }
         public int AddLeaderLine(int leaderIndex)
         {
             Leader(leaderIndex);
-            var ln = new LineData { Index = _next++, Leader = leaderIndex };
+            var ln = new LineData { Index = _nextLine++, Leader = leaderIndex };
             _lines.Add(ln);
             return ln.Index;
         }
