@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Text;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;

@@ -979,7 +979,7 @@ namespace LandscapeSuite.Data
                                  AND category_id IN (SELECT k.id FROM categories k
                                                        JOIN categories r ON r.id = k.parent_id
                                                       WHERE r.name = 'Softscape')
-                                 AND key NOT IN (" + PlantFields.SeedKeysSql() + @");");
+                                 AND key NOT IN (" + Core.PlantFields.SeedKeysSql() + @");");
                 }
                 catch (Exception x)
                 { Fault.Note("Db.Migrate v69 — the plant fields", x); }

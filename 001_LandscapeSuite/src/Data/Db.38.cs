@@ -414,7 +414,7 @@ namespace LandscapeSuite.Data
             if (cleared > 0) { InvalidateJobCopies(); done.Add(cleared + " item(s)' shelf words"); }
 
             // Every prefix the library has, for the project's own run.
-            int prefixes = CopyLibraryPrefixesToProject(setMarker: true);
+            int prefixes = CopyLibraryPrefixesToProject(false);
             if (prefixes > 0) done.Add(prefixes + " shelf prefix(es)");
 
             // The insert layer each shelf places its drawing on, for the shelves this project uses

@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using LandscapeSuite.Core;
-using LandscapeSuite.Core.Model;
 using Microsoft.Data.Sqlite;
 
 namespace LandscapeSuite.Data

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 using LandscapeSuite.Core;
+using SiteUse = LandscapeSuite.Core.SiteUse;
 
 namespace LandscapeSuite.Data
 {
