@@ -251,7 +251,7 @@ namespace LandscapeSuite.Core
             catch (Exception ex) { Fault.Note("JobAsk.HandOver — the write-back", ex); return code + " was not handed over: its copy could not be written back (" + ex.Message + ")."; }
             // Unchanged and no copy count as success, since the project file already holds the
             // work; a null outcome also passes.
-            if (wb != null && wb.Result != Db.WriteBackResult.Written && wb.Result != Db.WriteBackResult.Unchanged && wb.Result != Db.WriteBackResult.NoCopy)
+            if (wb != null && wb.Result != Db.WriteBackResult.Written && wb.Result != Db.WriteBackResult.Nothing && wb.Result != Db.WriteBackResult.NoCopy)
                 return code + " was not handed over: " + (string.IsNullOrEmpty(wb.Said) ? "its copy could not be written back." : wb.Said);
 
             // Start and heartbeat share one moment so the new claim starts fresh, and the label

@@ -532,7 +532,7 @@ namespace LandscapeSuite.Core
                 LandscapeSuite.Data.Db.ApplyWriteBack(p.S, p.O);
 
                 var tell = Tell;
-                if (tell != null && p.O.Said != null && p.O.Result != LandscapeSuite.Data.Db.WriteBackResult.None
+                if (tell != null && p.O.Said != null && p.O.Result != LandscapeSuite.Data.Db.WriteBackResult.Nothing
                     // 0081 B7: a server that went away under this write wrote
                     // nothing and owns its line on the strip (P12's answer).
                     && p.O.Result != LandscapeSuite.Data.Db.WriteBackResult.ServerAway)
