@@ -18,13 +18,14 @@ namespace LandscapeSuite.Data
 
         /// <summary>
         /// The tables whose rows belong to one project: split out of the library into each
-        /// project's file (their CREATE text kept as projschema_&lt;table&gt;), then read there.
+        /// project's file (their CREATE text kept as projschema_&lt;table&gt;, rows copied column by
+        /// column in place), then read there. The build-ups' tables move by their own split.
         /// </summary>
         private static readonly string[] ProjTables =
         {
             "project_items", "project_codes", "project_hatches", "project_drawings", "project_stages",
             "project_revisions", "project_sheets", "issue_snapshots", "rev_snapshots", "rev_snapshot_rows",
-            "boq_rates", "block_variants", "variant_layers", "block_build_ups"
+            "boq_rates", "block_variants"
         };
 
         /// <summary>The project paperwork tables that were cut (set aside as zz_cut_ where they held rows).</summary>
