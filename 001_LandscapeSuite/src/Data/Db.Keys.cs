@@ -36,7 +36,8 @@ namespace LandscapeSuite.Data
             "pj_", "catcode_", "catlayer_", "hs_appcode_",
             "hs_code_", "ss_code_", "lt_code_", "fn_code_",
             "hs_sched_case", "ss_sched_case", "lt_sched_case", "fn_sched_case",
-            "sched_group", "hs_variant_code_pattern"
+            "sched_group", "hs_variant_code_pattern",
+            "anno.", "htag."
         };
         /// <summary>Scoped families that hold a project's own data, never an office default to seed.</summary>
         private static readonly string[] NotOfficeDefaults =
