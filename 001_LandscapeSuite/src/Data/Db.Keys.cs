@@ -88,7 +88,7 @@ namespace LandscapeSuite.Data
         /// <summary>The variant value that records the library item a variant came from.</summary>
         private const string FromLibraryField = "from_library";
         /// <summary>The field a project's copy of an item keeps its own description under.</summary>
-        private const string JobDescField = "description";
+        private const string JobDescField = "__description";
         /// <summary>The library's props that decide how a plant draws.</summary>
         private static readonly string[] DrawAsFields = { LandscapeSuite.Core.Placing.DrawAs.Key, LandscapeSuite.Core.Placing.DrawAs.PlantsSymbolKey };
 
