@@ -143,7 +143,7 @@ namespace LandscapeSuite.Data
         private const int LatelyKeep = 200;
         /// <summary>The ids and fingerprints Bring In hides behind plain words.</summary>
         private const string OursOne = "this project's one";
-        private const string TheirsOne = "theirs";
+        private const string TheirsOne = "a different one";
         private static readonly System.Text.RegularExpressions.Regex IdLike = new System.Text.RegularExpressions.Regex(
             @"\b(?:[0-9a-fA-F]{32}|[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})\b",
             System.Text.RegularExpressions.RegexOptions.Compiled);
