@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Core.Lay;
-using LandscapeSuite.Core.TagSpacing;
+using static LandscapeSuite.Core.TagSpacing;
 
 namespace LandscapeSuite.Drawing.Laying
 {
