@@ -131,8 +131,9 @@ namespace LandscapeSuite.Core
         public static string Three(string shown, string unit)
         {
             string t = (shown ?? "").Trim();
+            if (MadeUnits.IsImperial(Of(unit))) return t;
             double v;
-            if (MadeUnits.IsImperial(Of(unit)) || !double.TryParse(t, NumberStyles.Float, Inv, out v)) return t;
+            if (!double.TryParse(t, NumberStyles.Float, Inv, out v)) return t;
             return Math.Round(v, 3, MidpointRounding.AwayFromZero).ToString("0.###", Inv);
         }
 
