@@ -72,6 +72,28 @@ namespace LandscapeSuite.Core
             public int TouchingCount;
             public int TooCloseCount;
             public int TooLongCount;
+            /// <summary>Each tag's reason in words, by its index; null for a tag that fits.</summary>
+            public string[] Why = new string[0];
+
+            /// <summary>The tags lit red: those that touch.</summary>
+            public List<int> Red()
+            {
+                var l = new List<int>();
+                for (int i = 0; i < Touching.Length; i++) if (Touching[i]) l.Add(i);
+                return l;
+            }
+
+            /// <summary>The tags lit amber: too close or past their leader length, and not touching.</summary>
+            public List<int> Amber()
+            {
+                var l = new List<int>();
+                for (int i = 0; i < TooClose.Length || i < TooLong.Length; i++)
+                {
+                    bool touch = i < Touching.Length && Touching[i];
+                    if (!touch && ((i < TooClose.Length && TooClose[i]) || (i < TooLong.Length && TooLong[i]))) l.Add(i);
+                }
+                return l;
+            }
         }
 
         /// <summary>Whether a leader is judged at all: a callout, an area tag or a coordinate tag.</summary>
@@ -153,10 +175,27 @@ namespace LandscapeSuite.Core
                 if (t.LongLeader) v.TooLong[i] = true;
                 if (t.NoRoom) { v.Alone.Add(i); v.TooClose[i] = true; }
             }
+            v.Why = new string[n];
+            foreach (var p in v.Close) { Word(v.Why, p.A, tags, p); Word(v.Why, p.B, tags, p); }
+            foreach (var p in v.Touch) { Word(v.Why, p.A, tags, p); Word(v.Why, p.B, tags, p); }
+            for (int i = 0; i < n; i++)
+            {
+                if (v.Why[i] != null || tags[i] == null) continue;
+                if (v.TooLong[i]) v.Why[i] = string.IsNullOrEmpty(tags[i].LongWords) ? "its leader is past the Leader Length" : tags[i].LongWords;
+                else if (v.Alone.Contains(i)) v.Why[i] = "laid where there was no clear spot";
+            }
             v.TouchingCount = v.Touch.Count;
             v.TooCloseCount = Enumerable.Range(0, n).Count(i => v.TooClose[i] && !v.Touching[i]);
             v.TooLongCount = v.TooLong.Count(x => x);
             return v;
+        }
+
+        // A tag's reason: the other tag's name and what the pair is; a touch overrides a closeness.
+        static void Word(string[] why, int i, IList<Tag> tags, Pair p)
+        {
+            int other = i == p.A ? p.B : p.A;
+            string name = other >= 0 && other < tags.Count && tags[other] != null && !string.IsNullOrEmpty(tags[other].Name) ? tags[other].Name : "a tag";
+            why[i] = "with " + name + ": " + Words(p);
         }
 
         static void JudgePair(Verdict v, int i, Tag a, int j, Tag b, Rules rules, double k)
