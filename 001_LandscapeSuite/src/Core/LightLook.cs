@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace LandscapeSuite.Core
@@ -304,9 +305,14 @@ namespace LandscapeSuite.Core
             return N(n) + " Missing " + (n == 1 ? "Tag" : "Tags");
         }
 
-        public static string TagProblemsChip(string words, int n)
+        /// <summary>The tag problems' chip: each problem's word with its count, most first.</summary>
+        public static string TagProblemsChip(IDictionary<string, int> words, int n)
         {
-            return ShowChip(string.IsNullOrEmpty(words) ? "Tag Problems" : words, n);
+            var parts = new List<string>();
+            if (words != null)
+                foreach (var kv in words.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal))
+                    parts.Add(kv.Value == 1 ? kv.Key : kv.Key + " ×" + N(kv.Value));
+            return ShowChip(parts.Count == 0 ? "Tag Problems" : string.Join(" · ", parts), n);
         }
 
         /// <summary>A mark's word since the last look: "Came", "Went · Oak", "Moved".</summary>
