@@ -101,7 +101,7 @@ namespace LandscapeSuite.Core
             Dictionary<string, List<string>> handles, Dictionary<string, Dictionary<string, int>> styles)
         {
             var tally = new LiveTally();
-            tally.Bind(blocks, cats, CountEngine.JobPer(ThumbnailService.UnitShortOf(db)));
+            tally.Bind(blocks, cats, CountEngine.JobPerUnitOf(db));
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
