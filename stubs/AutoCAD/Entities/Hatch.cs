@@ -138,8 +138,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public GradientColor[] GetGradientColors() => (GradientColor[])_gradientColors.Clone();
 
         // ---- loops ----
-        public int NumberOfLoops => _loops.Count;
-        public HatchLoop GetLoopAt(int loopIndex) { CheckLoop(loopIndex); return _loops[loopIndex].Copy(); }
+        public int NumberOfLoops => Loops.Count;
+        public HatchLoop GetLoopAt(int loopIndex) { CheckLoop(loopIndex); return Loops[loopIndex].Copy(); }
         public HatchLoopTypes LoopTypeAt(int loopIndex) { CheckLoop(loopIndex); return _loops[loopIndex].LoopType; }
         public void RemoveLoopAt(int loopIndex) { CheckLoop(loopIndex); _loops.RemoveAt(loopIndex); _assoc.RemoveAt(loopIndex); }
         void CheckLoop(int i) { if (i < 0 || i >= _loops.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex); }
@@ -159,8 +159,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// give a loop of their edges (in the hatch's plane). An associative hatch remembers them.</summary>
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
         {
+            var given = new List<ObjectId>();
+            foreach (ObjectId id in dbObjIds) given.Add(id);
+            _loops.Add(LoopFrom(loopType, given));
+            // an associative hatch is tied to its boundaries: it stands on each one's reactor list
+            var ids = new List<ObjectId>();
+            if (Associative)
+                foreach (var id in given)
+                {
+                    ids.Add(id);
+                    if (!ObjectId.IsNull) Symbols.Open(id)?.AddPersistentReactor(ObjectId);
+                }
+            _assoc.Add(ids);
+        }
+
+        HatchLoop LoopFrom(HatchLoopTypes loopType, List<ObjectId> ids)
+        {
             var curves = new List<Curve>();
-            foreach (ObjectId id in dbObjIds)
+            foreach (var id in ids)
             {
                 var c = Symbols.Open(id) as Curve;
                 if (c == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "A hatch boundary must be made of curves.");
@@ -188,10 +204,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     foreach (var piece in chain) loop.Curves.Add(Edge(piece, Normal));
             }
             if (curves.Count > 0) Elevation = Geo.WcsToOcs(curves[0].StartPoint, Normal).Z;
-            _loops.Add(loop);
-            var ids = new List<ObjectId>();
-            if (Associative) foreach (ObjectId id in dbObjIds) ids.Add(id);
-            _assoc.Add(ids);
+            return loop;
+        }
+
+        /// <summary>The loops as they stand: an associative hatch's loops follow their boundaries (a loop
+        /// whose boundary is gone keeps its last shape).</summary>
+        List<HatchLoop> Loops
+        {
+            get
+            {
+                if (!Associative) return _loops;
+                for (int i = 0; i < _loops.Count; i++)
+                {
+                    var ids = _assoc[i];
+                    if (ids.Count == 0 || ids.Exists(id => id.IsErased)) continue;
+                    try { _loops[i] = LoopFrom(_loops[i].LoopType, ids); } catch (Runtime.Exception) { }
+                }
+                return _loops;
+            }
         }
 
         /// <summary>A piece as an edge of a curve loop, in the plane of normal n.</summary>
@@ -220,13 +250,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return r;
         }
         public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(_assoc[loopIndex].ToArray()); }
-        public void RemoveAssociatedObjectIds() { foreach (var ids in _assoc) ids.Clear(); Associative = false; }
+        public void RemoveAssociatedObjectIds()
+        {
+            foreach (var ids in _assoc)
+            {
+                foreach (var id in ids) Symbols.Open(id)?.RemovePersistentReactor(ObjectId);
+                ids.Clear();
+            }
+            Associative = false;
+        }
 
         /// <summary>Works out the hatch over its loops (the stand-in lays the pattern when asked, in
         /// Explode): here every loop of edges must close on itself.</summary>
         public void EvaluateHatch(bool underEstimateNumLines)
         {
-            if (_loops.Count == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The hatch has no loops.");
+            if (Loops.Count == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The hatch has no loops.");
             foreach (var l in _loops)
             {
                 if (l.IsPolyline || l.Curves.Count == 0) continue;
@@ -242,7 +280,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<List<Piece>> LoopPieces()
         {
             var r = new List<List<Piece>>();
-            foreach (var l in _loops) { var ps = l.Pieces(Elevation, Normal); if (ps.Count > 0) r.Add(ps); }
+            foreach (var l in Loops) { var ps = l.Pieces(Elevation, Normal); if (ps.Count > 0) r.Add(ps); }
             return r;
         }
         internal override List<Piece> Pieces()
@@ -274,9 +312,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<Piece> InPlane(List<Piece> ps) => new List<Piece>(PiecesTo(ps, Normal));
         Point3d ToPlane(Point3d p) => Geo.WcsToOcs(p, Normal);
 
+        /// <summary>Moves the hatch; moved on its own, an associative hatch lets go of its boundaries.</summary>
         public override void TransformBy(Matrix3d transform)
         {
             AssertWriteEnabled();
+            if (Associative) RemoveAssociatedObjectIds();
             var n2 = Carry(Normal, transform);
             double s = ScaleIn(Normal, transform);
             bool mirror = Geo.Det(transform) < 0;
