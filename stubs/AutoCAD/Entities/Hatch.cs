@@ -254,7 +254,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (var ids in _assoc)
             {
-                foreach (var id in ids) Symbols.Open(id)?.RemovePersistentReactor(ObjectId);
+                if (!ObjectId.IsNull) foreach (var id in ids) Symbols.Open(id)?.RemovePersistentReactor(ObjectId);
                 ids.Clear();
             }
             Associative = false;
