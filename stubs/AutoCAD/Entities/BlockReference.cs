@@ -117,7 +117,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // ---- dynamic block properties ----
         internal sealed class DynProp
         {
-            public string Name, Description = ""; public object Value; public bool ReadOnly, Show = true;
+            public string Name; public object Value; public bool ReadOnly;
             public DynamicBlockReferencePropertyUnitsType Units; public object[] Allowed = new object[0];
         }
 
@@ -137,8 +137,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             if (!(o is ObjectFields f)) continue;
                             _dyn.Add(new DynProp
                             {
-                                Name = f.Get("Name", ""), Description = f.Get("Description", ""), Value = f.Raw("Value"),
-                                ReadOnly = f.Get("ReadOnly", false), Show = f.Get("Show", true),
+                                Name = f.Get("Name", ""), Value = f.Raw("Value"), ReadOnly = f.Get("ReadOnly", false),
                                 Units = f.Get("Units", DynamicBlockReferencePropertyUnitsType.NoUnits),
                                 Allowed = f.GetList<object>("Allowed").ToArray()
                             });
@@ -166,9 +165,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal DynamicBlockReferenceProperty(BlockReference owner, BlockReference.DynProp p) { _owner = owner; _p = p; }
 
         public string PropertyName => _p.Name;
-        public string Description => _p.Description;
         public bool ReadOnly => _p.ReadOnly;
-        public bool Show => _p.Show;
         public DynamicBlockReferencePropertyUnitsType UnitsType => _p.Units;
         public object[] GetAllowedValues() => (object[])_p.Allowed.Clone();
 

@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public double Length => _start.DistanceTo(_end);
-        public Vector3d Delta => _end - _start;
         public double Angle => Geo.AngleInOcs(_end - _start, Normal);
         internal override Vector3d PlaneNormal => Normal;
 
@@ -96,8 +95,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Radius { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * Radius;
         internal override bool IsClosedCurve => true;
         internal override Vector3d PlaneNormal => Normal;
 
@@ -139,9 +136,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>From the centre to the end of the major axis (its length is the major radius).</summary>
         public Vector3d MajorAxis { get; set; } = Vector3d.XAxis;
         public double RadiusRatio { get; set; } = 1;
-        public Vector3d MinorAxis => Normal.CrossProduct(MajorAxis).GetNormal() * (MajorAxis.Length * RadiusRatio);
+        internal Vector3d MinorAxis => Normal.CrossProduct(MajorAxis).GetNormal() * (MajorAxis.Length * RadiusRatio);
         public double MajorRadius => MajorAxis.Length;
-        public double MinorRadius => MajorAxis.Length * RadiusRatio;
         internal override Vector3d PlaneNormal => Normal;
 
         // angles are measured from the major axis; the parameter is the eccentric angle behind them
@@ -155,7 +151,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Point3d At(double p) => Center + MajorAxis * Math.Cos(p) + MinorAxis * Math.Sin(p);
 
         public override Point3d GetPointAtParameter(double value) => At(value);
-        public override double Area => IsClosedCurve ? Math.PI * MajorRadius * MinorRadius : base.Area;
+        public override double Area => IsClosedCurve ? Math.PI * MajorRadius * MajorRadius * RadiusRatio : base.Area;
 
         // walked as short chords, each covering an even step of the parameter
         internal override List<Piece> Pieces()
@@ -186,7 +182,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Point3d BasePoint { get; set; }
         public Vector3d UnitDir { get; set; } = Vector3d.XAxis;
-        public Point3d SecondPoint { get => BasePoint + UnitDir; set => UnitDir = (value - BasePoint).GetNormal(); }
 
         internal override List<Piece> Pieces() => new List<Piece> { new LinePiece(BasePoint, UnitDir.GetNormal(), 0, double.PositiveInfinity) };
         public override Extents3d GeometricExtents => throw new Runtime.Exception(Runtime.ErrorStatus.InvalidExtents);
@@ -202,7 +197,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Point3d BasePoint { get; set; }
         public Vector3d UnitDir { get; set; } = Vector3d.XAxis;
-        public Point3d SecondPoint { get => BasePoint + UnitDir; set => UnitDir = (value - BasePoint).GetNormal(); }
 
         internal override List<Piece> Pieces() =>
             new List<Piece> { new LinePiece(BasePoint, UnitDir.GetNormal(), double.NegativeInfinity, double.PositiveInfinity) };

@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double TextRotation { get; set; }
         public Point3d TextPosition { get => _textPos ?? DefaultTextPosition; set => _textPos = value; }
-        public bool UsingDefaultTextPosition => !_textPos.HasValue;
 
         /// <summary>What the dimension measures (a length in drawing units, or an angle in radians).</summary>
         public virtual double Measurement => 0;

@@ -122,7 +122,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool GradientOneColorMode { get; set; }
         public GradientPatternType GradientType { get; private set; }
         public string GradientName { get; private set; } = "";
-        public double GradientAngle { get; set; }
 
         public void SetHatchPattern(HatchPatternType patType, string patName)
         {

@@ -81,7 +81,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // ---- leaders and leader lines ----
         public int LeaderCount => _leaders.Count;
-        public int AddLeader()
+        internal int AddLeader()
         {
             var l = new LeaderData { Index = _nextLeader++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
             _leaders.Add(l);
@@ -102,7 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Line(i).V.Add(point);
             return i;
         }
-        public void RemoveLeaderLine(int leaderLineIndex) { var l = Line(leaderLineIndex); _lines.Remove(l); }
         public ArrayList GetLeaderIndexes() { var r = new ArrayList(); foreach (var l in _leaders) r.Add(l.Index); return r; }
         public ArrayList GetLeaderLineIndexes(int leaderIndex)
         {
@@ -123,7 +122,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The vertices of a leader line, its landing (the last one) included.</summary>
         public int VerticesCount(int leaderLineIndex) { var l = Line(leaderLineIndex); return l.V.Count + 1; }
         public Point3d GetFirstVertex(int leaderLineIndex) => GetVertex(leaderLineIndex, 0);
-        public Point3d GetLastVertex(int leaderLineIndex) { var l = Line(leaderLineIndex); return Landing(l); }
         public Point3d GetVertex(int leaderLineIndex, int index)
         {
             var l = Line(leaderLineIndex);
@@ -137,7 +135,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
             if (index == l.V.Count) l.Landing = position; else l.V[index] = position;
         }
-        public void AddFirstVertex(int leaderLineIndex, Point3d point) { AssertWriteEnabled(); Line(leaderLineIndex).V.Insert(0, point); }
 
         public Vector3d GetDogleg(int leaderIndex)
         {

@@ -30,18 +30,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    /// <summary>A picture placed by its lower-left corner and two edge vectors, clipped to a boundary.</summary>
+    /// <summary>A picture placed by its lower-left corner and two edge vectors.</summary>
     public partial class RasterImage
     {
-        List<Point3d> _clip;   // null: the whole frame
         public RasterImage() { }
         public ObjectId ImageDefId { get; set; }
         public CoordinateSystem3d Orientation { get; set; } = new CoordinateSystem3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public bool ShowImage { get; set; } = true;
         public bool ImageTransparency { get; set; }
-        public short Brightness { get; set; } = 50;
-        public short Contrast { get; set; } = 50;
-        public short Fade { get; set; }
 
         /// <summary>Ties the image to its definition (the definition's reactor list learns of it).</summary>
         public void AssociateRasterDef(RasterImageDef imageDef)
@@ -56,15 +52,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var o = Orientation;
             return new List<Point3d> { o.Origin, o.Origin + o.Xaxis, o.Origin + o.Xaxis + o.Yaxis, o.Origin + o.Yaxis };
         }
-        internal void SetClip(IEnumerable<Point3d> boundary) { _clip = new List<Point3d>(boundary); }
 
         /// <summary>The outline as a closed run of points (the last repeats the first).</summary>
         public Point3dCollection GetVertices()
         {
-            var pts = _clip ?? Frame();
             var r = new Point3dCollection();
-            foreach (var p in pts) r.Add(p);
-            if (pts.Count > 0 && !pts[0].IsEqualTo(pts[pts.Count - 1])) r.Add(pts[0]);
+            foreach (var p in Frame()) r.Add(p);
+            r.Add(Orientation.Origin);
             return r;
         }
         internal override List<Piece> Pieces()
@@ -78,32 +72,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
             var o = Orientation;
             Orientation = new CoordinateSystem3d(o.Origin.TransformBy(transform), o.Xaxis.TransformBy(transform), o.Yaxis.TransformBy(transform));
-            if (_clip != null) for (int i = 0; i < _clip.Count; i++) _clip[i] = _clip[i].TransformBy(transform);
         }
     }
 
-    /// <summary>A mask: a boundary that hides what lies under it.</summary>
+    /// <summary>A mask: a frame that hides what lies under it.</summary>
     public partial class Wipeout
     {
         public Wipeout() { }
-        /// <summary>The boundary in the plane of the normal (elevation taken from nothing: z = 0 in that plane).</summary>
-        public void SetFrom(Point2dCollection points, Vector3d normal)
-        {
-            AssertWriteEnabled();
-            var pts = new List<Point3d>();
-            foreach (Point2d p in points) pts.Add(Geo.OcsToWcs(p.X, p.Y, 0, normal));
-            var e = Geo.Extents(pts);
-            Orientation = new CoordinateSystem3d(e.MinPoint, new Vector3d(e.MaxPoint.X - e.MinPoint.X, 0, 0), new Vector3d(0, e.MaxPoint.Y - e.MinPoint.Y, 0));
-            SetClip(pts);
-        }
     }
 
     public partial class Ole2Frame
     {
         public Ole2Frame() { }
         public Rectangle3d Position { get; set; }
-        public double WcsWidth => Position.LowerLeft.DistanceTo(Position.LowerRight);
-        public double WcsHeight => Position.LowerLeft.DistanceTo(Position.UpperLeft);
         internal override List<Piece> Pieces()
         {
             var r = Position;
@@ -170,7 +151,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
             while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id) _frozen.Remove(id);
         }
-        public void ThawAllLayersInViewport() { AssertWriteEnabled(); _frozen.Clear(); }
         public bool IsLayerFrozenInViewport(ObjectId layerId) => _frozen.Contains(layerId);
         public ObjectIdCollection GetFrozenLayers()
         {
@@ -217,13 +197,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<Point3d> _v = new List<Point3d>();
         public Leader() { }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public bool HasArrowHead { get; set; } = true;
-        public ObjectId Annotation { get; set; }
-        public ObjectId DimensionStyle { get; set; }
-        public int NumVertices => _v.Count;
-        public bool AppendVertex(Point3d vertex) { AssertWriteEnabled(); _v.Add(vertex); return true; }
-        public Point3d VertexAt(int index) => _v[index];
-        public bool SetVertexAt(int index, Point3d vertex) { AssertWriteEnabled(); _v[index] = vertex; return true; }
         internal override Vector3d PlaneNormal => Normal;
         internal override List<Piece> Pieces()
         {
@@ -246,20 +219,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<Point3d> _ctrl = new List<Point3d>();
         List<double> _knots = new List<double>(), _weights = new List<double>();
         int _degree = 3;
-        bool _closed;
 
         public Spline() { }
-        public Spline(int degree, bool rational, bool closed, bool periodic, Point3dCollection controlPoints, DoubleCollection knots, DoubleCollection weights, double controlPointTolerance, double knotTolerance)
-        {
-            _degree = degree; _closed = closed;
-            foreach (Point3d p in controlPoints) _ctrl.Add(p);
-            foreach (double k in knots) _knots.Add(k);
-            if (rational) foreach (double w in weights) _weights.Add(w);
-        }
-        public int Degree => _degree;
-        public int NumControlPoints => _ctrl.Count;
-        public Point3d GetControlPointAt(int index) => _ctrl[index];
-        internal override bool IsClosedCurve => _closed || (_ctrl.Count > 2 && _ctrl[0].IsEqualTo(_ctrl[_ctrl.Count - 1]));
+        internal override bool IsClosedCurve => _ctrl.Count > 2 && _ctrl[0].IsEqualTo(_ctrl[_ctrl.Count - 1]);
 
         /// <summary>The point at knot value u (de Boor's algorithm, weighted when rational).</summary>
         Point3d At(double u)

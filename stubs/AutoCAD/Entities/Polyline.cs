@@ -28,7 +28,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Thickness { get; set; }
         public bool Plinegen { get; set; }
         public int NumberOfVertices => _v.Count;
-        public bool HasBulges { get { foreach (var v in _v) if (v.Bulge != 0) return true; return false; } }
         public double Length => Geo.Length(Pieces());
         internal override Vector3d PlaneNormal => Normal;
 
@@ -48,10 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPointAt(int index, Point2d pt) { Check(index); _v[index].Pt = pt; }
         public void SetBulgeAt(int index, double bulge) { Check(index); _v[index].Bulge = bulge; }
         public double GetBulgeAt(int index) { Check(index); return _v[index].Bulge; }
-        public void SetStartWidthAt(int index, double width) { Check(index); _v[index].StartWidth = width; }
-        public void SetEndWidthAt(int index, double width) { Check(index); _v[index].EndWidth = width; }
-        public double GetStartWidthAt(int index) { Check(index); return _v[index].StartWidth; }
-        public double GetEndWidthAt(int index) { Check(index); return _v[index].EndWidth; }
         public Point2d GetPoint2dAt(int index) { Check(index); return _v[index].Pt; }
         public Point3d GetPoint3dAt(int index) { Check(index); return Geo.OcsToWcs(_v[index].Pt.X, _v[index].Pt.Y, Elevation, Normal); }
         void Check(int index) { if (index < 0 || index >= _v.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex); }

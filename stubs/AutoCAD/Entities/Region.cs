@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; private set; } = Vector3d.ZAxis;
         public bool IsNull => _loops.Count == 0;
         public double Area => Math.Abs(Clipper.Area(Paths()));
-        public double Perimeter { get { double s = 0; foreach (var p in Pieces()) s += p.Length; return s; } }
 
         /// <summary>One region for each closed loop the curves make: a closed curve alone, or open
         /// curves joined end to end.</summary>

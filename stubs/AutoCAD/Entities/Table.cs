@@ -15,7 +15,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             public string Text = ""; public CellAlignment Align = CellAlignment.TopLeft;
             public ObjectId Block; public double Scale = 1; public bool AutoScale = true;
-            public bool? Top, Bottom, Left, Right;
+            public bool? Top, Bottom;
         }
         internal List<double> _rowH = new List<double>(), _colW = new List<double>();
         internal List<CellData> _cells = new List<CellData>();
@@ -75,11 +75,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
             _merges.RemoveAll(m => !(m[2] < range.TopRow || m[0] > range.BottomRow || m[3] < range.LeftColumn || m[1] > range.RightColumn));
             _merges.Add(new[] { range.TopRow, range.LeftColumn, range.BottomRow, range.RightColumn });
-        }
-        public void UnmergeCells(CellRange range)
-        {
-            AssertWriteEnabled();
-            _merges.RemoveAll(m => m[0] == range.TopRow && m[1] == range.LeftColumn && m[2] == range.BottomRow && m[3] == range.RightColumn);
         }
         /// <summary>The merged range a cell lies in; null when it is not merged.</summary>
         public CellRange GetMergeRange(int row, int column)
@@ -165,9 +160,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var cell = At(r, c);
                     // each cell draws its top and left edges; the last row and column their bottom and right
                     if (m.TopRow == r && Visible(cell.Top, r > 0 ? At(r - 1, c).Bottom : null)) Add(new Line(Corner(r, c), Corner(r, c + 1)));
-                    if (m.LeftColumn == c && Visible(cell.Left, c > 0 ? At(r, c - 1).Right : null)) Add(new Line(Corner(r, c), Corner(r + 1, c)));
+                    if (m.LeftColumn == c) Add(new Line(Corner(r, c), Corner(r + 1, c)));
                     if (r == _rowH.Count - 1 && Visible(cell.Bottom, null)) Add(new Line(Corner(r + 1, c), Corner(r + 1, c + 1)));
-                    if (c == _colW.Count - 1 && Visible(cell.Right, null)) Add(new Line(Corner(r, c + 1), Corner(r + 1, c + 1)));
+                    if (c == _colW.Count - 1) Add(new Line(Corner(r, c + 1), Corner(r + 1, c + 1)));
                     if (m.TopRow != r || m.LeftColumn != c) continue;
                     Point3d tl = Corner(r, c), br = Corner(m.BottomRow + 1, m.RightColumn + 1);
                     if (cell.Text.Length > 0)
@@ -234,36 +229,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly CellRange _range;
         internal CellBorders(CellRange range) { _range = range; }
-        public CellBorder Top => new CellBorder(_range, 0);
-        public CellBorder Right => new CellBorder(_range, 1);
-        public CellBorder Bottom => new CellBorder(_range, 2);
-        public CellBorder Left => new CellBorder(_range, 3);
+        public CellBorder Top => new CellBorder(_range, true);
+        public CellBorder Bottom => new CellBorder(_range, false);
     }
 
-    /// <summary>One side of the cells of a range: only the cells on that edge of the range take it.</summary>
+    /// <summary>The top or bottom side of the cells of a range: only the cells on that edge of the range take it.</summary>
     public partial class CellBorder
     {
-        readonly CellRange _range; readonly int _side;
-        internal CellBorder(CellRange range, int side) { _range = range; _side = side; }
+        readonly CellRange _range; readonly bool _top;
+        internal CellBorder(CellRange range, bool top) { _range = range; _top = top; }
         IEnumerable<Table.CellData> Edge()
         {
-            var t = _range.Table;
-            for (int r = _range.TopRow; r <= _range.BottomRow; r++)
-                for (int c = _range.LeftColumn; c <= _range.RightColumn; c++)
-                    if ((_side == 0 && r == _range.TopRow) || (_side == 2 && r == _range.BottomRow) || (_side == 3 && c == _range.LeftColumn) || (_side == 1 && c == _range.RightColumn))
-                        yield return t.At(r, c);
+            int r = _top ? _range.TopRow : _range.BottomRow;
+            for (int c = _range.LeftColumn; c <= _range.RightColumn; c++) yield return _range.Table.At(r, c);
         }
         public bool? IsVisible
         {
-            get { foreach (var c in Edge()) return Side(c); return null; }
+            get { foreach (var c in Edge()) return (_top ? c.Top : c.Bottom) ?? true; return null; }
             set
             {
                 _range.Table.AssertWriteEnabled();
-                foreach (var c in Edge())
-                    switch (_side) { case 0: c.Top = value; break; case 1: c.Right = value; break; case 2: c.Bottom = value; break; default: c.Left = value; break; }
+                foreach (var c in Edge()) if (_top) c.Top = value; else c.Bottom = value;
             }
         }
-        bool? Side(Table.CellData c) => (_side == 0 ? c.Top : _side == 1 ? c.Right : _side == 2 ? c.Bottom : c.Left) ?? true;
     }
 
     /// <summary>What a cell shows: one content, its text or its block (none when the cell is empty).</summary>

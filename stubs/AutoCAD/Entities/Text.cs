@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextVerticalMode VerticalMode { get; set; } = TextVerticalMode.TextBase;
         public ObjectId TextStyleId { get; set; }
         public string TextStyleName => Symbols.NameOf(TextStyleId) ?? "";
-        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
+        internal bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
 
         /// <summary>The justification as one attachment point (Align, Fit and Mid have none of their own).</summary>
         public AttachmentPoint Justify
@@ -147,7 +147,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _mtext == null ? null : (MText)_mtext.Clone();
             set { _mtext = value == null ? null : (MText)value.Clone(); IsMTextAttributeDefinition = value != null; if (value != null) TextString = value.Contents; }
         }
-        public void UpdateMTextAttributeDefinition() { if (_mtext != null) _mtext.Contents = TextString; }
     }
 
     public partial class AttributeReference
@@ -159,7 +158,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
         public bool LockPositionInBlock { get; set; }
-        public bool IsConstant { get; private set; }
         public bool IsMTextAttribute { get; private set; }
         MText _mtext;
         public MText MTextAttribute
@@ -172,7 +170,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetAttributeFromBlock(AttributeDefinition attdef, Matrix3d blockTransform)
         {
             SetPropertiesFrom(attdef);
-            Tag = attdef.Tag; TextString = attdef.TextString; Invisible = attdef.Invisible; IsConstant = attdef.Constant;
+            Tag = attdef.Tag; TextString = attdef.TextString; Invisible = attdef.Invisible;
             LockPositionInBlock = attdef.LockPositionInBlock;
             TextStyleId = attdef.TextStyleId; WidthFactor = attdef.WidthFactor; Oblique = attdef.Oblique; Thickness = attdef.Thickness;
             HorizontalMode = attdef.HorizontalMode; VerticalMode = attdef.VerticalMode;
