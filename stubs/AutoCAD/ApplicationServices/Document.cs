@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
             if (activate) Core.Application.DocumentManager.MdiActiveDocument = this;
-            StandIn.Host.Session.Dispatcher.Queue(this, command, echoCommand);
+            StandIn.Host.Session.Dispatcher.Queue(command, echoCommand);
         }
 
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
@@ -173,7 +173,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static partial class DocumentCollectionExtension
     {
         public static Document Add(this DocumentCollection docs, string templateFileName) => docs.AddFrom(templateFileName);
-        public static Document Open(this DocumentCollection docs, string fileName, bool forReadOnly, string password)
+        public static Document Open(this DocumentCollection docs, string fileName, bool forReadOnly, string password = null)
             => docs.Open(fileName, forReadOnly);
     }
 }

@@ -33,7 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get => GetVar("Origin", Point3d.Origin); set => SetVar("Origin", value); }
         public UnitsValue Units { get => GetVar("Units", UnitsValue.Undefined); set => SetVar("Units", value); }
         public BlockScaling BlockScaling { get => GetVar("BlockScaling", default(BlockScaling)); set => SetVar("BlockScaling", value); }
-        public bool Explodable { get => GetVar("Explodable", true); set => SetVar("Explodable", value); }
         public ObjectId LayoutId { get => GetVar("LayoutId", ObjectId.Null); set => SetVar("LayoutId", value); }
         public bool IsLayout => !LayoutId.IsNull && !LayoutId.IsErased;
         public bool IsAnonymous => Name.StartsWith("*") && !Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) && !Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
@@ -73,7 +72,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var me = ObjectId;
             var ids = Db == null ? new ObjectId[0] : Db.Live.OfType<BlockReference>()
-                .Where(r => r.Fields().Ids().Contains(me) && !r.OwnerIdField.IsNull).Select(r => r.ObjectId).ToArray();
+                .Where(r => r.BlockTableRecord == me && !r.OwnerIdField.IsNull).Select(r => r.ObjectId).ToArray();
             return new ObjectIdCollection(ids);
         }
 
@@ -109,7 +108,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get => GetVar("Off", false); set => SetVar("Off", value); }
         public bool IsLocked { get => GetVar("Locked", false); set => SetVar("Locked", value); }
         public bool IsPlottable { get => GetVar("Plottable", true); set => SetVar("Plottable", value); }
-        public bool IsHidden { get => GetVar("Hidden", false); set => SetVar("Hidden", value); }
         public Color Color { get => GetVar<Color>("Color", null) ?? Color.FromColorIndex(ColorMethod.ByAci, 7); set => SetVar("Color", value); }
         public LineWeight LineWeight { get => GetVar("LineWeight", LineWeight.ByLineWeightDefault); set => SetVar("LineWeight", value); }
         public Transparency Transparency { get => GetVar("Transparency", new Transparency((byte)255)); set => SetVar("Transparency", value); }
@@ -167,8 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal bool IsAnyOverridden => IsColorOverridden || IsTransparencyOverridden || IsPlotStyleOverridden;
 
         public void RemoveOverrides() { _layer.AssertWriteEnabled(); _color = null; _transparency = null; _plotStyle = null; }
-        public void RemoveColorOverride() { _layer.AssertWriteEnabled(); _color = null; }
-        public void RemoveTransparencyOverride() { _layer.AssertWriteEnabled(); _transparency = null; }
 
         internal ObjectFields ToFields()
         {
@@ -189,10 +185,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class LinetypeTableRecord
     {
-        public string AsciiDescription { get => GetVar("Description", ""); set => SetVar("Description", value); }
-        public string Comments { get => AsciiDescription; set => AsciiDescription = value; }
+        internal string AsciiDescription { get => GetVar("Description", ""); set => SetVar("Description", value); }
         public double PatternLength { get => GetVar("PatternLength", 0.0); set => SetVar("PatternLength", value); }
-        public bool IsScaledToFit { get => GetVar("ScaledToFit", false); set => SetVar("ScaledToFit", value); }
 
         // The dashes: length (negative for a gap, 0 for a dot) and the shape or text drawn on it.
         private List<ObjectFields> _dashes = new List<ObjectFields>();
@@ -204,24 +198,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         private T Dash<T>(int i, string key, T fallback) => _dashes[i].Get(key, fallback);
-        private void Dash(int i, string key, object value) { AssertWriteEnabled(); _dashes[i].Set(key, value); }
+        private void SetDash(int i, string key, object value) { AssertWriteEnabled(); _dashes[i].Set(key, value); }
 
         public double DashLengthAt(int index) => Dash(index, "Length", 0.0);
-        public void SetDashLengthAt(int index, double value) => Dash(index, "Length", value);
+        public void SetDashLengthAt(int index, double value) => SetDash(index, "Length", value);
         public int ShapeNumberAt(int index) => Dash(index, "Shape", 0);
-        public void SetShapeNumberAt(int index, int value) => Dash(index, "Shape", value);
+        public void SetShapeNumberAt(int index, int value) => SetDash(index, "Shape", value);
         public ObjectId ShapeStyleAt(int index) => Dash(index, "Style", ObjectId.Null);
-        public void SetShapeStyleAt(int index, ObjectId value) => Dash(index, "Style", value);
+        public void SetShapeStyleAt(int index, ObjectId value) => SetDash(index, "Style", value);
         public Vector2d ShapeOffsetAt(int index) => Dash(index, "Offset", new Vector2d(0, 0));
-        public void SetShapeOffsetAt(int index, Vector2d value) => Dash(index, "Offset", value);
+        public void SetShapeOffsetAt(int index, Vector2d value) => SetDash(index, "Offset", value);
         public double ShapeScaleAt(int index) => Dash(index, "Scale", 1.0);
-        public void SetShapeScaleAt(int index, double value) => Dash(index, "Scale", value);
+        public void SetShapeScaleAt(int index, double value) => SetDash(index, "Scale", value);
         public double ShapeRotationAt(int index) => Dash(index, "Rotation", 0.0);
-        public void SetShapeRotationAt(int index, double value) => Dash(index, "Rotation", value);
+        public void SetShapeRotationAt(int index, double value) => SetDash(index, "Rotation", value);
         public bool ShapeIsUcsOrientedAt(int index) => Dash(index, "UcsOriented", false);
-        public void SetShapeIsUcsOrientedAt(int index, bool value) => Dash(index, "UcsOriented", value);
+        public void SetShapeIsUcsOrientedAt(int index, bool value) => SetDash(index, "UcsOriented", value);
         public string TextAt(int index) => Dash(index, "Text", "");
-        public void SetTextAt(int index, string value) => Dash(index, "Text", value);
+        public void SetTextAt(int index, string value) => SetDash(index, "Text", value);
 
         internal override void WriteFields(ObjectFields f) { base.WriteFields(f); f.SetList("Dashes", _dashes); }
         internal override void ReadFields(ObjectFields f) { base.ReadFields(f); _dashes = f.GetList<ObjectFields>("Dashes"); }
@@ -234,9 +228,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TextSize { get => GetVar("TextSize", 0.0); set => SetVar("TextSize", value); }
         public double XScale { get => GetVar("XScale", 1.0); set => SetVar("XScale", value); }
         public double ObliquingAngle { get => GetVar("Oblique", 0.0); set => SetVar("Oblique", value); }
-        public double PriorSize { get => GetVar("PriorSize", 2.5); set => SetVar("PriorSize", value); }
         public bool IsShapeFile { get => GetVar("IsShapeFile", false); set => SetVar("IsShapeFile", value); }
-        public bool IsVertical { get => GetVar("IsVertical", false); set => SetVar("IsVertical", value); }
 
         // A TrueType face; an empty TypeFace means the style uses the font file in FileName.
         public FontDescriptor Font
@@ -286,8 +278,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Target { get => GetVar("Target", Point3d.Origin); set => SetVar("Target", value); }
         public Vector3d ViewDirection { get => GetVar("ViewDirection", Vector3d.ZAxis); set => SetVar("ViewDirection", value); }
         public double ViewTwist { get => GetVar("ViewTwist", 0.0); set => SetVar("ViewTwist", value); }
-        public double LensLength { get => GetVar("LensLength", 50.0); set => SetVar("LensLength", value); }
-        public bool PerspectiveEnabled { get => GetVar("Perspective", false); set => SetVar("Perspective", value); }
 
         // The view's UCS.
         public void SetUcs(Point3d origin, Vector3d xAxis, Vector3d yAxis) { SetVar("UcsOrigin", origin); SetVar("UcsX", xAxis); SetVar("UcsY", yAxis); }
@@ -296,10 +286,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var u = (UcsTableRecord)ucsId.Target;
             SetUcs(u.Origin, u.XAxis, u.YAxis);
         }
-        public void SetUcsToWorld() => SetUcs(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public CoordinateSystem3d Ucs => new CoordinateSystem3d(GetVar("UcsOrigin", Point3d.Origin), GetVar("UcsX", Vector3d.XAxis), GetVar("UcsY", Vector3d.YAxis));
     }
-
-    public partial class ViewTableRecord { }
-    public partial class ViewportTableRecord { }
 }
