@@ -161,15 +161,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var given = new List<ObjectId>();
             foreach (ObjectId id in dbObjIds) given.Add(id);
             _loops.Add(LoopFrom(loopType, given));
-            // an associative hatch is tied to its boundaries: it stands on each one's reactor list
-            var ids = new List<ObjectId>();
-            if (Associative)
-                foreach (var id in given)
-                {
-                    ids.Add(id);
-                    if (!ObjectId.IsNull) Symbols.Open(id)?.AddPersistentReactor(ObjectId);
-                }
-            _assoc.Add(ids);
+            // an associative hatch keeps its boundaries (and so stands among their reactors)
+            _assoc.Add(Associative ? given : new List<ObjectId>());
         }
 
         HatchLoop LoopFrom(HatchLoopTypes loopType, List<ObjectId> ids)
@@ -249,15 +242,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return r;
         }
         public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(_assoc[loopIndex].ToArray()); }
-        public void RemoveAssociatedObjectIds()
-        {
-            foreach (var ids in _assoc)
-            {
-                if (!ObjectId.IsNull) foreach (var id in ids) Symbols.Open(id)?.RemovePersistentReactor(ObjectId);
-                ids.Clear();
-            }
-            Associative = false;
-        }
+        public void RemoveAssociatedObjectIds() { foreach (var ids in _assoc) ids.Clear(); Associative = false; }
 
         /// <summary>Works out the hatch over its loops (the stand-in lays the pattern when asked, in
         /// Explode): here every loop of edges must close on itself.</summary>
