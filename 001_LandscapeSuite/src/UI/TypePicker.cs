@@ -28,7 +28,7 @@ namespace LandscapeSuite.UI
             _list = new ListBox
             {
                 MaxHeight = 360, MinHeight = 120, Margin = new Thickness(0, 6, 0, 0),
-                Background = Hn.Br(this, "HnField"), Foreground = Hn.Br(this, "HnInk"),
+                Background = Hn.Br(this, "HnSunken"), Foreground = Hn.Br(this, "HnInk"),
                 BorderBrush = Hn.Br(this, "HnEdge"),
             };
             _list.SelectionChanged += (s, e) => Gate(_list.SelectedItem != null, "Pick one.");
