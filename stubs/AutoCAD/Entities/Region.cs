@@ -43,7 +43,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static Region FromLoop(List<Piece> ps, Vector3d normal, Entity look)
         {
-            var r = new Region { Normal = normal.GetNormal() };
+            // a region faces up the way of its curve's normal (down-facing curves give up-facing regions,
+            // so that regions made in one plane always meet in the same coordinates)
+            var r = new Region { Normal = normal.Z < 0 ? -normal.GetNormal() : normal.GetNormal() };
             if (look != null) r.SetPropertiesFrom(look);
             var pts = new List<Point2d>();
             foreach (var p in ps)
