@@ -43,8 +43,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static Region FromLoop(List<Piece> ps, Vector3d normal, Entity look)
         {
-            // a region faces up the way of its curve's normal (down-facing curves give up-facing regions,
-            // so that regions made in one plane always meet in the same coordinates)
+            // a region lies in its curve's plane facing up (a curve whose normal points down gives an
+            // up-facing region), so regions made in one plane meet in the same coordinates
             var r = new Region { Normal = normal.Z < 0 ? -normal.GetNormal() : normal.GetNormal() };
             if (look != null) r.SetPropertiesFrom(look);
             var pts = new List<Point2d>();
