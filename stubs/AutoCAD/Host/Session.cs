@@ -35,7 +35,12 @@ namespace StandIn.Host
             Type[] types;
             try { types = plugin.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-            Type app = types.FirstOrDefault(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface);
+            Type app = null;
+            foreach (Type t in types)
+            {
+                try { if (!t.IsAbstract && !t.IsInterface && typeof(IExtensionApplication).IsAssignableFrom(t)) { app = t; break; } }
+                catch (SystemException) { }   // a type that cannot load here is not the entry
+            }
             if (app != null)
             {
                 Extension = (IExtensionApplication)Activator.CreateInstance(app, true);
