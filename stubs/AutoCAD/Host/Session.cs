@@ -44,7 +44,9 @@ namespace StandIn.Host
             if (app != null)
             {
                 Extension = (IExtensionApplication)Activator.CreateInstance(app, true);
-                Extension.Initialize();
+                // A failing Initialize is reported and the load goes on to the commands, as the host does.
+                try { Extension.Initialize(); }
+                catch (System.Exception ex) { HostIO.Out.WriteLine("\n" + app.FullName + ".Initialize failed: " + ex); }
             }
             Registry.Register(plugin);
             Dispatcher.Idle();
