@@ -297,7 +297,7 @@ namespace LandscapeSuite.Core.Kerbs
                     // Half a degree and half a millimetre of slack keep rounding noise from
                     // turning a square full unit into a mitre or part.
                     var kind = mit > 0.5 ? KerbPieceKind.Mitre
-                             : rwidth < L - 0.5 ? KerbPieceKind.Part : KerbPieceKind.Straight;
+                             : rwidth < L - 0.5 ? KerbPieceKind.Cut : KerbPieceKind.Whole;
                     res.Pieces.Add(new KerbPiece { Member = st, Kind = kind,
                         LengthMm = rwidth, MitreDeg = mit, Chainage = s.Ch0 + Math.Max(0, u[0]), Stretch = sIdx, Poly = poly });
                 }
@@ -467,9 +467,9 @@ namespace LandscapeSuite.Core.Kerbs
                     rwidth = (p1 - p0).Length; mbreadth = rwidth;
                 }
                 var kind = ch.Take == CurveTake.RadiusUnit
-                    ? (unit ? KerbPieceKind.Radius : KerbPieceKind.Part)
+                    ? (unit ? KerbPieceKind.RadiusUnit : KerbPieceKind.Cut)
                     : ch.Take == CurveTake.Tapered ? KerbPieceKind.Taper
-                    : (unit ? KerbPieceKind.Straight : KerbPieceKind.Part);
+                    : (unit ? KerbPieceKind.Whole : KerbPieceKind.Cut);
                 res.Pieces.Add(new KerbPiece { Member = ch.Member, Kind = kind,
                     LengthMm = rwidth, Chainage = s.Ch0 + R * sp[0], Stretch = sIdx, Poly = p,
                     TaperFace = kind == KerbPieceKind.Taper ? rwidth : 0,
