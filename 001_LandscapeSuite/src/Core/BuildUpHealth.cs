@@ -39,7 +39,7 @@ namespace LandscapeSuite.Core
             /// Sum over every drawing. A variant whose areas add to zero is left out of every row.
             /// </summary>
             public int Areas => AreasByPath.Values.Sum();
-            public List<NamedBuildUp> Stacks = new List<NamedBuildUp>();
+            public List<LandscapeSuite.Data.BuildUp> Stacks = new List<LandscapeSuite.Data.BuildUp>();
             /// <summary>
             /// Only a stack with at least one layer counts. A variant whose stacks are all null or
             /// empty reads as having no build-up.

@@ -13,9 +13,9 @@ namespace LandscapeSuite.Core
     public static class BuildUpReads
     {
         /// <summary>The variant's build-ups, named — the Build-Up tab's list.</summary>
-        public static List<NamedBuildUp> Of(string itemId, string variantKey)
+        public static List<BuildUp> Of(string itemId, string variantKey)
         {
-            List<NamedBuildUp> names = new List<NamedBuildUp>();
+            List<BuildUp> names = new List<BuildUp>();
             if (string.IsNullOrEmpty(itemId))
             {
                 return names;
@@ -32,7 +32,7 @@ namespace LandscapeSuite.Core
                     {
                         continue;
                     }
-                    names.Add(new NamedBuildUp
+                    names.Add(new BuildUp
                     {
                         Id = roster.Index.ToString(CultureInfo.InvariantCulture),
                         Name = roster.Name ?? "",
@@ -144,7 +144,7 @@ namespace LandscapeSuite.Core
 
         /// <summary>The stack's LAYERS for the courses. A non-membrane layer draws its
         /// OWN section hatch. A membrane, or a layer with NO section hatch, draws plain.</summary>
-        public static List<SectionLayer> SectionLayers(string itemId, string variantKey, NamedBuildUp stack)
+        public static List<SectionLayer> SectionLayers(string itemId, string variantKey, BuildUp stack)
         {
             List<SectionLayer> layers = new List<SectionLayer>();
             if (stack == null || stack.Layers == null)
@@ -181,7 +181,7 @@ namespace LandscapeSuite.Core
         /// <summary>The stack's LAYERS for the courses as the layer FORM works them:
         /// an item layer's hatch is the form's own (layer1Pattern, in its scale); any
         /// other layer draws its own pattern, scale and angle.</summary>
-        public static List<SectionLayer> ToSection(NamedBuildUp stack, string layer1Pattern, double layer1ScaleMm, double layer1Angle)
+        public static List<SectionLayer> ToSection(BuildUp stack, string layer1Pattern, double layer1ScaleMm, double layer1Angle)
         {
             List<SectionLayer> layers = new List<SectionLayer>();
             if (stack == null || stack.Layers == null)

@@ -97,7 +97,7 @@ namespace LandscapeSuite.Drawing
             if (blockId == null) { Say(ed, "that is not a placed hardscape area — nothing drawn."); return; }
 
             var layers = BuildUpReads.Of(blockId, variantKey);
-            NamedBuildUp stack = LaidOnRule.Pick(layers, laid.Key, laid.Value);
+            BuildUp stack = LaidOnRule.Pick(layers, laid.Key, laid.Value);
             if (stack == null || stack.Layers.Count == 0) { Say(ed, (jobName ?? "this variant") + " has no build-up yet — open its card's Build-Up row to write one. Nothing drawn."); return; }
 
             double den = 10;

@@ -72,7 +72,7 @@ namespace LandscapeSuite.Drawing
             public bool Laid;
             public LayRecord Record;
             /// <summary>The variant's named Build-Ups — the ones the Laid On choice picks from.</summary>
-            public List<NamedBuildUp> BuildUps = new List<NamedBuildUp>();
+            public List<BuildUp> BuildUps = new List<BuildUp>();
             /// <summary>The Laid On XData the area already carries — Id and name.</summary>
             public string LaidOnId = "";
             public string LaidOnName = "";

@@ -165,30 +165,30 @@ namespace LandscapeSuite.UI
             // The first area of the Lay stands for all of them; with no areas the floor itself is
             // used.
             if (LaidOnRule.RowShown(rep.BuildUps))
-            { NamedBuildUp hit = LaidOnRule.Pick(rep.BuildUps, rep.LaidOnId, rep.LaidOnName); p.LaidOn = hit != null ? hit.Name : null; }
+            { BuildUp hit = LaidOnRule.Pick(rep.BuildUps, rep.LaidOnId, rep.LaidOnName); p.LaidOn = hit != null ? hit.Name : null; }
             return p;
         }
 
         // the rows' build-up list — the floor's own variant
-        List<NamedBuildUp> Stacks()
+        List<BuildUp> Stacks()
         {
             LayPlacer.Lay ly = _picks[_cur].Lay;
             // The same representative as NewPick uses, so the rows offer the list the saved pick
             // was matched against.
             LayPlacer.Target rep = ly.Areas.Count > 0 ? ly.Areas[0] : _t;
-            return rep != null ? rep.BuildUps : new List<NamedBuildUp>();
+            return rep != null ? rep.BuildUps : new List<BuildUp>();
         }
 
         // the Laid On group (s414): the variant's build-ups, and a note when the saved one is gone
         Border LaidOnGroup()
         {
-            List<NamedBuildUp> sk = Stacks();
+            List<BuildUp> sk = Stacks();
             if (!LaidOnRule.RowShown(sk)) return null;
             LayPlacer.Target rep = _picks[_cur].Lay.Areas.Count > 0 ? _picks[_cur].Lay.Areas[0] : _t;
             ComboBox cb = new ComboBox { MinWidth = 160, Height = 22, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Left };
             int pick = 0;
             for (int i = 0; i < sk.Count; i++)
-            { NamedBuildUp bb = sk[i]; if (bb == null) continue; cb.Items.Add(bb.Name ?? ""); if (string.Equals(bb.Name ?? "", _laidOn ?? "", StringComparison.OrdinalIgnoreCase)) pick = cb.Items.Count - 1; }
+            { BuildUp bb = sk[i]; if (bb == null) continue; cb.Items.Add(bb.Name ?? ""); if (string.Equals(bb.Name ?? "", _laidOn ?? "", StringComparison.OrdinalIgnoreCase)) pick = cb.Items.Count - 1; }
             cb.SelectedIndex = pick;
             cb.SelectionChanged += (s, e) => { if (cb.SelectedItem == null) return; _laidOn = cb.SelectedItem as string; _lit = "laidon"; FootLine.Text = "Laid On " + _laidOn + " · kept on the area; the schedule keeps one code"; };
             Grid row = Hn.Table(this, 70); Hn.RowCell(this, row, "Laid On", cb);

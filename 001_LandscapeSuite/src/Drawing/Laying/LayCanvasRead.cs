@@ -524,7 +524,7 @@ namespace LandscapeSuite.Drawing.Laying
                 try
                 {
                     LayPlacer.Target t = cur.T;
-                    NamedBuildUp bu = t.BuildUps != null && t.BuildUps.Count > 0 ? LaidOnRule.Pick(t.BuildUps, null, run.Field.LaidOn) : null;
+                    LandscapeSuite.Data.BuildUp bu = t.BuildUps != null && t.BuildUps.Count > 0 ? LaidOnRule.Pick(t.BuildUps, null, run.Field.LaidOn) : null;
                     if (bu != null && bu.Layers.Count > 0)
                     {
                         string key = t.BlockId + "|" + t.VariantKey + "|" + bu.Id + "|" + bu.Name;

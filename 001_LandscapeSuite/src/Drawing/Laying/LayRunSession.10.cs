@@ -42,7 +42,7 @@ namespace LandscapeSuite.Drawing.Laying
                 Facts = _paveFacts, Loops = loops,
                 Arcs = loops.Select(x => new List<int[]>()).ToList(),
                 MmPerU = MmPerU, Normal = new double[] { 0, 0, 1 },
-                BuildUps = _paveUps ?? new List<NamedBuildUp>(), Colours = _paveCols ?? new List<ItemColour>(),
+                BuildUps = _paveUps ?? new List<BuildUp>(), Colours = _paveCols ?? new List<ItemColour>(),
                 H1Pattern = _paveH1, H1Scale = _paveH1Scale, H1Angle = _paveH1Angle, H1Origin = new LayPt(0, 0)
             };
             // Net is in square millimetres, so dividing by 1e6 gives square metres: a 2000 by 1500

@@ -66,7 +66,7 @@ namespace LandscapeSuite.Drawing.Laying
         /// <summary>cutting left a placed area short of the areas it becomes</summary>
         public readonly HashSet<string> SplitAreas = new HashSet<string>(StringComparer.Ordinal);
         private string _canvasNote = "";
-        private List<NamedBuildUp> _paveUps = new List<NamedBuildUp>();
+        private List<BuildUp> _paveUps = new List<BuildUp>();
         private List<ItemColour> _paveCols = new List<ItemColour>();
         private double _paveH1Scale = 1.0;
         private List<LayShapeValues> _shapeIn = new List<LayShapeValues>();

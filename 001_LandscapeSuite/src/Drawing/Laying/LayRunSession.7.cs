@@ -238,9 +238,9 @@ namespace LandscapeSuite.Drawing.Laying
             if (got == null || got.Spec == null)
                 return LayingLive.ItemRefused(name, got == null ? null : got.Refusal);
             // The picked item's build-ups and colours go with the areas that take it
-            List<NamedBuildUp> placerBuildUps;
+            List<BuildUp> placerBuildUps;
             try { placerBuildUps = BuildUpReads.Of(blockId, vk); }
-            catch (Exception ex) { Fault.Note("LayRun — the picked item's build-ups", ex); placerBuildUps = new List<NamedBuildUp>(); }
+            catch (Exception ex) { Fault.Note("LayRun — the picked item's build-ups", ex); placerBuildUps = new List<BuildUp>(); }
             List<ItemColour> placerColours;
             try
             {

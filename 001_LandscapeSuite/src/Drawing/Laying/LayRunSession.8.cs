@@ -132,7 +132,7 @@ namespace LandscapeSuite.Drawing.Laying
         {
             PaveId = itemId; PaveVk = vk ?? ""; PaveName = name;
             try { _paveFacts = LaySource.For(itemId, PaveVk); } catch (System.Exception ex) { Fault.Note("LayRun — the paving's tile was not read", ex); _paveFacts = null; }
-            try { _paveUps = BuildUpReads.Of(itemId, PaveVk); } catch (System.Exception ex) { Fault.Note("LayRun — the paving's build-ups", ex); _paveUps = new List<NamedBuildUp>(); }
+            try { _paveUps = BuildUpReads.Of(itemId, PaveVk); } catch (System.Exception ex) { Fault.Note("LayRun — the paving's build-ups", ex); _paveUps = new List<BuildUp>(); }
             try { _paveCols = VariantColours.Of(ItemColours.Of(Data.Db.ItemProps(itemId)), VariantColours.SlotOf(PaveVk)); } catch (System.Exception ex) { Fault.Note("LayRun — the paving's colours", ex); _paveCols = new List<ItemColour>(); }
             _paveH1 = null; _paveH1Scale = 1; _paveH1Angle = 0;
             try
