@@ -300,7 +300,7 @@ namespace LandscapeSuite.Drawing
                 MLeader ml = e as MLeader;
                 tagHandles.Add(h);
                 ids[h] = id;
-                string wore = TagOriginStamp.Read(ml);
+                var wore = TagOriginStamp.Read(ml);
                 var f = new LandscapeSuite.Core.OriginFacts
                 {
                     Handle = h,
