@@ -47,7 +47,7 @@ namespace LandscapeSuite.Core
                 Fix2Word = "Keep It", Fix2Door = "blocknames:keepedit:" + e.Item,
                 Fix2Tip = "the edit stays; the row is silent until the block is edited again",
                 Go = "Show", Door = "blocknames:show:" + e.Item, Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.Nothing : Locates.Drawing, Times = e.Placed,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = e.Placed,
             };
             // The dynamic note is appended to the text only; Put It Back keeps its fix door here,
             // unlike the changed-symbol row, which loses its fix for a dynamic block.
@@ -237,7 +237,7 @@ namespace LandscapeSuite.Core
                     Fix2Word = "Keep the Old Look", Fix2Door = "blocknames:keep:" + c.Item,
                     Fix2Tip = "they keep the look they wear; the row goes until its symbol changes again",
                     Go = "Show", Door = "blocknames:show:" + c.Item, Path = path,
-                    Locates = string.IsNullOrEmpty(path) ? Locates.Nothing : Locates.Drawing, Times = c.Placed,
+                    Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = c.Placed,
                 };
                 // Clearing all three fix fields removes the Update Them button; the Keep the Old
                 // Look choice stays.
@@ -263,7 +263,7 @@ namespace LandscapeSuite.Core
                            + ") and purges the copies; nothing moves, nothing is counted again, one Ctrl+Z ("
                            + "LSBLOCKTIDY" + ").",
                     Fix = "Tidy Block Names", FixDoor = KeyTidy, FixWord = "Tidy Block Names",
-                    Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nothing : Locates.Drawing,
+                    Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                     Lines = lines.Select(l => new ProblemLine { Text = l }).ToList(),
                 });
             }

@@ -359,7 +359,7 @@ namespace LandscapeSuite.Core
                 What = (total == 1 ? "One of the project's named UCSs stands differently in this drawing, or is missing from it."
                                    : total + " of the project's named UCSs stand differently in this drawing, or are missing from it."),
                 Path = f.Path,
-                Locates = string.IsNullOrEmpty(f.Path) ? Locates.None : Locates.File,
+                Locates = string.IsNullOrEmpty(f.Path) ? Locates.Nowhere : Locates.File,
                 Fix = TakeWord, FixDoor = TakeDoor, FixWord = TakeWord,
                 Fix2Word = KeepWord, Fix2Door = KeepDoor,
                 Fix2Tip = "The drawing keeps its own; asked again only if its numbers change.",

@@ -231,7 +231,7 @@ namespace LandscapeSuite.Drawing
                 Key = key, Sev = sev, Rank = 44, Icon = "⚠", Text = text,
                 Subject = subject, What = what, Path = path,
                 Locates = string.IsNullOrEmpty(path)
-                    ? Locates.None : Locates.OpenDrawing,
+                    ? Locates.Nowhere : Locates.File,
                 Fix = fix, FixDoor = fixDoor, FixWord = fix,
             };
 

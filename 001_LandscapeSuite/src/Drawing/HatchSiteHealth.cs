@@ -284,7 +284,7 @@ namespace LandscapeSuite.Drawing
                 Subject = "Hatch Lines Off the Site",
                 What = HatchSite.What(r.Site, r.Off.Count),
                 Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Tile,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Fix = "Turn Them Square",
                 FixDoor = "hsite:square",
                 FixWord = "Turn Them Square",

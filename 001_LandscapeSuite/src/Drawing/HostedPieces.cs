@@ -250,7 +250,7 @@ namespace LandscapeSuite.Drawing
         static Problem Row(string kind, Severity sev, string text, string subject, string what, string path, string fix, string fixDoor)
         {
             return new Problem { Producer = Producer, Family = "fault", Key = "hosted:" + kind, Sev = sev, Rank = 45, Icon = "⚠", Text = text, Subject = subject, What = what,
-                                 Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Show, Fix = fix, FixDoor = fixDoor, FixWord = fix };
+                                 Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Fix = fix, FixDoor = fixDoor, FixWord = fix };
         }
 
         // Health's doors. Follow puts a piece back where its own tag says it goes — one command, one transaction, so

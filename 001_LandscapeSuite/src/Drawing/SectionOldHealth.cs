@@ -168,7 +168,7 @@ namespace LandscapeSuite.Drawing
                 Subject = "Sections Drawn the Old Way",
                 What = What(olds.Count, set),
                 Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.Nothing : Locates.WholeFile,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Fix = "Turn Them Into Your Block",
                 FixDoor = "secold:turn",
                 FixWord = "Turn Them Into Your Block",

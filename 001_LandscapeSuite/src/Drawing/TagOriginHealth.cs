@@ -211,7 +211,7 @@ namespace LandscapeSuite.Drawing
                 Text = TagOrigin.Row(n),
                 Subject = "Tags Not Made by the Suite", What = TagOrigin.What(n),
                 Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Drawing,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Tip = "A suite tag remembers the door that made it, its own handle, its "
                     + "plant, its project and its drawing. A copy carries the stamp of the "
                     + "tag it was copied from; a tag made by hand carries none. Tags made "

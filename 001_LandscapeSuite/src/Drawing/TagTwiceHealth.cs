@@ -162,7 +162,7 @@ namespace LandscapeSuite.Drawing
             list.Add(new Problem
             {
                 Producer = "tagtwice", Family = "fault", Kind = "tagtwice",
-                Key = "tagtwice:row", Sev = Severity.Decide, Rank = 45, NoLeave = true, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.FindPath,
+                Key = "tagtwice:row", Sev = Severity.Decide, Rank = 45, NoLeave = true, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Icon = "⚠", Text = TagTwice.Row(rowNoun, r.Lines.Count),
                 Subject = rowNoun + " Tagged Twice",
                 What = TagTwice.What(rowNoun, r.Lines.Count, extra), Path = path,

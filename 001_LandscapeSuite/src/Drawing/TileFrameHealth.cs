@@ -119,7 +119,7 @@ namespace LandscapeSuite.Drawing
                 Text = LandscapeSuite.Core.Lay.TileFrameWords.Row(seen.Count),
                 Subject = "Old Tile Frames",
                 What = LandscapeSuite.Core.Lay.TileFrameWords.What(seen.Count, holding),
-                Path = path, Locates = string.IsNullOrEmpty(path) ? LandscapeSuite.Core.Locates.Nowhere : LandscapeSuite.Core.Locates.Drawing,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? LandscapeSuite.Core.Locates.Nowhere : LandscapeSuite.Core.Locates.File,
                 Fix = "Tidy Them", FixDoor = "tframe:tidy", FixWord = "Tidy Them",
                 Tip = "Only the frames the suite drew (its marked rectangle, shading and label) are counted. Lines left by an earlier Save are yours to erase: they carry no mark, so the suite never guesses at them."
             };

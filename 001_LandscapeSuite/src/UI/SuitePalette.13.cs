@@ -784,7 +784,7 @@ namespace LandscapeSuite.UI
                         Sev = LandscapeSuite.Core.Severity.Decide, Rank = 35, Icon = "▣", Subject = "Inside block definitions",
                         What = n + " suite item" + (n == 1 ? " sits" : "s sit") + " inside " + string.Join(", ", docs.ToArray()) + " — not counted",
                         Text = n + " suite item" + (n == 1 ? " sits" : "s sit") + " inside block definition" + (docs.Count == 1 ? " " : "s ") + string.Join(", ", docs.ToArray()) + " in " + fname + " — not counted; explode or edit the block" + (copen ? "" : " (read from the file's last save)"),
-                        Go = "show ▸", Door = "inblock:" + bpath, Locates = copen ? LandscapeSuite.Core.Locates.Show : LandscapeSuite.Core.Locates.TextInDrawing });
+                        Go = "show ▸", Door = "inblock:" + bpath, Locates = copen ? LandscapeSuite.Core.Locates.Entity : LandscapeSuite.Core.Locates.File });
                 }
             });
             Check(list, "inarray", () =>
@@ -814,7 +814,7 @@ namespace LandscapeSuite.UI
                         Sev = LandscapeSuite.Core.Severity.Decide, Rank = 34, Icon = "▣", Subject = "Inside an Array",
                         What = what + " — not counted",
                         Text = what + " in " + fname + " — not counted; Explode the array, or use Place Along Path" + (iopen ? "" : " (read from the file's last save)"),
-                        Go = "show ▸", Door = "inarray:" + bpath, Locates = iopen ? LandscapeSuite.Core.Locates.Show : LandscapeSuite.Core.Locates.TextInDrawing });
+                        Go = "show ▸", Door = "inarray:" + bpath, Locates = iopen ? LandscapeSuite.Core.Locates.Entity : LandscapeSuite.Core.Locates.File });
                 }
             });
             Check(list, "backupage", () =>

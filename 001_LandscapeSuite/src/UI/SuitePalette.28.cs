@@ -570,7 +570,7 @@ namespace LandscapeSuite.UI
                     Text = "Out-of-Date Tables · " + stale.Count + " — " + name + ": "
                         + string.Join("; ", stale.Select(s => Core.Tables.TableRules.HealthLine(s.Type, s.As, s.Space, s.Diff.RowsChanged, s.Diff.Quantities, s.Diff.Columns || s.Diff.Headings)).ToArray()),
                     Path = path,
-                    Locates = canFix ? Locates.Yes : Locates.ByName,
+                    Locates = canFix ? Locates.File : Locates.Nowhere,
                     AsOf = canFix ? default(DateTime) : kv.Value.AsOf,
                     Consequence = "Update keeps each table's layer, space, place, scope, columns and look, asks first about cells changed by hand, and is one undo.",
                     Lines = stale.Select(s => new LandscapeSuite.Core.ProblemLine

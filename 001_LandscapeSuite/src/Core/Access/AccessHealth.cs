@@ -353,7 +353,7 @@ namespace LandscapeSuite.Core.Access
                     Text = "A route fails: " + subject + (rt.Found ? " (" + Len(rt.LengthMm) + ")" : "") + ": "
                         + string.Join("; ", errs.Select(x => x.Text)) + ".",
                     Consequence = detail.Count == 0 ? null : string.Join(" · ", detail),
-                    Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.NoSelect : Locates.Thumbnail,
+                    Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                     Go = "show ▸", Door = Producer + ":show:" + rt.Key,
                     Lines = lines,
                     AsOf = DateTime.Now
@@ -713,7 +713,7 @@ namespace LandscapeSuite.Core.Access
                 Producer = Producer, Family = Producer, Key = Producer + ":" + kind + ":" + id,
                 Sev = sev, Rank = 43, Icon = sev == Severity.Know ? "ℹ" : "⚠",
                 Text = text, Subject = subject, What = what,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.NoSelect : Locates.Thumbnail,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 // the fact's own door (the sizing-door rule, attributed-colour pass 3): the
                 // door printed on the chip is the door the row carries — never the old empty one
                 Go = line != null ? line.Word : null,

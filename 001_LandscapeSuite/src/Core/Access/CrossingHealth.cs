@@ -180,7 +180,7 @@ namespace LandscapeSuite.Core.Access
                 Producer = Producer, Family = "carparks", Key = "crossing:" + id + ":" + kind,
                 Sev = sev, Rank = 40, Icon = "⚠", Text = text,
                 Subject = subject, What = what, Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.No : Locates.Zoom,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Go = "show ▸", Door = "crossing:show:" + id, Fix = fix, FixDoor = fixDoor, FixWord = fix,
                 Lines = new List<ProblemLine> { new ProblemLine
                 {

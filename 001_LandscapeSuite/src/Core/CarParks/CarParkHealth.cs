@@ -135,7 +135,7 @@ namespace LandscapeSuite.Core.CarParks
             {
                 Producer = Producer, Key = "carpark:" + id + ":" + kind, Sev = sev, Rank = 50, Icon = "⚠",
                 Text = text, Subject = subject, What = what, Path = path,
-                AsOf = asOf, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.File,
+                AsOf = asOf, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Go = go, Door = door
             };
         }

@@ -437,7 +437,7 @@ namespace LandscapeSuite.Core.Kerbs
                     }
                     else
                     {
-                        var z0 = OnArc(s.C, R, x0), z1 = OnArc(s.C, R, x1);
+                        LayPt z0 = OnArc(s.C, R, x0), z1 = OnArc(s.C, R, x1);
                         var n = Perp(Unit(z1 - z0)) * (side * w);
                         poly = new List<LayPt> { z0, z1, z1 + n, z0 + n };
                         len = (z1 - z0).Length;
@@ -461,7 +461,7 @@ namespace LandscapeSuite.Core.Kerbs
                 }
                 else
                 {                               // a chordal piece, back straight
-                    var p0 = OnArc(s.C, R, aa), p1 = OnArc(s.C, R, e);
+                    LayPt p0 = OnArc(s.C, R, aa), p1 = OnArc(s.C, R, e);
                     var n = Perp(Unit(p1 - p0)) * (side * w);
                     p = new List<LayPt> { p0, p1, p1 + n, p0 + n };
                     rwidth = (p1 - p0).Length; mbreadth = rwidth;
@@ -566,7 +566,7 @@ namespace LandscapeSuite.Core.Kerbs
         /// </summary>
         private static Line2? Mitre(Seg a, Seg b, int side, double w)
         {
-            var nA = Perp(a.DirA) * (side * w), nB = Perp(b.DirA) * (side * w);
+            LayPt nA = Perp(a.DirA) * (side * w), nB = Perp(b.DirA) * (side * w);
             LayPt x;
             if (!LineX(a.A + nA, a.DirA, b.A + nB, b.DirA, out x)) return null;
             var d = (x - a.B);

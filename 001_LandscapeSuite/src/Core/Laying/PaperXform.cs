@@ -408,7 +408,7 @@ namespace LandscapeSuite.Core.Laying
             {
                 Producer = Producer, Family = "fault", Key = key + ":" + path, Sev = sev, Rank = 46,
                 Icon = sev == Severity.Know ? "ℹ" : "⚠", Text = text, Subject = subject, What = what,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Place
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File
             };
         }
     }

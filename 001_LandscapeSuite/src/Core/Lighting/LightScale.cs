@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core.Lighting
                     (stale.Count == 1 ? "its code's block" : "their codes' blocks") + " for the drawing as it stands: the marks at their size on paper, the bodies and beams true where they read; nothing moves, a light you scaled by hand keeps its scale, the count is the same, one Ctrl+Z (LSLIGHTSCALE). Leave It keeps them as drawn.",
                 Fix = "Redraw", FixWord = "Redraw", FixDoor = KeyScale,
                 Go = "Show", Door = "sizes:lightscaleshow:" + handles,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Which,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Times = n,
                 Lines = stale.Select(s => new ProblemLine
                 {

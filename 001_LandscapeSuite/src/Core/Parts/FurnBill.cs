@@ -256,7 +256,7 @@ public static Problem DetailRow(string path, PartLevel now, double den, IList<Le
             + " — the drawing reads " + FurnLevel.Words(now, den) + " now. Redraw draws " + (stale.Count == 1 ? "its block" : "their blocks")
             + " so, in place: nothing moves, the pieces are counted the same either way, one Ctrl+Z (LSDETAIL).",
         Fix = "Redraw", FixWord = "Redraw", FixDoor = Producer + ":detail", Go = "Show", Door = Producer + ":detailshow:" + Join(stale.SelectMany(s => s.Handles)),
-        Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Layout, Times = pieces,
+        Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = pieces,
         Lines = stale.Select(s => new ProblemLine {
             Text = (s.ItemName + " " + s.SizeWords).Trim() + " · " + N(s.Placed) + (s.Placed == 1 ? " piece" : " pieces"),
             Detail = FurnLevel.DrawnWord(s.Drawn) + ", now " + FurnLevel.Word(now),
@@ -291,7 +291,7 @@ public static Problem RootRow(string path, IList<FixFinding> found) {
         Fix = "Use the Extended Root", FixWord = "Use the Extended Root", FixDoor = Producer + ":fixext:" + pieces,
         Fix2Word = "Keep As Is", Fix2Door = Producer + ":fixkeep:root|" + pieces, Fix2Tip = "the standard root stays; the row goes for these pieces",
         Go = "Show", Door = Producer + ":fixshow:" + pieces,
-        Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Layout, Times = found.Count,
+        Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = found.Count,
         Lines = found.Select(f => new ProblemLine {
             Text = (f.ItemName + " " + f.SizeWords).Trim() + " on " + (f.Ground == null || f.Ground.Where.Length == 0 ? "its paving" : f.Ground.Where),
             Detail = (f.Ground == null ? "" : f.Ground.PavingBedWords) + " > " + Footings.Mm(f.Footing.RootMm / 3) + ": the extended root "
@@ -321,7 +321,7 @@ public static Problem SoftRow(string path, IList<FixFinding> found) {
         Fix = "Change Fixing", FixWord = "Change Fixing", FixDoor = Producer + ":fixchange:" + pieces,
         Fix2Word = "Keep As Is", Fix2Door = Producer + ":fixkeep:soft|" + pieces, Fix2Tip = "they stay surface bolted on pads; the row goes for these pieces",
         Go = "Show", Door = Producer + ":fixshow:" + pieces,
-        Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Layout, Times = found.Count,
+        Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = found.Count,
         Lines = found.Select(f => new ProblemLine {
             Text = (f.ItemName + " " + f.SizeWords).Trim() + " on " + (f.Ground == null || f.Ground.Where.Length == 0 ? "a planting bed or a lawn" : f.Ground.Where),
             Detail = f.Footing == null ? "" : f.Footing.KindName + " · no slab under it",

@@ -129,7 +129,7 @@ namespace LandscapeSuite.Core.Parts
                 Fix2Word = "Keep As Is", Fix2Door = "sizes:fixkeep:" + KeepMix + "|" + Join(handles),
                 Fix2Tip = "the seats stay as they are; the row goes for these pieces",
                 Go = "Show", Door = "sizes:fixshow:" + Join(handles),
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.Here, Times = n,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = n,
                 Lines = BuildMixLines(f, loMm, hiMm)
             };
         }
@@ -307,7 +307,7 @@ namespace LandscapeSuite.Core.Parts
                     + " along its own length by the least that clears (LSTRUNKMOVE, one Ctrl+Z); Keep As Is leaves "
                     + (found.Count == 1 ? "it" : "them") + " where " + (found.Count == 1 ? "it stands" : "they stand") + ".",
                 Go = "Show", Door = "sizes:fixshow:" + arg,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.Here, Times = found.Count
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = found.Count
             };
             if (movable.Count > 0)
             {
@@ -377,7 +377,7 @@ namespace LandscapeSuite.Core.Parts
                 Fix2Word = "Keep As Is", Fix2Door = "sizes:fixkeep:" + KeepParts + "|" + arg,
                 Fix2Tip = "the parts stay as they are; the row goes for these pieces",
                 Go = "Show", Door = "sizes:fixshow:" + arg,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.Here, Times = placed,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Times = placed,
                 Lines = lines.Select(l => new ProblemLine
                 {
                     Text = l.Words + " · " + l.Checks,

@@ -168,7 +168,7 @@ namespace LandscapeSuite.Core.Placing
                 Producer = Producer, Family = "runs", Key = "run:" + id + ":" + kind,
                 Sev = sev, Rank = 40, Icon = "⚠", Text = text,
                 Subject = subject, What = what,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Point,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.Point,
                 Go = "show ▸", Door = "run:show:" + id,
                 Fix = fix, FixDoor = fixDoor, FixWord = fix,
                 Lines = new List<ProblemLine>

@@ -255,7 +255,7 @@ namespace LandscapeSuite.Core.SetOut
         {
             return new Problem { Producer = Producer, Family = "fault", Key = "coord:" + kind,
                 Sev = sev, Rank = 44, Icon = "⚠", Text = text, Subject = subject, What = what,
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Here, Fix = fix, FixDoor = fixDoor, FixWord = fix };
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File, Fix = fix, FixDoor = fixDoor, FixWord = fix };
         }
     }
 }

@@ -135,7 +135,7 @@ namespace LandscapeSuite.Core.Types
                     Fix2Door = "sizes:notaskeep:" + tail,
                     Fix2Tip = "it stays as drawn; the row is silent until it drifts again",
                     Go = "Show", Door = "sizes:notasshow:" + tail,
-                    Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Car
+                    Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File
                 };
                 if (f.Kind == Kind.Edited)
                 {

@@ -112,7 +112,7 @@ namespace LandscapeSuite.Core.Types
                 Fix = "Redraw Them", FixDoor = KeyFollow + ":" + target, FixWord = "Redraw Them",
                 Fix2Word = "Keep the Old Look", Fix2Door = "sizes:keep:" + target, Fix2Tip = "they stay as drawn; the row goes until it changes again",
                 Go = "Show", Door = "sizes:show:" + target,
-                Path = s.Path, Locates = string.IsNullOrEmpty(s.Path) ? Locates.Nothing : Locates.File,
+                Path = s.Path, Locates = string.IsNullOrEmpty(s.Path) ? Locates.Nowhere : Locates.File,
                 Times = s.Placed
             };
         }
@@ -136,7 +136,7 @@ namespace LandscapeSuite.Core.Types
                     + "On the board: Pieces Follow Their Size, Ask First by default.",
                 Fix = "Stamp Them", FixDoor = KeyStamp, FixWord = "Stamp Them",
                 Go = "Show", Door = "sizes:stampshow:" + string.Join(",", items.SelectMany(i => i.Handles).Take(500).ToArray()),
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nothing : Locates.File,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Lines = items.Select(i => new ProblemLine
                 {
                     Text = i.ItemName + " · " + TypeWords.Pieces(i.Count, "piece", "pieces"), Word = "Show",
@@ -348,7 +348,7 @@ namespace LandscapeSuite.Core.Types
                 Fix = "Select", FixDoor = "sizes:clashselect:" + string.Join(",", clashes.Select(c => c.Piece.Handle).ToArray()), FixWord = "Select",
                 Fix2Word = "Leave It", Fix2Door = "sizes:clashleave:" + string.Join(",", clashes.Select(c => c.Piece.Handle).ToArray()),
                 Fix2Tip = "nothing moves; the row forgets these pieces",
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nothing : Locates.File,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Lines = lines, Times = clashes.Count
             };
         }

@@ -258,7 +258,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                 Key = "kerb:" + kind, Sev = sev, Rank = 44,
                 Icon = "⚠", Text = text, Subject = subject, What = what,
                 Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.None : Locates.Select,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Fix = fix, FixDoor = fixDoor, FixWord = fix
             };
         }

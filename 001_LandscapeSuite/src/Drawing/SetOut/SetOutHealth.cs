@@ -217,7 +217,7 @@ namespace LandscapeSuite.Drawing.SetOut
                 Producer = Producer, Family = "fault", Key = "setout:" + kind,
                 Sev = sev, Rank = 45, Icon = "⚠", Text = text,
                 Subject = subject, What = what, Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.No : Locates.Yes,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Fix = fix, FixDoor = fixDoor, FixWord = fix
             };
             return row;

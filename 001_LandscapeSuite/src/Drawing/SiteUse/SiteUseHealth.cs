@@ -278,8 +278,8 @@ namespace LandscapeSuite.Drawing.SiteUse
                 FixDoor = x.FixWord != null ? "siteuse:" + (x.FixAct ?? "profile") + ":" + x.Key
                     : (x.Keys.Length > 0 ? "siteuse:profile:" + x.Key : null),
                 Path = path,
-                Locates = string.IsNullOrEmpty(path) ? Locates.NotReadYet
-                    : x.Handles.Count > 0 ? Locates.AllGone : Locates.Here,
+                Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere
+                    : x.Handles.Count > 0 ? Locates.Entity : Locates.File,
                 AsOf = DateTime.Now,
             };
         }

@@ -227,7 +227,7 @@ namespace LandscapeSuite.Drawing.Walkways
                 What = kept.Count == 1 ? Low(kept[0].Text)
                         : kept.Count + " points: " + string.Join(" · ", kept.Select(x => Low(x.Text))),
                 Text = name + ": " + string.Join("; ", kept.Select(x => x.Text)) + ".",
-                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.No : Locates.File,
+                Path = path, Locates = string.IsNullOrEmpty(path) ? Locates.Nowhere : Locates.File,
                 Door = lines.Count > 0 ? lines[0].Door : ("walkway:show:" + cp + ":" + w.Id),
                 Lines = lines, AsOf = DateTime.Now
             };
