@@ -98,7 +98,7 @@ namespace LandscapeSuite.Core
         {
             // A Loose size has no roles, so it is never open by role; IsEmpty checks it by
             // whitespace instead.
-            if (Set == SetKind.Loose) return -1;
+            if (Set == SetKind.None) return -1;
             var p = RoleParts();
             for (int i = 0; i < p.Count; i++) if (!SizeSets.Chosen(p[i])) return i;
             return -1;
@@ -108,7 +108,7 @@ namespace LandscapeSuite.Core
         // exactly what was picked, so every working flow behaves as it always did.
         public string PickRole(int role, string label)
         {
-            if (Set == SetKind.Loose) return Pick("size", label);
+            if (Set == SetKind.None) return Pick("size", label);
             var parts = RoleParts();
             // An index outside the roles changes nothing and keeps the size choice open.
             if (role < 0 || role >= parts.Count) return "size";
@@ -127,7 +127,7 @@ namespace LandscapeSuite.Core
         {
             var set = Set;
             // Without the choice list nothing can be looked up, so fixed parts stay open.
-            if (set == SetKind.Loose || Choices == null) return;
+            if (set == SetKind.None || Choices == null) return;
             var parts = RoleParts();
             bool did = false;
             for (int s = 1; s < parts.Count; s++)
@@ -148,7 +148,7 @@ namespace LandscapeSuite.Core
             // one-part set; the other parts belonged to the old set's roles.
             var part = SizeSets.IsSet(Size) ? SizeSets.Parts(Size).FirstOrDefault() : Size;
             if (!SizeSets.Chosen(part)) part = "";
-            Size = after == SetKind.Loose ? (part ?? "") : (string.IsNullOrEmpty(part) ? "" : SizeSets.Join(new[] { part }));
+            Size = after == SetKind.None ? (part ?? "") : (string.IsNullOrEmpty(part) ? "" : SizeSets.Join(new[] { part }));
             Pack = null;   // a mix's shares go with the size they were for (v2 §6.8 B)
             AutoFill();
         }
@@ -290,11 +290,11 @@ namespace LandscapeSuite.Core
             {
                 case "size":
                     if (Set == SetKind.RandomLength) return ToggleLength(value);
-                    if (Set != SetKind.Loose) return PickRole(0, value);
+                    if (Set != SetKind.None) return PickRole(0, value);
                     Size = (value ?? "").Trim(); break;
                 // Moving into a shaped set with its size not yet complete sends the user back to
                 // size before anything else.
-                case "pat":  { var before = Set; Pat = (value ?? "").Trim(); PatternMoved(before, Set); if (Set != SetKind.Loose && IsEmpty("size")) return "size"; } break;
+                case "pat":  { var before = Set; Pat = (value ?? "").Trim(); PatternMoved(before, Set); if (Set != SetKind.None && IsEmpty("size")) return "size"; } break;
                 case "fin":  Fin = (value ?? "").Trim(); break;
                 // A hand pick of application overrides the shelf, so AppFromShelf is cleared.
                 case "app":  App = (value ?? "").Trim(); AppFromShelf = false; break;
@@ -371,7 +371,7 @@ namespace LandscapeSuite.Core
         {
             switch (f)
             {
-                case "size": return Set == SetKind.Loose ? (Size ?? "") : SizeSets.Words(SizeSets.Join(RoleParts()));
+                case "size": return Set == SetKind.None ? (Size ?? "") : SizeSets.Words(SizeSets.Join(RoleParts()));
                 case "pat":  return Pat ?? "";
                 case "fin":  return Fin ?? "";
                 case "app":  return App ?? "";
@@ -616,7 +616,7 @@ namespace LandscapeSuite.Core
             {
                 if (!IsEmpty("size")) rules.AddRange(RandomLength.Rules(Size, Pack));
             }
-            else if (Set != SetKind.Loose)
+            else if (Set != SetKind.None)
             {
                 rules.AddRange(SizeSets.Rules(Set, RoleParts(), choices == null ? (Func<string, bool>)null : choices.HasSize));
             }

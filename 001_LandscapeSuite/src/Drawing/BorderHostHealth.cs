@@ -106,7 +106,7 @@ namespace LandscapeSuite.Drawing
                     HostVerdict v = rec.Judge(alive, print);
                     // A band still on its unchanged outline is dropped here and never reaches
                     // Rows.
-                    if (v == HostVerdict.Untouched) continue;
+                    if (v == HostVerdict.Fine) continue;
                     judged.Add(new Judged
                     {
                         BorderId = b.BorderId,
@@ -351,7 +351,7 @@ namespace LandscapeSuite.Drawing
                     HostVerdict nowV = rec.Judge(true, nowHsp);
                     // Re-Lay All skips a band still on its outline; the one
                     // band's door still re-lays it: you asked for it.
-                    if (borderIds == null && nowV == HostVerdict.Untouched) continue;
+                    if (borderIds == null && nowV == HostVerdict.Fine) continue;
                     string relayAreaId = string.IsNullOrEmpty(rec.Area)
                         ? rec.Host : rec.Area;
                     var lay = rec.Lay.Clone();

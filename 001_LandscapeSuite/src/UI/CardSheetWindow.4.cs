@@ -416,7 +416,7 @@ namespace LandscapeSuite.UI
         {
             string _d, _b;
             CountEngine.SplitVariantKey(HvKey(), out _d, out _b, out string szSet, out _);
-            return Lay.SizeSets.KindOf(szSet) != Lay.SetKind.Core;
+            return Lay.SizeSets.KindOf(szSet) != Lay.SetKind.None;
         }
 
         /// <summary>The plan spec this variant should show. A set's plan is its pieces lined
@@ -428,7 +428,7 @@ namespace LandscapeSuite.UI
                 Lay.SetKind sk = Lay.SizeSets.KindOf(vp);
                 // The set branch applies only when both the kind is not Core and the size part
                 // really is a set. Otherwise the pattern's bond, then a plain stack, is tried.
-                if (sk != Lay.SetKind.Core && Lay.SizeSets.IsSet(vd))
+                if (sk != Lay.SetKind.None && Lay.SizeSets.IsSet(vd))
                     return Lay.LaySource.SpecForSet(Lay.SizeSets.BondCodeOf(sk),
                                                     Lay.SizeSets.SizesOf(vd), "one", 0);
                 PatternFact h = string.IsNullOrEmpty(vp) ? null : HvChoices().PatternOf(vp);

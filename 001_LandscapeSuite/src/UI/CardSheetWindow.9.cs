@@ -222,7 +222,7 @@ namespace LandscapeSuite.UI
             }
 
             // A set is more than one size, so it is picked by its own row.
-            if (_draft.Set != SetKind.Single)
+            if (_draft.Set != SetKind.None)
             {
                 MkSetSizePick(host);
                 return;
@@ -366,7 +366,7 @@ namespace LandscapeSuite.UI
             _mkL = _mkW = _mkT = "";
             // In a set, the new size goes to the role whose form asked for it; _mkRole below zero
             // means no role asked.
-            if (_draft.Set != SetKind.Single && _mkRole >= 0)
+            if (_draft.Set != SetKind.None && _mkRole >= 0)
                 PickRole(_mkRole, label);   // chosen for the role that asked
             else
                 Pick("size", label);
@@ -419,7 +419,7 @@ namespace LandscapeSuite.UI
             // The choices are reloaded from the database after removal rather than edited in
             // place.
             _choices = VariantChoices.Load(_def.Id);
-            if (_draft.Set != SetKind.Single)
+            if (_draft.Set != SetKind.None)
             {
                 // Every set role that held the removed size goes back to
                 // no answer.
@@ -463,7 +463,7 @@ namespace LandscapeSuite.UI
                 var ss = set; // per-iteration capture
                 var kind = SizeSets.KindOf(set);
                 // Single sets are listed but cannot be picked: no action, shown amber.
-                if (kind == SetKind.Single)
+                if (kind == SetKind.None)
                 {
                     grid.Children.Add(MkTile(BlankPic(B("HnShot")), set, "not built yet",
                                              false, "amber", null, false));

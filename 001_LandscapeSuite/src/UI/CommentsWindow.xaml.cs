@@ -424,7 +424,7 @@ namespace LandscapeSuite.UI
             // here.
             if (c != null && c.State == CommentState.ToCheck && c.Refuse("done", me) == null)
                 _primary = Primary.Done;
-            else if (c != null && c.State == CommentState.Open && c.Refuse("fixed", me) == null)
+            else if (c != null && c.State == CommentState.ToFix && c.Refuse("fixed", me) == null)
                 _primary = Primary.Fixed;
 
             // When nothing waits on you the button still reads "Done · No", but disabled.

@@ -67,7 +67,7 @@ namespace LandscapeSuite.UI
         private void DropAt(BlockDef def, Verb armed, System.Drawing.Point screen)
         {
             var way = Core.ItemsLaw.Drop(armed.Key);
-            if (way == Core.ItemsLaw.DropWay.Void)
+            if (way == Core.ItemsLaw.DropWay.None)
             {
                 _said = null; Say(Core.ItemsLaw.DropNothing(way, armed.Name, true), true); Build();
                 return;

@@ -455,7 +455,7 @@ namespace LandscapeSuite.UI
             HashSet<string> muted = null;
             foreach (Comment c in r.Comments)
             {
-                if (c == null || c.State != CommentState.Open || string.IsNullOrEmpty(c.Row)) continue;
+                if (c == null || !c.Open || string.IsNullOrEmpty(c.Row)) continue;
                 // Rows this seat may not judge are skipped entirely, so _keptSeen is neither
                 // filled nor cleared for them.
                 if (!JudgedHere(r.Pid, c.RowIn)) continue;

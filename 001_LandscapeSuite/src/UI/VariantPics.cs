@@ -218,7 +218,7 @@ namespace LandscapeSuite.UI
             var kind = SizeSets.KindOf(q.Name);
             // For a size set the spec is built from the set's own bond and example sizes,
             // replacing the single-tile spec.
-            if (kind != SetKind.SingleUnit)
+            if (kind != SetKind.None)
                 sp = LaySource.SpecForSet(SizeSets.BondCodeOf(kind), SizeSets.Example(kind, l, w), "one", 0);
             if (sp == null) return cv;
             List<LayPt[]> parts;

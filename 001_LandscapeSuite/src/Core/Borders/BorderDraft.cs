@@ -602,7 +602,7 @@ namespace LandscapeSuite.Core.Borders
                 foreach (var h in holes) L.Islands[h.Key] = false;
                 L.IsleOff.Clear(); L.Seams.Clear(); L.Nbr.Clear(); L.Drawn.Clear();
                 for (int i = 0; i < g.NbrSeams.Count; i++)
-                    if (g.Conns[i].Kind != ConnKind.None) Pairs[BorderPlan.PairKey(g.NbrSeams[i])] = "bb";
+                    if (g.Conns[i].Kind != ConnKind.Free) Pairs[BorderPlan.PairKey(g.NbrSeams[i])] = "bb";
             }
             else if (which == "reset")
             {
@@ -748,7 +748,7 @@ namespace LandscapeSuite.Core.Borders
                 var full = grp.All(i => g.NbrSeams[i].Full);
                 title = NameOf(sm.A) + " | " + NameOf(sm.B) + " · " + M2(BorderPlan.GroupLen(g, grp)) + " m"
                     + (sm.Tag != null ? " · a curve" : "");
-                if (cn.Kind == ConnKind.None)
+                if (cn.Kind == ConnKind.Free)
                 {
                     opts = full
                         ? new List<KeyValuePair<string, string>> { G("a", "In " + a), G("c", "Centred"), G("b", "In " + b), G("off", "Leave Out") }
@@ -794,7 +794,7 @@ namespace LandscapeSuite.Core.Borders
                 foreach (var i in BorderPlan.SeamGroup(g, Pop.X))
                 {
                     var sm = g.NbrSeams[i]; var cn = g.Conns[i];
-                    if (cn.Kind == ConnKind.None)
+                    if (cn.Kind == ConnKind.Free)
                     {
                         // "a" is the default next to an area with no border, so it is stored as no
                         // entry.
@@ -837,7 +837,7 @@ namespace LandscapeSuite.Core.Borders
             var sm = g.NbrSeams[x]; var cn = g.Conns[x];
             var a = Sn(NameOf(sm.A)); var b = Sn(NameOf(sm.B));
             var ch = cn.Choice;
-            if (cn.Kind == ConnKind.None)
+            if (cn.Kind == ConnKind.Free)
                 return ch == "off" ? "Left Out" : ch == "c" ? "Centred" : "In " + (ch == "b" ? b : a);
             if (ch == "bb") return "Back to Back";
             if (cn.Kind == ConnKind.Same)

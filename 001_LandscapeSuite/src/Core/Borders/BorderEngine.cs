@@ -260,7 +260,7 @@ namespace LandscapeSuite.Core.Borders
                 for (int k = ip.Count - 1; k >= 0; k--) ring.Add(ip[k]);
                 double ratio = (b - a) / p;
                 // Anything under a third of a standard length is a plug.
-                outPieces.Add(new BorderPiece { Poly = ring, Kind = ratio < 1.0 / 3.0 ? PieceKind.Plug : PieceKind.Tapered, Ratio = ratio,
+                outPieces.Add(new BorderPiece { Poly = ring, Kind = ratio < 1.0 / 3.0 ? PieceKind.Sliver : PieceKind.Taper, Ratio = ratio,
                     TaperOut = PathLength(op), TaperIn = PathLength(ip) });
             }
             return outPieces;
@@ -284,7 +284,7 @@ namespace LandscapeSuite.Core.Borders
         {
             var taper = WholeCourse(run, S, En, p, d, rule, out var gap, joinStart, joinEnd);
             open = gap + curve.LaidGap;
-            whole = curve.Rule == CurveRule.Whole || (curve.Rule == CurveRule.Automatic && open <= curve.JointMax + 1e-9);
+            whole = curve.Rule == CurveRule.Whole || (curve.Rule == CurveRule.ByUnit && open <= curve.JointMax + 1e-9);
             if (!whole) return ArcPieces(run, S, En, p, rule);
             return taper;
         }
@@ -381,7 +381,7 @@ namespace LandscapeSuite.Core.Borders
                     OB = T[T.Count - 1]; IB = U[U.Count - 1];
                 }
                 double ratio = (b - a) / p;
-                var kind = ratio < 1.0 / 3.0 ? PieceKind.Plug : (!edge && ratio >= 0.98 ? PieceKind.Straight : PieceKind.Shaped);
+                var kind = ratio < 1.0 / 3.0 ? PieceKind.Sliver : (!edge && ratio >= 0.98 ? PieceKind.Full : PieceKind.Cut);
                 // The ring is wound the same way whichever chain is the shorter.
                 List<LayPt> ring = outer ? new List<LayPt> { OA, OB, IB, IA } : new List<LayPt> { IA, IB, OB, OA };
                 pieces.Add(new BorderPiece { Poly = ring, Kind = kind, Ratio = ratio });

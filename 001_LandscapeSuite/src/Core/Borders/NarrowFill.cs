@@ -111,7 +111,7 @@ namespace LandscapeSuite.Core.Borders {
         }
         if (!changed) continue;
         if (poly.Count < 3 || System.Math.Abs(LayMath.Area(poly)) < 1.0) { pieces.RemoveAt(k); homes.Remove(pc); }   // nothing left of this piece
-        else { double full = System.Math.Abs(LayMath.Area(pc.Poly)); pc.Ratio = full > 0 ? pc.Ratio * System.Math.Abs(LayMath.Area(poly)) / full : pc.Ratio; pc.Poly = poly; if (pc.Kind == PieceKind.None) pc.Kind = PieceKind.Cut; }
+        else { double full = System.Math.Abs(LayMath.Area(pc.Poly)); pc.Ratio = full > 0 ? pc.Ratio * System.Math.Abs(LayMath.Area(poly)) / full : pc.Ratio; pc.Poly = poly; if (pc.Kind == PieceKind.Full) pc.Kind = PieceKind.Cut; }
       }
       // (iii) every other piece whose centroid lies inside a trimmed meeting piece is consumed by it.
       if (homes.Count > 0) {

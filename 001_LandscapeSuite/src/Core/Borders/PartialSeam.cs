@@ -53,7 +53,7 @@ namespace LandscapeSuite.Core.Borders {
       // Area A's lay is kept only when the resolved unit is the same as A's; a different unit
       // would not match A's lay, so the unit's default is used.
       s.Lay = c.Lay ?? (ruleA != null && BorderUnit.Same(s.Unit, ruleA.Unit) ? ruleA.EffLay : BorderRules.DefaultLay(s.Unit));
-      s.Sits = c.Sits ?? (ruleA != null ? SeamSits.In : SeamSits.Out);
+      s.Sits = c.Sits ?? (ruleA != null ? SeamSits.InA : SeamSits.InB);
       return s;
     }
 
@@ -78,7 +78,7 @@ namespace LandscapeSuite.Core.Borders {
       bool one = s.Bands == SeamBands.One;
       // In line needs all four to match A's: one band, sitting in, the same unit and the same lay.
       // Any mismatch lays a separate band.
-      res.InLine = ruleA != null && one && s.Sits == SeamSits.In && BorderUnit.Same(s.Unit, ruleA.Unit) && s.Lay == ruleA.EffLay;
+      res.InLine = ruleA != null && one && s.Sits == SeamSits.InA && BorderUnit.Same(s.Unit, ruleA.Unit) && s.Lay == ruleA.EffLay;
       if (res.AreaBorder != null) {
         if (res.InLine) res.AreaPieces.AddRange(res.AreaBorder.Pieces);
         else {

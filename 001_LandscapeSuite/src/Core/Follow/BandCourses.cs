@@ -67,7 +67,7 @@ namespace LandscapeSuite.Core.Follow
             if (extra <= ExactTol) { n--; extra = W - n * w - n * j; }
             // The cut goes to one edge by default when the strip is wider than a third of a piece
             // plus a hair. Otherwise the spare is shared equally.
-            deflt = extra > w / MinRunPerWidth + ThirdHair ? CourseCut.FromC : CourseCut.Equal;
+            deflt = extra > w / MinRunPerWidth + ThirdHair ? CourseCut.ThisEdge : CourseCut.Equal;
             CourseCut cut = forced ?? deflt;
 
             // Equal - the spare shared between both edges. An edge no wider than a hair gives up one

@@ -100,7 +100,7 @@ public static class BandFill
                 // The 1% slack keeps Clipper rounding from marking an untouched piece as fitted. A
                 // sliver keeps its kind.
                 if (Math.Abs(Clipper.Area(seg)) < a0 * 0.99 && pc.Kind != BandPieceKind.Sliver)
-                { if (pc.Kind == BandPieceKind.L) pc.Kind = BandPieceKind.CutToFit; pc.Fitted = true; }
+                { if (pc.Kind == BandPieceKind.Whole) pc.Kind = BandPieceKind.CutToFit; pc.Fitted = true; }
             }
         }
     }
@@ -249,7 +249,7 @@ public static class BandFill
                     if (!spanned)
                     {
                         pc.Fitted = true;
-                        if (pc.Kind == BandPieceKind.L) pc.Kind = BandPieceKind.CutToFit;
+                        if (pc.Kind == BandPieceKind.Whole) pc.Kind = BandPieceKind.CutToFit;
                     }
                     // The taken part is removed from the remainder, so no later piece takes it
                     // twice.
@@ -543,7 +543,7 @@ public static class BandFill
             var pi = Pts(bestP);
             if (FollowGeom.Area(pi) < 0) pi.Reverse();
             best.Poly = pi; best.Fitted = true;
-            if (best.Kind == BandPieceKind.L || best.Kind == BandPieceKind.Sliver) best.Kind = BandPieceKind.CutToFit;
+            if (best.Kind == BandPieceKind.Whole || best.Kind == BandPieceKind.Sliver) best.Kind = BandPieceKind.CutToFit;
             var saved = best.Dir;
             // Measure reads Dir but never writes it. Restoring it keeps the neighbour's laying
             // direction for the merged piece.

@@ -19,7 +19,7 @@ namespace LandscapeSuite.Core.Follow
     /// </summary>
     public enum FollowBond { Stack, Run2, Run3, Herring, Basket, Run4 }
 
-    public enum FollowKind { Full, Cut, Taper, Fit, Sliver }
+    public enum FollowKind { Full, Cut, Taper, Fit, Sliver, Rebate, Unknown }
 
     public enum FollowMode { None, Ring, Band, Disc, Sides, Graph }
 

@@ -767,7 +767,7 @@ namespace LandscapeSuite.Core.Follow
             if (why2 != null) { why = why2; return null; }
             // a dead end of a straight leg is cut along the outline side it runs into, within three widths, unless that side is
             // within two degrees of running along the leg
-            foreach (BandNode n in g.Nodes) if (n.Kind == BandNodeKind.DeadEnd && n.Ends.Count == 1)
+            foreach (BandNode n in g.Nodes) if (n.Kind == BandNodeKind.End && n.Ends.Count == 1)
                 {
                     int en = n.Ends[0]; BandLeg L = g.Legs[en >> 1];
                     if (L.Arc) continue;
@@ -1097,7 +1097,7 @@ namespace LandscapeSuite.Core.Follow
             foreach (var kv in plans.OrderBy(k => k.Key))
             {
                 var ch = choices.FirstOrDefault(c => c.Leg == kv.Key);
-                string side = ch == null ? "" : (kv.Value.Cut == CourseCut.Inside ? (ch.ThisSide == "kerb" ? "kerb" : "outer") : ch.ThisSide == "kerb" ? "open" : "inner");
+                string side = ch == null ? "" : (kv.Value.Cut == CourseCut.ThisEdge ? (ch.ThisSide == "kerb" ? "kerb" : "outer") : ch.ThisSide == "kerb" ? "open" : "inner");
                 string how = kv.Value.Exact ? kv.Value.Widths.Count + " whole courses" : kv.Value.Cut == CourseCut.Equal ? "both edges equal" : "cut course on the " + side + " side";
                 res.Notes.Add("Leg " + (kv.Key + 1).ToString(Inv) + " · " + how + " · " + kv.Value.Words);
             }

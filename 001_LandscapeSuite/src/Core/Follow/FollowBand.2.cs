@@ -126,7 +126,7 @@ namespace LandscapeSuite.Core.Follow
                 // Joint opening on the outside of a curve grows as p*d/r. Example: p = 600, d =
                 // 300, r = 3000 gives 60.
                 double open = double.IsPositiveInfinity(rmin) ? 0 : p * d / rmin;
-                bool whole = mode == CurveRule.Whole || (mode == CurveRule.Approx && open <= gmax + 0.01);
+                bool whole = mode == CurveRule.Whole || (mode == CurveRule.ByUnit && open <= gmax + 0.01);
                 // Stacked courses share ticks from the first course, so whole-piece placement,
                 // which spaces ticks by its own arc, is turned off.
                 if (S.StackFrom != null) whole = false;
@@ -325,8 +325,8 @@ namespace LandscapeSuite.Core.Follow
                             pc = new List<LayPt>(pA);
                             for (int i = pB.Count - 1; i >= 0; i--) pc.Add(pB[i]);
                             llo = FollowGeom.PathLen(pA); lhi = FollowGeom.PathLen(pB);
-                            if (fit) kind = FollowGeom.Judge(pc, p, d, th) == FollowKind.Sliver ? FollowKind.FitSliver : FollowKind.Fit;
-                            else if (uk && mbnd.Full) kind = Math.Abs(llo - lhi) > 0.01 * p ? FollowKind.BentLong : FollowKind.Full;
+                            if (fit) kind = FollowGeom.Judge(pc, p, d, th) == FollowKind.Sliver ? FollowKind.Sliver : FollowKind.Fit;
+                            else if (uk && mbnd.Full) kind = Math.Abs(llo - lhi) > 0.01 * p ? FollowKind.Taper : FollowKind.Full;
                             else kind = FollowGeom.Judge(pc, p, d, th);
                         }
                         // 半平面で切り取る

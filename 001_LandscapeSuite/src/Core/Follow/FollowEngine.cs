@@ -900,7 +900,7 @@ namespace LandscapeSuite.Core.Follow
             }
             Action<BorderPiece, bool> add = (pc, fit) =>
             {
-                var kind = pc.Kind == PieceKind.Whole ? FollowKind.Full : pc.Kind == PieceKind.Taper ? FollowKind.Taper : pc.Kind == PieceKind.Sliver ? FollowKind.Sliver : fit ? FollowKind.Fit : FollowKind.Cut;
+                var kind = pc.Kind == PieceKind.Full ? FollowKind.Full : pc.Kind == PieceKind.Taper ? FollowKind.Taper : pc.Kind == PieceKind.Sliver ? FollowKind.Sliver : fit ? FollowKind.Fit : FollowKind.Cut;
                 res.Pieces.Add(new FollowPiece { Poly = pc.Poly, Kind = kind, Course = pc.Course, End = true, Llo = pc.TaperIn, Lhi = pc.TaperOut });
             };
             foreach (var pc in main.Pieces)
@@ -1617,7 +1617,7 @@ namespace LandscapeSuite.Core.Follow
             res.PatternOpen = open;
             // Laying whole is used when the rule asks for it, or when the rule is auto and the
             // opening fits the joint limit.
-            if (inp.Curves == CurveRule.Whole || inp.Curves == CurveRule.Auto && open <= u.JointMax + 1e-9)
+            if (inp.Curves == CurveRule.Whole || inp.Curves == CurveRule.ByUnit && open <= u.JointMax + 1e-9)
             {
                 var bent = FollowPattern.Bent(u.Bond, u.L, u.W, c, r0, r1, a0, a1);
                 res.Pieces.AddRange(bent.List);

@@ -196,7 +196,7 @@ namespace LandscapeSuite.Core.Follow
                     bool whole = Math.Abs(cuts[i + 1] - cuts[i] - u.P) < 1e-6
                                  || (i + 2 == cuts.Count && Math.Abs(cuts[i + 1] - cuts[i] - u.L) < 1e-6);
                     pieces.Add(new FollowPiece
-                    { Poly = poly, Kind = whole ? FollowKind.Stone : FollowKind.Segment, Course = (int)Math.Round((cy - sy) / u.D) });
+                    { Poly = poly, Kind = whole ? FollowKind.Full : FollowKind.Cut, Course = (int)Math.Round((cy - sy) / u.D) });
                     if (pieces.Count > PieceCap)
                     { res.Notes.Add("past " + PieceCap.ToString("N0", Inv) + " pieces: a bigger unit, or the area in parts"); return res; }
                 }
@@ -276,7 +276,7 @@ namespace LandscapeSuite.Core.Follow
                             .Select(p => p.Select(v => f.ToWorld(new LayPt(v.x, v.y))).ToList()).ToList();
                         pieces.Add(new FollowPiece
                         { Poly = kept[0], Extra = kept.Count > 1 ? kept.Skip(1).ToList() : null,
-                            Kind = ra <= 0 ? FollowKind.Centre : (after > 0.996 * before ? FollowKind.Sector : FollowKind.Segment),
+                            Kind = ra <= 0 ? FollowKind.Full : (after > 0.996 * before ? FollowKind.Full : FollowKind.Cut),
                             Centre = ra <= 0, Course = (int)Math.Round(r0 / u.D),
                             Ring = f.ToWorld(org) });
                         if (pieces.Count > PieceCap)
@@ -372,7 +372,7 @@ namespace LandscapeSuite.Core.Follow
                 // it as cut.
                 res.Pieces.Add(new FollowPiece { Poly = parts[0],
                     Extra = parts.Count > 1 ? parts.Skip(1).ToList() : null, Course = p.Course, Centre = p.Centre,
-                    Ring = p.Ring, Kind = after < before / 9 ? FollowKind.Sliver : FollowKind.Segment, Part = true });
+                    Ring = p.Ring, Kind = after < before / 9 ? FollowKind.Sliver : FollowKind.Cut, Part = true });
             }
         }
 

@@ -378,7 +378,7 @@ namespace LandscapeSuite.Core.Follow
                         // A stick within 1 mm² of full L×W area is whole and marked Rebate. Any
                         // other piece is Parted.
                         bool two = Math.Abs(area - u.L * u.W) < 1;
-                        res.Pieces.Add(new FollowPiece { Poly = BK(pieces[0]), Extra = pieces.Count > 1 ? pieces.Skip(1).Select(BK).ToList() : null, Kind = two ? FollowKind.Rebate : FollowKind.Parted, Course = -1, Run = -1 });
+                        res.Pieces.Add(new FollowPiece { Poly = BK(pieces[0]), Extra = pieces.Count > 1 ? pieces.Skip(1).Select(BK).ToList() : null, Kind = two ? FollowKind.Rebate : FollowKind.Cut, Course = -1, Run = -1 });
                         gn++; ga += area;
                     }
                 }

@@ -302,7 +302,7 @@ namespace LandscapeSuite.Core.Lay
         private static List<LayPt> OnTheGrid(List<LayPt> loop, LaySpec spec, LayPlace pl, ShapeCut sc)
         {
             // Only plank bonds are snapped; every other bond keeps the loop as drawn.
-            if (spec.Bond != LayBond.Planks) return loop;
+            if (spec.Bond != LayBond.RandomLength) return loop;
             var sp = Simplify(loop);
             if (sp.Count != 4) return loop;
             var fc = sp.Select(pl.ToLocal).ToList();

@@ -215,7 +215,7 @@ namespace LandscapeSuite.Core.Lay
             {
                 // A whole piece is skipped unless it is a centre piece; centre pieces still get a
                 // label but no ring.
-                if (pc.Kind == FollowKind.Whole && !pc.Centre) continue;     // whole pieces: nothing to ring
+                if (pc.Kind == FollowKind.Full && !pc.Centre) continue;     // whole pieces: nothing to ring
                 string lab = PieceLabel(pc, u);
                 if (pc.Centre || pc.Poly == null || pc.Poly.Count < 3)
                 {

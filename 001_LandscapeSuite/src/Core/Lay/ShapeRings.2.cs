@@ -152,7 +152,7 @@ namespace LandscapeSuite.Core.Lay
                 foreach (FollowPiece p in lay.Pieces)
                 {
                     if (p.Centre) o.CentreStones++;
-                    else if (p.Kind == FollowKind.Whole) o.Whole++;
+                    else if (p.Kind == FollowKind.Full) o.Whole++;
                     else if (p.Kind == FollowKind.Taper) o.Tapered++;
                     else o.Cut++;
                 }

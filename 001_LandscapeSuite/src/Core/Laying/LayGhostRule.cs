@@ -112,7 +112,7 @@ namespace LandscapeSuite.Core.Laying
         // True when every line RUNS WHOLE: no bond, no gap, nothing drawn. Broken-lay breaks its lines, so EVERY
         // joint matters and the threshold is higher. The canvas asks this once to choose EveryJointFrom.
         public static bool LinesRunWhole(LaySpec s) => s != null
-            && s.Bond == LayBond.None && s.EffGap <= 0 && string.IsNullOrEmpty(s.Drawn);
+            && s.Bond == LayBond.Stack && s.EffGap <= 0 && string.IsNullOrEmpty(s.Drawn);
         /// <summary>
         /// Without whole running lines, the threshold for drawing every joint rises from 6 px to 15
         /// px.

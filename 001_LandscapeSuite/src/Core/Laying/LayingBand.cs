@@ -457,7 +457,7 @@ namespace LandscapeSuite.Core.Laying
             var b = run.Band;
             var pc = g.Conns[x];
             var group = LandscapeSuite.Core.Borders.BorderPlan.SeamGroup(g, x);
-            if (pc.Kind == LandscapeSuite.Core.Borders.ConnKind.NoneOf)
+            if (pc.Kind == LandscapeSuite.Core.Borders.ConnKind.Free)
             {
                 bool on = NeighbourHasBand(run, g, x, handle);
                 foreach (var xx in group)

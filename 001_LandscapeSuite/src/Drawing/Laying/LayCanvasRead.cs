@@ -919,7 +919,7 @@ namespace LandscapeSuite.Drawing.Laying
             {
                 string corner = draft.CornerCode(lay);
                 // Any corner code other than "butt" or "piece" draws as a mitre.
-                BorderCorner pol = corner == "butt" ? BorderCorner.Butt : corner == "piece" ? BorderCorner.TriangleEnds : BorderCorner.Mitre;
+                BorderCorner pol = corner == "butt" ? BorderCorner.Butt : corner == "piece" ? BorderCorner.Piece : BorderCorner.Mitre;
                 if (geo.Loops != null)
                     foreach (PlanLoop lp in geo.Loops)
                     {

@@ -250,8 +250,8 @@ sealed partial class LayRunSession
         if (kind == "curve")
         {
             // Each press steps Cut → Whole → Bent → Cut.
-            Run.Band.Curves = Run.Band.Curves == CurveRule.Cut ? CurveRule.Whole
-                : Run.Band.Curves == CurveRule.Whole ? CurveRule.Bent : CurveRule.Cut;
+            Run.Band.Curves = Run.Band.Curves == CurveRule.Tapered ? CurveRule.Whole
+                : Run.Band.Curves == CurveRule.Whole ? CurveRule.ByUnit : CurveRule.Tapered;
             _flash = "round a curve: " + BorderDraft.CurveWord(Run.Band.Curves);
             return;
         }

@@ -88,7 +88,7 @@ namespace LandscapeSuite.Drawing.Laying
                     LaySpec laySpec = sp == null ? null : LayPlacer.Override(sp, c0);
                     string why = laySpec != null && LayingLive.SetCannotFollow(laySpec, Run.Field.Direction) ? LayingLive.SetFollowRefusal(laySpec) : null;
                     if (why != null) { f.Refusal = why; f.RefusalFix = "Follow the Edges lays one size: 0°, 90°, 45° or Along an Edge"; _refusalFull = why + " — Follow the Edges lays one size: 0°, 90°, 45° or Along an Edge."; }
-                    else if (laySpec == null) { LaySpec over = sp != null ? sp.WithJoint(c0.Joint == "two" ? LayJoint.Two : c0.Joint == "one" ? LayJoint.One : sp.Joint, c0.Gap ?? sp.Gap) : null; string why2 = sp == null ? (t.Facts != null ? t.Facts.Refusal : "not readable") : LaySource.MisfitSentence(over); f.Refusal = LayingLive.ShortRefusal(over, why2); f.RefusalFix = LayingLive.RefusalFix(over); _refusalFull = why2; }
+                    else if (laySpec == null) { LaySpec over = sp != null ? sp.WithJoint(c0.Joint == "two" ? LayJoint.TwoLines : c0.Joint == "one" ? LayJoint.OneLine : sp.Joint, c0.Gap ?? sp.Gap) : null; string why2 = sp == null ? (t.Facts != null ? t.Facts.Refusal : "not readable") : LaySource.MisfitSentence(over); f.Refusal = LayingLive.ShortRefusal(over, why2); f.RefusalFix = LayingLive.RefusalFix(over); _refusalFull = why2; }
                     else
                     {
                         _refusalFull = null;
