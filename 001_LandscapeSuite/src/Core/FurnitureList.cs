@@ -548,7 +548,8 @@ namespace LandscapeSuite.Core
         {
             AddAPiece = 0,
             EditInTheLibrary = 1,
-            AddASize = 2
+            AddASize = 2,
+            EditInTheDrawing = 3
         }
     }
 }

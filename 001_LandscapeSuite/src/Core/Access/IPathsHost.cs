@@ -33,6 +33,7 @@ namespace LandscapeSuite.Core.Access
         OneWay,
         TwoFlares,
         ThreeSides,
-        Lowered
+        Lowered,
+        Parallel
     }
 }

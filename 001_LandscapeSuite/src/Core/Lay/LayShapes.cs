@@ -562,7 +562,7 @@ namespace LandscapeSuite.Core.Lay
             // Without a chosen fill, the area is still set, but the row is not counted.
             r.Counted = !string.IsNullOrEmpty(with);
             r.M2 = s.AreaMm2 / 1e6;
-            if (r.Fill == ShapeFill.WholeTiles && fillSpec != null && LayPattern.Module(fillSpec).Fits && s.Outline.Count > 0)
+            if (r.Fill == ShapeFill.AnotherTile && fillSpec != null && LayPattern.Module(fillSpec).Fits && s.Outline.Count > 0)
             {
                 var loops = s.Outline.Cast<IList<LayPt>>().ToList();
                 var origin = LayCount.CentredOrigin(Outer(loops), fillSpec, fillAngleDeg);
@@ -589,8 +589,8 @@ namespace LandscapeSuite.Core.Lay
             }
             if (plan.Middle.Count > 0)
             {
-                var r = new ShapeRow { Fill = middle, With = middle == ShapeFill.WholeTiles ? middleWith : null, M2 = plan.MiddleMm2 / 1e6 };
-                r.Counted = middle == ShapeFill.WholeTiles && !string.IsNullOrEmpty(middleWith);
+                var r = new ShapeRow { Fill = middle, With = middle == ShapeFill.AnotherTile ? middleWith : null, M2 = plan.MiddleMm2 / 1e6 };
+                r.Counted = middle == ShapeFill.AnotherTile && !string.IsNullOrEmpty(middleWith);
                 if (r.Counted && middleSpec != null && LayPattern.Module(middleSpec).Fits)
                 {
                     var loops = plan.Middle.Cast<IList<LayPt>>().ToList();

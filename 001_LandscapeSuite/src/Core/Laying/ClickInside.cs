@@ -86,7 +86,7 @@ namespace LandscapeSuite.Core.Laying
                 {
                     // With equal shapes the closed curve is kept even if the hatch's loop came
                     // first; other kinds never replace it.
-                    if (l.Kind == InsideKind.Loop && best.Kind != InsideKind.Loop) best = l;
+                    if (l.Kind == InsideKind.Curve && best.Kind != InsideKind.Curve) best = l;
                 }
                 else if (l.Area < best.Area)
                 {
@@ -105,10 +105,10 @@ namespace LandscapeSuite.Core.Laying
             if (outer == null || candidates == null) return holes;
             foreach (InsideLoop l in candidates)
             {
-                if (l == null || l == outer || l.Kind != InsideKind.Loop) continue;
+                if (l == null || l == outer || l.Kind != InsideKind.Curve) continue;
                 // A closed curve whose key matches the outer's is a loop of the outer's own
                 // entity, so it is not a hole.
-                if (l.Key == outer.Key && outer.Kind == InsideKind.Loop) continue;
+                if (l.Key == outer.Key && outer.Kind == InsideKind.Curve) continue;
                 if (!l.BoxInside(outer) || l.Area >= outer.Area || SameShape(l, outer)) continue;
                 // A loop that holds the click would have the click inside a hole, so it cannot be
                 // one.
@@ -191,7 +191,7 @@ namespace LandscapeSuite.Core.Laying
         /// <summary>One sentence for the saved run.</summary>
         public static string LogLine(string road, InsideFind f, int read, long ms)
             => "click inside › " + road + (f == null || f.Outer == null ? ": nothing holds the click"
-                : ": " + (f.Outer.Kind == InsideKind.Loop ? "his closed curve" : "a hatch's loop")
+                : ": " + (f.Outer.Kind == InsideKind.Curve ? "his closed curve" : "a hatch's loop")
                   + " + " + f.Holes.Count + (f.Holes.Count == 1 ? " hole" : " holes"))
               + " · " + read.ToString(CultureInfo.InvariantCulture) + " read in " + ms.ToString(CultureInfo.InvariantCulture) + " ms";
     }

@@ -161,7 +161,7 @@ namespace LandscapeSuite.Core.Laying
                 if (rows == null) continue;
                 foreach (List<TabCell> row in rows)
                     foreach (TabCell cell in row)
-                        if (cell != null && cell.Kind != CellKind.Line && cell.Kind != CellKind.Gap && cell.Kind != CellKind.Text)
+                        if (cell != null && cell.Kind != CellKind.Key && cell.Kind != CellKind.Gap && cell.Kind != CellKind.Text)
                         {
                             cell.Disabled = true;
                             cell.Tip = why;

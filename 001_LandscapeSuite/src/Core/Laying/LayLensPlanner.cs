@@ -182,7 +182,7 @@ namespace LandscapeSuite.Core.Laying
                     // Two extra segments are reserved for the sliver cross, so a fill is never
                     // drawn without room for its marks.
                     if (c.Count < 3 || !fits(c.Count + 2)) continue;
-                    p.Poly(sp.Sliver ? LayInk.LensSliverFill : LayInk.LensLowFill, loop(c), true, true);
+                    p.Poly(sp.Sliver ? LayInk.LensSliver : LayInk.LensCut, loop(c), true, true);
                     if (sp.Sliver && shape.Count == 4)
                     {
                         Seg(p, LayInk.LensSliverCross, shape[0], shape[2], aperture, map);
@@ -199,7 +199,7 @@ namespace LandscapeSuite.Core.Laying
                     if (q == null || q.Length < 3 || !LayPicturePlanner.Touches(q, aperture)) continue;
                     List<LayPt> c = LayMath.ClipConvex(q, aperture);
                     if (c.Count < 3 || !fits(c.Count + 2)) continue;
-                    p.Poly(fp.Value == 2 ? LayInk.LensSliverFill : fp.Value == 3 ? LayInk.LensCloseFill : LayInk.LensLowFill,
+                    p.Poly(fp.Value == 2 ? LayInk.LensSliver : fp.Value == 3 ? LayInk.LensTaper : LayInk.LensCut,
                         loop(c), true, true);
                     if (fp.Value == 2 && q.Length == 4)
                     {
@@ -220,7 +220,7 @@ namespace LandscapeSuite.Core.Laying
                     // The band's full edge count is reserved up front, so the fill and its outline
                     // are drawn together or not at all.
                     if (c.Count < 3 || !fits(c.Count + band.Length)) continue;
-                    p.Poly(kind == 2 ? LayInk.LensSliverFill : kind == 1 ? LayInk.LensLowFill : LayInk.LensBandFill,
+                    p.Poly(kind == 2 ? LayInk.LensSliver : kind == 1 ? LayInk.LensCut : LayInk.LensBand,
                         loop(c), true, true);
                     for (int k = 0; k < band.Length; k++)
                         Seg(p, LayInk.LensBandEdge, band[k], band[(k + 1) % band.Length], aperture, map);
@@ -258,7 +258,7 @@ namespace LandscapeSuite.Core.Laying
                 GhostPlan gp = LayGhostRule.Plan(a.Spec, a.Field, a.Place, a.MmPerUnit, field);
                 if (gp != null && gp.Level != GhostLevel.Off)
                 {
-                    LayInk ink = gp.Level == GhostLevel.Tiles ? LayInk.LensTile : LayInk.LensSlab;
+                    LayInk ink = gp.Level == GhostLevel.Tiles ? LayInk.LensTint : LayInk.LensShape;
                     foreach (LayPt[] s in gp.Segments)
                     {
                         // Capped is set only here; other budget stops drop shapes silently.
@@ -316,7 +316,7 @@ namespace LandscapeSuite.Core.Laying
 
         static void Rim(LayPicture p, LayCanvasScene sc, LayPt L, double r)
         {
-            p.Poly(sc.Part == LayPart.Piece ? LayInk.PieceReticle : LayInk.LensRim, LayPicturePlanner.Circle(L, r, 48), true, false);
+            p.Poly(sc.Part == LayPart.Piece ? LayInk.LensStart : LayInk.LensRim, LayPicturePlanner.Circle(L, r, 48), true, false);
         }
 
         public static void Ring(LayPicture p, LayViewNow v, LayPt L, double r, LayPt at)

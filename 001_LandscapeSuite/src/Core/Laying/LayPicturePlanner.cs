@@ -96,7 +96,7 @@ namespace LandscapeSuite.Core.Laying
             foreach (var a in sc.Areas)
             foreach (var l in a.Outline)
             {
-                p.Poly(a == cur ? LayInk.AreaEdge : LayInk.AreaRest,
+                p.Poly(a == cur ? LayInk.OutlineLit : LayInk.OutlineDim,
                     Thin(l, Math.Max(8, (int)(l.Count * scale)), u), true);
             }
 
@@ -114,7 +114,7 @@ namespace LandscapeSuite.Core.Laying
                     // two-line cross.
                     if (++gotten > MarkCap || !Fits(p, 16)) { p.Capped = true; break; }
                     var ring = Circle(m.Key, 8 * u, 12);
-                    p.Poly(m.Value ? LayInk.DigCross : LayInk.DigPicked, ring, true, m.Value);
+                    p.Poly(m.Value ? LayInk.SliverCross : LayInk.ShapeLit, ring, true, m.Value);
                     if (m.Value)
                     {
                         // Offsets are in pixels from the mark's centre, so the tick stays the same
@@ -134,7 +134,7 @@ namespace LandscapeSuite.Core.Laying
                 // The going ground, the band's pieces by kind (cut,
                 // sliver or plain) and its inner lines, all under the
                 // band's cap.
-                LayInk sliv(int kind) { return kind == 2 ? LayInk.Sliver : kind == 1 ? LayInk.Cut : LayInk.BandFace; }
+                LayInk sliv(int kind) { return kind == 2 ? LayInk.Sliver : kind == 1 ? LayInk.Cut : LayInk.Band; }
                 var got = 0;
                 foreach (var g in sc.Band.Going)
                 {
@@ -194,9 +194,9 @@ namespace LandscapeSuite.Core.Laying
                 {
                     if (got + s.Loop.Count > ShapeCap || !Fits(p, s.Loop.Count))
                     { p.Capped = true; break; }
-                    p.Poly(s.Going ? LayInk.HandWash
-                        : s.Index == sc.ShapePicked ? LayInk.HandMarkHeld
-                        : LayInk.HandMark, s.Loop, true);
+                    p.Poly(s.Going ? LayInk.TintLit
+                        : s.Index == sc.ShapePicked ? LayInk.ShapeLit
+                        : LayInk.Shape, s.Loop, true);
                     got += s.Loop.Count;
                 }
             }
@@ -216,7 +216,7 @@ namespace LandscapeSuite.Core.Laying
                         if (pc == null || pc.Count < 3 || !Touches(pc, v.Corners)) continue;
                         if (gotFill + pc.Count > fillCap || !Fits(p, pc.Count))
                         { p.Capped = true; break; }
-                        p.Poly(filling ? LayInk.Courses : LayInk.JointDim, pc, true);
+                        p.Poly(filling ? LayInk.Joint : LayInk.JointDim, pc, true);
                         gotFill += pc.Count;
                     }
                 }
@@ -227,7 +227,7 @@ namespace LandscapeSuite.Core.Laying
                         if (line == null || line.Count < 3) continue;
                         if (gotFill + line.Count > fillCap || !Fits(p, line.Count))
                         { p.Capped = true; break; }
-                        p.Poly(filling ? LayInk.Courses : LayInk.JointDim, line, true);
+                        p.Poly(filling ? LayInk.Joint : LayInk.JointDim, line, true);
                         gotFill += line.Count;
                     }
                     var spend = Math.Min(
@@ -256,7 +256,7 @@ namespace LandscapeSuite.Core.Laying
                 foreach (var e in plan.Segments)
                 {
                     if (gotFill >= fillCap || !Fits(p, 1)) { p.Capped = true; break; }
-                    p.Line(filling ? LayInk.Courses : LayInk.JointDim, e[0], e[1]);
+                    p.Line(filling ? LayInk.Joint : LayInk.JointDim, e[0], e[1]);
                     gotFill++;
                 }
             }
@@ -313,7 +313,7 @@ namespace LandscapeSuite.Core.Laying
                     else
                     {
                         foreach (var s in surfaces)
-                            p.Poly(own && field ? LayInk.FieldWash : LayInk.AreaWash, s, true, true);
+                            p.Poly(own && field ? LayInk.TintLit : LayInk.TintDim, s, true, true);
                         got += cost;
                     }
                 }
@@ -388,7 +388,7 @@ namespace LandscapeSuite.Core.Laying
                 p.Notes.Add(hp.Pattern + " is too dense to preview at this zoom: zoom in");
                 return;
             }
-            var ink = field ? LayInk.Courses : LayInk.JointDim;
+            var ink = field ? LayInk.Joint : LayInk.JointDim;
             foreach (var s in mine) p.Line(ink, s[0], s[1]);
             var ink2 = budget - mine.Count;
             // Every other hatched area, first come first served off what
@@ -487,7 +487,7 @@ namespace LandscapeSuite.Core.Laying
             // Outside the field part the lines render faintly.
             var ink = _quietField ? LayInk.JointDim
                 : !lit ? LayInk.Grain
-                : plan.Level == GhostLevel.Tiles ? LayInk.Courses : LayInk.Grain;
+                : plan.Level == GhostLevel.Tiles ? LayInk.Joint : LayInk.Grain;
             // Unlit, the plan is left out whole when it is over budget, rather than cut short.
             if (!lit && plan.Segments.Count > budget) { p.Capped = true; return; }
             foreach (var s in plan.Segments) p.Line(ink, s[0], s[1]);
@@ -531,7 +531,7 @@ namespace LandscapeSuite.Core.Laying
                         LayMath.ClipSegment(st.Tile[ti], st.Tile[(ti + 1) % st.Tile.Length],
                             a.Field, lines);
                     foreach (var e in lines)
-                        p.Line(st.Sliver ? LayInk.SliverLine : LayInk.Cut, e[0], e[1]);
+                        p.Line(st.Sliver ? LayInk.Sliver : LayInk.Cut, e[0], e[1]);
                     got += lines.Count;
                 }
             }
@@ -728,7 +728,7 @@ namespace LandscapeSuite.Core.Laying
                     // joints keep the rest.
                     if (ink + cost > 1200 || ink + cost > budget / 3 || !Fits(p, cost))
                     { p.Capped = true; break; }
-                    p.Poly(kv.Value == 2 ? LayInk.Sliver : kv.Value == 3 ? LayInk.Offcut : LayInk.Cut,
+                    p.Poly(kv.Value == 2 ? LayInk.Sliver : kv.Value == 3 ? LayInk.Taper : LayInk.Cut,
                         t, true, true);
                     // The sliver tiles cross.
                     if (kv.Value == 2)
@@ -744,7 +744,7 @@ namespace LandscapeSuite.Core.Laying
             if (dJoints <= budget)
             {
                 foreach (var l in shown)
-                    p.Poly(_quietField ? LayInk.JointDim : LayInk.Courses, l, false);
+                    p.Poly(_quietField ? LayInk.JointDim : LayInk.Joint, l, false);
                 p.Why = "Follow the Edges: " + dJoints + " segments of the followed joints";
                 return;
             }
@@ -803,7 +803,7 @@ namespace LandscapeSuite.Core.Laying
             {
                 // All of them, nothing hidden: thinning kicks in only
                 // where the courses cannot all be seen.
-                foreach (var l in seen) p.Poly(lit ? LayInk.Courses : LayInk.JointDim, l, false);
+                foreach (var l in seen) p.Poly(lit ? LayInk.Joint : LayInk.JointDim, l, false);
                 return jointsH;
             }
             // One joint a cell, the cell sized off the screen and the

@@ -12,7 +12,7 @@ namespace LandscapeSuite.Core.Laying
 
     public enum EdgePickFor { Band, Kerb }
 
-    public enum GhostLevel { Outline, Grain, Tiles }
+    public enum GhostLevel { Outline, Grain, Tiles, Off }
 
     public enum InsideKind { Curve, HatchLoop }
 
@@ -152,7 +152,8 @@ namespace LandscapeSuite.Core.Laying
         BandCorner,
         ShapeCut,
         Cursor,
-        Edge
+        Edge,
+        Dim
     }
 
     public enum LiveTone { Live, Plain, Hint, Delta }

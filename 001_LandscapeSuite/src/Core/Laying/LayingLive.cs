@@ -378,7 +378,7 @@ namespace LandscapeSuite.Core.Laying
             if (s == null) return new[] { new LiveLine(f.ShapesInRun > 0 ? Many(f.ShapesInRun, "shape", "shapes") + " here: click one" : "No shape yet", LiveTone.Plain),
                 new LiveLine("＋ Shape: a circle, a rectangle, a polyline", LiveTone.Plain), new LiveLine("or Pick: a closed line inside", LiveTone.Hint) };
             // A null ring list is said as "1 ring", the same as a list with one ring.
-            var fill = s.Fill == ShapeFill.LeftEmpty ? "left empty" : s.Fill == ShapeFill.WithItem ? (string.IsNullOrEmpty(s.WithName) ? "pick its item" : s.WithName) : s.Fill == ShapeFill.Rings ? (s.RingList == null || s.RingList.Count == 1 ? "1 ring" : s.RingList.Count + " rings") : "planting: S7";
+            var fill = s.Fill == ShapeFill.LeftEmpty ? "left empty" : s.Fill == ShapeFill.AnotherTile ? (string.IsNullOrEmpty(s.WithName) ? "pick its item" : s.WithName) : s.Fill == ShapeFill.Rings ? (s.RingList == null || s.RingList.Count == 1 ? "1 ring" : s.RingList.Count + " rings") : "planting: S7";
             var ware = new LiveLine(Clip((s.Name ?? "Shape") + " · " + A2(f.ShapeM2) + " · " + fill), LiveTone.Live);
             if (f.ShapeRemoving || s.Removing)
                 return new[] { ware, new LiveLine("goes at Lay: " + (s.HeldBy == 2 ? "removes its band too" : "its hole closes"), LiveTone.Delta), new LiveLine("Remove again: it stays", LiveTone.Hint) };

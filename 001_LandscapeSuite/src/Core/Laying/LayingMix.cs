@@ -428,7 +428,7 @@ namespace LandscapeSuite.Core.Laying
             // (the run writes them when it reads).
             if (!laying) foreach (var row in rows)
                     foreach (var cell in row)
-                        if (cell.Kind != CellKind.Line && cell.Kind != CellKind.Gap && cell.Kind != CellKind.Text)
+                        if (cell.Kind != CellKind.Key && cell.Kind != CellKind.Gap && cell.Kind != CellKind.Text)
                             cell.Tip += " (the run reads the variant's colours first)";
             return rows;
         }

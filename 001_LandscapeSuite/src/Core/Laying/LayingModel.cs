@@ -398,7 +398,7 @@ namespace LandscapeSuite.Core.Laying
 
         /// <summary>True when an item is picked and the band runs somewhere.</summary>
         public bool HasBand => !string.IsNullOrEmpty(Item)
-            && (Where == BandWhere.Around || Where == BandWhere.Holes || Where == BandWhere.Seams
+            && (Where == BandWhere.Outline || Where == BandWhere.Holes || Where == BandWhere.Seams
                 || On.Count > 0 || Drawn.Count > 0 || Seams.Values.Any(SeamHasBand));
 
         public LayBandValues Clone()

@@ -154,7 +154,7 @@ namespace LandscapeSuite.Core.Laying
 
         static bool TagKind(SheetKind k)
         {
-            return k == SheetKind.LeaderOrTag || k == SheetKind.TooClose ||
+            return k == SheetKind.Touching || k == SheetKind.TooClose ||
                    k == SheetKind.LeaderTooLong || k == SheetKind.SizedForAnotherScale;
         }
 
@@ -303,7 +303,7 @@ namespace LandscapeSuite.Core.Laying
                 if (!ringed) m.Places.Add(P(anchor));
             }
             // The row's own spots.
-            if (row.Kind == SheetKind.LeaderOrTag || row.Kind == SheetKind.TooClose)
+            if (row.Kind == SheetKind.Touching || row.Kind == SheetKind.TooClose)
             {
                 foreach (var sp in row.Spots) m.Places.Add(P(sp));
             }

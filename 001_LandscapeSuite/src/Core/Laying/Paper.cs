@@ -11,13 +11,13 @@ namespace LandscapeSuite.Core.Laying {
     public enum PaperProblemKind { Touching, TooClose, LeaderTooLong, SmallText, GreyHatch }
 
     /// What a shape is filled with.
-    public enum ShapeFill { AnotherTile, Rings, LeftEmpty, Planting }
+    public enum ShapeFill { AnotherTile, Rings, LeftEmpty, Planting, None }
 
     /// What kind of shape is laid.
-    public enum ShapeKind { Pit, Inlay, Motif }
+    public enum ShapeKind { Pit, Inlay, Motif, Border, Circle }
 
     /// The outline of a shape.
-    public enum ShapeOutline { Circle, Rectangle, Polyline, Picked }
+    public enum ShapeOutline { Circle, Rectangle, Polyline, Picked, Press }
 
     /// Which sheets a check lists.
     public enum SheetChip { Look, Reads, NotRead, All }

@@ -559,7 +559,7 @@ namespace LandscapeSuite.Core.Laying
             // Centre on the row's spot when this piece holds it. Otherwise centre on the piece's
             // box.
             LayPt look = LayMath.Inside(piece.Loops[0], row.At) ? anchor : plan.FocusMm;
-            PaperLimits lim = c.A.Limits ?? PaperLimits.Default((SheetType)(c.Vp != null ? (int)c.Vp.Type : (int)SheetType.Standard));
+            PaperLimits lim = c.A.Limits ?? PaperLimits.Default((SheetType)(c.Vp != null ? (int)c.Vp.Type : (int)SheetType.Plan));
             double weightPx = c.Ppu, apart, inkNow;
             // A piece without a weight is taken as 0.18 mm.
             InkRule.Grey(piece.Families, weightPx, piece.WeightMm > 0 ? piece.WeightMm : 0.18,
@@ -662,7 +662,7 @@ namespace LandscapeSuite.Core.Laying
             Focus(plan, x0, y0, x1, y1);
             // The height on paper — the smallest run's, when it is smaller than the text's.
             double hM = ((tp.SmallRunH > 0 && tp.SmallRunH < tp.Height) ? tp.SmallRunH : tp.Height) * c.Ppu;
-            PaperLimits lim = c.A.Limits ?? PaperLimits.Default((SheetType)(c.Vp != null ? (int)c.Vp.Type : (int)SheetType.Standard));
+            PaperLimits lim = c.A.Limits ?? PaperLimits.Default((SheetType)(c.Vp != null ? (int)c.Vp.Type : (int)SheetType.Plan));
             plan.Caption = "Text " + (k + 1) + " of " + ordered.Count + " · " + Mm(hM) + " high · needs " + Mm(lim.TextMm);
             double step = FitStep(x1 - x0, y1 - y0, c.Upm, c.A.W, c.A.H);
             var subject = new List<PaperPrim> { tp };

@@ -335,7 +335,7 @@ namespace LandscapeSuite.Core.SiteElements
             if (p == null) return;
             foreach (var r in p.Rows)
                 foreach (var c in r)
-                    if (c != null && c.Kind != CellKind.Blank && c.Kind != CellKind.Gap && c.Kind != CellKind.Text) { c.Disabled = true; c.Tip = why; }
+                    if (c != null && c.Kind != CellKind.Key && c.Kind != CellKind.Gap && c.Kind != CellKind.Text) { c.Disabled = true; c.Tip = why; }
             p.PicAct = null;
         }
         public static string[] WhatLines(PlacedFencePick p)

@@ -101,7 +101,7 @@ namespace LandscapeSuite.Core.Tables
             {
                 new LiveLine(size, LiveTone.Live),
                 new LiveLine(RowsWords(s.Current, f.Rows, f.Sections), LiveTone.Live),
-                new LiveLine(hint, !string.IsNullOrEmpty(f.Shx) && f.HasArabic ? LiveTone.Warn : LiveTone.Hint),
+                new LiveLine(hint, !string.IsNullOrEmpty(f.Shx) && f.HasArabic ? LiveTone.Delta : LiveTone.Hint),
             };
         }
 

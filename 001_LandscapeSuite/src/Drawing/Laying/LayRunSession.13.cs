@@ -139,7 +139,7 @@ namespace LandscapeSuite.Drawing.Laying
 
         internal LayFacts FillFacts(LayShapeValues s)
         {
-            if (s == null || s.Fill != ShapeFill.Block || string.IsNullOrEmpty(s.With)) return null;
+            if (s == null || s.Fill != ShapeFill.AnotherTile || string.IsNullOrEmpty(s.With)) return null;
             LayFacts f;
             // A failed read is cached as null too, so a tile that can't be read is not tried again
             // on each refresh.
@@ -286,7 +286,7 @@ namespace LandscapeSuite.Drawing.Laying
             string am = (rp.MiddleMm2 / 1e6).ToString("0.00", Inv) + " m²";
             if (s.Middle == ShapeFill.Planting)
                 f.ShapeMiddleLine = am + " · " + LayingMotifs.BedWords(s, rp.MiddleMm2 / 1e6);
-            else if (s.Middle != ShapeFill.Block)
+            else if (s.Middle != ShapeFill.AnotherTile)
                 f.ShapeMiddleLine = am + (s.Middle == ShapeFill.LeftEmpty ? " left empty" : "");
             else
             {

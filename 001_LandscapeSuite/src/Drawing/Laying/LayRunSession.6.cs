@@ -410,7 +410,7 @@ namespace LandscapeSuite.Drawing.Laying
                     else { _count = r; _countFor = job.Key; }
                     HatchTagLog.Line("laying › counted " + ((r != null && !late) ? r.Pieces.ToString("N0", Inv) + " pieces" : "nothing (given up)") + " in " + LayStartClock.Ms(sw.Elapsed.TotalMilliseconds) + " ms, off the thread");
                     Quiet();
-                    if (Run.Part == LayPart.Pattern) StartBest(); // the best spot is looked for after the count
+                    if (Run.Part == LayPart.Field) StartBest(); // the best spot is looked for after the count
                 }));
             });
         }

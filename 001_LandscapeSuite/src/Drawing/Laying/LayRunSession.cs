@@ -401,7 +401,7 @@ namespace LandscapeSuite.Drawing.Laying
                                         : String.IsNullOrWhiteSpace(hatch.Layer) || hatch.Layer == "0"
                                             ? hatch.PatternName
                                             : hatch.Layer;
-                                    hosted = AddHost(identified ? BorderHostKind.ItemHatch : BorderHostKind.Hatch,
+                                    hosted = AddHost(identified ? BorderHostKind.Paving : BorderHostKind.Hatch,
                                         hatch.ObjectId, name, null, loops, keys,
                                         new double[] { hatch.Normal.X, hatch.Normal.Y, hatch.Normal.Z },
                                         hatch.Elevation, null) != null;

@@ -51,7 +51,7 @@ namespace LandscapeSuite.Drawing.Laying
                 _sizeRead = true;
                 string w = Get("size");
                 LandscapeSuite.Core.Laying.LayLens.Size =
-                    w == "S" ? LensSize.Small : w == "L" ? LensSize.Large : LensSize.Medium;
+                    w == "S" ? LensSize.S : w == "L" ? LensSize.L : LensSize.M;
             }
             return LandscapeSuite.Core.Laying.LayLens.Size;
         }

@@ -237,7 +237,7 @@ namespace LandscapeSuite.Drawing.Laying
                     else if (!h.Look)
                     {
                         var sw = SetWords(h, b);
-                        if (sw != null) host.Panels[3].Live[2] = new LiveLine(sw.Item1, sw.Item2 ? LiveTone.Problem : LiveTone.Ok);
+                        if (sw != null) host.Panels[3].Live[2] = new LiveLine(sw.Item1, sw.Item2 ? LiveTone.Delta : LiveTone.Live);
                     }
                 }
             };
