@@ -45,7 +45,9 @@ namespace LandscapeSuite.Core
         TableStale,
         TableColumn,
         Comment,
-        HoverNotOurs
+        HoverNotOurs,
+        CloseTags,
+        None
     }
 
     public enum Locates { Nowhere, File, Point, Entity }

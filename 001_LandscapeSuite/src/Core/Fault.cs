@@ -596,7 +596,7 @@ namespace LandscapeSuite.Core
                     // The selection is read only when PickFirst reports the gate open. Otherwise
                     // the reason it was skipped is written.
                     PickFirst.Gate gate = PickFirst.ReadImplied(doc, out ids, true);
-                    if (gate == PickFirst.Gate.Open)
+                    if (gate == PickFirst.Gate.Read)
                     {
                         if (ids != null)
                             lines.Add(Pad("selected") + ids.Length.ToString() + " object(s)");

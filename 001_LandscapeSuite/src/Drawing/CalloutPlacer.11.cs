@@ -462,7 +462,7 @@ namespace LandscapeSuite.Drawing
         {
             if (doc == null) return;
             int n = ids == null ? 0 : ids.Count;
-            Lights.Show(doc, ids, touching ? LightCase.TouchingTags : LightCase.CloseTags,
+            Lights.Show(doc, ids, touching ? LightCase.Touching : LightCase.CloseTags,
                 LightLook.ShowChip(touching ? "Touching Tags" : "Tags Too Close", n), places);
         }
 

@@ -151,8 +151,8 @@ namespace LandscapeSuite.Core.Parts {
                 Ns(N("W", "Slat Width", 95, 20, 400), N("T", "Thickness", 45, 10, 300),
                     N("G", "Gap", 8, 0, 50), N("P", "Longest Piece", 2400, 300, 6000),
                     N("BD", "Back Depth", 60, 0, 400)),
-                K("slats", "Timber Slats", PartForm.Slats, "timber"),
-                K("plastic", "Recycled Plastic Slats", PartForm.Slats, "plastic"),
+                K("slats", "Timber Slats", PartForm.SlatsAlong, "timber"),
+                K("plastic", "Recycled Plastic Slats", PartForm.SlatsAlong, "plastic"),
                 K("across", "Timber Slats Across", PartForm.SlatsAcross, "timber", PartRole.Spaced),
                 K("plasticacross", "Recycled Plastic Slats Across", PartForm.SlatsAcross, "plastic", PartRole.Spaced),
                 K("concrete", "Solid Concrete", PartForm.Solid, "concrete", null, "T=120"),
@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core.Parts {
                 "a third frame past a 1600 span",
                 Ns(N("S", "Longest Span", 1600, 300, 6000), N("O", "Overhang", 150, 0, 1000),
                     N("A", "Member", 60, 10, 300)),
-                K("frames", "Frames", PartForm.Frames, "metal"),
+                K("frames", "Frames", PartForm.Frame, "metal"),
                 K("legs", "Three Legs", PartForm.Legs, "metal"),
                 K("spine", "Cantilever Spine", PartForm.Spine, "metal", PartRole.Follow),
                 K("plinth", "Plinth", PartForm.Solid, "concrete", PartRole.Fill),
@@ -211,7 +211,7 @@ namespace LandscapeSuite.Core.Parts {
             table.Slots.Add(S("top", "Top", PartRole.Fill, "TH-T..TH", "0..D", "TOP",
                 "top 740–760 high, 40 thick",
                 Ns(N("T", "Thickness", 40, 10, 200)),
-                K("slats", "Timber Slats", PartForm.Slats, "timber"),
+                K("slats", "Timber Slats", PartForm.SlatsAlong, "timber"),
                 K("solid", "Solid Timber", PartForm.Solid, "timber"),
                 K("stone", "Concrete or Stone", PartForm.Solid, "stone", null, "T=60"),
                 K("sheet", "Metal Sheet", PartForm.Sheet, "metal", null, "T=6")));
@@ -220,21 +220,21 @@ namespace LandscapeSuite.Core.Parts {
                 "a long table: 2 legs to 3300, 3 to 5500 (Extremis Marina)",
                 Ns(N("S", "Longest Span", 3300, 500, 8000), N("O", "Overhang", 300, 0, 1500),
                     N("A", "Member", 60, 10, 300)),
-                K("aframe", "A-Frame", PartForm.Frames, "metal"),
+                K("aframe", "A-Frame", PartForm.Frame, "metal"),
                 K("legs", "Legs", PartForm.Legs, "metal"),
                 K("pedestal", "Pedestal", PartForm.Post, "metal", PartRole.Fill),
-                K("cant", "Cantilever", PartForm.Frames, "metal"),
+                K("cant", "Cantilever", PartForm.Frame, "metal"),
                 K("wall", "Wall Bracket", PartForm.Bracket, "metal")));
             // Seats sit outside the top. With B 130 and SD 300, Y runs from -430 to -130.
             table.Slots.Add(S("seats", "Seats", PartRole.Sides, "SH-45..SH", "-B-SD..-B", "SEAT",
                 "seat 450, its front 130 outside the top",
                 Ns(N("SH", "Seat Height", 450, 250, 900), N("B", "Set Back", 130, 0, 400),
                     N("SD", "Seat Depth", 300, 150, 600), N("ST", "Stool Ø", 480, 250, 700)),
-                K("attached", "Benches on the Frame", PartForm.Benches, "timber"),
-                K("separate", "Separate Benches", PartForm.Benches, "timber"),
-                K("stools", "Stools on Posts", PartForm.Benches, "timber"),
-                K("chairs", "Chairs", PartForm.Benches, "metal"),
-                K("round", "Seat All Round", PartForm.Benches, "timber")));
+                K("attached", "Benches on the Frame", PartForm.Seat, "timber"),
+                K("separate", "Separate Benches", PartForm.Seat, "timber"),
+                K("stools", "Stools on Posts", PartForm.Seat, "timber"),
+                K("chairs", "Chairs", PartForm.Seat, "metal"),
+                K("round", "Seat All Round", PartForm.Seat, "timber")));
             table.Slots.Add(S("back", "Backs", PartRole.Sides, "SH..SH+BH", "-B-SD..-B-SD+40",
                 "BACK", "300–420 above the seat",
                 Ns(N("BH", "Height Above the Seat", 360, 200, 600)),
@@ -266,7 +266,7 @@ namespace LandscapeSuite.Core.Parts {
             plant.Slots.Add(S("corner", "Corner", PartRole.Corner, "LF..H", "0..A", "SHELL",
                 "posts 90 × 90",
                 Ns(N("A", "Post Size", 90, 20, 300), N("RR", "Radius", 0, 0, 3000)),
-                None("None (One Piece)"), K("posts", "Corner Posts", PartForm.Posts, "timber"),
+                None("None (One Piece)"), K("posts", "Corner Posts", PartForm.Post, "timber"),
                 K("mitre", "Mitred Plate", PartForm.None, ""), K("radius", "Radius Piece", PartForm.None, "")));
             plant.Slots.Add(S("cap", "Cap or Rim", PartRole.None, "H..H+CT", "-O..CW-O", "CAP",
                 "cap 140 × 40, overhang 20; a seat cap 300–400 makes a seat edge",
@@ -294,9 +294,9 @@ namespace LandscapeSuite.Core.Parts {
                 "seat 450, 400 deep, brackets ≤ 900 (a nested piece, section 5)",
                 Ns(N("SH", "Seat Height", 450, 250, 700), N("SD", "Depth", 400, 200, 600),
                     N("S", "Bracket Spacing", 900, 300, 2000)),
-                None("None"), K("one", "One Side", PartForm.Slats, "timber"),
-                K("two", "Two Sides", PartForm.Slats, "timber"),
-                K("all", "All Round", PartForm.Slats, "timber")));
+                None("None"), K("one", "One Side", PartForm.SlatsAlong, "timber"),
+                K("two", "Two Sides", PartForm.SlatsAlong, "timber"),
+                K("all", "All Round", PartForm.SlatsAlong, "timber")));
             all.Add(plant);
 
             // Seat Walls and Steps (SF11, pavingexpert, Revit sweep)
@@ -327,10 +327,10 @@ namespace LandscapeSuite.Core.Parts {
                 Ns(N("W", "Slat Width", 90, 20, 400), N("TT", "Thickness", 40, 10, 200),
                     N("G", "Gap", 8, 0, 50), N("O", "Overhang", 25, 0, 200),
                     N("P", "Longest Piece", 2400, 300, 6000), N("CW", "Width", 450, 100, 2000)),
-                None("None"), K("slats", "Timber Slats", PartForm.Slats, "timber"),
+                None("None"), K("slats", "Timber Slats", PartForm.SlatsAlong, "timber"),
                 K("stone", "Stone Coping", PartForm.Cap, "stone", null, "TT=60"),
                 K("precast", "Precast Coping", PartForm.Cap, "concrete", null, "TT=75")));
-            wall.Slots.Add(S("joint", "Joints", PartRole.Joint, "0..H", "0..CW", "JOINT",
+            wall.Slots.Add(S("joint", "Joints", PartRole.Joints, "0..H", "0..CW", "JOINT",
                 "a movement joint every 6000 or less (concrete)",
                 Ns(N("JS", "Spacing", 6000, 500, 30000), N("CW", "Width", 450, 100, 2000)),
                 K("move", "Movement Joint", PartForm.Line, "sealant"),
@@ -364,7 +364,7 @@ namespace LandscapeSuite.Core.Parts {
                 "an opening of 300; ash top on a smoking point",
                 Ns(N("OP", "Opening", 300, 50, 600), N("LH", "Lid Height", 80, 10, 300)),
                 K("flat", "Flat", PartForm.Cap, "metal"),
-                K("hooded", "Hooded", PartForm.Dome, "metal"),
+                K("hooded", "Hooded", PartForm.Head, "metal"),
                 K("tray", "Tray Top", PartForm.Cap, "metal"),
                 K("ash", "Ash Top", PartForm.Cap, "metal")));
             // The liner is inset by 20 all round inside the body, with no dimensions of its own.
@@ -375,7 +375,7 @@ namespace LandscapeSuite.Core.Parts {
             bin.Slots.Add(S("post", "Post", PartRole.Fill, "0..PH", "D/2-PD/2..D/2+PD/2", "SUPPORT",
                 "post Ø100, footing 600 × 600 × 450",
                 Ns(N("PD", "Post Ø", 100, 30, 300)),
-                K("rootpost", "Root-Fixed Post", PartForm.Posts, "metal", null, "PH=300"),
+                K("rootpost", "Root-Fixed Post", PartForm.Post, "metal", null, "PH=300"),
                 K("base", "On Its Base", PartForm.None, ""),
                 K("wall", "On a Wall", PartForm.Bracket, "metal")));
             bin.Slots.Add(S("fix", "Fixing", PartRole.Below, "-R..0", "0..D", "FOOTING",
@@ -396,14 +396,14 @@ namespace LandscapeSuite.Core.Parts {
             boll.Slots.Add(S("shaft", "Shaft", PartRole.Fill, "0..H-HD", "0..D", "SHAFT",
                 "Ø140 × 900; 1000–1200 clear between (Inclusive Mobility)",
                 Ns(N("HD", "Head Height", 65, 0, 300)),
-                K("round", "Round", PartForm.Posts, "metal"), K("square", "Square", PartForm.Posts, "metal"),
-                K("timber", "Timber", PartForm.Posts, "timber"),
-                K("flex", "Flexible (Sprung)", PartForm.Posts, "plastic")));
+                K("round", "Round", PartForm.Post, "metal"), K("square", "Square", PartForm.Post, "metal"),
+                K("timber", "Timber", PartForm.Post, "timber"),
+                K("flex", "Flexible (Sprung)", PartForm.Post, "plastic")));
             boll.Slots.Add(S("head", "Head", PartRole.End, "H-HD..H", "0..D", "HEAD",
                 "dome rises 65",
                 Ns(N("HD", "Head Height", 65, 0, 300)),
-                K("dome", "Dome", PartForm.Dome, "metal"), K("flat", "Flat", PartForm.Cap, "metal", null, "HD=10"),
-                K("chamfer", "Chamfered", PartForm.Dome, "metal", null, "HD=30")));
+                K("dome", "Dome", PartForm.Head, "metal"), K("flat", "Flat", PartForm.Cap, "metal", null, "HD=10"),
+                K("chamfer", "Chamfered", PartForm.Head, "metal", null, "HD=30")));
             boll.Slots.Add(S("band", "Band", PartRole.Fill, "BZ..BZ+BH", "0..D", "BAND",
                 "a contrasting band 40 at 760",
                 Ns(N("BZ", "Band Height", 760, 0, 2000), N("BH", "Band Depth", 40, 5, 200)),
@@ -469,7 +469,7 @@ namespace LandscapeSuite.Core.Parts {
             gril.Slots.Add(S("frame", "Frame", PartRole.None, "-FD..0", "0..FW", "FRAME",
                 "for 1200 × 1200 (Green-tech)",
                 Ns(N("FW", "Frame Width", 40, 10, 300), N("FD", "Frame Depth", 40, 10, 300)),
-                K("angle", "Angle Frame", PartForm.Frames, "metal"),
+                K("angle", "Angle Frame", PartForm.Frame, "metal"),
                 K("kerb", "Precast Kerb Frame", PartForm.Solid, "concrete", null, "FW=100;FD=150")));
             gril.Slots.Add(S("grille", "Grille", PartRole.Fill, "-GT..0", "FW..D", "GRILLE",
                 "flush with the paving, 30",
@@ -481,14 +481,14 @@ namespace LandscapeSuite.Core.Parts {
                 "OPENING", "rings come out as the trunk grows",
                 Ns(N("OD", "Opening Ø", 450, 100, 1500), C("NR", "Rings", 3, 0, 10),
                     N("GT", "Thickness", 30, 5, 150)),
-                K("rings", "Ø450 With Knock-Out Rings", PartForm.Ring, "")));
+                K("rings", "Ø450 With Knock-Out Rings", PartForm.Hoop, "")));
             gril.Slots.Add(S("guard", "Guard", PartRole.Fill, "0..GH",
                 "D-GS/2..D", "GUARD",
                 "cage 600 × 600 × 1800, a hosted piece (SF10)",
                 Ns(N("GH", "Height", 1800, 300, 3000), N("GS", "Size", 600, 200, 1500)),
-                None("None"), K("cage", "Cage 1800", PartForm.Guard, "metal"),
+                None("None"), K("cage", "Cage 1800", PartForm.Cage, "metal"),
                 K("hoops", "Hoops", PartForm.Hoop, "metal"),
-                K("posts", "Posts and Rails", PartForm.Guard, "timber")));
+                K("posts", "Posts and Rails", PartForm.Cage, "timber")));
             all.Add(gril);
 
             // Shade and Shelters (Benito Kalahari and the shelter makers)
@@ -503,9 +503,9 @@ namespace LandscapeSuite.Core.Parts {
                 "2600 clear; bus shelter 2500 under the roof",
                 Ns(N("CH", "Clear Height", 2600, 1800, 6000), N("PA", "Post Size", 114, 40, 400),
                     N("S", "Longest Span", 3000, 1000, 8000), N("O", "Overhang", 0, 0, 1500)),
-                K("round", "Round Ø114", PartForm.Posts, "metal"),
-                K("square", "Square 100", PartForm.Posts, "metal", null, "PA=100"),
-                K("timber", "Timber 150", PartForm.Posts, "timber", null, "PA=150")));
+                K("round", "Round Ø114", PartForm.Post, "metal"),
+                K("square", "Square 100", PartForm.Post, "metal", null, "PA=100"),
+                K("timber", "Timber 150", PartForm.Post, "timber", null, "PA=150")));
             shade.Slots.Add(S("beams", "Beams", PartRole.None, "CH..CH+BH", "0..BW", "BEAM",
                 "4000 (Benito Kalahari 4000 × 4000 × 2590)",
                 Ns(N("BH", "Beam Depth", 200, 50, 800), N("BW", "Beam Width", 75, 20, 400),
@@ -531,8 +531,8 @@ namespace LandscapeSuite.Core.Parts {
             shade.Slots.Add(S("seat", "Seat or Perch", PartRole.None, "SH-40..SH", "20..380",
                 "SEAT", "perch 700, a bench 450 (a nested piece)",
                 Ns(N("SH", "Height", 450, 300, 900)),
-                None("None"), K("bench", "Bench", PartForm.Slats, "timber"),
-                K("perch", "Perch", PartForm.Slats, "timber", null, "SH=700")));
+                None("None"), K("bench", "Bench", PartForm.SlatsAlong, "timber"),
+                K("perch", "Perch", PartForm.SlatsAlong, "timber", null, "SH=700")));
             shade.Slots.Add(S("fix", "Footings", PartRole.Below, "-R..0", "0..PA", "FOOTING",
                 "post footings", FixNums(), K("root", "Root Fixed", PartForm.Root, "concrete"),
                 K("bolted", "Surface Bolted", PartForm.Bolt, "metal")));
@@ -551,9 +551,9 @@ namespace LandscapeSuite.Core.Parts {
                 "every 2500 or less (Benito Bardal 200: 2000 × 1021)",
                 Ns(N("S", "Spacing", 2500, 500, 5000), N("PA", "Post Size", 80, 20, 300),
                     N("O", "Overhang", 0, 0, 1000)),
-                K("square", "Square 80", PartForm.Posts, "metal"),
-                K("round", "Round", PartForm.Posts, "metal"),
-                K("timber", "Timber", PartForm.Posts, "timber", null, "PA=100")));
+                K("square", "Square 80", PartForm.Post, "metal"),
+                K("round", "Round", PartForm.Post, "metal"),
+                K("timber", "Timber", PartForm.Post, "timber", null, "PA=100")));
             fence.Slots.Add(S("rail", "Rails", PartRole.None, "RZ..RZ+RD",
                 "PA/2-RD/2..PA/2+RD/2", "RAIL",
                 "a handrail 900–1000 high, Ø40–50, 300 past the end (Inclusive Mobility)",
@@ -592,7 +592,7 @@ namespace LandscapeSuite.Core.Parts {
             };
             sign.Slots.Add(S("frame", "Frame", PartRole.Fill, "0..H", "0..D", "FRAME",
                 "totem 400 × 150 × 2200", Ns(), K("totem", "Totem", PartForm.Body, "metal"),
-                K("finger", "Finger Post", PartForm.Posts, "metal"),
+                K("finger", "Finger Post", PartForm.Post, "metal"),
                 K("lectern", "Lectern", PartForm.Body, "metal"),
                 K("notice", "Noticeboard", PartForm.Body, "timber")));
             sign.Slots.Add(S("panel", "Panel", PartRole.Fill, "PZ..PZ2", "-5..0", "PANEL",
@@ -624,15 +624,15 @@ namespace LandscapeSuite.Core.Parts {
                 K("wall", "Wall", PartForm.Body, "metal")));
             water.Slots.Add(S("spout", "Spouts", PartRole.Fill, "SZ..SZ+60", "-60..0", "SPOUT",
                 "the low spout ≤ 915 for a wheelchair (ADA 602.4)", Ns(N("SZ", "Spout Height", 1040, 300, 1500)),
-                K("standing", "Standing", PartForm.Fitting, "metal"),
-                K("seated", "Seated (Wheelchair)", PartForm.Fitting, "metal", null, "SZ=855"),
-                K("child", "Child", PartForm.Fitting, "metal", null, "SZ=760")));
+                K("standing", "Standing", PartForm.Item, "metal"),
+                K("seated", "Seated (Wheelchair)", PartForm.Item, "metal", null, "SZ=855"),
+                K("child", "Child", PartForm.Item, "metal", null, "SZ=760")));
             water.Slots.Add(S("filler", "Bottle Filler", PartRole.Fill, "FZ..FZ+150", "-40..0", "SPOUT",
                 "1040–1300", Ns(N("FZ", "Height", 1100, 600, 1500)), None("None"),
-                K("tap", "Push Tap", PartForm.Fitting, "metal")));
+                K("tap", "Push Tap", PartForm.Item, "metal")));
             water.Slots.Add(S("dog", "Dog Bowl", PartRole.End, "0..DZ", "-250..0", "SPOUT",
                 "200 (Benito Husky)", Ns(N("DZ", "Height", 200, 50, 400)), None("None"),
-                K("foot", "At the Foot", PartForm.Fitting, "metal")));
+                K("foot", "At the Foot", PartForm.Item, "metal")));
             water.Slots.Add(S("drain", "Drain and Supply", PartRole.Below, "-R..0", "0..D", "SERVICES",
                 "the supply and drain below ground, dashed", Ns(N("R", "Depth", 600, 0, 1500), N("F", "Grate Size", 300, 0, 1000)),
                 K("grate", "Grate in the Paving", PartForm.Socket, "metal"),
@@ -647,12 +647,12 @@ namespace LandscapeSuite.Core.Parts {
                 YouAdd = "nothing: the maker's item is one part" };
             play.Slots.Add(S("item", "The Maker's Item", PartRole.Fill, "0..H", "0..D", "ITEM",
                 "1800 platform", Ns(N("FH", "Free Height of Fall", 1800, 0, 3000)),
-                K("item", "One Piece, as the Maker Draws It", PartForm.Fitting, "")));
+                K("item", "One Piece, as the Maker Draws It", PartForm.Item, "")));
             // The range "0..0" is flat at ground level. Y extends IA beyond the item on both
             // sides: with D 1000 and IA 1500, that is -1500 to 2500.
             play.Slots.Add(S("impact", "Impact Area", PartRole.Fill, "0..0", "-IA..D+IA", "IMPACT",
                 "1500 round up to 1500 of fall", Ns(N("IA", "Impact Distance", 1500, 0, 4000)),
-                None("None"), K("option", "An Option (SF31)", PartForm.Ring, "rubber")));
+                None("None"), K("option", "An Option (SF31)", PartForm.Hoop, "rubber")));
             all.Add(play);
 
             // Fitness Equipment (EN 16630)
@@ -663,7 +663,7 @@ namespace LandscapeSuite.Core.Parts {
                 YouAdd = "a station you draw" };
             fit.Slots.Add(S("frame", "Frame", PartRole.Spaced, "0..H", "D/2-PA/2..D/2+PA/2", "FRAME", "2300",
                 Ns(N("PA", "Post Size", 114, 40, 300), N("S", "Longest Span", 2000, 500, 5000), N("O", "Overhang", 0, 0, 1000)),
-                K("posts", "Posts and Top Bar", PartForm.Posts, "metal")));
+                K("posts", "Posts and Top Bar", PartForm.Post, "metal")));
             fit.Slots.Add(S("station", "Stations", PartRole.Fill, "GZ..GZ+40", "D/2-20..D/2+20", "STATION",
                 "bar 2100, dips 1200", Ns(N("GZ", "Grip Height", 2100, 300, 2600)),
                 K("pullup", "Pull-Up Bar", PartForm.Line, "metal"),
@@ -675,8 +675,8 @@ namespace LandscapeSuite.Core.Parts {
             fit.Slots.Add(S("surface", "Surface", PartRole.Fill, "0..0", "-TR..D+TR", "IMPACT",
                 "a training space of 1000 radius round each user (EN 16630)",
                 Ns(N("TR", "Training Space", 1000, 0, 3000)),
-                K("rubber", "Rubber Crumb", PartForm.Ring, "rubber"),
-                K("grass", "Grass Mat", PartForm.Ring, "grassmat")));
+                K("rubber", "Rubber Crumb", PartForm.Hoop, "rubber"),
+                K("grass", "Grass Mat", PartForm.Hoop, "grassmat")));
             fit.Slots.Add(S("sign", "Sign Board", PartRole.End, "900..1800", "-5..0", "PANEL", "—",
                 Ns(), None("None"), K("instructions", "Instructions", PartForm.Sheet, "panel")));
             all.Add(fit);
@@ -716,7 +716,7 @@ namespace LandscapeSuite.Core.Parts {
                 Ns(N("GZ", "Height", 850, 400, 1200)), K("plate", "Plate", PartForm.Sheet, "metal"),
                 K("grid", "Grid", PartForm.Mesh, "metal")));
             bbq.Slots.Add(S("hood", "Hood or Worktop", PartRole.Fill, "H..H+40", "0..D", "TOP", "—",
-                Ns(), None("None"), K("worktop", "Worktop", PartForm.Cap, "stone"), K("hood", "Hood", PartForm.Dome, "metal")));
+                Ns(), None("None"), K("worktop", "Worktop", PartForm.Cap, "stone"), K("hood", "Hood", PartForm.Head, "metal")));
             bbq.Slots.Add(S("ash", "Ash Bin", PartRole.Fill, "100..400", "0..20", "BODY", "—",
                 Ns(), None("None"), K("door", "Door", PartForm.Sheet, "metal")));
             all.Add(bbq);
@@ -738,7 +738,7 @@ namespace LandscapeSuite.Core.Parts {
                 K("glazing", "Glazing", PartForm.Glass, "glass")));
             kiosk.Slots.Add(S("roof", "Roof", PartRole.Fill, "H..H+RT", "-50..D+50", "ROOF", "—",
                 Ns(N("RT", "Roof Thickness", 100, 10, 600)),
-                K("flat", "Flat", PartForm.Cap, "metal"), K("pitched", "Pitched", PartForm.Dome, "metal"),
+                K("flat", "Flat", PartForm.Cap, "metal"), K("pitched", "Pitched", PartForm.Head, "metal"),
                 K("green", "Green", PartForm.Fill, "soil")));
             kiosk.Slots.Add(S("plinth", "Plinth", PartRole.Fill, "0..PL", "0..D", "BASE", "—",
                 Ns(N("PL", "Plinth Height", 100, 0, 600)),
@@ -807,8 +807,8 @@ namespace LandscapeSuite.Core.Parts {
                 YouAdd = "a seat you draw" };
             swing.Slots.Add(S("frame", "Frame", PartRole.End, "0..BZ", "0..D", "FRAME",
                 "beam 2400–2550, 3000 between frames; hammock posts 3500–4500 apart", Ns(N("BZ", "Beam Height", 2450, 1500, 4000), N("A", "Member", 100, 30, 300)),
-                K("aframe", "A-Frame", PartForm.Frames, "metal"), K("posts", "Posts", PartForm.Posts, "timber"),
-                K("hammock", "Hammock Posts", PartForm.Posts, "timber")));
+                K("aframe", "A-Frame", PartForm.Frame, "metal"), K("posts", "Posts", PartForm.Post, "timber"),
+                K("hammock", "Hammock Posts", PartForm.Post, "timber")));
             swing.Slots.Add(S("beam", "Beam", PartRole.None, "BZ..BZ+BH", "D/2-50..D/2+50",
                 "BEAM", "—",
                 Ns(N("BZ", "Beam Height", 2450, 1500, 4000), N("BH", "Beam Depth", 120, 30, 400),
@@ -822,7 +822,7 @@ namespace LandscapeSuite.Core.Parts {
                     N("O", "Overhang", 750, 0, 2000)),
                 K("flat", "Flat", PartForm.Sheet, "rubber"), K("cradle", "Cradle", PartForm.Body, "rubber"),
                 K("nest", "Nest", PartForm.Mesh, "rope"),
-                K("bench", "Bench Swing", PartForm.Slats, "timber")));
+                K("bench", "Bench Swing", PartForm.SlatsAlong, "timber")));
             swing.Slots.Add(S("chain", "Chains", PartRole.Spaced, "SH..BZ",
                 "D/2-5..D/2+5", "CHAIN", "to the beam",
                 Ns(N("SH", "Seat Height", 450, 300, 700), N("BZ", "Beam Height", 2450, 1500, 4000),
@@ -831,7 +831,7 @@ namespace LandscapeSuite.Core.Parts {
             swing.Slots.Add(S("impact", "Impact Area", PartRole.Fill, "0..0",
                 "-IA..D+IA", "IMPACT", "EN 1176-2",
                 Ns(N("IA", "Impact Distance", 1750, 0, 4000)),
-                None("None"), K("option", "An Option (as SF31)", PartForm.Ring, "rubber")));
+                None("None"), K("option", "An Option (as SF31)", PartForm.Hoop, "rubber")));
             all.Add(swing);
 
             return all;

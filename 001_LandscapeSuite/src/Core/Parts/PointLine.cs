@@ -18,7 +18,7 @@ namespace LandscapeSuite.Core.Parts {
         None,
         SlatsAlong, SlatsAcross, Solid, Sheet, Boards, Frame, Legs, Post, Spine, Bracket, Back, Arm,
         Layer, Liner, Pad, Strip, Root, Socket, Bolt, Cap, Head, Band, Collar, Hoop, Line, Cage, Box,
-        Item, Zone, Mesh, Glass, Seat,
+        Item, Zone, Mesh, Glass, Seat, Body, Cladding, Fill,
     }
 
     /// Where a part goes.
@@ -37,7 +37,8 @@ namespace LandscapeSuite.Core.Parts {
         /// <summary>
         /// None comes last here, so it is not the default value of a PartRole.
         /// </summary>
-        None
+        None,
+        Sides      // along the sides
     }
 
     /// What a seat has.
