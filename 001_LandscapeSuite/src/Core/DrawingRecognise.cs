@@ -64,7 +64,7 @@ namespace LandscapeSuite.Core
                 // An error while checking the old path is treated as the file still being there,
                 // so it reads as copied and not moved.
                 try { cpExists = exists(byId.Path); } catch { cpExists = true; }
-                r.Kind = cpExists ? Recognised.Copied : Recognised.Moved;
+                r.Kind = cpExists ? Recognised.Copy : Recognised.Moved;
             }
             return r;
         }

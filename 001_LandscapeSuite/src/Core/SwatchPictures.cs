@@ -93,7 +93,7 @@ public static class SwatchPictures
                     : SymbolSwatch.Key(new object[] { "field2", LayPattern.PatName(s), s.L, s.W, s.EffGap, cell.TileLook.Angle, pictureMm, frameMm, ColKey(cell.Colours, colour) }));
             }
             // “Material: colour the picture itself, if this cell has one to colour”
-            if (colour != TableColour.None && cell.Colours != null && cell.Colours.Count > 0 && !string.IsNullOrEmpty(cell.ImagePath) && File.Exists(cell.ImagePath))
+            if (colour != TableColour.Off && cell.Colours != null && cell.Colours.Count > 0 && !string.IsNullOrEmpty(cell.ImagePath) && File.Exists(cell.ImagePath))
             {
                 string fill, line;
                 SymbolSwatch.HatchColours(cell.Colours, colour, out fill, out line);
@@ -110,7 +110,7 @@ public static class SwatchPictures
     {
         // Colours are listed only when colouring is on; with None, any colour list gives the same
         // key.
-        return TableFace.ColourWord(c) + (c == TableColour.None || cols == null ? "" : ":" + string.Join(",", cols));
+        return TableFace.ColourWord(c) + (c == TableColour.Off || cols == null ? "" : ":" + string.Join(",", cols));
     }
 
     /// <summary>The layout of a laid field: its tile fills and its joints, cut to the 16 by 10 box, with
@@ -128,7 +128,7 @@ public static class SwatchPictures
         double per = SymbolSwatch.UnitsPerMm(Math.Min(s.L, s.W), pictureMm, out scale);
         g.Magnify = scale; g.UnitsPerMm = per;
         // The tile colours are used only when table colouring is on.
-        TilePic p = TrueTiles.DrawAt(look, Px, 10.0, per, colour != TableColour.None, 2500, 4000);
+        TilePic p = TrueTiles.DrawAt(look, Px, 10.0, per, colour != TableColour.Off, 2500, 4000);
         IList<string> cols = colours != null && colours.Count > 0 ? colours : ColoursOf(look);
         SymbolSwatch.TileFills(g, p.Tiles, p.ColourOf, 10.0, cols, colour);
         foreach (double[] j in p.Joints)
@@ -161,7 +161,7 @@ public static class SwatchPictures
     private static string HatchPicture(ScheduleBuilder.Cell cell, TableColour colour)
     {
         if (cell == null || string.IsNullOrEmpty(cell.ImagePath) || !File.Exists(cell.ImagePath)) return null;
-        if (colour != TableColour.None && cell.Colours != null && cell.Colours.Count > 0)
+        if (colour != TableColour.Off && cell.Colours != null && cell.Colours.Count > 0)
         {
             string fill, line;
             SymbolSwatch.HatchColours(cell.Colours, colour, out fill, out line);

@@ -286,7 +286,7 @@ namespace LandscapeSuite.Drawing
                 // on as the reach each side.
                 List<List<Point3d>> dark = mu > 0 ? DarkRuns(loop, len,
                     RunStations.Dark(at, mu / 2, len, true), true) : null;
-                ghost.Draw(spots, dark, lit ? v.Wire : WireKind.Slots, force, mu / 2);
+                ghost.Draw(spots, dark, lit ? v.Wire : WireKind.Off, force, mu / 2);
                 string capText = PieceReadout.Edge(t.Piece, at.Select(x => x * unitMm).ToList(),
                     len * unitMm, corners.Select(x => x * unitMm).ToList(),
                     v.SpacingMm, v.Corners, mm, t.Code, pr.Unit, out bool cap);
@@ -351,7 +351,7 @@ namespace LandscapeSuite.Drawing
                     recPieces.Add(new RunPiece { X = frozen[i].P.X, Y = frozen[i].P.Y, Station = i,
                         Side = 1, AngleDeg = ang, Chainage = frozen[i].D, RotDeg = kept.RotationAt(ang, turning) });
                 }
-                res.Placed = InsertSpots(doc, pr, t, frozen, runId, lit ? v.Wire : WireKind.Slots,
+                res.Placed = InsertSpots(doc, pr, t, frozen, runId, lit ? v.Wire : WireKind.Off,
                     delegate(Database db, Transaction tr, List<string> handles)
                     { RunRecords.WriteKind(db, tr, runId, "edge", t, kept.ToText(), outlineLineId,
                         ObjectId.Null, 1, unitMm, recPieces, handles, null, null, 0); });

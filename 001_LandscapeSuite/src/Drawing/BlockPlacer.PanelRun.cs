@@ -92,7 +92,7 @@ namespace LandscapeSuite.Drawing
                 pickNearEnd = useV > geo.Edge.Length / 2.0;
             }
             Curve secondaryCrv = null;
-            if (v.Sides != RunSides.Single)
+            if (v.Sides != RunSides.One)
             {
                 panel.SetFoot("Click the Other Edge · Enter: Both Sides", false);
                 panel.SetReadout("Sides " + (v.Sides == RunSides.Both ? "Both" : "Staggered")
@@ -234,7 +234,7 @@ namespace LandscapeSuite.Drawing
                 }
                 ghost.Show(res2, z, delegate(int l)
                     { return prOf(l) ?? pr; },
-                    geo.Other != null || v.Sides != RunSides.Single ? res2.SetOut : null,
+                    geo.Other != null || v.Sides != RunSides.One ? res2.SetOut : null,
                     clear.Rings(spotsNow(), piecesNow()), growOf, res2.ActualU);
                 string msg = RunLayout.Words(res2, r, mmPerU, pr.Unit, panel.LetterNames());
                 string dots = GhostDots.Say(ghost.Full, ghost.Dots, res2.Pieces.Count);
@@ -248,12 +248,12 @@ namespace LandscapeSuite.Drawing
                         : msg.Substring(0, at) + "\n" + dots + msg.Substring(at);
                 }
                 // A SECOND EDGE needs its line — say so plainly, in place
-                if (v.Sides != RunSides.Single && geo.Other == null)
+                if (v.Sides != RunSides.One && geo.Other == null)
                 {
                     msg += "\nBoth sides of the line clicked · Edge: pick the walk's other edge.";
                 }
                 // THE POINT needs its picked position before the rhythm can count from it
-                if (r.Rhythm != RunRhythm.Continuous && r.CountFrom == RunCountFrom.Point
+                if (r.Rhythm != RunRhythm.None && r.CountFrom == RunCountFrom.Point
                     && !countPointSet)
                 {
                     msg += "\nClick the point the rhythm counts from (a gate, a building's axis).";
@@ -264,7 +264,7 @@ namespace LandscapeSuite.Drawing
                 if (warns.Count > 0) { msg += "\n" + string.Join(" · ", warns) + "."; }
                 panel.SayEnds(res2.Stations, res2.ActualU * mmPerU, res2.FirstEndU * mmPerU,
                     res2.LastEndU * mmPerU, res2.AltStations, res2.AltU * mmPerU,
-                    r.Rhythm != RunRhythm.Continuous && r.CountFrom == RunCountFrom.Point
+                    r.Rhythm != RunRhythm.None && r.CountFrom == RunCountFrom.Point
                     && !countPointSet,
                     res2.Lines != null ? res2.Lines.Lines.Count : 1);
                 panel.SetCount(res2.Pieces.Count);
@@ -404,7 +404,7 @@ namespace LandscapeSuite.Drawing
                                 geo.Other = PathOf(other);
                                 secondary = selB;
                                 try { other.Dispose(); } catch { }
-                                if (v.Sides == RunSides.Single) { v.SetSides(RunSides.Both); }
+                                if (v.Sides == RunSides.One) { v.SetSides(RunSides.Both); }
                             }
                             else if (kwB == "") { geo.Other = null; secondary = ObjectId.Null; }
                             lay();
@@ -427,7 +427,7 @@ namespace LandscapeSuite.Drawing
                     if (gr.Status != PromptStatus.OK) { res.Cancelled = true; return res; }
                     // While the rhythm still needs its counting point, a click sets it;
                     // otherwise the click accepts the run
-                    if ((v.Rhythm != RunRhythm.Continuous)
+                    if ((v.Rhythm != RunRhythm.None)
                         && v.CountFrom == RunCountFrom.Point && !countPointSet)
                     { SetCountPoint(v, res2, UcsPlace.ToWcs(ed, gr.Value), mmPerU, ref countPointSet); continue; }
                     break;
@@ -471,7 +471,7 @@ namespace LandscapeSuite.Drawing
                         + PlacingWords.Len(res2.ReachU, pr.Unit) + " along"
                         : rg.Ends == RunEnds.Fit ? "Fit Ends"
                         : rg.Ends == RunEnds.Half ? "Half at Ends" : "From Start",
-                    rg.Rhythm == RunRhythm.Continuous ? ""
+                    rg.Rhythm == RunRhythm.None ? ""
                         : " · " + string.Join(" · ",
                         Enumerable.Range(0, 4).Where(delegate(int l)
                             { return res2.LetterCount[l] > 0; })

@@ -291,7 +291,7 @@ namespace LandscapeSuite.Drawing
                 if (sc.Length > 0) { words += "\n" + sc; tight = true; }
                 string capped = GhostDots.Say(ghost.Shown, ghost.Dots, spots.Count);
                 if (capped.Length > 0) { words += "\n" + capped; if (ghost.Shown + ghost.Dots < spots.Count) tight = true; }
-                if (t.Piece.HasFront && v.Facing == Facing.Side)
+                if (t.Piece.HasFront && v.Facing == Facing.FacePath)
                     words += "\nFacing the side the cursor is on · Tab flips one, Space turns it 90°";
                 if (needsFor)
                 {
@@ -477,7 +477,7 @@ namespace LandscapeSuite.Drawing
                 // reported.
                 o.SpacingMm = v.ByCount || v.ForN > 0 ? 0 : v.SpacingMm;
                 ed.WriteMessage("\n" + Brand.LinePrefix + " Along a Path · {0} × {1} ({2}, {3}){4}{5}.\n",
-                    o.Placed, pr.Disp, RunStations.Word(v.Ends), RunStations.Word(t.Piece.HasFront ? v.Facing : Facing.AlongRun),
+                    o.Placed, pr.Disp, RunStations.Word(v.Ends), RunStations.Word(t.Piece.HasFront ? v.Facing : Facing.Along),
                     binsPlaced > 0 ? " · with " + binsPlaced + " × " + binPr.Disp + " beside every " + RunBins.Ordinal(v.BinEvery) + " and the last" : "",
                     v.ForN > 0 && prov.Any
                         ? " · providing " + Provides.Say(o.Placed * prov.Per, prov.Word)

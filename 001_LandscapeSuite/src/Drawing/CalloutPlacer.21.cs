@@ -80,26 +80,26 @@ public static partial class CalloutPlacer
 
         // A block found here counts only when the lock is Auto or Block. Under a Run or Hatch lock
         // it is still passed to TagRuns.Resolve, but it does not stop the run and hatch searches.
-        bool blockPicked = !blockPick.IsNull && (st.Lock == LandscapeSuite.Core.TagRuns.Kind.Auto ||
+        bool blockPicked = !blockPick.IsNull && (st.Lock == LandscapeSuite.Core.TagRuns.Kind.None ||
                                                  st.Lock == LandscapeSuite.Core.TagRuns.Kind.Block);
         // The pick-box search runs only when no block counts, no run was hit directly and the pick
         // radius is positive. A zero radius would make an empty crossing window.
         if (!blockPicked && runPick.IsNull && pickR > 0 &&
-            (st.Lock == LandscapeSuite.Core.TagRuns.Kind.Auto || st.Lock == LandscapeSuite.Core.TagRuns.Kind.Run))
+            (st.Lock == LandscapeSuite.Core.TagRuns.Kind.None || st.Lock == LandscapeSuite.Core.TagRuns.Kind.Run))
             runPick = RunNear(doc, pickW, pickR);
-        bool runPicked = !runPick.IsNull && (st.Lock == LandscapeSuite.Core.TagRuns.Kind.Auto ||
+        bool runPicked = !runPick.IsNull && (st.Lock == LandscapeSuite.Core.TagRuns.Kind.None ||
                                              st.Lock == LandscapeSuite.Core.TagRuns.Kind.Run);
         // The hatch search comes last. It is a full model-space scan, so it is skipped once a
         // block or run already counts.
         if (!blockPicked && !runPicked && hatchPick.IsNull &&
-            (st.Lock == LandscapeSuite.Core.TagRuns.Kind.Auto || st.Lock == LandscapeSuite.Core.TagRuns.Kind.Hatch))
+            (st.Lock == LandscapeSuite.Core.TagRuns.Kind.None || st.Lock == LandscapeSuite.Core.TagRuns.Kind.Hatch))
             hatchPick = HatchAt(doc, pickW);
 
         // TagRuns.Resolve returns Auto when it picks nothing. Auto is the refusal signal, and
         // Refused is then asked for the reason with the same four inputs.
         LandscapeSuite.Core.TagRuns.Kind chosen = TagRuns.Resolve(
             !blockPick.IsNull, !runPick.IsNull, !hatchPick.IsNull, st.Lock);
-        if (chosen == LandscapeSuite.Core.TagRuns.Kind.Auto)
+        if (chosen == LandscapeSuite.Core.TagRuns.Kind.None)
         {
             ed.WriteMessage("\n" + Brand.LinePrefix + " " + TagRuns.Refused(
                 !blockPick.IsNull, !runPick.IsNull, !hatchPick.IsNull, st.Lock) + "\n");

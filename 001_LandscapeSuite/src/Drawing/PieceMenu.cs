@@ -221,7 +221,7 @@ namespace LandscapeSuite.Drawing
                     catch { }
                 }
             // The path the seats follow, straight or smoothed.
-            if (_wire != LandscapeSuite.Core.Placing.WireKind.None && _spots.Count >= 2)
+            if (_wire != LandscapeSuite.Core.Placing.WireKind.Off && _spots.Count >= 2)
                 try
                 {
                     // Smoothing changes only the drawn line. The spots passed to the rings and

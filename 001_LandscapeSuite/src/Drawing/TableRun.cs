@@ -549,7 +549,7 @@ namespace LandscapeSuite.Drawing
                 if (act == "What")
                     return s.Offered().Select(t => (t == s.Current ? "● " : "     ")
                         + TableRules.TitleOf(t, s.Draft.As == TableAs.Legend && TableRules.HasLegend(t)
-                            ? TableAs.Legend : TableAs.Schedule)).ToList();
+                            ? TableAs.Legend : TableAs.Table)).ToList();
                 if (act == "Cols")
                     return s.ColumnRows(out _colKeys);
                 if (act == "Sections")

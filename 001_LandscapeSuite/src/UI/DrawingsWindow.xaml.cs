@@ -1860,7 +1860,7 @@ namespace LandscapeSuite.UI
             TagsMustFollow = true;   // the drawing may be the one in front: its tags follow ours
             // The cached facts and stamp are dropped, so the next read shows the new stamp.
             _facts.Remove(d.Path ?? ""); _stamp.Remove(d.Path ?? "");
-            Say(wrote == ProjectStamp.StampWrite.Done
+            Say(wrote == ProjectStamp.StampWrite.Written
                 ? DrawingsList.PlainTitle(d.FileName) + " is open and stamped " + _p.Code + " · written on its next save"
                 : DrawingsList.PlainTitle(d.FileName) + " is open · the stamp is written as it comes in front", "ok");
             ReadFacts();
@@ -1889,7 +1889,7 @@ namespace LandscapeSuite.UI
                 TagsMustFollow = true;   // moved-in drawing may be in front: its tags follow ours
                 _facts.Remove(d.Path ?? ""); _stamp.Remove(d.Path ?? "");
                 Say(d.FileName + " moved to " + _p.Code + " · saved" +
-                    (wrote == ProjectStamp.StampWrite.Done ? " · stamped" : " · stamped when next opened") +
+                    (wrote == ProjectStamp.StampWrite.Written ? " · stamped" : " · stamped when next opened") +
                     (who != null ? " · couldn't check " + who : ""), "ok");
             }
             catch (Exception ex) { Say("Not moved: " + ex.Message, "bad"); return; }

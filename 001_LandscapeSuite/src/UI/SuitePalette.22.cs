@@ -342,7 +342,7 @@ namespace LandscapeSuite.UI
         {
             // A shown schedule's own type decides the casing. Only with no schedule shown does the
             // stored setting apply, and any value other than "upper" means lower.
-            _schedCase = _lastSchedule != null ? CaseFor(_lastSchedule.Type) : (Db.GetSetting("sched_case") == "upper" ? Core.ScheduleBuilder.Casing.Upper : Core.ScheduleBuilder.Casing.Lower);
+            _schedCase = _lastSchedule != null ? CaseFor(_lastSchedule.Type) : (Db.GetSetting("sched_case") == "upper" ? Core.ScheduleBuilder.Casing.Upper : Core.ScheduleBuilder.Casing.Title);
             if (_lastSchedule != null)
                 RenderSchedule(_lastSchedule);
         }

@@ -760,7 +760,7 @@ namespace LandscapeSuite.UI
                                         DeltaLog.Verdict("the block row speaks — its drawn block is not the project's symbol here (BN1)");
                                     continue;
                                 }
-                                if (verdict == SymbolTruth.SymVerdict.None)
+                                if (verdict == SymbolTruth.SymVerdict.NoDecision)
                                 {
                                     if (logging)
                                         DeltaLog.Verdict("no verdict — the project has allocated NO symbol for this item, so there is nothing to compare against");

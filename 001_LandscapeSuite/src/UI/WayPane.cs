@@ -475,7 +475,7 @@ namespace LandscapeSuite.UI
             if (cell < 0 || cell >= EndsLiveNow.Length || !EndsLiveNow[cell]) { return; }
             if (IsPiece) { PickPieceEnds(cell); return; }
             // The cells map 0 to Half, 1 to Both and 2 to Fit.
-            PickEnds(cell == 1 ? RunEnds.Both : (cell == 0 ? RunEnds.Half : RunEnds.Fit));
+            PickEnds(cell == 1 ? RunEnds.Start : (cell == 0 ? RunEnds.Half : RunEnds.Fit));
         }
 
         public bool StartAtShown { get { return EndsCellNow == 0; } }

@@ -90,7 +90,7 @@ public sealed class FillValues : WayValues
         _grid = g;
         // Square gets the square lattice. Every other grid, Natural included, gets the offset
         // lattice.
-        var l = g == FillGrid.Square ? PlantDensity.Lattice.Square : PlantDensity.Lattice.Offset;
+        var l = g == FillGrid.Square ? PlantDensity.Lattice.Square : PlantDensity.Lattice.Staggered;
         if (l != Lattice) SetLattice(l);
         Raise("grid");
     }

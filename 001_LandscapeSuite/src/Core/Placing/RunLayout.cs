@@ -97,7 +97,7 @@ namespace LandscapeSuite.Core.Placing
             if (fromEnd) { edge = edge.Reversed(); if (other != null) other = other.Reversed(); se = -se; }
             lines.SetOut = edge;
 
-            bool both = sides != RunSides.This;
+            bool both = sides != RunSides.One;
             RunPath t = edge, facing = null;
             if (both && other != null)
             {
@@ -464,7 +464,7 @@ namespace LandscapeSuite.Core.Placing
                      .Append(r.NeverWider ? " · the nearer count" : " · never wider than typed");
                 else w.Append("\nTab: the same count either way (" + res.Stations + " a row)");
             }
-            string sides = r.Sides == RunSides.This ? "This side" : r.Sides == RunSides.Both ? "Both sides" : "Both, zig-zag";
+            string sides = r.Sides == RunSides.One ? "This side" : r.Sides == RunSides.Both ? "Both sides" : "Both, zig-zag";
             w.Append('\n').Append(sides);
             if (r.EdgeOffsetMm > 0) w.Append(" · ").Append(len(r.EdgeOffsetMm * mu)).Append(" off the line");
             else w.Append(" · on the line");
@@ -511,7 +511,7 @@ namespace LandscapeSuite.Core.Placing
                     var L = lines.Lines[li];
                     string where = (rows > 1 ? "row " + (L.Row + 1) + " (" + len(L.Dist) + " from the edge)"
                                              : "the row " + len(L.Dist) + " from the edge")
-                        + (sides == RunSides.This ? "" : (L.First ? " on the first side" : " on the other side"));
+                        + (sides == RunSides.One ? "" : (L.First ? " on the first side" : " on the other side"));
                     int lostHere = lineLost != null && li < lineLost.Length ? lineLost[li] : 0;
                     if (L.Parts.Count == 0) w.Add("Left out: " + where + " does not fit (the shape is narrower than that).");
                     else if (lostHere > 0) w.Add(Cap(where) + ": " + lostHere + (lostHere == 1 ? " piece" : " pieces") + " left out where the shape is narrower than that.");

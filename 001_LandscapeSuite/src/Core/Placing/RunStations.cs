@@ -250,7 +250,7 @@ namespace LandscapeSuite.Core.Placing
                 double to = (k + 1 < corner.Count ? corner[k + 1] : corner[0] + P);
                 double span = to - from;
                 if (span <= 1e-9) continue;
-                if (rule == Corners.FitEnds)
+                if (rule == Corners.OnEvery)
                 {
                     // Each side's piece count is the nearest whole number of spacings, at least
                     // one; the far corner is left to the next side, so no corner gets two pieces.

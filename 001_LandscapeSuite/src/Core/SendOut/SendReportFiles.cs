@@ -196,7 +196,7 @@ namespace LandscapeSuite.Core.SendOut
             pen.P.Box(L + 2, pen.Y - 0.5, 5, 6, tone);
             double indent = x.Depth * 10;
             // "(theirs)" marks only linked files that are present and not ours.
-            string file = (x.Depth > 0 ? "└ " : "") + x.File + (x.Kind == SendCheck.Kind.Linked && !x.Ours && !x.Missing ? "  (theirs)" : "");
+            string file = (x.Depth > 0 ? "└ " : "") + x.File + (x.Kind == SendCheck.Kind.Xref && !x.Ours && !x.Missing ? "  (theirs)" : "");
             // Only top-level rows are bold; child rows are indented 10 per level and get a corner
             // mark.
             pen.P.Text(CheckCols[0] + indent, pen.Y, 8.5, x.Depth == 0, Ink, PlainPdf.Fit(file, 8.5, x.Depth == 0, CheckCols[1] - CheckCols[0] - 8 - indent));

@@ -177,7 +177,7 @@ namespace LandscapeSuite.Core.SiteUse
             foreach (var m in f.Markers)
             {
                 // Only markers judged off their point produce a finding.
-                if (m.Verdict == MarkerVerdict.Right) continue;
+                if (m.Verdict == MarkerVerdict.OnIt) continue;
                 double off = (m.ShouldBe - m.At).Length;
                 // A record holding only the xref is enough for MarkerJudge to word the verdict.
                 var mr = new MarkerRecord { Xref = m.Xref };

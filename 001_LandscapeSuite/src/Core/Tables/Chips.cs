@@ -18,7 +18,7 @@ namespace LandscapeSuite.Core.Tables {
     ///   Number    a figure
     ///   Code      a short code
     ///   Picture   a picture
-    public enum ColKind { Words, Number, Code, Picture }
+    public enum ColKind { Words, Number, Code, Picture, Property }
 
     /// How a cell's text is aligned.
     public enum CellAlign { Left, Center, Right }
@@ -39,5 +39,5 @@ namespace LandscapeSuite.Core.Tables {
     ///   Excel     a workbook
     ///   Csv       a CSV file
     ///   Copy      a plain list on the clipboard
-    public enum WayOut { Drawing, Excel, Csv, Copy }
+    public enum WayOut { Drawing, Excel, Csv, Copy, Folder }
 }

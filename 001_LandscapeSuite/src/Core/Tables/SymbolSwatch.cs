@@ -90,7 +90,7 @@ namespace LandscapeSuite.Core.Tables
         public static string Paint(string hex, TableColour c)
         {
             // Show and an empty hex paint nothing: null means no fill.
-            if (c == TableColour.Show || string.IsNullOrEmpty(hex)) return null;
+            if (c == TableColour.Off || string.IsNullOrEmpty(hex)) return null;
             // SAME normalisation as the schedule's hatch and the overview's rows — else a swatch could be
             // painted bone when its own schedule is painted near-white.
             if (c != TableColour.Pale)
@@ -159,7 +159,7 @@ namespace LandscapeSuite.Core.Tables
             double offX = n > 0 ? (FrameW - n * cell) / 2.0 : 0;
 
             // The fill, one patch per cell, nothing of it escaping the frame.
-            if (colour != TableColour.Show && colours != null && colours.Count > 0)
+            if (colour != TableColour.Off && colours != null && colours.Count > 0)
             {
                 int c = 0;
                 // Cut at every cell boundary inside the frame, plus both frame edges.
@@ -377,7 +377,7 @@ namespace LandscapeSuite.Core.Tables
             double h, IList<string> colours, TableColour colour)
         {
             // Show, or no colours, leaves the swatch unpainted.
-            if (g == null || tiles == null || colour == TableColour.Show || colours == null || colours.Count == 0) return;
+            if (g == null || tiles == null || colour == TableColour.Off || colours == null || colours.Count == 0) return;
             for (int t = 0; t < tiles.Count; t++)
             {
                 double[] cut = LandscapeSuite.Core.Lay.TrueTiles.CutToBox(tiles[t], FrameW, h);
@@ -401,7 +401,7 @@ namespace LandscapeSuite.Core.Tables
             IList<string> colours, TableColour colour, out string fill, out string lines)
         {
             fill = null; lines = null;
-            if (colour == TableColour.Show || colours == null || colours.Count == 0) return;
+            if (colour == TableColour.Off || colours == null || colours.Count == 0) return;
             string pure = ItemColours.NormHex(colours[0]) ?? colours[0];
             if (colour == TableColour.Pale) fill = TableFace.PaleOf(pure);
             else { fill = pure; lines = TableFace.DarkOf(pure); }

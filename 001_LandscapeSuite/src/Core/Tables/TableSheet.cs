@@ -58,8 +58,8 @@ public sealed class TableSheet {
         // sheet's look never reach the spec's.
         var t = new TableSheet {
             Type = spec != null ? spec.Type : (sch != null ? sch.Type : ScheduleBuilder.ScheduleType.Softscape),
-            As = spec != null ? spec.As : TableAs.Plan,
-            Scope = spec != null ? spec.Scope : TableScope.All,
+            As = spec != null ? spec.As : TableAs.Table,
+            Scope = spec != null ? spec.Scope : TableScope.Project,
             Look = spec != null && spec.Look != null ? spec.Look.Copy() : new TableLook(),
             AreaUnit = string.IsNullOrEmpty(areaUnit) ? "m²" : areaUnit,
             LinUnit = string.IsNullOrEmpty(linUnit) ? "m" : linUnit,

@@ -3,7 +3,7 @@ namespace LandscapeSuite.Core.Types {
     public enum CardKind { Plant, Furniture, Code, Variant, Item }
 
     /// How a facing is given.
-    public enum FacingWay { Degrees, TowardPath, AwayFromPath }
+    public enum FacingWay { Degrees, TowardPath, AwayFromPath, None }
 
     /// What one row on a flight card is.
     public enum FlightRowKind { Number, Slope, Rails, Nosing, Led, OpenEdge, Groove, Item, Said }
@@ -20,5 +20,5 @@ namespace LandscapeSuite.Core.Types {
     }
 
     /// What one row on a type card is.
-    public enum TypeRowKind { Number, Profile, Piece, Side, Matches, Count }
+    public enum TypeRowKind { Number, Profile, Piece, Side, Matches, Count, Length, Size }
 }

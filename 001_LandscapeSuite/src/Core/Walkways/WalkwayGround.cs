@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core.Walkways
             return WalkwayClass.Own;
         }
         // no upstand to step over
-        public static bool Flush(WalkwayClass c) { return c == WalkwayClass.Paved || c == WalkwayClass.Bay || c == WalkwayClass.Painted || c == WalkwayClass.Refuge; }
+        public static bool Flush(WalkwayClass c) { return c == WalkwayClass.Aisle || c == WalkwayClass.Bay || c == WalkwayClass.Painted || c == WalkwayClass.Refuge; }
         // which kind of edging hugs a run: aisle, bay, painted or refuge ground the
         // aisle kerb, a planted island planting, everything else paving
         public static string EdgeKind(WalkwayClass c, WalkwayIsland isl)

@@ -140,7 +140,7 @@ public static class WalkwayStrips
                     // Only a real gap, over 1, is checked against the ground. Strips that butt end
                     // to end join without a check. With no ground given, any gap up to GapMax
                     // joins.
-                    if (g != null && gap > 1 && g.At(mid) != WalkwayClass.Walk) continue;
+                    if (g != null && gap > 1 && g.At(mid) != WalkwayClass.Own) continue;
                     // The nearest strip ahead in line is taken, so a row steps through its strips
                     // in order along U.
                     if (gap < bestGap)
@@ -243,11 +243,11 @@ public static class WalkwayStrips
             last = t;
         }
         if (t > 8000) return end + dir * last;
-        if (g.At(end + dir * t) != WalkwayClass.Walk) return end + dir * last;
+        if (g.At(end + dir * t) != WalkwayClass.Own) return end + dir * last;
         for (double start = t; t <= start + Reach; t += 100)
         {
             var c = g.At(end + dir * t);
-            if (c == WalkwayClass.Walk) continue;
+            if (c == WalkwayClass.Own) continue;
             if (WalkwayGround.Flush(c)) break;
             double over = 0;
             while (over + 100 <= room)

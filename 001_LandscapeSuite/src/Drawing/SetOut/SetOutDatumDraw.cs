@@ -148,7 +148,7 @@ namespace LandscapeSuite.Drawing.SetOut
         {
             // Writing a datum while setting-out display is off turns it on to Both, so the new
             // dimensions can be seen.
-            if (SetOutStore.ShowsOf(db, tr) == SetOutShows.Off)
+            if (SetOutStore.ShowsOf(db, tr) == SetOutShows.None)
                 SetOutStore.SetShows(db, tr, SetOutShows.Both);
 
             var reading = SetOutRead.Read(db, tr);

@@ -82,7 +82,7 @@ namespace LandscapeSuite.Drawing.SetOut
                 ? new FromStamp { Basis = 'P', PX = q.Start.X, PY = q.Start.Y }
                 : null;
             // Every setting out has a number; things without one get the next free one.
-            if (SetOutStore.ShowsOf(db, tr) == SetOutShows.ThingsOnly)
+            if (SetOutStore.ShowsOf(db, tr) == SetOutShows.Tags)
                 SetOutStore.SetShows(db, tr, SetOutShows.Both);   // numbers are shown from now on
             // The high water mark and the taken numbers are read once before the loop, and then
             // kept up to date by hand so that two things in one request never get the same number.
@@ -284,7 +284,7 @@ namespace LandscapeSuite.Drawing.SetOut
             foreach (var j in Judge(db, tr, reading))
             {
                 // Every verdict other than in place is kept, whether it moved or its line is gone.
-                if (j.Verdict == FromVerdict.InPlace) continue;
+                if (j.Verdict == FromVerdict.Fresh) continue;
                 if (handles != null && handles.Count > 0 && !handles.Contains(j.Handle)) continue;
                 var thing = SetOutActs.OpenAny(db, tr, j.Handle, OpenMode.ForWrite) as Entity;
                 if (thing == null) continue;

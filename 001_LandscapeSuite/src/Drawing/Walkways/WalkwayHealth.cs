@@ -179,7 +179,7 @@ namespace LandscapeSuite.Drawing.Walkways
             // The row takes the worst (lowest) severity of its points. With no points it counts as
             // 3, which maps to Ok. Example: Sev values {2, 1} give 1, which is Warn.
             int low = pts.Count == 0 ? 3 : pts.Min(x => x.Sev);
-            Severity s = low == 0 ? Severity.Blocks : low == 1 ? Severity.Warn : Severity.Ok;
+            Severity s = low == 0 ? Severity.Blocks : low == 1 ? Severity.Decide : Severity.Know;
             // Points graded 3 are left out of the row unless the walkway has only that one point,
             // so a walkway with one "ok" point still shows it. Example: Sev values {0, 3} keep
             // only the 0.
@@ -222,7 +222,7 @@ namespace LandscapeSuite.Drawing.Walkways
             {
                 Producer = Producer, Family = "walkways",
                 Key = "walkway:" + cp + ":" + w.Id,
-                Sev = s, Icon = s == Severity.Ok ? "✓" : s == Severity.Warn ? "⚠" : "⛔",
+                Sev = s, Icon = s == Severity.Know ? "✓" : s == Severity.Decide ? "⚠" : "⛔",
                 Rank = 41, Subject = name,
                 What = kept.Count == 1 ? Low(kept[0].Text)
                         : kept.Count + " points: " + string.Join(" · ", kept.Select(x => Low(x.Text))),
