@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core
                 LibraryHome.MovedFrom(Db.LibraryRoot), HatchesDir, LinetypesDir,
                 ThisPc.OldPatterns, ThisPc.Patterns);
             // This step runs after the Library folders are merged in, so it sees the final list.
-            want = ThisPc.SupportPathAfterBravavel(want);
+            want = ThisPc.SupportPathAfterVerdra(want);
 
             // Compared against a fresh read, ordinally. The preference is written only when the
             // text actually differs.

@@ -95,7 +95,7 @@ namespace LandscapeSuite.Core
                 // skipped when the project still holds the old name, since then the old name is a
                 // live system of its own and not a leftover.
                 if (u == null || project.Any(x => string.Equals(x.Name, r.Key, StringComparison.OrdinalIgnoreCase))) continue;
-                if (NamedUcsMath.PlanRename(drawn.Contains(r.Key), drawn.Contains(r.Value)) != NamedUcsMath.Rename.Apply) continue;
+                if (NamedUcsMath.PlanRename(drawn.Contains(r.Key), drawn.Contains(r.Value)) != NamedUcsMath.RenameAct.Rename) continue;
                 f.Renames.Add(new KeyValuePair<string, NamedUcs>(r.Key, u));
                 // The working set follows each applied rename. A later rename then sees the
                 // drawing's names as they will stand, and chained renames such as A→B then B→C

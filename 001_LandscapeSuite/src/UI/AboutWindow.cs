@@ -125,7 +125,7 @@ namespace LandscapeSuite.UI
 
             var body = new StackPanel { Margin = new Thickness(24, 18, 24, 10) };
             var head = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 16) };
-            var mark = Mark(Brand.Bravavel, 56);
+            var mark = Mark(Brand.Verdra, 56);
             mark.Margin = new Thickness(0, 0, 16, 0);
             DockPanel.SetDock(mark, Dock.Left);
             head.Children.Add(mark);
@@ -143,7 +143,7 @@ namespace LandscapeSuite.UI
 
             body.Children.Add(Fact("Running", running, false));
             body.Children.Add(Fact("Builds", builds_, true));
-            if (Brand.Bravavel)
+            if (Brand.Verdra)
                 body.Children.Add(Fact("Site", "product-site.example", false));
             var notices = new StackPanel { Margin = new Thickness(0, 14, 0, 0) };
             foreach (string line in AboutText.Trademarks())

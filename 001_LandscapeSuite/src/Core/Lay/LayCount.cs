@@ -1148,6 +1148,12 @@ namespace LandscapeSuite.Core.Lay
             public int Role;
         }
 
+        /// <summary>The kinds a <see cref="Piece"/> is classified as.</summary>
+        public static class PieceKind
+        {
+            public const int Full = 1, Cut = 2, Sliver = 3;
+        }
+
         /// <summary>
         /// Returned by one of the solver functions to explain the optimal lay
         /// </summary>

@@ -168,7 +168,7 @@ namespace LandscapeSuite.Drawing.Laying
         {
             var f = w.Find;
             NewLoop outer;
-            if (f.Outer.Kind == InsideLoop.Kinds.Curve) outer = CurveLoop(w.IdOf(f.Outer));
+            if (f.Outer.Kind == InsideKind.Curve) outer = CurveLoop(w.IdOf(f.Outer));
             else
             {
                 outer = new NewLoop { Flat = f.Outer.Pts.ToList(), Elevation = w.OuterElevation };

@@ -648,7 +648,7 @@ namespace LandscapeSuite.Drawing.Laying
                     r.ReadSpace(tr, lo.BlockTableRecordId);
                     foreach (var p in r.All())
                     {
-                        if (p.Kind == PaperPrim.Line && IsViewportBorder(p)) continue;
+                        if (p.Kind == PaperKind.Line && IsViewportBorder(p)) continue;
                         sl.Paper.Add(p);
                     }
                     // The reader is disposed only when ReadSpace succeeds. When it throws, the
