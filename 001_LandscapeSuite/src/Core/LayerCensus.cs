@@ -138,7 +138,7 @@ namespace LandscapeSuite.Core
                             TableInserter.Stamped s = TableInserter.ReadStamp((Table)e);
                             // Only tables carrying a stamp with a look that is not the
                             // background-fill colour count as colour tables.
-                            if (s != null && s.Look != null && s.Look.Colour != StandardColour.BackgroundFill) net.ColourTables++;
+                            if (s != null && s.Look != null && s.Look.Colour != LandscapeSuite.Core.Tables.TableColour.Off) net.ColourTables++;
                         } catch { }
                     }
                     LayerFact f;

@@ -19,7 +19,7 @@ namespace LandscapeSuite.Core.Borders
         /// </summary>
         public static PlanScene Sit(PlanScene sc)
         {
-            if (sc == null || !sc.Borders.Any(b => b.Sits != EdgeSit.On && b.Spec != null)) return sc;
+            if (sc == null || !sc.Borders.Any(b => b.Sits != BandSits.Inside && b.Spec != null)) return sc;
             var ar = sc.Areas; var n = new List<PlanArea>(ar.Count);
             foreach (var a in ar)
             {

@@ -127,7 +127,7 @@ public static class BandFill
         var need = new Dictionary<int, double>();
         foreach (var n in g.Nodes)
         {
-            if (n.Kind != BandCoupling.Direct || n.Ends.Count != 1) continue;
+            if (n.Kind != BandNodeKind.End || n.Ends.Count != 1) continue;
             int te = n.Ends[0];
             // A leg end index holds the leg in its upper bits and the end (0 or 1) in its low bit.
             var leg = g.Legs[te >> 1];

@@ -32,7 +32,7 @@ namespace LandscapeSuite.Core.Laying
 
         /// <summary>True where the click hit nothing at all.</summary>
         public bool Nothing
-            => (Edge == null || Edge.Kind == EdgeKind.None)
+            => (Edge == null || Edge.Kind == EdgeHitKind.None)
                && ChipKey.Length == 0 && !Loupe && Shape < 0 && !Field;
     }
 

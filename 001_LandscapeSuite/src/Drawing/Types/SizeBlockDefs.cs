@@ -220,7 +220,7 @@ namespace LandscapeSuite.Drawing.Types
             if (br.IsDynamicBlock) { why = "it is a dynamic block"; return false; }
             // Only a block whose marker still judges Same against the size is re-weighted. A
             // changed size needs the full Redraw, which also rewrites Item, Look, Ver and Keep.
-            if (SizeBlocks.Judge(m, size) != Core.SizeReading.Same) { why = "its size changed since it was drawn (Pieces Follow Their Size redraws it)"; return false; }
+            if (SizeBlocks.Judge(m, size) != SizeBlocks.State.Same) { why = "its size changed since it was drawn (Pieces Follow Their Size redraws it)"; return false; }
             if (!string.IsNullOrEmpty(m.Kept)) { why = "its lines were edited and kept as drawn (Not As Its Size's Keep It)"; return false; }
             // An empty Geo means the marker predates geometry stamping, so the edit check is
             // skipped. If the signature cannot be read, it is also treated as unedited.
