@@ -12,6 +12,9 @@ namespace LandscapeSuite.Annotation
     /// </summary>
     public static class LeaderLadder
     {
+        /// <summary>What a drawn leader runs into; cast to int it is the rung's round, the worse the later.</summary>
+        public enum CollisionStatus { Clear = 1, Tag = 2, Plant = 3 }
+
         public class Candidate
         {
             public double AngleRad, Length, Side;

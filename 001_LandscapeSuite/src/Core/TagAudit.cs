@@ -548,7 +548,7 @@ namespace LandscapeSuite.Core
                 CalloutPlacer.CodeVerdict verdict = CalloutPlacer.JudgeCode(codeCtx, pid, slug, d.Value, out expected);
                 // Unmapped tags are grouped by item key, so the Skipped note can report how many
                 // distinct items the map lacks alongside the tag total.
-                if (verdict == CalloutPlacer.CodeVerdict.Unmapped)
+                if (verdict == CalloutPlacer.CodeVerdict.NoAnswer)
                 {
                     int had;
                     noCode.TryGetValue(d.ItemKey, out had);

@@ -147,7 +147,7 @@ namespace LandscapeSuite.Drawing.Access
                 }
                 // Any outcome other than a point or Properties, such as Esc, ends the command
                 // without laying anything.
-                if (outcome != AccessJig.Outcome.Point)
+                if (outcome != AccessJig.Outcome.Lay)
                 {
                     AccessPlace.Say(ed, Cmd, "nothing laid.");
                     return;

@@ -186,7 +186,7 @@ namespace LandscapeSuite.Drawing.Access
                 }
                 else { break; }
                 }
-                if (o != AccessJig.Outcome.Placed) { AccessPlace.Say(ed, Cmd, "nothing laid."); return; }
+                if (o != AccessJig.Outcome.Lay) { AccessPlace.Say(ed, Cmd, "nothing laid."); return; }
 
                 // B is the facing-adjusted up end, not the second click, so the record matches the
                 // preview that was laid.
