@@ -399,7 +399,7 @@ namespace LandscapeSuite.Drawing
             }
         }
 
-        sealed partial class SetPlaceState {
+        private sealed partial class SetPlaceState {
                 public IList<double[]> stations;
                 public List<SetKit> kits;
                 public double mmPerU;

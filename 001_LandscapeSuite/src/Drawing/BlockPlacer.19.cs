@@ -16,7 +16,7 @@ namespace LandscapeSuite.Drawing
 {
     public static partial class BlockPlacer
     {
-        private sealed partial class dcv
+        private sealed partial class SetPlaceState
         {
             internal void wow(Document d, Transaction tr)
             {

@@ -9,9 +9,9 @@ namespace LandscapeSuite.Drawing
 {
     public static partial class CalloutPlacer
     {
-        private sealed partial class RestylePass
+        private sealed partial class RestyleRun
         {
-            internal void Run(Document doc, Transaction tr)
+            internal void Pass(Document doc, Transaction tr)
             {
                 // The order matters: wire restyle and bed tag sync run before plant positions are
                 // gathered, so the scan below sees beds where they now sit.
