@@ -364,6 +364,7 @@ namespace LandscapeSuite.Drawing
             public ObjectId Btr, Layer;
             public double Scale, GhostR;
             public double MPerU; public string Unit;
+            public string ItemId { get { return Def == null ? null : Def.Id; } }
         }
 
         sealed class SetKit

@@ -311,12 +311,12 @@ namespace LandscapeSuite.Drawing
                 var loop = new List<Point2d>();
                 FlattenClosedCurve(c, loop);
                 var hole = loop.Select(p => new LayPt(p.X, p.Y)).ToList();
-                if (FillArea.LoopInside(hole, outer)) holes.Add(hole);
+                if (Core.Placing.FillArea.LoopInside(hole, outer)) holes.Add(hole);
             }
 
             var area = new FillArea(outer);
             foreach (var h in holes)
-                if (!holes.Any(o => !ReferenceEquals(o, h) && FillArea.LoopInside(h, o)))
+                if (!holes.Any(o => !ReferenceEquals(o, h) && Core.Placing.FillArea.LoopInside(h, o)))
                     area.Islands.Add(h); // an island inside another island is not a hole of the bed
             return area;
         }
