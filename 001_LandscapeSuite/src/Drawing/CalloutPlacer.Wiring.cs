@@ -167,7 +167,7 @@ namespace LandscapeSuite.Drawing
 
         /// <summary>Takes the members given from every count tag but the ones kept: each such tag
         /// is rewritten to what it still claims.</summary>
-        internal static int ReleaseMembersExcept(Database db, Transaction tr, Kit kit, Ctx ctx, HashSet<string> claimed, HashSet<ObjectId> keep)
+        internal static int ReleaseMembersExcept(Database db, Transaction tr, Kit kit, Ctx ctx, ICollection<string> claimed, HashSet<ObjectId> keep)
         {
             int changed = 0;
             if (claimed == null || claimed.Count == 0) return 0;

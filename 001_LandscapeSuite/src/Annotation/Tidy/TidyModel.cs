@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace LandscapeSuite.Annotation.Tidy
 {
-    public enum TidyKind { Block, Area, Group }
+    public enum TidyKind { Block, Area, Group, Plant = Block, Body = Block, Note = Block, Target = Block }
 
     /// <summary>
     /// Per-pair tallies for one candidate placement. Each Hit array holds one flag per tag, crown
