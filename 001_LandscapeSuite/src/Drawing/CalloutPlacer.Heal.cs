@@ -139,6 +139,27 @@ namespace LandscapeSuite.Drawing
             return n;
         }
 
+        /// <summary>A tag that names the wrong item follows the item under it: its identity and its
+        /// code are written for that item; its quantity and its place are kept. False when nothing
+        /// changed.</summary>
+        private static bool FollowItem(Database db, Transaction tr, Ctx ctx, Kit kit, MLeader tag, string pid, string name)
+        {
+            if (tag == null || string.IsNullOrEmpty(pid)) return false;
+            string had, hadName;
+            ReadCallout(tag, out had, out hadName);
+            string slug = ReadCalloutVSlug(tag);
+            string code = ResolveJobCode(ctx, pid, slug) ?? BlankCode;
+            string worn = null;
+            try { worn = ReadCodeAttr(tag, tr); } catch { }
+            if (Same(had, pid) && string.Equals(worn ?? "", code == BlankCode ? "" : code, StringComparison.Ordinal)) return false;
+            if (!tag.IsWriteEnabled) tag.UpgradeOpen();
+            string qty = null;
+            try { qty = ReadQtyAttr(tag, tr); } catch { }
+            SetAttrs(tag, tr, kit, code, qty ?? "");
+            StampCallout(tag, db, tr, pid, name ?? pid, ReadCalloutQty(tag), ReadCalloutArrow(tag), slug);
+            return true;
+        }
+
         /// <summary>Writes the code into a tag's bubble in place (its quantity kept).</summary>
         private static bool SetCodeAttrInPlace(MLeader ml, Transaction tr, string code)
         {
