@@ -279,7 +279,7 @@ namespace LandscapeSuite.Drawing.Laying
             foreach (RingOut ro in rp.Rings)
             {
                 f.ShapeRingLines.Add(ShapeRings.Words(ro));
-                f.ShapeRingLay.Add(ro.Lay != RingLay.None ? 1u : 0u);
+                f.ShapeRingLay.Add(ro.Lay == BorderLay.Stretcher ? 1 : 0);
             }
             // An empty middle means the rings fill the shape, so no area or count follows.
             if (rp.Middle.Count == 0) { f.ShapeMiddleLine = "the last ring runs to the centre"; return; }
