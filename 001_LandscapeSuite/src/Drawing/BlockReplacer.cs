@@ -428,7 +428,7 @@ namespace LandscapeSuite.Drawing
                     + " symbol=" + (plan.Symbol == null ? "?" : plan.Symbol.Name)
                     + " spread=" + plan.Spread.ToString("0.###", CultureInfo.InvariantCulture));
                 // The outline rectangle from the LAST hatches pick must not come with this one — it is stale by then, and to a user it reads as "the old hatch is still there".
-                HatchReplacer.ClearHighlights();
+                CalloutPlacer.ClearHighlights();
                 var ids = new List<ObjectId>();
                 foreach (var t in plan.Targets)
                 {
