@@ -480,7 +480,7 @@ namespace LandscapeSuite.Drawing
         /// </summary>
         internal static ComputedTagSession BeginCoordTags(Document doc, Database db, CoordLook look, out string bubbleName)
         {
-            bubbleName = Core.SetOut.CoordFormat.Resolve(ProjectAccess.ActiveProjectId()).ChosenBubbleName;
+            bubbleName = Core.SetOut.CoordFormat.Resolve(Db.CurrentProjectId()).ChosenBubbleName;
 
             var p = LoadPrefs();
             p.SizeMm = look != null ? look.InkMm : 2;

@@ -2482,7 +2482,7 @@ namespace LandscapeSuite.Drawing
                 }
                 loopTypes.Add(loopType);
             }
-            if (SlotTie.Decide(true, loopCounts) != SlotTieVerdict.Tie)
+            if (SlotTie.Decide(true, loopCounts) != SlotTie.Way.Tie)
                 return null;
 
             Hatch made = null;

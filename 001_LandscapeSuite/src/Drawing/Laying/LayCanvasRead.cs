@@ -956,10 +956,10 @@ namespace LandscapeSuite.Drawing.Laying
                 if (group.Count == 0 || !seen.Add(group[0])) continue;   // a split run lays one chip at the run's middle
                 PlanSeam s = geo.NbrSeams[group[group.Count / 2]];
                 PlanConn c = geo.Conns[i];
-                string key = c.Kind == BorderOwner.Floor ? s.Key : BorderPlan.PairKey(s);
+                string key = c.Kind == ConnKind.Free ? s.Key : BorderPlan.PairKey(s);
                 // A floor seam whose neighbour has no band reads "off", whatever its stored
                 // choice.
-                string ruling = c.Kind == BorderOwner.Floor ? (LayingBand.NeighbourHasBand(run, geo, i, run.CurrentArea) ? c.Choice : "off") : c.Choice;
+                string ruling = c.Kind == ConnKind.Free ? (LayingBand.NeighbourHasBand(run, geo, i, run.CurrentArea) ? c.Choice : "off") : c.Choice;
                 sc.Chips.Add(new LayChip { Key = LayChips.Seam(key), At = U((s.P0 + s.P1) * 0.5, cur),
                     Words = LayChips.Words(LayChips.SeamWord(ruling, s.A == cur.Handle, cur.Handle), null) });
             }

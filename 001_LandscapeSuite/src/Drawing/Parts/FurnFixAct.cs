@@ -320,7 +320,7 @@ namespace LandscapeSuite.Drawing.Parts
                         }
                         // Free ways are dropped from the list. Fewer than two left means no real
                         // choice, and the user is told so.
-                        kinds = slot.Kinds.Where(k => Footings.WayOf(k) != FootingWay.Free).ToList();
+                        kinds = slot.Kinds.Where(k => Footings.WayOf(k) != FixWay.Free).ToList();
                         string own = SizeStamp.TagOf(p.Tags, "FX:");
                         // With no FX: stamp, the current fixing is the size's own part; with one,
                         // it is the slot kind whose id matches it, ignoring case.

@@ -241,8 +241,8 @@ namespace LandscapeSuite.Drawing.Types
                             f.SpacingMm = pr.SpacingMm;
                             f.OffsetMm = pr.EdgeOffsetMm;
                             f.Count = pr.Count;
-                            // Any setting other than FaceSides.One counts as both sides.
-                            f.BothSides = pr.Sides != FaceSides.One;
+                            // Any setting other than RunSides.One counts as both sides.
+                            f.BothSides = pr.Sides != RunSides.One;
                         }
                         f.LengthMm = LengthMmOf(db, tr, rec.EdgeHandle);
                         return f;
