@@ -250,6 +250,10 @@ namespace LandscapeSuite
             // of those, so the headless process is left as a test host.
             if (Headless) return;
 
+            // The theme every window asks for by key.
+            try { UI.AppTheme.Install(); }
+            catch (Exception ex) { Core.Fault.Note("PluginEntry.AppTheme", ex); }
+
             // Each guard below has its own try. One that fails is logged and does not stop the
             // ones after it.
             try { UI.PressGuard.Arm(); }
