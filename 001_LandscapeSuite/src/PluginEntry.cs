@@ -686,7 +686,7 @@ namespace LandscapeSuite
             if (!RequireJob("Numbers and Revisions")) return;
             // The project is read again here, after RequireJob. The window receives the same
             // current project that the check just found.
-            try { UI.NumbersRevsNamesWindow.Open(Data.Db.GetCurrentProject(), "number"); }
+            try { UI.NumbersRulesWindow.Open(Data.Db.GetCurrentProject(), "number"); }
             catch (Exception ex) { Core.Fault.Note("PluginEntry.LSSHEETNUMBER - the window did not open", ex); }
         }
 

@@ -570,7 +570,7 @@ namespace LandscapeSuite.UI
                 // piece is refused with a message.
                 var one = Db.Library.Item(_def.Id); // The Assembler edits the library's piece; a project's own piece has none here.
                 if (one == null) { Say("This piece is the project's own: it has no library record to edit.", true); return; }
-                var a = AssemblerAWindow.Open(Db.Library.Categories(), one, SizeNow == null ? null : SizeNow.Id);
+                var a = AssemblerWindow.EditPieceAtSize(Db.Library.Categories(), one, SizeNow == null ? null : SizeNow.Id);
                 a.Owner = this;
                 // A library save does not reach this copy here; it waits for Update From the
                 // Library.

@@ -1025,7 +1025,7 @@ namespace LandscapeSuite.UI
             }
             try
             {
-                Window assembler = AssemblerAWindow.Open(_cats, _def, sizeRowId);
+                Window assembler = AssemblerWindow.EditPieceAtSize(_cats, _def, sizeRowId);
                 assembler.Owner = this;
                 // A closed or cancelled Assembler changes nothing here.
                 if (assembler.ShowDialog() != true) return;

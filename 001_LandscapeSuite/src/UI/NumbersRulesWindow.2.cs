@@ -87,7 +87,7 @@ namespace LandscapeSuite.UI
                 // starting copy is only refreshed at the end.
                 var words = WordsChanged(_start, Nm);
                 string written;
-                NumbersRevsNamesWindow.WriteNaming(_set, _saved, nm =>
+                NumbersRulesWindow.WriteNaming(_set, _saved, nm =>
                 {
                     nm.Title = Nm.Title;
                     nm.Match = Nm.Match;

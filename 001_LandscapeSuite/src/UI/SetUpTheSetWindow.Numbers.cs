@@ -59,9 +59,9 @@ namespace LandscapeSuite.UI
             // after this one closes.
             Action after = () => { try { if (IsLoaded) Render(); } catch { } };
             var items = new[] {
-                Tuple.Create("The Number ▸", (Action)(() => NumbersRevsNamesWindow.Open(_p, "number", after))),
+                Tuple.Create("The Number ▸", (Action)(() => NumbersRulesWindow.Open(_p, "number", after))),
                 Tuple.Create("The Title ▸",  (Action)(() => NumbersRulesWindow.Open(_p, "title", after))),
-                Tuple.Create("The Issue's Name ▸", (Action)(() => NumbersRevsNamesWindow.Open(_p, "name", after)))
+                Tuple.Create("The Issue's Name ▸", (Action)(() => NumbersRulesWindow.Open(_p, "name", after)))
             };
             for (int i = 0; i < items.Length; i++)
             {

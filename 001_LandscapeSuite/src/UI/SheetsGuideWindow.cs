@@ -474,7 +474,7 @@ namespace LandscapeSuite.UI
                 Child = new TextBlock { Text = number.Length > 0 ? number : "No number yet",
                     FontFamily = new FontFamily("Consolas"), FontSize = 13, FontWeight = FontWeights.SemiBold } });
             var go = Hn.BtnSmall(this, "Change the Recipe… opens Numbers and Revisions",
-                () => NumbersRevsNamesWindow.Open(_p, "number", null));
+                () => NumbersRulesWindow.Open(_p, "number", null));
             go.HorizontalAlignment = HorizontalAlignment.Left;
             go.Margin = new Thickness(0, 6, 0, 10);
             sp.Children.Add(go);

@@ -1145,7 +1145,7 @@ namespace LandscapeSuite.UI
                 }
                 else
                 {
-                    rows.Add(TodoRow(f.Subject, f.Text, f.FixWord ?? "Open the Numbers", () => NumbersRevsNamesWindow.OpenFromHealth(key), f.BlocksIssue));
+                    rows.Add(TodoRow(f.Subject, f.Text, f.FixWord ?? "Open the Numbers", () => NumbersRulesWindow.OpenFromHealth(key), f.BlocksIssue));
                 }
             }
             foreach (Problem k in _sheetFileRows)
@@ -1713,7 +1713,7 @@ namespace LandscapeSuite.UI
                 Item(menu, "Give It Back to the Recipe", true, () => GiveBack(s));
             else
                 Item(menu, "Change Its Number…", _nm != null && !_nm.ByHand && SHC.NumberOf(s) > 0, () => ChangeNumber(s));
-            Item(menu, "Open Numbers and Revisions…", true, () => NumbersRevsNamesWindow.Open(_p, "number", () => { if (!_closed) AfterChange(); }));
+            Item(menu, "Open Numbers and Revisions…", true, () => NumbersRulesWindow.Open(_p, "number", () => { if (!_closed) AfterChange(); }));
             Drop(menu, anchor);
         }
 

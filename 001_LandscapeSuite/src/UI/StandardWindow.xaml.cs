@@ -1649,7 +1649,7 @@ namespace LandscapeSuite.UI
                 var change = Hn.BtnSmall(this, "Change for " + (ProjectCode() ?? "the Project") + "… ›", () =>
                 {
                     Project pj = Db.GetCurrentProject();
-                    if (pj != null) NumbersRevsNamesWindow.Open(pj, "name", null);
+                    if (pj != null) NumbersRulesWindow.Open(pj, "name", null);
                 });
                 change.Margin = new Thickness(12, 0, 0, 0);
                 code.Children.Add(change);

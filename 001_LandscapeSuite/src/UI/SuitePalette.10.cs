@@ -322,7 +322,7 @@ namespace LandscapeSuite.UI
                         if (Domain.FromRoot(Domain.RootName(cid, _cats)) == "furn")
                         {
                             // Furniture is added through the assembler's editor.
-                            var fa = (AssemblerAWindow)AssemblerAWindow.New(_cats, cid);
+                            var fa = AssemblerWindow.NewPiece(_cats, cid);
                             if (fa.ShowDialog() != true || fa.Result == null) return;
                             ReloadLibrary(); Log("library › " + fa.Result.Name + " added to " + root.Name + ".");
                             ShowNewInFinder(win, fa.Result, false);

@@ -399,7 +399,7 @@ namespace LandscapeSuite.UI
             // sheetnumber:open:{path}|{layout} — opens the numbers window on the check this door names.
             if (key != null && key.StartsWith("sheetnumber:open:", StringComparison.Ordinal))
             {
-                NumbersRevsNamesWindow.OpenFromHealth(
+                NumbersRulesWindow.OpenFromHealth(
                     LandscapeSuite.Core.SheetNumberHealth.CheckOfDoor(key));
                 return;
             }

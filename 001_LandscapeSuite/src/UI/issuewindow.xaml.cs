@@ -1451,7 +1451,7 @@ namespace LandscapeSuite.UI
                                 .FirstOrDefault() ?? "unique";
             var open = Hn.BtnSmall(this, "Open the Numbers", () =>
             {
-                try { NumbersRevsNamesWindow.OpenFromHealth(key); }
+                try { NumbersRulesWindow.OpenFromHealth(key); }
                 catch (System.Exception ex) { LandscapeSuite.Core.Fault.Note("IssueWindow — Open the Numbers", ex); }
             });
             string said = string.Join("\n", lines.ToArray());

@@ -379,7 +379,7 @@ namespace LandscapeSuite.Drawing.Types
                     double v;
                     if (f.Length >= 3 && double.TryParse(f[2], NumberStyles.Float,
                         CultureInfo.InvariantCulture, out v))
-                        LandscapeSuite.UI.AssemblerAWindow.OpenToMakeASize(f[0], f[1], v);
+                        LandscapeSuite.UI.AssemblerWindow.OpenToMakeASize(f[0], f[1], v);
                     break;
             }
         }
