@@ -35,11 +35,18 @@ namespace StandIn.Host
             Type[] types;
             try { types = plugin.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-            Type app = types.FirstOrDefault(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface);
+            Type app = null;
+            foreach (Type t in types)
+            {
+                try { if (!t.IsAbstract && !t.IsInterface && typeof(IExtensionApplication).IsAssignableFrom(t)) { app = t; break; } }
+                catch (SystemException) { }   // a type that cannot load here is not the entry
+            }
             if (app != null)
             {
                 Extension = (IExtensionApplication)Activator.CreateInstance(app, true);
-                Extension.Initialize();
+                // A failing Initialize is reported and the load goes on to the commands, as the host does.
+                try { Extension.Initialize(); }
+                catch (System.Exception ex) { HostIO.Out.WriteLine("\n" + app.FullName + ".Initialize failed: " + ex); }
             }
             Registry.Register(plugin);
             Dispatcher.Idle();
