@@ -8,6 +8,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
+using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 
 namespace LandscapeSuite.UI
@@ -422,6 +423,51 @@ namespace LandscapeSuite.UI
                 FontSize = 11, Foreground = B("HnInk2") };
             Canvas.SetLeft(said, 20); Canvas.SetTop(said, H / 2 - t * k - 20);
             c.Children.Add(said);
+            return c;
+        }
+
+        /// <summary>A small swatch of the slab in a finish: its colour, with the finish's own
+        /// surface over it (riven seams, tooled dots, a polished sheen).</summary>
+        public UIElement FinishSwatch(string finish)
+        {
+            const double W = 34, H = 20;
+            var c = new Canvas { Width = W, Height = H, ClipToBounds = true };
+            var paints = Paints();
+            c.Children.Add(new Rectangle { Width = W, Height = H, Fill = paints[0] });
+            var ink = new SolidColorBrush(Color.FromArgb(110, 0, 0, 0));
+            var light = new SolidColorBrush(Color.FromArgb(120, 255, 255, 255));
+            string word = HardCardLaw.TileWord(finish ?? "", new List<string>());
+            switch (word)
+            {
+                case "Riven":
+                    foreach (var y in new[] { 5.0, 11.0, 16.0 })
+                        c.Children.Add(new Polyline { Stroke = ink, StrokeThickness = 0.7,
+                            Points = new PointCollection { new Point(0, y), new Point(9, y - 1.5), new Point(18, y + 1), new Point(27, y - 1), new Point(W, y) } });
+                    break;
+                case "Flamed":
+                case "Bush-Hammered":
+                case "Sandblasted":
+                    double step = word == "Sandblasted" ? 2.5 : word == "Flamed" ? 4 : 3.2;
+                    for (double x = 1; x < W; x += step)
+                        for (double y = 1; y < H; y += step)
+                        {
+                            var d = new Ellipse { Width = 0.9, Height = 0.9, Fill = ink };
+                            Canvas.SetLeft(d, x + ((int)(y / step) % 2) * step / 2); Canvas.SetTop(d, y);
+                            c.Children.Add(d);
+                        }
+                    break;
+                case "Tumbled":
+                    c.Children.Add(new Rectangle { Width = W - 2, Height = H - 2, RadiusX = 4, RadiusY = 4, Stroke = ink, StrokeThickness = 0.8, Margin = new Thickness(1) });
+                    break;
+                case "Honed":
+                case "Polished":
+                    c.Children.Add(new Line { X1 = 4, Y1 = H - 3, X2 = W - 8, Y2 = 3, Stroke = light, StrokeThickness = word == "Polished" ? 3 : 1.5 });
+                    break;
+                default:
+                    // Sawn, and any finish the table does not know: the flat cut face.
+                    c.Children.Add(new Line { X1 = 0, Y1 = H - 0.5, X2 = W, Y2 = H - 0.5, Stroke = ink, StrokeThickness = 1 });
+                    break;
+            }
             return c;
         }
 
