@@ -31,7 +31,7 @@ namespace LandscapeSuite.UI
     {
         private readonly BlockDef _def;
         private readonly string _shelf;
-        public enum Tier { Project, Size, Placed }
+        public enum Tier { Project, Size, Placed, ThisOne }
         private readonly Tier _tier;
         private readonly CardFrame _f;
         private readonly Dictionary<string, string> _props;

@@ -483,6 +483,17 @@ namespace LandscapeSuite.UI
             public string Dir = "0";
             public string Start = "edge";
             public int Edge = -1;
+
+            /// <summary>The area stands as a hatch now: laying it is what the button offers.</summary>
+            public bool HatchChosen { get { return Lay == null || Lay.Floor == null || !Lay.Floor.Laid; } }
+            /// <summary>The area is laid at true size and chosen back to a hatch.</summary>
+            public bool TrueChosen { get { return Lay != null && Lay.Floor != null && Lay.Floor.Laid && As == "hatch"; } }
+            /// <summary>It is to be laid at true size.</summary>
+            public bool TrueSize { get { return As == "true"; } }
+            /// <summary>Its variant reads as a paving that can be laid.</summary>
+            public bool CanLay { get { var f = Lay == null || Lay.Floor == null ? null : Lay.Floor.Facts; return f != null && f.CanLay && !f.Misfit; } }
+            /// <summary>Its pieces are counted.</summary>
+            public bool HasCounts { get { return Count != null; } }
         }
 
         #endregion

@@ -107,6 +107,8 @@ namespace LandscapeSuite.UI
             switch (f.Kind)
             {
                 case FacetKind.Chips:   return ChipsBody(f);
+                case FacetKind.List:
+                case FacetKind.Tree:    return ChipsBody(f);
                 case FacetKind.Range:   return ChipsBody(f);
                 case FacetKind.Icons:   return IconsBody(f);
                 case FacetKind.Wheel:   return WheelBody(f);

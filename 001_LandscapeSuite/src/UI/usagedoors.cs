@@ -21,7 +21,7 @@ namespace LandscapeSuite.UI
     /// <summary>How the question that moves usages was answered.</summary>
     public sealed class UsageMoveAnswer
     {
-        public enum Pick { Cancel, Move, Other }
+        public enum Pick { Cancel, Move, Other, Change = Cancel }
         public Pick Choice;
         /// <summary>The chosen target's id, when Choice is Move.</summary>
         public string ToId = "";
