@@ -2622,6 +2622,10 @@ namespace LandscapeSuite.UI
             public string Name;
             public int Count;
             public bool First;
+            /// <summary>The line's word on its pick: its code and name.</summary>
+            public string PickWord { get { return (string.IsNullOrEmpty(Code) ? "" : Code + " · ") + (Name ?? Key ?? ""); } }
+            /// <summary>A plant that goes with the leader (the first line leads, at a count of its own).</summary>
+            public bool With { get { return !First; } }
         }
 
         public sealed class PieceOffer

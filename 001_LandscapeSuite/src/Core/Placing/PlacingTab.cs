@@ -4,7 +4,7 @@ namespace LandscapeSuite.Core.Placing
 {
     // The Placing tab's names, panel order, answers and live lines.
     // The panel order: What, Way, the way's own panels, Live, Finish.
-    public static class PlacingTab
+    public static partial class PlacingTab
     {
         public const string TabId = "LS_PLACING_TAB";
 
