@@ -533,9 +533,9 @@ namespace LandscapeSuite.UI
 
             var w = BakShell("Restore a Library", stack, 540);
             bool ok = false;
-            cancel.Click += (s, a) => { w.EndDialog(false); };
+            cancel.Click += (s, a) => { Hn.EndDialog(w, false); };
             // Only the apply button sets ok; closing the window any other way reads as cancel.
-            apply.Click += (s, a) => { ok = true; w.EndDialog(true); };
+            apply.Click += (s, a) => { ok = true; Hn.EndDialog(w, true); };
             w.ShowDialog();
             return ok;
         }

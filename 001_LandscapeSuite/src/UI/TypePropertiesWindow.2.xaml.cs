@@ -165,7 +165,7 @@ namespace LandscapeSuite.UI
                         _draft.Stage(kv.Key, kv.Value);
             _family = null;
             _runs = 0;
-            _closed = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            _closed = null;
             _pnInside = new List<PlantInside>();
             _pnPlaced = 0;
             Title = SiteCards.TitleOf(_siteCard);
