@@ -33,6 +33,9 @@ namespace LandscapeSuite.Annotation.Tidy
         public bool Round;
         public string Owner;
 
+        /// <summary>A target's own disc: its place and its radius, owned by it.</summary>
+        internal static Bub Of(Tgt t) { return new Bub { X = t.X, Y = t.Y, HW = t.R, HH = t.R, Round = true, Owner = t.Id }; }
+
         public override void Box(out double x0, out double y0, out double x1, out double y1)
         {
             x0 = X - HW;

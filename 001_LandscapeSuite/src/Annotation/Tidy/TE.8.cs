@@ -267,7 +267,7 @@ namespace LandscapeSuite.Annotation.Tidy
                     var sn = c.GS != null ? c.GS.Near(wx0, wy0, wx1, wy1) : (IEnumerable<Seg>)c.Segs.L;
                     foreach (var ss in sn)
                     {
-                        var a = ss.A, b = ss.B;
+                        var a = ss.A; var b = ss.B;
                         StampIn(g, Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y),
                             (x, y) => G.SegDist(x, y, a, b) - c.SGap - c.Ch, i0, i1, j0, j1);
                     }
@@ -332,11 +332,11 @@ namespace LandscapeSuite.Annotation.Tidy
                 keep.Base = (float[])g.Clr.Clone();
                 keep.Key(c);
                 foreach (var q in c.Bubbles.L) keep.Stamped.Add(q);
-                foreach (var s in c.Segs.L) keep.Stamped.Add(s);
+                foreach (var sg in c.Segs.L) keep.Stamped.Add(sg);
             }
             // the page's own words and leaders
             foreach (var q in c.Bubbles.L) GridBub(c, g, q);
-            foreach (var s in c.Segs.L) GridSeg(c, g, s.A, s.B);
+            foreach (var sg in c.Segs.L) GridSeg(c, g, sg.A, sg.B);
             return g;
         }
 

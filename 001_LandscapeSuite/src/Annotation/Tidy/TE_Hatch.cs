@@ -175,7 +175,7 @@ namespace LandscapeSuite.Annotation.Tidy {
             { gs.Add(new Grp { Kind = "row", Targets = ro.Members }); foreach (var t in ro.Members) used.Add(t); }
             var rest = list.FindAll(t => !used.Contains(t));
             double link = Math.Max(c.D, 1.0 * c.M);
-            foreach (var comp in LinkComponents(rest, (a, b) => BubDist(Bub.Of(a), Bub.Of(b)) <= link))
+            foreach (var comp in LinkComponents(rest, (a, b) => G.GapBub(Bub.Of(a), Bub.Of(b)) <= link))
             {
                 string k = comp.Count == 1 ? "lone" : "cluster";
                 // The bed label only needs some hatch to exist in the drawing, not one under this

@@ -44,6 +44,9 @@ namespace LandscapeSuite.Annotation.Tidy
         public HashSet<string> Own = new HashSet<string>(StringComparer.Ordinal);
         public int Qty = 1;
         public TidyTarget Src;
+        /// <summary>The kind of drawing object the target stands for: a set-out point's is a plain
+        /// entity, an area's a hatch, a plant's or a group's a block.</summary>
+        public string Type { get { return Code == "coord" ? "Acad-Entity" : Kind == "area" ? "Acad-Hatch" : "Acad-BlockReference"; } }
     }
 
     // What is in the way of a candidate spot.
