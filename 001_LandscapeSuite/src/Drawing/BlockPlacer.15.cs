@@ -93,7 +93,7 @@ namespace LandscapeSuite.Drawing
                         if (there != null && there.Count > 0)
                         {
                             List<double[]> one = new List<double[]>(); one.Add(new double[] { kipit[ix][0], kipit[ix][1] });
-                            List<double[]> hit = Core.Placing.KeepClear.Find(one, kits[ix].Piece, there, rule, mmPerU);
+                            var hit = Core.Placing.KeepClear.Find(one, kits[ix].Piece, there, rule, mmPerU);
                             // A red ring 1.15 times the piece's radius marks a piece that would
                             // stand too close to something already in the drawing; the 1e-6 floor
                             // keeps a zero radius from giving an empty circle.
@@ -327,7 +327,7 @@ namespace LandscapeSuite.Drawing
                 if (there != null && there.Count > 0)
                 {
                     List<double[]> one = new List<double[]>(); one.Add(new double[] { kipit[ix][0], kipit[ix][1] });
-                    List<double[]> hit = Core.Placing.KeepClear.Find(one, kits[ix].Piece, there, rule, mmPerU);
+                    var hit = Core.Placing.KeepClear.Find(one, kits[ix].Piece, there, rule, mmPerU);
                     if (hit.Count > 0) g.Add(new Circle(new Point3d(kipit[ix][0], kipit[ix][1], 0.0), Vector3d.ZAxis, Math.Max(kits[ix].RU, 1e-6) * 1.15) { ColorIndex = 1 }); // overlapping pieces -- tell them
                 }
             }
