@@ -203,6 +203,10 @@ namespace LandscapeSuite.Annotation
                 TidyTag tt;
                 if (!byId.TryGetValue("t" + i.ToString(CultureInfo.InvariantCulture), out tt)) continue;
                 BlockInfo seat = seats[i].Key; Clump c = seats[i].Value;
+                // The tag is laid from the engine's anchor: the member it chose, at the point it chose.
+                if (c != null && !string.IsNullOrEmpty(tt.AnchorId))
+                    foreach (BlockInfo m in c.Members) if (string.Equals(m.Owner, tt.AnchorId, StringComparison.OrdinalIgnoreCase)) { seat = m; break; }
+                seat = new BlockInfo { P = fr.From(tt.Anchor), Owner = seat.Owner, Pid = seat.Pid, Vk = seat.Vk, Hull = seat.Hull, Rect = seat.Rect };
                 LeaderLadder.Candidate cand = TidyBridge.Candidate(fr, tt, geo, er.Layout);
                 var pt = new PlannedTag
                 {
