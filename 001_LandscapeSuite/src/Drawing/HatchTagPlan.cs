@@ -35,8 +35,17 @@ namespace LandscapeSuite.Drawing
         /// <summary>Remembers the picture on screen (its fingerprint).</summary>
         public static void RememberPreview(string fingerprint) { _previewFp = fingerprint; }
 
-        /// <summary>The fingerprint of the picture last previewed; null when none was.</summary>
-        public static string PreviewedFingerprint { get { return _previewFp; } }
+        /// <summary>The salt a real pass lays with: the previewed one while the picture on screen
+        /// still stands for this scope (so the pass lays what was shown), else a fresh one.</summary>
+        internal static int SaltForRun(Document doc, HashSet<string> handles)
+        {
+            if (_previewFp != null && string.Equals(_previewFp, Fingerprint(doc, handles), StringComparison.Ordinal))
+            {
+                HatchTagEngine.RunSalt = _salt;
+                return _salt;
+            }
+            return NextSalt();
+        }
 
         /// <summary>What the plan would be made from: the untagged areas in scope (handle and
         /// outline) and how many tags stand. Changes when either changes.</summary>
