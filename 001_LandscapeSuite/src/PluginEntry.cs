@@ -250,6 +250,10 @@ namespace LandscapeSuite
             // of those, so the headless process is left as a test host.
             if (Headless) return;
 
+            // The theme every window asks for by key.
+            try { UI.AppTheme.Install(); }
+            catch (Exception ex) { Core.Fault.Note("PluginEntry.AppTheme", ex); }
+
             // Each guard below has its own try. One that fails is logged and does not stop the
             // ones after it.
             try { UI.PressGuard.Arm(); }
@@ -682,7 +686,7 @@ namespace LandscapeSuite
             if (!RequireJob("Numbers and Revisions")) return;
             // The project is read again here, after RequireJob. The window receives the same
             // current project that the check just found.
-            try { UI.NumbersRevsNamesWindow.Open(Data.Db.GetCurrentProject(), "number"); }
+            try { UI.NumbersRulesWindow.Open(Data.Db.GetCurrentProject(), "number"); }
             catch (Exception ex) { Core.Fault.Note("PluginEntry.LSSHEETNUMBER - the window did not open", ex); }
         }
 

@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; private set; } = Vector3d.ZAxis;
         public bool IsNull => _loops.Count == 0;
         public double Area => Math.Abs(Clipper.Area(Paths()));
-        public double Perimeter { get { double s = 0; foreach (var p in Pieces()) s += p.Length; return s; } }
 
         /// <summary>One region for each closed loop the curves make: a closed curve alone, or open
         /// curves joined end to end.</summary>
@@ -44,7 +43,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static Region FromLoop(List<Piece> ps, Vector3d normal, Entity look)
         {
-            var r = new Region { Normal = normal.GetNormal() };
+            // a region lies in its curve's plane facing up (a curve whose normal points down gives an
+            // up-facing region), so regions made in one plane meet in the same coordinates
+            var r = new Region { Normal = normal.Z < 0 ? -normal.GetNormal() : normal.GetNormal() };
             if (look != null) r.SetPropertiesFrom(look);
             var pts = new List<Point2d>();
             foreach (var p in ps)
