@@ -167,6 +167,18 @@ namespace LandscapeSuite.Drawing.SiteUse
             return t;
         }
 
+        /// <summary>The kind a thing of the suite is offered usages as ("Usage Zone", a shelf, a run, a tool); null when it is not the suite's.</summary>
+        internal static string KindOf(Transaction tr, Entity e, List<Category> cats, Dictionary<string, BlockDef> defs)
+        {
+            if (e == null) return null;
+            try
+            {
+                var t = ThingOf(tr, e, cats, defs, 1e-3, new UsagePick());
+                return t == null ? null : t.Kind;
+            }
+            catch { return null; }
+        }
+
         /// <summary>A tool's stamp as a word: LS_BORDER reads "Border".</summary>
         private static string Tool(string app)
         {
