@@ -333,8 +333,8 @@ namespace LandscapeSuite.Drawing.SetOut
             if (things > 0) parts.Add(things + " point" + (things == 1 ? "" : "s") + " numbered");
             if (spots > 0) parts.Add(spots + " spot" + (spots == 1 ? "" : "s") + " made a point");
             if (given.Count > 0)
-                parts[parts.Count - 1] += " (" + (given.Count == 1 ? SetOutMarks.Num(given[0])
-                    : SetOutMarks.Num(given.Min()) + "–" + SetOutMarks.Num(given.Max())) + ")";
+                parts.Add((given.Count == 1 ? "number " + SetOutMarks.Num(given[0])
+                    : "numbers " + SetOutMarks.Num(given.Min()) + "–" + SetOutMarks.Num(given.Max())));
             if (had > 0) parts.Add(had + " already numbered, kept");
             if (p.Junctions.Makes.Count > 0)
                 parts.Add(p.Junctions.Makes.Count + " junction point" + (p.Junctions.Makes.Count == 1 ? "" : "s") + " where soft meets hard");
