@@ -36,7 +36,8 @@ namespace LandscapeSuite.Data
             "pj_", "catcode_", "catlayer_", "hs_appcode_",
             "hs_code_", "ss_code_", "lt_code_", "fn_code_",
             "hs_sched_case", "ss_sched_case", "lt_sched_case", "fn_sched_case",
-            "sched_group", "hs_variant_code_pattern"
+            "sched_group", "hs_variant_code_pattern",
+            "anno.", "htag."
         };
         /// <summary>Scoped families that hold a project's own data, never an office default to seed.</summary>
         private static readonly string[] NotOfficeDefaults =
@@ -87,7 +88,7 @@ namespace LandscapeSuite.Data
         /// <summary>The variant value that records the library item a variant came from.</summary>
         private const string FromLibraryField = "from_library";
         /// <summary>The field a project's copy of an item keeps its own description under.</summary>
-        private const string JobDescField = "description";
+        private const string JobDescField = "__description";
         /// <summary>The library's props that decide how a plant draws.</summary>
         private static readonly string[] DrawAsFields = { LandscapeSuite.Core.Placing.DrawAs.Key, LandscapeSuite.Core.Placing.DrawAs.PlantsSymbolKey };
 
@@ -142,7 +143,7 @@ namespace LandscapeSuite.Data
         private const int LatelyKeep = 200;
         /// <summary>The ids and fingerprints Bring In hides behind plain words.</summary>
         private const string OursOne = "this project's one";
-        private const string TheirsOne = "theirs";
+        private const string TheirsOne = "a different one";
         private static readonly System.Text.RegularExpressions.Regex IdLike = new System.Text.RegularExpressions.Regex(
             @"\b(?:[0-9a-fA-F]{32}|[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})\b",
             System.Text.RegularExpressions.RegexOptions.Compiled);

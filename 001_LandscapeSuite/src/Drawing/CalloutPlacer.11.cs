@@ -462,7 +462,7 @@ namespace LandscapeSuite.Drawing
         {
             if (doc == null) return;
             int n = ids == null ? 0 : ids.Count;
-            Lights.Show(doc, ids, touching ? LightCase.TouchingTags : LightCase.CloseTags,
+            Lights.Show(doc, ids, touching ? LightCase.Touching : LightCase.CloseTags,
                 LightLook.ShowChip(touching ? "Touching Tags" : "Tags Too Close", n), places);
         }
 
@@ -480,7 +480,7 @@ namespace LandscapeSuite.Drawing
         /// </summary>
         internal static ComputedTagSession BeginCoordTags(Document doc, Database db, CoordLook look, out string bubbleName)
         {
-            bubbleName = Core.SetOut.CoordFormat.Resolve(ProjectAccess.ActiveProjectId()).ChosenBubbleName;
+            bubbleName = Core.SetOut.CoordFormat.Resolve(Db.CurrentProjectId()).ChosenBubbleName;
 
             var p = LoadPrefs();
             p.SizeMm = look != null ? look.InkMm : 2;

@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<LeaderData> _leaders = new List<LeaderData>();
         List<LineData> _lines = new List<LineData>();
         List<AttValue> _atts = new List<AttValue>();
-        int _next;
+        int _nextLeader, _nextLine;   // leaders and leader lines are numbered apart, each from 0
         MText _mtext;
         Point3d _blockPos;
         ObjectId _style;
@@ -53,7 +53,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 _style = value;
                 if (!(Symbols.Open(value) is MLeaderStyle s)) return;
-                ContentType = s.ContentType; ArrowSize = s.ArrowSize; ArrowSymbolId = s.ArrowSymbolId; BlockContentId = s.BlockId;
+                ContentType = s.ContentType; ArrowSize = s.ArrowSize; ArrowSymbolId = s.ArrowSymbolId;
+                if (!s.BlockId.IsNull) BlockContentId = s.BlockId;
                 BlockScale = s.BlockScale; BlockConnectionType = s.BlockConnectionType; DoglegLength = s.DoglegLength; EnableDogleg = s.EnableDogleg;
                 EnableLanding = s.EnableLanding; LandingGap = s.LandingGap; LeaderLineType = s.LeaderLineType; Scale = s.Scale;
                 TextHeight = s.TextHeight; TextStyleId = s.TextStyleId;
@@ -80,16 +81,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // ---- leaders and leader lines ----
         public int LeaderCount => _leaders.Count;
-        public int AddLeader()
+        internal int AddLeader()
         {
-            var l = new LeaderData { Index = _next++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
+            var l = new LeaderData { Index = _nextLeader++, Dogleg = Vector3d.XAxis, DoglegLength = DoglegLength };
             _leaders.Add(l);
             return l.Index;
         }
         public int AddLeaderLine(int leaderIndex)
         {
             Leader(leaderIndex);
-            var ln = new LineData { Index = _next++, Leader = leaderIndex };
+            var ln = new LineData { Index = _nextLine++, Leader = leaderIndex };
             _lines.Add(ln);
             return ln.Index;
         }
@@ -101,7 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Line(i).V.Add(point);
             return i;
         }
-        public void RemoveLeaderLine(int leaderLineIndex) { var l = Line(leaderLineIndex); _lines.Remove(l); }
         public ArrayList GetLeaderIndexes() { var r = new ArrayList(); foreach (var l in _leaders) r.Add(l.Index); return r; }
         public ArrayList GetLeaderLineIndexes(int leaderIndex)
         {
@@ -122,7 +122,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The vertices of a leader line, its landing (the last one) included.</summary>
         public int VerticesCount(int leaderLineIndex) { var l = Line(leaderLineIndex); return l.V.Count + 1; }
         public Point3d GetFirstVertex(int leaderLineIndex) => GetVertex(leaderLineIndex, 0);
-        public Point3d GetLastVertex(int leaderLineIndex) { var l = Line(leaderLineIndex); return Landing(l); }
         public Point3d GetVertex(int leaderLineIndex, int index)
         {
             var l = Line(leaderLineIndex);
@@ -136,7 +135,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
             if (index == l.V.Count) l.Landing = position; else l.V[index] = position;
         }
-        public void AddFirstVertex(int leaderLineIndex, Point3d point) { AssertWriteEnabled(); Line(leaderLineIndex).V.Insert(0, point); }
 
         public Vector3d GetDogleg(int leaderIndex)
         {

@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; private set; } = Vector3d.ZAxis;
         public bool IsNull => _loops.Count == 0;
         public double Area => Math.Abs(Clipper.Area(Paths()));
-        public double Perimeter { get { double s = 0; foreach (var p in Pieces()) s += p.Length; return s; } }
 
         /// <summary>One region for each closed loop the curves make: a closed curve alone, or open
         /// curves joined end to end.</summary>
@@ -37,40 +36,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 else open.Add(ps);
             }
             // open curves chained end to end; a chain that comes back to its start makes a region
-            while (open.Count > 0)
-            {
-                var chain = new List<Piece>(open[0]); var first = open[0]; open.RemoveAt(0);
-                bool grew = true;
-                while (grew && chain[0].Start.DistanceTo(chain[chain.Count - 1].End) > 1e-8)
-                {
-                    grew = false;
-                    var end = chain[chain.Count - 1].End;
-                    for (int i = 0; i < open.Count; i++)
-                    {
-                        var ps = open[i];
-                        if (ps[0].Start.DistanceTo(end) < 1e-8) { chain.AddRange(ps); }
-                        else if (ps[ps.Count - 1].End.DistanceTo(end) < 1e-8) chain.AddRange(Reversed(ps));
-                        else continue;
-                        open.RemoveAt(i); grew = true; break;
-                    }
-                }
+            foreach (var chain in Geo.Chains(open))
                 if (chain[0].Start.DistanceTo(chain[chain.Count - 1].End) <= 1e-8) result.Add(FromLoop(chain, Vector3d.ZAxis, null));
-            }
             return result;
-        }
-        static IEnumerable<Piece> Reversed(List<Piece> ps)
-        {
-            for (int i = ps.Count - 1; i >= 0; i--)
-            {
-                var p = ps[i];
-                if (p is ArcPiece a) yield return new ArcPiece(a.C, a.X, a.Y, a.R, a.AngleAt(a.F1), -a.Sweep * (a.F1 - a.F0));
-                else yield return new LinePiece(p.End, p.Start);
-            }
         }
 
         static Region FromLoop(List<Piece> ps, Vector3d normal, Entity look)
         {
-            var r = new Region { Normal = normal.GetNormal() };
+            // a region lies in its curve's plane facing up (a curve whose normal points down gives an
+            // up-facing region), so regions made in one plane meet in the same coordinates
+            var r = new Region { Normal = normal.Z < 0 ? -normal.GetNormal() : normal.GetNormal() };
             if (look != null) r.SetPropertiesFrom(look);
             var pts = new List<Point2d>();
             foreach (var p in ps)

@@ -524,7 +524,7 @@ namespace LandscapeSuite.Drawing.Laying
                 try
                 {
                     LayPlacer.Target t = cur.T;
-                    NamedBuildUp bu = t.BuildUps != null && t.BuildUps.Count > 0 ? LaidOnRule.Pick(t.BuildUps, null, run.Field.LaidOn) : null;
+                    LandscapeSuite.Data.BuildUp bu = t.BuildUps != null && t.BuildUps.Count > 0 ? LaidOnRule.Pick(t.BuildUps, null, run.Field.LaidOn) : null;
                     if (bu != null && bu.Layers.Count > 0)
                     {
                         string key = t.BlockId + "|" + t.VariantKey + "|" + bu.Id + "|" + bu.Name;
@@ -919,7 +919,7 @@ namespace LandscapeSuite.Drawing.Laying
             {
                 string corner = draft.CornerCode(lay);
                 // Any corner code other than "butt" or "piece" draws as a mitre.
-                BorderCorner pol = corner == "butt" ? BorderCorner.Butt : corner == "piece" ? BorderCorner.TriangleEnds : BorderCorner.Mitre;
+                BorderCorner pol = corner == "butt" ? BorderCorner.Butt : corner == "piece" ? BorderCorner.Piece : BorderCorner.Mitre;
                 if (geo.Loops != null)
                     foreach (PlanLoop lp in geo.Loops)
                     {
@@ -956,10 +956,10 @@ namespace LandscapeSuite.Drawing.Laying
                 if (group.Count == 0 || !seen.Add(group[0])) continue;   // a split run lays one chip at the run's middle
                 PlanSeam s = geo.NbrSeams[group[group.Count / 2]];
                 PlanConn c = geo.Conns[i];
-                string key = c.Kind == BorderOwner.Floor ? s.Key : BorderPlan.PairKey(s);
+                string key = c.Kind == ConnKind.Free ? s.Key : BorderPlan.PairKey(s);
                 // A floor seam whose neighbour has no band reads "off", whatever its stored
                 // choice.
-                string ruling = c.Kind == BorderOwner.Floor ? (LayingBand.NeighbourHasBand(run, geo, i, run.CurrentArea) ? c.Choice : "off") : c.Choice;
+                string ruling = c.Kind == ConnKind.Free ? (LayingBand.NeighbourHasBand(run, geo, i, run.CurrentArea) ? c.Choice : "off") : c.Choice;
                 sc.Chips.Add(new LayChip { Key = LayChips.Seam(key), At = U((s.P0 + s.P1) * 0.5, cur),
                     Words = LayChips.Words(LayChips.SeamWord(ruling, s.A == cur.Handle, cur.Handle), null) });
             }
