@@ -303,7 +303,7 @@ namespace LandscapeSuite.Drawing
                     placed++;
                     ids.Add(br.ObjectId);
                 }
-                PieceRuns.Record(doc.Database, tr, ids, Core.Placing.PlacingType.KeyOf(pr.Def.Id, pr.Def.PlacementSize));
+                PieceRuns.Record(doc.Database, tr, ids, Core.Placing.PlacingType.KeyOf(pr.Def.Id, pr.Def.PlacementSize), null);
                 tr.Commit();
             }
             try { doc.Editor.UpdateScreen(); } catch { /* redraw */ }
