@@ -445,7 +445,7 @@ namespace LandscapeSuite.Drawing
             ClearChanged();
         }
 
-        internal static int Show(Document doc, IList<ObjectId> ids, LightCase c, string chip, IList<Point3d> places)
+        internal static int Show(Document doc, IList<ObjectId> ids, LightCase c, string chip, IList<Point3d> places = null)
             => Show(doc, ids, c, chip, places, null);
 
         internal static int Show(Document doc, IList<ObjectId> ids, LightCase c, string chip, IList<Point3d> places, IList<Point2d[]> rims)
