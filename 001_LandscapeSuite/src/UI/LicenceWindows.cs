@@ -211,10 +211,12 @@ namespace LandscapeSuite.UI
                 _body.Children.Add(_acts);
             }
 
+            // The boxes keep what was typed across a refresh: each is taken out of the row that
+            // held it before it goes into the new one.
             private static UIElement Detach(FrameworkElement e)
             {
-                var parent = e.Parent as Panel;
-                if (parent != null) parent.Children.Remove(e);
+                if (e.Parent is Decorator d) d.Child = null;
+                else if (e.Parent is Panel p) p.Children.Remove(e);
                 return e;
             }
 
