@@ -297,7 +297,7 @@ namespace LandscapeSuite.Core.Kerbs
                     // Half a degree and half a millimetre of slack keep rounding noise from
                     // turning a square full unit into a mitre or part.
                     var kind = mit > 0.5 ? KerbPieceKind.Mitre
-                             : rwidth < L - 0.5 ? KerbPieceKind.Part : KerbPieceKind.Straight;
+                             : rwidth < L - 0.5 ? KerbPieceKind.Cut : KerbPieceKind.Whole;
                     res.Pieces.Add(new KerbPiece { Member = st, Kind = kind,
                         LengthMm = rwidth, MitreDeg = mit, Chainage = s.Ch0 + Math.Max(0, u[0]), Stretch = sIdx, Poly = poly });
                 }
@@ -437,7 +437,7 @@ namespace LandscapeSuite.Core.Kerbs
                     }
                     else
                     {
-                        var z0 = OnArc(s.C, R, x0), z1 = OnArc(s.C, R, x1);
+                        LayPt z0 = OnArc(s.C, R, x0), z1 = OnArc(s.C, R, x1);
                         var n = Perp(Unit(z1 - z0)) * (side * w);
                         poly = new List<LayPt> { z0, z1, z1 + n, z0 + n };
                         len = (z1 - z0).Length;
@@ -461,15 +461,15 @@ namespace LandscapeSuite.Core.Kerbs
                 }
                 else
                 {                               // a chordal piece, back straight
-                    var p0 = OnArc(s.C, R, aa), p1 = OnArc(s.C, R, e);
+                    LayPt p0 = OnArc(s.C, R, aa), p1 = OnArc(s.C, R, e);
                     var n = Perp(Unit(p1 - p0)) * (side * w);
                     p = new List<LayPt> { p0, p1, p1 + n, p0 + n };
                     rwidth = (p1 - p0).Length; mbreadth = rwidth;
                 }
                 var kind = ch.Take == CurveTake.RadiusUnit
-                    ? (unit ? KerbPieceKind.Radius : KerbPieceKind.Part)
+                    ? (unit ? KerbPieceKind.RadiusUnit : KerbPieceKind.Cut)
                     : ch.Take == CurveTake.Tapered ? KerbPieceKind.Taper
-                    : (unit ? KerbPieceKind.Straight : KerbPieceKind.Part);
+                    : (unit ? KerbPieceKind.Whole : KerbPieceKind.Cut);
                 res.Pieces.Add(new KerbPiece { Member = ch.Member, Kind = kind,
                     LengthMm = rwidth, Chainage = s.Ch0 + R * sp[0], Stretch = sIdx, Poly = p,
                     TaperFace = kind == KerbPieceKind.Taper ? rwidth : 0,
@@ -566,7 +566,7 @@ namespace LandscapeSuite.Core.Kerbs
         /// </summary>
         private static Line2? Mitre(Seg a, Seg b, int side, double w)
         {
-            var nA = Perp(a.DirA) * (side * w), nB = Perp(b.DirA) * (side * w);
+            LayPt nA = Perp(a.DirA) * (side * w), nB = Perp(b.DirA) * (side * w);
             LayPt x;
             if (!LineX(a.A + nA, a.DirA, b.A + nB, b.DirA, out x)) return null;
             var d = (x - a.B);
