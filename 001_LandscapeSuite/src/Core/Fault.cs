@@ -130,6 +130,14 @@ namespace LandscapeSuite.Core
             finally { _inside = false; }
         }
 
+        /// <summary>A fault found by a check, with no exception behind it: recorded as one, its
+        /// message the words given.</summary>
+        public static void Note(string what)
+        {
+            if (string.IsNullOrEmpty(what)) return;
+            Note(what, new InvalidOperationException(what));
+        }
+
         /// <summary>
         /// The location is built from the caller's file name, member and line, for example
         /// "Fault.Act (line 150)". If that formatting throws, only the member name is used.
