@@ -224,6 +224,68 @@ namespace LandscapeSuite.Core.SiteUse
                 && InConvex(shrunk, shape.Loops[0][0]);                        // the shape inside it
         }
 
+        /// <summary>The working zones the drawing's pieces do not get: a zone crossed by another
+        /// piece's footprint or zone, and a zone that must stay off the paths standing on one. One
+        /// finding per rule for the crowding, one per path for the zones on it.</summary>
+        public static List<SiteUseFinding> Crossed(IList<ZonePiece> pieces, IList<CheckPlace> places,
+            ClearanceTiers tiers, double mmPerU, CheckWords w)
+        {
+            var o = new List<SiteUseFinding>();
+            if (pieces == null || pieces.Count == 0 || !(mmPerU > 0)) return o;
+            w = w ?? new CheckWords();
+            // Half a millimetre of overlap is taken as touching, not crossing.
+            double eps = 0.5 / mmPerU;
+            var zones = pieces.Where(p => p != null).SelectMany(p => Of(p, tiers, mmPerU)).Where(z => z.Outline.Count >= 3).ToList();
+
+            // Crowding: a zone crossed by another piece's footprint or zone.
+            foreach (var g in zones.Where(z => zones.Any(q => q.Piece != z.Piece
+                             && (Overlap(z.Outline, q.Outline, eps) || Overlap(z.Outline, q.Piece.Box, eps))))
+                         .GroupBy(z => z.Rule))
+            {
+                var list = g.ToList();
+                var f = new SiteUseFinding
+                {
+                    Kind = "zone-" + g.Key.What,
+                    Keys = list.Select(z => KeyOf(g.Key, z.Piece.SizeId)).Distinct().ToArray(),
+                    Times = list.Count,
+                    Subject = g.Key.Label + " Not Kept · " + g.Key.Shelf,
+                    What = list.Count + (list.Count == 1 ? " piece's " : " pieces' ") + g.Key.What + " is crossed by the next piece",
+                    Consequence = "Each keeps " + g.Key.Words + ". Move the pieces apart, or change the number where it came from.",
+                };
+                foreach (var z in list)
+                    f.Detail.Add(new[] { Named(z.Piece), w.Len(z.Mm / w.MmPerU) + " · " + TierWord(z.Tier) });
+                f.Handles.AddRange(list.Select(z => z.Piece.Handle).Where(h => !string.IsNullOrEmpty(h)).Distinct());
+                o.Add(f);
+            }
+
+            // Zones on a path.
+            var paths = (places ?? new List<CheckPlace>()).Where(pl => pl != null && pl.Shape != null
+                && pl.Usages.Any(u => PathUsages.Contains(u))).ToList();
+            foreach (var path in paths)
+            {
+                var on = zones.Where(z => KeepsOffPaths(z.Rule) && Crosses(z.Outline, path.Shape, eps)).ToList();
+                if (on.Count == 0) continue;
+                string pathWord = string.IsNullOrEmpty(path.Label)
+                    ? w.UsageName(path.Usages.First(u => PathUsages.Contains(u))) : path.Label;
+                var f = new SiteUseFinding
+                {
+                    Kind = "zonepath",
+                    On = path.Handle,
+                    Keys = on.Select(z => KeyOf(z.Rule, z.Piece.SizeId)).Distinct().ToArray(),
+                    Times = on.Count,
+                    Subject = "Working Zones on " + pathWord,
+                    What = on.Count + (on.Count == 1 ? " working zone stands" : " working zones stand") + " on the path: its room is taken from the walk",
+                    Consequence = "A seat's legroom and a table's room must stay off the paths. Move the pieces back, or change the number where it came from.",
+                };
+                foreach (var z in on)
+                    f.Detail.Add(new[] { Named(z.Piece), z.Rule.Label + " " + w.Len(z.Mm / w.MmPerU) + " · " + TierWord(z.Tier) });
+                f.Handles.AddRange(on.Select(z => z.Piece.Handle).Where(h => !string.IsNullOrEmpty(h)).Distinct());
+                if (path.Zone && !string.IsNullOrEmpty(path.Handle)) f.Handles.Add(path.Handle);
+                o.Add(f);
+            }
+            return o;
+        }
+
         /// <summary>Rules whose zone must stay off the paths.</summary>
         private static bool KeepsOffPaths(ZoneRule r) =>
             r.Shape == "front" || r.Shape == "room-margin";
