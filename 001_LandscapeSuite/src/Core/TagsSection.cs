@@ -8,7 +8,7 @@ namespace LandscapeSuite.Core
     /// an area (a hatch), one kind per run — and says what a run tagged.
     /// Pure here: no Autodesk type; the caller hands the bits over.
     /// </summary>
-    public static class TagsSection
+    public static partial class TagsSection
     {
         /// <summary>
         /// What was asked. Blocks tags blocks — a plant, a thing. Hatches tags

@@ -422,7 +422,7 @@ namespace LandscapeSuite.Drawing
 
         // Any of THIS suite's own appids on a drawn leader: the callout's own, the
         // block tag's, the halo tag's, the count group's and the coordinate tag's.
-        private static bool CarriesSuiteStamp(MLeader ml)
+        internal static bool CarriesSuiteStamp(MLeader ml)
         {
             foreach (string app in new[] { "LS_CALLOUT", Annotation.BlockTagPlacer.AppName,
                 "LSUITE_HTAG", GroupAppName, "LS_COORDTAG" })
