@@ -455,5 +455,93 @@ namespace LandscapeSuite.Core
                 job.IssueStatus.Remove(purpose);
             else job.IssueStatus[purpose] = w;
         }
+
+        // ------- the rules against another set of rules, row by row -------
+
+        /// <summary>The rows of the naming rules, in the order the Office tab lists them.</summary>
+        public static readonly string[] DifferRows = { "number", RowMatch, RowLetters, RowPrinted, RowCon, RowCalled, RowStatus, RowCode };
+
+        /// <summary>The page a rule row is set on.</summary>
+        static string PageOfRow(string row)
+        {
+            switch (row)
+            {
+                case "number": case RowMatch: return PageNumber;
+                case RowLetters: case RowPrinted: case RowCon: return PageRev;
+                default: return PageName;
+            }
+        }
+
+        static string Segs(List<SheetSet.Seg> segs, Func<SheetSet.Seg, string> each)
+        {
+            return string.Join(" · ", (segs ?? new List<SheetSet.Seg>()).Select(each).Where(t => !string.IsNullOrEmpty(t)).ToArray());
+        }
+
+        /// <summary>What a rule row compares by: the parts' keys, or the value itself.</summary>
+        static string RowKey(string row, SheetSet.Naming nm)
+        {
+            if (nm == null) return "";
+            switch (row)
+            {
+                case "number": return (nm.ByHand ? "hand" : "") + "#" + Segs(nm.Title, SheetSet.SegKey);
+                case RowMatch: return Segs(nm.Match, SheetSet.SegKey) + "#" + nm.MatchMm.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+                case RowStatus:
+                    return string.Join(";", nm.IssueStatus.Where(kv => !string.IsNullOrWhiteSpace(kv.Value))
+                        .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase).Select(kv => kv.Key.ToLowerInvariant() + "=" + kv.Value.Trim()).ToArray());
+                default: return RowWords(row, nm);
+            }
+        }
+
+        /// <summary>A rule row's value, in the words the Office tab shows it by.</summary>
+        public static string RowWords(string row, SheetSet.Naming nm)
+        {
+            if (nm == null) return "";
+            switch (row)
+            {
+                case "number": return nm.ByHand ? NumberHandWords : Segs(nm.Title, RulesFace.PartName);
+                case RowMatch: return Segs(nm.Match, RulesFace.PartName);
+                case RowLetters: return LetterWords[nm.Letters == "set" ? 1 : 0];
+                case RowPrinted: { int i = Array.IndexOf(PrintedKeys, nm.RevTab ?? ""); return PrintedWords[i < 0 ? 0 : i]; }
+                case RowCon: return ConWords[nm.IssueFirstCon == ConKeys[1] ? 1 : 0];
+                case RowCalled: return string.IsNullOrWhiteSpace(nm.IssuePattern) ? "the suite's own name" : nm.IssuePattern.Trim();
+                case RowStatus:
+                    var own = nm.IssueStatus.Where(kv => !string.IsNullOrWhiteSpace(kv.Value)).OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
+                        .Select(kv => kv.Key + " → " + kv.Value.Trim()).ToArray();
+                    return own.Length == 0 ? "the suite's own words" : string.Join(" · ", own);
+                default: return string.IsNullOrWhiteSpace(nm.IssueCode) ? "off" : nm.IssueCode.Trim();
+            }
+        }
+
+        /// <summary>Every rule row the set's naming holds otherwise than the office's, with the
+        /// office's words for it.</summary>
+        public static List<Differ> Differs(SheetSet.Naming job, SheetSet.Naming office)
+        {
+            var list = new List<Differ>();
+            if (job == null || office == null) return list;
+            foreach (string row in DifferRows)
+                if (!string.Equals(RowKey(row, job), RowKey(row, office), StringComparison.Ordinal))
+                    list.Add(new Differ { Page = PageOfRow(row), Row = row, Office = RowWords(row, office) });
+            return list;
+        }
+
+        /// <summary>The pending changes since the window opened, by the rule rows' names, once
+        /// each.</summary>
+        public static List<string> Changes(SheetSet.Naming start, SheetSet.Naming now, IssueName.Rules rulesStart, IssueName.Rules rulesNow)
+        {
+            var o = new List<string>();
+            Action<string> add = w => { if (!o.Contains(w)) o.Add(w); };
+            if (start != null && now != null)
+                foreach (string row in DifferRows)
+                    if (!string.Equals(RowKey(row, start), RowKey(row, now), StringComparison.Ordinal)) add(RuleRowOf(row));
+            if (rulesStart != null && rulesNow != null)
+            {
+                if (!string.Equals(rulesStart.Pattern, rulesNow.Pattern, StringComparison.Ordinal)) add(RuleRowOf(RowCalled));
+                if (rulesStart.FirstCon != rulesNow.FirstCon) add(RuleRowOf(RowCon));
+                if (IssueName.Purposes.Any(pp => !string.Equals(rulesStart.StatusFor(pp[0]), rulesNow.StatusFor(pp[0]), StringComparison.Ordinal)))
+                    add(RuleRowOf(RowStatus));
+                if (rulesStart.Code != rulesNow.Code) add(RuleRowOf(RowCode));
+            }
+            return o;
+        }
     }
 }

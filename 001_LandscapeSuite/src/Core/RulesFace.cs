@@ -404,6 +404,15 @@ namespace LandscapeSuite.Core
             }
         }
         // An Office row's subtitle: what the office says
+        /// <summary>This set's own words for a rule row the office holds otherwise; where the two
+        /// read alike (the difference lies in what the words do not show), it says so.</summary>
+        public static string ProjectWords(string row, SheetSet.Naming job, SheetSet.Naming office)
+        {
+            string mine = Nrn.RowWords(row, job);
+            if (office != null && string.Equals(mine, Nrn.RowWords(row, office), StringComparison.Ordinal))
+                return mine + " (set apart from the office's in its details)";
+            return string.IsNullOrWhiteSpace(mine) ? "–" : mine;
+        }
         public static string OfficeSays(string words)
         {
             return "the office: " + (string.IsNullOrWhiteSpace(words) ? "–" : words.Trim());
