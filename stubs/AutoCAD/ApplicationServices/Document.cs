@@ -21,11 +21,15 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Database = database; Name = name; IsNamedDrawing = named; IsReadOnly = readOnly;
             Window = new DocumentWindow(this);
             // The drawing counts as changed once anything in it is added, changed or erased, and as
-            // unchanged again once it is saved.
+            // unchanged again once it is saved under its own name (a copy saved elsewhere leaves it as it was).
             database.ObjectAppended += (s, e) => Modified = true;
             database.ObjectModified += (s, e) => Modified = true;
             database.ObjectErased += (s, e) => Modified = true;
-            database.SaveComplete += (s, e) => { Modified = false; Name = e.FileName; IsNamedDrawing = true; };
+            database.SaveComplete += (s, e) =>
+            {
+                if (IsNamedDrawing && string.Equals(System.IO.Path.GetFullPath(e.FileName), Name, StringComparison.OrdinalIgnoreCase))
+                    Modified = false;
+            };
         }
 
         public Database Database { get; }
@@ -106,7 +110,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
             if (activate) Core.Application.DocumentManager.MdiActiveDocument = this;
-            StandIn.Host.Session.Dispatcher.Queue(this, command, echoCommand);
+            StandIn.Host.Session.Dispatcher.Queue(command, echoCommand);
         }
 
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
@@ -169,7 +173,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static partial class DocumentCollectionExtension
     {
         public static Document Add(this DocumentCollection docs, string templateFileName) => docs.AddFrom(templateFileName);
-        public static Document Open(this DocumentCollection docs, string fileName, bool forReadOnly, string password)
+        public static Document Open(this DocumentCollection docs, string fileName, bool forReadOnly, string password = null)
             => docs.Open(fileName, forReadOnly);
     }
 }

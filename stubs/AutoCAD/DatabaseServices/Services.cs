@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
@@ -20,18 +21,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // The database commands work on; the host sets it to the active document's.
         public static Database WorkingDatabase { get; set; }
 
-        // Folders searched after the drawing's own folder and the current folder (the host's support path).
-        public static List<string> SupportFolders { get; } = new List<string>();
+        // The host's options: Files.SupportPath and Files.PrinterStyleSheetPath, lists of folders split by ';'.
+        internal static PreferencesFiles Files => ((Preferences)ApplicationServices.Application.Preferences).Files;
+        internal static IEnumerable<string> Folders(string list) => (list ?? "").Split(';').Select(f => f.Trim()).Where(f => f.Length > 0);
 
-        // Set by the host when the user asks to stop (Esc); read once by UserBreak.
-        internal static bool BreakRequested;
-
-        public bool UserBreak()
-        {
-            bool b = BreakRequested;
-            BreakRequested = false;
-            return b;
-        }
+        // The user has asked to stop: the running command's prompts were answered with Esc (cancel).
+        public bool UserBreak() => ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.CancelSeen ?? false;
 
         public string FindFile(string fileName, Database database, FindFileHint hint)
         {
@@ -54,7 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var folders = new List<string>();
             if (!string.IsNullOrEmpty(database?.Filename)) folders.Add(Path.GetDirectoryName(database.Filename));
             folders.Add(Directory.GetCurrentDirectory());
-            folders.AddRange(SupportFolders);
+            folders.AddRange(Folders(Files.SupportPath));
             if (hint == FindFileHint.TrueTypeFontFile) folders.Add(Environment.GetFolderPath(Environment.SpecialFolder.Fonts));
             folders.Add(AppDomain.CurrentDomain.BaseDirectory);
             foreach (var dir in folders.Where(d => !string.IsNullOrEmpty(d)))
@@ -77,10 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.SymbolId(db.BlockTableId, BlockTableRecord.ModelSpace);
-        public static ObjectId GetBlockPaperSpaceId(Database db) => db.SymbolId(db.BlockTableId, BlockTableRecord.PaperSpace);
-        public static ObjectId GetLinetypeContinuousId(Database db) => db.ContinuousLinetype;
-        public static ObjectId GetLayerZeroId(Database db) => db.LayerZero;
-        public static bool IsBlockModelSpaceName(string name) => string.Equals(name, BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase);
 
         private const string Forbidden = "<>/\\\":;?*|,=`";
 
@@ -91,9 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 || name.Any(c => c < ' ' || (Forbidden.IndexOf(c) >= 0 && !(allowVerticalBar && c == '|'))))
                 throw new Runtime.Exception(ErrorStatus.InvalidSymbolTableName, "'" + name + "' is not a valid name");
         }
-
-        public static string RepairSymbolName(string name, bool allowVerticalBar) =>
-            new string((name ?? "").Select(c => c < ' ' || (Forbidden.IndexOf(c) >= 0 && !(allowVerticalBar && c == '|')) ? '_' : c).ToArray()).Trim();
     }
 
     // Layer states: kept as Xrecords in the layer table's extension dictionary, under ACAD_LAYERSTATES.
@@ -262,29 +250,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (next != null) next.MoveGripPointsAt(entity, grips, offset, bitFlags);
             else entity.MoveGripPointsAtCore(grips, offset, bitFlags);
         }
-
-        // What the host does when it shows an entity's grips and when the user drags some of them.
-        internal static GripDataCollection GripsOf(Entity entity, double viewUnitSize, int gripSize, Vector3d viewDir)
-        {
-            var grips = new GripDataCollection();
-            Run(entity, r => r.GetGripPoints(entity, grips, viewUnitSize, gripSize, viewDir, default(GetGripPointsFlags)),
-                () => entity.GetGripPointsCore(grips, viewUnitSize, gripSize, viewDir, default(GetGripPointsFlags)));
-            return grips;
-        }
-
-        internal static void MoveGrips(Entity entity, GripDataCollection grips, Vector3d offset) =>
-            Run(entity, r => r.MoveGripPointsAt(entity, grips, offset, default(MoveGripPointsFlags)),
-                () => entity.MoveGripPointsAtCore(grips, offset, default(MoveGripPointsFlags)));
-
-        private static void Run(Entity entity, Action<GripOverrule> first, Action own)
-        {
-            var rules = Overrule.Applicable<GripOverrule>(entity).ToList();
-            if (rules.Count == 0) { own(); return; }
-            var outer = _chain;
-            _chain = rules;
-            try { first(rules[0]); }
-            finally { _chain = outer; }
-        }
     }
 
     public partial class DBObject
@@ -320,7 +285,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         protected GripData() { }
         public virtual Point3d GripPoint { get; set; }
-        public object AppData { get; set; }
         public virtual string GetTooltip() => null;
     }
 

@@ -56,7 +56,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name
         {
             get => _name;
-            set { AssertWriteEnabled(); _name = value ?? ""; }
+            set
+            {
+                if (OwnerIdField.Target is SymbolTable t && Db != null && !Erased && !string.Equals(value, _name, StringComparison.OrdinalIgnoreCase) && t.Has(value))
+                    throw new Runtime.Exception(ErrorStatus.DuplicateRecordName, "'" + value + "' is already in the table");
+                AssertWriteEnabled();
+                _name = value ?? "";
+            }
         }
 
         // Records brought in from an external reference carry the xref's name and a bar: "XREF|NAME".
@@ -80,12 +86,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public partial class LayerTable { }
-    public partial class LinetypeTable { }
-    public partial class TextStyleTable { }
-    public partial class DimStyleTable { }
-    public partial class RegAppTable { }
-    public partial class UcsTable { }
     public partial class ViewTable : SymbolTable { }
     public partial class ViewportTable : SymbolTable { }
 }

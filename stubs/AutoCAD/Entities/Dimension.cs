@@ -12,8 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Point3d[] _p;          // the defining points, named by each kind of dimension
         Point3d? _textPos;
-        ObjectId _block;
-        string _drawn;                  // what the block was drawn from
+        [NonSerialized] ObjectId _block;
+        [NonSerialized] string _drawn;  // what the block was drawn from
 
         internal Dimension(int points) { _p = new Point3d[points]; }
         protected Dimension() : this(0) { }
@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double TextRotation { get; set; }
         public Point3d TextPosition { get => _textPos ?? DefaultTextPosition; set => _textPos = value; }
-        public bool UsingDefaultTextPosition => !_textPos.HasValue;
 
         /// <summary>What the dimension measures (a length in drawing units, or an angle in radians).</summary>
         public virtual double Measurement => 0;

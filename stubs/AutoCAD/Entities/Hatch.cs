@@ -19,15 +19,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Bulge { get; set; }
     }
 
-    public partial class BulgeVertexCollection : IEnumerable<BulgeVertex>
+    /// <summary>The vertices of a polyline loop (an untyped collection underneath, typed at its edges).</summary>
+    public partial class BulgeVertexCollection
     {
-        readonly List<BulgeVertex> _items = new List<BulgeVertex>();
         public BulgeVertexCollection() { }
-        public int Count => _items.Count;
-        public BulgeVertex this[int index] { get => _items[index]; set => _items[index] = value; }
-        public int Add(BulgeVertex value) { _items.Add(value); return _items.Count - 1; }
-        public IEnumerator<BulgeVertex> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+        public BulgeVertex this[int index] { get => (BulgeVertex)List[index]; set => List[index] = value; }
+        public int Add(BulgeVertex value) => List.Add(value);
     }
 
     public partial class HatchLoop
@@ -45,7 +42,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal HatchLoop Copy()
         {
             var l = new HatchLoop(LoopType);
-            foreach (var v in Polyline) l.Polyline.Add(new BulgeVertex(v.Vertex, v.Bulge));
+            foreach (BulgeVertex v in Polyline) l.Polyline.Add(new BulgeVertex(v.Vertex, v.Bulge));
             foreach (var c in Curves) l.Curves.Add(c);
             return l;
         }
@@ -102,7 +99,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Hatch
     {
         readonly List<HatchLoop> _loops = new List<HatchLoop>();
-        readonly List<ObjectIdCollection> _assoc = new List<ObjectIdCollection>();
+        readonly List<List<ObjectId>> _assoc = new List<List<ObjectId>>();
         GradientColor[] _gradientColors = new GradientColor[0];
 
         public Hatch() { }
@@ -125,8 +122,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool GradientOneColorMode { get; set; }
         public GradientPatternType GradientType { get; private set; }
         public string GradientName { get; private set; } = "";
-        public double GradientAngle { get; set; }
-        internal bool Evaluated { get; private set; }
 
         public void SetHatchPattern(HatchPatternType patType, string patName)
         {
@@ -142,28 +137,38 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public GradientColor[] GetGradientColors() => (GradientColor[])_gradientColors.Clone();
 
         // ---- loops ----
-        public int NumberOfLoops => _loops.Count;
-        public HatchLoop GetLoopAt(int loopIndex) { CheckLoop(loopIndex); return _loops[loopIndex].Copy(); }
+        public int NumberOfLoops => Loops.Count;
+        public HatchLoop GetLoopAt(int loopIndex) { CheckLoop(loopIndex); return Loops[loopIndex].Copy(); }
         public HatchLoopTypes LoopTypeAt(int loopIndex) { CheckLoop(loopIndex); return _loops[loopIndex].LoopType; }
         public void RemoveLoopAt(int loopIndex) { CheckLoop(loopIndex); _loops.RemoveAt(loopIndex); _assoc.RemoveAt(loopIndex); }
         void CheckLoop(int i) { if (i < 0 || i >= _loops.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex); }
 
-        public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new ObjectIdCollection()); }
+        public void AppendLoop(HatchLoop loop) { _loops.Add(loop.Copy()); _assoc.Add(new List<ObjectId>()); }
 
-        /// <summary>A polyline loop from vertices and their bulges.</summary>
+        /// <summary>A polyline loop from vertices and their bulges (the loop type given as its flag bits or as the enum).</summary>
+        public void AppendLoop(int loopType, Point2dCollection vertices, DoubleCollection bulges) => AppendLoop((HatchLoopTypes)loopType, vertices, bulges);
         public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertices, DoubleCollection bulges)
         {
             var l = new HatchLoop(loopType | HatchLoopTypes.Polyline);
             for (int i = 0; i < vertices.Count; i++) l.Polyline.Add(new BulgeVertex(vertices[i], i < bulges.Count ? bulges[i] : 0));
-            _loops.Add(l); _assoc.Add(new ObjectIdCollection());
+            _loops.Add(l); _assoc.Add(new List<ObjectId>());
         }
 
         /// <summary>A loop from boundary entities: one polyline gives a polyline loop, other curves
         /// give a loop of their edges (in the hatch's plane). An associative hatch remembers them.</summary>
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
         {
+            var given = new List<ObjectId>();
+            foreach (ObjectId id in dbObjIds) given.Add(id);
+            _loops.Add(LoopFrom(loopType, given));
+            // an associative hatch keeps its boundaries (and so stands among their reactors)
+            _assoc.Add(Associative ? given : new List<ObjectId>());
+        }
+
+        HatchLoop LoopFrom(HatchLoopTypes loopType, List<ObjectId> ids)
+        {
             var curves = new List<Curve>();
-            foreach (ObjectId id in dbObjIds)
+            foreach (var id in ids)
             {
                 var c = Symbols.Open(id) as Curve;
                 if (c == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "A hatch boundary must be made of curves.");
@@ -184,14 +189,32 @@ namespace Autodesk.AutoCAD.DatabaseServices
             else
             {
                 loop = new HatchLoop(loopType & ~HatchLoopTypes.Polyline);
-                foreach (var c in curves)
-                    foreach (var piece in c.Pieces()) loop.Curves.Add(Edge(piece, Normal));
+                // the edges in order round the loop, each running on from the one before
+                var runs = new List<List<Piece>>();
+                foreach (var c in curves) { var ps = c.Pieces(); if (ps.Count > 0) runs.Add(ps); }
+                foreach (var chain in Geo.Chains(runs, 1e-6))
+                    foreach (var piece in chain) loop.Curves.Add(Edge(piece, Normal));
             }
             if (curves.Count > 0) Elevation = Geo.WcsToOcs(curves[0].StartPoint, Normal).Z;
-            _loops.Add(loop);
-            _assoc.Add(Associative ? new ObjectIdCollection(ToArray(dbObjIds)) : new ObjectIdCollection());
+            return loop;
         }
-        static ObjectId[] ToArray(ObjectIdCollection ids) { var a = new ObjectId[ids.Count]; for (int i = 0; i < ids.Count; i++) a[i] = ids[i]; return a; }
+
+        /// <summary>The loops as they stand: an associative hatch's loops follow their boundaries (a loop
+        /// whose boundary is gone keeps its last shape).</summary>
+        List<HatchLoop> Loops
+        {
+            get
+            {
+                if (!Associative) return _loops;
+                for (int i = 0; i < _loops.Count; i++)
+                {
+                    var ids = _assoc[i];
+                    if (ids.Count == 0 || ids.Exists(id => id.IsErased)) continue;
+                    try { _loops[i] = LoopFrom(_loops[i].LoopType, ids); } catch (Runtime.Exception) { }
+                }
+                return _loops;
+            }
+        }
 
         /// <summary>A piece as an edge of a curve loop, in the plane of normal n.</summary>
         static Curve2d Edge(Piece p, Vector3d n)
@@ -215,24 +238,33 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection GetAssociatedObjectIds()
         {
             var r = new ObjectIdCollection();
-            foreach (var ids in _assoc) foreach (ObjectId id in ids) r.Add(id);
+            foreach (var ids in _assoc) foreach (var id in ids) r.Add(id);
             return r;
         }
-        public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(ToArray(_assoc[loopIndex])); }
-        public void RemoveAssociatedObjectIds() { for (int i = 0; i < _assoc.Count; i++) _assoc[i] = new ObjectIdCollection(); Associative = false; }
+        public ObjectIdCollection GetAssociatedObjectIdsAt(int loopIndex) { CheckLoop(loopIndex); return new ObjectIdCollection(_assoc[loopIndex].ToArray()); }
+        public void RemoveAssociatedObjectIds() { foreach (var ids in _assoc) ids.Clear(); Associative = false; }
 
-        /// <summary>Works out the pattern over the loops; the stand-in checks that the loops close an area.</summary>
+        /// <summary>Works out the hatch over its loops (the stand-in lays the pattern when asked, in
+        /// Explode): here every loop of edges must close on itself.</summary>
         public void EvaluateHatch(bool underEstimateNumLines)
         {
-            if (_loops.Count == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The hatch has no loops.");
-            Evaluated = true;
+            if (Loops.Count == 0) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The hatch has no loops.");
+            foreach (var l in _loops)
+            {
+                if (l.IsPolyline || l.Curves.Count == 0) continue;
+                var ps = l.Pieces(Elevation, Normal);
+                double size = 0; foreach (var p in ps) size += p.Length;
+                var gap = ps[0].Start.DistanceTo(ps[ps.Count - 1].End);
+                for (int i = 0; i + 1 < ps.Count; i++) gap = Math.Max(gap, ps[i].End.DistanceTo(ps[i + 1].Start));
+                if (gap > 1e-6 * Math.Max(1, size)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "A hatch boundary does not close.");
+            }
         }
 
         // ---- area and geometry ----
         List<List<Piece>> LoopPieces()
         {
             var r = new List<List<Piece>>();
-            foreach (var l in _loops) { var ps = l.Pieces(Elevation, Normal); if (ps.Count > 0) r.Add(ps); }
+            foreach (var l in Loops) { var ps = l.Pieces(Elevation, Normal); if (ps.Count > 0) r.Add(ps); }
             return r;
         }
         internal override List<Piece> Pieces()
@@ -264,9 +296,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<Piece> InPlane(List<Piece> ps) => new List<Piece>(PiecesTo(ps, Normal));
         Point3d ToPlane(Point3d p) => Geo.WcsToOcs(p, Normal);
 
+        /// <summary>Moves the hatch; moved on its own, an associative hatch lets go of its boundaries.</summary>
         public override void TransformBy(Matrix3d transform)
         {
             AssertWriteEnabled();
+            if (Associative) RemoveAssociatedObjectIds();
             var n2 = Carry(Normal, transform);
             double s = ScaleIn(Normal, transform);
             bool mirror = Geo.Det(transform) < 0;
@@ -279,7 +313,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var l in _loops)
             {
                 var ps = l.Curves.Count > 0 ? l.Pieces(Elevation, Normal) : null;
-                foreach (var v in l.Polyline) { v.Vertex = Move(v.Vertex); if (mirror) v.Bulge = -v.Bulge; }
+                foreach (BulgeVertex v in l.Polyline) { v.Vertex = Move(v.Vertex); if (mirror) v.Bulge = -v.Bulge; }
                 if (ps == null) continue;
                 l.Curves.Clear();
                 foreach (var p in ps) { var t = p.Transformed(transform); l.Curves.Add(Edge(t, n2)); z2 = Geo.WcsToOcs(t.Start, n2).Z; }
@@ -313,7 +347,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     r.Add(new PatternDefinition(a, 0, 0, -Math.Sin(a) * sp, Math.Cos(a) * sp, new double[0]));
                 return r;
             }
-            var lines = PatLines(PatternType, PatternName);
+            var lines = PatLines(PatternType, PatternName, Database);
             if (lines == null) return null;
             double c = Math.Cos(PatternAngle), s = Math.Sin(PatternAngle), k = PatternScale;
             foreach (var l in lines)
@@ -330,23 +364,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>The lines of a named pattern: a custom one from NAME.pat, a predefined one from the
-        /// host's own pattern files, found through the host's file search. Null when the pattern is
-        /// not in the files found; empty when no pattern file could be found at all.</summary>
-        static List<double[]> PatLines(HatchPatternType type, string name)
+        /// host's own pattern files (acadiso.pat, acad.pat), found through the host's file search. Null
+        /// when the pattern is not there. Where the host has no pattern files of its own, a predefined
+        /// name is taken with no lines, unless it names a custom pattern file.</summary>
+        static List<double[]> PatLines(HatchPatternType type, string name, Database db)
         {
-            var files = type == HatchPatternType.CustomDefined ? new[] { name + ".pat" } : new[] { "acadiso.pat", "acad.pat", name + ".pat" };
+            db = db ?? HostApplicationServices.WorkingDatabase;
+            var custom = HostApplicationServices.Find(name + ".pat", db, FindFileHint.PatternFile);
+            if (type == HatchPatternType.CustomDefined) return custom == null ? null : ReadPat(custom, name);
             bool anyFile = false;
-            foreach (var f in files)
+            foreach (var f in new[] { "acadiso.pat", "acad.pat" })
             {
-                string path = null;
-                try { path = HostApplicationServices.Current.FindFile(f, HostApplicationServices.WorkingDatabase, FindFileHint.PatternFile); }
-                catch { path = null; }
-                if (string.IsNullOrEmpty(path) || !File.Exists(path)) continue;
+                var path = HostApplicationServices.Find(f, db, FindFileHint.PatternFile);
+                if (path == null) continue;
                 anyFile = true;
                 var lines = ReadPat(path, name);
                 if (lines != null) return lines;
             }
-            return anyFile || type == HatchPatternType.CustomDefined ? null : new List<double[]>();
+            return anyFile || custom != null ? null : new List<double[]>();
         }
         static readonly Dictionary<string, List<double[]>> _patCache = new Dictionary<string, List<double[]>>();
         internal static List<double[]> ReadPat(string path, string name)
@@ -377,8 +412,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return r;
         }
 
-        /// <summary>The pattern's lines clipped to the loops, as Line entities (a solid fill or a
-        /// gradient gives nothing).</summary>
+        /// <summary>The pattern's lines clipped to the loops, as lines (and points for its dots); a solid
+        /// fill or a gradient gives nothing.</summary>
         public override void Explode(DBObjectCollection entitySet)
         {
             var fams = Families();
@@ -417,9 +452,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         {
                             var a = Geo.OcsToWcs(px + dx * seg[0], py + dy * seg[0], Elevation, Normal);
                             var b = Geo.OcsToWcs(px + dx * seg[1], py + dy * seg[1], Elevation, Normal);
-                            var line = new Line(a, b) { Normal = Normal };
-                            line.SetPropertiesFrom(this);
-                            entitySet.Add(line); made++;
+                            // a dot of the pattern comes out as a point, a dash as a line
+                            Entity e = seg[1] - seg[0] < 1e-12 ? (Entity)new DBPoint(a) { Normal = Normal } : new Line(a, b) { Normal = Normal };
+                            e.SetPropertiesFrom(this);
+                            entitySet.Add(e); made++;
                         }
                 }
             }
