@@ -136,7 +136,7 @@ namespace LandscapeSuite.Core
                 if (!string.IsNullOrEmpty(doc.CommandInProgress)) return false;
 
                 ObjectId[] ids;
-                if (PickFirst.ReadImplied(doc, out ids, true) != PromptStatus.OK || ids == null || ids.Length != 1)
+                if (PickFirst.ReadImplied(doc, out ids, true) != PickFirst.Gate.Read || ids == null || ids.Length != 1)
                     return false;
 
                 // a frame of a drawn count tile reopens the tile.

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -38,6 +41,24 @@ namespace LandscapeSuite.Core
         public void Reset()
         {
             lock (_gate) _clean.Clear();
+        }
+
+        /// <summary>Before a real run: the preview's markers taken out of the drawing through the
+        /// given eraser, inside one document-locked transaction, and said on the log; the drawing
+        /// is clean afterwards.</summary>
+        public Task PopOrErase(Document doc, Editor ed, Func<Database, Transaction, int> clear, Action<string> log)
+        {
+            if (doc == null || clear == null) return Task.FromResult(0);
+            Database db = doc.Database;
+            lock (_gate) if (_clean.Contains(db)) return Task.FromResult(0);
+            int n = 0;
+            bool ran = CommandBridge.RunInDocument((d, tr) => { n = clear(d.Database, tr); });
+            if (ran)
+            {
+                lock (_gate) _clean.Add(db);
+                if (log != null && n > 0) log(n + " preview marker" + (n == 1 ? "" : "s") + " taken out before the run");
+            }
+            return Task.FromResult(n);
         }
 
         /// <summary>Erases every marker in the drawing's layouts inside the caller's transaction;

@@ -1165,7 +1165,7 @@ namespace LandscapeSuite.Core
                 .Where(bb => bb != null).Distinct().ToList();
             Dictionary<string, HashSet<string>> placedVariants = CountEngine.PlacedVariantsFromRows(placed0);
             // Always null here. The named-override arguments are handed to BuildMap on their own.
-            Dictionary<string, int> ignoreOverride = null;
+            Dictionary<string, string> ignoreOverride = null;
             CodeLock effLock = lockOverride;
             if (lockOverride == null)
                 effLock = asIfUnassigned ? CodeLock.Off

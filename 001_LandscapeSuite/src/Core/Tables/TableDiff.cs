@@ -55,7 +55,7 @@ namespace LandscapeSuite.Core.Tables
 
             // Keyed on the row key, never on rendered text.  A key seen twice
             // gets its own numbered entry rather than overwriting the first.
-            var was = Keyed(placed, legacy), now = Keyed(fresh, legacy);
+            Dictionary<string, ImageRow> was = Keyed(placed, legacy), now = Keyed(fresh, legacy);
             // Diffs are counted against the fresh image's quantity column; -1 when it has none, so
             // no change is ever counted as a quantity.
             int qty = fresh.ColKeys.IndexOf("qty");

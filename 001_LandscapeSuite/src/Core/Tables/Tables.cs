@@ -551,7 +551,7 @@ namespace LandscapeSuite.Core.Tables
     {
         public string Key, Header;
         public CellKind Kind;                     // CellText until a picture column
-        public bool IsPicture { get { return Kind != CellKind.CellText; } }
+        public bool IsPicture { get { return Kind != CellKind.Text; } }
         public CellAlign Align = CellAlign.Center;
         public bool IsQty, IsRtl, Botanical;
         public ColKind Holds;

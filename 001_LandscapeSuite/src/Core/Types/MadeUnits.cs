@@ -169,7 +169,7 @@ namespace LandscapeSuite.Core.Types
 
         /// <summary>A plain number in the project's unit, trailing zeros shed; NaN and infinity
         /// are empty text.</summary>
-        public static string Plain(double mm) { return PlainIn(mm, Unit()); }
+        public static string Plain(this double mm) { return PlainIn(mm, Unit()); }
 
         /// <summary>Plain under the given unit.</summary>
         public static string PlainIn(double mm, string unit)
@@ -217,7 +217,7 @@ namespace LandscapeSuite.Core.Types
 
         /// <summary>ONE length named plainly, for a sentence: "500 mm", "5 m", "50 cm", ft-in when
         /// imperial.</summary>
-        public static string Said(double mm) { return SaidIn(mm, Unit()); }
+        public static string Said(this double mm) { return SaidIn(mm, Unit()); }
 
         /// <summary>SaidIn under the given unit.</summary>
         public static string SaidIn(double mm, string unit)
