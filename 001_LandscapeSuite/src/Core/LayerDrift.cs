@@ -335,7 +335,7 @@ namespace LandscapeSuite.Core
                 List<string> d = new List<string>();
                 foreach (List<LayerDiff> g in groups)
                     d.Add(g[0].Layer + " " + string.Join(", ", g.Select(c => c.What + " " + WasWord(c) + ", the standard " + Show(c.Becomes)).ToArray())
-                        + (FromOf(by, g[0].Layer).Length > 0 ? " (" + LayerOf(by[g[0].Layer].From) + ": " + LookWords(by[g[0].Layer]) + ")" : ""));
+                        + (FromOf(by, g[0].Layer).Length > 0 ? " (" + LayerOf(FromOf(by, g[0].Layer)) + ": " + LookWords(by[g[0].Layer]) + ")" : ""));
                 words.Add(N(groups.Count, "layer", "layers") + " drawn otherwise than " + to + ": " + string.Join("; ", d.ToArray()) + ".");
             }
             if (p.Remove.Count > 0) words.Add(N(p.Remove.Count, "empty layer", "empty layers") + " not in " + to + ": " + Names(p.Remove, 6) + ".");

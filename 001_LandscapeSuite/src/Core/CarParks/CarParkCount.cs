@@ -160,11 +160,11 @@ namespace LandscapeSuite.Core.CarParks
                 c.P?["island_min"] > 0 ? c.P["island_min"] : 1500,
                 c.P?["island_min_l"] > 0 ? c.P["island_min_l"] : 2500,
                 c.P?["island_fillet"] > 0 ? c.P["island_fillet"] : 1000,
-                L.Strips.Select(q => F.ToWorld(q)).ToList());
+                L.Strips.Select(q => (IList<LayPt>)F.ToWorld(q)).ToList());
             if (c.P != null && c.P["island_gap"] > 0)
                 CarParkIslands.JoinGaps(P, c.P["island_gap"],
-                    L.Keep.Select(q => F.ToWorld(q)).ToList(), c.P["island_min"] > 0 ? c.P["island_min"] : 1500,
-                    L.Strips.Select(q => F.ToWorld(q)).ToList());
+                    L.Keep.Select(q => (IList<LayPt>)F.ToWorld(q)).ToList(), c.P["island_min"] > 0 ? c.P["island_min"] : 1500,
+                    L.Strips.Select(q => (IList<LayPt>)F.ToWorld(q)).ToList());
             if (c.Spec != null && c.Spec.SiteArcs != null)
                 CarParkIslands.KeepInside(P, c.Spec.SiteArcs);
             {

@@ -334,7 +334,7 @@ namespace LandscapeSuite.Core.CarParks
             // A band 150 mm round the bay. Loss counts only leftovers that meet it, so thin ground
             // far from this bay does not block it.
             var keep = CarParkClip.Offset(orient(q, true), 150, false, 0.02)
-                .Select(a => a.Outer).ToList();
+                .Select(a => (IList<LayPt>)a.Outer).ToList();
             // Opening by just under half the least width removes every part narrower than the
             // least island.
             double lossWith = Loss(leftover, least / 2 - 1, keep);

@@ -367,7 +367,7 @@ namespace LandscapeSuite.Core.CarParks
         public static List<IList<LayPt>> Others(IEnumerable<CarParkPiece> pieces) =>
             pieces == null ? new List<IList<LayPt>>()
                 : pieces.Where(x => x.Q != null && x.Q.Count >= 3 &&
-                    (x.Role == "zone" || CarParkTypes.IsIsland(x.Role))).Select(x => x.Q).ToList();
+                    (x.Role == "zone" || CarParkTypes.IsIsland(x.Role))).Select(x => (IList<LayPt>)x.Q).ToList();
 
         /// <summary>The layout's site as a model-frame point test; null when there is no site.</summary>
         public static Func<LayPt, bool> InSite(CarParkLayout L)

@@ -30,7 +30,7 @@ public static class BandFill
         var s = new PathsD(); foreach (var l in loops) s.Add(Path(l));
         // With even-odd filling, a loop inside the outer loop becomes a hole. A loop inside that
         // hole would become solid again.
-        return Clipper.Union(s, FillRule.EvenOdd, Prec);
+        return Clipper.Union(s, null, FillRule.EvenOdd, Prec);
     }
 
     public static double Area(IList<List<LayPt>> loops) => Band(loops).Sum(p => Clipper.Area(p));
@@ -44,7 +44,7 @@ public static class BandFill
         foreach (var p in pieces)
             if (p.Poly != null && p.Poly.Count >= 3)
                 cov.Add(Path(p.Poly));
-        var h = Clipper.Union(cov, FillRule.NonZero, Prec);
+        var h = Clipper.Union(cov, null, FillRule.NonZero, Prec);
         var bare = Clipper.Difference(band, h, FillRule.NonZero, Prec);
         // Outer paths have positive area, holes negative.
         var zones = bare.Where(p => Clipper.Area(p) > 0).ToList();
