@@ -322,7 +322,7 @@ namespace LandscapeSuite.Drawing
                             if (e == null) continue;
                             // When a note is picked, its like-objects take the tag case instead of
                             // the plain like-this case.
-                            var m = MarkOf(tr, e, isNote ? LightCase.HoverOur : LightCase.HoverOthers, false);
+                            var m = MarkOf(tr, e, isNote ? LightCase.HoverTag : LightCase.HoverOthers, false);
                             if (m == null) continue;
                             set.Marks.Add(m);
                             set.ById[id] = m;

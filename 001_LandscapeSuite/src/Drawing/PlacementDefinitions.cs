@@ -1187,7 +1187,7 @@ namespace LandscapeSuite.Drawing
                         Verdict v = VerdictOf(tr, keepId, keep.Mark, lib);
                         // A current keeper is not redefined; its other copies still merge into it
                         // below.
-                        if (v != Verdict.Current)
+                        if (v != Verdict.Same)
                         {
                             string why;
                             if (Redefine(db, tr, keepId, lib.Path, out why))
@@ -1212,7 +1212,7 @@ namespace LandscapeSuite.Drawing
                             MergeInto(tr, bt, rd.IdOf[src.Name], keepId, keep.Name, ref clouds);
                         // References are restamped only when the keeper was redefined or other
                         // copies merged into it.
-                        if (v != Verdict.Current || look.Any(x => x != keep && !x.Dynamic))
+                        if (v != Verdict.Same || look.Any(x => x != keep && !x.Dynamic))
                         {
                             var wearing = RefsWearing(tr, db, keepId);
                             Restamp(tr, wearing, lib.Sym);

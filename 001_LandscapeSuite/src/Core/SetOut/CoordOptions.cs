@@ -152,6 +152,28 @@ namespace LandscapeSuite.Core.SetOut
         public const string KeyBubble = "pj_coord_bubble", KeyPrefix = "pj_coord_prefix",
             KeyDecimals = "pj_coord_decimals", KeyInk = "pj_coord_ink_mm", KeySystem = "pj_coord_system";
 
+        /// <summary>A project's coordinate tag settings, as a sweep starts with them.</summary>
+        public sealed class Resolved
+        {
+            /// <summary>The block name of the chosen coordinate bubble; null for the plain tag.</summary>
+            public string ChosenBubbleName;
+        }
+
+        /// <summary>The coordinate tag settings of the project; the open project's are the ones
+        /// kept in its settings, any other reads as the plain tag.</summary>
+        public static Resolved Resolve(string projectId)
+        {
+            var r = new Resolved();
+            if (string.IsNullOrEmpty(projectId) || projectId != LandscapeSuite.Data.Db.CurrentProjectId()) return r;
+            try
+            {
+                var b = LandscapeSuite.Data.Db.ChosenCoordBubble();
+                r.ChosenBubbleName = b == null || string.IsNullOrEmpty(b.Name) ? null : b.Name;
+            }
+            catch (Exception ex) { Fault.Note("CoordFormat.Resolve — the chosen bubble was not read; the plain tag stands", ex); }
+            return r;
+        }
+
         /// <summary>The name used when no coordinate system is named.</summary>
         public const string OwnXY = "The Drawing's Own X, Y";
 
