@@ -303,7 +303,7 @@ namespace LandscapeSuite.Core.Laying
                     {
                         // Segments, gaps, text and the remove button stay usable; every other
                         // slide cell is locked, because a motif is never moved or scaled.
-                        if (c != null && c.Kind != CellKind.Key && c.Kind != CellKind.Gap && c.Kind != CellKind.Text && c.Act != "ShapeRemove")
+                        if (c != null && c.Kind != CellKind.Seg && c.Kind != CellKind.Gap && c.Kind != CellKind.Text && c.Act != "ShapeRemove")
                         {
                             c.Disabled = true;
                             c.Tip = LayingMotifs.AsItStands;
