@@ -83,5 +83,63 @@ namespace LandscapeSuite.UI
             if (_orig != null && _draft.PackChanged() && !names.Contains(VariantDraft.Label("size"))) names.Add(VariantDraft.Label("size"));
             return names;
         }
+        /// <summary>Leave the making form without saving anything.</summary>
+        private void CancelMaking()
+        {
+            bool had = MakingChanges().Count > 0;
+            LeaveMaking();
+            CardSay(had ? "Nothing was made — the variant stays as it was." : "Back to the variant.", false);
+        }
+
+        /// <summary>The close question's sentence while a variant is being made; null otherwise.</summary>
+        private string MakingCloseSentence(int n)
+        {
+            if (!Making) return null;
+            return (_draft.IsNew ? "The new variant is not added yet" : "The change to this variant is not saved yet")
+                   + (n > 0 ? " (" + n + (n == 1 ? " fact" : " facts") + ")." : ".");
+        }
+
+        /// <summary>The close question's save word while a variant is being made; null otherwise.</summary>
+        private string MakingSaveWord()
+        {
+            if (!Making) return null;
+            return _draft.IsNew ? "Add the Variant" : "Save the Change";
+        }
+
+        /// <summary>What the draw guard names: the item, with the variant in hand.</summary>
+        private string DrawSubject()
+        {
+            string name = _def == null ? "" : _def.Name ?? "";
+            return string.IsNullOrEmpty(_variantKey) ? name : name + " · " + ProjectItemsWindow.VariantWords(_variantKey);
+        }
+
+        /// <summary>The hatches the library offers.</summary>
+        private List<CategorySymbol> HatchLibrary()
+        {
+            try { return Db.GetAllHatchSymbols() ?? new List<CategorySymbol>(); }
+            catch (Exception ex) { Fault.Note("CardSheetWindow — the hatch library was not read", ex); return new List<CategorySymbol>(); }
+        }
+
+        /// <summary>The colours the variant prints in.</summary>
+        private List<ItemColour> PrintsColours()
+        {
+            try { return _def == null ? new List<ItemColour>() : PrintsAsRead.Colours(_def.Id, _variantKey ?? ""); }
+            catch (Exception ex) { Fault.Note("CardSheetWindow — the variant's colours were not read", ex); return new List<ItemColour>(); }
+        }
+
+        /// <summary>How the variant prints: the unsaved pick, else what is stored.</summary>
+        private string PrintsStoredOrDraft()
+        {
+            if (_paDraft != null) return _paDraft;
+            try { return _def == null ? "" : Db.GetVariantPrintsAs(_def.Id, _variantKey ?? "") ?? ""; }
+            catch (Exception ex) { Fault.Note("CardSheetWindow — the variant's Prints As was not read", ex); return ""; }
+        }
+
+        /// <summary>A group's cap in the parts list.</summary>
+        private System.Windows.Controls.TextBlock PartCap(string text)
+        {
+            return new System.Windows.Controls.TextBlock { Text = text ?? "", FontSize = 10, FontWeight = System.Windows.FontWeights.SemiBold,
+                Foreground = B("HnInk3"), Margin = new System.Windows.Thickness(8, 8, 8, 2) };
+        }
     }
 }
