@@ -37,20 +37,27 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>Change the variant in hand, the form opened at <paramref name="fact"/>.</summary>
-        private void StartChange(string fact)
+        private void StartChange(string fact) { StartChange(fact, null, true); }
+
+        /// <summary>Change the variant in hand, from <paramref name="from"/>'s values when given (the
+        /// ledger's own draft); with <paramref name="show"/> the form is built, else it is only made
+        /// ready for a save.</summary>
+        private void StartChange(string fact, VariantDraft from, bool show)
         {
-            if (_def == null || string.IsNullOrEmpty(_variantKey)) { StartNew(null); return; }
+            if (_def == null) return;
+            if (string.IsNullOrEmpty(_variantKey) && from == null) { StartNew(null); return; }
             _choices = VariantChoices.Load(_def.Id);
             var colours = _choices.Colours ?? new List<ItemColour>();
-            _draft = VariantDraft.Change(_variantKey, colours);
+            _draft = from ?? VariantDraft.Change(_variantKey, colours);
             _draft.Choices = _choices;
-            _orig = VariantDraft.Change(_variantKey, colours);
-            EnterMaking(fact);
+            _orig = string.IsNullOrEmpty(_variantKey) ? null : VariantDraft.Change(_variantKey, colours);
+            if (show) EnterMaking(fact);
+            else { _mkFrom = fact; _mkSaid = null; _mkSaidBad = false; _mkPending = false; _declared = ReadDeclared(); }
         }
 
-        private void EnterMaking(string from)
+        private void EnterMaking(string from = null)
         {
-            _mkFrom = from;
+            if (from != null) _mkFrom = from;
             _mkSaid = null;
             _mkSaidBad = false;
             _mkPending = false;
