@@ -148,5 +148,79 @@ namespace LandscapeSuite.UI
             return new System.Windows.Controls.TextBlock { Text = text ?? "", FontSize = 10, FontWeight = System.Windows.FontWeights.SemiBold,
                 Foreground = B("HnInk3"), Margin = new System.Windows.Thickness(8, 8, 8, 2) };
         }
+        /// <summary>Dimensions are typed in the new-size form.</summary>
+        private bool MkTyped
+        {
+            get { return !string.IsNullOrWhiteSpace(_mkL) || !string.IsNullOrWhiteSpace(_mkW) || !string.IsNullOrWhiteSpace(_mkT); }
+        }
+
+        /// <summary>Take a pick for one fact of the draft; the form moves on to what is still open.</summary>
+        private void Pick(string fact, string value)
+        {
+            if (_draft == null) return;
+            string prev = _active;
+            _active = _draft.Pick(fact, value);
+            if (_active != prev) _mkPickTop = true;
+            if (fact == "size") _mkSizeOpen = MkTyped;
+            _mkSaid = null; _mkSaidBad = false;
+            BuildRefBody();
+        }
+
+        /// <summary>The draft's face: its colour (the first ticked of a mix), grey with none.</summary>
+        private System.Windows.Media.Brush MkFace()
+        {
+            var cols = _choices != null ? _choices.Colours : null;
+            if (_draft == null || cols == null || cols.Count == 0) return Hex("#8A8A8A");
+            string id = _draft.Mix ? _draft.Ticked.FirstOrDefault() : _draft.One;
+            var c = cols.FirstOrDefault(x => x.Id == id) ?? cols[0];
+            return Hex(ItemColours.NormHex(c.Hex) ?? "#8A8A8A");
+        }
+
+        /// <summary>A picture tile of the form: its picture over its name and a line; lit when
+        /// picked, its line in amber or red by <paramref name="onTip"/>; <paramref name="add"/> draws
+        /// the dashed tile that adds one.</summary>
+        private System.Windows.Controls.Border MkTile(System.Windows.UIElement picture, string title, string sub, bool on,
+            string onTip, Action toggle, bool add = false)
+        {
+            var stack = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(4) };
+            if (picture != null) stack.Children.Add(new System.Windows.Controls.Viewbox { Height = 40, Stretch = System.Windows.Media.Stretch.Uniform, Child = picture });
+            stack.Children.Add(new System.Windows.Controls.TextBlock { Text = title ?? "", FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold,
+                Foreground = on ? B("HnSelInk") : B("HnInk"), TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
+            if (!string.IsNullOrEmpty(sub))
+                stack.Children.Add(new System.Windows.Controls.TextBlock { Text = sub, FontSize = 10,
+                    Foreground = onTip == "bad" ? PBad : onTip == "amber" ? B("HnAmber") : B("HnInk3"), TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
+            var tile = new System.Windows.Controls.Border
+            {
+                Child = stack, Margin = new System.Windows.Thickness(0, 0, 4, 4), CornerRadius = new System.Windows.CornerRadius(2),
+                Background = on ? B("HnSel") : B("HnPanel"),
+                BorderBrush = on ? B("HnSelEdge") : B("HnEdge"), BorderThickness = new System.Windows.Thickness(on ? 2 : 1),
+                Cursor = System.Windows.Input.Cursors.Hand, ToolTip = title,
+            };
+            if (add)
+            {
+                tile.Background = System.Windows.Media.Brushes.Transparent;
+                tile.BorderBrush = B("HnEdge2");
+            }
+            tile.MouseLeftButtonUp += (s, e) => { e.Handled = true; if (toggle != null) toggle(); };
+            return tile;
+        }
+
+        /// <summary>A word tile of the form, a small swatch before it when given.</summary>
+        private System.Windows.Controls.Border MkWord(string word, System.Windows.Media.Brush thumb, bool on, Action pick)
+        {
+            var row = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(6, 3, 6, 3) };
+            if (thumb != null) row.Children.Add(new System.Windows.Shapes.Rectangle { Width = 14, Height = 14, Fill = thumb, Margin = new System.Windows.Thickness(0, 0, 6, 0),
+                VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            row.Children.Add(new System.Windows.Controls.TextBlock { Text = word ?? "", FontSize = 11.5, Foreground = on ? B("HnSelInk") : B("HnInk"),
+                VerticalAlignment = System.Windows.VerticalAlignment.Center, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
+            var tile = new System.Windows.Controls.Border
+            {
+                Child = row, Margin = new System.Windows.Thickness(0, 0, 4, 4), CornerRadius = new System.Windows.CornerRadius(2),
+                Background = on ? B("HnSel") : B("HnPanel"), BorderBrush = on ? B("HnSelEdge") : B("HnEdge"),
+                BorderThickness = new System.Windows.Thickness(on ? 2 : 1), Cursor = System.Windows.Input.Cursors.Hand,
+            };
+            tile.MouseLeftButtonUp += (s, e) => { e.Handled = true; if (pick != null) pick(); };
+            return tile;
+        }
     }
 }
