@@ -27,13 +27,22 @@ namespace LandscapeSuite.UI
         /// <summary>Make a new variant, starting from <paramref name="likeKey"/>'s values when given.</summary>
         private void StartNew(string likeKey)
         {
-            if (_def == null) return;
+            if (!PrepareNew(likeKey)) return;
+            EnterMaking(likeKey);
+        }
+
+        /// <summary>A new variant's draft made ready, before the card is built.</summary>
+        private bool PrepareNew(string likeKey)
+        {
+            if (_def == null) return false;
             _choices = VariantChoices.Load(_def.Id);
             var colours = _choices.Colours ?? new List<ItemColour>();
             _draft = string.IsNullOrEmpty(likeKey) ? VariantDraft.New(colours) : VariantDraft.Like(likeKey, colours);
             _draft.Choices = _choices;
             _orig = null;
-            EnterMaking(likeKey);
+            _mkHatch.Clear();
+            _declared = ReadDeclared();
+            return true;
         }
 
         /// <summary>Change the variant in hand, the form opened at <paramref name="fact"/>.</summary>
@@ -221,6 +230,71 @@ namespace LandscapeSuite.UI
             };
             tile.MouseLeftButtonUp += (s, e) => { e.Handled = true; if (pick != null) pick(); };
             return tile;
+        }
+        /// <summary>The window's title and foot while a variant is being made.</summary>
+        private void MakingChrome()
+        {
+            if (!Making) return;
+            Title = (_draft.IsNew ? "New Variant — " : "Change Variant — ") + (_def == null ? "" : _def.Name);
+            MkFoot(MkRules());
+        }
+
+        /// <summary>One row of the parts list: its label and value, lit while it is the one open,
+        /// amber once changed, red when it stops the save; a click opens it.</summary>
+        private System.Windows.Controls.Border PartRow(string label, string value, bool active, bool changed, bool broken,
+            bool editable, Action open, string lockedTip)
+        {
+            var g = new System.Windows.Controls.Grid();
+            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(CardFrame.LedgerKey) });
+            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            var k = new System.Windows.Controls.TextBlock { Text = label ?? "", FontSize = 11.5, Foreground = B("HnInk2"),
+                VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(8, 0, 6, 0) };
+            var v = new System.Windows.Controls.TextBlock { Text = (value ?? "") + (open != null && editable ? "  ›" : ""), FontSize = 12,
+                Foreground = broken ? PBad : changed ? B("HnAmber") : B("HnInk"), TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
+                VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            System.Windows.Controls.Grid.SetColumn(v, 1);
+            g.Children.Add(k); g.Children.Add(v);
+            var row = new System.Windows.Controls.Border
+            {
+                Child = g, MinHeight = CardFrame.LedgerRowH, Background = active ? B("HnSel") : System.Windows.Media.Brushes.Transparent,
+                BorderBrush = B("HnRowLine"), BorderThickness = new System.Windows.Thickness(active ? 2 : 0, 0, 0, 1),
+                ToolTip = editable ? null : lockedTip, Opacity = editable ? 1 : 0.8,
+            };
+            if (open != null && editable)
+            {
+                row.Cursor = System.Windows.Input.Cursors.Hand;
+                row.MouseLeftButtonUp += (s, e) => { e.Handled = true; open(); };
+            }
+            return row;
+        }
+
+        /// <summary>Pick a slot's hatch in the hatch window: a new variant keeps it with its draft,
+        /// the variant in hand stages it as a change.</summary>
+        private void PickHatchInWindow(int slot)
+        {
+            if (_def == null) return;
+            AllocatedHatch now = Making && _draft.IsNew ? (_mkHatch.ContainsKey(slot) ? _mkHatch[slot] : null) : SlotOf(slot);
+            var w = new HatchPickWindow(SlotWord(slot), _def.Name, "Pick " + SlotWord(slot).ToLowerInvariant() + " for " + _def.Name + ".",
+                                        now == null ? null : now.Pattern);
+            try { w.Owner = this; } catch { }
+            if (w.ShowDialog() != true) return;
+            AllocatedHatch picked = null;
+            if (!w.Cleared && w.Chosen != null)
+                picked = new AllocatedHatch
+                {
+                    Slot = slot, Pattern = w.Chosen.HatchPattern, Scale = w.PickScale > 0 ? w.PickScale : 1, Angle = w.PickAngle,
+                    Color = w.Chosen.HatchColor, ModuleMm = now != null && now.ModuleMm > 0 ? now.ModuleMm : HatchPaper.ModuleOfKey(_variantKey),
+                    OriginX = now == null ? 0 : now.OriginX, OriginY = now == null ? 0 : now.OriginY,
+                };
+            else if (w.Cleared)
+                picked = new AllocatedHatch { Slot = slot };
+            if (picked == null) return;
+            if (Making && _draft.IsNew)
+            {
+                if (string.IsNullOrEmpty(picked.Pattern)) _mkHatch.Remove(slot); else _mkHatch[slot] = picked;
+            }
+            else StageSlot(slot, picked);
+            BuildRefBody();
         }
     }
 }
