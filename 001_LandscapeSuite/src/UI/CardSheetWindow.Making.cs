@@ -296,5 +296,54 @@ namespace LandscapeSuite.UI
             else StageSlot(slot, picked);
             BuildRefBody();
         }
+        /// <summary>Open one fact's picker on the making form.</summary>
+        private void OpenChip(string fact)
+        {
+            if (!Making || string.IsNullOrEmpty(fact)) return;
+            _active = fact;
+            _mkPickTop = true;
+            BuildRefBody();
+        }
+
+        /// <summary>A size picked for one role of a size set.</summary>
+        private void PickRole(int role, string label)
+        {
+            if (_draft == null) return;
+            _active = _draft.PickRole(role, label);
+            _mkRole = -1;
+            _mkSaid = null; _mkSaidBad = false;
+            BuildRefBody();
+        }
+
+        /// <summary>Open the new-size form for another length of the pack's width.</summary>
+        private void PickPackLength(double width)
+        {
+            if (width > 0) _mkW = VariantRules.N(width);
+            _mkSizeOpen = true;
+            BuildRefBody();
+        }
+
+        /// <summary>One fact of the variant in hand, read from its key's parts (size, application,
+        /// pattern, finish) or, for its colour, from the key's colour letter.</summary>
+        private string ReadFact(string fact, string size, string app, string pat, string fin)
+        {
+            switch (fact)
+            {
+                case "size": return size ?? "";
+                case "app": return app ?? "";
+                case "pat": return pat ?? "";
+                case "fin": return fin ?? "";
+                case "col":
+                    try
+                    {
+                        string a, b, c, d, slot;
+                        CountEngine.SplitVariantKey(_variantKey ?? "", out a, out b, out c, out d, out slot);
+                        var mine = VariantColours.Of(HvChoices().Colours ?? new List<ItemColour>(), slot ?? "");
+                        return string.Join(" + ", mine.Select(x => x.Name).ToArray());
+                    }
+                    catch (Exception ex) { Fault.Note("CardSheetWindow — the variant's colour was not read", ex); return ""; }
+            }
+            return "";
+        }
     }
 }
