@@ -86,5 +86,33 @@ namespace LandscapeSuite.UI
             }
             return ids;
         }
+        /// <summary>A batch of drawings is being worked through.</summary>
+        private bool UnitBatchRunning { get { return _unitBatch != null && _unitBatchAt < _unitBatch.Count; } }
+
+        /// <summary>The running batch in words: what it does and where it is.</summary>
+        private string UnitBatchState
+        {
+            get
+            {
+                if (!UnitBatchRunning) return "";
+                return _unitBatchWhat + " — drawing " + (_unitBatchAt + 1) + " of " + _unitBatch.Count + " · Esc stops it after the current one";
+            }
+        }
+
+        /// <summary>Project Health shows the batch's state (its Recheck waits for it).</summary>
+        private void TellHealthBatch()
+        {
+            try { if (_health != null) _health.SetBatch(UnitBatchRunning ? UnitBatchState : null); }
+            catch (Exception ex) { Fault.Note("SuitePalette.TellHealthBatch", ex); }
+        }
+
+        /// <summary>A line for the log that Project Health says too, when it is open.</summary>
+        private void TellHealth(string line)
+        {
+            if (string.IsNullOrEmpty(line)) return;
+            Log(line);
+            try { if (_health != null) _health.ShowSaid(line); }
+            catch (Exception ex) { Fault.Note("SuitePalette.TellHealth", ex); }
+        }
     }
 }
