@@ -114,5 +114,32 @@ namespace LandscapeSuite.UI
             try { if (_health != null) _health.ShowSaid(line); }
             catch (Exception ex) { Fault.Note("SuitePalette.TellHealth", ex); }
         }
+        private int _covPlaced = -1, _covTagged;
+
+        /// <summary>Count again how much of the drawing in front is tagged, and show it; a
+        /// re-check asked for says it in the log.</summary>
+        private void RefreshCoverage(bool manual)
+        {
+            int placed, tagged;
+            if (LandscapeSuite.Drawing.CalloutPlacer.Coverage(out placed, out tagged)) { _covPlaced = placed; _covTagged = tagged; }
+            else _covPlaced = -1;
+            PaintCoverageLine();
+            if (manual && _covPlaced >= 0)
+                Log("tags › " + _covTagged + " of " + _covPlaced + " tagged in the drawing in front"
+                    + (_jobAdrift > 0 ? " · " + _jobAdrift + " adrift" : "") + (_jobSuspect > 0 ? " · " + _jobSuspect + " to look at" : "") + ".");
+        }
+
+        /// <summary>The coverage line: tagged of placed in front, and the project's adrift and suspect tags.</summary>
+        private void PaintCoverageLine()
+        {
+            if (CoverageText == null) return;
+            string line = _covPlaced < 0 ? "tags · not counted yet"
+                : _covPlaced == 0 ? "tags · nothing placed to tag"
+                : "tags · " + _covTagged + " of " + _covPlaced + " tagged (" + (int)System.Math.Round(100.0 * _covTagged / _covPlaced) + "%)";
+            if (_jobAdrift > 0) line += " · " + _jobAdrift + " adrift";
+            if (_jobSuspect > 0) line += " · " + _jobSuspect + " to look at";
+            CoverageText.Text = line;
+            CoverageText.Foreground = Hn.Br(this, _jobSuspect > 0 || _jobAdrift > 0 ? "HnAmber" : "HnInk3");
+        }
     }
 }
