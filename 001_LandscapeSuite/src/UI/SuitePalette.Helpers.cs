@@ -141,5 +141,26 @@ namespace LandscapeSuite.UI
             CoverageText.Text = line;
             CoverageText.Foreground = Hn.Br(this, _jobSuspect > 0 || _jobAdrift > 0 ? "HnAmber" : "HnInk3");
         }
+        /// <summary>After the codes moved, the tags of the drawing in front wear the new codes; with
+        /// the codes' snapshot, one Ctrl+Z puts the codes and the tags back together.</summary>
+        private void UpdateTagsAfterCodeChange(CodeUndo.Snap undo)
+        {
+            if (undo != null) CodeUndo.Finish(undo);
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) { Log("codes › no drawing is open: its tags take the new codes when it opens."); return; }
+            int n = 0;
+            try
+            {
+                using (UndoGroup.ActLock(doc))
+                {
+                    n = LandscapeSuite.Drawing.CalloutPlacer.RefreshCodesForItem(null);
+                    var act = CodeUndo.ActOf(undo);
+                    if (act != null) ActUndoAcad.Append(act);
+                }
+            }
+            catch (Exception ex) { Fault.Note("SuitePalette.UpdateTagsAfterCodeChange", ex); Log("codes › the tags were not updated: " + ex.Message); return; }
+            Log("codes › " + n + " tag" + (n == 1 ? "" : "s") + " now wear the new codes" + (undo != null && undo.Finished ? " · " + CodeUndo.FootWords(undo.Moved) : "."));
+            try { LiveCount.MarkSuspect(); RunCount(false); RefreshSchedulesNow(); } catch { }
+        }
     }
 }
