@@ -162,5 +162,19 @@ namespace LandscapeSuite.UI
             Log("codes › " + n + " tag" + (n == 1 ? "" : "s") + " now wear the new codes" + (undo != null && undo.Finished ? " · " + CodeUndo.FootWords(undo.Moved) : "."));
             try { LiveCount.MarkSuspect(); RunCount(false); RefreshSchedulesNow(); } catch { }
         }
+        /// <summary>The drawing in front re-asserts the codes its tags wear; while a command runs
+        /// (or it is not the one in front) the heal waits for its next activation.</summary>
+        private void TagAutoRefreshOnActivate(Database db, string path)
+        {
+            if (db == null) return;
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            string busy = null;
+            try { busy = doc == null ? null : doc.CommandInProgress; } catch { busy = null; }
+            if (doc == null || !ReferenceEquals(doc.Database, db) || !string.IsNullOrEmpty(busy)) { _tagRefreshRearm = path; return; }
+            int n;
+            try { using (UndoGroup.ActLock(doc)) n = LandscapeSuite.Drawing.CalloutPlacer.AutoRefreshOnOpen(); }
+            catch (Exception ex) { Fault.Note("SuitePalette.TagAutoRefreshOnActivate", ex); return; }
+            if (n > 0) Log("tags › " + n + " tag" + (n == 1 ? "" : "s") + " in " + System.IO.Path.GetFileName(path ?? "") + " took their codes again.");
+        }
     }
 }
