@@ -289,14 +289,28 @@ namespace LandscapeSuite.UI
                 }
                 catch (Exception ex) { Fault.Note("SheetOps.CheckIssue — the stamp of " + Path.GetFileName(path), ex); }
             }
+            SheetSet.Ctx ctx = null;
+            try { ctx = SheetSet.CtxFor(p, c.Set, dwgs); } catch (Exception ex) { Fault.Note("SheetOps.CheckIssue — the convention", ex); }
+            // The work files the picked sheets are drawn from (their category's), checked with them.
+            try
+            {
+                var work = ctx == null ? null : SheetSet.WorkFiles(ctx);
+                if (work != null)
+                    foreach (var s in c.Picked)
+                    {
+                        List<string> files;
+                        string cat = SheetSet.CatOf(s, ctx.DwgCat);
+                        if (!string.IsNullOrEmpty(cat) && work.TryGetValue(cat, out files))
+                            foreach (string f in files) { c.ShownWork.Add(f); paths.Add(f); }
+                    }
+            }
+            catch (Exception ex) { Fault.Note("SheetOps.CheckIssue — the work files the sheets show", ex); }
             var gate = IssueGate.Now(p.Id, paths, c.ShownWork);
             c.Blockers = gate.Blockers;
             c.SaveFirst = gate.SaveFirst;
             c.Elsewhere = gate.Elsewhere;
 
             // The numbers.
-            SheetSet.Ctx ctx = null;
-            try { ctx = SheetSet.CtxFor(p, c.Set, dwgs); } catch (Exception ex) { Fault.Note("SheetOps.CheckIssue — the convention", ex); }
             foreach (var s in c.Picked)
                 if (NumberOf(s, ctx).Trim().Length == 0) c.Blanks.Add((s.FileName + " · " + (s.Layout ?? "")).Trim(' ', '·'));
             c.Numbers = SheetNumberHealth.ForIssue(c.Set, ctx, SheetSet.NumberCellChars(), c.Picked);
