@@ -181,18 +181,22 @@ namespace LandscapeSuite.Drawing
                 string want;
                 if (!values.TryGetValue(tag, out want)) want = "";
                 AttributeReference ar;
-                if (!refs.TryGetValue(tag, out ar))
+                string now, last;
+                if (refs.TryGetValue(tag, out ar)) now = TextOf(ar);
+                else
                 {
                     ar = new AttributeReference();
                     ar.SetAttributeFromBlock(ad, br.BlockTransform);
                     br.AttributeCollection.AppendAttribute(ar);
                     tr.AddNewlyCreatedDBObject(ar, true);
+                    // A block taken off for this one hands on what its cell read.
+                    if (was == null || !was.Values.TryGetValue(tag, out now)) now = "";
                 }
                 // A cell typed by hand since the last write stays, unless the source is taken.
-                string now = TextOf(ar), last;
                 if (!takeSource && was != null && was.Written.TryGetValue(tag, out last)
                     && !string.Equals(now, last, StringComparison.Ordinal) && now.Length > 0)
                 {
+                    SetText(ar, now);
                     done.Kept++;
                     done.KeptTags.Add(tag);
                     written[tag] = last;
