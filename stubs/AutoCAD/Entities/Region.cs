@@ -43,7 +43,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static Region FromLoop(List<Piece> ps, Vector3d normal, Entity look)
         {
-            var r = new Region { Normal = normal.GetNormal() };
+            // a region lies in its curve's plane facing up (a curve whose normal points down gives an
+            // up-facing region), so regions made in one plane meet in the same coordinates
+            var r = new Region { Normal = normal.Z < 0 ? -normal.GetNormal() : normal.GetNormal() };
             if (look != null) r.SetPropertiesFrom(look);
             var pts = new List<Point2d>();
             foreach (var p in ps)

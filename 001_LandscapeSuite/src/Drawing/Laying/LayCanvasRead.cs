@@ -524,7 +524,7 @@ namespace LandscapeSuite.Drawing.Laying
                 try
                 {
                     LayPlacer.Target t = cur.T;
-                    NamedBuildUp bu = t.BuildUps != null && t.BuildUps.Count > 0 ? LaidOnRule.Pick(t.BuildUps, null, run.Field.LaidOn) : null;
+                    LandscapeSuite.Data.BuildUp bu = t.BuildUps != null && t.BuildUps.Count > 0 ? LaidOnRule.Pick(t.BuildUps, null, run.Field.LaidOn) : null;
                     if (bu != null && bu.Layers.Count > 0)
                     {
                         string key = t.BlockId + "|" + t.VariantKey + "|" + bu.Id + "|" + bu.Name;
@@ -919,7 +919,7 @@ namespace LandscapeSuite.Drawing.Laying
             {
                 string corner = draft.CornerCode(lay);
                 // Any corner code other than "butt" or "piece" draws as a mitre.
-                BorderCorner pol = corner == "butt" ? BorderCorner.Butt : corner == "piece" ? BorderCorner.TriangleEnds : BorderCorner.Mitre;
+                BorderCorner pol = corner == "butt" ? BorderCorner.Butt : corner == "piece" ? BorderCorner.Piece : BorderCorner.Mitre;
                 if (geo.Loops != null)
                     foreach (PlanLoop lp in geo.Loops)
                     {
