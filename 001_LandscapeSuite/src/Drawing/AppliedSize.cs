@@ -38,29 +38,6 @@ namespace LandscapeSuite.Drawing
             e.XData = new ResultBuffer(vals.ToArray());
         }
 
-        /// <summary>The size a reference carries, or null when it carries none.</summary>
-        public static AppliedSize Read(DBObject o)
-        {
-            if (o == null) return null;
-            using (ResultBuffer rb = o.GetXDataForApplication(App))
-            {
-                if (rb == null) return null;
-                var d = new Dictionary<string, string>();
-                foreach (TypedValue tv in rb)
-                {
-                    string s = tv.Value as string;
-                    if (tv.TypeCode != (short)DxfCode.ExtendedDataAsciiString || s == null) continue;
-                    int c = s.IndexOf(':');
-                    if (c > 0) d[s.Substring(0, c + 1)] = s.Substring(c + 1);
-                }
-                string v;
-                return new AppliedSize(
-                    d.TryGetValue("SZ:", out v) ? v : "", d.TryGetValue("L:", out v) ? v : "", d.TryGetValue("W:", out v) ? v : "",
-                    d.TryGetValue("H:", out v) ? v : "", d.TryGetValue("D:", out v) ? v : "", d.TryGetValue("SH:", out v) ? v : "",
-                    d.TryGetValue("U:", out v) ? v : "", d.TryGetValue("C:", out v) ? v : "");
-            }
-        }
-
         private static void Add(List<TypedValue> vals, string key, string value)
         {
             if (!string.IsNullOrEmpty(value)) vals.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, key + value));
