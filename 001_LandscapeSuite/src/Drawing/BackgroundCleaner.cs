@@ -369,6 +369,8 @@ namespace LandscapeSuite.Drawing
                     var e = tr.GetObject(id, OpenMode.ForRead) as Entity;
                     string t; ObjectId tid;
                     if (e == null || !moves.TryGetValue(e.Layer ?? "", out t) || !targetIds.TryGetValue(t, out tid)) continue;
+                    // A suite object stays where it is, whatever layer it stands on.
+                    if (CountEngine.ItemKeyFromXData(e) != null) continue;
                     try { e.UpgradeOpen(); e.LayerId = tid; rep.Moved++; }
                     catch { rep.NotDone++; }
                 }
