@@ -68,6 +68,10 @@ namespace LandscapeSuite.Drawing.Presentation
                 return d != null && !string.IsNullOrEmpty(d.CategoryId) && cats.TryGetValue(d.CategoryId, out n) ? n : "";
             };
 
+            // The project's codes, which the species' own layers are named by.
+            object codes = null;
+            try { codes = CalloutPlacer.LoadCodeCtx(); } catch (Exception ex) { Fault.Note("PresScene — the project's codes were not read", ex); }
+
             // The drawn paving looks, by the area they stand for.
             Dictionary<string, ObjectId> tops = PresPavingDraw.DrawnTops(db, tr);
 
@@ -87,7 +91,7 @@ namespace LandscapeSuite.Drawing.Presentation
                 {
                     var br = e as BlockReference;
                     var h = e as Hatch;
-                    if (br != null && dom == Domain.Soft) AddInstance(db, tr, scene, bySpecies, br, itemId, name, def, shelfOf(def), palette);
+                    if (br != null && dom == Domain.Soft) AddInstance(db, tr, scene, bySpecies, br, itemId, name, def, shelfOf(def), palette, codes);
                     else if (h != null && dom == Domain.Hard) scene.Hard.Add(HardOf(h, itemId, name, mmPerU, tops));
                     else if (h != null && dom == Domain.Soft)
                     {
@@ -106,7 +110,7 @@ namespace LandscapeSuite.Drawing.Presentation
         // ---------------------------------------------------------------- the plants
 
         private static void AddInstance(Database db, Transaction tr, PresScene scene, Dictionary<string, PresSceneSpecies> bySpecies,
-            BlockReference br, string itemId, string name, BlockDef def, string shelf, PresPalette palette)
+            BlockReference br, string itemId, string name, BlockDef def, string shelf, PresPalette palette, object codes)
         {
             var btr = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
             // An instance already dressed stands on the Look; its symbol is the Look's source.
@@ -115,7 +119,7 @@ namespace LandscapeSuite.Drawing.Presentation
             PresSceneSpecies g;
             if (!bySpecies.TryGetValue(itemId, out g))
             {
-                PresSpecies sp = SpeciesOf(itemId, name, def, shelf, palette);
+                PresSpecies sp = SpeciesOf(itemId, name, def, shelf, palette, codes);
                 g = new PresSceneSpecies
                 {
                     Species = sp,
@@ -144,7 +148,7 @@ namespace LandscapeSuite.Drawing.Presentation
 
         /// <summary>The species as the card gives it: its colours by the palette's words, its
         /// bloom months, habit, form and sizes; the shelf's defaults where the card is silent.</summary>
-        private static PresSpecies SpeciesOf(string itemId, string name, BlockDef def, string shelf, PresPalette palette)
+        private static PresSpecies SpeciesOf(string itemId, string name, BlockDef def, string shelf, PresPalette palette, object codes)
         {
             var props = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try { foreach (var kv in Db.GetBlockProps(itemId)) props[kv.Key] = kv.Value; } catch { }
@@ -153,10 +157,13 @@ namespace LandscapeSuite.Drawing.Presentation
             string[] dflt;
             if (!palette.Defaults.TryGetValue(shelf ?? "", out dflt)) dflt = null;
 
+            string code = null;
+            try { code = CalloutPlacer.ResolveJobCode(codes, itemId, null); } catch { }
             var sp = new PresSpecies
             {
                 ItemId = itemId ?? "",
-                Code = p("code"),
+                // The project's code for the item; the card's own where the project gives none.
+                Code = string.IsNullOrEmpty(code) ? p("code") : code,
                 Name = def != null && !string.IsNullOrEmpty(def.Name) ? def.Name : (name ?? ""),
             };
             string leaf = p("aub_GrowingSeasonColors");
