@@ -76,6 +76,7 @@ namespace LandscapeSuite.Drawing.Presentation
             Dictionary<string, ObjectId> tops = PresPavingDraw.DrawnTops(db, tr);
 
             var bySpecies = new Dictionary<string, PresSceneSpecies>(StringComparer.OrdinalIgnoreCase);
+            var colours = new Dictionary<string, List<ItemColour>>(StringComparer.OrdinalIgnoreCase);
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
             foreach (ObjectId id in ms)
             {
@@ -92,7 +93,7 @@ namespace LandscapeSuite.Drawing.Presentation
                     var br = e as BlockReference;
                     var h = e as Hatch;
                     if (br != null && dom == Domain.Soft) AddInstance(db, tr, scene, bySpecies, br, itemId, name, def, shelfOf(def), palette, codes);
-                    else if (h != null && dom == Domain.Hard) scene.Hard.Add(HardOf(h, itemId, name, mmPerU, tops));
+                    else if (h != null && dom == Domain.Hard) scene.Hard.Add(HardOf(h, itemId, name, mmPerU, tops, colours));
                     else if (h != null && dom == Domain.Soft)
                     {
                         var a = new Area { HatchId = h.ObjectId, Handle = h.Handle.ToString(), ItemId = itemId, ItemName = name ?? "",
@@ -221,7 +222,8 @@ namespace LandscapeSuite.Drawing.Presentation
 
         // ---------------------------------------------------------------- the hard areas
 
-        private static PresHardArea HardOf(Hatch h, string itemId, string name, double mmPerU, Dictionary<string, ObjectId> tops)
+        private static PresHardArea HardOf(Hatch h, string itemId, string name, double mmPerU, Dictionary<string, ObjectId> tops,
+            Dictionary<string, List<ItemColour>> colours)
         {
             var a = new PresHardArea
             {
@@ -234,11 +236,17 @@ namespace LandscapeSuite.Drawing.Presentation
             string size, application, pattern, finish, slot;
             CountEngine.SplitVariantKey(a.VariantKey, out size, out application, out pattern, out finish, out slot);
             a.Finish = PresPaving.FinishOf(finish);
-            var props = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            try { foreach (var kv in Db.GetBlockProps(itemId)) props[kv.Key] = kv.Value; } catch { }
-            try { foreach (var kv in Db.GetJobItemProps(itemId)) props[kv.Key] = kv.Value; } catch { }
+            // An item's colours are read once for all its areas.
+            List<ItemColour> own;
+            if (!colours.TryGetValue(a.ItemId, out own))
+            {
+                var props = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                try { foreach (var kv in Db.GetBlockProps(itemId)) props[kv.Key] = kv.Value; } catch { }
+                try { foreach (var kv in Db.GetJobItemProps(itemId)) props[kv.Key] = kv.Value; } catch { }
+                colours[a.ItemId] = own = ItemColours.Of(props);
+            }
             bool grey;
-            a.Colours = PresPaving.ColoursOf(VariantColours.Of(ItemColours.Of(props), slot), out grey);
+            a.Colours = PresPaving.ColoursOf(VariantColours.Of(own, slot), out grey);
             a.Grey = grey;
             try { a.H1Solid = string.Equals(h.PatternName, "SOLID", StringComparison.OrdinalIgnoreCase); } catch { }
             a.Record = LayHatch.Read(h);
