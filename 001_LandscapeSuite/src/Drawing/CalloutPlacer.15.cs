@@ -278,7 +278,7 @@ namespace LandscapeSuite.Drawing
                         try
                         {
                             Point3d bc = ml.BlockPosition;
-                            int[] ia = (int[])ml.GetLeaderIndexes().ToArray(typeof(int));
+                            int[] ia = ml.GetLeaderIndexes();
                             foreach (int i in ia)
                             {
                                 foreach (int slIdx in ml.GetLeaderLineIndexes(i))

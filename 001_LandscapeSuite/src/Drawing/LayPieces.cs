@@ -217,7 +217,7 @@ namespace LandscapeSuite.Drawing
                         area2 = AreaRegion(loops, mmPerU);
                     }
                     LayPlacer.Crumb?.Invoke("pieces clip");
-                    double au;
+                    double au = 0;
                     // If the area region could not be built, every cut tile yields nothing and is
                     // skipped; full tiles are still drawn.
                     List<List<Point2d>> cut = area2 == null ? null : Clip(area2, p.Tile, mmPerU, tol, out au);

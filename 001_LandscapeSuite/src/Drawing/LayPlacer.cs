@@ -641,7 +641,7 @@ namespace LandscapeSuite.Drawing
         /// with what it was placed from and how it is laid now. Hatches the
         /// library did not place are counted into the report.
         /// </summary>
-        public static List<Target> Resolve(Transaction tr, Database db, IList<ObjectId> ids, double mmPerU, List<string> report)
+        public static List<Target> Resolve(Transaction tr, Database db, IList<ObjectId> ids, double mmPerU, List<string> report = null)
         {
             var targets = new List<Target>();
             var seen = new HashSet<ObjectId>();

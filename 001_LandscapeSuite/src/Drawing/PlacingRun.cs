@@ -704,7 +704,7 @@ namespace LandscapeSuite.Drawing
         // The road waits for its act, another item or another way from the pane; Esc ends.
         static string WaitForRoad(Editor ed, WayPane panel, string wayId, PlacingType t)
         {
-            string kind = PlacingKinds.Of(t);
+            string kind = Core.Placing.PlacingKinds.Of(t);
             if (!PlacingWays.Takes(t, wayId))
             {
                 panel.SetReadout(t.Name + " is not drawn " + (PlacingWays.Of(wayId)
@@ -771,7 +771,7 @@ namespace LandscapeSuite.Drawing
             if (!RoadOn(p)) return;
             try
             {
-                string kind = PlacingKinds.Of(p.Type);
+                string kind = Core.Placing.PlacingKinds.Of(p.Type);
                 string line = PlacingRoads.Drawn(p.Type, kind, p.WayId, n,
                     Core.BillUnits.Len(length), Core.BillUnits.LenWord());
                 if (line != null) p.Dispatcher.BeginInvoke((Action)(() => p.SayRoadLive(line)));

@@ -223,7 +223,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public UnitsValue Insunits { get => H("INSUNITS", UnitsValue.Millimeters); set => HSet("INSUNITS", value); }
         public MeasurementValue Measurement { get => H("MEASUREMENT", MeasurementValue.Metric); set => HSet("MEASUREMENT", value); }
         public double Ltscale { get => H("LTSCALE", 1.0); set => HSet("LTSCALE", value); }
-        public double Psltscale { get => H("PSLTSCALE", 1.0); set => HSet("PSLTSCALE", value); }
+        public bool Psltscale { get => H("PSLTSCALE", true); set => HSet("PSLTSCALE", value); }
         public double Textsize { get => H("TEXTSIZE", 2.5); set => HSet("TEXTSIZE", value); }
         public ObjectId Clayer { get => H("CLAYER", LayerZero); set => HSet("CLAYER", value); }
         public ObjectId Textstyle { get => H("TEXTSTYLE", ObjectId.Null); set => HSet("TEXTSTYLE", value); }

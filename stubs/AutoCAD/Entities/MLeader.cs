@@ -102,11 +102,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Line(i).V.Add(point);
             return i;
         }
-        public ArrayList GetLeaderIndexes() { var r = new ArrayList(); foreach (var l in _leaders) r.Add(l.Index); return r; }
-        public ArrayList GetLeaderLineIndexes(int leaderIndex)
+        public int[] GetLeaderIndexes() { var r = new List<int>(); foreach (var l in _leaders) r.Add(l.Index); return r.ToArray(); }
+        public int[] GetLeaderLineIndexes(int leaderIndex)
         {
             Leader(leaderIndex);
-            var r = new ArrayList(); foreach (var l in _lines) if (l.Leader == leaderIndex) r.Add(l.Index); return r;
+            var r = new List<int>(); foreach (var l in _lines) if (l.Leader == leaderIndex) r.Add(l.Index); return r.ToArray();
         }
         LeaderData Leader(int index)
         {

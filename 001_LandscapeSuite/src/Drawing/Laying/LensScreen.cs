@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Laying;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing.Laying
 {

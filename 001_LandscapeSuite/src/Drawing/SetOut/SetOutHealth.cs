@@ -133,7 +133,7 @@ namespace LandscapeSuite.Drawing.SetOut
                 h.Reading = SetOutRead.Read(doc.Database, tr);
                 // Follow plans and tag checks run only when the reading shows something. The
                 // readers below run on every pass even when it shows nothing.
-                if (h.Reading.Shows != SetOutReading.Shows.None)
+                if (h.Reading.Shows != SetOutShows.None)
                 {
                     h.Follow = SetOutActs.PlanFollow(doc.Database, tr, h.Reading);
                     // Untagged points count only when the drawing shows tags. Anchors go in by

@@ -390,7 +390,7 @@ namespace LandscapeSuite.Drawing.SetOut
             CoordSystem sys=CoordSystem.World();string unit="m";string key=null;
             int dp=4;
             // Coordinate decimals come from the project setting and fall back to 4 on any failure.
-            try{object raw=LandscapeSuite.Data.Db.GetSetting("pj_coord_decimals");dp=LandscapeSuite.Core.SetOut.CoordFormat.DecimalsOf(raw);}
+            try{string raw=LandscapeSuite.Data.Db.GetSetting("pj_coord_decimals");dp=LandscapeSuite.Core.SetOut.CoordFormat.DecimalsOf(raw);}
             catch{dp=4;}
             try
             {

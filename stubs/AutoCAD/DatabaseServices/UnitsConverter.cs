@@ -1,7 +1,5 @@
 // Stand-in for the AutoCAD API: the factor between two drawing units (written from the suite's callers).
-using Autodesk.AutoCAD.DatabaseServices;
-
-namespace Autodesk.AutoCAD.Runtime
+namespace Autodesk.AutoCAD.DatabaseServices
 {
     public static class UnitsConverter
     {
