@@ -518,7 +518,7 @@ namespace LandscapeSuite.Drawing.CarParks
                     // RunsOf keys are indexes into items, in the same order as the quads passed to
                     // it.
                     foreach (System.Collections.Generic.KeyValuePair<int, BayBandRun> kv in CarParkBorderPlan.RunsOf(
-                        items.Select(b => b.Q).ToList(), spec, t.Border == "Head", t.TrueSize, t.BorderShared))
+                        items.Select(b => (IList<LandscapeSuite.Core.Lay.LayPt>)b.Q).ToList(), spec, t.Border == "Head", t.TrueSize, t.BorderShared))
                         map[items[kv.Key]] = kv.Value;
                 }
                 catch (System.Exception ex) { Fault.Note("CarParkDraw — a run's band was not planned; its bays draw their own", ex); }
