@@ -14,7 +14,7 @@ namespace LandscapeSuite.UI
     /// </summary>
     public partial class PlantCardWindow : Window
     {
-        public enum Tier { Library, Job, Placed, Card }
+        public enum Tier { Library, Job, Placed, Card, Unknown }
 
         static readonly Dictionary<string, bool> TileHatch = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
