@@ -227,7 +227,7 @@ namespace LandscapeSuite.UI
                 }
                 if (!string.IsNullOrEmpty(img) && System.IO.File.Exists(img))
                 {
-                    ImageSource bi = ImageCache.Get(img, 512);
+                    System.Windows.Media.ImageSource bi = ImageCache.Get(img, 512);
                     // A file that exists but does not decode is thrown into the catch, so the same
                     // note path is used as when there is no picture.
                     if (bi == null) throw new Exception("the picture did not decode");

@@ -42,7 +42,7 @@ namespace LandscapeSuite.UI
             // has a lit row to show.
             if (sized && !Lay.SizeSets.IsSet(vd) && !choice.HasSize(vd)) choice.AddSize(vd, "this variant");
 
-            bool setPat = Lay.SizeSets.KindOf(vp) != Lay.SetKind.Not;
+            bool setPat = Lay.SizeSets.KindOf(vp) != Lay.SetKind.None;
             RefBody.Children.Add(CFrame.CrumbBar("Size", HardCardLaw.SizesCrumb(lib, _def.Name), () => HvOpen(null)));
 
             var rows = new StackPanel();
@@ -319,7 +319,7 @@ namespace LandscapeSuite.UI
             // Size sets that are not in the item's own pattern list are still offered, and a name
             // is listed only once. A set the choices cannot describe is dropped.
             foreach (var set in VariantRules.SizeSets)
-                if (Lay.SizeSets.KindOf(set) != Lay.SetKind.Not && !facts.Any(p => string.Equals(p.Name, set, StringComparison.OrdinalIgnoreCase)))
+                if (Lay.SizeSets.KindOf(set) != Lay.SetKind.None && !facts.Any(p => string.Equals(p.Name, set, StringComparison.OrdinalIgnoreCase)))
                 {
                     var f = choice.PatternOf(set);
                     if (f != null) facts.Add(f);
@@ -338,7 +338,7 @@ namespace LandscapeSuite.UI
                 var shape = Lay.SizeSets.KindOf(p.Name);
                 string note = !fits ? "can't lay this tile"
                     : shape == Lay.SetKind.RandomLength ? "one width, a set of lengths"
-                    : shape != Lay.SetKind.Not ? "lays a set of sizes"
+                    : shape != Lay.SetKind.None ? "lays a set of sizes"
                     : HvBondWords(p, l, w);
                 var chip = new Border { Child = shot, Margin = new Thickness(0, 0, 8, 0), BorderBrush = this.B("HnEdge"), BorderThickness = new Thickness(1) };
                 // A pattern that cannot be laid gets no pick action, and it is half-faded by the
