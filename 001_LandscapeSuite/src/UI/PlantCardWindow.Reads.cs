@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
@@ -16,6 +17,9 @@ namespace LandscapeSuite.UI
     /// </summary>
     public partial class PlantCardWindow : Window
     {
+        // The photograph the picture column shows large; -1 for the view's own.
+        private int _slotShown = -1;
+
         private Brush B(string key) { return Hn.Br(this, key); }
 
         /// <summary>The plant's stored value, trimmed; a missing key reads as an empty string.</summary>
@@ -30,10 +34,11 @@ namespace LandscapeSuite.UI
             string v; return key != null && _lib != null && _lib.TryGetValue(key, out v) ? (v ?? "").Trim() : "";
         }
 
-        /// <summary>A stored size, shown in the card's unit to three decimals at most.</summary>
+        /// <summary>A size as the card shows it (typed, else stored), in the card's unit to three
+        /// decimals at most.</summary>
         private string Sz(string key)
         {
-            return PlantUnits.Three(PlantUnits.Show(P(key), key, _unit), _unit);
+            return PlantUnits.Three(PlantUnits.Show(Now(key), key, _unit), _unit);
         }
 
         /// <summary>A field this project's copy holds off the library's own line; never on the library's
@@ -44,8 +49,8 @@ namespace LandscapeSuite.UI
             return !string.Equals(P(key), L(key), StringComparison.Ordinal);
         }
 
-        /// <summary>The plant's stored text for a key, as a wrapped line; a dash when nothing is stored.</summary>
-        private TextBlock T(string key) { return Text(P(key)); }
+        /// <summary>The plant's text for a key (typed, else stored), as a wrapped line; a dash when there is none.</summary>
+        private TextBlock T(string key) { return Text(Now(key)); }
 
         private TextBlock Text(string s)
         {
@@ -71,33 +76,53 @@ namespace LandscapeSuite.UI
             return c == null ? "" : c.Name ?? "";
         }
 
-        /// <summary>One of the plant's photographs, framed with the given rounding; a plain shot with its
-        /// slot's name when the file is missing.</summary>
-        private UIElement Slot(int slot, double round)
+        /// <summary>The photograph of slot <paramref name="at"/> shown large, with the first
+        /// <paramref name="count"/> slots as thumbnails under it; a thumbnail pressed is shown large.
+        /// A slot without a file on disk reads as not there yet.</summary>
+        private UIElement Slot(int at, int count)
         {
-            string path;
-            var cell = new Border
+            int n = Math.Min(Math.Max(1, count), PlantFields.PhotoSlots.Length);
+            int shown = _slotShown >= 0 && _slotShown < n ? _slotShown : at;
+            var col = new DockPanel { LastChildFill = true };
+            var strip = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
+            for (int i = 0; i < n; i++)
             {
-                Background = B("HnShot"), BorderBrush = B("HnEdge"), BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(round), ClipToBounds = true, MinHeight = 120
-            };
-            if (_photos != null && _photos.TryGetValue(slot, out path) && !string.IsNullOrEmpty(path) && File.Exists(path))
-            {
-                try
+                int me = i;
+                string p = PhotoOf(me);
+                var thumb = new Border
                 {
-                    cell.Child = new Image { Source = ImageCache.Get(path, 640), Stretch = Stretch.Uniform };
-                    cell.ToolTip = Path.GetFileName(path);
-                    return cell;
-                }
+                    Width = 46, Height = 34, Margin = new Thickness(0, 0, 4, 0), Background = B("HnShot"), Cursor = Cursors.Hand,
+                    BorderBrush = me == shown ? B("HnSelEdge") : B("HnEdge"), BorderThickness = new Thickness(me == shown ? 2 : 1),
+                    ToolTip = PlantFields.PhotoSlots[me], ClipToBounds = true
+                };
+                if (p != null) { try { thumb.Child = new Image { Source = ImageCache.Get(p, 120), Stretch = Stretch.UniformToFill }; } catch { } }
+                thumb.MouseLeftButtonUp += (s, e) => { e.Handled = true; _slotShown = me; LeftNow(); };
+                strip.Children.Add(thumb);
+            }
+            DockPanel.SetDock(strip, Dock.Bottom);
+            col.Children.Add(strip);
+            var big = new Border { MinHeight = 120, Background = B("HnShot"), BorderBrush = B("HnEdge"), BorderThickness = new Thickness(1), ClipToBounds = true };
+            string path = PhotoOf(shown);
+            if (path != null)
+            {
+                try { big.Child = new Image { Source = ImageCache.Get(path, 640), Stretch = Stretch.Uniform }; big.ToolTip = Path.GetFileName(path); }
                 catch (Exception e) { Fault.Note("PlantCardWindow — a photograph did not decode", e); }
             }
-            string name = slot >= 0 && slot < PlantFields.PhotoSlots.Length ? PlantFields.PhotoSlots[slot].ToLowerInvariant() : "";
-            cell.Child = new TextBlock
-            {
-                Text = "no " + (name.Length > 0 ? name + " " : "") + "photograph yet", FontSize = 11,
-                Foreground = B("HnInkOff"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
-            };
-            return cell;
+            if (big.Child == null)
+                big.Child = new TextBlock
+                {
+                    Text = "no " + (shown < PlantFields.PhotoSlots.Length ? PlantFields.PhotoSlots[shown].ToLowerInvariant() : "") + " photograph yet",
+                    FontSize = 11, Foreground = B("HnInkOff"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+                };
+            col.Children.Add(big);
+            return col;
+        }
+
+        // A slot's photograph file, or null when it has none on disk.
+        private string PhotoOf(int slot)
+        {
+            string p;
+            return _photos != null && _photos.TryGetValue(slot, out p) && !string.IsNullOrEmpty(p) && File.Exists(p) ? p : null;
         }
 
         /// <summary>One more block in the card's right column.</summary>
