@@ -85,6 +85,46 @@ namespace LandscapeSuite.UI
             fill();
             return c;
         }
+        /// <summary>The set's own other pieces: each child with its count (− / ＋) and Remove, and
+        /// Add a Piece… opening the picker of library sizes under the row.</summary>
+        void KidRows(Grid g, Construction c)
+        {
+            StackPanel all = new StackPanel();
+            for (int i = 0; i < c.Kids.Count; i++)
+            {
+                int at = i;
+                SetChild k = c.Kids[i];
+                WrapPanel row = new WrapPanel();
+                row.Children.Add(Answer(null, (k.Count > 1 ? k.Count + " × " : "") + (string.IsNullOrEmpty(k.Words) ? "a piece" : k.Words)));
+                row.Children.Add(Opt("−", false, delegate
+                {
+                    Construction now = Cons();
+                    if (at >= now.Kids.Count) return;
+                    // The last one of a child is taken away with Remove, not by counting down to nought.
+                    if (now.Kids[at].Count <= 1) return;
+                    now.Kids[at].Count--; SetCons(now, true);
+                }, false));
+                row.Children.Add(Opt("＋", false, delegate
+                {
+                    Construction now = Cons();
+                    if (at >= now.Kids.Count) return;
+                    now.Kids[at].Count++; SetCons(now, true);
+                }, false));
+                row.Children.Add(Opt("Remove", false, delegate
+                {
+                    Construction now = Cons();
+                    if (at >= now.Kids.Count) return;
+                    now.Kids.RemoveAt(at); SetCons(now, true);
+                }, true));
+                all.Children.Add(row);
+            }
+            all.Children.Add(Line(new UIElement[]
+            {
+                c.Kids.Count == 0 ? new TextBlock { Text = "No other piece in this set", FontSize = 11, Foreground = B("HnInk3"), VerticalAlignment = VerticalAlignment.Center } : null,
+                ChangeBtn("pkids", "Add a Piece…")
+            }));
+            Row(g, "pkids", "Pieces", all, "pkids", () => PickerPanel("A Piece of the Set", false, KidPicker()));
+        }
         #endregion
         #region — Views —
 

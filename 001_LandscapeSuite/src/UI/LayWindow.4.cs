@@ -483,6 +483,15 @@ namespace LandscapeSuite.UI
             public string Dir = "0";
             public string Start = "edge";
             public int Edge = -1;
+            /// <summary>A hatch today, set to True Size: the pass lays it.</summary>
+            public bool HatchChosen { get { return As == "true" && !Lay.Floor.Laid; } }
+            /// <summary>Laid at true size today, set to Hatch: the pass puts it back.</summary>
+            public bool TrueChosen { get { return As == "hatch" && Lay.Floor.Laid; } }
+            public bool TrueSize { get { return As == "true"; } }
+            /// <summary>The pass has something to do with it: a true-size lay its variant can give, or a laid area going back.</summary>
+            public bool CanLay { get { return As == "hatch" ? Lay.Floor.Laid : Lay.Floor.Facts != null && Lay.Floor.Facts.CanLay; } }
+            /// <summary>A hatch needs no count; a true-size lay has its pieces counted.</summary>
+            public bool HasCounts { get { return As != "true" || Count != null; } }
         }
 
         #endregion

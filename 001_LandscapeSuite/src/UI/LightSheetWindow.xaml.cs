@@ -320,6 +320,35 @@ public partial class LightSheetWindow : Window {
 		return g;
 	}
 
+	/// <summary>How It Draws: a run's line style with Change…, or the code's symbol row.</summary>
+	Grid DrawsGrid(bool run) {
+		Grid g = Wide(CFrame.NewGrid());
+		if (!run) { SymbolRow(g); return g; }
+		CategorySymbol style = null;
+		try { style = LinearStyleOf(); }
+		catch (Exception ex) { Fault.Note("LightSheetWindow — the line style was not read", ex); }
+		var c = new DockPanel();
+		if (ChangeLineStyleRequested != null && !LibraryTier) {
+			var btn = BtnSmall(this, style == null ? "Choose…" : "Change…", () => {
+				string picked = ChangeLineStyleRequested(_def);
+				// An empty answer means the choice was cancelled, so nothing changes.
+				if (string.IsNullOrEmpty(picked)) return;
+				int runs = SuitePalette.LastRunsRestyled;
+				Did("Line style set to " + picked + (style == null ? "" : " · " + (runs > 0 ? runs + (runs == 1 ? " run restyled" : " runs restyled") : "no run in this drawing to restyle")));
+				Rebuild();
+			});
+			btn.Height = 20;
+			DockPanel.SetDock(btn, Dock.Right); c.Children.Add(btn);
+		}
+		string words = style == null ? "none yet: asked on the first run"
+			: style.Name + "  (" + style.LinearLinetype + " · scale " + style.LinearLtScale.ToString("0.###") + ")";
+		var label = Value(this, words);
+		if (style == null) label.Foreground = Br("HnAmber");
+		c.Children.Add(label);
+		FRow(g, "style", "Line Style", style == null ? "" : style.Name, c);
+		return g;
+	}
+
 	void SymbolRow(Grid g) {
 		string name = null, thumb = null;
 		try {

@@ -367,7 +367,7 @@ namespace LandscapeSuite.UI
         /// <summary>
         /// Keys compare without regard to case.
         /// </summary>
-        private readonly Dictionary<string, int> _closed = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, int> _closed;   // null = unread; ClosedDrawings fills it once
 
         /// <summary>The card's press acts.</summary>
         private void RowAct(CardRow r, string key)
