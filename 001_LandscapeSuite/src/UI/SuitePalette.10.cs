@@ -109,7 +109,7 @@ namespace LandscapeSuite.UI
                         RunWhenActive(path, "Write the Annotation Styles", "LSANNOFIX",
                             () => AnnoStandardWriter.BringActive()); break;
                     case "annoshow":
-                        RunWhenActive(path, "Show", () => TellHealth(AnnoShow.Show())); break;
+                        RunWhenActive(path, "Show", () => TellHealthFoot(AnnoShow.Show())); break;
                     case "annopage": ShowStandard(3, null); break;
                     case "std":
                         RunWhenActive(path, "Bring This Drawing to Standard", "LSSTANDARDFIX",
@@ -140,7 +140,7 @@ namespace LandscapeSuite.UI
                 + "(setvar \"CTAB\" \"" + name + "\") "
                 + "(princ \"\\n" + Brand.LinePrefix + " Layout " + name + " is no longer in this drawing.\")) (princ) ",
                 true, false, false);
-            TellHealth("Layout " + layout + " is in front · Set the Page Setup puts the office's table on it; one Ctrl+Z.");
+            TellHealthFoot("Layout " + layout + " is in front · Set the Page Setup puts the office's table on it; one Ctrl+Z.");
         }
 
         // Page tab: set a layout's Page Setup.

@@ -146,7 +146,7 @@ namespace LandscapeSuite.UI
             {
                 // The batch is only started when there are drawings to set, and the message about
                 // open drawings below depends on it having started.
-                batchStarted = snapshotPaths.Count > 0 && StartUnitBatch(snapshotPaths, "Unit change");
+                batchStarted = snapshotPaths.Count > 0 && BeginBatch(snapshotPaths, "Unit change");
                 if (closedNames.Count > 0)
                     Log("unit › " + closedNames.Count + " closed drawing(s) not written — opened, each is fixed in front of you "
                         + "(Project Health: Open & Fix sets " + uv + " and re-measures its tag quantities, one undo).");
