@@ -18,6 +18,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core.CarParks;
 using static LandscapeSuite.Core.ScheduleBuilder;
+using ColumnKind = LandscapeSuite.Core.ScheduleBuilder.CellKind;
 using Microsoft.Data.Sqlite;
 using Excel = ClosedXML.Excel;
 using IOPath = System.IO.Path;

@@ -390,7 +390,7 @@ namespace LandscapeSuite.UI
             // Every other ticked property is a chip, in the schedule's column
             // order, labelled with the column's header.
             foreach (var c in sch.Columns) {
-                if (c.Kind != ColKind.Property) continue;
+                if (c.Kind != CellKind.Text) continue;
                 string k = c.Key;
                 // These four are shown in the card's head, so they are not repeated as chips;
                 // empty values make no chip.
