@@ -1472,7 +1472,7 @@ namespace LandscapeSuite.UI
         /// Answer a dialog through DialogResult when it is shown as one, then close the window if it
         /// is still open. True when the answer was given.
         /// </summary>
-        internal static bool EndDialog(Window w, bool? result)
+        internal static bool EndDialog(this Window w, bool? result)
         {
             // A window that is already closed or closing gets no answer and no second Close.
             if (!IsOpen(w)) return false;

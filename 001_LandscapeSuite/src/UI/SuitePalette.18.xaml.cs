@@ -426,7 +426,7 @@ namespace LandscapeSuite.UI
                         return LiveCount.Rows();
                     }
                     List<CountRow> rows = this.RegisterBillRows(p);
-                    if (Db.GetProjectDrawings(p.Id).Count > 0 && !this.ActiveDrawingRegistered(p))
+                    if (Db.GetProjectDrawings(p.Id).Count > 0 && !ActiveDrawingRegistered(p))
                     {
                         List<CountRow> live = LiveCount.Rows();
                         // A null or empty live count is not merged, so the register rows pass
@@ -481,7 +481,7 @@ namespace LandscapeSuite.UI
                         {
                             return true;
                         }
-                        return this.ActiveDrawingRegistered(p);
+                        return ActiveDrawingRegistered(p);
                     }
                     catch
                     {
