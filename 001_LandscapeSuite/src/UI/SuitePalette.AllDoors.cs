@@ -147,9 +147,46 @@ namespace LandscapeSuite.UI
             }
             var docs = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
             if (!ReferenceEquals(docs.MdiActiveDocument, doc)) docs.MdiActiveDocument = doc;
-            bool done = AssignNameIn(pr, doc);
+            bool done = NameItIn(pr, doc);
             if (done) AfterDeltaDoor(key);
             return done;
+        }
+
+        /// <summary>
+        /// Things no item answers, named: the row's own things in the drawing (by its leg's
+        /// handles, else the plain blocks of its name) go to the one Change Item window, where
+        /// the item is picked or a name typed; they keep their places, one Ctrl+Z.
+        /// </summary>
+        private bool NameItIn(Problem pr, Document doc)
+        {
+            if (pr == null || doc == null) return false;
+            DeltaLeg leg = LegOf(pr, doc.Name);
+            List<Autodesk.AutoCAD.DatabaseServices.ObjectId> hits = leg != null && leg.Handles != null && leg.Handles.Count > 0
+                ? IdsOfHandles(doc, leg.Handles) : new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
+            if (hits.Count == 0 && !string.IsNullOrEmpty(pr.Subject))
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                { hits = LandscapeSuite.Drawing.AssignEngine.ForeignNamed(doc.Database, tr, pr.Subject); tr.Commit(); }
+            if (hits.Count == 0)
+            { Log("Δ › nothing of " + (pr.Subject ?? "this row") + " is left unnamed in " + Path.GetFileName(doc.Name ?? "") + "."); return false; }
+            var sv = ReadPick(doc, hits, out var ids, out int lockedAll);
+            if (sv.Refusal != null) { Cmd(doc, "Name It — " + sv.Refusal); return false; }
+            return AssignOrReplace(doc, sv, ids, lockedAll, pr.ItemId, null, 1);
+        }
+
+        /// <summary>
+        /// A code-style row: only the codes of its library that are off today's rule move to the
+        /// next free numbers, after the one question; every correct code stays and the tags follow.
+        /// </summary>
+        private bool RenumberToRule(Problem pr)
+        {
+            if (pr == null) return false;
+            string lib = (pr.Key ?? "").StartsWith("codestyle:", StringComparison.Ordinal) ? pr.Key.Substring("codestyle:".Length) : null;
+            var f = ReadCodeRuleFacts(true);
+            if (f == null) { Flash("this project's codes could not be read."); return false; }
+            var pick = f.Off.Where(o => !o.Issued && (lib == null || o.Library == lib)
+                                     && (pr.ItemIds == null || pr.ItemIds.Count == 0 || (o.Def != null && pr.ItemIds.Contains(o.Def.Id)))).ToList();
+            if (pick.Count == 0) { Flash("every code already follows today's rule ✓"); return false; }
+            return MoveCodes(pick, f, "they take the next free numbers under today's rule.");
         }
     }
 }
