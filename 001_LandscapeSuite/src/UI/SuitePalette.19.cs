@@ -161,7 +161,7 @@ namespace LandscapeSuite.UI
             {
                 // Density is read with the chosen size's install spread when there is one, else
                 // from the item alone.
-                var rd = LandscapeSuite.Core.PlantDensity.Resolve(b.Id, chosenSz != null ? chosenSz.InstallSpreadM : (double?)null);
+                var rd = LandscapeSuite.Core.PlantDensity.Resolve(b.Id, chosenSz != null ? chosenSz.InstallSpreadM : null);
                 if (rd.Known) { r.DensityPerM2 = rd.PerM2; r.DensityWhy = rd.Why; }
             }
             catch (Exception ex) { Fault.Note("SuitePalette.ResolvePlacing — the density was not read", ex); }

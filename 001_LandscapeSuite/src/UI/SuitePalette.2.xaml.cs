@@ -130,7 +130,7 @@ namespace LandscapeSuite.UI
             // A drawing in the back is refused because the write runs through the active document.
             if (!ReferenceEquals(Application2.DocumentManager.MdiActiveDocument, doc))
             { refused = "that drawing is not in front"; return -1; }
-            if (!CommandBridge.RunInDocument(doc, delegate(Document d, Transaction tr)
+            if (!CommandBridge.RunInDocument(delegate(Document d, Transaction tr)
             {
                 // The before pass sees the whole id list ahead of any write, e.g. so layers can be
                 // unlocked first.

@@ -271,7 +271,7 @@ namespace LandscapeSuite.UI
                 tr.Commit();
             }
             if (want.Count == 0) { Log("hatches › none of " + LandscapeSuite.Core.SharedHatchHealth.Names(g.Wearers.Select(w => w.Who).ToList()) + " is drawn in " + System.IO.Path.GetFileName(doc.Name ?? "") + "."); return; }
-            Drawing.Lights.Show(doc, want, LightCase.HealthShow, LightLook.ShowChip(g.Words, want.Count));
+            Drawing.Lights.Show(doc, want, LightCase.HealthShow, LightLook.ShowChip(g.Words, want.Count), null);
         }
 
         private void SharedHatchPick(LandscapeSuite.Core.SharedHatchHealth.Group g)
