@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
+using Autodesk.AutoCAD.EditorInput;
 
 namespace LandscapeSuite.UI
 {
@@ -129,6 +130,40 @@ namespace LandscapeSuite.UI
             _actDetail = keep ? "keeping the hatch they wear" : restyled + " drawn in " + to.Name + "'s hatch";
             if (moved > 0) _actDetail += ", on " + layer;
             return done > 0;
+        }
+        /// <summary>
+        /// Select More: the window steps aside for more picks in the drawing; a picked thing joins
+        /// the selection when it reads as the same kind of thing (the same item for our own, the
+        /// same name or hatch for foreign ones). True when any joined.
+        /// </summary>
+        private bool SelectMoreFor(Document doc, System.Windows.Window w, AssignEngine.Survey sv, List<ObjectId> selection, AssignAsk q)
+        {
+            if (doc == null || sv == null || selection == null || q == null) return false;
+            PromptSelectionResult got;
+            using (doc.Editor.StartUserInteraction(w))
+                got = doc.Editor.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nSelect more of them: " });
+            if (got.Status != PromptStatus.OK || got.Value == null) return false;
+            int added = 0;
+            var have = new HashSet<ObjectId>(selection);
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                foreach (ObjectId id in got.Value.GetObjectIds())
+                {
+                    if (have.Contains(id)) continue;
+                    AssignEngine.Survey one = AssignEngine.Read(doc.Database, tr, new[] { id });
+                    if (one == null || one.Refusal != null || one.Kind != sv.Kind) continue;
+                    bool same = sv.IsOurs
+                        ? one.IsOurs && string.Equals(one.OursItemId, sv.OursItemId, StringComparison.Ordinal)
+                        : !one.IsOurs && (sv.Kind == "hatch"
+                            ? string.Equals(one.HatchKey, sv.HatchKey, StringComparison.OrdinalIgnoreCase)
+                            : string.Equals(one.Name, sv.Name, StringComparison.OrdinalIgnoreCase));
+                    if (!same) continue;
+                    selection.Add(id); have.Add(id); added++;
+                }
+                tr.Commit();
+            }
+            q.Selection = selection.Count;
+            return added > 0;
         }
     }
 }
