@@ -322,7 +322,7 @@ namespace LandscapeSuite.Drawing
                             if (e == null) continue;
                             // When a note is picked, its like-objects take the tag case instead of
                             // the plain like-this case.
-                            var m = MarkOf(tr, e, isNote ? LightCase.HoverOur : LightCase.HoverOthers, false);
+                            var m = MarkOf(tr, e, isNote ? LightCase.HoverTag : LightCase.HoverOthers, false);
                             if (m == null) continue;
                             set.Marks.Add(m);
                             set.ById[id] = m;
@@ -445,7 +445,7 @@ namespace LandscapeSuite.Drawing
             ClearChanged();
         }
 
-        internal static int Show(Document doc, IList<ObjectId> ids, LightCase c, string chip, IList<Point3d> places)
+        internal static int Show(Document doc, IList<ObjectId> ids, LightCase c, string chip, IList<Point3d> places = null)
             => Show(doc, ids, c, chip, places, null);
 
         internal static int Show(Document doc, IList<ObjectId> ids, LightCase c, string chip, IList<Point3d> places, IList<Point2d[]> rims)
