@@ -164,7 +164,7 @@ namespace LandscapeSuite.UI
                 catch (Exception ex) { Fault.Note("SuitePalette — the tags did not follow the codes; Update Tags does it", ex); }
             };
             if (DrawingLock.LockedHere()) work();
-            else ActCommands.Run("LSTAGUPDATE", work);
+            else ActCommands.Run("LSRESTYLE", work);
         }
 
         /// <summary>
