@@ -165,5 +165,85 @@ namespace LandscapeSuite.UI
             q.Selection = selection.Count;
             return added > 0;
         }
+        /// <summary>
+        /// Every placed one of an item in one variant, in the drawing in front, made another item
+        /// in its variant (or one of its light codes): areas take the new variant's hatch, blocks
+        /// are drawn again as it, fittings keep their place and wear the code's mark. One Ctrl+Z.
+        /// </summary>
+        private void ChangeVariantItem(BlockDef from, string vkFrom, BlockDef to, string vkTo, LightVariant lightTo)
+        {
+            if (from == null || to == null) return;
+            if (LockedDoor("change")) return;
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) { ItemsSay("Open a drawing first.", true); return; }
+            List<ObjectId> ids;
+            using (UndoGroup.ReadLock(doc)) ids = AssignEngine.EveryOneOf(doc.Database, from.Id, vkFrom);
+            if (ids.Count == 0) { Log("change item › nothing of " + from.Name + VariantSuffixForLog(vkFrom) + " is placed in this drawing."); return; }
+            string vk = lightTo != null ? CountEngine.LightVariantKey(lightTo) : (vkTo ?? "");
+            string layer = LayerFor(to);
+            var hatches = new List<ObjectId>();
+            var blocks = new List<ObjectId>();
+            using (UndoGroup.ReadLock(doc))
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                foreach (ObjectId id in ids)
+                {
+                    DBObject o = tr.GetObject(id, OpenMode.ForRead);
+                    if (o is Hatch) hatches.Add(id); else if (o is BlockReference) blocks.Add(id);
+                }
+                tr.Commit();
+            }
+            ActCommands.Run("LSCHANGE", () =>
+            {
+                int changed = 0;
+                using (UndoGroup.ActLock(doc))
+                {
+                    if (hatches.Count > 0)
+                        CommandBridge.RunInDocument((d, tr) =>
+                        {
+                            foreach (ObjectId id in hatches)
+                            {
+                                var h = tr.GetObject(id, OpenMode.ForWrite) as Hatch;
+                                if (h != null) HatchPlacer.ApplyAllocationLook(tr, d.Database, h, to.Id, vk);
+                            }
+                            changed += AssignEngine.StampInPlace(d.Database, tr, hatches, to, vk, to.SymbolId, null).Count;
+                            AssignEngine.OntoLayer(d.Database, tr, hatches, layer);
+                        });
+                    if (blocks.Count > 0 && lightTo != null)
+                    {
+                        string mark = Db.LightMarkOf(lightTo.Id);
+                        CommandBridge.RunInDocument((d, tr) =>
+                        {
+                            changed += AssignEngine.StampInPlace(d.Database, tr, blocks, to, vk, string.IsNullOrEmpty(mark) ? to.SymbolId : mark, lightTo.Id).Count;
+                            AssignEngine.OntoLayer(d.Database, tr, blocks, layer);
+                        });
+                        RedrawLightMarks(to, lightTo.Id);
+                    }
+                    else if (blocks.Count > 0)
+                    {
+                        var plan = BlockReplacer.Find(blocks, to, vk, layer, 0, false, Domain.Of(to, _cats) == "soft");
+                        if (plan.CanApply)
+                        {
+                            var go = plan.Targets.Where(t => !t.Locked).Select(t => t.Id).ToList();
+                            var memos = MemosOf(doc, go, "changed");
+                            CommandBridge.RunInDocument((d, tr) =>
+                            {
+                                changed += BlockPlacer.ReplaceInPlace(d, tr, go, plan.Symbol, plan.Item, plan.Spread, layer, null, false);
+                                WriteMemosAfterRebuild(d.Database, tr, memos);
+                            });
+                        }
+                        else Log("change item › " + (plan.Blocker ?? "the blocks could not be drawn again") + ".");
+                    }
+                }
+                Log(changed > 0 ? "change item › " + changed + " of " + from.Name + VariantSuffixForLog(vkFrom) + " → " + to.Name + VariantSuffixForLog(vk) + "."
+                                : "change item › nothing was changed.");
+                if (changed > 0)
+                {
+                    RunCount(false);
+                    RefreshSchedulesNow();
+                    UpdateTagsAfterCodeChange(null);
+                }
+            });
+        }
     }
 }
