@@ -99,7 +99,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                 {
                     if (Is(r, "Wall"))
                     {
-                        var f = SiteRead.Wall(r.Rule.PickedKey, r.Vals);
+                        var f = LandscapeSuite.Core.SiteElements.SiteRead.Wall(r.Rule.PickedKey, r.Vals);
                         string why = SiteChecks.PanelPastJoints(f, r.LenMm);
                         if (why != null) joints.Add(Line(r, why, "Turn On Joints", "joints",
                             "the wall type's movement joints back to " + MadeUnits.Words(SiteChecks.AdvisedJoints(f)) + "; its runs drawn again (one Ctrl+Z)"));
