@@ -164,8 +164,6 @@ namespace LandscapeSuite.Drawing.SiteUse
                 }
                 catch (Exception ex) { Fault.Note("SiteRead — " + dxf + " " + id.Handle + " was left out", ex); r.Notes.Add("A " + dxf.ToLowerInvariant() + " (" + id.Handle + ") could not be read: it is left out of the figures."); }
             }
-            if (r.PlantsNoCrown > 0)
-                r.Notes.Add(r.PlantsNoCrown + (r.PlantsNoCrown == 1 ? " plant has" : " plants have") + " no crown size: " + (r.PlantsNoCrown == 1 ? "it casts" : "they cast") + " no shade.");
             return r;
         }
     }
