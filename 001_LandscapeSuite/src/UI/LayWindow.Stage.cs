@@ -7,200 +7,298 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lay;
+using LandscapeSuite.Core.Types;
+using LandscapeSuite.Drawing;
 
 namespace LandscapeSuite.UI
 {
-    // The stage: the area seen through the view basis, fitted, zoomed and panned, and drawn —
-    // its tiles as they lay, its edge, the start mark and the hand's handle.
+    /// <summary>
+    /// The Lay window's picture: plan and screen, the fit and the wheel, and one Draw of the
+    /// lit lay over the other lays; and the small rows its groups are built from.
+    /// </summary>
     public partial class LayWindow
     {
-        private const double FitMargin = 16, HandlePx = 40;
+        #region plan and screen
 
-        // World to the view's own axes, and back.
-        private LayPt ToV(LayPt p) { return new LayPt(p.X * _vx.X + p.Y * _vx.Y, p.X * _vy.X + p.Y * _vy.Y); }
-        private LayPt FromV(LayPt v) { return new LayPt(_vx.X * v.X + _vy.X * v.Y, _vx.Y * v.X + _vy.Y * v.Y); }
+        // The view basis turns a plan point into the view; _ox and _oy are the view coordinates of
+        // the stage's top-left corner and _k is pixels per plan unit, as the pan in Stage_Move reads them.
+        private LayPt ToV(LayPt p) { return new LayPt(p.X * _vx.X + p.Y * _vy.X, p.X * _vx.Y + p.Y * _vy.Y); }
 
-        /// <summary>A world point on the stage.</summary>
-        private Point S(LayPt p)
+        /// <summary>A view vector or point back in the plan: the inverse of ToV.</summary>
+        private LayPt FromV(LayPt v)
         {
-            LayPt v = ToV(p);
-            return new Point((v.X - _ox) * _k, (_oy - v.Y) * _k);
+            return new LayPt((_vy.Y * v.X - _vy.X * v.Y) / _vdet, (-_vx.Y * v.X + _vx.X * v.Y) / _vdet);
         }
 
-        /// <summary>A stage point in the world.</summary>
-        private LayPt W(Point s)
-        {
-            return FromV(new LayPt(s.X / _k + _ox, _oy - s.Y / _k));
-        }
+        private LayPt Vw(Point s) { return new LayPt(s.X / _k + _ox, _oy - s.Y / _k); }
 
-        /// <summary>The whole area in the stage, centred.</summary>
+        /// <summary>A plan point on the stage; screen Y grows downward.</summary>
+        private Point S(LayPt p) { var v = ToV(p); return new Point((v.X - _ox) * _k, (_oy - v.Y) * _k); }
+
+        /// <summary>A stage point in the plan.</summary>
+        private LayPt W(Point s) { return FromV(Vw(s)); }
+
+        /// <summary>Every lay's areas in view, with a 6 % margin; waits for the stage to have a size.</summary>
         private void Fit()
         {
-            if (Stage == null || _outer == null || _outer.Count == 0) return;
             double w = Stage.ActualWidth, h = Stage.ActualHeight;
-            if (!(w > 2 * FitMargin) || !(h > 2 * FitMargin)) return;
-            var vs = _outer.Select(ToV).ToList();
-            double x0 = vs.Min(p => p.X), x1 = vs.Max(p => p.X), y0 = vs.Min(p => p.Y), y1 = vs.Max(p => p.Y);
-            double bw = Math.Max(1e-9, x1 - x0), bh = Math.Max(1e-9, y1 - y0);
-            _k = Math.Min((w - 2 * FitMargin) / bw, (h - 2 * FitMargin) / bh);
-            _ox = x0 - (w / _k - bw) / 2;
-            _oy = y1 + (h / _k - bh) / 2;
+            var pts = new List<LayPt>();
+            foreach (var p in _picks)
+                foreach (var a in p.Lay.Areas)
+                    if (a.Loops != null)
+                        foreach (var loop in a.Loops) pts.AddRange(loop.Select(ToV));
+            if (pts.Count == 0 && _loops != null) foreach (var loop in _loops) pts.AddRange(loop.Select(ToV));
+            if (w <= 0 || h <= 0 || pts.Count == 0) return;
+            double x0, y0, x1, y1; LayMath.Bounds(pts, out x0, out y0, out x1, out y1);
+            double pw = Math.Max(1, x1 - x0), ph = Math.Max(1, y1 - y0), pad = 0.06;
+            _k = Math.Min(w / (pw * (1 + 2 * pad)), h / (ph * (1 + 2 * pad)));
+            double cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
+            _ox = cx - w / (2 * _k); _oy = cy + h / (2 * _k);
             _fitted = true;
         }
 
-        /// <summary>The wheel zooms about the pointer.</summary>
+        /// <summary>The plan box the stage shows.</summary>
+        private void ViewBox(out double x0, out double y0, out double x1, out double y1)
+        {
+            double w = Stage.ActualWidth, h = Stage.ActualHeight;
+            LayMath.Bounds(new[] { W(new Point(0, 0)), W(new Point(w, 0)), W(new Point(w, h)), W(new Point(0, h)) },
+                out x0, out y0, out x1, out y1);
+        }
+
         private void Stage_Wheel(object sender, MouseWheelEventArgs e)
         {
-            Point at = e.GetPosition(Stage);
-            LayPt before = ToV(W(at));
-            double f = Math.Pow(1.2, e.Delta / 120.0);
-            _k = Math.Max(1e-6, Math.Min(1e6, _k * f));
-            // The view point under the pointer stays under it.
-            _ox = before.X - at.X / _k;
-            _oy = before.Y + at.Y / _k;
+            var at = e.GetPosition(Stage); var p = Vw(at);
+            // One notch zooms by 1.2 about the pointer: the plan point under it stays under it.
+            double f = e.Delta > 0 ? 1.2 : 1 / 1.2; _k *= f;
+            _ox = p.X - at.X / _k; _oy = p.Y + at.Y / _k;
             e.Handled = true;
             Draw();
         }
 
-        /// <summary>Closed outlines as one geometry on the stage; holes read as holes.</summary>
-        private Geometry Polys(IEnumerable<IList<LayPt>> loops)
+        /// <summary>The closed loops as one even-odd geometry on the stage, holes open.</summary>
+        private StreamGeometry Polys(IEnumerable<IList<LayPt>> polys)
         {
             var g = new StreamGeometry { FillRule = FillRule.EvenOdd };
-            using (var c = g.Open())
-            {
-                foreach (var l in loops ?? Enumerable.Empty<IList<LayPt>>())
+            using (var ctx = g.Open())
+                foreach (var poly in polys)
                 {
-                    if (l == null || l.Count < 2) continue;
-                    c.BeginFigure(S(l[0]), true, true);
-                    for (int i = 1; i < l.Count; i++) c.LineTo(S(l[i]), true, false);
+                    if (poly == null || poly.Count < 2) continue;
+                    ctx.BeginFigure(S(poly[0]), true, true);
+                    for (int i = 1; i < poly.Count; i++) ctx.LineTo(S(poly[i]), true, false);
                 }
-            }
             g.Freeze();
             return g;
         }
 
-        /// <summary>Where the hand's turning handle sits: out from the start mark along the lay's angle.</summary>
-        private Point Handle()
+        private StreamGeometry Segs(IEnumerable<LayPt[]> segs)
         {
-            Point m = S(MarkPoint());
-            double a = (_angle + _usign * BondDeg) * Math.PI / 180.0;
-            LayPt v = ToV(new LayPt(Math.Cos(a), Math.Sin(a)));
-            double len = Math.Sqrt(v.X * v.X + v.Y * v.Y);
-            if (len < 1e-12) return m;
-            return new Point(m.X + v.X / len * HandlePx, m.Y - v.Y / len * HandlePx);
+            var g = new StreamGeometry();
+            using (var ctx = g.Open())
+                foreach (var s in segs) { ctx.BeginFigure(S(s[0]), false, false); ctx.LineTo(S(s[1]), true, false); }
+            g.Freeze();
+            return g;
         }
 
-        /// <summary>The lay whose area holds the world point; -1 outside them all.</summary>
+        /// <summary>The By Hand handle on the stage: 60 px from the mark, along the courses.</summary>
+        private Point Handle()
+        {
+            Point mark = S(MarkPoint());
+            double a = _place.AngleDeg * Math.PI / 180.0;
+            LayPt v = ToV(new LayPt(Math.Cos(a), Math.Sin(a)));
+            double len = Math.Sqrt(v.X * v.X + v.Y * v.Y);
+            if (len < 1e-12) return mark;
+            return new Point(mark.X + 60.0 * v.X / len, mark.Y - 60.0 * v.Y / len);
+        }
+
+        /// <summary>The lay whose areas hold the plan point (a hole is outside), or -1.</summary>
         private int LayAt(LayPt w)
         {
             for (int i = 0; i < _picks.Count; i++)
-            {
-                var lay = _picks[i].Lay;
-                if (lay == null) continue;
-                foreach (var t in lay.Areas)
-                    if (t != null && t.Loops != null && t.Loops.Count > 0 && Inside(t.Loops[0], w)) return i;
-            }
+                foreach (var a in _picks[i].Lay.Areas)
+                {
+                    if (a.Loops == null || a.Loops.Count == 0) continue;
+                    int n = 0;
+                    foreach (var loop in a.Loops) if (LayMath.Inside(loop, w)) n++;
+                    if ((n & 1) == 1) return i;
+                }
             return -1;
         }
 
-        private static bool Inside(IList<LayPt> poly, LayPt p)
-        {
-            bool inside = false;
-            for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-                if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y)
-                    && p.X < (poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
-                    inside = !inside;
-            return inside;
-        }
+        #endregion
 
-        /// <summary>Draw the stage afresh.</summary>
+        #region the picture
+
+        /// <summary>
+        /// One picture: the other lays dim, then the lit area as the choice lays it — its fill
+        /// or colours, the cut pieces when Show Cuts is on, the joints in view, the outline, the
+        /// start edge, the mark and the By Hand handle.
+        /// </summary>
         private void Draw()
         {
-            if (Stage == null) return;
             Stage.Children.Clear();
-            if (_outer == null || _outer.Count < 3)
-            {
-                if (StageHint != null) StageHint.Text = _refusal ?? "the area's boundary is not read";
-                return;
-            }
             if (!_fitted) Fit();
-            Geometry area = Polys(_loops.Cast<IList<LayPt>>());
-            Stage.Children.Add(new Path { Data = area, Fill = PArea });
-            if (_dir == "follow") { DrawFollow(area); return; }
-            bool mixed = DrawColours(area) || DrawPrints(area);
-            if (_c != null && _as == "true" && _cuts && !mixed)
+            if (!_fitted) return;
+            try
             {
-                if (_c.CutTiles != null && _c.CutTiles.Count > 0)
-                    Stage.Children.Add(new Path { Data = Polys(_c.CutTiles.Cast<IList<LayPt>>()), Fill = PCut, Stroke = PLine, StrokeThickness = 0.7, Clip = area });
-                if (_c.SliverTiles != null && _c.SliverTiles.Count > 0)
-                    Stage.Children.Add(new Path { Data = Polys(_c.SliverTiles.Cast<IList<LayPt>>()), Fill = PSl, Stroke = PLine, StrokeThickness = 0.7, Clip = area });
-            }
-            foreach (var h in _loops)
-                if (!ReferenceEquals(h, _outer))
-                    Stage.Children.Add(new Path { Data = Polys(new[] { (IList<LayPt>)h }), Stroke = B("#6FAE72"), StrokeThickness = 1 });
-            Stage.Children.Add(new Path { Data = Polys(new[] { (IList<LayPt>)_outer }), Stroke = PEdge, StrokeThickness = 1.4 });
-            if (_as == "true")
-            {
-                Point m = S(MarkPoint());
-                var mark = new Ellipse { Width = 10, Height = 10, Stroke = PPt, StrokeThickness = 2, Fill = PArea };
-                Canvas.SetLeft(mark, m.X - 5); Canvas.SetTop(mark, m.Y - 5);
-                Stage.Children.Add(mark);
+                for (int i = 0; i < _picks.Count; i++)
+                {
+                    if (i == _cur) continue;
+                    foreach (var a in _picks[i].Lay.Areas)
+                        if (a.Loops != null && a.Loops.Count > 0)
+                            Stage.Children.Add(new Path { Data = Polys(a.Loops), Fill = PTone, Stroke = B("#5E5E5E"), StrokeThickness = 1, IsHitTestVisible = false });
+                }
+                if (_loops == null || _loops.Count == 0 || _outer == null || _outer.Count < 2)
+                {
+                    StageHint.Text = "the area's boundary could not be read whole";
+                    return;
+                }
+                Geometry area = Polys(_loops);
+                Stage.Children.Add(new Path { Data = area, Fill = PArea, IsHitTestVisible = false });
+                if (_as == "true" && _refusal == null && _spec != null && _dir == "follow")
+                {
+                    DrawFollow(area);
+                    return;
+                }
+                if (_as == "true" && _refusal == null && _spec != null && _fams != null)
+                {
+                    bool filled = DrawPrints(area) || DrawColours(area);
+                    if (_cuts && !filled && _c != null)
+                    {
+                        if (_c.CutTiles != null && _c.CutTiles.Count > 0)
+                            Stage.Children.Add(new Path { Data = Polys(_c.CutTiles.Cast<IList<LayPt>>()), Fill = PCut, Clip = area, IsHitTestVisible = false });
+                        if (_c.SliverTiles != null && _c.SliverTiles.Count > 0)
+                            Stage.Children.Add(new Path { Data = Polys(_c.SliverTiles.Cast<IList<LayPt>>()), Fill = PSl, Clip = area, IsHitTestVisible = false });
+                    }
+                    DrawJoints(area);
+                }
+                else if (_as == "hatch")
+                    Stage.Children.Add(new Path { Data = area, Fill = PTone, IsHitTestVisible = false });
+                foreach (var h in _loops)
+                    if (!ReferenceEquals(h, _outer))
+                        Stage.Children.Add(new Path { Data = Polys(new[] { h }), Fill = _as == "true" ? null : PPit, Stroke = B("#6FAE72"), StrokeThickness = 1, IsHitTestVisible = false });
+                Stage.Children.Add(new Path { Data = Polys(new[] { _outer }), Stroke = PEdge, StrokeThickness = 1.4, IsHitTestVisible = false });
+                if (_as != "true" || _refusal != null || _spec == null)
+                {
+                    StageHint.Text = (_as == "hatch" ? "as Hatch: H1 " + (_h1 ?? "—") + " · " : "") + "wheel to zoom · drag to pan";
+                    return;
+                }
+                // The blue edge: the clicked one, or the longest while none is clicked.
+                if (_start == "edge" || _dir == "edge")
+                {
+                    int e = _edge >= 0 && _edge < _outer.Count ? _edge : LayCount.LongestEdge(_outer);
+                    if (e >= 0 && e < _outer.Count)
+                        Stage.Children.Add(new Path { Data = Segs(new[] { new[] { _outer[e], _outer[(e + 1) % _outer.Count] } }), Stroke = PPick, StrokeThickness = 3.5, IsHitTestVisible = false });
+                }
+                Point mark = S(MarkPoint());
                 if (_dir == "hand")
                 {
-                    Point hp = Handle();
-                    Stage.Children.Add(new Line { X1 = m.X, Y1 = m.Y, X2 = hp.X, Y2 = hp.Y, Stroke = PPick, StrokeThickness = 1.5 });
-                    var knob = new Ellipse { Width = 12, Height = 12, Fill = PPick };
-                    Canvas.SetLeft(knob, hp.X - 6); Canvas.SetTop(knob, hp.Y - 6);
+                    Point hd = Handle();
+                    Stage.Children.Add(new System.Windows.Shapes.Line { X1 = mark.X, Y1 = mark.Y, X2 = hd.X, Y2 = hd.Y, Stroke = PPick, StrokeThickness = 2, IsHitTestVisible = false });
+                    var knob = new Ellipse { Width = 12, Height = 12, Fill = PPick, Stroke = Brushes.White, StrokeThickness = 1, IsHitTestVisible = false };
+                    Canvas.SetLeft(knob, hd.X - 6); Canvas.SetTop(knob, hd.Y - 6);
                     Stage.Children.Add(knob);
                 }
-            }
-            if (StageHint != null)
-                StageHint.Text = (_as == "true" ? (_dir == "hand" ? "drag the blue knob to turn · " : "") + "drag the mark to move the start · " : "")
+                var dot = new Ellipse { Width = 8, Height = 8, Fill = PPt, IsHitTestVisible = false };
+                Canvas.SetLeft(dot, mark.X - 4); Canvas.SetTop(dot, mark.Y - 4);
+                Stage.Children.Add(dot);
+                StageHint.Text = (_dir == "hand" ? "drag the blue handle to turn the courses · "
+                                 : _start == "hand" ? "drag the lay to move it · "
+                                 : _start == "point" ? "click a point for a tile corner · "
+                                 : _start == "edge" || _dir == "edge" ? "click an edge to start from it · " : "")
+                                 + (_counting ? "counting — Esc stops · " : "")
                                  + "wheel to zoom · drag to pan";
+            }
+            catch (Exception ex) { Fault.Note("LayWindow.Draw", ex); }
         }
 
-        /// <summary>A quiet line under a row, amber when it warns.</summary>
+        /// <summary>The lay's joints over the part of the area in view, clipped to the area.</summary>
+        private void DrawJoints(Geometry area)
+        {
+            if (_fams == null || _fams.Count == 0) return;
+            double x0, y0, x1, y1; ViewBox(out x0, out y0, out x1, out y1);
+            double bx0, by0, bx1, by1; LayMath.Bounds(_outer, out bx0, out by0, out bx1, out by1);
+            x0 = Math.Max(x0, bx0); y0 = Math.Max(y0, by0); x1 = Math.Min(x1, bx1); y1 = Math.Min(y1, by1);
+            if (x1 <= x0 || y1 <= y0) return;
+            bool capped;
+            var raw = LayRender.Segments(_fams, x0, y0, x1, y1, _place, 1.0, 30000, out capped);
+            // Past the cap the joints are too fine to tell apart at this zoom: the area shows plain.
+            if (capped) return;
+            var cut = new List<LayPt[]>(raw.Count);
+            ClipAll(raw, cut);
+            if (cut.Count > 0) Stage.Children.Add(new Path { Data = Segs(cut), Stroke = PLine, StrokeThickness = 0.7, IsHitTestVisible = false });
+        }
+
+        #endregion
+
+        #region the rows
+
         private TextBlock Hint(string text, bool amber)
         {
-            return new TextBlock { Text = text ?? "", FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 4),
-                Foreground = amber ? Hn.Br(this, "HnAmber") : Hn.Br(this, "HnInk3") };
+            var t = Hn.Hint(this, text);
+            if (amber) t.Foreground = Hn.Br(this, "HnAmber");
+            return t;
         }
 
-        /// <summary>A row of choices, one lit.</summary>
-        private UIElement Seg3(string[] labels, int selected, Action<int> pick)
-        {
-            return Hn.Seg(this, labels, selected, pick);
-        }
+        /// <summary>A segmented picker, three to a row.</summary>
+        private Grid Seg3(string[] labels, int sel, Action<int> pick) { return SegN(labels, sel, 3, pick); }
 
-        /// <summary>A number with − and + beside it, stepping by <paramref name="step"/>; a typed number is taken on Enter.</summary>
+        /// <summary>A number with − and + stepping by <paramref name="step"/>, and its unit; a typed value is kept on Enter or leaving the box.</summary>
         private UIElement Stepper(double value, double step, string unit, Action<double> set)
         {
-            var row = new StackPanel { Orientation = Orientation.Horizontal };
-            var box = Hn.Box(this, value.ToString("0.##", CultureInfo.InvariantCulture), null);
-            box.Width = 60;
-            Action<double> put = v => { if (set != null) set(v); };
-            var minus = Hn.BtnSmall(this, "−", () => put(value - step));
-            var plus = Hn.BtnSmall(this, "+", () => put(value + step));
-            box.KeyDown += (s, e) =>
+            return StepRow(value.ToString("0.###", Inv), unit, v => set(value + v * step), t =>
             {
-                if (e.Key != Key.Enter) return;
                 double v;
-                if (double.TryParse((box.Text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) put(v);
-                else box.Text = value.ToString("0.##", CultureInfo.InvariantCulture);
+                if (!double.TryParse(t.Trim().TrimEnd('°').Trim(), NumberStyles.Float, Inv, out v)) return false;
+                if (Math.Abs(v - value) > 1e-9) set(v);
+                return true;
+            });
+        }
+
+        /// <summary>A size in millimetres, shown and typed in the drawing's unit, stepping by half a millimetre.</summary>
+        private UIElement SizeStepper(double mm, Action<double> set)
+        {
+            return StepRow(MadeUnits.Box(mm), MadeUnits.Word(), v => set(mm + v * 0.5), t =>
+            {
+                double v;
+                if (!MadeUnits.Parse(t, out v) || !(v > 0)) return false;
+                if (Math.Abs(v - mm) > 1e-9) set(v);
+                return true;
+            });
+        }
+
+        private UIElement StepRow(string shown, string unit, Action<int> stepBy, Func<string, bool> typed)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            Func<string, Button> btn = t => new Button
+            {
+                Content = t, Width = 20, Height = 20, Padding = new Thickness(0), MinWidth = 0,
+                Style = (Style)FindResource("HnBtnSmall"),
             };
-            row.Children.Add(minus);
-            row.Children.Add(box);
-            row.Children.Add(plus);
-            row.Children.Add(new TextBlock { Text = unit ?? "", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
-                Foreground = Hn.Br(this, "HnInk3") });
+            var dn = btn("−"); var up = btn("+");
+            var box = Hn.Number(new TextBox
+            {
+                Text = shown, Width = 56, Height = 20, Margin = new Thickness(3, 0, 3, 0), FontSize = 11,
+                TextAlignment = TextAlignment.Right, Background = Hn.Br(this, "HnSunken"), Foreground = Hn.Br(this, "HnInk"),
+                BorderBrush = Hn.Br(this, "HnEdge"),
+            });
+            Action commit = () =>
+            {
+                if ((box.Text ?? "").Trim() == shown) return;
+                // A value that does not read puts the shown one back and changes nothing.
+                if (!typed(box.Text ?? "")) box.Text = shown;
+            };
+            box.KeyDown += (s, e) => { if (e.Key == Key.Return) { commit(); e.Handled = true; } };
+            box.LostKeyboardFocus += (s, e) => commit();
+            dn.Click += (s, e) => stepBy(-1);
+            up.Click += (s, e) => stepBy(1);
+            row.Children.Add(dn); row.Children.Add(box); row.Children.Add(up);
+            if (!string.IsNullOrEmpty(unit))
+                row.Children.Add(new TextBlock { Text = unit, FontSize = 11, Foreground = Hn.Br(this, "HnInk3"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) });
             return row;
         }
 
-        /// <summary>A size in mm, stepped by half a millimetre.</summary>
-        private UIElement SizeStepper(double mm, Action<double> set)
-        {
-            return Stepper(mm, 0.5, "mm", set);
-        }
+        #endregion
     }
 }
