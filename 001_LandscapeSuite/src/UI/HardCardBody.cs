@@ -66,8 +66,8 @@ namespace LandscapeSuite.UI
         public Func<string, UIElement> ViewPic;
         /// <summary>The view a lit row is seen in (null: the view in hand).</summary>
         public Func<string, string> ViewOfRow;
-        /// <summary>A view's title and the line under it ({title, line}; an empty part keeps the body's own).</summary>
-        public Func<string, string[]> ViewWords;
+        /// <summary>The line under the title for a view.</summary>
+        public Func<string, string> ViewWords;
         /// <summary>The guide's line while no row is pointed at.</summary>
         public string RestWords;
         /// <summary>What sits under the picture (the variant's own strip).</summary>
@@ -278,18 +278,15 @@ namespace LandscapeSuite.UI
             col.Children.Add(_f.PillTabs(Views ?? HardCardLaw.Views(HardCardLaw.Door.Library), ViewNow,
                 v => { View = v; _preview = null; Again(); }));
             var first = Sizes != null && Sizes.Count > 0 ? Sizes[0] : null;
-            string[] said = ViewWords != null ? ViewWords(ViewNow) : null;
-            string ownTitle = said != null && said.Length > 0 && !string.IsNullOrEmpty(said[0]) ? said[0] : null;
             col.Children.Add(new TextBlock
             {
-                Text = ownTitle != null ? ownTitle
-                    : Ledger && !string.IsNullOrEmpty(LedgerTitle) ? LedgerTitle
+                Text = Ledger && !string.IsNullOrEmpty(LedgerTitle) ? LedgerTitle
                     : ViewNow == HardCardLaw.PhotoTab ? HardCardLaw.PhotoTitle(Name)
                     : HardCardLaw.PlanTitle(Name, first == null ? "" : Size(first), Unit, Prop("finish")),
                 FontSize = 12.5, FontWeight = FontWeights.SemiBold, Foreground = B("HnInk"),
                 TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 4, 0, 0)
             });
-            string sub = said != null && said.Length > 1 ? said[1] : null;
+            string sub = ViewWords != null ? ViewWords(ViewNow) : null;
             if (string.IsNullOrEmpty(sub))
                 sub = ViewNow == HardCardLaw.PhotoTab ? HardCardLaw.PhotoNote
                     : Ledger && !string.IsNullOrEmpty(LedgerNote) ? LedgerNote : HardCardLaw.PlanNote;
