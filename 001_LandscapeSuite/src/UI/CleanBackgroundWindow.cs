@@ -350,7 +350,7 @@ namespace LandscapeSuite.UI
             // state and never an exception.
             if (!r.Ok)
             {
-                RightPanel.Children.Add(Hn.Warn(this, "The drawing could not be read: " + r.Error, "amber"));
+                RightPanel.Children.Add(Hn.Warn(this, "The drawing could not be read: " + r.Error, "amber", null, null));
                 Say("Not read — " + r.Error, true);
                 return;
             }
