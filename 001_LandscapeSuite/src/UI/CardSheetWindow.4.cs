@@ -168,7 +168,7 @@ namespace LandscapeSuite.UI
                                        set ? "" : made, vFinish ?? "").Replace("  ", " ");
             body.LedgerNote = "Plan: " + (string.IsNullOrEmpty(vBond) ? "the slab" : vBond.ToLowerInvariant())
                               + ", in its colours and finish, at true size";
-            body.ViewWords = v => HvViewWords(v, vData, l, w, t, sized, vFinish)[1];
+            body.ViewWords = v => HvViewWords(v, vData, l, w, t, sized, vFinish);
             body.RestWords = _hvDoor == null ? null : "The picture follows the row you point at in the list.";
             body.Listen();
             LeftHost.Children.Add(body.BuildLeft());

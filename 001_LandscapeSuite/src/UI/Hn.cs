@@ -990,8 +990,8 @@ namespace LandscapeSuite.UI
         /// One calm warning block: the wash tint of its tone behind ink of that tone, and optional
         /// buttons whose index is reported to <paramref name="onButton"/>.
         /// </summary>
-        public static Border Warn(FrameworkElement o, string text, string tone, string[] buttons,
-                                  Action<int> onButton)
+        public static Border Warn(FrameworkElement o, string text, string tone, string[] buttons = null,
+                                  Action<int> onButton = null)
         {
             Color wash;
             // Each wash is the tone's colour at alpha 0x1A, about 10 percent, behind text in the

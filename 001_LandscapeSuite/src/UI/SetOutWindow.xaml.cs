@@ -309,7 +309,7 @@ namespace LandscapeSuite.UI
                             _spacing = v;
                         box.Text = SetOutFrom.Len(_spacing, _mmPerU);
                     };
-                    System.Windows.Controls.StackPanel line = PwKit.Line(PwKit.NumBox(box),
+                    System.Windows.Controls.WrapPanel line = PwKit.Line(PwKit.NumBox(box),
                         PwKit.U(CoordFormat.UnitShort(_mmPerU) + " along a free-form curve's chord"));
                     g.Children.Add(PwKit.Row("curves", "Offsets Every", line, KeyW, false));
                     break;
