@@ -470,6 +470,28 @@ namespace LandscapeSuite.Drawing
             catch { }
         }
 
+        /// <summary>Writes the ACTIVE drawing's held tag-unit stamp now, once the re-measure has
+        /// proved it: the drawing has no unsaved changes (its file holds the quantities the stamp
+        /// names) and the project is the one it was held under. A drawing with unsaved changes
+        /// keeps it held for its save. True when the stamp was written.</summary>
+        internal static bool PersistReadsProvedRecipes()
+        {
+            try
+            {
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                string k = doc == null ? null : TagUnitKeyFor(doc.Name);
+                string val, scope;
+                if (k == null || !_pendingTagUnit.TryGetValue(k, out val) || DocIsDirty(doc)) return false;
+                if (_pendingTagUnitScope.TryGetValue(k, out scope) && scope != null
+                    && !string.Equals(scope, Data.Db.GetSetting("current_project") ?? "", StringComparison.OrdinalIgnoreCase)) return false;
+                if (!WriteTagUnitStamp(k, val)) return false;
+                _pendingTagUnit.Remove(k);
+                _pendingTagUnitScope.Remove(k);
+                return true;
+            }
+            catch { return false; }
+        }
+
         /// <summary>True for "<c>12.5 ft</c>" (a suffixed unit), false for "<c>12.5</c>"
         /// (a raw number).</summary>
         internal static bool QtyCarriesUnit(string qty) { return !string.IsNullOrEmpty(qty) && qty.IndexOf(' ') >= 0; }

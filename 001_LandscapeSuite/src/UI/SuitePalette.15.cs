@@ -732,6 +732,27 @@ namespace LandscapeSuite.UI
             try { _tagHealthByDoc[name] = _tagHealth; } catch { }
         }
 
+        /// <summary>Reads the active drawing's tags and hatches afresh, as a settle does: its tag
+        /// health (with its findings and groups) and its bad-hatch count, so the re-measure and the
+        /// needs list that follow work from the drawing as it is now.</summary>
+        private void InterpretHatches()
+        {
+            Document doc = AcApp.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            string name = doc.Name ?? "";
+            _tagHealthDoc = name;
+            _tagHealth = CalloutPlacer.CheckTags();
+            try
+            {
+                _tagHealthByDoc[name] = _tagHealth;
+                RecordTagFindings(name, _tagHealth);
+                RecordTagGroups(name, _tagHealth);
+                if (ReadOnlyGate.MayRecordFacts(doc, "its bad-hatch count"))
+                    using (UndoGroup.ReadLock(doc)) CountEngine.RecordBadHatches(name, doc.Database);
+            }
+            catch (Exception ex) { Fault.Note("SuitePalette.InterpretHatches", ex); }
+        }
+
         internal static string SettleHealthSig(string project, string doc, string faultSig, int tagDocs, int deltaVer, string lr1Sig, int badHatches, int settingWrites, int libStamp, int openDocs)
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
