@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core
             if (string.IsNullOrEmpty(dir)) return false;
             // A separator is appended so that C:\a\b does not claim C:\a\bc. The folder itself,
             // with or without a trailing separator, also counts as under.
-            try { string d = Path.GetFullPath(dir).TrimEnd('\\', '/') + "\\"; return full.StartsWith(d, StringComparison.OrdinalIgnoreCase) || string.Equals(full.TrimEnd('\\', '/') + "\\", d, StringComparison.OrdinalIgnoreCase); }
+            try { string d = Path.GetFullPath(dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar; return full.StartsWith(d, StringComparison.OrdinalIgnoreCase) || string.Equals(full.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, d, StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
         }
 
