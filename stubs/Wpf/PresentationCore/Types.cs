@@ -65,6 +65,12 @@ namespace System.Windows
     public sealed partial class RoutedEvent { }
     public partial class RoutedEventArgs : global::System.EventArgs { }
     public delegate void RoutedEventHandler(object @sender, global::System.Windows.RoutedEventArgs @e);
+    public enum RoutingStrategy
+    {
+        Tunnel = 0,
+        Bubble = 1,
+        Direct = 2,
+    }
     public enum SizeToContent
     {
         Manual = 0,
