@@ -5,6 +5,7 @@ using Xunit;
 
 namespace LandscapeSuite.Tests
 {
+    [Collection("Suite")]
     public class StartTests
     {
         // The suite starts as the host starts it (the stand-in for WPF beside it): Initialize runs and says so,
