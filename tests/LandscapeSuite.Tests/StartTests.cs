@@ -1,5 +1,3 @@
-using System.IO;
-using System.Reflection;
 using StandIn.Host;
 using Xunit;
 
@@ -13,24 +11,13 @@ namespace LandscapeSuite.Tests
         [Fact]
         public void StartsBehindTheLicenceGateAndQuits()
         {
-            var said = new StringWriter();
-            TextWriter was = HostIO.Out;
-            HostIO.Out = said;
-            try
-            {
-                Session.Start();
-                Assembly suite = typeof(PluginEntry).Assembly;
-                Session.Load(suite);
-                string stamp = (string)suite.GetType("LandscapeSuite.BuildInfo")
-                    .GetProperty("Stamp", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
-                Assert.Contains(stamp + " loaded.", said.ToString());
+            Suite.Start();
+            Assert.Contains(BuildInfo.Stamp + " loaded.", Suite.Said);
 
-                Assert.Equal(CommandOutcome.Vetoed, Session.Dispatcher.Run("LSBOQ"));
-                Assert.Contains("LSBOQ: the drawing's lock was refused", said.ToString());
+            Assert.Equal(CommandOutcome.Vetoed, Session.Dispatcher.Run("LSBOQ"));
+            Assert.Contains("LSBOQ: the drawing's lock was refused", Suite.Said);
 
-                Assert.True(Session.Quit());
-            }
-            finally { HostIO.Out = was; }
+            Assert.True(Session.Quit());
         }
     }
 }
