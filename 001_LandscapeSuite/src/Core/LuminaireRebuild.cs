@@ -68,6 +68,40 @@ namespace LandscapeSuite.Core
             _m = maker ?? new Maker();
         }
 
+        /// <summary>A maker whose tables carry the plain column names (key-families.tsv, key-codes.tsv):
+        /// the LEDflex and QLT rebuilds read theirs this way.</summary>
+        public static LuminaireRebuild PlainTables(string brand, string key)
+        {
+            return new LuminaireRebuild(new Maker
+            {
+                Brand = brand, TagKey = key,
+                FamiliesFile = key + "-families.tsv", CodesFile = key + "-codes.tsv",
+                PhotosDir = key + "-photos", BackupLabel = key + "-rebuild",
+                ReportTitle = "Rebuild " + brand + " from its own catalogue",
+                FallbackCat = "Other", KeepCategory = true,
+
+                ReadFamily = at => new Fam
+                {
+                    Slug = at("slug"), Url = at("url"), Name = at("name"), Label = at("label"),
+                    Group = at("group"), Series = at("series"), Ip = at("ip"), Ik = at("ik"),
+                    Image = at("image"), Sheet = at("datasheet"),
+                },
+
+                ReadCode = (at, f) => new LightVariant
+                {
+                    Code = at("code"), Label = at("label"),
+                    Wattage = Unit(at("wattage"), "W"), Lumen = Unit(at("lumen"), "lm"),
+                    Cct = at("cct"), Cri = at("cri"), Beam = at("beam"),
+                    Ip = at("ip").Length > 0 ? at("ip") : (f == null ? "" : f.Ip),
+                    Ik = at("ik").Length > 0 ? at("ik") : (f == null ? "" : f.Ik),
+                    Dims = at("dims"), Materials = at("material"), Finish = at("finish"), Mounting = at("mounting"),
+                    Notes = Join(at("light_source"), Unit(at("weight"), "kg")),
+                    CadUrl = at("cad"), DatasheetUrl = at("datasheet").Length > 0 ? at("datasheet") : (f == null ? "" : f.Sheet),
+                    IesUrl = at("ies"), SourceUrl = f == null ? "" : f.Url, PageUrl = f == null ? "" : f.Url,
+                },
+            });
+        }
+
         public string FamiliesPath { get { return ThisPc.InboxFind(Db.LibraryRoot, _m.FamiliesFile); } }
         public string CodesPath { get { return ThisPc.InboxFind(Db.LibraryRoot, _m.CodesFile); } }
 
