@@ -159,16 +159,6 @@ namespace LandscapeSuite.Drawing.Access
 
         // ------------------------------------------------------------ the regions
 
-        private static void EnsureApp(Database db, Transaction tr)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (rat.Has(CrossingIdentity.AppName)) return;
-            rat.UpgradeOpen();
-            var app = new RegAppTableRecord { Name = CrossingIdentity.AppName };
-            rat.Add(app);
-            tr.AddNewlyCreatedDBObject(app, true);
-        }
-
         /// <summary>The crossing an object belongs to, or null; with its role.</summary>
         private static string IdOf(DBObject o, out string role)
         {
@@ -213,7 +203,7 @@ namespace LandscapeSuite.Drawing.Access
             foreach (var kv in Regions(db, tr, rec.Id)) tr.GetObject(kv.Value, OpenMode.ForWrite).Erase();
             var res = CrossingEngine.Lay(rec.Site, rec.Cells);
             if (!res.Fits && warn != null) warn.Add(CrossingEngine.Line(res, v => Len(v, mmPerU, ThumbnailService.UnitShortOf(db) ?? "mm")));
-            EnsureApp(db, tr);
+            BlockPlacer.EnsureApp(db, tr, CrossingIdentity.AppName);
             var layer = LayerState.Ensure(db, tr, Layer, 30);
             if (!ms.IsWriteEnabled) ms.UpgradeOpen();
             double du = 1.0 / mmPerU;

@@ -98,16 +98,6 @@ namespace LandscapeSuite.Drawing.Access
             return id;
         }
 
-        private static void EnsureApp(Database db, Transaction tr)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (rat.Has(EntranceMark.App)) return;
-            rat.UpgradeOpen();
-            var app = new RegAppTableRecord { Name = EntranceMark.App };
-            rat.Add(app);
-            tr.AddNewlyCreatedDBObject(app, true);
-        }
-
         /// <summary>The entrance marks in model space.</summary>
         private static List<EntranceMark> All(Database db, Transaction tr)
         {
@@ -148,7 +138,7 @@ namespace LandscapeSuite.Drawing.Access
             {
                 var ddb = d.Database;
                 var blockId = EnsureBlock(ddb, tr);
-                EnsureApp(ddb, tr);
+                BlockPlacer.EnsureApp(ddb, tr, EntranceMark.App);
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(ddb), OpenMode.ForWrite);
                 // The mark is drawn in mm, so the drawing's unit sizes it.
                 var br = new BlockReference(at, blockId) { ScaleFactors = new Scale3d(1.0 / mmPerU) };

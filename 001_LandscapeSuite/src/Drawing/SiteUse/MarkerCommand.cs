@@ -193,16 +193,6 @@ namespace LandscapeSuite.Drawing.SiteUse
             return id;
         }
 
-        private static void EnsureApp(Database db, Transaction tr)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (rat.Has(MarkerRecord.App)) return;
-            rat.UpgradeOpen();
-            var app = new RegAppTableRecord { Name = MarkerRecord.App };
-            rat.Add(app);
-            tr.AddNewlyCreatedDBObject(app, true);
-        }
-
         /// <summary>
         /// LSMARK: pick their drawing (the xref), click the point on it, say what it is (the
         /// marker kinds), and name it; the marker is drawn there with the point kept in their
@@ -266,7 +256,7 @@ namespace LandscapeSuite.Drawing.SiteUse
             {
                 var ddb = d.Database;
                 var blockId = EnsureBlock(ddb, tr);
-                EnsureApp(ddb, tr);
+                BlockPlacer.EnsureApp(ddb, tr, MarkerRecord.App);
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(ddb), OpenMode.ForWrite);
                 var br = new BlockReference(new Point3d(world.X, world.Y, 0), blockId) { ScaleFactors = new Scale3d(1.0 / mmPerU) };
                 br.LayerId = LayerState.Ensure(ddb, tr, ToolLayers.Of(ToolLayers.UsageMarkers), 4);

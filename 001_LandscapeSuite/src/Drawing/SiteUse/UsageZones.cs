@@ -24,16 +24,6 @@ namespace LandscapeSuite.Drawing.SiteUse
             catch { return false; }
         }
 
-        private static void EnsureApp(Database db, Transaction tr)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (rat.Has(App)) return;
-            rat.UpgradeOpen();
-            var r = new RegAppTableRecord { Name = App };
-            rat.Add(r);
-            tr.AddNewlyCreatedDBObject(r, true);
-        }
-
         /// <summary>The zones' layer, made never to print.</summary>
         private static ObjectId Layer(Database db, Transaction tr)
         {
@@ -51,7 +41,7 @@ namespace LandscapeSuite.Drawing.SiteUse
         public static bool Make(Database db, Transaction tr, Polyline poly, string usageId, string colour)
         {
             if (db == null || tr == null || poly == null || string.IsNullOrEmpty(usageId)) return false;
-            EnsureApp(db, tr);
+            BlockPlacer.EnsureApp(db, tr, App);
             if (!poly.IsWriteEnabled) poly.UpgradeOpen();
             poly.LayerId = Layer(db, tr);
             if (!poly.Closed) poly.Closed = true;
