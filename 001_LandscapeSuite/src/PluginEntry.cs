@@ -459,7 +459,7 @@ namespace LandscapeSuite
                     try { Core.Fault.Act($"startup › engine ready in {warmMs} ms, before any door was pressed"); }
                     catch { }
 
-                // force: true repaints the tabs even if the painter sees nothing new. View has
+                // facts: true has the painter read the facts again even if it sees nothing new. View has
                 // just gone from null to set, and the painter's predicate from Install reads that.
                 try { UI.TabPainter.Kick("engine ready", facts: true); } catch { }
 
