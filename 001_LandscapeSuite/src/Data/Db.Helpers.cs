@@ -212,19 +212,28 @@ namespace LandscapeSuite.Data
         /// <summary>The card fields a price was once kept in.</summary>
         private static readonly string[] PriceFields = { "unit_price", "price", "rate", "unit_rate" };
 
+        /// <summary>The price fields' parameter names, "($f0,$f1,...)"; PriceFieldArgs binds them.</summary>
         private static string PriceFieldList()
         {
             var q = new List<string>();
-            foreach (string f in PriceFields) q.Add("'" + f + "'");
+            for (int i = 0; i < PriceFields.Length; i++) q.Add("$f" + i.ToString(CultureInfo.InvariantCulture));
             return "(" + string.Join(",", q.ToArray()) + ")";
+        }
+
+        /// <summary>Name/value pairs binding PriceFieldList's parameters to PriceFields.</summary>
+        private static string[] PriceFieldArgs()
+        {
+            var kv = new List<string>();
+            for (int i = 0; i < PriceFields.Length; i++) { kv.Add("$f" + i.ToString(CultureInfo.InvariantCulture)); kv.Add(PriceFields[i]); }
+            return kv.ToArray();
         }
 
         /// <summary>Drops the cards' price fields that hold nothing.</summary>
         private static void Sc2DropEmptyPriceFields(SqliteConnection c)
         {
             if (!TableExistsOn(c, "block_props")) return;
-            Exec(c, "DELETE FROM block_props WHERE lower(field) IN " + PriceFieldList()
-                + " AND TRIM(COALESCE(value,''))='';");
+            ExecParam(c, "DELETE FROM block_props WHERE lower(field) IN " + PriceFieldList()
+                + " AND TRIM(COALESCE(value,''))='';", PriceFieldArgs());
         }
 
         /// <summary>Moves each card price that reads as a number into the price book, dated today, and off the card.</summary>
@@ -235,13 +244,15 @@ namespace LandscapeSuite.Data
             using (var cmd = c.CreateCommand())
             {
                 cmd.CommandText = "SELECT block_id, field, value FROM block_props WHERE lower(field) IN " + PriceFieldList() + ";";
+                string[] kv = PriceFieldArgs();
+                for (int i = 0; i < kv.Length; i += 2) cmd.Parameters.AddWithValue(kv[i], kv[i + 1]);
                 using (var r = cmd.ExecuteReader())
                     while (r.Read())
                         found.Add(new[] { r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1),
                                           r.IsDBNull(2) ? "" : Convert.ToString(r.GetValue(2), CultureInfo.InvariantCulture) });
             }
             if (found.Count == 0) return;
-            string currency = ScalarText(c, "SELECT value FROM settings WHERE key='boq_currency';") ?? "";
+            string currency = ScalarTextParam(c, "SELECT value FROM settings WHERE key=$k;", "$k", "boq_currency") ?? "";
             string today = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             Exec(c, "BEGIN IMMEDIATE;");
             try
