@@ -1,5 +1,5 @@
-// Stand-in for the AutoCAD API: the publisher's events. The stand-in does not plot or publish; whoever
-// publishes calls the Raise methods in the order a publish job goes.
+// Stand-in for the AutoCAD API: the publisher's events. The stand-in does not plot or publish, so they
+// are never raised.
 namespace Autodesk.AutoCAD.Publishing
 {
     public partial class Publisher
@@ -8,10 +8,5 @@ namespace Autodesk.AutoCAD.Publishing
         public event AboutToBeginPublishingEventHandler AboutToBeginPublishing;
         public event EndPublishEventHandler EndPublish;
         public event CancelledOrFailedPublishingEventHandler CancelledOrFailedPublishing;
-
-        public void RaiseAboutToBeginBackgroundPublishing() => AboutToBeginBackgroundPublishing?.Invoke(this, new AboutToBeginBackgroundPublishingEventArgs());
-        public void RaiseAboutToBeginPublishing() => AboutToBeginPublishing?.Invoke(this, new AboutToBeginPublishingEventArgs());
-        public void RaiseEndPublish() => EndPublish?.Invoke(this, new EndPublishEventArgs());
-        public void RaiseCancelledOrFailedPublishing() => CancelledOrFailedPublishing?.Invoke(this, new CancelledOrFailedPublishingEventArgs());
     }
 }

@@ -214,8 +214,6 @@ namespace Autodesk.Windows
     public partial class RibbonCombo
     {
         public event EventHandler DropDownOpened;
-        /// <summary>The list is opened (by whoever drives the ribbon).</summary>
-        public void OpenDropDown() => DropDownOpened?.Invoke(this, EventArgs.Empty);
     }
 
     public partial class RibbonTextBox

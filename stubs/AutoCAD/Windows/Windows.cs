@@ -11,8 +11,6 @@ namespace Autodesk.AutoCAD.Windows
         public string Title { get; set; }
         public MenuItemCollection MenuItems { get; } = new MenuItemCollection();
         public event EventHandler Popup;
-        /// <summary>The menu is about to show.</summary>
-        public void RaisePopup() => Popup?.Invoke(this, EventArgs.Empty);
     }
 
     public partial class MenuItem
@@ -24,8 +22,6 @@ namespace Autodesk.AutoCAD.Windows
         public bool Visible { get; set; } = true;
         public MenuItemCollection MenuItems { get; } = new MenuItemCollection();
         public event EventHandler Click;
-        /// <summary>The item is chosen.</summary>
-        public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
     }
 
     public partial class MenuItemCollection : IEnumerable<MenuItem>
@@ -61,8 +57,6 @@ namespace Autodesk.AutoCAD.Windows
         public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
         public event StatusBarMouseDownEventHandler MouseDown;
-        /// <summary>The pane is clicked.</summary>
-        public void RaiseMouseDown(StatusBarMouseDownEventArgs e) => MouseDown?.Invoke(this, e);
     }
 
     public partial class PaneCollection : IEnumerable<Pane>
