@@ -203,7 +203,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double DashLengthAt(int index) => Dash(index, "Length", 0.0);
         public void SetDashLengthAt(int index, double value) => SetDash(index, "Length", value);
         public int ShapeNumberAt(int index) => Dash(index, "Shape", 0);
-        public void SetShapeNumberAt(int index, int value) => SetDash(index, "Shape", value);
         public ObjectId ShapeStyleAt(int index) => Dash(index, "Style", ObjectId.Null);
         public void SetShapeStyleAt(int index, ObjectId value) => SetDash(index, "Style", value);
         public Vector2d ShapeOffsetAt(int index) => Dash(index, "Offset", new Vector2d(0, 0));

@@ -154,7 +154,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Database Database => _db;
         public virtual Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
-        public int NumberOfActiveTransactions => _stack.Count;
 
         public virtual Transaction StartTransaction()
         {
@@ -181,7 +180,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // Graphics are not drawn here: a queued flush is counted and FlushGraphics takes the queue.
         public virtual void QueueForGraphicsFlush() => _queuedFlushes++;
         public virtual void FlushGraphics() => _queuedFlushes = 0;
-        internal int QueuedFlushes => _queuedFlushes;
 
         internal Transaction ParentOf(Transaction t)
         {

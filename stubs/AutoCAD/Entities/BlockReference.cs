@@ -9,7 +9,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public partial class BlockReference
     {
-        ObjectId _btr, _dynBtr;
+        ObjectId _btr;
         internal List<ObjectId> _attributes = new List<ObjectId>();
         List<DynProp> _dyn;
 
@@ -23,9 +23,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get => _btr; set { AssertWriteEnabled(); _btr = value; } }
         public string Name => Symbols.NameOf(_btr) ?? "";
 
-        /// <summary>The dynamic block this reference shows (the block itself when it is not an anonymous copy).</summary>
-        public ObjectId DynamicBlockTableRecord => _dynBtr.IsNull ? _btr : _dynBtr;
-        internal void SetDynamicBlockTableRecord(ObjectId id) => _dynBtr = id;
+        /// <summary>The dynamic block this reference shows: the block itself, as the stand-in makes no anonymous copies.</summary>
+        public ObjectId DynamicBlockTableRecord => _btr;
         public bool IsDynamicBlock => (Symbols.Open(DynamicBlockTableRecord) as BlockTableRecord)?.IsDynamicBlock ?? false;
 
         public AttributeCollection AttributeCollection => new AttributeCollection(this);

@@ -105,7 +105,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Highlight() => _highlighted = true;
         public void Unhighlight() => _highlighted = false;
-        internal bool IsHighlighted => _highlighted;
         /// <summary>Asks for a redraw. The stand-in draws nothing: the object is only opened for write, so
         /// that the transaction finds it changed from its fields when it commits.</summary>
         public void RecordGraphicsModified(bool setModified) { if (setModified) AssertWriteEnabled(); }

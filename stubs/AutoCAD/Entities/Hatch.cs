@@ -134,7 +134,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             HatchObjectType = HatchObjectType.GradientObject; GradientType = gradientType; GradientName = gradientName ?? "";
         }
         public void SetGradientColors(GradientColor[] value) => _gradientColors = (GradientColor[])value.Clone();
-        public GradientColor[] GetGradientColors() => (GradientColor[])_gradientColors.Clone();
 
         // ---- loops ----
         public int NumberOfLoops => Loops.Count;

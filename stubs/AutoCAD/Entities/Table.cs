@@ -109,7 +109,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool HasSubSelection => _sub != null;
         public CellRange SubSelection => _sub == null ? null : new CellRange(this, _sub[0], _sub[1], _sub[2], _sub[3]);
-        public void SetSubSelection(CellRange range) => _sub = range == null ? null : new[] { range.TopRow, range.LeftColumn, range.BottomRow, range.RightColumn };
 
         /// <summary>Grows each row to what its cells need: their lines of text, or their blocks at scale.</summary>
         public void GenerateLayout()
