@@ -267,6 +267,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public static double Area(List<Piece> ps) => VectorArea(ps).Length;
 
+        /// <summary>The closed outline through the corners, one line piece a side.</summary>
+        public static List<Piece> Outline(List<Point3d> corners)
+        {
+            var ps = new List<Piece>();
+            for (int i = 0; i < corners.Count; i++) ps.Add(new LinePiece(corners[i], corners[(i + 1) % corners.Count]));
+            return ps;
+        }
         public static Extents3d Extents(IEnumerable<Point3d> pts)
         {
             bool any = false; double x0 = 0, y0 = 0, z0 = 0, x1 = 0, y1 = 0, z1 = 0;

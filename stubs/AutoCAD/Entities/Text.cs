@@ -106,12 +106,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return new List<Point3d> { start, start + a, start + a + u, start + u };
         }
-        internal override List<Piece> Pieces()
-        {
-            var b = Box(); var ps = new List<Piece>();
-            for (int i = 0; i < 4; i++) ps.Add(new LinePiece(b[i], b[(i + 1) % 4]));
-            return ps;
-        }
+        internal override List<Piece> Pieces() => Geo.Outline(Box());
         public override Extents3d GeometricExtents => Geo.Extents(Box());
 
         public override void TransformBy(Matrix3d transform)
@@ -315,12 +310,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var tl = Location + x * left + y * top;
             return new List<Point3d> { tl, tl + x * w, tl + x * w - y * h, tl - y * h };
         }
-        internal override List<Piece> Pieces()
-        {
-            var b = Box(); var ps = new List<Piece>();
-            for (int i = 0; i < 4; i++) ps.Add(new LinePiece(b[i], b[(i + 1) % 4]));
-            return ps;
-        }
+        internal override List<Piece> Pieces() => Geo.Outline(Box());
         public override Extents3d GeometricExtents => Geo.Extents(Box());
 
         public override void TransformBy(Matrix3d transform)
