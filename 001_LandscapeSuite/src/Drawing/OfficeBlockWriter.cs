@@ -203,7 +203,7 @@ namespace LandscapeSuite.Drawing
                 if (!before.TryGetValue(box, out l)) before[box] = l = new List<DBText>();
                 l.Add(tx);
             }
-            TitleBlockWriter.RegApp(db, tr, App);
+            BlockPlacer.EnsureApp(db, tr, App);
             ObjectId layer = ObjectId.Null;
             try { layer = LayerState.Ensure(db, tr, ToolLayers.Of(ToolLayers.TitleBlocks), 7); } catch { }
             var styles = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);

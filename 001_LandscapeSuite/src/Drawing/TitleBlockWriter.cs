@@ -209,7 +209,7 @@ namespace LandscapeSuite.Drawing
 
             // What was written, so the next write can tell a hand's edit; and whose block this is.
             Remember(tr, br, written);
-            RegApp(db, tr, TbDwg.App);
+            BlockPlacer.EnsureApp(db, tr, TbDwg.App);
             br.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, TbDwg.App),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, t.Id ?? ""),
@@ -339,16 +339,6 @@ namespace LandscapeSuite.Drawing
                 return tr.GetObject(id, OpenMode.ForRead) as BlockReference;
             }
             catch { return null; }
-        }
-
-        internal static void RegApp(Database db, Transaction tr, string app)
-        {
-            var t = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-            if (t.Has(app)) return;
-            t.UpgradeOpen();
-            var r = new RegAppTableRecord { Name = app };
-            t.Add(r);
-            tr.AddNewlyCreatedDBObject(r, true);
         }
 
         private static string SafeName(Layout lay)

@@ -190,7 +190,7 @@ namespace LandscapeSuite.Drawing
         internal static void Laid(Database db, Transaction tr, BlockReference br)
         {
             Project p = Db.GetCurrentProject();
-            TitleBlockWriter.RegApp(db, tr, TbFrame.App);
+            BlockPlacer.EnsureApp(db, tr, TbFrame.App);
             br.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, TbFrame.App),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, p != null ? p.Id ?? "" : ""),
