@@ -225,13 +225,15 @@ namespace LandscapeSuite.Drawing
             return made;
         }
 
-        /// <summary>The suite's own plain bubble (a unit box, or a circle for the round shape)
-        /// with a CODE line over a QTY line; kept once per shape in the drawing.</summary>
+        /// <summary>The suite's own plain bubble (a box, or a circle for the round shape) with a
+        /// CODE line over a QTY line, sized so the code reads at the text height th (the bubble is
+        /// placed at scale 1); kept once per shape in the drawing.</summary>
         private static ObjectId EnsureBubble(Database db, Transaction tr, string shape, double th, out ObjectId codeAtt, out ObjectId qtyAtt)
         {
             bool round = string.Equals(shape, "circle", StringComparison.OrdinalIgnoreCase)
                       || string.Equals(shape, "round", StringComparison.OrdinalIgnoreCase);
             string name = "LS_BUBBLE_" + (round ? "ROUND" : "RECT");
+            double k = th > 0 ? th / 0.5 : 1.0;   // the shape is drawn for a code line 0.5 high
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             BlockTableRecord btr;
             if (bt.Has(name))
@@ -243,22 +245,22 @@ namespace LandscapeSuite.Drawing
                 bt.Add(btr);
                 tr.AddNewlyCreatedDBObject(btr, true);
                 Entity outline;
-                if (round) outline = new Circle(Point3d.Origin, Vector3d.ZAxis, 1.2);
+                if (round) outline = new Circle(Point3d.Origin, Vector3d.ZAxis, 1.2 * k);
                 else
                 {
                     var pl = new Polyline(4);
-                    pl.AddVertexAt(0, new Point2d(-1.2, -0.8), 0, 0, 0);
-                    pl.AddVertexAt(1, new Point2d(1.2, -0.8), 0, 0, 0);
-                    pl.AddVertexAt(2, new Point2d(1.2, 0.8), 0, 0, 0);
-                    pl.AddVertexAt(3, new Point2d(-1.2, 0.8), 0, 0, 0);
+                    pl.AddVertexAt(0, new Point2d(-1.2 * k, -0.8 * k), 0, 0, 0);
+                    pl.AddVertexAt(1, new Point2d(1.2 * k, -0.8 * k), 0, 0, 0);
+                    pl.AddVertexAt(2, new Point2d(1.2 * k, 0.8 * k), 0, 0, 0);
+                    pl.AddVertexAt(3, new Point2d(-1.2 * k, 0.8 * k), 0, 0, 0);
                     pl.Closed = true;
                     outline = pl;
                 }
                 btr.AppendEntity(outline);
                 tr.AddNewlyCreatedDBObject(outline, true);
             }
-            codeAtt = EnsureAttdef(db, tr, btr, ObjectId.Null, CodeTag, 0.5, new Point3d(0, 0.3, 0));
-            qtyAtt = EnsureAttdef(db, tr, btr, ObjectId.Null, QtyTag, 0.4, new Point3d(0, -0.35, 0));
+            codeAtt = EnsureAttdef(db, tr, btr, ObjectId.Null, CodeTag, 0.5 * k, new Point3d(0, 0.3 * k, 0));
+            qtyAtt = EnsureAttdef(db, tr, btr, ObjectId.Null, QtyTag, 0.4 * k, new Point3d(0, -0.35 * k, 0));
             return btr.ObjectId;
         }
 
