@@ -80,7 +80,7 @@ namespace LandscapeSuite.Drawing
 
         /// <summary>
         /// The turn that takes something drawn flat along the world X, about the given world point,
-        /// onto the UCS: the UCS X angle about the UCS normal.
+        /// onto the UCS: the UCS X angle (as seen in the world XY plane) about the world Z there.
         /// </summary>
         public static Matrix3d TurnAbout(Matrix3d ucs, Point3d at)
         {
