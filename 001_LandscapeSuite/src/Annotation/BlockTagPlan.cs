@@ -139,6 +139,37 @@ namespace LandscapeSuite.Annotation
                     plan.NameOf[b.Pid] = nm;
                 }
 
+            // The bed law, where many are planned: in bedLook (the setting where none is given) a
+            // bed is boxed, or each species with two or more unclaimed plants in it gets one leader
+            // (a clump stamped with its bed); plants a bed tag takes or a standing stamp covers
+            // get no tag of their own.
+            if (many)
+            {
+                Dictionary<string, string> bedOf = CalloutPlacer.BedOfPlants(db, tr);
+                HashSet<string> bedClaims = CalloutPlacer.ClaimsFor(db, tr);
+                var byHandle = new Dictionary<string, BlockInfo>(StringComparer.OrdinalIgnoreCase);
+                var plants = new List<BedTagLaw.Plant>();
+                foreach (BlockInfo b in all)
+                {
+                    string bed;
+                    if (b.Owner == null || !bedOf.TryGetValue(b.Owner, out bed)) continue;
+                    if (scope != null && !(ids.ContainsKey(b.Owner) && scope.Contains(ids[b.Owner]))) continue;
+                    byHandle[b.Owner] = b;
+                    plants.Add(new BedTagLaw.Plant { Handle = b.Owner, Pid = b.Pid, Bed = bed, Untagged = !claimed.Contains(b.Owner), Claimed = bedClaims.Contains(b.Owner) });
+                }
+                BedTagLaw.Plan bp = BedTagLaw.Groups(plants, CalloutPlacer.BedTagKeys(db, tr), bedLook ?? CalloutPlacer.BedLookNow());
+                plan.BedBoxes.AddRange(bp.Boxes);
+                foreach (BedTagLaw.Group g in bp.Leaders)
+                {
+                    var c = new Clump { Pid = g.Pid, Bed = g.Bed, Vk = byHandle[g.Members[0]].Vk ?? "" };
+                    foreach (string h in g.Members) c.Members.Add(byHandle[h]);
+                    plan.Clumps.Add(c);
+                }
+                plan.BedLeaders = bp.Leaders.Count;
+                todo.RemoveAll(b => bp.Taken.Contains(b.Owner) || bp.Credited.Contains(b.Owner));
+                if (todo.Count == 0 && plan.Clumps.Count == 0) return plan;
+            }
+
             // Clumps of the same plant, where asked for.
             double mpu = MetersPerUnit(db);
             var singles = new List<BlockInfo>();
