@@ -20,8 +20,6 @@ namespace LandscapeSuite.UI
         public static bool CtrlOnly { get; private set; }
         /// <summary>The object under the pointer is lit while its card shows.</summary>
         public static bool LightIt { get; private set; } = true;
-        /// <summary>The handle the last Look at It was about.</summary>
-        public static string LookedAt { get; private set; }
 
         /// <summary>The hover settings as last saved.</summary>
         public static void RestoreFromSettings()
@@ -41,7 +39,7 @@ namespace LandscapeSuite.UI
             return About(id).Count;
         }
 
-        /// <summary>Open Project Health on the selected object's findings.</summary>
+        /// <summary>Says the selected object's findings on the command line and opens Project Health.</summary>
         public static void HealthLookGo()
         {
             try
@@ -53,7 +51,6 @@ namespace LandscapeSuite.UI
                 if (r.Status != PromptStatus.OK || r.Value == null || r.Value.Count != 1) return;
                 ObjectId id = r.Value.GetObjectIds()[0];
                 var found = About(id);
-                LookedAt = id.Handle.ToString();
                 doc.Editor.WriteMessage("\n" + Brand.LinePrefix + " " + found.Count + " finding" + (found.Count == 1 ? "" : "s")
                                         + " about this object" + (found.Count > 0 ? ": " + string.Join(" · ", found.ConvertAll(p => p.Text ?? "").ToArray()) : "") + "\n");
                 view.ShowProjectHealth();
