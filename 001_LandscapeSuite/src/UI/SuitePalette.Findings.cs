@@ -137,6 +137,7 @@ namespace LandscapeSuite.UI
                     Detail = detail,
                     FixWord = fix2 != null ? fix2[2] : kind == "code" ? "Update the Tags" : kind == "cob" ? null : "Restyle",
                     Fix2Word = fix2 != null ? fix2[0] : null,
+                    Fix2Tip = fix2 != null ? fix2[1] : null,
                     DataOnly = path == null,
                 };
                 if (path != null)
