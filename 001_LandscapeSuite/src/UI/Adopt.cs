@@ -35,7 +35,7 @@ namespace LandscapeSuite.UI
                           + (theirs == null ? "like its own" : "\"" + theirs.Name + "\"") + " — make the shelf, then merge again.";
                     return null;
                 }
-                string root = RootName(mine, shelf);
+                string root = Domain.RootName(shelf.Id, mine) ?? "";
                 string rel = null;
                 if (!def.IsDataCard)
                 {
@@ -78,19 +78,6 @@ namespace LandscapeSuite.UI
                 why = "\"" + def.Name + "\" was not merged: " + ex.Message;
                 return null;
             }
-        }
-
-        // The top of the shelf's tree, the library root its files are filed under.
-        private static string RootName(List<Category> cats, Category c)
-        {
-            var seen = new HashSet<string>(StringComparer.Ordinal);
-            while (c != null && !string.IsNullOrEmpty(c.ParentId) && seen.Add(c.Id))
-            {
-                var up = cats.FirstOrDefault(x => x.Id == c.ParentId);
-                if (up == null) break;
-                c = up;
-            }
-            return c == null ? "" : c.Name;
         }
     }
 
