@@ -17,6 +17,8 @@ namespace LandscapeSuite.Core
 
         /// <summary>The least and the most one repeat may measure on paper, mm.</summary>
         public const double MinMm = 0.2, MaxMm = 50.0;
+        /// <summary>A module is shown at true size only where it prints this big on paper, mm.</summary>
+        public const double ModuleMinMm = 5.0, ModuleMaxMm = 10.0;
         /// <summary>Preview stage units in one sheet millimetre.</summary>
         public const double StageUnitsPerMm = 25.0;
 
@@ -65,14 +67,14 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>The paper size worked out: a motif at its own size, a module at true size at the
-        /// sheet's scale (where that can be shown), else the default.</summary>
+        /// sheet's scale (where it prints 5–10 mm), else the default.</summary>
         public static double AutoMm(Shape shape, double moduleMm, double den, bool plantMode)
         {
             if (shape != null && shape.Motif) return MotifMm();
             if (moduleMm > 0 && den > 0)
             {
                 double m = moduleMm / den;
-                if (m >= MinMm && m <= MaxMm) return m;
+                if (m >= ModuleMinMm && m <= ModuleMaxMm) return m;
             }
             return Default(plantMode);
         }
