@@ -150,14 +150,7 @@ namespace LandscapeSuite.Core
             using (doc.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!rat.Has(App))
-                {
-                    rat.UpgradeOpen();
-                    var rec = new RegAppTableRecord { Name = App };
-                    rat.Add(rec);
-                    tr.AddNewlyCreatedDBObject(rec, true);
-                }
+                LandscapeSuite.Drawing.BlockPlacer.EnsureApp(db, tr, App);
                 string layer = Layer;
                 LayerState.Ensure(db, tr, layer);
                 var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
