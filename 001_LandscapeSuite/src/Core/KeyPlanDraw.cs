@@ -25,10 +25,11 @@ namespace LandscapeSuite.Core
 
         private static Document Doc() { return CoreApp.DocumentManager.MdiActiveDocument; }
 
+        // 0 where neither the project nor the drawing declares a unit (MmPerUnitOf reads 1 there).
         private static double MmPerUnit(Database db)
         {
-            double r = ThumbnailService.MmPerUnitOf(db);
-            return r > 0 ? r : 0;
+            if (ThumbnailService.ProjectUnitName() == null && ThumbnailService.UnitNameToMm(ThumbnailService.UnitShortOf(db)) <= 0) return 0;
+            return ThumbnailService.MmPerUnitOf(db);
         }
 
         /// <summary>The angle of the drawing's current UCS X axis, degrees; null with no drawing.</summary>
