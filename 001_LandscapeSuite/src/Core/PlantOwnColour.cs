@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -137,8 +136,7 @@ namespace LandscapeSuite.Core
         public static string Hex(double hue, double strength, double light)
         {
             byte[] c = Rgb(hue, strength, light);
-            return "#" + c[0].ToString("X2", CultureInfo.InvariantCulture) + c[1].ToString("X2", CultureInfo.InvariantCulture)
-                   + c[2].ToString("X2", CultureInfo.InvariantCulture);
+            return TabColours.Hex(c[0], c[1], c[2]);
         }
     }
 }
