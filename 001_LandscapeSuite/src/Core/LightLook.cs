@@ -66,7 +66,7 @@ namespace LandscapeSuite.Core
 
         static int AciOf(byte[] rgb)
         {
-            // The seven named index colours and white, by distance.
+            // The seven named index colours (7 is white), grey 8 and orange 30, by distance.
             var named = new[]
             {
                 new[] { 1, 255, 0, 0 }, new[] { 2, 255, 255, 0 }, new[] { 3, 0, 255, 0 }, new[] { 4, 0, 255, 255 },
