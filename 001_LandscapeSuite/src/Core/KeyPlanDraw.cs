@@ -25,10 +25,11 @@ namespace LandscapeSuite.Core
 
         private static Document Doc() { return CoreApp.DocumentManager.MdiActiveDocument; }
 
+        // 0 where neither the project nor the drawing declares a unit (MmPerUnitOf reads 1 there).
         private static double MmPerUnit(Database db)
         {
-            double r = ThumbnailService.MmPerUnitOf(db);
-            return r > 0 ? r : 0;
+            if (ThumbnailService.ProjectUnitName() == null && ThumbnailService.UnitNameToMm(ThumbnailService.UnitShortOf(db)) <= 0) return 0;
+            return ThumbnailService.MmPerUnitOf(db);
         }
 
         /// <summary>The angle of the drawing's current UCS X axis, degrees; null with no drawing.</summary>
@@ -150,14 +151,7 @@ namespace LandscapeSuite.Core
             using (doc.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!rat.Has(App))
-                {
-                    rat.UpgradeOpen();
-                    var rec = new RegAppTableRecord { Name = App };
-                    rat.Add(rec);
-                    tr.AddNewlyCreatedDBObject(rec, true);
-                }
+                LandscapeSuite.Drawing.BlockPlacer.EnsureApp(db, tr, App);
                 string layer = Layer;
                 LayerState.Ensure(db, tr, layer);
                 var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
