@@ -36,7 +36,8 @@ namespace LandscapeSuite.Core
         public static string DomainOf(string itemKey)
         {
             if (string.IsNullOrWhiteSpace(itemKey)) return "";
-            BlockDef def = Db.BlockJobFirst(itemKey);
+            // A name reads through the id of the item of that name.
+            BlockDef def = Db.BlockJobFirst(CountEngine.KeyForStoredName(itemKey));
             if (def == null) return "";
             List<Category> cats = Db.GetCategoriesFlat();
             string root = Domain.RootName(def.CategoryId, cats) ?? "";
