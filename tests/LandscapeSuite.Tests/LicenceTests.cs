@@ -26,9 +26,18 @@ namespace LandscapeSuite.Tests
 
                 Licence.UseForTest(Paid(now), now);
                 Assert.Equal(LicenceState.Ok, Licence.State(now));
-                Assert.Equal(LicenceState.OfflineTooLong, Licence.State(now.AddDays(8)));
-                Assert.Equal(LicenceState.Ended, Licence.State(now.AddDays(31)));
                 Assert.Equal(LicenceState.ClockWrong, Licence.State(now.AddDays(-2)));
+
+                // Past dates rather than a clock moved on: the clock the licence has seen only moves forward, and the
+                // commands tested after this one run today.
+                LicencePayload offline = Paid(now);
+                offline.OfflineUntil = now.AddDays(-1);
+                Licence.UseForTest(offline, now);
+                Assert.Equal(LicenceState.OfflineTooLong, Licence.State(now));
+                LicencePayload ended = Paid(now);
+                ended.EndsAt = now.AddDays(-1);
+                Licence.UseForTest(ended, now);
+                Assert.Equal(LicenceState.Ended, Licence.State(now));
 
                 LicencePayload other = Paid(now);
                 other.Pc = "another-pc";

@@ -79,13 +79,15 @@ namespace LandscapeSuite.Core
             return Default(plantMode);
         }
 
-        /// <summary>A hatch's paper size: as typed, else worked out.</summary>
+        /// <summary>A hatch's paper size: as typed, else worked out; 0 where its pattern's repeat is
+        /// not known.</summary>
         public static double Effective(AllocatedHatch a, double den, bool plantMode)
         {
             if (a == null || string.IsNullOrEmpty(a.Pattern)) return 0;
-            if (a.PaperTyped && a.PaperMm > 0) return a.PaperMm;
             Shape s = null;
             try { s = ShapeOf == null ? null : ShapeOf(a.Pattern); } catch { s = null; }
+            if (s == null) return 0;
+            if (a.PaperTyped && a.PaperMm > 0) return a.PaperMm;
             return AutoMm(s, a.ModuleMm, den, plantMode);
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the AutoCAD API: the stand-in's own drawing file (UTF-8 text, not the host's DWG format).
-//   LSDWG 1
+//   AC1032 LSDWG 1    (it opens with the version tag a DWG file opens with, so a file is known as a drawing)
 //   ROOTS <handles of: named objects dictionary, block, layer, linetype, text style, dim style, regapp, ucs, view, viewport tables>
 //   HEADER <n>        then n value lines (the header values)
 //   OBJECT <handle> <type> <owner handle> <n>   then n value lines (the object's ObjectFields), once per live object
@@ -107,7 +107,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     internal static class DwgFile
     {
-        private const string Magic = "LSDWG 1";
+        private const string Magic = "AC1032 LSDWG 1";
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public static string Write(Database db)

@@ -126,6 +126,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetHatchPattern(HatchPatternType patType, string patName)
         {
             PatternType = patType; PatternName = patName ?? "";
+            _builtTurn = UcsTurn();
             if (patType != HatchPatternType.UserDefined && !IsSolidFill && Families() == null)
                 throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Pattern " + patName + " was not found.");
         }
@@ -325,6 +326,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         // ---- the pattern ----
+        // As in AutoCAD, the pattern's lines are laid from the UCS current when SetHatchPattern runs: PatternAngle
+        // is measured from that UCS's X axis, which lies at this bearing in the hatch's own plane.
+        double _builtTurn;
+        double UcsTurn()
+        {
+            var doc = ApplicationServices.Core.Application.DocumentManager.GetDocument(Database ?? HostApplicationServices.WorkingDatabase);
+            if (doc == null) return 0;
+            Vector3d x = doc.Editor.CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis;
+            return x.IsParallelTo(Normal) ? 0 : Geo.AngleInOcs(x, Normal);
+        }
         public int NumberOfPatternDefinitions => (Families() ?? new List<PatternDefinition>()).Count;
         public PatternDefinition GetPatternDefinitionAt(int index)
         {
@@ -333,7 +344,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return f[index];
         }
 
-        /// <summary>The pattern's line families, turned by PatternAngle and scaled; null when a
+        /// <summary>The pattern's line families, turned by PatternAngle from the UCS they were built in and scaled; null when a
         /// named pattern cannot be found in a .pat file.</summary>
         List<PatternDefinition> Families()
         {
@@ -342,17 +353,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (PatternType == HatchPatternType.UserDefined)
             {
                 double sp = PatternSpace;
-                foreach (var a in PatternDouble ? new[] { PatternAngle, PatternAngle + Math.PI / 2 } : new[] { PatternAngle })
+                double turn = PatternAngle + _builtTurn;
+                foreach (var a in PatternDouble ? new[] { turn, turn + Math.PI / 2 } : new[] { turn })
                     r.Add(new PatternDefinition(a, 0, 0, -Math.Sin(a) * sp, Math.Cos(a) * sp, new double[0]));
                 return r;
             }
             var lines = PatLines(PatternType, PatternName, Database);
             if (lines == null) return null;
-            double c = Math.Cos(PatternAngle), s = Math.Sin(PatternAngle), k = PatternScale;
+            double at = PatternAngle + _builtTurn, c = Math.Cos(at), s = Math.Sin(at), k = PatternScale;
             foreach (var l in lines)
             {
                 // angle, x, y, dx (along the line), dy (across), dashes...
-                double a = l[0] * Math.PI / 180, la = a + PatternAngle;
+                double a = l[0] * Math.PI / 180, la = a + at;
                 double bx = (l[1] * c - l[2] * s) * k, by = (l[1] * s + l[2] * c) * k;
                 double ox = (l[3] * Math.Cos(la) - l[4] * Math.Sin(la)) * k, oy = (l[3] * Math.Sin(la) + l[4] * Math.Cos(la)) * k;
                 var dashes = new double[l.Length - 5];
