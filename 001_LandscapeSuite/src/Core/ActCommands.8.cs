@@ -92,6 +92,76 @@ namespace LandscapeSuite.Core
             finally { Inside = false; Current = null; }
         }
 
+        // ---- Sent, never registered till now: LSTILETIDY · LSTILESTEPROOM · LSTILESTEPDONE ·
+        //      LSSITEBOUNDARY · LSSITEBUILDING · LSCARD ----
+
+        /// <summary>Tidy Them on Health's Old Tile Frames row: the erase it queued, as one command
+        /// so one Ctrl+Z puts it all back.</summary>
+        [CommandMethod(ActCommands.TileTidy, CommandFlags.Modal)]
+        public static void CmdTileTidy() { Execute(TileTidy); }
+
+        /// <summary>The Block Editor opened on the tile: its room is set up. A step the tile sends,
+        /// never typed.</summary>
+        [CommandMethod(ActCommands.TileRoomStep, CommandFlags.Modal)]
+        public static void CmdTileRoom()
+        {
+            if (!TileEditorRoom.TakeRoomSent())
+            {
+                Say("that is a step of the tile, never typed: LSTILEEDIT opens the tile.");
+                return;
+            }
+            try { TileEditorRoom.Room(); }
+            catch (Exception ex) { Fault.Note("ActCommands.LSTILESTEPROOM — the tile's room", ex); }
+        }
+
+        /// <summary>The Block Editor closed on the tile: what was drawn is saved, or the edit
+        /// block goes. A step the tile sends, never typed.</summary>
+        [CommandMethod(ActCommands.TileDoneStep, CommandFlags.Modal)]
+        public static void CmdTileDone()
+        {
+            if (!TileEditorRoom.TakeDoneSent())
+            {
+                Say("that is a step of the tile, never typed: LSTILEEDIT opens the tile.");
+                return;
+            }
+            Inside = true; Current = TileDoneStep;
+            try { TileEditorRoom.Done(); }
+            catch (Exception ex) { Fault.Note("ActCommands.LSTILESTEPDONE — the tile's close", ex); }
+            finally { Inside = false; Current = null; }
+        }
+
+        [CommandMethod(ActCommands.SiteBoundary, CommandFlags.Modal)]
+        public static void CmdSiteBoundary() { Typed(SiteBoundary, SitePickCommand.TypedBoundary); }
+        [CommandMethod(ActCommands.SiteBuilding, CommandFlags.Modal)]
+        public static void CmdSiteBuilding() { Typed(SiteBuilding, SitePickCommand.TypedBuilding); }
+
+        /// <summary>Open Its Card: the card of what the right-click menu or the double-click
+        /// handed over, else of the pick set.</summary>
+        [CommandMethod(ActCommands.Card, CommandFlags.UsePickSet)]
+        public static void CmdCard()
+        {
+            try
+            {
+                var doc = CoreApp.DocumentManager.MdiActiveDocument;
+                if (doc == null) return;
+                var ids = HatchContextMenu.TakePending(doc);
+                if (ids == null)
+                {
+                    var sel = doc.Editor.SelectImplied();
+                    if (sel.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK && sel.Value != null && sel.Value.Count > 0)
+                        ids = sel.Value.GetObjectIds();
+                }
+                if (ids == null) { Say("Open Its Card: nothing picked — right-click a plant, an area or a kerb run."); return; }
+                string id, vk, picked; bool found;
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                { found = HatchContextMenu.ReadCard(tr, ids, out id, out vk, out picked); tr.Commit(); }
+                if (!found) { Say("Open Its Card: what was picked is none of the suite's items — it has no card."); return; }
+                PluginEntry.EnsurePalette();
+                if (HatchContextMenu.OpenDataSheet != null) HatchContextMenu.OpenDataSheet(id, vk);
+            }
+            catch (Exception ex) { Stopped(Card, ex); }
+        }
+
         private static void Say(string s)
         {
             // Messages are best effort: a missing or closing document, or a failing editor, must
