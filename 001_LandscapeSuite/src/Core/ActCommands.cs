@@ -264,6 +264,38 @@ namespace LandscapeSuite.Core
         /// a dialog or a question box, and those cannot open from under Design Line's keyboard
         /// hook (an input the platform reads as the dialog's own is corrupted mid-prompt).</summary>
         public static Action TypedSnap, TypedSnapList, TypedSnapRestore, TypedMakeSheets;
+
+        // The Sheets tab's four buttons, typed: each door opens its own dialog. With no door set
+        // the queue serves the command.
+        [CommandMethod(Snap)]
+        public static void CmdSnap() => SheetDoor(Snap, TypedSnap);
+        [CommandMethod(SnapList)]
+        public static void CmdSnapList() => SheetDoor(SnapList, TypedSnapList);
+        [CommandMethod(SnapRestore)]
+        public static void CmdSnapRestore() => SheetDoor(SnapRestore, TypedSnapRestore);
+        [CommandMethod(MakeSheets)]
+        public static void CmdMakeSheets() => SheetDoor(MakeSheets, TypedMakeSheets);
+
+        static void SheetDoor(string command, Action door)
+        {
+            if (door == null) { Execute(command); return; }
+            try { door(); } catch (System.Exception ex) { Fault.Note("ActCommands." + command, ex); }
+        }
+
+        // Propose the Clouds: the palette's batch queues it in each drawing.
+        [CommandMethod(RevClouds)]
+        public static void CmdRevClouds() => Execute(RevClouds);
+
+        // Make the Paths Relative: queued by a sheet file's door, or typed in the drawing in front.
+        [CommandMethod(XrefRelative)]
+        public static void CmdXrefRelative()
+        {
+            bool queued;
+            lock (Gate) queued = _queued.ContainsKey(XrefRelative);
+            if (queued) { Execute(XrefRelative); return; }
+            Typed(XrefRelative, () => SheetFileActs.MakeRelative());
+        }
+
         public const string SiteBoundary = "LSSITEBOUNDARY";
         public const string SiteBuilding = "LSSITEBUILDING";
         public const string TablePut = "LSTABLEPUT";

@@ -68,8 +68,8 @@ namespace LandscapeSuite.Core
                 if (from == null) return null;
                 // Different roots, such as C: and D: or two shares, have no relative form.
                 if (!string.Equals(Path.GetPathRoot(from), Path.GetPathRoot(to), StringComparison.OrdinalIgnoreCase)) return null;
-                string[] fromParts = from.TrimEnd('\\').Split('\\');
-                string[] toParts = to.Split('\\');
+                string[] fromParts = from.TrimEnd('\\', '/').Split('\\', '/');
+                string[] toParts = to.Split('\\', '/');
                 int same = 0;
                 // The last part of the target is its file name, so it is never counted as a shared
                 // folder.

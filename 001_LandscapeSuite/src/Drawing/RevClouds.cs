@@ -62,6 +62,7 @@ namespace LandscapeSuite.Drawing
                 if (s != null && SheetSet.IsIssued(s) && DrawingFactsReader.SamePath(s.Path ?? "", path)
                     && !string.IsNullOrEmpty(s.Layout)) sheets.Add(s);
             int drawn = 0, changed = 0;
+            var layers = new List<string>();
             bool ok = CommandBridge.RunInDocument(delegate(Document d, Transaction tr)
             {
                 Database db = d.Database;
@@ -158,6 +159,7 @@ namespace LandscapeSuite.Drawing
                     changed++;
                     RegApp(db, tr);
                     ObjectId layerId = EnsureLayer(db, tr, RevCloudPlan.Layer(letter));
+                    if (!layers.Contains(RevCloudPlan.Layer(letter))) layers.Add(RevCloudPlan.Layer(letter));
                     ObjectId styleId = TitleBlockWriter.EnsureStyle(db, tr, "Arial");
                     foreach (double[] b in plan.Boxes)
                     {
@@ -171,7 +173,7 @@ namespace LandscapeSuite.Drawing
             if (!ok) { Say(doc, "the clouds were not proposed (the command line said why)."); return -1; }
             Say(doc, drawn == 0
                 ? "nothing came, went or moved inside the cuts of " + System.IO.Path.GetFileNameWithoutExtension(path) + "'s issued sheets — no cloud proposed."
-                : drawn.ToString() + " cloud" + (drawn == 1 ? "" : "s") + " proposed on " + changed.ToString() + " sheet" + (changed == 1 ? "" : "s") + " (" + RevCloudPlan.Layer(NextLetter(null)) + ") — keep them or erase the ones you do not want; one Ctrl+Z takes them all back.");
+                : drawn.ToString() + " cloud" + (drawn == 1 ? "" : "s") + " proposed on " + changed.ToString() + " sheet" + (changed == 1 ? "" : "s") + " (" + string.Join(", ", layers.ToArray()) + ") — keep them or erase the ones you do not want; one Ctrl+Z takes them all back.");
             return drawn;
         }
 
