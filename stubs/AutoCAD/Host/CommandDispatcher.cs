@@ -35,6 +35,9 @@ namespace StandIn.Host
             _builtIn = new Dictionary<string, Func<Document, CommandOutcome>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["QSAVE"] = QSave,
+                ["MLEADER"] = HostCommands.MLeader,
+                ["UNDO"] = HostCommands.Undo,
+                ["CLOSE"] = HostCommands.Close,
             };
         }
 
@@ -191,7 +194,7 @@ namespace StandIn.Host
         }
 
         /// <summary>Saves the drawing under its name (asking for one when it has none yet).</summary>
-        static CommandOutcome QSave(Document doc)
+        internal static CommandOutcome QSave(Document doc)
         {
             string path = doc.Name;
             if (!doc.IsNamedDrawing)

@@ -1,6 +1,7 @@
 // Stand-in for the AutoCAD API, host side: where the command line writes, and where prompt answers come from.
 // Answers are read in this order: keystrokes queued by SendStringToExecute or Editor.Command, then scripted
-// answer lines (tests), then the host's reader (standard input). An exhausted input answers Esc.
+// answer lines (tests), then the host's reader (standard input). An exhausted input answers Esc. A backslash keystroke
+// (Editor.Command's pause) leaves that one prompt to the user: the next scripted line or the reader answers it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,8 @@ namespace StandIn.Host
     {
         /// <summary>The line that answers a prompt with Esc.</summary>
         public const string Cancel = "*Cancel*";
+        /// <summary>The keystroke that pauses for the user's own answer.</summary>
+        const string Pause = "\\";
 
         readonly LinkedList<string> _keys = new LinkedList<string>();
         readonly LinkedList<string> _lines = new LinkedList<string>();
@@ -73,7 +76,8 @@ namespace StandIn.Host
         public string Next(out bool echo)
         {
             echo = true;
-            if (_keys.Count > 0) return TakeKey();
+            if (_keys.Count > 0 && _keys.First.Value != Pause) return TakeKey();
+            if (_keys.Count > 0) TakeKey();
             if (_lines.Count > 0) { string l = _lines.First.Value; _lines.RemoveFirst(); return l; }
             echo = EchoReader;
             return Reader?.ReadLine();

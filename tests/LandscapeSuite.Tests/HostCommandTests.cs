@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using LandscapeSuite.Core;
+using LandscapeSuite.Data;
+using LandscapeSuite.Drawing;
+using StandIn.Host;
+using Xunit;
+
+namespace LandscapeSuite.Tests
+{
+    /// <summary>Jobs that call the host's own commands (MLEADER, UNDO, CLOSE) through Editor.Command or the
+    /// command line.</summary>
+    [Collection("Suite")]
+    public class HostCommandTests : IClassFixture<HostCommandTests.Planted>
+    {
+        /// <summary>A project with one plant (Birch) on the Softscape tree; the tree is made here when the library
+        /// has none yet, and taken out again at the end.</summary>
+        public sealed class Planted : IDisposable
+        {
+            internal readonly string Pid, Birch;
+            readonly bool _madeTrees;
+
+            public Planted()
+            {
+                Suite.Start();
+                Db.EnsureCreated();
+                _madeTrees = !Db.HasCategories();
+                if (_madeTrees) Db.AddCategory(null, "Softscape", 1, "L-PLNT");
+                Pid = Db.CreateProject("hc", "Host Commands", "", "").Id;
+                Category soft = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Softscape");
+                Birch = Db.RegisterBlock(soft.Id, "Birch", null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(Birch, true);
+            }
+
+            public void Dispose()
+            {
+                if (!_madeTrees) return;
+                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
+                Db.LibraryChanged();
+            }
+        }
+
+        readonly string _birch;
+
+        public HostCommandTests(Planted project)
+        {
+            Db.SetCurrentProject(project.Pid);
+            _birch = project.Birch;
+        }
+
+        /// <summary>A new drawing kept on disk, open in front with a plot scale of 1:200 while the test runs;
+        /// closed again afterwards (unless the test closed it).</summary>
+        static void InDrawing(string file, Action<Document> test)
+        {
+            string path = Path.Combine(TestRoot.Dir, file);
+            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
+            Document front = Suite.Drawing;
+            Document doc = Application.DocumentManager.Open(path, false);
+            Ink.SetTypedDenominator(path, 200);
+            try { test(doc); }
+            finally
+            {
+                Ink.SetTypedDenominator(path, 0);
+                if (Application.DocumentManager.Contains(doc)) doc.CloseAndDiscard();
+                Application.DocumentManager.MdiActiveDocument = front;
+            }
+        }
+
+        /// <summary>A Birch (a circle of 500) placed at the point and stamped as the suite stamps its plants; its id.</summary>
+        ObjectId Plant(Document doc, double x, double y)
+        {
+            Database db = doc.Database;
+            using (doc.LockDocument())
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                ObjectId def;
+                if (bt.Has("Birch")) def = bt["Birch"];
+                else
+                {
+                    var rec = new BlockTableRecord { Name = "Birch" };
+                    def = bt.Add(rec);
+                    tr.AddNewlyCreatedDBObject(rec, true);
+                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 500);
+                    rec.AppendEntity(c);
+                    tr.AddNewlyCreatedDBObject(c, true);
+                }
+                var apps = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
+                if (!apps.Has(HatchPlacer.AppName)) { var app = new RegAppTableRecord { Name = HatchPlacer.AppName }; apps.Add(app); tr.AddNewlyCreatedDBObject(app, true); }
+                var br = new BlockReference(new Point3d(x, y, 0), def);
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                ms.AppendEntity(br);
+                tr.AddNewlyCreatedDBObject(br, true);
+                br.XData = HatchPlacer.IdentityXData(_birch, "Birch", null, null);
+                tr.Commit();
+                return br.ObjectId;
+            }
+        }
+
+        /// <summary>The model space entities of the type, read in one transaction.</summary>
+        static List<T> All<T>(Database db, Transaction tr) where T : Entity =>
+            ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
+
+        static string[] Words(Entity e, string app) =>
+            (e.GetXDataForApplication(app)?.AsArray() ?? new TypedValue[0]).Skip(1).Select(v => Convert.ToString(v.Value)).ToArray();
+
+        // LSTAGONE: a suite plant picked gets its tag laid by the suite's own rules through the host's MLEADER: a
+        // multileader in the suite's tag style, its arrow on the plant, on the tag layer, stamped with the plant and
+        // as laid by Tag One; its undo group opens and closes through the host's UNDO.
+        [Fact]
+        public void TagOneLaysATagOnThePickedPlant()
+        {
+            InDrawing("tagone.dwg", doc =>
+            {
+                ObjectId plant = Plant(doc, 5000, 5000);
+                int before = Suite.Said.Length;
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTAGONE", plant.Handle.ToString(), ""));
+                string said = Suite.Said.Substring(before);
+                Assert.Contains("Tag One: 1 tag placed.", said);
+                Assert.DoesNotContain("Unknown command", said);
+                Database db = doc.Database;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    MLeader tag = All<MLeader>(db, tr).Single();
+                    var styles = (DBDictionary)tr.GetObject(db.MLeaderStyleDictionaryId, OpenMode.ForRead);
+                    Assert.Equal(styles.GetAt("LS_CALLOUT"), tag.MLeaderStyle);
+                    Assert.Equal(ContentType.BlockContent, tag.ContentType);
+                    Assert.Equal(new Point3d(5000, 5000, 0), tag.GetFirstVertex(tag.GetLeaderLineIndexes(tag.GetLeaderIndexes()[0])[0]));
+                    Assert.Equal("L-ANNO-CALLOUT", tag.Layer);
+                    Assert.Equal(new[] { _birch, "Birch" }, Words(tag, "LS_CALLOUT").Take(2));
+                    Assert.Contains("how=LSTAGONE", Words(tag, "LS_TAGORIGIN"));
+                }
+            });
+        }
+
+        // LSTAGGROUP: two Birches picked, Enter, then the host's MLEADER pauses for the landing: the count tag's
+        // arrow is on the last Birch, its landing where the user clicked, it counts 2, and a line joins the two.
+        [Fact]
+        public void GroupTagCountsThePlantsAndLandsWhereClicked()
+        {
+            InDrawing("taggroup.dwg", doc =>
+            {
+                ObjectId a = Plant(doc, 0, 20000), b = Plant(doc, 3000, 20000);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTAGGROUP", a.Handle.ToString(), b.Handle.ToString(), "", "6000,23000"));
+                Assert.Contains("Count leader done", Suite.Said);
+                Database db = doc.Database;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    MLeader tag = All<MLeader>(db, tr).Single();
+                    int line = tag.GetLeaderLineIndexes(tag.GetLeaderIndexes()[0])[0];
+                    Assert.Equal(new Point3d(3000, 20000, 0), tag.GetFirstVertex(line));
+                    Assert.Equal(new Point3d(6000, 23000, 0), tag.GetVertex(line, tag.VerticesCount(line) - 1));
+                    Assert.Contains("Q:2", Words(tag, "LS_CALLOUT"));
+                    Polyline spine = All<Polyline>(db, tr).Single();
+                    Assert.Equal(new Point3d(0, 20000, 0), spine.GetPoint3dAt(0));
+                    Assert.Equal(new Point3d(3000, 20000, 0), spine.GetPoint3dAt(1));
+                }
+            });
+        }
+
+        // LSASKDWGCLOSE (Save and Close It), with Many Seats on and another seat asking for the drawing in front: the
+        // drawing is saved through the host's QSAVE and closed through its CLOSE, the line drawn before it kept.
+        [Fact]
+        public void SaveAndCloseItSavesThenClosesTheAskedDrawing()
+        {
+            InDrawing("asked.dwg", doc =>
+            {
+                string path = doc.Name, home = Db.ProjectFileOf(Db.CurrentProjectId());
+                string ask = SeatAsk.AskFile(home, DrawingAsk.WhatOf(path), "00aa11bb22cc33dd");
+                Directory.CreateDirectory(Path.GetDirectoryName(ask));
+                File.WriteAllText(ask, "seat=00aa11bb22cc33dd\r\nname=Ann\r\n");
+                ManySeats.Set(true);
+                try
+                {
+                    using (doc.LockDocument())
+                    using (var tr = doc.Database.TransactionManager.StartTransaction())
+                    {
+                        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                        var line = new Line(Point3d.Origin, new Point3d(100, 0, 0));
+                        ms.AppendEntity(line);
+                        tr.AddNewlyCreatedDBObject(line, true);
+                        tr.Commit();
+                    }
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSASKDWGCLOSE"));
+                    Assert.Contains("saving, then closing — Ann asked", Suite.Said);
+                    Assert.DoesNotContain(doc, Application.DocumentManager);
+                    using (var saved = new Database(false, true))
+                    {
+                        saved.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
+                        using (var tr = saved.TransactionManager.StartTransaction())
+                            Assert.Equal(new Point3d(100, 0, 0), All<Line>(saved, tr).Single().EndPoint);
+                    }
+                }
+                finally { ManySeats.Set(false); File.Delete(ask); }
+            });
+        }
+    }
+}
