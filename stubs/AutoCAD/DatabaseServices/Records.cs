@@ -97,7 +97,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal override void WriteFields(ObjectFields f) { base.WriteFields(f); f.SetList("Entities", Entities); }
-        internal override void ReadFields(ObjectFields f) { base.ReadFields(f); Entities = f.GetList<ObjectId>("Entities"); }
+        // An erased entity is not kept in a saved file, so its place in the list reads back as no object: it is left out.
+        internal override void ReadFields(ObjectFields f) { base.ReadFields(f); Entities = f.GetList<ObjectId>("Entities").Where(e => !e.IsNull).ToList(); }
         internal override IEnumerable<ObjectId> OwnedIds() => base.OwnedIds().Concat(Entities);
         internal override void ForgetOwned(ObjectId id) { base.ForgetOwned(id); Entities.Remove(id); }
     }
