@@ -15,6 +15,9 @@ namespace AcadHost
 {
     internal static class Program
     {
+        // The host's command thread is a single-threaded apartment, as AutoCAD's is; the suite reads the drawing's
+        // unit only there (BillUnits).
+        [STAThread]
         static int Main(string[] args)
         {
             string path = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LandscapeSuite.dll");
