@@ -96,6 +96,16 @@ namespace LandscapeSuite.Tests
             Assert.Equal(before + 6, RefsOnLayer("L-PARK-BAY").Length);
         }
 
+        // LSCROSSING: the aisle edge is clicked, then Enter lays the crossing where the jig stands.
+        [Fact]
+        public void CrossingIsLaidOnEnter()
+        {
+            Suite.Start();
+            string edge = Kerb(new Point2d(0, -200000), new Point2d(20000, -200000));
+            Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCROSSING", edge, ""));
+            Assert.Matches(@"LSCROSSING › CR-\d+ · Zebra · Fits\. Zebra 2400 mm across a 6000 mm aisle", Suite.Said);
+        }
+
         // LSPENTEST: the pen test sheet is drawn on its own layer, and the count it prints is what it drew.
         [Fact]
         public void PenTestSheetIsDrawnOnItsLayer()

@@ -89,8 +89,10 @@ namespace Autodesk.AutoCAD.EditorInput
             SamplerStatus s = jig.RunSampler(prompts);
             PromptResult last = prompts.Last;
             if (last == null) return new PromptResult(PromptStatus.Error, null);
-            if (s == SamplerStatus.Cancel || last.Status == PromptStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
+            // The input ends the drag as it was typed (Esc, Enter, a keyword); only a click is the sampler's to refuse.
+            if (last.Status == PromptStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
             if (last.Status != PromptStatus.OK) return new PromptResult(last.Status, last.StringResult);
+            if (s == SamplerStatus.Cancel) return new PromptResult(PromptStatus.Cancel, null);
             jig.AfterSample();
             return new PromptResult(PromptStatus.OK, null);
         }
