@@ -301,8 +301,8 @@ namespace LandscapeSuite.Core.Lay
         /// </summary>
         private static List<LayPt> OnTheGrid(List<LayPt> loop, LaySpec spec, LayPlace pl, ShapeCut sc)
         {
-            // Only plank bonds are snapped; every other bond keeps the loop as drawn.
-            if (spec.Bond != LayBond.RandomLength) return loop;
+            // Only stack-bond grids are snapped; every other bond keeps the loop as drawn.
+            if (spec.Bond != LayBond.Stack) return loop;
             var sp = Simplify(loop);
             if (sp.Count != 4) return loop;
             var fc = sp.Select(pl.ToLocal).ToList();
