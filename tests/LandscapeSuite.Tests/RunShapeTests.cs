@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using LandscapeSuite.Core.Lay;
+using LandscapeSuite.Core.Laying;
+using LandscapeSuite.Core;
+using LandscapeSuite.Drawing;
+using LandscapeSuite.Drawing.Laying;
+using LandscapeSuite.Drawing.Kerbs;
+using LandscapeSuite.Data;
+using LandscapeSuite.Core.Placing;
+using StandIn.Host;
+using Xunit;
+
+namespace LandscapeSuite.Tests
+{
+    [Collection("Suite")]
+    public class RunShapeTests : IClassFixture<RunShapeTests.Kerbs>
+    {
+        /// <summary>The project the runs are laid in: a kerb (Kerb HB2, 125 × 255 × 915) on a Hardscape tree's Kerbs
+        /// shelf. The tree is made here when the library has none yet, and taken out again at the end.</summary>
+        public sealed class Kerbs : IDisposable
+        {
+            internal readonly string Pid, Kerb;
+            readonly bool _madeTrees;
+
+            public Kerbs()
+            {
+                Suite.Start();
+                Db.EnsureCreated();
+                _madeTrees = !Db.HasCategories();
+                if (_madeTrees) Db.AddCategory(null, "Hardscape", 2, "L-SITE");
+                Pid = Db.CreateProject("runs", "Runs", "", "").Id;
+                Category hard = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Hardscape");
+                Kerb = Db.RegisterBlock(hard.Id, "Kerb HB2", null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(Kerb, true);
+            }
+
+            public void Dispose()
+            {
+                if (!_madeTrees) return;
+                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
+                Db.LibraryChanged();
+            }
+        }
+
+        static readonly string KerbKey = CountEngine.Sep + "125x255x915" + CountEngine.Sep + "Kerb";
+        readonly string _kerb;
+
+        public RunShapeTests(Kerbs project)
+        {
+            Db.SetCurrentProject(project.Pid);
+            _kerb = project.Kerb;
+        }
+
+        /// <summary>A kerb run laid along a polyline through the given points, as Along a Path lays each drawn
+        /// face (KerbRun.LayNew); the face's id.</summary>
+        ObjectId Run(Database db, params double[] xy)
+        {
+            ObjectId face = Poly(db, false, xy);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ask = new KerbEdgeRun.Ask { Item = Db.BlockJobFirst(_kerb), VariantKey = KerbKey };
+                Assert.True(KerbRun.LayNew(db, tr, (Curve)tr.GetObject(face, OpenMode.ForWrite), ask, null, "path"));
+                tr.Commit();
+            }
+            return face;
+        }
+
+        // ---- drawing helpers ----
+
+        static T Add<T>(Database db, Transaction tr, T e) where T : Entity
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+            ms.AppendEntity(e);
+            tr.AddNewlyCreatedDBObject(e, true);
+            return e;
+        }
+
+        /// <summary>A w × h hardscape area at (x, y) placed as the suite places one (item "slab"), laid at true size
+        /// with the given tile; its id.</summary>
+        static ObjectId Field(Database db, double x, double y, double w, double h, LaySpec lay)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
+                if (!rat.Has(HatchPlacer.AppName)) { var r = new RegAppTableRecord { Name = HatchPlacer.AppName }; rat.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
+                var hatch = Add(db, tr, new Hatch());
+                hatch.SetHatchPattern(HatchPatternType.UserDefined, LayPattern.PatName(lay));
+                hatch.AppendLoop(HatchLoopTypes.Polyline,
+                    new Point2dCollection { new Point2d(x, y), new Point2d(x + w, y), new Point2d(x + w, y + h), new Point2d(x, y + h), new Point2d(x, y) },
+                    new DoubleCollection(new double[5]));
+                hatch.XData = HatchPlacer.IdentityXData("slab", "Slab", "600x600", null, null, null, 0);
+                LayHatch.Write(tr, db, hatch, new LayRecord { Spec = lay });
+                tr.Commit();
+                return hatch.ObjectId;
+            }
+        }
+
+        static ObjectId Poly(Database db, bool closed, params double[] xy)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var pl = Add(db, tr, new Polyline());
+                for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0);
+                pl.Closed = closed;
+                tr.Commit();
+                return pl.ObjectId;
+            }
+        }
+
+        static string H(ObjectId id) => id.Handle.ToString();
+
+        /// <summary>A new drawing kept on disk, open in front while the test runs; closed again afterwards.</summary>
+        static void InDrawing(string file, Action<Database> test)
+        {
+            Suite.Start();
+            string path = Path.Combine(TestRoot.Dir, file);
+            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
+            Document front = Suite.Drawing;
+            Document doc = Application.DocumentManager.Open(path, false);
+            try { test(doc.Database); }
+            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
+        }
+
+        // ---- jobs ----
+
+        static void Dump(Database db, string what)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                Console.WriteLine("== " + what);
+                foreach (var r in RunRecords.ReadAll(db, tr)) Console.WriteLine("REC " + r.Name + " side " + r.Side + " extra " + r.Extra + " pieces " + r.Pieces.Count);
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                foreach (ObjectId i in ms) { var e = (Entity)tr.GetObject(i, OpenMode.ForRead); Console.WriteLine("ENT " + e.GetType().Name + " " + e.Layer + " " + e.Handle);
+                  if (e is BlockReference br) { var b = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead); Console.WriteLine("  BLK " + b.Name + " n=" + b.Cast<ObjectId>().Count()); foreach (ObjectId j in b) { var x=(Entity)tr.GetObject(j, OpenMode.ForRead); Console.WriteLine("    " + x.GetType().Name + " " + (x is Polyline q ? " area " + q.Area + " ext " + q.GeometricExtents.MinPoint + " " + q.GeometricExtents.MaxPoint : "")); } } }
+            }
+        }
+
+        /// <summary>The run's record (the drawing's only run) and the extents of its pieces' block.</summary>
+        static RunRecord Laid(Database db, out Extents3d pieces)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                RunRecord rec = RunRecords.ReadAll(db, tr).Single();
+                var br = (BlockReference)tr.GetObject(RunRecords.ByHandle(db, rec.Pieces[0].Handle), OpenMode.ForRead);
+                pieces = new Extents3d();
+                foreach (ObjectId id in (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead))
+                    pieces.AddExtents(((Entity)tr.GetObject(id, OpenMode.ForRead)).GeometricExtents);
+                return rec;
+            }
+        }
+
+        // LSRUNFLIP (typed, the run's face picked): a 10 m kerb run laid with its back on the left (pieces at
+        // y 0..125) is laid again the other way about its line: side -1 in its record, pieces at y -125..0.
+        [Fact]
+        public void RunFlipLaysTheRunOnTheOtherSide()
+        {
+            InDrawing("runflip.dwg", db =>
+            {
+                ObjectId face = Run(db, 0, 0, 10000, 0);
+                Laid(db, out Extents3d before);
+                Assert.Equal(125, before.MaxPoint.Y, 6);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNFLIP", H(face)));
+                RunRecord rec = Laid(db, out Extents3d after);
+                Assert.Equal(-1, rec.Side);
+                Assert.Equal(-125, after.MinPoint.Y, 6);
+                Assert.Equal(0, after.MaxPoint.Y, 6);
+                Assert.Contains("Kerb HB2 KH12.525.5915 laid again on its face: 11 pieces (1 cut) · 10.00 m · its back now on its right", Suite.Said);
+            });
+        }
+
+        // LSRUNPIECE (typed: the run, a point on it, Upstand, 0): the upstand is taken down to flush from the
+        // clicked chainage on, kept in the run's rule (150 from 0, 0 from 5000).
+        [Fact]
+        public void RunPieceSetsAnUpstandFromTheClickOn()
+        {
+            InDrawing("runpiece.dwg", db =>
+            {
+                ObjectId face = Run(db, 0, 0, 10000, 0);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNPIECE", H(face), "5000,0", "Upstand", "0"));
+                Assert.Contains(";up=0:150,5000:0;", Laid(db, out _).Extra);
+                Assert.Contains("its upstand 0 mm from there on · one Ctrl+Z takes it back.", Suite.Said);
+            });
+        }
+
+        // LSRELAYRUN (typed, a piece of the run picked): after its face was moved 1000 up, the kerb run is
+        // laid again on the face where it stands now, into the same reference.
+        [Fact]
+        public void RelayRunLaysAKerbRunOnItsMovedFace()
+        {
+            InDrawing("relayrun.dwg", db =>
+            {
+                ObjectId face = Run(db, 0, 0, 10000, 0);
+                string piece = Laid(db, out _).Pieces[0].Handle;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    ((Entity)tr.GetObject(face, OpenMode.ForWrite)).TransformBy(Matrix3d.Displacement(new Vector3d(0, 1000, 0)));
+                    tr.Commit();
+                }
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRELAYRUN", piece));
+                RunRecord rec = Laid(db, out Extents3d now);
+                Assert.Equal(piece, rec.Pieces[0].Handle);
+                Assert.Equal(1000, now.MinPoint.Y, 6);
+                Assert.Equal(1125, now.MaxPoint.Y, 6);
+            });
+        }
+
+        // LSRUNSECTION (typed: the run, where the detail goes): the kerb's section is drawn as a 1:10 detail on
+        // the detail layer, beside the run.
+        [Fact]
+        public void RunSectionDrawsTheKerbsDetail()
+        {
+            InDrawing("runsection.dwg", db =>
+            {
+                ObjectId face = Run(db, 0, 0, 10000, 0);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNSECTION", H(face), "2000,-3000"));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var detail = ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
+                        .Cast<ObjectId>().Select(i => (Entity)tr.GetObject(i, OpenMode.ForRead)).Where(e => e.Layer == "L-DETL-KERB").ToList();
+                    Assert.Equal(7, detail.Count);
+                    Assert.Contains(detail.OfType<DBText>(), t => t.TextString.Contains("KH12.525.5915"));
+                }
+                Assert.Contains("Kerb Section · KH12.525.5915 drawn for a 1:10 detail (7 objects on L-DETL-KERB)", Suite.Said);
+            });
+        }
+
+        // LSSHAPEGRID (Health's Put It on the Grid, queued as its row queues it): a 1200 × 600 shape laid on a
+        // 600 stack-bond field and then moved (130, 40) goes onto the grid: its middle on a joint along (1200 wide
+        // keeps whole tiles) and a tile centre across (600 high), so it stands where it was laid and its record follows.
+        [Fact]
+        public void ShapeGridPutsAMovedShapeBackOnTheTileGrid()
+        {
+            InDrawing("shapegrid.dwg", db =>
+            {
+                ObjectId field = Field(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
+                ObjectId line = Poly(db, true, 1200, 1200, 2400, 1200, 2400, 1800, 1200, 1800);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
+                    var rec = new ShapeRecord { Id = "g1", Name = "Pad", Owner = H(field) };
+                    rec.Lines.Add(H(line));
+                    rec.Drawn = new List<LayPt> { new LayPt(1200, 1200), new LayPt(2400, 1200), new LayPt(2400, 1800), new LayPt(1200, 1800) };
+                    rec.StampLine(rec.Drawn);
+                    ShapeWriter.Tag(tr, db, pl, "g1");
+                    ShapeWriter.WriteRecord(tr, pl, rec);
+                    pl.TransformBy(Matrix3d.Displacement(new Vector3d(130, 40, 0)));
+                    tr.Commit();
+                }
+                ActCommands.Run(ActCommands.ShapeGrid, () => ShapeHealth.PutOnGrid(Application.DocumentManager.MdiActiveDocument, "g1"));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.ShapeGrid));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var pl = (Polyline)tr.GetObject(line, OpenMode.ForRead);
+                    Assert.Equal(new Point2d(1200, 1200), pl.GetPoint2dAt(0));
+                    ShapeRecord rec = ShapeWriter.RecordOf(tr, db, H(line));
+                    Assert.Equal(1200, rec.LineFirst.Value.X, 6);
+                    Assert.Equal(1200, rec.Drawn[0].X, 6);
+                    Assert.Equal(1200, rec.Drawn[0].Y, 6);
+                }
+                Assert.Contains("Pad on the grid (a joint along, a tile centre across), moved 136", Suite.Said);
+            });
+        }
+    }
+}
