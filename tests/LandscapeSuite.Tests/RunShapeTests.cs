@@ -13,6 +13,7 @@ using LandscapeSuite.Drawing.Laying;
 using LandscapeSuite.Drawing.Kerbs;
 using LandscapeSuite.Data;
 using LandscapeSuite.Core.Placing;
+using LandscapeSuite.Core.Kerbs;
 using StandIn.Host;
 using Xunit;
 
@@ -141,6 +142,43 @@ namespace LandscapeSuite.Tests
             }
         }
 
+        /// <summary>A kerb run round the first edge of a closed area outline, hosted by it, as Round an Edge lays
+        /// each picked chain (its face set off by the kerb's width, the host stamped, KerbRun.LayNew); the face's id.</summary>
+        ObjectId EdgeRun(Database db, ObjectId area)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ent = (Entity)tr.GetObject(area, OpenMode.ForRead);
+                var ask = new KerbEdgeRun.Ask { Item = Db.BlockJobFirst(_kerb), VariantKey = KerbKey };
+                List<KerbLoop> loops = KerbEdgeRun.AreaBulgeLoops(ent);
+                var picked = new HashSet<string>();
+                KerbEdges.Toggle(picked, 0, 0);
+                EdgeChain c = KerbEdges.Chains(loops, picked).Single();
+                Polyline face = KerbEdgeRun.FaceOf(loops, c, 125, false);
+                Add(db, tr, face);
+                var host = RunHost.ForKerb(H(area), RunHostStamp.Print(db, ent), c.Keys, 125, 0, RunHost.KindOf(KerbSpec.Of(KerbKey, null)), false);
+                host.Side = KerbEdgeRun.BackSide(face, loops, 125, false);
+                RunHostStamp.Write(db, tr, face, host);
+                Assert.True(KerbRun.LayNew(db, tr, face, ask, host, "edge"));
+                tr.Commit();
+                return face.ObjectId;
+            }
+        }
+
+        static HostVerdict Verdict(Database db)
+        {
+            using (var tr = db.TransactionManager.StartTransaction()) return HostedRuns.Read(db, tr).Single().Verdict;
+        }
+
+        static void Move(Database db, ObjectId id, double dy)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                ((Entity)tr.GetObject(id, OpenMode.ForWrite)).TransformBy(Matrix3d.Displacement(new Vector3d(0, dy, 0)));
+                tr.Commit();
+            }
+        }
+
         /// <summary>The run's record (the drawing's only run) and the extents of its pieces' block.</summary>
         static RunRecord Laid(Database db, out Extents3d pieces)
         {
@@ -227,6 +265,69 @@ namespace LandscapeSuite.Tests
                     Assert.Contains(detail.OfType<DBText>(), t => t.TextString.Contains("KH12.525.5915"));
                 }
                 Assert.Contains("Kerb Section · KH12.525.5915 drawn for a 1:10 detail (7 objects on L-DETL-KERB)", Suite.Said);
+            });
+        }
+
+        // LSRUNFOLLOW (Health's Follow, queued as its row queues it): a kerb round an area's edge, the area moved
+        // 1000 up: the run's face is set off the moved edge again (y -125 → 875), its pieces laid on it, host fine.
+        [Fact]
+        public void RunFollowLaysAHostedRunOnItsMovedHost()
+        {
+            InDrawing("runfollow.dwg", db =>
+            {
+                ObjectId area = Poly(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+                ObjectId face = EdgeRun(db, area);
+                Move(db, area, 1000);
+                Assert.Equal(HostVerdict.Moved, Verdict(db));
+                ActCommands.Run("LSRUNFOLLOW", () => HostedRuns.Follow(null));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNFOLLOW"));
+                Assert.Equal(HostVerdict.Fine, Verdict(db));
+                using (var tr = db.TransactionManager.StartTransaction())
+                    Assert.Equal(875, ((Polyline)tr.GetObject(face, OpenMode.ForRead)).GetPoint2dAt(0).Y, 6);
+                Laid(db, out Extents3d pieces);
+                Assert.Equal(875, pieces.MinPoint.Y, 6);
+                Assert.Equal(1000, pieces.MaxPoint.Y, 6);
+                Assert.Contains("Follow · 1 run is back at its host", Suite.Said);
+            });
+        }
+
+        // LSRUNKEEP (Health's Keep As Is, queued): the area moved, the run stays where it is and takes the host
+        // as it stands now, so it no longer reads as moved.
+        [Fact]
+        public void RunKeepTakesTheMovedHostAsItStands()
+        {
+            InDrawing("runkeep.dwg", db =>
+            {
+                ObjectId area = Poly(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+                ObjectId face = EdgeRun(db, area);
+                Move(db, area, 1000);
+                ActCommands.Run("LSRUNKEEP", () => HostedRuns.Keep(null));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNKEEP"));
+                Assert.Equal(HostVerdict.Fine, Verdict(db));
+                using (var tr = db.TransactionManager.StartTransaction())
+                    Assert.Equal(-125, ((Polyline)tr.GetObject(face, OpenMode.ForRead)).GetPoint2dAt(0).Y, 6);
+                Assert.Contains("Keep As Is · 1 run stays where it is", Suite.Said);
+            });
+        }
+
+        // LSRUNLETGO (Health's Let Go, queued): the area erased, the run keeps its place and loses its host stamp.
+        [Fact]
+        public void RunLetGoClearsAGoneHost()
+        {
+            InDrawing("runletgo.dwg", db =>
+            {
+                ObjectId area = Poly(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+                ObjectId face = EdgeRun(db, area);
+                using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(area, OpenMode.ForWrite).Erase(); tr.Commit(); }
+                Assert.Equal(HostVerdict.Missing, Verdict(db));
+                ActCommands.Run("LSRUNLETGO", () => HostedRuns.LetGo(null));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNLETGO"));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    Assert.Empty(HostedRuns.Read(db, tr));
+                    Assert.Null(RunHostStamp.Read((Entity)tr.GetObject(face, OpenMode.ForRead)));
+                }
+                Assert.Contains("Let Go · 1 run keeps its place and no longer has a host.", Suite.Said);
             });
         }
 
