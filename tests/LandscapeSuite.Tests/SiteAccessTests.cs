@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using LandscapeSuite.Core;
+using LandscapeSuite.Core.CarParks;
+using LandscapeSuite.Core.Lay;
+using LandscapeSuite.Data;
+using LandscapeSuite.Drawing.Access;
+using LandscapeSuite.Drawing.CarParks;
+using StandIn.Host;
+using Xunit;
+
+namespace LandscapeSuite.Tests
+{
+    [Collection("Suite")]
+    public class SiteAccessTests
+    {
+        // ---- drawing helpers ----
+
+        /// <summary>A new drawing of its own, open in front while the test runs, with a project open; closed afterwards.</summary>
+        static void InDrawing(string file, Action<Document> test)
+        {
+            Suite.Start();
+            Db.EnsureCreated();
+            if (Db.GetCurrentProject() == null) Db.SetCurrentProject(Db.CreateProject("nc", "Site and Access", "", "").Id);
+            string path = Path.Combine(TestRoot.Dir, file);
+            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
+            Document front = Suite.Drawing;
+            Document doc = Application.DocumentManager.Open(path, false);
+            try { test(doc); }
+            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
+        }
+
+        /// <summary>A closed polyline through these x,y pairs in the front drawing's model space; its id.</summary>
+        static ObjectId Outline(params double[] xy)
+        {
+            Document doc = Suite.Drawing;
+            using (doc.LockDocument())
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                var pl = new Polyline();
+                for (int i = 0; i < xy.Length / 2; i++) pl.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
+                pl.Closed = true;
+                ms.AppendEntity(pl);
+                tr.AddNewlyCreatedDBObject(pl, true);
+                tr.Commit();
+                return pl.ObjectId;
+            }
+        }
+
+        static List<Entity> OnLayer(Database db, string layer)
+        {
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => e.Layer == layer).ToList();
+            }
+        }
+
+        /// <summary>A 50 × 20 m car park laid in the front drawing as its window's Lay the Car Park does: the site
+        /// outline's lay queued under LSCARPARK, then the command run. Its bays.</summary>
+        static List<Entity> Lot(Document doc)
+        {
+            double k = ThumbnailService.MmPerUnitOf(doc.Database);
+            ObjectId site = Outline(0, 0, 50000 / k, 0, 50000 / k, 20000 / k, 0, 20000 / k);
+            var spec = new CarParkSpec
+            {
+                Site = new List<LayPt> { new LayPt(0, 0), new LayPt(50000, 0), new LayPt(50000, 20000), new LayPt(0, 20000) },
+                EntryA = new LayPt(20000, 0), EntryB = new LayPt(26000, 0),
+            };
+            CarParkResult res = CarParkLive.Lay(spec, CarParkProfile.Resolve(out _));
+            ActCommands.Run(ActCommands.CarPark, () => CarParkPlacer.Place(doc, site, res, k, out _));
+            Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.CarPark));
+            return OnLayer(doc.Database, "L-PARK-BAY");
+        }
+
+        // ---- jobs ----
+
+        // LSCARPARK: Lay the Car Park (queued from its window) draws the frame, aisles and bays in the site outline.
+        [Fact]
+        public void CarParkIsLaidInItsSite()
+        {
+            InDrawing("nc-lot.dwg", doc =>
+            {
+                List<Entity> bays = Lot(doc);
+                Assert.Equal(24, bays.Count);
+                Assert.Single(OnLayer(doc.Database, "L-PARK-FRAME"));
+                Assert.NotEmpty(OnLayer(doc.Database, "L-PARK-AISLE"));
+                double k = ThumbnailService.MmPerUnitOf(doc.Database);
+                Assert.All(bays.Cast<BlockReference>(), b => Assert.True(b.Position.X > 0 && b.Position.X < 50000 / k && b.Position.Y > 0 && b.Position.Y < 20000 / k));
+            });
+        }
+
+        // LSCARPARKBAYTYPE: a picked bay made EV; its row is laid again with one EV bay more and as many bays.
+        [Fact]
+        public void BayTypeMakesThePickedBayEv()
+        {
+            InDrawing("nc-baytype.dwg", doc =>
+            {
+                List<Entity> bays = Lot(doc);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCARPARKBAYTYPE", bays[0].Handle.ToString(), "EV"));
+                Assert.Contains("B-1 made EV, the row re-arranged · 24 bays (+0) · 1 Accessible · 5 EV ·", Suite.Said);
+                Assert.Equal(24, OnLayer(doc.Database, "L-PARK-BAY").Count);
+                Assert.All(bays, b => Assert.True(b.ObjectId.IsErased));
+            });
+        }
+
+        // LSCARPARKRELAY: a car park whose bay was erased by hand is laid again on its frame, whole.
+        [Fact]
+        public void RelayLaysTheCarParkAgainOnItsFrame()
+        {
+            InDrawing("nc-relay.dwg", doc =>
+            {
+                List<Entity> bays = Lot(doc);
+                using (doc.LockDocument())
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    tr.GetObject(bays[3].ObjectId, OpenMode.ForWrite).Erase();
+                    tr.Commit();
+                }
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCARPARKRELAY", bays[0].Handle.ToString()));
+                Assert.Contains("P-1 laid again on its frame · 24 bays", Suite.Said);
+                Assert.Equal(24, OnLayer(doc.Database, "L-PARK-BAY").Count);
+            });
+        }
+
+        // LSCARPARKSELECT: a bay picked selects its whole car park (bays, aisles, frame) as the pickfirst set.
+        [Fact]
+        public void SelectTakesTheWholeCarPark()
+        {
+            InDrawing("nc-select.dwg", doc =>
+            {
+                List<Entity> bays = Lot(doc);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCARPARKSELECT", bays[5].Handle.ToString()));
+                Assert.Contains("selected: P-1 · 24 bays.", Suite.Said);
+                PromptSelectionResult sel = doc.Editor.SelectImplied();
+                Assert.Equal(PromptStatus.OK, sel.Status);
+                ObjectId[] ids = sel.Value.GetObjectIds();
+                Assert.All(bays, b => Assert.Contains(b.ObjectId, ids));
+                Assert.Contains(OnLayer(doc.Database, "L-PARK-FRAME")[0].ObjectId, ids);
+                doc.Editor.SetImpliedSelection(new ObjectId[0]);
+            });
+        }
+
+        // LSWALKWAY (LSCARPARKWALK takes the same path): a walkway drawn inside the car park like a PLINE is laid
+        // as its line, at the type's width.
+        [Fact]
+        public void WalkwayIsLaidInsideTheCarPark()
+        {
+            InDrawing("nc-walk.dwg", doc =>
+            {
+                Lot(doc);
+                double k = ThumbnailService.MmPerUnitOf(doc.Database);
+                string P(double x, double y) => (x / k) + "," + (y / k);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSWALKWAY", P(10000, 10000), P(40000, 10000), ""));
+                Assert.Contains("P-1 · WK-1 laid: Main Route 30000 mm at 1800 mm", Suite.Said);
+                var line = (Polyline)OnLayer(doc.Database, "L-WALK-LINE").Single();
+                Assert.Equal(30000 / k, line.Length, 6);
+            });
+        }
+
+        // LSACCDOOR: the door clicked is marked as an accessible entrance under the name typed.
+        [Fact]
+        public void AccessibleEntranceIsMarkedAtTheDoor()
+        {
+            InDrawing("nc-door.dwg", doc =>
+            {
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSACCDOOR", "2000,3000", "Main Door"));
+                Assert.Contains("Main Door marked: the accessible routes go to it.", Suite.Said);
+                var mark = (BlockReference)OnLayer(doc.Database, ToolLayersEntrances()).Single();
+                Assert.Equal(new Point3d(2000, 3000, 0), mark.Position);
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                    Assert.Equal("Main Door", EntranceMark.Read(mark, tr).Name);
+            });
+        }
+
+        static string ToolLayersEntrances() => ToolLayers.Of(ToolLayers.Entrances);
+
+        // LSRAMPFITS: the fits a 300 mm rise over 6 m allows are listed (a straight 1:20 needs its foot landing too),
+        // and nothing is drawn.
+        [Fact]
+        public void RampFitsAreListedAndNothingDrawn()
+        {
+            Suite.Start();
+            int before = OnLayer(Suite.Drawing.Database, "L-ACC-RAMP").Count;
+            Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRAMPFITS", "-80000,0", "0", "-80000,6000", "300"));
+            Assert.Contains("LSRAMPFITS › 1. Switchback 1:20 · turn west · 2 flights of 3000 mm", Suite.Said);
+            Assert.Contains("LSRAMPFITS › not: Straight 1:20 needs 7500 mm (1 flight of 6000 mm, a landing at the foot) — your path is 6000 mm", Suite.Said);
+            Assert.Contains("LSRAMPFITS › nothing drawn — LSRAMP lays one of these", Suite.Said);
+            Assert.Equal(before, OnLayer(Suite.Drawing.Database, "L-ACC-RAMP").Count);
+        }
+    }
+}
