@@ -111,6 +111,19 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSCARPARKAPPLYTYPE: the type is named as typed (its start is enough), the bays picked wear it; Enter ends.
+        [Fact]
+        public void ApplyTypeGivesThePickedBaysTheType()
+        {
+            InDrawing("nc-apply.dwg", doc =>
+            {
+                List<Entity> bays = Lot(doc);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCARPARKAPPLYTYPE", "fam", bays[0].Handle.ToString(), ""));
+                Assert.Contains("P-1 laid again: 24 → 24 bays, the row re-arranged.", Suite.Said);
+                Assert.Contains("1 bay made Family. One Ctrl+Z takes it back.", Suite.Said);
+            });
+        }
+
         // LSCARPARKRELAY: a car park whose bay was erased by hand is laid again on its frame, whole.
         [Fact]
         public void RelayLaysTheCarParkAgainOnItsFrame()
