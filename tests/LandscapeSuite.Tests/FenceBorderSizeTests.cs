@@ -1,0 +1,382 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using LandscapeSuite.Core;
+using LandscapeSuite.Core.Borders;
+using LandscapeSuite.Core.Kerbs;
+using LandscapeSuite.Core.Placing;
+using LandscapeSuite.Core.SiteElements;
+using LandscapeSuite.Data;
+using LandscapeSuite.Drawing;
+using LandscapeSuite.Drawing.Kerbs;
+using LandscapeSuite.Drawing.Laying;
+using StandIn.Host;
+using Xunit;
+
+namespace LandscapeSuite.Tests
+{
+    [Collection("Suite")]
+    public class FenceBorderSizeTests : IClassFixture<FenceBorderSizeTests.Items>
+    {
+        /// <summary>The project the jobs run in: a kerb (Kerb HB2, 125 × 255 × 915) on a Hardscape tree. The tree
+        /// is made here when the library has none yet, and taken out again at the end.</summary>
+        public sealed class Items : IDisposable
+        {
+            internal readonly string Pid, Kerb, Fence, Sett;
+            readonly bool _madeTrees;
+
+            public Items()
+            {
+                Suite.Start();
+                Db.EnsureCreated();
+                _madeTrees = !Db.HasCategories();
+                if (_madeTrees) Db.AddCategory(null, "Hardscape", 2, "L-SITE");
+                Pid = Db.CreateProject("fbs", "Fences Borders Sizes", "", "").Id;
+                Category hard = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Hardscape");
+                Kerb = Db.RegisterBlock(hard.Id, "Kerb HB2", null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(Kerb, true);
+                Fence = Db.RegisterBlock(hard.Id, "Fence Closeboard", null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(Fence, true);
+                Sett = Db.RegisterBlock(hard.Id, "Granite Sett", null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(Sett, true);
+                Db.VariantIdFor(Sett, SettKey);
+            }
+
+            public void Dispose()
+            {
+                if (!_madeTrees) return;
+                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
+                Db.LibraryChanged();
+            }
+        }
+
+        static readonly string KerbKey = CountEngine.Sep + "125x255x915" + CountEngine.Sep + "Kerb";
+        static readonly string FenceKey = CountEngine.Sep + "1800x2400" + CountEngine.Sep + "Fence";
+        static readonly string SettKey = CountEngine.Sep + "200x100";
+        readonly string _kerb, _fence, _sett;
+
+        public FenceBorderSizeTests(Items project)
+        {
+            Db.SetCurrentProject(project.Pid);
+            _kerb = project.Kerb;
+            _fence = project.Fence;
+            _sett = project.Sett;
+        }
+
+        // ---- drawing helpers ----
+
+        static T Add<T>(Database db, Transaction tr, T e) where T : Entity
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+            ms.AppendEntity(e);
+            tr.AddNewlyCreatedDBObject(e, true);
+            return e;
+        }
+
+        static ObjectId Poly(Database db, bool closed, params double[] xy)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var pl = Add(db, tr, new Polyline());
+                for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0);
+                pl.Closed = closed;
+                tr.Commit();
+                return pl.ObjectId;
+            }
+        }
+
+        static string H(ObjectId id) => id.Handle.ToString();
+
+        /// <summary>A reference to a one-circle block of the given name (made when missing) at (x, y).</summary>
+        static ObjectId Insert(Database db, string name, double x, double y)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                ObjectId def;
+                if (bt.Has(name)) def = bt[name];
+                else
+                {
+                    var btr = new BlockTableRecord { Name = name };
+                    def = bt.Add(btr);
+                    tr.AddNewlyCreatedDBObject(btr, true);
+                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 100);
+                    btr.AppendEntity(c);
+                    tr.AddNewlyCreatedDBObject(c, true);
+                }
+                var br = Add(db, tr, new BlockReference(new Point3d(x, y, 0), def));
+                tr.Commit();
+                return br.ObjectId;
+            }
+        }
+
+        /// <summary>A new drawing kept on disk, open in front while the test runs; closed again afterwards.</summary>
+        static void InDrawing(string file, Action<Database> test)
+        {
+            Suite.Start();
+            string path = Path.Combine(TestRoot.Dir, file);
+            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
+            Document front = Suite.Drawing;
+            Document doc = Application.DocumentManager.Open(path, false);
+            try { test(doc.Database); }
+            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
+        }
+
+        /// <summary>A kerb run laid along a polyline through the given points, as Along a Path lays each drawn
+        /// face (KerbRun.LayNew); the face's id.</summary>
+        ObjectId Run(Database db, params double[] xy)
+        {
+            ObjectId face = Poly(db, false, xy);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ask = new KerbEdgeRun.Ask { Item = Db.BlockJobFirst(_kerb), VariantKey = KerbKey };
+                Assert.True(KerbRun.LayNew(db, tr, (Curve)tr.GetObject(face, OpenMode.ForWrite), ask, null, "path"));
+                tr.Commit();
+            }
+            return face;
+        }
+
+        static List<RunRecord> Runs(Database db)
+        {
+            using (var tr = db.TransactionManager.StartTransaction()) return RunRecords.ReadAll(db, tr);
+        }
+
+        /// <summary>What the drawing's only run draws in its pieces' block, and their extents.</summary>
+        static List<Entity> Pieces(Database db, out Extents3d ext)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                RunRecord rec = RunRecords.ReadAll(db, tr).Single();
+                var br = (BlockReference)tr.GetObject(RunRecords.ByHandle(db, rec.Pieces[0].Handle), OpenMode.ForRead);
+                var all = ((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Cast<ObjectId>()
+                    .Select(i => (Entity)tr.GetObject(i, OpenMode.ForRead)).ToList();
+                ext = new Extents3d();
+                foreach (Entity e in all) ext.AddExtents(e.GeometricExtents);
+                return all;
+            }
+        }
+
+        /// <summary>A Granite Sett band (200 × 100) laid round the closed outline the point is inside, as the Project
+        /// Items tile's Border press queues it (LayRun.Border) and the border run lays it on Enter; its border id.</summary>
+        string Band(Database db, string inside)
+        {
+            LayRun.Border(db, _sett, SettKey, "Granite Sett");
+            Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBORDER", inside, ""));
+            using (var tr = db.TransactionManager.StartTransaction()) return BorderDraw.HostedBands(tr, db).Single().BorderId;
+        }
+
+        static BorderDraw.HostedBand HostedBand(Database db, out Extents3d ext)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                BorderDraw.HostedBand b = BorderDraw.HostedBands(tr, db).Single();
+                ext = ((Entity)tr.GetObject(b.Hatches.Single(), OpenMode.ForRead)).GeometricExtents;
+                return b;
+            }
+        }
+
+        static void Move(Database db, ObjectId id, double dx, double dy)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                ((Entity)tr.GetObject(id, OpenMode.ForWrite)).TransformBy(Matrix3d.Displacement(new Vector3d(dx, dy, 0)));
+                tr.Commit();
+            }
+        }
+
+        // ---- family 6: runs, fences, hosted pieces ----
+
+        // LSRUNUPGRADE (Health's Upgrade, queued as its row queues it): a 10 m polyline carrying the kerb drawn the
+        // old way (a line type) is asked its side (Right) and laid as a kerb run: its face moved half a width
+        // toward the road, a run record with side -1 and its pieces.
+        [Fact]
+        public void RunUpgradeLaysAnOldStyleLineAsAKerbRun()
+        {
+            InDrawing("runupgrade.dwg", db =>
+            {
+                ObjectId line = Poly(db, false, 0, 0, 10000, 0);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
+                    if (!rat.Has(HatchPlacer.AppName)) { var r = new RegAppTableRecord { Name = HatchPlacer.AppName }; rat.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
+                    var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
+                    pl.XData = HatchPlacer.IdentityXData(_kerb, "Kerb HB2", "125x255x915", "Kerb");
+                    pl.ConstantWidth = 125;
+                    tr.Commit();
+                }
+                using (var tr = db.TransactionManager.StartTransaction())
+                    Assert.Single(KerbOldRuns.Rows(db, tr, null));
+                KerbOldRuns.Door(new[] { "kerb", "upgrade", H(line) });
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNUPGRADE", "Right"));
+                RunRecord rec = Runs(db).Single();
+                Assert.Equal(-1, rec.Side);
+                Assert.Equal(H(line), rec.EdgeHandle);
+                Pieces(db, out Extents3d pieces);
+                Assert.Equal(-62.5, pieces.MinPoint.Y, 6);
+                Assert.Equal(62.5, pieces.MaxPoint.Y, 6);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var pl = (Polyline)tr.GetObject(line, OpenMode.ForRead);
+                    Assert.Equal(0, pl.ConstantWidth);
+                    Assert.Equal(62.5, pl.GetPoint2dAt(0).Y, 6);
+                    Assert.Empty(KerbOldRuns.Rows(db, tr, null));
+                }
+                Assert.Contains("Upgrade · 1 run is laid as kerb runs now", Suite.Said);
+            });
+        }
+
+        // LSFENCESET (the placed-fence tab's post-centres box, queued as its press queues it): a 10 m fence laid
+        // from its card's start values (posts at 2500: 5 posts, 4 panels) is laid again with posts at 1500 centres,
+        // equal per stretch: 8 posts, 7 panels, the new centres kept in the run's record.
+        [Fact]
+        public void FenceSetLaysAFenceAgainAtNewPostCentres()
+        {
+            InDrawing("fenceset.dwg", db =>
+            {
+                ObjectId face = Poly(db, false, 0, 0, 10000, 0);
+                KerbRun.FenceStart(_fence, FenceKey);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var ask = new KerbEdgeRun.Ask { Item = Db.BlockJobFirst(_fence), VariantKey = FenceKey };
+                    Assert.True(KerbRun.LayNew(db, tr, (Curve)tr.GetObject(face, OpenMode.ForWrite), ask, null, "path"));
+                    tr.Commit();
+                }
+                RunRecord rec = Runs(db).Single();
+                Assert.Equal(2500, KerbRule.Parse(rec.Extra).Fence.CentresMm);
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                ActCommands.Run("LSFENCESET", () => FenceEdit.Apply(doc, new[] { rec.Id }, FenceTab.ActCentres, 1500));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFENCESET"));
+                Assert.Equal(1500, KerbRule.Parse(Runs(db).Single().Extra).Fence.CentresMm);
+                Assert.Equal(16, Pieces(db, out _).Count);
+                Assert.Contains("the fence redrawn: 8 posts · 7 panels · 8 post footings · one Ctrl+Z takes it back.", Suite.Said);
+            });
+        }
+
+        // LSRUNREDRAW (Health's Redraw of Detail Level Out of Date, queued as its row queues it): a kerb run drawn
+        // fine (11 pieces and the near line), the scale then typed as 1:500: the run is drawn again coarse (one
+        // line, its back) and no longer reads stale.
+        [Fact]
+        public void RunRedrawDrawsAStaleRunAtTheDrawingsLevel()
+        {
+            InDrawing("runredraw.dwg", db =>
+            {
+                Run(db, 0, 0, 10000, 0);
+                Assert.Equal(12, Pieces(db, out _).Count);
+                string path = DrawingOf.Path(db);
+                Ink.SetTypedDenominator(path, 500);
+                try
+                {
+                    using (var tr = db.TransactionManager.StartTransaction())
+                        Assert.Single(KerbDetailHealth.Stale(db, tr, out _, out _));
+                    KerbDetailHealth.Door(new[] { "kerb", "redraw" });
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNREDRAW"));
+                    using (var tr = db.TransactionManager.StartTransaction())
+                    {
+                        Assert.Empty(KerbDetailHealth.Stale(db, tr, out string now, out _));
+                        Assert.Equal("coarse", now);
+                    }
+                    Assert.IsType<Polyline>(Pieces(db, out _).Single());
+                    Assert.Contains(";lvl=coarse;", Runs(db).Single().Extra);
+                    Assert.Contains("laid again on its face", Suite.Said);
+                }
+                finally { Ink.SetTypedDenominator(path, 0); }
+            });
+        }
+
+        // LSPIECEFOLLOW (Health's Follow All, queued as its door queues it): a light set 600 off a tree, aimed at it;
+        // the tree moved 1000 along: the light is put back 600 off the tree where it stands now.
+        [Fact]
+        public void PieceFollowPutsALightBackAtItsMovedTree()
+        {
+            InDrawing("piecefollow.dwg", db =>
+            {
+                ObjectId tree = Insert(db, "Tree", 0, 0);
+                ObjectId light = Insert(db, "Uplight", -600, 0);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    PieceTag.WriteHost(tr, db, (Entity)tr.GetObject(light, OpenMode.ForWrite), H(tree), 600, 0);
+                    tr.Commit();
+                }
+                Move(db, tree, 1000, 0);
+                using (var tr = db.TransactionManager.StartTransaction())
+                    Assert.True(HostedPieces.Read(db, tr).Single().Moved);
+                HostedPieces.Door("hosted:followall");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSPIECEFOLLOW"));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    Assert.Equal(new Point3d(400, 0, 0), ((BlockReference)tr.GetObject(light, OpenMode.ForRead)).Position);
+                    Assert.False(HostedPieces.Read(db, tr).Single().Moved);
+                }
+                Assert.Contains("Follow · 1 piece is back at its tree.", Suite.Said);
+            });
+        }
+
+        // ---- borders ----
+
+        // LSBORDER (Project Items' Border press, queued; a click inside a closed outline, Enter lays): a 200 × 100
+        // sett band goes inside the 6 × 4 m outline, 192 pieces over 19.2 m, as one band hatch hosted by the outline.
+        [Fact]
+        public void BorderLaysABandRoundAnOutlineHostedByIt()
+        {
+            InDrawing("border.dwg", db =>
+            {
+                ObjectId outline = Poly(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
+                Band(db, "3000,2000");
+                BorderDraw.HostedBand band = HostedBand(db, out Extents3d ext);
+                Assert.Equal(H(outline), band.Record.Host);
+                Assert.Equal(192, band.Record.Pieces);
+                Assert.Equal(new Point3d(0, 0, 0), ext.MinPoint);
+                Assert.Equal(new Point3d(6000, 4000, 0), ext.MaxPoint);
+                Assert.Contains("Granite Sett round Your outline (your polyline) · Inside · 19.20 m · 192 pieces · 0 cut.", Suite.Said);
+            });
+        }
+
+        // LSBORDERRELAY (Health's Re-Lay, queued as its row queues it): the outline moved 1000 up, the band is laid
+        // again on it as it stands now and no longer reads out of date.
+        [Fact]
+        public void BorderRelayLaysTheBandOnItsMovedOutline()
+        {
+            InDrawing("borderrelay.dwg", db =>
+            {
+                ObjectId outline = Poly(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
+                string bid = Band(db, "3000,2000");
+                Move(db, outline, 0, 1000);
+                BorderHostHealth.Door(BorderHostWords.RelayDoor(bid));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBORDERRELAY"));
+                BorderDraw.HostedBand band = HostedBand(db, out Extents3d ext);
+                Assert.Equal(1000, ext.MinPoint.Y, 6);
+                Assert.Equal(5000, ext.MaxPoint.Y, 6);
+                using (var tr = db.TransactionManager.StartTransaction())
+                    Assert.Equal(HostVerdict.Fine, band.Record.Judge(true, BorderHostRecord.PrintOf(
+                        RunHostStamp.Print(db, (Entity)tr.GetObject(outline, OpenMode.ForRead)), new string[0])));
+                Assert.Contains("laid again on its outline: 19.20 → 19.20 m, 192 → 192 pieces.", Suite.Said);
+            });
+        }
+
+        // LSBORDERLETGO (Health's Let Go, queued): the outline erased, the band stays where it is and forgets it.
+        [Fact]
+        public void BorderLetGoForgetsAGoneOutline()
+        {
+            InDrawing("borderletgo.dwg", db =>
+            {
+                ObjectId outline = Poly(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
+                string bid = Band(db, "3000,2000");
+                ObjectId hatch = HostedBand(db, out _).Hatches.Single();
+                using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(outline, OpenMode.ForWrite).Erase(); tr.Commit(); }
+                BorderHostHealth.Door(BorderHostWords.LetGoDoor(bid));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBORDERLETGO"));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    Assert.Empty(BorderDraw.HostedBands(tr, db));
+                    var band = (Entity)tr.GetObject(hatch, OpenMode.ForRead);
+                    Assert.False(band.IsErased);
+                    Assert.Null(BorderDraw.ReadHost(tr, band));
+                }
+            });
+        }
+    }
+}
