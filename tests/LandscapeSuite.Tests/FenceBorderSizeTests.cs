@@ -14,6 +14,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Kerbs;
 using LandscapeSuite.Drawing.Laying;
+using LandscapeSuite.Drawing.Types;
 using StandIn.Host;
 using Xunit;
 
@@ -26,7 +27,7 @@ namespace LandscapeSuite.Tests
         /// is made here when the library has none yet, and taken out again at the end.</summary>
         public sealed class Items : IDisposable
         {
-            internal readonly string Pid, Kerb, Fence, Sett;
+            internal readonly string Pid, Kerb, Fence, Sett, Bench;
             readonly bool _madeTrees;
 
             public Items()
@@ -34,7 +35,11 @@ namespace LandscapeSuite.Tests
                 Suite.Start();
                 Db.EnsureCreated();
                 _madeTrees = !Db.HasCategories();
-                if (_madeTrees) Db.AddCategory(null, "Hardscape", 2, "L-SITE");
+                if (_madeTrees)
+                {
+                    Db.AddCategory(null, "Hardscape", 2, "L-SITE");
+                    Db.AddCategory(null, "Furniture", 2, "L-FURN");
+                }
                 Pid = Db.CreateProject("fbs", "Fences Borders Sizes", "", "").Id;
                 Category hard = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Hardscape");
                 Kerb = Db.RegisterBlock(hard.Id, "Kerb HB2", null, null, null, null, false, null, "mm");
@@ -44,6 +49,9 @@ namespace LandscapeSuite.Tests
                 Sett = Db.RegisterBlock(hard.Id, "Granite Sett", null, null, null, null, false, null, "mm");
                 Db.CopyItemIntoJob(Sett, true);
                 Db.VariantIdFor(Sett, SettKey);
+                Category furn = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Furniture");
+                Bench = Db.RegisterBlock(furn.Id, "Bench Oak", null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(Bench, true);
             }
 
             public void Dispose()
@@ -57,7 +65,7 @@ namespace LandscapeSuite.Tests
         static readonly string KerbKey = CountEngine.Sep + "125x255x915" + CountEngine.Sep + "Kerb";
         static readonly string FenceKey = CountEngine.Sep + "1800x2400" + CountEngine.Sep + "Fence";
         static readonly string SettKey = CountEngine.Sep + "200x100";
-        readonly string _kerb, _fence, _sett;
+        readonly string _kerb, _fence, _sett, _bench;
 
         public FenceBorderSizeTests(Items project)
         {
@@ -65,6 +73,7 @@ namespace LandscapeSuite.Tests
             _kerb = project.Kerb;
             _fence = project.Fence;
             _sett = project.Sett;
+            _bench = project.Bench;
         }
 
         // ---- drawing helpers ----
@@ -184,6 +193,71 @@ namespace LandscapeSuite.Tests
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 ((Entity)tr.GetObject(id, OpenMode.ForWrite)).TransformBy(Matrix3d.Displacement(new Vector3d(dx, dy, 0)));
+                tr.Commit();
+            }
+        }
+
+        /// <summary>The bench's sizes on the project, as its card saves them (Db.SetJobBlockSizes): one 1800 × 600
+        /// size of the given id and length; the size as read back.</summary>
+        BlockSize BenchSize(string id, string l)
+        {
+            Assert.True(Db.SetJobBlockSizes(_bench, new List<BlockSize> { new BlockSize { Id = id, L = l, W = "600", Thickness = "450", Unit = "mm" } }));
+            return Db.GetBlockSizes(_bench).Single();
+        }
+
+        /// <summary>A bench piece placed with the given size's block, as a symbol cell makes a furniture size's block
+        /// (MadeFor, SizeBlockDefs.Ensure), wearing the bench's tags; the reference's id.</summary>
+        ObjectId BenchPiece(Database db, BlockSize size, double x, double y, params string[] tags)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var made = FurnitureShapes.MadeFor(size, out string why);
+                Assert.True(made != null, why);
+                var def = new BlockDef { Id = _bench, CategoryId = Db.BlockJobFirst(_bench).CategoryId, Name = "Bench Oak", Domain = "furn", MadeBlock = made };
+                ObjectId defId = SizeBlockDefs.Ensure(db, tr, def);
+                Assert.False(defId.IsNull);
+                var br = Add(db, tr, new BlockReference(new Point3d(x, y, 0), defId));
+                SizePieces.WriteTags(db, tr, br, _bench, "Bench Oak", tags);
+                tr.Commit();
+                return br.ObjectId;
+            }
+        }
+
+        static Extents3d DefExtents(Database db, ObjectId piece)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var br = (BlockReference)tr.GetObject(piece, OpenMode.ForRead);
+                var ext = new Extents3d();
+                foreach (ObjectId id in (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead))
+                    ext.AddExtents(((Entity)tr.GetObject(id, OpenMode.ForRead)).GeometricExtents);
+                return ext;
+            }
+        }
+
+        static List<string> Tags(Database db, ObjectId piece)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                SizePieces.ReadTags(tr.GetObject(piece, OpenMode.ForRead), out _, out _, out List<string> tags);
+                return tags;
+            }
+        }
+
+        static PlacementDefs.Mark Marker(Database db, ObjectId piece)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var br = (BlockReference)tr.GetObject(piece, OpenMode.ForRead);
+                return PlacementDefs.Mark.Parse(((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Comments);
+            }
+        }
+
+        static void Scale(Database db, ObjectId piece, double k)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                ((BlockReference)tr.GetObject(piece, OpenMode.ForWrite)).ScaleFactors = new Scale3d(k, k, k);
                 tr.Commit();
             }
         }
@@ -376,6 +450,124 @@ namespace LandscapeSuite.Tests
                     Assert.False(band.IsErased);
                     Assert.Null(BorderDraw.ReadHost(tr, band));
                 }
+            });
+        }
+
+        // ---- furniture sizes ----
+
+        // LSSIZESTAMP (typed, or Health's Stamp Them): a bench piece known only by its size's words
+        // (S:1800×600×450) learns the size by its id (V:b1800); typed again, there is nothing left to stamp.
+        [Fact]
+        public void SizeStampGivesAPieceItsSizesId()
+        {
+            InDrawing("sizestamp.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "S:1800×600×450");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZESTAMP"));
+                Assert.Equal(new[] { "S:1800×600×450", "V:b1800" }, Tags(db, piece).OrderBy(t => t).ToArray());
+                Assert.Contains("LSSIZESTAMP: 1 piece drawn before now knows its size by its id", Suite.Said);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZESTAMP"));
+                Assert.Contains("LSSIZESTAMP: every piece here already knows its size by its id.", Suite.Said);
+            });
+        }
+
+        // LSSIZEFOLLOW (Health's Follow, queued as its door queues it): the bench size drawn 1800 long, then made
+        // 2000 on the project: its block is drawn again at 2000 and no longer reads changed.
+        [Fact]
+        public void SizeFollowRedrawsAPieceAtItsChangedSize()
+        {
+            InDrawing("sizefollow.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                Assert.Equal(1800, DefExtents(db, piece).MaxPoint.X - DefExtents(db, piece).MinPoint.X, 6);
+                BenchSize("b1800", "2000");
+                using (var tr = db.TransactionManager.StartTransaction()) Assert.Single(SizeFollow.Read(db, tr, "").Stale);
+                SizeHealth.Door("sizes:follow");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEFOLLOW"));
+                Assert.Equal(2000, DefExtents(db, piece).MaxPoint.X - DefExtents(db, piece).MinPoint.X, 6);
+                using (var tr = db.TransactionManager.StartTransaction()) Assert.Empty(SizeFollow.Read(db, tr, "").Stale);
+                Assert.Contains("LSSIZEFOLLOW: 1 piece follows the size as the project has it now", Suite.Said);
+            });
+        }
+
+        // LSSIZEKEEP (Health's Keep Their Look, queued): the size made 2000 on the project, the piece keeps its
+        // 1800 look, and the check passes it until the size changes again.
+        [Fact]
+        public void SizeKeepKeepsAPiecesLookAfterItsSizeChanged()
+        {
+            InDrawing("sizekeep.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                BenchSize("b1800", "2000");
+                SizeHealth.Door("sizes:keep");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEKEEP"));
+                Assert.Equal(1800, DefExtents(db, piece).MaxPoint.X - DefExtents(db, piece).MinPoint.X, 6);
+                using (var tr = db.TransactionManager.StartTransaction()) Assert.Empty(SizeFollow.Read(db, tr, "").Stale);
+                Assert.StartsWith("size@", Marker(db, piece).Keep);
+            });
+        }
+
+        // LSSIZEPUTBACK (Not As Its Size's Put Back, queued as its row queues it): a bench piece scaled 2 is put
+        // back to its size's own scale.
+        [Fact]
+        public void SizePutBackScalesAPieceBackToItsSize()
+        {
+            InDrawing("sizeputback.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                Scale(db, piece, 2);
+                NotAsSizeAct.Door("notasback", "");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEPUTBACK"));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    Assert.Equal(1, ((BlockReference)tr.GetObject(piece, OpenMode.ForRead)).ScaleFactors.X, 9);
+                    Assert.Empty(NotAsSizeRead.Read(db, tr, "").Found);
+                }
+                Assert.Contains("LSSIZEPUTBACK: 1 piece as its size again", Suite.Said);
+            });
+        }
+
+        // LSSIZEKEEPAS (Not As Its Size's Keep It, queued): a bench piece scaled 1.5 stays so; its KS: line keeps
+        // the ratio, and the check is silent about it.
+        [Fact]
+        public void SizeKeepAsKeepsAScaledPieceAsDrawn()
+        {
+            InDrawing("sizekeepas.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                Scale(db, piece, 1.5);
+                NotAsSizeAct.Door("notaskeep", "");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEKEEPAS"));
+                Assert.Contains("KS:1.5", Tags(db, piece));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    Assert.Equal(1.5, ((BlockReference)tr.GetObject(piece, OpenMode.ForRead)).ScaleFactors.X, 9);
+                    Assert.Empty(NotAsSizeRead.Read(db, tr, "").Found);
+                }
+            });
+        }
+
+        // LSDETAIL (Health's Redraw of Detail Level Out of Date, queued): a bench size drawn fine, the scale then
+        // typed as 1:500: its block is drawn again coarse and its marker says so.
+        [Fact]
+        public void DetailRedrawsASizeBlockAtTheDrawingsLevel()
+        {
+            InDrawing("detail.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                Assert.Equal("fine", Marker(db, piece).Lvl);
+                string path = DrawingOf.Path(db);
+                Ink.SetTypedDenominator(path, 500);
+                try
+                {
+                    SizeHealth.Door("sizes:detail");
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSDETAIL"));
+                    Assert.Equal("coarse", Marker(db, piece).Lvl);
+                    using (var tr = db.TransactionManager.StartTransaction())
+                        Assert.Empty(LandscapeSuite.Drawing.Parts.FurnLevelAct.Read(db, tr).Stale);
+                    Assert.Contains("1 furniture size redrawn Coarse at 1:500: the outline only — 1 piece follows", Suite.Said);
+                }
+                finally { Ink.SetTypedDenominator(path, 0); }
             });
         }
     }

@@ -64,7 +64,7 @@ namespace LandscapeSuite.Drawing.Parts
                     {
                         continue; // its size is gone: the selftest's verdict, not a redraw
                     }
-                    if (SizeBlocks.Judge(m, s) != SizeBlocks.State.Changed)
+                    if (SizeBlocks.Judge(m, s) != SizeBlocks.State.Same)
                     {
                         continue; // Void/Bad: the selftest's, and the stamp line worded it
                     }
