@@ -10,6 +10,7 @@ using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Core.SiteElements;
+using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Kerbs;
@@ -568,6 +569,62 @@ namespace LandscapeSuite.Tests
                     Assert.Contains("1 furniture size redrawn Coarse at 1:500: the outline only — 1 piece follows", Suite.Said);
                 }
                 finally { Ink.SetTypedDenominator(path, 0); }
+            });
+        }
+
+        // LSTHISONESAVE (This One's Save, queued as its card queues PieceAct.Save with the edit its boxes make): a
+        // bench hosted by a tree 1000 above it, 90° typed in its Facing box, turns to 90° about its insertion point and
+        // wears the new facing; the typed facing is not overridden by a turn toward its host.
+        [Fact]
+        public void ThisOneSaveTurnsAPieceAsTheCardSays()
+        {
+            InDrawing("thisonesave.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                ObjectId tree = Insert(db, "Tree", 0, 1000);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    PieceTag.WriteHost(tr, db, (Entity)tr.GetObject(piece, OpenMode.ForWrite), H(tree), 1000, 0);
+                    tr.Commit();
+                }
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                var hs = new[] { H(piece) };
+                PieceView shown = PieceProps.View(ThisOnePick.Read(doc, hs, _bench, true).Pieces);
+                PieceEdit edit = PieceProps.EditOf(shown, "90", null, "", shown.Comments ?? "", false);
+                ActCommands.Run("LSTHISONESAVE", () => PieceAct.Save(doc, hs, edit));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTHISONESAVE"));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var br = (BlockReference)tr.GetObject(piece, OpenMode.ForRead);
+                    Assert.Equal(90, br.Rotation * 180 / Math.PI, 6);
+                    Assert.True(br.Position.DistanceTo(Point3d.Origin) < 1e-6);
+                }
+                Assert.Contains("FA:90", Tags(db, piece));
+                Assert.Contains("LSTHISONESAVE: 1 piece — facing 90° — one Ctrl+Z.", Suite.Said);
+            });
+        }
+
+        // LSTHISONEHOST (This One's Pick Host, queued; the tree picked): a bench 1000 from a tree takes the tree
+        // as its host, its offset 1000 kept in its words and its piece tag.
+        [Fact]
+        public void ThisOneHostGivesAPieceItsPickedHost()
+        {
+            InDrawing("thisonehost.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                ObjectId tree = Insert(db, "Tree", 1000, 0);
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                ActCommands.Run("LSTHISONEHOST", () => PieceAct.PickHost(doc, new[] { H(piece) }));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTHISONEHOST", H(tree)));
+                Assert.Contains("HO:" + H(tree), Tags(db, piece));
+                Assert.Contains("OF:1000", Tags(db, piece));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    PieceTag.Record t = PieceTag.Read((Entity)tr.GetObject(piece, OpenMode.ForRead));
+                    Assert.Equal(H(tree), t.HostHandle);
+                    Assert.Equal(1000, t.HostMm, 6);
+                }
+                Assert.Contains("LSTHISONEHOST: 1 piece now has BlockReference as host — one Ctrl+Z.", Suite.Said);
             });
         }
     }

@@ -334,7 +334,7 @@ namespace LandscapeSuite.Drawing.Types
                     }
                     // Facing toward or away from the path runs after an explicit facing and
                     // overrides it.
-                    if (br != null && e.Way != FacingWay.None)
+                    if (br != null && (e.Way == FacingWay.TowardPath || e.Way == FacingWay.AwayFromPath))
                     {
                         string hostH = SizeStamp.TagOf(tags, "HO:");
                         if (string.IsNullOrEmpty(hostH))
