@@ -627,5 +627,33 @@ namespace LandscapeSuite.Tests
                 Assert.Contains("LSTHISONEHOST: 1 piece now has BlockReference as host — one Ctrl+Z.", Suite.Said);
             });
         }
+
+        // LSFIXEXTEND (typed, the bench picked): the piece takes the extended root, stamped FR:ext on it.
+        [Fact]
+        public void FixExtendGivesAPieceTheExtendedRoot()
+        {
+            InDrawing("fixextend.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFIXEXTEND", H(piece)));
+                Assert.Contains("FR:ext", Tags(db, piece));
+                Assert.Contains("1 piece takes the extended root (the root × 1.5, its footing with it)", Suite.Said);
+            });
+        }
+
+        // LSFIXKEEP (Health's Keep on the standard root, queued as its row queues it): the piece is stamped as kept
+        // (FK:) so the fixing row goes for it.
+        [Fact]
+        public void FixKeepKeepsAPieceOnTheStandardRoot()
+        {
+            InDrawing("fixkeep.dwg", db =>
+            {
+                ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
+                SizeHealth.Door("sizes:fixkeep:root|" + H(piece));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFIXKEEP"));
+                Assert.Contains("FK:root", Tags(db, piece));
+                Assert.Contains("1 piece is kept as it is on the standard root; the row goes for it.", Suite.Said);
+            });
+        }
     }
 }
