@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using LandscapeSuite.Core;
+using LandscapeSuite.Core.Codes;
+using LandscapeSuite.Core.Comments;
+using LandscapeSuite.Data;
+using StandIn.Host;
+using Xunit;
+
+namespace LandscapeSuite.Tests
+{
+    /// <summary>Jobs of Many Seats and the comments, the project's codes, the item blocks' Health doors, the shell's
+    /// own queued commands and the planters.</summary>
+    [Collection("Suite")]
+    public class SeatsBlocksCodesTests
+    {
+        // Another seat on the same project: Ann at her desk.
+        const string Ann = "00aa11bb22cc33dd";
+
+        /// <summary>A job on a new project, opened as the suite opens one (current, claimed by this seat), with Many
+        /// Seats on or off; the project open before, and Many Seats off, come back after it.</summary>
+        static void OnNewProject(string code, bool manySeats, Action<string, string> job)
+        {
+            Suite.Start();
+            Db.EnsureCreated();
+            string before = Db.CurrentProjectId();
+            Project p = Db.CreateProject(code, code + " Seats", "", "");
+            if (manySeats) ManySeats.Set(true);
+            try { job(p.Id, Db.ProjectFileOf(p.Id)); }
+            finally { ManySeats.Set(false); Db.SetCurrentProject(before ?? ""); }
+        }
+
+        /// <summary>A drawing of its own, saved with what <paramref name="fill"/> draws (null: nothing) and opened in
+        /// front (read-only when asked) while the test runs; closed again afterwards, whatever document holds it.</summary>
+        static void InDrawing(string file, Action<Database, Transaction> fill, Action<Document> test, bool readOnly = false)
+        {
+            string path = Path.Combine(TestRoot.Dir, file);
+            using (var db0 = new Database(true, true))
+            {
+                using (var tr = db0.TransactionManager.StartTransaction()) { fill?.Invoke(db0, tr); tr.Commit(); }
+                db0.SaveAs(path, DwgVersion.Current);
+            }
+            Suite.Start();
+            Document front = Suite.Drawing;
+            Document doc = Application.DocumentManager.Open(path, readOnly);
+            try { test(doc); }
+            finally
+            {
+                foreach (Document d in Application.DocumentManager)
+                    if (d != front && DrawingPath.Same(d.Name, path)) d.CloseAndDiscard();
+                Application.DocumentManager.MdiActiveDocument = front;
+            }
+        }
+
+        static ObjectId Add(Database db, Transaction tr, Entity e, ObjectId? into = null)
+        {
+            var rec = (BlockTableRecord)tr.GetObject(into ?? SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+            ObjectId id = rec.AppendEntity(e);
+            tr.AddNewlyCreatedDBObject(e, true);
+            return id;
+        }
+
+        /// <summary>Ann's ask for <paramref name="what"/> (the project, or a drawing), left beside the project's file as
+        /// her seat leaves it.</summary>
+        static string AnnAsks(string home, string what)
+        {
+            string ask = SeatAsk.AskFile(home, what, Ann);
+            Directory.CreateDirectory(Path.GetDirectoryName(ask));
+            File.WriteAllText(ask, "seat=" + Ann + "\r\nname=Ann Lee\r\nlabel=ann@desk-7\r\nwhat=" + what + "\r\nutc="
+                + SeatClock.UtcNow.ToString("o", CultureInfo.InvariantCulture) + "\r\n");
+            return ask;
+        }
+
+        /// <summary>The codes of the open project by item.</summary>
+        static Dictionary<string, string> Codes() => Db.GetProjectCodes().ToDictionary(a => a.BlockId, a => a.Code);
+
+        // LSCODEPUTBACK, queued as Close the Gaps queues it: TR-3 went out on Rev A, so it cannot be put back until it
+        // is let go; once let go it goes back to 1, and TR-1 and TR-2 each slide up one.
+        [Fact]
+        public void ACodeLetGoIsPutBackAndTheCodesBelowSlideUp()
+        {
+            OnNewProject("PA1", false, (pid, home) =>
+            {
+                Db.RecordProjectCodes(new List<Db.CodeAssignment> { new Db.CodeAssignment { BlockId = "pa-c", Code = "TR-3", ItemName = "Cherry" } });
+                Db.StampCodeRevision("A");
+                Db.RecordProjectCodes(new List<Db.CodeAssignment>
+                {
+                    new Db.CodeAssignment { BlockId = "pa-a", Code = "TR-1", ItemName = "Ash" },
+                    new Db.CodeAssignment { BlockId = "pa-b", Code = "TR-2", ItemName = "Beech" },
+                });
+                string key = PlantCode.CodeKey("pa-c", "");
+                GapResult res = null;
+                ActCommands.Run("LSCODEPUTBACK", () => res = Db.PutBack(key, 1));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCODEPUTBACK"));
+                Assert.Equal("TR-3 went out on Rev A; Let It Go first.", res.Blocked);
+
+                ActCommands.Run("LSCODELETGO", () => res = Db.LetGo("TR-3"));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCODELETGO"));
+                ActCommands.Run("LSCODEPUTBACK", () => res = Db.PutBack(key, 1));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCODEPUTBACK"));
+                Assert.True(res.Ok, res.Blocked);
+                Assert.Equal("Cherry put back at TR-1 · 2 codes slid up", res.Line);
+                Assert.Equal(new Dictionary<string, string> { ["pa-a"] = "TR-2", ["pa-b"] = "TR-3", ["pa-c"] = "TR-1" }, Codes());
+            });
+        }
+
+        // LSASKANSWER typed, on a project this seat holds that Ann asked for: Not Now is written beside the project's
+        // file as the answer to her very ask.
+        [Fact]
+        public void AnAskForTheProjectIsAnsweredNotNow()
+        {
+            OnNewProject("PA2", true, (pid, home) =>
+            {
+                AnnAsks(home, SeatAsk.Job);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSASKANSWER", "NotNow"));
+                Assert.Contains("Ann Lee is told Not Now within about 10 s; PA2 stays yours.", Suite.Said);
+                SeatAsk.Answer a = SeatAsk.Answers(home, SeatAsk.Job).Single();
+                Assert.Equal(Ann, a.Asker);
+                Assert.True(a.IsNotNow);
+                Assert.Same(a, SeatAsk.AnswerTo(new[] { a }, JobAsk.Read(home).Single()));
+            });
+        }
+
+        // LSASKDWG typed in a drawing Ann holds (her .dwl names her, and her AutoCAD keeps it open): this seat's ask
+        // for it is left beside the project's file, naming the drawing and its holder.
+        [Fact]
+        public void AnAskIsLeftForADrawingAnotherSeatHolds()
+        {
+            OnNewProject("PA3", true, (pid, home) => InDrawing("pa-held.dwg", null, doc =>
+            {
+                string dwl = Path.ChangeExtension(doc.Name, ".dwl");
+                File.WriteAllText(dwl, "ann\nDESK-7\n");
+                try
+                {
+                    using (new FileStream(dwl, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSASKDWG"));
+                    Assert.Contains("asked ann for pa-held.", Suite.Said);
+                    Assert.True(DrawingAsk.Asked(home, doc.Name));
+                    string text = File.ReadAllText(SeatAsk.AskFile(home, DrawingAsk.WhatOf(doc.Name), Seat.Id));
+                    Assert.Contains("holder=ann", text);
+                    Assert.Contains("title=pa-held", text);
+                }
+                finally { File.Delete(dwl); }
+            }, readOnly: true));
+        }
+
+        // LSASKDWGREOPEN typed in a drawing opened read-only that nobody holds now: the read-only copy is closed and
+        // the same file is opened again, to write.
+        [Fact]
+        public void AReadOnlyDrawingNobodyHoldsIsReopenedToWrite()
+        {
+            OnNewProject("PA4", true, (pid, home) => InDrawing("pa-reopen.dwg",
+                (db, tr) => Add(db, tr, new Line(Point3d.Origin, new Point3d(100, 0, 0))), doc =>
+            {
+                Assert.True(doc.IsReadOnly);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSASKDWGREOPEN"));
+                Assert.Contains("pa-reopen is open to write here.", Suite.Said);
+                Assert.DoesNotContain(doc, Application.DocumentManager);
+                Document now = Suite.Drawing;
+                Assert.True(DrawingPath.Same(doc.Name, now.Name));
+                Assert.False(now.IsReadOnly);
+                using (var tr = now.Database.TransactionManager.StartTransaction())
+                    Assert.Single(((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(now.Database), OpenMode.ForRead)).Cast<ObjectId>());
+            }, readOnly: true));
+        }
+    }
+}
