@@ -150,6 +150,90 @@ namespace LandscapeSuite.Tests
             }, readOnly: true));
         }
 
+        // LSCOMMENTGO, pressed from a comment (its card sets the comment to go to): the comment's drawing comes in
+        // front with the view and UCS it was snapped in, and the comment turns hot. LSCOMMENTLAYERS then turns the
+        // layers kept with it on and all others off (the current layer stays on), in one step.
+        [Fact]
+        public void GoThereShowsTheSnappedViewAndLayersAsSnappedFollowIt()
+        {
+            OnNewProject("PA5", true, (pid, home) => InDrawing("pa-go.dwg", (db, tr) =>
+            {
+                var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+                foreach (string name in new[] { "PA-KEEP", "PA-BACK", "PA-OFF" })
+                {
+                    var l = new LayerTableRecord { Name = name, IsOff = name == "PA-BACK" };
+                    lt.Add(l);
+                    tr.AddNewlyCreatedDBObject(l, true);
+                }
+            }, doc =>
+            {
+                CommentLine snap = CommentStore.NewLine(CommentLine.Snap);
+                snap.Words = "Move the bench";
+                snap.Spots.Add(new CommentSpot
+                {
+                    Drawing = doc.Name, X0 = 1000, Y0 = 2000, X1 = 5000, Y1 = 4000,
+                    ViewCx = 3000, ViewCy = 3000, ViewH = 4000, ViewW = 6400,
+                    Ucs = "0,0,0,0,1,0,-1,0,0", Layers = "PA-KEEP|PA-BACK",
+                });
+                Comment c = CommentStore.Create(home, snap, null, null, out string why);
+                Assert.True(c != null, why);
+                Application.DocumentManager.MdiActiveDocument = Application.DocumentManager.Cast<Document>().First(d => d != doc);
+
+                Drawing.CommentGo.Next = c;
+                Drawing.CommentGo.NextSpot = 0;
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTGO"));
+                Assert.Contains(c.No + " · the view as snapped · Layers as Snapped: LSCOMMENTLAYERS.", Suite.Said);
+                Assert.Same(doc, Suite.Drawing);
+                ViewTableRecord view = doc.Editor.GetCurrentView();
+                Assert.Equal(new Point2d(3000, 3000), view.CenterPoint);
+                Assert.True(view.Height >= 4000 && view.Width >= 6400);
+                Assert.Equal(Vector3d.YAxis, doc.Editor.CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis);
+                Assert.Equal(c.Number, Drawing.CommentPins.Hot);
+
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTLAYERS"));
+                Assert.Contains(c.No + ": 2 layers turned as snapped", Suite.Said);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
+                    Func<string, bool> off = n => ((LayerTableRecord)tr.GetObject(lt[n], OpenMode.ForRead)).IsOff;
+                    Assert.Equal(new[] { false, false, false, true }, new[] { "0", "PA-KEEP", "PA-BACK", "PA-OFF" }.Select(off));
+                }
+                Drawing.CommentGo.Last = null;
+                Drawing.CommentPins.Hot = 0;
+            }));
+        }
+
+        // LSCOMMENTPINS toggles this PC's comment clouds on the plan: off, the open comment's pin is no longer lit
+        // (nothing to click); on again, it is lit at the comment's spot (seen from afar, folded to one pin there).
+        [Fact]
+        public void CommentPinsGoOffThePlanAndComeBack()
+        {
+            OnNewProject("PA6", true, (pid, home) => InDrawing("pa-pins.dwg", null, doc =>
+            {
+                CommentLine snap = CommentStore.NewLine(CommentLine.Snap);
+                snap.Words = "Check the levels";
+                snap.Spots.Add(new CommentSpot { Drawing = doc.Name, X0 = 5000, Y0 = 5000, X1 = 6000, Y1 = 6000 });
+                Comment c = CommentStore.Create(home, snap, null, null, out string why);
+                Assert.True(c != null, why);
+                using (var v = new ViewTableRecord { CenterPoint = new Point2d(5500, 5500), Height = 100000, Width = 160000 })
+                    doc.Editor.SetCurrentView(v);
+                var spot = new Point3d(5500, 5500, 0);
+                try
+                {
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTPINS"));
+                    Assert.Contains("the comments are off the plan, for you only", Suite.Said);
+                    Assert.False(Drawing.CommentPins.On);
+                    Assert.Equal(0, Drawing.Lights.CommentAt(doc, spot));
+
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTPINS"));
+                    Assert.Contains("the comments are on the plan again (for you).", Suite.Said);
+                    Assert.True(Drawing.CommentPins.On);
+                    Assert.Equal(c.Number, Drawing.Lights.CommentAt(doc, spot));
+                }
+                finally { Drawing.CommentPins.On = true; Drawing.Lights.ClearComments(); }
+            }));
+        }
+
         // LSASKDWGREOPEN typed in a drawing opened read-only that nobody holds now: the read-only copy is closed and
         // the same file is opened again, to write.
         [Fact]
