@@ -234,6 +234,49 @@ namespace LandscapeSuite.Tests
             }));
         }
 
+        // LSSHOWIT draws a finished act's view, posted by RunView (as the lights post their fit): the view is fitted
+        // to the act's points in a command of its own, and a stray LSSHOWIT after it finds nothing to draw again.
+        [Fact]
+        public void ShowItDrawsThePostedViewOnce()
+        {
+            InDrawing("pa-show.dwg", null, doc =>
+            {
+                var pts = new List<Point3d> { new Point3d(10000, 20000, 0), new Point3d(12000, 21000, 0) };
+                ActCommands.RunView(doc, () => Drawing.CalloutPlacer.FitViewTo(doc, pts));
+                Assert.Equal(new Point2d(0, 0), doc.Editor.GetCurrentView().CenterPoint);
+
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSHOWIT"));
+                ViewTableRecord view = doc.Editor.GetCurrentView();
+                Assert.True(view.CenterPoint.GetDistanceTo(new Point2d(11000, 20500)) < 1e-6);
+                Assert.True(view.Width >= 2000 && view.Height >= 1000 && view.Height < 2000);
+
+                using (var v = new ViewTableRecord { CenterPoint = new Point2d(-500, -500), Height = 100, Width = 160 })
+                    doc.Editor.SetCurrentView(v);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSHOWIT"));
+                Assert.Equal(new Point2d(-500, -500), doc.Editor.GetCurrentView().CenterPoint);
+            });
+        }
+
+        // LSDRAWINGID, queued by ProjectStamp when a stamped drawing is given a new id (a copy of a drawing): the new
+        // id lands in the drawing's stamp, and the project it is stamped with stays.
+        [Fact]
+        public void DrawingIdIsWrittenIntoTheStamp()
+        {
+            OnNewProject("PA7", false, (pid, home) => InDrawing("pa-id.dwg", null, doc =>
+            {
+                Assert.True(ProjectStamp.Write(pid, null, out string first));
+                string id = DrawingId.New();
+                Assert.True(ProjectStamp.WriteId(id, true));
+                Assert.True(ProjectStamp.TryReadBoth(doc.Database, out string stamp, out string was));
+                Assert.Equal(first, was);
+
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSDRAWINGID"));
+                Assert.True(ProjectStamp.TryReadBoth(doc.Database, out stamp, out string now));
+                Assert.Equal(id, now);
+                Assert.Equal(pid, stamp);
+            }));
+        }
+
         // LSASKDWGREOPEN typed in a drawing opened read-only that nobody holds now: the read-only copy is closed and
         // the same file is opened again, to write.
         [Fact]
