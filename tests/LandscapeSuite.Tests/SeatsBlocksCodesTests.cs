@@ -277,6 +277,79 @@ namespace LandscapeSuite.Tests
             }));
         }
 
+        /// <summary>An item of the library, on the open project, under the first tree there is (one is made when the
+        /// library has none, and taken out again after the job).</summary>
+        static void WithItem(string name, Action<string> job)
+        {
+            bool madeTree = !Db.HasCategories();
+            if (madeTree) Db.AddCategory(null, "Hardscape", 1, "L-SITE");
+            try
+            {
+                Category tree = Db.GetCategoriesFlat().First(c => c.ParentId == null);
+                string id = Db.RegisterBlock(tree.Id, name, null, null, null, null, false, null, "mm");
+                Db.CopyItemIntoJob(id, true);
+                job(id);
+            }
+            finally
+            {
+                if (madeTree) { using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;"); Db.LibraryChanged(); }
+            }
+        }
+
+        // LSVARIANT, queued as the Variant Card queues it (LSVARSAVE queues the same rename): the variant 600x300 of
+        // a paving becomes 600x600; the hatch drawn as the old one in the open drawing is re-tagged as the new one
+        // (keeping the variant's id), and the item's declared variants follow.
+        [Fact]
+        public void AVariantChangeRetagsWhatIsDrawnAsIt()
+        {
+            OnNewProject("PA8", false, (pid, home) => WithItem("PA Slab", item =>
+            {
+                string oldKey = CountEngine.VariantKeyOf("600x300", "", "", ""), newKey = CountEngine.VariantKeyOf("600x600", "", "", "");
+                Db.AddBlockVariant(item, oldKey);
+                InDrawing("pa-variant.dwg", (db, tr) =>
+                {
+                    var h = new Hatch();
+                    Add(db, tr, h);
+                    h.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, Drawing.HatchPlacer.AppName),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, item), new TypedValue((int)DxfCode.ExtendedDataAsciiString, "PA Slab"),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, "S:600x300"));
+                }, doc =>
+                {
+                    VariantRename.Outcome o = null;
+                    ActCommands.Run("LSVARIANT", () => o = VariantRename.Run(item, "PA Slab", oldKey, newKey));
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSVARIANT"));
+                    Assert.True(o.Renamed);
+                    Assert.Equal(1, o.Retagged);
+                    Assert.False(o.KeptOld);
+                    Assert.Equal(new[] { newKey }, Db.GetDeclaredVariants(item));
+                    using (var tr = doc.Database.TransactionManager.StartTransaction())
+                    {
+                        var h = (Hatch)tr.GetObject(((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead)).Cast<ObjectId>().Single(), OpenMode.ForRead);
+                        Assert.Equal(new[] { item, "PA Slab", "S:600x600", "V:" + Db.VariantIdFor(item, newKey) }, h.GetXDataForApplication(Drawing.HatchPlacer.AppName).AsArray().Skip(1).Select(v => (string)v.Value));
+                    }
+                });
+            }));
+        }
+
+        // LSDWGPROPS, queued as a drawing's card queues a unit edit (a drawing that keeps its own unit): the unit is
+        // written into the open drawing in front, under the act's one undo step, to be saved by the user.
+        [Fact]
+        public void DrawingPropertiesWriteTheUnitIntoTheOpenDrawing()
+        {
+            InDrawing("pa-props.dwg", (db, tr) => db.Insunits = UnitsValue.Millimeters, doc =>
+            {
+                bool ok = false; string how = null, error = null;
+                ActCommands.Run("LSDWGPROPS", () =>
+                {
+                    using (UndoGroup.ActLock(doc)) ok = DrawingFactsReader.SetDeclaredUnit(doc.Name, UnitsValue.Meters, out how, out error);
+                });
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSDWGPROPS"));
+                Assert.True(ok, error);
+                Assert.Equal("changed in the open drawing — save it to keep the new declared unit.", how);
+                Assert.Equal(UnitsValue.Meters, doc.Database.Insunits);
+            });
+        }
+
         // LSASKDWGREOPEN typed in a drawing opened read-only that nobody holds now: the read-only copy is closed and
         // the same file is opened again, to write.
         [Fact]
