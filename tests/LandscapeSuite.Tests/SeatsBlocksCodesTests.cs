@@ -277,23 +277,156 @@ namespace LandscapeSuite.Tests
             }));
         }
 
-        /// <summary>An item of the library, on the open project, under the first tree there is (one is made when the
-        /// library has none, and taken out again after the job).</summary>
-        static void WithItem(string name, Action<string> job)
+        /// <summary>The first tree of the library (one is made when the library has none, and taken out again after
+        /// the job).</summary>
+        static void WithTree(Action<string> job)
         {
+            Suite.Start();
+            Db.EnsureCreated();
             bool madeTree = !Db.HasCategories();
             if (madeTree) Db.AddCategory(null, "Hardscape", 1, "L-SITE");
-            try
-            {
-                Category tree = Db.GetCategoriesFlat().First(c => c.ParentId == null);
-                string id = Db.RegisterBlock(tree.Id, name, null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(id, true);
-                job(id);
-            }
+            try { job(Db.GetCategoriesFlat().First(c => c.ParentId == null).Id); }
             finally
             {
                 if (madeTree) { using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;"); Db.LibraryChanged(); }
             }
+        }
+
+        /// <summary>An item of the library, on the open project, under the first tree there is.</summary>
+        static void WithItem(string name, Action<string> job) => WithTree(tree =>
+        {
+            string id = Db.RegisterBlock(tree, name, null, null, null, null, false, null, "mm");
+            Db.CopyItemIntoJob(id, true);
+            job(id);
+        });
+
+        const string AshItem = "pa-ash";
+
+        /// <summary>A drawing holding one placed "PA Ash", its definition marked for the item and the library's symbol
+        /// (a 500 circle and a line, in a file of its own). Changed: the library's symbol moved on since the block was
+        /// made (an older version, a 300 circle). Edited: made from the symbol as it is, then a circle drawn into it.</summary>
+        static void AshIn(string file, bool edited, Action<Document, string> test) => WithTree(tree =>
+        {
+            string lib = Path.Combine(TestRoot.Dir, file + "-sym.dwg");
+            using (var src = new Database(true, true))
+            {
+                using (var tr = src.TransactionManager.StartTransaction())
+                {
+                    Add(src, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, 500));
+                    Add(src, tr, new Line(new Point3d(-500, 0, 0), new Point3d(500, 0, 0)));
+                    tr.Commit();
+                }
+                src.SaveAs(lib, DwgVersion.Current);
+            }
+            string sym = Db.AddCategorySymbol(tree, "PA Ash", lib, "mm", false, null);
+            string ver = SymbolVersion.Of(lib, true);
+            InDrawing(file, (db, tr) =>
+            {
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                var def = new BlockTableRecord { Name = "PA Ash" };
+                ObjectId id = bt.Add(def);
+                tr.AddNewlyCreatedDBObject(def, true);
+                var mark = new PlacementDefs.Mark { Item = AshItem, Look = "sym:" + sym, Sym = sym, Units = "mm", Ver = edited ? ver : "0123456789ABCDEF" };
+                Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, edited ? 500 : 300), id);
+                if (edited)
+                {
+                    Add(db, tr, new Line(new Point3d(-500, 0, 0), new Point3d(500, 0, 0)), id);
+                    mark.Geo = Drawing.PlacementDefinitions.GeoSignature(tr, def);
+                    Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, 100), id);
+                }
+                def.Comments = mark.Format();
+                Add(db, tr, new BlockReference(new Point3d(1000, 0, 0), id));
+            }, doc => test(doc, ver));
+        });
+
+        /// <summary>The placed block's definition: its mark, what it draws (circle radii, then how many lines), and
+        /// what Health reads of it now (changed items, edited items).</summary>
+        static void ReadAsh(Document doc, Action<PlacementDefs.Mark, string, Drawing.PlacementDefinitions.Reading> read)
+        {
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var def = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead))["PA Ash"], OpenMode.ForRead);
+                var parts = def.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+                string draws = string.Join(" ", parts.OfType<Circle>().Select(c => c.Radius.ToString(CultureInfo.InvariantCulture)).OrderBy(r => r))
+                    + " + " + parts.OfType<Line>().Count();
+                read(PlacementDefs.Mark.Parse(def.Comments), draws, Drawing.PlacementDefinitions.Read(doc.Database, tr, doc.Name, false, true));
+            }
+        }
+
+        // LSBLOCKUPDATE typed, where the library's symbol changed since the block was made: the definition is drawn
+        // again from the symbol's file, its mark takes the symbol's version, and Health reads nothing changed.
+        [Fact]
+        public void UpdateThemRedefinesAChangedBlockFromTheLibrary()
+        {
+            AshIn("pa-update.dwg", false, (doc, ver) =>
+            {
+                ReadAsh(doc, (mark, draws, health) => Assert.Equal(AshItem, health.Changed.Single().Item));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKUPDATE"));
+                Assert.Contains("LSBLOCKUPDATE: 1 placed one wears the project's symbol now — one Ctrl+Z.", Suite.Said);
+                ReadAsh(doc, (mark, draws, health) =>
+                {
+                    Assert.Equal("500 + 1", draws);
+                    Assert.Equal(ver, mark.Ver);
+                    Assert.Empty(health.Changed);
+                });
+            });
+        }
+
+        // LSBLOCKKEEP, queued by the Health row's Keep the Old Look: the block keeps its look, its mark keeps the
+        // library's symbol and version it was shown, and Health says nothing more of it.
+        [Fact]
+        public void KeepTheOldLookKeepsAChangedBlockAsItIs()
+        {
+            AshIn("pa-keep.dwg", false, (doc, ver) =>
+            {
+                Drawing.BlockNamesHealth.Door("blocknames:keep:" + AshItem);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKKEEP"));
+                Assert.Contains("LSBLOCKKEEP: the block keeps the old look", Suite.Said);
+                ReadAsh(doc, (mark, draws, health) =>
+                {
+                    Assert.Equal("300 + 0", draws);
+                    Assert.Equal(PlacementDefs.KeepOf(mark.Sym, ver), mark.Keep);
+                    Assert.Empty(health.Changed);
+                });
+            });
+        }
+
+        // LSBLOCKPUTBACK, queued by the Health row's Put It Back for a block edited in the drawing: the definition is
+        // drawn again from the library's symbol (the added circle goes), and Health reads it unedited.
+        [Fact]
+        public void PutItBackRedrawsAnEditedBlockFromTheLibrary()
+        {
+            AshIn("pa-putback.dwg", true, (doc, ver) =>
+            {
+                ReadAsh(doc, (mark, draws, health) => Assert.Equal(AshItem, health.Edited.Single().Item));
+                Drawing.BlockNamesHealth.Door("blocknames:putback:" + AshItem);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKPUTBACK"));
+                Assert.Contains("LSBLOCKPUTBACK: 1 placed one wears the project's symbol again — one Ctrl+Z.", Suite.Said);
+                ReadAsh(doc, (mark, draws, health) =>
+                {
+                    Assert.Equal("500 + 1", draws);
+                    Assert.Empty(health.Edited);
+                });
+            });
+        }
+
+        // LSBLOCKKEEPEDIT, queued by the Health row's Keep It: the edited block stays as drawn, its mark keeps its
+        // shape now, and Health says nothing more of it.
+        [Fact]
+        public void KeepItKeepsAnEditedBlockAsDrawn()
+        {
+            AshIn("pa-keepedit.dwg", true, (doc, ver) =>
+            {
+                Drawing.BlockNamesHealth.Door("blocknames:keepedit:" + AshItem);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKKEEPEDIT"));
+                Assert.Contains("LSBLOCKKEEPEDIT: the edited block stays as they are", Suite.Said);
+                ReadAsh(doc, (mark, draws, health) =>
+                {
+                    Assert.Equal("100 500 + 1", draws);
+                    Assert.False(string.IsNullOrEmpty(mark.Kept));
+                    Assert.Empty(health.Edited);
+                });
+            });
         }
 
         // LSVARIANT, queued as the Variant Card queues it (LSVARSAVE queues the same rename): the variant 600x300 of
