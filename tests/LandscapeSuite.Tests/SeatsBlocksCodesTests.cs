@@ -66,6 +66,11 @@ namespace LandscapeSuite.Tests
             return id;
         }
 
+        /// <summary>The model space entities, read in one transaction.</summary>
+        static List<Entity> Model(Database db, Transaction tr) =>
+            ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+
         /// <summary>Ann's ask for <paramref name="what"/> (the project, or a drawing), left beside the project's file as
         /// her seat leaves it.</summary>
         static string AnnAsks(string home, string what)
@@ -481,6 +486,35 @@ namespace LandscapeSuite.Tests
                 Assert.Equal("changed in the open drawing — save it to keep the new declared unit.", how);
                 Assert.Equal(UnitsValue.Meters, doc.Database.Insunits);
             });
+        }
+
+        // LSPLANTER, with a planter type chosen in Project Items (armed as its window arms it, to Click a Point): the
+        // planter's walls (1200 x 600 outside) stand centred on the point clicked, and its inside (the walls' 215
+        // taken off) is an empty closed bed outline tied back to it.
+        [Fact]
+        public void APlanterIsDrawnWhereThePointIsClicked()
+        {
+            OnNewProject("PA9", false, (pid, home) => WithItem("PA Planter", item => InDrawing("pa-planter.dwg", null, doc =>
+            {
+                string key = CountEngine.VariantKeyOf("1200x600", "", "", "");
+                Db.AddBlockVariant(item, key);
+                Drawing.Planters.PlanterDraw.Start(item, key, "point");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSPLANTER", "10000,5000"));
+                Assert.Contains("PP12060 PA Planter drawn: 450 mm of soil, 6 lines under its row.", Suite.Said);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var planter = Drawing.Planters.PlanterDraw.Walk(doc.Database, tr).Single();
+                    Assert.Equal(new[] { item, key, "point" }, new[] { planter.ItemId, planter.Key, planter.Geo.Way });
+                    Assert.Equal(new[] { 10000.0, 5000.0 }, new[] { planter.Geo.At.X, planter.Geo.At.Y });
+                    var walls = (BlockReference)tr.GetObject(planter.Id, OpenMode.ForRead);
+                    Assert.Equal(new Point3d(9400, 4700, 0), walls.GeometricExtents.MinPoint);
+                    Assert.Equal(new Point3d(10600, 5300, 0), walls.GeometricExtents.MaxPoint);
+                    var bed = Model(doc.Database, tr).OfType<Polyline>().Single();
+                    Assert.True(bed.Closed);
+                    Assert.Equal(770 * 170, bed.Area, 6);
+                    Assert.Equal("OF:" + walls.Handle, (string)bed.GetXDataForApplication(Drawing.Planters.PlanterDraw.BedApp).AsArray()[1].Value);
+                }
+            })));
         }
 
         // LSASKDWGREOPEN typed in a drawing opened read-only that nobody holds now: the read-only copy is closed and
