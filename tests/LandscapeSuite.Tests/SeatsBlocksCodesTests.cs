@@ -305,12 +305,12 @@ namespace LandscapeSuite.Tests
             job(id);
         });
 
-        const string AshItem = "pa-ash";
-
-        /// <summary>A drawing holding one placed "PA Ash", its definition marked for the item and the library's symbol
-        /// (a 500 circle and a line, in a file of its own). Changed: the library's symbol moved on since the block was
-        /// made (an older version, a 300 circle). Edited: made from the symbol as it is, then a circle drawn into it.</summary>
-        static void AshIn(string file, bool edited, Action<Document, string> test) => WithTree(tree =>
+        /// <summary>A drawing holding one placed "PA Ash", its definition marked for the item and the symbol the item
+        /// wears on a new project (a 500 circle and a line, in a file of its own, filed in the project's own copy).
+        /// Changed: the symbol moved on since the block was made (an older version, a 300 circle). Edited: made from
+        /// the symbol as it is, then a circle drawn into it.</summary>
+        static void AshIn(string file, bool edited, Action<Document, string, string> test) =>
+            OnNewProject("PB-" + file, false, (pid, home) => WithItem("PA Ash", item =>
         {
             string lib = Path.Combine(TestRoot.Dir, file + "-sym.dwg");
             using (var src = new Database(true, true))
@@ -323,7 +323,9 @@ namespace LandscapeSuite.Tests
                 }
                 src.SaveAs(lib, DwgVersion.Current);
             }
-            string sym = Db.AddCategorySymbol(tree, "PA Ash", lib, "mm", false, null);
+            string sym = "pa-sym-" + file;
+            Assert.True(Db.AddJobOnlySymbol(new CategorySymbol { Id = sym, CategoryId = "", Kind = "block", Name = "PA Ash", SourceRelPath = lib, Units = "mm" }));
+            Db.SetBlockSymbol(item, sym);
             string ver = SymbolVersion.Of(lib, true);
             InDrawing(file, (db, tr) =>
             {
@@ -331,7 +333,7 @@ namespace LandscapeSuite.Tests
                 var def = new BlockTableRecord { Name = "PA Ash" };
                 ObjectId id = bt.Add(def);
                 tr.AddNewlyCreatedDBObject(def, true);
-                var mark = new PlacementDefs.Mark { Item = AshItem, Look = "sym:" + sym, Sym = sym, Units = "mm", Ver = edited ? ver : "0123456789ABCDEF" };
+                var mark = new PlacementDefs.Mark { Item = item, Sym = sym, Units = "mm", Ver = edited ? ver : "0123456789ABCDEF" };
                 Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, edited ? 500 : 300), id);
                 if (edited)
                 {
@@ -341,8 +343,8 @@ namespace LandscapeSuite.Tests
                 }
                 def.Comments = mark.Format();
                 Add(db, tr, new BlockReference(new Point3d(1000, 0, 0), id));
-            }, doc => test(doc, ver));
-        });
+            }, doc => test(doc, item, ver));
+        }));
 
         /// <summary>The placed block's definition: its mark, what it draws (circle radii, then how many lines), and
         /// what Health reads of it now (changed items, edited items).</summary>
@@ -363,9 +365,9 @@ namespace LandscapeSuite.Tests
         [Fact]
         public void UpdateThemRedefinesAChangedBlockFromTheLibrary()
         {
-            AshIn("pa-update.dwg", false, (doc, ver) =>
+            AshIn("pa-update.dwg", false, (doc, item, ver) =>
             {
-                ReadAsh(doc, (mark, draws, health) => Assert.Equal(AshItem, health.Changed.Single().Item));
+                ReadAsh(doc, (mark, draws, health) => Assert.Equal(item, health.Changed.Single().Item));
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKUPDATE"));
                 Assert.Contains("LSBLOCKUPDATE: 1 placed one wears the project's symbol now — one Ctrl+Z.", Suite.Said);
                 ReadAsh(doc, (mark, draws, health) =>
@@ -382,9 +384,9 @@ namespace LandscapeSuite.Tests
         [Fact]
         public void KeepTheOldLookKeepsAChangedBlockAsItIs()
         {
-            AshIn("pa-keep.dwg", false, (doc, ver) =>
+            AshIn("pa-keep.dwg", false, (doc, item, ver) =>
             {
-                Drawing.BlockNamesHealth.Door("blocknames:keep:" + AshItem);
+                Drawing.BlockNamesHealth.Door("blocknames:keep:" + item);
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKKEEP"));
                 Assert.Contains("LSBLOCKKEEP: the block keeps the old look", Suite.Said);
                 ReadAsh(doc, (mark, draws, health) =>
@@ -401,10 +403,10 @@ namespace LandscapeSuite.Tests
         [Fact]
         public void PutItBackRedrawsAnEditedBlockFromTheLibrary()
         {
-            AshIn("pa-putback.dwg", true, (doc, ver) =>
+            AshIn("pa-putback.dwg", true, (doc, item, ver) =>
             {
-                ReadAsh(doc, (mark, draws, health) => Assert.Equal(AshItem, health.Edited.Single().Item));
-                Drawing.BlockNamesHealth.Door("blocknames:putback:" + AshItem);
+                ReadAsh(doc, (mark, draws, health) => Assert.Equal(item, health.Edited.Single().Item));
+                Drawing.BlockNamesHealth.Door("blocknames:putback:" + item);
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKPUTBACK"));
                 Assert.Contains("LSBLOCKPUTBACK: 1 placed one wears the project's symbol again — one Ctrl+Z.", Suite.Said);
                 ReadAsh(doc, (mark, draws, health) =>
@@ -420,9 +422,9 @@ namespace LandscapeSuite.Tests
         [Fact]
         public void KeepItKeepsAnEditedBlockAsDrawn()
         {
-            AshIn("pa-keepedit.dwg", true, (doc, ver) =>
+            AshIn("pa-keepedit.dwg", true, (doc, item, ver) =>
             {
-                Drawing.BlockNamesHealth.Door("blocknames:keepedit:" + AshItem);
+                Drawing.BlockNamesHealth.Door("blocknames:keepedit:" + item);
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKKEEPEDIT"));
                 Assert.Contains("LSBLOCKKEEPEDIT: the edited block stays as they are", Suite.Said);
                 ReadAsh(doc, (mark, draws, health) =>
