@@ -115,6 +115,29 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSCODEPUTBACK onto the number of an item taken out of the drawing (its code a gap, never issued): the code
+        // put back takes that number over, and the gap's row goes; nothing else slides.
+        [Fact]
+        public void ACodePutBackOntoAGapTakesItsNumber()
+        {
+            OnNewProject("PA11", false, (pid, home) =>
+            {
+                var gone = new Db.CodeAssignment { BlockId = "pa-g", Code = "TR-2", ItemName = "Gone" };
+                Db.RecordProjectCodes(new List<Db.CodeAssignment>
+                {
+                    new Db.CodeAssignment { BlockId = "pa-a", Code = "TR-1", ItemName = "Ash" }, gone,
+                    new Db.CodeAssignment { BlockId = "pa-c", Code = "TR-3", ItemName = "Cherry" },
+                });
+                Db.SetCodeRetired(new List<Db.CodeAssignment> { gone }, true);
+                GapResult res = null;
+                ActCommands.Run("LSCODEPUTBACK", () => res = Db.PutBack(PlantCode.CodeKey("pa-c", ""), 2));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCODEPUTBACK"));
+                Assert.True(res.Ok, res.Blocked);
+                Assert.Equal("Cherry put back at TR-2", res.Line);
+                Assert.Equal(new Dictionary<string, string> { ["pa-a"] = "TR-1", ["pa-c"] = "TR-2" }, Codes());
+            });
+        }
+
         // LSASKANSWER typed, on a project this seat holds that Ann asked for: Not Now is written beside the project's
         // file as the answer to her very ask.
         [Fact]
@@ -206,6 +229,42 @@ namespace LandscapeSuite.Tests
                 Drawing.CommentGo.Last = null;
                 Drawing.CommentPins.Hot = 0;
             }));
+        }
+
+        // LSCOMMENTGO for a comment snapped in a drawing that is not open: the drawing is opened (to write: nobody
+        // holds it) and shown with the snapped view.
+        [Fact]
+        public void GoThereOpensTheCommentsDrawing()
+        {
+            OnNewProject("PA10", true, (pid, home) =>
+            {
+                string path = Path.Combine(TestRoot.Dir, "pa-closed.dwg");
+                using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
+                CommentLine snap = CommentStore.NewLine(CommentLine.Snap);
+                snap.Words = "Widen the steps";
+                snap.Spots.Add(new CommentSpot { Drawing = path, X0 = 0, Y0 = 0, X1 = 100, Y1 = 100, ViewCx = 700, ViewCy = 800, ViewH = 300, ViewW = 480 });
+                Comment c = CommentStore.Create(home, snap, null, null, out string why);
+                Assert.True(c != null, why);
+                Document front = Suite.Drawing;
+                Drawing.CommentGo.Next = c;
+                Drawing.CommentGo.NextSpot = 0;
+                try
+                {
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTGO"));
+                    Assert.Contains(c.No + " · pa-closed opened · the view as snapped.", Suite.Said);
+                    Document doc = Suite.Drawing;
+                    Assert.True(DrawingPath.Same(path, doc.Name));
+                    Assert.False(doc.IsReadOnly);
+                    Assert.Equal(new Point2d(700, 800), doc.Editor.GetCurrentView().CenterPoint);
+                }
+                finally
+                {
+                    foreach (Document d in Application.DocumentManager) if (DrawingPath.Same(d.Name, path)) d.CloseAndDiscard();
+                    Application.DocumentManager.MdiActiveDocument = front;
+                    Drawing.CommentGo.Last = null;
+                    Drawing.CommentPins.Hot = 0;
+                }
+            });
         }
 
         // LSCOMMENTPINS toggles this PC's comment clouds on the plan: off, the open comment's pin is no longer lit
@@ -519,8 +578,8 @@ namespace LandscapeSuite.Tests
             })));
         }
 
-        // LSASKDWGREOPEN typed in a drawing opened read-only that nobody holds now: the read-only copy is closed and
-        // the same file is opened again, to write.
+        // LSASKDWGREOPEN typed in a drawing opened read-only: while Ann holds it, it stays read-only; once nobody
+        // holds it, the read-only copy is closed and the same file is opened again, to write.
         [Fact]
         public void AReadOnlyDrawingNobodyHoldsIsReopenedToWrite()
         {
@@ -528,6 +587,14 @@ namespace LandscapeSuite.Tests
                 (db, tr) => Add(db, tr, new Line(Point3d.Origin, new Point3d(100, 0, 0))), doc =>
             {
                 Assert.True(doc.IsReadOnly);
+                string dwl = Path.ChangeExtension(doc.Name, ".dwl");
+                File.WriteAllText(dwl, "ann\nDESK-7\n");
+                using (new FileStream(dwl, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSASKDWGREOPEN"));
+                File.Delete(dwl);
+                Assert.Contains("ann has pa-reopen now: it stays read-only here; your ask can wait for them.", Suite.Said);
+                Assert.Contains(doc, Application.DocumentManager);
+
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSASKDWGREOPEN"));
                 Assert.Contains("pa-reopen is open to write here.", Suite.Said);
                 Assert.DoesNotContain(doc, Application.DocumentManager);
