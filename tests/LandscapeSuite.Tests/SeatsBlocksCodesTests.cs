@@ -367,8 +367,9 @@ namespace LandscapeSuite.Tests
         /// <summary>A drawing holding one placed "PA Ash", its definition marked for the item and the symbol the item
         /// wears on a new project (a 500 circle and a line, in a file of its own, filed in the project's own copy).
         /// Changed: the symbol moved on since the block was made (an older version, a 300 circle). Edited: made from
-        /// the symbol as it is, then a circle drawn into it.</summary>
-        static void AshIn(string file, bool edited, Action<Document, string, string> test) =>
+        /// the symbol as it is, then a circle drawn into it. Twin: a second copy of the same look ("PA Ash 2"), placed
+        /// once too.</summary>
+        static void AshIn(string file, bool edited, Action<Document, string, string> test, bool twin = false) =>
             OnNewProject("PB-" + file, false, (pid, home) => WithItem("PA Ash", item =>
         {
             string lib = Path.Combine(TestRoot.Dir, file + "-sym.dwg");
@@ -389,19 +390,22 @@ namespace LandscapeSuite.Tests
             InDrawing(file, (db, tr) =>
             {
                 var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                var def = new BlockTableRecord { Name = "PA Ash" };
-                ObjectId id = bt.Add(def);
-                tr.AddNewlyCreatedDBObject(def, true);
-                var mark = new PlacementDefs.Mark { Item = item, Sym = sym, Units = "mm", Ver = edited ? ver : "0123456789ABCDEF" };
-                Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, edited ? 500 : 300), id);
-                if (edited)
+                foreach (string name in twin ? new[] { "PA Ash", "PA Ash 2" } : new[] { "PA Ash" })
                 {
-                    Add(db, tr, new Line(new Point3d(-500, 0, 0), new Point3d(500, 0, 0)), id);
-                    mark.Geo = Drawing.PlacementDefinitions.GeoSignature(tr, def);
-                    Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, 100), id);
+                    var def = new BlockTableRecord { Name = name };
+                    ObjectId id = bt.Add(def);
+                    tr.AddNewlyCreatedDBObject(def, true);
+                    var mark = new PlacementDefs.Mark { Item = item, Sym = sym, Units = "mm", Ver = edited ? ver : "0123456789ABCDEF" };
+                    Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, edited ? 500 : 300), id);
+                    if (edited)
+                    {
+                        Add(db, tr, new Line(new Point3d(-500, 0, 0), new Point3d(500, 0, 0)), id);
+                        mark.Geo = Drawing.PlacementDefinitions.GeoSignature(tr, def);
+                        Add(db, tr, new Circle(Point3d.Origin, Vector3d.ZAxis, 100), id);
+                    }
+                    def.Comments = mark.Format();
+                    Add(db, tr, new BlockReference(new Point3d(name == "PA Ash" ? 1000 : 3000, 0, 0), id));
                 }
-                def.Comments = mark.Format();
-                Add(db, tr, new BlockReference(new Point3d(1000, 0, 0), id));
             }, doc => test(doc, item, ver));
         }));
 
@@ -419,8 +423,9 @@ namespace LandscapeSuite.Tests
             }
         }
 
-        // LSBLOCKUPDATE typed, where the library's symbol changed since the block was made: the definition is drawn
-        // again from the symbol's file, its mark takes the symbol's version, and Health reads nothing changed.
+        // LSBLOCKUPDATE typed, where the library's symbol changed since the block (and a copy of it) was made: the
+        // definition is drawn again from the symbol's file, its mark takes the symbol's version, the copy merges into
+        // it (its placed one re-pointed, not moved), and Health reads nothing changed.
         [Fact]
         public void UpdateThemRedefinesAChangedBlockFromTheLibrary()
         {
@@ -428,14 +433,21 @@ namespace LandscapeSuite.Tests
             {
                 ReadAsh(doc, (mark, draws, health) => Assert.Equal(item, health.Changed.Single().Item));
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSBLOCKUPDATE"));
-                Assert.Contains("LSBLOCKUPDATE: 1 placed one wears the project's symbol now — one Ctrl+Z.", Suite.Said);
+                Assert.Contains("LSBLOCKUPDATE: 2 placed ones wear the project's symbol now — one Ctrl+Z.", Suite.Said);
                 ReadAsh(doc, (mark, draws, health) =>
                 {
                     Assert.Equal("500 + 1", draws);
                     Assert.Equal(ver, mark.Ver);
                     Assert.Empty(health.Changed);
                 });
-            });
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+                    Assert.False(bt.Has("PA Ash 2"));
+                    Assert.Equal(new[] { 1000.0, 3000.0 }, Model(doc.Database, tr).OfType<BlockReference>()
+                        .Where(r => r.BlockTableRecord == bt["PA Ash"]).Select(r => r.Position.X).OrderBy(x => x));
+                }
+            }, twin: true);
         }
 
         // LSBLOCKKEEP, queued by the Health row's Keep the Old Look: the block keeps its look, its mark keeps the
