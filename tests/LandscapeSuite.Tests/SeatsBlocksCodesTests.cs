@@ -590,6 +590,41 @@ namespace LandscapeSuite.Tests
             })));
         }
 
+        // LSPLANTER armed to Draw the Outline, with a closed outline picked: the planter's walls stand inside it
+        // ("inside" the outline, the tab's side) and its bed is the outline less the walls.
+        [Fact]
+        public void APlanterIsFittedToAPickedOutline()
+        {
+            OnNewProject("PA12", false, (pid, home) => WithItem("PA Trough", item => InDrawing("pa-outline.dwg", (db, tr) =>
+            {
+                var pl = new Polyline { Closed = true };
+                foreach (var p in new[] { new Point2d(0, 0), new Point2d(3000, 0), new Point2d(3000, 2000), new Point2d(0, 2000) })
+                    pl.AddVertexAt(pl.NumberOfVertices, p, 0, 0, 0);
+                Add(db, tr, pl);
+            }, doc =>
+            {
+                string outline;
+                using (var tr = doc.Database.TransactionManager.StartTransaction()) outline = Model(doc.Database, tr).Single().Handle.ToString();
+                string key = CountEngine.VariantKeyOf("drawn", "", "", "");
+                Db.AddBlockVariant(item, key);
+                Drawing.Planters.PlanterDraw.Start(item, key, "outline");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSPLANTER", outline));
+                Assert.Contains("PT PA Trough drawn: 450 mm of soil", Suite.Said);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var planter = Drawing.Planters.PlanterDraw.Walk(doc.Database, tr).Single();
+                    Assert.Equal("outline", planter.Geo.Way);
+                    Assert.Equal(4, planter.Geo.Pts.Count);
+                    var walls = (BlockReference)tr.GetObject(planter.Id, OpenMode.ForRead);
+                    Assert.Equal(new Point3d(0, 0, 0), walls.GeometricExtents.MinPoint);
+                    Assert.Equal(new Point3d(3000, 2000, 0), walls.GeometricExtents.MaxPoint);
+                    var bed = Model(doc.Database, tr).OfType<Polyline>().Single(p => p.GetXDataForApplication(Drawing.Planters.PlanterDraw.BedApp) != null);
+                    Assert.Equal(new Point3d(215, 215, 0), bed.GeometricExtents.MinPoint);
+                    Assert.Equal(2570 * 1570, bed.Area, 6);
+                }
+            })));
+        }
+
         // LSASKDWGREOPEN typed in a drawing opened read-only: while Ann holds it, it stays read-only; once nobody
         // holds it, the read-only copy is closed and the same file is opened again, to write.
         [Fact]
