@@ -267,6 +267,38 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSCOMMENTGO with Bind following it (the Comments list's Bind for a drawing open behind another): the drawing
+        // comes in front with its view, its UCS left as it is, and the queued LSCOMMENTBIND binds the comment there.
+        [Fact]
+        public void GoThereThenBindBindsInTheDrawingGoneTo()
+        {
+            OnNewProject("PA13", true, (pid, home) => InDrawing("pa-gobind.dwg", null, doc =>
+            {
+                CommentLine snap = CommentStore.NewLine(CommentLine.Snap);
+                snap.Words = "Move the lamp";
+                snap.Spots.Add(new CommentSpot { Drawing = doc.Name, X0 = 1000, Y0 = 1000, X1 = 3000, Y1 = 2000, ViewCx = 2000, ViewCy = 1500, ViewH = 2000, Ucs = "0,0,0,0,1,0,-1,0,0" });
+                Comment c = CommentStore.Create(home, snap, null, null, out string why);
+                Assert.True(c != null, why);
+                Application.DocumentManager.MdiActiveDocument = Application.DocumentManager.Cast<Document>().First(d => d != doc);
+                try
+                {
+                    Drawing.CommentBind.Next = new List<Comment> { c };
+                    Drawing.CommentBind.NextLetter = "A";
+                    Drawing.CommentGo.Next = c;
+                    Drawing.CommentGo.NextSpot = 0;
+                    Drawing.CommentGo.BindAfter = true;
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTGO"));
+                    Assert.Same(doc, Suite.Drawing);
+                    Assert.Equal(new Point2d(2000, 1500), doc.Editor.GetCurrentView().CenterPoint);
+                    Assert.Equal(Vector3d.XAxis, doc.Editor.CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis);
+                    Assert.Contains("1 comment bound into pa-gobind as Rev A", Suite.Said);
+                    using (var tr = doc.Database.TransactionManager.StartTransaction())
+                        Assert.True(Model(doc.Database, tr).OfType<Polyline>().Single(e => e.GetXDataForApplication("LS_COMMENT") != null).Closed);
+                }
+                finally { Drawing.CommentGo.Last = null; Drawing.CommentPins.Hot = 0; Drawing.CommentBind.Next = null; }
+            }));
+        }
+
         // LSCOMMENTPINS toggles this PC's comment clouds on the plan: off, the open comment's pin is no longer lit
         // (nothing to click); on again, it is lit at the comment's spot (seen from afar, folded to one pin there).
         [Fact]
