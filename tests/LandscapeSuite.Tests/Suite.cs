@@ -35,7 +35,22 @@ namespace LandscapeSuite.Tests
                 Pc = PcParts.This.Code, Kind = "paid",
                 IssuedAt = now.AddDays(-1), EndsAt = now.AddDays(30), OfflineUntil = now.AddDays(7),
             }, now);
-            try { return Session.Dispatcher.Run(command, answers); }
+            try
+            {
+                // On the host's kind of thread: AutoCAD runs commands in a single-threaded apartment.
+                CommandOutcome outcome = CommandOutcome.Unknown;
+                System.Exception thrown = null;
+                var t = new System.Threading.Thread(() =>
+                {
+                    try { outcome = Session.Dispatcher.Run(command, answers); }
+                    catch (System.Exception ex) { thrown = ex; }
+                });
+                t.SetApartmentState(System.Threading.ApartmentState.STA);
+                t.Start();
+                t.Join();
+                if (thrown != null) throw thrown;
+                return outcome;
+            }
             finally { Licence.UseForTest(null, now); }
         }
 
