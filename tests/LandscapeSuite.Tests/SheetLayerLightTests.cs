@@ -125,5 +125,93 @@ namespace LandscapeSuite.Tests
                 Assert.Equal("Planting Plan", cells["TITLE-1"]);
             });
         }
+
+        /// <summary>Entities drawn into the drawing's model space; their handles.</summary>
+        static string[] Draw(Document doc, params Entity[] ents)
+        {
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                foreach (var e in ents) { ms.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
+                tr.Commit();
+                return ents.Select(e => e.Handle.ToString()).ToArray();
+            }
+        }
+
+        static Polyline Pline(bool closed, params double[] xy)
+        {
+            var pl = new Polyline { Closed = closed };
+            for (int i = 0; i < xy.Length / 2; i++) pl.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
+            return pl;
+        }
+
+        /// <summary>An act queued under its command the way its window queues it, then the command run with the answers.</summary>
+        static string Queued(string command, Func<string> act, params string[] answers)
+        {
+            string said = "unset";
+            ActCommands.Run(command, () => said = act());
+            Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(command, answers));
+            return said;
+        }
+
+        static void Metres(Document doc) { using (doc.LockDocument()) doc.Database.Insunits = UnitsValue.Meters; }
+
+        // LSKEYPLANPATH (Pick the Path): the picked polyline becomes the key plan's path, kept in millimetres.
+        [Fact]
+        public void KeyPlanPathTakesThePickedPolyline()
+        {
+            InJob((p, path, doc) =>
+            {
+                Metres(doc);
+                string road = Draw(doc, Pline(false, 0, 0, 100, 0, 200, 50))[0];
+                var k = new SheetSet.KeyPlan { Mode = "path" };
+                Assert.Null(Queued("LSKEYPLANPATH", () => KeyPlanDraw.PickPath(k), road));
+                Assert.Equal(new[] { 0.0, 0, 100000, 0, 200000, 50000 }, k.Path.SelectMany(v => v).ToArray());
+            });
+        }
+
+        // LSKEYPLANFIT (Fit to the Site): a picked 200 x 100 m outline at 1:200 on A1 frames is covered by one row of
+        // two cuts whose corner is the site's top left; an open polyline is refused and leaves the plan as it was.
+        [Fact]
+        public void KeyPlanFitCoversThePickedSite()
+        {
+            InJob((p, path, doc) =>
+            {
+                Metres(doc);
+                string[] h = Draw(doc, Pline(true, 0, 0, 200, 0, 200, 100, 0, 100), Pline(false, 0, 0, 200, 0, 200, 100));
+                var k = new SheetSet.KeyPlan();
+                SheetSet.FitResult r = null;
+                Assert.Equal("that polyline is not closed: the site's outline is a closed one", Queued("LSKEYPLANFIT", () => KeyPlanDraw.PickSite(k, out r), h[1]));
+                Assert.Empty(k.Site);
+                Assert.Null(Queued("LSKEYPLANFIT", () => KeyPlanDraw.PickSite(k, out r), h[0]));
+                Assert.Equal(new[] { 1, 2, 2 }, new[] { k.Rows, k.Cols, r.Kept });
+                Assert.Equal(new[] { 0.0, 100000 }, new[] { k.OriginX, k.OriginY });
+                Assert.Equal("outline", k.SiteFrom);
+                Assert.Equal(200000, k.Site[2][0]);
+            });
+        }
+
+        // LSKEYPLANDRAW (Draw the Key Plan): every frame of the set drawn on the key plan's layer at its size in the
+        // drawing's unit with its label; drawn again, the last drawing is replaced.
+        [Fact]
+        public void KeyPlanDrawDrawsTheFramesOnce()
+        {
+            InJob((p, path, doc) =>
+            {
+                Metres(doc);
+                var k = new SheetSet.KeyPlan { Rows = 1, Cols = 2 };
+                Assert.Null(Queued("LSKEYPLANDRAW", () => KeyPlanDraw.Draw(k)));
+                Assert.Null(Queued("LSKEYPLANDRAW", () => KeyPlanDraw.Draw(k)));
+                ObjectId ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                Polyline[] frames = In<Polyline>(doc, ms);
+                Assert.Equal(2, frames.Length);
+                Assert.True(frames.All(f => f.Layer == KeyPlanDraw.Layer && f.Closed));
+                Assert.Equal(new Point3d(136.8, -104, 0), frames[1].GeometricExtents.MinPoint);
+                Assert.Equal(new Point3d(288.8, 0, 0), frames[1].GeometricExtents.MaxPoint);
+                Assert.Equal(new[] { "A1", "A2" }, In<DBText>(doc, ms).Select(t => t.TextString).ToArray());
+                Assert.True(k.Drawn);
+            });
+        }
     }
 }
