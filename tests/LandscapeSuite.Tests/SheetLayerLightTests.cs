@@ -213,5 +213,123 @@ namespace LandscapeSuite.Tests
                 Assert.True(k.Drawn);
             });
         }
+
+        /// <summary>A block definition of the given attribute tags (and a circle), and one insert of it in model space
+        /// at a point with its attributes; the insert.</summary>
+        static BlockReference Insert(Document doc, string name, Point3d at, params string[] tagWords)
+        {
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForWrite);
+                ObjectId defId;
+                if (bt.Has(name)) defId = bt[name];
+                else
+                {
+                    var def = new BlockTableRecord { Name = name };
+                    defId = bt.Add(def);
+                    tr.AddNewlyCreatedDBObject(def, true);
+                    var c = new Circle { Radius = 5 };
+                    def.AppendEntity(c);
+                    tr.AddNewlyCreatedDBObject(c, true);
+                    for (int i = 0; i < tagWords.Length; i += 2)
+                    {
+                        var ad = new AttributeDefinition(Point3d.Origin, "", tagWords[i], tagWords[i], ObjectId.Null) { Height = 2.5 };
+                        def.AppendEntity(ad);
+                        tr.AddNewlyCreatedDBObject(ad, true);
+                    }
+                }
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                var br = new BlockReference(at, defId);
+                ms.AppendEntity(br);
+                tr.AddNewlyCreatedDBObject(br, true);
+                for (int i = 0; i < tagWords.Length; i += 2)
+                {
+                    var ar = new AttributeReference { Tag = tagWords[i], TextString = tagWords[i + 1], Position = at };
+                    br.AttributeCollection.AppendAttribute(ar);
+                    tr.AddNewlyCreatedDBObject(ar, true);
+                }
+                tr.Commit();
+                return br;
+            }
+        }
+
+        static void Stamp(Document doc, ObjectId id, string mark, string letter, string sheetId, string part, string sheetTags)
+        {
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                BlockPlacer.EnsureApp(doc.Database, tr, "LS_SECMARK");
+                SectionMarkDraw.Stamp((Entity)tr.GetObject(id, OpenMode.ForWrite), mark, letter, sheetId, part, sheetTags);
+                tr.Commit();
+            }
+        }
+
+        // LSSECTIONBLOCK typed: the picked office block becomes the section mark, each attribute told what it holds
+        // (guessed from its tag, else asked), kept for the office and the project.
+        [Fact]
+        public void SectionBlockRecordsTheOfficeMarker()
+        {
+            InJob((p, path, doc) =>
+            {
+                string[] keys = { "anno_secmark_block", "anno_secmark_from", "anno_secmark_map", "anno_secmark_dyn" };
+                string[] was = keys.Select(Db.GetSetting).ToArray();
+                try
+                {
+                    BlockReference br = Insert(doc, "OFFICE-SEC", Point3d.Origin, "LETTER", "A", "DWGNO", "L-1", "X9", "");
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSECTIONBLOCK", br.Handle.ToString(), "Title"));
+                    Assert.Contains("Your office's section mark is now 'OFFICE-SEC' (one look)", Suite.Said);
+                    Assert.Equal("OFFICE-SEC", Db.GetSetting("anno_secmark_block"));
+                    Assert.Equal("OFFICE-SEC", Db.GetSetting("pj_anno_secmark_block"));
+                    Dictionary<string, string> map = SectionMarks.UnpackMap(Db.GetSetting("pj_anno_secmark_map"));
+                    Assert.Equal(new[] { "Letter", "Sheet", "Title" }, new[] { map["LETTER"], map["DWGNO"], map["X9"] });
+                }
+                finally { for (int i = 0; i < keys.Length; i++) Db.SetSetting(keys[i], was[i]); }
+            });
+        }
+
+        // LSSECTIONFOLLOW typed: a section mark tied to a sheet whose number moved on takes the sheet's number.
+        [Fact]
+        public void SectionFollowRewritesTheSheetNumber()
+        {
+            InJob((p, path, doc) =>
+            {
+                DrawingRole.Set(path, DrawingRole.Sheet);
+                Assert.True(Db.AddSheet(p.Id, path, "A1", "L-101", "Planting"));
+                ProjectSheet sheet = Db.GetSheets(p.Id).Single();
+                BlockReference br = Insert(doc, "SEC", Point3d.Origin, "LETTER", "A", "DWG-NO", "L-100");
+                Stamp(doc, br.ObjectId, Guid.NewGuid().ToString("N"), "A", sheet.Id, "section", "DWG-NO");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSECTIONFOLLOW"));
+                Assert.Contains("Section marks follow their sheets: A now reads DRG-sheet-000001 (1 mark)", Suite.Said);
+                Dictionary<string, string> cells = Cells(doc, br);
+                Assert.Equal("DRG-sheet-000001", cells["DWG-NO"]);
+                Assert.Equal("A", cells["LETTER"]);
+            });
+        }
+
+        // LSSECTIONTURN (Health's Turn Them Into Your Block): a section drawn the old way, two stamped bubbles and a
+        // cut line, becomes one section block at its first bubble keeping its letter; the old pieces are erased.
+        [Fact]
+        public void SectionTurnMakesOldSectionsOneBlock()
+        {
+            InJob((p, path, doc) =>
+            {
+                BlockReference a = Insert(doc, "OLDMARK", new Point3d(1000, 2000, 0), "LETTER", "B");
+                BlockReference b = Insert(doc, "OLDMARK", new Point3d(6000, 2000, 0), "LETTER", "B");
+                string cut = Draw(doc, new Line(new Point3d(1000, 2000, 0), new Point3d(6000, 2000, 0)))[0];
+                string mark = Guid.NewGuid().ToString("N");
+                Stamp(doc, a.ObjectId, mark, "B", "", "mark", "");
+                Stamp(doc, b.ObjectId, mark, "B", "", "mark", "");
+                Stamp(doc, doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(cut, 16)), 0), mark, "B", "", "cut", "");
+                ActCommands.Run(SectionOld.TurnCmd, SectionOldHealth.Turn);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(SectionOld.TurnCmd));
+                Assert.Contains("Sections › Section B is now one section block each", Suite.Said);
+                BlockReference one = In<Entity>(doc, SymbolUtilityServices.GetBlockModelSpaceId(doc.Database)).Cast<BlockReference>().Single();
+                Assert.Equal(new Point3d(1000, 2000, 0), one.Position);
+                Assert.Equal("L-ANNO-SECT", one.Layer);
+                SectionMarkDraw.Read1 st = SectionMarkDraw.ReadStamp(one);
+                Assert.Equal(new[] { mark, "B", "section" }, new[] { st.Mark, st.Letter, st.Part });
+            });
+        }
     }
 }
