@@ -331,5 +331,55 @@ namespace LandscapeSuite.Tests
                 Assert.Equal(new[] { mark, "B", "section" }, new[] { st.Mark, st.Letter, st.Part });
             });
         }
+
+        /// <summary>The command line falls idle behind the test licence, as it does after a licensed command.</summary>
+        static void IdleLicensed()
+        {
+            DateTime now = DateTime.UtcNow;
+            LandscapeSuite.Core.Licence.Licence.UseForTest(new LandscapeSuite.Core.Licence.LicencePayload
+            {
+                Pc = LandscapeSuite.Core.Licence.PcParts.This.Code, Kind = "paid",
+                IssuedAt = now.AddDays(-1), EndsAt = now.AddDays(30), OfflineUntil = now.AddDays(7),
+            }, now);
+            try { Session.Dispatcher.Idle(); }
+            finally { LandscapeSuite.Core.Licence.Licence.UseForTest(null, now); }
+        }
+
+        // LSSHEETVPON (queued on idle when a listed layout is first shown): the new sheet's marked viewport turns on,
+        // loses its mark, and its layout comes off the drawing's list; a viewport not marked stays off.
+        [Fact]
+        public void SheetVpOnTurnsTheNewSheetsViewportOnAtFirstShowing()
+        {
+            InJob((p, path, doc) =>
+            {
+                ObjectId marked, other;
+                using (doc.LockDocument())
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var lo = (Layout)tr.GetObject(LayoutManager.Current.CreateLayout("A1"), OpenMode.ForRead);
+                    var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
+                    var a = new Viewport { Width = 200, Height = 150, On = false };
+                    var b = new Viewport { Width = 20, Height = 15, On = false };
+                    marked = ps.AppendEntity(a);
+                    tr.AddNewlyCreatedDBObject(a, true);
+                    other = ps.AppendEntity(b);
+                    tr.AddNewlyCreatedDBObject(b, true);
+                    tr.Commit();
+                }
+                Assert.True(SheetVpOn.Mark(doc.Database, marked, path, "A1"));
+                string key = SheetVpOn.KeyFor(path);
+                Assert.Equal("A1", Db.GetSetting(key));
+                using (doc.LockDocument()) LayoutManager.Current.CurrentLayout = "A1";
+                IdleLicensed();
+                Assert.Contains("A1: its viewport is on", Suite.Said);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var a = (Viewport)tr.GetObject(marked, OpenMode.ForRead);
+                    Assert.True(a.On);
+                    Assert.False(((Viewport)tr.GetObject(other, OpenMode.ForRead)).On);
+                }
+                Assert.True(string.IsNullOrEmpty(Db.GetSetting(key)));
+            });
+        }
     }
 }
