@@ -381,5 +381,30 @@ namespace LandscapeSuite.Tests
                 Assert.True(string.IsNullOrEmpty(Db.GetSetting(key)));
             });
         }
+
+        // LSLENSHERE (As It Prints on the drawing as it stands): typed in model space of a sheet drawing it does not move
+        // the tab itself but hands the sheet on to LSLENSGO, which opens it with As It Prints on; LSLENS turns it off.
+        [Fact]
+        public void LensHereHandsTheSheetOnToLensGo()
+        {
+            InJob((p, path, doc) =>
+            {
+                SheetLayout(doc, path);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.TbPut));
+                using (doc.LockDocument()) LayoutManager.Current.CurrentLayout = "Model";
+                try
+                {
+                    int at = Suite.Said.Length;
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLENSHERE"));
+                    string said = Suite.Said.Substring(at);
+                    int go = said.IndexOf("Command: _.LSLENSGO", StringComparison.Ordinal);
+                    Assert.True(go >= 0 && go < said.IndexOf("As It Prints is on A1", StringComparison.Ordinal));
+                    Assert.Equal("A1", LayoutManager.Current.CurrentLayout);
+                    Assert.True(LandscapeSuite.Drawing.Laying.AsItPrints.On);
+                }
+                finally { if (LandscapeSuite.Drawing.Laying.AsItPrints.On) Suite.RunLicensed("LSLENS"); }
+                Assert.False(LandscapeSuite.Drawing.Laying.AsItPrints.On);
+            });
+        }
     }
 }
