@@ -406,5 +406,58 @@ namespace LandscapeSuite.Tests
                 Assert.False(LandscapeSuite.Drawing.Laying.AsItPrints.On);
             });
         }
+
+        /// <summary>Layers made in the drawing, each frozen and/or off as asked.</summary>
+        static void Layers(Document doc, params (string name, bool frozen, bool off)[] layers)
+        {
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForWrite);
+                foreach (var l in layers)
+                {
+                    var r = new LayerTableRecord { Name = l.name, IsFrozen = l.frozen, IsOff = l.off };
+                    lt.Add(r);
+                    tr.AddNewlyCreatedDBObject(r, true);
+                }
+                tr.Commit();
+            }
+        }
+
+        static void Stamped(Document doc, string handle, ResultBuffer stamp)
+        {
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                BlockPlacer.EnsureApp(doc.Database, tr, HatchPlacer.AppName);
+                ((Entity)tr.GetObject(doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0), OpenMode.ForWrite)).XData = stamp;
+                tr.Commit();
+            }
+        }
+
+        // LSLAYERSHOW (the layer row's Show the Hidden Ones): the hidden layers that hold the suite's items are thawed
+        // and turned on; a hidden layer holding only hand-drawn lines, and an empty one, stay hidden.
+        [Fact]
+        public void LayerShowThawsHiddenLayersThatHoldItems()
+        {
+            InJob((p, path, doc) =>
+            {
+                Layers(doc, ("L-PLNT", true, true), ("L-SKETCH", false, true), ("L-EMPTY", true, false));
+                string[] h = Draw(doc, new Circle(Point3d.Origin, Vector3d.ZAxis, 500) { Layer = "L-PLNT" },
+                    new Line(Point3d.Origin, new Point3d(10, 0, 0)) { Layer = "L-SKETCH" });
+                Stamped(doc, h[0], HatchPlacer.IdentityXData(Guid.NewGuid().ToString(), "Oak", null, null));
+                ActCommands.Run(ActCommands.LayerShow, () => LandscapeSuite.UI.LayerActsUi.ShowHidden(null));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LayerShow));
+                Assert.Contains("LSLAYERSHOW: 1 layer thawed and turned on — one undo.", Suite.Said);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
+                    LayerTableRecord L(string n) => (LayerTableRecord)tr.GetObject(lt[n], OpenMode.ForRead);
+                    Assert.False(L("L-PLNT").IsFrozen || L("L-PLNT").IsOff);
+                    Assert.True(L("L-SKETCH").IsOff);
+                    Assert.True(L("L-EMPTY").IsFrozen);
+                }
+            });
+        }
     }
 }
