@@ -459,5 +459,81 @@ namespace LandscapeSuite.Tests
                 }
             });
         }
+
+        /// <summary>A tag of the item as the suite lays it: an MLeader whose bubble block carries a CODE attribute,
+        /// showing the code given; its id.</summary>
+        static ObjectId CodeTag(Document doc, string item, string name, string code, Point3d at)
+        {
+            Database db = doc.Database;
+            using (doc.LockDocument())
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                BlockPlacer.EnsureApp(db, tr, "LS_CALLOUT");
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                ObjectId bubble, codeDef;
+                if (bt.Has("PC_BUBBLE"))
+                {
+                    bubble = bt["PC_BUBBLE"];
+                    codeDef = ((BlockTableRecord)tr.GetObject(bubble, OpenMode.ForRead)).Cast<ObjectId>().First(i => tr.GetObject(i, OpenMode.ForRead) is AttributeDefinition);
+                }
+                else
+                {
+                    var b = new BlockTableRecord { Name = "PC_BUBBLE" };
+                    bubble = bt.Add(b);
+                    tr.AddNewlyCreatedDBObject(b, true);
+                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 400);
+                    b.AppendEntity(c);
+                    tr.AddNewlyCreatedDBObject(c, true);
+                    var ad = new AttributeDefinition(Point3d.Origin, "", "CODE", "Code", ObjectId.Null) { Height = 250 };
+                    codeDef = b.AppendEntity(ad);
+                    tr.AddNewlyCreatedDBObject(ad, true);
+                }
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                var ml = new MLeader();
+                ms.AppendEntity(ml);
+                tr.AddNewlyCreatedDBObject(ml, true);
+                ml.ContentType = ContentType.BlockContent;
+                ml.BlockContentId = bubble;
+                ml.BlockPosition = at;
+                ml.AddLeaderLine(at - new Vector3d(1000, 1500, 0));
+                ml.SetBlockAttribute(codeDef, new AttributeReference { Tag = "CODE", TextString = code });
+                ml.XData = new ResultBuffer(new TypedValue(1001, "LS_CALLOUT"), new TypedValue(1000, item), new TypedValue(1000, name));
+                tr.Commit();
+                return ml.ObjectId;
+            }
+        }
+
+        static string CodeOn(Document doc, ObjectId tag)
+        {
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var ml = (MLeader)tr.GetObject(tag, OpenMode.ForRead);
+                ObjectId def = ((BlockTableRecord)tr.GetObject(ml.BlockContentId, OpenMode.ForRead)).Cast<ObjectId>().First(i => tr.GetObject(i, OpenMode.ForRead) is AttributeDefinition);
+                return ml.GetBlockAttribute(def).TextString;
+            }
+        }
+
+        // LSRECODE typed: every tag that does not wear its item's code in the project's register takes it; a tag
+        // already wearing its code, and a tag of an item with no code, are left alone; run again, nothing is due.
+        [Fact]
+        public void RecodeGivesTagsTheProjectsCode()
+        {
+            InJob((p, path, doc) =>
+            {
+                Db.RecordProjectCodes(new List<Db.CodeAssignment>
+                {
+                    new Db.CodeAssignment { BlockId = "pc-oak", Code = "T01", ItemName = "Oak" },
+                    new Db.CodeAssignment { BlockId = "pc-ash", Code = "T02", ItemName = "Ash" },
+                });
+                ObjectId oak = CodeTag(doc, "pc-oak", "Oak", "Q9", new Point3d(0, 0, 0));
+                ObjectId ash = CodeTag(doc, "pc-ash", "Ash", "T02", new Point3d(5000, 0, 0));
+                ObjectId yew = CodeTag(doc, "pc-yew", "Yew", "Y1", new Point3d(9000, 0, 0));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.Recode));
+                Assert.Contains("LSRECODE: 1 tag took the project's codes.", Suite.Said);
+                Assert.Equal(new[] { "T01", "T02", "Y1" }, new[] { CodeOn(doc, oak), CodeOn(doc, ash), CodeOn(doc, yew) });
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.Recode));
+                Assert.EndsWith("LSRECODE: every tag already wears the project's code.\n", Suite.Said);
+            });
+        }
     }
 }
