@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
+using LandscapeSuite.Core.Lighting;
 using LandscapeSuite.Core.TitleBlocks;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
@@ -147,11 +148,13 @@ namespace LandscapeSuite.Tests
         }
 
         /// <summary>An act queued under its command the way its window queues it, then the command run with the answers.</summary>
-        static string Queued(string command, Func<string> act, params string[] answers)
+        static T Queued<T>(string command, Func<T> act, params string[] answers)
         {
-            string said = "unset";
-            ActCommands.Run(command, () => said = act());
+            T said = default(T);
+            bool ran = false;
+            ActCommands.Run(command, () => { said = act(); ran = true; });
             Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(command, answers));
+            Assert.True(ran);
             return said;
         }
 
@@ -533,6 +536,67 @@ namespace LandscapeSuite.Tests
                 Assert.Equal(new[] { "T01", "T02", "Y1" }, new[] { CodeOn(doc, oak), CodeOn(doc, ash), CodeOn(doc, yew) });
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.Recode));
                 Assert.EndsWith("LSRECODE: every tag already wears the project's code.\n", Suite.Said);
+            });
+        }
+
+        // LSLIGHTSCALE typed: a placed lighting code drawn before light sizes followed the scale is redrawn at the
+        // drawing's typed 1:200: its body scaled so the mark prints its shelf's 3.5 mm, its block stamped with the
+        // scale; typed again, nothing is out of step.
+        [Fact]
+        public void LightScaleRedrawsCodesAtTheDrawingsScale()
+        {
+            InJob((p, path, doc) =>
+            {
+                ObjectId def;
+                using (doc.LockDocument())
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForWrite);
+                    var b = new BlockTableRecord { Name = "PC-LAMP-L1", Comments = new PlacementDefs.Mark { Item = "pc-lamp", Look = "code:v1" }.Format() };
+                    def = bt.Add(b);
+                    tr.AddNewlyCreatedDBObject(b, true);
+                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 100);
+                    b.AppendEntity(c);
+                    tr.AddNewlyCreatedDBObject(c, true);
+                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                    var br = new BlockReference(new Point3d(1000, 1000, 0), def);
+                    ms.AppendEntity(br);
+                    tr.AddNewlyCreatedDBObject(br, true);
+                    tr.Commit();
+                }
+                Db.SetSetting(Ink.ScaleKeyFor(path), "200");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LightScale));
+                Assert.Contains("1 code (1 light) redrawn for 1:200", Suite.Said);
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var b = (BlockTableRecord)tr.GetObject(def, OpenMode.ForRead);
+                    LightStamp st = LightInkDefs.StampOf(b);
+                    Assert.Equal(new[] { 200, 3.5 }, new[] { st.Den, st.MarkMm });
+                    // the 200 across body now prints its 3.5 mm at 1:200: 700 across
+                    Assert.Equal(350, ((Circle)tr.GetObject(b.Cast<ObjectId>().Single(), OpenMode.ForRead)).Radius, 6);
+                }
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LightScale));
+                Assert.EndsWith("Every light here is already drawn for 1:200.\n", Suite.Said);
+            });
+        }
+
+        // LSLIGHTBEAMS (the light sheet's cone saved): a strip of the code gets its glow, one offset each side at the
+        // throw on the beam layer; the cone removed, the glows go.
+        [Fact]
+        public void LightBeamsRebakeTheGlowOfTheCodesStrips()
+        {
+            InJob((p, path, doc) =>
+            {
+                string strip = Draw(doc, Pline(false, 0, 0, 10000, 0))[0];
+                Stamped(doc, strip, new ResultBuffer(new TypedValue(1001, HatchPlacer.AppName), new TypedValue(1000, "V:pc-v1")));
+                Assert.Equal(1, Queued("LSLIGHTBEAMS", () => LightPlacer.RetrofitBeams("pc-v1", 30, 2000, "L-LITE-BEAM")));
+                Assert.Contains("beam › 1 placed fitting(s) of this article re-baked to 30° @ 2000 mm on L-LITE-BEAM.", Suite.Said);
+                ObjectId ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                Polyline[] glows = In<Polyline>(doc, ms).Where(e => e.Layer == "L-LITE-BEAM").ToArray();
+                Assert.Equal(new[] { -2000.0, 2000 }, glows.Select(g => g.GetPoint3dAt(0).Y).OrderBy(y => y).ToArray());
+                Assert.Equal(1, Queued("LSLIGHTBEAMS", () => LightPlacer.RetrofitBeams("pc-v1", 0, 0, "L-LITE-BEAM")));
+                Assert.Contains("stripped of their cones", Suite.Said);
+                Assert.Equal(strip, In<Entity>(doc, ms).Single().Handle.ToString());
             });
         }
     }
