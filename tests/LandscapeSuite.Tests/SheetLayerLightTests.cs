@@ -539,6 +539,35 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        /// <summary>A lighting code's block as the suite defines it (its mark naming the item and code v1), a body
+        /// 200 across, placed once in model space; the block.</summary>
+        static ObjectId LightCode(Document doc, string item)
+        {
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForWrite);
+                var b = new BlockTableRecord { Name = "PC-LAMP-L1", Comments = new PlacementDefs.Mark { Item = item, Look = "code:v1" }.Format() };
+                ObjectId def = bt.Add(b);
+                tr.AddNewlyCreatedDBObject(b, true);
+                var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 100);
+                b.AppendEntity(c);
+                tr.AddNewlyCreatedDBObject(c, true);
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                var br = new BlockReference(new Point3d(1000, 1000, 0), def);
+                ms.AppendEntity(br);
+                tr.AddNewlyCreatedDBObject(br, true);
+                tr.Commit();
+                return def;
+            }
+        }
+
+        static double BodyRadius(Document doc, ObjectId def)
+        {
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+                return ((Circle)tr.GetObject(((BlockTableRecord)tr.GetObject(def, OpenMode.ForRead)).Cast<ObjectId>().Single(), OpenMode.ForRead)).Radius;
+        }
+
         // LSLIGHTSCALE typed: a placed lighting code drawn before light sizes followed the scale is redrawn at the
         // drawing's typed 1:200: its body scaled so the mark prints its shelf's 3.5 mm, its block stamped with the
         // scale; typed again, nothing is out of step.
@@ -547,23 +576,7 @@ namespace LandscapeSuite.Tests
         {
             InJob((p, path, doc) =>
             {
-                ObjectId def;
-                using (doc.LockDocument())
-                using (var tr = doc.Database.TransactionManager.StartTransaction())
-                {
-                    var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForWrite);
-                    var b = new BlockTableRecord { Name = "PC-LAMP-L1", Comments = new PlacementDefs.Mark { Item = "pc-lamp", Look = "code:v1" }.Format() };
-                    def = bt.Add(b);
-                    tr.AddNewlyCreatedDBObject(b, true);
-                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 100);
-                    b.AppendEntity(c);
-                    tr.AddNewlyCreatedDBObject(c, true);
-                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
-                    var br = new BlockReference(new Point3d(1000, 1000, 0), def);
-                    ms.AppendEntity(br);
-                    tr.AddNewlyCreatedDBObject(br, true);
-                    tr.Commit();
-                }
+                ObjectId def = LightCode(doc, "pc-lamp");
                 Db.SetSetting(Ink.ScaleKeyFor(path), "200");
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LightScale));
                 Assert.Contains("1 code (1 light) redrawn for 1:200", Suite.Said);
@@ -572,9 +585,9 @@ namespace LandscapeSuite.Tests
                     var b = (BlockTableRecord)tr.GetObject(def, OpenMode.ForRead);
                     LightStamp st = LightInkDefs.StampOf(b);
                     Assert.Equal(new[] { 200, 3.5 }, new[] { st.Den, st.MarkMm });
-                    // the 200 across body now prints its 3.5 mm at 1:200: 700 across
-                    Assert.Equal(350, ((Circle)tr.GetObject(b.Cast<ObjectId>().Single(), OpenMode.ForRead)).Radius, 6);
                 }
+                // the 200 across body now prints its 3.5 mm at 1:200: 700 across
+                Assert.Equal(350, BodyRadius(doc, def), 6);
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LightScale));
                 Assert.EndsWith("Every light here is already drawn for 1:200.\n", Suite.Said);
             });
@@ -597,6 +610,42 @@ namespace LandscapeSuite.Tests
                 Assert.Equal(1, Queued("LSLIGHTBEAMS", () => LightPlacer.RetrofitBeams("pc-v1", 0, 0, "L-LITE-BEAM")));
                 Assert.Contains("stripped of their cones", Suite.Said);
                 Assert.Equal(strip, In<Entity>(doc, ms).Single().Handle.ToString());
+            });
+        }
+
+        // LSLIGHTMARK (the light sheet's mark size of a shelf): the shelf's placed codes are redrawn at the scale they
+        // were stamped with, their mark now the shelf's new size; a code of another shelf is left as it was.
+        [Fact]
+        public void LightMarkRedrawsTheShelfsCodesAtItsNewSize()
+        {
+            InJob((p, path, doc) =>
+            {
+                bool madeTree = !Db.HasCategories();
+                if (madeTree) Db.AddCategory(null, "Lighting", 9, "L-LITE");
+                try
+                {
+                    string shelf = Db.GetCategoriesFlat().First().Id;
+                    string lamp = Db.RegisterBlock(shelf, "PC Lamp", null, null, null, null, false, null, "mm");
+                    Assert.True(Db.CopyItemIntoJob(lamp, true));
+                    ObjectId def = LightCode(doc, lamp);
+                    Db.SetSetting(Ink.ScaleKeyFor(path), "200");
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LightScale));
+                    Db.SetSetting(Ink.ScaleKeyFor(path), "100");
+                    Db.SetSetting(LightInk.MarkKey(shelf), "5");
+                    Assert.Equal(1, Queued(ActCommands.LightMark, () => LightInkDefs.RedrawShelf(Application.DocumentManager.MdiActiveDocument, shelf)));
+                    // 5 mm at the stamped 1:200 (not the drawing's 1:100 now): 1000 across
+                    Assert.Equal(500, BodyRadius(doc, def), 6);
+                    Assert.Equal(0, Queued(ActCommands.LightMark, () => LightInkDefs.RedrawShelf(Application.DocumentManager.MdiActiveDocument, "another shelf")));
+                    Assert.Equal(500, BodyRadius(doc, def), 6);
+                }
+                finally
+                {
+                    if (madeTree)
+                    {
+                        using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
+                        Db.LibraryChanged();
+                    }
+                }
             });
         }
     }
