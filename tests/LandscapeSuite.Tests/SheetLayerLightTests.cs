@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
+using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Lighting;
 using LandscapeSuite.Core.TitleBlocks;
 using LandscapeSuite.Data;
@@ -647,6 +648,85 @@ namespace LandscapeSuite.Tests
                     }
                 }
             });
+        }
+
+        // LSBEDTAGBOX typed on one of a bed's leader tags: the bed's two leader tags go into one box tag stamped for the
+        // bed, its row the item's project code over its three plants.
+        [Fact]
+        public void BedTagBoxGathersTheBedsTagsIntoOneBox()
+        {
+            InJob((p, path, doc) =>
+            {
+                bool madeTree = !Db.HasCategories();
+                if (madeTree) Db.AddCategory(null, "Softscape", 1, "L-PLNT");
+                try
+                {
+                    string oak = Db.RegisterBlock(Db.GetCategoriesFlat().First().Id, "PC Oak", null, null, null, null, false, null, "mm");
+                    Assert.True(Db.CopyItemIntoJob(oak, true));
+                    Db.RecordProjectCodes(new List<Db.CodeAssignment> { new Db.CodeAssignment { BlockId = oak, Code = "OK1", ItemName = "PC Oak" } });
+                    ObjectId[] tags = Bed(doc, oak, "FPCBED");
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.BedTagBox, tags[0].Handle.ToString()));
+                    Assert.Contains("Turn Into a Box: 1 bed is one box now, 2 tags gone into it", Suite.Said);
+                    MLeader box = In<MLeader>(doc, SymbolUtilityServices.GetBlockModelSpaceId(doc.Database)).Single();
+                    Assert.DoesNotContain(box.ObjectId, tags);
+                    BedTagLaw.Stamp st = CalloutPlacer.ReadBedStamp(box);
+                    Assert.True(st.IsBox);
+                    Assert.Equal(new[] { "FPCBED", "OK1 ×3" }, new[] { st.Bed, st.Shown });
+                }
+                finally
+                {
+                    if (madeTree)
+                    {
+                        using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
+                        Db.LibraryChanged();
+                    }
+                }
+            });
+        }
+
+        /// <summary>A bed the suite drew: three plants of the item under a fill record of the bed's name, and two leader
+        /// tags of the item stamped for the bed; the tags.</summary>
+        static ObjectId[] Bed(Document doc, string item, string bed)
+        {
+            Database db = doc.Database;
+            var tags = new List<ObjectId>();
+            using (doc.LockDocument())
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                BlockPlacer.EnsureApp(db, tr, HatchPlacer.AppName);
+                BlockPlacer.EnsureApp(db, tr, "LS_CALLOUT");
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                var plant = new BlockTableRecord { Name = "PC-OAK" };
+                ObjectId pdef = bt.Add(plant);
+                tr.AddNewlyCreatedDBObject(plant, true);
+                var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 300);
+                plant.AppendEntity(c);
+                tr.AddNewlyCreatedDBObject(c, true);
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                var rec = new FillRecord { Name = bed };
+                foreach (var at in new[] { new Point3d(2000, 2000, 0), new Point3d(6000, 2000, 0), new Point3d(4000, 6000, 0) })
+                {
+                    var br = new BlockReference(at, pdef);
+                    rec.Plants.Add(ms.AppendEntity(br));
+                    tr.AddNewlyCreatedDBObject(br, true);
+                    br.XData = HatchPlacer.IdentityXData(item, "PC Oak", null, null);
+                }
+                rec.Outers.Add(new List<LayPt> { new LayPt(0, 0), new LayPt(8000, 0), new LayPt(8000, 8000), new LayPt(0, 8000) });
+                rec.Write(db, tr);
+                foreach (var at in new[] { new Point3d(-2000, 2000, 0), new Point3d(10000, 2000, 0) })
+                {
+                    var ml = new MLeader();
+                    tags.Add(ms.AppendEntity(ml));
+                    tr.AddNewlyCreatedDBObject(ml, true);
+                    ml.ContentType = ContentType.MTextContent;
+                    ml.MText = new MText { Contents = "OK1", Location = at };
+                    ml.AddLeaderLine(new Point3d(2000, 2000, 0));
+                    ml.XData = new ResultBuffer(new TypedValue(1001, "LS_CALLOUT"), new TypedValue(1000, item), new TypedValue(1000, "PC Oak"));
+                    Assert.True(CalloutPlacer.StampBed(ml, db, tr, new BedTagLaw.Stamp { Bed = bed, Item = item, Look = BedLook.Leader }));
+                }
+                tr.Commit();
+            }
+            return tags.ToArray();
         }
     }
 }
