@@ -18,6 +18,7 @@ using LandscapeSuite.Drawing.Laying;
 using LandscapeSuite.Drawing.Types;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -26,44 +27,21 @@ namespace LandscapeSuite.Tests
     {
         /// <summary>The project the jobs run in: a kerb (Kerb HB2, 125 × 255 × 915) on a Hardscape tree. The tree
         /// is made here when the library has none yet, and taken out again at the end.</summary>
-        public sealed class Items : IDisposable
+        public sealed class Items : LibraryTrees
         {
             internal readonly string Pid, Kerb, Fence, Sett, Bench;
-            readonly bool _madeTrees;
 
-            public Items()
+            public Items() : base(("Hardscape", 2, "L-SITE"), ("Furniture", 2, "L-FURN"))
             {
-                Suite.Start();
-                Db.EnsureCreated();
-                _madeTrees = !Db.HasCategories();
-                if (_madeTrees)
-                {
-                    Db.AddCategory(null, "Hardscape", 2, "L-SITE");
-                    Db.AddCategory(null, "Furniture", 2, "L-FURN");
-                }
                 Pid = Db.CreateProject("fbs", "Fences Borders Sizes", "", "").Id;
-                Category hard = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Hardscape");
-                Kerb = Db.RegisterBlock(hard.Id, "Kerb HB2", null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(Kerb, true);
-                Fence = Db.RegisterBlock(hard.Id, "Fence Closeboard", null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(Fence, true);
-                Sett = Db.RegisterBlock(hard.Id, "Granite Sett", null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(Sett, true);
+                Kerb = Item("Hardscape", "Kerb HB2");
+                Fence = Item("Hardscape", "Fence Closeboard");
+                Sett = Item("Hardscape", "Granite Sett");
                 Db.VariantIdFor(Sett, SettKey);
-                Category furn = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Furniture");
-                Bench = Db.RegisterBlock(furn.Id, "Bench Oak", null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(Bench, true);
-            }
-
-            public void Dispose()
-            {
-                if (!_madeTrees) return;
-                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
-                Db.LibraryChanged();
+                Bench = Item("Furniture", "Bench Oak");
             }
         }
 
-        static readonly string KerbKey = CountEngine.Sep + "125x255x915" + CountEngine.Sep + "Kerb";
         static readonly string FenceKey = CountEngine.Sep + "1800x2400" + CountEngine.Sep + "Fence";
         static readonly string SettKey = CountEngine.Sep + "200x100";
         readonly string _kerb, _fence, _sett, _bench;
@@ -79,75 +57,15 @@ namespace LandscapeSuite.Tests
 
         // ---- drawing helpers ----
 
-        static T Add<T>(Database db, Transaction tr, T e) where T : Entity
-        {
-            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            ms.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-            return e;
-        }
-
-        static ObjectId Poly(Database db, bool closed, params double[] xy)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var pl = Add(db, tr, new Polyline());
-                for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0);
-                pl.Closed = closed;
-                tr.Commit();
-                return pl.ObjectId;
-            }
-        }
-
-        static string H(ObjectId id) => id.Handle.ToString();
-
         /// <summary>A reference to a one-circle block of the given name (made when missing) at (x, y).</summary>
         static ObjectId Insert(Database db, string name, double x, double y)
         {
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                ObjectId def;
-                if (bt.Has(name)) def = bt[name];
-                else
-                {
-                    var btr = new BlockTableRecord { Name = name };
-                    def = bt.Add(btr);
-                    tr.AddNewlyCreatedDBObject(btr, true);
-                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 100);
-                    btr.AppendEntity(c);
-                    tr.AddNewlyCreatedDBObject(c, true);
-                }
-                var br = Add(db, tr, new BlockReference(new Point3d(x, y, 0), def));
+                var br = Add(db, tr, new BlockReference(new Point3d(x, y, 0), CircleBlock(db, tr, name, 100)));
                 tr.Commit();
                 return br.ObjectId;
             }
-        }
-
-        /// <summary>A new drawing kept on disk, open in front while the test runs; closed again afterwards.</summary>
-        static void InDrawing(string file, Action<Database> test)
-        {
-            Suite.Start();
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { test(doc.Database); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
-        }
-
-        /// <summary>A kerb run laid along a polyline through the given points, as Along a Path lays each drawn
-        /// face (KerbRun.LayNew); the face's id.</summary>
-        ObjectId Run(Database db, params double[] xy)
-        {
-            ObjectId face = Poly(db, false, xy);
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var ask = new KerbEdgeRun.Ask { Item = Db.BlockJobFirst(_kerb), VariantKey = KerbKey };
-                Assert.True(KerbRun.LayNew(db, tr, (Curve)tr.GetObject(face, OpenMode.ForWrite), ask, null, "path"));
-                tr.Commit();
-            }
-            return face;
         }
 
         static List<RunRecord> Runs(Database db)
@@ -273,7 +191,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runupgrade.dwg", db =>
             {
-                ObjectId line = Poly(db, false, 0, 0, 10000, 0);
+                ObjectId line = DrawPolyline(db, false, 0, 0, 10000, 0);
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
@@ -285,11 +203,11 @@ namespace LandscapeSuite.Tests
                 }
                 using (var tr = db.TransactionManager.StartTransaction())
                     Assert.Single(KerbOldRuns.Rows(db, tr, null));
-                KerbOldRuns.Door(new[] { "kerb", "upgrade", H(line) });
+                KerbOldRuns.Door(new[] { "kerb", "upgrade", HandleOf(line) });
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNUPGRADE", "Right"));
                 RunRecord rec = Runs(db).Single();
                 Assert.Equal(-1, rec.Side);
-                Assert.Equal(H(line), rec.EdgeHandle);
+                Assert.Equal(HandleOf(line), rec.EdgeHandle);
                 Pieces(db, out Extents3d pieces);
                 Assert.Equal(-62.5, pieces.MinPoint.Y, 6);
                 Assert.Equal(62.5, pieces.MaxPoint.Y, 6);
@@ -312,7 +230,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("fenceset.dwg", db =>
             {
-                ObjectId face = Poly(db, false, 0, 0, 10000, 0);
+                ObjectId face = DrawPolyline(db, false, 0, 0, 10000, 0);
                 KerbRun.FenceStart(_fence, FenceKey);
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
@@ -339,7 +257,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runredraw.dwg", db =>
             {
-                Run(db, 0, 0, 10000, 0);
+                LayKerbRun(db, _kerb, 0, 0, 10000, 0);
                 Assert.Equal(12, Pieces(db, out _).Count);
                 string path = DrawingOf.Path(db);
                 Ink.SetTypedDenominator(path, 500);
@@ -373,7 +291,7 @@ namespace LandscapeSuite.Tests
                 ObjectId light = Insert(db, "Uplight", -600, 0);
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    PieceTag.WriteHost(tr, db, (Entity)tr.GetObject(light, OpenMode.ForWrite), H(tree), 600, 0);
+                    PieceTag.WriteHost(tr, db, (Entity)tr.GetObject(light, OpenMode.ForWrite), HandleOf(tree), 600, 0);
                     tr.Commit();
                 }
                 Move(db, tree, 1000, 0);
@@ -399,10 +317,10 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("border.dwg", db =>
             {
-                ObjectId outline = Poly(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
+                ObjectId outline = DrawPolyline(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
                 Band(db, "3000,2000");
                 BorderDraw.HostedBand band = HostedBand(db, out Extents3d ext);
-                Assert.Equal(H(outline), band.Record.Host);
+                Assert.Equal(HandleOf(outline), band.Record.Host);
                 Assert.Equal(192, band.Record.Pieces);
                 Assert.Equal(new Point3d(0, 0, 0), ext.MinPoint);
                 Assert.Equal(new Point3d(6000, 4000, 0), ext.MaxPoint);
@@ -417,7 +335,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("borderrelay.dwg", db =>
             {
-                ObjectId outline = Poly(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
+                ObjectId outline = DrawPolyline(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
                 string bid = Band(db, "3000,2000");
                 Move(db, outline, 0, 1000);
                 BorderHostHealth.Door(BorderHostWords.RelayDoor(bid));
@@ -438,7 +356,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("borderletgo.dwg", db =>
             {
-                ObjectId outline = Poly(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
+                ObjectId outline = DrawPolyline(db, true, 0, 0, 6000, 0, 6000, 4000, 0, 4000);
                 string bid = Band(db, "3000,2000");
                 ObjectId hatch = HostedBand(db, out _).Hatches.Single();
                 using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(outline, OpenMode.ForWrite).Erase(); tr.Commit(); }
@@ -584,11 +502,11 @@ namespace LandscapeSuite.Tests
                 ObjectId tree = Insert(db, "Tree", 0, 1000);
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    PieceTag.WriteHost(tr, db, (Entity)tr.GetObject(piece, OpenMode.ForWrite), H(tree), 1000, 0);
+                    PieceTag.WriteHost(tr, db, (Entity)tr.GetObject(piece, OpenMode.ForWrite), HandleOf(tree), 1000, 0);
                     tr.Commit();
                 }
                 Document doc = Application.DocumentManager.MdiActiveDocument;
-                var hs = new[] { H(piece) };
+                var hs = new[] { HandleOf(piece) };
                 PieceView shown = PieceProps.View(ThisOnePick.Read(doc, hs, _bench, true).Pieces);
                 PieceEdit edit = PieceProps.EditOf(shown, "90", null, "", shown.Comments ?? "", false);
                 ActCommands.Run("LSTHISONESAVE", () => PieceAct.Save(doc, hs, edit));
@@ -614,14 +532,14 @@ namespace LandscapeSuite.Tests
                 ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
                 ObjectId tree = Insert(db, "Tree", 1000, 0);
                 Document doc = Application.DocumentManager.MdiActiveDocument;
-                ActCommands.Run("LSTHISONEHOST", () => PieceAct.PickHost(doc, new[] { H(piece) }));
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTHISONEHOST", H(tree)));
-                Assert.Contains("HO:" + H(tree), Tags(db, piece));
+                ActCommands.Run("LSTHISONEHOST", () => PieceAct.PickHost(doc, new[] { HandleOf(piece) }));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTHISONEHOST", HandleOf(tree)));
+                Assert.Contains("HO:" + HandleOf(tree), Tags(db, piece));
                 Assert.Contains("OF:1000", Tags(db, piece));
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     PieceTag.Record t = PieceTag.Read((Entity)tr.GetObject(piece, OpenMode.ForRead));
-                    Assert.Equal(H(tree), t.HostHandle);
+                    Assert.Equal(HandleOf(tree), t.HostHandle);
                     Assert.Equal(1000, t.HostMm, 6);
                 }
                 Assert.Contains("LSTHISONEHOST: 1 piece now has BlockReference as host — one Ctrl+Z.", Suite.Said);
@@ -635,7 +553,7 @@ namespace LandscapeSuite.Tests
             InDrawing("fixextend.dwg", db =>
             {
                 ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFIXEXTEND", H(piece)));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFIXEXTEND", HandleOf(piece)));
                 Assert.Contains("FR:ext", Tags(db, piece));
                 Assert.Contains("1 piece takes the extended root (the root × 1.5, its footing with it)", Suite.Said);
             });
@@ -649,7 +567,7 @@ namespace LandscapeSuite.Tests
             InDrawing("fixkeep.dwg", db =>
             {
                 ObjectId piece = BenchPiece(db, BenchSize("b1800", "1800"), 0, 0, "V:b1800");
-                SizeHealth.Door("sizes:fixkeep:root|" + H(piece));
+                SizeHealth.Door("sizes:fixkeep:root|" + HandleOf(piece));
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFIXKEEP"));
                 Assert.Contains("FK:root", Tags(db, piece));
                 Assert.Contains("1 piece is kept as it is on the standard root; the row goes for it.", Suite.Said);

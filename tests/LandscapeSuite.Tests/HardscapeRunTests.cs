@@ -13,85 +13,13 @@ using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Laying;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
     [Collection("Suite")]
     public class HardscapeRunTests
     {
-        // ---- drawing helpers ----
-
-        static void App(Database db, Transaction tr, string app)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-            if (rat.Has(app)) return;
-            var r = new RegAppTableRecord { Name = app };
-            rat.Add(r);
-            tr.AddNewlyCreatedDBObject(r, true);
-        }
-
-        static T Add<T>(Database db, Transaction tr, T e) where T : Entity
-        {
-            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            ms.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-            return e;
-        }
-
-        /// <summary>A w × h hardscape area placed at (x, y) as the suite places one (item "slab"), laid at true size
-        /// with the given tile when <paramref name="lay"/> is not null; its id.</summary>
-        static ObjectId Area(Database db, double x, double y, double w, double h, LaySpec lay)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                App(db, tr, HatchPlacer.AppName);
-                var hatch = Add(db, tr, new Hatch());
-                hatch.SetHatchPattern(HatchPatternType.UserDefined, lay == null ? "_USER" : LayPattern.PatName(lay));
-                hatch.AppendLoop(HatchLoopTypes.Polyline,
-                    new Point2dCollection { new Point2d(x, y), new Point2d(x + w, y), new Point2d(x + w, y + h), new Point2d(x, y + h), new Point2d(x, y) },
-                    new DoubleCollection(new double[5]));
-                hatch.XData = HatchPlacer.IdentityXData("slab", "Slab", "600x600", null, null, null, 0);
-                if (lay != null) LayHatch.Write(tr, db, hatch, new LayRecord { Spec = lay });
-                tr.Commit();
-                return hatch.ObjectId;
-            }
-        }
-
-        static List<T> InModel<T>(Database db, Func<T, bool> which) where T : Entity
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                return ms.Cast<ObjectId>().Select(i => tr.GetObject(i, OpenMode.ForRead) as T).Where(e => e != null && which(e)).ToList();
-            }
-        }
-
-        static string H(ObjectId id) => id.Handle.ToString();
-
-        static ObjectId Poly(Database db, bool closed, params double[] xy)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var pl = Add(db, tr, new Polyline());
-                for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0);
-                pl.Closed = closed;
-                tr.Commit();
-                return pl.ObjectId;
-            }
-        }
-
-        /// <summary>A new drawing kept on disk, open in front while the test runs; closed again afterwards.</summary>
-        static void InDrawing(string file, Action<Database> test)
-        {
-            Suite.Start();
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { test(doc.Database); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
-        }
-
         // ---- jobs ----
 
         // LSLAYPIECES: a 1800 × 1300 area laid in 600 × 600 stack bond is drawn as its pieces on the area's
@@ -101,13 +29,13 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("laypieces.dwg", db =>
             {
-                ObjectId area = Area(db, 0, 0, 1800, 1300, new LaySpec(LayBond.Stack, 600, 600));
+                ObjectId area = HardscapeArea(db, 0, 0, 1800, 1300, new LaySpec(LayBond.Stack, 600, 600));
                 Func<Polyline, bool> piece = p => p.Layer == LayPieces.PiecesLayer("0");
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLAYPIECES", H(area), ""));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLAYPIECES", HandleOf(area), ""));
                 Assert.Equal(9, InModel(db, piece).Count);
                 Assert.Equal(6, InModel(db, piece).Count(p => Math.Abs(p.Area - 360000) < 1e-6));
                 Assert.Contains("LSLAYPIECES › Slab: 9 pieces drawn on 0-PIECES — 6 full, 3 cut (numbered 1–3).", Suite.Said);
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLAYPIECES", H(area), "Remove"));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLAYPIECES", HandleOf(area), "Remove"));
                 Assert.Empty(InModel(db, piece));
             });
         }
@@ -135,12 +63,12 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("sizepoly.dwg", db =>
             {
-                ObjectId l = Poly(db, true, 0, 0, 2000, 0, 2000, 600, 600, 600, 600, 1500, 0, 1500);
-                ObjectId open = Poly(db, false, 0, 0, 1000, 0, 1000, 1000);
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEPOLY", H(l)));
+                ObjectId l = DrawPolyline(db, true, 0, 0, 2000, 0, 2000, 600, 600, 600, 600, 1500, 0, 1500);
+                ObjectId open = DrawPolyline(db, false, 0, 0, 1000, 0, 1000, 1000);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEPOLY", HandleOf(l)));
                 Assert.Equal(6, FurnitureShapes.PickedPoints.Count);
                 Assert.Contains("Read 6 corners, 2000 × 1500", Suite.Said);
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEPOLY", H(open)));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSIZEPOLY", HandleOf(open)));
                 Assert.Contains("That polyline is open", Suite.Said);
                 Assert.Equal(6, FurnitureShapes.PickedPoints.Count);
             });
@@ -153,13 +81,13 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("shapekeep.dwg", db =>
             {
-                ObjectId field = Area(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
-                ObjectId line = Poly(db, true, 1200, 1200, 1800, 1200, 1800, 1800, 1200, 1800);
+                ObjectId field = HardscapeArea(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
+                ObjectId line = DrawPolyline(db, true, 1200, 1200, 1800, 1200, 1800, 1800, 1200, 1800);
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
-                    var rec = new ShapeRecord { Id = "s1", Name = "Bench pad", Owner = H(field) };
-                    rec.Lines.Add(H(line));
+                    var rec = new ShapeRecord { Id = "s1", Name = "Bench pad", Owner = HandleOf(field) };
+                    rec.Lines.Add(HandleOf(line));
                     rec.Drawn = new List<LayPt> { new LayPt(1200, 1200), new LayPt(1800, 1200), new LayPt(1800, 1800), new LayPt(1200, 1800) };
                     rec.StampLine(rec.Drawn);
                     ShapeWriter.Tag(tr, db, pl, "s1");
@@ -171,7 +99,7 @@ namespace LandscapeSuite.Tests
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.ShapeKeep));
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    ShapeRecord kept = ShapeWriter.RecordOf(tr, db, H(line));
+                    ShapeRecord kept = ShapeWriter.RecordOf(tr, db, HandleOf(line));
                     Assert.Equal(1330, kept.LineFirst.Value.X, 6);
                     Assert.Equal(1330, kept.Drawn[0].X, 6);
                 }

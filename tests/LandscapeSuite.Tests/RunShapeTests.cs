@@ -16,6 +16,7 @@ using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Core.Kerbs;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -24,108 +25,23 @@ namespace LandscapeSuite.Tests
     {
         /// <summary>The project the runs are laid in: a kerb (Kerb HB2, 125 × 255 × 915) on a Hardscape tree's Kerbs
         /// shelf. The tree is made here when the library has none yet, and taken out again at the end.</summary>
-        public sealed class Kerbs : IDisposable
+        public sealed class Kerbs : LibraryTrees
         {
             internal readonly string Pid, Kerb;
-            readonly bool _madeTrees;
 
-            public Kerbs()
+            public Kerbs() : base(("Hardscape", 2, "L-SITE"))
             {
-                Suite.Start();
-                Db.EnsureCreated();
-                _madeTrees = !Db.HasCategories();
-                if (_madeTrees) Db.AddCategory(null, "Hardscape", 2, "L-SITE");
                 Pid = Db.CreateProject("runs", "Runs", "", "").Id;
-                Category hard = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Hardscape");
-                Kerb = Db.RegisterBlock(hard.Id, "Kerb HB2", null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(Kerb, true);
-            }
-
-            public void Dispose()
-            {
-                if (!_madeTrees) return;
-                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
-                Db.LibraryChanged();
+                Kerb = Item("Hardscape", "Kerb HB2");
             }
         }
 
-        static readonly string KerbKey = CountEngine.Sep + "125x255x915" + CountEngine.Sep + "Kerb";
         readonly string _kerb;
 
         public RunShapeTests(Kerbs project)
         {
             Db.SetCurrentProject(project.Pid);
             _kerb = project.Kerb;
-        }
-
-        /// <summary>A kerb run laid along a polyline through the given points, as Along a Path lays each drawn
-        /// face (KerbRun.LayNew); the face's id.</summary>
-        ObjectId Run(Database db, params double[] xy)
-        {
-            ObjectId face = Poly(db, false, xy);
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var ask = new KerbEdgeRun.Ask { Item = Db.BlockJobFirst(_kerb), VariantKey = KerbKey };
-                Assert.True(KerbRun.LayNew(db, tr, (Curve)tr.GetObject(face, OpenMode.ForWrite), ask, null, "path"));
-                tr.Commit();
-            }
-            return face;
-        }
-
-        // ---- drawing helpers ----
-
-        static T Add<T>(Database db, Transaction tr, T e) where T : Entity
-        {
-            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            ms.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-            return e;
-        }
-
-        /// <summary>A w × h hardscape area at (x, y) placed as the suite places one (item "slab"), laid at true size
-        /// with the given tile; its id.</summary>
-        static ObjectId Field(Database db, double x, double y, double w, double h, LaySpec lay)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-                if (!rat.Has(HatchPlacer.AppName)) { var r = new RegAppTableRecord { Name = HatchPlacer.AppName }; rat.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
-                var hatch = Add(db, tr, new Hatch());
-                hatch.SetHatchPattern(HatchPatternType.UserDefined, LayPattern.PatName(lay));
-                hatch.AppendLoop(HatchLoopTypes.Polyline,
-                    new Point2dCollection { new Point2d(x, y), new Point2d(x + w, y), new Point2d(x + w, y + h), new Point2d(x, y + h), new Point2d(x, y) },
-                    new DoubleCollection(new double[5]));
-                hatch.XData = HatchPlacer.IdentityXData("slab", "Slab", "600x600", null, null, null, 0);
-                LayHatch.Write(tr, db, hatch, new LayRecord { Spec = lay });
-                tr.Commit();
-                return hatch.ObjectId;
-            }
-        }
-
-        static ObjectId Poly(Database db, bool closed, params double[] xy)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var pl = Add(db, tr, new Polyline());
-                for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0);
-                pl.Closed = closed;
-                tr.Commit();
-                return pl.ObjectId;
-            }
-        }
-
-        static string H(ObjectId id) => id.Handle.ToString();
-
-        /// <summary>A new drawing kept on disk, open in front while the test runs; closed again afterwards.</summary>
-        static void InDrawing(string file, Action<Database> test)
-        {
-            Suite.Start();
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { test(doc.Database); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
         }
 
         // ---- jobs ----
@@ -156,7 +72,7 @@ namespace LandscapeSuite.Tests
                 EdgeChain c = KerbEdges.Chains(loops, picked).Single();
                 Polyline face = KerbEdgeRun.FaceOf(loops, c, 125, false);
                 Add(db, tr, face);
-                var host = RunHost.ForKerb(H(area), RunHostStamp.Print(db, ent), c.Keys, 125, 0, RunHost.KindOf(KerbSpec.Of(KerbKey, null)), false);
+                var host = RunHost.ForKerb(HandleOf(area), RunHostStamp.Print(db, ent), c.Keys, 125, 0, RunHost.KindOf(KerbSpec.Of(KerbKey, null)), false);
                 host.Side = KerbEdgeRun.BackSide(face, loops, 125, false);
                 RunHostStamp.Write(db, tr, face, host);
                 Assert.True(KerbRun.LayNew(db, tr, face, ask, host, "edge"));
@@ -200,10 +116,10 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runflip.dwg", db =>
             {
-                ObjectId face = Run(db, 0, 0, 10000, 0);
+                ObjectId face = LayKerbRun(db, _kerb, 0, 0, 10000, 0);
                 Laid(db, out Extents3d before);
                 Assert.Equal(125, before.MaxPoint.Y, 6);
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNFLIP", H(face)));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNFLIP", HandleOf(face)));
                 RunRecord rec = Laid(db, out Extents3d after);
                 Assert.Equal(-1, rec.Side);
                 Assert.Equal(-125, after.MinPoint.Y, 6);
@@ -219,8 +135,8 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runpiece.dwg", db =>
             {
-                ObjectId face = Run(db, 0, 0, 10000, 0);
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNPIECE", H(face), "5000,0", "Upstand", "0"));
+                ObjectId face = LayKerbRun(db, _kerb, 0, 0, 10000, 0);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNPIECE", HandleOf(face), "5000,0", "Upstand", "0"));
                 Assert.Contains(";up=0:150,5000:0;", Laid(db, out _).Extra);
                 Assert.Contains("its upstand 0 mm from there on · one Ctrl+Z takes it back.", Suite.Said);
             });
@@ -233,7 +149,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("relayrun.dwg", db =>
             {
-                ObjectId face = Run(db, 0, 0, 10000, 0);
+                ObjectId face = LayKerbRun(db, _kerb, 0, 0, 10000, 0);
                 string piece = Laid(db, out _).Pieces[0].Handle;
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
@@ -255,8 +171,8 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runsection.dwg", db =>
             {
-                ObjectId face = Run(db, 0, 0, 10000, 0);
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNSECTION", H(face), "2000,-3000"));
+                ObjectId face = LayKerbRun(db, _kerb, 0, 0, 10000, 0);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRUNSECTION", HandleOf(face), "2000,-3000"));
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     var detail = ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
@@ -275,7 +191,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runfollow.dwg", db =>
             {
-                ObjectId area = Poly(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+                ObjectId area = DrawPolyline(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
                 ObjectId face = EdgeRun(db, area);
                 Move(db, area, 1000);
                 Assert.Equal(HostVerdict.Moved, Verdict(db));
@@ -298,7 +214,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runkeep.dwg", db =>
             {
-                ObjectId area = Poly(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+                ObjectId area = DrawPolyline(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
                 ObjectId face = EdgeRun(db, area);
                 Move(db, area, 1000);
                 ActCommands.Run("LSRUNKEEP", () => HostedRuns.Keep(null));
@@ -316,7 +232,7 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("runletgo.dwg", db =>
             {
-                ObjectId area = Poly(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
+                ObjectId area = DrawPolyline(db, true, 0, 0, 10000, 0, 10000, 5000, 0, 5000);
                 ObjectId face = EdgeRun(db, area);
                 using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(area, OpenMode.ForWrite).Erase(); tr.Commit(); }
                 Assert.Equal(HostVerdict.Missing, Verdict(db));
@@ -339,13 +255,13 @@ namespace LandscapeSuite.Tests
         {
             InDrawing("shapegrid.dwg", db =>
             {
-                ObjectId field = Field(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
-                ObjectId line = Poly(db, true, 1200, 1200, 2400, 1200, 2400, 1800, 1200, 1800);
+                ObjectId field = HardscapeArea(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
+                ObjectId line = DrawPolyline(db, true, 1200, 1200, 2400, 1200, 2400, 1800, 1200, 1800);
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
-                    var rec = new ShapeRecord { Id = "g1", Name = "Pad", Owner = H(field) };
-                    rec.Lines.Add(H(line));
+                    var rec = new ShapeRecord { Id = "g1", Name = "Pad", Owner = HandleOf(field) };
+                    rec.Lines.Add(HandleOf(line));
                     rec.Drawn = new List<LayPt> { new LayPt(1200, 1200), new LayPt(2400, 1200), new LayPt(2400, 1800), new LayPt(1200, 1800) };
                     rec.StampLine(rec.Drawn);
                     ShapeWriter.Tag(tr, db, pl, "g1");
@@ -359,7 +275,7 @@ namespace LandscapeSuite.Tests
                 {
                     var pl = (Polyline)tr.GetObject(line, OpenMode.ForRead);
                     Assert.Equal(new Point2d(1200, 1200), pl.GetPoint2dAt(0));
-                    ShapeRecord rec = ShapeWriter.RecordOf(tr, db, H(line));
+                    ShapeRecord rec = ShapeWriter.RecordOf(tr, db, HandleOf(line));
                     Assert.Equal(1200, rec.LineFirst.Value.X, 6);
                     Assert.Equal(1200, rec.Drawn[0].X, 6);
                     Assert.Equal(1200, rec.Drawn[0].Y, 6);
