@@ -5,49 +5,19 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
     [Collection("Suite")]
     public class CommandTests
     {
-        static BlockReference[] RefsOnLayer(string layer)
-        {
-            Database db = Suite.Drawing.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead))
-                    .OfType<BlockReference>().Where(b => b.Layer == layer).ToArray();
-            }
-        }
+        static BlockReference[] RefsOnLayer(string layer) => OnLayer(layer).OfType<BlockReference>().ToArray();
 
-        static Entity[] OnLayer(string layer)
-        {
-            Database db = Suite.Drawing.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => e.Layer == layer).ToArray();
-            }
-        }
+        static Entity[] OnLayer(string layer) => Drawings.OnLayer(Suite.Drawing.Database, layer).ToArray();
 
         /// <summary>A straight open polyline drawn into model space, as a user draws a kerb line; its handle.</summary>
-        static string Kerb(Point2d from, Point2d to)
-        {
-            Database db = Suite.Drawing.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                var pl = new Polyline();
-                pl.AddVertexAt(0, from, 0, 0, 0);
-                pl.AddVertexAt(1, to, 0, 0, 0);
-                ms.AppendEntity(pl);
-                tr.AddNewlyCreatedDBObject(pl, true);
-                tr.Commit();
-                return pl.Handle.ToString();
-            }
-        }
+        static string Kerb(Point2d from, Point2d to) => HandleOf(DrawPolyline(Suite.Drawing.Database, false, from.X, from.Y, to.X, to.Y));
 
         static bool HasStyle(ObjectId tableId, string name)
         {

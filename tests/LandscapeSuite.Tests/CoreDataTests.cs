@@ -12,6 +12,7 @@ using LandscapeSuite.Core.Comments;
 using LandscapeSuite.Data;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -25,28 +26,11 @@ namespace LandscapeSuite.Tests
 
         static JobSeats.Claim AnnsClaim() => new JobSeats.Claim { SeatId = Ann, Label = AnnLabel, SinceUtc = Utc(), BeatUtc = Utc(), N = "7" };
 
-        /// <summary>A job run on a new project, opened as the suite opens one (current, claimed by this seat); the
-        /// project open before, and Many Seats off, come back after it.</summary>
-        static void OnNewProject(string code, bool manySeats, Action<string, string> job)
-        {
-            Suite.Start();
-            string before = Db.CurrentProjectId();
-            Project p = Db.CreateProject(code, code + " Seats", "Client", "Town");
-            if (manySeats) ManySeats.Set(true);
-            try { job(p.Id, Db.ProjectFileOf(p.Id)); }
-            finally { ManySeats.Set(false); Db.SetCurrentProject(before ?? ""); }
-        }
+        /// <summary>A job run on a new project of a client and town (<see cref="Drawings.OnNewProject"/>).</summary>
+        static void OnNewProject(string code, bool manySeats, Action<string, string> job) =>
+            Drawings.OnNewProject(code, manySeats, job, "Client", "Town");
 
-        static string[] Handles(string layer)
-        {
-            Database db = Suite.Drawing.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
-                    .Where(e => e.Layer == layer).Select(e => e.Handle.ToString()).ToArray();
-            }
-        }
+        static string[] Handles(string layer) => OnLayer(Suite.Drawing.Database, layer).Select(e => e.Handle.ToString()).ToArray();
 
         // Opening a project claims it for this seat under the folder's write lease, handed back at once;
         // switching away lets the claim go.

@@ -9,6 +9,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -18,39 +19,15 @@ namespace LandscapeSuite.Tests
         /// <summary>The project these tests count in: a plant (Oak) on the Softscape tree and a paving (Slab) on
         /// the Hardscape tree, both on the project. The two trees are made here when the library has none yet,
         /// and taken out again at the end, so the library is left as these tests found it.</summary>
-        public sealed class Counting : IDisposable
+        public sealed class Counting : LibraryTrees
         {
             internal readonly string Pid, Oak, Slab;
-            readonly bool _madeTrees;
 
-            public Counting()
+            public Counting() : base(("Softscape", 1, "L-PLNT"), ("Hardscape", 2, "L-SITE"))
             {
-                Suite.Start();
-                Db.EnsureCreated();
-                _madeTrees = !Db.HasCategories();
-                if (_madeTrees)
-                {
-                    Db.AddCategory(null, "Softscape", 1, "L-PLNT");
-                    Db.AddCategory(null, "Hardscape", 2, "L-SITE");
-                }
                 Pid = Db.CreateProject("cnt", "Counting", "A Client", "A Town").Id;
-                List<Category> cats = Db.GetCategoriesFlat();
-                Oak = Item(cats, "Softscape", "Oak");
-                Slab = Item(cats, "Hardscape", "Slab");
-            }
-
-            static string Item(List<Category> cats, string root, string name)
-            {
-                string id = Db.RegisterBlock(cats.First(c => c.ParentId == null && c.Name == root).Id, name, null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(id, true);
-                return id;
-            }
-
-            public void Dispose()
-            {
-                if (!_madeTrees) return;
-                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
-                Db.LibraryChanged();
+                Oak = Item("Softscape", "Oak");
+                Slab = Item("Hardscape", "Slab");
             }
         }
 
@@ -69,19 +46,7 @@ namespace LandscapeSuite.Tests
         {
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                ObjectId def;
-                if (bt.Has(block)) def = bt[block];
-                else
-                {
-                    var rec = new BlockTableRecord { Name = block };
-                    def = bt.Add(rec);
-                    tr.AddNewlyCreatedDBObject(rec, true);
-                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 500);
-                    rec.AppendEntity(c);
-                    tr.AddNewlyCreatedDBObject(c, true);
-                }
-                var br = new BlockReference(at, def);
+                var br = new BlockReference(at, CircleBlock(db, tr, block, 500));
                 Add(db, tr, br, stamp);
                 tr.Commit();
                 return br.Handle.ToString();
@@ -107,17 +72,9 @@ namespace LandscapeSuite.Tests
 
         static void Add(Database db, Transaction tr, Entity e, ResultBuffer stamp)
         {
-            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            ms.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
+            Drawings.Add(db, tr, e);
             if (stamp == null) return;
-            var apps = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-            if (!apps.Has(HatchPlacer.AppName))
-            {
-                var app = new RegAppTableRecord { Name = HatchPlacer.AppName };
-                apps.Add(app);
-                tr.AddNewlyCreatedDBObject(app, true);
-            }
+            RegisterApp(db, tr, HatchPlacer.AppName);
             e.XData = stamp;
         }
 
@@ -125,7 +82,7 @@ namespace LandscapeSuite.Tests
         {
             Database db = Suite.Drawing.Database;
             using (Transaction tr = db.TransactionManager.StartTransaction())
-                return ((Entity)tr.GetObject(db.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0), OpenMode.ForRead)).Layer;
+                return ((Entity)tr.GetObject(IdOf(db, handle), OpenMode.ForRead)).Layer;
         }
 
         // LSSTANDARDFIX: what the suite placed and left on layer 0 goes to its tree's layer, read by the item

@@ -10,6 +10,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -20,28 +21,14 @@ namespace LandscapeSuite.Tests
     {
         /// <summary>A project with one plant (Birch) on the Softscape tree; the tree is made here when the library
         /// has none yet, and taken out again at the end.</summary>
-        public sealed class Planted : IDisposable
+        public sealed class Planted : LibraryTrees
         {
             internal readonly string Pid, Birch;
-            readonly bool _madeTrees;
 
-            public Planted()
+            public Planted() : base(("Softscape", 1, "L-PLNT"))
             {
-                Suite.Start();
-                Db.EnsureCreated();
-                _madeTrees = !Db.HasCategories();
-                if (_madeTrees) Db.AddCategory(null, "Softscape", 1, "L-PLNT");
                 Pid = Db.CreateProject("hc", "Host Commands", "", "").Id;
-                Category soft = Db.GetCategoriesFlat().First(c => c.ParentId == null && c.Name == "Softscape");
-                Birch = Db.RegisterBlock(soft.Id, "Birch", null, null, null, null, false, null, "mm");
-                Db.CopyItemIntoJob(Birch, true);
-            }
-
-            public void Dispose()
-            {
-                if (!_madeTrees) return;
-                using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
-                Db.LibraryChanged();
+                Birch = Item("Softscape", "Birch");
             }
         }
 
@@ -57,18 +44,13 @@ namespace LandscapeSuite.Tests
         /// closed again afterwards (unless the test closed it).</summary>
         static void InDrawing(string file, Action<Document> test)
         {
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            Ink.SetTypedDenominator(path, 200);
-            try { test(doc); }
-            finally
+            string path = SaveNew(file);
+            OpenInFront(path, doc =>
             {
-                Ink.SetTypedDenominator(path, 0);
-                if (Application.DocumentManager.Contains(doc)) doc.CloseAndDiscard();
-                Application.DocumentManager.MdiActiveDocument = front;
-            }
+                Ink.SetTypedDenominator(path, 200);
+                try { test(doc); }
+                finally { Ink.SetTypedDenominator(path, 0); }
+            });
         }
 
         /// <summary>A Birch (a circle of 500) placed at the point and stamped as the suite stamps its plants; its id.</summary>
@@ -78,34 +60,14 @@ namespace LandscapeSuite.Tests
             using (doc.LockDocument())
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                ObjectId def;
-                if (bt.Has("Birch")) def = bt["Birch"];
-                else
-                {
-                    var rec = new BlockTableRecord { Name = "Birch" };
-                    def = bt.Add(rec);
-                    tr.AddNewlyCreatedDBObject(rec, true);
-                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 500);
-                    rec.AppendEntity(c);
-                    tr.AddNewlyCreatedDBObject(c, true);
-                }
-                var apps = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-                if (!apps.Has(HatchPlacer.AppName)) { var app = new RegAppTableRecord { Name = HatchPlacer.AppName }; apps.Add(app); tr.AddNewlyCreatedDBObject(app, true); }
-                var br = new BlockReference(new Point3d(x, y, 0), def);
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                ms.AppendEntity(br);
-                tr.AddNewlyCreatedDBObject(br, true);
+                ObjectId def = CircleBlock(db, tr, "Birch", 500);
+                RegisterApp(db, tr, HatchPlacer.AppName);
+                var br = Add(db, tr, new BlockReference(new Point3d(x, y, 0), def));
                 br.XData = HatchPlacer.IdentityXData(_birch, "Birch", null, null);
                 tr.Commit();
                 return br.ObjectId;
             }
         }
-
-        /// <summary>The model space entities of the type, read in one transaction.</summary>
-        static List<T> All<T>(Database db, Transaction tr) where T : Entity =>
-            ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
 
         static string[] Words(Entity e, string app) =>
             (e.GetXDataForApplication(app)?.AsArray() ?? new TypedValue[0]).Skip(1).Select(v => Convert.ToString(v.Value)).ToArray();
@@ -127,7 +89,7 @@ namespace LandscapeSuite.Tests
                 Database db = doc.Database;
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    MLeader tag = All<MLeader>(db, tr).Single();
+                    MLeader tag = ModelSpace<MLeader>(db, tr).Single();
                     var styles = (DBDictionary)tr.GetObject(db.MLeaderStyleDictionaryId, OpenMode.ForRead);
                     Assert.Equal(styles.GetAt("LS_CALLOUT"), tag.MLeaderStyle);
                     Assert.Equal(ContentType.BlockContent, tag.ContentType);
@@ -152,12 +114,12 @@ namespace LandscapeSuite.Tests
                 Database db = doc.Database;
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    MLeader tag = All<MLeader>(db, tr).Single();
+                    MLeader tag = ModelSpace<MLeader>(db, tr).Single();
                     int line = tag.GetLeaderLineIndexes(tag.GetLeaderIndexes()[0])[0];
                     Assert.Equal(new Point3d(3000, 20000, 0), tag.GetFirstVertex(line));
                     Assert.Equal(new Point3d(6000, 23000, 0), tag.GetVertex(line, tag.VerticesCount(line) - 1));
                     Assert.Contains("Q:2", Words(tag, "LS_CALLOUT"));
-                    Polyline spine = All<Polyline>(db, tr).Single();
+                    Polyline spine = ModelSpace<Polyline>(db, tr).Single();
                     Assert.Equal(new Point3d(0, 20000, 0), spine.GetPoint3dAt(0));
                     Assert.Equal(new Point3d(3000, 20000, 0), spine.GetPoint3dAt(1));
                 }
@@ -194,7 +156,7 @@ namespace LandscapeSuite.Tests
                     {
                         saved.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
                         using (var tr = saved.TransactionManager.StartTransaction())
-                            Assert.Equal(new Point3d(100, 0, 0), All<Line>(saved, tr).Single().EndPoint);
+                            Assert.Equal(new Point3d(100, 0, 0), ModelSpace<Line>(saved, tr).Single().EndPoint);
                     }
                 }
                 finally { ManySeats.Set(false); File.Delete(ask); }

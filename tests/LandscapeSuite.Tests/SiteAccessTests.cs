@@ -14,6 +14,7 @@ using LandscapeSuite.Drawing.Access;
 using LandscapeSuite.Drawing.CarParks;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -25,42 +26,15 @@ namespace LandscapeSuite.Tests
         /// <summary>A new drawing of its own, open in front while the test runs, with a project open; closed afterwards.</summary>
         static void InDrawing(string file, Action<Document> test)
         {
-            Suite.Start();
-            Db.EnsureCreated();
-            if (Db.GetCurrentProject() == null) Db.SetCurrentProject(Db.CreateProject("nc", "Site and Access", "", "").Id);
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { test(doc); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
+            ProjectOpen("nc", "Site and Access");
+            Drawings.InDrawing(file, null, test);
         }
 
         /// <summary>A closed polyline through these x,y pairs in the front drawing's model space; its id.</summary>
         static ObjectId Outline(params double[] xy)
         {
             Document doc = Suite.Drawing;
-            using (doc.LockDocument())
-            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
-                var pl = new Polyline();
-                for (int i = 0; i < xy.Length / 2; i++) pl.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
-                pl.Closed = true;
-                ms.AppendEntity(pl);
-                tr.AddNewlyCreatedDBObject(pl, true);
-                tr.Commit();
-                return pl.ObjectId;
-            }
-        }
-
-        static List<Entity> OnLayer(Database db, string layer)
-        {
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => e.Layer == layer).ToList();
-            }
+            using (doc.LockDocument()) return DrawPolyline(doc.Database, true, xy);
         }
 
         /// <summary>A 50 × 20 m car park laid in the front drawing as its window's Lay the Car Park does: the site

@@ -8,6 +8,7 @@ using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.SiteUse;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -15,21 +16,7 @@ namespace LandscapeSuite.Tests
     public class SiteTileCommandTests
     {
         /// <summary>A polyline through these x,y pairs drawn into model space, closed or open; its handle.</summary>
-        static string Outline(bool closed, params double[] xy)
-        {
-            Database db = Suite.Drawing.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                var pl = new Polyline();
-                for (int i = 0; i < xy.Length / 2; i++) pl.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
-                pl.Closed = closed;
-                ms.AppendEntity(pl);
-                tr.AddNewlyCreatedDBObject(pl, true);
-                tr.Commit();
-                return pl.Handle.ToString();
-            }
-        }
+        static string Outline(bool closed, params double[] xy) => HandleOf(DrawPolyline(Suite.Drawing.Database, closed, xy));
 
         static List<SitePick> Picks(string kind)
         {

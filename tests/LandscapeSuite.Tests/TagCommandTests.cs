@@ -9,6 +9,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -21,15 +22,8 @@ namespace LandscapeSuite.Tests
         /// Tags panel's doors ask for one); closed again afterwards.</summary>
         static void InDrawing(string file, Action<Document> test)
         {
-            Suite.Start();
-            Db.EnsureCreated();
-            if (Db.GetCurrentProject() == null) Db.SetCurrentProject(Db.CreateProject("tc", "Tag Commands", "", "").Id);
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { test(doc); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
+            ProjectOpen("tc", "Tag Commands");
+            Drawings.InDrawing(file, null, test);
         }
 
         /// <summary>Oak's tag as the suite lays it: a bubble (a circle of 400) at the given point, its arrow 1000
@@ -40,25 +34,9 @@ namespace LandscapeSuite.Tests
             using (doc.LockDocument())
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var apps = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-                foreach (string app in new[] { "LS_CALLOUT", "LS_TAGORIGIN", BlockTagPlacerApp })
-                    if (!apps.Has(app)) { var r = new RegAppTableRecord { Name = app }; apps.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                ObjectId bubble;
-                if (bt.Has("LS_BUBBLE")) bubble = bt["LS_BUBBLE"];
-                else
-                {
-                    var b = new BlockTableRecord { Name = "LS_BUBBLE" };
-                    bubble = bt.Add(b);
-                    tr.AddNewlyCreatedDBObject(b, true);
-                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 400);
-                    b.AppendEntity(c);
-                    tr.AddNewlyCreatedDBObject(c, true);
-                }
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                var ml = new MLeader();
-                ms.AppendEntity(ml);
-                tr.AddNewlyCreatedDBObject(ml, true);
+                foreach (string app in new[] { "LS_CALLOUT", "LS_TAGORIGIN", BlockTagPlacerApp }) RegisterApp(db, tr, app);
+                ObjectId bubble = CircleBlock(db, tr, "LS_BUBBLE", 400);
+                var ml = Add(db, tr, new MLeader());
                 ml.ContentType = ContentType.BlockContent;
                 ml.BlockContentId = bubble;
                 ml.BlockPosition = new Point3d(x, y, 0);
@@ -76,18 +54,6 @@ namespace LandscapeSuite.Tests
         static TypedValue[] Laid(string own, string project) =>
             new[] { new TypedValue(1001, "LS_TAGORIGIN") }
                 .Concat(new OriginStamp { How = "LSTAGONE", Own = own, Project = project }.Write().Select(s => new TypedValue(1000, s))).ToArray();
-
-        static T Read<T>(Database db, ObjectId id) where T : DBObject
-        {
-            using (var tr = db.TransactionManager.StartTransaction()) return (T)tr.GetObject(id, OpenMode.ForRead, true);
-        }
-
-        /// <summary>A queued act as its Health row queues it, then its command through the dispatcher.</summary>
-        static CommandOutcome Act(string command, Action act)
-        {
-            ActCommands.Run(command, act);
-            return Suite.RunLicensed(command);
-        }
 
         // ---- jobs ----
 

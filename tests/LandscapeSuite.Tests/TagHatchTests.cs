@@ -12,6 +12,7 @@ using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Laying;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -46,15 +47,6 @@ namespace LandscapeSuite.Tests
             return name;
         }
 
-        static void App(Database db, Transaction tr, string app)
-        {
-            var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-            if (rat.Has(app)) return;
-            var r = new RegAppTableRecord { Name = app };
-            rat.Add(r);
-            tr.AddNewlyCreatedDBObject(r, true);
-        }
-
         static ObjectId Block(Database db, Transaction tr, string name, params Entity[] ents)
         {
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
@@ -68,7 +60,7 @@ namespace LandscapeSuite.Tests
         /// <summary>A square bed hatch (user lines at 15°) stamped as the plant, drawn into model space; its id.</summary>
         static ObjectId Bed(Database db, Transaction tr, string item, string name)
         {
-            App(db, tr, HatchPlacer.AppName);
+            RegisterApp(db, tr, HatchPlacer.AppName);
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             var h = new Hatch();
             ms.AppendEntity(h);
@@ -95,18 +87,6 @@ namespace LandscapeSuite.Tests
             }
             SiteFrame.Set(path, new HatchSite.Frame("Site", 30));
             return path;
-        }
-
-        /// <summary>A queued act as its window or Health row queues it, then its command through the dispatcher.</summary>
-        static CommandOutcome Act(string command, Action act)
-        {
-            ActCommands.Run(command, act);
-            return Suite.RunLicensed(command);
-        }
-
-        static T Read<T>(Database db, ObjectId id) where T : DBObject
-        {
-            using (var tr = db.TransactionManager.StartTransaction()) return (T)tr.GetObject(id, OpenMode.ForRead);
         }
 
         static double Deg(double rad) => Math.Round(rad * 180 / Math.PI, 6);
@@ -173,7 +153,7 @@ namespace LandscapeSuite.Tests
                 using (doc.LockDocument())
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    App(db, tr, "LS_CALLOUT");
+                    RegisterApp(db, tr, "LS_CALLOUT");
                     ObjectId bubble = Block(db, tr, "LS_BUBBLE", new Circle(Point3d.Origin, Vector3d.ZAxis, 400));
                     var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                     foreach (double x in new[] { 0.0, 600.0 })
