@@ -10,6 +10,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -42,16 +43,7 @@ namespace LandscapeSuite.Tests
         {
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                ObjectId defId;
-                if (bt.Has(name)) defId = bt[name];
-                else
-                {
-                    var def = new BlockTableRecord { Name = name };
-                    defId = bt.Add(def); tr.AddNewlyCreatedDBObject(def, true);
-                    var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 500);
-                    def.AppendEntity(c); tr.AddNewlyCreatedDBObject(c, true);
-                }
+                ObjectId defId = CircleBlock(db, tr, name, 500);
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                 var got = new List<string>();
                 for (int i = 0; i < n; i++)

@@ -12,6 +12,7 @@ using LandscapeSuite.Core.Comments;
 using LandscapeSuite.Data;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -23,54 +24,6 @@ namespace LandscapeSuite.Tests
         // Another seat on the same project: Ann at her desk.
         const string Ann = "00aa11bb22cc33dd";
 
-        /// <summary>A job on a new project, opened as the suite opens one (current, claimed by this seat), with Many
-        /// Seats on or off; the project open before, and Many Seats off, come back after it.</summary>
-        static void OnNewProject(string code, bool manySeats, Action<string, string> job)
-        {
-            Suite.Start();
-            Db.EnsureCreated();
-            string before = Db.CurrentProjectId();
-            Project p = Db.CreateProject(code, code + " Seats", "", "");
-            if (manySeats) ManySeats.Set(true);
-            try { job(p.Id, Db.ProjectFileOf(p.Id)); }
-            finally { ManySeats.Set(false); Db.SetCurrentProject(before ?? ""); }
-        }
-
-        /// <summary>A drawing of its own, saved with what <paramref name="fill"/> draws (null: nothing) and opened in
-        /// front (read-only when asked) while the test runs; closed again afterwards, whatever document holds it.</summary>
-        static void InDrawing(string file, Action<Database, Transaction> fill, Action<Document> test, bool readOnly = false)
-        {
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true))
-            {
-                using (var tr = db0.TransactionManager.StartTransaction()) { fill?.Invoke(db0, tr); tr.Commit(); }
-                db0.SaveAs(path, DwgVersion.Current);
-            }
-            Suite.Start();
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, readOnly);
-            try { test(doc); }
-            finally
-            {
-                foreach (Document d in Application.DocumentManager)
-                    if (d != front && DrawingPath.Same(d.Name, path)) d.CloseAndDiscard();
-                Application.DocumentManager.MdiActiveDocument = front;
-            }
-        }
-
-        static ObjectId Add(Database db, Transaction tr, Entity e, ObjectId? into = null)
-        {
-            var rec = (BlockTableRecord)tr.GetObject(into ?? SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            ObjectId id = rec.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-            return id;
-        }
-
-        /// <summary>The model space entities, read in one transaction.</summary>
-        static List<Entity> Model(Database db, Transaction tr) =>
-            ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
-
         /// <summary>Ann's ask for <paramref name="what"/> (the project, or a drawing), left beside the project's file as
         /// her seat leaves it.</summary>
         static string AnnAsks(string home, string what)
@@ -81,9 +34,6 @@ namespace LandscapeSuite.Tests
                 + SeatClock.UtcNow.ToString("o", CultureInfo.InvariantCulture) + "\r\n");
             return ask;
         }
-
-        /// <summary>The codes of the open project by item.</summary>
-        static Dictionary<string, string> Codes() => Db.GetProjectCodes().ToDictionary(a => a.BlockId, a => a.Code);
 
         // LSCODEPUTBACK, queued as Close the Gaps queues it: TR-3 went out on Rev A, so it cannot be put back until it
         // is let go; once let go it goes back to 1, and TR-1 and TR-2 each slide up one.
@@ -293,7 +243,7 @@ namespace LandscapeSuite.Tests
                     Assert.Equal(Vector3d.XAxis, doc.Editor.CurrentUserCoordinateSystem.CoordinateSystem3d.Xaxis);
                     Assert.Contains("1 comment bound into pa-gobind as Rev A", Suite.Said);
                     using (var tr = doc.Database.TransactionManager.StartTransaction())
-                        Assert.True(Model(doc.Database, tr).OfType<Polyline>().Single(e => e.GetXDataForApplication("LS_COMMENT") != null).Closed);
+                        Assert.True(ModelSpace<Entity>(doc.Database, tr).OfType<Polyline>().Single(e => e.GetXDataForApplication("LS_COMMENT") != null).Closed);
                 }
                 finally { Drawing.CommentGo.Last = null; Drawing.CommentPins.Hot = 0; Drawing.CommentBind.Next = null; }
             }));
@@ -377,15 +327,7 @@ namespace LandscapeSuite.Tests
         /// the job).</summary>
         static void WithTree(Action<string> job)
         {
-            Suite.Start();
-            Db.EnsureCreated();
-            bool madeTree = !Db.HasCategories();
-            if (madeTree) Db.AddCategory(null, "Hardscape", 1, "L-SITE");
-            try { job(Db.GetCategoriesFlat().First(c => c.ParentId == null).Id); }
-            finally
-            {
-                if (madeTree) { using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;"); Db.LibraryChanged(); }
-            }
+            using (new LibraryTrees(("Hardscape", 1, "L-SITE"))) job(Db.GetCategoriesFlat().First(c => c.ParentId == null).Id);
         }
 
         /// <summary>An item of the library, on the open project, under the first tree there is.</summary>
@@ -476,7 +418,7 @@ namespace LandscapeSuite.Tests
                 {
                     var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
                     Assert.False(bt.Has("PA Ash 2"));
-                    Assert.Equal(new[] { 1000.0, 3000.0 }, Model(doc.Database, tr).OfType<BlockReference>()
+                    Assert.Equal(new[] { 1000.0, 3000.0 }, ModelSpace<Entity>(doc.Database, tr).OfType<BlockReference>()
                         .Where(r => r.BlockTableRecord == bt["PA Ash"]).Select(r => r.Position.X).OrderBy(x => x));
                 }
             }, twin: true);
@@ -614,7 +556,7 @@ namespace LandscapeSuite.Tests
                     var walls = (BlockReference)tr.GetObject(planter.Id, OpenMode.ForRead);
                     Assert.Equal(new Point3d(9400, 4700, 0), walls.GeometricExtents.MinPoint);
                     Assert.Equal(new Point3d(10600, 5300, 0), walls.GeometricExtents.MaxPoint);
-                    var bed = Model(doc.Database, tr).OfType<Polyline>().Single();
+                    var bed = ModelSpace<Entity>(doc.Database, tr).OfType<Polyline>().Single();
                     Assert.True(bed.Closed);
                     Assert.Equal(770 * 170, bed.Area, 6);
                     Assert.Equal("OF:" + walls.Handle, (string)bed.GetXDataForApplication(Drawing.Planters.PlanterDraw.BedApp).AsArray()[1].Value);
@@ -636,7 +578,7 @@ namespace LandscapeSuite.Tests
             }, doc =>
             {
                 string outline;
-                using (var tr = doc.Database.TransactionManager.StartTransaction()) outline = Model(doc.Database, tr).Single().Handle.ToString();
+                using (var tr = doc.Database.TransactionManager.StartTransaction()) outline = ModelSpace<Entity>(doc.Database, tr).Single().Handle.ToString();
                 string key = CountEngine.VariantKeyOf("drawn", "", "", "");
                 Db.AddBlockVariant(item, key);
                 Drawing.Planters.PlanterDraw.Start(item, key, "outline");
@@ -650,7 +592,7 @@ namespace LandscapeSuite.Tests
                     var walls = (BlockReference)tr.GetObject(planter.Id, OpenMode.ForRead);
                     Assert.Equal(new Point3d(0, 0, 0), walls.GeometricExtents.MinPoint);
                     Assert.Equal(new Point3d(3000, 2000, 0), walls.GeometricExtents.MaxPoint);
-                    var bed = Model(doc.Database, tr).OfType<Polyline>().Single(p => p.GetXDataForApplication(Drawing.Planters.PlanterDraw.BedApp) != null);
+                    var bed = ModelSpace<Entity>(doc.Database, tr).OfType<Polyline>().Single(p => p.GetXDataForApplication(Drawing.Planters.PlanterDraw.BedApp) != null);
                     Assert.Equal(new Point3d(215, 215, 0), bed.GeometricExtents.MinPoint);
                     Assert.Equal(2570 * 1570, bed.Area, 6);
                 }

@@ -10,30 +10,17 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
     [Collection("Suite")]
     public class SheetCommandTests
     {
-        /// <summary>A project open with one drawing of it saved on disk, which is opened in front and drawn into;
-        /// the drawing that was in front is put back afterwards.</summary>
-        static void InDrawing(string file, Action<Project, string, Document> job)
-        {
-            Suite.Start();
-            Db.EnsureCreated();
-            Project p = Db.CreateProject("kb", "Sheets", "", "");
-            Db.SetCurrentProject(p.Id);
-            string dir = Path.Combine(TestRoot.Dir, "kb-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, file);
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Db.AddProjectDrawing(p.Id, path, Path.GetFileNameWithoutExtension(file));
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { job(p, path, doc); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
-        }
+        /// <summary>A project open with one drawing of it saved on disk, which is opened in front and drawn into
+        /// (<see cref="Drawings.InProjectDrawing"/>).</summary>
+        static void InDrawing(string file, Action<Project, string, Document> job) =>
+            InProjectDrawing("kb", "Sheets", file, Path.GetFileNameWithoutExtension(file), job);
 
         static Entity[] In(Database db, ObjectId space)
         {

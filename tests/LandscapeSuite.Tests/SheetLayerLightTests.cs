@@ -13,6 +13,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -21,28 +22,8 @@ namespace LandscapeSuite.Tests
     {
         /// <summary>A project of its own open with one drawing of it saved on disk, opened in front; the project and
         /// drawing that were current are put back afterwards.</summary>
-        static void InJob(Action<Project, string, Document> job)
-        {
-            Suite.Start();
-            Db.EnsureCreated();
-            Project was = Db.GetCurrentProject();
-            Project p = Db.CreateProject("pc", "Sheets Layers Lights", "", "");
-            Db.SetCurrentProject(p.Id);
-            string dir = Path.Combine(TestRoot.Dir, "pc-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, "sheet.dwg");
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Db.AddProjectDrawing(p.Id, path, "Sheet");
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { job(p, path, doc); }
-            finally
-            {
-                doc.CloseAndDiscard();
-                Application.DocumentManager.MdiActiveDocument = front;
-                Db.SetCurrentProject(was?.Id ?? "");
-            }
-        }
+        static void InJob(Action<Project, string, Document> job) =>
+            InProjectDrawing("pc", "Sheets Layers Lights", "sheet.dwg", "Sheet", job);
 
         static T[] In<T>(Document doc, ObjectId space) where T : Entity
         {
@@ -126,19 +107,6 @@ namespace LandscapeSuite.Tests
                 Assert.Equal("Riverside Park", cells["PROJECT"]);
                 Assert.Equal("Planting Plan", cells["TITLE-1"]);
             });
-        }
-
-        /// <summary>Entities drawn into the drawing's model space; their handles.</summary>
-        static string[] Draw(Document doc, params Entity[] ents)
-        {
-            using (doc.LockDocument())
-            using (var tr = doc.Database.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
-                foreach (var e in ents) { ms.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
-                tr.Commit();
-                return ents.Select(e => e.Handle.ToString()).ToArray();
-            }
         }
 
         static Polyline Pline(bool closed, params double[] xy)
@@ -621,9 +589,7 @@ namespace LandscapeSuite.Tests
         {
             InJob((p, path, doc) =>
             {
-                bool madeTree = !Db.HasCategories();
-                if (madeTree) Db.AddCategory(null, "Lighting", 9, "L-LITE");
-                try
+                using (new LibraryTrees(("Lighting", 9, "L-LITE")))
                 {
                     string shelf = Db.GetCategoriesFlat().First().Id;
                     string lamp = Db.RegisterBlock(shelf, "PC Lamp", null, null, null, null, false, null, "mm");
@@ -639,14 +605,6 @@ namespace LandscapeSuite.Tests
                     Assert.Equal(0, Queued(ActCommands.LightMark, () => LightInkDefs.RedrawShelf(Application.DocumentManager.MdiActiveDocument, "another shelf")));
                     Assert.Equal(500, BodyRadius(doc, def), 6);
                 }
-                finally
-                {
-                    if (madeTree)
-                    {
-                        using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
-                        Db.LibraryChanged();
-                    }
-                }
             });
         }
 
@@ -657,9 +615,7 @@ namespace LandscapeSuite.Tests
         {
             InJob((p, path, doc) =>
             {
-                bool madeTree = !Db.HasCategories();
-                if (madeTree) Db.AddCategory(null, "Softscape", 1, "L-PLNT");
-                try
+                using (new LibraryTrees(("Softscape", 1, "L-PLNT")))
                 {
                     string oak = Db.RegisterBlock(Db.GetCategoriesFlat().First().Id, "PC Oak", null, null, null, null, false, null, "mm");
                     Assert.True(Db.CopyItemIntoJob(oak, true));
@@ -672,14 +628,6 @@ namespace LandscapeSuite.Tests
                     BedTagLaw.Stamp st = CalloutPlacer.ReadBedStamp(box);
                     Assert.True(st.IsBox);
                     Assert.Equal(new[] { "FPCBED", "OK1 ×3" }, new[] { st.Bed, st.Shown });
-                }
-                finally
-                {
-                    if (madeTree)
-                    {
-                        using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
-                        Db.LibraryChanged();
-                    }
                 }
             });
         }

@@ -9,6 +9,7 @@ using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Drawing.Laying;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -19,32 +20,8 @@ namespace LandscapeSuite.Tests
         /// back afterwards.</summary>
         static void InDrawing(Action<Document, string> job)
         {
-            Suite.Start();
             string path = Path.Combine(TestRoot.Dir, "nd-" + Guid.NewGuid().ToString("N") + ".dwg");
-            using (var db0 = new Database(true, true)) db0.SaveAs(path, DwgVersion.Current);
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { job(doc, path); }
-            finally { doc.CloseAndDiscard(); Application.DocumentManager.MdiActiveDocument = front; }
-        }
-
-        /// <summary>Entities drawn into the drawing's model space; their handles.</summary>
-        static string[] Draw(Document doc, params Entity[] ents)
-        {
-            using (doc.LockDocument())
-            using (var tr = doc.Database.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
-                foreach (var e in ents) { ms.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
-                tr.Commit();
-                return ents.Select(e => e.Handle.ToString()).ToArray();
-            }
-        }
-
-        static T Read<T>(Document doc, string handle) where T : DBObject
-        {
-            using (var tr = doc.Database.TransactionManager.StartTransaction())
-                return (T)tr.GetObject(doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0), OpenMode.ForRead);
+            Drawings.InDrawing(path, null, doc => job(doc, path));
         }
 
         /// <summary>A sheet row's fix pressed in its own drawing (it queues its act), then the queued command run.</summary>

@@ -11,6 +11,7 @@ using LandscapeSuite.Core.Comments;
 using LandscapeSuite.Data;
 using StandIn.Host;
 using Xunit;
+using static LandscapeSuite.Tests.Drawings;
 
 namespace LandscapeSuite.Tests
 {
@@ -18,35 +19,6 @@ namespace LandscapeSuite.Tests
     [Collection("Suite")]
     public class ShellLibraryPlantTests
     {
-        /// <summary>A drawing of its own, saved with what <paramref name="fill"/> draws and opened in front while the
-        /// test runs; closed again afterwards.</summary>
-        static void InDrawing(string file, Action<Database, Transaction> fill, Action<Document> test)
-        {
-            string path = Path.Combine(TestRoot.Dir, file);
-            using (var db0 = new Database(true, true))
-            {
-                using (var tr = db0.TransactionManager.StartTransaction()) { fill?.Invoke(db0, tr); tr.Commit(); }
-                db0.SaveAs(path, DwgVersion.Current);
-            }
-            Suite.Start();
-            Document front = Suite.Drawing;
-            Document doc = Application.DocumentManager.Open(path, false);
-            try { test(doc); }
-            finally
-            {
-                if (Application.DocumentManager.Contains(doc)) doc.CloseAndDiscard();
-                Application.DocumentManager.MdiActiveDocument = front;
-            }
-        }
-
-        static ObjectId Add(Database db, Transaction tr, Entity e, ObjectId? into = null)
-        {
-            var rec = (BlockTableRecord)tr.GetObject(into ?? SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            ObjectId id = rec.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-            return id;
-        }
-
         static ObjectId Layer(Database db, Transaction tr, string name)
         {
             var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
@@ -55,11 +27,6 @@ namespace LandscapeSuite.Tests
             tr.AddNewlyCreatedDBObject(l, true);
             return id;
         }
-
-        /// <summary>The model space entities, read in one transaction.</summary>
-        static List<Entity> Model(Database db, Transaction tr) =>
-            ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
 
         // LSPREVIEWTIDY: a drawing opened with the old dry run's preview layer is tidied on the next idle moment, as
         // its own command: the marks on the layer go, then the layer; the rest of the drawing stays.
@@ -77,7 +44,7 @@ namespace LandscapeSuite.Tests
                 using (var tr = doc.Database.TransactionManager.StartTransaction())
                 {
                     Assert.False(((LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead)).Has("L-ANNO-X-PREVIEW"));
-                    Assert.IsType<Circle>(Model(doc.Database, tr).Single());
+                    Assert.IsType<Circle>(ModelSpace<Entity>(doc.Database, tr).Single());
                 }
             });
         }
@@ -108,7 +75,7 @@ namespace LandscapeSuite.Tests
                     Database db = doc.Database;
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
-                        var ours = Model(db, tr).Where(e => e.GetXDataForApplication("LS_COMMENT") != null).ToList();
+                        var ours = ModelSpace<Entity>(db, tr).Where(e => e.GetXDataForApplication("LS_COMMENT") != null).ToList();
                         Assert.Equal(2, ours.Count);
                         Assert.All(ours, e => Assert.Equal(c.Number.ToString(), Convert.ToString(e.GetXDataForApplication("LS_COMMENT").AsArray()[1].Value)));
                         Assert.All(ours, e => Assert.Equal(ours[0].Layer, e.Layer));
@@ -124,7 +91,7 @@ namespace LandscapeSuite.Tests
                     Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSCOMMENTUNBIND", "Sheet"));
                     Assert.Contains("1 comment's bound cloud taken out of na-bind", Suite.Said);
                     using (var tr = db.TransactionManager.StartTransaction())
-                        Assert.IsType<Line>(Model(db, tr).Single());
+                        Assert.IsType<Line>(ModelSpace<Entity>(db, tr).Single());
                 });
             }
             finally { ManySeats.Set(false); Db.SetCurrentProject(before ?? ""); }
@@ -156,15 +123,12 @@ namespace LandscapeSuite.Tests
                 {
                     var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
                     Assert.False(bt.Has("Ash B"));
-                    var refs = Model(db, tr).OfType<BlockReference>().ToList();
+                    var refs = ModelSpace<Entity>(db, tr).OfType<BlockReference>().ToList();
                     Assert.All(refs, r => Assert.Equal(bt["Ash A"], r.BlockTableRecord));
                     Assert.Equal(new[] { 0.0, 3000.0 }, refs.Select(r => r.Position.X).OrderBy(x => x));
                 }
             });
         }
-
-        /// <summary>The codes of the open project by item.</summary>
-        static Dictionary<string, string> Codes() => Db.GetProjectCodes().ToDictionary(a => a.BlockId, a => a.Code);
 
         // LSCLOSEGAPS / LSCODELETGO, queued as the Close the Gaps window queues them: closing the gaps slides TR-3 and
         // TR-4 up to TR-2 and TR-3; a code that never went out on an issue is not let go (Close the Gaps moves it).
