@@ -684,6 +684,43 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSBEDTAGLEADER typed on a bed's box (the drawing at 1:200): the box goes and the bed's item gets one leader tag
+        // stamped for the bed.
+        [Fact]
+        public void BedTagLeaderTurnsTheBedsBoxIntoALeader()
+        {
+            InJob((p, path, doc) =>
+            {
+                bool madeTree = !Db.HasCategories();
+                if (madeTree) Db.AddCategory(null, "Softscape", 1, "L-PLNT");
+                try
+                {
+                    string oak = Db.RegisterBlock(Db.GetCategoriesFlat().First().Id, "PC Oak", null, null, null, null, false, null, "mm");
+                    Assert.True(Db.CopyItemIntoJob(oak, true));
+                    Db.RecordProjectCodes(new List<Db.CodeAssignment> { new Db.CodeAssignment { BlockId = oak, Code = "OK1", ItemName = "PC Oak" } });
+                    Db.SetSetting(Ink.ScaleKeyFor(path), "200");
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.BedTagBox, Bed(doc, oak, "FPCBED")[0].Handle.ToString()));
+                    ObjectId ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
+                    MLeader box = In<MLeader>(doc, ms).Single();
+                    Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.BedTagLeader, box.Handle.ToString()));
+                    Assert.Contains("Turn Into a Leader: 1 box gone · 1 tag laid", Suite.Said);
+                    MLeader tag = In<MLeader>(doc, ms).Single();
+                    Assert.NotEqual(box.ObjectId, tag.ObjectId);
+                    BedTagLaw.Stamp st = CalloutPlacer.ReadBedStamp(tag);
+                    Assert.False(st.IsBox);
+                    Assert.Equal(new[] { "FPCBED", oak }, new[] { st.Bed, st.Item });
+                }
+                finally
+                {
+                    if (madeTree)
+                    {
+                        using (var c = Db.OpenForTest()) Db.ExecForTest(c, "DELETE FROM categories;");
+                        Db.LibraryChanged();
+                    }
+                }
+            });
+        }
+
         /// <summary>A bed the suite drew: three plants of the item under a fill record of the bed's name, and two leader
         /// tags of the item stamped for the bed; the tags.</summary>
         static ObjectId[] Bed(Document doc, string item, string bed)
@@ -704,6 +741,7 @@ namespace LandscapeSuite.Tests
                 tr.AddNewlyCreatedDBObject(c, true);
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                 var rec = new FillRecord { Name = bed };
+                rec["kind"] = "fill";
                 foreach (var at in new[] { new Point3d(2000, 2000, 0), new Point3d(6000, 2000, 0), new Point3d(4000, 6000, 0) })
                 {
                     var br = new BlockReference(at, pdef);
