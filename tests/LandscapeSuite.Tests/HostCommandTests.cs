@@ -101,6 +101,31 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // Tag One after the plot scale changed: the new tag's built-in bubble is drawn for the new text height,
+        // and the tag laid before keeps its own.
+        [Fact]
+        public void TagBubbleFollowsTheScaleItIsLaidAt()
+        {
+            InDrawing("tagscale.dwg", doc =>
+            {
+                Suite.RunLicensed("LSTAGONE", Plant(doc, 5000, 5000).Handle.ToString(), "");
+                Ink.SetTypedDenominator(doc.Name, 100);
+                Suite.RunLicensed("LSTAGONE", Plant(doc, 20000, 5000).Handle.ToString(), "");
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    double[] widths = ModelSpace<MLeader>(doc.Database, tr).OrderBy(t => t.GetFirstVertex(0).X).Select(t =>
+                    {
+                        var bubble = (BlockTableRecord)tr.GetObject(t.BlockContentId, OpenMode.ForRead);
+                        Extents3d box = bubble.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
+                            .OfType<Curve>().First().GeometricExtents;
+                        return box.MaxPoint.X - box.MinPoint.X;
+                    }).ToArray();
+                    Assert.Equal(2, widths.Length);
+                    Assert.Equal(widths[0] / 2, widths[1], 6);
+                }
+            });
+        }
+
         // LSTAGGROUP: two Birches picked, Enter, then the host's MLEADER pauses for the landing: the count tag's
         // arrow is on the last Birch, its landing where the user clicked, it counts 2, and a line joins the two.
         [Fact]

@@ -232,8 +232,9 @@ namespace LandscapeSuite.Drawing
         {
             bool round = string.Equals(shape, "circle", StringComparison.OrdinalIgnoreCase)
                       || string.Equals(shape, "round", StringComparison.OrdinalIgnoreCase);
-            string name = "LS_BUBBLE_" + (round ? "ROUND" : "RECT");
             double k = th > 0 ? th / 0.5 : 1.0;   // the shape is drawn for a code line 0.5 high
+            // One definition per text height: tags already drawn keep their size when the scale changes.
+            string name = "LS_BUBBLE_" + (round ? "ROUND" : "RECT") + "_" + Math.Round(th * 1000).ToString(CultureInfo.InvariantCulture);
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             BlockTableRecord btr;
             if (bt.Has(name))
