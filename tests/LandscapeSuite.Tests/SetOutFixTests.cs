@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -6,7 +7,9 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
+using LandscapeSuite.Core.SetOut;
 using LandscapeSuite.Drawing;
+using LandscapeSuite.Drawing.SetOut;
 using LandscapeSuite.Drawing.Types;
 using StandIn.Host;
 using Xunit;
@@ -79,6 +82,66 @@ namespace LandscapeSuite.Tests
                 Assert.Contains("FX:bolted", tags);
                 Assert.DoesNotContain("FR:ext", tags);
                 Assert.Contains("1 piece is now Surface Bolted — its size is unchanged", Suite.Said);
+            });
+        }
+
+        /// <summary>A 10 m line and a one-circle block 2 m off it at chainage 5 m, set out from the line with
+        /// dimensions as Dimension From a Line writes it (SetOutFromActs.WriteDims); the line then moved 1 m up, so
+        /// the thing reads as set out from a moved line. The block's id; the line's handle.</summary>
+        static ObjectId SetOutFromMovedLine(Database db, out ObjectId line)
+        {
+            line = DrawPolyline(db, false, 0, 0, 10000, 0);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var br = Add(db, tr, new BlockReference(new Point3d(5000, 2000, 0), CircleBlock(db, tr, "Tree", 100)));
+                var q = new SetOutFromActs.DimRequest { Line = line, Mode = DimMode.Dimensions };
+                q.Things.Add(br.ObjectId);
+                SetOutFromActs.WriteDims(db, tr, q);
+                ((Entity)tr.GetObject(line, OpenMode.ForWrite)).TransformBy(Matrix3d.Displacement(new Vector3d(0, 1000, 0)));
+                Assert.Equal(FromVerdict.LineMoved, Verdict(db, tr));
+                tr.Commit();
+                return br.ObjectId;
+            }
+        }
+
+        static FromVerdict Verdict(Database db, Transaction tr) => SetOutFromActs.Judge(db, tr, SetOutRead.Read(db, tr)).Single().Verdict;
+
+        static Point3d At(Database db, ObjectId id) => Read<BlockReference>(db, id).Position;
+
+        // LSSETOUTFOLLOW (Health's Follow on a From a Moved Line row, queued by its door): the line moved 1 m up,
+        // the tree follows it to the same chainage and offset (5000, 3000) and reads fresh again.
+        [Fact]
+        public void SetOutFollowPutsAThingBackFromItsMovedLine()
+        {
+            InDrawing("setoutfollow.dwg", db =>
+            {
+                ObjectId tree = SetOutFromMovedLine(db, out _);
+                SetOutHealth.Door("setout:follow1:" + HandleOf(tree));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSETOUTFOLLOW"));
+                Assert.True(At(db, tree).DistanceTo(new Point3d(5000, 3000, 0)) < 1e-6);
+                using (var tr = db.TransactionManager.StartTransaction()) Assert.Equal(FromVerdict.Fresh, Verdict(db, tr));
+                Assert.Contains("1 thing is back at the chainage and offset from the line as it is now", Suite.Said);
+            });
+        }
+
+        // LSSETOUTKEEP (Health's Keep As Is on the same row, queued): the tree stays at (5000, 2000), its stamp
+        // takes the new 1 m offset and it reads fresh.
+        [Fact]
+        public void SetOutKeepTakesTheNewOffset()
+        {
+            InDrawing("setoutkeep.dwg", db =>
+            {
+                ObjectId tree = SetOutFromMovedLine(db, out _);
+                SetOutHealth.Door("setout:keep:" + HandleOf(tree));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSETOUTKEEP"));
+                Assert.True(At(db, tree).DistanceTo(new Point3d(5000, 2000, 0)) < 1e-6);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    FromJudged j = SetOutFromActs.Judge(db, tr, SetOutRead.Read(db, tr)).Single();
+                    Assert.Equal(FromVerdict.Fresh, j.Verdict);
+                    Assert.Equal(1000, Math.Abs(j.Stamp.Off), 3);
+                }
+                Assert.Contains("1 setting out kept as found", Suite.Said);
             });
         }
     }
