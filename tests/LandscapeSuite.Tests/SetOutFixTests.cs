@@ -144,5 +144,67 @@ namespace LandscapeSuite.Tests
                 Assert.Contains("1 setting out kept as found", Suite.Said);
             });
         }
+
+        /// <summary>A one-circle block at (x, y) numbered as a setting-out point as LSSOP numbers a pick
+        /// (SetOutActs.WriteMarks, the drawing showing tags and table: its number and its marker drawn on it); the block's id.</summary>
+        static ObjectId NumberedTree(Database db, double x, double y)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var br = Add(db, tr, new BlockReference(new Point3d(x, y, 0), CircleBlock(db, tr, "Tree", 100)));
+                var q = new SetOutActs.MarkRequest { NewShows = SetOutShows.Both };
+                q.Things.Add(br.ObjectId);
+                SetOutActs.WriteMarks(db, tr, q, out _);
+                tr.Commit();
+                return br.ObjectId;
+            }
+        }
+
+        static SetOutReading SetOut(Database db)
+        {
+            using (var tr = db.TransactionManager.StartTransaction()) return SetOutRead.Read(db, tr);
+        }
+
+        // LSSOFOLLOW (Health's Follow on the Out of Step row, queued by its door): a numbered tree moved 3 m
+        // east, its marker follows it to where it stands now.
+        [Fact]
+        public void SoFollowBringsAMarkerBackOntoItsMovedPoint()
+        {
+            InDrawing("sofollow.dwg", db =>
+            {
+                ObjectId tree = NumberedTree(db, 1000, 1000);
+                string h = HandleOf(tree);
+                SetOutMarker was = SetOut(db).MarkerOf(h);
+                Assert.True(new Point2d(was.X, was.Y).GetDistanceTo(new Point2d(1000, 1000)) < 1e-6);
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    ((Entity)tr.GetObject(tree, OpenMode.ForWrite)).TransformBy(Matrix3d.Displacement(new Vector3d(3000, 0, 0)));
+                    tr.Commit();
+                }
+                SetOutHealth.Door("setout:follow");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSOFOLLOW"));
+                SetOutMarker now = SetOut(db).MarkerOf(h);
+                Assert.True(new Point2d(now.X, now.Y).GetDistanceTo(new Point2d(4000, 1000)) < 1e-6);
+                Assert.Contains("Follow: ", Suite.Said);
+            });
+        }
+
+        // LSSOTAKEOUT (Health's Take Them Out on the Without a Coordinate Tag row, queued; Yes answered): the
+        // numbered tree loses its number and its marker; the tree stays.
+        [Fact]
+        public void SoTakeOutTakesAPointsNumberAndMarkerOff()
+        {
+            InDrawing("sotakeout.dwg", db =>
+            {
+                ObjectId tree = NumberedTree(db, 1000, 1000);
+                Assert.NotNull(SetOut(db).MarkerOf(HandleOf(tree)));
+                SetOutHealth.Door("setout:takeout:untagged");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSOTAKEOUT", "Yes"));
+                SetOutReading r = SetOut(db);
+                Assert.Empty(r.Things);
+                Assert.Null(r.MarkerOf(HandleOf(tree)));
+                Assert.False(Read<BlockReference>(db, tree).IsErased);
+            });
+        }
     }
 }
