@@ -206,5 +206,31 @@ namespace LandscapeSuite.Tests
                 Assert.False(Read<BlockReference>(db, tree).IsErased);
             });
         }
+
+        // LSSOEDGE (Slivers at a Bed Edge's Move the Edge to the Joint, queued by its door with the sliver's
+        // area|edge|shift; Yes answered): a 3 × 2 m bed hatched from its outline, its east edge moved 50 east onto
+        // the joint: the outline's two east corners stand at x 3050, the others stay.
+        [Fact]
+        public void SoEdgeMovesABedEdgeOntoTheJoint()
+        {
+            InDrawing("soedge.dwg", db =>
+            {
+                ObjectId outline = DrawPolyline(db, true, 0, 0, 3000, 0, 3000, 2000, 0, 2000);
+                string bed;
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var hatch = Add(db, tr, new Hatch { Associative = true });
+                    hatch.AppendLoop(HatchLoopTypes.External, new ObjectIdCollection { outline });
+                    bed = hatch.Handle.ToString();
+                    tr.Commit();
+                }
+                SetOutHealth.Door("setout:edge:" + bed + "|3000|0|3000|2000|-50");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSSOEDGE", "Yes"));
+                var pl = Read<Polyline>(db, outline);
+                Assert.Equal(new[] { 0.0, 3050, 3050, 0 }, Enumerable.Range(0, 4).Select(i => pl.GetPoint2dAt(i).X).ToArray());
+                Assert.Equal(new[] { 0.0, 0, 2000, 2000 }, Enumerable.Range(0, 4).Select(i => pl.GetPoint2dAt(i).Y).ToArray());
+                Assert.Contains("the edge is on the joint", Suite.Said);
+            });
+        }
     }
 }
