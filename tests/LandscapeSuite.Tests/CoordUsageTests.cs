@@ -202,6 +202,31 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSMARKFOLLOW (typed): a point marked on their drawing (LSMARK on the xref); their drawing loaded, the xref moved 1000 east;
+        // the marker follows it onto the point.
+        [Fact]
+        public void MarkFollowPutsAMarkerBackOnItsPoint()
+        {
+            ProjectOpen("mf", "Marks");
+            string xref = null, arch = SaveNew("mf-arch.dwg", (db, tr) => Add(db, tr, new Line(Point3d.Origin, new Point3d(10000, 0, 0))));
+            InDrawing("mf-follow.dwg", (db, tr) =>
+            {
+                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                var rec = new BlockTableRecord { Name = "arch", PathName = arch };
+                ObjectId def = bt.Add(rec);
+                tr.AddNewlyCreatedDBObject(rec, true);
+                xref = Add(db, tr, new BlockReference(new Point3d(100000, 0, 0), def)).Handle.ToString();
+            }, doc =>
+            {
+                using (doc.LockDocument()) doc.Database.ResolveXrefs(false, false);   // their drawing loaded, as on opening
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSMARK", xref, "105000,0", "", ""));
+                Change(doc, tr => ((BlockReference)tr.GetObject(IdOf(doc.Database, xref), OpenMode.ForWrite))
+                    .TransformBy(Matrix3d.Displacement(new Vector3d(1000, 0, 0))));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSMARKFOLLOW"));
+                Assert.Contains(InModel<BlockReference>(doc.Database, b => b.Name == "LS_MARKER"), b => b.Position == new Point3d(106000, 0, 0));
+            });
+        }
+
         private sealed class NumsEqual : IEqualityComparer<double[]>
         {
             public bool Equals(double[] a, double[] b) => a.Length == b.Length && a.Zip(b, (x, y) => Math.Abs(x - y) < 1e-9).All(t => t);
