@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.SetOut;
+using LandscapeSuite.Core.SiteUse;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.SiteUse;
@@ -224,6 +225,53 @@ namespace LandscapeSuite.Tests
                     .TransformBy(Matrix3d.Displacement(new Vector3d(1000, 0, 0))));
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSMARKFOLLOW"));
                 Assert.Contains(InModel<BlockReference>(doc.Database, b => b.Name == "LS_MARKER"), b => b.Position == new Point3d(106000, 0, 0));
+            });
+        }
+
+        // LSUSAGEMOVE (typed): a usage move kept in Edit the Lists (UsageMoves.Save); a thing a tool drew that wears
+        // the old usage wears the one it moved to, what it wears besides stays.
+        [Fact]
+        public void UsageMoveRestampsThingsWearingAMovedUsage()
+        {
+            InProjectDrawing("um", "Usage Moves", "um.dwg", "Plan", (p, path, doc) =>
+            {
+                UsageMoves.Save(new[] { new UsageMove("u-old", "u-new") });
+                var border = new Line(Point3d.Origin, new Point3d(1000, 0, 0));
+                Change(doc, tr =>
+                {
+                    RegisterApp(doc.Database, tr, "LS_BORDER");
+                    Add(doc.Database, tr, border);
+                    border.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "LS_BORDER"),
+                        new TypedValue((int)DxfCode.ExtendedDataInteger16, 1));
+                    Assert.True(UsageStamp.Write(border, new[] { "u-old", "u-keep" }));
+                });
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGEMOVE"));
+                Assert.Equal(new[] { "u-new", "u-keep" }, UsageStamp.Read(Read<Line>(doc.Database, border.ObjectId)));
+            });
+        }
+
+        // LSUSAGEPLAN, queued as Presentation Settings queues its Sheet act (UsagePlan.SheetAct, no legend): the
+        // "Usage Plan" layout is made with the site's viewport at 1:200 (the drawing's mm per unit / 200); asked again, it is not made twice.
+        [Fact]
+        public void UsagePlanMakesTheUsagePlanLayout()
+        {
+            ProjectOpen("up", "Usage Plan");
+            InDrawing("up-sheet.dwg", null, doc =>
+            {
+                var said = new List<string>();
+                LandscapeSuite.UI.UsagePlan.SheetAct(UsagePlanLegend.ModeOff, (line, bad) => said.Add(line));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGEPLAN"));
+                Assert.Contains("The layout Usage Plan is made", said.Single());
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var layouts = (DBDictionary)tr.GetObject(doc.Database.LayoutDictionaryId, OpenMode.ForRead);
+                    var lay = (Layout)tr.GetObject(layouts.GetAt("Usage Plan"), OpenMode.ForRead);
+                    var paper = (BlockTableRecord)tr.GetObject(lay.BlockTableRecordId, OpenMode.ForRead);
+                    Assert.Contains(paper.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Viewport>(), v => Math.Abs(v.CustomScale - ThumbnailService.MmPerUnitOf(doc.Database) / 200.0) < 1e-9);
+                }
+                LandscapeSuite.UI.UsagePlan.SheetAct(UsagePlanLegend.ModeOff, (line, bad) => said.Add(line));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGEPLAN"));
+                Assert.Equal("A layout named Usage Plan is already in this drawing.", said.Last());
             });
         }
 
