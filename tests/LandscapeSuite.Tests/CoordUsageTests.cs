@@ -219,7 +219,6 @@ namespace LandscapeSuite.Tests
                 xref = Add(db, tr, new BlockReference(new Point3d(100000, 0, 0), def)).Handle.ToString();
             }, doc =>
             {
-                using (doc.LockDocument()) doc.Database.ResolveXrefs(false, false);   // their drawing loaded, as on opening
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSMARK", xref, "105000,0", "", ""));
                 Change(doc, tr => ((BlockReference)tr.GetObject(IdOf(doc.Database, xref), OpenMode.ForWrite))
                     .TransformBy(Matrix3d.Displacement(new Vector3d(1000, 0, 0))));

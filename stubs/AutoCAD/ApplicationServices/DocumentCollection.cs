@@ -57,6 +57,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var db = new Database(false, false);
             db.ReadDwgFile(full, forReadOnly ? FileOpenMode.OpenForReadAndAllShare : FileOpenMode.OpenForReadAndWriteNoShare, true, null);
             db.CloseInput(true);
+            // Opening a drawing loads its external references, as the host does.
+            db.ResolveXrefs(false, false);
             return Adopt(db, full, true, forReadOnly);
         }
 
