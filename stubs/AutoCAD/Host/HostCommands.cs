@@ -5,10 +5,9 @@
 //            content (the style's block, or an empty text) sits one landing gap and one dogleg past the landing
 //            point, on the side away from the arrow; block attributes keep their definitions' values (as with
 //            ATTREQ 0, which the suite sets).
-//   UNDO     BEgin and End open and close a group. The stand-in keeps no undo history (a transaction's abort is
-//            its only undo), so UNDO with a number takes nothing back: it says so and changes nothing.
+//   UNDO     BEgin and End are taken. The stand-in keeps no undo history (a transaction's abort is its only undo),
+//            so a group marks nothing, and UNDO with a number takes nothing back: it says so and changes nothing.
 //   CLOSE    closes the drawing, asking first whether to save it when it has unsaved changes.
-using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -19,9 +18,6 @@ namespace StandIn.Host
 {
     internal static class HostCommands
     {
-        // How many UNDO groups are open in each drawing.
-        static readonly ConditionalWeakTable<Document, StrongBox<int>> OpenGroups = new ConditionalWeakTable<Document, StrongBox<int>>();
-
         internal static CommandOutcome MLeader(Document doc)
         {
             Editor ed = doc.Editor;
@@ -70,10 +66,7 @@ namespace StandIn.Host
             o.Keywords.Add("End");
             PromptIntegerResult r = doc.Editor.GetInteger(o);
             if (r.Status == PromptStatus.Cancel) return CommandOutcome.Cancelled;
-            StrongBox<int> open = OpenGroups.GetOrCreateValue(doc);
-            if (r.Status == PromptStatus.Keyword && r.StringResult == "BEgin") open.Value++;
-            else if (r.Status == PromptStatus.Keyword) { if (open.Value > 0) open.Value--; }
-            else doc.Editor.WriteMessage("\nUNDO " + r.Value + ": the stand-in keeps no undo history; nothing was undone.\n");
+            if (r.Status != PromptStatus.Keyword) doc.Editor.WriteMessage("\nUNDO " + r.Value + ": the stand-in keeps no undo history; nothing was undone.\n");
             return CommandOutcome.Ended;
         }
 
