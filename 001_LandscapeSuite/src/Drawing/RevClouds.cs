@@ -158,8 +158,9 @@ namespace LandscapeSuite.Drawing
                     if (plan.Boxes.Count == 0) continue;
                     changed++;
                     RegApp(db, tr);
-                    ObjectId layerId = EnsureLayer(db, tr, RevCloudPlan.Layer(letter));
-                    if (!layers.Contains(RevCloudPlan.Layer(letter))) layers.Add(RevCloudPlan.Layer(letter));
+                    string layer = RevCloudPlan.Layer(letter);
+                    ObjectId layerId = EnsureLayer(db, tr, layer);
+                    if (!layers.Contains(layer)) layers.Add(layer);
                     ObjectId styleId = TitleBlockWriter.EnsureStyle(db, tr, "Arial");
                     foreach (double[] b in plan.Boxes)
                     {
