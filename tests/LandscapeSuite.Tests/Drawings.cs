@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Core.Lay;
+using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Kerbs;
@@ -183,6 +184,26 @@ namespace LandscapeSuite.Tests
                 tr.Commit();
                 return hatch.ObjectId;
             }
+        }
+
+        /// <summary>A rectangle from (x0, y0) to (x1, y1) recorded as a shape of the field, as laying writes one (its
+        /// line tagged, its record stamped where it was laid), then moved off that place; its line.</summary>
+        internal static ObjectId MovedShape(Database db, ObjectId field, string id, string name, double x0, double y0, double x1, double y1, Vector3d moved)
+        {
+            ObjectId line = DrawPolyline(db, true, x0, y0, x1, y0, x1, y1, x0, y1);
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
+                var rec = new ShapeRecord { Id = id, Name = name, Owner = HandleOf(field) };
+                rec.Lines.Add(HandleOf(line));
+                rec.Drawn = new List<LayPt> { new LayPt(x0, y0), new LayPt(x1, y0), new LayPt(x1, y1), new LayPt(x0, y1) };
+                rec.StampLine(rec.Drawn);
+                ShapeWriter.Tag(tr, db, pl, id);
+                ShapeWriter.WriteRecord(tr, pl, rec);
+                pl.TransformBy(Matrix3d.Displacement(moved));
+                tr.Commit();
+            }
+            return line;
         }
 
         /// <summary>The variant key of the kerb the run tests lay (Kerb HB2, 125 × 255 × 915).</summary>

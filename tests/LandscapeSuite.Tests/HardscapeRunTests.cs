@@ -82,19 +82,7 @@ namespace LandscapeSuite.Tests
             InDrawing("shapekeep.dwg", db =>
             {
                 ObjectId field = HardscapeArea(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
-                ObjectId line = DrawPolyline(db, true, 1200, 1200, 1800, 1200, 1800, 1800, 1200, 1800);
-                using (var tr = db.TransactionManager.StartTransaction())
-                {
-                    var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
-                    var rec = new ShapeRecord { Id = "s1", Name = "Bench pad", Owner = HandleOf(field) };
-                    rec.Lines.Add(HandleOf(line));
-                    rec.Drawn = new List<LayPt> { new LayPt(1200, 1200), new LayPt(1800, 1200), new LayPt(1800, 1800), new LayPt(1200, 1800) };
-                    rec.StampLine(rec.Drawn);
-                    ShapeWriter.Tag(tr, db, pl, "s1");
-                    ShapeWriter.WriteRecord(tr, pl, rec);
-                    pl.TransformBy(Matrix3d.Displacement(new Vector3d(130, 0, 0)));
-                    tr.Commit();
-                }
+                ObjectId line = MovedShape(db, field, "s1", "Bench pad", 1200, 1200, 1800, 1800, new Vector3d(130, 0, 0));
                 ActCommands.Run(ActCommands.ShapeKeep, () => ShapeHealth.Keep(Application.DocumentManager.MdiActiveDocument, null));
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.ShapeKeep));
                 using (var tr = db.TransactionManager.StartTransaction())

@@ -256,19 +256,7 @@ namespace LandscapeSuite.Tests
             InDrawing("shapegrid.dwg", db =>
             {
                 ObjectId field = HardscapeArea(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
-                ObjectId line = DrawPolyline(db, true, 1200, 1200, 2400, 1200, 2400, 1800, 1200, 1800);
-                using (var tr = db.TransactionManager.StartTransaction())
-                {
-                    var pl = (Polyline)tr.GetObject(line, OpenMode.ForWrite);
-                    var rec = new ShapeRecord { Id = "g1", Name = "Pad", Owner = HandleOf(field) };
-                    rec.Lines.Add(HandleOf(line));
-                    rec.Drawn = new List<LayPt> { new LayPt(1200, 1200), new LayPt(2400, 1200), new LayPt(2400, 1800), new LayPt(1200, 1800) };
-                    rec.StampLine(rec.Drawn);
-                    ShapeWriter.Tag(tr, db, pl, "g1");
-                    ShapeWriter.WriteRecord(tr, pl, rec);
-                    pl.TransformBy(Matrix3d.Displacement(new Vector3d(130, 40, 0)));
-                    tr.Commit();
-                }
+                ObjectId line = MovedShape(db, field, "g1", "Pad", 1200, 1200, 2400, 1800, new Vector3d(130, 40, 0));
                 ActCommands.Run(ActCommands.ShapeGrid, () => ShapeHealth.PutOnGrid(Application.DocumentManager.MdiActiveDocument, "g1"));
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.ShapeGrid));
                 using (var tr = db.TransactionManager.StartTransaction())
