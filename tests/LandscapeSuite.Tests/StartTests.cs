@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using StandIn.Host;
 using Xunit;
 
@@ -18,6 +22,21 @@ namespace LandscapeSuite.Tests
             Assert.Contains("LSBOQ: the drawing's lock was refused", Suite.Said);
 
             Assert.True(Session.Quit());
+        }
+
+        // The theme the start installs holds, once each, every Hn*, Pe* and Pw* key the suite's code asks for by
+        // name: FindResource throws on a missing key (a TryFind line may go without).
+        [Fact]
+        public void ThemeHoldsEveryKeyTheCodeAsksFor()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "001_LandscapeSuite"))) dir = Path.GetDirectoryName(dir);
+            string src = Path.Combine(dir, "001_LandscapeSuite", "src");
+            string theme = File.ReadAllText(Path.Combine(src, "UI", "AppTheme.xaml"));
+            var wrong = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories).SelectMany(File.ReadAllLines)
+                .Where(l => !l.Contains("TryFind")).SelectMany(l => Regex.Matches(l, "\"((?:Hn|Pe|Pw)[A-Z]\\w*)\"").Cast<Match>())
+                .Select(m => m.Groups[1].Value).Distinct().Where(k => Regex.Matches(theme, "x:Key=\"" + k + "\"").Count != 1);
+            Assert.Empty(wrong);
         }
     }
 }

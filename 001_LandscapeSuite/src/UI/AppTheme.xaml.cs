@@ -4,7 +4,7 @@ using System.Windows;
 namespace LandscapeSuite.UI
 {
     /// <summary>
-    /// The suite's theme (AppTheme.xaml): the Hn* and Pe* brushes, styles and sheet sizes the
+    /// The suite's theme (AppTheme.xaml): the Hn*, Pe* and Pw* brushes, styles and sheet sizes the
     /// windows ask for by key (Hn.Br, FindResource, StaticResource). Install merges it once under
     /// the application's resources, where every window's lookup ends.
     /// </summary>
