@@ -14,9 +14,10 @@ namespace LandscapeSuite.UI
 {
     /// <summary>
     /// Settings (LSSETTINGS): where this PC's library lives — point it at another folder, tidy
-    /// it into the new layout, see what the old one left — its backups, newest first, each one
-    /// restorable, and the crash report. The palette does the work behind each door (the
-    /// *Requested hooks); this window says what it did.
+    /// it into the new layout, see what the old one left — The Program's Many Seats switch for
+    /// this PC, the library's backups, newest first, each one restorable, and the crash report.
+    /// The palette does the work behind each door (the *Requested hooks); this window says what
+    /// it did.
     /// </summary>
     public sealed class SettingsWindow : Window
     {
@@ -89,6 +90,13 @@ namespace LandscapeSuite.UI
             lp.Children.Add(libActs);
             _body.Children.Add(Hn.Group(this, "The Library", "", null, lp));
 
+            // ---- the program: Many Seats, for this PC only
+            var progTable = Hn.Table(this, 110);
+            var many = Hn.Seg(this, new[] { "Off", "On" }, ManySeats.On ? 1 : 0, i => SetManySeats(i == 1));
+            many.Width = 84; many.Margin = new Thickness(0); many.HorizontalAlignment = HorizontalAlignment.Left;
+            Hn.RowCell(this, progTable, "Many Seats", many);
+            _body.Children.Add(Hn.Group(this, "The Program", "", null, progTable));
+
             // ---- the backups, newest first
             var bp = new StackPanel();
             List<string> archives = Archives(lib);
@@ -159,6 +167,14 @@ namespace LandscapeSuite.UI
                 _foot.Text = string.IsNullOrEmpty(said) ? "Restore: nothing was said." : said;
             }
             catch (Exception ex) { Fault.Note("SettingsWindow — restore", ex); _foot.Text = "Restore failed: " + ex.Message; }
+            Render();
+        }
+
+        /// <summary>Turns Many Seats on or off for this PC.</summary>
+        private void SetManySeats(bool on)
+        {
+            try { ManySeats.Set(on); _foot.Text = "Many Seats is " + (on ? "on" : "off") + " for this PC."; }
+            catch (Exception ex) { Fault.Note("SettingsWindow — Many Seats", ex); _foot.Text = "Many Seats stays as it was: " + ex.Message; }
             Render();
         }
 
