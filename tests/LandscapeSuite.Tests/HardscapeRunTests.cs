@@ -22,8 +22,9 @@ namespace LandscapeSuite.Tests
     {
         // ---- jobs ----
 
-        // LSLAYPIECES: a 1800 × 1300 area laid in 600 × 600 stack bond is drawn as its pieces on the area's
-        // -PIECES layer (6 full, 3 cut), each carrying the area's handle; Remove takes them off again.
+        // LSLAYPIECES, queued as the Laid Area tab's Explode queues it: a 1800 × 1300 area laid in 600 × 600 stack
+        // bond is drawn as its pieces on the area's -PIECES layer (6 full, 3 cut), each carrying the area's handle,
+        // and nothing stays queued; typed, Remove takes them off again.
         [Fact]
         public void LayPiecesDrawsAndRemovesTheTiles()
         {
@@ -31,12 +32,28 @@ namespace LandscapeSuite.Tests
             {
                 ObjectId area = HardscapeArea(db, 0, 0, 1800, 1300, new LaySpec(LayBond.Stack, 600, 600));
                 Func<Polyline, bool> piece = p => p.Layer == LayPieces.PiecesLayer("0");
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLAYPIECES", HandleOf(area), ""));
+                Assert.Equal(CommandOutcome.Ended, Act(ActCommands.LayPieces, () => LayPieces.ExplodeThese(new[] { area })));
+                Assert.False(ActCommands.Pending(ActCommands.LayPieces));
                 Assert.Equal(9, InModel(db, piece).Count);
                 Assert.Equal(6, InModel(db, piece).Count(p => Math.Abs(p.Area - 360000) < 1e-6));
                 Assert.Contains("LSLAYPIECES › Slab: 9 pieces drawn on 0-PIECES — 6 full, 3 cut (numbered 1–3).", Suite.Said);
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSLAYPIECES", HandleOf(area), "Remove"));
                 Assert.Empty(InModel(db, piece));
+            });
+        }
+
+        // LSLAY, queued as Health's Re-Lay queues it (LayPlacer.OpenOn): the laying run opens on the area handed
+        // over, with no pick asked for, and reads its variant; Esc keeps it as it is, and nothing stays queued.
+        [Fact]
+        public void LayRunsTheQueuedPressOnTheAreaHandedOver()
+        {
+            ProjectOpen("hr", "Hardscape Runs");
+            InDrawing("lay.dwg", db =>
+            {
+                LayPlacer.OpenOn(db, new[] { HardscapeArea(db, 0, 0, 1800, 1300, null) }, LayDoor.HealthReLay);
+                Assert.Equal(CommandOutcome.Cancelled, Suite.RunLicensed(ActCommands.Lay, AnswerInput.Cancel));
+                Assert.False(ActCommands.Pending(ActCommands.Lay));
+                Assert.Contains("LSLAY › This variant has no laying pattern, so there is no bond to lay.", Suite.Said);
             });
         }
 

@@ -29,7 +29,6 @@ namespace LandscapeSuite.Drawing
         // in the schedule.
         public const int MaxPieces = 20000;
 
-        [CommandMethod("LSLAYPIECES", CommandFlags.Modal)]
         public static void Typed()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;

@@ -171,7 +171,6 @@ namespace LandscapeSuite.Drawing
             return live.Count > 0 ? live : null;
         }
 
-        [Autodesk.AutoCAD.Runtime.CommandMethod("LSLAY", Autodesk.AutoCAD.Runtime.CommandFlags.Modal)]
         public static void Typed()
         {
             var doc = Application.DocumentManager.MdiActiveDocument;

@@ -2,10 +2,9 @@
 // assembly is found the way the host finds them, by walking the assembly's methods in definition (metadata)
 // order.
 //
-// A global name defined twice (the suite has LSLAY and LSLAYPIECES twice each) keeps the FIRST definition met
-// in that order. The host adds a loaded assembly's commands to one command group, and a name already in the
-// group is not added again: the later definition is refused (reported, not registered), so the command that
-// runs is the one whose class comes first in the assembly.
+// A global name defined twice keeps the FIRST definition met in that order. The host adds a loaded assembly's
+// commands to one command group, and a name already in the group is not added again: the later definition is
+// refused (reported, not registered), so the command that runs is the one whose class comes first in the assembly.
 using System;
 using System.Collections.Generic;
 using System.Linq;
