@@ -249,7 +249,7 @@ namespace LandscapeSuite.Tests
             });
         }
 
-        // LSUSAGEPLAN, queued as Presentation Settings queues its Sheet act (UsagePlan.SheetAct, no legend): the
+        // LSUSAGESHEET, queued as Presentation Settings queues its Sheet act (UsagePlan.SheetAct, no legend): the
         // "Usage Plan" layout is made with the site's viewport at 1:200 (the drawing's mm per unit / 200); asked again, it is not made twice.
         [Fact]
         public void UsagePlanMakesTheUsagePlanLayout()
@@ -259,7 +259,8 @@ namespace LandscapeSuite.Tests
             {
                 var said = new List<string>();
                 LandscapeSuite.UI.UsagePlan.SheetAct(UsagePlanLegend.ModeOff, (line, bad) => said.Add(line));
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGEPLAN"));
+                Assert.True(ActCommands.Pending(ActCommands.UsageSheet));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGESHEET"));
                 Assert.Contains("The layout Usage Plan is made", said.Single());
                 using (var tr = doc.Database.TransactionManager.StartTransaction())
                 {
@@ -269,7 +270,7 @@ namespace LandscapeSuite.Tests
                     Assert.Contains(paper.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Viewport>(), v => Math.Abs(v.CustomScale - ThumbnailService.MmPerUnitOf(doc.Database) / 200.0) < 1e-9);
                 }
                 LandscapeSuite.UI.UsagePlan.SheetAct(UsagePlanLegend.ModeOff, (line, bad) => said.Add(line));
-                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGEPLAN"));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGESHEET"));
                 Assert.Equal("A layout named Usage Plan is already in this drawing.", said.Last());
             });
         }

@@ -72,7 +72,7 @@ namespace LandscapeSuite.UI
         /// <summary>Colour the areas by their usage, or take the colours off.</summary>
         public static void ColourAct(bool on, Action<string, bool> said)
         {
-            Run(said, doc =>
+            Run(ActCommands.UsagePlan, said, doc =>
             {
                 int gone = Clear(doc.Database, FillLayer);
                 if (!on) return gone == 0 ? "No colours were on the areas." : "The colours are off " + gone + " area" + (gone == 1 ? "" : "s") + ". Ctrl+Z puts them back.";
@@ -101,7 +101,7 @@ namespace LandscapeSuite.UI
         /// <summary>Draw the usage zones dashed, or take them off.</summary>
         public static void ZonesAct(bool on, Action<string, bool> said)
         {
-            Run(said, doc =>
+            Run(ActCommands.UsagePlan, said, doc =>
             {
                 int gone = Clear(doc.Database, ZoneLayer);
                 if (!on) return gone == 0 ? "No zones were drawn." : "The dashed zones are off (" + gone + "). Ctrl+Z puts them back.";
@@ -138,7 +138,7 @@ namespace LandscapeSuite.UI
         /// <summary>Make the Usage Plan layout: the site at 1:200 on A3, with the legend in the mode asked for.</summary>
         public static void SheetAct(int legendMode, Action<string, bool> said)
         {
-            Run(said, doc =>
+            Run(ActCommands.UsageSheet, said, doc =>
             {
                 Database db = doc.Database;
                 if (Now().HasSheet) return "A layout named " + SheetName + " is already in this drawing.";
@@ -176,15 +176,15 @@ namespace LandscapeSuite.UI
             });
         }
 
-        // The act run as LSUSAGEPLAN in the drawing in front; its line goes to said.
-        static void Run(Action<string, bool> said, Func<Document, string> act)
+        // The act run as its command (LSUSAGEPLAN, or LSUSAGESHEET for the sheet) in the drawing in front; its line goes to said.
+        static void Run(string command, Action<string, bool> said, Func<Document, string> act)
         {
             Action<string, bool> say = said ?? ((s, b) => { });
             Document doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) { say("No drawing is open.", true); return; }
             try
             {
-                ActCommands.Run(ActCommands.UsagePlan, () =>
+                ActCommands.Run(command, () =>
                 {
                     try
                     {
@@ -197,7 +197,7 @@ namespace LandscapeSuite.UI
                     catch (Exception ex) { Fault.Note("UsagePlan", ex); say("The Usage Plan stopped: " + ex.Message, true); }
                 });
             }
-            catch (Exception ex) { Fault.Note("UsagePlan — LSUSAGEPLAN did not start", ex); say("It did not start: " + ex.Message, true); }
+            catch (Exception ex) { Fault.Note("UsagePlan — " + command + " did not start", ex); say("It did not start: " + ex.Message, true); }
         }
 
         static SiteNow Site()
