@@ -432,6 +432,24 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSLAYERPURGE and LSLAYERMERGE typed (each asks in a window before it writes, and WPF does not run here):
+        // Remove Empty offers only an empty layer of ours outside the standard, neither the user's own empty layer
+        // nor a layer of ours holding a line, so here it says there is none; Merge Into asks at the command line which
+        // layer to merge and refuses one the drawing lacks.
+        [Fact]
+        public void LayerPurgeAndMergeTypedOfferOnlyWhatTheyMay()
+        {
+            InJob((p, path, doc) =>
+            {
+                Layers(doc, ("MINE", false, false), ("L-USED", false, false));
+                Draw(doc, new Line(Point3d.Origin, new Point3d(10, 0, 0)) { Layer = "L-USED" });
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LayerPurge));
+                Assert.Contains("Remove Empty — no empty layer of ours outside the standard in sheet.", Suite.Said);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.LayerMerge, "L-GONE"));
+                Assert.Contains("Merge Into — L-GONE is not in sheet.", Suite.Said);
+            });
+        }
+
         /// <summary>A tag of the item as the suite lays it: an MLeader whose bubble block carries a CODE attribute,
         /// showing the code given; its id.</summary>
         static ObjectId CodeTag(Document doc, string item, string name, string code, Point3d at)

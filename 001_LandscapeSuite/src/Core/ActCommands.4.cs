@@ -466,9 +466,15 @@ namespace LandscapeSuite.Core
         [CommandMethod("LSLAYERPUT",   CommandFlags.Modal)]
         public static void CmdLayerPut() { Execute(LayerPut); }
         [CommandMethod("LSLAYERMERGE", CommandFlags.Modal)]
-        public static void CmdLayerMerge() { Execute(LayerMerge); }
+        public static void CmdLayerMerge() { bool q; lock (Gate) q = _queued.ContainsKey(LayerMerge); if (q) Execute(LayerMerge); else Typed(LayerMerge, () =>
+            {
+                // Typed, the layer to merge is asked at the command line; Merge Into asks where it goes.
+                var from = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.GetString(
+                    new Autodesk.AutoCAD.EditorInput.PromptStringOptions("\n" + Brand.LinePrefix + " The layer to merge: ") { AllowSpaces = true });
+                if (from.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK) LandscapeSuite.UI.LayerActsUi.Merge(null, from.StringResult.Trim());
+            }); }
         [CommandMethod("LSLAYERPURGE", CommandFlags.Modal)]
-        public static void CmdLayerPurge() { Execute(LayerPurge); }
+        public static void CmdLayerPurge() { bool q; lock (Gate) q = _queued.ContainsKey(LayerPurge); if (q) Execute(LayerPurge); else Typed(LayerPurge, () => LandscapeSuite.UI.LayerActsUi.RemoveEmpty(null, null)); }
         [CommandMethod("LSLAYERSHOW",  CommandFlags.Modal)]
         public static void CmdLayerShow() { Execute(LayerShow); }
         [CommandMethod("LSPAGESETUP",  CommandFlags.Modal)]
