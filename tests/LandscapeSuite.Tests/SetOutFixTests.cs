@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -11,6 +12,7 @@ using LandscapeSuite.Core.SetOut;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.SetOut;
 using LandscapeSuite.Drawing.Types;
+using LandscapeSuite.UI;
 using StandIn.Host;
 using Xunit;
 using static LandscapeSuite.Tests.Drawings;
@@ -163,6 +165,46 @@ namespace LandscapeSuite.Tests
         static SetOutReading SetOut(Database db)
         {
             using (var tr = db.TransactionManager.StartTransaction()) return SetOutRead.Read(db, tr);
+        }
+
+        /// <summary>A set-out command typed with the suite's palette open, as in AutoCAD: the palette is a WPF window
+        /// that cannot be built here, so a bare one stands in for it while the command runs.</summary>
+        static CommandOutcome Typed(string command, params string[] answers)
+        {
+            PluginEntry.View = (SuitePalette)FormatterServices.GetUninitializedObject(typeof(SuitePalette));
+            try { return Suite.RunLicensed(command, answers); }
+            finally { PluginEntry.View = null; }
+        }
+
+        // LSSOP on a drawing never set out: its first press records Both, numbers the two spots clicked and draws
+        // their markers (World asked for once, as the drawing has no system yet).
+        [Fact]
+        public void FirstSoPointsSetsBothAndDrawsTheMarkers()
+        {
+            InDrawing("sopfirst.dwg", db =>
+            {
+                Assert.Equal(CommandOutcome.Ended, Typed("LSSOP", "1000,1000", "4000,1000", "", "World"));
+                SetOutReading r = SetOut(db);
+                Assert.Equal(SetOutShows.Both, r.Shows);
+                Assert.Equal(2, r.Markers.Count);
+                Assert.Contains("This drawing is set out from now on: it shows tags and a table (Both)", Suite.Said);
+            });
+        }
+
+        // LSSOSHOWS on a drawing with no points: Enter takes Both, then a Survey Base at 1000,1000 read as E500000
+        // N200000; the system asked for is kept on the drawing with the shows, for the next press to read.
+        [Fact]
+        public void SoShowsKeepsTheSystemOnADrawingWithNoPoints()
+        {
+            InDrawing("soshows.dwg", db =>
+            {
+                Assert.Equal(CommandOutcome.Ended, Typed("LSSOSHOWS", "", "Base", "1000,1000", "500000", "200000", ""));
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    Assert.Equal(SetOutShows.Both, SetOutStore.ShowsOf(db, tr));
+                    Assert.Equal(ReadsIn.Base, CoordTags.ReadSystem(db, tr).Kind);
+                }
+            });
         }
 
         // LSSOFOLLOW (Health's Follow on the Out of Step row, queued by its door): a numbered tree moved 3 m

@@ -4,7 +4,7 @@ namespace LandscapeSuite.Core.SetOut {
     ///   Tags       tags at the points
     ///   Table      the table
     ///   Both       the table and the tags
-    public enum SetOutShows { None, Tags, Table, Both, Unset }
+    public enum SetOutShows { None, Tags, Table, Both, Unset = None }
 
     /// How points are told.
     ///   Dimensions  with dimensions

@@ -344,7 +344,7 @@ namespace LandscapeSuite.Drawing.SetOut
 
         /// <summary>
         /// Opens one undo level, runs the body (the marks), then lays the coordinate tags on the
-        /// anchors it hands back, inside that level: the whole act is one Ctrl+Z. A tag run the
+        /// anchors it hands back (with none, keeps the system chosen), inside that level: the whole act is one Ctrl+Z. A tag run the
         /// person cancels takes the marks back with it.
         /// </summary>
         public static async Task RunWithTagsHere(Document doc, string command,
@@ -367,6 +367,8 @@ namespace LandscapeSuite.Drawing.SetOut
                     req.Picked = anchors;
                     await CoordTags.RunInside(doc, req);
                 }
+                else if (newSystem != null)
+                    CommandBridge.RunInDocument((d, tr) => CoordTags.WriteSystem(d.Database, tr, newSystem));
             }
             catch (Exception ex) { Fault.Note("SetOutActs.RunWithTagsHere — " + command, ex); }
             finally { await UndoGroup.Close(ed, ug); }
