@@ -12,6 +12,7 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Access;
 using LandscapeSuite.Drawing.CarParks;
+using LandscapeSuite.Drawing.Walkways;
 using StandIn.Host;
 using Xunit;
 using static LandscapeSuite.Tests.Drawings;
@@ -149,6 +150,27 @@ namespace LandscapeSuite.Tests
                 Assert.Contains("P-1 · WK-1 laid: Main Route 30000 mm at 1800 mm", Suite.Said);
                 var line = (Polyline)OnLayer(doc.Database, "L-WALK-LINE").Single();
                 Assert.Equal(30000 / k, line.Length, 6);
+            });
+        }
+
+        // LSWALKWAY from the aisle into a planting island: its kerb cut is One-Way, a wall each side and no flares.
+        [Fact]
+        public void OneWayKerbCutHasWallsAndNoFlares()
+        {
+            InDrawing("nc-oneway.dwg", doc =>
+            {
+                Lot(doc);
+                double k = ThumbnailService.MmPerUnitOf(doc.Database);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSWALKWAY", (18000 / k) + "," + (8000 / k), (18000 / k) + "," + (1000 / k), ""));
+                Assert.Contains("WK-1 laid: Main Route 7000 mm at 1800 mm · no bays out · 1 kerb cut (1 One-Way)", Suite.Said);
+                var walk = (BlockReference)OnLayer(doc.Database, "L-WALK-PAVE").Single();
+                using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    List<string> roles = ((BlockTableRecord)tr.GetObject(walk.BlockTableRecord, OpenMode.ForRead)).Cast<ObjectId>()
+                        .Select(id => WalkwayIdentity.Read(tr.GetObject(id, OpenMode.ForRead))?.Role).ToList();
+                    Assert.Equal(2, roles.Count(r => r == "cut-oneway-wall"));
+                    Assert.DoesNotContain(roles, r => r != null && r.EndsWith("flare"));
+                }
             });
         }
 

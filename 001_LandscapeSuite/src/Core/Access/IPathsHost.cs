@@ -34,6 +34,6 @@ namespace LandscapeSuite.Core.Access
         TwoFlares,
         ThreeSides,
         Lowered,
-        Parallel
+        Parallel = OneWay
     }
 }
