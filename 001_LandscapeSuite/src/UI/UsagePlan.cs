@@ -144,6 +144,7 @@ namespace LandscapeSuite.UI
                 if (Now().HasSheet) return "A layout named " + SheetName + " is already in this drawing.";
                 var site = Site();
                 var lm = LayoutManager.Current;
+                string legend;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     ObjectId lid = lm.CreateLayout(SheetName);
@@ -162,7 +163,7 @@ namespace LandscapeSuite.UI
                     vp.CustomScale = mmPerUnit / SheetDen;
                     vp.On = true;
                     // The legend, right of the plan.
-                    string legend = Legend(site, legendMode);
+                    legend = Legend(site, legendMode);
                     if (legend.Length > 0)
                     {
                         var m = new MText { Contents = legend, Location = new Point3d(PaperW - 115, PaperH - 15, 0), TextHeight = 2.5, Width = 105,
@@ -172,7 +173,7 @@ namespace LandscapeSuite.UI
                     tr.Commit();
                 }
                 return "The layout " + SheetName + " is made: the site at 1:" + SheetDen.ToString("0", Inv) + " on A3"
-                       + (legendMode == UsagePlanLegend.ModeOff ? ", no legend" : ", with its legend") + " · the working sheets are not touched.";
+                       + (legend.Length == 0 ? ", no legend" : ", with its legend") + " · the working sheets are not touched.";
             });
         }
 
