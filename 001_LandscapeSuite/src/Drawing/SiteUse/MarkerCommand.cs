@@ -202,6 +202,7 @@ namespace LandscapeSuite.Drawing.SiteUse
         {
             var doc = Ap.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
+            if (DrawingLock.Refuse(ActCommands.Mark)) return;
             var ed = doc.Editor; var db = doc.Database;
             var pe = new PromptEntityOptions("\n" + Brand.LinePrefix + " Select their drawing (the xref the point is on): ");
             pe.SetRejectMessage("\nan xref is a block reference.");

@@ -95,6 +95,7 @@ namespace LandscapeSuite.Drawing.SiteUse
         {
             var doc = Ap.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
+            if (DrawingLock.Refuse(Command)) return;
             var ed = doc.Editor;
             var moves = UsageMoves.Read();
             if (moves.Count == 0) { Say(ed, "no usage move is kept in Edit the Lists — nothing changed."); return; }
