@@ -74,16 +74,18 @@ namespace LandscapeSuite.Tests
 
         // LSTAGONE: a suite plant picked gets its tag laid by the suite's own rules through the host's MLEADER: a
         // multileader in the suite's tag style, its arrow on the plant, on the tag layer, stamped with the plant and
-        // as laid by Tag One; its undo group opens and closes through the host's UNDO.
+        // as laid by Tag One; its undo group opens and closes through the host's UNDO. The progress strip's own thread
+        // runs, and its catch notes that the strip cannot open here.
         [Fact]
         public void TagOneLaysATagOnThePickedPlant()
         {
             InDrawing("tagone.dwg", doc =>
             {
                 ObjectId plant = Plant(doc, 5000, 5000);
-                int before = Suite.Said.Length;
+                int before = Suite.Said.Length, faults = Fault.Count;
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSTAGONE", plant.Handle.ToString(), ""));
                 string said = Suite.Said.Substring(before);
+                Assert.Contains(Fault.SitesFrom(faults), f => f.StartsWith("TagProgress strip thread"));
                 Assert.Contains("Tag One: 1 tag placed.", said);
                 Assert.DoesNotContain("Unknown command", said);
                 Database db = doc.Database;

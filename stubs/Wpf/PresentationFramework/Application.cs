@@ -1,5 +1,6 @@
 // A stand-in for WPF (PresentationFramework): it draws nothing. The application object holds its resources and its
-// handlers; windows hold their closing state. Nothing is shown, and no XAML is read here.
+// handlers; windows hold their closing state. Nothing is shown (showing a window fails at the call, as a window that
+// cannot open fails), and no XAML is read here.
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Threading;
@@ -25,6 +26,9 @@ namespace System.Windows
     {
         public event CancelEventHandler Closing;
         public event EventHandler Closed;
+
+        /// <summary>There is no screen and no WPF to draw on here: the window cannot be shown.</summary>
+        public void Show() => throw new NotSupportedException("WPF does not run here: " + GetType().FullName + " cannot be shown");
 
         /// <summary>Closing is asked first (a handler may cancel); a window that goes raises Closed once.</summary>
         public void Close()
