@@ -152,6 +152,23 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSROUTES: the route from the car park's accessible bay to the door is walked, listed and shown until Esc; the
+        // Esc watch it leaves on Idle finds no key down when the command ends, and after every later one.
+        [Fact]
+        public void RouteFromTheAccessibleBayToTheDoorIsWalkedAndShown()
+        {
+            InDrawing("nc-routes.dwg", doc =>
+            {
+                Lot(doc);
+                double k = ThumbnailService.MmPerUnitOf(doc.Database);
+                Suite.RunLicensed("LSACCDOOR", (23000 / k) + "," + (500 / k), "Main Door");
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSROUTES"));
+                Assert.Contains("LSROUTES › 1 route walked", Suite.Said);
+                Assert.Contains("OK    P-1 B-5 → Main Door · 10621 mm", Suite.Said);
+                Assert.Contains("the routes are shown in their tone", Suite.Said);
+            });
+        }
+
         // LSACCDOOR: the door clicked is marked as an accessible entrance under the name typed.
         [Fact]
         public void AccessibleEntranceIsMarkedAtTheDoor()
