@@ -330,11 +330,12 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        /// <summary>The live object a hex handle names in this drawing; Null when there is none.</summary>
+        /// <summary>The live entity a hex handle names in this drawing; Null when there is none (a pick finds only
+        /// entities: the handle of a layer, a dictionary or another record names nothing that can be picked).</summary>
         internal ObjectId EntityByHandle(string hex)
         {
             if (!long.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long value)) return ObjectId.Null;
-            if (!_doc.Database.TryGetObjectId(new Handle(value), out ObjectId id) || id.IsErased) return ObjectId.Null;
+            if (!_doc.Database.TryGetObjectId(new Handle(value), out ObjectId id) || id.IsErased || !(id.Target is Entity)) return ObjectId.Null;
             return id;
         }
 
