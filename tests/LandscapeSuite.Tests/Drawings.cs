@@ -167,9 +167,9 @@ namespace LandscapeSuite.Tests
             return id;
         }
 
-        /// <summary>A w × h hardscape area placed at (x, y) as the suite places one (item "slab"), laid at true size
-        /// with the given tile when <paramref name="lay"/> is not null; its id.</summary>
-        internal static ObjectId HardscapeArea(Database db, double x, double y, double w, double h, LaySpec lay)
+        /// <summary>A w × h hardscape area placed at (x, y) as the suite places one (item "slab" unless another is
+        /// named), laid at true size with the given tile when <paramref name="lay"/> is not null; its id.</summary>
+        internal static ObjectId HardscapeArea(Database db, double x, double y, double w, double h, LaySpec lay, string item = "slab")
         {
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -179,7 +179,7 @@ namespace LandscapeSuite.Tests
                 hatch.AppendLoop(HatchLoopTypes.Polyline,
                     new Point2dCollection { new Point2d(x, y), new Point2d(x + w, y), new Point2d(x + w, y + h), new Point2d(x, y + h), new Point2d(x, y) },
                     new DoubleCollection(new double[5]));
-                hatch.XData = HatchPlacer.IdentityXData("slab", "Slab", "600x600", null, null, null, 0);
+                hatch.XData = HatchPlacer.IdentityXData(item, "Slab", "600x600", null, null, null, 0);
                 if (lay != null) LayHatch.Write(tr, db, hatch, new LayRecord { Spec = lay });
                 tr.Commit();
                 return hatch.ObjectId;
