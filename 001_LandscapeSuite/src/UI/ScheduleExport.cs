@@ -40,11 +40,7 @@ namespace LandscapeSuite.UI
                     ws.Cell(1, 1).Style.Font.Bold = true; ws.Cell(1, 1).Style.Font.FontSize = 13;
                     if (!string.IsNullOrEmpty(second)) ws.Cell(2, 1).Value = ExportSafe.Cell(second);
                     const int head = 4;
-                    for (int c = 0; c < s.Cols.Count; c++)
-                    {
-                        ws.Cell(head, X(c)).Value = ExportSafe.Cell(s.Cols[c].Header ?? "");
-                        if (s.Cols[c].IsPicture) ws.Column(X(c)).Width = 11;
-                    }
+                    for (int c = 0; c < s.Cols.Count; c++) ws.Cell(head, X(c)).Value = ExportSafe.Cell(s.Cols[c].Header ?? "");
                     if (q >= 0) ws.Cell(head, q + 2).Value = "Unit";
                     var band = ws.Range(head, 1, head, cols).Style;
                     band.Font.Bold = true;
@@ -103,6 +99,8 @@ namespace LandscapeSuite.UI
                         r++;
                     }
                     ws.AdjustColumnsToContents();
+                    // A picture column is widened after the fit (which would narrow it to its head), so its pictures sit in their cells.
+                    for (int c = 0; c < s.Cols.Count; c++) if (s.Cols[c].IsPicture) ws.Column(X(c)).Width = 11;
                 }
                 wb.SaveAs(path);
             }
