@@ -61,9 +61,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _input = null;
         }
 
-        // Reads a drawing exchange file into this database; the stand-in reads its own drawing format here as well.
+        // Reads a drawing exchange file into this database (see DxfFile.cs); the stand-in reads its own drawing format here as well.
         public void DxfIn(string fileName, string logFilename)
         {
+            if (DxfFile.Is(fileName)) { DxfFile.Read(this, fileName); return; }
             Read(fileName, FileAccess.Read, FileShare.Read);
             CloseInput(true);
         }

@@ -85,13 +85,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var block = (BlockTableRecord)BlockTableRecordId.Target;
             var paper = PlotRotation == PlotRotation.Degrees090 || PlotRotation == PlotRotation.Degrees270
                 ? new Point2d(PlotPaperSize.Y, PlotPaperSize.X) : PlotPaperSize;
-            var overall = new Viewport { CenterPoint = new Point3d(paper.X / 2, paper.Y / 2, 0), Width = paper.X, Height = paper.Y };
+            var overall = new Viewport { CenterPoint = new Point3d(paper.X / 2, paper.Y / 2, 0), Width = paper.X, Height = paper.Y, On = true };
             overall.ViewCenter = new Point2d(paper.X / 2, paper.Y / 2);
             overall.ViewHeight = paper.Y;
             block.AppendEntity(overall);
             var m = PlotPaperMargins;
             double w = paper.X - m.MinPoint.X - m.MaxPoint.X, h = paper.Y - m.MinPoint.Y - m.MaxPoint.Y;
-            var model = new Viewport { CenterPoint = new Point3d(m.MinPoint.X + w / 2, m.MinPoint.Y + h / 2, 0), Width = w, Height = h };
+            var model = new Viewport { CenterPoint = new Point3d(m.MinPoint.X + w / 2, m.MinPoint.Y + h / 2, 0), Width = w, Height = h, On = true };
             var db = Db;
             if (db != null && db.Extmax.X >= db.Extmin.X)
             {

@@ -111,7 +111,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
         public double ViewHeight { get; set; } = 1;
         public double TwistAngle { get; set; }
-        public bool On { get; set; } = true;
+        /// <summary>Off when made, as in the host, until it is turned on.</summary>
+        public bool On { get; set; }
         public bool Locked { get; set; }
         public bool PerspectiveOn { get; set; }
         public bool NonRectClipOn { get; set; }
