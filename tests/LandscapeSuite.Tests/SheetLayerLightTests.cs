@@ -109,6 +109,51 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        /// <summary>A small A3 title block as a DXF beside the drawing (its frame, a strip of three labelled boxes) taught and
+        /// saved as the Title Block window's From a File… and Save do.</summary>
+        static void TeachFromDxf(string path)
+        {
+            string dxf = Path.Combine(Path.GetDirectoryName(path), "tb-a3.dxf");
+            var g = new List<string> { "0", "SECTION", "2", "ENTITIES", "0", "LWPOLYLINE", "8", "0", "70", "1", "10", "0", "20", "0",
+                "10", "420", "20", "0", "10", "420", "20", "297", "10", "0", "20", "297" };
+            void Line(int x1, int y1, int x2, int y2) => g.AddRange(new[] { "0", "LINE", "8", "0", "10", x1 + "", "20", y1 + "", "11", x2 + "", "21", y2 + "" });
+            Line(330, 10, 330, 287);
+            Line(410, 10, 410, 287);
+            foreach (int y in new[] { 287, 240, 190, 10 }) Line(330, y, 410, y);
+            foreach (var (y, w) in new[] { (280, "PROJECT NAME:"), (232, "DRAWING TITLE:"), (182, "DRAWING NO:") })
+                g.AddRange(new[] { "0", "TEXT", "8", "0", "10", "332", "20", y + "", "40", "2.5", "1", w });
+            g.AddRange(new[] { "0", "ENDSEC", "0", "EOF" });
+            File.WriteAllLines(dxf, g);
+            TbCameIn came = TbLoose.Read(TbDxf.Read(dxf));
+            TbTeaching teach = TbTeaching.From(came);
+            teach.Source = dxf;
+            TbTemplate t = TbFace.FromBoxes(teach.ToBoxes(), came.Paper, null);
+            t.Teach = teach;
+            t.Name = "tb-a3";
+            Assert.Null(TbStore.Save(t, true));
+        }
+
+        // LSTBFRAME and LSTBUPDATE on an office block taught from a DXF: the shared frame is written from the DXF; the
+        // block put on a sheet (Health's Put the Office A3 On) is named as its file, and found and written again.
+        [Fact]
+        public void OfficeBlockTaughtFromADxfIsFramedAndWritten()
+        {
+            InJob((p, path, doc) =>
+            {
+                TeachFromDxf(path);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.TbFrame));
+                Assert.Contains("the shared frame written: ", Suite.Said);
+                ObjectId lid;
+                using (doc.LockDocument()) lid = LayoutManager.Current.CreateLayout("L-102");
+                DrawingRole.Set(path, DrawingRole.Sheet);
+                Assert.True(Db.AddSheet(p.Id, path, "L-102", "L-102", "Planting"));
+                Assert.Equal(CommandOutcome.Ended, Act(ActCommands.TbUpdate, () => TitleBlockAct.PutOfficeOn()));
+                Assert.Equal("tb-a3", In<BlockReference>(doc, Read<Layout>(doc.Database, lid).BlockTableRecordId).Single().Name);
+                Assert.Equal(CommandOutcome.Ended, Act(ActCommands.TbUpdate, () => TitleBlockAct.Update(false, false)));
+                Assert.Contains("brought up to date: 1 layout · 2 cells written · L-102: the office block, 2 boxes written.", Suite.Said);
+            });
+        }
+
         static Polyline Pline(bool closed, params double[] xy)
         {
             var pl = new Polyline { Closed = closed };

@@ -170,7 +170,8 @@ namespace LandscapeSuite.Drawing
                     return "the office block's drawing " + (string.IsNullOrEmpty(t.Source) ? "" : Path.GetFileName(t.Source) + " ") + "is not found — teach it again from its file";
                 using (var side = new Database(false, true))
                 {
-                    side.ReadDwgFile(t.Source, FileShare.Read, true, "");
+                    if (t.Source.ToLowerInvariant().EndsWith(".dxf")) WorkingKeep.DxfIn(side, t.Source, "OfficeBlockWriter");
+                    else side.ReadDwgFile(t.Source, FileShare.Read, true, "");
                     string name = string.IsNullOrEmpty(t.Block) ? SheetMakerPlan.Clean(Path.GetFileNameWithoutExtension(t.Source)) : t.Block;
                     def = db.Insert(name, side, true);
                 }

@@ -108,7 +108,8 @@ namespace LandscapeSuite.Drawing
             bool ok;
             using (var db = new Database(false, true))
             {
-                db.ReadDwgFile(t.Source, FileShare.Read, true, "");
+                if (t.Source.ToLowerInvariant().EndsWith(".dxf")) WorkingKeep.DxfIn(db, t.Source, "TitleFrame");
+                else db.ReadDwgFile(t.Source, FileShare.Read, true, "");
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);

@@ -72,7 +72,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         {
             var t = new TbTeaching();
             if (came == null) return t;
-            t.Block = came.FileName ?? "";
+            t.Block = System.IO.Path.GetFileNameWithoutExtension(came.FileName ?? "");
             t.Paper = came.Paper ?? "";
             t.StripW = came.StripW; t.StripH = came.StripH;
             foreach (var b in came.Boxes) t.Boxes.Add(FromBox(b, came.Boxes));
