@@ -362,40 +362,46 @@ namespace LandscapeSuite.Tests
             finally { LandscapeSuite.Core.Licence.Licence.UseForTest(null, now); }
         }
 
-        // LSSHEETVPON (queued on idle when a listed layout is first shown): the new sheet's marked viewport turns on,
-        // loses its mark, and its layout comes off the drawing's list; a viewport not marked stays off.
+        // LSSHEETVPON (queued on idle when a listed layout is first shown): a sheet file made by Make Their Files holds its
+        // layout's viewport off and marked, its layout listed under the file; shown, the marked viewport turns on and the
+        // layout comes off the list; a viewport not marked stays off.
         [Fact]
         public void SheetVpOnTurnsTheNewSheetsViewportOnAtFirstShowing()
         {
             InJob((p, path, doc) =>
             {
-                ObjectId marked, other;
-                using (doc.LockDocument())
-                using (var tr = doc.Database.TransactionManager.StartTransaction())
-                {
-                    var lo = (Layout)tr.GetObject(LayoutManager.Current.CreateLayout("A1"), OpenMode.ForRead);
-                    var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
-                    var a = new Viewport { Width = 200, Height = 150, On = false };
-                    var b = new Viewport { Width = 20, Height = 15, On = false };
-                    marked = ps.AppendEntity(a);
-                    tr.AddNewlyCreatedDBObject(a, true);
-                    other = ps.AppendEntity(b);
-                    tr.AddNewlyCreatedDBObject(b, true);
-                    tr.Commit();
-                }
-                Assert.True(SheetVpOn.Mark(doc.Database, marked, path, "A1"));
-                string key = SheetVpOn.KeyFor(path);
+                string file = Path.Combine(Path.GetDirectoryName(path), "L-101.dwg");
+                var row = new SheetMakerPlan.Row { Layout = "A1", File = file, Frame = new SheetSet.Frame { Cx = 5000, Cy = 3000 } };
+                SheetFileMake.Result made = SheetFileMake.Make(p, SheetFileMake.Jobs(new List<SheetMakerPlan.Row> { row }, "", null, null), null, 100, 400, 250, 1);
+                Assert.Equal(file, made.Made.Single());
+                string key = SheetVpOn.KeyFor(file);
                 Assert.Equal("A1", Db.GetSetting(key));
-                using (doc.LockDocument()) LayoutManager.Current.CurrentLayout = "A1";
-                IdleLicensed();
-                Assert.Contains("A1: its viewport is on", Suite.Said);
-                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                OpenInFront(file, sheet =>
                 {
-                    var a = (Viewport)tr.GetObject(marked, OpenMode.ForRead);
-                    Assert.True(a.On);
-                    Assert.False(((Viewport)tr.GetObject(other, OpenMode.ForRead)).On);
-                }
-                Assert.True(string.IsNullOrEmpty(Db.GetSetting(key)));
+                    ObjectId marked, other;
+                    using (sheet.LockDocument())
+                    using (var tr = sheet.Database.TransactionManager.StartTransaction())
+                    {
+                        var lo = (Layout)tr.GetObject(LayoutManager.Current.GetLayoutId("A1"), OpenMode.ForRead);
+                        var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
+                        marked = ps.Cast<ObjectId>().Single(id => tr.GetObject(id, OpenMode.ForRead) is Viewport);
+                        Assert.False(((Viewport)tr.GetObject(marked, OpenMode.ForRead)).On);
+                        var b = new Viewport { Width = 20, Height = 15 };
+                        other = ps.AppendEntity(b);
+                        tr.AddNewlyCreatedDBObject(b, true);
+                        tr.Commit();
+                    }
+                    using (sheet.LockDocument()) LayoutManager.Current.CurrentLayout = "A1";
+                    IdleLicensed();
+                    Assert.Contains("A1: its viewport is on", Suite.Said);
+                    using (var tr = sheet.Database.TransactionManager.StartTransaction())
+                    {
+                        var a = (Viewport)tr.GetObject(marked, OpenMode.ForRead);
+                        Assert.True(a.On);
+                        Assert.False(((Viewport)tr.GetObject(other, OpenMode.ForRead)).On);
+                    }
+                    Assert.True(string.IsNullOrEmpty(Db.GetSetting(key)));
+                });
             });
         }
 

@@ -222,8 +222,8 @@ namespace LandscapeSuite.Drawing
                 vp.ViewCenter = Point2d.Origin;
                 vp.TwistAngle = twist;
                 vp.CustomScale = paperPerUnit * u;
-                vp.On = true;
                 vp.Locked = true;
+                SheetVpOn.Mark(db, vp.ObjectId, j.File, name);
             }
             else j.Notes.Add(name + " has no cut: its layout is made without a view");
 
