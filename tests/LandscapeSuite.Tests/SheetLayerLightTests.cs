@@ -210,7 +210,8 @@ namespace LandscapeSuite.Tests
         }
 
         // LSKEYPLANDRAW (Draw the Key Plan): every frame of the set drawn on the key plan's layer at its size in the
-        // drawing's unit with its label; drawn again, the last drawing is replaced.
+        // drawing's unit with its label centred on it; drawn again with a layout current, the last drawing is replaced
+        // and the frames stay in model space.
         [Fact]
         public void KeyPlanDrawDrawsTheFramesOnce()
         {
@@ -219,14 +220,19 @@ namespace LandscapeSuite.Tests
                 Metres(doc);
                 var k = new SheetSet.KeyPlan { Rows = 1, Cols = 2 };
                 Assert.Null(Queued("LSKEYPLANDRAW", () => KeyPlanDraw.Draw(k)));
+                ObjectId paper = SheetLayout(doc, path);
                 Assert.Null(Queued("LSKEYPLANDRAW", () => KeyPlanDraw.Draw(k)));
+                Assert.Empty(In<Entity>(doc, paper));
                 ObjectId ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
                 Polyline[] frames = In<Polyline>(doc, ms);
                 Assert.Equal(2, frames.Length);
                 Assert.True(frames.All(f => f.Layer == KeyPlanDraw.Layer && f.Closed));
                 Assert.Equal(new Point3d(136.8, -104, 0), frames[1].GeometricExtents.MinPoint);
                 Assert.Equal(new Point3d(288.8, 0, 0), frames[1].GeometricExtents.MaxPoint);
-                Assert.Equal(new[] { "A1", "A2" }, In<DBText>(doc, ms).Select(t => t.TextString).ToArray());
+                DBText[] labels = In<DBText>(doc, ms);
+                Assert.Equal(new[] { "A1", "A2" }, labels.Select(t => t.TextString).ToArray());
+                Assert.Equal(AttachmentPoint.MiddleCenter, labels[1].Justify);
+                Assert.True(labels[1].AlignmentPoint.IsEqualTo(new Point3d(212.8, -52, 0)));
                 Assert.True(k.Drawn);
             });
         }

@@ -154,7 +154,7 @@ namespace LandscapeSuite.Core
                 LandscapeSuite.Drawing.BlockPlacer.EnsureApp(db, tr, App);
                 string layer = Layer;
                 LayerState.Ensure(db, tr, layer);
-                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                 // The frames drawn before are erased, so the drawing holds one key plan.
                 foreach (ObjectId id in space)
                 {
@@ -176,9 +176,12 @@ namespace LandscapeSuite.Core
                     space.AppendEntity(pl);
                     tr.AddNewlyCreatedDBObject(pl, true);
                     XDataGuard.Set(pl, new ResultBuffer(new TypedValue(1001, App), new TypedValue(1000, f.Key ?? "")), "a key plan frame");
+                    var at = new Point3d(f.Cx / mm, f.Cy / mm, 0);
                     var t = new DBText
                     {
-                        Position = new Point3d(f.Cx / mm, f.Cy / mm, 0),
+                        Position = at,
+                        Justify = AttachmentPoint.MiddleCenter,
+                        AlignmentPoint = at,
                         TextString = string.IsNullOrEmpty(f.Label) ? f.I.ToString(System.Globalization.CultureInfo.InvariantCulture) : f.Label,
                         Height = Math.Min(f.W, f.H) / 10 / mm,
                         Rotation = ar,
