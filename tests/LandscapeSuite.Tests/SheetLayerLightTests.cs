@@ -109,6 +109,51 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        /// <summary>A small A3 title block as a DXF beside the drawing (its frame, a strip of three labelled boxes) taught and
+        /// saved as the Title Block window's From a File… and Save do.</summary>
+        static void TeachFromDxf(string path)
+        {
+            string dxf = Path.Combine(Path.GetDirectoryName(path), "tb-a3.dxf");
+            var g = new List<string> { "0", "SECTION", "2", "ENTITIES", "0", "LWPOLYLINE", "8", "0", "70", "1", "10", "0", "20", "0",
+                "10", "420", "20", "0", "10", "420", "20", "297", "10", "0", "20", "297" };
+            void Line(int x1, int y1, int x2, int y2) => g.AddRange(new[] { "0", "LINE", "8", "0", "10", x1 + "", "20", y1 + "", "11", x2 + "", "21", y2 + "" });
+            Line(330, 10, 330, 287);
+            Line(410, 10, 410, 287);
+            foreach (int y in new[] { 287, 240, 190, 10 }) Line(330, y, 410, y);
+            foreach (var (y, w) in new[] { (280, "PROJECT NAME:"), (232, "DRAWING TITLE:"), (182, "DRAWING NO:") })
+                g.AddRange(new[] { "0", "TEXT", "8", "0", "10", "332", "20", y + "", "40", "2.5", "1", w });
+            g.AddRange(new[] { "0", "ENDSEC", "0", "EOF" });
+            File.WriteAllLines(dxf, g);
+            TbCameIn came = TbLoose.Read(TbDxf.Read(dxf));
+            TbTeaching teach = TbTeaching.From(came);
+            teach.Source = dxf;
+            TbTemplate t = TbFace.FromBoxes(teach.ToBoxes(), came.Paper, null);
+            t.Teach = teach;
+            t.Name = "tb-a3";
+            Assert.Null(TbStore.Save(t, true));
+        }
+
+        // LSTBFRAME and LSTBUPDATE on an office block taught from a DXF: the shared frame is written from the DXF; the
+        // block put on a sheet (Health's Put the Office A3 On) is named as its file, and found and written again.
+        [Fact]
+        public void OfficeBlockTaughtFromADxfIsFramedAndWritten()
+        {
+            InJob((p, path, doc) =>
+            {
+                TeachFromDxf(path);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.TbFrame));
+                Assert.Contains("the shared frame written: ", Suite.Said);
+                ObjectId lid;
+                using (doc.LockDocument()) lid = LayoutManager.Current.CreateLayout("L-102");
+                DrawingRole.Set(path, DrawingRole.Sheet);
+                Assert.True(Db.AddSheet(p.Id, path, "L-102", "L-102", "Planting"));
+                Assert.Equal(CommandOutcome.Ended, Act(ActCommands.TbUpdate, () => TitleBlockAct.PutOfficeOn()));
+                Assert.Equal("tb-a3", In<BlockReference>(doc, Read<Layout>(doc.Database, lid).BlockTableRecordId).Single().Name);
+                Assert.Equal(CommandOutcome.Ended, Act(ActCommands.TbUpdate, () => TitleBlockAct.Update(false, false)));
+                Assert.Contains("brought up to date: 1 layout · 2 cells written · L-102: the office block, 2 boxes written.", Suite.Said);
+            });
+        }
+
         static Polyline Pline(bool closed, params double[] xy)
         {
             var pl = new Polyline { Closed = closed };
@@ -165,7 +210,8 @@ namespace LandscapeSuite.Tests
         }
 
         // LSKEYPLANDRAW (Draw the Key Plan): every frame of the set drawn on the key plan's layer at its size in the
-        // drawing's unit with its label; drawn again, the last drawing is replaced.
+        // drawing's unit with its label centred on it; drawn again with a layout current, the last drawing is replaced
+        // and the frames stay in model space.
         [Fact]
         public void KeyPlanDrawDrawsTheFramesOnce()
         {
@@ -174,14 +220,19 @@ namespace LandscapeSuite.Tests
                 Metres(doc);
                 var k = new SheetSet.KeyPlan { Rows = 1, Cols = 2 };
                 Assert.Null(Queued("LSKEYPLANDRAW", () => KeyPlanDraw.Draw(k)));
+                ObjectId paper = SheetLayout(doc, path);
                 Assert.Null(Queued("LSKEYPLANDRAW", () => KeyPlanDraw.Draw(k)));
+                Assert.Empty(In<Entity>(doc, paper));
                 ObjectId ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
                 Polyline[] frames = In<Polyline>(doc, ms);
                 Assert.Equal(2, frames.Length);
                 Assert.True(frames.All(f => f.Layer == KeyPlanDraw.Layer && f.Closed));
                 Assert.Equal(new Point3d(136.8, -104, 0), frames[1].GeometricExtents.MinPoint);
                 Assert.Equal(new Point3d(288.8, 0, 0), frames[1].GeometricExtents.MaxPoint);
-                Assert.Equal(new[] { "A1", "A2" }, In<DBText>(doc, ms).Select(t => t.TextString).ToArray());
+                DBText[] labels = In<DBText>(doc, ms);
+                Assert.Equal(new[] { "A1", "A2" }, labels.Select(t => t.TextString).ToArray());
+                Assert.Equal(AttachmentPoint.MiddleCenter, labels[1].Justify);
+                Assert.True(labels[1].AlignmentPoint.IsEqualTo(new Point3d(212.8, -52, 0)));
                 Assert.True(k.Drawn);
             });
         }
@@ -317,40 +368,46 @@ namespace LandscapeSuite.Tests
             finally { LandscapeSuite.Core.Licence.Licence.UseForTest(null, now); }
         }
 
-        // LSSHEETVPON (queued on idle when a listed layout is first shown): the new sheet's marked viewport turns on,
-        // loses its mark, and its layout comes off the drawing's list; a viewport not marked stays off.
+        // LSSHEETVPON (queued on idle when a listed layout is first shown): a sheet file made by Make Their Files holds its
+        // layout's viewport off and marked, its layout listed under the file; shown, the marked viewport turns on and the
+        // layout comes off the list; a viewport not marked stays off.
         [Fact]
         public void SheetVpOnTurnsTheNewSheetsViewportOnAtFirstShowing()
         {
             InJob((p, path, doc) =>
             {
-                ObjectId marked, other;
-                using (doc.LockDocument())
-                using (var tr = doc.Database.TransactionManager.StartTransaction())
-                {
-                    var lo = (Layout)tr.GetObject(LayoutManager.Current.CreateLayout("A1"), OpenMode.ForRead);
-                    var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
-                    var a = new Viewport { Width = 200, Height = 150, On = false };
-                    var b = new Viewport { Width = 20, Height = 15, On = false };
-                    marked = ps.AppendEntity(a);
-                    tr.AddNewlyCreatedDBObject(a, true);
-                    other = ps.AppendEntity(b);
-                    tr.AddNewlyCreatedDBObject(b, true);
-                    tr.Commit();
-                }
-                Assert.True(SheetVpOn.Mark(doc.Database, marked, path, "A1"));
-                string key = SheetVpOn.KeyFor(path);
+                string file = Path.Combine(Path.GetDirectoryName(path), "L-101.dwg");
+                var row = new SheetMakerPlan.Row { Layout = "A1", File = file, Frame = new SheetSet.Frame { Cx = 5000, Cy = 3000 } };
+                SheetFileMake.Result made = SheetFileMake.Make(p, SheetFileMake.Jobs(new List<SheetMakerPlan.Row> { row }, "", null, null), null, 100, 400, 250, 1);
+                Assert.Equal(file, made.Made.Single());
+                string key = SheetVpOn.KeyFor(file);
                 Assert.Equal("A1", Db.GetSetting(key));
-                using (doc.LockDocument()) LayoutManager.Current.CurrentLayout = "A1";
-                IdleLicensed();
-                Assert.Contains("A1: its viewport is on", Suite.Said);
-                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                OpenInFront(file, sheet =>
                 {
-                    var a = (Viewport)tr.GetObject(marked, OpenMode.ForRead);
-                    Assert.True(a.On);
-                    Assert.False(((Viewport)tr.GetObject(other, OpenMode.ForRead)).On);
-                }
-                Assert.True(string.IsNullOrEmpty(Db.GetSetting(key)));
+                    ObjectId marked, other;
+                    using (sheet.LockDocument())
+                    using (var tr = sheet.Database.TransactionManager.StartTransaction())
+                    {
+                        var lo = (Layout)tr.GetObject(LayoutManager.Current.GetLayoutId("A1"), OpenMode.ForRead);
+                        var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
+                        marked = ps.Cast<ObjectId>().Single(id => tr.GetObject(id, OpenMode.ForRead) is Viewport);
+                        Assert.False(((Viewport)tr.GetObject(marked, OpenMode.ForRead)).On);
+                        var b = new Viewport { Width = 20, Height = 15 };
+                        other = ps.AppendEntity(b);
+                        tr.AddNewlyCreatedDBObject(b, true);
+                        tr.Commit();
+                    }
+                    using (sheet.LockDocument()) LayoutManager.Current.CurrentLayout = "A1";
+                    IdleLicensed();
+                    Assert.Contains("A1: its viewport is on", Suite.Said);
+                    using (var tr = sheet.Database.TransactionManager.StartTransaction())
+                    {
+                        var a = (Viewport)tr.GetObject(marked, OpenMode.ForRead);
+                        Assert.True(a.On);
+                        Assert.False(((Viewport)tr.GetObject(other, OpenMode.ForRead)).On);
+                    }
+                    Assert.True(string.IsNullOrEmpty(Db.GetSetting(key)));
+                });
             });
         }
 
