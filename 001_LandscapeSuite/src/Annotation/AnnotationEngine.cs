@@ -95,16 +95,29 @@ namespace LandscapeSuite.Annotation
         {
             // Fewer than three points is not an area, so such a polygon never blocks.
             if (poly == null || poly.Length < 3) return false;
-            if (Geo.QuadsHit(BubbleShape, poly)) return true;
-            if (Geo.QuadsHit(Geo.SegAsQuad(LeaderA, LeaderB, CorridorHalf), poly)) return true;
-            if (Geo.QuadsHit(Geo.SegAsQuad(LeaderB, LandingB, CorridorHalf), poly)) return true;
+            if (ShapeHitsPoly(BubbleShape, poly)) return true;
+            if (ShapeHitsPoly(Geo.SegAsQuad(LeaderA, LeaderB, CorridorHalf), poly)) return true;
+            if (ShapeHitsPoly(Geo.SegAsQuad(LeaderB, LandingB, CorridorHalf), poly)) return true;
+            return false;
+        }
+
+        // Exact convex shape against a possibly concave ring.
+        private static bool ShapeHitsPoly(Point2d[] q, Point2d[] poly)
+        {
+            if (q == null || !Geo.QuadsHit(q, poly)) return false;
+            foreach (Point2d p in q) if (Geo.PtInPoly(p, poly)) return true;
+            foreach (Point2d p in poly) if (Geo.PtInPoly(p, q)) return true;
+            for (int i = 0; i < q.Length; i++)
+                for (int j = 0; j < poly.Length; j++)
+                    if (Geo.SegsCross(q[i], q[(i + 1) % q.Length], poly[j], poly[(j + 1) % poly.Length]))
+                        return true;
             return false;
         }
 
         public bool BubbleHitsPoly(Point2d[] poly)
         {
             if (poly == null || poly.Length < 3) return false;
-            return Geo.QuadsHit(BubbleShape, poly);
+            return ShapeHitsPoly(BubbleShape, poly);
         }
 
         // Does this footprint reach into a pocket segment?
