@@ -510,6 +510,16 @@ public static string UnitOf(PlaceRow r, PlaceState s)
                     if (LandscapeSuite.Data.Db.GetCurrentProject() != null)
                         LandscapeSuite.Data.Db.SetSetting("anno.LeaderLenOnPaper", "1");
                 }
+                else
+                {
+                    // A column that reads as unset is written empty, so a page put back
+                    // by Reset follows the size again.
+                    string[] ids = { "from", "pref", "to" };
+                    double[] vs = { p.From, p.Pref, p.To };
+                    for (int i = 0; i < ids.Length; i++)
+                        if (double.IsNaN(vs[i]))
+                            AnnoSettings.Set(PlacementSettings.Row(ids[i]).Key(hatch), "");
+                }
                 foreach (PlaceRow r in PlacementSettings.Rows)
                 {
                     if (!r.On(hatch)) continue;
