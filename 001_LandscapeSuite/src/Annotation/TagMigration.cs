@@ -76,7 +76,7 @@ namespace LandscapeSuite.Annotation {
             // Parsing is culture-invariant, so "0,6" does not read as 0.6. Negative, NaN-free
             // infinite and blank values count as absent, and zero is accepted as a real value.
             return !string.IsNullOrWhiteSpace(s)
-                && double.TryParse(s.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out v)
+                && double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v)
                 && v >= 0.0 && !double.IsInfinity(v);
         }
 
