@@ -281,9 +281,9 @@ namespace LandscapeSuite.Annotation.Tidy
                         if (TE.Enough()) break;
                         for (int h = 0; h < nab && bad > 0; h++)
                         {
-                            // With no sweep list, 24 angles at h·π/TodayPref are used. The full
-                            // circle is covered only when TodayPref is 12, giving 15° steps.
-                            double a = degs != null ? degs[h] * Math.PI / 180.0 : (h * Math.PI / TodayPref);
+                            // With no sweep list, 24 angles at h·2π/24 are used, covering the full
+                            // circle in 15° steps.
+                            double a = degs != null ? degs[h] * Math.PI / 180.0 : (h * 2.0 * Math.PI / nab);
                             var p = new Pt(anc.X + Math.Cos(a) * r, anc.Y + Math.Sin(a) * r);
                             int s = Math.Cos(a) >= 0 ? 1 : -1;
                             var t = new SkT
