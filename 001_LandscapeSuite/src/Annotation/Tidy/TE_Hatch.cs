@@ -180,7 +180,7 @@ namespace LandscapeSuite.Annotation.Tidy {
                 string k = comp.Count == 1 ? "lone" : "cluster";
                 // The bed label only needs some hatch to exist in the drawing, not one under this
                 // group.
-                if (comp.Count >= 3 && c.Hatches.Exists(h => h.Rings.Count > 0)) k = "bed";
+                if (comp.Count >= 3 && c.Hatches != null && c.Hatches.Exists(h => h != null && h.Rings != null && h.Rings.Count > 0)) k = "bed";
                 else if (comp.FindAll(t => t.Type == "Acad-Mtext" || t.Type == "Acad-Entity").Count >= 0.5 * comp.Count) k = "edge";
                 gs.Add(new Grp { Kind = k, Targets = comp });
             }
