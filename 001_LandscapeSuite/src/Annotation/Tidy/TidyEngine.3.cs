@@ -708,6 +708,7 @@ namespace LandscapeSuite.Annotation.Tidy
             var o = inp.O ?? new TidyOptions();
             s(o.Layout); b(o.Group); s(o.Side); d(o.Landing); d(o.LandMin); d(o.LandMax); d(o.TagGap); d(o.Corridor);
             b(o.Stack); b(o.Gather); b(o.OffPlants); b(o.Steadiness); d(o.Seconds);
+            b(o.MakeRoom); mix((ulong)o.AreaSpots);
             if (o.Bubble != null) { d(o.Bubble.HW); d(o.Bubble.HH); d(o.Bubble.Dy); b(o.Bubble.Round); } else mix(6ul);
             var lad = o.Ladder;
             // A missing angle is hashed as -1, so an unset angle and an explicit -1 share a
