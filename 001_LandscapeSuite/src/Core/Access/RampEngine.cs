@@ -359,6 +359,8 @@ namespace LandscapeSuite.Core.Access
             // grooves follow the folded edges too
             GroovesFold(fit, fr, sp, W, sep, x1, turn);
 
+            AccessCount.Add(fit.Counts, sp.RailItem, "", "rail", fit.Lines.Where(l => l.Role == "rail").Sum(l => l.Length));
+
             fit.Texts.Add(new AccessText { Role = "label", At = fr.At(L / 2, -W / 2), Away = fr.N * -1, AngleRad = Ang(fr.U) });
             fit.Outline = AccessGeom.Outline(fit.Pieces);
             fit.AreaMm2 = fit.Pieces.Sum(p => p.AreaMm2);
