@@ -110,7 +110,7 @@ namespace LandscapeSuite.Core.Access {
             double h = w / 2;
             if (start > 1)
                 f.Pieces.Add(AccessGeom.Landing(fr, 0, start, half, h, inp.ZA, "approach"));
-            double cur = start, z = inp.ZA;
+            double cur = start, z = inp.ZA, dz = inp.ZB < inp.ZA ? -riser : riser;
             var edges = new List<double>();
             for (int fl = 0; fl < flights; fl++) {
                 int r = f.FlightRisers[fl];
@@ -119,8 +119,8 @@ namespace LandscapeSuite.Core.Access {
                 // per riser.
                 for (int i = 0; i < r; i++) edges.Add(cur + i * going);
                 if (s1 - s0 > 1)
-                    f.Pieces.Add(AccessGeom.Flight(fr, s0, s1, half, h, z + riser, z + r * riser, 0, true));
-                z += r * riser;
+                    f.Pieces.Add(AccessGeom.Flight(fr, s0, s1, half, h, z + dz, z + r * dz, 0, true));
+                z += r * dz;
                 cur = s1;
                 if (fl + 1 < flights) {
                     f.Pieces.Add(AccessGeom.Landing(fr, cur, cur + landing, half, h, z, "landing"));
