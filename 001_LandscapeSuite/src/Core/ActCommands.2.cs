@@ -304,7 +304,7 @@ namespace LandscapeSuite.Core
                     Tuple<int, string> r = CommentCard(waiting);
                     // Cancelling also drops any waiting draft, so the next LSCOMMENT starts fresh.
                     if (r == null || r.Item1 == 0) { CommentDraft.Waiting = null; Line("nothing kept — the drawing was not touched."); return; }
-                    if (r.Item1 == 1) { Line(r.Item2); try { CommentPins.Refresh(); } catch { } return; }
+                    if (r.Item1 == 1) { CommentDraft.Waiting = null; Line(r.Item2); try { CommentPins.Refresh(); } catch { } return; }
                     // The draft stays waiting, and the next LSCOMMENT opens it with the extra-spot
                     // prompt.
                     if (r.Item1 == 3) { CommentDraft.Waiting = waiting; Line("the comment is kept on this PC while you snap its other spot: open that drawing and type LSCOMMENT."); return; }
