@@ -117,7 +117,8 @@ namespace LandscapeSuite.Core
                 };
                 // The window is modal, so everything after this line runs only once the user has
                 // closed it.
-                Application.ShowModalWindow(Application.MainWindow.Handle, win, false);
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(
+                    Autodesk.AutoCAD.ApplicationServices.Application.MainWindow.Handle, win, false);
                 // A failing ribbon refresh must not stop the rename and Set Current steps that
                 // follow, so its errors are dropped.
                 try { UI.RibbonTab.SetUcsNames(Db.NamedUcsList().Select(x => x.Name).ToList()); } catch { }

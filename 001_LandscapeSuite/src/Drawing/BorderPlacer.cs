@@ -113,7 +113,7 @@ namespace LandscapeSuite.Drawing
                 + " — the Border window is open" + (items.Count == 0
                     ? " (the project has no hardscape variant with a size: nothing to border with yet)" : ""));
             var win = new BorderWindow(draft, scene.Looks, ThumbnailService.UnitShortOf(db), u, v);
-            Application.ShowModalWindow(win);
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(win);
             // A null result means the window was closed without choosing; the drawing is left
             // untouched and the follow-up line is not offered.
             if (win.Result == null) { Say(ed, "closed — nothing changed."); return false; }

@@ -37,7 +37,7 @@ namespace LandscapeSuite.UI
 
         public static void Show(string oldRoot, string newRoot)
         {
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(new LeftoversWindow(oldRoot, newRoot));
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(new LeftoversWindow(oldRoot, newRoot));
         }
 
         Brush B(string key) { return (Brush)FindResource(key); }

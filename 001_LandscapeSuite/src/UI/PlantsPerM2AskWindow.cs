@@ -171,7 +171,7 @@ namespace LandscapeSuite.UI
         public static Answer Ask(string plant, IDictionary<string, string> props, string act)
         {
             var w = new PlantsPerM2AskWindow(plant, props, act);
-            return Application.ShowModalWindow(w) == true ? w.Result : null;
+            return Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(w) == true ? w.Result : null;
         }
     }
 }

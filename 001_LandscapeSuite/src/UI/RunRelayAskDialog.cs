@@ -51,7 +51,7 @@ namespace LandscapeSuite.UI
         public static int Ask(string line, int edits)
         {
             var w = new RunRelayAskWindow(line, edits);
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(w);
+            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(w);
             // Closing the window from its title bar clicks no button, so Answer keeps its starting
             // 0 and reads as cancel.
             return w.Answer;

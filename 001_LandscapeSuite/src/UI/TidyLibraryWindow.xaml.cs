@@ -31,7 +31,7 @@ namespace LandscapeSuite.UI
         public static bool Offer(string oldRoot, Action beforeCopy, out TidyLibraryWindow w)
         {
             w = new TidyLibraryWindow(oldRoot) { BeforeCopy = beforeCopy };
-            return Application.ShowModalWindow(w) == true;
+            return Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(w) == true;
         }
         public Action BeforeCopy;
 
