@@ -251,7 +251,7 @@ namespace LandscapeSuite.Core
                 if (G.Length == 0) continue;
                 // "cm" anywhere in a reading scales every number in that reading to metres: "30-50
                 // cm" gives 0.3 and 0.5.
-                double Unit = Regex.IsMatch(G, @"\bcm\b", RegexOptions.IgnoreCase) ? 0.01 : 1.0;
+                double Unit = Regex.IsMatch(G, @"(?<![a-zA-Z])cm\b", RegexOptions.IgnoreCase) ? 0.01 : 1.0;
                 var Numbers = new List<double>();
                 // The pattern has no sign, so "-" inside "2 - 5" is read as a separator, not a
                 // minus.

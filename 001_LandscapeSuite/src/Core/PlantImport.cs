@@ -246,8 +246,8 @@ namespace LandscapeSuite.Core
         /// </summary>
         static void Metres(Dictionary<string, string> p, Dictionary<string, string> cm, string cell, string minKey, string maxKey)
         {
-            // Only a cell that mentions "cm" as a word is converted, so "3-5 m" is left alone.
-            if (!Regex.IsMatch(cell ?? "", @"\bcm\b", RegexOptions.IgnoreCase)) return;
+            // Only a cell that mentions "cm" as a unit ("30cm" too) is converted, so "3-5 m" is left alone.
+            if (!Regex.IsMatch(cell ?? "", @"(?<![a-zA-Z])cm\b", RegexOptions.IgnoreCase)) return;
             foreach (string key in new string[] { minKey, maxKey })
             {
                 if (!p.TryGetValue(key, out string v) || v.Length == 0) continue;
