@@ -110,11 +110,11 @@ namespace LandscapeSuite.Core
         /// </summary>
         public static string Word(DrawingLayers d, string layout, string officeCtb)
         {
-            if (d == null || string.IsNullOrEmpty(layout)) return null;
+            if (d == null || d.Layouts == null || string.IsNullOrEmpty(layout)) return null;
             // FirstOrDefault yields null for an unknown name, and Judge returns null for it, so no
             // warning is shown.
             string j = Judge(
-                d.Layouts.FirstOrDefault(l =>
+                d.Layouts.FirstOrDefault(l => l != null &&
                     string.Equals(l.Name, layout, StringComparison.OrdinalIgnoreCase)),
                 officeCtb);
             return j == null ? null : "Before you plot: " + j + " — the office's is " + officeCtb
