@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core.Borders
             {
                 // Mask, arc tags and swaps are carried over by original index so each reduced edge
                 // keeps its own settings.
-                rmask.Add(mask == null || mask[map[e]]);
+                rmask.Add(mask == null || (map[e] < mask.Count && mask[map[e]]));
                 rarc.Add(arc[map[e]]);
                 if (swap != null && swap.Contains(map[e])) (rswap ?? (rswap = new HashSet<int>())).Add(e);
             }
