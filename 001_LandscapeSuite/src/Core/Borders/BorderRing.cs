@@ -94,7 +94,7 @@ namespace LandscapeSuite.Core.Borders
         {
             // At least one unit, so a short arc still gets a band. A reversed arc (a1 < a0) gives
             // a negative dt and lays the units clockwise.
-            int n = (int)Math.Max(1, BorderGeom.JsRound((a1 - a0) * ri / p));
+            int n = (int)Math.Max(1, BorderGeom.JsRound(Math.Abs(a1 - a0) * ri / p));
             double dt = (a1 - a0) / n;
             RingResult rr = new RingResult { N = n, Tapered = taper };
             for (int i = 0; i < n; i++)
@@ -110,7 +110,7 @@ namespace LandscapeSuite.Core.Borders
                 else
                 {
                     rr.Pieces.Add(new BorderPiece { Poly = Unit(c, ri, d, p, tm, dt), Kind = PieceKind.Full, Ratio = 1 });
-                    rr.Gap = Math.Max(rr.Gap, dt * (ri + d) - p);
+                    rr.Gap = Math.Max(rr.Gap, Math.Abs(dt) * (ri + d) - p);
                 }
             }
             if (!taper) rr.OpenGap = rr.Gap;
