@@ -45,7 +45,7 @@ namespace LandscapeSuite.Core.Borders
                 Bands = c.Bands ?? r.Bands,
                 Unit = c.Unit ?? r.Unit ?? fallback,
                 UnitB = c.UnitB ?? r.UnitB ?? fallbackB,
-                Lay = c.Lay ?? r.Lay ?? BorderRules.DefaultLay(c.Unit ?? r.Unit ?? fallback),
+                Lay = c.Lay ?? (c.Unit == null ? r.Lay : null) ?? BorderRules.DefaultLay(c.Unit ?? r.Unit ?? fallback),
                 Sits = c.Sits ?? r.Sits ?? SeamSits.Centred,
                 SetBack = c.SetBack,
                 Own = c.Any
