@@ -112,7 +112,7 @@ namespace LandscapeSuite.Core.CarParks
                     // The outer kerb's tip lies on the bisector, kout off both aisle lines, which
                     // gives the same 1/s scaling as the centre.
                     LayPt et = o + d1 * (kout / s) + d2 * (kout / s);
-                    b.KerbOut = CarParkGeom.Clean(new List<LayPt> { inner1, o, inner2, inner2 + d2 * kout, et, inner1 + e1 * kout }, 1);
+                    b.KerbOut = CarParkGeom.Clean(new List<LayPt> { inner1, o, inner2, inner2 + e2 * kout, et, inner1 + e1 * kout }, 1);
                 }
             }
             if (mid >= 0)
