@@ -304,8 +304,8 @@ namespace LandscapeSuite.Core.CarParks
                         while (t1 > Math.PI) t1 -= 2 * Math.PI; while (t1 < -Math.PI) t1 += 2 * Math.PI;
                         // The sweep direction is forced to match the sign of the total turn.
                         if (Math.Sign(t1) != Math.Sign(tot)) t1 = t1 > 0 ? t1 - 2 * Math.PI : t1 + 2 * Math.PI;
-                        // If the sweep is half a circle or more, turnBulge stays 0.
-                        if (Math.Abs(t1) < Math.PI) turnBulge = Math.Tan(t1 / 4);
+                        // If the sweep is half a circle or more, the run is kept as it was.
+                        if (Math.Abs(t1) < Math.PI) turnBulge = Math.Tan(t1 / 4); else keep = true;
                         // every replaced vertex must lie on that circle within 50
                         double ctrLen = Math.Sqrt((Ax-cx)*(Ax-cx)+(Ay-cy)*(Ay-cy));
                         for (int k = pos + 1; k < j && !keep; k++)
