@@ -106,7 +106,7 @@ namespace LandscapeSuite.Core.CarParks
             var F = L.Frame; var P = L.Pieces; P.Clear(); L.Arrows.Clear(); L.Trees.Clear();
             var withEnd = new System.Collections.Generic.List<CarParkPiece>();
             var filled = CarParkFill.FillQuads(L);
-            L.IslandKind = string.IsNullOrEmpty(c.Spec.IslandKind) ? "Planting" : c.Spec.IslandKind;
+            L.IslandKind = c.Spec == null || string.IsNullOrEmpty(c.Spec.IslandKind) ? "Planting" : c.Spec.IslandKind;
             foreach (var rows in new[] { L.Rows, L.EdgeRows })
                 foreach (var row in rows)
                 {
