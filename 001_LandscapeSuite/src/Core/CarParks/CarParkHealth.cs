@@ -337,9 +337,8 @@ namespace LandscapeSuite.Core.CarParks
                 }
             }
 
-            // After a plant fault the discs are dropped entirely rather than kept in part. Every
-            // car park then reads as having no plants, so no shade finding is made from half a
-            // read.
+            // After a plant fault the discs are dropped entirely rather than kept in part, and no
+            // car park's shade is read, so no shade finding is made from half a read.
             if (crownFault != null) { Fault.Note("CarParkHealth — the placed plants were not read", crownFault); discs = new List<CarParkDisc>(); }
             // After a stop fault every stop count is cleared, so a drawing with a partial count
             // shows no stop finding at all rather than a number that is too low.
@@ -387,7 +386,7 @@ namespace LandscapeSuite.Core.CarParks
                         p.Check = Checksum(db, tr, r.Handles, byHandle, s);   // the hand-move check
                         // If the shade cannot be read, ShadeRead stays false and the car park gets
                         // no shade finding; the fault goes only to the log.
-                        try { int pl; p.Shade = ShadeOf(db, tr, r, mmPerU, discs, own.TryGetValue(r.Id ?? "", out List<Mine> m) ? m : null, byHandle, s, out pl); p.Planted = pl; p.ShadeRead = true; }
+                        if (crownFault == null) try { int pl; p.Shade = ShadeOf(db, tr, r, mmPerU, discs, own.TryGetValue(r.Id ?? "", out List<Mine> m) ? m : null, byHandle, s, out pl); p.Planted = pl; p.ShadeRead = true; }
                         catch (Exception ex) { Fault.Note("CarParkHealth — " + r.Name + "'s shade was not read", ex); }
                     }
                 }
@@ -674,7 +673,7 @@ namespace LandscapeSuite.Core.CarParks
                         int planted = p.Planted; double shade = p.Shade; double target = now["shade_share"];
                         // The 1e-9 margin keeps a share equal to the target from reading as below
                         // it; a target of 0 switches the check off.
-                        if (planted > 0 && target > 0 && shade < target - 1e-9)
+                        if (target > 0 && shade < target - 1e-9)
                             add("shade", Severity.Decide,
                                 "Shade " + Pct(shade) + " of " + Pct(target) + ": " + r.Name + "'s paving is " + Pct(shade) + " shaded at maturity, the Code Profile asks " + Pct(target) + " — " +
                                 (planted == 0
