@@ -209,8 +209,8 @@ namespace LandscapeSuite.Core.CarParks
             {
                 r.Tried += part.Tried;
                 if (r.Site == null) r.Site = part.Site;
-                // When two angles share a way name, the first part's entry is the one kept.
-                foreach (var w in part.Ways) if (!r.Ways.Any(x => x.Name == w.Name)) r.Ways.Add(w);
+                // When two angles share a way name, each angle's entry is listed.
+                foreach (var w in part.Ways) if (!r.Ways.Contains(w)) r.Ways.Add(w);
                 if (part.Kept != null) lays.Add(part.Kept);
                 else if (string.IsNullOrEmpty(r.Refusal)) r.Refusal = part.Refusal;
             }
@@ -239,7 +239,7 @@ namespace LandscapeSuite.Core.CarParks
             // designer's call to make, not the engine's.
             if (!string.IsNullOrEmpty(spec.Force))
             {
-                var one = r.Ways.FirstOrDefault(x => x.Ok && x.Name == spec.Force);
+                var one = r.Ways.Where(x => x.Ok && x.Name == spec.Force).OrderByDescending(x => x.Bays).FirstOrDefault();
                 // The forced way wins only when it laid. If it failed, the best layout by bay
                 // count stays.
                 if (one != null && one.Layout != null) kept = one.Layout;
