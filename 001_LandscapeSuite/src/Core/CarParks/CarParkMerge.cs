@@ -125,7 +125,7 @@ namespace LandscapeSuite.Core.CarParks
                     if (m == null) continue;
                     // the nearest cross aisle past this end: the end is taken past it
                     double xt = double.NaN, wt = double.NaN;
-                    foreach (var ln in conns)
+                    foreach (var ln in conns ?? new List<List<LayPt>>())
                     {
                         double xa, xb;
                         if (ln == null || ln.Count < 3 || !CarParkGeom.XRangeInSlab(ln, seg.Y0 + 1, seg.Y1 - 1, out xa, out xb)) continue;
