@@ -40,7 +40,7 @@ var islands = L.Pieces.Where(x => CarParkTypes.IsIsland(x.Role) && x.Q != null &
 foreach (var isl in islands) { var q = isl.Q; double wIsl = CarParkGeom.SignedArea(q); int n = q.Count; // Walk the island perimeter for positions to aim for.
 // Skips islands whose area is below the spur's width times reach, e.g. with 5000 bays, 6000 aisle
 // and 2400 width: 16000 × 9600.
-if (Math.Abs(wIsl) / 2 < (2 * Ln + ai) * reach) continue; 
+if (Math.Abs(wIsl) < (2 * Ln + ai) * reach) continue; 
 Plan best = null; 
 var per = new List<double> (); double tot = 0; for (int i = 0; i < n; i++) { per.Add(tot); tot += CarParkGeom.Dist(q[i], q[(i + 1) % n]); } 
 // Maps a perimeter distance, wrapped into [0, tot), to a point on the island outline.
