@@ -25,7 +25,7 @@ namespace LandscapeSuite.Core.CarParks
             ang = ang % Math.PI; if (ang < 0) ang += Math.PI;
             // A leftover just below π would otherwise make a key of 18000 instead of 0 for the
             // same line.
-            if (Math.PI - ang < 1e-9) ang = 0;            // just under π counts as 0
+            if (Math.Round(ang * 180 / Math.PI * 100) >= 18000) ang = 0;            // just under π counts as 0
             return ang;
         }
 
