@@ -478,7 +478,7 @@ namespace LandscapeSuite.Core.CarParks
         /// <summary>
         /// Write the lines onto the shared schedule shape, grouped by section: a
         /// section row, then its lines. Count lines add to the quantity total,
-        /// measured lines to the length total.
+        /// m² lines to the area total, other measured lines to the length total.
         /// </summary>
         public static ScheduleBuilder.Schedule Fill(ScheduleBuilder.Schedule s, List<CarParkTakeoffLine> lines)
         {
@@ -507,16 +507,16 @@ namespace LandscapeSuite.Core.CarParks
                         { "name", ScheduleBuilder.Cell.T(NameCell(l)) },
                         { "qty", ScheduleBuilder.Cell.T(QtyText(l)) },
                         { "__qn", ScheduleBuilder.Cell.T((l.Count ? l.Qty : 0).ToString("R", Inv)) },
-                        { "__qa", ScheduleBuilder.Cell.T("0") },
-                        { "__ql", ScheduleBuilder.Cell.T((l.Count ? 0 : l.Qty).ToString("R", Inv)) },
+                        { "__qa", ScheduleBuilder.Cell.T((!l.Count && l.Unit == "m²" ? l.Qty : 0).ToString("R", Inv)) },
+                        { "__ql", ScheduleBuilder.Cell.T((l.Count || l.Unit == "m²" ? 0 : l.Qty).ToString("R", Inv)) },
                     };
                     // NoItemStop is matched by its exact name, so a renamed line loses its amber
                     // mark.
                     if (l.Name == NoItemStop) row[AmberKey] = ScheduleBuilder.Cell.T("1");
                     s.Rows.Add(row);
-                    // TotalLengthM adds every measured line whatever its unit, so mm and m
-                    // quantities go into the same sum.
-                    if (l.Count) s.TotalQty += (int)l.Qty; else s.TotalLengthM += l.Qty;
+                    // TotalAreaM2 adds the m² lines; TotalLengthM adds every other measured
+                    // line whatever its unit, so mm and m quantities go into the same sum.
+                    if (l.Count) s.TotalQty += (int)l.Qty; else if (l.Unit == "m²") s.TotalAreaM2 += l.Qty; else s.TotalLengthM += l.Qty;
                 }
             }
             return s;
