@@ -285,20 +285,21 @@ namespace LandscapeSuite.Core.Comments
                     if (_cache.TryGetValue(folder, out var hit) && hit.Sig == sig) return hit.C;
             }
             var lines = new List<CommentLine>();
+            bool skipped = false;
             foreach (var f in files)
             {
                 var text = SeatFilesIo.ReadShared(f);
                 // Unreadable, empty or non-JSON files are skipped, so a line half written by
                 // another seat drops out until a later read.
-                if (string.IsNullOrEmpty(text)) continue;
+                if (string.IsNullOrEmpty(text)) { skipped = true; continue; }
                 var one = FromJson(text);
-                if (one == null) continue;
+                if (one == null) { skipped = true; continue; }
                 // The file name wins over any id inside the text.
                 one.Id = Path.GetFileName(f);                     // the line names itself
                 lines.Add(one);
             }
             var c = Comment.Fold(number, lines);
-            if (useCache)
+            if (useCache && !skipped)
                 lock (Gate) _cache[folder] = new Cached { Sig = sig, C = c };
             return c;
         }
