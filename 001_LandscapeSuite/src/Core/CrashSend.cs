@@ -164,12 +164,19 @@ namespace LandscapeSuite.Core
                                 if (it == null || !File.Exists(it.Path)) continue;
                                 // Entries are named by file name alone, so two items with the same
                                 // name in different folders become two entries with one name.
+                                // Shared + ReadWrite: the file may still be written to by
+                                // this session.  A file held open exclusively elsewhere is
+                                // skipped the same way.
+                                FileStream src;
+                                try
+                                {
+                                    src = new FileStream(it.Path, FileMode.Open,
+                                                         FileAccess.Read, FileShare.ReadWrite);
+                                }
+                                catch (IOException) { continue; }
                                 var e = z.CreateEntry(Path.GetFileName(it.Path),
                                                       CompressionLevel.Optimal);
-                                // Shared + ReadWrite: the file may still be written to by
-                                // this session.
-                                using (var src = new FileStream(it.Path, FileMode.Open,
-                                                          FileAccess.Read, FileShare.ReadWrite))
+                                using (src)
                                 using (var dst = e.Open()) src.CopyTo(dst);
                             }
 
