@@ -199,7 +199,7 @@ namespace LandscapeSuite.Core
             catch { brief = seat; }
             // Add returns false once this drawing and reason were seen; that flips to the second
             // pass, which opens the ask window rather than a note.
-            lock (Gate) asked = _seatWarned.Add((DrawingPath.Normalize(path) ?? path ?? "") + "|" + brief);
+            lock (Gate) asked = !_seatWarned.Add((DrawingPath.Normalize(path) ?? path ?? "") + "|" + brief);
             JobAskDoor.Reading jobRead = null;
             try
             {
