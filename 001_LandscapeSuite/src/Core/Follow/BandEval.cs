@@ -115,7 +115,7 @@ namespace LandscapeSuite.Core.Follow
                 for (int guard = 0; link[2 * leg2 + inn2] >= 0 && guard++ < 4 * nL + 4; )
                 {
                     int pk = link[2 * leg2 + inn2], pl = pk >> 1, pin = pk & 1;
-                    if (pl == start) break;
+                    if (pl == start || seen[pl]) break;
                     leg2 = pl; inn2 = 1 - pin;
                 }
                 int L0 = leg2, In0 = inn2, m = 0; double Bk = 0;
