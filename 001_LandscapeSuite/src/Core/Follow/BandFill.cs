@@ -212,7 +212,8 @@ public static class BandFill
                     if (pc.Poly == null || pc.Dir.Length < 0.5) continue;
                     // This is a quick reject for pieces wholly outside the zone's box widened by
                     // 100mm.
-                    if (pc.Poly.All(q => q.X < bx0 || q.X > bx1 || q.Y < by0 || q.Y > by1)) continue;
+                    if (pc.Poly.Count == 0 || pc.Poly.Max(q => q.X) < bx0 || pc.Poly.Min(q => q.X) > bx1
+                        || pc.Poly.Max(q => q.Y) < by0 || pc.Poly.Min(q => q.Y) > by1) continue;
                     // The reach runs along this piece's own direction.
                     var fwd = pc.Dir; var bx = BandGraph.Perp(fwd);
                     double a0 = double.MaxValue, a1 = double.MinValue, c0 = double.MaxValue, c1 = double.MinValue;
