@@ -360,7 +360,7 @@ namespace LandscapeSuite.Core.Follow
                 if (p.Extra != null) foreach (List<LayPt> e in p.Extra) shape.Add(Path(e));
                 double before = shape.Sum(q => Math.Abs(Clipper.Area(q)));
                 PathsD kept = Clipper.Intersect(shape, zone, FillRule.NonZero, Prec);
-                double after = kept.Sum(q => Math.Abs(Clipper.Area(q)));
+                double after = Math.Abs(kept.Sum(q => Clipper.Area(q)));
                 // A piece with no area, or under 0.4% left, is dropped. One over 99.6% is kept as
                 // drawn and is not marked as a part.
                 if (before <= 0 || after < 0.004 * before) continue;                      // under 0.4% left: dropped

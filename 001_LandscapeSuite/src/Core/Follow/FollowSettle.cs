@@ -373,7 +373,7 @@ namespace LandscapeSuite.Core.Follow
                         pr.Add(new PointD(x, L)); pr.Add(new PointD(x + u.L, L)); pr.Add(new PointD(x + u.L, L + u.W)); pr.Add(new PointD(x, L + u.W));
                         PathsD pcl = new PathsD(); pcl.Add(pr);
                         List<PathD> pieces = Clipper.Intersect(pcl, br, FillRule.NonZero, Prec).Where(q => Math.Abs(Clipper.Area(q)) > 1).ToList();
-                        double area = pieces.Sum(q => Math.Abs(Clipper.Area(q)));
+                        double area = Math.Abs(pieces.Sum(q => Clipper.Area(q)));
                         if (area < 1) continue;
                         // A stick within 1 mm² of full L×W area is whole and marked Rebate. Any
                         // other piece is Parted.
