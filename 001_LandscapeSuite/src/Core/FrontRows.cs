@@ -254,8 +254,12 @@ namespace LandscapeSuite.Core {
                     // other time this drawing comes to the front shows the same picture first.
                     if (key.Length > 0 && shown.ContainsKey(key))
                         _lastComplete[key] = shown[key];
-                    else if (key.Length > 0)
-                        _lastComplete[key] = 0;
+                    else if (key.Length > 0) {
+                        int seen = 0;
+                        foreach (var k in shown.Keys)
+                            if (KeyOf(k) == key) { seen = shown[k]; break; }
+                        _lastComplete[key] = seen;
+                    }
                     _lastTotal = total;
                     showTotal = total;
                     return shown;
