@@ -162,8 +162,8 @@ namespace LandscapeSuite.Core
             // table with 600 mm seats and 3 seats an edge shows 6.
             if (type == "table")
                 return p.Pick("seats") == "One Side"
-                    ? SeatCount(p["L"], Math.Max(p["SW"], 1))
-                    : 2 * SeatCount(p["L"], Math.Max(p["SW"], 1));
+                    ? SeatCount(p["L"], p["SW"])
+                    : 2 * SeatCount(p["L"], p["SW"]);
             // A bench passes its seat width as it is, leaving any zero to BenchSeats.
             return SeatCount(p["L"], p["SW"]);
         }
