@@ -179,16 +179,16 @@ namespace LandscapeSuite.Core
         public static bool ParseLength(string text, string unit, out double mm, out string why)
         {
             mm = 0; why = null;
-            // Three kinds of space are removed before matching, so a number typed with space
-            // grouping matches the pattern.
-            var t = (text ?? "").Trim().Replace(" ", "").Replace(" ", "").Replace(" ", "");
+            // A space between a digit and a group of three is a thousands gap and is removed, so
+            // "3 000" reads 3000; any other space stays, so "8 1/2" still reads as a fraction.
+            var t = Regex.Replace((text ?? "").Trim(), @"(?<=\d)\s(?=\d{3}(?!\d))", "");
             if (t.Length == 0) { why = "Type a number."; return false; }
             // "3,000" is a thousand: a separator followed by groups of three and nothing else after them.
             if (Regex.IsMatch(t, @"^[+-]?\d{1,3}(,\d{3})+([.]\d+)?(mm|cm|m|in|ft)?$", RegexOptions.IgnoreCase)) t = t.Replace(",", "");
             double v;
-            // This parses text.Trim(), not t, so the separator stripping and comma removal done
-            // above are not what gets parsed.
-            if (!MadeUnits.Parse(text.Trim(), unit, out v)) { why = $"Type a number (\"{text.Trim()}\" is not one)."; return false; }
+            // This parses t, so the separator stripping and comma removal done above are what
+            // gets parsed.
+            if (!MadeUnits.Parse(t, unit, out v)) { why = $"Type a number (\"{text.Trim()}\" is not one)."; return false; }
             mm = v;
             return true;
         }
