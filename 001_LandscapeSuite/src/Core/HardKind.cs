@@ -335,12 +335,14 @@ namespace LandscapeSuite.Core
                 return;
             }
             List<Category> cats;
+            bool readAll = true;
             try { cats = Db.GetCategoriesFlat() ?? new List<Category>(); }
             catch (Exception ex)
             {
                 // Say so, or every hardscape shelf reads Surfaces and nothing anywhere says why.
                 Fault.Note("HardKind — the shelves were not read; every hardscape shelf reads Surfaces", ex);
                 cats = new List<Category>();
+                readAll = false;
             }
             _cats = cats;
             _byId = new Dictionary<string, Category>(StringComparer.Ordinal);
@@ -361,11 +363,13 @@ namespace LandscapeSuite.Core
             catch (Exception ex)
             {
                 Fault.Note("HardKind — the variants' own kinds were not read; a mixed item reads by its Placed As words", ex);
+                readAll = false;
             }
 
-            // The stamp and scope are set last, so a load that threw before here is retried on the
-            // next call.
-            _stamp = Db.LibraryStamp; _scope = scope;
+            // The stamp and scope are set last and only after every read succeeded, so a load that
+            // threw or failed a read is retried on the next call.
+            if (readAll) { _stamp = Db.LibraryStamp; _scope = scope; }
+            else _stamp = int.MinValue;
         }
 
         /// <summary>The kind this shelf's things are billed as, off the cached shelves.</summary>
