@@ -328,6 +328,8 @@ namespace LandscapeSuite.Core
             using (Transaction tr = tmp.TransactionManager.StartTransaction())
             {
                 HostApplicationServices.WorkingDatabase = tmp;
+                try
+                {
                 BlockTable bt = (BlockTable)tr.GetObject(tmp.BlockTableId, OpenMode.ForRead);
                 BlockTableRecord ms = (BlockTableRecord)tr.GetObject(
                     bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
@@ -375,6 +377,8 @@ namespace LandscapeSuite.Core
                 catch { }
                 tr.Commit();
                 return n;
+                }
+                finally { HostApplicationServices.WorkingDatabase = savedDb; }
             }
             }
             catch { return -1; }
