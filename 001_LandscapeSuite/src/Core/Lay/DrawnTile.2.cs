@@ -228,7 +228,7 @@ namespace LandscapeSuite.Core.Lay
             var b = new DrawnBuild();
             var all = Complete(d.Segs, d.Sym, d.W, d.H); b.TileLines = all.Count;
             if (b.TileLines > MaxLines) { b.Error = TooRich(b.TileLines); return b; }
-            b.Error = TurnRefusal(d.Rule, d.W, d.H) ?? BondRefusal(d.Rule, s.Bond);
+            b.Error = TurnRefusal(d.Rule, s.L, s.W) ?? BondRefusal(d.Rule, s.Bond);
             if (b.Error != null) return b;
             // The look's size IS the bond's A-Rect (Patterns.md §5): the drawing is scaled to the tile's
             // length and width, and the .pat is stacked from zero.
