@@ -259,7 +259,7 @@ namespace LandscapeSuite.Core.Lay
             var sz = s.Sizes ?? SizeSets.SizesFromLead(k, s.L, s.W);
             // The lead is the longer side of the first size, and falls back to the spec's length
             // when there are no sizes.
-            double lead = sz == null ? s.L : Math.Max(sz[0][0], sz[0][1]);
+            double lead = sz == null || sz.Length == 0 ? s.L : Math.Max(sz[0][0], sz[0][1]);
             // A Random Length set has no fixed second size, so its name carries the width and a
             // hash of the spec instead.
             if (k == SetKind.RandomLength) return "LS_RL_" + NameNum(s.W) + "_" + RandomLength.Hash(s) + (s.EffGap > 0 ? "_G" + NameNum(s.EffGap) : "");
