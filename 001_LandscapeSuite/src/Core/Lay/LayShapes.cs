@@ -24,12 +24,12 @@ namespace LandscapeSuite.Core.Lay
         {
             if (pitch <= 0) return 0;
             // The double modulo keeps d in [0, pitch) even when size/2 - offset is negative. For
-            // example, size 1000, pitch 300, offset 0 gives d = 200, so 100 is kept at each end.
+            // example, size 1000, pitch 300, offset 0 gives d = 200, so 200 is kept at each end.
             double d = ((size / 2 - offset) % pitch + pitch) % pitch;
             // When d is within 1e-6 of zero or of the pitch, the side ends on a joint, and a whole
             // tile is kept rather than a sliver of almost nothing.
             if (d < 1e-6 || pitch - d < 1e-6) return pitch;
-            return pitch - d;
+            return d;
         }
 
         /// <summary>
