@@ -348,7 +348,7 @@ namespace LandscapeSuite.Core.Lay
             if (!Chosen(part)) return null;
             // Chosen already proved the piece reads, so the result is not checked again.
             double l, w, t; ReadPart(part, out l, out w, out t);
-            string set = NameOf(k), place = Roles(k)[role], dims = N(l) + " × " + N(w);
+            string set = NameOf(k), place = role < Roles(k).Length ? Roles(k)[role] : "", dims = N(l) + " × " + N(w);
             bool square = Math.Abs(l - w) <= 2;
             switch (k)
             {
@@ -615,6 +615,8 @@ namespace LandscapeSuite.Core.Lay
                     // The square sits in the middle, between the four rectangles, and is rc − rd
                     // each way.
                     shapes.Add(new[] { rd, rd, rc, rc, 1 });                     // the square, on the shared corner
+                    return shapes;
+                case SetKind.RandomLength:
                     return shapes;
                 default:
                     double u = VersaillesPitch(sizes[0], j);
