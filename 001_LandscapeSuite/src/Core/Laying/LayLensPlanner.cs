@@ -77,7 +77,7 @@ namespace LandscapeSuite.Core.Laying
                     Done(p, L, r, waist, 1, "the section at an edge", LensSpotKind.Edge);
                     return;
                 }
-                if (panel.Kind == EdgeHitKind.Inside || panel.Kind == EdgeHitKind.Edge || panel.Kind == EdgeHitKind.Corner)
+                if (panel != null && (panel.Kind == EdgeHitKind.Inside || panel.Kind == EdgeHitKind.Edge || panel.Kind == EdgeHitKind.Corner))
                 {
                     spot = new LensSpot { Kind = LensSpotKind.Cursor, At = st.Cursor.Value, Words = LayLens.SizeWords(a.Spec, a.MmPerUnit) };
                     live = true;
