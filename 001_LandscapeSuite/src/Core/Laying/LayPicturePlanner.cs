@@ -96,6 +96,7 @@ namespace LandscapeSuite.Core.Laying
             foreach (var a in sc.Areas)
             foreach (var l in a.Outline)
             {
+                if (l == null) continue;
                 p.Poly(a == cur ? LayInk.OutlineLit : LayInk.OutlineDim,
                     Thin(l, Math.Max(8, (int)(l.Count * scale)), u), true);
             }
