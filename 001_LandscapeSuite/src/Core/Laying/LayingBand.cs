@@ -357,7 +357,7 @@ namespace LandscapeSuite.Core.Laying
                 {
                     var isl = g.Isles[c.Island];
                     for (int i = 0; i < isl.Keys.Count; i++)
-                        if (isl.Arc[i] == c.Arc) list.AddRange(isl.Keys[i]);
+                        if (i < isl.Arc.Count && isl.Arc[i] == c.Arc) list.AddRange(isl.Keys[i]);
                 }
                 else
                 {
