@@ -33,7 +33,7 @@ namespace LandscapeSuite.Core.Laying
         /// <summary>True where the click hit nothing at all.</summary>
         public bool Nothing
             => (Edge == null || Edge.Kind == EdgeHitKind.None)
-               && ChipKey.Length == 0 && !Loupe && Shape < 0 && !Field;
+               && ChipKey.Length == 0 && !Loupe && Shape < 0 && !Field && Area < 0;
     }
 
     /// <summary>The host that draws the run's pattern and answers back what
