@@ -460,7 +460,7 @@ namespace LandscapeSuite.Core.Laying
             if (run != null && run.Areas.Count > 1) return new[] { item, f.AreaCount.ToString(Inv) + (f.AreaCount == 1 ? " area" : " areas") + (f.RunM2 > 0 ? " · " + A2(f.RunM2) : "") + " · " + (f.FloorCount.ToString(Inv) + (f.FloorCount == 1 ? " floor" : " floors")), "this one: " + A2(f.AreaM2) };
             var area = Many(f.AreaCount, "area", "areas") + " · " + A2(f.AreaM2);
             if (run != null && run.OutOfDate) area = "Out of Date: field + band";
-            else if (run != null && run.Part == LayPart.Band) area = "band " + L2(f.BandLengthM) + " · field " + N2(f.FieldM2);
+            else if (run != null && run.Part == LayPart.Band) area = "band " + L2(f.BandLengthM) + " · field " + A2(f.FieldM2);
             return new[] { item, variant, area };
         }
 
