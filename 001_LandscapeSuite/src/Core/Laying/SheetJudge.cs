@@ -507,8 +507,12 @@ namespace LandscapeSuite.Core.Laying
             if (p.Kind == PaperKind.Hatch && p.Loops != null)
             {
                 int seen = 0;
-                foreach (var l in p.Loops) foreach (var v in l)
-                { if (vp.Shows(v)) return true; if (++seen > 256) return false; }
+                foreach (var l in p.Loops)
+                {
+                    foreach (var v in l)
+                    { if (vp.Shows(v)) return true; if (++seen > 256) break; }
+                    if (seen > 256) break;
+                }
                 // This catches a hatch that encloses the whole window, with no vertex or middle
                 // inside it. Only its first loop is tested.
                 var c = vp.Layer2.FromPaper(vp.PaperCentre);
