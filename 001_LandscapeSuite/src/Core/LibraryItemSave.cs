@@ -113,27 +113,28 @@ namespace LandscapeSuite.Core
 
                     // Units: only for a drawing, and only when they changed to something other
                     // than "unitless".
+                    var drawing = moveTo ?? srcFull;
                     if (units != (def.Units ?? "unitless") && units != "unitless"
-                        && dest.ToLowerInvariant().EndsWith(".dwg") && File.Exists(dest))
+                        && drawing.ToLowerInvariant().EndsWith(".dwg") && File.Exists(drawing))
                     {
                         try
                         {
                             using (var db = new Autodesk.AutoCAD.DatabaseServices.Database(false, true))
                             {
-                                SafeRead.Read(db, dest, Autodesk.AutoCAD.DatabaseServices.FileOpenMode.OpenForReadAndWriteShare, true, null);
+                                SafeRead.Read(db, drawing, Autodesk.AutoCAD.DatabaseServices.FileOpenMode.OpenForReadAndWriteShare, true, null);
                                 // The file is released before SaveOver writes over the same path.
                                 db.CloseInput(true);
                                 db.Insunits = BlockHarvester.UnitsFromShort(units);
                                 // A refused units write is only a note; the save goes on and the
                                 // card still records the new units.
-                                if (!SafeDwg.SaveOver(db, dest, out var dwgWhy)) note = dwgWhy ?? "refused";   // the file is left alone
+                                if (!SafeDwg.SaveOver(db, drawing, out var dwgWhy)) note = dwgWhy ?? "refused";   // the file is left alone
                             }
                         }
                         catch (Exception ex)
                         {
                             // A units failure is caught here and never reaches the outer catch, so
                             // it cannot roll the file move back.
-                            note = SafeDwg.HeldNow(dest) ? SafeDwg.HeldWords(dest) : ex.Message;
+                            note = SafeDwg.HeldNow(drawing) ? SafeDwg.HeldWords(drawing) : ex.Message;
                         }
                     }
                 }
