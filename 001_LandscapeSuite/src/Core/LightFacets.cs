@@ -104,6 +104,11 @@ namespace LandscapeSuite.Core
             { "handrail", "Handrail" },
         };
 
+        // The words as one pattern in list order; each match takes its whole phrase, so a
+        // shorter word inside it is not read again.
+        static readonly Regex MountPattern = new Regex(string.Join("|",
+            Enumerable.Range(0, MountWords.GetLength(0)).Select(i => Regex.Escape(MountWords[i, 0]))));
+
         // The mount filter's word list: the catalogue's and the rows'
         // mounting first, else hinted from the article's type and
         // catalogue name.
@@ -115,8 +120,9 @@ namespace LandscapeSuite.Core
             {
                 if (string.IsNullOrEmpty(s)) return;
                 var low = s.ToLowerInvariant();
-                for (var i = 0; i < MountWords.GetLength(0); i++)
-                    if (low.Contains(MountWords[i, 0])) set.Add(MountWords[i, 1]);
+                foreach (Match m in MountPattern.Matches(low))
+                    for (var i = 0; i < MountWords.GetLength(0); i++)
+                        if (m.Value == MountWords[i, 0]) { set.Add(MountWords[i, 1]); break; }
             }
             Scan(prop);
             if (rows != null) foreach (var r in rows) if (r != null) Scan(r.Mounting);
