@@ -115,7 +115,8 @@ namespace LandscapeSuite.Core
                 res.Notes.Add("no Lighting root category exists — open the palette once so the library seeds, then re-run");
                 return res;
             }
-            // photos by name stem; anything after the last "__" is dropped and the first file wins.
+            // photos by name stem; anything after a last "__" that follows the brand's "__" is
+            // dropped and the first file wins.
             Dictionary<string, string> pics = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string pdir = Path.Combine(folder, "photos-all");
             if (Directory.Exists(pdir))
@@ -128,7 +129,7 @@ namespace LandscapeSuite.Core
                     // "bega__77_123". The check is > 0, so a stem that begins with "__" is kept
                     // whole.
                     int dup = stem.LastIndexOf("__", System.StringComparison.Ordinal);
-                    if (dup > 0) stem = stem.Substring(0, dup);
+                    if (dup > 0 && dup > stem.IndexOf("__", System.StringComparison.Ordinal)) stem = stem.Substring(0, dup);
                     if (!pics.ContainsKey(stem)) pics[stem] = f;
                 }
             else res.Notes.Add("no photos-all folder beside the TSVs — cards import without photographs");
