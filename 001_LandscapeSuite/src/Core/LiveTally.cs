@@ -633,9 +633,22 @@ namespace LandscapeSuite.Core
             foreach (var kv in _stones) foreach (var c in kv.Value) h += (kv.Key + c.Key).GetHashCode() * 67L + c.Value;
             foreach (var kv in _beds) foreach (var b in kv.Value) h += (kv.Key + b).GetHashCode() * 71L;
             foreach (var kv in _byHandle)
-                if (kv.Value != null && kv.Value.BorderLay != null)
-                    h += (kv.Value.BorderId + kv.Value.BorderLay).GetHashCode() * 73L;
+            {
+                var c = kv.Value; if (c == null) continue;
+                if (c.BorderLay != null)
+                    h += (c.BorderId + c.BorderLay).GetHashCode() * 73L;
+                // Band borders, mulch spots and bed loops decide band lay and area in beds.
+                if (c.BandBorder != null) h += (c.Key + "|" + c.BandBorder).GetHashCode() * 79L;
+                if (c.MulchSpot != null) h += (c.Key + "|" + Coords(c.MulchSpot)).GetHashCode() * 83L;
+                if (c.BedLoops != null) foreach (var p in c.BedLoops) h += (kv.Key + "|" + Coords(p)).GetHashCode() * 89L;
+            }
             return h;
+        }
+
+        /// <summary>The exact coordinates of one point, as text.</summary>
+        private static string Coords(double[] p)
+        {
+            return p == null ? "" : string.Join(",", p.Select(v => v.ToString("R", CultureInfo.InvariantCulture)).ToArray());
         }
 
         /// <summary>Assemble the rows in the same shape as the snapshot tallies -
