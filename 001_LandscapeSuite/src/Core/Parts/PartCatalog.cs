@@ -118,16 +118,21 @@ namespace LandscapeSuite.Core.Parts {
             // never succeed on an empty name anyway, so the result would be the same, only slower.
             if (c.Length == 0)
                 return null;
-            // The shelves are tried in build order and the first word contained in the name wins.
-            // A name holding words from two shelves therefore goes to the earlier shelf. For
-            // example, "Seat Wall" matches "seat" on Seating before the wall shelf's "seat wall"
-            // is ever tried. Reordering Build or the Words arrays changes which shelf a category
+            // The shelves are tried in build order and the first word contained in the name wins,
+            // unless a later word also contained in the name is longer and contains that word.
+            // A name holding otherwise unrelated words from two shelves goes to the earlier shelf.
+            // For example, "Seat Wall" goes to the wall shelf's "seat wall" rather than to "seat"
+            // on Seating. Reordering Build or the Words arrays changes which shelf a category
             // resolves to.
+            PartShelf hit = null;
+            string hw = null;
             foreach (PartShelf s in All)
                 foreach (string w in s.Words)
-                    if (c.Contains(w))
-                        return s;
-            return null;
+                    if (c.Contains(w) && (hw == null || (w.Length > hw.Length && w.Contains(hw)))) {
+                        hit = s;
+                        hw = w;
+                    }
+            return hit;
         }
 
         private static List<PartShelf> Build() {
