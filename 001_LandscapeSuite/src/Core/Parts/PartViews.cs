@@ -324,7 +324,7 @@ namespace LandscapeSuite.Core.Parts
                         if (level != PartLevel.Fine) break;
                         // The rail count comes from the slot's "N" value, rounded, with at least
                         // 1. For 1 the loop draws no joints.
-                        int bands = Math.Max(1, (int)Math.Round(lay.Cons.Num(p.Slot, "N")));
+                        int bands = lay.Cons == null ? 1 : Math.Max(1, (int)Math.Round(lay.Cons.Num(p.Slot, "N")));
                         for (int i = 1; i < bands; i++)
                         {
                             double z = p.Z0 + (p.Z1 - p.Z0) * i / bands;
