@@ -122,6 +122,7 @@ namespace LandscapeSuite.Core.Parts
                 {
                     int side = Straight(spec.V("A"));
                     if (seat == "Front") return side;
+                    if (seat == "Both Sides") return 2 * side;
                     return 4 * side;
                 }
                 case "circle":
@@ -284,12 +285,20 @@ namespace LandscapeSuite.Core.Parts
                     }
                 }
 
+                // A rounded rectangle's corners take R off both ends of each edge, matching PlacesOf.
+                double cut = spec.Kind == "rrect"
+                    ? Math.Min(spec.V("R"), Math.Min(spec.V("L"), spec.V("W")) / 2.0) : 0;
                 foreach (double[] e in edges)
                 {
                     double ex = e[2] - e[0], ey = e[3] - e[1];
                     double len = Math.Sqrt(ex * ex + ey * ey);
                     if (len < 1e-9) continue;
                     double ux = ex / len, uy = ey / len, nx = e[4], ny = e[5];
+                    if (cut > 0)
+                    {
+                        e[0] += ux * cut; e[1] += uy * cut;
+                        len -= 2 * cut;
+                    }
                     // A polygon keeps at least one place a side, matching PlacesOf.
                     int count = poly ? Math.Max(1, Straight(len)) : Straight(len);
                     for (int i = 0; i < count; i++)
