@@ -135,9 +135,10 @@ namespace LandscapeSuite.Core.Placing
             if (got.Count > 0) return got;
             // nothing fitted: the point farthest from the boundary, on a grid of twelve cells across
             area.Bounds(out double minX, out double minY, out double maxX, out double maxY);
-            // The 1e-9 floor keeps the scan from looping forever on a figure with zero width or
-            // height.
-            double cell = Math.Max(1e-9, Math.Min(maxX - minX, maxY - minY) / 12);
+            // A figure with zero width or height gets no scan, so the scan cannot loop forever on
+            // it.
+            double span = Math.Min(maxX - minX, maxY - minY);
+            double cell = span > 0 ? span / 12 : double.PositiveInfinity;
             double best = -1; var p = new LayPt((minX + maxX) / 2, (minY + maxY) / 2);
             for (double y = minY + cell / 2; y <= maxY; y += cell)
                 for (double x = minX + cell / 2; x <= maxX; x += cell)
