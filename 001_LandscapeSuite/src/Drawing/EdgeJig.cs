@@ -244,7 +244,7 @@ namespace LandscapeSuite.Drawing
     /// Mouse jig for turning a block to face the way the surveyor points: the block stands
     /// where it was picked and turns to follow the cursor. <see cref="AngleDeg"/> is the
     /// direction taken from the block's own point to the cursor (CAD angle), and on Enter
-    /// <see cref="Clicked"/> is false: the angle is left as it was found.
+    /// <see cref="Clicked"/> is false: the angle shown is kept.
     /// </summary>
     internal sealed class MouseTurnJig : EntityJig
     {
@@ -257,8 +257,8 @@ namespace LandscapeSuite.Drawing
         /// <summary>The direction the surveyor pointed, in CAD degrees; the angle as found until
         /// he points.</summary>
         public double AngleDeg { get { return _deg; } }
-        /// <summary>Whether a mouse click ended the sweep; false on Enter, the angle the
-        /// block was drawn at is what stands then.</summary>
+        /// <summary>Whether a mouse click ended the sweep; false on Enter, the angle shown
+        /// is what stands then.</summary>
         public bool Clicked { get; private set; }
 
         public MouseTurnJig(BlockReference bref, Point3d atWcs, Point3d baseUcs, string name,
@@ -282,7 +282,7 @@ namespace LandscapeSuite.Drawing
             BlockPlacer.Quiet(jo.Keywords);
             PromptPointResult pr = prompts.AcquirePoint(jo);
             if (pr.Status == PromptStatus.Keyword) return SamplerStatus.OK;
-            // On Enter the angle stays the seed angle, so AngleDeg still holds the angle as found.
+            // On Enter the angle is left as last shown, so AngleDeg holds the angle kept.
             if (pr.Status == PromptStatus.None) { Clicked = false; return SamplerStatus.OK; }
             if (pr.Status != PromptStatus.OK) return SamplerStatus.Cancel;
             // PlaceTurn.AngleDeg is given the current angle as well as the two points, so it can

@@ -112,13 +112,13 @@ namespace LandscapeSuite.Core.Placing
             return StartDeg(null, ucsDeg);
         }
 
-        // The angle the place is finished at (K #14): a click or a keyword keeps the angle shown,
-        // otherwise the seed angle; the returned angle is normalised.
+        // The angle the place is finished at (K #14): a click, a keyword or Enter keeps the angle shown,
+        // the seed angle only when no angle was shown; the returned angle is normalised.
         public static double AfterTurn(bool clicked, bool keyword, double shownDeg, double seedDeg)
         {
-            // A click or a keyword keeps what the user saw; anything else, such as a bare Enter,
-            // returns to the seed.
-            return RunStations.Norm(clicked || keyword ? shownDeg : seedDeg);
+            // A click, a keyword or a bare Enter keeps what the user saw; only when no angle was
+            // shown does it return to the seed.
+            return RunStations.Norm(clicked || keyword || !double.IsNaN(shownDeg) ? shownDeg : seedDeg);
         }
 
         // Whether the turn's loop ends the run (K #15): a cancel or an error.
