@@ -188,6 +188,11 @@ namespace LandscapeSuite.Core.Placing
                 }
             }
 
+            if ((t != null && Takes(t, OnWall)) || string.Equals(OnWall, current, StringComparison.OrdinalIgnoreCase))
+            {
+                ways.Add(OnWallWay);
+            }
+
             return ways;
         }
 
