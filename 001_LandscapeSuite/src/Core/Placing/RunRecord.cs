@@ -146,6 +146,22 @@ namespace LandscapeSuite.Core.Placing
             return sb.ToString();
         }
 
+        private static string Unescape(string s)
+        {
+            var sb = new StringBuilder(s.Length);
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '\\' && i + 1 < s.Length && (s[i + 1] == 'n' || s[i + 1] == '\\'))
+                {
+                    sb.Append(s[i + 1] == 'n' ? '\n' : '\\');
+                    i++;
+                }
+                else
+                    sb.Append(s[i]);
+            }
+            return sb.ToString();
+        }
+
         private static void Kv(StringBuilder sb, string k, string v)
         {
             // Backslash is doubled before newlines are escaped, so a value holding a literal "\n"
@@ -194,9 +210,8 @@ namespace LandscapeSuite.Core.Placing
                 if (eq <= 0)
                     continue;
                 string key = line.Substring(0, eq);
-                // A value of a backslash then "n" becomes "\\n" when written, and this unescaping
-                // turns it back into a newline, so that one pair does not read back as written.
-                string value = line.Substring(eq + 1).Replace("\\n", "\n").Replace("\\\\", "\\");
+                // Escapes are read in one pass, so a written "\\n" comes back as a backslash then "n".
+                string value = Unescape(line.Substring(eq + 1));
                 switch (key)
                 {
                     case "id": rec.Id = value; break;
