@@ -327,7 +327,7 @@ namespace LandscapeSuite.Core
             if (s.StartsWith("-")) { r.Why = "card density \"" + raw + "\" is negative — not a density"; return r; }
 
             double firstNum;
-            if (!FirstValue(s, out firstNum) || firstNum <= 0)
+            if (!FirstValue(Regex.Replace(s, @"m2(?!\d)", "m"), out firstNum) || firstNum <= 0)
             {
                 r.Why = "card density \"" + raw + "\" has no number in it";
                 return r;
