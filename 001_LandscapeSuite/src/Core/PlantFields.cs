@@ -454,10 +454,13 @@ namespace LandscapeSuite.Core
         {
             var list = new List<string>();
             if (string.IsNullOrWhiteSpace(multi)) return list;
-            // Slash counts as a separator, so a stored vocabulary word that itself holds "/" (such
-            // as "Blue/Blue-green" or "White/Creamy") comes back as two words and will not match
-            // its chip.
-            var parts = multi.Split(new[] { ',', '/', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            // Slash counts as a separator too, except within an offered vocabulary word that itself
+            // holds "/" (such as "Blue/Blue-green" or "White/Creamy"), which is kept whole so it
+            // matches its chip.
+            var parts = new List<string>();
+            foreach (var piece in multi.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+                if (IsOfferedWord(piece.Trim())) parts.Add(piece);
+                else parts.AddRange(piece.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
             foreach (var p in parts)
             {
                 var w = p.Trim();
@@ -470,6 +473,15 @@ namespace LandscapeSuite.Core
                 if (!dup) list.Add(w);
             }
             return list;
+        }
+
+        private static bool IsOfferedWord(string w)
+        {
+            foreach (var f in All)
+                if (f.Vocab != null)
+                    foreach (var v in f.Vocab)
+                        if (string.Equals(v, w, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
         }
 
         /// <summary>Joins the words with "," and a space, skipping blank ones.</summary>
