@@ -521,8 +521,8 @@ namespace LandscapeSuite.Core
                 // A card with no slots needs photographs only if the page has some.
                 if (slots.Count == 0) return p.Photos != null && p.Photos.Count > 0;
                 if (p.Photos == null) return false;
-                // More photographs on the page than filed slots means some were never filed.
-                if (p.Photos.Count > slots.Count) return true;
+                // More photographs on the page than filed slots, counting only as many as there are slots, means some were never filed.
+                if (Math.Min(p.Photos.Count, PlantFields.PhotoSlots.Length) > slots.Count) return true;
                 return AnyRecut(p);
             }
             catch { return false; }
