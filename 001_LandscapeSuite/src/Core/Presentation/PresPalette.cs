@@ -90,6 +90,8 @@ namespace LandscapeSuite.Core.Presentation {
         // The word itself first: "Pink" always reads Pink, never an average.
         static string FirstKnown(Dictionary<string, string> table, string words) {
             if (string.IsNullOrEmpty(words)) return null;
+            // A whole name that is itself a key (even one holding a comma) wins before any split.
+            if (table.ContainsKey(words.Trim())) return words.Trim();
             // Words may be separated by comma, semicolon or bar; empty pieces are dropped.
             foreach (string part in words.Split(new[] { ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries)) {
                 string t = part.Trim();
