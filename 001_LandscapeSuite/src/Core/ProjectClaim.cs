@@ -473,6 +473,7 @@ namespace LandscapeSuite.Core
                         catch { }
                         return false;
                     }
+                    return false;
                 }
             }
 
