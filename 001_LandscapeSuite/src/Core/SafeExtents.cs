@@ -44,9 +44,11 @@ namespace LandscapeSuite.Core
         {
             // A null id is never a key in any bag, so there is nothing to remove.
             if (btrId.IsNull) return;
+            // A definition may be nested in others whose boxes were built from its own, so a bag
+            // that held it drops every box it has.
             lock (_defs)
                 foreach (var bag in _defs.Values)
-                    bag.Remove(btrId);
+                    if (bag.Remove(btrId)) bag.Clear();
         }
 
         /// <summary>
