@@ -941,9 +941,7 @@ namespace LandscapeSuite.Core
             // Length goes after Pieces, then Cutting List after Length when it is absent. Example:
             // [code, qty] becomes [code, qty, pieces, run, cutlist].
             if (!next.Contains("cutlist")) next.Insert(p + 2, "cutlist");
-            // Written under Hardscape even when called for site elements. Site elements' own
-            // stored order is not touched here.
-            Db.SetSetting("sched_order_" + ScheduleType.Hardscape, string.Join(",", next.ToArray()));
+            // The caller stores the new order under its own schedule type.
             Db.SetSetting(EdgesShownKey, "1");
             return next;
         }
@@ -959,7 +957,10 @@ namespace LandscapeSuite.Core
                 if (!IsHardLike(type) || counts == null || !byKey.ContainsKey("pieces")) return selected;
                 if (Db.GetCurrentProject() == null) return selected;
                 // Edges go first. It may add Pieces itself, and the check below then sees it.
+                List<string> beforeEdges = selected;
                 selected = WithEdges(counts, selected, byKey);
+                if (!ReferenceEquals(beforeEdges, selected))
+                    Db.SetSetting("sched_order_" + type, string.Join(",", selected.ToArray()));
                 // Only rows with counted pieces bring the column. A table without pieces stays as
                 // chosen.
                 if (selected.Contains("pieces") || !counts.Exists(c => c != null && c.Pieces > 0)) return selected;
