@@ -39,7 +39,7 @@ namespace LandscapeSuite.Core.SetOut
         {
             // Until found is confirmed, the stamp's own coordinates are used. A tag whose point is
             // missing is judged against what it last printed.
-            var j = new CoordJudged { Handle = handle, Stamp = d, X = d.X, Y = d.Y, Z = d.Z };
+            var j = new CoordJudged { Handle = handle, Stamp = d, X = d != null ? d.X : x, Y = d != null ? d.Y : y, Z = d != null ? d.Z : z };
             if (found) { j.X = x; j.Y = y; j.Z = z; }
             string e2, n2; CoordFormat.Lines(sys, j.X, j.Y, prefix, decimals, out e2, out n2);
             j.East = e2; j.North = n2;
