@@ -58,6 +58,7 @@ namespace LandscapeSuite.Core
             {
                 double inside = Den(t.Substring(open + 1, close - open - 1));
                 if (inside > 0D) return inside;
+                t = t.Remove(open, close - open + 1);
             }
             var parts = t.Split(':');
             // Anything other than exactly one colon gives 0, which callers treat as no scale.
