@@ -232,9 +232,10 @@ namespace LandscapeSuite.Core {
       var dx = b.Cx - a.Cx; var dy = b.Cy - a.Cy;
       var ex = dx * cos + dy * sin;
       var ey = -dx * sin + dy * cos;
-      // Frames turned by more than 45° against a have their width and height swapped, so b's size
-      // is measured along a's axes. For example, a at 0° and b at 90° are swapped.
-      bool sideways = Math.Abs(b.A - a.A) % 180.0 > 45;
+      // Frames turned by more than 45° from a's axes, modulo 180°, have their width and height
+      // swapped, so b's size is measured along a's axes. For example, a at 0° and b at 90° are swapped.
+      var turn = Math.Abs(b.A - a.A) % 180.0;
+      bool sideways = turn > 45 && turn < 135;
       double hb = sideways ? b.H : b.W, vb = sideways ? b.W : b.H;
       // L, R, B and T describe the overlap of both frames in a's axes. When they do not overlap,
       // there is no seam and the method returns null.
