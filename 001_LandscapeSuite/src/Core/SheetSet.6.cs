@@ -493,7 +493,15 @@ namespace LandscapeSuite.Core
         /// current office naming and categories and only replaces the issue words and code.</summary>
         public static void SaveOfficeIssueWords(IDictionary<string, string> status, bool code)
         {
-            var o = LoadOffice() ?? new OfficeStd();   // preserve the office's naming; start from it
+            var o = LoadOffice();                      // preserve the office's naming; start from it
+            if (o == null)
+            {
+                // a stored standard that could not be read is left as it is rather than overwritten,
+                // and the caller is told the words were not saved
+                if (!string.IsNullOrWhiteSpace(Db.GetSetting(OfficeKey)))
+                    throw new InvalidOperationException("the office standard could not be read, so it was left as it is");
+                o = new OfficeStd();
+            }
             var merged = CopyNaming(o.Nm);             // then put the issue words on top
             merged.IssueStatus = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Blank issue words are dropped and the rest are trimmed. The map is rebuilt, not
