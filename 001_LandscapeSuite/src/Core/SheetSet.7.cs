@@ -500,7 +500,17 @@ namespace LandscapeSuite.Core
             {
                 // The whole history is reloaded, added to and written back as one setting. Each
                 // call rewrites every entry.
+                string stored = Db.GetSetting(RenumKey);
                 List<SheetSet.Renumbered> list = LoadRenumbered();
+                if (!string.IsNullOrWhiteSpace(stored))
+                {
+                    // Only a history that was read in full is written back.
+                    Json.Node root = Json.Parse(stored);
+                    if (root == null || root.Items == null || root.Items.Count() != list.Count)
+                    {
+                        throw new InvalidOperationException("The renumber history could not be read in full.");
+                    }
+                }
                 list.Add(new SheetSet.Renumbered { Id = s.Id ?? "", From = from ?? "", To = to ?? "", Rev = s.Rev ?? "", Date = Iso.Today() });
                 System.Text.StringBuilder json = new System.Text.StringBuilder("[");
                 for (int i = 0; i < list.Count; i++)
