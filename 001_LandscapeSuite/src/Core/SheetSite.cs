@@ -110,9 +110,10 @@ namespace LandscapeSuite.Core
                 return new SheetSet.FitResult { Refused = "No suite item is drawn in the project's drawings yet, so there is no box to fit." };
             // The angle is kept before fitting, so the frames cut from this site line up with the
             // box just measured.
+            var oldAngle = kp.UcsAngle;
             kp.UcsAngle = ucsDeg;
             var r = SheetSet.FitToSite(kp, outline, 1.0);
-            if (r.Refused != null) return r;
+            if (r.Refused != null) { kp.UcsAngle = oldAngle; return r; }
             SheetSet.CentreOnSite(kp);
             r.Kept = SheetSet.CutCount(kp);
             kp.SiteFrom = "items";
