@@ -295,15 +295,16 @@ namespace LandscapeSuite.Core.SiteElements
             double top = y + h;
             List<PicShape> o = new List<PicShape> { R(x, y, w, h, mort) };
             int guard = 0;
-            // guard counts both row and unit iterations together. It caps the work at 400 rows and
-            // 4000 steps in total, whatever K is, including K = 0.
+            int steps = 0;
+            // guard counts row iterations and steps counts unit iterations. They cap the work at
+            // 400 rows and 4000 steps in total, whatever K is, including K = 0.
             while (top > y - 2 && guard++ < 400)
             {
                 // Rows are 0.07–0.16 K high and stones 0.11–0.33 K wide. The first stone starts up
                 // to 0.1 K left of x, so row joints do not line up at the left edge.
                 double rowH = (0.07 + rng.Next() * 0.09) * K;
                 double sx = x - rng.Next() * 0.1 * K;
-                while (sx < x + w && guard++ < 4000)
+                while (sx < x + w && steps++ < 4000)
                 {
                     double stoneW = (0.11 + rng.Next() * 0.22) * K;
                     double half = joint / 2;
