@@ -44,7 +44,7 @@ namespace LandscapeSuite.Core.SiteElements
                     CountEngine.SplitVariantKey(cp.VariantKey ?? "", out kind, out sock, out fin, out pos);
                     // The socket is swapped for "Coping" and the position left empty, so a kerb
                     // that is not a coping is read as its coping variant.
-                    spec = KerbSpec.Of(CountEngine.VariantKeyOf(kind ?? "", "Coping", fin ?? "", pos ?? "", ""), vals);
+                    spec = KerbSpec.Of(CountEngine.VariantKeyOf(kind ?? "", "Coping", fin ?? "", "", ""), vals);
                 }
                 var c = CopingSpec.Of(spec, vals, 20.0, 15.0);
                 var item = Data.Db.BlockJobFirst(cp.ItemId);
