@@ -48,14 +48,16 @@ namespace LandscapeSuite.Core.SiteUse
             // A move's target may itself be the source of an earlier move, so redirecting here
             // keeps every chain one step long: A>B then B>C leaves A>C and B>C. A blank kind on
             // the new move redirects moves of every kind.
-            foreach (var x in list) if (x.To == m.From && (m.Kind.Length == 0 || string.Equals(x.Kind, m.Kind, StringComparison.OrdinalIgnoreCase))) x.To = m.To;
+            var next = list.FirstOrDefault(x => x.From == m.To && x.To != m.From && (x.Kind.Length == 0 || string.Equals(x.Kind, m.Kind, StringComparison.OrdinalIgnoreCase)));
+            var to = next == null ? m.To : next.To;
+            foreach (var x in list) if (x.To == m.From && (m.Kind.Length == 0 || string.Equals(x.Kind, m.Kind, StringComparison.OrdinalIgnoreCase))) x.To = to;
             // Redirecting can turn a move into its own reverse, for example C>B followed by B>C
             // makes C>C, and such a move would map a wear onto itself.
             list.RemoveAll(x => x.From == x.To);
             // Keeping both A>B and B>A would let the two moves undo each other depending on which
             // one is met first.
             list.RemoveAll(x => x.From == m.To && x.To == m.From && string.Equals(x.Kind, m.Kind, StringComparison.OrdinalIgnoreCase));
-            list.Add(new UsageMove(m.From, m.To, m.Kind));
+            list.Add(new UsageMove(m.From, to, m.Kind));
             return list;
         }
 
