@@ -74,7 +74,8 @@ namespace LandscapeSuite.Core.TitleBlocks
                         // label text.
                         for (int i = 1; i < live; i++) AddLine(dw, p.X + i * w, p.Y, p.X + i * w,
                                                                label ? below + 0.6 : bottom, false);
-                        foreach (var f in mine)
+                        // Only numbered fields have a cell to sit in.
+                        foreach (var f in mine.Where(g => g.Index >= 0))
                             dw.Attrs.Add(new TbAttrPlace { Field = f, X = p.X + (f.Index + 0.5) * w,
                                 Y = p.Y + Math.Max(0.8, ((label ? below : bottom) - p.Y - th) / 2),
                                 H = th, Just = "C", Width = w - 0.8 });
