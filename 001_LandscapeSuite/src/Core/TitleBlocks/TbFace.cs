@@ -194,9 +194,11 @@ public static class TbFace
         // a box 40 wide cuts at 10.5. The floor of 8 on W above leaves both parts at least 4 wide.
         double cut = Math.Round(Math.Max(4, Math.Min(b.W - 4, atX)) * 2) / 2;   // half millimetres
         bool right = atX >= b.W / 2;    // a cut in the right half gives the new box the right part
+        int k = boxes.Count + 1;
+        while (boxes.Any(o => o != null && o.Id == "x" + k + "_" + b.Id)) k++;
         var n = new TbBox
         {
-            Id = "x" + (boxes.Count + 1) + "_" + b.Id, Name = name ?? "Your Words", Group = group ?? "office",
+            Id = "x" + k + "_" + b.Id, Name = name ?? "Your Words", Group = group ?? "office",
             ComesFrom = comesFrom ?? "Your Words", TypedIn = "this window", Value = value ?? "",
             TextMm = b.TextMm, Y = b.Y, H = b.H, Was = "(new)", Label = (name ?? "").ToUpperInvariant() + ":"
         };
