@@ -234,13 +234,14 @@ namespace LandscapeSuite.Core
             // TickCount wraps after about 24.9 days. The at - k.At >= 0 test rejects an entry
             // whose difference went negative, so a wrapped clock only costs a fresh read.
             int at = Environment.TickCount;
+            bool det = ActiveIsDetail();
             lock (_kept)
                 if (_kept.TryGetValue(t, out Kept k))
                 {
                     // LibraryStamp: a write bumps it, so the memo cannot
                     // outlive the data it was made of; the fence bounds how
                     // long an answer is kept at all.
-                    if (k.Stamp == Stamp() && at - k.At >= 0 &&
+                    if (k.Stamp == Stamp() && k.Detail == det && at - k.At >= 0 &&
                         at - k.At < PickFenceMs)
                         return k.Value;
                 }
@@ -251,7 +252,6 @@ namespace LandscapeSuite.Core
             {
                 // A detail drawing also consults the Detail row; otherwise rd stays "" and only
                 // the Plan row counts.
-                bool det = ActiveIsDetail();
                 string r  = LayerKinds.Row(t.Domain, t.Kind, "Plan");
                 string rd = det ? LayerKinds.Row(t.Domain, t.Kind, "Detail") : "";
                 v = Resolve(det, rd, r, t.Default);
@@ -269,7 +269,7 @@ namespace LandscapeSuite.Core
             }
             // Two threads can both miss and both write; the later write wins, which is harmless
             // because both values are current.
-            lock (_kept) _kept[t] = new Kept { Value = v, At = at, Stamp = Stamp() };
+            lock (_kept) _kept[t] = new Kept { Value = v, At = at, Stamp = Stamp(), Detail = det };
             return v;
         }
 
@@ -363,6 +363,7 @@ namespace LandscapeSuite.Core
             public string Value;
             public int At;
             public int Stamp;
+            public bool Detail;
         }
     }
 }
