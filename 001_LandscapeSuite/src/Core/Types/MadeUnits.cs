@@ -268,8 +268,8 @@ namespace LandscapeSuite.Core.Types
         public static double NumberIn(double mm, string unit)
         {
             string u = Or(unit);
-            // Imperial always gives inches, even for "ft", so NumberIn and MmFrom disagree for
-            // "ft": MmFrom multiplies by 304.8.
+            // Imperial always gives inches, even for "ft"; MmFrom reads imperial values back as
+            // inches too.
             return IsImperial(u) ? mm / MmPerInch : mm / PerUnit(u);
         }
 
@@ -277,7 +277,8 @@ namespace LandscapeSuite.Core.Types
         /// <see cref="NumberIn"/>.</summary>
         public static double MmFrom(double value, string unit)
         {
-            return value * PerUnit(Or(unit));
+            string u = Or(unit);
+            return IsImperial(u) ? value * MmPerInch : value * PerUnit(u);
         }
 
         /// <summary>Lengths joined " × " in the project's unit, the unit once at the end (none
