@@ -209,7 +209,7 @@ namespace LandscapeSuite.Core
                 // 17.
                 int s = k == free.Count - 1 ? budget - used
                     : (int)Math.Round(sum > 0 ? (double)mix[i].Share / sum * budget : (double)budget / free.Count, MidpointRounding.AwayFromZero);
-                mix[i].Share = Math.Max(0, s);
+                mix[i].Share = Math.Max(0, Math.Min(s, budget - used));
                 used += mix[i].Share;
             }
         }
