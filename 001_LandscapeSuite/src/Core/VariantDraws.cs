@@ -20,11 +20,11 @@ namespace LandscapeSuite.Core {
 
         /// <summary>
         /// A field-by-field copy so the new variant can be changed without touching the one it
-        /// starts like. PaperMm is not carried over, so a copy always has the default paper size.
+        /// starts like. PaperMm is carried over, so a copy keeps the source's paper size.
         /// </summary>
         public static AllocatedHatch Copy(AllocatedHatch a) {
             return new AllocatedHatch { Slot = a.Slot, Pattern = a.Pattern, Scale = a.Scale, Angle = a.Angle, Color = a.Color, Transparency = a.Transparency,
-                Shapes = a.Shapes, OffX = a.OffX, OffY = a.OffY, OriginX = a.OriginX, OriginY = a.OriginY };
+                Shapes = a.Shapes, OffX = a.OffX, OffY = a.OffY, OriginX = a.OriginX, OriginY = a.OriginY, PaperMm = a.PaperMm };
         }
 
         /// <summary>What a variant starts like — read BY the variant it begins as. Filling one of them that has

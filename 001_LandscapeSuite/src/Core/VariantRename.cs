@@ -192,9 +192,10 @@ namespace LandscapeSuite.Core {
             try {
                 foreach (AllocatedHatch h in Db.GetBlockHatches(blockId, oldKey)) {
                     // Hatches are copied as they are, including any scale of zero, with no default
-                    // of 1 as in VariantDraws.Write. Paper size is not carried over.
+                    // of 1 as in VariantDraws.Write. A typed paper size is carried over too.
                     Db.SetBlockHatch(blockId, newKey, h.Slot, h.Pattern, h.Scale, h.Angle, h.Color, h.Transparency);
                     if (h.OriginX != 0 || h.OriginY != 0) { try { Db.SetBlockHatchOrigin(blockId, newKey, h.Slot, h.OriginX, h.OriginY); } catch { } }
+                    if (h.PaperMm > 0) { try { Db.SetBlockHatchPaper(blockId, newKey, h.Slot, h.PaperMm); } catch { } }
                 }
                 // the joint follows the work
                 try {
