@@ -114,10 +114,10 @@ namespace LandscapeSuite.Core {
 
         /// <summary>Project drawings that are not open and still count the old key — path → quantity.</summary>
         public static Dictionary<string, int> StrandedClosedFiles(string blockId, string blockName, string oldKey) {
-            // An empty old key is not looked for, so nothing is reported as stranded.
+            // An empty or null old key is looked for as the blank variant, like any other key.
             Dictionary<string, int> closed = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             try {
-                if (string.IsNullOrEmpty(oldKey)) return closed;
+                if (string.IsNullOrEmpty(oldKey)) oldKey = "";
                 HashSet<string> workPaths = OpenPaths();
                 foreach (DrawingCountRow r in QuotingRows(blockId, blockName, oldKey)) {
                     // The count row's path is made full before it is compared with the open paths,
