@@ -110,8 +110,8 @@ namespace LandscapeSuite.Core.Walkways
                     double dd = CarParkGeom.SegDist(p, o, c);
                     if (dd < best) { best = dd; d0 = o; d1 = c; }
                 }
-            // Each side reaches out by the full width, never less than 1500.
-            double half = Math.Max(1500, widthMm);
+            // Each side reaches out by half the width, never less than 1500.
+            double half = Math.Max(1500, widthMm / 2.0);
             // Within 50 of a boundary edge the station counts as lying on it.
             if (best <= 50)
             {
