@@ -215,7 +215,7 @@ namespace LandscapeSuite.Core.Walkways
                 int had = host.Count;
                 if (!w.IsStrip)
                 {
-                    if (g == null) g = WalkwayGround.Of(L, null, null, null, null);
+                    g = WalkwayGround.Of(L, null, null, null, null);
                     foreach (Short s in AutoSpans(g, line, p))
                         if (!host.Any(a => CarParkGeom.InPoly(a, s.Island.Q)))
                             host.Add(line.PointAt((s.S0 + s.S1) / 2)); // one per island
