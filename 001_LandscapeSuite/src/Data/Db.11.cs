@@ -992,8 +992,8 @@ namespace LandscapeSuite.Data
                     foreach (string[] mv in new[] { new[] { "install_height_m", "mature_height_min_m" },
                                                     new[] { "install_spread_m", "mature_spread_min_m" } })
                     {
-                        // ON CONFLICT DO NOTHING keeps a mature value that is already stored. The
-                        // install field is blanked afterwards whether or not its value was copied.
+                        // ON CONFLICT fills a blank mature row and keeps a mature value that is
+                        // already stored. The install field is blanked afterwards.
                         ExecParam(c, @"INSERT INTO block_props(block_id, field, value)
                                        SELECT p.block_id, $to, p.value
                                          FROM block_props p
@@ -1003,7 +1003,8 @@ namespace LandscapeSuite.Data
                                         WHERE p.field = $from
                                           AND r.name = 'Softscape'
                                           AND COALESCE(TRIM(p.value),'') <> ''
-                                       ON CONFLICT(block_id, field) DO NOTHING;",
+                                       ON CONFLICT(block_id, field) DO UPDATE SET value = excluded.value
+                                        WHERE COALESCE(TRIM(block_props.value),'') = '';",
                             new[] { "$to", mv[1], "$from", mv[0] });
                         // The install value is cleared rather than deleted, so the row stays and
                         // holds ''.
