@@ -33,9 +33,9 @@ namespace LandscapeSuite.Data
             }
             // Rows are gathered first and updated afterwards, so the reader is closed before any
             // write runs. Each update matches on block_id and variant_key, so rows that share both
-            // values all receive the one id made for that pair.
+            // values and lack an id all receive the one id made for that pair.
             foreach (string[] z in rows)
-                ExecParam(c, "UPDATE " + bv + " SET variant_id=$i WHERE block_id=$b AND variant_key=$vk;",
+                ExecParam(c, "UPDATE " + bv + " SET variant_id=$i WHERE block_id=$b AND variant_key=$vk AND COALESCE(variant_id,'')='';",
                     "$i", Guid.NewGuid().ToString("N"), "$b", z[0], "$vk", z[1]);
         }
 
