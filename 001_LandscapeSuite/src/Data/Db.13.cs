@@ -467,9 +467,11 @@ namespace LandscapeSuite.Data
 
                         // If the move fails, the address is not updated, because the UPDATE comes
                         // after the move. A sidecar problem does not block that update.
+                        bool moved = false;
                         try
                         {
                             File.Move(p, np);
+                            moved = true;
                             // WAL and SHM sidecars follow the main file so that uncheckpointed
                             // writes still belong to it. A failed sidecar move is ignored.
                             foreach (string sfx in new[] { "-wal", "-shm" })
@@ -484,8 +486,16 @@ namespace LandscapeSuite.Data
                                 cmd.ExecuteNonQuery();
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            // The address still names the old file, so the file goes back under it.
+                            if (moved)
+                            {
+                                try { File.Move(np, p); } catch { }
+                                foreach (string sfx in new[] { "-wal", "-shm" })
+                                    try { if (File.Exists(np + sfx) && !File.Exists(p + sfx)) File.Move(np + sfx, p + sfx); } catch { }
+                            }
+                            Fault.Note("Db.MigrateProjectFileExtensions — " + p, ex);
                         }
                     }
                 }
