@@ -496,12 +496,12 @@ namespace LandscapeSuite.Data
             using (var c = Open())
             using (var cm = c.CreateCommand())
             {
-                // In project scope the library half is limited to the base variant, while the
-                // project half matches any variant. LIMIT 1 applies to the whole UNION ALL, so the
+                // In project scope both the library half and the project half match any
+                // variant. LIMIT 1 applies to the whole UNION ALL, so the
                 // first hit ends the scan.
                 cm.CommandText = pid.Length > 0
                     ? @"SELECT 1 FROM block_hatches
-                        WHERE block_id=$b AND variant_key='' AND slot IN (0,1)
+                        WHERE block_id=$b AND slot IN (0,1)
                         UNION ALL
                         SELECT 1 FROM project_hatches
                         WHERE project_id=$p AND block_id=$b AND slot IN (0,1)
