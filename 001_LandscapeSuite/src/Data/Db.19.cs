@@ -223,14 +223,13 @@ public static Dictionary<string, List<string>> GetAllocatedVariantsAll()
                 { ExecParam(conn, @"DELETE FROM project_hatches
                                    WHERE project_id=$p AND block_id=$b AND variant_key=$vk;",
                       "$p", pid, "$b", blockId, "$vk", variantKey ?? ""); return; }
-                // With a project open, its own basic allocation is cleared too.
+                // With a project open, only its own basic allocation is cleared.
                 if (pid.Length > 0)
-                    ExecParam(conn, @"DELETE FROM project_hatches
+                { ExecParam(conn, @"DELETE FROM project_hatches
                                        WHERE project_id=$p AND block_id=$b AND variant_key='';",
-                              "$p", pid, "$b", blockId);
-                // This runs when no project is open, or for the basic variant even with one open,
-                // so clearing the basic allocation inside a project also clears the app's basic
-                // row.
+                              "$p", pid, "$b", blockId); return; }
+                // This runs only when no project is open, so clearing the basic allocation inside
+                // a project leaves the app's basic row in place.
                 ExecParam(conn,
                     @"DELETE FROM block_hatches
                                    WHERE block_id=$b AND variant_key=$vk;",
