@@ -31,15 +31,16 @@ namespace LandscapeSuite.Data
             EnsureCreated();
             if (string.IsNullOrEmpty(blockId) || string.IsNullOrEmpty(categoryId)) return false;
 
-            // A category change must reach every view of the library.
-            LibraryChanged();
             using var c = Open();
             using var cmd = c.CreateCommand();
             cmd.CommandText = @"UPDATE blocks SET category_id=$c
                                      WHERE id=$b AND category_id <> $c;";
             cmd.Parameters.AddWithValue("$b", blockId);
             cmd.Parameters.AddWithValue("$c", categoryId);
-            return cmd.ExecuteNonQuery() > 0;
+            int n = cmd.ExecuteNonQuery();
+            // A category change must reach every view of the library.
+            if (n > 0) LibraryChanged();
+            return n > 0;
         }
 
         public static void DeleteLightVariantsFor(string blockId)
