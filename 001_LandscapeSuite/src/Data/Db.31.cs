@@ -47,6 +47,7 @@ namespace LandscapeSuite.Data
                 // The marker is checked first, so once it reads "1" a later open neither reads
                 // settings nor copies the file.
                 if (string.IsNullOrEmpty(pid) || ProjectMeta(pid, ThrowsMmMarker) == "1") return;
+                if (!string.Equals(ScopeId(), pid, StringComparison.Ordinal)) return;
                 string unit;
                 int n = ThrowsToMmProject(pid, out unit);
                 // The marker is written only after the move returns. A failed copy or write throws
