@@ -259,7 +259,9 @@ namespace LandscapeSuite.Data
                         moved++;
                     }
                 }
+                _scanFoldFailed = false;
                 moved += FoldScanSpellings(pid);
+                if (_scanFoldFailed) throw new InvalidOperationException("scan rows were not folded");
                 // The marker is only set after every step has succeeded. A throw skips it, so the
                 // fold runs again on the next open.
                 SetProjectMeta(pid, PathFoldMarker, "1");
@@ -284,6 +286,8 @@ namespace LandscapeSuite.Data
             try { return Path.GetFullPath(p).ToLowerInvariant(); }
             catch { return (p ?? "").Trim().ToLowerInvariant(); }
         }
+
+        [ThreadStatic] private static bool _scanFoldFailed;
 
         /// <summary>
         /// Folds scan, count and style rows stored under a path spelling that is not in the drawing
@@ -346,7 +350,7 @@ namespace LandscapeSuite.Data
                                     else
                                         ExecParam(c, t[2], "$s", raw);
                                 }
-                                catch { }
+                                catch { throw; }
                             merged++;
                         }
                         Exec(c, "COMMIT;");
@@ -360,6 +364,7 @@ namespace LandscapeSuite.Data
             }
             catch (Exception ex)
             {
+                _scanFoldFailed = true;
                 Fault.Note("Db.FoldScanSpellings — snapshots under another spelling were not folded", ex);
             }
             return merged;
