@@ -185,17 +185,21 @@ public static partial class Db
         }
         else
         {
-            // Only the first character of each letter is compared. Withdrawing C while A and B
-            // remain gives newTop "B". A two-letter rev such as AA is judged by its "A".
-            char rl = char.ToUpperInvariant(rev.Trim()[0]);
+            // Letters are compared by RevValue. Withdrawing C while A and B remain gives newTop
+            // "B". A two-letter rev such as AA is judged as a whole, above Z.
+            int rl = RevValue(rev);
+            int best = 0;
             foreach (ProjectRevision r in GetRevisions(projectId))
             {
                 if (r.Id == id || string.IsNullOrEmpty(r.Rev)) continue;
-                char x = char.ToUpperInvariant(r.Rev.Trim()[0]);
-                // This keeps the highest first letter below the withdrawn one. '\0' stands for
-                // none found yet.
-                if (x < rl && x > (newTop.Length > 0 ? newTop[0] : '\0'))
-                    newTop = x.ToString();
+                int x = RevValue(r.Rev);
+                // This keeps the highest letter below the withdrawn one. 0 stands for none found
+                // yet.
+                if (x < rl && x > best)
+                {
+                    best = x;
+                    newTop = RevLetters(x);
+                }
             }
         }
 
