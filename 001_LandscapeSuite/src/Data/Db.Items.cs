@@ -321,7 +321,9 @@ namespace LandscapeSuite.Data
                     // machine. Without it, a decimal comma could turn identical items into
                     // "different" ones.
                     sb.Append(col).Append('=')
-                      .Append(Convert.ToString(row[col], CultureInfo.InvariantCulture))
+                      .Append(row[col] is byte[]
+                          ? Convert.ToBase64String((byte[])row[col])
+                          : Convert.ToString(row[col], CultureInfo.InvariantCulture))
                       .Append('\x01');
                 }
                 keyed.Add(sb.ToString());
