@@ -575,9 +575,9 @@ namespace LandscapeSuite.Data
                     using (SqliteCommand cmd = conn.CreateCommand())
                     {
                         cmd.Transaction = tx;
-                        // Counts every path, with no NOCASE, after this drawing's rows were
+                        // Counts every path, ignoring letter case, after this drawing's rows were
                         // replaced above, so the drawing's own new uses are included.
-                        cmd.CommandText = "SELECT COUNT(*) FROM proj.job_pattern_use WHERE name=$n;";
+                        cmd.CommandText = "SELECT COUNT(*) FROM proj.job_pattern_use WHERE name=$n COLLATE NOCASE;";
                         cmd.Parameters.AddWithValue("$n", n);
                         left = Convert.ToInt64(cmd.ExecuteScalar());
                     }
