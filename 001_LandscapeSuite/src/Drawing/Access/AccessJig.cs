@@ -124,6 +124,7 @@ namespace LandscapeSuite.Drawing.Access
             // Returning OK on a keyword lets Drag finish with the keyword status, which Run turns
             // into Outcome.Keyword.
             if (r.Status == PromptStatus.Keyword) return SamplerStatus.OK;     // the keyword ends the jig in Drag
+            if (r.Status == PromptStatus.None) return SamplerStatus.OK;        // Enter ends the jig as a lay
             if (r.Status != PromptStatus.OK) return SamplerStatus.Cancel;
             // The same point and an unchanged version skip the redraw; a Tab or F bumps the
             // version, so a key press redraws even when the cursor is back where it was.

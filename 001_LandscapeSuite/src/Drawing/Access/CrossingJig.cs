@@ -169,6 +169,9 @@ namespace LandscapeSuite.Drawing.Access
             // A keyword returns OK so that Drag ends and Run can act on it.
             if (pr.Status == PromptStatus.Keyword)
                 return SamplerStatus.OK;
+            // Enter ends the jig as a lay.
+            if (pr.Status == PromptStatus.None)
+                return SamplerStatus.OK;
             if (pr.Status != PromptStatus.OK)
                 return SamplerStatus.Cancel;
             // NoChange is returned only when both the cursor and the type version are unchanged
