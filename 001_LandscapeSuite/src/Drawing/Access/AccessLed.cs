@@ -37,7 +37,7 @@ namespace LandscapeSuite.Drawing.Access
             catch { grooves = new List<ObjectId>(); }
             if (grooves.Count == 0)
             {
-                var f = new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LWPOLYLINE") });
+                var f = new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LWPOLYLINE,INSERT") });
                 var sel = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nPick the groove(s) of a ramp or a flight of steps (on " + AccessDraw.LayerGroove + "): " }, f);
                 if (sel.Status != PromptStatus.OK) return;
                 grooves = Grooves(db, sel.Value.GetObjectIds());
@@ -110,16 +110,16 @@ namespace LandscapeSuite.Drawing.Access
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(d.Database), OpenMode.ForWrite);
                 LinearPlacer.PrepareRuns(d.Database, tr, layer);
                 AccessDraw.EnsureApp(d.Database, tr);
-                foreach (var gid in grooves)
+                for (int gi = 0; gi < grooves.Count; gi++)
                 {
+                    var gid = grooves[gi];
                     var gp = tr.GetObject(gid, OpenMode.ForRead) as Polyline; if (gp == null) continue;
                     string ramp = AccessDraw.IdOf(gp);
                     // The run is a copy; the groove itself is only read and stays untouched.
                     var run = (Polyline)gp.Clone();
-                    Matrix3d m;
                     // A groove inside a block is in block coordinates, so the copy is moved by
                     // that block's transform to sit in world.
-                    if (_inBlock.TryGetValue(gid, out m)) run.TransformBy(m); // a hardscape variant's groove: its place in world
+                    if (gi < _xf.Count && _xf[gi].HasValue) run.TransformBy(_xf[gi].Value); // a hardscape variant's groove: its place in world
                     run.ConstantWidth = 0;
                     ms.AppendEntity(run); tr.AddNewlyCreatedDBObject(run, true);
                     // The app name is registered on the run before StampRun, then replaced by the
@@ -150,10 +150,10 @@ namespace LandscapeSuite.Drawing.Access
         /// <summary>Grooves in the selection — a direct polyline is the groove itself; a
         /// hardscape Variant block draws it inside the block (read only, AP5), and the run is
         /// then laid from the groove moved by the block's transform.</summary>
-        private static readonly Dictionary<ObjectId, Matrix3d> _inBlock = new Dictionary<ObjectId, Matrix3d>();
+        private static readonly List<Matrix3d?> _xf = new List<Matrix3d?>();
         private static List<ObjectId> Grooves(Database db, IEnumerable<ObjectId> ids)
         {
-            _inBlock.Clear();
+            _xf.Clear();
             var o = new List<ObjectId>();
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -162,7 +162,7 @@ namespace LandscapeSuite.Drawing.Access
                     if (id.IsNull || id.IsErased) continue;
                     var e = tr.GetObject(id, OpenMode.ForRead);
                     // A groove must carry an access id, which the run is later stamped with.
-                    if (e is Polyline && AccessDraw.RoleOf(e) == "groove" && AccessDraw.IdOf(e).Length > 0) o.Add(id);
+                    if (e is Polyline && AccessDraw.RoleOf(e) == "groove" && AccessDraw.IdOf(e).Length > 0) { o.Add(id); _xf.Add(null); }
                     var br = e as BlockReference;
                     if (br != null && AccessDraw.IdOf(br).Length > 0)
                     {
@@ -170,7 +170,7 @@ namespace LandscapeSuite.Drawing.Access
                         // Grooves inside the block are added without the id check; the block
                         // reference itself carries the id.
                         if (sub != null) foreach (var sid in sub)
-                            { var se = tr.GetObject(sid, OpenMode.ForRead); if (se is Polyline && AccessDraw.RoleOf(se) == "groove") { o.Add(sid); _inBlock[sid] = br.BlockTransform; } }
+                            { var se = tr.GetObject(sid, OpenMode.ForRead); if (se is Polyline && AccessDraw.RoleOf(se) == "groove") { o.Add(sid); _xf.Add(br.BlockTransform); } }
                     }
                 }
                 tr.Commit();
