@@ -57,7 +57,7 @@ namespace LandscapeSuite.Drawing.Access
             // Search band width is two landings, a turn, half the run at the steepest gradient (or
             // 20 when there are none) and two ramp widths. For example, a 600 mm rise at 12 gives
             // 3600 mm of the half run.
-            double width = spec.LandL + spec.TurnL + span * (spec.Gradients.Count > 0 ? spec.Gradients.Max() : 20) / 2
+            double width = spec.LandL + spec.TurnL + Math.Abs(span) * (spec.Gradients.Count > 0 ? spec.Gradients.Max() : 20) / 2
                            + spec.W * 2;
             var res = RampEngine.Fits(new RampInput
             {

@@ -59,7 +59,7 @@ namespace LandscapeSuite.Drawing.Access
             double span = pick.LB.Mm - pick.LA.Mm;
             // Same obstacle band as in LSRAMPFITS, so both commands see the same obstacles for the
             // same clicks.
-            double width = spec.LandL + spec.TurnL + span * (spec.Gradients.Count > 0 ? spec.Gradients.Max() : 20) / 2
+            double width = spec.LandL + spec.TurnL + Math.Abs(span) * (spec.Gradients.Count > 0 ? spec.Gradients.Max() : 20) / 2
                            + spec.W * 2;
             var inp = new RampInput
             {
