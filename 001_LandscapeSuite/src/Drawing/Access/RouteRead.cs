@@ -91,9 +91,10 @@ public static class RouteRead {
     private static double Metres(string s) {
         if (string.IsNullOrWhiteSpace(s)) return 0;
         double best = 0;
-        foreach (var raw in s.Split(new[] { ' ', '-', '–', '/', 'm', ',' }, StringSplitOptions.RemoveEmptyEntries)) {
+        foreach (var raw in s.Replace(',', '.').Split(new[] { ' ', '-', '–', '/', 'm' }, StringSplitOptions.RemoveEmptyEntries)) {
             // The largest number below 60 wins, so a range such as "2-3m" gives 3 and "1.5 m"
-            // gives 1.5. The split also breaks on 'm', '/' and ','. No number gives 0.
+            // gives 1.5. The split also breaks on 'm' and '/', and a comma is read as the decimal
+            // mark. No number gives 0.
             if (double.TryParse(raw, NumberStyles.Float, Inv, out double v) && v > best && v < 60) best = v;
         }
         return best;

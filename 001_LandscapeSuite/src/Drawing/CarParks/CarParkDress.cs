@@ -189,10 +189,10 @@ namespace LandscapeSuite.Drawing.CarParks
         {
             if (string.IsNullOrWhiteSpace(s)) return 0;
             double k = 0;
-            // Splitting on spaces, hyphens, en dashes, slashes, "m" and commas leaves only the
-            // numbers, so "6–8m" yields 6 and 8 and the larger is kept. Values of 60 or more are
-            // passed over, and a string with no number gives 0.
-            foreach (var tok in s.Split(new[] { ' ', '-', '–', '/', 'm', ',' }, StringSplitOptions.RemoveEmptyEntries))
+            // Splitting on spaces, hyphens, en dashes, slashes and "m" leaves only the numbers, so
+            // "6–8m" yields 6 and 8 and the larger is kept; a comma is read as the decimal mark.
+            // Values of 60 or more are passed over, and a string with no number gives 0.
+            foreach (var tok in s.Replace(',', '.').Split(new[] { ' ', '-', '–', '/', 'm' }, StringSplitOptions.RemoveEmptyEntries))
                 if (double.TryParse(tok, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) && v > k && v < 60) k = v;
             return k;
         }
