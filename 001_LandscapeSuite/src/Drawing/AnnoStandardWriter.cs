@@ -182,7 +182,7 @@ namespace LandscapeSuite.Drawing
             {
                 // Annotative below zero means the standard leaves the flag alone, and that case is
                 // skipped above.
-                var s = a.Annotative == 1 ? AnnotativeStates.False : AnnotativeStates.True;
+                var s = a.Annotative == 1 ? AnnotativeStates.True : AnnotativeStates.False;
                 if (rec.Annotative != s)
                 {
                     if (!rec.IsWriteEnabled) rec.UpgradeOpen();
