@@ -137,7 +137,7 @@ namespace LandscapeSuite.Drawing
                 // These are the bed's live plants, resolved from their handles, and they are the
                 // only items planned. Plants whose handle does not resolve are skipped.
                 var scope = new HashSet<ObjectId>();
-                CommandBridge.RunInDocument((d, tr) =>
+                bool readOk = CommandBridge.RunInDocument((d, tr) =>
                 {
                     foreach (string bk in beds)
                     {
@@ -155,6 +155,11 @@ namespace LandscapeSuite.Drawing
                         }
                     }
                 });
+                if (!readOk)
+                {
+                    Say(doc, "Turn Into a Leader stopped: nothing was changed (Fault Log has the reason).");
+                    return;
+                }
                 // With no live plants, the boxes are still erased and nothing is laid.
                 if (scope.Count > 0)
                 {
