@@ -583,6 +583,7 @@ namespace LandscapeSuite.Drawing
                                 new[] { Spot(at, PlaceTurn.AfterTurn(false, true, aim.Rotation * 180.0 / Math.PI, rotDeg), facts) },
                                 runId, WireKind.Off);
                             keepClear.Placed(new[] { at });
+                            outcome.Acted = true;
                             return outcome;
                         }
                         if (aimRes.Status == PromptStatus.Cancel)
