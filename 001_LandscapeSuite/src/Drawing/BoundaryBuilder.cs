@@ -117,7 +117,8 @@ namespace LandscapeSuite.Drawing
                     try
                     {
                         // Passing a POINT (not an entity) makes -BOUNDARY boundary the area around it.
-                        await ed.CommandAsync("_-BOUNDARY", inside, "");
+                        // The boundary set is limited to the selected linework, so other visible geometry is not used.
+                        await ed.CommandAsync("_-BOUNDARY", "_A", "_B", "_N", SelectionSet.FromObjectIds(garbage.ToArray()), "", "", inside, "");
                     }
                     catch { /* the command prompts differ between versions; the added-objects handler is enough */ }
                 }
