@@ -67,7 +67,8 @@ namespace LandscapeSuite.Drawing
             string tplKind = c.P.Template;
             // A per-item template overrides the preference-wide one; an unlisted item keeps the
             // default.
-            if (pid != null) c.Tpl.TryGetValue(pid, out tplKind);
+            string perItem;
+            if (pid != null && c.Tpl.TryGetValue(pid, out perItem)) tplKind = perItem;
             // Only a code+quantity tag carries a count face.
             if (tplKind != "codeqty") return "";
             // The invariant culture keeps the count free of locale digit grouping.
