@@ -335,12 +335,11 @@ namespace LandscapeSuite.Drawing
             try
             {
                 List<WireVerdict> current = WireVerdicts(db, tr);
-                // With no verdicts there is nothing to measure, and the deleted-line scan below is
-                // skipped too. A drawing whose only group tags have lost their lines, so every tag
-                // has no line, reports nothing.
+                // With no verdicts there is nothing to measure, so the reach work is skipped. The
+                // deleted-line scan below still runs, so tags that lost their lines are reported.
                 if (current.Count == 0)
                 {
-                    return moves;
+                    withReach = false;
                 }
                 double on = WireOnTol(db);
 
