@@ -483,7 +483,7 @@ namespace LandscapeSuite.Drawing.CarParks
                 }
                 if (rec != null)
                 {
-                    Polyline frm = CarParkRelay.FrameOf(db, t, rec);
+                    Autodesk.AutoCAD.DatabaseServices.Polyline frm = CarParkRelay.FrameOf(db, t, rec);
                     if (frm != null && !frm.IsErased)
                     {
                         z = frm.Elevation;
