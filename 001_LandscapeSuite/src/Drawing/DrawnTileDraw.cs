@@ -527,9 +527,9 @@ namespace LandscapeSuite.Drawing
                         {
                             BlockTableRecord ms = (BlockTableRecord)t.GetObject(
                                 SymbolUtilityServices.GetBlockModelSpaceId(wb), OpenMode.ForRead);
-                            // Scaling about the origin, which is now the frame's corner, turns
-                            // drawing units into millimetres and keeps the corner at zero.
-                            Matrix3d scale = Matrix3d.Scaling(f.MmPerUnit, Point3d.Origin);
+                            // Scaling about the frame's corner, which is the block's base point,
+                            // turns drawing units into millimetres and keeps the corner in place.
+                            Matrix3d scale = Matrix3d.Scaling(f.MmPerUnit, new Point3d(f.X0, f.Y0, 0));
                             foreach (ObjectId id in ms)
                             {
                                 Entity e = t.GetObject(id, OpenMode.ForWrite) as Entity;
