@@ -22,7 +22,7 @@ namespace LandscapeSuite.Drawing
                 foreach (ObjectId btrId in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
                 {
                     var btr = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForRead);
-                    if (btr.IsFromExternalReference) continue;  // what is in another file is not imported here
+                    if (btr.IsFromExternalReference || btr.IsDependent) continue;  // what is in another file is not imported here
                     foreach (ObjectId id in btr)
                     {
                         // The class name is checked on the id before opening, so non-hatch
