@@ -126,9 +126,8 @@ namespace LandscapeSuite.Drawing.Kerbs
                             // Leaving the wall drops the host stamp, so the run no longer shows as
                             // riding that wall.
                             RunHostStamp.Clear(db, tr, edge);
-                            // "edge" is kept only when the run is already "edge"; every other
-                            // choice, "edge" included, becomes "path".
-                            r.Way = way == "edge" && r.Way == "edge" ? "edge" : "path";
+                            // "edge" is set when chosen; every other choice becomes "path".
+                            r.Way = way == "edge" ? "edge" : "path";
                             // A fence coming off a wall gets a "footing" ground fix when it had
                             // none.
                             if (string.IsNullOrEmpty(r.Fence.GroundFix)) r.Fence.GroundFix = "footing";
