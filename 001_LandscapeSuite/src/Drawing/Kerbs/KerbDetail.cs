@@ -37,9 +37,9 @@ namespace LandscapeSuite.Drawing.Kerbs
                 rule.Level = lvl;
             if (lvl == "coarse")
             {
-                // At coarse only the rule is dereferenced here, so a null rule is not handled on
-                // this path.
-                Curve c = Offset(face, (rule.OffsetMm + widthMm) / mmPerU, rule.Side);
+                // At coarse only the offset line is drawn; with no rule there is no offset to
+                // draw.
+                Curve c = rule == null ? null : Offset(face, (rule.OffsetMm + widthMm) / mmPerU, rule.Side);
                 if (c != null) Add(tr, btr, c);
                 return;
             }
@@ -61,7 +61,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             {
                 // The fine line sits a fixed 25 mm past the rule's offset, whatever the kerb's
                 // width.
-                Curve c = Offset(face, (rule.OffsetMm + 25) / mmPerU, rule.Side);
+                Curve c = rule == null ? null : Offset(face, (rule.OffsetMm + 25) / mmPerU, rule.Side);
                 if (c != null) Add(tr, btr, c);
             }
         }
