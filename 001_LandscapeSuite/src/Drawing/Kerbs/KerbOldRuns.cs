@@ -293,7 +293,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                     foreach (var i in c.From) tr.GetObject(lines[i], OpenMode.ForWrite).Erase();
                     if (c.Back >= 0 && eraseBacks)
                     {
-                        var back = tr.GetObject(lines[c.Back], OpenMode.ForWrite);
+                        var back = tr.GetObject(lines[c.Back], OpenMode.ForWrite, true);
                         if (!back.IsErased) back.Erase();
                     }
                     var ask = new KerbEdgeRun.Ask { Item = def, VariantKey = pick.Pick,
