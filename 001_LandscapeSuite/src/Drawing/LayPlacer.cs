@@ -1168,7 +1168,6 @@ namespace LandscapeSuite.Drawing
             if (choice.Split && lay.Main != null && lay.Parts.Count > 0)
             {
                 rings = new List<IList<LP>> { lay.Main };
-                LayHatch.SetLoops(h, rings, mmPerU);
             }
             var families = LandscapeSuite.Core.Follow.FollowJoints.Families(lay, rings, unit.Gap);
             var hpmax = HpMaxLines();
@@ -1181,6 +1180,7 @@ namespace LandscapeSuite.Drawing
                     "{0}: {1:N0} joints, {2:0}% of AutoCAD's limit (HPMAXLINES {3:N0}) — AutoCAD would draw it as a solid. Left as it was; lay it in parts.",
                     who, families.Count, 100.0 * families.Count / hpmax, hpmax);
             }
+            if (!ReferenceEquals(rings, t.Loops)) LayHatch.SetLoops(h, rings, mmPerU);
             var patName = BandPattern.Name(families);
             // The band pattern is made and cached under its name before ApplyFollow uses that
             // name.
