@@ -106,7 +106,7 @@ namespace LandscapeSuite.Drawing.Laying {
         }
 
         public static void OpenOn(Database db, IList<ObjectId> ids, LayDoor door) {
-            if (db == null || ids == null || ids.Count == 0) {
+            if (db == null || ids == null || ids.Count == 0 || Now != null) {
                 return;
             }
             if (door == LayDoor.Border) {
@@ -235,11 +235,11 @@ namespace LandscapeSuite.Drawing.Laying {
             }
             // The design is spread only after the session is open, which is why the list started
             // empty for the Pavements door.
-            if (fuse != null && !route.BorderOnly) {
-                s.TakeDrop();
-            }
-
             try {
+                if (fuse != null && !route.BorderOnly) {
+                    s.TakeDrop();
+                }
+
                 s.Loop();
             } finally {
                 Now = null;
