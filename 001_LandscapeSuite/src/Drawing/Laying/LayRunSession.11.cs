@@ -479,8 +479,7 @@ namespace LandscapeSuite.Drawing.Laying
                     var bulges = new List<double>();
                     for (int i = 0; i < pl.NumberOfVertices; i++)
                     {
-                        var v = pl.GetPoint2dAt(i);
-                        pts.Add(new LayPt(v.X, v.Y));
+                        pts.Add(UnitsWcs(t, pl.GetPoint3dAt(i)));
 
                         bulges.Add(pl.GetBulgeAt(i));
                     }
