@@ -725,7 +725,7 @@ namespace LandscapeSuite.Drawing
             BlockPlacer.Quiet(kwOpts.Keywords);
             kwOpts.AppendKeywordsToMessage = false;
             PromptResult r = ed.GetKeywords(kwOpts);
-            return r.Status == PromptStatus.Keyword ? r.StringResult : null;
+            return r.Status == PromptStatus.OK || r.Status == PromptStatus.Keyword ? r.StringResult : null;
         }
 
         // The road's act is started on the pane's thread once this command has ended.
@@ -884,7 +884,7 @@ namespace LandscapeSuite.Drawing
             BlockPlacer.Quiet(kwOpts.Keywords);
             kwOpts.AppendKeywordsToMessage = false;
             PromptResult r = ed.GetKeywords(kwOpts);
-            return r.Status == PromptStatus.Keyword ? r.StringResult : null;
+            return r.Status == PromptStatus.OK || r.Status == PromptStatus.Keyword ? r.StringResult : null;
         }
 
         // The type a handed-over item stands for; the item itself when there is no resolver

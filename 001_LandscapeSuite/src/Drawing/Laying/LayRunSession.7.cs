@@ -367,9 +367,9 @@ namespace LandscapeSuite.Drawing.Laying
             var kw = Ed.GetKeywords(pk);
             // Enter gives the Drawing default; Esc or any other status keeps the run going without
             // a motif.
-            if (kw.Status != PromptStatus.Keyword && kw.Status != PromptStatus.None)
+            if (kw.Status != PromptStatus.OK && kw.Status != PromptStatus.Keyword && kw.Status != PromptStatus.None)
             { _flash = "no motif: the run goes on"; return; }
-            bool fromFile = kw.Status == PromptStatus.Keyword && kw.StringResult == "File";
+            bool fromFile = (kw.Status == PromptStatus.OK || kw.Status == PromptStatus.Keyword) && kw.StringResult == "File";
 
             MotifRun mr = null;
             string why = null;
