@@ -57,7 +57,7 @@ namespace LandscapeSuite.Drawing.Laying
                 // The signature covers everything that moves the laying grid or boundary, and the
                 // file name keeps same-handle hatches in different drawings apart; "R" formatting
                 // keeps the doubles round-trippable.
-                var sig = string.Join("|", new[] { h.PatternName, R(h.Origin.X), R(h.Origin.Y), R(h.PatternAngle), R(h.PatternScale), h.NumberOfLoops.ToString(Inv), R(Math.Round(area, 6)), h.Database.Filename ?? "" });
+                var sig = string.Join("|", new[] { h.PatternName, R(h.Origin.X), R(h.Origin.Y), R(h.PatternAngle), R(h.PatternScale), h.NumberOfLoops.ToString(Inv), R(Math.Round(area, 6)), h.Database.Filename ?? "", LoopSig(h) });
                 // The lock only guards the dictionary; Work runs outside it, so two threads may
                 // compute the same hatch and the last write wins.
                 lock (Gate) if (_memo.TryGetValue(key, out var hit) && hit.Key == sig) return hit.Value;
@@ -173,6 +173,17 @@ namespace LandscapeSuite.Drawing.Laying
         }
 
         private static string R(double v) => v.ToString("R", Inv);
+
+        private static string LoopSig(Hatch h)
+        {
+            var parts = new List<string>();
+            foreach (var l in BorderDraw.RawLoops(h))
+            {
+                parts.Add("/");
+                for (var j = 0; j < l.Count; j++) parts.Add(R(l.X[j]) + "," + R(l.Y[j]));
+            }
+            return string.Join(";", parts);
+        }
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         private static readonly object Gate = new object();
