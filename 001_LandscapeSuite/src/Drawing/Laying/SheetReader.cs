@@ -625,7 +625,7 @@ namespace LandscapeSuite.Drawing.Laying
 
                 var sl = new SheetLayout { Name = lo.LayoutName ?? en.Key, MmPerPaperUnit = unit };
                 try { sl.Tab = lo.TabOrder; } catch { sl.Tab = 0; }
-                try { var sz = lo.PlotPaperSize; sl.PaperW = sz.X * unit; sl.PaperH = sz.Y * unit; } catch { }
+                try { var sz = lo.PlotPaperSize; sl.PaperW = sz.X; sl.PaperH = sz.Y; } catch { }
                 try { sl.Media = lo.CanonicalMediaName ?? ""; } catch { sl.Media = ""; }
                 try { sl.StyleSheet = lo.CurrentStyleSheet ?? ""; } catch { sl.StyleSheet = ""; }
                 try { sl.PlotStyles = lo.PlotPlotStyles; } catch { sl.PlotStyles = true; }
