@@ -132,7 +132,22 @@ namespace LandscapeSuite.Drawing.Laying
                 // Recursion stops past Deepest (4) levels, which also ends a circular reference
                 // chain; the outer insert handle is passed down so every carried stroke still
                 // points back to the sheet's own xref.
-                CarryOne(doc, s, n.Name, n.Path, innerDb, both, clp ?? clip, insertHandle, ctb, lwd, hidden, prims, symbols, depth + 1);
+                var sub = new List<PaperPrim>();
+                int t0 = s.Tags.Count;
+                CarryOne(doc, s, n.Name, n.Path, innerDb, both, clp ?? clip, insertHandle, ctb, lwd, hidden, sub, symbols, depth + 1);
+                // When the nested xref has its own clip, the parent's clip still bounds what it carries.
+                if ((clp != null) && (clip != null) && (clip.Count >= 3))
+                {
+                    sub = PaperClip.Inside(sub, clip);
+                    for (int i = s.Tags.Count - 1; i >= t0; i--)
+                    {
+                        LayPt mid;
+                        if (!Mid(s.Tags[i], out mid) || LayMath.Inside(clip, mid)) continue;
+                        s.Tags.RemoveAt(i); s.TagIsArea.RemoveAt(i);
+                        s.TagLayers.RemoveAt(i); s.TagDen.RemoveAt(i); s.TagXref.RemoveAt(i);
+                    }
+                }
+                prims.AddRange(sub);
             }
         }
 
