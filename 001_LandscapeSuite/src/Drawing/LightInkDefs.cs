@@ -787,7 +787,8 @@ namespace LandscapeSuite.Drawing
             {
                 // The tick check matters because ticks are Lines, which are Curves, and are tagged
                 // only with TickApp.
-                if (crv == null || IsOurStroke(crv) || Word(crv, TickApp) != null) return false;
+                if (crv == null || (IsOurStroke(crv) && !(Word(crv, "LS_LITEINK") ?? "").StartsWith("strip|", StringComparison.Ordinal))
+                    || Word(crv, TickApp) != null) return false;
                 HatchPlacer.ReadVariantId(crv);
                 itemId = BlockPlacer.PlantIdOfEntity(crv);
                 if (string.IsNullOrEmpty(itemId)) return false;
