@@ -165,9 +165,9 @@ namespace LandscapeSuite.Drawing
                 if (_anchor > 1e-6)
                 {
                     int m = Div(_anchor); double a = _anchor / m;
-                    // Starts at 1 because the anchor was already added by the forward loop, or is
-                    // supplied by the pick.
-                    for (int i = 1; i <= m; i++) Add(_anchor - a * i);
+                    // Starts at 1 when the anchor was already added by the forward loop, or is
+                    // supplied by the pick; otherwise at 0 so the anchor is placed here.
+                    for (int i = fwd > 1e-9 || _skipAnchor ? 1 : 0; i <= m; i++) Add(_anchor - a * i);
                     // Do not show a second actual number that is only floating roundoff.
                     if (Math.Abs(a - _actual) > _actual * 0.01)
                         _warn = "two sides: " + M(_actual) + " fwd | " + M(a) + " back";
@@ -178,8 +178,12 @@ namespace LandscapeSuite.Drawing
             // The 1e-6 tolerance lets a point that lands on the path end by accumulated roundoff
             // still be placed.
             for (double d = start; d <= _len + 1e-6; d += _spacing) Add(d);
+            int fwdCount = Points.Count;
             if (_anchor > 1e-6)
                 for (double d = _anchor - _spacing; d >= -1e-6; d -= _spacing) Add(d);
+            if (_closed && fwdCount > 0 && Points.Count > fwdCount &&
+                Points[fwdCount - 1].DistanceTo(Points[Points.Count - 1]) < 1e-6)
+                Points.RemoveAt(Points.Count - 1);
             // A run too short for any step still leaves the anchor point, so the count is never
             // zero unless the pick supplies it.
             if (!_skipAnchor && Points.Count == 0) Points.Add(SafePoint(_anchor));
