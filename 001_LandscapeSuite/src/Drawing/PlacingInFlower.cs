@@ -90,6 +90,13 @@ namespace LandscapeSuite.Drawing
                 // Block ids already counted; ordinal comparison, so ids that differ only in case
                 // count as different plants.
                 var already = new HashSet<string>(StringComparer.Ordinal);
+                if (t != null && PlacingSets.IsSet(t))
+                {
+                    var s = PlacingSets.Of(t);
+                    if (s != null) foreach (var m in s.Members.Where(x => IsPlant(x.ItemId)))
+                            already.Add(m.ItemId);
+                }
+                else if (t != null && !string.IsNullOrEmpty(t.ItemId)) already.Add(t.ItemId);
                 using (var tr = doc.Database.TransactionManager.StartTransaction())
                 {
                     foreach (var id in (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId,
