@@ -215,9 +215,9 @@ namespace LandscapeSuite.Drawing.Planters
                 }
                 else if (act == "PnFinish" || act == "PnCancel")
                 {   // finish or cancel ends the prompt
-                    // Both Finish and Cancel send ^C^C. In the Draw loop this returns Cancel, not
-                    // None, so the points drawn so far are dropped and nothing is drawn.
-                    Answer("\x03\x03");
+                    // Finish sends Enter, so the Draw loop returns None and the points drawn so far
+                    // are kept. Cancel sends ^C^C, which returns Cancel and drops them.
+                    Answer(act == "PnFinish" ? "\n" : "\x03\x03");
                 }
                 else if (act == "PnProps" && _def != null && _armed != null)
                 { // the type's card
