@@ -191,9 +191,9 @@ namespace LandscapeSuite.Drawing.Presentation
             var h = new Hatch();
             h.SetDatabaseDefaults(db);
             h.LayerId = layer;
-            // The space was opened for read and must be upgraded before anything is appended to
-            // it.
-            space.UpgradeOpen();
+            // The space is opened for read at first and is upgraded once, before anything is
+            // appended to it.
+            if (!space.IsWriteEnabled) space.UpgradeOpen();
             space.AppendEntity(h);
             tr.AddNewlyCreatedDBObject(h, true);
             h.HatchObjectType = HatchObjectType.GradientObject;
