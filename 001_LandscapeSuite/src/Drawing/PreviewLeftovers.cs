@@ -158,7 +158,13 @@ namespace LandscapeSuite.Drawing
             // counted.
             foreach (string l in Layers)
                 if (lt.Has(l))
-                    try { ((LayerTableRecord)tr.GetObject(lt[l], OpenMode.ForWrite)).Erase(); layers++; }
+                    try
+                    {
+                        ObjectIdCollection ids = new ObjectIdCollection(new ObjectId[] { lt[l] });
+                        db.Purge(ids);
+                        if (ids.Count == 0) continue;
+                        ((LayerTableRecord)tr.GetObject(lt[l], OpenMode.ForWrite)).Erase(); layers++;
+                    }
                     catch { }
             AnnoLog.Line("tags › the old dry run's leftovers: " + erased.ToString()
                 + " mark(s) and " + layers.ToString() + " layer(s) erased.");
