@@ -223,6 +223,8 @@ namespace LandscapeSuite.Drawing
 
             // The OcsUcs scope is taken to hold while the loops are appended in the area's own
             // plane.
+            try
+            {
             using (LayHatch.OcsUcs(db, new double[] { area.Normal.X, area.Normal.Y, area.Normal.Z }))
             {
                 if (PrintsAs.IsGrey(key))
@@ -265,6 +267,13 @@ namespace LandscapeSuite.Drawing
                     h.AppendLoop(HatchLoopTypes.Polyline, pl, bu);
                 }
                 h.EvaluateHatch(true);
+            }
+            }
+            catch
+            {
+                // A fill that could not be built is taken out again, so no unmarked hatch is left.
+                try { h.Erase(); } catch { }
+                throw;
             }
 
             // The "A:" entry is what Of and SweepOrphans use to find this fill again.
