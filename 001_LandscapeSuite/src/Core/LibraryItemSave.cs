@@ -121,7 +121,7 @@ namespace LandscapeSuite.Core
                         {
                             using (var db = new Autodesk.AutoCAD.DatabaseServices.Database(false, true))
                             {
-                                SafeRead.Read(db, drawing, Autodesk.AutoCAD.DatabaseServices.FileOpenMode.OpenForReadAndWriteShare, true, null);
+                                SafeRead.Read(db, drawing, Autodesk.AutoCAD.DatabaseServices.FileOpenMode.OpenForReadAndAllShare, true, null);
                                 // The file is released before SaveOver writes over the same path.
                                 db.CloseInput(true);
                                 db.Insunits = BlockHarvester.UnitsFromShort(units);

@@ -214,7 +214,7 @@ public static partial class CalloutPlacer
                 if (path.ToLowerInvariant().EndsWith(".dxf"))
                     WorkingKeep.DxfIn(source, path, "CalloutPlacer");
                 else
-                    SafeRead.Read(source, path, FileOpenMode.OpenForReadAndWriteShare, true, null);
+                    SafeRead.Read(source, path, FileOpenMode.OpenForReadAndAllShare, true, null);
                 defId = db.Insert(defName, source, false);
             }
         }

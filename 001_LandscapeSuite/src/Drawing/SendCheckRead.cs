@@ -83,7 +83,7 @@ namespace LandscapeSuite.Drawing
                 {
                     // Opened with write-share so a drawing another session is editing can still be
                     // read.
-                    SafeRead.Read(db, path, FileOpenMode.OpenForReadAndWriteShare);
+                    SafeRead.Read(db, path, FileOpenMode.OpenForReadAndAllShare);
                     db.CloseInput(true);
                     Fill(d, db);
                 }
