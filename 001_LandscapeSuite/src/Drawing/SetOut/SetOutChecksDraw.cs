@@ -153,7 +153,7 @@ namespace LandscapeSuite.Drawing.SetOut
                 // direction that follows the outline, has no single joint grid to move an edge to.
                 if (hat == null || !LayHatch.IsLaid(hat, out rec) || rec.Spec == null || rec.Spec.Bond != 0 || rec.Dir == "follow") continue;
                 fieldOf[hz.Key] = Tuple.Create(
-                    new LandscapeSuite.Core.SetOut.FieldGrid { Ox = hat.Origin.X, Oy = hat.Origin.Y, AngleRad = hat.PatternAngle, PitchAlong = (rec.Spec.L + rec.Spec.EffGap) / r.MmPerU, PitchAcross = (rec.Spec.W + rec.Spec.EffGap) / r.MmPerU },
+                    new LandscapeSuite.Core.SetOut.FieldGrid { Ox = hat.Origin.X, Oy = hat.Origin.Y, AngleRad = hat.PatternAngle, PitchAlong = (rec.Spec.L + rec.Spec.EffGap) / (r.MmPerU > 0 ? r.MmPerU : 1000.0), PitchAcross = (rec.Spec.W + rec.Spec.EffGap) / (r.MmPerU > 0 ? r.MmPerU : 1000.0) },
                     hz.Name);
             }
             var slivers = new List<LandscapeSuite.Core.SetOut.SliverEdge>();
