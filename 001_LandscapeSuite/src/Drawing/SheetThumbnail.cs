@@ -90,7 +90,9 @@ namespace LandscapeSuite.Drawing
                 try
                 {
                     var psz = lo.PlotPaperSize;
-                    pw = psz.X; ph = psz.Y;
+                    // Paper size, margins and origin come in millimetres; an inch layout draws in inches.
+                    double k = lo.PlotPaperUnits == PlotPaperUnit.Inches ? 1.0 / 25.4 : 1.0;
+                    pw = psz.X * k; ph = psz.Y * k;
                     // At 90 or 270 degrees the page lies the other way, so width and height are
                     // swapped.
                     if (lo.PlotRotation == PlotRotation.Degrees090 || lo.PlotRotation == PlotRotation.Degrees270)
@@ -98,8 +100,8 @@ namespace LandscapeSuite.Drawing
                     var pm = lo.PlotPaperMargins;
                     // The page's lower-left corner in layout units: the negated printable-margin
                     // minimum, less the plot origin.
-                    ox = -pm.MinPoint.X - lo.PlotOrigin.X;
-                    oy = -pm.MinPoint.Y - lo.PlotOrigin.Y;
+                    ox = (-pm.MinPoint.X - lo.PlotOrigin.X) * k;
+                    oy = (-pm.MinPoint.Y - lo.PlotOrigin.Y) * k;
                 }
                 catch { pw = ph = 0; }
                 // one pass of the layout's own space
