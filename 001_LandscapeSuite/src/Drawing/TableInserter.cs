@@ -1144,6 +1144,9 @@ namespace LandscapeSuite.Drawing {
               // With a fill, the hatch takes the line colour, or black when there is none, in
               // place of its catalogue colour.
               if (fillHex != null) h.Color = lineHex != null ? TrueColour(lineHex) : Black; // the line colour over the fill
+              // The scale and angle are set before the pattern, which builds its lines at them.
+              if (pscale > 0) h.PatternScale = pscale;
+              try { h.PatternAngle = sym.HatchAngle * Math.PI / 180.0; } catch { }
               // The pattern is tried as predefined first and as custom second. If neither sets, no
               // block is made.
               try { LandscapeSuite.Core.JobPatternReach.Ensure(sym.HatchPattern); h.SetHatchPattern(HatchPatternType.PreDefined, sym.HatchPattern); added = true; }
@@ -1224,15 +1227,18 @@ namespace LandscapeSuite.Drawing {
                 var hCol = LandscapeSuite.Core.HatchImporter.SpecToColor(ah.Color);
                 if (hCol != null) h.Color = hCol;
                 if (fillHex != null) h.Color = lineHex != null ? TrueColour(lineHex) : Black;
+                // The allocated scale, or 1 when it has none, times the render mm per unit, times
+                // 0.01 units per mm. A scale of 2 at 1 mm per unit gives 0.02. Scale and angle are
+                // set before the pattern, which builds its lines at them.
+                double ps = (ah.Scale > 0 ? ah.Scale : 1.0) * mmPerUnit * unit;
+                h.PatternScale = ps > 1e-9 ? ps : 1.0;
+                try { h.PatternAngle = ah.Angle * Math.PI / 180.0; } catch { }
                 bool ok = false;
                 LandscapeSuite.Core.JobPatternReach.Ensure(ah.Pattern);
                 try { h.SetHatchPattern(HatchPatternType.PreDefined, ah.Pattern); ok = true; }
                 catch { try { h.SetHatchPattern(HatchPatternType.CustomDefined, ah.Pattern); ok = true; } catch { } }
                 if (!ok) continue;
                 h.Associative = false;
-                // The allocated scale, or 1 when it has none, times the render mm per unit, times
-                // 0.01 units per mm. A scale of 2 at 1 mm per unit gives 0.02.
-                double ps = (ah.Scale > 0 ? ah.Scale : 1.0) * mmPerUnit * unit;
                 h.PatternScale = ps > 1e-9 ? ps : 1.0;
                 TLog("overlay swatch pat=" + ah.Pattern + " alloc=" + ah.Scale.ToString("0.####") + " blockScale=" + h.PatternScale.ToString("0.#####") + LandscapeSuite.Core.ThumbnailService.DocContext());
                 try { h.PatternAngle = ah.Angle * Math.PI / 180.0; } catch { }
