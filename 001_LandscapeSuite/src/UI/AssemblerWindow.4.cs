@@ -421,6 +421,7 @@ namespace LandscapeSuite.UI
             if (_sizes.Count == 1) { Refuse("A piece keeps one size at least: change this one instead.", "sizes", false); return; }
             var wasSize = _sizes[at];
             _sizes.RemoveAt(at);
+            if (at < _sel) _sel--;
             // Keep the selection inside the list when the last entry is removed. With 3 sizes and
             // _sel 2, removing one leaves _sel at 1.
             if (_sel >= _sizes.Count) _sel = _sizes.Count - 1;
