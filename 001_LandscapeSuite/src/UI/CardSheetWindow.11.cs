@@ -479,7 +479,7 @@ public partial class CardSheetWindow : Window
             // The plan is taken and cleared at once, so it is used by one rename only.
             var plan = _wiPlan; _wiPlan = null;
             if (plan == null) return;
-            string want = HardKind.KeyWord(newKey);
+            string want = WhatIsIt.Canon(plan.NewWord).Length > 0 ? WhatIsIt.Canon(plan.NewWord) : plan.NewWord;
             if (plan.OpenHas && OldKindHealth.CanReLay(plan.OldWord, want))
             {
                 try { Drawing.Kerbs.KerbRun.RelayRunsOfInline(itemId, newKey, "laid as " + WhatIsIt.A(want)); }
