@@ -240,6 +240,7 @@ namespace LandscapeSuite.UI
                 && Math.Abs(a.Scale - b.Scale) < 1e-9
                 && Math.Abs(a.Angle - b.Angle) < 1e-9
                 && a.Transparency == b.Transparency
+                && Equals(a.Color, b.Color)
                 && Math.Abs(a.PaperMm - b.PaperMm) < 1e-9
                 && Math.Abs(a.OriginX - b.OriginX) < 1e-9
                 && Math.Abs(a.OriginY - b.OriginY) < 1e-9;
@@ -441,7 +442,7 @@ namespace LandscapeSuite.UI
             if (_onChanged != null) {
                 // The save has already been written at this point, so a failure in the listener
                 // must not turn it into a failed save.
-                try { _onChanged(_variantKey); } catch { }
+                try { _onChanged(_def.Id); } catch (Exception ex) { Fault.Note("CardSheetWindow — the schedule was not told", ex); }
             }
             if (reached.Count > 0)
                 DrawGuard.AnnounceReach(this, string.Join(" and ", reached.ToArray()), _def.Id, _def.Name, DrawSubject(), DrawGuard.Variant(key));
