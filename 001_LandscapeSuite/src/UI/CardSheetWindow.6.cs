@@ -504,7 +504,7 @@ namespace LandscapeSuite.UI
             var alloc = Db.GetBlockHatches(_def.Id, _variantKey);
             // the raw land hatch's body, seeded behind it: the same slot 0, never new rows
             if (_softHatchSeed != null && !alloc.Any(a => a.Slot == 0 && !string.IsNullOrEmpty(a.Pattern)))
-                alloc.Add(new AllocatedHatch
+                alloc.Insert(0, new AllocatedHatch
                 {
                     Slot = 0,
                     Pattern = _softHatchSeed.HatchPattern,
