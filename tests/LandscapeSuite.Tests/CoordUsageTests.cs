@@ -228,14 +228,17 @@ namespace LandscapeSuite.Tests
         }
 
         // LSUSAGEMOVE (typed): a usage move kept in Edit the Lists (UsageMoves.Save); a thing a tool drew that wears
-        // the old usage wears the one it moved to, what it wears besides stays.
+        // the old usage wears the one it moved to, what it wears besides stays; kept B>C and then A>B
+        // (UsageMoves.Add), a thing wearing A ends at C, where B went, not at B.
         [Fact]
         public void UsageMoveRestampsThingsWearingAMovedUsage()
         {
             InProjectDrawing("um", "Usage Moves", "um.dwg", "Plan", (p, path, doc) =>
             {
-                UsageMoves.Save(new[] { new UsageMove("u-old", "u-new") });
+                var moves = UsageMoves.Add(new[] { new UsageMove("u-old", "u-new") }, new UsageMove("u-b", "u-c"));
+                UsageMoves.Save(UsageMoves.Add(moves, new UsageMove("u-a", "u-b")));
                 var border = new Line(Point3d.Origin, new Point3d(1000, 0, 0));
+                var chained = new Line(Point3d.Origin, new Point3d(0, 1000, 0));
                 Change(doc, tr =>
                 {
                     RegisterApp(doc.Database, tr, "LS_BORDER");
@@ -243,9 +246,14 @@ namespace LandscapeSuite.Tests
                     border.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "LS_BORDER"),
                         new TypedValue((int)DxfCode.ExtendedDataInteger16, 1));
                     Assert.True(UsageStamp.Write(border, new[] { "u-old", "u-keep" }));
+                    Add(doc.Database, tr, chained);
+                    chained.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "LS_BORDER"),
+                        new TypedValue((int)DxfCode.ExtendedDataInteger16, 1));
+                    Assert.True(UsageStamp.Write(chained, new[] { "u-a" }));
                 });
                 Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUSAGEMOVE"));
                 Assert.Equal(new[] { "u-new", "u-keep" }, UsageStamp.Read(Read<Line>(doc.Database, border.ObjectId)));
+                Assert.Equal(new[] { "u-c" }, UsageStamp.Read(Read<Line>(doc.Database, chained.ObjectId)));
             });
         }
 
