@@ -280,6 +280,28 @@ namespace LandscapeSuite.Tests
             }));
         }
 
+        // The comments list (CommentStore.ReadAll) read while another seat's line was still being written, its file
+        // empty: once the file is whole, the next list read carries the line.
+        [Fact]
+        public void ALineHalfWrittenWhenTheListWasReadIsInItOnceWhole()
+        {
+            OnNewProject("PA14", true, (pid, home) =>
+            {
+                CommentLine snap = CommentStore.NewLine(CommentLine.Snap);
+                snap.Words = "Check the levels";
+                Comment c = CommentStore.Create(home, snap, null, null, out string why);
+                Assert.True(c != null, why);
+                CommentLine edit = CommentStore.NewLine(CommentLine.Edit);
+                edit.Words = "Check the levels at the steps";
+                string line = Path.Combine(CommentStore.FolderOf(home, c.Number), CommentStore.LineName(edit));
+                File.WriteAllText(line, "");
+                Assert.Equal("Check the levels", CommentStore.ReadAll(home).Single().Text);
+
+                File.WriteAllText(line, CommentStore.ToJson(edit));
+                Assert.Equal("Check the levels at the steps", CommentStore.ReadAll(home).Single().Text);
+            });
+        }
+
         // LSSHOWIT draws a finished act's view, posted by RunView (as the lights post their fit): the view is fitted
         // to the act's points in a command of its own, and a stray LSSHOWIT after it finds nothing to draw again.
         [Fact]
