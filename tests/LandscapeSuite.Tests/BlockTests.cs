@@ -301,5 +301,30 @@ namespace LandscapeSuite.Tests
             string own = ThumbnailService.EnsureSymbolThumb(hatch);
             Assert.Equal(own, ThumbnailService.SymbolOverlayThumbCached(hatch));
         }
+
+        // Clearing a material's own hatches inside a project takes out that project's copy only: the library's
+        // hatch stays for the library and every other project.
+        [Fact]
+        public void ClearingHatchesInAProjectLeavesTheLibrarysHatch()
+        {
+            Suite.Start();
+            Db.EnsureCreated();
+            string was = Db.CurrentProjectId();
+            try
+            {
+                Db.SetCurrentProject("");
+                Db.SetBlockHatch("bt-clear", "", 0, "ANSI31", 1, 0, null);
+                InProject("bt-clr", "m", p =>
+                {
+                    Db.SetBlockHatch("bt-clear", "", 0, "ANSI37", 1, 0, null);
+                    Db.ClearBlockHatches("bt-clear", "");
+                    Assert.Empty(Db.GetBlockHatches("bt-clear", ""));
+                });
+                Db.SetCurrentProject("");
+                Assert.Equal("ANSI31", Db.GetBlockHatches("bt-clear", "").Single().Pattern);
+            }
+            finally { Db.SetCurrentProject(was ?? ""); }
+        }
+
     }
 }
