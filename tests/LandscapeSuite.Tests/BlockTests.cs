@@ -326,5 +326,19 @@ namespace LandscapeSuite.Tests
             finally { Db.SetCurrentProject(was ?? ""); }
         }
 
+        // A saved drawing that stops wearing a band pattern lets it leave the project file only when no other
+        // drawing wears it, whatever case that drawing spells its name in.
+        [Fact]
+        public void APatternAnotherDrawingWearsStaysInTheProject()
+        {
+            InProject("bt-pat", "m", p =>
+            {
+                Assert.True(Db.AddJobPattern("BTBAND", "*BTBAND, band\n0, 0,0, 0,100\n", "band"));
+                Db.RecordPatternUse(Path.Combine(TestRoot.Dir, "band-a.dwg"), new[] { "BTBAND" });
+                Db.RecordPatternUse(Path.Combine(TestRoot.Dir, "band-b.dwg"), new[] { "btband" });
+                Assert.Empty(Db.RecordPatternUse(Path.Combine(TestRoot.Dir, "band-a.dwg"), new string[0]));
+                Assert.Contains("BTBAND", Db.JobPatternNames());
+            });
+        }
     }
 }
