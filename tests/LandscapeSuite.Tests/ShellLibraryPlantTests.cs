@@ -49,6 +49,23 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // A line on the preview layer inside a block's definition is no mark of the dry run's: Tidy leaves the layer
+        // the block still draws on.
+        [Fact]
+        public void PreviewTidyKeepsALayerABlockStillUses()
+        {
+            InDrawing("na-preview-block.dwg", (db, tr) =>
+            {
+                ObjectId layer = Layer(db, tr, "L-ANNO-X-PREVIEW");
+                Add(db, tr, new Line(Point3d.Origin, new Point3d(100, 0, 0)) { LayerId = layer }, CircleBlock(db, tr, "tree", 50));
+            }, doc =>
+            {
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSPREVIEWTIDY"));
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                    Assert.True(((LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead)).Has("L-ANNO-X-PREVIEW"));
+            });
+        }
+
         // LSCOMMENTBIND / LSCOMMENTUNBIND: Sheet binds every comment with a spot in this drawing as a revision cloud
         // and its delta on the revision's layer, stamped with the comment's number; Unbind's Sheet takes out exactly
         // what Bind wrote and leaves the user's own lines.
