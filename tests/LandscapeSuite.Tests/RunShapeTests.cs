@@ -271,5 +271,22 @@ namespace LandscapeSuite.Tests
                 Assert.Contains("Pad on the grid (a joint along, a tile centre across), moved 136", Suite.Said);
             });
         }
+
+        // A 1000 × 600 shape moved (130, 40) keeps the larger end pieces: a joint on its middle along leaves 500 at
+        // each end where a tile centre would leave 200, so it goes back 30 onto the joint, and 40 onto a tile centre across.
+        [Fact]
+        public void ShapeGridKeepsTheLargerEndPieces()
+        {
+            InDrawing("shapegrid-ends.dwg", db =>
+            {
+                ObjectId field = HardscapeArea(db, 0, 0, 6000, 6000, new LaySpec(LayBond.Stack, 600, 600));
+                ObjectId line = MovedShape(db, field, "g2", "Bed", 1200, 1200, 2200, 1800, new Vector3d(130, 40, 0));
+                ActCommands.Run(ActCommands.ShapeGrid, () => ShapeHealth.PutOnGrid(Application.DocumentManager.MdiActiveDocument, "g2"));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.ShapeGrid));
+                using (var tr = db.TransactionManager.StartTransaction())
+                    Assert.Equal(new Point2d(1300, 1200), ((Polyline)tr.GetObject(line, OpenMode.ForRead)).GetPoint2dAt(0));
+                Assert.Contains("Bed on the grid (a joint along, a tile centre across), moved 50", Suite.Said);
+            });
+        }
     }
 }
