@@ -224,7 +224,8 @@ namespace LandscapeSuite.Tests
 
         // LSFENCESET (the placed-fence tab's post-centres box, queued as its press queues it): a 10 m fence laid
         // from its card's start values (posts at 2500: 5 posts, 4 panels) is laid again with posts at 1500 centres,
-        // equal per stretch: 8 posts, 7 panels, the new centres kept in the run's record.
+        // equal per stretch: 8 posts, 7 panels, the new centres kept in the run's record. How It Stands' On the Edge,
+        // pressed then, stands it on the edge, and its record says so.
         [Fact]
         public void FenceSetLaysAFenceAgainAtNewPostCentres()
         {
@@ -246,6 +247,9 @@ namespace LandscapeSuite.Tests
                 Assert.Equal(1500, KerbRule.Parse(Runs(db).Single().Extra).Fence.CentresMm);
                 Assert.Equal(16, Pieces(db, out _).Count);
                 Assert.Contains("the fence redrawn: 8 posts · 7 panels · 8 post footings · one Ctrl+Z takes it back.", Suite.Said);
+                ActCommands.Run("LSFENCESET", () => FenceEdit.Apply(doc, new[] { rec.Id }, FenceTab.ActWay + ":" + KerbRule.WayEdge, null));
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSFENCESET"));
+                Assert.Equal(KerbRule.WayEdge, KerbRule.Parse(Runs(db).Single().Extra).Way);
             });
         }
 
