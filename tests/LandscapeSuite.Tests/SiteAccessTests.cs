@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
+using LandscapeSuite.Core.Access;
 using LandscapeSuite.Core.CarParks;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Data;
@@ -220,6 +221,32 @@ namespace LandscapeSuite.Tests
             Assert.Contains("LSRAMPFITS › not: Straight 1:20 needs 7500 mm (1 flight of 6000 mm, a landing at the foot) — your path is 6000 mm", Suite.Said);
             Assert.Contains("LSRAMPFITS › nothing drawn — LSRAMP lays one of these", Suite.Said);
             Assert.Equal(before, OnLayer(Suite.Drawing.Database, "L-ACC-RAMP").Count);
+        }
+
+        // LSRAMP: a 600 mm rise over 6 m is laid as a switchback of the last ramp item, whose variant names a handrail;
+        // the rails down both sides of the whole run are counted under that handrail with the ramp.
+        [Fact]
+        public void SwitchbackCountsItsRailsUnderTheVariantsHandrail()
+        {
+            OnNewProject("nc-rail", false, (pid, home) =>
+            {
+                using (new LibraryTrees(("Hardscape", 1, "L-SITE")))
+                {
+                    string item = Db.RegisterBlock(Db.GetCategoriesFlat().First(c => c.ParentId == null).Id, "Ramp Slab", null, null, null, null, false, null, "mm");
+                    Db.CopyItemIntoJob(item, true);
+                    string key = CountEngine.VariantKeyOf("1500", "", "", "");
+                    Assert.True(Db.SetVariantVal(Db.VariantIdFor(item, key), VariantVals.RailItem, "rail-item|v"));
+                    AccessPlace.Keep("ramp", AccessPlace.ItemOf(item, key));
+                    Drawings.InDrawing("nc-rail.dwg", null, doc =>
+                    {
+                        Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSRAMP", "0,0", "0", "0,6000", "600", ""));
+                        Assert.Contains("R-1 laid: Switchback 1:20 · turn west · 2 flights of 6000 mm · walk 22050 mm · rails 19200 mm + 12900 mm", Suite.Said);
+                        AccessCount.Tally rail = AccessDraw.CountsOf(OnLayer(doc.Database, "L-ACC-RAMP").Single()).Single(t => t.Kind == AccessCount.Rail);
+                        Assert.Equal("rail-item|v", rail.ItemKey);
+                        Assert.Equal(32100, rail.Mm, 0);
+                    });
+                }
+            });
         }
     }
 }
