@@ -133,6 +133,37 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // A card saved with new units while its own drawing is gone: nothing moves, and the drawing filed under the
+        // name it is saved with, another card's, keeps its own units.
+        [Fact]
+        public void SavingACardWithoutItsDrawingLeavesAnotherCardsDrawingAlone()
+        {
+            OnShelf("Save Trees", shelf =>
+            {
+                string elms = Db.AddCategory(shelf.Id, "Elms", 1, null);
+                try
+                {
+                    string other = Path.Combine(Db.LibraryRoot, "Blocks", "Save Trees", "Elms", "Elm.dwg");
+                    Directory.CreateDirectory(Path.GetDirectoryName(other));
+                    Figure(other, UnitsValue.Millimeters, null);
+                    string id = Db.RegisterBlock(elms, "Old Elm", "Elm.dwg", null, null, null, false, null, "mm");
+                    BlockDef card = Db.GetAllBlocks().Single(b => b.Id == id);
+
+                    Assert.True(LibraryItemSave.Apply(card, new LibraryItemSave.Input { Name = "Elm", CategoryId = elms, Units = "m" }, out string note, out string error), error);
+                    using (var db = new Database(false, true))
+                    {
+                        db.ReadDwgFile(other, FileShare.Read, true, "");
+                        Assert.Equal(UnitsValue.Millimeters, db.Insunits);
+                    }
+                }
+                finally
+                {
+                    foreach (var b in Db.GetAllBlocks().Where(b => b.CategoryId == elms)) Db.DeleteBlock(b.Id);
+                    Db.RemoveCategory(elms);
+                }
+            });
+        }
+
         // The project's count from its register: closed drawings are read once and stored, read again only when the
         // file changes, a missing one is said, and an open one is counted as it stands.
         [Fact]
