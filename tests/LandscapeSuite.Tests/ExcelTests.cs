@@ -68,6 +68,24 @@ namespace LandscapeSuite.Tests
             }
         }
 
+        // A site elements' schedule with counted edge pieces takes Pieces, Length and Cutting List into its own
+        // stored order; the paving schedule's stored order stays as the designer left it.
+        [Fact]
+        public void EdgeColumnsJoinTheSiteElementsOrderOnly()
+        {
+            string was = Db.CurrentProjectId();
+            Db.SetCurrentProject(Db.CreateProject("xl-edges", "Edges", "", "").Id);
+            try
+            {
+                Db.SetSetting("sched_order_" + ScheduleType.Hardscape, "name,qty");
+                var kerb = new CountRow { Name = "Kerb", Qty = 1, Pieces = 4, PiecesBy = "4 × 915" };
+                Build(ScheduleType.SiteElements, new List<CountRow> { kerb }, Db.BlocksJobFirst(), Db.GetCategoriesFlat());
+                Assert.Equal("name,qty", Db.GetSetting("sched_order_" + ScheduleType.Hardscape));
+                Assert.Contains("pieces,run,cutlist", Db.GetSetting("sched_order_" + ScheduleType.SiteElements));
+            }
+            finally { Db.SetCurrentProject(was); }
+        }
+
         // Send To, as the palette builds the schedules (SuitePalette.SheetFrom) and writes them: 3 oaks, 2 birches
         // and two areas of paving (80 + 20 m²) counted; in the workbook a quantity is a number and each Total a
         // formula over its unit's rows, and the CSV's Qty column adds up to its Total.
