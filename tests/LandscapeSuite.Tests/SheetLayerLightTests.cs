@@ -507,6 +507,27 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSANNOFIX typed: the drawing's text styles take the standard's annotative flag, on where it says on and off
+        // where it says off.
+        [Fact]
+        public void AnnoFixGivesTextStylesTheStandardsAnnotativeFlag()
+        {
+            InJob((p, path, doc) =>
+            {
+                List<AnnoStyle> std = AnnoStandard.Defaults();
+                std[0].Annotative = 1;
+                std[1].Annotative = 0;
+                Assert.True(Db.SaveAnnoStandardProject(std, out string error), error);
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed(ActCommands.AnnoFix));
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var texts = (TextStyleTable)tr.GetObject(doc.Database.TextStyleTableId, OpenMode.ForRead);
+                    Func<AnnoStyle, AnnotativeStates> flag = a => ((TextStyleTableRecord)tr.GetObject(texts[a.DrawingName], OpenMode.ForRead)).Annotative;
+                    Assert.Equal(new[] { AnnotativeStates.True, AnnotativeStates.False }, new[] { flag(std[0]), flag(std[1]) });
+                }
+            });
+        }
+
         /// <summary>A tag of the item as the suite lays it: an MLeader whose bubble block carries a CODE attribute,
         /// showing the code given; its id.</summary>
         static ObjectId CodeTag(Document doc, string item, string name, string code, Point3d at)
