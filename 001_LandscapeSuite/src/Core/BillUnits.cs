@@ -105,7 +105,7 @@ namespace LandscapeSuite.Core
             if (t == null || a == null || a == t) return raw;
             // Example: 2500 read in a mm drawing under an m governing unit with power 1 gives 2500
             // × 0.001/1 = 2.5; with power 2, 0.0025.
-            return raw * Math.Pow(MetresPer(a) / MetresPer(t), power);
+            return raw * Math.Pow(CountEngine.MetersPer(a) / CountEngine.MetersPer(t), power);
         }
         // A quantity for a named drawing: read in its own unit, or shown unread where
         // neither the project nor the drawing declares one.
@@ -205,7 +205,7 @@ namespace LandscapeSuite.Core
             }
             if (a == t) return;
             // Lengths scale by k, areas by k squared.
-            double k = MetresPer(a) / MetresPer(t);
+            double k = CountEngine.MetersPer(a) / CountEngine.MetersPer(t);
             foreach (var r in rows)
             {
                 if (r == null) continue;
@@ -238,18 +238,6 @@ namespace LandscapeSuite.Core
                 case "in": return 1.0 / 12.0;
                 case "ft": return 1.0;
                 // Unknown or null units apply no scaling.
-                default:   return 1.0;
-            }
-        }
-        // Metres in one of a unit, for a length from one declared unit read in another.
-        private static double MetresPer(string u)
-        {
-            switch ((u ?? "").Trim().ToLowerInvariant())
-            {
-                case "mm": return 0.001;
-                case "cm": return 0.01;
-                case "in": return 0.0254;
-                case "ft": return 0.3048;
                 default:   return 1.0;
             }
         }
