@@ -247,6 +247,12 @@ namespace LandscapeSuite.Core {
                     _lastTotal = -1;
                 }
                 var key = string.IsNullOrEmpty(frontKey) ? "" : KeyOf(frontKey);
+                // Keys in per may be raw paths, so each is normalised with KeyOf to find the front
+                // drawing's entry.
+                string own = null;
+                if (key.Length > 0)
+                    foreach (var k in shown.Keys)
+                        if (KeyOf(k) == key) { own = k; break; }
                 // A complete count, or no front drawing, is taken as is and becomes the remembered
                 // picture.
                 if (complete || key.Length == 0) {
@@ -254,23 +260,14 @@ namespace LandscapeSuite.Core {
                     // other time this drawing comes to the front shows the same picture first.
                     if (key.Length > 0 && shown.ContainsKey(key))
                         _lastComplete[key] = shown[key];
-                    else if (key.Length > 0) {
-                        int seen = 0;
-                        foreach (var k in shown.Keys)
-                            if (KeyOf(k) == key) { seen = shown[k]; break; }
-                        _lastComplete[key] = seen;
-                    }
+                    else if (key.Length > 0)
+                        _lastComplete[key] = own != null ? shown[own] : 0;
                     _lastTotal = total;
                     showTotal = total;
                     return shown;
                 }
                 // A visit: the drawing's own previous picture until the count closes, and
                 // the last complete total.
-                string own = null;
-                // Keys in per may be raw paths, so each is normalised with KeyOf to find the front
-                // drawing's entry.
-                foreach (var k in shown.Keys)
-                    if (KeyOf(k) == key) { own = k; break; }
                 if (own != null)
                     shown.Remove(own);            // held by exclusion, not by number
                 int last;
