@@ -1144,7 +1144,8 @@ namespace LandscapeSuite.Drawing {
               // With a fill, the hatch takes the line colour, or black when there is none, in
               // place of its catalogue colour.
               if (fillHex != null) h.Color = lineHex != null ? TrueColour(lineHex) : Black; // the line colour over the fill
-              // The scale and angle are set before the pattern, which builds its lines at them.
+              // The scale and angle are set before the pattern, which builds its lines at them. A
+              // scale of zero or less leaves the hatch's default pattern scale.
               if (pscale > 0) h.PatternScale = pscale;
               try { h.PatternAngle = sym.HatchAngle * Math.PI / 180.0; } catch { }
               // The pattern is tried as predefined first and as custom second. If neither sets, no
@@ -1153,9 +1154,6 @@ namespace LandscapeSuite.Drawing {
               catch { try { h.SetHatchPattern(HatchPatternType.CustomDefined, sym.HatchPattern); added = true; } catch { } }
               if (added) {
                 h.Associative = false;
-                // A scale of zero or less leaves the hatch's default pattern scale.
-                if (pscale > 0) h.PatternScale = pscale;
-                try { h.PatternAngle = sym.HatchAngle * Math.PI / 180.0; } catch { }
                 h.AppendLoop(HatchLoopTypes.Default, new ACDB.ObjectIdCollection(new[] { area }));
                 h.EvaluateHatch(false);
               }
@@ -1239,9 +1237,7 @@ namespace LandscapeSuite.Drawing {
                 catch { try { h.SetHatchPattern(HatchPatternType.CustomDefined, ah.Pattern); ok = true; } catch { } }
                 if (!ok) continue;
                 h.Associative = false;
-                h.PatternScale = ps > 1e-9 ? ps : 1.0;
                 TLog("overlay swatch pat=" + ah.Pattern + " alloc=" + ah.Scale.ToString("0.####") + " blockScale=" + h.PatternScale.ToString("0.#####") + LandscapeSuite.Core.ThumbnailService.DocContext());
-                try { h.PatternAngle = ah.Angle * Math.PI / 180.0; } catch { }
                 // An allocated origin: hatch a copy of the frame moved back by it, then move the hatch on.
                 double ox = ah.OriginX * unit, oy = ah.OriginY * unit;
                 bool moved = Math.Abs(ox) > 1e-9 || Math.Abs(oy) > 1e-9;
