@@ -259,9 +259,9 @@ namespace LandscapeSuite.Data
                         moved++;
                     }
                 }
-                _scanFoldFailed = false;
-                moved += FoldScanSpellings(pid);
-                if (_scanFoldFailed) throw new InvalidOperationException("scan rows were not folded");
+                int folded = FoldScanSpellings(pid);
+                if (folded < 0) throw new InvalidOperationException("scan rows were not folded");
+                moved += folded;
                 // The marker is only set after every step has succeeded. A throw skips it, so the
                 // fold runs again on the next open.
                 SetProjectMeta(pid, PathFoldMarker, "1");
@@ -287,12 +287,10 @@ namespace LandscapeSuite.Data
             catch { return (p ?? "").Trim().ToLowerInvariant(); }
         }
 
-        [ThreadStatic] private static bool _scanFoldFailed;
-
         /// <summary>
         /// Folds scan, count and style rows stored under a path spelling that is not in the drawing
         /// list onto the listed spelling. All of it runs in one immediate transaction. Returns how
-        /// many spellings were merged.
+        /// many spellings were merged, or -1 when the fold failed and nothing was kept.
         /// </summary>
         public static int FoldScanSpellings(string pid)
         {
@@ -340,17 +338,15 @@ namespace LandscapeSuite.Data
                             // simply discarded.
                             bool newerUnderRaw = string.CompareOrdinal(ScannedAt(c, raw), ScannedAt(c, listedKey)) > 0;
                             foreach (var t in ScanTables)
-                                try
+                            {
+                                if (newerUnderRaw)
                                 {
-                                    if (newerUnderRaw)
-                                    {
-                                        ExecParam(c, t[0], "$t", listedKey);
-                                        ExecParam(c, t[1], "$t", listedKey, "$s", raw);
-                                    }
-                                    else
-                                        ExecParam(c, t[2], "$s", raw);
+                                    ExecParam(c, t[0], "$t", listedKey);
+                                    ExecParam(c, t[1], "$t", listedKey, "$s", raw);
                                 }
-                                catch { throw; }
+                                else
+                                    ExecParam(c, t[2], "$s", raw);
+                            }
                             merged++;
                         }
                         Exec(c, "COMMIT;");
@@ -364,8 +360,8 @@ namespace LandscapeSuite.Data
             }
             catch (Exception ex)
             {
-                _scanFoldFailed = true;
                 Fault.Note("Db.FoldScanSpellings — snapshots under another spelling were not folded", ex);
+                return -1;
             }
             return merged;
         }
