@@ -500,16 +500,12 @@ namespace LandscapeSuite.Core
             {
                 // The whole history is reloaded, added to and written back as one setting. Each
                 // call rewrites every entry.
-                string stored = Db.GetSetting(RenumKey);
-                List<SheetSet.Renumbered> list = LoadRenumbered();
-                if (!string.IsNullOrWhiteSpace(stored))
+                bool whole;
+                List<SheetSet.Renumbered> list = LoadRenumbered(out whole);
+                // Only a history that was read in full is written back.
+                if (!whole)
                 {
-                    // Only a history that was read in full is written back.
-                    Json.Node root = Json.Parse(stored);
-                    if (root == null || root.Items == null || root.Items.Count() != list.Count)
-                    {
-                        throw new InvalidOperationException("The renumber history could not be read in full.");
-                    }
+                    throw new InvalidOperationException("The renumber history could not be read in full.");
                 }
                 list.Add(new SheetSet.Renumbered { Id = s.Id ?? "", From = from ?? "", To = to ?? "", Rev = s.Rev ?? "", Date = Iso.Today() });
                 System.Text.StringBuilder json = new System.Text.StringBuilder("[");
@@ -540,12 +536,21 @@ namespace LandscapeSuite.Core
 
         public static List<SheetSet.Renumbered> LoadRenumbered()
         {
+            bool whole;
+            return LoadRenumbered(out whole);
+        }
+
+        /// <summary>The history, and whether it was read in full (none stored counts as full).</summary>
+        private static List<SheetSet.Renumbered> LoadRenumbered(out bool whole)
+        {
             List<SheetSet.Renumbered> list = new List<SheetSet.Renumbered>();
+            whole = false;
             try
             {
                 string text = Db.GetSetting(RenumKey);
                 if (string.IsNullOrWhiteSpace(text))
                 {
+                    whole = true;
                     return list;
                 }
                 Json.Node root = Json.Parse(text);
@@ -564,6 +569,7 @@ namespace LandscapeSuite.Core
                         Date = Sv(item, "date", "")
                     });
                 }
+                whole = true;
             }
             catch (Exception ex)
             {
