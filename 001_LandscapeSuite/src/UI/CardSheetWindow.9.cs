@@ -73,9 +73,9 @@ namespace LandscapeSuite.UI
             });
             var plens = new UniformGrid { Columns = 5 };
             var partSets = has ? SizeSets.Parts(_draft.Size) : new List<string>();
-            // Exact comparison with the pack's width: when no pack is read, pw stays 0 and no
-            // length tiles are listed, only the New Size tile.
-            foreach (var o in sizes0.Where(s => s.W == pw).OrderByDescending(s => s.L))
+            // Compared with the pack's width within the same 2 units as the width tiles: when no
+            // pack is read, no length tiles are listed, only the New Size tile.
+            foreach (var o in sizes0.Where(s => has && System.Math.Abs(s.W - pw) <= 2).OrderByDescending(s => s.L))
             {
                 // A length's share sits at the same index as its part in the size text, so the
                 // index must be inside the pack array before it is read; otherwise the length
