@@ -37,7 +37,9 @@ namespace LandscapeSuite.UI
             System.Drawing.Point m = System.Windows.Forms.Cursor.Position;
             // The card opens just below and right of the click, offset so it does not sit under
             // the cursor.
-            w.Left = m.X + 14; w.Top = m.Y + 10;
+            Matrix toDip = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(w).EnsureHandle()).CompositionTarget.TransformFromDevice;
+            System.Windows.Point at = toDip.Transform(new System.Windows.Point(m.X, m.Y));
+            w.Left = at.X + 14; w.Top = at.Y + 10;
             _open = w;
             w.Show();
             // The comment is marked seen only after the card is shown; a failure here leaves the
