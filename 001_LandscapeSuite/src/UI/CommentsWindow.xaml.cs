@@ -464,7 +464,7 @@ namespace LandscapeSuite.UI
             var fail = CommentStore.Add(_home, c.Number, line_, null, null);
             // On a failed write the window still reloads so it shows what the store really holds,
             // then the footer shows the failure.
-            if (fail != null) { Foot(true, "Not written — " + fail); Reload(c.Number); return; }
+            if (fail != null) { Reload(c.Number); Foot(true, "Not written — " + fail); return; }
             Reload(c.Number);
             Foot(false, said);
             // The plan's clouds are refreshed last, and only best effort, so a pin failure cannot
