@@ -1782,11 +1782,12 @@ namespace LandscapeSuite.UI
 
         /// <summary>
         /// Copies a saved usage of this project into the library straight away, outside Save the
-        /// List. It refuses while the usage has an unsaved change.
+        /// List. It refuses while any usage has an unsaved change.
         /// </summary>
         void OfferToLibrary(Usage u)
         {
             if (UsChanged(u)) { Say("Save the List first: " + u.Name + " has a change not saved.", true); return; }
+            if (UsChanges().Count > 0) { Say("Save the List first: the usages have changes not saved.", true); return; }
             string kinds = (u.OfferedTo ?? new List<string>()).Count == 0 ? "no kind yet"
                 : string.Join(" and ", u.OfferedTo.Select(k => k == "Usage Zone" ? "Usage Zones" : k));
             if (!BuildUpAsk.Ask(this, "Offer " + u.Name + " to the Library?",
