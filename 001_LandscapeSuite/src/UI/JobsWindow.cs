@@ -877,7 +877,7 @@ namespace LandscapeSuite.UI
                     // built-in, language-neutral name. The command goes only when
                     // QueuedCommand.Marked() agrees.
                     if (doc != null && QueuedCommand.Marked()) doc.SendStringToExecute("\x03\x03_." + command + " ", true, false, false);
-                    else Say(command + " needs a drawing open.", "warn");
+                    else { Say(command + " needs a drawing open.", "warn"); command = null; }
                 }
             }
             catch (System.Exception e) { Say(e.Message, "warn"); return; }
