@@ -377,7 +377,9 @@ namespace LandscapeSuite.UI
                     // words are fixed when built and Write never sets them; a Says button's words
                     // are left out since Write rewrites them every time.
                     sb.Append(c.Kind).Append(c.Words != null ? "[" + string.Join(",", c.Words) + "]" : "")
-                      .Append(c.Kind == CellKind.Key || (c.Kind == CellKind.Btn && !c.Says) ? c.Text : "").Append(';');
+                      .Append(c.Kind == CellKind.Key || (c.Kind == CellKind.Btn && !c.Says) ? c.Text : "")
+                      .Append('@').Append(c.Act).Append(c.Acts != null ? "{" + string.Join(",", c.Acts) + "}" : "")
+                      .Append(c.Kind == CellKind.Step ? c.StepBy.ToString(CultureInfo.InvariantCulture) : "").Append(';');
                 }
                 sb.Append('/');
             };
