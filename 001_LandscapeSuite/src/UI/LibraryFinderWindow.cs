@@ -110,7 +110,7 @@ namespace LandscapeSuite.UI
             if (System.Text.RegularExpressions.Regex.IsMatch(t, @"bronze|brown|8019|corten|rust")) r.Add("bronze");
             if (System.Text.RegularExpressions.Regex.IsMatch(t, @"stainless|inox|316")) r.Add("stainless");
             // "colour"/"color" flag any text that names a colour scheme as a custom-colour option.
-            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"ral|35-colo|colour|color")) r.Add("ral");
+            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"\bral|35-colo|colour|color")) r.Add("ral");
             return r.ToArray();
         }
         private void DescribeLight(CardVM vm, Dictionary<string, string> p)
