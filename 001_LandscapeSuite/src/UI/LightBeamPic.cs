@@ -95,7 +95,7 @@ namespace LandscapeSuite.UI
                     Rect(sv, wall, 0, w - wall, gy, soil);                     // the wall
                     // The washer sits just in front of the wall and tilts up toward it; its cone
                     // is narrowed the same way as the bollard's.
-                    Cone(sv, wall - 18, gy - 6, -110, half / 2, h * 0.9, light);
+                    Cone(sv, wall - 18, gy - 6, -70, half / 2, h * 0.9, light);
                     Rect(sv, wall - 26, gy - 8, 18, 8, pole);
                     Word(sv, beamW, wall - 60, gy - 90, o);
                     Word(sv, "0.300", wall - 60, gy + 6, o);
