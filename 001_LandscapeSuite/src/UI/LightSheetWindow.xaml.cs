@@ -201,6 +201,7 @@ public partial class LightSheetWindow : Window {
 				set(copy, now);
 				Db.SaveJobLightVariant(copy);
 				set(_shown, now);
+				shown = now;
 				Did("Saved on this project's copy of " + _shown.Code + ": the library is not touched.");
 			} catch (Exception ex) { Fault.Note("LightSheetWindow — a product-code number was not kept", ex); Say("Not kept: " + ex.Message); }
 		};
@@ -295,6 +296,7 @@ public partial class LightSheetWindow : Window {
 				// For example 1234.5678 is stored as "1234.568".
 				Keep(prefix, m.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
 			} else Keep(prefix, now);
+			shown = now;
 			Did(what + " kept on this project.");
 		};
 		return box;
