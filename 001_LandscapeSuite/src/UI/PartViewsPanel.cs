@@ -477,7 +477,7 @@ namespace LandscapeSuite.UI
                 var g = new System.Windows.Media.GeometryGroup();
                 // Each line reaches past the area's projection along the line by two spacings.
                 // This leaves no short ends inside the area after clipping.
-                double reach = (Math.Abs(w * cA) + Math.Abs(h * sA)) / 2.0 + spacing * 2;   // half-length of each line, clipped visually to the area
+                double reach = (Math.Abs(w * cA) + Math.Abs(h * sA)) / 2.0 + spacing * 2 + Math.Abs(f.DX * u) * (count / 2);   // half-length of each line, clipped visually to the area
                 // The lines are stacked about the middle of the area, shifted by the family's base point.
                 double offx = w / 2.0 + f.X * u, offy = h / 2.0 + f.Y * u;
                 double dxs = f.DX * u;
