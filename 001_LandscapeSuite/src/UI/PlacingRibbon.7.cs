@@ -239,9 +239,10 @@ namespace LandscapeSuite.UI
             if (p.DrawsAsInTheArea)
             {
                 row.Items.Add(Key("Draws As", 70));
-                // Draws As always starts lit on its second choice, as no describer sets it later.
+                // Draws As is lit from the area's drawing as plants, again after every pick.
                 // Picking sends true only for index 1.
-                Segs(row, PlacingTab.DrawsAsWords, i => _pane.PickDrawsAs(i == 1)).On(1);
+                var drawsAs = Segs(row, PlacingTab.DrawsAsWords, i => _pane.PickDrawsAs(i == 1));
+                _later.Add(x => drawsAs.On(x.DrawsAsInTheArea ? 1 : 0));
             }
             else
             {

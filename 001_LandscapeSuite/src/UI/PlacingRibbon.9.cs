@@ -344,9 +344,9 @@ namespace LandscapeSuite.UI
       if (kind == "area")
       {
         row.Items.Add(Key("Draws As", 62));
-        // The Draws As cells are punched once at build time and never refreshed; index 1 passes
+        // The Draws As cells are refreshed from the road choice below; index 1 passes
         // true to PickDrawsAs.
-        Segs(row, PlacingTab.DrawsAsWords, i => _pane.PickDrawsAs(i == 1)).On(0);
+        choice = Segs(row, PlacingTab.DrawsAsWords, i => _pane.PickDrawsAs(i == 1));
         row.Items.Add(new RibbonRowBreak());
 
         row.Items.Add(Key("Density", 62));
