@@ -64,7 +64,7 @@ namespace LandscapeSuite.UI
 
         public static void Follow(WayPane pane)
         {
-            if (pane == null || ReferenceEquals(pane, _pane)) return;
+            if (pane == null) return;
             if (_pane != null) _pane.Shown -= Queue;
             _pane = pane;
             _pane.Shown += Queue;
@@ -372,6 +372,7 @@ namespace LandscapeSuite.UI
             {
                 _tab = new Autodesk.Windows.RibbonTab { Id = "LS_PLACING_TAB", IsContextualTab = true, KeyTip = "PL" };
                 _tab.PropertyChanged += OnTabChanged;
+                _tabThread = Thread.CurrentThread.ManagedThreadId;
             }
             _tab.Panels.Clear();
             _tab.Title = PlacingTab.Title(p.WayId, MixCount(p));
