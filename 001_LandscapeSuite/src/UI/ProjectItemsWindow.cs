@@ -103,7 +103,7 @@ namespace LandscapeSuite.UI
             var s = P3.OnScreen(new System.Windows.Point(w.Left + w.Width / 2, w.Top + w.Height / 2));
             return new Rect(s.Left + P3.ZoneTrim.Left, s.Top + P3.ZoneTrim.Top,
                 s.Width - P3.ZoneTrim.Left - P3.ZoneTrim.Right,
-                s.Bottom - P3.ZoneTrim.Bottom - s.Top);
+                s.Height - P3.ZoneTrim.Top - P3.ZoneTrim.Bottom);
         };
         private WayPane _pane;
         private bool _shrunk;
