@@ -193,11 +193,15 @@ namespace LandscapeSuite.UI
             // CommandParameter is replaced with the system's name as the argument, then a newline,
             // so a single command runs LSUCSSET and answers its prompt. A name containing a space
             // would break this into separate inputs.
-            world.CommandParameter = "_.LSUCSSET World\n";
-            rows.Add(world);
+            if (world != null)
+            {
+                world.CommandParameter = "_.LSUCSSET World\n";
+                rows.Add(world);
+            }
             foreach (string name in names ?? new string[0])
             {
                 var row = Item(name, "LSUCSSET", "UCS \"" + name + "\": the viewport you are in, the view turned to it — one Ctrl+Z.", RibbonIcons.Id.TagCoords);
+                if (row == null) continue;
                 row.CommandParameter = "_.LSUCSSET " + name + "\n";
                 rows.Add(row);
             }
@@ -234,7 +238,7 @@ namespace LandscapeSuite.UI
                             _splitOf[row] = btn;
                         }
                         // After a rebuild the face goes back to the first row, World, which
-                        // UcsRows always adds.
+                        // UcsRows adds unless the gate hides it.
                         if (btn.Items.Count > 0)
                         {
                             btn.Current = btn.Items[0];
