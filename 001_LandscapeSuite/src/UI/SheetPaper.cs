@@ -53,7 +53,7 @@ namespace LandscapeSuite.UI
             double band = bw * 0.20;
             // The viewport is clipped to its own frame: a site drawn beyond it shows no
             // more than the sheet itself does.
-            Canvas view = new Canvas { Width = bw - band, Height = bh, ClipToBounds = true };
+            Canvas view = new Canvas { Width = Math.Max(0, bw - band), Height = Math.Max(0, bh), ClipToBounds = true };
             Canvas.SetLeft(view, bx); Canvas.SetTop(view, by);
             c.Children.Add(view);
             // The viewport and its site are added before the rules and the band, so the title
