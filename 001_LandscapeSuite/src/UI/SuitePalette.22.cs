@@ -114,6 +114,7 @@ namespace LandscapeSuite.UI
                 // Each is tried once per file state, so an unchanged file is not read again and again.
                 int missing = 0;
                 var fresh = new List<string>();
+                var freshStamps = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
                 foreach (string path in unread)
                 {
                     DateTime stamp;
@@ -127,15 +128,15 @@ namespace LandscapeSuite.UI
                     if (!_unreadTried.TryGetValue(BillKey(path), out tried) || tried != stamp)
                     {
                         fresh.Add(path);
-                        _unreadTried[BillKey(path)] = stamp;
+                        freshStamps[BillKey(path)] = stamp;
                     }
                 }
-                // The throttle is checked after _unreadTried has already been updated. A file that
-                // turns fresh inside the 20-second window is recorded as tried but not rescanned,
-                // and it waits for its next change on disk.
+                // _unreadTried is updated only when the throttle lets the rescan run. A file that
+                // turns fresh inside the 20-second window stays fresh and is read on a later pass.
                 if (fresh.Count > 0 && (DateTime.Now - _unreadScanAt).TotalSeconds > 20)
                 {
                     _unreadScanAt = DateTime.Now;
+                    foreach (var fs in freshStamps) _unreadTried[fs.Key] = fs.Value;
                     try
                     {
                         DrawingScanner.RescanProject(p.Id, CountBlocks(), CountCats(), false);
