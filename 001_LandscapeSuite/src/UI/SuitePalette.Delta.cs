@@ -1176,14 +1176,14 @@ namespace LandscapeSuite.UI
                     // Only ids found in the universe are copied into the name-keyed map. Code
                     // notes come after the style notes for the same item.
                     if (namesById.ContainsKey(pair.Key))
-                        _deltaByName[pair.Key] = pair.Value;
+                        _deltaByName[namesById[pair.Key]] = pair.Value;
                 }
                 foreach (KeyValuePair<string, string> pair in _deltaCodeMap)
                 {
                     if (namesById.ContainsKey(pair.Key))
                     {
                         string byNameHad;
-                        _deltaByName[pair.Key] = _deltaByName.TryGetValue(pair.Key, out byNameHad) && byNameHad != null ? byNameHad + "\n" + pair.Value : pair.Value;
+                        _deltaByName[namesById[pair.Key]] = _deltaByName.TryGetValue(namesById[pair.Key], out byNameHad) && byNameHad != null ? byNameHad + "\n" + pair.Value : pair.Value;
                     }
                 }
             }
