@@ -65,11 +65,13 @@ namespace LandscapeSuite.UI
                     if (z == null) continue;
                     string sizeWords = SizeWords(z);
                     string key = FurnitureSizes.KeyOf(z);
+                    string sizeCode = CodeOf(ctx, b.Id, key);
+                    if (string.IsNullOrEmpty(sizeCode)) sizeCode = CodeOf(ctx, b.Id, FurnitureSizes.LabelOf(z));
                     o.Add(new LandscapeSuite.Core.Placing.PlacingType { ItemId = b.Id, Name = b.Name, Size = sizeWords, Domain = domain,
                         SizeSaid = FurnitureSizes.Said(z),
                         OrderCode = (z.Code ?? "").Trim(),
                         // The size's own code first, then the code under the size's label.
-                        Code = CodeOf(ctx, b.Id, key) ?? CodeOf(ctx, b.Id, FurnitureSizes.LabelOf(z)),
+                        Code = sizeCode,
                         Placed = PlacedOfKey(rows, b, FurnitureSizes.LabelOf(z), (z.Finish ?? "").Trim()),
                         Piece = new PieceFacts { Kind = "furn", SizeId = z.Id,
                             // The shelf the item really sits on, walked from its Category.
