@@ -69,7 +69,7 @@ namespace LandscapeSuite.UI
                 // A relay fix routes through DoorOpenThen with a "drelay:" key so the re-lay path
                 // is resumed after opening; a plain fix goes through DoorOpenFix, which re-reads
                 // the row once the drawing is open.
-                if (!relay) return DoorOpenFix(key, path);
+                if (!relay) return DoorOpenFix(key, path, alt);
                 return DoorOpenThen(path, "drelay:" + key + "|" + path);
             }
             bool dro = false; try { dro = doc.IsReadOnly; } catch { }
@@ -115,7 +115,7 @@ namespace LandscapeSuite.UI
             if (!string.Equals(f.Kind ?? "", "lay", StringComparison.Ordinal)) { Log("Δ › no such door: drelay:" + key); return false; }
             return DoorFix(key, path, false, relay: true);
         }
-        bool DoorOpenFix(string key, string path)
+        bool DoorOpenFix(string key, string path, bool alt = false)
         {
             var pr = FindingFor(key);
             if (pr == null) { Flash("already done — nothing left to fix here."); return false; }
@@ -123,7 +123,7 @@ namespace LandscapeSuite.UI
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) { Flash(Path.GetFileName(path ?? "") + " is missing — the file is not where the list says."); return false; }
             // The drawing may have been opened since the prompt was shown; if so the in-place path
             // is used instead of opening it a second time.
-            if (Core.DrawingFactsReader.OpenDocFor(path) != null) return DoorFix(key, path); // open after all
+            if (Core.DrawingFactsReader.OpenDocFor(path) != null) return DoorFix(key, path, alt); // open after all
             try { if (Core.SafeDwg.HeldElsewhere(path)) { Flash(Path.GetFileName(path) + " is open in another AutoCAD — fix it there, or when it is closed."); return false; } }
             catch (Exception lex) { Flash("its lock could not be checked (" + lex.Message + ") — not opened."); return false; }
             // A failed attribute read is ignored, so the open below still goes ahead.
@@ -162,7 +162,7 @@ namespace LandscapeSuite.UI
                 if (n2 != was && was > 0 && MessageBox.Show(n2.ToString() + " now, not " + was.ToString() + " — " + FirstVerb(now) + " the " + n2.ToString() + "?",
                     Brand.Product, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 if (now.Kind == "untagged") { DoorTagThem(now, doc); return; }
-                RunWhenActive(path, "Fix", CommandFor(now), () => { if (FixOne(now, doc) >= 0) AfterDeltaDoor(key); });
+                RunWhenActive(path, "Fix", CommandFor(now), () => { if (FixOne(now, doc, alt) >= 0) AfterDeltaDoor(key); });
             });
             return true;
         }
