@@ -68,9 +68,9 @@ namespace LandscapeSuite.UI
         {
             var cv = new Canvas { Width = 360, Height = 300, Background = B("HnShot"), ClipToBounds = true };
             var sec = KerbSection.Of(s, code, null);
-            // A section with no outline at all is left as an empty canvas; the measures below need
+            // A section with no closed outline is left as an empty canvas; the measures below need
             // Closed[0] to exist.
-            if (sec.Closed.SelectMany(x => x).Concat(sec.Open.SelectMany(x => x)).ToList().Count == 0) return cv;
+            if (sec.Closed.Count == 0 || !sec.Closed[0].Any()) return cv;
             var main = sec.Closed[0];
             // The first closed outline frames the view; Max(1, …) keeps a flat or point outline
             // from giving a zero span and an infinite scale.
