@@ -82,7 +82,7 @@ namespace LandscapeSuite.UI
                         // only lists library groups.
                         WaterNeed.Rate lib = WaterNeed.RateFor(r.Key, _lib);
                         if (lib != null && (Math.Abs(r.From - lib.From) > 1e-9 || Math.Abs(r.To - lib.To) > 1e-9))
-                            _mine[r.Key] = new[] { Num(r.From), Num(r.To) };
+                            _mine[r.Key] = new[] { r.From.ToString("R", CultureInfo.InvariantCulture), r.To.ToString("R", CultureInfo.InvariantCulture) };
                     }
                 // A stored height that is blank, unparsable, zero or negative loads as "". The box
                 // then reads the library's 8 m or 2 m.
@@ -163,10 +163,10 @@ namespace LandscapeSuite.UI
             try
             {
                 double v;
-                // A stored "7.50" comes back as "7.5" under the "0.#" format. A stored 7.25 comes
-                // back as "7.3", so the box can show a rounded figure.
+                // A stored "7.50" comes back as "7.5" under the round-trip format. A stored 7.25 comes
+                // back as "7.25", so the box shows the stored figure unrounded.
                 return double.TryParse((Db.GetSetting(key) ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) && v > 0
-                    ? v.ToString("0.#", CultureInfo.InvariantCulture) : "";
+                    ? v.ToString("R", CultureInfo.InvariantCulture) : "";
             }
             catch { return ""; }
         }
