@@ -1301,9 +1301,14 @@ namespace LandscapeSuite.UI
         public static void FitScreen(Window w)
         {
             if (w == null) return;
+            // Without its handle yet (as in its constructor) the window is on no screen: it is fitted
+            // to the primary screen now and to its own screen once it has one.
+            bool early = new System.Windows.Interop.WindowInteropHelper(w).Handle == IntPtr.Zero;
+            if (early) w.SourceInitialized += (s, e) => FitScreen(w);
             try
             {
                 Rect wa = SystemParameters.WorkArea;
+                if (!early) { var box = WindowPlaceHook.WorkArea(w); wa = new Rect(box.X, box.Y, box.W, box.H); }
                 double maxH = wa.Height - 40, maxW = wa.Width - 40;
                 // The window is shrunk only when the work area leaves more than 300 by 400 pixels
                 // after a 40-pixel margin. On smaller screens the window keeps its size and only

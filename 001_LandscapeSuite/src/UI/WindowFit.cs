@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Interop;
 using LandscapeSuite.Core;
 
 namespace LandscapeSuite.UI
@@ -15,9 +16,13 @@ namespace LandscapeSuite.UI
         public static void ToScreen(Window w)
         {
             if (w == null) return;
+            // Without its handle yet (as in its constructor) the window is on no screen: it is bounded
+            // to the primary screen now and to its own screen once it has one.
+            bool early = new WindowInteropHelper(w).Handle == IntPtr.Zero;
+            if (early) w.SourceInitialized += (s, e) => ToScreen(w);
             try
             {
-                double usable = SystemParameters.WorkArea.Height;
+                double usable = early ? SystemParameters.WorkArea.Height : WindowPlaceHook.WorkArea(w).H;
                 if (usable <= 0) return;
                 // The bound is set on the window, not on its content. Bounding the content would
                 // leave the buttons at the foot still off the screen.

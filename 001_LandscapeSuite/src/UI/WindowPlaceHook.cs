@@ -151,7 +151,7 @@ namespace LandscapeSuite.UI
             { w.Left = spot.X; w.Top = spot.Y; }
         }
 
-        private static WindowPlace.Box WorkArea(Window w)
+        internal static WindowPlace.Box WorkArea(Window w)
         {
             try
             {
