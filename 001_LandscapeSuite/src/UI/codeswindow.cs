@@ -991,8 +991,9 @@ namespace LandscapeSuite.UI
                     if (a == null || string.IsNullOrEmpty(a.Name)) continue;
                     string was; _wasApp.TryGetValue(a.Name, out was);
                     string ghost = CodeRules.DefaultAppCode(a.Name);
+                    string office; _libApp.TryGetValue(a.Name, out office);
                     list.Add(Stated(new KeyCap { Id = a.Name, Name = a.Name, App = true,
-                        Now = a.Code ?? "", Was = was ?? "", Library = ghost, Ghost = ghost, Group = a.Group ?? "",
+                        Now = a.Code ?? "", Was = was ?? "", Library = office ?? "", Ghost = ghost, Group = a.Group ?? "",
                         FirstOfGroup = !string.Equals(a.Group, lastGroup, StringComparison.Ordinal), Dim = !a.Worn }, clash, "app:" + a.Name));
                     lastGroup = a.Group;
                 }
@@ -2025,7 +2026,8 @@ namespace LandscapeSuite.UI
                 moved.Add(p.Name);
                 // The scope carries the old prefixes, the ones whose codes must be found and
                 // moved.
-                if (!scope.Prefixes.Contains(Norm(was))) scope.Prefixes.Add(Norm(was));
+                string wasP = Norm(was).Length > 0 ? Norm(was) : CodeRules.DefaultAppCode(p.Name);
+                if (!scope.Prefixes.Contains(wasP)) scope.Prefixes.Add(wasP);
                 scope.Lines.Add(p.Name + "   " + Norm(was) + " → " + now);
             }
             // An unchanged application that shares a moving prefix is renumbered too.
@@ -2033,7 +2035,8 @@ namespace LandscapeSuite.UI
             {
                 // An application that did not change but wears a moving old prefix marks the scope
                 // widened. The last such name gives the reason.
-                if (p != null && p.Name != null && !moved.Contains(p.Name) && scope.Prefixes.Contains(Norm(p.Code)))
+                if (p != null && p.Name != null && !moved.Contains(p.Name)
+                    && scope.Prefixes.Contains(Norm(p.Code).Length > 0 ? Norm(p.Code) : CodeRules.DefaultAppCode(p.Name)))
                 {
                     scope.Widened = true;
                     scope.WidenedWhy = "\"" + p.Name + "\" has not changed but shares the same prefix, so its codes are renumbered with the rest.";
