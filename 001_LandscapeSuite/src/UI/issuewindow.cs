@@ -625,15 +625,15 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>Exactly the office's words for a purpose, as typed — read for
-        /// the edit box; words with a {part} in them show as they print.</summary>
+        /// the edit box; words with a {part} in them show the {part} as typed.</summary>
         private string OwnWords(string purpose)
         {
             try
             {
                 string w = (_rules ?? LandscapeSuite.Core.IssueName.Current()).StatusFor(purpose);
-                // Words with a {part} open the editor already filled, as they print now, not as
-                // the template was typed.
-                return LandscapeSuite.Core.IssueName.HasPart(w) ? StatusNow() : w;
+                // Words with a {part} open the editor as the template was typed, so the part
+                // still fills at each issue.
+                return w;
             }
             catch { return StatusNow(); }
         }
