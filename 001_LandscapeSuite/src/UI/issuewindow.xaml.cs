@@ -2015,6 +2015,12 @@ namespace LandscapeSuite.UI
                 said = SheetOps.CommitIssue(_c, letter, Purposes[_purpose][0],
                     NoteWithComments(Hn.RealText(_note).Trim()), out ok);
             }
+            catch (System.Exception ex)
+            {
+                LandscapeSuite.Core.Fault.Note("IssueWindow.Go_Click", ex);
+                said = ex.Message;
+                ok = false;
+            }
             finally { System.Windows.Input.Mouse.OverrideCursor = prior; }
             if (!ok)
             {
