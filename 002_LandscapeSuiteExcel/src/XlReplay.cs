@@ -24,7 +24,7 @@ namespace LandscapeSuite.Excel;
 /// a <c>null</c> one leaving the cell empty · <c>("f", sheet, row, col, "=FORMULA")</c> ·
 /// <c>("merge", sheet, r1, c1, r2, c2)</c> ·
 /// <c>("cw", sheet, column, width)</c> · <c>("rh", sheet, row, height)</c> ·
-/// <c>("st", "cell", sheet, r1, c1, r2, c2, key, value)</c> or <c>("st", "col", sheet, column, key, value)</c>, the keys
+/// <c>("st", sheet, "r", r1, c1, r2, c2, key, value)</c> or <c>("st", sheet, "col", 0, column, 0, column, key, value)</c>, the keys
 /// <c>bold</c> · <c>strike</c> · <c>size</c> · <c>fcolor</c> · <c>fill</c> · <c>numfmt</c> · <c>h</c> · <c>v</c> · <c>wrap</c> ·
 /// <c>btop</c> · <c>bout</c> · <c>bin</c>, the flags booleans, a colour an 0xRRGGBB number, the alignments
 /// 0 left · 1 centre · 2 right and 0 top · 1 centre · 2 bottom, the borders 0 none · 1 thin · 2 hair · 3 medium ·
@@ -151,8 +151,8 @@ public static class XlReplay
     /// <summary>A style over a cell or a column; an <see cref="IXLRangeBase"/> is either.</summary>
     private static void Style(IXLWorksheet ws, object[] op)
     {
-        // For a column style, position 3 holds the sheet and position 4 the column. For a cell
-        // style, positions 3 to 6 are r1, c1, r2, c2.
+        // For a column style, position 4 holds the column. For a cell range style, positions 3
+        // to 6 are r1, c1, r2, c2.
         IXLStyle st = Str(op, 2) == "col"
             ? ws.Column(Int(op, 4)).Style
             : ws.Range(Int(op, 3), Int(op, 4), Int(op, 5), Int(op, 6)).Style;

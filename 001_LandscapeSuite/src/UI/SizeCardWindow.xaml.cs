@@ -144,8 +144,7 @@ namespace LandscapeSuite.UI
 
         static BlockSize Copy(BlockSize s)
         {
-            // Height is not copied, so the Height row reads from the copy's own default and not
-            // from the size passed in.
+            // Height is Thickness under another name, so it is copied with it.
             return new BlockSize { Id = s.Id, L = s.L, W = s.W, Thickness = s.Thickness,
                 Unit = s.Unit, Sort = s.Sort, Code = s.Code, SeatHeight = s.SeatHeight,
                 Weight = s.Weight, CadUrl = s.CadUrl, DatasheetUrl = s.DatasheetUrl,

@@ -131,9 +131,8 @@ namespace LandscapeSuite.UI
                 return;
             }
 
-            // r.At can run past the last step; clamping keeps the index in range, and the switch
-            // then never falls through to Finish on its own, so the run ends only by Stop, Finish
-            // or an error.
+            // The steps end with Done, which no case takes, so reaching it falls out of the
+            // switch to Finish; clamping only keeps the index in range.
             SnapshotRestore.Step step = r.Steps[Math.Min(r.At, r.Steps.Count - 1)];
             switch (step)
             {

@@ -31,8 +31,8 @@ public partial class SuitePalette : UserControl {
             if (_presPal != null) { _presPal.Activate(); return; }
             int _nr, _pg, _rl;
             var pr = PresEngine.Peek(out _nr, out _pg, out _rl);
-            // The count of species not yet set; Math.Max keeps it at zero when nr reaches or
-            // passes the species count, e.g. 5 species and 7 set give 0, not -2.
+            // nr counts the species not dressed, so this is the count of dressed ones; Math.Max
+            // keeps it at zero when nr reaches or passes the species count.
             int unset = pr != null ? Math.Max(0, pr.Species.Count - _nr) : 0;
             var win = new PresentationPaletteWindow(PresPalette.Read(), SpeciesOf(pr),
                                                      unset, Core.Presentation.PresSettings.Read().Hand);
@@ -48,7 +48,7 @@ public partial class SuitePalette : UserControl {
                 // The dress-up is read again at save time, not taken from the opening read, since
                 // the drawing may have changed while the window stayed open.
                 var live = PresEngine.Peek(out nr, out pg, out rl);
-                // nr counts the species already set; when it reaches the species count, nothing
+                // nr counts the species not dressed; when it reaches the species count, nothing
                 // dressed is left to redraw, so nothing is redrawn.
                 if (live == null || live.Species.Count == 0 || nr >= live.Species.Count)
                     return "nothing in this drawing is dressed, so nothing was redrawn";
