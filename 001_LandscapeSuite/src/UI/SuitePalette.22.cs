@@ -113,8 +113,7 @@ namespace LandscapeSuite.UI
                 }
                 // Each is tried once per file state, so an unchanged file is not read again and again.
                 int missing = 0;
-                var fresh = new List<string>();
-                var freshStamps = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+                var fresh = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
                 foreach (string path in unread)
                 {
                     DateTime stamp;
@@ -127,8 +126,7 @@ namespace LandscapeSuite.UI
                     // file is tried once and then again only once it reappears.
                     if (!_unreadTried.TryGetValue(BillKey(path), out tried) || tried != stamp)
                     {
-                        fresh.Add(path);
-                        freshStamps[BillKey(path)] = stamp;
+                        fresh[BillKey(path)] = stamp;
                     }
                 }
                 // _unreadTried is updated only when the throttle lets the rescan run. A file that
@@ -136,7 +134,7 @@ namespace LandscapeSuite.UI
                 if (fresh.Count > 0 && (DateTime.Now - _unreadScanAt).TotalSeconds > 20)
                 {
                     _unreadScanAt = DateTime.Now;
-                    foreach (var fs in freshStamps) _unreadTried[fs.Key] = fs.Value;
+                    foreach (var f in fresh) _unreadTried[f.Key] = f.Value;
                     try
                     {
                         DrawingScanner.RescanProject(p.Id, CountBlocks(), CountCats(), false);
