@@ -1175,15 +1175,17 @@ namespace LandscapeSuite.UI
                 {
                     // Only ids found in the universe are copied into the name-keyed map. Code
                     // notes come after the style notes for the same item.
-                    if (namesById.ContainsKey(pair.Key))
-                        _deltaByName[namesById[pair.Key]] = pair.Value;
+                    string name;
+                    if (namesById.TryGetValue(pair.Key, out name))
+                        _deltaByName[name] = pair.Value;
                 }
                 foreach (KeyValuePair<string, string> pair in _deltaCodeMap)
                 {
-                    if (namesById.ContainsKey(pair.Key))
+                    string name;
+                    if (namesById.TryGetValue(pair.Key, out name))
                     {
                         string byNameHad;
-                        _deltaByName[namesById[pair.Key]] = _deltaByName.TryGetValue(namesById[pair.Key], out byNameHad) && byNameHad != null ? byNameHad + "\n" + pair.Value : pair.Value;
+                        _deltaByName[name] = _deltaByName.TryGetValue(name, out byNameHad) && byNameHad != null ? byNameHad + "\n" + pair.Value : pair.Value;
                     }
                 }
             }
