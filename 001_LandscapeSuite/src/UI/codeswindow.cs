@@ -2026,7 +2026,7 @@ namespace LandscapeSuite.UI
                 moved.Add(p.Name);
                 // The scope carries the old prefixes, the ones whose codes must be found and
                 // moved.
-                string wasP = Norm(was).Length > 0 ? Norm(was) : CodeRules.DefaultAppCode(p.Name);
+                string wasP = AppPrefix(was, p.Name);
                 if (!scope.Prefixes.Contains(wasP)) scope.Prefixes.Add(wasP);
                 scope.Lines.Add(p.Name + "   " + Norm(was) + " → " + now);
             }
@@ -2035,8 +2035,7 @@ namespace LandscapeSuite.UI
             {
                 // An application that did not change but wears a moving old prefix marks the scope
                 // widened. The last such name gives the reason.
-                if (p != null && p.Name != null && !moved.Contains(p.Name)
-                    && scope.Prefixes.Contains(Norm(p.Code).Length > 0 ? Norm(p.Code) : CodeRules.DefaultAppCode(p.Name)))
+                if (p != null && p.Name != null && !moved.Contains(p.Name) && scope.Prefixes.Contains(AppPrefix(p.Code, p.Name)))
                 {
                     scope.Widened = true;
                     scope.WidenedWhy = "\"" + p.Name + "\" has not changed but shares the same prefix, so its codes are renumbered with the rest.";
@@ -2352,7 +2351,7 @@ namespace LandscapeSuite.UI
                 foreach (var p in _libApp)
                 {
                     // A blank library application code owns its default prefix for clash purposes.
-                    string prefix = Norm(p.Value).Length > 0 ? Norm(p.Value) : CodeRules.DefaultAppCode(p.Key);
+                    string prefix = AppPrefix(p.Value, p.Key);
                     var o = new PrefixOwner { Id = p.Key, Library = "Hardscape", Name = p.Key, Prefix = prefix, IsApplication = true };
                     owners.Add(o);
                     string was; _wasLibApp.TryGetValue(p.Key, out was);
@@ -2364,7 +2363,7 @@ namespace LandscapeSuite.UI
                 foreach (var a in _appCodes)
                 {
                     if (a == null || string.IsNullOrEmpty(a.Name)) continue;
-                    string prefix = Norm(a.Code).Length > 0 ? Norm(a.Code) : CodeRules.DefaultAppCode(a.Name);
+                    string prefix = AppPrefix(a.Code, a.Name);
                     var o = new PrefixOwner { Id = a.Name, Library = "Hardscape", Name = a.Name, Prefix = prefix, IsApplication = true };
                     owners.Add(o);
                     string was;
@@ -2495,6 +2494,12 @@ namespace LandscapeSuite.UI
         private static string Norm(string s)
         {
             return (s ?? "").Trim().ToUpperInvariant();
+        }
+
+        // A blank application code stands for its default prefix.
+        private static string AppPrefix(string code, string name)
+        {
+            return Norm(code).Length > 0 ? Norm(code) : CodeRules.DefaultAppCode(name);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
