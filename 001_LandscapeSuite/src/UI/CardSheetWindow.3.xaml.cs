@@ -133,9 +133,9 @@ namespace LandscapeSuite.UI
             {
                 // A press and release that moved less than half a pixel either way counts as a
                 // click, not a drag, so it stages nothing.
-                if (Math.Abs(_panDx) < 0.5 && Math.Abs(_panDy) < 0.5) { _panDx = 0; _panDy = 0; _panSlot = -1; BuildRefBody(); return; }
+                if (Math.Abs(_panDx) < 0.5 && Math.Abs(_panDy) < 0.5) return;
                 AllocatedHatch h = SlotOf(slot);
-                if (h == null || string.IsNullOrEmpty(h.Pattern)) { _panDx = 0; _panDy = 0; _panSlot = -1; BuildRefBody(); return; }
+                if (h == null || string.IsNullOrEmpty(h.Pattern)) return;
                 // The factor turns canvas pixels into drawing units at 40 px per scale unit: at
                 // scale 2 a 100 px drag moves the origin by 5 units. With no positive scale it
                 // falls back to 0.02 per pixel, the same as scale 0.8.
@@ -148,11 +148,14 @@ namespace LandscapeSuite.UI
                 Say("Hatch " + (slot + 1) + " origin moved — not saved yet.");
             }
             catch (Exception ex) { Fault.Note("CardSheetWindow — the moved origin was not saved", ex); }
-            // The pan totals and the slot are cleared on every path, including a failed save, so
-            // the next drag always starts from zero.
-            _panDx = 0; _panDy = 0;
-            _panSlot = -1;
-            BuildRefBody();
+            finally
+            {
+                // The pan totals and the slot are cleared on every path, including a click and a
+                // failed save, so the next drag always starts from zero.
+                _panDx = 0; _panDy = 0;
+                _panSlot = -1;
+                BuildRefBody();
+            }
         }
 
         private void WheelScale(int slot, int notches)
