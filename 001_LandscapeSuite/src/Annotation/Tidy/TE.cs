@@ -13,9 +13,9 @@ namespace LandscapeSuite.Annotation.Tidy
 
         internal const double CoverMax = 0.15;
 
-        [ThreadStatic] private static System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<HInfo>> _hg;
-        [ThreadStatic] private static Ctx _hgFor;
-        [ThreadStatic] private static double _hcell;
+        [ThreadStatic] private static System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<HInfo>> _hatchGrid;
+        [ThreadStatic] private static Ctx _hatchGridFor;
+        [ThreadStatic] private static double _hatchCell;
         [ThreadStatic] internal static long PfCover, PfCoverN, PfEval, PfEvalN, PfCtx, PfCtxN;
 
         [ThreadStatic] private static double[] _ax, _ay, _bx, _by;

@@ -12,27 +12,27 @@ namespace LandscapeSuite.Annotation.Tidy {
             var infos = HInfos(c);
             // The grid is built once per context and reused while the same Ctx is asked; a new Ctx
             // rebuilds it.
-            if (!ReferenceEquals(_hgFor, c)) {
-                _hgFor = c;
-                _hg = new Dictionary<long, List<HInfo>>();
+            if (!ReferenceEquals(_hatchGridFor, c)) {
+                _hatchGridFor = c;
+                _hatchGrid = new Dictionary<long, List<HInfo>>();
                 double minx = double.MaxValue, miny = double.MaxValue, maxx = double.MinValue, maxy = double.MinValue;
                 foreach (var h in infos) { minx = Math.Min(minx, h.X0); miny = Math.Min(miny, h.Y0); maxx = Math.Max(maxx, h.X1); maxy = Math.Max(maxy, h.Y1); }
                 // A cell is at least eight balloon half-sizes wide, or 1/256 of the hatch extent
                 // if that is larger, which limits how many cells one area fills.
-                _hcell = Math.Max(Math.Max(1e-6, 8.0 * Math.Max(c.HW, c.HH)), infos.Count > 0 ? Math.Max(maxx - minx, maxy - miny) / 256.0 : 1e-6);
+                _hatchCell = Math.Max(Math.Max(1e-6, 8.0 * Math.Max(c.HW, c.HH)), infos.Count > 0 ? Math.Max(maxx - minx, maxy - miny) / 256.0 : 1e-6);
                 foreach (var h in infos)
-                    for (int i = (int)Math.Floor(h.X0 / _hcell); i <= (int)Math.Floor(h.X1 / _hcell); i++)
-                        for (int j = (int)Math.Floor(h.Y0 / _hcell); j <= (int)Math.Floor(h.Y1 / _hcell); j++) {
-                            List<HInfo> l; if (!_hg.TryGetValue(HKey(i, j), out l)) { l = new List<HInfo>(); _hg[HKey(i, j)] = l; } l.Add(h);
+                    for (int i = (int)Math.Floor(h.X0 / _hatchCell); i <= (int)Math.Floor(h.X1 / _hatchCell); i++)
+                        for (int j = (int)Math.Floor(h.Y0 / _hatchCell); j <= (int)Math.Floor(h.Y1 / _hatchCell); j++) {
+                            List<HInfo> l; if (!_hatchGrid.TryGetValue(HKey(i, j), out l)) { l = new List<HInfo>(); _hatchGrid[HKey(i, j)] = l; } l.Add(h);
                         }
             }
             // An area that spans several cells would show up once per cell, so the set removes
             // repeats.
             var res = new List<HInfo>(); var seen = new HashSet<HInfo>();
-            for (int i = (int)Math.Floor(x0 / _hcell); i <= (int)Math.Floor(x1 / _hcell); i++)
-                for (int j = (int)Math.Floor(y0 / _hcell); j <= (int)Math.Floor(y1 / _hcell); j++) {
+            for (int i = (int)Math.Floor(x0 / _hatchCell); i <= (int)Math.Floor(x1 / _hatchCell); i++)
+                for (int j = (int)Math.Floor(y0 / _hatchCell); j <= (int)Math.Floor(y1 / _hatchCell); j++) {
                     List<HInfo> l = null;
-                    if (_hg.TryGetValue(HKey(i, j), out l)) foreach (var h in l) if (seen.Add(h)) res.Add(h);
+                    if (_hatchGrid.TryGetValue(HKey(i, j), out l)) foreach (var h in l) if (seen.Add(h)) res.Add(h);
                 }
             return res;
         }
