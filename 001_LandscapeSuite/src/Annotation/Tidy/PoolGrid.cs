@@ -10,7 +10,7 @@ namespace LandscapeSuite.Annotation.Tidy
     // caller runs the exact pass instead.
     internal sealed class PoolGrid
     {
-        private readonly List<Tgt> _p;
+        private readonly List<Tgt> _pool;
         private readonly double _cs, _ox, _oy;
         private readonly int _nx, _ny;
         private readonly double _eps;
@@ -34,7 +34,7 @@ namespace LandscapeSuite.Annotation.Tidy
 
         private PoolGrid(List<Tgt> pool, double x0, double y0, double x1, double y1)
         {
-            _p = pool;
+            _pool = pool;
             double w = Math.Max(x1 - x0, 0), h = Math.Max(y1 - y0, 0);
             // Cell side aims at about one candidate per cell: for 100 candidates over a 50 x 20
             // extent, c = sqrt(1000 / 100), about 3.16, which gives a 16 x 7 grid.
@@ -109,7 +109,7 @@ namespace LandscapeSuite.Annotation.Tidy
         // be closer than the answer found. A lone candidate gets positive infinity.
         public double NearestDist(int i)
         {
-            var a = _p[i];
+            var a = _pool[i];
             int ci = Col(a.X), cj = Row(a.Y);
             double best = double.PositiveInfinity;
             var ring = new List<int>();
@@ -121,8 +121,8 @@ namespace LandscapeSuite.Annotation.Tidy
                 {
                     // Candidates are skipped by reference, so a duplicate object in the list is
                     // skipped too, while a separate object at the same point counts at distance 0.
-                    if (ReferenceEquals(_p[k], a)) continue;
-                    best = Math.Min(best, G.Dist(a.X, a.Y, _p[k].X, _p[k].Y));
+                    if (ReferenceEquals(_pool[k], a)) continue;
+                    best = Math.Min(best, G.Dist(a.X, a.Y, _pool[k].X, _pool[k].Y));
                 }
                 // Any point in ring r + 1 or beyond is at least r * cs away, so once the best
                 // distance is under that bound the scan can stop. The bound is shrunk by eps so
@@ -136,13 +136,13 @@ namespace LandscapeSuite.Annotation.Tidy
         // pool directly. Any tie among the first k+1 distances falls back.
         public List<int> KNearest(int i, int k)
         {
-            var a = _p[i];
+            var a = _pool[i];
             int ci = Col(a.X), cj = Row(a.Y);
             var best = new List<KeyValuePair<double, int>>();
             var ring = new List<int>();
             // The pool count excludes the query candidate itself, so reaching it means every other
             // candidate has been collected.
-            int maxR = Math.Max(_nx, _ny), pool = _p.Count - 1;
+            int maxR = Math.Max(_nx, _ny), pool = _pool.Count - 1;
             // Once k+1 are held and the (k+1)-th is closer than the next ring can reach, no point of
             // any unvisited ring can beat the kept ones.
             for (int r = 0; r <= maxR; r++)
@@ -153,7 +153,7 @@ namespace LandscapeSuite.Annotation.Tidy
                     // Unlike NearestDist, candidates are excluded here by index, so another
                     // instance equal to the query stays in the results.
                     if (n == i) continue;
-                    best.Add(new KeyValuePair<double, int>(G.Dist(a.X, a.Y, _p[n].X, _p[n].Y), n));
+                    best.Add(new KeyValuePair<double, int>(G.Dist(a.X, a.Y, _pool[n].X, _pool[n].Y), n));
                 }
                 // Every other candidate has been seen.
                 if (best.Count >= pool) break;
@@ -181,18 +181,18 @@ namespace LandscapeSuite.Annotation.Tidy
         public List<List<int>> KNearestGroups(int i, int k, out bool straddle)
         {
             straddle = false;
-            var a = _p[i];
+            var a = _pool[i];
             int ci = Col(a.X), cj = Row(a.Y);
             var best = new List<KeyValuePair<double, int>>();
             var ring = new List<int>();
-            int maxR = Math.Max(_nx, _ny), pool = _p.Count - 1;
+            int maxR = Math.Max(_nx, _ny), pool = _pool.Count - 1;
             for (int r = 0; r <= maxR; r++)
             {
                 ring.Clear(); Ring(ci, cj, r, ring);
                 foreach (var n in ring)
                 {
                     if (n == i) continue;
-                    best.Add(new KeyValuePair<double, int>(G.Dist(a.X, a.Y, _p[n].X, _p[n].Y), n));
+                    best.Add(new KeyValuePair<double, int>(G.Dist(a.X, a.Y, _pool[n].X, _pool[n].Y), n));
                 }
                 if (best.Count >= pool) break;
                 if (best.Count >= k + 1)
@@ -266,7 +266,7 @@ namespace LandscapeSuite.Annotation.Tidy
             var outp = new List<Tgt>();
             foreach (var k in ixs)
             {
-                var b = _p[k];
+                var b = _pool[k];
                 // The test uses the unnormalised u, so tol is scaled by |u|. With a unit u it is a
                 // perpendicular distance.
                 if (Math.Abs((b.X - a.X) * u.Y - (b.Y - a.Y) * u.X) <= tol) outp.Add(b);
