@@ -339,7 +339,7 @@ namespace LandscapeSuite.Data
                 EnsureJobCopies();
                 // The one-time project intakes and repairs, in the project's own order.
                 ProjectOnlySeedsOnce(pid);
-                D16SeedOnce(pid, false);
+                NumberOldIssuesOnce(pid, false);
                 PathFoldOnce(pid, false);
                 // Plus the two idempotent sweeps.
                 FoldScanSpellings(pid);

@@ -114,7 +114,7 @@ namespace LandscapeSuite.Data
         private const string UsageWordsMarker = "usage_words_done";
         private const string BubblesCopiedMarker = "bubbles_copied";
         private const string AnnoStandardMarker = "anno_standard_copied";
-        private const string D16Marker = "d16_done";
+        private const string NumberOldIssuesMarker = "d16_done";
         private const string PathFoldMarker = "path_fold_done";
         private const string SeedCopiesMarker = "seed_copies_done";
         private const string SeedDrawAsMarker = "seed_draw_as_done";

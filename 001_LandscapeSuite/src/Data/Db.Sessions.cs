@@ -496,13 +496,13 @@ namespace LandscapeSuite.Data
         /// and the sheet stages succeed, so a failure leaves it unset and the whole pass runs again
         /// on the next open.
         /// </summary>
-        public static void D16SeedOnce(string pid, bool force = false)
+        public static void NumberOldIssuesOnce(string pid, bool force = false)
         {
             if (string.IsNullOrEmpty(pid))
                 return;
             try
             {
-                if (!force && ProjectMeta(pid, D16Marker) == "1")
+                if (!force && ProjectMeta(pid, NumberOldIssuesMarker) == "1")
                     return;
                 List<ProjectRevision> revisions = GetRevisions(pid);
                 var oldestFirst = new List<ProjectRevision>(revisions);
@@ -579,7 +579,7 @@ namespace LandscapeSuite.Data
                     SetSheetRevStage(sheet.Id, stageCode);
                     kept++;
                 }
-                SetProjectMeta(pid, D16Marker, "1");
+                SetProjectMeta(pid, NumberOldIssuesMarker, "1");
                 if (numbered > 0 || kept > 0)
                     Fault.Act("project › each sheet keeps its own letter now (D16 B): " + numbered + " old issue(s) numbered Issue 1 … " + high + ", " + kept + " issued sheet(s) keep the letter they printed");
             }
