@@ -79,7 +79,7 @@ namespace LandscapeSuite.Data
         /// look. The insert layer alone is not.
         /// </summary>
         public bool HasLayerLook { get { return !string.IsNullOrEmpty(InsertColor) || !string.IsNullOrEmpty(InsertLinetype) || !string.IsNullOrEmpty(InsertLineweight); } }
-        public string Code { get; set; }           // D20: the four-letter stamp code
+        public string Code { get; set; }           // the four-letter stamp code
         public string Kind { get; set; }
         public int CountDirect { get; set; }
         public int CountTotal { get; set; }
@@ -98,18 +98,18 @@ namespace LandscapeSuite.Data
         public string Tags { get; set; }
         public bool IsDynamic { get; set; }
         public string Units { get; set; }
-        public string PhotoPath { get; set; }   // plants - D11
+        public string PhotoPath { get; set; }   // plants
         public string SymbolId { get; set; }
         public string Domain { get; set; }
         public string SourceAbsPath { get; set; }
         public string PlacementSize { get; set; }
         public string PlacementApp { get; set; }
         public string PlacementPattern { get; set; }
-        public string PlacementLightVariantId { get; set; }   // a Lighting Variant (D31)
-        public string PlacementFinish { get; set; }           // a Finish (D31)
-        public string PlacementSizeId { get; set; }   // ...by Size id (D105)
+        public string PlacementLightVariantId { get; set; }   // a Lighting Variant
+        public string PlacementFinish { get; set; }           // a Finish
+        public string PlacementSizeId { get; set; }   // ...by Size id
         public string PlacementColours { get; set; }  // Key=value;Key=value
-        public LandscapeSuite.Core.MadeBlock MadeBlock { get; set; }   // LS-HATCH-1: a Made result, not a library block (D35)
+        public LandscapeSuite.Core.MadeBlock MadeBlock { get; set; }   // a Made result, not a library block
         /// <summary>
         /// A block with no source drawing path is a data-only card. An empty string counts the same
         /// as null.
@@ -128,7 +128,7 @@ namespace LandscapeSuite.Data
         public string Id { get; set; }
         public string CategoryId { get; set; }
         public string Name { get; set; }
-        public string Kind { get; set; } = "block";  // block | hatch | linear (LS-LINEAR-1)
+        public string Kind { get; set; } = "block";  // block | hatch | linear
         public string SourceRelPath { get; set; }    // block kind only
         public string Units { get; set; }
         public bool IsDynamic { get; set; }
@@ -137,14 +137,14 @@ namespace LandscapeSuite.Data
         public int Sort { get; set; }
         // hatch kind:
         public string HatchPattern { get; set; }
-        public LandscapeSuite.Core.MadeBlock Made { get; set; }   // LS-HATCH-1: a hatch row that came from Make (D35)
+        public LandscapeSuite.Core.MadeBlock Made { get; set; }   // a hatch row that came from Make
         public double HatchAngle { get; set; }
         /// <summary>
         /// Defaults to 1 so that a new row is not drawn at zero scale.
         /// </summary>
         public double HatchScale { get; set; } = 1;
         public string HatchColor { get; set; }       // "7" or null
-        // linear kind (LS-LINEAR-1):
+        // linear kind:
         public string LinearLinetype { get; set; }
         public double LinearLtScale { get; set; } = 1;
         public double LinearWidth { get; set; }      // mm, 0 = not set
@@ -166,7 +166,7 @@ namespace LandscapeSuite.Data
         public string ThumbPath { get; set; }
         public bool IsDefault { get; set; }
         public int Sort { get; set; }
-        public string CodeAttr { get; set; }   // which shipped attribute is called what (CR-1)
+        public string CodeAttr { get; set; }   // which shipped attribute is called what
         public string QtyAttr { get; set; }
         public string EastAttr { get; set; }          // coordinate callout —
         public string NorthAttr { get; set; }         // both set? it's a coordinate callout
@@ -175,7 +175,7 @@ namespace LandscapeSuite.Data
         /// one.
         /// </summary>
         public bool IsCoordBubble { get { return !string.IsNullOrEmpty(EastAttr) && !string.IsNullOrEmpty(NorthAttr); } }
-        public bool IsProjectCopy { get; set; }   // grafted into the drawing (D20)
+        public bool IsProjectCopy { get; set; }   // grafted into the drawing
         public string StoredPath { get; set; }
         public override string ToString() { return Name; }
     }
@@ -213,12 +213,12 @@ namespace LandscapeSuite.Data
         public const string KindMembrane = "membrane";
         public const string FnMembrane = "Membrane";
         public string Id { get; set; }
-        public string BuildUpId { get; set; }   // the parent Build-up (D106)
+        public string BuildUpId { get; set; }   // the parent Build-up
         public int Sort { get; set; }
         public string Name { get; set; }
         public string Kind { get; set; } = KindBand;   // bands stack, a membrane is exempt
         public string Function { get; set; }
-        public double ThicknessMm { get; set; }   // canon mm (D19)
+        public double ThicknessMm { get; set; }   // canon mm
         public double Scale { get; set; } = 1;
         /// <summary>
         /// Exact-case compare. Any Kind other than "membrane", null included, counts as a band that
@@ -246,7 +246,7 @@ namespace LandscapeSuite.Data
         public BuildUpLayer Copy() { return (BuildUpLayer)MemberwiseClone(); }
     }
 
-    /// <summary>VARBUILD-1/4/5: a named variant holding its own build-up layers; up to three per part.</summary>
+    /// <summary>A named variant holding its own build-up layers; up to three per part.</summary>
     public class VariantBuildUp
     {
         public const string FirstName = "On Grade";
@@ -329,7 +329,7 @@ namespace LandscapeSuite.Data
         public override string ToString() { return Name; }
     }
 
-    /// <summary>A column header of a category (D24).</summary>
+    /// <summary>A column header of a category.</summary>
     public class CategoryField
     {
         public string Key { get; set; }
@@ -338,7 +338,7 @@ namespace LandscapeSuite.Data
         public string ProjectId { get; set; }
     }
 
-    /// <summary>Laying pattern (CATALOGUE-MASTER-1).</summary>
+    /// <summary>Laying pattern.</summary>
     public class LayingPattern
     {
         public string Id { get; set; }
@@ -348,10 +348,10 @@ namespace LandscapeSuite.Data
         public bool JobOnly { get; set; }    // made for this project, kept out of the wider library
         public string Bond { get; set; }
         public double BondAngle { get; set; }    // degrees
-        public double? JointMax { get; set; }    // mm · NULL = no limit (ruling Q3)
+        public double? JointMax { get; set; }    // mm · NULL = no limit
     }
 
-    /// <summary>Finish (CATALOGUE-MASTER-1).</summary>
+    /// <summary>Finish.</summary>
     public class Finish
     {
         public string Id { get; set; }
@@ -361,7 +361,7 @@ namespace LandscapeSuite.Data
         public bool JobOnly { get; set; }    // made for this project, kept out of the wider library
     }
 
-    /// <summary>One Checkpoint snapshot (VCP-1).</summary>
+    /// <summary>One Checkpoint snapshot.</summary>
     public class RevSnapshot
     {
         public string Id { get; set; }
@@ -381,7 +381,7 @@ namespace LandscapeSuite.Data
 
     /// <summary>
     /// Size — a numeric L/W/Height family with a display Label.
-    /// L and W are the horizontal dimensions; the label is free text (D105).
+    /// L and W are the horizontal dimensions; the label is free text.
     /// </summary>
     public class BlockSize : INotifyPropertyChanged
     {
@@ -394,24 +394,24 @@ namespace LandscapeSuite.Data
         public string L { get { return _l; } set { _l = value; Ch("L"); Ch("Label"); } }
         public string W { get { return _w; } set { _w = value; Ch("W"); Ch("Label"); } }
         public string Thickness { get { return _thk; } set { _thk = value; Ch("Thickness"); Ch("Label"); } }
-        /// <summary>the vertical dimension under its own name — it IS the thickness field (D105):
+        /// <summary>the vertical dimension under its own name — it IS the thickness field:
         /// one store, so the family table and the grid can never disagree.</summary>
         public string Height { get { return Thickness; } set { Thickness = value; } }
         public string Unit { get; set; }
-        public string Code { get; set; }          // D104′: an ordering-designator alias — non-mandatory, secondary, never primary
+        public string Code { get; set; }          // an ordering-designator alias — non-mandatory, secondary, never primary
         public string SeatHeight { get; set; }    // a seater's seat height
-        public string Weight { get; set; }        // plant - L3
-        public string CadUrl { get; set; }        // plant - L3
-        public string DatasheetUrl { get; set; }  // plant - L3
-        public string Materials { get; set; }     // plant - L3
-        public string Finish { get; set; }        // plant - L3
-        public string Fixing { get; set; }        // site element: how it connects — L17
-        public string Capacity { get; set; }      // site element: sound or load capacity — L17
-        public string Diameter { get; set; }      // site element — L17
-        public string Shape { get; set; }         // site element: a description string — L17
-        public string ShapeVals { get; set; }     // site element: a free comma-separated enumeration — L17
-        public string SeatSide { get; set; }      // site element: one of Both/Left/Right — L17
-        public string Construction { get; set; }  // site element — L17
+        public string Weight { get; set; }        // plant
+        public string CadUrl { get; set; }        // plant
+        public string DatasheetUrl { get; set; }  // plant
+        public string Materials { get; set; }     // plant
+        public string Finish { get; set; }        // plant
+        public string Fixing { get; set; }        // site element: how it connects
+        public string Capacity { get; set; }      // site element: sound or load capacity
+        public string Diameter { get; set; }      // site element
+        public string Shape { get; set; }         // site element: a description string
+        public string ShapeVals { get; set; }     // site element: a free comma-separated enumeration
+        public string SeatSide { get; set; }      // site element: one of Both/Left/Right
+        public string Construction { get; set; }  // site element
         public string InstallHeightM { get; set; }
         public string InstallSpreadM { get; set; }
         public string PotSizeCm { get; set; }
@@ -445,7 +445,7 @@ namespace LandscapeSuite.Data
         void Ch(string p) { PropertyChangedEventHandler h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(p)); }
     }
 
-    /// <summary>Plant card (D11).</summary>
+    /// <summary>Plant card.</summary>
     public class PlantCard
     {
         public string CategoryId { get; set; }
@@ -457,7 +457,7 @@ namespace LandscapeSuite.Data
         public Dictionary<string, string> Props { get; set; } = new Dictionary<string, string>();
     }
 
-    /// <summary>Lighting Variant — a lighting fixture's own named option (D85).</summary>
+    /// <summary>Lighting Variant — a lighting fixture's own named option.</summary>
     public class LightVariant
     {
         public string Id { get; set; }

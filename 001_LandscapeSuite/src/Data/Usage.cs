@@ -27,7 +27,7 @@ namespace LandscapeSuite.Data
         public const string OriginChanged = "changed";
         public const string OriginProject = "project";
 
-        public string Id { get; set; }                 // empty for a brand-new Usage (CR-1.1)
+        public string Id { get; set; }                 // empty for a brand-new Usage
         public string Pool { get; set; } = PoolHard;
         public string Code { get; set; } = "";         // "03a"
         public string Name { get; set; } = "";
