@@ -27,8 +27,7 @@ namespace LandscapeSuite.Data
         // project, and the two that own file+settings together
         // (StandardsImport's update commit, MaintenanceResetToLibrary) drive
         // the connection path directly rather than come through here — hence
-        // the NAME says so, where the old comment only asserted it
-        // (ai/todo/06-review-two-2026-05-17.md REVIEW2-41, 0.16.63).
+        // the NAME says so, where the old comment only asserted it.
         public static int CopyProjectStandards(string fromId, string toId)
         {
             // An empty id on either side, or a copy onto itself, copies nothing and reports 0;
@@ -53,8 +52,8 @@ namespace LandscapeSuite.Data
                     // The LIKE '_' wildcards cannot be told apart from a literal
                     // underscore in the key (JobFieldPrefix'ed keys are internal
                     // generated-UUID values, so this only ever fires on a
-                    // hand-edited row) — re-check positionally (REVIEW2-61,
-                    // 0.16.93 fixed the same gap in UndoableStandardsProps).
+                    // hand-edited row) — re-check positionally (0.16.93
+                    // fixed the same gap in UndoableStandardsProps).
                     if (kv.Key != null && kv.Key.StartsWith(prefix, StringComparison.Ordinal))
                         src[kv.Key.Substring(prefix.Length)] = kv.Value;
             }
@@ -95,8 +94,7 @@ namespace LandscapeSuite.Data
                         // own hereditary handling further below (EnsureCodeOverrides
                         // / ImportDesignStandards); today this copy carries none
                         // (codeov_* is a NEW key, never present on an older
-                        // source), so this guard is forward protection only
-                        // (DESIGN-REDO-2026-05-21.md Adım 2).
+                        // source), so this guard is forward protection only.
                         if (kv.Key == null || kv.Key.StartsWith("codeov_", StringComparison.Ordinal))
                             continue;
                         // The programme's OWN settings are not the source's to copy over:
@@ -104,7 +102,7 @@ namespace LandscapeSuite.Data
                         // the office's choice (the same 0.13.15 call the two import
                         // commits made: removing a destination's setting is not the way
                         // to leave a project alone). Only scoped structural keys are
-                        // copied HERE (0.12.61 — DESIGN.md Karar 26 follow-up: a shelf
+                        // copied HERE (0.12.61: a shelf
                         // name, a fixture path, a linetype, a kind name, a switch, a
                         // rotation, an override, EVERY block/tool key).
                         if (kv.Key.StartsWith("pj_", StringComparison.Ordinal)) continue;
@@ -133,10 +131,10 @@ namespace LandscapeSuite.Data
             return copied;
         }
 
-        // The structural keys (03-data-model.md §4) of ANY project file,
+        // The structural keys of ANY project file,
         // independent of the project being open or of the destination —
         // CopyProjectStandards' from-project was read through the "current
-        // project only" codeov branch (0.12.57 / REVIEW2-98 class: shelves
+        // project only" codeov branch (0.12.57: shelves
         // copied when the destination was the open project, silently NOTHING
         // otherwise — a migration step claimed success copying nothing).
         static Dictionary<string, string> ProjectFileSettings(string pid)
@@ -180,7 +178,7 @@ namespace LandscapeSuite.Data
         // 0.11.6 could not see (unscoped writes against a closed project).
         // Everything else keeps the existing fallbacks: a seed of a project
         // that has never been opened builds its file and writes it detached
-        // (the 03-data-model.md §6 seeding exception), and "no current
+        // (the seeding exception), and "no current
         // project" is the 'main' case by design.
         static SqliteConnection OpenSettingsFor(string pid)
         {
@@ -227,7 +225,7 @@ namespace LandscapeSuite.Data
             }
             // The mint's own schema write, like MintScope — nested inside the
             // seed lock, which is what the schema write's own gate stepped out
-            // from under (LockDiagnosis.md, 0.12.17)
+            // from under (0.12.17)
             using (mint ? (IDisposable)MintScope() : null) EnsureFileSchema(path);
 
             // Pooling is off, so disposing the connection releases the file handle straight away.
@@ -242,7 +240,7 @@ namespace LandscapeSuite.Data
 
         // The table a settings write BELONGS in (0.12.21): the project's own
         // settings live in the file's proj.settings once the second database
-        // is attached (14-project-folder.md), and that is where every READ of
+        // is attached, and that is where every READ of
         // them already goes (GetSettingLocked, SettingsLocked,
         // StandardsImport). Every write used to go to settings regardless,
         // which on an attached connection is the OFFICE table.
@@ -277,7 +275,7 @@ namespace LandscapeSuite.Data
             }
         }
 
-        // --- Projects (projects.json's successor, 04-architecture.md) -----
+        // --- Projects (projects.json's successor) -----
         // Minted by code only; a settings record per project carries its
         // overwrite time.
         public static Project GetCurrentProject()
@@ -285,7 +283,7 @@ namespace LandscapeSuite.Data
             string id = GetSetting(CurrentProjectKey);
             // Notices the pre-gate main read could not raise — usually raised
             // already by the callee's own pre-gate read, so this is the net
-            // for paths that read the setting HERE (2026-08-2 walk 10 §1.8)
+            // for paths that read the setting HERE
             RaiseMissing();
             // With no current project there is nothing to look up, and null means "no project".
             if (string.IsNullOrEmpty(id)) return null;
@@ -310,7 +308,7 @@ namespace LandscapeSuite.Data
         // viewer's target choice above all) compares its own stored project
         // against a READ on every QShowWindow, which put a main-file write
         // lock INSIDE the dialog's QI re-check and hung AutoCAD on the first
-        // Create right after a switch (13-failure-cases.md 2.1d, 09:58 log).
+        // Create right after a switch.
         // A cache subscribes once and drops itself when this PAYLOAD is
         // present; the dialog then opens straight off the attached project's
         // own handles with no read at all.
@@ -325,7 +323,7 @@ namespace LandscapeSuite.Data
             // and proceeds (EndNoProjectSession below)
             if (NoProjectThisSession)
             {
-                // Test mode (30-no-project-session.md): a switch to a real
+                // Test mode: a switch to a real
                 // project IS the user's own entry into one, and the empty id
                 // is the clear that follows the clean-exit decision
                 if (string.IsNullOrEmpty(id)) return;
@@ -340,7 +338,7 @@ namespace LandscapeSuite.Data
             try { droppedOnEntry = SetCurrentProjectTimed(id); }
             finally
             {
-                // The a-ha table (SWITCH-DIAGNOSIS.md): "what is left, from this session's timings" no longer reads blind
+                // The a-ha table: "what is left, from this session's timings" no longer reads blind
                 SwitchLog.End(() => "Db.SetCurrentProject " + (prev.Length == 0 ? "(no project)" : CodeOf(prev)) + " → "
                                     + (string.IsNullOrEmpty(id) ? "(no project)" : CodeOf(id)), droppedOnEntry);
             }
@@ -352,7 +350,7 @@ namespace LandscapeSuite.Data
             // equal.
             string prev = GetSetting(CurrentProjectKey);
 
-            // 0.16.1 — rule 8 (RULES_OF_THE_PROGRAMME.md): refuse BEFORE
+            // 0.16.1: refuse BEFORE
             // dropping the outgoing project's claim and before running any
             // of its write-back code below — a switch INTO a project whose
             // file the office drive no longer holds (deleted, or moved, after
@@ -383,8 +381,8 @@ namespace LandscapeSuite.Data
                 }
                 // An attached project's file vanished OUT FROM UNDER us
                 // (moved/deleted mid-session) — treated exactly like an
-                // ordinary switch to no project below (rule 8 at a different
-                // time).
+                // ordinary switch to no project below (the same refusal at a
+                // different time).
                 id = "";
                 prev = GetSetting(CurrentProjectKey);
             }
@@ -405,8 +403,8 @@ namespace LandscapeSuite.Data
                 StringComparison.Ordinal);
 
             // Put the project being left back where the office has it, WORK ON
-            // COPY on (00-task-guide.md G17): left to stand on this PC it would run
-            // under the next user's name (06-office-sync.md §2.4), and what was done
+            // COPY on: left to stand on this PC it would run
+            // under the next user's name, and what was done
             // to it must not die with the handle, or be mistaken for lost work.
             bool switchExitedCopy = false;
             if (WorkOnCopy)
@@ -449,7 +447,7 @@ namespace LandscapeSuite.Data
 
             // The OFFICE's claim on that project ends with its opening session — unclaimed
             // is what the send looks for, the send asking is what decides whether more work
-            // gets done on the project (06-office-sync.md §2.4)
+            // gets done on the project
             if (changed)
                 using (SwitchLog.Time("the claim on the project being left let go"))
                     try { ProjectClaim.Release(prev); }
@@ -478,7 +476,7 @@ namespace LandscapeSuite.Data
             {
                 using (SwitchLog.Time("current_project written (the first Open after it attaches the project)")) SetSessionProject(id, SwitchIsAnAct);
 
-                // 03-data-model.md §7.3: re-root each pattern's stored fixture path to THIS
+                // Re-root each pattern's stored fixture path to THIS
                 // project's user folder so two projects' same-named fixtures no longer
                 // collapse onto one shared file. Runs at the project level (the same
                 // moment on Open Project / New Project / Project Switch), NOT at every
@@ -499,7 +497,7 @@ namespace LandscapeSuite.Data
                 using (SwitchLog.Time("the project's caches forgotten, the claim pulsed"))
                 {
                     try { InvalidateJobItemProps(); } catch { }   // the project's own terms and its fixtures
-                    try { InvalidateOwnColumns(); } catch { }     // this PC's own settings (07-nuance-audit-v0147.md §2.15a)
+                    try { InvalidateOwnColumns(); } catch { }     // this PC's own settings
                     // The seat's own cache reads FRESH after a switch rather
                     // than the old project's answer
                     try { Seat.ForgetSeen(); } catch { }
@@ -524,14 +522,14 @@ namespace LandscapeSuite.Data
                     }
                 using (SwitchLog.Time("the variant map forgotten (CountEngine)"))
                 try { CountEngine.VariantMapChanged(); } catch { }
-                // The project's patterns written out (03-data-model.md §4, the
-                // location-independence work), so a second PC gets patterns
+                // The project's patterns written out (the location-independence
+                // work), so a second PC gets patterns
                 // that match the drawing they read
                 if (!string.IsNullOrEmpty(id))
                     using (SwitchLog.Time("the project's patterns written out (UnpackJobPatterns)"))
                     try { UnpackJobPatterns(id); }
                     catch (Exception ex) { Fault.Note("Db.SetCurrentProject — the project's patterns were not written out", ex); }
-                // Active listeners named in a log (SWITCH-DIAGNOSIS.md §2.3b) —
+                // Active listeners named in a log —
                 // RaiseProjectChanged() is otherwise a black box
                 RaiseProjectChanged();
             }
@@ -577,8 +575,8 @@ namespace LandscapeSuite.Data
         }
 
         // --- Categories (art pickers) --------------------------------------
-        // The library's shelves, flat, then the focused project's own OVERLAY
-        // (19-project-shelves.md). A shelf id exists in exactly one of the two
+        // The library's shelves, flat, then the focused project's own OVERLAY.
+        // A shelf id exists in exactly one of the two
         // tables — a project's own id is a fresh GUID or a hard mirror of its
         // library original — so the overlay extends trees rather than fighting
         // over ids, and a project opened from a file on ANOTHER PC sees its
@@ -595,7 +593,7 @@ namespace LandscapeSuite.Data
                 // No such table, on a file that pre-dates 19 — every file built
                 // since carries it, but the read reaches BEFORE the file's
                 // schema does on the first open of a MIGRATED project.
-                // REVIEW2-127 (0.16.98, 2026-08-02 scan): narrowed to "no such
+                // 0.16.98: narrowed to "no such
                 // table" like every other read in this file — any other
                 // exception class (IO/disk/corruption) now logs instead of
                 // silently dropping the project's own words without a trace.
@@ -638,8 +636,7 @@ namespace LandscapeSuite.Data
                             InsertLinetype = r.IsDBNull(7) ? null : r.GetString(7),
                             InsertLineweight = r.IsDBNull(8) ? null : r.GetString(8)
                         });
-                // The hub lanes this branch once dropped (0.14.4, REVIEW-ACT-3
-                // P1-1): the picker tree's own shelves now carry their kind
+                // The hub lanes this branch once dropped (0.14.4): the picker tree's own shelves now carry their kind
                 FillShelfKinds(c, MainShelves, list);
             }
             return list;
@@ -647,8 +644,7 @@ namespace LandscapeSuite.Data
 
         // The project's own shelves as Category rows (id/parent_id/name/sort/
         // layer overrides), for the file-independence export that must carry
-        // the project's whole stock (21-file-independence.md §which
-        // standards). Empty unless a project is the current session scope.
+        // the project's whole stock. Empty unless a project is the current session scope.
         public static List<Category> ProjectCategoryRows()
         {
             var list = new List<Category>();
@@ -679,7 +675,7 @@ namespace LandscapeSuite.Data
             return list;
         }
 
-        // A project's new shelf name (Karar 29, 19-project-shelves.md §1.2) — the
+        // A project's new shelf name — the
         // maker-file pick-up path: copy the pending LIBRARY rows the listed
         // shelves need into the project, parents before children, INSIDE THE
         // PROJECT FILE (proj.job_categories). Ids KEEP their library identity
@@ -749,7 +745,7 @@ namespace LandscapeSuite.Data
             return ordered.Count;
         }
 
-        // Set one of the project's OWN shelf names' insert layer (19 §1.3 — a
+        // Set one of the project's OWN shelf names' insert layer (a
         // project's retag of its own shelf, never the library's): row-only, no
         // drawing article.
         public static void SetProjectCategoryLayer(string categoryId, string layer,
@@ -796,7 +792,7 @@ namespace LandscapeSuite.Data
         {
             var ids = new List<string>();
             // It reads this project's own copies — the picker-copies exemption,
-            // lifted for exactly this call (12-JOB-CATEGORIES.md §5.7)
+            // lifted for exactly this call
             _jobCopyDepth++;
             try
             {
@@ -813,8 +809,7 @@ namespace LandscapeSuite.Data
             return ids;
         }
 
-        // The office's kind table brought into the project (30-division-2.md,
-        // 0.13.14): every kind row with a layer becomes the project's own
+        // The office's kind table brought into the project (0.13.14): every kind row with a layer becomes the project's own
         // setting, unless the project already overrides it.
         internal static int SeedOfficeKinds()
         {
@@ -841,7 +836,7 @@ namespace LandscapeSuite.Data
 
         // A shelf's signature clones brought across (0.14.5) — what used to
         // ride in on every open (0.13.12, now the dialog's once-per-project
-        // offer; walk 29 entry 3)
+        // offer)
         internal static int SeedShelfLineTypes(IEnumerable<string> shelfIds)
         {
             if (shelfIds == null || ScopeId().Length == 0) return 0;
