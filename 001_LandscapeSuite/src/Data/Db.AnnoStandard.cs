@@ -27,9 +27,9 @@ namespace LandscapeSuite.Data
             return snap;
         }
 
-        // ---------------- §12 the project's own COUNTING state ----------------
+        // ---------------- the project's own COUNTING state ----------------
 
-        /// <summary>Is a settings key one of the project's own counting rules (§9)? The catcode_ /
+        /// <summary>Is a settings key one of the project's own counting rules? The catcode_ /
         /// hs_appcode_ families + the named keys.</summary>
         public static bool IsCodeRuleKey(string key)
         {
@@ -50,8 +50,8 @@ namespace LandscapeSuite.Data
             { yield return PlantCode.LettersKey(d); yield return PlantCode.IncCatKey(d); yield return PlantCode.CaseKey(d); }
         }
 
-        /// <summary>The project's own §9 counting rules and codes, as they were, for a rename undo.
-        /// Only the §9 keys and the project's code rows.</summary>
+        /// <summary>The project's own counting rules and codes, as they were, for a rename undo.
+        /// Only the counting-rule keys and the project's code rows.</summary>
         public static JobSnapshot SnapshotCodeState()
         {
             EnsureCreated();
@@ -108,7 +108,7 @@ namespace LandscapeSuite.Data
             if (n == 0) WriteAnnoRows(c, AnnoStandard.Defaults());
         }
 
-        /// <summary>AN1 — the two columns added to the standard's table
+        /// <summary>The two columns added to the standard's table
         /// (<see cref="AnnoStyle.Width"/>, <see cref="AnnoStyle.Annotative"/>).</summary>
         internal static void AddAnnoWidthColumns(SqliteConnection c) {
             Exec(c, AnnoStandardDdl);
@@ -118,7 +118,7 @@ namespace LandscapeSuite.Data
                 Exec(c, "ALTER TABLE main.anno_standard ADD COLUMN annotative INTEGER NOT NULL DEFAULT -1;");
         }
 
-        /// <summary>Whether a table carries the AN1 columns — a database that has not been opened on
+        /// <summary>Whether a table carries the width and annotative columns — a database that has not been opened on
         /// this version has not.</summary>
         private static bool AnnoHasWidth(SqliteConnection c) {
             // Any fault in the column check reads as the narrow layout, so reads and writes fall
@@ -204,7 +204,7 @@ namespace LandscapeSuite.Data
             } catch (Exception ex) { Fault.Note("Db.SaveAnnoStandardOffice", ex); error = ex.Message; return false; }
         }
 
-        /// <summary>THIS project's own copy of the standard (§12), or null when the job is not carrying one.</summary>
+        /// <summary>THIS project's own copy of the standard, or null when the job is not carrying one.</summary>
         public static List<AnnoStyle> GetAnnoStandardProject() {
             if (ScopeId().Length == 0 || !IsProjectOverride(AnnoProjectKey)) return null;
             var s = AnnoStandard.Unpack(GetSetting(AnnoProjectKey));
@@ -254,7 +254,7 @@ namespace LandscapeSuite.Data
         }
 
         // ===================================================================================
-        // PLANT IDENTIFICATION — a block the user already has in the drawing (LV1 / LV3)
+        // PLANT IDENTIFICATION — a block the user already has in the drawing
         // ===================================================================================
 
         private static double ToMm(double n, string unit)
@@ -277,7 +277,7 @@ namespace LandscapeSuite.Data
         private static double? Sane(double mm) => mm >= 10 && mm <= 12000 ? (double?)mm : null;
 
         /// <summary>
-        /// Read a block's own authored dimension label into millimetres (LV1). ACCEPTS —
+        /// Read a block's own authored dimension label into millimetres. ACCEPTS —
         ///   "Height 120mm Width 90 Depth 60", "H:120 W:90 D:60 cm", "120x90x60", "80x160x80 cm",
         ///   "Ø45 x60 cm", "Height 160cm Dia 45cm",
         /// in mm / cm / m (bare numbers taken as mm). A value outside the plausible range is left null.
@@ -331,7 +331,7 @@ namespace LandscapeSuite.Data
         }
 
         /// <summary>
-        /// Read each stored article's <c>dims</c> text into the three dimension columns (LV1) for the
+        /// Read each stored article's <c>dims</c> text into the three dimension columns for the
         /// rows that hold none. Never overwrites a value already held; idempotent.
         /// </summary>
         internal static void BackfillArticleDims(SqliteConnection c)
@@ -489,7 +489,7 @@ namespace LandscapeSuite.Data
             catch (Exception ex) { Fault.Note("Db.IsJobOnlySymbol", ex); return false; }
         }
 
-        /// <summary>The suite's own HIDDEN pattern folder (§11, C10) — where a crosshatch pattern's
+        /// <summary>The suite's own HIDDEN pattern folder — where a crosshatch pattern's
         /// own .pat/.lin land when they must be files AutoCAD reads. Creates it on demand when asked;
         /// null when no project is open.</summary>
         public static string JobPatternsDir(bool create)
@@ -521,7 +521,7 @@ namespace LandscapeSuite.Data
 
         /// <summary>
         /// Bind (or, with a null <paramref name="symbolId"/>, unbind) an article size to a block
-        /// symbol in the project's OWN settings ONLY (PROJECT_STANDARDS §3.4). No open project: nothing.
+        /// symbol in the project's OWN settings ONLY. No open project: nothing.
         /// </summary>
         public static void SetSizeBlock(string sizeId, string symbolId)
         {
@@ -583,7 +583,7 @@ namespace LandscapeSuite.Data
         }
 
         /// <summary>Remember (or, with a null/empty <paramref name="itemId"/>, forget) a block-NAME →
-        /// article assignment in the project's OWN settings (PROJECT_STANDARDS §3.4).</summary>
+        /// article assignment in the project's OWN settings.</summary>
         public static void RememberAssignedName(string blockName, string itemId)
         {
             if (string.IsNullOrEmpty(blockName) || ScopeId().Length == 0) return;
@@ -592,13 +592,13 @@ namespace LandscapeSuite.Data
             else SetSetting(key, itemId);
         }
 
-        /// <summary>The HATCH-PATTERN → article settings key (PROJECT_STANDARDS §3) — the hatch's
+        /// <summary>The HATCH-PATTERN → article settings key — the hatch's
         /// own pattern key, upper-cased and trimmed.</summary>
         public static string AssignHatchKey(string hatchKey)
             => AssignHatchPrefix + (hatchKey ?? "").Trim().ToUpperInvariant();
 
-        /// <summary>The project's own ASSIGNED article for a hatch — a proposer, never a replacer
-        /// (§3.4): the swap's list puts it first, the artist still picks.</summary>
+        /// <summary>The project's own ASSIGNED article for a hatch — a proposer, never a replacer:
+        /// the swap's list puts it first, the artist still picks.</summary>
         public static string AssignedItemForHatch(string hatchKey, out string variantKey)
         {
             variantKey = "";
