@@ -8,7 +8,7 @@ namespace LandscapeSuite.Data {
   public static partial class Db {
 
     /// <summary>Seed the Furniture branch (bins, bollards, cycle parking, shade,
-    /// grilles, tables) — TXT-03. Add-only: existing shelves are left as they are.</summary>
+    /// grilles, tables). Add-only: existing shelves are left as they are.</summary>
     internal static bool AddFurnitureShelves(SqliteConnection c) {
       // Null when no row matches, which the check below treats as missing.
       string furn = ScalarText(c,
@@ -342,7 +342,7 @@ namespace LandscapeSuite.Data {
     /// </summary>
     internal static string RenamedKey(string oldName) {
       // One lookup entry per name ever held by an item, so a later rename can
-      // still be traced back to the symbol the drawing points at (MRG-20).
+      // still be traced back to the symbol the drawing points at.
       return "bkrn_" + (oldName ?? "").Trim().ToLowerInvariant();
     }
 
@@ -364,7 +364,7 @@ namespace LandscapeSuite.Data {
       LibraryChanged();
       EnsureCreated();
       // Keep renamed symbols reachable. This old-name map is what lets a name
-      // baked into a drawing file still find the item afterwards (MRG-20).
+      // baked into a drawing file still find the item afterwards.
       // Written only from an EXISTING id, so a new symbol can never inherit a
       // stale mapping.
       try {
@@ -504,7 +504,7 @@ namespace LandscapeSuite.Data {
         ? null : qtyAttr;
     }
 
-    /// <summary>Callout / balloon bound table (BAL-07).</summary>
+    /// <summary>Callout / balloon bound table.</summary>
     public static List<CalloutBlock> GetCalloutBlocks() {
       EnsureCreated();
       var list = new List<CalloutBlock>();
@@ -533,7 +533,7 @@ namespace LandscapeSuite.Data {
       return null;
     }
 
-    /// <summary>Where a balloon's NUMBER comes from (BAL-07). The qty box holds
+    /// <summary>Where a balloon's NUMBER comes from. The qty box holds
     /// one attribute to count per table row, not many; a qty attribute equal to
     /// the code attribute is cleared.</summary>
     public static void SetCalloutBlockAttrs(string id, string codeAttr, string qtyAttr) {

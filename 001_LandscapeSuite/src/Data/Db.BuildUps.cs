@@ -30,7 +30,7 @@ namespace LandscapeSuite.Data {
       }
     }
 
-    // POC-2 ▸ job material lists — a job's own names come home with the
+    // Job material lists — a job's own names come home with the
     // library's, so the combos offer them and the headers find them the
     // moment they are saved. A name both carry keeps the library's row.
     static void AppendOwn<T>(List<T> list, IEnumerable<T> own,
@@ -211,7 +211,7 @@ namespace LandscapeSuite.Data {
       return GetVariantLayers(blockId, variantKey).Count;
     }
 
-    /// <summary>POC-2 ▸ item 8 — the open job's id, WITHOUT recording it. The
+    /// <summary>The open job's id, WITHOUT recording it. The
     /// make-up map is the job's own decisions, not a library setting, so its
     /// lookups are filed under the job that is open and nowhere else.</summary>
     static string CurProjectId() {
