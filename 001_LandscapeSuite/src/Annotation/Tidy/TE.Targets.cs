@@ -64,7 +64,7 @@ namespace LandscapeSuite.Annotation.Tidy
                 if (!by.TryGetValue(r, out g)) { g = new List<Tgt>(); by[r] = g; roots.Add(r); }
                 g.Add(lines[i]);
             }
-            // v3.9.24: apply the clump cap (TIDY_PLAN/15) to the chain itself
+            // v3.9.24: apply the clump cap to the chain itself
             var groups = new List<List<Tgt>>();
             foreach (var r in roots)
             {
@@ -113,7 +113,7 @@ namespace LandscapeSuite.Annotation.Tidy
             return new BoxD(x0, y0, x1, y1);
         }
 
-        // the caller's raw shape -> the engine's internal Tgt (TIDY_PLAN/16)
+        // the caller's raw shape -> the engine's internal Tgt
         internal static Tgt NormTarget(Ctx c, TidyTarget t)
         {
             if (t.Kind == TidyKind.Area)
@@ -380,7 +380,7 @@ namespace LandscapeSuite.Annotation.Tidy
                 // v4.0.6a: an unrelated plant we CROSS: d<r*0.8 IS the crossing test.
                 foreach (var cw in NearC(c, x0, y0, x1, y1))
                     if (!t.Own.Contains(cw.Id) && G.SegDist(cw.X, cw.Y, P, Qq) < cw.R * 0.8) h.Crowns++;
-                // v4.0.6 FB2: an area's own leader also must not CROSS the OTHER areas.
+                // v4.0.6: an area's own leader also must not CROSS the OTHER areas.
                 if (t.Kind == "area" && c.O != null && c.O.OffPlants) h.Crowns += AreasCrossed(c, P, Qq, t.Id);
             }
             return h;
