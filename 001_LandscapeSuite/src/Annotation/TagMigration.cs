@@ -98,7 +98,7 @@ namespace LandscapeSuite.Annotation {
     /// cannot be measured. Keyed by style, size and string.
     /// </summary>
     public static class TextMetrics {
-        private static readonly System.Collections.Generic.Dictionary<string, double> _w = new System.Collections.Generic.Dictionary<string, double>();
+        private static readonly System.Collections.Generic.Dictionary<string, double> _widths = new System.Collections.Generic.Dictionary<string, double>();
 
         /// <summary>
         /// A string's width the way the scene draws it. <paramref name="styleId"/> names the style; a null id leaves the text's
@@ -116,8 +116,8 @@ namespace LandscapeSuite.Annotation {
             double memo;
             // The lock is released while measuring, so two threads may measure the same key; the
             // last write simply wins.
-            lock (_w) {
-                if (_w.TryGetValue(key, out memo)) {
+            lock (_widths) {
+                if (_widths.TryGetValue(key, out memo)) {
                     return memo;
                 }
             }
@@ -162,8 +162,8 @@ namespace LandscapeSuite.Annotation {
                 measured = fallback;
             }
 
-            lock (_w) {
-                _w[key] = measured;
+            lock (_widths) {
+                _widths[key] = measured;
             }
 
             return measured;
@@ -189,8 +189,8 @@ namespace LandscapeSuite.Annotation {
         }
 
         public static void Clear() {
-            lock (_w) {
-                _w.Clear();
+            lock (_widths) {
+                _widths.Clear();
             }
         }
     }
