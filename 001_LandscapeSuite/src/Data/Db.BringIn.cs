@@ -516,12 +516,12 @@ namespace LandscapeSuite.Data
                     ? d.ToString("000000.###", CultureInfo.InvariantCulture) : "999999";
             };
             if (kind == "variant")
-                list.Sort(delegate(Carried p, Carried q) { return string.CompareOrdinal(Txt2(p, "variant_key"), Txt2(q, "variant_key")); });
+                list.Sort(delegate(Carried p, Carried q) { return string.CompareOrdinal(Txt(p, "variant_key"), Txt(q, "variant_key")); });
             else
                 list = list.OrderBy(x => sortOf(x), StringComparer.Ordinal).ToList();
             return list;
         }
-        private static string Txt2(Carried c, string k)
+        private static string Txt(Carried c, string k)
         {
             string v;
             return c.F.TryGetValue(k, out v) ? v ?? "" : "";
