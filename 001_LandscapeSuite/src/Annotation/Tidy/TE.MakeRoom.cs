@@ -316,14 +316,14 @@ namespace LandscapeSuite.Annotation.Tidy
             foreach (var nn in cands)
             {
                 var cd2 = Judge(c, tags, bubs, j, nn, ciB, null);
-                if (cd2 == null) { _sf[0]++; continue; }
-                if (cd2.Touch > 0) { _sf[1]++; continue; }
+                if (cd2 == null) { _spotFails[0]++; continue; }
+                if (cd2.Touch > 0) { _spotFails[1]++; continue; }
                 // A new spot must cross no more plants, and clip no more areas, than the current
                 // one does.
-                if (PlantsCrossed(c, nn.Leader, nn.Target) > pc) { _sf[2]++; continue; }
-                if (AreasOf(c, nn) > wa) { _sf[2]++; continue; }
+                if (PlantsCrossed(c, nn.Leader, nn.Target) > pc) { _spotFails[2]++; continue; }
+                if (AreasOf(c, nn) > wa) { _spotFails[2]++; continue; }
                 if (!slant && (SlantFar(c, nn) || AlongRow(c, nn) ||
-                    PastTo(c, nn))) { _sf[3]++; continue; }
+                    PastTo(c, nn))) { _spotFails[3]++; continue; }
                 var conf = ConflictsOf(c, tags, bubs, j, nn, 1);
                 // The mirrored spot gets a large bonus, so it wins over any straight-out spot that
                 // has no conflict.
@@ -337,8 +337,8 @@ namespace LandscapeSuite.Annotation.Tidy
                     cd2.Blocker = conf[0];
                     pending.Add(cd2);
                 }
-                else if (conf.Count == 1 && moved.Contains(conf[0])) _sf[4]++;
-                else _sf[5]++;
+                else if (conf.Count == 1 && moved.Contains(conf[0])) _spotFails[4]++;
+                else _spotFails[5]++;
             }
             if (bestSpot != null)
             {
@@ -394,7 +394,7 @@ namespace LandscapeSuite.Annotation.Tidy
                 if (!SpotFor(c, tags, k, moved, moves, 1))
                 {
                     ok = false;
-                    _rf[IsStacked(tags[k]) ? 0 : !Movable(tags[k]) ? 1 : 2]++;
+                    _roomFails[IsStacked(tags[k]) ? 0 : !Movable(tags[k]) ? 1 : 2]++;
                     break;
                 }
                 for (var q = mark; q < moves.Count; q++)
@@ -409,7 +409,7 @@ namespace LandscapeSuite.Annotation.Tidy
                 if (ConflictsOf(c, tags, cbubs0, i, n, 0).Count > 0)
                 {
                     ok = false;
-                    _rf[3]++;
+                    _roomFails[3]++;
                 }
             }
             // Every touched tag is put back before the result is judged; ApplyNoWorse then applies
@@ -417,13 +417,13 @@ namespace LandscapeSuite.Annotation.Tidy
             foreach (var kv in uv) tags[kv.Key] = kv.Value;
             if (!ok) return false;
             var before2 = new List<TTag>(tags);
-            if (!ApplyNoWorse(c, tags, moves)) { _rf[4]++; return false; }
+            if (!ApplyNoWorse(c, tags, moves)) { _roomFails[4]++; return false; }
             if (!LanesKept(c, before2, tags))
             {
                 // The lanes failed after the moves were kept, so the earlier tags are put back by
                 // hand.
                 foreach (var kv in uv) tags[kv.Key] = kv.Value;
-                _rf[5]++;
+                _roomFails[5]++;
                 return false;
             }
             return true;
@@ -437,8 +437,8 @@ namespace LandscapeSuite.Annotation.Tidy
         internal static int RoomFirst(Ctx c, List<TTag> tags)
         {
             RoomNote = "";
-            _rf = new int[6];
-            _sf = new int[6];
+            _roomFails = new int[6];
+            _spotFails = new int[6];
             // With no row map nothing is counted or moved, and RoomNote stays empty.
             if (c.RowMap == null) return 0;
             var rm = 0;
@@ -476,12 +476,12 @@ namespace LandscapeSuite.Annotation.Tidy
                 RoomNote = RoomNote + t.Id + (did ? " " + how : " stays (" + how + ")") + "; ";
                 if (did) rm++;
             }
-            RoomNote = RoomNote + "| room failed: blocker stacked " + _rf[0] + ", kept " +
-                _rf[1] + ", no spot " + _rf[2] + ", still blocked " + _rf[3] +
-                ", worse " + _rf[4] + ", corridor " + _rf[5] +
-                " | blocker spots: judge " + _sf[0] + " touch " + _sf[1] +
-                " plants/areas " + _sf[2] + " bad " + _sf[3] +
-                " blocked by the mover " + _sf[4] + " crowded " + _sf[5];
+            RoomNote = RoomNote + "| room failed: blocker stacked " + _roomFails[0] + ", kept " +
+                _roomFails[1] + ", no spot " + _roomFails[2] + ", still blocked " + _roomFails[3] +
+                ", worse " + _roomFails[4] + ", corridor " + _roomFails[5] +
+                " | blocker spots: judge " + _spotFails[0] + " touch " + _spotFails[1] +
+                " plants/areas " + _spotFails[2] + " bad " + _spotFails[3] +
+                " blocked by the mover " + _spotFails[4] + " crowded " + _spotFails[5];
             return rm;
         }
 

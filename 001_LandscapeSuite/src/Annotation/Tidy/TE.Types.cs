@@ -195,7 +195,7 @@ namespace LandscapeSuite.Annotation.Tidy
         /// <summary>
         /// The fixed size of 6 matches the six lean values in Leans0.
         /// </summary>
-        private static int[] _rf = new int[6], _sf = new int[6];
+        private static int[] _roomFails = new int[6], _spotFails = new int[6];
 
         internal static string SquareNote = "";
 
