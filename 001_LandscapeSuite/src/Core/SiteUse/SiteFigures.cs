@@ -116,18 +116,18 @@ namespace LandscapeSuite.Core.SiteUse
 
         static void Row(double y, double w, double[] acc, SiteShape plot, List<SiteShape> bldg, List<SiteArea> softA, List<SiteArea> hardA, List<SiteArea> hardPerm, List<SiteCrown> crowns, List<SiteArea> his, List<SiteArea> byRole, List<string> IS, List<SiteZone> zones, int nU)
         {
-            List<double[]> I = Iv.Of(plot, y); if (I.Count == 0) return;
-            List<double[]> BE = Iv.And(Iv.Union(bldg.Select(b => Iv.Of(b, y))), I);
-            List<double[]> PIufF = Iv.Minus(I, BE), HoExcT = Iv.And(Iv.Union(softA.Select(a => Iv.Of(a.Shape, y))), PIufF);
-            List<double[]> HoLockT = Iv.Minus(Iv.And(Iv.Union(hardA.Select(a => Iv.Of(a.Shape, y))), PIufF), HoExcT);
-            List<double[]> HoPermT = Iv.Minus(Iv.And(Iv.Union(hardPerm.Select(a => Iv.Of(a.Shape, y))), PIufF), HoExcT);
-            List<double[]> PIkern = Iv.Union(crowns.Select(c => Iv.Circle(c, y)));
-            acc[0] += w * Iv.Len(I); acc[1] += w * Iv.Len(BE); acc[2] += w * Iv.Len(PIufF);
+            List<double[]> I = Intervals.Of(plot, y); if (I.Count == 0) return;
+            List<double[]> BE = Intervals.And(Intervals.Union(bldg.Select(b => Intervals.Of(b, y))), I);
+            List<double[]> PIufF = Intervals.Minus(I, BE), HoExcT = Intervals.And(Intervals.Union(softA.Select(a => Intervals.Of(a.Shape, y))), PIufF);
+            List<double[]> HoLockT = Intervals.Minus(Intervals.And(Intervals.Union(hardA.Select(a => Intervals.Of(a.Shape, y))), PIufF), HoExcT);
+            List<double[]> HoPermT = Intervals.Minus(Intervals.And(Intervals.Union(hardPerm.Select(a => Intervals.Of(a.Shape, y))), PIufF), HoExcT);
+            List<double[]> PIkern = Intervals.Union(crowns.Select(c => Intervals.Circle(c, y)));
+            acc[0] += w * Intervals.Len(I); acc[1] += w * Intervals.Len(BE); acc[2] += w * Intervals.Len(PIufF);
             // Permeable is all soft area plus the permeable hard area that no soft area already
             // covers.
-            acc[3] += w * Iv.Len(HoExcT); acc[4] += w * Iv.Len(HoLockT); acc[5] += w * (Iv.Len(HoExcT) + Iv.Len(HoPermT));
+            acc[3] += w * Intervals.Len(HoExcT); acc[4] += w * Intervals.Len(HoLockT); acc[5] += w * (Intervals.Len(HoExcT) + Intervals.Len(HoPermT));
             // Shade is counted only where crowns lie over hard surface.
-            acc[6] += w * Iv.Len(Iv.And(PIkern, HoLockT));
+            acc[6] += w * Intervals.Len(Intervals.And(PIkern, HoLockT));
             var Aus2 = new List<double[]>();
             var lists = new[] { his, byRole };
             for (int li = 0; li < lists.Length; li++)
@@ -137,20 +137,20 @@ namespace LandscapeSuite.Core.SiteUse
                     // Areas with an explicit UsageId are processed before role-only ones. Within
                     // each list, earlier areas claim overlaps first (Aus2), so every open x is
                     // credited to at most one usage.
-                    List<double[]> d = Iv.Minus(Iv.And(Iv.Of(an.Shape, y), PIufF), Aus2); double L = Iv.Len(d);
+                    List<double[]> d = Intervals.Minus(Intervals.And(Intervals.Of(an.Shape, y), PIufF), Aus2); double L = Intervals.Len(d);
                     if (L <= 0) continue;
-                    acc[8 + IS.IndexOf(s)] += w * L; Aus2 = Iv.Union(new[] { Aus2, d });
+                    acc[8 + IS.IndexOf(s)] += w * L; Aus2 = Intervals.Union(new[] { Aus2, d });
                 }
             // Open area claimed by no usage goes to the "" column.
-            acc[8 + nU] += w * Iv.Len(Iv.Minus(PIufF, Aus2));
+            acc[8 + nU] += w * Intervals.Len(Intervals.Minus(PIufF, Aus2));
             if (zones.Count > 0)
             {
-                var covOrClass = Iv.Union(new[] { HoExcT, HoLockT });
+                var covOrClass = Intervals.Union(new[] { HoExcT, HoLockT });
                 for (int k = 0; k < zones.Count; k++)
                 {
-                    var o = Iv.Of(zones[k].Shape, y);
-                    acc[8 + nU + 1 + 2 * k] += w * Iv.Len(Iv.And(o, covOrClass));
-                    acc[8 + nU + 2 + 2 * k] += w * Iv.Len(o);
+                    var o = Intervals.Of(zones[k].Shape, y);
+                    acc[8 + nU + 1 + 2 * k] += w * Intervals.Len(Intervals.And(o, covOrClass));
+                    acc[8 + nU + 2 + 2 * k] += w * Intervals.Len(o);
                 }
             }
         }
@@ -191,7 +191,7 @@ namespace LandscapeSuite.Core.SiteUse
     }
 
     /// <summary>Interval lists along a horizontal line: sorted, disjoint [x0, x1] pairs.</summary>
-    internal static class Iv
+    internal static class Intervals
     {
         public static List<double[]> Of(SiteShape s, double y)
         {

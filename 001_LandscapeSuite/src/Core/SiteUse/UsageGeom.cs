@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core.SiteUse
                         var y = c + GX[q] * half;
                         // Each node's weight is multiplied by half the part's height, the Jacobian
                         // from [-1, 1] to the part.
-                        total += GW[q] * half * Iv.Len(Iv.And(Iv.Of(a, y), Iv.Of(b, y)));
+                        total += GW[q] * half * Intervals.Len(Intervals.And(Intervals.Of(a, y), Intervals.Of(b, y)));
                     }
                 }
             }
