@@ -62,10 +62,10 @@ public static class WalkwayStrips
         double bumper = p != null && p["walk_bumper"] > 0 ? p["walk_bumper"] : 600;
         // A strip whose fringes are paved gets a walkway as wide as the strip itself.
         bool paved = stripType.PathEdges == "Paved";
-        // Each usable strip becomes one S: its unit direction U, its length L along it, its width
+        // Each usable strip becomes one Strip: its unit direction U, its length L along it, its width
         // W across it, and its two end midpoints A and B. Strips with fewer than four corners are
         // skipped, so q[0..3] can be read as a quadrilateral.
-        var seg = new List<S>();
+        var seg = new List<Strip>();
         foreach (var pts in L.Strips)
         {
             if (pts == null || pts.Count < 4) continue;
@@ -75,7 +75,7 @@ public static class WalkwayStrips
             if (noPathAt != null && noPathAt.Any(pt => CarParkGeom.InPoly(pt, q))) continue;
             var ua = q[1] - q[0];
             var vb = q[2] - q[1];
-            var st = new S { Q = q };
+            var st = new Strip { Q = q };
             // The longer side decides the run's direction. For example, a 12000 × 2000 strip runs
             // along its 12000 side, with L = 12000 and W = 2000.
             if (ua.Length >= vb.Length)
@@ -107,7 +107,7 @@ public static class WalkwayStrips
 
         // A strip is placed in at most one row. The outer loop skips any strip that an earlier row
         // has already taken.
-        var used = new HashSet<S>();
+        var used = new HashSet<Strip>();
         // Rows are grown in a fixed order, so the same layout always gives the same walkways in
         // the same order.
         foreach (var s0 in seg.OrderBy(x => x.A.X).ThenBy(x => x.A.Y))
@@ -115,12 +115,12 @@ public static class WalkwayStrips
             if (used.Contains(s0)) continue;
             // Grow the ROW out from this strip while the next strip is in line with it. A strip
             // alone still gets its own walkway.
-            var chain = new List<S> { s0 };
+            var chain = new List<Strip> { s0 };
             used.Add(s0);
             for (;;)
             {
                 var cur = chain[chain.Count - 1];
-                S best = null;
+                Strip best = null;
                 double bestGap = double.MaxValue;
                 foreach (var o in seg)
                 {
@@ -210,7 +210,7 @@ public static class WalkwayStrips
     }
 
     // How much of the row's length has bays along one side, sampled every 250 just past the strip.
-    static double BaysAlong(CarParkLayout L, List<S> chain, LayPt n, int side)
+    static double BaysAlong(CarParkLayout L, List<Strip> chain, LayPt n, int side)
     {
         // The bays are collected again on every call, once for each side.
         var bays = L.Pieces.Where(x => CarParkTypes.IsBay(x.Role) && x.Q != null && x.Q.Count >= 3)
@@ -308,7 +308,7 @@ public static class WalkwayStrips
         return true;
     }
 
-    private sealed class S {
+    private sealed class Strip {
         public LayPt A, B, U;
         public double W, L;
         public List<LayPt> Q;
