@@ -30,10 +30,10 @@ namespace LandscapeSuite.Core.SiteUse
             foreach (var z in zones) z.Shape.Box();
 
             // The usage column set from the usage tags, insertion-ordered; '' leftover.
-            var IS = new List<string>();
-            // UsageId takes precedence over RoleUsageId. IS is built in the same way as the lookup
+            var usageIds = new List<string>();
+            // UsageId takes precedence over RoleUsageId. usageIds is built in the same way as the lookup
             // in Row, so IndexOf there always finds the id.
-            foreach (var aSit in areas) { string sId = string.IsNullOrEmpty(aSit.UsageId) ? (aSit.RoleUsageId ?? "") : aSit.UsageId; if (sId.Length > 0 && !IS.Contains(sId)) IS.Add(sId); }
+            foreach (var aSit in areas) { string sId = string.IsNullOrEmpty(aSit.UsageId) ? (aSit.RoleUsageId ?? "") : aSit.UsageId; if (sId.Length > 0 && !usageIds.Contains(sId)) usageIds.Add(sId); }
             List<SiteArea> his = areas.Where(a => !string.IsNullOrEmpty(a.UsageId)).ToList();
             List<SiteArea> byRole = areas.Where(a => string.IsNullOrEmpty(a.UsageId) && !string.IsNullOrEmpty(a.RoleUsageId)).ToList();
             List<SiteArea> softA = areas.Where(a => a.Soft && !a.RoleOnly).ToList();
@@ -78,9 +78,9 @@ namespace LandscapeSuite.Core.SiteUse
             // Chord lengths are square roots and are not polynomial in y, so only finer rows bring
             // their error down.
             double TH = (y1 - y0) / 2000; if (crowns.Count > 0) TH = Math.Min(TH, minR / 10);
-            // Layout of acc2: slots 0..6 hold the fixed figures, 8..8+nU-1 the usages in IS order,
+            // Layout of acc2: slots 0..6 hold the fixed figures, 8..8+nU-1 the usages in usageIds order,
             // 8+nU the untagged leftover, then one (covered, whole) pair per zone.
-            int nU = IS.Count, sz = 8 + nU + 1 + 2 * zones.Count;
+            int nU = usageIds.Count, sz = 8 + nU + 1 + 2 * zones.Count;
             var acc2 = new double[sz];
             for (int pz = 0; pz + 1 < B.Count; pz++)
             {
@@ -99,14 +99,14 @@ namespace LandscapeSuite.Core.SiteUse
                     for (int k = 0; k < 3; k++)
                     {
                         double yk = uY + GX[k] * wY, wk = GW[k] * wY;
-                        Row(yk, wk, acc2, plot, bldg, softA, hardA, hardPerm, crowns, his, byRole, IS, zones, nU);
+                        Row(yk, wk, acc2, plot, bldg, softA, hardA, hardPerm, crowns, his, byRole, usageIds, zones, nU);
                     }
                 }
             }
             // Paving is reported with the same value as Hard.
             res.Plot = acc2[0]; res.Building = acc2[1]; res.Open = acc2[2]; res.Soft = acc2[3]; res.Hard = acc2[4]; res.Paving = acc2[4];
             res.Permeable = acc2[5]; res.Shade = acc2[6];
-            for (int i = 0; i < nU; i++) res.ByUsage[IS[i]] = acc2[8 + i];
+            for (int i = 0; i < nU; i++) res.ByUsage[usageIds[i]] = acc2[8 + i];
             res.ByUsage[""] = acc2[8 + nU];
             // Ours is integrated row by row and clipped to the plot; Whole is the zone's full
             // polygon area, independent of the plot.
@@ -114,38 +114,38 @@ namespace LandscapeSuite.Core.SiteUse
             return res;
         }
 
-        static void Row(double y, double w, double[] acc, SiteShape plot, List<SiteShape> bldg, List<SiteArea> softA, List<SiteArea> hardA, List<SiteArea> hardPerm, List<SiteCrown> crowns, List<SiteArea> his, List<SiteArea> byRole, List<string> IS, List<SiteZone> zones, int nU)
+        static void Row(double y, double w, double[] acc, SiteShape plot, List<SiteShape> bldg, List<SiteArea> softA, List<SiteArea> hardA, List<SiteArea> hardPerm, List<SiteCrown> crowns, List<SiteArea> his, List<SiteArea> byRole, List<string> usageIds, List<SiteZone> zones, int nU)
         {
             List<double[]> I = Intervals.Of(plot, y); if (I.Count == 0) return;
-            List<double[]> BE = Intervals.And(Intervals.Union(bldg.Select(b => Intervals.Of(b, y))), I);
-            List<double[]> PIufF = Intervals.Minus(I, BE), HoExcT = Intervals.And(Intervals.Union(softA.Select(a => Intervals.Of(a.Shape, y))), PIufF);
-            List<double[]> HoLockT = Intervals.Minus(Intervals.And(Intervals.Union(hardA.Select(a => Intervals.Of(a.Shape, y))), PIufF), HoExcT);
-            List<double[]> HoPermT = Intervals.Minus(Intervals.And(Intervals.Union(hardPerm.Select(a => Intervals.Of(a.Shape, y))), PIufF), HoExcT);
-            List<double[]> PIkern = Intervals.Union(crowns.Select(c => Intervals.Circle(c, y)));
-            acc[0] += w * Intervals.Len(I); acc[1] += w * Intervals.Len(BE); acc[2] += w * Intervals.Len(PIufF);
+            List<double[]> building = Intervals.And(Intervals.Union(bldg.Select(b => Intervals.Of(b, y))), I);
+            List<double[]> open = Intervals.Minus(I, building), soft = Intervals.And(Intervals.Union(softA.Select(a => Intervals.Of(a.Shape, y))), open);
+            List<double[]> hard = Intervals.Minus(Intervals.And(Intervals.Union(hardA.Select(a => Intervals.Of(a.Shape, y))), open), soft);
+            List<double[]> hardPermeable = Intervals.Minus(Intervals.And(Intervals.Union(hardPerm.Select(a => Intervals.Of(a.Shape, y))), open), soft);
+            List<double[]> crowned = Intervals.Union(crowns.Select(c => Intervals.Circle(c, y)));
+            acc[0] += w * Intervals.Len(I); acc[1] += w * Intervals.Len(building); acc[2] += w * Intervals.Len(open);
             // Permeable is all soft area plus the permeable hard area that no soft area already
             // covers.
-            acc[3] += w * Intervals.Len(HoExcT); acc[4] += w * Intervals.Len(HoLockT); acc[5] += w * (Intervals.Len(HoExcT) + Intervals.Len(HoPermT));
+            acc[3] += w * Intervals.Len(soft); acc[4] += w * Intervals.Len(hard); acc[5] += w * (Intervals.Len(soft) + Intervals.Len(hardPermeable));
             // Shade is counted only where crowns lie over hard surface.
-            acc[6] += w * Intervals.Len(Intervals.And(PIkern, HoLockT));
-            var Aus2 = new List<double[]>();
+            acc[6] += w * Intervals.Len(Intervals.And(crowned, hard));
+            var claimed = new List<double[]>();
             var lists = new[] { his, byRole };
             for (int li = 0; li < lists.Length; li++)
                 foreach (var an in lists[li])
                 {
                     string s = !string.IsNullOrEmpty(an.UsageId) ? an.UsageId : an.RoleUsageId;
                     // Areas with an explicit UsageId are processed before role-only ones. Within
-                    // each list, earlier areas claim overlaps first (Aus2), so every open x is
+                    // each list, earlier areas claim overlaps first (claimed), so every open x is
                     // credited to at most one usage.
-                    List<double[]> d = Intervals.Minus(Intervals.And(Intervals.Of(an.Shape, y), PIufF), Aus2); double L = Intervals.Len(d);
+                    List<double[]> d = Intervals.Minus(Intervals.And(Intervals.Of(an.Shape, y), open), claimed); double L = Intervals.Len(d);
                     if (L <= 0) continue;
-                    acc[8 + IS.IndexOf(s)] += w * L; Aus2 = Intervals.Union(new[] { Aus2, d });
+                    acc[8 + usageIds.IndexOf(s)] += w * L; claimed = Intervals.Union(new[] { claimed, d });
                 }
             // Open area claimed by no usage goes to the "" column.
-            acc[8 + nU] += w * Intervals.Len(Intervals.Minus(PIufF, Aus2));
+            acc[8 + nU] += w * Intervals.Len(Intervals.Minus(open, claimed));
             if (zones.Count > 0)
             {
-                var covOrClass = Intervals.Union(new[] { HoExcT, HoLockT });
+                var covOrClass = Intervals.Union(new[] { soft, hard });
                 for (int k = 0; k < zones.Count; k++)
                 {
                     var o = Intervals.Of(zones[k].Shape, y);
