@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.Placing
 {
-    /// <summary>Where the bed is in flower, month by month (ADR 0023).</summary>
+    /// <summary>Where the bed is in flower, month by month.</summary>
     public static class InFlower
     {
         public static readonly string[] Short = { "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec" };
@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core.Placing
             return gap + "; " + Long[at] + " has the most (" + best.ToString(System.Globalization.CultureInfo.InvariantCulture) + (best == 1 ? " plant" : " plants") + ").";
         }
 
-        /// <summary>One cell of the year strip: a count, or the month's letter when nothing is in flower (ADR 0023).</summary>
+        /// <summary>One cell of the year strip: a count, or the month's letter when nothing is in flower.</summary>
         public static string Cell(int[] counts, int month)
         {
             int n = counts[month - 1];
@@ -83,7 +83,7 @@ namespace LandscapeSuite.Core.Placing
         }
     }
 
-    /// <summary>One plant already in the plan: where it is, its radius, and what it is (ADR 0022).</summary>
+    /// <summary>One plant already in the plan: where it is, its radius, and what it is.</summary>
     public sealed class ThereNow
     {
         public double X, Y, R;
@@ -94,7 +94,7 @@ namespace LandscapeSuite.Core.Placing
         { X = x; Y = y; R = r; Name = name ?? ""; Lib = lib ?? ""; Shelf = shelf ?? ""; }
     }
 
-    /// <summary>One point that sits too close: which spot, what it is near, and by how much (ADR 0022).</summary>
+    /// <summary>One point that sits too close: which spot, what it is near, and by how much.</summary>
     public sealed class Clash
     {
         public int Index;
@@ -119,7 +119,7 @@ namespace LandscapeSuite.Core.Placing
         { Name = name ?? ""; Lib = lib ?? ""; Shelf = shelf ?? ""; R = r; }
     }
 
-    /// <summary>The keep-clear rule, applied in both directions (ADR 0022).</summary>
+    /// <summary>The keep-clear rule, applied in both directions.</summary>
     public static class KeepClear
     {
         /// <summary>The amount to leave between two plants, in mm. (`otherLib`, `otherShelf` name the thing already there.)</summary>
@@ -143,7 +143,7 @@ namespace LandscapeSuite.Core.Placing
 
         /// <summary>Which of the spots sit closer than they should to a plant already there, and the worst one for each
         /// spot. The rule's number is in mm and is carried to drawing units by <c>mmPerUnit</c>; where the rule gives
-        /// nothing, the smaller of the two radii is kept instead (ADR 0022).</summary>
+        /// nothing, the smaller of the two radii is kept instead.</summary>
         public static List<Clash> Find(IList<double[]> spots, NewPiece piece, IList<ThereNow> there,
                                        Rule rule, double mmPerUnit)
         {
@@ -211,7 +211,7 @@ namespace LandscapeSuite.Core.Placing
 
         /// <summary>Clashes across spots of different pieces: the spots are grouped by the piece behind each
         /// (`pieceOf(i)`, or `fallback` when that gives null) and each group is checked with its own piece.
-        /// Each clash names its spot by its index in <em>spots</em>, in index order (ADR 0022).</summary>
+        /// Each clash names its spot by its index in <em>spots</em>, in index order.</summary>
         public static List<Clash> FindEach(IList<double[]> spots, Func<int, NewPiece> pieceOf, NewPiece fallback,
                                            IList<ThereNow> there, Rule rule, double mmPerUnit)
         {
@@ -338,7 +338,7 @@ namespace LandscapeSuite.Core.Placing
             => FurnitureShapes.Show(Math.Round(drawingUnits * FurnitureShapes.MmPer(unit)), unit);
     }
 
-    /// <summary>An edge segment, given by its endpoints (ADR 0024).</summary>
+    /// <summary>An edge segment, given by its endpoints.</summary>
     public struct EdgeSeg
     {
         public double X1, Y1, X2, Y2;
@@ -370,7 +370,7 @@ namespace LandscapeSuite.Core.Placing
         /// <summary>How far the click reaches for an edge, in mm.</summary>
         public const double ReachMm = 3000;
 
-        /// <summary>How far a piece's front is set back from the edge, in mm (ADR 0016, 0024).</summary>
+        /// <summary>How far a piece's front is set back from the edge, in mm.</summary>
         public const double FigureSetBackMm = 600;
 
         /// <summary>The names of the ways of standing a piece; the default first.</summary>
@@ -491,8 +491,8 @@ namespace LandscapeSuite.Core.Placing
             return Math.Sqrt((x - fx) * (x - fx) + (y - fy) * (y - fy));
         }
 
-        /// <summary>Where the piece ends up standing off the edge, and which bearing its front should face (ADR
-        /// 0024). With a <c>setBackU</c> the piece is moved that far plus its <c>frontU</c> off the edge; without one
+        /// <summary>Where the piece ends up standing off the edge, and which bearing its front should face.
+        /// With a <c>setBackU</c> the piece is moved that far plus its <c>frontU</c> off the edge; without one
         /// it stays at the click. <paramref name="extraDeg"/> turns the bearing a further bit.</summary>
         public static EdgeFace Face(double x, double y, EdgeHit hit, double setBackU, double frontU,
                                     double extraDeg, double noEdgeDeg)
@@ -540,10 +540,10 @@ namespace LandscapeSuite.Core.Placing
         }
     }
 
-    // ---------- The Round These Trees grille advisory (ADR 0024) ----------
+    // ---------- The Round These Trees grille advisory ----------
 
     /// <summary>Tree grilles: which shelves hold them, whether a piece has moved off its trunk, and how a grille is
-    /// squared to the nearest kerb (ADR 0024).</summary>
+    /// squared to the nearest kerb.</summary>
     public static class TreeGrilles
     {
         public const string RoundTheseTrees = "Round These Trees";
@@ -593,7 +593,7 @@ namespace LandscapeSuite.Core.Placing
         }
     }
 
-    // ---------- The picture of a reconcile run ---------- (ADR 0017)
+    // ---------- The picture of a reconcile run ----------
 
     /// <summary>A reference picture for a panel: line segments, translucent fill bands and dots, in panel space.</summary>
     public sealed class PanelPicture
@@ -614,7 +614,7 @@ namespace LandscapeSuite.Core.Placing
         public PicDot(double x, double y, int letter = -1, double r = 3.6) { X = x; Y = y; Letter = letter; R = r; }
     }
 
-    // ---------- The fill's holes, worded (ADR 0025) ----------
+    // ---------- The fill's holes, worded ----------
 
     /// <summary>How many holes the fill left out, and their area in m².</summary>
     public static class FillHoles

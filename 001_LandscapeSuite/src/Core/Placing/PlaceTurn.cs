@@ -2,7 +2,7 @@ using System;
 
 namespace LandscapeSuite.Core.Placing
 {
-    // LAY & PLACE 10 K #4 + #5: what turning a placed piece IS. One definition for the light, the
+    // What turning a placed piece IS. One definition for the light, the
     // piece and the plant, so the rule, the prompt and the Properties tick cannot drift apart: the
     // flag is fitting.TurnEach, editable in the item's full Properties.
     public static class PlaceTurn
@@ -11,7 +11,7 @@ namespace LandscapeSuite.Core.Placing
         public const string TurnEachTip =
             "On: after each click it turns with the mouse; a second click (or Enter) sets its angle. "
             + "Off: one click places it, square to the UCS (or as the last one turned). Kept for this item on this project.";
-        // Shown, greyed, where TURN EACH cannot work (K #12): the Way along a drawn line.
+        // Shown, greyed, where TURN EACH cannot work: the Way along a drawn line.
         public const string TurnEachDeadTip =
             "Turn Each works with Faces · Click the Way. Nearest Edge turns it by the edge (beyond 3 m a second click); "
             + "Fixed lands it as the last one, Space and Tab turn it.";
@@ -28,7 +28,7 @@ namespace LandscapeSuite.Core.Placing
                 : RunStations.Norm(Math.Atan2(vy, vx) * 180.0 / Math.PI);
         }
 
-        // A light turns only with TURN EACH on, only when it has a beam (K #12): a beam of 355-360°
+        // A light turns only with TURN EACH on, only when it has a beam: a beam of 355-360°
         // is a point that never sweeps, so it is placed square, no mouse turning shown.
         public static bool LightTurns(double beamDeg)
         {
@@ -43,7 +43,7 @@ namespace LandscapeSuite.Core.Placing
             return turnEach && LightTurns(beamDeg);
         }
 
-        // A piece turns only with TURN EACH on, only where the item has a front (K #12), and only
+        // A piece turns only with TURN EACH on, only where the item has a front, and only
         // when it faces Click the Way.
         public static bool PieceTurns(bool hasFront, PieceFaces faces)
         {
@@ -60,7 +60,7 @@ namespace LandscapeSuite.Core.Placing
         public static bool PlantTurns(bool turnEach) { return turnEach; }
 
         // The widget's DEFAULT when the box has never been ticked: off for a plant, on for every
-        // other kind (K #12, #13).
+        // other kind.
         public static bool TurnEachDefault(string kind)
         {
             // A null or unknown kind is not "plant", so it defaults to on. The match ignores case,
@@ -68,7 +68,7 @@ namespace LandscapeSuite.Core.Placing
             return !string.Equals(kind, "plant", StringComparison.OrdinalIgnoreCase);
         }
 
-        // What the saved answer MEANS (#20): "1" on, "0" off, anything else the kind's default.
+        // What the saved answer MEANS: "1" on, "0" off, anything else the kind's default.
         public static bool TurnEachOf(string kept, string kind)
         {
             // Null reads as empty and surrounding spaces are trimmed, so " 1 " is on. Anything
@@ -83,10 +83,10 @@ namespace LandscapeSuite.Core.Placing
         // What is WRITTEN back for the box.
         public static string TurnEachKept(bool on) { return on ? "1" : "0"; }
 
-        // How many points the run's heading is worked out from (K #12): two when it turns, one when square.
+        // How many points the run's heading is worked out from: two when it turns, one when square.
         public static int PointsEach(bool turns) { return turns ? 2 : 1; }
 
-        // Where a click with TURN EACH off takes the angle from (K #12): the last one placed in this
+        // Where a click with TURN EACH off takes the angle from: the last one placed in this
         // run, else the UCS itself.
         public static double StartDeg(double? lastDeg, double ucsDeg)
         {
@@ -104,7 +104,7 @@ namespace LandscapeSuite.Core.Placing
                 : RunStations.Norm(Math.Atan2(ucsXy, ucsXx) * 180.0 / Math.PI);
         }
 
-        // Where the heading starts for a Way (K #14): square to the UCS, whatever TURN EACH is or
+        // Where the heading starts for a Way: square to the UCS, whatever TURN EACH is or
         // was last left as.
         public static double WayStartDeg(string wayId, double ucsDeg)
         {
@@ -112,7 +112,7 @@ namespace LandscapeSuite.Core.Placing
             return StartDeg(null, ucsDeg);
         }
 
-        // The angle the place is finished at (K #14): a click, a keyword or Enter keeps the angle shown,
+        // The angle the place is finished at: a click, a keyword or Enter keeps the angle shown,
         // the seed angle only when no angle was shown; the returned angle is normalised.
         public static double AfterTurn(bool clicked, bool keyword, double shownDeg, double seedDeg)
         {
@@ -121,13 +121,13 @@ namespace LandscapeSuite.Core.Placing
             return RunStations.Norm(clicked || keyword || !double.IsNaN(shownDeg) ? shownDeg : seedDeg);
         }
 
-        // Whether the turn's loop ends the run (K #15): a cancel or an error.
+        // Whether the turn's loop ends the run: a cancel or an error.
         public static bool TurnEndsRun(bool cancelled, bool error)
         {
             return cancelled || error;
         }
 
-        // The prompt the turn narrates at (LAY & PLACE 9 #11): the mouse turns it, a click sets it.
+        // The prompt the turn narrates at: the mouse turns it, a click sets it.
         public static string Prompt(string name)
         {
             // The leading newline starts the prompt on a fresh command line. A null name reads as

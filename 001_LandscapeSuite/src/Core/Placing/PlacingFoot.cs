@@ -4,10 +4,10 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.Placing
 {
-    // The foot's messages are written down in ONE place (LAY & PLACE 9 K #6): the method reads
+    // The foot's messages are written down in ONE place: the method reads
     // these, and a test reads the same strings, so a foot line and the rule it speaks cannot
     // drift apart. The widest instruction the method speaks, name for name; a test measures each
-    // against the Way panel's width (UI-V2 3D).
+    // against the Way panel's width.
     public static class PlacingFoot
     {
         public const string PickType = "Pick What to Draw in the List · Esc Ends";
@@ -83,7 +83,7 @@ namespace LandscapeSuite.Core.Placing
     }
 
     // The frame's one set of numbers, named once so the drawing, the layout, its balance and
-    // the predicates all read the same widths (UI-V2 2C): a surface cannot drift from its panel.
+    // the predicates all read the same widths: a surface cannot drift from its panel.
     public static class PlacingFrame
     {
         /// <summary>
@@ -173,7 +173,7 @@ namespace LandscapeSuite.Core.Placing
             }
         }
 
-        // The heading of each panel (UI-V2 5 §2).
+        // The heading of each panel.
         public const string PlaceName = "Place";
         public const string LineName = "Along a Path";
         public const string FillName = "Fill an Area";
@@ -192,7 +192,7 @@ namespace LandscapeSuite.Core.Placing
         public const string FinishTip = "Finish: ends the run and keeps everything you see.";
         public const string CancelTip = "Cancel: ends the run and takes back what it drew, in one undo.";
 
-        // The keys the Live panel names (UI-V2 3F): Esc ends, Tab flips.
+        // The keys the Live panel names: Esc ends, Tab flips.
         public const string LiveKeys = "Esc ends · Tab flips";
         public const string Offset = "Offset";
         public const string Side = "Side";
@@ -201,7 +201,7 @@ namespace LandscapeSuite.Core.Placing
         public const string NoFront = "None: no front";  // the facing rows' own phrase
 
         // Groups of three whole cells, in order: the Way panel's middle is three rows of
-        // thirds, so nothing here may be broken any further than that (UI-V2 3B).
+        // thirds, so nothing here may be broken any further than that.
         public static List<List<string>> WayGrid(IEnumerable<string> words)
         {
             // A null list gives no rows.
@@ -213,10 +213,10 @@ namespace LandscapeSuite.Core.Placing
             return rows;
         }
 
-        // What the run has done so far, read back one plain way (UI-V2 3H, 5 §6): "13 placed".
+        // What the run has done so far, read back one plain way: "13 placed".
         public static string Placed(int n) { return n.ToString(System.Globalization.CultureInfo.InvariantCulture) + " placed"; }
 
-        // The same, for a run whose result is a quantity rather than a count (UI-V2 5 §3):
+        // The same, for a run whose result is a quantity rather than a count:
         // the quantity followed by "placed". An empty result reads as nothing done.
         public static string Placed(string quantity)
         {
@@ -224,7 +224,7 @@ namespace LandscapeSuite.Core.Placing
             return string.IsNullOrEmpty(quantity) ? Placed(0) : quantity + " placed";
         }
 
-        // How many the last act's words ask for (UI-V2 3F): the first number in its own wording,
+        // How many the last act's words ask for: the first number in its own wording,
         // so the cockpit's Act button and the terminal's prompt cannot say different things
         // about the same press; an act with no count reads as the fallback.
         public static int CountIn(string actWords, int fallback)
@@ -246,7 +246,7 @@ namespace LandscapeSuite.Core.Placing
         }
 
         // The message the foot is showing, sentence case — the frame's one source, the
-        // terminal prints this same line (UI-V2 3G).
+        // terminal prints this same line.
         public static string Instruction(string words)
         {
             var w = (words ?? "").Trim();
@@ -256,7 +256,7 @@ namespace LandscapeSuite.Core.Placing
         }
 
         // The Live's lines' one colour rule, shared by the foot and its tests, so the green
-        // Instruction line cannot desync from what the window renders (UI-V2 3G).
+        // Instruction line cannot desync from what the window renders.
         public enum LiveTone { Green, Grey, Amber }
         public static LiveTone ToneOf(int line, bool error)
         {
@@ -273,7 +273,7 @@ namespace LandscapeSuite.Core.Placing
         }
 
         // The What's type name, cut at a word boundary where the panel cannot carry it
-        // on one line (UI-V2 3E): never an ellipsis, nothing cut is lost; width is the
+        // on one line: never an ellipsis, nothing cut is lost; width is the
         // panel's own measure, injected so the pure code stays pure.
         public static string[] WhatLines(string name, string code, string state, System.Func<string, double> px, double width)
         {
@@ -292,7 +292,7 @@ namespace LandscapeSuite.Core.Placing
             return new[] { first, string.Join(" ", words.Skip(i)), code };
         }
 
-        // Where each panel's left edge is (UI-V2 5 §1): fixed parts fixed, the Middle taking
+        // Where each panel's left edge is: fixed parts fixed, the Middle taking
         // the rest, so the span Finish · Cancel sits over stays the same on every method.
         public static double LeftOf(string panel)
         {
@@ -307,7 +307,7 @@ namespace LandscapeSuite.Core.Placing
             }
         }
 
-        // The words a side is read by (UI-V2 4D/4F): of a line, of a closed shape, of a wall.
+        // The words a side is read by: of a line, of a closed shape, of a wall.
         public static readonly string[] SideOfALine = { "Left", "Centred", "Right" };
         public static readonly string[] SideOfAShape = { "Inside", "Centred", "Outside" };
         public static readonly string[] SideOfAWall = { "Face A", "Centred", "Face B" };
@@ -319,7 +319,7 @@ namespace LandscapeSuite.Core.Placing
         public static readonly string[] PanelOrder = { "The Point", "The Line", "The Edge", "The Area", "Spacing", "Side & Offset", "The Ends", "Pieces" };
     }
 
-    // The work kinds (LAY & PLACE 9 K #7): ONE thing a per-kind table reads. The catalogue's
+    // The work kinds: ONE thing a per-kind table reads. The catalogue's
     // domains are what it is made of; these are what a user reads.
     public static class PlacingKinds
     {
@@ -332,7 +332,7 @@ namespace LandscapeSuite.Core.Placing
         public const string Hard = "hard";
         public const string LayVerb = "lay";          // Hard's own First-line word: the flat and the curbs in one.
         public const string EdgeVerb = "areaedge";   // Hard's Round an Edge: round an area already paved.
-        public const string LayName = "Lay";          // its First-line name (UI-V2: a word, not "hard").
+        public const string LayName = "Lay";          // its First-line name (a word, not "hard").
         public const string LayLine = "pave an outline and lay it: field, band, pieces";
         public const string PathName = "Along a Path";
         public const string PathLine = "draw the kerb's line; billed in metres";
@@ -357,7 +357,7 @@ namespace LandscapeSuite.Core.Placing
         public const string OnWallLine = "pick a wall run; the fence stands on it, every post on a base plate";
         public const string OnWallOff = "On a Wall: only a fence stands on a wall — draw this Along a Path or Round an Edge";
         public const string OnWallTag = "Fences Only";
-        // The two acts a kind brings of its own (MIX_QL #32/#35): Section Hatch fills a drawn
+        // The two acts a kind brings of its own: Section Hatch fills a drawn
         // detail's outline with the section hatch; Adopt turns picked lines into runs. Neither
         // counts what it makes.
         public const string SectionAct = "sect";
@@ -365,7 +365,7 @@ namespace LandscapeSuite.Core.Placing
         public const string SectionName = "Section Hatch";
         public const string SectionLine = "for a detail: fills an outline, not counted";
 
-        // The kind a catalogue's domain is read as (K #7).
+        // The kind a catalogue's domain is read as.
         public static string Of(PlacingType t)
         {
             // The order of the checks matters: a road field overrides a piece, a piece overrides a
@@ -383,7 +383,7 @@ namespace LandscapeSuite.Core.Placing
         // Every kind, in the order the L2 buttons show them.
         public static readonly string[] All = { Plant, Area, Fitting, Piece, Set, Strip, Hard };
 
-        // The ways a kind may be laid by (K #8): the registry's ways its allow-list takes.
+        // The ways a kind may be laid by: the registry's ways its allow-list takes.
         public static List<PlacingWay> Ways(string kind)
         {
             // The result keeps the registry's order, so the first way listed is DefaultWay's
@@ -391,7 +391,7 @@ namespace LandscapeSuite.Core.Placing
             return PlacingWays.All.Where(w => Takes(kind, w.Id)).ToList();
         }
 
-        // The one allow-list the panel and the method both read (PLACING_TEST 8.1): an area fills;
+        // The one allow-list the panel and the method both read: an area fills;
         // a light or a piece places, runs or rounds an edge; a set places, runs or fills; a strip
         // runs; a hard kind runs or rounds an edge; a plant takes every way.
         public static bool Takes(string kind, string wayId)
@@ -412,9 +412,9 @@ namespace LandscapeSuite.Core.Placing
                 case Fitting:
                 case Piece:
                     // A light or a piece is a point a way may place; it cannot fill an area with
-                    // itself (PLACING_TEST 8.10). Its linear form answers a run.
+                    // itself. Its linear form answers a run.
                     return w == "place" || w == "path" || w == "edge";
-                // A set places, runs, or fills an area with itself (PLACING_TEST 8.10/8.14).
+                // A set places, runs, or fills an area with itself.
                 case Set: return w == "place" || w == "path" || w == "fill";
                 case Strip: return w == "path";
                 case Hard: return w == "path" || w == "edge";
@@ -433,7 +433,7 @@ namespace LandscapeSuite.Core.Placing
             return DefaultWay(k);
         }
 
-        // The same answer for a Hard KIND the user set by itself (PLACING_TEST 8.13): an item that
+        // The same answer for a Hard KIND the user set by itself: an item that
         // is all run answers Along a Path.
         public static string DefaultWay(string kind, string itemId)
         {
@@ -449,11 +449,11 @@ namespace LandscapeSuite.Core.Placing
             return ways.Count > 0 ? ways[0].Id : "place";
         }
 
-        // The line a way speaks for a kind (PLACING_MASTER 14): the kind's own wording where it
+        // The line a way speaks for a kind: the kind's own wording where it
         // has one, else the way's own line.
         public static string Line(string kind, string wayId)
         {
-            // A hard kind's own line names its mode, not the generic run sentence (PLACING_ROADS 8.7).
+            // A hard kind's own line names its mode, not the generic run sentence.
             if (kind == Hard && string.Equals(wayId, LayVerb, StringComparison.OrdinalIgnoreCase)) return LayLine;
             if (kind == Hard && string.Equals(wayId, EdgeVerb, StringComparison.OrdinalIgnoreCase)) return EdgeLine;
             if (kind == Hard && string.Equals(wayId, BorderVerb, StringComparison.OrdinalIgnoreCase)) return BorderLine;
@@ -479,7 +479,7 @@ namespace LandscapeSuite.Core.Placing
         {
             // A non-hard kind, or no item, uses the per-kind line.
             if (kind != Hard || string.IsNullOrEmpty(itemId)) return Line(kind, wayId);
-            // Lay has one way, and notices nothing about the run (PLACING_L1 14).
+            // Lay has one way, and notices nothing about the run.
             if (string.Equals(wayId, LayVerb, StringComparison.OrdinalIgnoreCase)) return LayLine;
             string w = (wayId ?? "").ToLowerInvariant();
             // The words a hard item reads are checked in a fixed order: Lay, then any way that is
@@ -504,7 +504,7 @@ namespace LandscapeSuite.Core.Placing
             return Name(kind, wayId);
         }
 
-        // What a hard-kind ITEM may be laid by (PLACING_TEST 8.11): an item that is no run owns
+        // What a hard-kind ITEM may be laid by: an item that is no run owns
         // Lay and Border only; a kerb or an edging is a run, so it owns the run's ways.
         public static bool Takes(string kind, string wayId, string itemId, string variantKey)
         {
@@ -554,7 +554,7 @@ namespace LandscapeSuite.Core.Placing
                 new PlacingKinds.HardWay { Key = EdgeVerb, Name = EdgeName, Line = EdgeLine }, band };
         }
 
-        // A run of the sort Wall, Fence or Channel (KRBS T7 P3) takes Along a Path, Round an Edge
+        // A run of the sort Wall, Fence or Channel takes Along a Path, Round an Edge
         // and On a Wall, the last Off for all but a fence; any other run keeps the ways above.
         public static List<PlacingKinds.HardWay> HardWays(bool run, bool bandCapable, string runSort)
         {
@@ -581,7 +581,7 @@ namespace LandscapeSuite.Core.Placing
                 + "Border runs it as a band round any closed outline.";
         }
 
-        // A kind's own acts beside its way chips (UI-V2 3G): Section Hatch for a hard kind, Adopt
+        // A kind's own acts beside its way chips: Section Hatch for a hard kind, Adopt
         // for a strip, none for the rest.
         public static List<KeyValuePair<string, string>> OwnActs(string kind)
         {
@@ -591,7 +591,7 @@ namespace LandscapeSuite.Core.Placing
             return acts;
         }
 
-        // An act's subject glyph in the Middle's Run grid (BLOCK 458.4): a hatched box for the
+        // An act's subject glyph in the Middle's Run grid: a hatched box for the
         // section act, a line for adopt, a dot otherwise.
         public static string OwnGlyph(string act)
         {
@@ -600,7 +600,7 @@ namespace LandscapeSuite.Core.Placing
                 : "•";
         }
 
-        // The lane under the cockpit for an own act (BLOCK 471.1): the section act names its
+        // The lane under the cockpit for an own act: the section act names its
         // outline, adopt names the lines it picks; empty for the rest.
         public static string OwnLine(string act)
         {
@@ -622,8 +622,7 @@ namespace LandscapeSuite.Core.Placing
             }
         }
 
-        // True for a fill taken over more than one kind where every kind is a plant
-        // (LAY & PLACE 9 C-6).
+        // True for a fill taken over more than one kind where every kind is a plant.
         public static bool ManyTake(string wayId, System.Collections.Generic.IEnumerable<string> kinds)
         {
             // The way must be a fill, with case ignored.
@@ -632,7 +631,7 @@ namespace LandscapeSuite.Core.Placing
             // A single kind is not "many", so one plant kind returns false.
             return list.Count > 1 && list.All(k => k == Plant);
         }
-        // A hard kind's modes, shaped like a way (PLACING_TEST 8.12), PLUS an Off flag that
+        // A hard kind's modes, shaped like a way, PLUS an Off flag that
         // closes one with its cause.
         public sealed class HardWay
         {
@@ -643,7 +642,7 @@ namespace LandscapeSuite.Core.Placing
         }
     }
 
-    // Even shares of a mix (TOOLS_PANEL 3.12).
+    // Even shares of a mix.
     public static class MixShares
     {
         // One share per distinct, non-empty key, 100 split evenly; the first keys take one

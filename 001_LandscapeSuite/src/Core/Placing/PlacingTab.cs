@@ -135,13 +135,13 @@ namespace LandscapeSuite.Core.Placing
         // The What panel.
         public const string WhatHint                     = "Another: Open in Project Items";
         public const string WhatTip                      = "\nAnother item: Open on Project Items' bar, pick it, and the run carries on with it.";
-        public const double WhatCodeWidth                = 64;            // C6 named
+        public const double WhatCodeWidth                = 64;
 
         // Tile widths, named once.
-        public const double WayDropWidth                = 64;            // C6 named
-        public const double ActWidth                     = 84;            // C6 named
-        public const double CancelWidth                  = 28;            // C6 named; square
-        public const double PathLiveWidth                = 210;           // C6 named
+        public const double WayDropWidth                = 64;
+        public const double ActWidth                     = 84;
+        public const double CancelWidth                  = 28;            // square
+        public const double PathLiveWidth                = 210;
         public const string WireNote             = "The wire: drawing only, never counted.";
         public const int FitSteps = 6;
 
@@ -149,12 +149,12 @@ namespace LandscapeSuite.Core.Placing
         public const double TabRoom = 1534;
 
         // A way's icon cell.
-        public const double WayIconPx        = 18;  // C6 named
+        public const double WayIconPx        = 18;
 
         // A kind's one way still reads as having a way.
         public const string OneWay             = "its one way";
         public const string AtCommandLine        = " · at the command line";
-        public const double LiveWidth                    = 230;           // C6 named
+        public const double LiveWidth                    = 230;
         public const int LiveChars1 = 34;
         public const int LiveChars2 = 38;
 
@@ -165,9 +165,9 @@ namespace LandscapeSuite.Core.Placing
             "Cancel: ends the run and takes back everything it placed, in one "
             + "undo. The ghost goes, the tab goes, Project Items unrolls.";
         // The Project Items bar.
-        public const double BarW               = 396;           // C6 named
-        public const double BarH               = 65;            // C6 named
-        public const double BarLine            = 32;            // C6 named
+        public const double BarW               = 396;
+        public const double BarH               = 65;
+        public const double BarLine            = 32;
 
         public const string RunningLine = "running · its settings on the ribbon";
 

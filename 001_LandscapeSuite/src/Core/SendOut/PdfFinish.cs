@@ -4,7 +4,7 @@ using System.IO;
 
 namespace LandscapeSuite.Core.SendOut
 {
-    /// <summary>A PDF is worth making only once it is finished (ADR-0135).</summary>
+    /// <summary>A PDF is worth making only once it is finished.</summary>
     public static class PdfFinish
     {
         /// <summary>Unchanged this long and no longer held open, the PDF counts as stable.</summary>
@@ -14,7 +14,7 @@ namespace LandscapeSuite.Core.SendOut
         /// <summary>A PDF dated this far before the send began was not this send's (a clock shift, a leftover file).</summary>
         public static readonly TimeSpan Slack = TimeSpan.FromSeconds(2);
         /// <summary>How long after the command ended the publish process may stay unseen, with no PDF written, before
-        ///  PUBLISH is taken to have refused its input and the send is recorded as a failure (ADR-0137).</summary>
+        ///  PUBLISH is taken to have refused its input and the send is recorded as a failure.</summary>
         public static readonly TimeSpan Refused = TimeSpan.FromSeconds(60);
 
         /// <summary>Everything about the PDF on disk at one look.</summary>
@@ -40,8 +40,8 @@ namespace LandscapeSuite.Core.SendOut
             public bool PublishFailed;
             public DateTime FailedUtc;               // when PUBLISH was cancelled or reported failed
             public bool CommandEnded;                // and now back at the AutoCAD prompt
-            public bool PublishBegan;                // the publish process has shown itself (ADR-0137)
-            public DateTime CommandEndedUtc;         // when the command gave control back (ADR-0137)
+            public bool PublishBegan;                // the publish process has shown itself
+            public DateTime CommandEndedUtc;         // when the command gave control back
         }
 
         public static Seen Look(string pdf)
@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core.SendOut
         }
 
         /// <summary>The verdict: Waiting while AutoCAD writes, Finished when the file is whole, and Failed when it is
-        ///  not coming — PUBLISH stopped without finishing (ADR-0135), or too much time has passed.</summary>
+        ///  not coming — PUBLISH stopped without finishing, or too much time has passed.</summary>
         public static Verdict Judge(Seen s, Watch w, DateTime nowUtc, out string why)
         {
             why = "";
@@ -112,7 +112,7 @@ namespace LandscapeSuite.Core.SendOut
                 return Verdict.Failed;
             }
 
-            // ADR-0137: the command ended but the publish process never began and no PDF of this send appeared.
+            // The command ended but the publish process never began and no PDF of this send appeared.
             //  After Refused has passed, PUBLISH is taken to have refused the sheet list.
             if (w.CommandEnded && !w.PublishBegan && !w.PublishEnded && !w.PublishFailed && !this_send &&
                 nowUtc - w.CommandEndedUtc >= Refused)
@@ -189,7 +189,7 @@ namespace LandscapeSuite.Core.SendOut
 
         public enum Verdict { Waiting, Finished, Failed }
 
-        // ---- after the send (ADR-0136): the Issue Record is written with the evidence, so it waits for the PDF ----
+        // ---- after the send: the Issue Record is written with the evidence, so it waits for the PDF ----
 
         /// <summary>When the send's Issue Record goes down relative to its PDF.</summary>
         public enum RecordWhen { Now, AfterThePdf, Never }
@@ -202,7 +202,7 @@ namespace LandscapeSuite.Core.SendOut
             return publishRefusal == null ? RecordWhen.AfterThePdf : RecordWhen.Never;
         }
 
-        /// <summary>The project log's line once a send's Issue Record really is written (ADR-0141).</summary>
+        /// <summary>The project log's line once a send's Issue Record really is written.</summary>
         public static string FinishedLine(string what, string pdfFile, string pages)
             => what + " · " + pdfFile + " finished (" + pages + ") · the Issue Record written";
 
@@ -211,7 +211,7 @@ namespace LandscapeSuite.Core.SendOut
             => what + " · its PDF " + pdfFile + " was not finished (" + why +
                 "): the Issue Record was not written. PUBLISH the sheets again, then Project Health ▸ Write the Issue Record once the PDF is there.";
 
-        /// <summary>The project log when a send's PDF was never published at all (ADR-0137) — apart from the watch's
+        /// <summary>The project log when a send's PDF was never published at all — apart from the watch's
         ///  FailedLine, which is about a PDF that existed and went un-finished.</summary>
         public static string NotStartedLine(string what, string why)
             => what + " is issued, but its PDF was not published: " + why +

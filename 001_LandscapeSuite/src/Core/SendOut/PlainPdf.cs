@@ -194,7 +194,7 @@ namespace LandscapeSuite.Core.SendOut
             return lines;
         }
 
-        /// <summary>Characters the standard Helvetica (WinAnsi) cannot carry, mapped to a form it can (ADR-0127).</summary>
+        /// <summary>Characters the standard Helvetica (WinAnsi) cannot carry, mapped to a form it can.</summary>
         public static string Ansi(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";

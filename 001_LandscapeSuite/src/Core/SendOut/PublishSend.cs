@@ -3,12 +3,12 @@ using System.Globalization;
 
 namespace LandscapeSuite.Core.SendOut
 {
-    /// <summary>The way the suite has AutoCAD write a sheet set's PDFs (ADR-0137): the built-in PUBLISH command.</summary>
+    /// <summary>The way the suite has AutoCAD write a sheet set's PDFs: the built-in PUBLISH command.</summary>
     public static class PublishSend
     {
-        /// <summary>The system variable set for the duration of a send (ADR-0138).</summary>
+        /// <summary>The system variable set for the duration of a send.</summary>
         public const string TransparencyVar = "PLOTTRANSPARENCYOVERRIDE";
-        /// <summary>For a send, always: 1 = on (ADR-0138).</summary>
+        /// <summary>For a send, always: 1 = on.</summary>
         public const int TransparencyForSend = 1;
 
         /// <summary>What the PUBLISH command is given: "_.-PUBLISH" (the dash asks for the command-line prompts instead
@@ -22,7 +22,7 @@ namespace LandscapeSuite.Core.SendOut
             return "_.-PUBLISH\n" + p.Replace('\\', '/') + "\n";
         }
 
-        /// <summary>Whether the variable has to be set for a send (ADR-0138): only a value that is not already the
+        /// <summary>Whether the variable has to be set for a send: only a value that is not already the
         ///  send's costs a set. A missing or non-integer value is left alone.</summary>
         public static bool NeedsSetting(object userValue)
         {
@@ -36,7 +36,7 @@ namespace LandscapeSuite.Core.SendOut
         }
 
         /// <summary>Putting the variable back after a send: exactly one of the endings below takes the restore,
-        ///  whichever comes first (ADR-0138).</summary>
+        ///  whichever comes first.</summary>
         public sealed class PutBack
         {
             private bool _began;

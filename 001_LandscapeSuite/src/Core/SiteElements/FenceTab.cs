@@ -8,11 +8,11 @@ using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.SiteElements
 {
-    // The right-hand Placed Fence tab's pure half (FENCE-INFILL-PLACE.md §2, §5, §6): the panels offered
+    // The right-hand Placed Fence tab's pure half: the panels offered
     // for a picked run, its Bill and live line words, the values a run opens on, the name its fixing was
     // last shown under, a "Fence Card…" edit laid over its blend, and the lay-again actions. It never
     // touches the drawing or the blind; FencesOps does. The gate button sits on the tab too — a gate is
-    // its own type clicked onto the run (§2.9)
+    // its own type clicked onto the run
     public static partial class FenceTab
     {
         /// <summary>
@@ -95,7 +95,7 @@ namespace LandscapeSuite.Core.SiteElements
         {
             var line = TabCell.Line(GateFacingWord, 0d, false); line.Tip = GateFacingTip; return line;
         }
-        // the Fixing panel's name follows the run's way (a kerb line's panel is Foundation — §2)
+        // the Fixing panel's name follows the run's way (a kerb line's panel is Foundation)
         public static List<string> OwnPanels(string wayId)
         {
             return new List<string> { TheFence, IsWall(wayId) ? OnTheWall : InTheGround };
@@ -165,7 +165,7 @@ namespace LandscapeSuite.Core.SiteElements
             return lastCut ? "Cut" : "None";          // the Last panel's two holdings, read left to right
         }
         // one entry per (fence, variant) made this session: a fence's next picking, and the next lay of
-        // the same fence, open with what it last had (§2: within this DWG, for now). A fence kept this
+        // the same fence, open with what it last had (within this DWG, for now). A fence kept this
         // way skips its one-time default fixing — what you set here is what it is made to
         private static readonly Dictionary<string, FenceRunVals> _kept =
             new Dictionary<string, FenceRunVals>(StringComparer.Ordinal);
@@ -178,7 +178,7 @@ namespace LandscapeSuite.Core.SiteElements
             return (itemId ?? "") + "|" + (variantKey ?? "");
         }
         // what a fence's run shows the first time it is drawn: its card's own values
-        public static FenceRunVals Start(FenceCard card)  // the card's values — what this run is made to (any kind; Card-Colours-v3 §2)
+        public static FenceRunVals Start(FenceCard card)  // the card's values — what this run is made to (any kind)
         {
             var v = new FenceRunVals();
             if (card == null) return v;
@@ -223,8 +223,8 @@ namespace LandscapeSuite.Core.SiteElements
             lock (_kept) { _kept.Clear(); }
         }
         // the run's values laid over its blend: the values the engine takes ride with the designer's
-        // edited ones. A field is untouched while the run holds the blend's own value (open(3) survey §2);
-        // the ground mode swaps the one fixing key the kind reads for the other (§5)
+        // edited ones. A field is untouched while the run holds the blend's own value;
+        // the ground mode swaps the one fixing key the kind reads for the other
         public static Dictionary<string, string> Over(IDictionary<string, string> cardVals, FenceRunVals v, bool onWall)
         {
             var o = cardVals == null ? new Dictionary<string, string>() : new Dictionary<string, string>(cardVals);
@@ -290,7 +290,7 @@ namespace LandscapeSuite.Core.SiteElements
             panels.Add(new LandscapeSuite.Core.Laying.TabPanel { Title = "Way", Rows = { new List<TabCell> { LandscapeSuite.Core.Laying.TabCell.Btn("Path", 46d), LandscapeSuite.Core.Laying.TabCell.Btn("Edge", 46d), LandscapeSuite.Core.Laying.TabCell.Btn("Wall", 46d) } } });
             // own is the same list as panels, not a copy, so the panels added through own are
             // returned with panels.
-            var own = panels; own.AddRange(OwnModel(way, Also(Start(null), x => { x.HeightMm = 1200d; x.CentresMm = 1200d; x.FootWMm = 300d; x.FootDMm = 600d; x.GroundFix = "footing"; })  // indicative — the open values are the card's (§5)
+            var own = panels; own.AddRange(OwnModel(way, Also(Start(null), x => { x.HeightMm = 1200d; x.CentresMm = 1200d; x.FootWMm = 300d; x.FootDMm = 600d; x.GroundFix = "footing"; })  // indicative — the open values are the card's
 , unit));
             own.Add(new LandscapeSuite.Core.Laying.TabPanel { Title = "Live", FixedWidth = 230.0 });
             own.Add(new LandscapeSuite.Core.Laying.TabPanel { Title = "Finish", FixedWidth = 144.0 });
@@ -298,7 +298,7 @@ namespace LandscapeSuite.Core.SiteElements
         }
         private static T Also<T>(this T x, Action<T> a) { a(x); return x; }
         // "The Fence" first, then the way's Fixing panel, the live lines and the lay-again actions —
-        // greyed when the pick is not one fence's runs (§2, no placeholders)
+        // greyed when the pick is not one fence's runs (no placeholders)
         public static List<LandscapeSuite.Core.Laying.TabPanel> Panels(PlacedFencePick p)
         {
             // An empty or null pick is rendered from a blank PlacedFenceInfo so the layout matches

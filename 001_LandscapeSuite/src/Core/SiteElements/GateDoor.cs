@@ -3,12 +3,12 @@ using System.Collections.Generic;
 
 namespace LandscapeSuite.Core.SiteElements
 {
-    // the fence placer's gate (PLAN.md §2.9, FENCE-INFILL-PLACE.md §7): a gate is its own fence-placed
+    // the fence placer's gate: a gate is its own fence-placed
     // type — the tab's button makes one on the fence's shelf, and it is clicked onto the run like a fence.
     // Length is its width, so its tile shows the width. Its variant key is 1200 wide at the fence's
     // height, carrying the fence's own key fields.
-    // A NEW gate is not counted until its card is saved: Cancel takes the gate back off the tab
-    // (FENCE-INFILL-PLACE.md §7.4). Two facts carry it: whether the button made it, and whether the card
+    // A NEW gate is not counted until its card is saved: Cancel takes the gate back off the tab.
+    // Two facts carry it: whether the button made it, and whether the card
     // has been saved before.
     public static class GateDoor
     {
@@ -31,7 +31,7 @@ namespace LandscapeSuite.Core.SiteElements
             // empty width drops the number and leaves "Gate".
             return string.IsNullOrWhiteSpace(scheduleCode) ? roled : scheduleCode.Trim() + " · " + roled;
         }
-        // the gate's card-row kind word: "Gate" for a gate, the shelf's word otherwise (PLAN.md §2.9)
+        // the gate's card-row kind word: "Gate" for a gate, the shelf's word otherwise
         public static string KindWord(string variantKey, string shelfWord)
         {
             return IsGate(variantKey) ? Word : (shelfWord ?? "");

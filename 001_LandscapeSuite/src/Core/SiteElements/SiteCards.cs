@@ -17,7 +17,7 @@ namespace LandscapeSuite.Core.SiteElements
         /// name a thing their own way, so the card of a run may be told either.</summary>
         public const string PlanterCardWord = "Planter";
 
-        /// <summary>Where a run's own size came from, for the truth strip (BRIEF 19.4.A): the
+        /// <summary>Where a run's own size came from, for the truth strip: the
         /// card's shelf status at lift time — blank (a client type's own), "its Size's" (a shelf
         /// a designer wrote), "the profile's" (the profile's own), "worked out" (worked out from
         /// the shelf), else "to start with". Whence words are stored raw; the worded answer
@@ -35,7 +35,7 @@ namespace LandscapeSuite.Core.SiteElements
             }
         }
 
-        /// <summary>The look of one box (BRIEF 19.3.C): mint when the draft knows it, the
+        /// <summary>The look of one box: mint when the draft knows it, the
         /// looked-up shelf's number, and the word the source is told by (the shelf's life —
         /// free weave, blank).</summary>
         public static TypeRowState State(TypeDraft draft, SiteCard card, string field)
@@ -121,7 +121,7 @@ namespace LandscapeSuite.Core.SiteElements
             draft.Stage(field, string.Equals(value ?? "", cardWord, StringComparison.Ordinal) ? "" : (value ?? ""));
         }
 
-        /// <summary>One wearer (BRIEF 19.3.E): a run wears an item of its card's own bill (the
+        /// <summary>One wearer: a run wears an item of its card's own bill (the
         /// shell's profile/surface/fixing — the line is the wall), picked from the project's
         /// library. Item "" takes the type's own field back; otherwise the item and its variant
         /// key are staged together.</summary>
@@ -135,7 +135,7 @@ namespace LandscapeSuite.Core.SiteElements
                 string.IsNullOrEmpty(itemId) ? "" : itemId + "|" + variantKey);
         }
 
-        /// <summary>The draft as KerbType writes (BRIEF 19.3.B): a field the family umbrella
+        /// <summary>The draft as KerbType writes: a field the family umbrella
         /// holds its own writes to EVERY sibling the row is sold in (the same box on all of them —
         /// the skin); any other field is its own VID's (size.dat — a length is true of the family,
         /// a first-class check tests this). Distinct ordered.</summary>
@@ -169,7 +169,7 @@ namespace LandscapeSuite.Core.SiteElements
             return writes;
         }
 
-        /// <summary>The one-line list a card's own door foots from (BRIEF 19.4.A): ALL fields
+        /// <summary>The one-line list a card's own door foots from: ALL fields
         /// the draft holds — staged client boxes and part wears too — labelled by their cards.
         /// Empty when the draft holds nothing.</summary>
         public static string FootWords(TypeDraft draft, SiteCard card)
@@ -189,7 +189,7 @@ namespace LandscapeSuite.Core.SiteElements
                    + string.Join(" · ", words.ToArray());
         }
 
-        /// <summary>The card word a run's own variant shows its card by (BRIEF 19.4.A mount):
+        /// <summary>The card word a run's own variant shows its card by:
         /// the KeyWord column's word first (Kerb.drawing's door — "Gate"; "Planter"; an empty
         /// KeyWord is no instruction), else the line's kind's word: Wall, Fence, Channel. "" =
         /// the requested-but-empty kind — the runs door's job.</summary>
@@ -207,7 +207,7 @@ namespace LandscapeSuite.Core.SiteElements
             return "";
         }
 
-        /// <summary>"Is this item's member on the runs" (BRIEF 19.5.B place 9): the role's part is
+        /// <summary>"Is this item's member on the runs": the role's part is
         /// set and is the same item, and — when <paramref name="keys"/> is non-empty — its
         /// variant key is one of them.</summary>
         public static bool WearsPart(IDictionary<string, string> vals, string role, string itemId,
@@ -224,7 +224,7 @@ namespace LandscapeSuite.Core.SiteElements
             return keyList.Contains(set.VariantKey ?? "");
         }
 
-        /// <summary>The card's window title (BRIEF 19.4.A mount): "{Word} Card" — a second
+        /// <summary>The card's window title: "{Word} Card" — a second
         /// Landscape Suite window naming itself for what it edits.</summary>
         public static string TitleOf(string card) { return string.IsNullOrEmpty(card) ? "" : card + " Card"; }
 

@@ -23,8 +23,8 @@ namespace LandscapeSuite.Core.SiteElements
         public const string OutletTitle = "a Channel Without an Outlet";
         public const string LoadTitle = "a Load Class Below Its Ground";
 
-        /// <summary>The one-click mend of each signal — worded as what the click does
-        /// (BRIEF 19.5.A). The title names the sentence; the click repairs it.</summary>
+        /// <summary>The one-click mend of each signal — worded as what the click does.
+        /// The title names the sentence; the click repairs it.</summary>
         public const string JointsAct = "Turn On Joints";
         public const string WeepsAct = "Turn Them On";
         public const string PanelAct = "Re-Lay";
@@ -72,7 +72,7 @@ namespace LandscapeSuite.Core.SiteElements
                    + ", weep holes off · " + MadeUnits.Words(runMm);
         }
 
-        /// <summary>The settlement-free note (BRIEF 19.3.G): a retaining wall is drawn and
+        /// <summary>The settlement-free note: a retaining wall is drawn and
         /// counted, never sized — words the board can carry.</summary>
         public static string EngineerWords(WallCard w)
         {
@@ -118,7 +118,7 @@ namespace LandscapeSuite.Core.SiteElements
                 : MadeUnits.Words(runMm) + ", no " + (c.Inside ? "connection" : "outlet") + " clicked";
         }
 
-        /// <summary>The least load class a ground usage calls for (BRIEF 19.3.E 4), "" on an
+        /// <summary>The least load class a ground usage calls for, "" on an
         /// unknown usage.</summary>
         public static string LeastFor(string usageName)
         {
@@ -175,7 +175,7 @@ namespace LandscapeSuite.Core.SiteElements
             return best;
         }
 
-        /// <summary>The below-its-ground line's truth (BRIEF 19.5.B place 6): null when the load
+        /// <summary>The below-its-ground line's truth: null when the load
         /// is sufficient for the ground's strictest usage (or none asks); else the note naming
         /// the usage and the class it calls for, in <paramref name="asked"/>.</summary>
         public static string LoadBelow(string load, IEnumerable<string> groundUsages,

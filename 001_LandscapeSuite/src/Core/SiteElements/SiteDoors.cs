@@ -225,7 +225,7 @@ namespace LandscapeSuite.Core.SiteElements
                    + ". Its size key, code, runs and tags stay as they are.";
         }
 
-        /// <summary>Whether a staged field was COPIED by Like This (BRIEF 19.5.A): every field
+        /// <summary>Whether a staged field was COPIED by Like This: every field
         /// but the name and the library origin — Like This writes a fresh own name, and the
         /// origin is truthfully not the copy's own.</summary>
         public static bool CopiedByLikeThis(string field)

@@ -7,7 +7,7 @@ using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.SiteElements
 {
-    /// <summary>The library half of Site Elements' doors (BRIEF 20.1.3): every wiring verdict
+    /// <summary>The library half of Site Elements' doors: every wiring verdict
     /// reduces to pure words here.
     /// <para>All PURE: the wiring walks the library cards and hands column maps, words and
     /// boxes in.</para></summary>
@@ -46,7 +46,7 @@ namespace LandscapeSuite.Core.SiteElements
             }
         }
 
-        /// <summary>The library card's own words (BRIEF 19.4.5): its comparison facets.</summary>
+        /// <summary>The library card's own words: its comparison facets.</summary>
         public const string BuiltOfFacet = "builtof";
         public const string HeightFacet = "height";
         public const string FinishFacet = "finish";

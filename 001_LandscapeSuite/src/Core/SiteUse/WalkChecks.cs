@@ -8,7 +8,7 @@ using LandscapeSuite.Core.Lay;
 namespace LandscapeSuite.Core.SiteUse
 {
     /// <summary>
-    /// Usage Allocation 3.8, SU-5: the walk checks and the surveyed-drawing check.
+    /// Usage Allocation 3.8: the walk checks and the surveyed-drawing check.
     ///   100 a bin Used For Litter within a walk of each Rest Stop, Entrance and Bus
     ///       Stop, along walkable paving;
     ///   120 a step-free walk Drop-off to each Entrance;

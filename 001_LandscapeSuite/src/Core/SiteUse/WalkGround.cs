@@ -17,7 +17,7 @@ namespace LandscapeSuite.Core.SiteUse
     }
 
     /// <summary>
-    /// Site Use's own ground for its walks (SU-5), shaped for what the Code Profile asks.
+    /// Site Use's own ground for its walks, shaped for what the Code Profile asks.
     /// A blocker is drawn at its own size, but a person needs room past it: every closed
     /// blocker is grown by half the clear distance.  The grow is measured in millimetres,
     /// so the Code Profile's distance is the real thing and not a fraction of cells.

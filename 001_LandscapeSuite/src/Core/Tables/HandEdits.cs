@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.Tables
 {
-    /// <summary>Resolving what somebody typed into a table they should have synchronised (#48).</summary>
+    /// <summary>Resolving what somebody typed into a table they should have synchronised.</summary>
     public static class HandEdits
     {
         public static List<string> Find(TableImage placed, Func<int, int, string> cellNow)

@@ -17,17 +17,17 @@ namespace LandscapeSuite.Core.Tables
 
         // Data columns differ, so the drawing was made from another view —
         // placed under a new name, or remade.  Not "healed": the two shapes
-        // can say different things, so joining them would lie (#24).
+        // can say different things, so joining them would lie.
         public bool Columns;
 
         // The model's own words shifted since it was placed —
-        // "the client changed the title" (#29) — without the columns moving.
+        // "the client changed the title" — without the columns moving.
         public bool Headings;
 
         // Any = "it changed" — Quantities among RowsChanged for the words.
         // Has to make true for Columns and Headings too: the check and the
         // command short-circuit on it, so a diff that by rows alone has
-        // nothing to say names no shape at all (#35) and repaints none.
+        // nothing to say names no shape at all and repaints none.
         public bool Any { get { return RowsChanged > 0 || Columns || Headings; } }
 
         /// <summary>Names the differences: "2 rows changed, 1 a quantity".</summary>
@@ -42,7 +42,7 @@ namespace LandscapeSuite.Core.Tables
             if (placed == null || fresh == null) return d;
 
             // Legacy drawings kept the old loose comparison so Find still heals
-            // them (#18): a strict compare would call each one "changed" on the
+            // them: a strict compare would call each one "changed" on the
             // first check.
             Func<string, string, bool> same = legacy ? new Func<string, string, bool>(LegacySame) : SameText;
             if (!legacy)
@@ -128,7 +128,7 @@ namespace LandscapeSuite.Core.Tables
             return pa + " → " + pb;
         }
 
-        /// <summary>Signed, when the number leads the two cells (#54).</summary>
+        /// <summary>Signed, when the number leads the two cells.</summary>
         private static string QtyMark(ImageRow was, ImageRow now, TableImage placed, TableImage fresh)
         {
             try
@@ -182,7 +182,7 @@ namespace LandscapeSuite.Core.Tables
         }
 
         // Stored values are plain text after the build, but the placed image may
-        // carry a middot join (#36) and a spaced run (#58).
+        // carry a middot join and a spaced run.
         internal static bool SameText(string a, string b)
         {
             return string.Equals(TableRules.PlainText(a), TableRules.PlainText(b), StringComparison.Ordinal);

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace LandscapeSuite.Core.Tables
 {
-    /// <summary>The way a table is set out, as words, so it can be saved on the drawing (#30).</summary>
+    /// <summary>The way a table is set out, as words, so it can be saved on the drawing.</summary>
     public sealed class TableLook
     {
         public double TextMm = 2.5;
@@ -12,8 +12,8 @@ namespace LandscapeSuite.Core.Tables
         public bool Total = true;
         public bool TrueTiles;
         public TableColour Colour;
-        public int Version = 2;     // 2 = the redesign; 1 = the original, kept so old drawings keep theirs (#55)
-        public bool Heads = true;   // the redesign always shows headings (#33)
+        public int Version = 2;     // 2 = the redesign; 1 = the original, kept so old drawings keep theirs
+        public bool Heads = true;   // the redesign always shows headings
         public bool Sc2 { get { return Version >= 2; } }
 
         public TableLook Copy()
@@ -48,7 +48,7 @@ namespace LandscapeSuite.Core.Tables
             if (string.IsNullOrEmpty(s)) return l;
             // Any non-empty stamp starts as version 1 with no headings, so only the tokens present
             // can raise them.
-            l.Version = 1; l.Heads = false;    // a drawing drawn before the tokens existed (#55)
+            l.Version = 1; l.Heads = false;    // a drawing drawn before the tokens existed
             string[] p = s.Split('|');
             double mm;
             // A size that does not parse or is not above zero leaves the default 2.5 mm.
@@ -92,7 +92,7 @@ namespace LandscapeSuite.Core.Tables
         public List<string> Cols = new List<string>();
         public TableLook Look = new TableLook();
 
-        // A board splits across more than one of these (#55).  Page is 0 for a
+        // A board splits across more than one of these.  Page is 0 for a
         // whole table.
         public int Page, Pages;
 

@@ -72,7 +72,7 @@ namespace LandscapeSuite.Core.TitleBlocks
     }
 
     /// <summary>
-    /// Which names were over the cell when each REVISION went out (BUG 61).
+    /// Which names were over the cell when each REVISION went out.
     ///
     /// A revision is a copy of the sheet in lts_history's stamp. The words on that copy are the words
     /// that were over those cells when it issued — and that stays true if the project is set back to a
@@ -116,7 +116,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             return r;
         }
 
-        /// <summary>The role a taught box names (BUG 63). Null unless it is a people box.</summary>
+        /// <summary>The role a taught box names. Null unless it is a people box.</summary>
         public static string RoleOf(TbTaught b)
         {
             if (b == null || !b.IsWords) return null;
@@ -133,7 +133,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         }
 
         /// <summary>
-        /// FIRST NAME, SURNAME → the initials "F.S." (BUG 63 §4). One initial when a single word is longer
+        /// FIRST NAME, SURNAME → the initials "F.S.". One initial when a single word is longer
         /// than four letters; a shorter single word is kept as it is.
         /// </summary>
         public static string Initials(string name)
@@ -176,7 +176,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         }
 
         /// <summary>
-        /// The people a revision's sheet carries (BUG 63 §2). Empty when the revision kept nobody.
+        /// The people a revision's sheet carries. Empty when the revision kept nobody.
         /// </summary>
         public static Dictionary<string, string> SetNamesOf(string revId)
         {
@@ -203,7 +203,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             string s = Get(KeyStatus + revId);
             // No stored status gives null rather than a made-up one, so callers must handle null.
             if (!string.IsNullOrEmpty(s)) return s;
-            // BUG 65: no legacy fallback ⇒ Nothing, not a lie.
+            // No legacy fallback ⇒ Nothing, not a lie.
             return null;
         }
 
@@ -220,7 +220,7 @@ namespace LandscapeSuite.Core.TitleBlocks
 
         /// <summary>
         /// The names the CURRENT sheet's block should use when nothing has been typed for it: the
-        /// most recent issue that kept any, walking back (BUG 61 §2).
+        /// most recent issue that kept any, walking back.
         ///
         /// Returns an empty map when no issued revision carried names.
         /// </summary>
@@ -260,14 +260,14 @@ namespace LandscapeSuite.Core.TitleBlocks
         // ---- copying a block to other sheets (SYNC) ---------------------------------------------
 
         /// <summary>
-        /// A box whose value changes on its own (BUG 65): a logo, a drawing number and its revision, a date,
+        /// A box whose value changes on its own: a logo, a drawing number and its revision, a date,
         /// a status, a scale. Such boxes are never counted as words the user changed.
         /// </summary>
         public static bool MovesByItself(TbTaught b)
         {
             // A null box counts as moving by itself, so Changes skips it.
             if (b == null) return true;
-            // A KEY PLAN and a NORTH ARROW DRAW themselves (v108, v123) — there is nothing in them whose
+            // A KEY PLAN and a NORTH ARROW DRAW themselves — there is nothing in them whose
             // value has to travel with meaning; neither does a logo, a bar or the revisions table.
             if (b.IsLogo || b.Kind == "number" || b.Kind == "bar" || b.Kind == "keyplan" || b.Kind == "north" || TbWrite.IsRevisions(b)) return true;
             // Sources are compared after Canon, so spelling variants that Canon folds together
@@ -285,7 +285,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         /// <summary>
         /// What a copy of the block would change: the DESCRIPTIONS of the words that would be put down
         /// where the user had written their own, in the order the template has them. A box that moves
-        /// by itself is not one (BUG 65). Empty ⇒ there is nothing worth copying.
+        /// by itself is not one. Empty ⇒ there is nothing worth copying.
         /// </summary>
         public static List<string> Changes(TbTeaching t,
                                            IDictionary<string, string> was,
@@ -313,8 +313,8 @@ namespace LandscapeSuite.Core.TitleBlocks
         }
 
         /// <summary>
-        /// What to LABEL a word that differs between what the sheet keeps and what would be put down
-        /// (BUG 69): the thing the user wrote, not its tag.
+        /// What to LABEL a word that differs between what the sheet keeps and what would be put down:
+        /// the thing the user wrote, not its tag.
         /// </summary>
         public static string WhyOf(TbTaught b, LandscapeSuite.Data.ProjectSheet s)
         {
@@ -335,8 +335,8 @@ namespace LandscapeSuite.Core.TitleBlocks
         }
 
         /// <summary>
-        /// What the block would change on a sheet NOW against the words its last issue kept (v130,
-        /// BUG 69), as one line of descriptions.
+        /// What the block would change on a sheet NOW against the words its last issue kept,
+        /// as one line of descriptions.
         ///
         /// Null when the sheet was never issued, its issue kept no words, or the block won't plan.
         /// </summary>
@@ -366,7 +366,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             catch (Exception ex) { Fault.Note("TbIssued.ChangedSince " + s.Layout, ex); return null; }
         }
 
-        /// <summary>The words TODAY's files would put on each of these sheets (v130).</summary>
+        /// <summary>The words TODAY's files would put on each of these sheets.</summary>
         public static Dictionary<string, Dictionary<string, string>> PlanWords(LandscapeSuite.Data.Project p,
                                                                                IEnumerable<LandscapeSuite.Data.ProjectSheet> sheets)
         {
@@ -448,7 +448,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         }
 
         /// <summary>
-        /// The date words for the status stamp (BUG 60): "18 JUL 2026", month shortened so the words stay
+        /// The date words for the status stamp: "18 JUL 2026", month shortened so the words stay
         /// readable at this size. A date that does not read comes back as it was.
         /// </summary>
         public static string DateWords(string iso)
@@ -462,11 +462,11 @@ namespace LandscapeSuite.Core.TitleBlocks
             return iso ?? "";
         }
 
-        /// <summary>BUG 63: the four roles a title block carries, in the order a title block carries them.</summary>
+        /// <summary>The four roles a title block carries, in the order a title block carries them.</summary>
         public static readonly string[] SetRoles = { "Designed By", "Drawn By", "Checked By", "Approved By" };
     }
 
-    /// <summary>One piece of TEXT in a measured Drawing (BUG 71 v2): point, size, alignment (−1 by default)
+    /// <summary>One piece of TEXT in a measured Drawing: point, size, alignment (−1 by default)
     /// and whether it is underlined.</summary>
     public sealed class TbLooseWord
     {
@@ -475,10 +475,10 @@ namespace LandscapeSuite.Core.TitleBlocks
         public int    Align = -1;
         public bool   Underlined;
         public string Style = "";      // the STYLE NAME the words are on
-        public double Wf = 1.0;        // its WIDTH FACTOR (v47, BUG 60 second report)
+        public double Wf = 1.0;        // its WIDTH FACTOR
     }
 
-    /// <summary>One loose Thing in the drawing (BUG 71 v2): a chord from one point to another, its rotation,
+    /// <summary>One loose Thing in the drawing: a chord from one point to another, its rotation,
     /// and whether it is an OLE object.</summary>
     public sealed class TbLooseThing
     {
@@ -487,14 +487,14 @@ namespace LandscapeSuite.Core.TitleBlocks
         public bool   Ole;
     }
 
-    /// <summary>Everything Drawing produced, as the LIBRARY's own language (BUG 71 v2): the same lines, words and
+    /// <summary>Everything Drawing produced, as the LIBRARY's own language: the same lines, words and
     /// things the measure lift sets — so the ASK dialogue, the library and the reader all see ONE sheet.</summary>
     public sealed class TbLooseInput
     {
         public List<TbSeg> Lines = new List<TbSeg>();                    // already flipped to Y‑up
         public List<TbLooseWord> Words = new List<TbLooseWord>();        // already flipped
         public List<TbLooseThing> Things = new List<TbLooseThing>();     // already flipped
-        public int    InsUnits = -1;                                     // $INSUNITS — the DRAWING's own unit (v49)
+        public int    InsUnits = -1;                                     // $INSUNITS — the DRAWING's own unit
         public string FileName = "";
     }
 
@@ -503,7 +503,7 @@ namespace LandscapeSuite.Core.TitleBlocks
     public sealed class TbBox
     {
         public string Id = "";
-        // What the BOX says on the sheet (BUG 60). Read during "Save Template" and stored with the box.
+        // What the BOX says on the sheet. Read during "Save Template" and stored with the box.
         public string Name = "";
         public double X, Y, W, H;          // opposite‑corner rectangle, Y‑up
         public double Turn;                // rotation
@@ -516,7 +516,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         public string TypedIn = "";        // manual value, for boxes that have no source yet
         public string Was = "";
         public double TextMm = 2.5;        // tagged MText height measured at save time; default for hand drawn
-        public bool   Must = true;         // false ⇒ this box will print NOTHING (BUG 60)
+        public bool   Must = true;         // false ⇒ this box will print NOTHING
         public string Asked = "";          // the question this box asks, as it would be read out
         public string AskKey = "";         // grouping key: boxes asking for the same thing share it
 
@@ -535,7 +535,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         public TbBox Copy() { return (TbBox)MemberwiseClone(); }
     }
 
-    /// <summary>What the picker saw in the sheet it was chosen on (BUG 65): the sheet's own frame, the
+    /// <summary>What the picker saw in the sheet it was chosen on: the sheet's own frame, the
     /// strip at its left edge where the block should stand, and the outlines found there.</summary>
     public sealed class TbCameIn
     {
@@ -545,9 +545,9 @@ namespace LandscapeSuite.Core.TitleBlocks
         public string Refused;                           // why, if the picker did not hand anything over
         public List<TbBox> Boxes = new List<TbBox>();    // Measurement Check's boxes: picture coords, TOP‑LEFT
         public string Paper = "";                        // the STANDARD paper size, if one is identifiable ("A1")
-        public List<string[]> Rows = new List<string[]>();   // the supersession table, if one is in the sheet (BUG 66/68)
+        public List<string[]> Rows = new List<string[]>();   // the supersession table, if one is in the sheet
         public string FileName = "";
-        public int    Labels, Underlined, Grips, Oles, LeftOut;   // v62 GROUNDWORK: what Drawing's reader found
+        public int    Labels, Underlined, Grips, Oles, LeftOut;   // what Drawing's reader found
 
         /// <summary>
         /// Only boxes of kind "number" are counted, so each cell of a drawing number counts once.
