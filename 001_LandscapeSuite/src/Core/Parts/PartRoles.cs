@@ -756,7 +756,7 @@ namespace LandscapeSuite.Core.Parts
         {
             // Pieces are grouped by their length rounded to whole units, so 121.6 and 122.4 both
             // count as 122.
-            var tally = pieces.GroupBy(p => (double)Math.Round(p.Len)).OrderByDescending(x => x.Key).Select(x => x.Count() + " × " + N(x.Key));
+            var tally = pieces.GroupBy(p => Math.Round(p.Len)).OrderByDescending(x => x.Key).Select(x => x.Count() + " × " + N(x.Key));
             return string.Join(", ", tally.ToArray());
         }
     }
