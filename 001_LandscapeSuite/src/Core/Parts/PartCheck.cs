@@ -18,14 +18,14 @@ namespace LandscapeSuite.Core.Parts
     /// </summary>
     public sealed class PartCheckRules
     {
-        public double SlatGapMax = 12;        // the widest gap between slats on a run (SF17)
-        public double BackLo = 5, BackHi = 20;     // the back's lean (SF17, SF35)
-        public double BackHeightMin = 300;    // the back's least height above the seat (SF17)
-        public double ArmLo = 180, ArmHi = 220;    // a seat's arm (SF14)
-        public double KneeMin = 250;          // under a table or counter top (SF16)
-        public double AccessLo = 710, AccessHi = 865;  // an accessible top's height (SF16)
-        public double SoilMin = 400;          // a planting's soil (SF18)
-        public double JointMax = 6000;        // a movement joint's place in a run (SF18)
+        public double SlatGapMax = 12;        // the widest gap between slats on a run
+        public double BackLo = 5, BackHi = 20;     // the back's lean
+        public double BackHeightMin = 300;    // the back's least height above the seat
+        public double ArmLo = 180, ArmHi = 220;    // a seat's arm
+        public double KneeMin = 250;          // under a table or counter top
+        public double AccessLo = 710, AccessHi = 865;  // an accessible top's height
+        public double SoilMin = 400;          // a planting's soil
+        public double JointMax = 6000;        // a movement joint's place in a run
 
         /// <summary>
         /// The keys, and the numbers that ship in the plug-in (Run's defaults).
@@ -251,7 +251,7 @@ namespace LandscapeSuite.Core.Parts
 
         /// <summary>
         /// The biggest gap between the slats of a slot laid along the run, in mm; 0 for
-        /// another form or fewer than two distinct slats. SF17.
+        /// another form or fewer than two distinct slats.
         /// </summary>
         public static double SlatGap(PartLayout lay, string slot)
         {
@@ -277,7 +277,7 @@ namespace LandscapeSuite.Core.Parts
 
         /// <summary>
         /// The Part checks of a size, laid out from its own shape and construction,
-        /// nothing kept (SF18, SF27). Empty when the size has no construction or
+        /// nothing kept. Empty when the size has no construction or
         /// nothing fails.
         /// </summary>
         public static List<PartCheck> Of(BlockSize size, PartCheckRules r)

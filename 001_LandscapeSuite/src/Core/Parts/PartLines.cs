@@ -11,7 +11,7 @@ namespace LandscapeSuite.Core.Parts
 {
     /// <summary>
     /// The lines a size's parts put into a schedule: under a set's row the parts that
-    /// set needs with how many (SF32), the bought parts (SF27), and the problems
+    /// set needs with how many, the bought parts, and the problems
     /// that tell a stale view or a missing wheelchair place.
     ///
     /// This reads the construction from the library through PartRoles.Layout, the
@@ -25,16 +25,16 @@ namespace LandscapeSuite.Core.Parts
         public const string ShowPartsWords = "Show Its Parts";
         public const string ShowPartsHint = "Each set lists its children under its row (a planter's benches, a table's seats); off, each set is one row.";
 
-        /// <summary>The Reports producer these Problems carry (SF42).</summary>
+        /// <summary>The Reports producer these Problems carry.</summary>
         public const string Producer = "parts";
 
-        /// <summary>A view kept on a size the size no longer is: never redrawn by itself
-        /// (SF42); the cure is to draw it again in the Library's Assembler.</summary>
+        /// <summary>A view kept on a size the size no longer is: never redrawn by itself;
+        /// the cure is to draw it again in the Library's Assembler.</summary>
         public const string KeyViewNotAsSize = "parts:viewnotas";
 
         /// <summary>
         /// Too few placed picnic sets have a wheelchair place: at least one in five, and
-        /// at least one (SF42).
+        /// at least one.
         /// </summary>
         public const string KeyNoWheelchair = "parts:nowheelchair";
 
@@ -163,7 +163,7 @@ namespace LandscapeSuite.Core.Parts
                         + (string.IsNullOrEmpty(kid.Words) ? "a child piece" : kid.Words)
                         + " · " + ItemsLaw.Num(kid.Count * Math.Max(0, qty)) + " no.");
 
-                // a picnic set's seats, by their places (SF44, SF13)
+                // a picnic set's seats, by their places
                 if (lay != null && lay.Table != null && lay.Table.Places > 0)
                 {
                     var k = cons.KindOf("seats");
@@ -190,7 +190,7 @@ namespace LandscapeSuite.Core.Parts
         }
 
         /// <summary>
-        /// Adds a set's children to the counts (SF32): for a placed, registered item whose
+        /// Adds a set's children to the counts: for a placed, registered item whose
         /// size composes others, each child's quantity is added to its own row, with a line
         /// naming the sets it is in. Used when Show Its Parts is on.
         /// </summary>
@@ -302,7 +302,7 @@ namespace LandscapeSuite.Core.Parts
         }
 
         /// <summary>
-        /// The views drawn and kept on a size that the size no longer is (SF42): one
+        /// The views drawn and kept on a size that the size no longer is: one
         /// Reports row listing them, none when nothing is wrong.
         /// </summary>
         public static List<Problem> ViewRows(IEnumerable<KeyValuePair<BlockDef, BlockSize>> sizes)
@@ -343,7 +343,7 @@ namespace LandscapeSuite.Core.Parts
 
         /// <summary>
         /// The schedule's problem when too few of the placed picnic sets have a wheelchair
-        /// place: at least one in five, and at least one (SF42).
+        /// place: at least one in five, and at least one.
         /// </summary>
         public static List<Problem> AccessRows(IEnumerable<KeyValuePair<BlockSize, int>> placedSets)
         {

@@ -12,13 +12,13 @@ namespace LandscapeSuite.Core.SiteUse
     /// the three allocation targets, that no bollard inside a Fire Access Route
     /// is fixed unless it is ticked removable, that every Seating Area holds
     /// the seats the Code Profile asks for, that no play piece's impact area
-    /// strays off the Play Surface (Q18 A(ii)), and that a stretch the plan
-    /// marked for screening (AP2) sits behind plants ticked Screening whose
-    /// crowns cover enough of it (Q19 A(ii), AP5..AP7).  Each reads only the
+    /// strays off the Play Surface, and that a stretch the plan
+    /// marked for screening sits behind plants ticked Screening whose
+    /// crowns cover enough of it.  Each reads only the
     /// plan: the remedy is always drawing, fixing, or ticking there, and
-    /// the row clears at the next read (AP2, Q7 A). The rows carry no marker:
+    /// the row clears at the next read. The rows carry no marker:
     /// the remedy is the drawing being right, read at the next Read All
-    /// Drawings Again (AP16, Q-A1 A(ax)). Nothing here colours the plan or
+    /// Drawings Again. Nothing here colours the plan or
     /// fixes a drawing.
     /// </summary>
     public static class SiteUseChecks
@@ -159,7 +159,7 @@ namespace LandscapeSuite.Core.SiteUse
 
         // ------------------------------------------------------------ B.2.2 --
         /// <summary>
-        /// Quietest wins (Q11 A) - apply the book's test, no density rule.
+        /// Quietest wins - apply the book's test, no density rule.
         /// "Bollard" in the furnishing shelf's name is the whole test:
         /// SITEFURN is the only thing in the suite that takes a furnishing
         /// shelf's name, and it takes it with the shelf (JK6 J.5)
@@ -284,8 +284,8 @@ namespace LandscapeSuite.Core.SiteUse
         // ------------------------------------------------------- fire route --
         /// <summary>
         /// Bollards along a road read best sorted by their line, not taken in
-        /// the order the drawing happens to list them (B-B1 AD, Q-B1 baseline
-        /// B-B1.2). The line is the pair of them that lie furthest apart, so
+        /// the order the drawing happens to list them.
+        /// The line is the pair of them that lie furthest apart, so
         /// the two ends of the row are too, whatever order they come in.
         /// </summary>
         public static List<LayPt> Ordered(List<LayPt> pts)
@@ -312,14 +312,14 @@ namespace LandscapeSuite.Core.SiteUse
         }
 
         /// <summary>
-        /// The width a row of bollards stands across, measured on the drawing
-        /// (B-B1 AD.1 (iii), Q-B1 baseline B-B1.2). Between the edges of the
+        /// The width a row of bollards stands across, measured on the drawing.
+        /// Between the edges of the
         /// bollards themselves would say 0.000 whatever the road was, seeing
         /// how each one is the whole of its own width in range. The mouth of
         /// the road is taken instead: where the row lies, the run of it that
         /// is in the route - what the bollards run across. It is read by pure
-        /// geometry, not the model, so it needs neither area (AD.4 inheriting
-        /// AD.3) nor the drawing open, and never throws (Q3 E(i)). When the
+        /// geometry, not the model, so it needs neither area
+        /// nor the drawing open, and never throws. When the
         /// row misses the route or the line is too short to take a direction
         /// from, the fallback - the usage's own width - stands in.
         /// </summary>
@@ -327,7 +327,7 @@ namespace LandscapeSuite.Core.SiteUse
         {
             // A row needs at least two points to give a direction; with fewer, or no shape, the
             // usage's authored width stands in.
-            if (shape == null || row == null || row.Count < 2) return fallback;   // SF9 D
+            if (shape == null || row == null || row.Count < 2) return fallback;
             LayPt a = row[0], u = row[row.Count - 1] - a; double L = u.Length;
             if (L < 1e-12) return fallback;
             u = u * (1.0 / L);
@@ -380,7 +380,7 @@ namespace LandscapeSuite.Core.SiteUse
                 // going one over through float noise: 30.0 m² at 6.0 a seat gives 5, not 6. It is
                 // worked out in display units, so the profile's m² per seat is compared like with
                 // like.
-                int wanted = (int)Math.Ceiling(have / r.SeatEveryM2 - 1e-9);   // Q17 A
+                int wanted = (int)Math.Ceiling(have / r.SeatEveryM2 - 1e-9);
                 var inside = seats.Where(p => Inside(place.Shape, p.At)).ToList();
                 int sat = inside.Sum(p => p.Seats);
                 // An area is reported only when the seats counted inside fall below the number
@@ -443,7 +443,7 @@ namespace LandscapeSuite.Core.SiteUse
         /// <summary>
         /// A play piece's impact area keeps RPR1's own rule: the size's stored
         /// Impact Distance, else ⅔ of the free fall height plus the Code
-        /// Profile's margin (Q18 A(iii)).
+        /// Profile's margin.
         /// </summary>
         public static double ImpactDistanceMm(CheckPiece p, double marginMm)
         {
@@ -518,9 +518,9 @@ namespace LandscapeSuite.Core.SiteUse
         }
 
         /// <summary>
-        /// Play pieces split per Q18 C(iv): one impact area per piece if
+        /// Play pieces split: one impact area per piece if
         /// their impact areas touch nothing, one merged area for each group
-        /// whose impact areas touch. The merged area is reported as one (SF31).
+        /// whose impact areas touch. The merged area is reported as one.
         /// </summary>
         public sealed class ImpactGroup
         {
@@ -583,7 +583,7 @@ namespace LandscapeSuite.Core.SiteUse
 
         /// <summary>
         /// Each piece's share of its group's merged area, in proportion to its
-        /// own impact area (EX9, Q28A).
+        /// own impact area.
         /// </summary>
         public static Dictionary<string, double> ImpactShares(IEnumerable<ImpactGroup> groups)
         {
@@ -612,7 +612,7 @@ namespace LandscapeSuite.Core.SiteUse
             if (play.Count == 0) return;
 
             // A piece whose card's sizes give no fall height has no figure to
-            // take one from (Q18 A(iv)): one row for all such pieces
+            // take one from: one row for all such pieces
             var unread = play.Where(p => !(ImpactDistanceMm(p, r.PlayMarginMm) > 0)).ToList();
             if (unread.Count > 0)
             {
@@ -637,8 +637,7 @@ namespace LandscapeSuite.Core.SiteUse
             }
 
             // The check clears when the piece's impact area lies wholly on a
-            // Play Surface (Q18 A(i)) - and only then, the usage Wanted
-            // (Q18 A(ii))
+            // Play Surface - and only then, the usage Wanted
             var surfaces = facts.Places.Where(x => !x.Zone
                 && x.Usages.Contains(Ids.PlaySurface) && x.Shape != null).ToList();
             foreach (var grp in ImpactGroups(play, r.PlayMarginMm, w.MmPerU))
@@ -660,7 +659,7 @@ namespace LandscapeSuite.Core.SiteUse
                 double covered = res.Hard + res.Soft;
                 double off = res.Plot - covered;
                 // This uses the same 0.05 display-unit tolerance as the area targets.
-                if (w.AreaOf(off) < 0.05) continue;    // SF31's own tolerance
+                if (w.AreaOf(off) < 0.05) continue;
                 var f = new SiteUseFinding
                 {
                     Kind = "play",
@@ -686,10 +685,10 @@ namespace LandscapeSuite.Core.SiteUse
 
         // ----------------------------------------------------------- B.2.6 --
         /// <summary>
-        /// Screening (AP2) (Q19 Design): for each street frontage the plan
+        /// Screening: for each street frontage the plan
         /// marked, the stretches of it outside the entry throat count as
-        /// covered where the crown of a plant ticked Screening (AP5), standing
-        /// within the screen's depth of the line, lies over them (Q19 A(ii) (β)).
+        /// covered where the crown of a plant ticked Screening, standing
+        /// within the screen's depth of the line, lies over them.
         /// One row per frontage whose covered share is short of the Code
         /// Profile's.
         /// </summary>
@@ -759,8 +758,8 @@ namespace LandscapeSuite.Core.SiteUse
         /// Cover along a stretch from its first to its last point: the part of
         /// it outside the entry throat is its length, and each Screening crown
         /// (radius = crown / 2) whose centre stands within the screen's depth
-        /// of the line covers the run of that length it lies over (AP6,
-        /// Q19 A(ii) (β)(3)). Lengths in plan units.
+        /// of the line covers the run of that length it lies over.
+        /// Lengths in plan units.
         /// </summary>
         public static void Cover(LayPt[] seg, IEnumerable<CheckPiece> crowns,
             double depth, IList<LayPt> throat,
