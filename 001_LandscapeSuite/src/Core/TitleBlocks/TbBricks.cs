@@ -231,7 +231,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             if (IsPicture(b.Kind) || b.Kind == Notes || b.Kind == Stamp)
                 return Math.Max(10, head + 8);
             if (b.Kind == RevTable)
-                return head + (b.OInt("rows", 6) + 1) * Math.Max(4, b.TextMm * 1.6);
+                return head + (b.OptionInt("rows", 6) + 1) * Math.Max(4, b.TextMm * 1.6);
             // Each line takes twice its text height, plus 2 mm: a 2-line title at 3.5 mm with a
             // 1.8 mm label gives 2.88 + 14 + 2 = 18.88 mm.
             return head + lines * (2 * b.TextMm) + 2;
@@ -243,14 +243,14 @@ namespace LandscapeSuite.Core.TitleBlocks
             switch (b.Kind)
             {
                 // Clamped to 1–2 lines whatever the option holds.
-                case ProjectName: return Math.Max(1, Math.Min(2, b.OInt("lines", 1)));
+                case ProjectName: return Math.Max(1, Math.Min(2, b.OptionInt("lines", 1)));
                 // Clamped to 1–3 lines.
-                case Title: return Math.Max(1, Math.Min(3, b.OInt("lines", 2)));
+                case Title: return Math.Max(1, Math.Min(3, b.OptionInt("lines", 2)));
                 // At least one line even with no roles set.
                 case People: return Math.Max(1, Roles(b).Count);
                 case Party:
                 // One line for the name plus 0–4 address lines.
-                case Client: return 1 + Math.Max(0, Math.Min(4, b.OInt("lines", 2)));
+                case Client: return 1 + Math.Max(0, Math.Min(4, b.OptionInt("lines", 2)));
                 case Stamp: return 0; // a box, written by hand
                 case Spacer:
                 case KeyMap:
@@ -267,7 +267,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             if (b == null) return o;
             // Roles are split on ';', with blank parts dropped and the rest trimmed; a missing
             // option gives an empty list.
-            foreach (string part in (b.O("roles", "") ?? "").Split(';'))
+            foreach (string part in (b.Option("roles", "") ?? "").Split(';'))
                 if (!string.IsNullOrWhiteSpace(part)) o.Add(part.Trim());
             return o;
         }

@@ -92,7 +92,7 @@ namespace LandscapeSuite.Core.TitleBlocks
                     // For "mixed" the cell's own "mixed" option (default "As Shown") is accepted
                     // as well as "Varies" and "As Shown"; otherwise the cell must equal the
                     // viewport scale, ignoring case and edge spaces.
-                    bool ok = multi ? Same(now, b.O("mixed", "As Shown")) || Same(now, "Varies") || Same(now, "As Shown") : Same(now, scale);
+                    bool ok = multi ? Same(now, b.Option("mixed", "As Shown")) || Same(now, "Varies") || Same(now, "As Shown") : Same(now, scale);
                     if (!ok) { findings.Add(add("Scale", "the Scale reads " + now + ", the viewport prints at " + (multi ? "several scales (As Shown)" : scale), true)); continue; }
                 }
                 if (b.Kind == "revLetter" && now.Length > 0 && want2.Length > 0

@@ -188,7 +188,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         static string Name(TbBrick b)
         {
             string n = TbBricks.NameOf(b.Kind);
-            if (b.Kind == "party" && !string.IsNullOrWhiteSpace(b.O("role", ""))) n += " (" + b.O("role", "") + ")";
+            if (b.Kind == "party" && !string.IsNullOrWhiteSpace(b.Option("role", ""))) n += " (" + b.Option("role", "") + ")";
             if (b.Kind == "people" && TbBricks.Roles(b).Count > 0) n += " (" + string.Join(", ", TbBricks.Roles(b).ToArray()) + ")";
             return n;
         }
@@ -199,7 +199,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             HashSet<string> ks = new HashSet<string>(a.Opt.Keys, StringComparer.OrdinalIgnoreCase);
             foreach (string k in b.Opt.Keys) ks.Add(k);
             foreach (string k in ks)
-                if (!string.Equals(a.O(k, ""), b.O(k, ""), StringComparison.Ordinal)) return false;
+                if (!string.Equals(a.Option(k, ""), b.Option(k, ""), StringComparison.Ordinal)) return false;
             return true;
         }
 

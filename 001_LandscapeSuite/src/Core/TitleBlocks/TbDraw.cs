@@ -87,7 +87,7 @@ namespace LandscapeSuite.Core.TitleBlocks
                             dw.Attrs.Add(new TbAttrPlace { Field = f, X = p.X + p.W / 2, Y = Mid(p, label, lh) - th / 2,
                                 H = th, Just = "C", Width = p.W - 2 });
                         // A triangle around a revision letter on the drawing.
-                        if (kind == "revLetter" && b.O("look", "plain") == "triangle")
+                        if (kind == "revLetter" && b.Option("look", "plain") == "triangle")
                         {
                             // Side is 80% of the shorter box edge; the base sits a third of the
                             // side below the middle, and 0.866 is the height of an equilateral
@@ -135,11 +135,11 @@ namespace LandscapeSuite.Core.TitleBlocks
                     {
                         // Logo option "none" drops the picture and gives the text the full width;
                         // any other value reserves 36% of the width for the logo.
-                        bool logo = b.O("logo", "right") != "none";
+                        bool logo = b.Option("logo", "right") != "none";
                         double txw = logo ? p.W * 0.58 : p.W - 3;
                         // Only "left" moves the text to the right of the logo; every other value
                         // keeps the text at the left edge.
-                        double txx = logo && b.O("logo", "right") == "left" ? p.X + p.W * 0.4 : p.X + 1.5;
+                        double txx = logo && b.Option("logo", "right") == "left" ? p.X + p.W * 0.4 : p.X + 1.5;
                         double y = below - th * 1.2;
                         foreach (var f in mine)
                         {
@@ -152,7 +152,7 @@ namespace LandscapeSuite.Core.TitleBlocks
                         if (logo)
                         {
                             double lw = p.W * 0.36;
-                            double lx = b.O("logo", "right") == "left" ? p.X + 1.5 : p.X + p.W - lw - 1.5;
+                            double lx = b.Option("logo", "right") == "left" ? p.X + 1.5 : p.X + p.W - lw - 1.5;
                             dw.Pictures.Add(new TbPic { Kind = "partyLogo", Brick = b, X = lx, Y = p.Y + 1.5, W = lw, H = Math.Max(2, below - p.Y - 2) });
                         }
                         break;
@@ -183,7 +183,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         {
             var cols = TbValues.Cols(b);
             // Row count is kept within 1 to 30, with 6 when the option is not set.
-            int rows = Math.Max(1, Math.Min(30, b.OInt("rows", 6)));
+            int rows = Math.Max(1, Math.Min(30, b.OptionInt("rows", 6)));
             double y0 = p.Y, y1 = label ? below + 0.2 : p.Y + p.H;
             double rh = (y1 - y0) / (rows + 1);
             // With "up" the header is the bottom row and revision 0 sits just above it; otherwise

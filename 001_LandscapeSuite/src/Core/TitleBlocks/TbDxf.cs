@@ -384,7 +384,7 @@ namespace LandscapeSuite.Core.TitleBlocks
 
         public bool Doubtful { get { return !string.IsNullOrEmpty(Asked); } }
 
-        public string O(string key, string dflt)
+        public string Option(string key, string dflt)
         {
             string v;
             // A missing key or a null value both give dflt.
@@ -392,10 +392,10 @@ namespace LandscapeSuite.Core.TitleBlocks
             return v;
         }
 
-        public int OInt(string key, int dflt)
+        public int OptionInt(string key, int dflt)
         {
             int v;
-            if (!int.TryParse(O(key, ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) return dflt;
+            if (!int.TryParse(Option(key, ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) return dflt;
             return v;
         }
 

@@ -1009,7 +1009,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             foreach (TbBrick brick in t.Bricks)
             {
                 int index;
-                if (int.TryParse(brick.O("_cell", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
+                if (int.TryParse(brick.Option("_cell", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
                     byCell[index] = brick;
             }
 
@@ -1044,8 +1044,8 @@ namespace LandscapeSuite.Core.TitleBlocks
             {
                 if (brick.Kind == "revTable")
                 {
-                    t.RevDir = brick.O("_dir", "down") == "up" ? "up" : "down";
-                    t.RevStyle = brick.O("_style", "letters") == "numbers" ? "numbers" : "letters";
+                    t.RevDir = brick.Option("_dir", "down") == "up" ? "up" : "down";
+                    t.RevStyle = brick.Option("_style", "letters") == "numbers" ? "numbers" : "letters";
                     brick.Opt.Remove("_dir");
                     brick.Opt.Remove("_style");
                     break;

@@ -415,7 +415,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             if (br == null) return null;
             if (br.Kind == "freeText")
             {
-                string src = br.O("source", "");
+                string src = br.Option("source", "");
                 // A freeText brick with no source is the user's own words and has no entry.
                 if (src.Length > 0) return All.FirstOrDefault(s => s.Brick == "freeText" && Opt(s, "source") == src);
                 return null;                                            // Your Words
@@ -424,7 +424,7 @@ namespace LandscapeSuite.Core.TitleBlocks
             if (br.Kind == "client") return All.First(s => s.From == Owner);
             // A stage brick reading from purpose is the Status entry. Every other stage brick
             // falls through to the Stage entry, which is listed first.
-            if (br.Kind == "stage" && br.O("from", "stage") == "purpose") return All.First(s => s.From == IssueStatus);
+            if (br.Kind == "stage" && br.Option("from", "stage") == "purpose") return All.First(s => s.From == IssueStatus);
             return All.FirstOrDefault(s => s.Brick == br.Kind);
         }
 
@@ -507,26 +507,26 @@ namespace LandscapeSuite.Core.TitleBlocks
                 case "northArrow": Set(b, "north", "North Arrow", "sheet", North, "Project Info ▸ How It Is Drawn"); return;
                 case "revTable":   Set(b, "revisions", "Revision Table", "issue", Revisions, "Issue"); return;
                 case "logo":
-                    string party = br.O("party", "");
+                    string party = br.Option("party", "");
                     // A logo with no party, or with the office logo, is filed under the office
                     // group. Any other party's logo is filed under parties.
                     Set(b, "picture", "Logo", party.Length > 0 && party != OfficeLogo ? "parties" : "office", party.Length > 0 ? party : OfficeLogo, "Project Info ▸ Team");
                     return;
-                case "spacer":     if (br.O("draws", "") == "scalebar") { Set(b, "bar", "Scale Bar", "sheet", SheetScale, "Drawings ▸ Scale"); return; }
+                case "spacer":     if (br.Option("draws", "") == "scalebar") { Set(b, "bar", "Scale Bar", "sheet", SheetScale, "Drawings ▸ Scale"); return; }
                                    // An empty space is never required, so a blank one is not
                                    // reported.
                                    Set(b, "words", EmptySpace, "office", EmptySpace, "this window"); b.Must = false; return;
-                case "people":     { var r0 = br.O("roles", "");
+                case "people":     { var r0 = br.Option("roles", "");
                                      // The box is named after the first role in the list, or
                                      // "People" when the list is empty.
                                      Set(b, "words", r0.Length > 0 ? r0.Split(';')[0].Trim() : "People", "people", "People ▸ " + r0, "Project Info ▸ Team"); return; }
-                case "party":      { var role = br.O("role", "Consultant"); Set(b, "words", role, "parties", "Parties ▸ " + role, "Project Info ▸ Team"); return; }
+                case "party":      { var role = br.Option("role", "Consultant"); Set(b, "words", role, "parties", "Parties ▸ " + role, "Project Info ▸ Team"); return; }
             }
             // A part of the sheet number is a freeText brick whose source starts with "number.".
-            if (kind == "freeText" && br.O("source", "").StartsWith("number.", StringComparison.Ordinal))
+            if (kind == "freeText" && br.Option("source", "").StartsWith("number.", StringComparison.Ordinal))
             {
                 // 7 is the length of "number.". An empty part shows as having no part.
-                string part = br.O("source", "").Substring(7);
+                string part = br.Option("source", "").Substring(7);
                 Set(b, "number", "Drawing Number", "sheet", part.Length > 0 ? "The Sheet ▸ Its Number ▸ " + part : "no part · prints —", "Sheets ▸ The Sheet Number");
                 return;
             }
@@ -534,9 +534,9 @@ namespace LandscapeSuite.Core.TitleBlocks
             if (my != null) { Set(b, "words", my.Name, my.Group, my.From, my.TypedIn);
                                // For notes the brick's text is the content itself, so it is shown
                                // in the box.
-                               if (my.Brick == "notes") b.Value = br.O("text", ""); return; }          // the box typed is the note's words
+                               if (my.Brick == "notes") b.Value = br.Option("text", ""); return; }          // the box typed is the note's words
             Set(b, "words", label.Length > 0 ? label : YourWords, "project", YourWords, "this window");
-            b.Value = br.O("text", "");
+            b.Value = br.Option("text", "");
         }
 
         private static void Set(TbBox b, string kind, string name, string group, string from, string typed)

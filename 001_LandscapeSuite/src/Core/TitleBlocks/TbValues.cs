@@ -117,7 +117,7 @@ namespace LandscapeSuite.Core.TitleBlocks
                 case "number":
                     // A single-part convention falls back to one whole-number field, with Index
                     // -1.
-                    if (b.O("split", "convention") == "convention" && parts > 1)
+                    if (b.Option("split", "convention") == "convention" && parts > 1)
                         for (int i = 1; i <= parts; i++)
                         {
                             TbField p = mk("-P" + i, "Drawing number, part " + i);
@@ -137,10 +137,10 @@ namespace LandscapeSuite.Core.TitleBlocks
                     break;
                 case "client":
                 case "party":
-                    TbField nm = mk("-NAME", (b.Kind == "client" ? "Client" : b.O("role", "Consultant")) + ", name");
+                    TbField nm = mk("-NAME", (b.Kind == "client" ? "Client" : b.Option("role", "Consultant")) + ", name");
                     nm.What = "name"; f.Add(nm);
                     // Address lines are held to 0–4; the default is 2.
-                    int addr = Math.Max(0, Math.Min(4, b.OInt("lines", 2)));
+                    int addr = Math.Max(0, Math.Min(4, b.OptionInt("lines", 2)));
                     for (int j = 1; j <= addr; j++)
                     {
                         TbField al = mk("-L" + j, "address line " + j);
@@ -150,7 +150,7 @@ namespace LandscapeSuite.Core.TitleBlocks
                 case "revTable":
                     // Rows are held to 1–30 and must match the clamp in RevCell, or cells shift
                     // against their tags.
-                    int rows = Math.Max(1, Math.Min(30, b.OInt("rows", 6)));
+                    int rows = Math.Max(1, Math.Min(30, b.OptionInt("rows", 6)));
                     List<string> cols = Cols(b);
                     for (int r = 1; r <= rows; r++)
                         foreach (string c in cols)
@@ -180,7 +180,7 @@ namespace LandscapeSuite.Core.TitleBlocks
         public static List<string> Cols(TbBrick b)
         {
             List<string> c = new List<string>();
-            foreach (string raw in (b.O("cols", "no,date,desc,by") ?? "").Split(','))
+            foreach (string raw in (b.Option("cols", "no,date,desc,by") ?? "").Split(','))
             {
                 string k = raw.Trim().ToLowerInvariant();
                 // Only the five known column keys are kept, each once, in the order given.
@@ -257,29 +257,29 @@ namespace LandscapeSuite.Core.TitleBlocks
                     // A field beyond the parts this sheet produces prints empty.
                     return f.Index < nl.Count ? nl[f.Index] : "";
                 case "scale":
-                    return c.Scale == "mixed" ? (b.O("mixed", "As Shown")) : (c.Scale ?? "");
+                    return c.Scale == "mixed" ? (b.Option("mixed", "As Shown")) : (c.Scale ?? "");
                 case "revLetter":
                     return sh != null ? SheetRevs.Print(sh.Rev, SheetRevs.CodeOf(sh, StepsOf(c)), c.RevStyle) : "";
                 case "date":
-                    if (b.O("from", "issue") == "today") return FormatDate(c.Today, t.DatePattern);
+                    if (b.Option("from", "issue") == "today") return FormatDate(c.Today, t.DatePattern);
                     ProjectRevision last = LastRev(c);
                     // An issue date that fails all three stored forms prints nothing.
                     DateTime d; return last == null || !TryDay(last.Date, out d) ? "" : FormatDate(d, t.DatePattern);
                 case "stage":
-                    if (b.O("from", "stage") == "purpose") return IssuedStatus(c);
+                    if (b.Option("from", "stage") == "purpose") return IssuedStatus(c);
                     return StageWords(c.Stage);
                 case "people":
                     return PersonFor(f.Key, c);
                 case "party":
                 case "client":
-                    TbParty party = TbPeople.PartyFor(c.Parties, b.Kind == "client" ? b.O("role", "Client") : b.O("role", ""), b.Kind == "client");
+                    TbParty party = TbPeople.PartyFor(c.Parties, b.Kind == "client" ? b.Option("role", "Client") : b.Option("role", ""), b.Kind == "client");
                     if (f.What == "name") return party != null ? (party.Name ?? "") : (b.Kind == "client" && c.P != null ? (c.P.Client ?? "") : "");
                     return party != null && f.Index < party.Lines.Count ? (party.Lines[f.Index] ?? "") : "";
                 case "revTable":
                     return RevCell(t, b, f, c);
                 case "notes":
-                    string notes = b.O("per", "job") == "sheet" ? SheetText(c, b) : b.O("text", "");
-                    if (b.O("numbered", "yes") != "yes" || string.IsNullOrWhiteSpace(notes)) return notes ?? "";
+                    string notes = b.Option("per", "job") == "sheet" ? SheetText(c, b) : b.Option("text", "");
+                    if (b.Option("numbered", "yes") != "yes" || string.IsNullOrWhiteSpace(notes)) return notes ?? "";
                     StringBuilder nb = new StringBuilder(); int ln = 0;
                     string[] lineList = notes.Replace("\r", "").Split('\n');
                     for (int i = 0; i < lineList.Length; i++)
@@ -294,10 +294,10 @@ namespace LandscapeSuite.Core.TitleBlocks
                     return nb.ToString();
                 case "freeText":
                     // A label of the number prints no words of its own.
-                    if (b.O("labelOf", "") == "number") return "";
-                    string src = b.O("source", "");
+                    if (b.Option("labelOf", "") == "number") return "";
+                    string src = b.Option("source", "");
                     if (!string.IsNullOrEmpty(src)) return Source(src, c);
-                    return b.O("per", "job") == "sheet" ? SheetText(c, b) : b.O("text", "");
+                    return b.Option("per", "job") == "sheet" ? SheetText(c, b) : b.Option("text", "");
                 default:
                     return "";
             }
@@ -401,7 +401,7 @@ namespace LandscapeSuite.Core.TitleBlocks
 
         private static string RevCell(TbTemplate t, TbBrick b, TbField f, TbSheetCtx c)
         {
-            int rows = Math.Max(1, Math.Min(30, b.OInt("rows", 6)));
+            int rows = Math.Max(1, Math.Min(30, b.OptionInt("rows", 6)));
             List<SheetRevs.Step> revs = StepsOf(c);
             // The table shows the last rows steps: with 9 steps and 6 rows, row 0 is step 3.
             int start = Math.Max(0, revs.Count - rows);
