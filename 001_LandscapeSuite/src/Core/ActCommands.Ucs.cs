@@ -456,14 +456,14 @@ namespace LandscapeSuite.Core
 
         [CommandMethod("LSHEDGE", CommandFlags.Modal)] public static void CmdHedge() => Placing("LSHEDGE");
 
-        /// <summary>Make a Set; Slice5 also names Change To.</summary>
-        [CommandMethod("LSMAKESET", CommandFlags.UsePickSet)] public static void CmdMakeSet() => Slice5(MakeSet, () => MakeSetTyped);
+        /// <summary>Make a Set; RunWithJob also names Change To.</summary>
+        [CommandMethod("LSMAKESET", CommandFlags.UsePickSet)] public static void CmdMakeSet() => RunWithJob(MakeSet, () => MakeSetTyped);
 
         /// <summary>
         /// Shared wrapper for Make a Set and Change To; the action is fetched only after the lock,
         /// role and job checks pass, so a refused run never builds it.
         /// </summary>
-        static void Slice5(string command, System.Func<System.Action> act)
+        static void RunWithJob(string command, System.Func<System.Action> act)
         {
             if (DrawingLock.Refuse(command)) { return; }
             if (DrawingRole.RefuseHere(command, DrawingRole.IsModelAct(command))) { return; }
