@@ -15,7 +15,7 @@ namespace LandscapeSuite.Core
         public const string Grey = "#8B939C";
 
         public const string Stops = "stops";
-        public const string Cnr = "cnr";
+        public const string CouldNotCheck = "cnr";
         public const string Unit = "unit";
         public const string UnitSave = "unitsave";
         public const string Unread = "unread";
@@ -133,7 +133,7 @@ namespace LandscapeSuite.Core
         public static string GroupOf(Problem p)
         {
             if (p == null) return Data;
-            if (p.CouldNotRun) return Cnr;
+            if (p.CouldNotRun) return CouldNotCheck;
             if (p.BlocksIssue) return Stops;
 
             string key = p.Key ?? "";
@@ -279,7 +279,7 @@ namespace LandscapeSuite.Core
             switch (group)
             {
                 case Stops: return "Stops the Issue";
-                case Cnr: return "Could Not Be Checked";
+                case CouldNotCheck: return "Could Not Be Checked";
                 case Unit: return "Set the Drawing's Unit";
                 case UnitSave: return "Save the Re-Measured Drawing";
                 case Unread: return "Name the Items the Project Cannot Match";
@@ -349,12 +349,12 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// Stops, Data and Healed groups get no family and so no colour; Cnr is coloured as Unread.
+        /// Stops, Data and Healed groups get no family and so no colour; CouldNotCheck is coloured as Unread.
         /// </summary>
         public static string FamilyOfGroup(string group, Problem first)
         {
             if (group == Stops || group == Data) return null;
-            if (group == Cnr) return Unread;
+            if (group == CouldNotCheck) return Unread;
             if (group == Healed) return null;
             return FamilyOf(first);
         }
@@ -516,7 +516,7 @@ namespace LandscapeSuite.Core
         {
             if (g == null) return 3;
             if (g.Key == Stops) return 0;
-            if (g.Key == Cnr) return 1;
+            if (g.Key == CouldNotCheck) return 1;
             if (g.Key == Unit || g.Key == UnitSave) return 2;
             if (g.Key == Data) return 4;
             if (g.Key == Healed) return 5;
@@ -725,7 +725,7 @@ namespace LandscapeSuite.Core
                 foreach (var g in groups)
                 {
                     if (g.Key == Stops) stops = g;
-                    else if (g.Key == Cnr) cnr = g;
+                    else if (g.Key == CouldNotCheck) cnr = g;
                 }
 
             v.Stops = stops == null ? 0 : stops.Rows.Count;
@@ -748,7 +748,7 @@ namespace LandscapeSuite.Core
 
             if (v.CouldNotRun > 0)
             {
-                v.State = Cnr;
+                v.State = CouldNotCheck;
                 v.Hex = "#828282";
                 v.Title = v.CouldNotRun == 1
                     ? "1 Thing Could Not Be Checked"
@@ -828,7 +828,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// Stops, Cnr and Data show a bare row count; other groups prefer items, then drawings,
+        /// Stops, CouldNotCheck and Data show a bare row count; other groups prefer items, then drawings,
         /// then rows. Kept and note counts are appended and marked as not counted.
         /// </summary>
         public static string HeadCount(HealthGroup g)
@@ -836,7 +836,7 @@ namespace LandscapeSuite.Core
             if (g == null) return "";
             var bits = new System.Collections.Generic.List<string>();
 
-            if (g.Key == Data || g.Key == Stops || g.Key == Cnr)
+            if (g.Key == Data || g.Key == Stops || g.Key == CouldNotCheck)
             {
                 bits.Add(g.Rows.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
