@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace LandscapeSuite.Core
 {
-    /// <summary>The Assembler, rule by rule (COMMANDS.md §§P1–P13). What the wizard shows
+    /// <summary>The Assembler, rule by rule. What the wizard shows
     /// is this file: its words, its decisions, its end state. The drawing of a piece is
     /// the drawing's law; the wizard never promises what that law would not draw.</summary>
     public static class AssemblerLaw
@@ -31,7 +31,7 @@ namespace LandscapeSuite.Core
         public const string PointAtARowRest = ": its part lights in the drawing, and this line says what it is, with this size’s numbers.";
         public const string EditItsShape = "Edit Its Shape…";
 
-        /// <summary>The eight types, by id, name, noun and shelf (§P2). A piece's shelf
+        /// <summary>The eight types, by id, name, noun and shelf. A piece's shelf
         /// header may name its type and its size after it (Sample_library.lsuproj);
         /// TypeOf reads the name.</summary>
         public static readonly List<AsmType> Types = new List<AsmType>
@@ -70,10 +70,10 @@ namespace LandscapeSuite.Core
             if (s.Contains("bench") || s.Contains("seat")) return "bench";
             return "";   // no type named by the shelf
         }
-        /// <summary>Benches, wall tops and tables seat people (P4's count); the rest do not.</summary>
+        /// <summary>Benches, wall tops and tables seat people; the rest do not.</summary>
         public static bool Seats(string type) => type == "bench" || type == "wall" || type == "table";
 
-        /// <summary>The foundation's own (§P2): a bench 2.0 m, a bin Ø520, a Sheffield
+        /// <summary>The foundation's own: a bench 2.0 m, a bin Ø520, a Sheffield
         /// cycle stand.</summary>
         public static AsmNumbers Defaults(string type)
         {
@@ -123,7 +123,7 @@ namespace LandscapeSuite.Core
             return n;
         }
 
-        /// <summary>A maker's block's start (A6, §P3): a bin's numbers until its boxes
+        /// <summary>A maker's block's start: a bin's numbers until its boxes
         /// are read.</summary>
         public static AsmNumbers MakerDefaults() => new AsmNumbers
         {
@@ -132,7 +132,7 @@ namespace LandscapeSuite.Core
         };
 
         /// <summary>Seat count = ⌊length ÷ seat width⌋; a bench seats (length/seatWidth)
-        /// people, to the millimetre (SF52, SF53 — the judges' worked cases).</summary>
+        /// people, to the millimetre.</summary>
         public static int BenchSeats(double lengthMm, double seatWidthMm)
         {
             // A zero or negative length or seat width counts no seats, and this guard also keeps
@@ -146,7 +146,7 @@ namespace LandscapeSuite.Core
         public static string L(double mm, string unit) => Types_.MadeUnitsBox(mm, unit);
         static string R2(double v) => v.ToString("0.00", Inv);
 
-        /// <summary>The count, its word and its working — what the seats page shows (P4).</summary>
+        /// <summary>The count, its word and its working — what the seats page shows.</summary>
         public static AsmCount Count(string type, AsmNumbers p, bool maker, string unit)
         {
             var c = new AsmCount();
@@ -245,7 +245,7 @@ namespace LandscapeSuite.Core
         }
         static string Whole(double v) => Math.Round(v).ToString("0", Inv);
 
-        /// <summary>The shelf's tab label (P5) — a Seat Wall tile's tab reads its length.</summary>
+        /// <summary>The shelf's tab label — a Seat Wall tile's tab reads its length.</summary>
         public static string TabLabel(string type, AsmNumbers p, bool maker, string unit)
         {
             if (maker) return "Ø" + L(p["D"], unit) + " · " + Whole(p["cap"]) + " l";
@@ -263,7 +263,7 @@ namespace LandscapeSuite.Core
             return L(p["L"], unit) + " · " + BenchSeats(p["L"], p["SW"]) + " seats";
         }
 
-        // --- the parts pages (§P6) — the same rules, typed -------------------
+        // --- the parts pages — the same rules, typed -------------------
 
         static AsmRow RN(string k, string lab, string part, string g, string unit = "m") => new AsmRow { T = 'n', Key = k, Label = lab, Part = part, Guide = g, Unit = unit };
         static AsmRow RS(string k, string lab, string[] opts, string part, string g, string extra = null) => new AsmRow { T = 's', Key = k, Label = lab, Opts = opts, Part = part, Guide = g, Extra = extra };
@@ -272,7 +272,7 @@ namespace LandscapeSuite.Core
         static AsmRow RR(string k, string lab, string read, string part, string g, string act = null) => new AsmRow { T = 'r', Key = k, Label = lab, Read = read, Part = part, Guide = g, Act = act };
         static AsmGroup G(string t, string em, params AsmRow[] rows) { var g = new AsmGroup { Title = t, Em = em }; g.Rows.AddRange(rows); return g; }
 
-        /// <summary>Every type's group pages, in order (P6) — size first, then shape,
+        /// <summary>Every type's group pages, in order — size first, then shape,
         /// then the type's own numbers, the finishes last.</summary>
         public static List<AsmGroup> Groups(string type, AsmNumbers p, bool maker, string unit,
             string file = null, string block = null)
@@ -281,7 +281,7 @@ namespace LandscapeSuite.Core
             var c = Count(type, p, maker, unit);
             if (maker)
             {
-                // A6 §P6: a maker's block replaces the shape fields: its file and block,
+                // A maker's block replaces the shape fields: its file and block,
                 // the two boxed views, how it places, and what it counts.
                 string tagFile = string.IsNullOrWhiteSpace(file) ? "no file yet" : Path.GetFileName(file.Trim());
                 string tagBlk = string.IsNullOrWhiteSpace(block) ? "no block yet" : block.Trim() + " · plan and front in one block";
@@ -448,13 +448,13 @@ namespace LandscapeSuite.Core
             };
         }
 
-        /// <summary>The fresh open's own finish, a or b (P11): each type starts on its
+        /// <summary>The fresh open's own finish, a or b: each type starts on its
         /// head finish; only a bench has a second one. A maker's block starts galvanised.</summary>
         public static string StartFinish(string type, bool partB, bool maker)
         {
             // A maker's block and every type but a bench have no second finish, so partB gives an
             // empty string for them.
-            if (maker) return partB ? "" : "Galvanised · RAL 6005";   // A13(a)
+            if (maker) return partB ? "" : "Galvanised · RAL 6005";
             switch (type)
             {
                 case "grate": return partB ? "" : "Cast Iron · raw";
@@ -467,7 +467,7 @@ namespace LandscapeSuite.Core
             return partB ? "RAL 7016 Anthracite" : "Iroko Hardwood · oiled";
         }
 
-        /// <summary>The numbers as a shape spec (§P11): the drawn dimensions land as
+        /// <summary>The numbers as a shape spec: the drawn dimensions land as
         /// before; the extra numbers ride along under a.-prefixed keys.</summary>
         public static ShapeSpec ToSpec(string type, AsmNumbers p, bool maker, out double heightMm, out double seatHeightMm)
         {
@@ -481,7 +481,7 @@ namespace LandscapeSuite.Core
             Func<double, ShapeSpec> sq = a => { var s = FurnitureShapes.Fresh("square"); s.Vals["A"] = a; return s; };
 
             ShapeSpec sp;
-            if (maker)   // A9: a bin's shape is a cylinder of its plan diameter
+            if (maker)   // a bin's shape is a cylinder of its plan diameter
             {
                 // A maker block with no diameter still gets a 520 cylinder, the maker default, so
                 // the shape is never zero wide.
@@ -536,7 +536,7 @@ namespace LandscapeSuite.Core
             // changes how every saved spec opens. An unknown type id stores -1, which TypeOfSpec
             // rejects and falls back to the shelf.
             sp.Vals["a.TY"] = Types.FindIndex(t => t.Id == type);
-            if (maker) sp.Vals["a.MK"] = 1;   // A13(a): a maker bin rides the
+            if (maker) sp.Vals["a.MK"] = 1;   // a maker bin rides the
                                               // universal a.-prefixed dimensions too
             foreach (var kv in p.N) sp.Vals[ValPrefix + kv.Key] = kv.Value;
             // Choices are stored as their index into Choices, not as words. A word missing from
@@ -552,9 +552,9 @@ namespace LandscapeSuite.Core
             return sp;
         }
 
-        /// <summary>A spec into its numbers (P12): the extras ride their keys; the
-        /// drawn dimensions fold back from the shape law (A8, A19); choices → english
-        /// behind nonempty guards (P7).</summary>
+        /// <summary>A spec into its numbers: the extras ride their keys; the
+        /// drawn dimensions fold back from the shape law; choices → english
+        /// behind nonempty guards.</summary>
         public static AsmNumbers FromSpec(string type, ShapeSpec spec, double heightMm, double seatHeightMm, out bool maker)
         {
             maker = spec != null && spec.V("a.MK") > 0;
@@ -590,7 +590,7 @@ namespace LandscapeSuite.Core
             // over the numbers saved with it. Each number is taken only when positive; a zero or
             // missing dimension keeps the value already in n.
             double L = spec.V("L"), W = spec.V("W"), D = spec.V("D"), A = spec.V("A");
-            if (maker)   // A9: the cylinder is its diameter (A19 in mm)
+            if (maker)   // the cylinder is its diameter (in mm)
             {
                 if (D > 0) n.N["D"] = D;
                 if (heightMm > 0) n.N["H"] = heightMm;
@@ -632,7 +632,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>Which type an open is: the picked type when the spec knows it, else the
-        /// shelf name as the foundation writes it, else a bench (P12).</summary>
+        /// shelf name as the foundation writes it, else a bench.</summary>
         public static string TypeOfSpec(ShapeSpec spec, string shelf)
         {
             if (spec != null && spec.Vals.ContainsKey(ValPrefix + "TY"))
@@ -646,7 +646,7 @@ namespace LandscapeSuite.Core
             return t.Length > 0 ? t : "bench";
         }
 
-        /// <summary>The pick card's stand-in (§P13): a round or rectangular shape for a
+        /// <summary>The pick card's stand-in: a round or rectangular shape for a
         /// named size of a type that seats no one; null for a seat, or when the shelf
         /// names no type.</summary>
         public static ShapeSpec StandIn(LandscapeSuite.Data.BlockSize row, string shelf)
@@ -662,7 +662,7 @@ namespace LandscapeSuite.Core
             // no length; a grate, bin or bollard always takes it.
             if (type == "grate" || type == "bin" || type == "boll" || type == "plant" && L <= 0)
             {
-                // A stand-in borrows the size's diameter and defers the shape (BASIS.md §2.1).
+                // A stand-in borrows the size's diameter and defers the shape.
                 if (dia <= 0) dia = L > 0 ? L : Defaults(type)[type == "grate" ? "OD" : type == "plant" ? "L" : "D"];
                 s = FurnitureShapes.Fresh("circle"); s.Vals["D"] = dia;
                 s.BoxD = dia;
@@ -702,7 +702,7 @@ namespace LandscapeSuite.Core
             return v;
         }
 
-        /// <summary>The foot's left words (§P18): the naming review's "N sizes · …"
+        /// <summary>The foot's left words: the naming review's "N sizes · …"
         /// line. Sizes, by the rows' own save; the count, the word and how a block is
         /// drawn; a new name writes the library's record while a saved name keeps its ids.</summary>
         public static string FootLine(int sizes, AsmCount c, bool maker, string file, bool isNew)
@@ -724,11 +724,11 @@ namespace LandscapeSuite.Core
             "Typed In", "‹ Back", "Next ›",
         };
 
-        public const string ValPrefix = "a.";   // the extra numbers' keys on a spec (§P11)
+        public const string ValPrefix = "a.";   // the extra numbers' keys on a spec
         public static readonly string FinishPropA = "asm_finish_a";
         public static readonly string FinishPropB = "asm_finish_b";
 
-        // each choice's words, by key; a spec stores the index (P7)
+        // each choice's words, by key; a spec stores the index
         static readonly Dictionary<string, string[]> Choices = new Dictionary<string, string[]>(StringComparer.Ordinal)
         {
             { "back", new[] { "None", "Low", "High" } },

@@ -84,7 +84,7 @@ namespace LandscapeSuite.Core
         public static System.Collections.Generic.List<string> Spellings(string path)
         {
             var spellings = new System.Collections.Generic.List<string>();
-            if (string.IsNullOrWhiteSpace(path)) return spellings;  // CHECKLIST.md#cr29-1: a temporary is not a drawing.
+            if (string.IsNullOrWhiteSpace(path)) return spellings;  // a temporary is not a drawing.
             spellings.Add(path);
             var full = Normalize(path);
             // Drive-letter spellings are only looked for when the path normalises to a share; a
@@ -111,7 +111,7 @@ namespace LandscapeSuite.Core
             if (string.IsNullOrEmpty(docName)) return null;
             // A relative or untitled document name gives null, which callers read as not yet
             // saved.
-            try { return Path.IsPathRooted(docName) ? Path.GetFullPath(docName) : null; }   // CHECKLIST.md#cr29-1: a relative name is not a drawing either.
+            try { return Path.IsPathRooted(docName) ? Path.GetFullPath(docName) : null; }   // a relative name is not a drawing either.
             catch { return null; }
         }
 
@@ -189,7 +189,6 @@ namespace LandscapeSuite.Core
         //
         // A DXF/DWT/DWS path is not a project drawing: the document's own saved path is preferred when
         // it is rooted and not an export itself; otherwise the hooked name stays.
-        // CHECKLIST.md#cr35-1.
         public static string Own(string dbFilename, string docName)
         {
             var name = dbFilename ?? "";
@@ -232,12 +231,12 @@ namespace LandscapeSuite.Core
                 // ChangeExtension leaves a .dwg path as it is, so the same string coming back
                 // means there is no separate twin.
                 if (string.Equals(twin, path, System.StringComparison.OrdinalIgnoreCase)) return null;   // it IS a .dwg
-                return (exists != null && exists(twin)) ? twin : null;                                   // CHECKLIST.md#cr31-1
+                return (exists != null && exists(twin)) ? twin : null;
             }
             catch { return null; }
         }
 
-        // ---- CHECKLIST.md#x8-2: the NAMESAKE.
+        // ---- the NAMESAKE.
         // The one registered drawing with the same base name as this path but another spelling
         // (e.g. PLAN.dwg beside PLAN.dxf). Null when there is no such drawing or more than one.
         public static string RegisteredNamesake(string path, System.Collections.Generic.IEnumerable<string> registered)

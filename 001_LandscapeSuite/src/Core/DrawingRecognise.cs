@@ -22,7 +22,7 @@ namespace LandscapeSuite.Core
             // The returned Recognition keeps its default Kind and a null Row, so callers get no
             // row for these paths.
             if (string.IsNullOrWhiteSpace(path) || DrawingPath.Saved(path) == null || DrawingPath.IsExportFormat(path))
-                return r;  // CHECKLIST.md#cr29-1: an unnamed file's temporary, and also a DXF/DWT/DWS that AutoCAD opened afterwards (Save As / Export): never a drawing row.
+                return r;  // an unnamed file's temporary, and also a DXF/DWT/DWS that AutoCAD opened afterwards (Save As / Export): never a drawing row.
             rows = rows ?? new List<ListedDrawing>();
             exists = exists ?? File.Exists;
 
@@ -73,7 +73,7 @@ namespace LandscapeSuite.Core
 
         private static string FileName(string p) { try { return Path.GetFileName(p ?? "") ?? ""; } catch { return p ?? ""; } }
 
-        // ---- CHECKLIST.md#x2-4: WHERE the drawing is now. Inside the project the folder is named
+        // ---- WHERE the drawing is now. Inside the project the folder is named
         // relative to the project's folder; outside it the full folder is.
         public static string Where(string path, string projectFolder)
         {

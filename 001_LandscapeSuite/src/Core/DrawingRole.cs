@@ -147,7 +147,7 @@ namespace LandscapeSuite.Core
         // Names joined as "a, b and c".
         public static string AndList(System.Collections.Generic.IList<string> items)
         {
-            if (items == null || items.Count == 0) return "";       // CHECKLIST.md#cr29-1: the empty list would ask about thin air.
+            if (items == null || items.Count == 0) return "";       // the empty list would ask about thin air.
             if (items.Count == 1) return items[0];
             var head = new System.Collections.Generic.List<string>();
             for (int i = 0; i < items.Count - 1; i++) head.Add(items[i]);

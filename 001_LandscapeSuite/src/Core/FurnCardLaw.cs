@@ -8,11 +8,11 @@ using LandscapeSuite.Data;
 
 namespace LandscapeSuite.Core
 {
-    // The law (C77.26a) — FURNCARDLAW. The Furniture Card is the whole Furniture Assembler in one
+    // The law — FURNCARDLAW. The Furniture Card is the whole Furniture Assembler in one
     // place: a library is pictured standing, so its standing details can be read; a size is
     // pictured in the project's plan. This file is the testable half: the card's words, its group
     // order, and the two things it may never restate — a size's numbers and a part's shape. A
-    // seat count is the card's own figure, worked out from a length and a seat's own width (B39).
+    // seat count is the card's own figure, worked out from a length and a seat's own width.
     public static class FurnCardLaw
     {
         public const string CardTitle = "Furniture Card";
@@ -322,7 +322,7 @@ namespace LandscapeSuite.Core
                 if (!parts.Any(p => string.Equals(p.Key, want, StringComparison.OrdinalIgnoreCase)))
                     parts.Add(new KeyValuePair<string, List<string>>(want, new List<string>()));
             // Nothing anywhere names this size yet, and its library's sheet quotes finishes: those
-            // are the size's to start from, on its first part (C77.35b). A size that wrote a
+            // are the size's to start from, on its first part. A size that wrote a
             // material keeps its own.
             if (parts.All(p => p.Value.Count == 0) && makerFinishes != null)
                 parts[0].Value.AddRange(makerFinishes.Where(f => !string.IsNullOrWhiteSpace(f))

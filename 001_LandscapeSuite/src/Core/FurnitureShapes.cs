@@ -473,7 +473,7 @@ namespace LandscapeSuite.Core
         // ---------------------------------------------------------------- validation
 
         /// <summary>What is wrong with a spec, in the user's words; "" if nothing. A size over
-        /// 30 m is refused as Made to Measure (SF11).</summary>
+        /// 30 m is refused as Made to Measure.</summary>
         public static string Validate(ShapeSpec spec)
         {
             if (spec == null) return "No shape.";

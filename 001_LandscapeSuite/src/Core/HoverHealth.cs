@@ -19,7 +19,7 @@ namespace LandscapeSuite.Core
     /// <para>
     /// Error, then Guess, then Heads up: one problem per thing, and what is certain outranks a
     /// guess (the rank is <see cref="Problem.Rank"/>, the same 0 outrank 1 that settled which
-    /// key fires in P5/P6). The whole What and How are there, not the first line of them: the
+    /// key fires). The whole What and How are there, not the first line of them: the
     /// window wraps, its height switches to one that holds them.
     /// </para>
     /// <para>
@@ -501,7 +501,7 @@ namespace LandscapeSuite.Core
     }
 
     /// <summary>
-    /// The hovering gate (CTRL floor, P1.5e, and the delay option), as PURE decisions. No AutoCAD type
+    /// The hovering gate (CTRL floor and the delay option), as PURE decisions. No AutoCAD type
     /// appears here: the gates that consult AutoCAD (what is in front, what is under the cursor,
     /// whether a command is running) ask their own questions and then feed the answers here, so
     /// every rule in this file holds with nothing responding at all.
@@ -514,10 +514,10 @@ namespace LandscapeSuite.Core
         /// <summary>The window, in milliseconds since the cursor was last seen, that <see cref="MayShow"/> measures against.</summary>
         public const int QuietMs = 300;
 
-        /// <summary>The user_settings key: the "CTRL preview key instead" tick (DTAG-only, P1.5e).</summary>
+        /// <summary>The user_settings key: the "CTRL preview key instead" tick (DTAG-only).</summary>
         public const string CtrlKey = "hover_ctrl";
 
-        /// <summary>The user_settings key: the "Highlight under the cursor" / "Cover under the cursor" tick (DTAG-only, P1.5e).</summary>
+        /// <summary>The user_settings key: the "Highlight under the cursor" / "Cover under the cursor" tick (DTAG-only).</summary>
         public const string LitKey = "hover_lit";
 
         /// <summary>
@@ -591,7 +591,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// A tick's own note: default on (P1.5e). A note the user has NEVER touched is not a "0",
+        /// A tick's own note: default on. A note the user has NEVER touched is not a "0",
         /// it is no answer at all: it takes the default. A "0" gets false. Pure, like the rest of
         /// this file.
         /// </summary>

@@ -53,7 +53,7 @@ namespace LandscapeSuite.Core
         /// <summary>Top-left, in the caller's own units: the caller gave everything for one shared plane.</summary>
         public double Left, Top;
 
-        /// <summary>Which side won. The tail must meet the same edge (P1.5e).</summary>
+        /// <summary>Which side won. The tail must meet the same edge.</summary>
         public HoverSide Side;
 
         /// <summary>Whether the card clears the things the user lit (the primary rule).</summary>
@@ -69,7 +69,7 @@ namespace LandscapeSuite.Core
     }
 
     /// <summary>
-    /// Where the card goes (P1.5e): the spot that keeps the picture. The lit things (items,
+    /// Where the card goes: the spot that keeps the picture. The lit things (items,
     /// gaps, guesses) outrank what the cursor covers.
     /// <para>
     /// This class knows rectangles. It does not know AutoCAD, the provider, or a screen: the

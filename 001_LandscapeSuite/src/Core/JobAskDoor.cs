@@ -6,7 +6,7 @@ using LandscapeSuite.Data;
 namespace LandscapeSuite.Core
 {
     /// <summary>
-    /// Band 16: the Reading band's words. Only when several seats are in use, this PC reads the open project, and
+    /// The Reading band's words. Only when several seats are in use, this PC reads the open project, and
     /// it is held by another seat. The holder is named and every answer is timed.
     /// </summary>
     public static class JobAskDoor
@@ -25,7 +25,7 @@ namespace LandscapeSuite.Core
             string s = People.Short(name);
             return s.Length > 0 ? s : "the Holder";
         }
-        // Band 22: with the people of the project given, first names that collide grow a surname initial.
+        // With the people of the project given, first names that collide grow a surname initial.
         // With one argument it is the first name exactly.
         public static string ShortOf(string name)
         {
@@ -101,7 +101,7 @@ namespace LandscapeSuite.Core
             return (string.IsNullOrEmpty(code) ? "Project" : code) + " · Reading · "
                 + (string.IsNullOrEmpty(holderFirst) ? "someone" : holderFirst) + " has it › Ask";
         }
-        /// <summary>The Projects-window line with the holder's answer and standing (Band 18).</summary>
+        /// <summary>The Projects-window line with the holder's answer and standing.</summary>
         public static string PaneWords(Reading r)
         {
             if (r == null) return "";
@@ -118,7 +118,7 @@ namespace LandscapeSuite.Core
             return PaneText(r.Code, r.HolderFirst);
         }
 
-        /// <summary>The words the band writes under its first sentence (Band 18). Holder first; nothing row-shaped.</summary>
+        /// <summary>The words the band writes under its first sentence. Holder first; nothing row-shaped.</summary>
         public static string LaterNote(SeatAsk.Answer a)
         {
             // A blank ByName becomes "The holder", so the sentence still starts with who answered.
@@ -149,7 +149,7 @@ namespace LandscapeSuite.Core
             return (string.IsNullOrEmpty(name) ? "Someone" : name) + " has " + (string.IsNullOrEmpty(code) ? "the project" : code) + " now; your ask stays.";
         }
 
-        /// <summary>Band 17: the reminder's first sentence - names the asker first, no row and no timestamp.</summary>
+        /// <summary>The reminder's first sentence - names the asker first, no row and no timestamp.</summary>
         public static string ReminderWords(string askerName, string code)
         {
             return FirstOf(askerName) + " is still waiting for " + (string.IsNullOrEmpty(code) ? "the project" : code);
