@@ -617,8 +617,8 @@ namespace LandscapeSuite.Core
                     foreach (Category G in Groups) if (G.Id == Mine.CategoryId) { Pr.ShelfName = G.Name; break; }
 
                     // What the card reads right now.
-                    var Mine_ = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    try { foreach (var KV in Db.GetBlockProps(Mine.Id)) Mine_[KV.Key] = KV.Value; }
+                    var MineProps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    try { foreach (var KV in Db.GetBlockProps(Mine.Id)) MineProps[KV.Key] = KV.Value; }
                     catch (Exception FErr) { Fault.Note("AubImport — reading " + Mine.Name, FErr); Pr.Blocked = "the card \"" + Mine.Name + "\" could not be read — nothing is written to it"; Out.Add(Pr); continue; }
 
                     Pr.Props = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -626,8 +626,8 @@ namespace LandscapeSuite.Core
                     // Height counts as blank only when all three height fields are empty. A card
                     // that already has any height keeps it whole, so AUB's min or max is never
                     // mixed with the book's.
-                    bool NoHeight = Blank(Mine_, "mature_height_min_m") && Blank(Mine_, "mature_height_m") && Blank(Mine_, "height_text");
-                    bool NoSpread = Blank(Mine_, "mature_spread_min_m") && Blank(Mine_, "mature_spread_m") && Blank(Mine_, "spread_text");
+                    bool NoHeight = Blank(MineProps, "mature_height_min_m") && Blank(MineProps, "mature_height_m") && Blank(MineProps, "height_text");
+                    bool NoSpread = Blank(MineProps, "mature_spread_min_m") && Blank(MineProps, "mature_spread_m") && Blank(MineProps, "spread_text");
 
                     foreach (var KV in Card)
                     {
@@ -642,12 +642,12 @@ namespace LandscapeSuite.Core
                             // A card the book already wrote a design note onto keeps it: AUB's description
                             // is then set aside in the card's remarks (added only when remarks is empty),
                             // not written over the book's.
-                            if (!Blank(Mine_, "design_use"))
+                            if (!Blank(MineProps, "design_use"))
                             {
                                 // When the book's text and AUB's match after trimming, there is
                                 // nothing to move into remarks.
-                                if (Same(Mine_, "design_use", KV.Value)) continue;
-                                if (Blank(Mine_, "remarks") && !Same(Mine_, "remarks", KV.Value))
+                                if (Same(MineProps, "design_use", KV.Value)) continue;
+                                if (Blank(MineProps, "remarks") && !Same(MineProps, "remarks", KV.Value))
                                 {
                                     Pr.Props["remarks"] = KV.Value;
                                     Filled.Add("remarks ← Introduction");
@@ -655,7 +655,7 @@ namespace LandscapeSuite.Core
                                 continue;
                             }
                         }
-                        else if (!Blank(Mine_, Field)) continue;
+                        else if (!Blank(MineProps, Field)) continue;
 
                         Pr.Props[Field] = KV.Value;
                         // This finds the stamp entry for the field, either "field" or "field ←
@@ -670,12 +670,12 @@ namespace LandscapeSuite.Core
                     {
                         // Verbatim keys all start with "aub_", so filling them never overwrites a
                         // book field.
-                        if (Blank(Mine_, KV.Key)) Pr.Props[KV.Key] = KV.Value;
+                        if (Blank(MineProps, KV.Key)) Pr.Props[KV.Key] = KV.Value;
                         else
                         {
-                            string Mine2;
+                            string MineText;
                             // A reading the card still holds as HTML is replaced by the file's current text.
-                            if (Mine_.TryGetValue(KV.Key, out Mine2) && IsHtml(Mine2) && !string.Equals(Mine2, KV.Value, StringComparison.Ordinal))
+                            if (MineProps.TryGetValue(KV.Key, out MineText) && IsHtml(MineText) && !string.Equals(MineText, KV.Value, StringComparison.Ordinal))
                                 Pr.Props[KV.Key] = KV.Value;
                         }
                     }
@@ -686,7 +686,7 @@ namespace LandscapeSuite.Core
                         string All = string.Join(", ", Filled.ToArray());
                         // New fills are appended after the card's earlier aub_fills. A re-import
                         // adds to the history instead of replacing it.
-                        Pr.Props["aub_fills"] = Mine_.TryGetValue("aub_fills", out Existing) && !string.IsNullOrWhiteSpace(Existing)
+                        Pr.Props["aub_fills"] = MineProps.TryGetValue("aub_fills", out Existing) && !string.IsNullOrWhiteSpace(Existing)
                             ? Existing + ", " + All : All;
                     }
                     Pr.Fills = Filled.Count;
@@ -709,16 +709,16 @@ namespace LandscapeSuite.Core
                 else
                 {
                     string Shelf = ShelfNameFor(Record_);
-                    Category C_ = Shelf == null ? null : PlantImport.ShelfFor(Shelf, Groups);
+                    Category ShelfCat = Shelf == null ? null : PlantImport.ShelfFor(Shelf, Groups);
                     // Without a Herbaceous shelf, herbaceous plants go on the Perennials shelf.
-                    if (C_ == null && Shelf == "Herbaceous") C_ = PlantImport.ShelfFor("Perennials", Groups);
-                    if (C_ == null) { Pr.Blocked = Shelf == null ? "AUB gives no plant form" : "no shelf named \"" + Shelf + "\" for AUB's form \"" + Record_.Get("TypeOfPlants") + "\""; Out.Add(Pr); continue; }
+                    if (ShelfCat == null && Shelf == "Herbaceous") ShelfCat = PlantImport.ShelfFor("Perennials", Groups);
+                    if (ShelfCat == null) { Pr.Blocked = Shelf == null ? "AUB gives no plant form" : "no shelf named \"" + Shelf + "\" for AUB's form \"" + Record_.Get("TypeOfPlants") + "\""; Out.Add(Pr); continue; }
                     // The key joins shelf id and name so that two records are never both queued as
                     // new cards on one shelf.
-                    if (!QueuedNew.Add(C_.Id + "|" + Key)) { Pr.Blocked = "the same name again in AUB — the first record is used"; Out.Add(Pr); continue; }
+                    if (!QueuedNew.Add(ShelfCat.Id + "|" + Key)) { Pr.Blocked = "the same name again in AUB — the first record is used"; Out.Add(Pr); continue; }
 
-                    Pr.ShelfId = C_.Id;
-                    Pr.ShelfName = C_.Name;
+                    Pr.ShelfId = ShelfCat.Id;
+                    Pr.ShelfName = ShelfCat.Name;
                     Pr.Props = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     // Splitting on the first space puts the whole rest of the name in species, so
                     // "Rosa canina Alba" gives genus "Rosa" and species "canina Alba".
