@@ -76,7 +76,7 @@ namespace LandscapeSuite.Core
             if (f == null) { v.Kind = "nodoc"; v.Short = v.Why = "there is no drawing open"; return v; }
             bool hasProject = !string.IsNullOrEmpty(f.ProjectId);
             string s = f.Stamp ?? "";
-            string PC = f.ProjectCode ?? "";
+            string projectCode = f.ProjectCode ?? "";
             string docName = f.DocName ?? "";
 
             if (!hasProject)
@@ -183,7 +183,7 @@ namespace LandscapeSuite.Core
             {
                 v.Kind = "stray";
                 v.Short = name + " is not on the project's drawing list — Add This Drawing" + (twin != null ? ", or open " + twinName : "") + ".";
-                v.Why = "It is stamped for \"" + PC + "\", but it is NOT one of this project's drawings — a copied file keeps the original's stamp. "
+                v.Why = "It is stamped for \"" + projectCode + "\", but it is NOT one of this project's drawings — a copied file keeps the original's stamp. "
                     + "It is not counted and not billed, so placing or tagging here would put work into a drawing nothing reads. "
                     + "Add it in Drawings if it belongs."
                     + (twin != null ? " The project's drawing of that name is " + twinName + "." : "");
@@ -195,7 +195,7 @@ namespace LandscapeSuite.Core
                 if (f.RegOwner != null)
                 {
                     v.Kind = "regowner";
-                    v.Short = "This drawing is on " + f.RegOwner + "'s drawing list, not " + PC + "'s.";
+                    v.Short = "This drawing is on " + f.RegOwner + "'s drawing list, not " + projectCode + "'s.";
                 }
                 else if (!haveSave)
                 {
@@ -210,12 +210,12 @@ namespace LandscapeSuite.Core
             }
             else if (f.StampProjectCode != null)
             {
-                v.Kind = "other"; v.Short = "This drawing is " + f.StampProjectCode + "'s, not " + PC + "'s — open it from Projects.";
+                v.Kind = "other"; v.Short = "This drawing is " + f.StampProjectCode + "'s, not " + projectCode + "'s — open it from Projects.";
             }
             else { v.Kind = "unknown"; v.Short = "This drawing is stamped for a project this library does not have."; }
             v.Why = (s.Length == 0 ? (f.RegOwner != null ? "It is listed in \"" + f.RegOwner + "\"'s Drawings (it carries no stamp, but that project's register claims it)" : "It is not stamped for any project")
                                    : (f.StampProjectCode != null ? "It is stamped for \"" + f.StampProjectCode + " — " + f.StampProjectName + "\"" : "It is stamped for a project this library does not have"))
-                + ". The current project is \"" + PC + "\" — placing or counting here would land in the wrong project's data."
+                + ". The current project is \"" + projectCode + "\" — placing or counting here would land in the wrong project's data."
                 // Nothing to remove on a merely unstamped drawing.
                 + ((f.StampProjectCode != null || f.RegOwner != null || s.Length > 0)
                     ? (f.StampProjectCode != null
