@@ -14,7 +14,7 @@ namespace LandscapeSuite.Core
         public string Family;
         public int Tier;
         public string Act = "";
-        public string Hue = "#8B939C";
+        public string Hue = HealthPlan.Grey;
         public readonly List<HealthRow> Rows = new List<HealthRow>(), Notes = new List<HealthRow>(), Kept = new List<HealthRow>();
         public readonly List<string> Paths = new List<string>();
         public readonly List<string> Items = new List<string>();
@@ -41,7 +41,7 @@ namespace LandscapeSuite.Core
     public sealed class HealthVerdict
     {
         public int Stops, CouldNotRun;
-        public string Title = "", Line = "", Hex = "#8B939C";
+        public string Title = "", Line = "", Hex = HealthPlan.Grey;
         public string State = "unchecked";
     }
 
