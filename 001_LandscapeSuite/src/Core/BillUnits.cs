@@ -30,16 +30,16 @@ namespace LandscapeSuite.Core
             return _lastDrawingUnit;
         }
 
-        static string ProjectU()
+        static string ProjectUnitLower()
         {
             string p = ProjectUnit();
             return string.IsNullOrWhiteSpace(p) ? null : p.Trim().ToLowerInvariant();
         }
-        static string U()
+        static string CurrentUnit()
         {
             // The project's unit always wins; the active drawing's declaration is used only when
             // the project has none.
-            return ProjectU() ?? Declared(DrawingUnit());
+            return ProjectUnitLower() ?? Declared(DrawingUnit());
         }
         // A name a drawing's own UNITS word can stand as.
         public static string Declared(string u)
@@ -51,7 +51,7 @@ namespace LandscapeSuite.Core
         // the file's own declaration.
         public static string ReadUnitOf(string drawingUnit)
         {
-            return ProjectU() ?? Declared(drawingUnit);
+            return ProjectUnitLower() ?? Declared(drawingUnit);
         }
         // True where a known value's lengths read no unit: the project has none, and this
         // drawing declared none — so no unit factor applies, and the figure is shown unread.
@@ -101,7 +101,7 @@ namespace LandscapeSuite.Core
             // With a project unit every length is already in it, so no drawing-to-drawing factor
             // applies.
             if (ProjectHasUnit()) return raw;
-            string t = U(), a = Declared(drawingUnit);
+            string t = CurrentUnit(), a = Declared(drawingUnit);
             if (t == null || a == null || a == t) return raw;
             // Example: 2500 read in a mm drawing under an m governing unit with power 1 gives 2500
             // × 0.001/1 = 2.5; with power 2, 0.0025.
@@ -138,8 +138,8 @@ namespace LandscapeSuite.Core
             try { return ActiveDrawingUnit(); } catch { return null; }
         };
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        public static bool ProjectHasUnit() { return ProjectU() != null; }
-        public static string ReadUnit() { return U(); }
+        public static bool ProjectHasUnit() { return ProjectUnitLower() != null; }
+        public static string ReadUnit() { return CurrentUnit(); }
         public static bool Unread() { return UnreadIn(DrawingUnit()); }
         // True for a word the bill measures in.
         public static bool IsMeasureWord(string w)
@@ -189,7 +189,7 @@ namespace LandscapeSuite.Core
         public static void ReadInOwnUnit(System.Collections.Generic.IList<CountRow> rows, string drawingUnit)
         {
             if (rows == null || rows.Count == 0 || ProjectHasUnit()) return;
-            string t = U(), a = Declared(drawingUnit);
+            string t = CurrentUnit(), a = Declared(drawingUnit);
             if (t == null) return;
             // Checked after the governing unit so a missing one returns first; a null here means
             // no drawing unit was ever read.
@@ -253,17 +253,17 @@ namespace LandscapeSuite.Core
         // Pieces: "EA" for an imperial unit, "no." otherwise.
         public static string CountWordOf(string u) { return IsImperialUnit(u) ? "EA" : "no."; }
 
-        public static bool Imperial() { return IsImperialUnit(U()); }
+        public static bool Imperial() { return IsImperialUnit(CurrentUnit()); }
 
         // AutoCAD drawing units are unit-less. The project imperial unit declaration decides
         // whether those drawing-unit metrics represent ft/in or mm; it is not a live drawing
         // database mode switch.
-        public static double LenFactor() { return LenFactorOf(U()); }       // project units -> chosen word
-        public static double AreaFactor() { return AreaFactorOf(U()); }
-        public static string AreaWord() { return AreaWordOf(U()); }
-        public static string LenWord() { return LenWordOf(U()); }
-        public static string VolWord() { return VolWordOf(U()); }
-        public static string CountWord() { return CountWordOf(U()); }
+        public static double LenFactor() { return LenFactorOf(CurrentUnit()); }       // project units -> chosen word
+        public static double AreaFactor() { return AreaFactorOf(CurrentUnit()); }
+        public static string AreaWord() { return AreaWordOf(CurrentUnit()); }
+        public static string LenWord() { return LenWordOf(CurrentUnit()); }
+        public static string VolWord() { return VolWordOf(CurrentUnit()); }
+        public static string CountWord() { return CountWordOf(CurrentUnit()); }
 
         // A count in project units -> the chosen units.
         public static double Area(double projectUnits2) { return projectUnits2 * AreaFactor(); }
