@@ -278,9 +278,9 @@ namespace LandscapeSuite.Core
             if (!at.File.Same(StatNow(at.Path, false))) return false; // the file is not what the save left
             List<Problem> mine = Own(rows, drawingKey);
             List<Problem> prev;
-            // The packed forms are compared so that equal rows cause no catalogue write. Pack1
+            // The packed forms are compared so that equal rows cause no catalogue write. PackRows
             // writes fields in a fixed order and skips empty ones, so equal rows give equal text.
-            if (disk.Rows.TryGetValue(check, out prev) && Pack1(prev) == Pack1(mine)) return false;
+            if (disk.Rows.TryGetValue(check, out prev) && PackRows(prev) == PackRows(mine)) return false;
             // The record is cloned, not edited, so the cached record changes only once Put reports
             // the write landed. The clone shares the other checks' row lists; they are replaced,
             // never mutated, here.
@@ -589,7 +589,7 @@ namespace LandscapeSuite.Core
                 }
             return sb.Append('}').ToString();
         }
-        private static string Pack1(List<Problem> rows)
+        private static string PackRows(List<Problem> rows)
         {
             var sb = new StringBuilder();
             Rows(sb, rows);
