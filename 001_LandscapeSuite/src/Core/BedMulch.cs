@@ -136,7 +136,7 @@ namespace LandscapeSuite.Core
             // metres gives cubic metres; 100 SF at 75 mm is 9.290304 × 0.075 ≈ 0.697 m³.
             double m2 = (areaWord == "SF" ? billedArea * M2PerSF : billedArea) * depthMm / 1000.0;
             // Cubic metres to cubic yards: 0.697 m³ × 1.30795 ≈ 0.911 CY.
-            return areaWord == "SF" ? m2 * 1.3079506193143922 : m2;
+            return areaWord == "SF" ? m2 * BillUnits.CyPerM3 : m2;
         }
 
         /// <summary>The volume word that goes with an area word.</summary>
