@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace LandscapeSuite.UI
-{
-    public partial class AssemblerWindow : Window
-    {
-    }
-}
