@@ -131,8 +131,8 @@ namespace LandscapeSuite.UI
       string says = "";
       try { says = SheetSet.MatchTextFor(ShownOrSample(), _ctx); } catch { says = ""; }
       var matchSays = new WrapPanel();
-      matchSays.Children.Add(new Border { Padding = new Thickness(8, 2, 8, 2), Background = Brushes.White, BorderBrush = NrnPaper.Edge, BorderThickness = new Thickness(1),
-        Child = new TextBlock { Text = says.Length > 0 ? says : "–", FontFamily = new FontFamily("Consolas"), FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = NrnPaper.Ink } });
+      matchSays.Children.Add(new Border { Padding = new Thickness(8, 2, 8, 2), Background = Brushes.White, BorderBrush = NumbersRulesPaper.Edge, BorderThickness = new Thickness(1),
+        Child = new TextBlock { Text = says.Length > 0 ? says : "–", FontFamily = new FontFamily("Consolas"), FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = NumbersRulesPaper.Ink } });
       matchSays.Children.Add(new TextBlock { Text = "  where a sheet meets its neighbour", VerticalAlignment = VerticalAlignment.Center, Foreground = Hn.Br(this, "HnInk2") });
       match.Children.Add(matchSays);
       Section(sp, "Match Lines Say", "match", match);

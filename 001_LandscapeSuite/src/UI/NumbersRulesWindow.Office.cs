@@ -65,10 +65,10 @@ namespace LandscapeSuite.UI
                 // a purpose with no entry of its own is never marked.
                 bool unlike = hasOwn && !string.Equals(words, Nrn.StatusWords(office, purpose), StringComparison.Ordinal);
                 Border word = new Border { Background = System.Windows.Media.Brushes.White,
-                    BorderBrush = unlike ? Hn.Br(this, "HnAmber") : NrnPaper.Edge, BorderThickness = new Thickness(unlike ? 2 : 1),
+                    BorderBrush = unlike ? Hn.Br(this, "HnAmber") : NumbersRulesPaper.Edge, BorderThickness = new Thickness(unlike ? 2 : 1),
                     Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 2, 6, 2),
                     Child = new TextBlock { Text = words, FontSize = 12, FontWeight = FontWeights.SemiBold,
-                        Foreground = NrnPaper.Ink, TextTrimming = TextTrimming.CharacterEllipsis },
+                        Foreground = NumbersRulesPaper.Ink, TextTrimming = TextTrimming.CharacterEllipsis },
                     ToolTip = "the office: " + Nrn.StatusWords(office, purpose) };
                 Grid.SetColumn(word, 1);
                 r.Children.Add(word);
@@ -152,10 +152,10 @@ namespace LandscapeSuite.UI
             DockPanel.SetDock(teach, Dock.Right);
             office.Children.Add(teach);
             Border sheetRec = new Border { Width = 40, Height = 52, Background = System.Windows.Media.Brushes.White,
-                BorderBrush = NrnPaper.Ink, BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 10, 0) };
+                BorderBrush = NumbersRulesPaper.Ink, BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 10, 0) };
             StackPanel lines = new StackPanel();
             // Five ruled lines draw a tiny sheet icon as a picture only; it reflects no data.
-            for (int i = 0; i < 5; i++) lines.Children.Add(new Border { Height = 10, BorderBrush = NrnPaper.Grey,
+            for (int i = 0; i < 5; i++) lines.Children.Add(new Border { Height = 10, BorderBrush = NumbersRulesPaper.Grey,
                 BorderThickness = new Thickness(0, 0, 0, 1) });
             sheetRec.Child = lines;
             DockPanel.SetDock(sheetRec, Dock.Left);
@@ -195,10 +195,10 @@ namespace LandscapeSuite.UI
             Func<bool, UIElement> card = sh =>
             {
                 Grid g = new Grid { Width = 66, Height = 44 };
-                g.Children.Add(new Border { Background = System.Windows.Media.Brushes.White, BorderBrush = NrnPaper.Ink, BorderThickness = new Thickness(1) });
+                g.Children.Add(new Border { Background = System.Windows.Media.Brushes.White, BorderBrush = NumbersRulesPaper.Ink, BorderThickness = new Thickness(1) });
                 Border b = new Border { Width = 14, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 3, 3, 3),
-                    BorderBrush = sh ? NrnPaper.LitEdge : NrnPaper.Ink, BorderThickness = new Thickness(1),
-                    Background = sh ? NrnPaper.LitBg : System.Windows.Media.Brushes.Transparent };
+                    BorderBrush = sh ? NumbersRulesPaper.LitEdge : NumbersRulesPaper.Ink, BorderThickness = new Thickness(1),
+                    Background = sh ? NumbersRulesPaper.LitBg : System.Windows.Media.Brushes.Transparent };
                 g.Children.Add(b);
                 return g;
             };

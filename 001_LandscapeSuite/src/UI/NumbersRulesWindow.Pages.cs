@@ -298,14 +298,14 @@ namespace LandscapeSuite.UI
             Func<string, bool, bool, Border> cell = (t, lit, edge) => new Border
             {
                 Padding = new Thickness(4, 2, 4, 2),
-                BorderBrush = NrnPaper.Ink, BorderThickness = new Thickness(edge ? 1 : 0, 0, 0, 0),
+                BorderBrush = NumbersRulesPaper.Ink, BorderThickness = new Thickness(edge ? 1 : 0, 0, 0, 0),
                 MinWidth = edge ? 22 : 0,
-                Background = lit ? NrnPaper.LitBg : Brushes.Transparent,
+                Background = lit ? NumbersRulesPaper.LitBg : Brushes.Transparent,
                 Child = new TextBlock
                 {
                     Text = t, FontFamily = new FontFamily("Consolas"), FontSize = 10,
                     FontWeight = edge ? FontWeights.Bold : FontWeights.Normal,
-                    Foreground = NrnPaper.Ink, TextAlignment = TextAlignment.Center
+                    Foreground = NumbersRulesPaper.Ink, TextAlignment = TextAlignment.Center
                 }
             };
 
@@ -316,7 +316,7 @@ namespace LandscapeSuite.UI
             return new Border
             {
                 Child = row, Background = Brushes.White,
-                BorderBrush = NrnPaper.Ink, BorderThickness = new Thickness(1)
+                BorderBrush = NumbersRulesPaper.Ink, BorderThickness = new Thickness(1)
             };
         }
 

@@ -213,9 +213,9 @@ namespace LandscapeSuite.UI
             };
             var page = box(0, 0, W, H);
             page.Fill = Brushes.White;
-            page.Stroke = litPaper ? NrnPaper.LitEdge : Brushes.Black;
+            page.Stroke = litPaper ? NumbersRulesPaper.LitEdge : Brushes.Black;
             page.StrokeThickness = litPaper ? 2.5 : 0.8;
-            var edge = NrnPaper.Edge;
+            var edge = NumbersRulesPaper.Edge;
             // The picture and its cloud are drawn only when the picture would be wider than 4
             // pixels on screen.
             if (part[8] * z > 4)
@@ -226,10 +226,10 @@ namespace LandscapeSuite.UI
                 // the way down.
                 var cloud = box(part[6], part[7] + part[9] * 0.78, part[8], part[9] * 0.22);
                 cloud.Fill = new SolidColorBrush(Color.FromArgb(48, 0x2F, 0x6F, 0xB0));
-                cloud.Stroke = NrnPaper.LitEdge; cloud.StrokeThickness = 1;
+                cloud.Stroke = NumbersRulesPaper.LitEdge; cloud.StrokeThickness = 1;
             }
             var frame = box(part[2], part[3], part[4], part[5]);
-            frame.Stroke = litFrame ? NrnPaper.LitEdge : edge;
+            frame.Stroke = litFrame ? NumbersRulesPaper.LitEdge : edge;
             frame.StrokeThickness = litFrame ? 2.0 : 0.8;
             frame.StrokeDashArray = new DoubleCollection { 4, 2 };
             if (litFrame) frame.Fill = new SolidColorBrush(Color.FromArgb(40, 0x48, 0x80, 0xBC));
@@ -268,7 +268,7 @@ namespace LandscapeSuite.UI
             rowS.Children.Add(sc);
             stack.Children.Add(new Border
             {
-                Child = rowS, BorderBrush = NrnPaper.Ink,
+                Child = rowS, BorderBrush = NumbersRulesPaper.Ink,
                 BorderThickness = new Thickness(0, 1, 0, 0)
             });
             var rowN = new Grid();
@@ -280,13 +280,13 @@ namespace LandscapeSuite.UI
             rowN.Children.Add(re);
             stack.Children.Add(new Border
             {
-                Child = rowN, BorderBrush = NrnPaper.Ink,
+                Child = rowN, BorderBrush = NumbersRulesPaper.Ink,
                 BorderThickness = new Thickness(0, 1, 0, 0)
             });
             return new Border
             {
                 Child = stack, Background = Brushes.White,
-                BorderBrush = NrnPaper.Ink, BorderThickness = new Thickness(2)
+                BorderBrush = NumbersRulesPaper.Ink, BorderThickness = new Thickness(2)
             };
         }
 
@@ -297,24 +297,24 @@ namespace LandscapeSuite.UI
             bool lit = _lit.Contains(part);
             var st = new StackPanel();
             st.Children.Add(new TextBlock { Text = label, FontSize = 8.5,
-                Foreground = NrnPaper.Label });
+                Foreground = NumbersRulesPaper.Label });
             // An empty value is shown as a space so the value line keeps its height and the cell
             // does not shrink.
             st.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(value) ? " " : value,
-                FontSize = size, FontWeight = FontWeights.SemiBold, Foreground = NrnPaper.Ink,
+                FontSize = size, FontWeight = FontWeights.SemiBold, Foreground = NumbersRulesPaper.Ink,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 FontFamily = mono ? new FontFamily("Consolas") : this.FontFamily,
                 ToolTip = value });
             var cell = new Border
             {
                 Child = st, Padding = new Thickness(6, 2, 6, 3),
-                BorderBrush = NrnPaper.Ink, BorderThickness = new Thickness(0, 0, 1, 0),
+                BorderBrush = NumbersRulesPaper.Ink, BorderThickness = new Thickness(0, 0, 1, 0),
                 Tag = part
             };
             if (lit)
             {
-                cell.Background = NrnPaper.LitBg;
-                cell.BorderBrush = NrnPaper.LitEdge;
+                cell.Background = NumbersRulesPaper.LitBg;
+                cell.BorderBrush = NumbersRulesPaper.LitEdge;
                 cell.BorderThickness = new Thickness(3);
             }
             // A width of 0 or less leaves the cell to size itself from its grid column.

@@ -7,7 +7,7 @@ namespace LandscapeSuite.UI
     /// own ink and edges, the grey of its ruled lines and labels, and the blue the part under
     /// discussion is lit in. Frozen, so every page shares them.
     /// </summary>
-    internal static class NrnPaper
+    internal static class NumbersRulesPaper
     {
         public static readonly Brush Ink = PwKit.Br(0x22, 0x22, 0x22);
         public static readonly Brush Edge = PwKit.Br(0x9A, 0x9A, 0x9A);
