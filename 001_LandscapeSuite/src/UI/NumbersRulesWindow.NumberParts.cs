@@ -247,7 +247,7 @@ namespace LandscapeSuite.UI
         void Pop(string title, double w, double h, Func<UIElement> build)
         {
             // Falls back to the project name when the project has no code.
-            _pop = new NrnPop(this, title + " · " + (string.IsNullOrEmpty(_p.Code) ? _p.Name : _p.Code), w, h, build);
+            _pop = new NumbersRulesPop(this, title + " · " + (string.IsNullOrEmpty(_p.Code) ? _p.Name : _p.Code), w, h, build);
             try { _pop.ShowDialog(); }
             finally { _pop = null; Render(); }
         }

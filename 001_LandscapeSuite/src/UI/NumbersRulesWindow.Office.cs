@@ -304,11 +304,11 @@ namespace LandscapeSuite.UI
     /// A small pop-up owned by another window: a fixed size, centred on its owner, its
     /// content built by the caller and drawn again on <see cref="Redraw"/>.
     /// </summary>
-    internal sealed class NrnPop : Window
+    internal sealed class NumbersRulesPop : Window
     {
         readonly Func<UIElement> _build;
         readonly Border _host = new Border { Padding = new Thickness(16, 14, 16, 10) };
-        internal NrnPop(Window owner, string title, double w, double h, Func<UIElement> build)
+        internal NumbersRulesPop(Window owner, string title, double w, double h, Func<UIElement> build)
         {
             // The pop-up shares its owner's resources so that Hn.Br can look up the same named
             // brushes.

@@ -38,7 +38,7 @@ namespace LandscapeSuite.UI
         private Button _save;
         internal Action<string> HandPurpose;         // the purpose's setter; null when standalone
         private SheetSet.Seg _pick;                  // the patch mid-edit, or null
-        private NrnPop _pop;  private bool _matchOpen, _addingWords;
+        private NumbersRulesPop _pop;  private bool _matchOpen, _addingWords;
         public const string ChangeTheParts = "Parts…";
         private SheetRevs.Ctx _letters;
         private SheetSet.Naming _trialNm;            // a switch typed against working, before Save
