@@ -208,7 +208,7 @@ namespace LandscapeSuite.UI
             try { _setNext = SheetOps.NextSetLetter(_p.Id, _set) ?? ""; } catch (Exception x) { Fault.Note("NumbersRulesWindow — the set's letter", x); _setNext = ""; }
             foreach (var s in _set)
             {
-                var lt = new Lt();
+                var lt = new LetterState();
                 try
                 {
                     // Only issued sheets carry a current letter. It is trimmed and upper-cased,
@@ -228,16 +228,16 @@ namespace LandscapeSuite.UI
                 }
                 catch (Exception x) { Fault.Note("NumbersRulesWindow — a sheet's letters", x); }
                 // Rows are keyed by Id, with a null Id stored as "". If a step above throws, a
-                // default Lt is still stored for the sheet.
-                _lt[s.Id ?? ""] = lt;
+                // default LetterState is still stored for the sheet.
+                _letterStates[s.Id ?? ""] = lt;
             }
         }
 
         /// <summary>
-        /// An unknown or null sheet gets a blank Lt rather than null, so callers can read its
+        /// An unknown or null sheet gets a blank LetterState rather than null, so callers can read its
         /// fields directly.
         /// </summary>
-        Lt LtOf(ProjectSheet s) { Lt l; return s != null && _lt.TryGetValue(s.Id ?? "", out l) ? l : new Lt(); }
+        LetterState LetterStateOf(ProjectSheet s) { LetterState l; return s != null && _letterStates.TryGetValue(s.Id ?? "", out l) ? l : new LetterState(); }
 
         /// <summary>One letter as the drawing prints it under the office settings — "" for none.</summary>
         string Print(string raw)
@@ -251,7 +251,7 @@ namespace LandscapeSuite.UI
         /// drawing's current letter where it does not step up, else its next.</summary>
         string NextUnder(ProjectSheet s, SheetSet.Naming nm)
         {
-            var lt = LtOf(s);
+            var lt = LetterStateOf(s);
             // Set-wide lettering applies only when a set letter is actually known. Otherwise each
             // sheet falls through to its own letter.
             if (nm != null && nm.Letters == "set" && _setNext.Length > 0) return Print(_setNext);
@@ -303,7 +303,7 @@ namespace LandscapeSuite.UI
                 {
                     Id = s.Id ?? "", Key = KeyWord(s, to), Title = TitleOf(s, to), Group = Group(s, to),
                     Before = before, After = after, Today = now,
-                    Issued = SheetSet.IsIssued(s), Typed = SheetSet.IsTyped(s, from.Nm), Letter = LtOf(s).NowPrint
+                    Issued = SheetSet.IsIssued(s), Typed = SheetSet.IsTyped(s, from.Nm), Letter = LetterStateOf(s).NowPrint
                 });
             }
             return rows;
@@ -315,7 +315,7 @@ namespace LandscapeSuite.UI
             var rows = new List<RulesFace.Row>();
             foreach (var s in _set)
             {
-                var lt = LtOf(s);
+                var lt = LetterStateOf(s);
                 rows.Add(new RulesFace.Row
                 {
                     Id = s.Id ?? "", Key = KeyWord(s, _ctx), Title = TitleOf(s, _ctx), Group = Group(s, _ctx),

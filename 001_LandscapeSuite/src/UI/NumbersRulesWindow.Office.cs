@@ -290,7 +290,7 @@ namespace LandscapeSuite.UI
             sp.Children.Add(come);
         }
 
-        sealed class Lt
+        sealed class LetterState
         {
             public bool AutoUp;
             public string Now = "";

@@ -145,11 +145,11 @@ namespace LandscapeSuite.UI
         {
             // Prefer a sheet that goes up and already has a letter; failing that, any sheet that
             // goes up, even at its first issue.
-            var going = _set.FirstOrDefault(x => LtOf(x).AutoUp && LtOf(x).Now.Length > 0)
-                        ?? _set.FirstOrDefault(x => LtOf(x).AutoUp);
+            var going = _set.FirstOrDefault(x => LetterStateOf(x).AutoUp && LetterStateOf(x).Now.Length > 0)
+                        ?? _set.FirstOrDefault(x => LetterStateOf(x).AutoUp);
             // The second sample is a different sheet, one that stays if there is one; either
             // sample may be null when the set is small.
-            var waiting = _set.FirstOrDefault(x => x != going && !LtOf(x).AutoUp)
+            var waiting = _set.FirstOrDefault(x => x != going && !LetterStateOf(x).AutoUp)
                           ?? _set.FirstOrDefault(x => x != going);
             var two = new[] { going, waiting }.Where(x => x != null).ToList();
 
@@ -159,7 +159,7 @@ namespace LandscapeSuite.UI
                 foreach (var sh in two)
                 {
                     var row = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 2) };
-                    var t = LtOf(sh);
+                    var t = LetterStateOf(sh);
                     var why = new TextBlock
                     {
                         Text = KeyWord(sh, _ctx) + " " + (t.Now.Length == 0 ? "first issue" : (t.AutoUp ? "changed" : "did not")),
@@ -232,7 +232,7 @@ namespace LandscapeSuite.UI
                 card.Children.Add(new TextBlock { Text = "first construction issue", FontSize = 9.5, Foreground = Hn.Br(this, "HnInk2") });
                 // Letters mode continues with the sheet's next letter, falling back to "A" when
                 // none is set yet; the other mode shows "00".
-                card.Children.Add(MiniCorner(num2, key == "letters" ? Print(LtOf(live).Next.Length > 0 ? LtOf(live).Next : "A") : "00", false, true));
+                card.Children.Add(MiniCorner(num2, key == "letters" ? Print(LetterStateOf(live).Next.Length > 0 ? LetterStateOf(live).Next : "A") : "00", false, true));
                 // Any stored value other than "letters" counts as the non-letter choice, so only
                 // one card is ever marked on.
                 var on = (_ctx.Nm.IssueFirstCon == "letters") == (key == "letters");

@@ -96,7 +96,7 @@ namespace LandscapeSuite.UI
         private readonly Ellipse _dot = new Ellipse { Width = 7, Height = 7, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
         private List<IssueNamePicks.Chip> _chips = new List<IssueNamePicks.Chip>();
         private int _chipPick = -1;
-        private readonly Dictionary<string, Lt> _lt = new Dictionary<string, Lt>(StringComparer.Ordinal);
+        private readonly Dictionary<string, LetterState> _letterStates = new Dictionary<string, LetterState>(StringComparer.Ordinal);
         private string _setNext = "";
         private string[] _lit = new string[0];
         private string _note = "";
