@@ -432,7 +432,7 @@ namespace LandscapeSuite.UI
             page.Children.Add(Picker());
 
             // The sheet's key word, above its drawing.
-            var idLine = Lt2(KeyWord(s, c) + " · AS IT PRINTS", 9.5, "HnInk3");
+            var idLine = TrimmedText(KeyWord(s, c) + " · AS IT PRINTS", 9.5, "HnInk3");
             idLine.FontWeight = FontWeights.SemiBold;
             idLine.Margin = new Thickness(0, 6, 0, 4);
             page.Children.Add(idLine);
@@ -445,7 +445,7 @@ namespace LandscapeSuite.UI
             page.Children.Add(pic);
 
             // The corner block, enlarged.
-            var big = Lt2("the corner, enlarged ↓", 10.5, "HnSelInk");
+            var big = TrimmedText("the corner, enlarged ↓", 10.5, "HnSelInk");
             big.HorizontalAlignment = HorizontalAlignment.Right;
             big.Margin = new Thickness(0, 0, 0, 2);
             page.Children.Add(big);
@@ -460,7 +460,7 @@ namespace LandscapeSuite.UI
             // A short note under it.
             if (_note.Length > 0 || _set.Count > 1)
             {
-                var why = Lt2(_note.Length > 0 ? _note : "‹ › steps through all " + _set.Count + " · the mouse on a choice shows what it would print", 11, "HnSelInk");
+                var why = TrimmedText(_note.Length > 0 ? _note : "‹ › steps through all " + _set.Count + " · the mouse on a choice shows what it would print", 11, "HnSelInk");
                 why.TextWrapping = TextWrapping.Wrap;
                 why.Margin = new Thickness(0, 4, 0, 0);
                 page.Children.Add(why);
@@ -468,7 +468,7 @@ namespace LandscapeSuite.UI
             return page;
         }
 
-        TextBlock Lt2(string t, double size, string brush)
+        TextBlock TrimmedText(string t, double size, string brush)
         {
             return new TextBlock { Text = t ?? "", FontSize = size, Foreground = Hn.Br(this, brush), TextTrimming = TextTrimming.CharacterEllipsis };
         }

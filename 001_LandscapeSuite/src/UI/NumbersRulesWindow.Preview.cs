@@ -25,7 +25,7 @@ namespace LandscapeSuite.UI
             // When the shown sheet is not in the set, the position label falls back to index 0
             // rather than -1.
             int ix = Math.Max(0, _set.IndexOf(shown));
-            var pos = Lt2(RulesFace.Of(ix, _set.Count), 11, "HnInk2");
+            var pos = TrimmedText(RulesFace.Of(ix, _set.Count), 11, "HnInk2");
             pos.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             pos.Margin = new Thickness(6, 0, 0, 0);
             pos.MinWidth = 46;
@@ -39,7 +39,7 @@ namespace LandscapeSuite.UI
             bar.Children.Add(pos);
             bar.Children.Add(next);
             bar.Children.Add(prev);
-            var lab = Lt2("Showing", 11, "HnInk2");
+            var lab = TrimmedText("Showing", 11, "HnInk2");
             lab.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             lab.Margin = new Thickness(0, 0, 5, 0);
             DockPanel.SetDock(lab, Dock.Left);
@@ -85,17 +85,17 @@ namespace LandscapeSuite.UI
                     var r = row;
                     var line = new DockPanel { LastChildFill = true,
                         Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand };
-                    var key = Lt2(row.Key, 11.5, "HnInk");
+                    var key = TrimmedText(row.Key, 11.5, "HnInk");
                     key.Width = 52; key.FontWeight = FontWeights.SemiBold;
                     DockPanel.SetDock(key, Dock.Left);
                     line.Children.Add(key);
                     if (row.Changes)
                     {
-                        var ch = Lt2("changes", 10.5, "HnSelInk");
+                        var ch = TrimmedText("changes", 10.5, "HnSelInk");
                         DockPanel.SetDock(ch, Dock.Right);
                         line.Children.Add(ch);
                     }
-                    line.Children.Add(Lt2(row.Title, 11.5, "HnInk"));
+                    line.Children.Add(TrimmedText(row.Title, 11.5, "HnInk"));
                     var item = new Border { Child = line,
                         Padding = new Thickness(8, 4, 8, 4),
                         BorderBrush = Hn.Br(this, "HnRowLine"),
@@ -109,7 +109,7 @@ namespace LandscapeSuite.UI
                     };
                     list.Children.Add(item);
                 }
-                var tail = Lt2(typed.Trim().Length > 0
+                var tail = TrimmedText(typed.Trim().Length > 0
                     ? RulesFace.FindLine(found.Count, rows.Count, typed)
                       + " · type a number, a title or a word like “hard”"
                     : rows.Count + " sheets · type to find", 10.5, "HnInk3");
@@ -443,13 +443,13 @@ namespace LandscapeSuite.UI
             var back = Hn.BtnSmall(this, "‹ Back to the Sheet", () => { _list = false; RenderRight(); });
             DockPanel.SetDock(back, Dock.Left);
             head.Children.Add(back);
-            var hd = Lt2(RulesFace.ListHead(rows.Count, changed, kept), 12, "HnInk");
+            var hd = TrimmedText(RulesFace.ListHead(rows.Count, changed, kept), 12, "HnInk");
             hd.Margin = new Thickness(8, 0, 0, 0);
             hd.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             head.Children.Add(hd);
             DockPanel.SetDock(head, Dock.Top);
             grid.Children.Add(head);
-            var colh = Lt2(rev
+            var colh = TrimmedText(rev
                 ? "Sheet · Number · Next letter: today → with this choice"
                 : "Sheet · Number today → with this choice",
                 10, "HnInk3");
@@ -463,7 +463,7 @@ namespace LandscapeSuite.UI
                 {
                     Background = Hn.Br(this, "HnPanel"),
                     Padding = new Thickness(6, 3, 6, 3),
-                    Child = Lt2(g.Key + "   " + g.Value.Count, 10.5, "HnInk2")
+                    Child = TrimmedText(g.Key + "   " + g.Value.Count, 10.5, "HnInk2")
                 });
                 foreach (var r in g.Value) group.Children.Add(ListRow(r, rev));
             }
@@ -483,18 +483,18 @@ namespace LandscapeSuite.UI
             line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
             line.ColumnDefinitions.Add(new ColumnDefinition());
             bool differs = rev ? r.Differs : r.Changes;
-            var key = Lt2(r.Key, 10.5, "HnInk2");
+            var key = TrimmedText(r.Key, 10.5, "HnInk2");
             key.FontWeight = FontWeights.SemiBold;
             key.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             line.Children.Add(key);
             // For numbers, a sheet with no number today shows its number before the choice.
-            var now = Lt2(rev ? r.Today : (r.Today.Length > 0 ? r.Today : r.Before), 10.5,
+            var now = TrimmedText(rev ? r.Today : (r.Today.Length > 0 ? r.Today : r.Before), 10.5,
                 differs ? "HnInk" : "HnInk3");
             now.FontFamily = new FontFamily("Consolas");
             now.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             Grid.SetColumn(now, 1);
             line.Children.Add(now);
-            var arrow = Lt2(rev ? "" : "→", 10.5, "HnInk3");
+            var arrow = TrimmedText(rev ? "" : "→", 10.5, "HnInk3");
             arrow.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             Grid.SetColumn(arrow, 2);
             line.Children.Add(arrow);
@@ -502,11 +502,11 @@ namespace LandscapeSuite.UI
             if (rev)
             {
                 var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
-                    Children = { Lt2(r.Before + " → ", 10.5, "HnInk2") } };
-                var nxt = Lt2(r.After, 10.5, differs ? "HnSelInk" : "HnInk2");
+                    Children = { TrimmedText(r.Before + " → ", 10.5, "HnInk2") } };
+                var nxt = TrimmedText(r.After, 10.5, differs ? "HnSelInk" : "HnInk2");
                 nxt.FontWeight = FontWeights.Bold;
                 sp.Children.Add(nxt);
-                sp.Children.Add(Lt2("   " + r.Why, 10, "HnInk3"));
+                sp.Children.Add(TrimmedText("   " + r.Why, 10, "HnInk3"));
                 tail = sp;
             }
             else
@@ -515,8 +515,8 @@ namespace LandscapeSuite.UI
                 // of the new number.
                 string mk = RulesFace.Mark(r);
                 var t = (mk.Length > 0)
-                    ? Lt2("the same   " + mk, 10, "HnAmber")
-                    : Lt2(r.Differs ? r.After : "the same", 10.5,
+                    ? TrimmedText("the same   " + mk, 10, "HnAmber")
+                    : TrimmedText(r.Differs ? r.After : "the same", 10.5,
                          differs ? "HnSelInk" : "HnInk3");
                 if (mk.Length == 0) t.FontFamily = new FontFamily("Consolas");
                 tail = t;
