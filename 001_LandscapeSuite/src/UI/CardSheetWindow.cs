@@ -410,7 +410,7 @@ namespace LandscapeSuite.UI
             host.Children.Add(b);
         }
 
-        private static StackPanel Hv2(UIElement a, UIElement b)
+        private static StackPanel Beside(UIElement a, UIElement b)
         {
             return new StackPanel
             {
