@@ -409,7 +409,7 @@ namespace LandscapeSuite.UI
             return true;
         }
 
-        // ── the placed-block variant head (Workflows §17) ───────
+        // ── the placed-block variant head ───────
         private bool IsHardVariantCard()
         {
             // Only the Hardscape placed or variant card qualifies. Raw, soft and placement-mode

@@ -16,24 +16,24 @@ using LandscapeSuite.Drawing;
 namespace LandscapeSuite.UI
 {
     /// <summary>
-    /// Choose how one floor pattern is laid (s213): its direction, its start, its joints,
+    /// Choose how one floor pattern is laid: its direction, its start, its joints,
     /// its mix and what it is laid on, area by area, over a picture that is panned, zoomed
     /// and dragged.
     /// </summary>
     public partial class LayWindow : Window
     {
-        private LayWindow.Lag _lag = new LayWindow.Lag();        // long counts run off the clock, and the answer waits to be used (s395)
+        private LayWindow.Lag _lag = new LayWindow.Lag();        // long counts run off the clock, and the answer waits to be used
         readonly Dictionary<string, LayCount.SolveResult> _bestSeen = new Dictionary<string, LayCount.SolveResult>(StringComparer.Ordinal); // what Try Best Joints found, the start it carries, so the next draw reuses it
-        string _view = "draw";                           // what the drawing shows (s304): "draw" fills each colour as it prints, "pres" in its own colour
-        FollowChoice _follow = new FollowChoice();       // the lit area's follow choice (s241)
+        string _view = "draw";                           // what the drawing shows: "draw" fills each colour as it prints, "pres" in its own colour
+        FollowChoice _follow = new FollowChoice();       // the lit area's follow choice
 
-        readonly List<Pick> _picks = new List<Pick>();   // one per Lay (s212): its role, its mode, its choice, its count, its buttons
+        readonly List<Pick> _picks = new List<Pick>();   // one per Lay: its role, its mode, its choice, its count, its buttons
         readonly double _usign = 1.0;                    // the UCS's own reflection, ±1: an object-space vector is world·_usign, so the whole-site stroke test and the drawn marks spin the SAME way
 
         // ---- the CHOICE for the lit area (edit in rows; stored on its pick on switch) ----
         string _as = "true";                             // "true" | "hatch"
         string _dir = "0", _start = "edge";
-        string _lit = "as";                              // the group the vocabulary leads with (s304)
+        string _lit = "as";                              // the group the vocabulary leads with
         int _edge = -1;                                  // when Start is an edge: which one; -1 for none
         bool _cuts = true;
         readonly Dictionary<string, bool> _fold = new Dictionary<string, bool>();
@@ -83,7 +83,7 @@ namespace LandscapeSuite.UI
             // Load must run before the vocabulary lead is set, so a set of areas leads with
             // "areas" while a single area keeps the lead Load left.
             Load(0);
-            if (_nAreas > 1) _lit = "areas";                     // a set was picked: it leads the vocabulary (s304); one area keeps variant as the only caption
+            if (_nAreas > 1) _lit = "areas";                     // a set was picked: it leads the vocabulary; one area keeps variant as the only caption
             UnitText.Text = _unit;
             BuildViewSeg();
 
@@ -92,7 +92,7 @@ namespace LandscapeSuite.UI
             // pan and zoom.
             Stage.SizeChanged += (s, e) => { if (!_fitted && Stage.ActualWidth > 0) Fit(); Draw(); };
             Stage.MouseWheel += Stage_Wheel;
-            Hn.SetOwnsWheel(Stage, true);                            // the drawing's wheel is its zoom (s375)
+            Hn.SetOwnsWheel(Stage, true);                            // the drawing's wheel is its zoom
             // Escape is taken only while a count runs, so at other times it reaches the window as
             // usual.
             PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape && _counting) { StopCount(); e.Handled = true; } };
@@ -115,10 +115,10 @@ namespace LandscapeSuite.UI
             new System.Windows.Interop.WindowInteropHelper(this).Owner = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
         }
 
-        // a Lay's own buttons start where its SAVED choices are (s212)
+        // a Lay's own buttons start where its SAVED choices are
         Pick NewPick(LayPlacer.Lay lay)
         {
-            // every Lay starts on the mix its area saved (s392)
+            // every Lay starts on the mix its area saved
             Pick p = new Pick { Lay = lay, Mix = StartMix(lay.Floor) };
             LayPlacer.Target t = lay.Floor;
             // the saved choice of the area, if it was laid
@@ -130,7 +130,7 @@ namespace LandscapeSuite.UI
                 p.Start = r.Start ?? "edge";
                 p.Edge = r.StartEdge;
                 // the saved direction is read in the UCS it was saved in and cast into this
-                // drawing's (s293); when the cast changes it, the note says where it was laid
+                // drawing's; when the cast changes it, the note says where it was laid
                 string dFrame; double dFrameAngle;
                 // A record with no saved UCS angle reads as 0, so a missing value never carries
                 // NaN into the frame cast.
@@ -156,11 +156,11 @@ namespace LandscapeSuite.UI
                 // record never sets a point.
                 if (TryPt(r.StartRef, out pt)) p.Point = pt;
             }
-            // the follow's own choice, if the area was laid with it (s241)
+            // the follow's own choice, if the area was laid with it
             if (t.Laid && t.Record != null && t.Record.Dir == "follow")
             { p.Dir = "follow"; p.LaidNote = null; p.Follow = t.Record.Follow != null ? t.Record.Follow.Copy() : new FollowChoice(); }
 
-            // "Laid On" starts at what the area saved, matched by its saved id and name among the variant's build-ups (s414)
+            // "Laid On" starts at what the area saved, matched by its saved id and name among the variant's build-ups
             LayPlacer.Target rep = lay.Areas.Count > 0 ? lay.Areas[0] : t;
             // The first area of the Lay stands for all of them; with no areas the floor itself is
             // used.
@@ -179,7 +179,7 @@ namespace LandscapeSuite.UI
             return rep != null ? rep.BuildUps : new List<BuildUp>();
         }
 
-        // the Laid On group (s414): the variant's build-ups, and a note when the saved one is gone
+        // the Laid On group: the variant's build-ups, and a note when the saved one is gone
         Border LaidOnGroup()
         {
             List<BuildUp> sk = Stacks();
@@ -196,7 +196,7 @@ namespace LandscapeSuite.UI
             return Grp("laidon", "Laid On", _laidOn ?? "", null, Stack(Pad(row), note));
         }
 
-        // put one Lay's own state in the window (s212)
+        // put one Lay's own state in the window
         void Load(int i)
         {
             Pick p = _picks[i]; LayPlacer.Lay L = p.Lay;
@@ -212,9 +212,9 @@ namespace LandscapeSuite.UI
             _laidNote = p.LaidNote;
             // Clearing the key forces EnsureMixTiles to rebuild, since the tiles held belong to
             // the floor shown before.
-            _mix = p.Mix; _mixKey = null;     // the tiles belong to the floor on screen: the next redraw builds them for THIS one (s352)
-            _laidOn = p.LaidOn;                      // the area's carried Laid On pick (s414)
-            _h1Fams = null; _h2Fams = null;                // the new floor's names are not yet seen over (s316 memo)
+            _mix = p.Mix; _mixKey = null;     // the tiles belong to the floor on screen: the next redraw builds them for THIS one
+            _laidOn = p.LaidOn;                      // the area's carried Laid On pick
+            _h1Fams = null; _h2Fams = null;                // the new floor's names are not yet seen over
             // These are cleared so a note or release from the previous floor cannot show on this
             // one.
             _released = null; _movedNote = null;
@@ -225,7 +225,7 @@ namespace LandscapeSuite.UI
             SetTitle();
         }
 
-        // save the lit area's rows onto its Lay (s212), and its count if it has one
+        // save the lit area's rows onto its Lay, and its count if it has one
         void Save()
         {
             // An out-of-range index makes Save do nothing, so a call before any Lay is loaded is
@@ -236,14 +236,14 @@ namespace LandscapeSuite.UI
             p.JointOwn = _jointOwn; p.GapOwn = _gapOwn;
             p.Dir = _dir; p.Angle = _angle; p.Start = _start; p.Point = _point; p.Edge = _edge;
             p.LaidNote = _laidNote;
-            p.Mix = _mix;                                         // the mix rides with the area it was set on (s352… s392 persists it)
-            p.LaidOn = _laidOn;                                   // Laid On rides with the area, like its mix (s414)
+            p.Mix = _mix;                                         // the mix rides with the area it was set on
+            p.LaidOn = _laidOn;                                   // Laid On rides with the area, like its mix
             p.Follow = _follow.Copy();
             // A count is kept only for a true-size lay with a spec and no refusal; in every other
             // case the stored start and count are cleared, so a stale count cannot ride with a
             // changed choice.
             if (_as == "true" && _refusal == null && _spec != null) {
-                // a count found live, or an estimate where none could be counted (s302), is kept with its start
+                // a count found live, or an estimate where none could be counted, is kept with its start
                 if (_c != null || _estimated) { p.Place = _place; p.BestKnown = _bestKnown; p.Count = _c; }
                 else { p.Place = null; p.BestKnown = false; p.Count = null; }
             }
@@ -259,7 +259,7 @@ namespace LandscapeSuite.UI
             // being switched to.
             Save();
             _cur = i; Load(i);
-            _lit = "areas";                                // a switch is the user's own pick of an area (s304) — the vocabulary locates the area it is about
+            _lit = "areas";                                // a switch is the user's own pick of an area — the vocabulary locates the area it is about
             Recompute();
         }
 
@@ -271,12 +271,12 @@ namespace LandscapeSuite.UI
                                  : "Lay — " + _nAreas + " Areas" + (_picks.Count > 1 ? " in " + _picks.Count + " Lays" : ", One Floor");
         }
 
-        // one Lay's OWN choice as the returned record (s212) — its buttons, its mix
+        // one Lay's OWN choice as the returned record — its buttons, its mix
         // and build-up, and NO count
         LayPlacer.Choice ChoiceOf(Pick p)
         {
             LaySpec sp = p.Lay.Floor.Facts != null ? p.Lay.Floor.Facts.Spec : null;
-            // the area's OWN two-line controls (s243): when two lines are asked for and
+            // the area's OWN two-line controls: when two lines are asked for and
             // there is no own gap, the spec's gap is used AS the value written
             LayPlacer.Choice c = new LayPlacer.Choice
             {
@@ -285,7 +285,7 @@ namespace LandscapeSuite.UI
                 Joint = p.JointOwn,
                 Gap = p.GapOwn,
                 Edge = p.Edge,
-                // the mix and the build-up are the AREA's own choices, copied out of the pick (s392, s445)
+                // the mix and the build-up are the AREA's own choices, copied out of the pick
                 Mix = p.Mix != null ? p.Mix.Copy() : null,
                 LaidOn = p.LaidOn
             };
@@ -294,19 +294,19 @@ namespace LandscapeSuite.UI
             // above zero, 3.0 is written.
             if (c.TrueSize && c.Joint == "two" && !c.Gap.HasValue)
                 c.Gap = (sp != null && sp.Gap > 0) ? sp.Gap : 3.0;
-            // "Best Cuts" (s333) carries the joints Try Best Joints found, as the START it uses — the same start every count uses; without one it is the old "Best Cuts"
+            // "Best Cuts" carries the joints Try Best Joints found, as the START it uses — the same start every count uses; without one it is the old "Best Cuts"
             if (c.TrueSize && c.Start == "best" && p.BestKnown && p.Place.HasValue) c.Place = p.Place;
             return c;
         }
 
-        // why the lit area is laid with others, or by itself (s331)
+        // why the lit area is laid with others, or by itself
         string WhyText()
         {
             Pick p = _picks[_cur]; LayPlacer.Lay L = p.Lay;
             Func<List<LayPlacer.Target>, string> joinNames = xs => string.Join(" and ", xs.Select(x => x.Name ?? "an area"));
             if (L.Areas.Count > 1)
             {
-                // areas the selection did not hold but that joined the floor are named (s313)
+                // areas the selection did not hold but that joined the floor are named
                 if (L.Added.Count > 0)
                     return joinNames(L.Added) + (L.Added.Count > 1 ? " were" : " was") + " not in your selection: laid as one floor with " + joinNames(L.Areas.Where(x => !L.Added.Contains(x)).ToList())
                          + ", so " + (L.Added.Count > 1 ? "they are" : "it is") + " here too. Lay Separately to change one alone.";
@@ -324,7 +324,7 @@ namespace LandscapeSuite.UI
             return (t0.Name ?? "The area") + " is laid on its own.";
         }
 
-        // ONE row (s212): the Lay's pattern and size, and its pieces — counted, or estimated from its area
+        // ONE row: the Lay's pattern and size, and its pieces — counted, or estimated from its area
         string RowLine(Pick p)
         {
             LayWindow.Pick P = p;
@@ -339,7 +339,7 @@ namespace LandscapeSuite.UI
             return pat;
         }
 
-        // ---- the mix (s351/s352) ----
+        // ---- the mix ----
         // the start tiles and the colour each gives, built for the floor, start and mix on
         // screen and kept while those hold, so a redraw with nothing changed solves nothing
         void EnsureMixTiles()

@@ -13,7 +13,7 @@ using LandscapeSuite.Data;
 namespace LandscapeSuite.UI
 {
     /// <summary>
-    /// The ONE RULES window (spec 4: "ONE RULES WINDOW, TWO OFFICES, AND THE ANSWER").
+    /// The ONE RULES window.
     ///
     /// Every gap between what this PROJECT is set to and what the OFFICE holds is shown
     /// HERE, the matching rule on the wall lights up, and a gap is created ONLY by a click.
@@ -217,7 +217,7 @@ namespace LandscapeSuite.UI
             Section(sp, "The Frame", null, frame);
         }
 
-        /// <summary>The OFFICE tab: a project's rules against the office's, and the other way round (spec 4).</summary>
+        /// <summary>The OFFICE tab: a project's rules against the office's, and the other way round.</summary>
         void OfficeTab(StackPanel sp)
         {
             // The project code names the set, falling back to the project name when the code is
