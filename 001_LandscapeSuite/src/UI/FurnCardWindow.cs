@@ -883,8 +883,7 @@ namespace LandscapeSuite.UI
             var i = Array.IndexOf(words, cur);
             // A current value not among the words shows the first one; a pick writes the word,
             // keeps it and rebuilds so the picture and rows follow.
-            var jg = _f.Joined(words, i < 0 ? 0 : i, x => { _p.S[key] = words[x]; Keep(); Build(); });
-            return jg;
+            return _f.Joined(words, i < 0 ? 0 : i, x => { _p.S[key] = words[x]; Keep(); Build(); });
         }
 
         private void ShapeGroup(BlockSize z)

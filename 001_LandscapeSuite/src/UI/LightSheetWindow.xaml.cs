@@ -560,8 +560,7 @@ public partial class LightSheetWindow : Window {
 			// A code's own angle (set on this project) decides the drawn cone.
 			try { if (v != null) { double set = Db.GetBeamAngle(v.Id); if (set > 0) deg = set; } } catch { }
 			var scene = LightBeamPic.Draw(this, kind, deg, cct, lm, ip, this.IsRun, 320, 261);
-			var host = new Border { Margin = new Thickness(0, 4, 0, 0), Child = scene };
-			return host;
+			return new Border { Margin = new Thickness(0, 4, 0, 0), Child = scene };
 		} catch (Exception ex) {
 			Fault.Note("LightSheetWindow — the beam was not drawn", ex);
 			return new TextBlock { Text = "The beam could not be drawn.", Foreground = Br("HnAmber"), Margin = new Thickness(8) };
