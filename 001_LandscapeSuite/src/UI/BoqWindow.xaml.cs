@@ -27,16 +27,12 @@ using WpfCombo = System.Windows.Controls.ComboBox;
 using WpfContextMenu = System.Windows.Controls.ContextMenu;
 using WpfCursor = System.Windows.Input.Cursors;
 using WpfDock = System.Windows.Controls.Dock;
-using WpfForm = System.Windows.Controls.Grid;
-using WpfFormatException = System.FormatException;
 using WpfMenu = System.Windows.Controls.MenuItem;
 using WpfPanel = System.Windows.Controls.StackPanel;
 using WpfRow = System.Windows.Controls.RowDefinition;
 using WpfSave = Microsoft.Win32.SaveFileDialog;
 using WpfSelection = System.Windows.Controls.SelectionChangedEventArgs;
 using WpfSeparator = System.Windows.Controls.Separator;
-using WpfSlot = System.Windows.Media.SolidColorBrush;
-using WpfSplit = System.Windows.Controls.Border;
 using WpfText = System.Windows.Controls.TextBlock;
 
 namespace LandscapeSuite.UI
@@ -478,7 +474,7 @@ namespace LandscapeSuite.UI
 
         private static Brush Frozen(string hex)
         {
-            var b = new WpfSlot((WpfColor)ColorConverter.ConvertFromString(hex));
+            var b = new SolidColorBrush((WpfColor)ColorConverter.ConvertFromString(hex));
             b.Freeze();
             return b;
         }
@@ -579,7 +575,7 @@ namespace LandscapeSuite.UI
                 if (v > 0 && grand > 0)
                 {
                     Stack.ColumnDefinitions.Add(new WpfColumn { Width = new GridLength(v / grand, GridUnitType.Star) });
-                    var seg = new WpfSplit
+                    var seg = new Border
                     {
                         Background = SectionBrush(s), Margin = new Thickness(0, 0, 2, 0),
                         Cursor = WpfCursor.Hand, ToolTip = s + " · " + BoqVm.Money(v), Tag = s
@@ -594,7 +590,7 @@ namespace LandscapeSuite.UI
             if (blankValue > 0 && grand > 0)
             {
                 Stack.ColumnDefinitions.Add(new WpfColumn { Width = new GridLength(blankValue / grand, GridUnitType.Star) });
-                var ghost = new WpfSplit
+                var ghost = new Border
                 {
                     Background = HatchBrush, BorderBrush = GhostEdge, BorderThickness = new Thickness(1),
                     ToolTip = blank + " blank line" + (blank == 1 ? "" : "s") + " — not in the total"
@@ -627,7 +623,7 @@ namespace LandscapeSuite.UI
         private UIElement LegendEntry(Brush swatch, bool dashed, string name, string value, bool amber, string section)
         {
             var p = new WpfPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0), Cursor = section != null ? WpfCursor.Hand : WpfCursor.Arrow, Tag = section };
-            p.Children.Add(new WpfSplit
+            p.Children.Add(new Border
             {
                 Width = 9, Height = 9, Background = swatch, Margin = new Thickness(0, 0, 6, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -752,7 +748,7 @@ namespace LandscapeSuite.UI
                 var lines = _rows.Where(r => !r.IsSection && r.Section == secKey).ToList();
 
                 var head = new DockPanel { Height = 30, Margin = new Thickness(0, 8, 0, 6), LastChildFill = true };
-                var swatch = new WpfSplit
+                var swatch = new Border
                 {
                     Width = 4, Height = 14, Background = SectionBrush(secKey), Margin = new Thickness(0, 0, 10, 0),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center
@@ -789,14 +785,14 @@ namespace LandscapeSuite.UI
                 _tables.Add(g);
 
                 // 6d733d6473e6 — the table's own outer edge, one line round it.
-                var wrap = new WpfSplit { BorderBrush = Hn.Br(this, "HnEdge2"), BorderThickness = new Thickness(1), Child = g };
+                var wrap = new Border { BorderBrush = Hn.Br(this, "HnEdge2"), BorderThickness = new Thickness(1), Child = g };
 
                 int row = 0;
                 // Header row: the column names, each with a grip to drag or fit.
                 g.RowDefinitions.Add(new WpfRow { Height = new GridLength(24) });
                 Hn.Col[] widths = Cols();
                 for (int i = 0; i < widths.Length; i++) {
-                    var cell = new WpfForm();
+                    var cell = new Grid();
                     // Columns from Qty (index 3) onward have right-aligned headers, matching their
                     // figures.
                     cell.Children.Add(HeadText(widths[i].Head, i >= 3));
@@ -845,7 +841,7 @@ namespace LandscapeSuite.UI
                     Cell(g, row, 2, Plain(line.Unit ?? "", "HnInk3"), null);
                     Cell(g, row, 3, Mono(line.QtyText, "HnInk", true), null);
 
-                    var rateCell = new WpfForm { Margin = new Thickness(4, 0, 4, 0) };
+                    var rateCell = new Grid { Margin = new Thickness(4, 0, 4, 0) };
                     var box = Hn.Number(new WpfBox
                     {
                         Height = 24, FontSize = 11.5, TextAlignment = TextAlignment.Right,
@@ -932,7 +928,7 @@ namespace LandscapeSuite.UI
 
         private Border Cell(Grid g, int row, int col, UIElement content, Brush background, int span)
         {
-            var b = new WpfSplit
+            var b = new Border
             {
                 BorderBrush = GridLine, BorderThickness = new Thickness(0, 0, 1, 1),
                 Background = background, Child = content
