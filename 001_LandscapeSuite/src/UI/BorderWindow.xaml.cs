@@ -11,7 +11,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using AcView = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using LandscapeSuite.Annotation;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Borders;
@@ -110,7 +110,7 @@ namespace LandscapeSuite.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetOwner()
         {
-            new WindowInteropHelper(this).Owner = AcView.MainWindow.Handle;
+            new WindowInteropHelper(this).Owner = AcApp.MainWindow.Handle;
         }
 
         private static string N(double v) { return Math.Round(v, 1).ToString("0.#", Inv); }

@@ -9,7 +9,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
-using DWinMedia = System.Windows.Media;
+using Media = System.Windows.Media;
 using AcGeom = Autodesk.AutoCAD.Geometry;
 
 namespace LandscapeSuite.UI
@@ -181,11 +181,11 @@ namespace LandscapeSuite.UI
 
         private static readonly System.Globalization.CultureInfo AccInv = System.Globalization.CultureInfo.InvariantCulture;
         private static readonly System.Globalization.CultureInfo KerbInv = System.Globalization.CultureInfo.InvariantCulture;
-        private static readonly DWinMedia.Brush LtInk = new DWinMedia.SolidColorBrush(DWinMedia.Color.FromRgb(232, 230, 225));
-        private static readonly DWinMedia.Brush LtDim = new DWinMedia.SolidColorBrush(DWinMedia.Color.FromRgb(155, 152, 145));
-        private static readonly DWinMedia.Brush LtGreen = new DWinMedia.SolidColorBrush(DWinMedia.Color.FromRgb(127, 176, 105));
-        private static readonly DWinMedia.Brush LtLine = new DWinMedia.SolidColorBrush(DWinMedia.Color.FromRgb(62, 62, 62));
-        private static readonly DWinMedia.Brush PBad = Hex("#E08A7E");
+        private static readonly Media.Brush LtInk = new Media.SolidColorBrush(Media.Color.FromRgb(232, 230, 225));
+        private static readonly Media.Brush LtDim = new Media.SolidColorBrush(Media.Color.FromRgb(155, 152, 145));
+        private static readonly Media.Brush LtGreen = new Media.SolidColorBrush(Media.Color.FromRgb(127, 176, 105));
+        private static readonly Media.Brush LtLine = new Media.SolidColorBrush(Media.Color.FromRgb(62, 62, 62));
+        private static readonly Media.Brush PBad = Hex("#E08A7E");
         private static readonly string[] FactWords = new string[] { "Size", "Laying Pattern", "Finish", "Colour", "Application" };
 
         private class CardCat
@@ -212,19 +212,19 @@ namespace LandscapeSuite.UI
             /// <summary>
             /// Missing symbols are drawn in amber and all others in the normal light ink.
             /// </summary>
-            public DWinMedia.Brush NameBrush { get { return Missing ? MissingInk : NormalInk; } }
+            public Media.Brush NameBrush { get { return Missing ? MissingInk : NormalInk; } }
 
-            private static DWinMedia.Brush Ink(byte r, byte g, byte b)
+            private static Media.Brush Ink(byte r, byte g, byte b)
             {
-                var brush = new DWinMedia.SolidColorBrush(DWinMedia.Color.FromRgb(r, g, b));
+                var brush = new Media.SolidColorBrush(Media.Color.FromRgb(r, g, b));
                 // Frozen brushes cannot change, which lets the two shared inks be used by every
                 // option.
                 brush.Freeze();
                 return brush;
             }
 
-            private static readonly DWinMedia.Brush NormalInk = Ink(232, 230, 225);
-            private static readonly DWinMedia.Brush MissingInk = Ink(216, 165, 75);
+            private static readonly Media.Brush NormalInk = Ink(232, 230, 225);
+            private static readonly Media.Brush MissingInk = Ink(216, 165, 75);
         }
 
         private class BandHit
@@ -256,12 +256,12 @@ namespace LandscapeSuite.UI
         {
             public string Key;
             public string SwatchPath;
-            private DWinMedia.ImageSource _swatch;
+            private Media.ImageSource _swatch;
 
             public string Props { get; set; }
             public string Usage { get; set; }
 
-            public DWinMedia.ImageSource Swatch
+            public Media.ImageSource Swatch
             {
                 get { return _swatch; }
                 set

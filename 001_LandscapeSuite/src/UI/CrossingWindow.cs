@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using WpfI = System.Windows.Interop.WindowInteropHelper;
+using System.Windows.Interop;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Access;
 using LandscapeSuite.Core.Borders;
@@ -117,7 +117,7 @@ namespace LandscapeSuite.UI
         // is no reason to be missing.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void SetOwner()
-            => new WpfI(this).Owner = Autodesk.AutoCAD.ApplicationServices.Core
+            => new WindowInteropHelper(this).Owner = Autodesk.AutoCAD.ApplicationServices.Core
                 .Application.MainWindow.Handle;
 
         private static CrossingRecord Copy(CrossingRecord r)
