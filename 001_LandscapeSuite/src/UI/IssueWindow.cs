@@ -240,7 +240,7 @@ namespace LandscapeSuite.UI
             try
             {
                 // Without a title block template the roles are read with a null Teach.
-                var teach = _tbt != null ? _tbt.Teach : null;
+                var teach = _tbTemplate != null ? _tbTemplate.Teach : null;
                 _roles = LandscapeSuite.Core.TitleBlocks.TbIssued.Roles(teach);
                 LandscapeSuite.Data.ProjectRevision last;
                 _lastNames = LandscapeSuite.Core.TitleBlocks.TbIssued.LastSetNames(

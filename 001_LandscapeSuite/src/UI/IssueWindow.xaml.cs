@@ -12,12 +12,12 @@ namespace LandscapeSuite.UI
         private System.Windows.Controls.TextBlock _nameText;
         private System.Windows.Controls.TextBlock _nameHint;
         private System.Windows.Controls.TextBox _clientRef;
-        private LandscapeSuite.Core.SendOut.SendCheck.Result _sc;
+        private LandscapeSuite.Core.SendOut.SendCheck.Result _sendCheck;
         private string _openAfter;
-        private LandscapeSuite.Core.TitleBlocks.TbCheck.SheetsCheck _tbc;
-        private LandscapeSuite.Core.TitleBlocks.TbTemplate _tbt;
+        private LandscapeSuite.Core.TitleBlocks.TbCheck.SheetsCheck _tbCheck;
+        private LandscapeSuite.Core.TitleBlocks.TbTemplate _tbTemplate;
         private System.Windows.Controls.StackPanel _writes;
-        private LandscapeSuite.Core.IssueName.Facts _nf;
+        private LandscapeSuite.Core.IssueName.Facts _nameFacts;
         private LandscapeSuite.Core.IssueName.Rules _rules;
         private readonly SheetOps.IssueCheck _c;
         private readonly string _lastPurpose;
@@ -328,9 +328,9 @@ namespace LandscapeSuite.UI
             if (_nameText != null) _nameText.Text = _issueName;
             if (_nameHint != null)
                 _nameHint.Text = "Issue " + _issueNo.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                                 + (_nf != null && _nf.Stage.Length > 0
+                                 + (_nameFacts != null && _nameFacts.Stage.Length > 0
                                       ? (_c.Own ? " · the next set revision in " : " · the letter typed above, in ")
-                                        + _nf.Stage
+                                        + _nameFacts.Stage
                                       : " · the project has no stage yet")
                                  + " · given, not typed · Sheets ▸ Numbers and Revisions names it";
             // The status words follow the name, so any change that renames also refreshes them.
@@ -344,7 +344,7 @@ namespace LandscapeSuite.UI
             {
                 var rules = _rules ?? LandscapeSuite.Core.IssueName.Current();
                 // Before a plan exists, the status is built from the purpose alone.
-                var now = _nf ?? new LandscapeSuite.Core.IssueName.Facts
+                var now = _nameFacts ?? new LandscapeSuite.Core.IssueName.Facts
                 {
                     Purpose = Purposes[_purpose][0], PurposeCode = Purposes[_purpose][1],
                 };
@@ -363,10 +363,10 @@ namespace LandscapeSuite.UI
                 // trimmed and upper-cased.
                 string typedRev = _c.Own || _rev == null ? null
                                   : (_rev.Text ?? "").Trim().ToUpperInvariant();
-                _nf = LandscapeSuite.Core.IssueName.Plan(_c.P.Id, Purposes[_purpose][0], _rules, typedRev);
+                _nameFacts = LandscapeSuite.Core.IssueName.Plan(_c.P.Id, Purposes[_purpose][0], _rules, typedRev);
                 // An issue plan is project-wide and sheet-independent.
-                _issueName = _nf.Name;
-                _issueNo = _nf.Number;
+                _issueName = _nameFacts.Name;
+                _issueNo = _nameFacts.Number;
                 Title = LandscapeSuite.Core.IssueName.WindowTitle(_issueName, _c.Own, _c.Partial);
             }
             catch (System.Exception ex) { LandscapeSuite.Core.Fault.Note("IssueWindow.Rename", ex); }
@@ -461,13 +461,13 @@ namespace LandscapeSuite.UI
         {
             var prior = System.Windows.Input.Mouse.OverrideCursor;
             System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
-            try { _sc = LandscapeSuite.Drawing.SendCheckRead.Check(SendSheets(), Listed(), _send); }
+            try { _sendCheck = LandscapeSuite.Drawing.SendCheckRead.Check(SendSheets(), Listed(), _send); }
             catch (System.Exception ex)
             {
                 LandscapeSuite.Core.Fault.Note("IssueWindow.RunSendCheck — the Check did not run", ex);
                 // Null reads as "not checked", shown as off; SendStops is false for it, and Go
                 // runs the check again before committing.
-                _sc = null;   // unverified, never silently passed
+                _sendCheck = null;   // unverified, never silently passed
             }
             finally { System.Windows.Input.Mouse.OverrideCursor = prior; }
         }
@@ -498,7 +498,7 @@ namespace LandscapeSuite.UI
         /// <summary>Whether The Check holds the issue back.</summary>
         bool SendStops()
         {
-            return _sc != null && _sc.AnyStops;
+            return _sendCheck != null && _sendCheck.AnyStops;
         }
 
         /// <summary>The Check, as a checks row: its counts, and The Check itself.</summary>
@@ -507,11 +507,11 @@ namespace LandscapeSuite.UI
             var open = Hn.BtnSmall(this, "The Check ›", OpenSendCheck);
             open.ToolTip = "Every xref of every sheet going out with its state, the fonts, the plot style, "
                            + "names past 255 and clashes — and the acts to put each right.";
-            if (_sc == null)
+            if (_sendCheck == null)
             { Hn.RowCell(this, g, "Xrefs and Fonts", Check("off",
                 "Not checked: the sheet files could not be read", "Check Again reads them again", null)); return; }
-            var stops = _sc.All.Where(r => r.Tone == LandscapeSuite.Core.SendOut.SendCheck.Tone.Stop).ToList();
-            string tone = stops.Count > 0 ? "bad" : (_sc.Amber > 0 ? "amber" : "ok");
+            var stops = _sendCheck.All.Where(r => r.Tone == LandscapeSuite.Core.SendOut.SendCheck.Tone.Stop).ToList();
+            string tone = stops.Count > 0 ? "bad" : (_sendCheck.Amber > 0 ? "amber" : "ok");
             string word;
             if (stops.Count > 0)
             {
@@ -521,21 +521,21 @@ namespace LandscapeSuite.UI
                      + "\nput them right in The Check (Point to the File…, Leave It Out of This Send), then Check Again";
             }
             else
-                word = LandscapeSuite.Core.SendOut.SendCheck.CheckedLine(_sc)
-                     + (_sc.Amber > 0 ? " · amber goes as described and is listed on the transmittal" : "");
-            Hn.RowCell(this, g, "Xrefs and Fonts", Check(tone, LandscapeSuite.Core.SendOut.SendCheck.CountLine(_sc), word, open));
+                word = LandscapeSuite.Core.SendOut.SendCheck.CheckedLine(_sendCheck)
+                     + (_sendCheck.Amber > 0 ? " · amber goes as described and is listed on the transmittal" : "");
+            Hn.RowCell(this, g, "Xrefs and Fonts", Check(tone, LandscapeSuite.Core.SendOut.SendCheck.CountLine(_sendCheck), word, open));
         }
 
         /// <summary>Open The Check — which acts on the Check, and what an Open & Fix did after.</summary>
         void OpenSendCheck()
         {
             // Opening The Check before it has run reads it first.
-            if (_sc == null) RunSendCheck();
+            if (_sendCheck == null) RunSendCheck();
             var report = LandscapeSuite.Core.SendOut.SendReport.FromCheck(
-                LandscapeSuite.Core.ProjectHomes.Word(_c.P), _issueName, _nf != null ? _nf.TransmittalNo : "", _sc);
+                LandscapeSuite.Core.ProjectHomes.Word(_c.P), _issueName, _nameFacts != null ? _nameFacts.TransmittalNo : "", _sendCheck);
             var acts = new SendCheckWindow.Acts
             {
-                Again = () => { RunSendCheck(); return _sc; },
+                Again = () => { RunSendCheck(); return _sendCheck; },
                 LeaveOut = r => LeaveOut(r),
                 PointTo = (owner, r) => PointTo(owner, r),
                 OpenFix = r => { _openAfter = r.HeldIn; },
@@ -544,7 +544,7 @@ namespace LandscapeSuite.UI
             try { w.Owner = this; } catch { }
             w.ShowDialog();
             // The window may have checked again; its last result replaces ours.
-            if (w.Report.Check != null) _sc = w.Report.Check;
+            if (w.Report.Check != null) _sendCheck = w.Report.Check;
             // Open & Fix closes this window first, then opens the drawing after the dialog has
             // unwound.
             if (!string.IsNullOrEmpty(_openAfter))
@@ -662,12 +662,12 @@ namespace LandscapeSuite.UI
             }
             // Without a template or a judgement there are no title blocks to write, and _targets
             // stays empty.
-            if (_tbc == null || _tbt == null) return;
+            if (_tbCheck == null || _tbTemplate == null) return;
             try
             {
                 // A drawing open in this session counts as open here; StateOf tells it from one
                 // that is missing or held elsewhere.
-                _targets = LandscapeSuite.Core.IssueWrites.Targets(UpSheets(), _tbc.Carrying,
+                _targets = LandscapeSuite.Core.IssueWrites.Targets(UpSheets(), _tbCheck.Carrying,
                     p => LandscapeSuite.Core.IssueWrites.StateOf(
                              p, x => LandscapeSuite.Core.DrawingFactsReader.OpenDocFor(x) != null));
             }
@@ -700,10 +700,10 @@ namespace LandscapeSuite.UI
                 Hn.RowCell(this, t, "The Record", Check("ok",
                     "Rev " + (stamp.Length > 0 ? stamp : "…") + " in Issues: what went out, "
                     + "the counts, the shown files", "kept in the project file", null));
-            if (_tbt == null)
+            if (_tbTemplate == null)
                 Hn.RowCell(this, t, "Title Blocks", Check("off",
                     "The project has no title block — nothing is written into the drawings", null, null));
-            else if (_tbc == null)
+            else if (_tbCheck == null)
                 Hn.RowCell(this, t, "Title Blocks", Check("off",
                     "Read once the drawings are closed", null, null));
             else if (_targets.Count == 0)
@@ -781,9 +781,9 @@ namespace LandscapeSuite.UI
                 (_pages != null && _pages.Count > 0 ? "written once the PDF is finished (a PUBLISH that fails writes none) · " : "") +
                 "on the Issues shelf beside the project file: Project Health's list as it stands, what was left and when", null));
             // Shown only when a transmittal number has been given, i.e. above 0.
-            if (_nf != null && _nf.Transmittal > 0)
+            if (_nameFacts != null && _nameFacts.Transmittal > 0)
                 Hn.RowCell(this, t, "Transmittal", Check("ok",
-                    _nf.TransmittalNo,
+                    _nameFacts.TransmittalNo,
                     "the project's running count of every sending, never reused · on the Issue Record, a Client Ref. under it when given",
                     null));
             _writes.Children.Add(t);
@@ -795,49 +795,49 @@ namespace LandscapeSuite.UI
         void TbRead()
         {
             // Cleared first so a failure below never leaves the last judgement in place.
-            _tbc = null;
+            _tbCheck = null;
             try
             {
-                _tbt = LandscapeSuite.Core.TitleBlocks.TbStore.Current();
-                if (_tbt == null) return;
+                _tbTemplate = LandscapeSuite.Core.TitleBlocks.TbStore.Current();
+                if (_tbTemplate == null) return;
                 // Not judged while a drawing stands in the way.
                 if (_c.Registered && _c.Blockers.Count > 0) return;
                 // Registered drawings are judged only when nothing blocks them.
-                _tbc = LandscapeSuite.Core.TitleBlocks.TbCheck.Sheets(_c.P, _tbt, _c.Picked, p => SheetOps.ReadFacts(p));
+                _tbCheck = LandscapeSuite.Core.TitleBlocks.TbCheck.Sheets(_c.P, _tbTemplate, _c.Picked, p => SheetOps.ReadFacts(p));
             }
             catch (Exception ex)
             {
                 LandscapeSuite.Core.Fault.Note("IssueWindow.TbRead — the title blocks were not judged", ex);
-                _tbc = null;
+                _tbCheck = null;
             }
         }
 
         /// <summary>True when a finding must hold the issue back.</summary>
         bool TbStops()
         {
-            return _tbc != null && LandscapeSuite.Core.TitleBlocks.TbCheck.AnyStops(_tbc.Findings);
+            return _tbCheck != null && LandscapeSuite.Core.TitleBlocks.TbCheck.AnyStops(_tbCheck.Findings);
         }
 
         /// <summary>The "Title Blocks" row inside The Check group.</summary>
         void TitleBlockRow(System.Windows.Controls.Grid g)
         {
-            if (_tbt == null)
+            if (_tbTemplate == null)
             { Hn.RowCell(this, g, "Title Blocks", Check("off", "The project has no title block", "Sheets ▸ The Title Block makes one", null)); return; }
-            if (_tbc == null)
+            if (_tbCheck == null)
             { Hn.RowCell(this, g, "Title Blocks", Check("off", "Judged once the drawings are closed", null, null)); return; }
             // Title blocks were read but none carry the suite's block: the first sheet is named
             // with a count of the rest.
-            if (_tbc.Checked == 0)
+            if (_tbCheck.Checked == 0)
             { Hn.RowCell(this, g, "Title Blocks", Check("off", "No sheet going out carries the suite's title block",
-                  _tbc.Without.Count > 0 ? _tbc.Without[0] + (_tbc.Without.Count > 1 ? " · and " + (_tbc.Without.Count - 1) + " more" : "") : null, null)); return; }
+                  _tbCheck.Without.Count > 0 ? _tbCheck.Without[0] + (_tbCheck.Without.Count > 1 ? " · and " + (_tbCheck.Without.Count - 1) + " more" : "") : null, null)); return; }
 
             var btns = new System.Windows.Controls.StackPanel
             { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            if (_tbc.ToFill.Count > 0)
+            if (_tbCheck.ToFill.Count > 0)
             {
                 var fill = Hn.BtnSmall(this, "Fill Them", () => FillThem());
-                fill.ToolTip = "Closes this window and brings the title blocks of " + _tbc.ToFill.Count
-                               + " drawing" + (_tbc.ToFill.Count == 1 ? "" : "s")
+                fill.ToolTip = "Closes this window and brings the title blocks of " + _tbCheck.ToFill.Count
+                               + " drawing" + (_tbCheck.ToFill.Count == 1 ? "" : "s")
                                + " up to their sources, each opened in front of you, saved and closed. "
                                + "Cells typed by hand are kept. Then Issue again.";
                 btns.Children.Add(fill);
@@ -849,21 +849,21 @@ namespace LandscapeSuite.UI
             btns.Children.Add(why);
 
             // Any stopping finding is bad; other findings amber; none ok.
-            var tone = TbStops() ? "bad" : (_tbc.Findings.Count == 0 ? "ok" : "amber");
+            var tone = TbStops() ? "bad" : (_tbCheck.Findings.Count == 0 ? "ok" : "amber");
             var lines = new List<string>();
-            foreach (var f in _tbc.Findings)
+            foreach (var f in _tbCheck.Findings)
             {
                 // At most four findings are listed; the rest are counted.
                 if (lines.Count >= 4) break;
                 lines.Add(f.Layout + " · " + f.Sentence + (f.Stops ? " — stops the issue" : ""));
             }
-            if (_tbc.Findings.Count > 4)
-                lines.Add("and " + (_tbc.Findings.Count - 4) + " more (Why It's Flagged lists them)");
-            string key = LandscapeSuite.Core.TitleBlocks.TbCheck.Count(_tbc.Findings) + " · "
-                         + _tbc.Checked + " sheet" + (_tbc.Checked == 1 ? "" : "s");
+            if (_tbCheck.Findings.Count > 4)
+                lines.Add("and " + (_tbCheck.Findings.Count - 4) + " more (Why It's Flagged lists them)");
+            string key = LandscapeSuite.Core.TitleBlocks.TbCheck.Count(_tbCheck.Findings) + " · "
+                         + _tbCheck.Checked + " sheet" + (_tbCheck.Checked == 1 ? "" : "s");
             string word = lines.Count > 0 ? string.Join("\n", lines.ToArray())
-                          : (_tbc.Without.Count > 0
-                              ? _tbc.Without.Count + " sheet(s) carry no title block of the suite"
+                          : (_tbCheck.Without.Count > 0
+                              ? _tbCheck.Without.Count + " sheet(s) carry no title block of the suite"
                               : "the date, the letter and the revision row are written by the issue");
             Hn.RowCell(this, g, "Title Blocks", Check(tone, key, word, null));
             Hn.RowCell(this, g, "", btns);
@@ -875,9 +875,9 @@ namespace LandscapeSuite.UI
         void FillThem()
         {
             var view = LandscapeSuite.PluginEntry.View;
-            if (view == null || _tbc == null || _tbc.ToFill.Count == 0) return;
+            if (view == null || _tbCheck == null || _tbCheck.ToFill.Count == 0) return;
             // Copied before the window closes, so the batch keeps its own list.
-            var paths = new List<string>(_tbc.ToFill);
+            var paths = new List<string>(_tbCheck.ToFill);
             Hn.EndDialog(this, false);
             Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -893,7 +893,7 @@ namespace LandscapeSuite.UI
         {
             try
             {
-                if (_tbc == null) return null;
+                if (_tbCheck == null) return null;
                 var now = DateTime.Now;
                 string folder = LandscapeSuite.Core.ExportFolder.Shelf("Issues");
                 // The folder is made if missing; the file is UTF-8 with a byte order mark.
@@ -902,7 +902,7 @@ namespace LandscapeSuite.UI
                     LandscapeSuite.Core.TitleBlocks.TbCheck.RecordFileName(LandscapeSuite.Core.ProjectHomes.Word(_c.P), now));
                 System.IO.File.WriteAllText(path,
                     LandscapeSuite.Core.TitleBlocks.TbCheck.Record(_c.P.Code, _c.P.Name, now,
-                                                                   _tbc.Findings, _tbc.Checked),
+                                                                   _tbCheck.Findings, _tbCheck.Checked),
                     new System.Text.UTF8Encoding(true));
                 Foot("ok", "Why It's Flagged written → " + System.IO.Path.GetFileName(path));
                 if (show) LandscapeSuite.Core.OpenOutside.File(path);
@@ -939,7 +939,7 @@ namespace LandscapeSuite.UI
                 if (rev != null) KeepIssued(rev);
                 // Findings are written to the shelf without opening them, so the record survives
                 // the window.
-                if (_tbc != null && _tbc.Findings.Count > 0) WriteWhy(false);
+                if (_tbCheck != null && _tbCheck.Findings.Count > 0) WriteWhy(false);
                 // Targets are reread after the commit so the receipt reports the drawings' state
                 // as it is now.
                 ReadTargets();
@@ -1177,13 +1177,13 @@ namespace LandscapeSuite.UI
             // Settings that cannot be read fall back to default rules, so the window still opens.
             try { _rules = LandscapeSuite.Core.IssueName.Current(); }
             catch { _rules = new LandscapeSuite.Core.IssueName.Rules(); }
-            _nf = LandscapeSuite.Core.IssueName.Plan(c.P.Id, Purposes[_purpose][0], _rules,
+            _nameFacts = LandscapeSuite.Core.IssueName.Plan(c.P.Id, Purposes[_purpose][0], _rules,
                 c.Own ? null : SheetOps.NextSetLetter(c.P.Id, c.Picked));
-            _issueName = _nf.Name;
-            _issueNo = _nf.Number;
+            _issueName = _nameFacts.Name;
+            _issueNo = _nameFacts.Number;
             // Planning must run before the checks read which sheets go up.
             if (c.Own) SheetOps.PlanOwn(c, Purposes[_purpose][0]);
-            // The title blocks are read first: TbRead sets _tbt, which ReadNames reads; ReadNames
+            // The title blocks are read first: TbRead sets _tbTemplate, which ReadNames reads; ReadNames
             // then feeds the names group.
             TbRead();
             RunSendCheck();
@@ -1261,7 +1261,7 @@ namespace LandscapeSuite.UI
             ReadTargets();
             Host.Children.Add(WritesGroup());
             // The names group shows only when the project has a title block.
-            if (_tbt != null) Host.Children.Add(NamesGroup());
+            if (_tbTemplate != null) Host.Children.Add(NamesGroup());
             Host.Children.Add(TheIssue());
             Validate();
         }
@@ -1797,7 +1797,7 @@ namespace LandscapeSuite.UI
             if (TbStops())
                 return "Before it goes: title block cells Issue cannot fill (the title, the number, the scale) — Fill Them, or put them right by hand";
             if (SendStops())
-                return "Before it goes: " + LandscapeSuite.Core.SendOut.SendCheck.StopLine(_sc) + " The Check › puts it right.";
+                return "Before it goes: " + LandscapeSuite.Core.SendOut.SendCheck.StopLine(_sendCheck) + " The Check › puts it right.";
             return "";
         }
 
@@ -1931,7 +1931,7 @@ namespace LandscapeSuite.UI
             RunSendCheck();
             if (SendStops())
             {
-                view.SayLine(IssueWords(letter) + " did not go out — " + LandscapeSuite.Core.SendOut.SendCheck.StopLine(_sc)
+                view.SayLine(IssueWords(letter) + " did not go out — " + LandscapeSuite.Core.SendOut.SendCheck.StopLine(_sendCheck)
                              + " Nothing was issued: put it right (Issue ▸ The Check ›), then Issue again.");
                 return;
             }
