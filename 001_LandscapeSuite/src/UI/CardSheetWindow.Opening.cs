@@ -20,9 +20,9 @@ public partial class CardSheetWindow : Window
 
         private readonly HashSet<string> _cleared = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        private string _hvNl = "";
-        private string _hvNw = "";
-        private string _hvNt = "";
+        private string _hvNewL = "";
+        private string _hvNewW = "";
+        private string _hvNewT = "";
         private readonly double[] _offX = new double[2];
         private readonly double[] _offY = new double[2];
         private readonly Dictionary<string, string> _kerbDraft = new Dictionary<string, string>(StringComparer.Ordinal);

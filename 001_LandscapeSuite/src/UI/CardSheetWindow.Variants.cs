@@ -74,11 +74,11 @@ namespace LandscapeSuite.UI
                     tb.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { e.Handled = true; HvNewSize(); } };
                     return tb;
                 };
-                row.Children.Add(box(_hvNl, s => _hvNl = s));
+                row.Children.Add(box(_hvNewL, s => _hvNewL = s));
                 row.Children.Add(CFrame.Words(" × ", false, "HnInk3"));
-                row.Children.Add(box(_hvNw, s => _hvNw = s));
+                row.Children.Add(box(_hvNewW, s => _hvNewW = s));
                 row.Children.Add(CFrame.Words(" × ", false, "HnInk3"));
-                row.Children.Add(box(_hvNt, s => _hvNt = s));
+                row.Children.Add(box(_hvNewT, s => _hvNewT = s));
                 row.Children.Add(CFrame.Words(" " + unitW + " · thick last · Enter takes it", false, "HnInk3"));
                 CFrame.LedgerRow(rows, null, "", row, null, null);
             }
@@ -99,18 +99,18 @@ namespace LandscapeSuite.UI
         private void HvNewSize()
         {
             // The length and the width must both read as numbers greater than zero.
-            if (!MadeUnits.Parse(_hvNl, out double nl) || nl <= 0 || !MadeUnits.Parse(_hvNw, out double nw) || nw <= 0)
+            if (!MadeUnits.Parse(_hvNewL, out double nl) || nl <= 0 || !MadeUnits.Parse(_hvNewW, out double nw) || nw <= 0)
             {
                 CardSay("Type the length and the width (" + MadeUnits.Word() + "), then Enter.", true); return;
             }
             double nt = 0;
             // A blank thickness stays 0, which means not set. A zero thickness that is typed is
             // accepted, but a negative one is refused.
-            if (!string.IsNullOrWhiteSpace(_hvNt) && (!MadeUnits.Parse(_hvNt, out nt) || nt < 0))
+            if (!string.IsNullOrWhiteSpace(_hvNewT) && (!MadeUnits.Parse(_hvNewT, out nt) || nt < 0))
             { CardSay("The thickness reads as a length in " + MadeUnits.Word() + ".", true); return; }
             // The boxes are cleared and closed before the pick, so the rebuild after the pick
             // shows them shut.
-            _hvNewOpen = false; _hvNl = _hvNw = _hvNt = "";
+            _hvNewOpen = false; _hvNewL = _hvNewW = _hvNewT = "";
             HvPick("size", VariantRules.SizeLabel(nl, nw, nt));
         }
 
