@@ -2431,9 +2431,9 @@ namespace LandscapeSuite.UI
             {
                 _now.Remove(m); _added.Remove(m.Id);
                 _selId = null;
-                // Load2 picks the first material, or none, and rebuilds. It does not read the
+                // PickFirstAndBuild picks the first material, or none, and rebuilds. It does not read the
                 // database again.
-                Load2();
+                PickFirstAndBuild();
                 return;
             }
             int uses = 0;
@@ -2449,10 +2449,10 @@ namespace LandscapeSuite.UI
                 + " Nothing is kept until you Save the List.";
             if (!BuildUpAsk.Ask(this, "Remove " + m.Name + "?", ask, "Remove " + m.Name, "Keep It")) return;
             _now.Remove(m); _selId = null;
-            Load2();
+            PickFirstAndBuild();
         }
 
-        void Load2()
+        void PickFirstAndBuild()
         {
             if (_selId == null && _now.Count > 0) _selId = _now[0].Id;
             Build();
