@@ -490,7 +490,7 @@ namespace LandscapeSuite.UI
             }
         }
 
-        private string Noun1()
+        private string NounSingular()
         {
             if (IsSite())
             {

@@ -75,7 +75,7 @@ namespace LandscapeSuite.UI
                 m.Items.Add(Item("Rename…", () => { _adding = false; _renaming = c.Id; BuildFacets(); }));
                 // When the category holds items, the label gives the count with the singular noun
                 // for one, for example "Remove  —  3 …".
-                var rm = new MenuItem { Header = holds > 0 ? "Remove  —  " + holds + " " + (holds == 1 ? Noun1() : Noun()) + " in it" : "Remove",
+                var rm = new MenuItem { Header = holds > 0 ? "Remove  —  " + holds + " " + (holds == 1 ? NounSingular() : Noun()) + " in it" : "Remove",
                     IsEnabled = holds == 0,
                     ToolTip = holds > 0 ? "Only an empty category can be removed." : null };
                 // Without this WPF shows no tooltip on a disabled item, and the reason Remove is

@@ -124,8 +124,8 @@ namespace LandscapeSuite.UI
                 }), System.Windows.Threading.DispatcherPriority.Loaded);
             // The "loosen a filter" note appears only when the library has items and the filters
             // exclude all of them; an empty library gets no such note.
-            if (_shown.Count == 0 && _all.Count > 0) Say("No " + Noun1() + " answers all of that — loosen a filter.", true);
-            else if (_said != null && _said.StartsWith("No " + Noun1() + " answers")) Say(Foot());
+            if (_shown.Count == 0 && _all.Count > 0) Say("No " + NounSingular() + " answers all of that — loosen a filter.", true);
+            else if (_said != null && _said.StartsWith("No " + NounSingular() + " answers")) Say(Foot());
         }
 
         // First ScrollViewer under the wrapped panel — the grid's own scroller.
@@ -384,7 +384,7 @@ namespace LandscapeSuite.UI
                     if (_changeFrom == null && IsSite()) SiteNewType();
                     else if (_changeFrom == null && !IsSetsRoot())
                     {
-                        var ne = Hn.Btn(this, "＋ " + Cap(Noun1()), () =>
+                        var ne = Hn.Btn(this, "＋ " + Cap(NounSingular()), () =>
                         {
                             // AddToLibraryRequested is null when nothing has subscribed to it; the
                             // user is told so and nothing else happens.
@@ -396,7 +396,7 @@ namespace LandscapeSuite.UI
                             Build();   // landed items show up behind the dialog; re-count when it comes back
                         });
                         ne.MinWidth = ShotH; ne.Margin = new Thickness(0, 0, 6, 0);
-                        ne.ToolTip = "A new " + Noun1() + " enters the library here" + (PickedCatId() != null ? ", in " + CatNameOf(PickedCatId()) : " — pick one category first and it is filed there, or the card asks") + ". It is what you own, so no project is involved.";
+                        ne.ToolTip = "A new " + NounSingular() + " enters the library here" + (PickedCatId() != null ? ", in " + CatNameOf(PickedCatId()) : " — pick one category first and it is filed there, or the card asks") + ". It is what you own, so no project is involved.";
                         ActHost.Children.Add(ne);
                     }
                     if (_changeFrom != null)

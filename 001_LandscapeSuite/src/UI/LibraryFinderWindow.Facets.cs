@@ -300,7 +300,7 @@ namespace LandscapeSuite.UI
                 }
             }
             if (n == 0)
-                ActiveHost.Children.Add(new TextBlock { Text = IsFurn() ? "Pick a Shelf, or search every " + Noun1() : "no filters — every " + Noun1() + " on the shelf",
+                ActiveHost.Children.Add(new TextBlock { Text = IsFurn() ? "Pick a Shelf, or search every " + NounSingular() : "no filters — every " + NounSingular() + " on the shelf",
                     FontSize = 10.5, Foreground = B("HnInkOff"), VerticalAlignment = VerticalAlignment.Center });
             else
             {

@@ -375,7 +375,7 @@ public partial class LibraryFinderWindow : Window {
         txt.Children.Add(new TextBlock { Text = name, FontSize = 11.5, FontWeight = FontWeights.SemiBold,
             Foreground = B("HnInk"), TextTrimming = TextTrimming.CharacterEllipsis });
         txt.Children.Add(new TextBlock { Text = here.Count == 0 ? "Empty"
-            : (here.Count.ToString() + " " + (here.Count == 1 ? Noun1() : Noun())
+            : (here.Count.ToString() + " " + (here.Count == 1 ? NounSingular() : Noun())
                + (makers > 0 ? " · " + makers.ToString() + (makers == 1 ? " maker" : " makers") : "")),
             FontSize = 10.5, Foreground = B("HnInk3"), Margin = new Thickness(0, 1, 0, 0),
             TextTrimming = TextTrimming.CharacterEllipsis });
