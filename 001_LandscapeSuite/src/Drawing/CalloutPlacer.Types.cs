@@ -58,7 +58,7 @@ namespace LandscapeSuite.Drawing
         private static readonly Dictionary<TagRuns.Kind, List<ObjectId>> _glowSets = new Dictionary<TagRuns.Kind, List<ObjectId>>();
         private static readonly HashSet<TagRuns.Kind> _glowLit = new HashSet<TagRuns.Kind>();
 
-        private static void AddIdByHandle(string h, ref dgn sink)
+        private static void AddIdByHandle(string h, ref DrawingIds sink)
         {
             if (string.IsNullOrEmpty(h)) return;
             try

@@ -7,12 +7,12 @@ namespace LandscapeSuite.Drawing
     /// A drawing and the ids gathered from it: what a handle is looked up in, and where the
     /// found ids are collected (CalloutPlacer.AddIdByHandle).
     /// </summary>
-    internal struct dgn
+    internal struct DrawingIds
     {
         public Database db;
         public List<ObjectId> ids;
 
-        public dgn(Database db)
+        public DrawingIds(Database db)
         {
             this.db = db;
             ids = new List<ObjectId>();
