@@ -33,7 +33,7 @@ namespace LandscapeSuite.Drawing.Laying
     /// </summary>
     internal sealed class LayInkWorld
     {
-        public sealed class S
+        public sealed class Stroke
         {
             public LayInk Ink;
             public Point3d[] Pts;
@@ -45,7 +45,7 @@ namespace LandscapeSuite.Drawing.Laying
             /// </summary>
             public int Rgb = -1;
         }
-        public sealed class T
+        public sealed class Label
         {
             public LayInk Ink;
             public Point3d At;
@@ -59,8 +59,8 @@ namespace LandscapeSuite.Drawing.Laying
             /// <summary>How far the glyphs lean off upright, in radians.</summary>
             public double Oblique;
         }
-        public readonly List<S> Strokes = new List<S>();
-        public readonly List<T> Texts = new List<T>();
+        public readonly List<Stroke> Strokes = new List<Stroke>();
+        public readonly List<Label> Texts = new List<Label>();
         public Point3d Min, Max;
         public Vector3d ViewDir = Vector3d.ZAxis;
         public Vector3d Right = Vector3d.XAxis;
@@ -79,7 +79,7 @@ namespace LandscapeSuite.Drawing.Laying
                     mnx = System.Math.Min(mnx, pts[j].X); mny = System.Math.Min(mny, pts[j].Y); mnz = System.Math.Min(mnz, pts[j].Z);
                     mxx = System.Math.Max(mxx, pts[j].X); mxy = System.Math.Max(mxy, pts[j].Y); mxz = System.Math.Max(mxz, pts[j].Z);
                 }
-                w.Strokes.Add(new S { Ink = st.Ink, Pts = pts, Closed = st.Closed, Filled = st.Filled, Rgb = st.Rgb });
+                w.Strokes.Add(new Stroke { Ink = st.Ink, Pts = pts, Closed = st.Closed, Filled = st.Filled, Rgb = st.Rgb });
             }
             foreach (var lb in p.Labels)
             {
@@ -87,7 +87,7 @@ namespace LandscapeSuite.Drawing.Laying
                 // A turned label turns about the view direction.
                 if (System.Math.Abs(lb.TurnDeg) > 1e-9)
                     try { r = f.Right.RotateBy(lb.TurnDeg * System.Math.PI / 180.0, f.ViewDir); } catch { }
-                w.Texts.Add(new T { Ink = lb.Ink, At = f.W(lb.At), H = lb.Height, Text = lb.Text, Rgb = lb.Rgb, Right = r, Face = lb.Face,
+                w.Texts.Add(new Label { Ink = lb.Ink, At = f.W(lb.At), H = lb.Height, Text = lb.Text, Rgb = lb.Rgb, Right = r, Face = lb.Face,
                     Width = lb.WidthFactor > 0 ? lb.WidthFactor : 1.0, Oblique = lb.ObliqueRad });
             }
             // With no stroke points min still exceeds max, so a unit box from (0,0,0) to (1,1,1)

@@ -211,7 +211,7 @@ namespace LandscapeSuite.Drawing.Laying
 
         /// <summary>Draws one text at its own size: with its declared face, or the chip
         /// where it has none and needs one, and otherwise as plain text.</summary>
-        public static void Text(Autodesk.AutoCAD.GraphicsInterface.Geometry g, LayInkWorld.T t, Vector3d normal)
+        public static void Text(Autodesk.AutoCAD.GraphicsInterface.Geometry g, LayInkWorld.Label t, Vector3d normal)
         {
             // A declared face is used even when the text has no wide marks.
             var chip = t.Face as TextStyle; // the graphics interface's TextStyle, not the database's
