@@ -23,14 +23,14 @@ namespace LandscapeSuite.Drawing.Laying
             TooSmall = null;
             // Loops are scaled into millimetres here; the written outline later keeps the
             // model-unit vertices, so the two must not be mixed.
-            var outer = a.Outer.Flat.Select(p => p * s0(MmPerU)).ToList();
+            var outer = a.Outer.Flat.Select(p => p * MmPerUOrOne(MmPerU)).ToList();
             var clean = LoopClean.Clean(outer, 0.5);
             // If cleaning at 0.5 collapses the outer loop below three points, the raw loop is kept
             // so the area still has an outer; a hole that collapses is simply dropped.
             var loops = new List<IList<LayPt>> { clean.Count >= 3 ? clean : outer };
             foreach (var h in a.Holes)
             {
-                var hc = LoopClean.Clean(h.Flat.Select(p => p * s0(MmPerU)).ToList(), 0.5);
+                var hc = LoopClean.Clean(h.Flat.Select(p => p * MmPerUOrOne(MmPerU)).ToList(), 0.5);
                 if (hc.Count >= 3) loops.Add(hc);
             }
             var T = new LayPlacer.Target
@@ -326,7 +326,7 @@ namespace LandscapeSuite.Drawing.Laying
                 ang = (vp.AngleDeg - a0 + (ah != null ? ah.Angle : 0)) * Math.PI / 180.0;
                 // The origin goes back from millimetres to model units, undoing the scaling the
                 // loops were given.
-                origin = new LayPt(vp.O.X / s0(MmPerU), vp.O.Y / s0(MmPerU));
+                origin = new LayPt(vp.O.X / MmPerUOrOne(MmPerU), vp.O.Y / MmPerUOrOne(MmPerU));
             } catch (Exception ex) { Fault.Note("LayRun — the plan hatch's turn and start (the UCS's taken)", ex); }
         }
         private List<AllocatedHatch> AllocOf(string blockId, string vk)

@@ -507,7 +507,7 @@ namespace LandscapeSuite.Drawing.Laying
                 var sp = (r.StartRef ?? "").Split(',');
                 if (sp.Length == 2 && double.TryParse(sp[0], NumberStyles.Float, Inv, out var rx)
                     && double.TryParse(sp[1], NumberStyles.Float, Inv, out var ry))
-                    v.Field.Point = new Core.Lay.LayPt(rx / s0(MmPerU), ry / s0(MmPerU));
+                    v.Field.Point = new Core.Lay.LayPt(rx / MmPerUOrOne(MmPerU), ry / MmPerUOrOne(MmPerU));
                 // The joint and the gap are owned only where the laid mark differs from the build-up.
                 if (bondFacts != null && r.Spec != null)
                 {

@@ -439,7 +439,7 @@ namespace LandscapeSuite.Drawing.Laying
                 { tr.Commit(); why = notReal; return null; }
                 var outer = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
                 var pieces = ShapeKindsWriter.Pieces(tr, outer, br.BlockTransform,
-                    p => Mm(t, p), Math.Abs(br.ScaleFactors.X) * s0(MmPerU), out nested);
+                    p => Mm(t, p), Math.Abs(br.ScaleFactors.X) * MmPerUOrOne(MmPerU), out nested);
                 var mrr = new MotifRun
                 {
                     Block = bt.Name, His = true,
@@ -500,7 +500,7 @@ namespace LandscapeSuite.Drawing.Laying
                     mmr.Factor = ShapeKindsWriter.UnitFactor(cur.Units, ShapeKindsWriter.ReadIn(Db));
                     var place = Place(atW, rot, mmr.Factor, cur.Origin);
                     mmr.Pieces = ShapeKindsWriter.Pieces(tr, cur, place,
-                        p => Mm(t, p), mmr.Factor * s0(MmPerU), out nested);
+                        p => Mm(t, p), mmr.Factor * MmPerUOrOne(MmPerU), out nested);
                     mmr.Map = ShapeKindsWriter.MapOf(tr, cur);
                     tr.Commit();
                     mmr.Layers = MotifRun.LayersOf(mmr.Pieces);
@@ -521,7 +521,7 @@ namespace LandscapeSuite.Drawing.Laying
                     mmr.Factor = ShapeKindsWriter.UnitFactor(db.Insunits, ShapeKindsWriter.ReadIn(Db));
                     var place = Place(atW, rot, mmr.Factor, db.Insbase);
                     mmr.Pieces = ShapeKindsWriter.Pieces(tr, outer, place,
-                        p => Mm(t, p), mmr.Factor * s0(MmPerU), out nested);
+                        p => Mm(t, p), mmr.Factor * MmPerUOrOne(MmPerU), out nested);
                     tr.Commit();
                 }
             }

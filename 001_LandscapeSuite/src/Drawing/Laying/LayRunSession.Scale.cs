@@ -4,6 +4,6 @@ namespace LandscapeSuite.Drawing.Laying
     {
         /// <summary>The mm per drawing unit to scale by: as read, or 1 where none was read, as the
         /// other readers of MmPerU fall back.</summary>
-        private static double s0(double mmPerU) { return mmPerU > 0 ? mmPerU : 1.0; }
+        private static double MmPerUOrOne(double mmPerU) { return mmPerU > 0 ? mmPerU : 1.0; }
     }
 }

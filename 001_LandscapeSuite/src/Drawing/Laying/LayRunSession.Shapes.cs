@@ -361,7 +361,7 @@ namespace LandscapeSuite.Drawing.Laying
         private LayPt Units(LayPlacer.Target t, Point3d ucs)
         {
             LayPt m = Mm(t, ucs.TransformBy(Ed.CurrentUserCoordinateSystem));
-            return new LayPt(m.X / s0(MmPerU), m.Y / s0(MmPerU));
+            return new LayPt(m.X / MmPerUOrOne(MmPerU), m.Y / MmPerUOrOne(MmPerU));
         }
 
         /// <summary>A world point → this tile's units — the entity
@@ -369,7 +369,7 @@ namespace LandscapeSuite.Drawing.Laying
         private LayPt UnitsWcs(LayPlacer.Target t, Point3d wcs)
         {
             LayPt m = Mm(t, wcs);
-            return new LayPt(m.X / s0(MmPerU), m.Y / s0(MmPerU));
+            return new LayPt(m.X / MmPerUOrOne(MmPerU), m.Y / MmPerUOrOne(MmPerU));
         }
 
         /// By points: centre, then radius — the rubber circle.
@@ -510,7 +510,7 @@ namespace LandscapeSuite.Drawing.Laying
                             }
                         // The bulges are sampled at a 0.5 mm chord step, converted into tile
                         // units.
-                        ring = LayShapes.SampleBulges(pts, bulges, 0.5 / s0(MmPerU));
+                        ring = LayShapes.SampleBulges(pts, bulges, 0.5 / MmPerUOrOne(MmPerU));
                     }
                 }
                 tr.Commit();
@@ -535,7 +535,7 @@ namespace LandscapeSuite.Drawing.Laying
             LayShapeValues sv = LayingShapes.Picked(Run);
             // The click arrives in millimetres and is scaled to tile units, so it can be tested
             // against the shape's loop, which is in units.
-            var u = clickMm * (1.0 / s0(MmPerU));
+            var u = clickMm * (1.0 / MmPerUOrOne(MmPerU));
             if (sv != null && sv.Loop.Count >= 3 && LayMath.Inside(sv.Loop, u))
             {
                 LayingShapes.SetOwnStart(Run, LayStart.Point, u);

@@ -175,7 +175,7 @@ namespace LandscapeSuite.Drawing.Laying
             if (string.IsNullOrEmpty(PaveId)) { _flash = "This run has no item to pave a new outline as: pick one with the What picture."; return false; }
             string why;
             NewArea na = Run.NewWay == LayNewWay.PickOutlines
-                ? PickOutline(wcs, tolMm / s0(MmPerU), out why)
+                ? PickOutline(wcs, tolMm / MmPerUOrOne(MmPerU), out why)
                 : TraceInside(wcs, out why);
             if (na == null) { _flash = why ?? "No closed outline on screen holds that point — if part of the outline is off screen, zoom out, or use Pick Outlines · Draw It."; return false; }
             return AddNew(na);

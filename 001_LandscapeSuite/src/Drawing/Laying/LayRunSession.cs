@@ -242,7 +242,7 @@ namespace LandscapeSuite.Drawing.Laying
             // The click tolerance arrives in millimetres and is turned into drawing units. For
             // example, 5 mm at 1 mm per unit gives 5 units, and at 1000 mm per unit it gives
             // 0.005.
-            double tolU = tolMm / s0(MmPerU);
+            double tolU = tolMm / MmPerUOrOne(MmPerU);
             // In pick mode an edge click is tried first as a closed curve, then as a hatch edge.
             // The curve's refusal reason is kept so it can be shown when neither matches.
             if (Run.NewWay == LayNewWay.PickOutlines) {
