@@ -18,7 +18,7 @@ namespace LandscapeSuite.Drawing
     {
         private sealed partial class SetPlaceState
         {
-            internal void wow(Document d, Transaction tr)
+            internal void LaySets(Document d, Transaction tr)
             {
                 Database db = d.Database;
                 BlockTableRecord btr = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
@@ -107,7 +107,7 @@ namespace LandscapeSuite.Drawing
             }
         }
 
-        private sealed class ddd
+        private sealed class SetFromPointState
         {
             public bool picking;
             public double dir;
@@ -134,7 +134,7 @@ namespace LandscapeSuite.Drawing
             /// The preview work is skipped while a pick prompt is open, so the cursor does not move
             /// the ghost under it.
             /// </summary>
-            internal void wpr(bool force)
+            internal void Show(bool force)
             {
                 if (picking) return;
                 // The lay direction is fed back in, so the computed direction carries from one
@@ -158,13 +158,13 @@ namespace LandscapeSuite.Drawing
                     + (clash != null ? "\n" + clash : ""), clash != null, null);
             }
 
-            internal void wps(string what)
+            internal void OnChanged(string what)
             {
                 try { show(true); }
                 catch (System.Exception ex) { Fault.Note("SetFromPoint — the value did not reach the ghost", ex); }
             }
 
-            internal void wpt(object s, PointMonitorEventArgs e)
+            internal void Monitor(object s, PointMonitorEventArgs e)
             {
                 // Cursor events fire all the time; a failure here is dropped so one bad frame does
                 // not end the pick.
@@ -172,7 +172,7 @@ namespace LandscapeSuite.Drawing
             }
         }
 
-        private sealed class ded
+        private sealed class PlaceFromPointState
         {
             public PieceFacts f;
             public double ucs;
@@ -204,7 +204,7 @@ namespace LandscapeSuite.Drawing
             public Func<int, Prepared> samePr;
             public Func<int, double> growFactor;
 
-            internal PieceSpot wsd(Point3d p, double d)
+            internal PieceSpot SpotOf(Point3d p, double d)
             {
                 // The butt angle is the UCS angle, taken back 90 degrees for pieces whose front
                 // does not point along plus X.
@@ -215,7 +215,7 @@ namespace LandscapeSuite.Drawing
                 return new PieceSpot { P = p, FacingDeg = RunStations.Norm(deg) };
             }
 
-            internal void wse(bool force)
+            internal void Show(bool force)
             {
                 if (picking) return;
                 double ax, ay;
@@ -272,36 +272,36 @@ namespace LandscapeSuite.Drawing
                 return grow.Factor(t);
             }
 
-            internal void wsh()
+            internal void Stepped()
             {
                 try { show(true); }
                 catch (System.Exception ex) { Fault.Note("PlaceFromPoint — the ghost did not grow", ex); }
             }
 
-            internal void wsi(string what)
+            internal void Reshape(string what)
             {
                 try { show(true); }
                 catch (System.Exception ex) { Fault.Note("PlaceFromPoint — the value did not reach the ghost", ex); }
             }
 
-            internal void wsj(double deg)
+            internal void OnTurn(double deg)
             {
                 // Turns add up; a 90 then a 180 leaves the piece turned 270 from its facing.
                 turn += deg;
                 try { show(true); } catch { }
             }
 
-            internal void wsk()
+            internal void Turn180()
             {
                 onTurn(180);
             }
 
-            internal void wsl()
+            internal void Turn90()
             {
                 onTurn(90);
             }
 
-            internal void wsm(object s, PointMonitorEventArgs e)
+            internal void Monitor(object s, PointMonitorEventArgs e)
             {
                 try { cursor = e.Context.ComputedPoint; show(false); } catch { }
             }
