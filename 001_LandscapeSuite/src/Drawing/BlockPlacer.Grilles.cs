@@ -188,7 +188,7 @@ namespace LandscapeSuite.Drawing
             return spots;
         }
 
-        // ---------------- Place From a Line (v0.17) ----------------
+        // ---------------- Place From a Line ----------------
         // Pick one line (a kerb, an edge, a grid line); the piece stands at the
         // chainage, off the line on the cursor's side.
 
@@ -372,7 +372,7 @@ namespace LandscapeSuite.Drawing
             return o;
         }
 
-        // ---------------- Place at Points (v0.17) ----------------
+        // ---------------- Place at Points ----------------
         // Pick the spots once (dots, circles, or blocks, Similar to extend), then
         // each gets the drawn piece: the piece written where the dot was, the dots
         // removed on request. One ghost per spot while the choice goes on.

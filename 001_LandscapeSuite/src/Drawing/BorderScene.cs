@@ -17,14 +17,14 @@ namespace LandscapeSuite.Drawing
     public static class BorderScene
     {
         /// <summary>The handle as hexadecimal text, which is how a record of the drawing's id is
-        /// written in the border record; the one place it is turned (#230).</summary>
+        /// written in the border record; the one place it is turned.</summary>
         public static string IdOf(ObjectId id)
         {
             return id.Handle.ToString();
         }
 
         // How far, in mm, an area outside the selection may stand from a picked area's box
-        // and still be read with it (#231).
+        // and still be read with it.
         private const double Near = 1.0;
         /// <summary>Everything a borders session works on, read once from the drawing.</summary>
         public sealed class Result
@@ -88,9 +88,9 @@ namespace LandscapeSuite.Drawing
         {
             Result r = new Result();
 
-            // Which of the project's items are hardscape (audit-v2-option-a B). An area whose
+            // Which of the project's items are hardscape. An area whose
             // item cannot be found, or whose categories could not be read, is taken as
-            // hardscape (audit-v2-option-c C, #386).
+            // hardscape.
             List<Category> cats = null;
             try { cats = Db.GetCategoriesFlat(); }
             catch (Exception db0) { Fault.Note("BorderScene.Read — the categories could not be read; every area is taken as hardscape", db0); }

@@ -23,7 +23,7 @@ namespace LandscapeSuite.Drawing
     // handles here, so it sees every callout just like a block tag.
     public static partial class CalloutPlacer
     {
-        // Every plant Landscape Suite already has a callout for - B-18(a3): by a BEDBOX
+        // Every plant Landscape Suite already has a callout for: by a BEDBOX
         // leader's member list, and (old drawings) by the old ten-tall box of leaders
         // resting on the bedline exactly where the new ones will go; and by a tag's OWN
         // mark - an area tag's square sits square on a plant's peg, so a plant it covers
@@ -53,7 +53,7 @@ namespace LandscapeSuite.Drawing
                         bool claimedMembers = false;
                         foreach (string hcode in ReadTagMembers(ml)) // the style's own member list
                             if (!string.IsNullOrEmpty(hcode)) { claimed.Add(hcode); claimedMembers = true; }
-                        string owner = null; // a block tag's own wiring (B-18(d)) - the tag it labels IS
+                        string owner = null; // a block tag's own wiring - the tag it labels IS
                         try { owner = BlockTagPlacer.OwnerHandle(ml); }
                         catch { owner = null; } // a wiring READ never may throw
                         if (!string.IsNullOrEmpty(owner)) { claimed.Add(owner); claimedMembers = true; }
@@ -179,8 +179,8 @@ namespace LandscapeSuite.Drawing
             return m;
         }
 
-        // The bed-tag keys the drawing's own labels carry - the tag audit's live-set
-        // (B-18(c)). Reads only.
+        // The bed-tag keys the drawing's own labels carry - the tag audit's live-set.
+        // Reads only.
         internal static HashSet<string> BedTagKeys(Database db, Transaction tr)
         {
             HashSet<string> keys = new HashSet<string>(StringComparer.Ordinal);
@@ -228,7 +228,7 @@ namespace LandscapeSuite.Drawing
             catch { return BedLook.Leader; }
         }
 
-        // --- The tag box (B-18(f)+(f2)) ---
+        // --- The tag box ---
         // Walks the drawing's bed tags and repairs them: a box is re-laid, a plant tag whose
         // count, wiring or size no longer holds is rewritten. Returns how many were redone.
         internal static int SyncBedTags(Database db, Transaction tr, Kit kit, Ctx ctx)

@@ -3,7 +3,7 @@ using Exception = System.Exception;
 
 namespace LandscapeSuite.Drawing {
 
-    /// <summary>§4.2 — a way a laid area leaves a record of itself: an XData block on its Hatch. It turns re-fitting into one
+    /// <summary>A way a laid area leaves a record of itself: an XData block on its Hatch. It turns re-fitting into one
     /// command (a different tile re-screens its own area from the stored words, the outline, and any stretch), and it lets a
     /// straight grid of the layer's own be told apart from a painted area's tile fill when no area has a sticker.</summary>
     public static class LayHatch {
@@ -24,7 +24,7 @@ namespace LandscapeSuite.Drawing {
         private static readonly Dictionary<string, PiecesMemo> _memo = new Dictionary<string, PiecesMemo>(StringComparer.Ordinal);
         /// <summary>Guards every access to the memo dictionaries.</summary>
         private static readonly object _memoGate = new object();
-        // §111 — the pieces each placement prints, held the same way as _memo.
+        // The pieces each placement prints, held the same way as _memo.
         private static readonly Dictionary<string, KeyValuePair<string, string>> _colourMemo = new Dictionary<string, KeyValuePair<string, string>>(StringComparer.Ordinal);
         /// <summary>
         /// Memo of pieces-by-size text per handle; the pair's key is the fingerprint, its value the
@@ -66,7 +66,7 @@ namespace LandscapeSuite.Drawing {
                     var rec = new LayRecord();
                     var spec = new LaySpec();
                     string sizes = null, rsh = null, rseed = null, bond = null, drawn = null;
-                    // §72.5 — a follow block spans 'FO' records, which are joined before it is read.
+                    // A follow block spans 'FO' records, which are joined before it is read.
                     var block = new List<string>(); var fo = new StringBuilder();
                     foreach (TypedValue tv in xd) {
                         // Only ASCII strings carry words; the app-name entry and any other codes
@@ -80,8 +80,8 @@ namespace LandscapeSuite.Drawing {
                         string k = s.Substring(0, colon), v = s.Substring(colon + 1);
                         if (k == "B") { bond = v; continue; }
                         if (k == "DT") { drawn = v; continue; }
-                        if (k == "SZ") { sizes = v; continue; }                 // §11.5 — the pack's own sizes, never re-derived from the long side
-                        if (k == "RSH") { rsh = v; continue; }                  // §24.4 — a random-length pack's mix of its own lengths
+                        if (k == "SZ") { sizes = v; continue; }                 // The pack's own sizes, never re-derived from the long side
+                        if (k == "RSH") { rsh = v; continue; }                  // A random-length pack's mix of its own lengths
                         if (k == "RS") { rseed = v; continue; }
                         // Keys not listed here fall through and are dropped silently, which keeps
                         // older readers working on records carrying newer keys.
@@ -94,7 +94,7 @@ namespace LandscapeSuite.Drawing {
                         else if (k == "S") rec.Start = v;
                         else if (k == "SR") rec.StartRef = v;
                         else if (k == "SE") rec.StartEdge = (int)D(v);
-                        else if (k == "UA") rec.UcsDeg = v.Length == 0 ? double.NaN : D(v);   // §66.23 — the UCS the plan was ON
+                        else if (k == "UA") rec.UcsDeg = v.Length == 0 ? double.NaN : D(v);   // The UCS the plan was ON
                         else if (k == "UM") rec.UcsSign = D(v) < 0 ? -1 : 1;                  // its captured mirror
                         else if (k == "UN") rec.UcsName = v;                                   // a named UCS kept by name
                         else if (k == "FP") rec.Fp = v;
@@ -109,12 +109,12 @@ namespace LandscapeSuite.Drawing {
                         else if (k == "HX") rec.H1Ox = D(v);
                         else if (k == "HY") rec.H1Oy = D(v);
                         else if (k == "FO") { fo.Append(v); continue; }         // a block's own words — 'FP' among them — never the plan's
-                        else if (k == "FN") rec.FollowPat = v;                  // §72.5 — the pattern the lay NAMED, the figure the edge fit against
+                        else if (k == "FN") rec.FollowPat = v;                  // The pattern the lay NAMED, the figure the edge fit against
                         else if (k == "PA") rec.PrintsAs = (rec.PrintsAs == null ? v : rec.PrintsAs + (v.Length > 0 && rec.PrintsAs.Length > 0 ? "," : "") + v);
-                        else if (k == "SS" || k == "SP" || k == "MX" || k == "SD" || k == "SB" || k == "SC")   // §72.17 — the mix's words
+                        else if (k == "SS" || k == "SP" || k == "MX" || k == "SD" || k == "SB" || k == "SC")   // The mix's words
                             block.Add(s);
                     }
-                    // §11.5 — the pack's own words first; the lead names where the pack is not saved.
+                    // The pack's own words first; the lead names where the pack is not saved.
                     double[][] spk = SizeSets.ParseSizesText(sizes);
                     // A pack with saved sizes is rebuilt from those sizes; the bond code with L
                     // and W is only the fallback when there are none or they don't resolve.
@@ -127,7 +127,7 @@ namespace LandscapeSuite.Drawing {
                     // Shares and seed are only applied to a random-length spec that has sizes,
                     // since shares are parsed against the count of sizes.
                     if (spec2 != null && spec2.Bond == LayBond.RandomLength && spec2.Sizes != null) {
-                        // §24.4 — the mix the user dealt, and the seed it was dealt from.
+                        // The mix the user dealt, and the seed it was dealt from.
                         spec2.Shares = RandomLength.ParseShares(rsh, spec2.Sizes.Length);
                         // A missing or unparsable seed leaves the spec's own seed untouched.
                         int seed; if (int.TryParse(rseed ?? "", System.Globalization.NumberStyles.Integer, Inv, out seed)) spec2.Seed = seed;
@@ -140,7 +140,7 @@ namespace LandscapeSuite.Drawing {
                     // The mix words are gathered in the loop and read together here, so their
                     // order among the other words does not matter.
                     rec.Mix = LayMix.Read(block);
-                    // §72.5 — the follow block is read only where the pass followed.
+                    // The follow block is read only where the pass followed.
                     if (rec.Dir == "follow") rec.Follow = FollowChoice.Parse(fo.ToString());
                     // The follow text was joined from every FO chunk in order, so it is only whole
                     // once the loop has finished.
@@ -157,7 +157,7 @@ namespace LandscapeSuite.Drawing {
             // has never had it, the set would fail.
             EnsureRegApp(db, tr);
             var s = r.Spec;
-            // §68.4 — 'HP' is the original pattern's name, 'DT' the drawn tile's word, 'FL' the level's name.
+            // 'HP' is the original pattern's name, 'DT' the drawn tile's word, 'FL' the level's name.
             var xd = new List<TypedValue> {
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, AppName),
                 T("v1"), T("B:" + LayPattern.BondCode(s.Bond)),
@@ -166,12 +166,12 @@ namespace LandscapeSuite.Drawing {
                 T("S:" + (r.Start ?? "edge")), T("SR:" + r.StartRef), T("HP:" + r.H1Pattern), T("HT:" + r.H1Type.ToString()),
                 T("HS:" + N(r.H1Scale)), T("HA:" + N(r.H1Angle)),
                 T("HX:" + N(r.H1Ox)), T("HY:" + N(r.H1Oy)), T("SE:" + r.StartEdge.ToString(Inv)),
-                // §66.23 — the UCS the plan was ON, and its captured mirror. Empty on a drawing that never knew its UCS.
+                // The UCS the plan was ON, and its captured mirror. Empty on a drawing that never knew its UCS.
                 T("UA:" + (double.IsNaN(r.UcsDeg) ? "" : N(r.UcsDeg))),
                 T("UM:" + (r.UcsSign < 0 ? "-1" : "1")),
                 T("FP:" + r.Fp), T("FL:" + r.Floor), T("DT:" + s.Drawn)
             };
-            // §65.11 — the pass's mates by handle, chunked: one string holds 255 bytes.
+            // The pass's mates by handle, chunked: one string holds 255 bytes.
             string mx = r.Mates ?? "";
             // An empty FM word is still written, so a record always carries the key even with no
             // mates.
@@ -190,29 +190,29 @@ namespace LandscapeSuite.Drawing {
                 // a comma.
                 mx = cut < mx.Length ? mx.Substring(cut).TrimStart(',') : "";
             }
-            // §68.4 — the named UCS the plan was on, when it had one.
+            // The named UCS the plan was on, when it had one.
             string ucsName = LandscapeSuite.Core.NamedUcsMath.CleanRecordName(r.UcsName);
             // A name that cleans down to empty is not written, so Read leaves the UCS name unset.
             if (ucsName.Length > 0) xd.Add(T("UN:" + ucsName));
-            // §11.5 — the pack's own sizes, whenever the area has them. 'DT' stays, as the lead and the pack's name.
+            // The pack's own sizes, whenever the area has them. 'DT' stays, as the lead and the pack's name.
             if (s.IsSet && s.Sizes != null) xd.Add(T("SZ:" + SizeSets.SizesText(s.Sizes)));
-            // §24.4 — the random-length pack's mix, and the seed it was dealt from.
+            // The random-length pack's mix, and the seed it was dealt from.
             if (s.Bond == LayBond.RandomLength) {
                 // Shares and seed are written only for random length, matching the only case in
                 // which Read applies them.
                 xd.Add(T("RSH:" + RandomLength.SharesText(s.Shares)));
                 xd.Add(T("RS:" + s.Seed.ToString(Inv)));
             }
-            // §2.5 — a job kept as drawn records its figure, so the NEXT re-fit judges against that line too.
+            // A job kept as drawn records its figure, so the NEXT re-fit judges against that line too.
             if (!string.IsNullOrEmpty(r.KeptFp)) { xd.Add(T("KF:" + r.KeptFp)); xd.Add(T("KW:" + r.KeptWant)); }
-            // §72.5 — the pattern the pass followed, then its block, so a later re-fit or count reads it all back.
+            // The pattern the pass followed, then its block, so a later re-fit or count reads it all back.
             if (r.Dir == "follow") { xd.Add(T("FN:" + r.FollowPat)); string ft = (r.Follow ?? new FollowChoice()).Text();
                 // The follow text is split hard every 240 characters; Read appends the FO pieces
                 // without separators, so the split point does not matter.
                 while (ft.Length > 0) { int k = Math.Min(240, ft.Length); xd.Add(T("FO:" + ft.Substring(0, k))); ft = ft.Substring(k); } }
-            // §72.17 — the mix. Absent words are a mix of one tile, the default.
+            // The mix. Absent words are a mix of one tile, the default.
             if (r.Mix != null) foreach (string w in LayMix.Write(r.Mix)) xd.Add(T(w));
-            // §120 — what each piece PRINTS as (Core.PrintsAs), chunked exactly like FM.
+            // What each piece PRINTS as (Core.PrintsAs), chunked exactly like FM.
             if (r.PrintsAs != null) {
                 // A null PrintsAs writes nothing; an empty one writes a bare "PA:". StyleValue
                 // tells these apart through rec.PrintsAs != null.
@@ -272,7 +272,7 @@ namespace LandscapeSuite.Drawing {
             rec = Read(h);
             if (rec == null) return false;
             try {
-                // §72.17 — a follow lay is laid by its FIGURE's pattern, not the card's tile.
+                // A follow lay is laid by its FIGURE's pattern, not the card's tile.
                 return string.Equals(h.PatternName,
                     rec.Dir == "follow" ? rec.FollowPat : LayPattern.PatName(rec.Spec), System.StringComparison.OrdinalIgnoreCase);
             } catch { return false; }
@@ -286,14 +286,14 @@ namespace LandscapeSuite.Drawing {
             if (h == null) return false;
             try { using (var xd = h.GetXDataForApplication(AppName)) { if (xd != null) return true; } } catch { }
             try { using (var xd = h.GetXDataForApplication("LS_PT")) { if (xd != null) return true; } } catch { }
-            // §68.3 — a solid or gradient fill draws no tiles, whatever its name reads as.
+            // A solid or gradient fill draws no tiles, whatever its name reads as.
             try { if (h.IsSolidFill || h.IsGradient) return false; } catch { }
             // With no stamp, only a generated tile pattern name marks the hatch as true size.
             try { return TrueSizeLook.IsGeneratedPattern(h.PatternName); } catch { return false; }
         }
 
         /// <summary>Read every loop's outline, as points in model mm. A hatch's boundary can carry bulges and curves, and a
-        /// curve is broken into chords here. §72.5 — <paramref name="arcs"/> receives, per loop, WHERE the boundary is
+        /// curve is broken into chords here. <paramref name="arcs"/> receives, per loop, WHERE the boundary is
         /// curved: each run is the first and last index of a curve's own chords in the returned list. Pass null and nothing
         /// changes.</summary>
         public static List<IList<LayPt>> Loops(Hatch h, double mmPerU, List<List<int[]>> arcs = null) {
@@ -306,7 +306,7 @@ namespace LandscapeSuite.Drawing {
                 for (int i = 0; i < n; i++) {
                     var loop = h.GetLoopAt(i);
                     var pts = new List<LayPt>();
-                    var runs = new List<int[]>();          // §72.5 — per loop, the stretches that WERE one curve
+                    var runs = new List<int[]>();          // Per loop, the stretches that WERE one curve
                     if (loop.IsPolyline) {
                         var bv = loop.Polyline;
                         int count = bv.Count;
@@ -347,7 +347,7 @@ namespace LandscapeSuite.Drawing {
                     }
                     // A drawn loop comes closed (last point = first) or not; our iteration draws the closing edge anyway.
                     if (pts.Count > 1 && (pts[0] - pts[pts.Count - 1]).Length < 1e-6) pts.RemoveAt(pts.Count - 1);
-                    // §66.26 — only a loop the 0.5 mm tolerance cannot carry is cleaned.
+                    // Only a loop the 0.5 mm tolerance cannot carry is cleaned.
                     if (!LandscapeSuite.Core.Lay.LoopClean.IsClean(pts, 0.5)) {
                         List<int[]> cutRuns;
                         pts = LandscapeSuite.Core.Lay.LoopClean.Clean(pts, runs, out cutRuns, 0.5);
@@ -404,7 +404,7 @@ namespace LandscapeSuite.Drawing {
                     }
                 } else {
                     // Circle / Ellipse / spline: sampled over the curve's own parameter range; a circle takes the chord
-                    // count that holds it within tolerance (§66.35), anything else 96 chords.
+                    // count that holds it within tolerance, anything else 96 chords.
                     int chords = 96;
                     var circ = c as Circle;
                     // A circle's count follows its size in mm, so a larger circle gets more
@@ -534,7 +534,7 @@ namespace LandscapeSuite.Drawing {
             h.EvaluateHatch(true);
         }
 
-        /// <summary>Redraw a laid area with the figure pattern a follow pass lays (§29.6), at full scale from its own
+        /// <summary>Redraw a laid area with the figure pattern a follow pass lays, at full scale from its own
         /// origin, and stamp the record. Without a <paramref name="normal"/> the hatch's own normal is the frame.</summary>
         public static void ApplyFollow(Transaction tr, Database db, Hatch h, LayRecord rec, string pattern, double mmPerU, double[] normal = null) {
             // The original look from an earlier lay is kept, so laying again does not overwrite it
@@ -585,7 +585,7 @@ namespace LandscapeSuite.Drawing {
                 rec.H1Angle = h.PatternAngle; rec.H1Ox = h.Origin.X; rec.H1Oy = h.Origin.Y;
             }
             LayPlacer.Crumb?.Invoke("apply ensure");
-            // §29.8 — the pattern on the Hatch is its identity, so it must resolve in this drawing (§5.4).
+            // The pattern on the Hatch is its identity, so it must resolve in this drawing.
             string patName = LayPatFile.Ensure(rec.Spec);
             LayPlacer.Crumb?.Invoke("apply pattern " + patName);
             // A pattern drawn in mm is scaled to drawing units. For example, with 1000 mm per unit
@@ -601,7 +601,7 @@ namespace LandscapeSuite.Drawing {
                 h.SetHatchPattern(HatchPatternType.CustomDefined, patName);
                 h.PatternAngle = patAngle; h.PatternScale = dpat;   // re-assert: SetHatchPattern can reset them
                 try { h.PatternDouble = false; } catch { }
-                h.Origin = new Point2d(placeMm.O.X / mmPerU, placeMm.O.Y / mmPerU);   // and the grid's anchor (§5.5)
+                h.Origin = new Point2d(placeMm.O.X / mmPerU, placeMm.O.Y / mmPerU);   // and the grid's anchor
                 LayPlacer.Crumb?.Invoke("apply evaluate");
                 h.EvaluateHatch(false);
             }
@@ -612,7 +612,7 @@ namespace LandscapeSuite.Drawing {
         }
 
         // ----- plain-English words for a record -----
-        /// <summary>§72.30 — the tile word of a spec: bond, sizes, drawn tile and, for a random-length pack, its signature.</summary>
+        /// <summary>The tile word of a spec: bond, sizes, drawn tile and, for a random-length pack, its signature.</summary>
         public static string TileWord(LaySpec s) {
             if (s == null) return "";
             // For a set, the second size shown is taken from the set's sizes, falling back to
@@ -625,14 +625,14 @@ namespace LandscapeSuite.Drawing {
                 + (s.Bond == LayBond.RandomLength ? ":" + RandomLength.PackSignature(s) : "");
         }
 
-        /// <summary>A tile word in words — its bond name and sizes, "with a drawn tile" where it has one. Plain English only (§16.R).</summary>
+        /// <summary>A tile word in words — its bond name and sizes, "with a drawn tile" where it has one. Plain English only.</summary>
         public static string TileWords(string word) {
             string[] p = (word ?? "").Split(':');
             // Only 3 to 5 fields are a tile word; anything else is returned as it stands.
             if (p.Length < 3 || p.Length > 5) return word ?? "";
             LaySpec s = LaySource.SpecFromBondCode(p[0], D(p[1]), D(p[2]), "one", 0);
             string drawn = p.Length >= 4 && p[3].Length > 0 ? " with a drawn tile" : "";
-            // §24.4 — a random-length pack names its pack as well.
+            // A random-length pack names its pack as well.
             if (p.Length == 5) drawn = drawn + " · " + RandomLength.PackWords(p[4]);
             // An unknown bond code returns the word unchanged rather than a half-built phrase.
             return s != null ? LayPattern.BondName(s.Bond) + " " + MadeUnits.Plain(D(p[1])) + " × " + MadeUnits.Plain(D(p[2])) + drawn : word;
@@ -651,11 +651,11 @@ namespace LandscapeSuite.Drawing {
             }
             // Sizes are compared as text, so "400" and "400.0" count as a change.
             if (a[1] != b[1] || a[2] != b[2]) bits.Add("the size is now " + b[1] + " × " + b[2]);
-            // §43.2 — the drawn tile's word changes when the tile is drawn again.
+            // The drawn tile's word changes when the tile is drawn again.
             string wd = a.Length > 3 ? a[3] : "", wn = b.Length > 3 ? b[3] : "";
             if (!string.Equals(wd, wn, StringComparison.OrdinalIgnoreCase))
                 bits.Add(wn.Length == 0 ? "the drawn tile is gone" : (wd.Length == 0 ? "the variant now has a drawn tile" : "the tile was drawn again"));
-            // §24.4 — the pack's own sizes and mix changed.
+            // The pack's own sizes and mix changed.
             string wsh = a.Length > 4 ? a[4] : "", wnh = b.Length > 4 ? b[4] : "";
             // A pack that lost its signature is not reported here; only a new, non-empty one is.
             if (!string.Equals(wsh, wnh, StringComparison.Ordinal) && wnh.Length > 0)
@@ -683,7 +683,7 @@ namespace LandscapeSuite.Drawing {
             if (!string.Equals(wd, wn, StringComparison.OrdinalIgnoreCase))
                 return verb + " laid " + (wn.Length == 0 ? "with a drawn tile; its card no longer has one"
                     : (wd.Length == 0 ? "without a drawn tile; its card now has one" : "with an older drawing of its tile; its card's tile was drawn again"));
-            // §24.4 — a pack whose lengths changed names the pack.
+            // A pack whose lengths changed names the pack.
             string ash = a.Length > 4 ? a[4] : "", bsh = b.Length > 4 ? b[4] : "";
             if (!string.Equals(ash, bsh, StringComparison.Ordinal) && bsh.Length > 0)
                 return verb + " laid with an older pack of lengths; its card now says " + RandomLength.PackWords(bsh);
@@ -707,7 +707,7 @@ namespace LandscapeSuite.Drawing {
 
         // ----- coverage sums, for checks and the duplicate warning -----
         /// <summary>A fingerprint of an area's outline — its loop count, its area in hundreds of mm², and its bounding box
-        /// rounded to the mm — so §66.19's "does it still match its stamp" can tell a laid area from one pasted or moved
+        /// rounded to the mm — so the check "does it still match its stamp" can tell a laid area from one pasted or moved
         /// after laying.</summary>
         public static string OutlineFp(IList<IList<LayPt>> loops) {
             double minx, miny, maxx, maxy;
@@ -741,25 +741,25 @@ namespace LandscapeSuite.Drawing {
                 // An anchored lay whose outline no longer matches its stamp was pasted or moved after laying.
                 if (!string.IsNullOrEmpty(rec.Fp) && Anchored(rec.Start) && OutlineFp(live) != rec.Fp) {
                     wv += "|moved";
-                    // §94.4 — on a dressed drawing the move is marked as such too.
+                    // On a dressed drawing the move is marked as such too.
                     if (LandscapeSuite.Drawing.Presentation.PresPavingDraw.EverDressed(h.Database)) wv += "|pres";
                 }
                 // More than 80% line share marks the area as line-like.
                 if (LayPlacer.LineShare(live, rec.Spec) > 0.8) wv += "|limit";
-                // §128.10 — an unanchored lay whose outline moved, and which prints anything but plain pieces.
+                // An unanchored lay whose outline moved, and which prints anything but plain pieces.
                 if (!Anchored(rec.Start) && !string.IsNullOrEmpty(rec.Fp) && OutlineFp(live) != rec.Fp
                     && LandscapeSuite.Core.PrintsAs.Read(rec.PrintsAs).Values.Any(k => k != "plain"))
                     wv += "|pmoved";
             }
-            // §120 — an area that has carried a mixed print, or whose mix reads mixed NOW.
+            // An area that has carried a mixed print, or whose mix reads mixed NOW.
             if (rec.PrintsAs != null || (rec.Mix != null && rec.Mix.Shares != null && rec.Mix.Shares.Count > 1)) wv += "|pa:" + rec.PrintsAs;
-            // §66.47 — an area kept as edited while its outline still matches the kept one.
+            // An area kept as edited while its outline still matches the kept one.
             if (live != null && live.Count > 0 && !string.IsNullOrEmpty(rec.KeptFp) && OutlineFp(live) == rec.KeptFp)
                 wv += "|kept:" + rec.KeptWant;
             return wv;
         }
 
-        /// <summary>§66.47 — keep a laid area as edited: record its current outline and the wanted word under KF/KW.
+        /// <summary>Keep a laid area as edited: record its current outline and the wanted word under KF/KW.
         /// Returns whether it kept the line.</summary>
         public static bool KeepAsEdited(Transaction tr, Database db, Hatch h, string want) {
             LayRecord rec;
@@ -775,13 +775,13 @@ namespace LandscapeSuite.Drawing {
             return true;
         }
 
-        /// <summary>§66.20 — set the UCS to the world frame for the life of the returned object; null where nothing changed.</summary>
+        /// <summary>Set the UCS to the world frame for the life of the returned object; null where nothing changed.</summary>
         internal static IDisposable WorldUcs(Database db) { return OcsUcs(db, null); }
 
-        /// <summary>§66.40 — set the UCS to the OCS of <paramref name="normal"/> for the life of the returned object, so a
+        /// <summary>Set the UCS to the OCS of <paramref name="normal"/> for the life of the returned object, so a
         /// hatch's origin is read and written in the frame it is drawn in; null where nothing changed.</summary>
         internal static IDisposable OcsUcs(Database db, double[] normal) { return OcsUcs(db, normal, 0); }
-        /// <summary>§72.5 — the same, with the frame turned by <paramref name="turnRad"/>.</summary>
+        /// <summary>The same, with the frame turned by <paramref name="turnRad"/>.</summary>
         internal static IDisposable OcsUcs(Database db, double[] normal, double turnRad) {
             // Returns null, meaning nothing to restore, for a document that can't be found, a UCS
             // that already matches, or any failure; using on null is allowed.
@@ -820,7 +820,7 @@ namespace LandscapeSuite.Drawing {
                 Point3d.Origin, x0 * c + y0 * s, y0 * c - x0 * s, nrm);
         }
 
-        /// <summary>§66.18 — the angle the record's pattern draws across the hatch, which is not always <c>h.PatternAngle</c>:
+        /// <summary>The angle the record's pattern draws across the hatch, which is not always <c>h.PatternAngle</c>:
         /// computed from the pattern definition against its family's own angle when one can be read, falling back to
         /// <c>h.PatternAngle</c>.</summary>
         public static double DrawnAngle(Hatch h) {
@@ -845,7 +845,7 @@ namespace LandscapeSuite.Drawing {
             h.PatternAngle = rec.H1Angle;
             h.PatternScale = rec.H1Scale > 0 ? rec.H1Scale : 1.0;
             var typ = (HatchPatternType)rec.H1Type;
-            // §5.4 — a solid is built in the session from its recipe; only a woven pattern has a file to make safe.
+            // A solid is built in the session from its recipe; only a woven pattern has a file to make safe.
             LandscapeSuite.Core.JobPatternReach.Ensure(rec.H1Pattern);
             // If the stored type fails, it tries PreDefined, then CustomDefined; an exception from
             // that last try reaches the caller.
@@ -924,14 +924,14 @@ namespace LandscapeSuite.Drawing {
             pieces = 0; cut = 0; estimated = false;
             try {
                 if (h == null) return;
-                // A hand-laid strip has no 'LS_LAY' record, but its pieces may still be tallied on it (§66.48).
+                // A hand-laid strip has no 'LS_LAY' record, but its pieces may still be tallied on it.
                 if (h.GetXDataForApplication(AppName) == null) {
                     var blp = PieceTallyX.Read(h);
                     if (blp != null) { pieces = blp.Pieces; cut = blp.NotWhole; }
                     return;
                 }
                 LayRecord rec; if (!IsLaid(h, out rec)) return;
-                // §67.8 — an area laid with mates on one floor is counted as its share of the whole floor's lay.
+                // An area laid with mates on one floor is counted as its share of the whole floor's lay.
                 if (!string.IsNullOrEmpty(rec.Floor) && MatesOf(rec).Count > 0
                     && FloorShare(h, rec, out pieces, out cut, out estimated)) return;
                 Handle hKey = h.Handle;
@@ -953,17 +953,17 @@ namespace LandscapeSuite.Drawing {
                 // Computed for every kind of lay, but only used to pick the estimate path.
                 double denom = LayCount.EstimatePieces(rec.Spec, LayCount.AreaMm2(loops));
                 if (rec.Dir == "follow") {
-                    // §66.4 — a followed area answers from what its pass lays.
+                    // A followed area answers from what its pass lays.
                     LandscapeSuite.Core.Follow.FollowUnit unit;
                     var lay = FollowOf(h, rec, out unit);
                     if (lay == null) return;
                     pieces = lay.Pieces.Count;
                     cut = LandscapeSuite.Core.Follow.FollowCount.NotWhole(lay);
                 } else if (denom > 5000000 || LayCount.CountsFromArea(rec.Spec)) {
-                    // §72.19/§72.30 — too many to count piece by piece, or counted by area only: an estimate.
+                    // Too many to count piece by piece, or counted by area only: an estimate.
                     pieces = (long)Math.Round(denom); cut = 0; estimated = true;
                 } else {
-                    // §66.21 — count AS LAID, from the hatch's own origin and angle.
+                    // Count AS LAID, from the hatch's own origin and angle.
                     var place = new LayPlace(new LayPt(h.Origin.X * mmPerU, h.Origin.Y * mmPerU), h.PatternAngle * 180.0 / Math.PI);
                     var lc = LayCount.CountLoops(loops, rec.Spec, place, false, null);
                     if (lc == null) return;
@@ -1001,7 +1001,7 @@ namespace LandscapeSuite.Drawing {
                     // a different level are skipped.
                     if (id.IsNull || id.IsErased || id == h.ObjectId) continue;
                     var mate = trIn.GetObject(id, OpenMode.ForRead) as Hatch;
-                    // §68.4 — the floor key is the LEVEL's NAME.
+                    // The floor key is the LEVEL's NAME.
                     LayRecord mr;
                     if (mate != null && IsLaid(mate, out mr) && mr.Floor == rec.Floor) list.Add(mate);
                 } catch { }
@@ -1061,7 +1061,7 @@ namespace LandscapeSuite.Drawing {
                 denom += LayCount.AreaMm2(loops);
             }
             var share = new Dictionary<string, long[]>(StringComparer.Ordinal);
-            // §72.19 — too many to count piece by piece, or counted by area only: each area's estimate.
+            // Too many to count piece by piece, or counted by area only: each area's estimate.
             bool est = LayCount.EstimatePieces(rec.Spec, denom) > 5000000 || LayCount.CountsFromArea(rec.Spec);
             if (est) {
                 for (int i = 0; i < group.Count; i++)
@@ -1101,7 +1101,7 @@ namespace LandscapeSuite.Drawing {
             return lay;
         }
 
-        /// <summary>§111 — every piece of a laid area as a tile outline, with the colour slot each piece prints in. Returns
+        /// <summary>Every piece of a laid area as a tile outline, with the colour slot each piece prints in. Returns
         /// false, with <paramref name="why"/> in words, where the boundary cannot be read or there are too many pieces to
         /// print colour by colour.</summary>
         internal static bool ColourTiles(Hatch h, LayRecord rec, IList<ItemColour> colours, double mmPerU, out List<IList<LayPt>> loops, out List<IList<LayPt>> tiles, out int[] idx, out string why) {
@@ -1152,7 +1152,7 @@ namespace LandscapeSuite.Drawing {
             return true;
         }
 
-        /// <summary>§111.1 — a two-colour set's pieces by colour, "a|b" in the set's colour order, or "" where the area
+        /// <summary>A two-colour set's pieces by colour, "a|b" in the set's colour order, or "" where the area
         /// prints in one colour.</summary>
         public static string PiecesByColour(Hatch h, long pieces, bool estimated) {
             try {
@@ -1181,7 +1181,7 @@ namespace LandscapeSuite.Drawing {
                 lock (_memoGate) { KeyValuePair<string, string> _hit; if (_colourMemo.TryGetValue(KEYHAN, out _hit) && _hit.Key == KEYLAY) return _hit.Value; }
                 long[] share = null;
                 if (rec.Dir == "follow") {
-                    // §96.25 — a follow pass counts its own laid pieces.
+                    // A follow pass counts its own laid pieces.
                     LandscapeSuite.Core.Follow.FollowUnit unit;
                     var lay = FollowOf(h, rec, out unit);
                     if (lay != null) share = LandscapeSuite.Core.Follow.FollowMix.Counts(lay, unit, mix);
@@ -1203,7 +1203,7 @@ namespace LandscapeSuite.Drawing {
             } catch (Exception ex) { Fault.Note("LayHatch.PiecesByColour — a mix's pieces per colour are not in the schedule", ex); return ""; }
         }
 
-        /// <summary>§111.11 — a laid set's pieces BY THEIR DECLARED SIZE, counted from the hatch's own outline, exactly as
+        /// <summary>A laid set's pieces BY THEIR DECLARED SIZE, counted from the hatch's own outline, exactly as
         /// PiecesByColour does for colours; for a drawn tile, its pieces matched to the variant's sizes. Empty where the set
         /// has no declared sizes and counts by area neither.</summary>
         public static string PiecesBySize(Hatch h, long pieces, long cut, bool estimated) {
@@ -1232,7 +1232,7 @@ namespace LandscapeSuite.Drawing {
                     // Set sizes are only divided when the labels cover every size.
                     if (spec0.Sizes != null && keys.Count >= spec0.Sizes.Length) {
                     var roleKeys = keys.Take(spec0.Sizes.Length).ToList();
-                    // §96.30 — a follow pass, or an estimated count, divides by the roles' shares instead.
+                    // A follow pass, or an estimated count, divides by the roles' shares instead.
                     var pools = new List<long[]>();                            // per ROLE: {pieces, cut}, in pack order
                     // Only an exact grid count is taken piece by piece; follow or an estimated
                     // count divides by role shares.
@@ -1252,7 +1252,7 @@ namespace LandscapeSuite.Drawing {
                     share = LandscapeSuite.Core.Lay.SetCount.Of(roleKeys, pools, pieces, estimated ? 0 : cut);
                     }
                 } else {
-                    // §96.5 — a drawn tile's pieces, each matched to one of the variant's sizes.
+                    // A drawn tile's pieces, each matched to one of the variant's sizes.
                     var dlf = LandscapeSuite.Core.Lay.DrawnTile.For(rec.Spec);
                     string brn; int idsJm;
                     if (dlf != null && dlf.Ok && dlf.PieceDims != null && dlf.PieceDims.Count > 0 && HatchPlacer.ReadHatchIdentity(h, out brn, out idsJm)) {
@@ -1275,7 +1275,7 @@ namespace LandscapeSuite.Drawing {
             } catch (Exception ex) { Fault.Note("LayHatch.PiecesBySize — a set's pieces by size are not in the schedule", ex); return ""; }
         }
 
-        /// <summary>§114.1 — the engine's own count of a laid area's pieces over its outline, as laid from the hatch's origin
+        /// <summary>The engine's own count of a laid area's pieces over its outline, as laid from the hatch's origin
         /// and angle. Null where the area is not laid or has no outline.</summary>
         public static LandscapeSuite.Core.Lay.LayCountResult CountPieces(Hatch h, double mmPerU) {
             LayRecord rec; if (!IsLaid(h, out rec)) return null;

@@ -10,7 +10,7 @@ using LandscapeSuite.UI;
 
 namespace LandscapeSuite.Drawing
 {
-    // The In-Flower line (S-048 · C-029). The palette's bloom words, counted
+    // The In-Flower line. The palette's bloom words, counted
     // over what the cursor stands over, and the bed's own entities, apart —
     // the same per-entity walk PlacingPlantCount makes, because counting
     // through the placer's block index would keep nothing a quoting renamed.
@@ -20,7 +20,7 @@ namespace LandscapeSuite.Drawing
         // so a border reads through its seeds; anything else that is in
         // the Plant rail blooms as itself. Not every member is a job:
         // a set can carry another set's plant, so each member is asked
-        // whether IT is in a Plant rail (C-040) — a landscape inside a
+        // whether IT is in a Plant rail — a landscape inside a
         // planting costs nothing to forget, and counting its own Plants
         // would call it a planting twice over.
         private static bool IsPlant(string itemId)
@@ -132,7 +132,7 @@ namespace LandscapeSuite.Drawing
                             // An id is marked only once it is both inside the outline and a plant,
                             // so an outside copy never hides an inside one.
                             already.Add(bid);
-                            // A rename is a rename — 32 Blocks, C-035 (REN-149).
+                            // A rename is a rename — 32 Blocks.
                             pl.Add(new Bloomer(PlacingKinds.Of(bid)[0], MonthsOf(bid), true));
                         }
                         catch { }

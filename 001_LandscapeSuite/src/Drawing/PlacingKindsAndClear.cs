@@ -13,7 +13,7 @@ using LandscapeSuite.UI;
 namespace LandscapeSuite.Drawing
 {
     // What a piece of the drawing is, and whether a piece of a new run would
-    // stand on one (C-025). The kind of an item is its shelf, read where the
+    // stand on one. The kind of an item is its shelf, read where the
     // index is; the drawing's own pieces are the block references actually
     // standing in the space, read the way HatchChildren reads them, each one's
     // kind read the once. Every wall a read that faults is kept — a red ring
@@ -45,7 +45,7 @@ namespace LandscapeSuite.Drawing
             try
             {
                 if (_cats == null) _cats = Db.GetCategoriesFlat() ?? new List<Category>();
-                // One read of the block; all three values off the one reading (C-408).
+                // One read of the block; all three values off the one reading.
                 var b = Db.BlockJobFirst(itemId);
                 // A missing block leaves all three slots empty, the pool included, so the item
                 // falls in no pool instead of defaulting to hardscape.
@@ -73,17 +73,17 @@ namespace LandscapeSuite.Drawing
 
     // The pick — the ghost's ring, the walk's pool, the kerb's spine, the
     // Dash mark — held here in the manager rather than decorated in. Decorating
-    // a pick overrode the subclass's own overrides (S-049), and C-010 bars the
-    // subclass.
+    // a pick overrode the subclass's own overrides, and subclassing is
+    // barred.
     //
-    // Keep clear is how a NEW piece may stand: NEW = TRUE (C-025 conclusion 2)
-    // and which rule is PLACING-TIME (conclusion 3) — an area standing on a
+    // Keep clear is how a NEW piece may stand: NEW = TRUE
+    // and which rule is PLACING-TIME — an area standing on a
     // twenty-year tree is a quote to rework. The rule is the Code Profile's
     // clearances for the pair, through SiteUseRules.Clearance — the one userTop
-    // asks (C-180). A clearance not yet written is not asked until someone
+    // asks. A clearance not yet written is not asked until someone
     // writes it: the defending rules are where a piece mid-build REFUSES
-    // (ConstructionBuffer, C-005) and the interior wash into the home it serves
-    // (StructureZones.DefaultCompatibility, C-227) — the sentence these two
+    // (ConstructionBuffer) and the interior wash into the home it serves
+    // (StructureZones.DefaultCompatibility) — the sentence these two
     // classes were webbed in before these methods existed.
     internal sealed class PlacingKeepClear
     {
@@ -212,7 +212,7 @@ namespace LandscapeSuite.Drawing
             return new NewPiece(t != null ? t.Name : k[0], k[1], k[2], pr != null ? pr.GhostR : 0.0);
         }
 
-        // Each MODE'S OWN piece per vertex (C-130 · C-131). A wall, a bed
+        // Each MODE'S OWN piece per vertex. A wall, a bed
         // and a plant move face one run in turns; judged against the LATEST
         // alone, a bed would be cleared against the wall that will never be
         // built over it.
@@ -266,7 +266,7 @@ namespace LandscapeSuite.Drawing
             // with itself.
             for (int i = 0; i < pts.Count; i++)
             {
-                // Each piece is kept as ITS OWN (C-133 · fail-loud): when a
+                // Each piece is kept as ITS OWN (fail-loud): when a
                 // mode's call did not reach the list, the placer's latest
                 // piece is what that mode placed.
                 var p = i < pieces.Count && pieces[i] != null ? pieces[i] : _piece;
@@ -289,9 +289,9 @@ namespace LandscapeSuite.Drawing
             return clash.Count;
         }
 
-        // The red ring over one clash — its footprint (C-050) wherever there is
-        // one, back to the ghost's own span only where there is nothing to give
-        // (C-401). So every caller says its radius or hands over no body rather
+        // The red ring over one clash — its footprint wherever there is
+        // one, back to the ghost's own span only where there is nothing to give.
+        // So every caller says its radius or hands over no body rather
         // than passing one no clash has a radius for.
         internal Entity Ring(Point3d p, double r)
         {
@@ -316,8 +316,8 @@ namespace LandscapeSuite.Drawing
             return rings;
         }
 
-        // LIVE (C-113/#12) — what the run's END says, through Brand.StatusVerb
-        // (C-105) and the Place line set in stone; the tone only warns (C-046).
+        // LIVE — what the run's END says, through Brand.StatusVerb
+        // and the Place line set in stone; the tone only warns.
         private void SayLive(string words)
         {
             // SayLive pushes to the panel only when the text changes, so repeated cursor moves
@@ -332,14 +332,14 @@ namespace LandscapeSuite.Drawing
         internal void Done() { SayLive(null); }
 
         // The SIZE the outline is staked at — the shape's own radius, in the
-        // drawing's own unit (C-275). Open runs judge the outline's own pieces
+        // drawing's own unit. Open runs judge the outline's own pieces
         // inside this; closed fills judge the patch's copies inside it.
         internal double GhostR { get { return _pr == null ? 1.0 : _pr.GhostR; } }
 
         // What a fill would place at this one spot, if that spot clashes: one
         // staked outline's outlines plus red ring, or null — the fill places
         // the patch's copies here, each carrying the outline's own size
-        // (C-275), so the outline IS what the spot clashes (REN-161).
+        //, so the outline IS what the spot clashes.
         internal IList<Entity> GhostAt(Point3d p)
         {
             // Null means nothing to draw: either nothing is there to clash with, or there is no
@@ -351,11 +351,11 @@ namespace LandscapeSuite.Drawing
             return list;
         }
 
-        // A run's end belongs to its home screen (C-407): the seat subscribes to
+        // A run's end belongs to its home screen: the seat subscribes to
         // the session and says what becomes of the clear pieces INTO its own
         // ended/cancelled, in one blank-free block — `Done` is reached on the Esc
-        // road too (C-406). The clear's own stake is the outline and returns ON
-        // any run's END (C-289).
+        // road too. The clear's own stake is the outline and returns ON
+        // any run's END.
         internal void Watch(PathPlaceSession s)
         {
             // The session is left untouched when nothing is there. Past that, _pr is used without
@@ -374,11 +374,11 @@ namespace LandscapeSuite.Drawing
         }
 
         // A fill's GhostAt sizes its own per span and STANDS CLEAR of a
-        // blocked spot (C-275, C-277), and both measure the STAKE (C-283) —
+        // blocked spot, and both measure the STAKE —
         // so the ghost the guard is handed is the patch's own, already
         // checked by this same test, and judging it again here answers for
-        // nothing that comes back (REN-161 · a2fe752). Pieces still stand or
-        // fail on the patch's own pieces through Place (REN-185). Only the
+        // nothing that comes back. Pieces still stand or
+        // fail on the patch's own pieces through Place. Only the
         // inner panel line is recolored amber, as the path role does.
         internal void Watch(FillAreaSession s)
         {
@@ -395,7 +395,7 @@ namespace LandscapeSuite.Drawing
 
         // Judged at the spot and, finding it anyway, remembers it — a ring per
         // clash, ONE summary line, added to the history so the next run's
-        // judgment is the WORLD we now leave (C-025 · StreetTook's own shape).
+        // judgment is the WORLD we now leave (StreetTook's own shape).
         internal int Placed(IList<Point3d> pts)
         {
             if (pts == null || pts.Count == 0) return 0;
@@ -405,8 +405,7 @@ namespace LandscapeSuite.Drawing
             if (clash.Count == 0) return 0;
             Highlighted += clash.Count;
             // Red rings that STAY where the piece was put, while the loop
-            // asks the next point and after (REN-079) — dashed, to the Esc
-            // (C-048).
+            // asks the next point and after — dashed, to the Esc.
             try
             {
                 CalloutPlacer.KeepUntilEsc(clash
@@ -422,8 +421,8 @@ namespace LandscapeSuite.Drawing
 
         // The run's END, as its home screen will say it — a run that met
         // grass says what became of the grass, not a silence. The screen
-        // owns its own blank lines (C-403); Place owns the run's counts
-        // and its rings (C-120, C-404).
+        // owns its own blank lines; Place owns the run's counts
+        // and its rings.
         internal string PlaceLine()
         {
             // Null means this run placed nothing inside a clearance. The count covers the whole
@@ -435,13 +434,13 @@ namespace LandscapeSuite.Drawing
         }
     }
 
-    // The red rings, TAKEN AWAY WHEN THE GHOST GOES (C-091/#24). TEMPLATE-001 —
+    // The red rings, TAKEN AWAY WHEN THE GHOST GOES —
     // the rings were once held here and taken away only on the run's END, so
     // Esc on an EMPTY run left the ring behind: the screen drops its ghost and
     // erases its OWN entities, and this class's rings are the same red on
-    // their way there. Holder and taker keep the rewind's own order (C-093):
+    // their way there. Holder and taker keep the rewind's own order:
     // the rings are given back BEFORE the drop says the list came down, and
-    // they are each other's line between the END and THE TURN-OFF (C-110).
+    // they are each other's line between the END and THE TURN-OFF.
     internal sealed class ClashGhost : IDisposable
     {
         private readonly PlacingKeepClear _clear;
@@ -451,7 +450,7 @@ namespace LandscapeSuite.Drawing
         internal int Red { get { return _g.Count; } }
 
         // The red rings at the clashing spots — and NOTHING where a footprint
-        // is set and no clash reaches it (C-050/RT-231).
+        // is set and no clash reaches it.
         internal void At(IList<Point3d> pts, double r = 0.0)
         {
             try

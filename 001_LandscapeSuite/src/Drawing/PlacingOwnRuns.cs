@@ -15,7 +15,7 @@ namespace LandscapeSuite.Drawing
     /// <summary>The two runs the placers do not already make, both bound to the loop's one
     /// Result (302): a hedge is laid on a line, so its count comes from how long that line is,
     /// not from how many stops along it; a Placing Set is laid as its things would be laid alone,
-    /// but judged as one, so a half-set is out (reason 81).</summary>
+    /// but judged as one, so a half-set is out.</summary>
     internal static class PlacingOwnRuns
     {
         /// <summary>Either a hedge or a Placing Set — the two counts the four ways do not give
@@ -40,7 +40,7 @@ namespace LandscapeSuite.Drawing
         }
     }
 
-    /// <summary>The hedge way (reason 173): "a hedge is the Land Band again --- one pick, a line, and a checkable count".
+    /// <summary>The hedge way: "a hedge is the Land Band again --- one pick, a line, and a checkable count".
     /// The count is how long the line is, over the spacing and the rows; the writing comes out of the count (173.1).
     /// The point says how far off the line the hedge is kept (a hedge against a wall sits off it).</summary>
     internal static class PlacingHedge
@@ -72,9 +72,9 @@ namespace LandscapeSuite.Drawing
         }
 
         /// <summary>The run's band: the line it is laid on, widened to the hedge's width. The transient and
-        /// the width both read this same Polyline (reason 184): the old line is a curve the ribbon will
+        /// the width both read this same Polyline: the old line is a curve the ribbon will
         /// not follow for stops, and it carries no width, so the ribbon came out one row wide.
-        /// A line, an arc and any other curve are followed; Null if there is no line (reason 79).</summary>
+        /// A line, an arc and any other curve are followed; Null if there is no line.</summary>
         internal static Autodesk.AutoCAD.DatabaseServices.Polyline BandOn(Curve c)
         {
             if (c == null) { return null; }
@@ -108,7 +108,7 @@ namespace LandscapeSuite.Drawing
                 Arc arc = c as Arc;
                 // An arc tilted out of plan cannot be held as a bulge in the polyline's own plane,
                 // so it falls through to the chord run below.
-                if (arc != null && arc.Normal.IsParallelTo(Vector3d.ZAxis))     // a plan line in real life (reason 80)
+                if (arc != null && arc.Normal.IsParallelTo(Vector3d.ZAxis))     // a plan line in real life
                 {
                     // an arc is a bulge between its ends, so it is laid curved and not as its chord
                     double sweep = arc.EndAngle - arc.StartAngle;
@@ -160,7 +160,7 @@ namespace LandscapeSuite.Drawing
             if (!BlockPlacer.SayLayerState(ed, db, t.Layer))
             { outcome.Cancelled = true; return outcome; }
 
-            // reason 335: a band dragged off the catalogue names its own line; else one is picked
+            // a band dragged off the catalogue names its own line; else one is picked
             ObjectId lineId;
             if (DropSeed.TakeCurve(out lineId)) { }
             else
@@ -189,7 +189,7 @@ namespace LandscapeSuite.Drawing
 
             HedgeValues v = panel.HedgeV;            // read the live box when each pick is read (173.4: no Gather needed)
             // the line is read in drawing units, the figures in millimetres: one length, along the
-            // band and not to it (reason 143)
+            // band and not to it
             double mmPerU = FurnitureShapes.MmPer(unit);
             // An unknown unit gives no scale, so one millimetre to the unit is taken rather than
             // dividing by zero later.
@@ -209,7 +209,7 @@ namespace LandscapeSuite.Drawing
 
             // against a wall the plants stand at the base of the wall and their row is set off it
             // to the plant centre, each plant kept in its own width: the ribbon is that far off the
-            // line, on the side the user stands on (reason 181 shout 3). The two side lines are
+            // line, on the side the user stands on. The two side lines are
             // cached, one per side, so the live panel is not offsetting the line on every change.
             Dictionary<int, Polyline> wall = new Dictionary<int, Polyline>();
             int wallSide = 1;
@@ -328,7 +328,7 @@ namespace LandscapeSuite.Drawing
                     // the fat line is the line the plants step along, so it is laid exactly, for every way
                     Polyline tube = (Polyline)laid().Clone();
                     tube.ConstantWidth = bandMm / mmPerU;
-                    // the item's layer, unfrozen, so the hedge keeps to its own (reason 186 d)
+                    // the item's layer, unfrozen, so the hedge keeps to its own
                     ObjectId hl = LandscapeSuite.Core.LayerState.Ensure(d.Database, tr, t.Layer, 0);
                     if (!hl.IsNull) { tube.LayerId = hl; }
                     // a line laid along the line every stop is laid over, at its own shade, so the
@@ -345,8 +345,8 @@ namespace LandscapeSuite.Drawing
                         string.IsNullOrEmpty(t.Size) ? null : t.Size,
                         null, null, null, -1, null, null, null);
                     // the hedge's own reading of itself, so the reader is not guessing from the picks
-                    // the line the hedge is given as its host (kerbs.md #11 host awareness): which object,
-                    // and which side of it the ribbon sits on (reason 433)
+                    // the line the hedge is given as its host: which object,
+                    // and which side of it the ribbon sits on
                     tube.XData = HedgeStamp.Data(v, bandMm);
                     // A host that cannot be stamped is only noted: the hedge is still laid without
                     // it.
@@ -386,7 +386,7 @@ namespace LandscapeSuite.Drawing
 
         /// <summary>Two lines, each the face given a width offset out on one of its sides; both the
         /// same length as the face. A side that will not offset (a face too short for the width, or a
-        /// kink sharp enough to cross itself) is left out, and the run is held to both (reason 181 shout 3).</summary>
+        /// kink sharp enough to cross itself) is left out, and the run is held to both.</summary>
         internal static void WallBands(Polyline face, double offU, Dictionary<int, Polyline> into)
         {
             if (face == null || into == null || !(offU > 0)) { return; }

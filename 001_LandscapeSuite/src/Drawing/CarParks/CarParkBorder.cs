@@ -12,8 +12,8 @@ namespace LandscapeSuite.Drawing.CarParks
 {
     /// <summary>
     /// The abutting-paving band on a bay's head or its ring. A bay is set on
-    /// greenfield, so the paving is laid whole and appears exactly once (LOGIC
-    /// §29) — there is no tenement boundary to cut or to report back to. The
+    /// greenfield, so the paving is laid whole and appears exactly once
+    /// — there is no tenement boundary to cut or to report back to. The
     /// width, the slabs, the random course and the cut list are planned by
     /// CarParkBorderPlan; this puts the plan on the drawing.
     /// </summary>

@@ -24,7 +24,7 @@ using Fence = LandscapeSuite.Core.SiteElements.FenceTab;
 namespace LandscapeSuite.Drawing.Kerbs
 {
     /// <summary>
-    /// The along-a-Path shape (v0.16.0): draw a line, the fixed kit's kerbs run along it, and
+    /// The along-a-Path shape: draw a line, the fixed kit's kerbs run along it, and
     /// the run stays linked to its line — laid again on it by its own rule, its take-off
     /// carried with it. The dialog picks the kit's family and holds the values for the next run.
     /// </summary>
@@ -47,22 +47,22 @@ namespace LandscapeSuite.Drawing.Kerbs
             /// </summary>
             public bool Whole = false;   // the closed round is whole pieces only, the spares at the join
             public bool ButtAll = false; // every junction by a mitred butt
-            public bool EdgesAll = false; // lines for every piece's long edges (v0.17.0)
+            public bool EdgesAll = false; // lines for every piece's long edges
             public double EdgeOffsetMm = 0; public bool EdgeInside = false; // measured from the face
-            public bool LineClosed = false; // the drawn path closed its own loop (v0.17.0): the
+            public bool LineClosed = false; // the drawn path closed its own loop: the
             // shape rule is asked and folds into the run's guards (the front the person points at)
-            public FenceRunVals Fence; // the fence section's bay stance (v0.15.21 — the run-values row;
+            public FenceRunVals Fence; // the fence section's bay stance (the run-values row;
             // FenceStart below is its one door — a fence click seeded by it, a non-fence kind cleared)
-            public bool GatesAfter;      // the settled run is parted into gates after the boundary (v0.15.20)
+            public bool GatesAfter;      // the settled run is parted into gates after the boundary
             /// <summary>
             /// -1 or +1. A run's side can also come from its host, a passed value, or a closed
             /// round's winding.
             /// </summary>
-            public int Side = 1;      // the run's pose flip side (-1 / +1, v0.16.21)
+            public int Side = 1;      // the run's pose flip side (-1 / +1)
                                          // the upstand in mm: NaN = the family's default
             public double UpstandMm = double.NaN;
-            public bool ClosedInside = true;  // v0.17.0c: a closed round's side, the person's words
-            // the run's joint context choice as v0.16.19 words — "k×meb" — for Again / Remember
+            public bool ClosedInside = true;  // a closed round's side, the person's words
+            // the run's joint context choice as words — "k×meb" — for Again / Remember
             public string Joints = "";
             public string FenceKey = ""; // the fence card's key under the fence bar ("" = not one)
         }
@@ -74,13 +74,13 @@ namespace LandscapeSuite.Drawing.Kerbs
         public static string LastLive = "";        // the placer's context line (PlacingPlanter style)
         public static string LastCurves = "";      // the run's continuation marks, as laid ("T to the plot line")
         public static string LastSide = "";        // where a closed round's kerb back is, when it is one
-        public static string LastRunId = "";       // the run just laid (a fence run's gates draw in the placer's window, v0.15.20)
+        public static string LastRunId = "";       // the run just laid (a fence run's gates draw in the placer's window)
         /// <summary>
         /// Held saves that wait for a quiet Idle, for one document only.
         /// </summary>
         private static readonly HeldRedraws _held = new HeldRedraws();
         public static bool IsBusy { get; private set; }   // a shape gesture in hand (not re-entrant)
-        // the card's ONE spec line (v0.16.19 · v0.16.21): the store's spec, overridden by the
+        // the card's ONE spec line: the store's spec, overridden by the
         // read's pick key when the read could not map the variant id (an empty/unreadable
         // store) — the CARD printing the allocated type is the entry of that variant's value key.
         internal static string KeyNow(string variantId, string wordsKey)
@@ -93,7 +93,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return !string.IsNullOrEmpty(id) ? id : (wordsKey ?? "");
         }
 
-        /// <summary>The kit's family of kerbs for the picked key (v0.16.15): every variant the
+        /// <summary>The kit's family of kerbs for the picked key: every variant the
         /// project's item declares or has types for, read from the store — so the corner/end/ramp
         /// derivation and the clipping have the shapes to choose between.</summary>
         public static KerbFamily FamilyOf(string itemId, string pickedKey)
@@ -126,7 +126,7 @@ namespace LandscapeSuite.Drawing.Kerbs
 
 
         // Come back and place kerbs again (and again) until the person draws no line.
-        // the gesture's own undo group per run (the v0.13 replace pattern): a command boundary
+        // the gesture's own undo group per run (the replace pattern): a command boundary
         // stands between the runs, so one Ctrl+Z takes the run just laid, never all of them.
         public static void DrawLoop(KerbEdgeRun.Ask ask, Action<int, double> onDone = null)
         {
@@ -145,12 +145,12 @@ namespace LandscapeSuite.Drawing.Kerbs
                     // Cleared at the start, so an earlier closed round never makes this gesture's
                     // runs read as closed. Each path lay sets it again.
                     if (Next != null) Next.LineClosed = false;  // stale unless a path's own settle says so
-                    // the layer's own state, once at the front (v0.14.10): locked or frozen refuses
+                    // the layer's own state, once at the front: locked or frozen refuses
                     // the whole line; a read-off-only layer is warned and never a silent false line.
                     ed.WriteMessage("\n" + Brand.LinePrefix + " Along a Path · " + ask.Item.Name
                         + " — draw the kerb's face with PLINE (Enter ends a run, its pieces laid behind it on its side); Esc when you're done.\n");
                     if (!LayerState.Announce(ed, LayerState.Read(db, ask.Layer))) return;
-                    while (true)   // one gesture, one line per pull (the v0.13.15 shared pattern)
+                    while (true)   // one gesture, one line per pull (the shared pattern)
                     {
                         // Each pass opens its own undo group and closes it in finally whether a
                         // run was laid or not. One Ctrl+Z takes back only the last run.
@@ -187,7 +187,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                                         { got++; lenAdded += LinearPlacer.CurveLength(line); }
                                     }
                                 });
-                                // a fence run asked for gates (v0.15.20): they are clicked on it now,
+                                // a fence run asked for gates: they are clicked on it now,
                                 // in the same gesture, before the reply.
                                 if (got > 0 && Next != null && Next.GatesAfter && Next.Fence != null
                                     && LastRunId.Length > 0)
@@ -244,7 +244,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             var rule = new KerbRule
             {
                 ItemId = ask.Item.Id, ItemName = ask.Item.Name,
-                PickedKey = ask.VariantKey ?? "",   // the actual pick (v0.16.10)
+                PickedKey = ask.VariantKey ?? "",   // the actual pick
                 Way = way ?? "path",
                 Side = side != 0 ? side : host != null ? host.Side : v.Side,  // a side handed in, else the host's, else the held one
                 OffsetMm = host != null || side != 0 ? 0 : System.Math.Max(0, v.OffsetMm),  // a hosted or sided run takes no edge offset
@@ -254,7 +254,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             };
             // the upstand: the held value, or the kerb's own when none was given
             rule.SetUpstand(0, double.IsNaN(v.UpstandMm) ? spec.Upstand.Value : v.UpstandMm);
-            // the fence's bay stance rides the rule (v0.15.21) when the held values are this fence's;
+            // the fence's bay stance rides the rule when the held values are this fence's;
             // an unhosted run takes its side and offset from the fence's line side.
             if (v.Fence != null && string.Equals(v.FenceKey, Fence.KeyOf(ask.Item.Id, ask.VariantKey), System.StringComparison.Ordinal)
                 && string.Equals(HardKind.RunSort(ask.Item.Id, ask.VariantKey), "Fence", System.StringComparison.OrdinalIgnoreCase))
@@ -269,7 +269,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             LastSide = "";
             // The closed-round test applies only to an unhosted path run. Hosted and sided runs
             // keep their side and leave LastSide empty.
-            if (host == null && side == 0 && rule.Way == "path")   // the front IS the face the person points a path at (v0.16.30)
+            if (host == null && side == 0 && rule.Way == "path")   // the front IS the face the person points a path at
             {
                 // a closed line is a round: its kerb's back goes on the side the person chose
                 double mpu0 = ThumbnailService.MmPerUnitOf(db);
@@ -305,7 +305,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return true;
         }
 
-        // THE FENCE SECTION's bar (v0.16.19 — the seam at its own door): the run-values row
+        // THE FENCE SECTION's bar (the seam at its own door): the run-values row
         // runs for the chosen FENCE card only; every fence click is seeded by the last-used
         // stance, a non-fence kind clears it.
         public static FenceRunVals FenceStart(string itemId, string variantKey)
@@ -330,7 +330,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return v.Fence;
         }
 
-        // the fence's GATE mark (v0.15.20): the kind's own declared Gate key in the store
+        // the fence's GATE mark: the kind's own declared Gate key in the store
         // ("gate:<item>|<key>"), or plain "gate" when the family names no Gate.
         private static string GateMarkOf(KerbRule rule)
         {
@@ -347,7 +347,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return vk.Length > 0 ? "gate:" + rule.ItemId + "|" + vk : "gate";
         }
 
-        // the fence's GATES (v0.15.20): the person clicks where each gate goes on the run just
+        // the fence's GATES: the person clicks where each gate goes on the run just
         // laid, and the run is laid again with them. Returns the click count.
         public static int AddGates(Document doc, string runId)
         {
@@ -395,7 +395,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return chs.Count;
         }
 
-        // the run's live reply (v0.16.19): a fence's own words — the count, spacing and posts —
+        // the run's live reply: a fence's own words — the count, spacing and posts —
         // when it fitted; every other kind's reply is the laid run's own words.
         internal static string LiveOf(KerbRule rule, LandscapeSuite.Core.Kerbs.KerbLaid laid)
         {
@@ -412,7 +412,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return laid.LiveWords();
         }
 
-        // the PICKED variant's own post spacing (v0.16.22): the same VariantValsOf + card read
+        // the PICKED variant's own post spacing: the same VariantValsOf + card read
         // FenceStart uses (80 mm when the card never reads)
         internal static double PostMmOf(string itemId, string variantKey)
         {
@@ -433,32 +433,32 @@ namespace LandscapeSuite.Drawing.Kerbs
             // resolve.
             rule.PickedKey = KeyNow(rule.PickedVid, rule.PickedKey);
             var fam = FamilyOf(rule.ItemId, rule.PickedKey);
-            // the pick's own variant id (v0.16.31): taken from the family when the rule has none yet
+            // the pick's own variant id: taken from the family when the rule has none yet
             if (fam != null && string.IsNullOrEmpty(rule.PickedVid)) rule.PickedVid =
                 fam.Members.Where(m => m.VariantKey == rule.PickedKey).Select(m => m.VariantId).FirstOrDefault() ?? "";
             if (fam == null)
             { Fault.Note("KerbRun.Build — " + rule.ItemName + ": no family to lay (the variant is not on the project)", null); return ObjectId.Null; }
             var line = LineOf(face, mmPerU);
             if (line == null) return ObjectId.Null;
-            // a closed round's chosen side decides the run's side (v0.16.20)
+            // a closed round's chosen side decides the run's side
             int shS = KerbShapeSide.SideFor(rule.Shape, line);
             // For a closed round, the chosen inside or outside decides the side from the line's
             // own winding. It overrides any held side, and 0 means the line is not a round.
             if (shS != 0) rule.Side = shS;
             List<KerbTally> lineTotals;
             // the offset: the line the run lays along steps towards the back by that much
-            if (rule.OffsetMm > 0)                                // the edge line steps toward the back (v0.16.15)
+            if (rule.OffsetMm > 0)                                // the edge line steps toward the back
             { var off = OffsetLine(face, (rule.OffsetMm / mmPerU), rule.Side, mmPerU); if (off != null) line = off; }
             laid = KerbRunParts.Lay(line, fam, rule, out lineTotals,
-                            KerbRunParts.Others(db, tr, runId, mmPerU));   // the other kerbs' pieces + their lines (v0.17.4): every junction PAIR worked
+                            KerbRunParts.Others(db, tr, runId, mmPerU));   // the other kerbs' pieces + their lines: every junction PAIR worked
             // the run's ledger: the settle's own tally per member variant, every line's counts
-            // alongside (the per-run record, v0.16.4).
+            // alongside (the per-run record).
             rule.TakeTally(laid);             // stamps the totals THIS build drew
             // The build's own totals are taken first, then each line's counts are appended, so
             // every variant and its line appear once.
             rule.Tally.AddRange(lineTotals);  // each VARIANT + its line, together, ONCE
-            rule.Bill = laid.Bill ?? new System.Collections.Generic.List<BillLine>();   // the run's bill lines + values (v0.16.21)
-            rule.TightMm = LandscapeSuite.Core.Kerbs.KerbBoq.TightMm(laid);           // the shortfall line's mm clear of the next board's pair (v0.16.26)
+            rule.Bill = laid.Bill ?? new System.Collections.Generic.List<BillLine>();   // the run's bill lines + values
+            rule.TightMm = LandscapeSuite.Core.Kerbs.KerbBoq.TightMm(laid);           // the shortfall line's mm clear of the next board's pair
 
             // A run that settles to no pieces returns null before the block table is touched, so
             // no empty block or reference is ever made. The rule's tally and bill lines set above
@@ -489,7 +489,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             // The pieces are drawn at the face's start elevation, because LineOf reads the plan
             // flat.
             double faceZ = 0; try { faceZ = face.StartPoint.Z; } catch { faceZ = 0; }   // PlaceFloor's own pose
-            KerbDetail.Draw(db, tr, blk, laid, face, rule, fam.StraightOr(rule.PickedKey).Spec.W.Value, mmPerU, faceZ);   // the detailing: sections + details (v0.17.0c)
+            KerbDetail.Draw(db, tr, blk, laid, face, rule, fam.StraightOr(rule.PickedKey).Spec.W.Value, mmPerU, faceZ);   // the detailing: sections + details
 
             // the one reference, on the face's own layer; a re-lay keeps the existing one
             BlockReference brAll = null;
@@ -523,7 +523,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             double mmPerU = ThumbnailService.MmPerUnitOf(db); if (mmPerU <= 0) mmPerU = 1;
             var path = BlockPlacer.PathOf(face);
             // the run's ONE identifying variant for the record name: the PICKED key's own tally
-            // code (the straight — "M-40"), else the first piece's — v0.16.13d
+            // code (the straight — "M-40"), else the first piece's
             string code = rule.Tally.Where(t => t.VariantKey == rule.PickedKey).Select(t => t.Code).FirstOrDefault()
                        ?? rule.Tally.Select(t => t.Code).FirstOrDefault() ?? "";
             var rec = new RunRecord
@@ -544,7 +544,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         private static void SetRunId(Database db, Transaction tr, DBObject o, string runId,
                                      KerbRule rule = null)
         {
-            // v0.16.19 · v0.16.21: the card's facts travel with the run's reference — the item id,
+            // the card's facts travel with the run's reference — the item id,
             // the tally + cuts + the bill (ONE reading order across the suite, rule 58,
             // Core/Kerbs/KerbCardWords.cs).
             var words = new List<string> { "RUN:" + runId };
@@ -556,12 +556,12 @@ namespace LandscapeSuite.Drawing.Kerbs
                         + "|" + t.Code + "|" + t.Whole + "|" + t.Cut
                         + "|" + t.LengthMm.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
                         + "|" + t.ItemId + "|" + t.AreaMm2.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
-                        + "|" + t.VariantId);     // kind + job + square area (v0.16.10)
+                        + "|" + t.VariantId);     // kind + job + square area
                 // The K word holds the picked key (base64), the tightest clear in mm, and the
                 // pick's variant id. TightOf reads it back in that order.
                 words.Add("K:" + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(rule.PickedKey ?? ""))
                     + "|" + rule.TightMm.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
-                    + "|" + rule.PickedVid);    // the tightest clear + the pick's landscape code (the residual-waste line's stakes — v0.17.3)
+                    + "|" + rule.PickedVid);    // the tightest clear + the pick's landscape code (the residual-waste line's stakes)
                 foreach (var t in rule.Tally)
                     foreach (var kv in t.Cuts)
                         words.Add("C:" + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(t.VariantKey ?? ""))
@@ -603,7 +603,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                         if (string.IsNullOrEmpty(variantKey)) variantKey = rl.PickedKey ?? "";
                         if (string.IsNullOrEmpty(vid)) vid = rl.PickedVid ?? ""; }
                 }
-                variantKey = KeyNow(vid, variantKey);   // the current spec line; the saved key as the unreadable store's fallback (v0.16.19/21)
+                variantKey = KeyNow(vid, variantKey);   // the current spec line; the saved key as the unreadable store's fallback
                 return !string.IsNullOrEmpty(itemId);
             }
             catch (System.Exception ex) { Fault.Note("KerbRun.CardOf — the run's item was not read; its card does not open", ex); itemId = ""; variantKey = ""; return false; }
@@ -611,7 +611,7 @@ namespace LandscapeSuite.Drawing.Kerbs
 
 
         // run id -> kind, for the Count's KIND filter: every open kerb run's kind read ONCE
-        // (v0.16.26), "Kerb" when its rule names none.
+        // "Kerb" when its rule names none.
         public static Dictionary<string, string> RunSorts(Database db, Transaction tr)
         {
             var d = new Dictionary<string, string>(System.StringComparer.Ordinal);
@@ -673,15 +673,15 @@ namespace LandscapeSuite.Drawing.Kerbs
                     if (te != null) te.Cuts.Add(new KeyValuePair<string, int>(f[1], n));
                 }
             }
-            // the card's ONE spec line (v0.16.21): the saved VariantKey is the fallback for an
+            // the card's ONE spec line: the saved VariantKey is the fallback for an
             // unreadable store, the store names what the shape asked for.
             foreach (var e in t) e.VariantKey = KeyNow(e.VariantId, e.VariantKey);
             return t;
         }
 
 
-        // the run's tightest clear to the next board's pair — mm (v0.16.26), 0 when open;
-        // the face key the shortfall line prices (the calculated piece, v0.17.3).
+        // the run's tightest clear to the next board's pair — mm, 0 when open;
+        // the face key the shortfall line prices (the calculated piece).
         public static double TightOf(DBObject br, out string faceKey)
         {
             faceKey = "";
@@ -695,7 +695,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                         try { faceKey = Encoding.UTF8.GetString(Convert.FromBase64String(f[0])); } catch { faceKey = ""; }
                         // The saved key is only the fallback here. When the stored variant id
                         // resolves, it names the face key instead.
-                        faceKey = KeyNow(f.Length > 2 ? f[2] : "", faceKey);   // the pick's landscape code survives a picker read (v0.17.3)
+                        faceKey = KeyNow(f.Length > 2 ? f[2] : "", faceKey);   // the pick's landscape code survives a picker read
                         return t;
                     }
                 }
@@ -734,7 +734,7 @@ namespace LandscapeSuite.Drawing.Kerbs
 
         // ---- one run's operations: one command each, one undo each, the same seams ----
 
-        // THE CUT's open runs (v0.17.6): the halves drawn out of a cut that landed ON a laid
+        // THE CUT's open runs: the halves drawn out of a cut that landed ON a laid
         // run's line wear its link words (LinearPlacer.SplitCurve), so the run is found from
         // a half; its record reads like a type's, for the caller's tally.
         internal static System.Tuple<KerbRule, KerbFamily> CutRunOf(Database db, Transaction tr, System.Collections.Generic.IList<Polyline> halves)
@@ -754,7 +754,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return null;
         }
 
-        // a run cut in two (v0.17.6): the parent run's block and record drop, and each half
+        // a run cut in two: the parent run's block and record drop, and each half
         // gets its own run, laid again from the parent's rule.
         internal static System.Collections.Generic.List<string> AfterCut(Database db, Transaction tr,
             System.Collections.Generic.IList<Polyline> halves, System.Collections.Generic.IList<Polyline> cutKerbs)
@@ -851,7 +851,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         }
 
         // the edited type's open kerb runs laid again, for a caller already inside a command
-        // (the relays the spec save holds, v0.16.18). Returns how many runs of the type were laid again.
+        // (the relays the spec save holds). Returns how many runs of the type were laid again.
         public static int RelayRunsOfInline(string itemId, string variantKey, string why)
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
@@ -864,7 +864,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         }
 
         // one save, every open run of the edited type laid again with the parts as saved,
-        // as one command (v0.17.3).
+        // as one command.
         public static void RedrawRunsOf(string itemId, string variantKey)
         {
             LandscapeSuite.Core.ActCommands.Run("LSRUNSAVE", () =>
@@ -890,7 +890,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             });
         }
 
-        // THE WHOLE FAMILY's open runs, ONE redraw, ONE undo (v0.17.17): a row of the
+        // THE WHOLE FAMILY's open runs, ONE redraw, ONE undo: a row of the
         // card grades kinds of runs together, and one row save answers as one grade —
         // each run laid again once, one undo takes the saving back.
         public static void RedrawRunsOfFamily(string itemId,
@@ -917,7 +917,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             });
         }
 
-        // A FAMILY's save ACROSS types (v0.17.17): kerb runs of EVERY type the designer
+        // A FAMILY's save ACROSS types: kerb runs of EVERY type the designer
         // marked, plus the planters wearing ANY of its copings — one row save, one undo.
         public static void RedrawRunsOfTypes(
             System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.IList<string>>> runTypes,
@@ -950,7 +950,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             });
         }
 
-        // A PLANTER save's runs — the coping bar (v0.17.12).
+        // A PLANTER save's runs — the coping bar.
         public static void HoldPlanterRedraw(string itemId, System.Collections.Generic.IList<string> keys)
         {
             if (string.IsNullOrEmpty(itemId)) return;
@@ -978,7 +978,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             return true;
         }
 
-        // a DROP-DOWN save's runs, held (v0.17.9): the row's menu already answered and its
+        // a DROP-DOWN save's runs, held: the row's menu already answered and its
         // undo closed, so the runs wait for a QUIET Idle — the next command return — and
         // settle as their own save.
         public static void HoldRedraw(string itemId, string variantKey)
@@ -995,7 +995,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         }
         public static int HeldCount { get { return _held.Count; } }
 
-        // THE HELD SAVE's relayer (v0.17.7): on a quiet Idle the open runs of every held
+        // THE HELD SAVE's relayer: on a quiet Idle the open runs of every held
         // (item, pick) are laid again as ONE save, then the held coping planters.
         private static void HeldIdle(object sender, System.EventArgs e)
         {
@@ -1039,7 +1039,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                             foreach (var rec in recs) { Relay(doc, rec, rule => "its parts as saved"); relaid++; }
                         }
                     }
-                    foreach (var pr in planters)     // the held coping pass (v0.17.12 — same resume)
+                    foreach (var pr in planters)     // the held coping pass (same resume)
                         LandscapeSuite.Drawing.Planters.PlanterDraw.RedrawOfType(pr.Key, pr.Value, "Coping Properties");
                     // A single reply covers both the runs and the planters laid again in this
                     // save.
@@ -1107,7 +1107,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             var r = ed.GetEntity(o);
             if (r.Status != PromptStatus.OK) return null;
             // The picked point is turned from UCS to world, to match the way the face is read.
-            picked = r.ObjectId; at = r.PickedPoint.TransformBy(ed.CurrentUserCoordinateSystem);   // back to GET coordinates (the v0.15.19 convention)
+            picked = r.ObjectId; at = r.PickedPoint.TransformBy(ed.CurrentUserCoordinateSystem);   // back to GET coordinates
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
                 string rid = RunIdOf(tr.GetObject(r.ObjectId, OpenMode.ForRead));
@@ -1152,7 +1152,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             if (path == null) { RunRecords.Say(ed, "its face is gone."); return; }
             var lp = new LayPt(p.X * mpu, p.Y * mpu);
             double w = fam.StraightOr(rule.PickedKey).Spec.W.Value;   // the long edge, where a blank piece can stand
-            // AN END MEET (v0.16.3): a pick near the open run's own end steps that end's meeting
+            // AN END MEET: a pick near the open run's own end steps that end's meeting
             // to the next rule the junction table offers for what it meets.
             LayPt v;
             if (!path.Closed && path.Pts.Count >= 2)
@@ -1190,7 +1190,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             // loop's last value.
             for (int i = 0; i < path.Pts.Count; i++) { v = path.Pts[i] - lp; if (v.Length <= System.Math.Max(2 * w, 300)) { int ci = i; Relay(doc, rec, r => "the corner is a " + r.ClickCorner(ci) + " now"); return; } }
             // the keywords: the family's pieces, plus a gate on a fence and an outlet on an
-            // inside channel (v0.17.4)
+            // inside channel
             bool Fence = System.String.Equals(HardKind.RunSort(rule.ItemId, rule.PickedKey), "Fence", System.StringComparison.OrdinalIgnoreCase);
             bool Chan = false;
             if (System.String.Equals(HardKind.RunSort(rule.ItemId, rule.PickedKey), "Channel", System.StringComparison.OrdinalIgnoreCase))
@@ -1199,10 +1199,10 @@ namespace LandscapeSuite.Drawing.Kerbs
             var kw = fam.Members.Select(m => Kw(m)).Distinct().ToList();
             // A fence is always offered Gate, even when its family declares no gate piece. The
             // mark then falls back to plain "gate".
-            if (Fence && !kw.Contains("Gate")) kw.Add("Gate");   // a gap through a fence's line (v0.15.20)
+            if (Fence && !kw.Contains("Gate")) kw.Add("Gate");   // a gap through a fence's line
             // Outlet is offered only for a Channel whose card reads as inside. An unreadable card
             // means no outlet.
-            if (Chan && !kw.Contains("Outlet")) kw.Add("Outlet");   // the outlet's only hand door (v0.17.4)
+            if (Chan && !kw.Contains("Outlet")) kw.Add("Outlet");   // the outlet's only hand door
             var ko = new PromptKeywordOptions("\n" + Brand.LinePrefix + " What goes there [" + string.Join("/", kw.ToArray()) + "/Upstand]: ");
             foreach (var k in kw) ko.Keywords.Add(k);
             ko.Keywords.Add("Upstand");
@@ -1217,7 +1217,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                 var dr = ed.GetDouble(dop); if (dr.Status != PromptStatus.OK) return;
                 Relay(doc, rec, r => { r.SetUpstand(chHand, dr.Value); return "its upstand " + KerbUnits.Mm(dr.Value) + " from there on"; });
             }
-            else if (kr.StringResult == "Gate")   // the run stands back for a gap here (v0.15.20)
+            else if (kr.StringResult == "Gate")   // the run stands back for a gap here
             {
                 string vk = "";
                 try { foreach (var k in Db.GetDeclaredVariants(rule.ItemId) ?? new System.Collections.Generic.List<string>())
@@ -1226,7 +1226,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                 var mark = vk.Length > 0 ? "gate:" + rule.ItemId + "|" + vk : "gate";
                 Relay(doc, rec, r => { r.Hand.Add(new KerbHandPiece { Chainage = chHand, VariantKey = mark }); return "a gate put there"; });
             }
-            else if (kr.StringResult == "Outlet" && Chan)   // the connection's hand door (v0.17.4)
+            else if (kr.StringResult == "Outlet" && Chan)   // the connection's hand door
                 Relay(doc, rec, r => { r.Hand.Add(new KerbHandPiece { Chainage = chHand, VariantKey = "connection" });
                     return "a connection through a unit's knock-out put there (the water leaves inside the run)"; });
             else
@@ -1255,7 +1255,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                 var arc = cv as Autodesk.AutoCAD.DatabaseServices.Arc;
                 if (arc != null)   // the one bulge
                 { double d = arc.EndAngle - arc.StartAngle; while (d <= 0) d += 2 * System.Math.PI; return new KerbLine(new[] { plan(arc.StartPoint), plan(arc.EndPoint) }, new[] { System.Math.Tan(d / 4) *
-                    (arc.Normal.Z < 0 ? -1 : 1), 0d }, false); }   // v0.16.4: a clockwise arc in the plan carries its bulge by its own normal, the way a polyline segment may (plan winding — v0.17.0)
+                    (arc.Normal.Z < 0 ? -1 : 1), 0d }, false); }   // a clockwise arc in the plan carries its bulge by its own normal, the way a polyline segment may (plan winding)
                 var pl = cv as Polyline;
                 // A polyline with fewer than two vertices, or any other curve type, gives null.
                 if (pl != null && pl.NumberOfVertices >= 2)
@@ -1265,7 +1265,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                     // up multiplies by +1 and leaves the bulges as they are.
                     double s = pl.Normal.Z < 0 ? -1 : 1; var pts = new System.Collections.Generic.List<LayPt>(); var bu = new System.Collections.Generic.List<double>();
                     for (int i = 0; i < pl.NumberOfVertices; i++) { pts.Add(plan(pl.GetPoint3dAt(i))); bu.Add(pl.GetBulgeAt(i) * s); }
-                    return new KerbLine(pts, bu, pl.Closed);   // a drawn round's bulges follow its plan winding (v0.17.0)
+                    return new KerbLine(pts, bu, pl.Closed);   // a drawn round's bulges follow its plan winding
                 }
             }
             catch (System.Exception ex) { Fault.Note("KerbRun.LineOf", ex); }
@@ -1276,7 +1276,7 @@ namespace LandscapeSuite.Drawing.Kerbs
 
 
         // the Pick's offset: the line the owner lays along, stepped towards the back by the
-        // offset (into the edging) — read the face's parallel (v0.16.15); null when it won't.
+        // offset (into the edging) — read the face's parallel; null when it won't.
         private static KerbLine OffsetLine(Curve face, double offU, int side, double mmPerU)
         {
             // Whether a positive offset falls on the left or the right depends on the curve's

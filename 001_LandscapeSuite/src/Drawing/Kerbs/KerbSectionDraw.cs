@@ -163,7 +163,7 @@ namespace LandscapeSuite.Drawing.Kerbs
 
             // A COPING detail (0.13.3) has its own anatomy — slab / groove /
             // wall / cutback against the arrows — built from the CHANNEL's
-            // groove width (BL-31), read the same way the channel marks read
+            // groove width, read the same way the channel marks read
             // it. A kerb asks with their defaults, so a kerb cut reads nothing.
             double grooveWidth = 20.0;
             double grooveDepth = 15.0;

@@ -173,7 +173,7 @@ namespace LandscapeSuite.Drawing.Laying
 
         /// <summary>Offer the band a floor was first laid with — as a draft of the first area the run draws.
         /// The record the band lives in is read once, here: the offer is the same record's Lay field the Border
-        /// Form's Apply to Border wrote. LN-11.</summary>
+        /// Form's Apply to Border wrote.</summary>
         internal void OfferBand()
         {
             // The offer is tried once per run, and never when the run already holds a band item or

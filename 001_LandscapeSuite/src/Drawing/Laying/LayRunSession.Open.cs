@@ -15,7 +15,7 @@ using LandscapeSuite.UI;
 
 namespace LandscapeSuite.Drawing.Laying
 {
-    // LayStart セッション — state and the read (v0.14.0 §4.4). Per-run, never static.
+    // LayStart セッション — state and the read. Per-run, never static.
     internal sealed partial class LayRunSession
     {
         public static LayRunSession Open(Document doc, List<ObjectId> ids, LayDoorRoute route,
@@ -71,8 +71,8 @@ namespace LandscapeSuite.Drawing.Laying
                     if (seen.Count > 0)
                         s.Targets.AddRange(LayPlacer.Resolve(tr, s.Db, seen, s.MmPerU, null));
 
-                    // Areas touching the marks are gathered as part of this area (v0.17.0 JoinTheMarks).
-                    // Health's own tools are single-area by name (#11) and never join.
+                    // Areas touching the marks are gathered as part of this area.
+                    // Health's own tools are single-area by name and never join.
                     if (s.Targets.Count > 0
                         && route.Door != LayDoor.HealthReLay && route.Door != LayDoor.HealthBorder
                         && route.Door != LayDoor.HealthShape)
@@ -87,7 +87,7 @@ namespace LandscapeSuite.Drawing.Laying
                         }
                     }
 
-                    // Whether the band was moved comes off the marks only (v0.16.3 §6.2).
+                    // Whether the band was moved comes off the marks only.
                     foreach (var t in s.Targets)
                     {
                         // A hatch that cannot be checked is noted and skipped, and the remaining
@@ -134,9 +134,9 @@ namespace LandscapeSuite.Drawing.Laying
                 Loops = OuterFirst(t.Loops)
             }).ToList();
 
-            // Entering Lay Out is a choice, and Escape goes back (v0.14.2 P74; f762b7d3),
+            // Entering Lay Out is a choice, and Escape goes back,
             // so each run is looked up in the record of the runs laid out and taken again
-            // (LayingHeld, P77); entering through a laid area's own door starts afresh.
+            // entering through a laid area's own door starts afresh.
             var handles = areas.Select(a => a.Handle).ToList();
             // Peek only looks at the held run and leaves it in place. It is removed only by Take
             // below, once the area set is known to match.
@@ -164,7 +164,7 @@ namespace LandscapeSuite.Drawing.Laying
             }
             s.JoinShapes();
 
-            // A shape's own panel door takes the area's editor to it alone (v0.17.0 LayingDoors):
+            // A shape's own panel door takes the area's editor to it alone:
             // the route names which shape, by its id. Absent or gone, the run behaves exactly
             // as it did with no door at all.
             var wantShape = LayingDoors.TakeShape();
@@ -184,7 +184,7 @@ namespace LandscapeSuite.Drawing.Laying
             // from what the tool would lay first, so opening it shows a way to lay and
             // Place Hatching has one from the start.
             s.SeedFloors(samePack);
-            // Touching marks gathered above are joined as one floor (v0.17.0 JoinTheMarks).
+            // Touching marks gathered above are joined as one floor.
             if (s._touching.Count > 0)
             {
                 try { s.JoinGathered(s._touching, s._touchOf); s._flash = s.TouchWords(s._touching); }
@@ -215,7 +215,7 @@ namespace LandscapeSuite.Drawing.Laying
                     // from that.
                     try { trueVal = LandscapeSuite.Data.Db.GetSetting("place_paving_laid"); } catch { }
                     string val = null;
-                    // v0.17.0 HardLaysAsTrueSize — the variant's own Lays As decides whether a new
+                    // the variant's own Lays As decides whether a new
                     // seat starts at true size; the setting (already read above) decides the rest.
                     try { string rec; var vals = LandscapeSuite.Data.Db.VariantValsOf(pave.ItemId, pave.VariantKey ?? "", out rec);
                           if (vals != null) vals.TryGetValue("lays_as", out val); }
@@ -225,14 +225,14 @@ namespace LandscapeSuite.Drawing.Laying
                 }
                 if (s._paveFacts != null && s._paveFacts.Spec != null)
                 {
-                    // Inherited, not owned: the pave's grout until the user writes one (§9.2/9.5).
+                    // Inherited, not owned: the pave's grout until the user writes one.
                     s.Run.Piece.VariantJoint = s._paveFacts.Spec.Joint;
                     s.Run.Piece.VariantGap = s._paveFacts.Spec.Gap;
                 }
             }
             else if (s.Targets.Count > 0)
             {
-                // A plain row click remembers what the area is (v0.14.1 ch.9, R75; 03075fb4).
+                // A plain row click remembers what the area is.
                 var t0 = s.Targets[0];
                 s.SetPave(t0.BlockId, t0.VariantKey, s.ItemName(t0) ?? t0.Name);
             }
@@ -251,7 +251,7 @@ namespace LandscapeSuite.Drawing.Laying
             return s;
         }
 
-        // ---- Location (v0.16.0 LocateTheBand) ------------------------------------------
+        // ---- Location ------------------------------------------
 
         // Reads the border scene the band is worked out from, once per run, in a transaction
         // of its own. False when it cannot be read; the caller says so, because a tool that
@@ -331,7 +331,7 @@ namespace LandscapeSuite.Drawing.Laying
                        + "nothing will be laid · What Went Wrong has the details";
             }
         }
-        // Opens the border Draft from the scene (v0.16.0 LayGridContract).
+        // Opens the border Draft from the scene.
         private void OpenDraft()
         {
             // Every read of the scene builds a new Draft, and it replaces any earlier one.
@@ -362,8 +362,8 @@ namespace LandscapeSuite.Drawing.Laying
                && !string.IsNullOrEmpty(key)
                && string.Equals(_placed.Item, key, StringComparison.Ordinal);
 
-        // What one Escape of the held choices would take away from the band (v0.16.0
-        // LayStartChoices) — cleared once the run no longer takes the band away.
+        // What one Escape of the held choices would take away from the band —
+        // cleared once the run no longer takes the band away.
         private string HeldRemovalLive()
         {
             if (_heldRemoval == null) return null;
@@ -373,8 +373,8 @@ namespace LandscapeSuite.Drawing.Laying
             return _heldRemoval;
         }
 
-        // Says what the held choices take away from the placed band (v0.16.0
-        // LayStartChoices), comparing against a copy of the run seeded from that band.
+        // Says what the held choices take away from the placed band,
+        // comparing against a copy of the run seeded from that band.
         internal void SayHeldRemoval()
         {
             try
@@ -393,7 +393,7 @@ namespace LandscapeSuite.Drawing.Laying
             catch (Exception ex) { Fault.Note("LayRun — the held choice that takes the band away was not named", ex); }
         }
 
-        // The placed band's length (m) and tag count (v0.16.0 ReLayShowsWhat): the band's
+        // The placed band's length (m) and tag count: the band's
         // own outlines that round a named area are summed from the border itself; the
         // tags are the multileaders whose tagged hatch is one of the band's hatches.
         // Either read failing leaves its fact at zero.
@@ -475,8 +475,8 @@ namespace LandscapeSuite.Drawing.Laying
             }
         }
 
-        // Everything a work area carries before the owner has chosen anything (v0.16.0
-        // LayAreaIsLaidAlready) — read off that area's own laid mark and its build-up.
+        // Everything a work area carries before the owner has chosen anything —
+        // read off that area's own laid mark and its build-up.
         public LayFloorValues SeedValues(LayPlacer.Target t)
         {
             var v = new LayFloorValues();
@@ -487,7 +487,7 @@ namespace LandscapeSuite.Drawing.Laying
             if (t.Laid && t.Record != null)
             {
                 var r = t.Record;
-                // v0.16.2: the UCS is corrected in one place (LayFrame.Reopen).
+                // the UCS is corrected in one place (LayFrame.Reopen).
                 LayPlacer.UcsFrame(Db, t.Normal, out var bx, out var by);
                 // A UCS angle that was never stored (NaN) reads as 0 degrees.
                 LayFrame.Reopen(r.Dir ?? "0", r.DirValue, double.IsNaN(r.UcsDeg) ? 0 : r.UcsDeg,
@@ -531,7 +531,7 @@ namespace LandscapeSuite.Drawing.Laying
             if (t.Colours != null && t.Colours.Count >= 2)
                 v.Field.Mix = LayMix.StartFor(t.Colours.Select(c => c.Id).ToList(),
                     t.Laid && t.Record != null ? t.Record.Mix : null);
-            // A laid random-length floor keeps its own seed (#09; 03075fb4).
+            // A laid random-length floor keeps its own seed.
             if (t.Laid && t.Record != null && t.Record.Spec != null
                 && t.Record.Spec.Bond == Core.Lay.LayBond.RandomLength)
                 v.Field.RlSeed = t.Record.Spec.Seed;

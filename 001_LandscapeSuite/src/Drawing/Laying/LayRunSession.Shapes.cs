@@ -15,7 +15,7 @@ namespace LandscapeSuite.Drawing.Laying
 {
     internal sealed partial class LayRunSession
     {
-        /// <summary>Tile t's plan hatches' two ROLES (spec 067 Task 4):
+        /// <summary>Tile t's plan hatches' two ROLES:
         /// a laid tile's RECORDED hatches — those are what it reads as —
         /// a new pavement's own two, and null for any other tile or a
         /// TRUE-SIZE field.</summary>
@@ -30,8 +30,8 @@ namespace LandscapeSuite.Drawing.Laying
                 // yields nothing.
                 var floor = Run.Floors.FirstOrDefault(x => x.Contains(h));
                 var v = Run.ValuesOf(floor ?? new List<string> { h }) ?? Run.Snapshot();
-                // A TRUE-SIZE field has no hatch and no gap (spec 067
-                // Task 5) — its tile's sheets are solid and touch.
+                // A TRUE-SIZE field has no hatch and no gap —
+                // its tile's sheets are solid and touch.
                 if (v.TrueSize) return null;
                 // A new pavement is one with a NewHandle or one listed in NewAreas. It takes the
                 // pavement's own allocation, not the allocation of the tile it stands on.
@@ -72,7 +72,7 @@ namespace LandscapeSuite.Drawing.Laying
         }
 
         /// <summary>A new pavement's two recipes against its own floor
-        /// (spec 067 Task 4) — its HS1 and HS2, in tile space.</summary>
+        /// — its HS1 and HS2, in tile space.</summary>
         internal List<PlanHatchLook> NewLooks(LayPlacer.Target t, LayFloorValues v,
             AllocatedHatch h1, AllocatedHatch h2)
         {
@@ -128,7 +128,7 @@ namespace LandscapeSuite.Drawing.Laying
                     try { h.Origin = new Point2d(ori.Value.X, ori.Value.Y); }
                     catch { }
                 }
-                // Its colour and translucency (spec 065): set before the
+                // Its colour and translucency: set before the
                 // association — resetting either moves the pattern too.
                 if (ah != null)
                 {
@@ -146,7 +146,7 @@ namespace LandscapeSuite.Drawing.Laying
                     // any open throws, the catch below leaves tied false and the fallback path
                     // runs.
                     foreach (ObjectId id in new[] { outer }.Concat(holes))
-                        tr.GetObject(id, OpenMode.ForWrite); // detect→bind (spec 020): checked write opens first (spec 040)
+                        tr.GetObject(id, OpenMode.ForWrite); // detect→bind: checked write opens first
                     h.Associative = true;
                     h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection(new[] { outer }));
                     foreach (ObjectId hole in holes)
@@ -213,7 +213,7 @@ namespace LandscapeSuite.Drawing.Laying
 
         /// <summary>A ring as a hatch loop of either kind — the first
         /// point added again at the end where the two differ, the ring's
-        /// bulges alongside (spec 055): a rounded ring keeps its arcs.</summary>
+        /// bulges alongside: a rounded ring keeps its arcs.</summary>
         private static void AppendExplicit(Hatch h, NewLoop l, HatchLoopTypes type)
         {
             var pts = new Point2dCollection();
@@ -232,7 +232,7 @@ namespace LandscapeSuite.Drawing.Laying
             h.AppendLoop(type, pts, blg);
         }
 
-        /// <summary>Read the drawing's shapes (spec 055) into the run,
+        /// <summary>Read the drawing's shapes into the run,
         /// ahead of its own; with no run yet they are kept aside for
         /// JoinShapes.</summary>
         internal void ReadShapes(Transaction tr)
@@ -257,8 +257,8 @@ namespace LandscapeSuite.Drawing.Laying
             }
         }
 
-        /// <summary>Join the shapes read aside into the run (spec 063
-        /// Task 1): the run's placed shapes are replaced by them. Inert
+        /// <summary>Join the shapes read aside into the run:
+        /// the run's placed shapes are replaced by them. Inert
         /// with none kept aside.</summary>
         internal void JoinShapes()
         {
@@ -271,7 +271,7 @@ namespace LandscapeSuite.Drawing.Laying
         }
 
         /// <summary>Draw a shape — by points (a circle, a rectangle or a
-        /// polyline's kinks), by PICKING its own line (spec 042 Task 4),
+        /// polyline's kinks), by PICKING its own line,
         /// or as a Motif.</summary>
         private void DrawShape()
         {
@@ -279,7 +279,7 @@ namespace LandscapeSuite.Drawing.Laying
             if (t == null) return;
             Run.SetPart(LayPart.Shape);
             // "Motif" names a stamp that sits loose in the field, each
-            // moment its own (spec 019, spec 037 Task 5).
+            // moment its own.
             var skw = new PromptKeywordOptions("\nShape [Circle/Rectangle/Polyline/Pick/Motif] <Circle>: ")
             { AllowNone = true };
             skw.AppendKeywordsToMessage = false;
@@ -428,13 +428,13 @@ namespace LandscapeSuite.Drawing.Laying
             return pts.Count >= 3 ? pts.Select(p => Units(t, p)).ToList() : null;
         }
 
-        // A picked polyline's own bulges are the ring's arcs (spec 028
-        // Task 3, spec 073 Task 2); a circle's defining radius is kept
-        // too (spec 055) — never re-read off its sampled chords.
-        /// By PICKING its own line (spec 042 Task 4): the line is what
+        // A picked polyline's own bulges are the ring's arcs;
+        // a circle's defining radius is kept
+        // too — never re-read off its sampled chords.
+        /// By PICKING its own line: the line is what
         /// the drawing says it is — a closed polyline or a circle —
         /// each vertex's or the circle's defining circle kept (a ring
-        /// with arcs is a stored shape; bounty 041).
+        /// with arcs is a stored shape).
         private List<LayPt> AskPick(LayPlacer.Target t)
         {
             var opts = new PromptEntityOptions("\nShape: pick your closed polyline or circle inside the area: ");
@@ -448,8 +448,7 @@ namespace LandscapeSuite.Drawing.Laying
             using (Transaction tr = Db.TransactionManager.StartTransaction())
             {
                 var ring = (List<LayPt>)null;
-                // A line that is already a shape's is not a new shape
-                // (spec 070 Task 5, bounty 050).
+                // A line that is already a shape's is not a new shape.
                 Entity se = tr.GetObject(pr.ObjectId, OpenMode.ForRead) as Entity;
                 if (ShapeWriter.IsShape(se))
                 {
@@ -483,7 +482,7 @@ namespace LandscapeSuite.Drawing.Laying
 
                         bulges.Add(pl.GetBulgeAt(i));
                     }
-                    // Closed by either kind of close (spec 042 deferred sub-item).
+                    // Closed by either kind of close.
                     bool closed = pl.Closed;
                     // An open polyline whose last point repeats its first is treated as closed,
                     // and the duplicate point and its bulge are dropped. This check needs more
@@ -527,7 +526,7 @@ namespace LandscapeSuite.Drawing.Laying
             }
         }
 
-        /// <summary>Its own tile's start at a point (spec 044): set when
+        /// <summary>Its own tile's start at a point: set when
         /// the click sits INSIDE the picked shape's loop; otherwise the
         /// run asks for a click inside it.</summary>
         internal void ShapePoint(LayPt clickMm)
@@ -546,7 +545,7 @@ namespace LandscapeSuite.Drawing.Laying
 
         /// <summary>Ask: take the picked shape away from the field. One
         /// question for a shape in the drawing; a shape not yet laid is
-        /// just removed (spec 028 Task 2 — the shape verb).</summary>
+        /// just removed.</summary>
         private void AskRemove()
         {
             LayShapeValues sv = LayingShapes.Picked(Run);

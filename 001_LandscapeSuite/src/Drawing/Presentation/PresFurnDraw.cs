@@ -71,7 +71,7 @@ namespace LandscapeSuite.Drawing.Presentation
             var books = new LandscapeSuite.Drawing.Types.SizePieces.SizeBook();
 
             // Each category's own shelf, read once — a piece's category
-            // says whether it is a canopy (PS-03).
+            // says whether it is a canopy.
             var catShelf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
@@ -107,7 +107,7 @@ namespace LandscapeSuite.Drawing.Presentation
 
                     string why;
                     var geom = FurnitureShapes.MadeFor(size, out why);
-                    if (geom == null) continue; // make it first (PS-02)
+                    if (geom == null) continue; // make it first
 
                     var look = PresFurniture.Plan(geom.Geom, geom.Parts,
                         level, MaterialOf(size), OnShadeShelf(m.Mark.Item, geom.Parts, catShelf),
@@ -158,13 +158,13 @@ namespace LandscapeSuite.Drawing.Presentation
             return s.Finish ?? "";
         }
 
-        // Whether a piece is a shade — its own category's shelf (PS-03).
+        // Whether a piece is a shade — its own category's shelf.
         private static bool OnShadeShelf(string itemId, PartLayout parts,
             Dictionary<string, string> cats)
         {
             try
             {
-                // Taken from the shape itself when the pieces say so (PS-05)
+                // Taken from the shape itself when the pieces say so
                 if (parts != null && parts.Cons != null
                     && !string.IsNullOrEmpty(parts.Cons.Shelf))
                 {

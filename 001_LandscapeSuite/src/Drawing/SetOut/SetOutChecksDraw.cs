@@ -9,7 +9,7 @@ using LsPt = LandscapeSuite.Core.Lay.LayPt;
 
 namespace LandscapeSuite.Drawing.SetOut
 {
-    // Health's Setting Out checks that read the drawing (SPEC-RESTORE §4.9): an Area Fill massed over a Plant makes the
+    // Health's Setting Out checks that read the drawing: an Area Fill massed over a Plant makes the
     // Plants that show are not decoration the quantity is taken elsewhere from; a Sliver is a bed edge sitting closer to
     // another edge than to the Setting Around's Spacing, fixed by moving that bed edge to the Joint the edge already has.
     // Read-only on Health's side  --  Health never changes a drawing; the fix asks first in its own doors.
@@ -34,7 +34,7 @@ namespace LandscapeSuite.Drawing.SetOut
         }
 
         // Health's "Massed under an Area Fill" rows  --  Decide (a Health tick deletes a control a person asked for, so
-        // asks first to fix: SPEC-RESTORE §4.9), one row per Plant, the step the door does carried on the row.
+        // asks first to fix), one row per Plant, the step the door does carried on the row.
         internal static List<LandscapeSuite.Core.SetOut.SetOutRow> MassedRows(Database db, Transaction tr, double mmPerU)
         {
             var rows = new List<LandscapeSuite.Core.SetOut.SetOutRow>();
@@ -70,7 +70,7 @@ namespace LandscapeSuite.Drawing.SetOut
         }
 
         // --- "only part of it got planted": an area with Plants still bare, carried on its own row so its door is on THIS
-        //     Health row, not joined to the other rows' fix (SPEC-RESTORE §4.9.2) — Decide, not Sweep (§13.3.1: computed
+        //     Health row, not joined to the other rows' fix — Decide, not Sweep (computed
         //     geometry — "an outline not drawn clean" — so it carries both doors, and never fixes unasked).
         internal static void HealthRead(Database db, Transaction tr, SetOutHealthRead h, string path)
         {
@@ -84,7 +84,7 @@ namespace LandscapeSuite.Drawing.SetOut
             var couldnt = new HashSet<string>(r.Things.Select(t => t.Handle), StringComparer.OrdinalIgnoreCase);
 
             // "Bare" is a Plant of ours the Count can find but the Thing list left out  --  ours and not counted:
-            // a third-party Plant and a half-drawn community one are not something to plant again (§4.9.2: an
+            // a third-party Plant and a half-drawn community one are not something to plant again (an
             // undocumented plant must never read as bare).
             var datums = SetOutDatumDraw.Datums(db, tr);
             var bare = new List<string>();
@@ -142,7 +142,7 @@ namespace LandscapeSuite.Drawing.SetOut
             }
 
             // --- a Sliver at a bed edge: a bed-to-bed edge sitting closer to another edge than to the Spacing.
-            //     Decide with two doors  --  the drawing's owner decides which edge is runnable (§4.9.3 worked example).
+            //     Decide with two doors  --  the drawing's owner decides which edge is runnable.
             var fieldOf = new Dictionary<string, Tuple<LandscapeSuite.Core.SetOut.FieldGrid, string>>(StringComparer.OrdinalIgnoreCase);
             foreach (var hz in ground.Hard)
             {
@@ -195,7 +195,7 @@ namespace LandscapeSuite.Drawing.SetOut
             return false;
         }
 
-        // --- "Move the Edge to the Joint" (LSSOEDGE — asks first, one undo  --  SPEC-RESTORE §4.9.3)
+        // --- "Move the Edge to the Joint" (LSSOEDGE — asks first, one undo)
         private static IEnumerable<LandscapeSuite.Core.SetOut.SliverEdge> Slivers(LandscapeSuite.Core.SetOut.SoftArea s, int li, List<LandscapeSuite.Core.SetOut.HardLine> fieldLines, Dictionary<string, Tuple<LandscapeSuite.Core.SetOut.FieldGrid, string>> fieldOf, double tol)
         {
             var loop = s.Loops[li];

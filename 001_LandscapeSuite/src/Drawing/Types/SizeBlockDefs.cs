@@ -141,8 +141,8 @@ namespace LandscapeSuite.Drawing.Types
         /// and the live definition. The what-if search looks a style and size up by the Comment
         /// the baker stamped, and ApplyDims / Convert / OpenJob check that marker against the
         /// spreadsheet before anything: a redraw that left a stale marker, or written the new
-        /// stamp where no definition could be reached, would turn a refresh into a broken page
-        /// (§1, §13). The marker is proven AFTER the draw — a geometry the baker's dialect does
+        /// stamp where no definition could be reached, would turn a refresh into a broken page.
+        /// The marker is proven AFTER the draw — a geometry the baker's dialect does
         /// not cover must refuse with a why, not be stamped as kept.</summary>
         internal static bool Redraw(Database db, Transaction tr, ObjectId defId, string itemId, BlockSize size, out string why)
         {
