@@ -158,8 +158,7 @@ namespace LandscapeSuite.Drawing
                 tried++;
                 if (!Accept(c.P, placed, boxes, spacingDu, boxW, boxH)) continue;
                 c.Used = true;
-                var spot = new TagSpot { P = c.P, SourceHandle = c.R.SourceHandle, Round = round };
-                return spot;
+                return new TagSpot { P = c.P, SourceHandle = c.R.SourceHandle, Round = round };
             }
             return null;
         }
