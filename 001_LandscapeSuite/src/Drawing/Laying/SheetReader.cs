@@ -191,7 +191,7 @@ namespace LandscapeSuite.Drawing.Laying
 
                     // The linked drawings are carried in again only when the set of them changed.
                     if (xrefsGone || r.Xrefs.Count != xrefCount)
-                        Carry(r, doc, tr, sr, ctb0(sr), Lwd());
+                        Carry(r, doc, tr, sr, ReadOfficeCtb(sr), Lwd());
 
                     PlotStyleFile ctb = null;
                     try { ctb = OfficePlotStyle.Read(sr.OfficeCtb); }
@@ -318,7 +318,7 @@ namespace LandscapeSuite.Drawing.Laying
             r.CarriedTags = carried;
         }
 
-        private static PlotStyleFile ctb0(SheetRead s)
+        private static PlotStyleFile ReadOfficeCtb(SheetRead s)
         {
             try { return LandscapeSuite.Core.OfficePlotStyle.Read(s.OfficeCtb); } catch { return null; }
         }
