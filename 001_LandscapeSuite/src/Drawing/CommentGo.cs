@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core.Comments;
-using WinApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 // A comment carries the view it was snapped from: the centre of it, its height,
 // its width, the twist, the direction, the target, and the plane it was drawn on.
@@ -87,7 +87,7 @@ namespace LandscapeSuite.Drawing
                 return "Go There is pressed from a comment (Comments, or a comment's card).";
             CommentSpot s = c.Spots[spot];
             string path = s.Drawing ?? "";
-            var dm = WinApplication.DocumentManager;
+            var dm = AcApp.DocumentManager;
 
             // Open it if it is not already open — read-only when it is held elsewhere.
             Document doc = Core.DrawingFactsReader.OpenDocFor(path);
@@ -224,7 +224,7 @@ namespace LandscapeSuite.Drawing
         internal static string LayersAsSnapped()
         {
             Comment c = Last; int spot = LastSpot;
-            Document doc = WinApplication.DocumentManager.MdiActiveDocument;
+            Document doc = AcApp.DocumentManager.MdiActiveDocument;
             if (c == null || doc == null || spot < 0 || spot >= c.Spots.Count)
                 return "Layers as Snapped follows a Go There.";
             CommentSpot s = c.Spots[spot];

@@ -4,7 +4,7 @@ using System.Windows.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core.Comments;
-using WinApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing
 {
@@ -35,7 +35,7 @@ namespace LandscapeSuite.Drawing
             Core.DoubleClickHook.OnSingleClickComments = Press;
             try
             {
-                WinApplication.DocumentManager.DocumentActivated +=
+                AcApp.DocumentManager.DocumentActivated +=
                     delegate(object s, DocumentCollectionEventArgs e)
                     { try { Refresh(); } catch (Exception ex) { Core.Fault.Note("CommentPins — the drawing switch", ex); } };
             }
@@ -70,7 +70,7 @@ namespace LandscapeSuite.Drawing
         // Comments that are no longer open are not lit.
         public static void Refresh()
         {
-            Document doc = WinApplication.DocumentManager.MdiActiveDocument;
+            Document doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (!Core.ManySeats.On || !On)
             {
@@ -138,7 +138,7 @@ namespace LandscapeSuite.Drawing
             try
             {
                 if (!Core.ManySeats.On || !On) return false;
-                Document doc = WinApplication.DocumentManager.MdiActiveDocument;
+                Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 // A press while a command runs is left to that command.
                 if (doc == null || !string.IsNullOrEmpty(doc.CommandInProgress)) return false;
                 int number = Lights.CommentAt(doc, raw);
