@@ -34,7 +34,7 @@ namespace LandscapeSuite.Drawing.Laying
             public int Order;
             public List<PaperPrim> Prims = new List<PaperPrim>();
         }
-        private sealed class Inh
+        private sealed class Inherited
         {
             public int Aci = 7, Rgb = 16777215, Lw = 25, Transp;
             /// <summary>
@@ -48,9 +48,9 @@ namespace LandscapeSuite.Drawing.Laying
             /// A copy for xref content. It never carries Hidden, and it keeps the parent's colour,
             /// weight, linetype and layer for layer-0 and ByBlock content.
             /// </summary>
-            public Inh Into(string xref)
+            public Inherited Into(string xref)
             {
-                return new Inh
+                return new Inherited
                 {
                     Aci = Aci,
                     Rgb = Rgb,
@@ -383,12 +383,12 @@ namespace LandscapeSuite.Drawing.Laying
             _ltTexts.Clear();
             _ltShapes.Clear();
         }
-        private void Convert(Entity e, Inh parent, List<PaperPrim> into, int depth)
+        private void Convert(Entity e, Inherited parent, List<PaperPrim> into, int depth)
         {
             // Reading stops when the list passes 20000 primitives or the nesting goes past 16
             // levels. AddBlock checks the same depth.
             if (e == null || into.Count > PrimCap || depth > 16) return;
-            Inh me;
+            Inherited me;
             if (!Resolve(e, parent, out me) || me.Hidden) return;
             // Colour goes through the plot style table first and is then faded by transparency, so
             // what is kept is the printed RGB.
@@ -491,9 +491,9 @@ namespace LandscapeSuite.Drawing.Laying
         /// <summary>ByBlock/ByLayer/linetype resolution: layer-0 content takes the insert's values, other
         /// content its layer's. Frozen, off and unplottable layers hide. A layer of an xref resolves
         /// through the host's Xref|Layer when there is one.</summary>
-        private bool Resolve(Entity e, Inh parent, out Inh me)
+        private bool Resolve(Entity e, Inherited parent, out Inherited me)
         {
-            me = new Inh { Xref = parent != null ? parent.Xref : "" };
+            me = new Inherited { Xref = parent != null ? parent.Xref : "" };
             LayerTableRecord layer = null;
             string layerName = "0";
             try { layer = LayerOf(e, me.Xref, out layerName); }
@@ -633,7 +633,7 @@ namespace LandscapeSuite.Drawing.Laying
             catch { return false; }
         }
         /// <summary>The linetype's dashes in paper units, with its text elements and shape count kept aside.</summary>
-        private double[] Dashes(Inh me)
+        private double[] Dashes(Inherited me)
         {
             _texts = null;
             _shapes = 0;
@@ -736,7 +736,7 @@ namespace LandscapeSuite.Drawing.Laying
             return new Lay.LayPt(p.X, p.Y);
         }
         private PaperPrim Text(Lay.LayPt at, double h, double rotRad, string s, int rgb, ObjectId style,
-            double wf, double oblique, Inh me)
+            double wf, double oblique, Inherited me)
         {
             string[] font = Font(style);
             return new PaperPrim
@@ -745,7 +745,7 @@ namespace LandscapeSuite.Drawing.Laying
                 Font = font[0], Shx = font[1] == "shx", WidthFactor = wf > 0 ? wf : 1, ObliqueRad = oblique, Layer = me.Layer
             }.Boxed();
         }
-        private PaperPrim DbText(DBText t, int rgb, Inh me, Matrix3d? outer = null, string words = null)
+        private PaperPrim DbText(DBText t, int rgb, Inherited me, Matrix3d? outer = null, string words = null)
         {
             int hm = 0, vm = 0;
             try { hm = (int)t.HorizontalMode; vm = (int)t.VerticalMode; } catch { hm = vm = 0; }
@@ -777,7 +777,7 @@ namespace LandscapeSuite.Drawing.Laying
         }
 
         /// <summary>An attribute's value, as one text or, for a multi-line attribute, one text per line.</summary>
-        private void AddAttribute(DBText t, string words, int rgb, Inh me,
+        private void AddAttribute(DBText t, string words, int rgb, Inherited me,
             Matrix3d? outer, List<PaperPrim> into)
         {
             if (t == null || string.IsNullOrWhiteSpace(words)) return;
@@ -817,7 +817,7 @@ namespace LandscapeSuite.Drawing.Laying
         /// A multileader: every leader's lines, its dogleg and arrowheads, its block content and
         /// that block's attribute values. An MText content is only counted.
         /// </summary>
-        private void AddLeader(MLeader ml, Inh me, List<PaperPrim> into, int depth, Matrix3d xf)
+        private void AddLeader(MLeader ml, Inherited me, List<PaperPrim> into, int depth, Matrix3d xf)
         {
             bool moved = !xf.IsEqualTo(Matrix3d.Identity);
             Func<Point3d, Point3d> tp = p => moved ? p.TransformBy(xf) : p;
@@ -903,7 +903,7 @@ namespace LandscapeSuite.Drawing.Laying
             catch { }
             // The content: the block, in the style's block colour when that is a colour of its own.
             if (!content || bt == null) return;
-            Inh cme = me;
+            Inherited cme = me;
             try
             {
                 Color bc = ml.BlockColor;
@@ -939,7 +939,7 @@ namespace LandscapeSuite.Drawing.Laying
                 if (con) continue;
                 string w;
                 if (tags == null || !tags.TryGetValue(aid, out w)) { TagWordsUnknown++; continue; }
-                Inh ca;
+                Inherited ca;
                 if (!Resolve(d, cme, out ca) || ca.Hidden) continue;
                 AddAttribute(d, w, Core.Laying.LensPrint.Transparent(Core.Laying.LensPrint.PaperRgb(_ctb, ca.Aci, ca.Rgb), ca.Transp),
                     ca, arrowT, into);
@@ -1003,7 +1003,7 @@ namespace LandscapeSuite.Drawing.Laying
         /// A leader's arrowhead: the arrow block when one is set and found, a filled triangle when not.
         /// </summary>
         private void AddArrow(Point3d tip, Point3d from, double size, ObjectId arrowBlock,
-            int rgb, double wmm, Inh me, List<PaperPrim> into, int depth)
+            int rgb, double wmm, Inherited me, List<PaperPrim> into, int depth)
         {
             Vector3d d = tip - from;
             if (d.Length < 1e-12 || !(size > 0)) return;
@@ -1031,7 +1031,7 @@ namespace LandscapeSuite.Drawing.Laying
             Lay.LayPt[] tri = new Lay.LayPt[] { tp, w + perp * (size / 6), w + perp * (-size / 6) };
             into.Add(new PaperPrim { Kind = PaperKind.Fill, Pts = tri, Rgb = rgb, Layer = me.Layer }.Boxed());
         }
-        private void AddLine(List<PaperPrim> into, Lay.LayPt[] pts, bool closed, double wmm, int rgb, Inh me)
+        private void AddLine(List<PaperPrim> into, Lay.LayPt[] pts, bool closed, double wmm, int rgb, Inherited me)
         {
             if (pts == null || pts.Length < 2) return;
             into.Add(new PaperPrim
@@ -1040,7 +1040,7 @@ namespace LandscapeSuite.Drawing.Laying
                 Rgb = rgb, Dashes = _dash, Layer = me.Layer, LtTexts = _texts, LtShapes = _shapes
             }.Boxed());
         }
-        private void AddPolyline(Polyline pl, List<PaperPrim> into, double wmm, int rgb, Inh me)
+        private void AddPolyline(Polyline pl, List<PaperPrim> into, double wmm, int rgb, Inherited me)
         {
             List<Lay.LayPt> verts = new List<Lay.LayPt>();
             List<double> bulges = new List<double>();
@@ -1087,7 +1087,7 @@ namespace LandscapeSuite.Drawing.Laying
                 if ((path[0] - path[path.Count - 1]).Length < 1e-12) path.RemoveAt(path.Count - 1);
             AddLine(into, path.ToArray(), pl.Closed, wsub, rgb, me);
         }
-        private void AddCurve(Curve c, List<PaperPrim> into, double wmm, int rgb, Inh me)
+        private void AddCurve(Curve c, List<PaperPrim> into, double wmm, int rgb, Inherited me)
         {
             try
             {
@@ -1110,7 +1110,7 @@ namespace LandscapeSuite.Drawing.Laying
         /// An MText: one text per line, placed by its attachment point, with a background mask
         /// drawn as a white (or its own colour) fill beneath when the MText has one.
         /// </summary>
-        private void AddMText(MText mt, List<PaperPrim> into, int rgb, Inh me, Matrix3d? xf = null)
+        private void AddMText(MText mt, List<PaperPrim> into, int rgb, Inherited me, Matrix3d? xf = null)
         {
             string txt;
             try { txt = mt.Text ?? ""; } catch { txt = ""; }
@@ -1211,7 +1211,7 @@ namespace LandscapeSuite.Drawing.Laying
         /// A hatch: its kept boundary loops, a background colour or solid fill as fills, and its
         /// pattern as line families. A hatch whose normal points down is read mirrored.
         /// </summary>
-        private void AddHatch(Hatch h, List<PaperPrim> into, double wmm, int rgb, Inh me)
+        private void AddHatch(Hatch h, List<PaperPrim> into, double wmm, int rgb, Inherited me)
         {
             try
             {
@@ -1477,7 +1477,7 @@ namespace LandscapeSuite.Drawing.Laying
             if (!(_originMode == 2 && origin)) return stored;
             return Core.Laying.LensPrint.Shifted(stored, ox, oy);
         }
-        private void AddWipeout(Wipeout w, List<PaperPrim> into, double wmm, int rgb, Inh me)
+        private void AddWipeout(Wipeout w, List<PaperPrim> into, double wmm, int rgb, Inherited me)
         {
             try
             {
@@ -1501,7 +1501,7 @@ namespace LandscapeSuite.Drawing.Laying
             return v;
         }
         /// <summary>A raster image is shown as a named box in its outline, named after its file when it has one.</summary>
-        private void AddImage(RasterImage img, List<PaperPrim> into, Inh me)
+        private void AddImage(RasterImage img, List<PaperPrim> into, Inherited me)
         {
             try
             {
@@ -1521,7 +1521,7 @@ namespace LandscapeSuite.Drawing.Laying
             }
             catch { }
         }
-        private void AddBox(Entity e, List<PaperPrim> into, string name, Inh me)
+        private void AddBox(Entity e, List<PaperPrim> into, string name, Inherited me)
         {
             Extents3d ex;
             if (!Core.SafeExtents.TryGet(e, out ex)) return;
@@ -1538,7 +1538,7 @@ namespace LandscapeSuite.Drawing.Laying
             AsBoxes["OLE objects"] = n + 1;
         }
         /// <summary>A light grey box with a thin grey frame and its name written inside.</summary>
-        private void NamedBox(List<Lay.LayPt> pts, string name, List<PaperPrim> into, Inh me)
+        private void NamedBox(List<Lay.LayPt> pts, string name, List<PaperPrim> into, Inherited me)
         {
             if (pts.Count < 3) return;
             List<IList<Lay.LayPt>> lp = new List<IList<Lay.LayPt>>();
@@ -1558,7 +1558,7 @@ namespace LandscapeSuite.Drawing.Laying
                 }.Boxed());
         }
         /// <summary>A viewport's frame; the paper space's own viewport and switched-off ones draw nothing.</summary>
-        private void AddViewport(Viewport vp, List<PaperPrim> into, double wmm, int rgb, Inh me)
+        private void AddViewport(Viewport vp, List<PaperPrim> into, double wmm, int rgb, Inherited me)
         {
             try
             {
@@ -1581,7 +1581,7 @@ namespace LandscapeSuite.Drawing.Laying
         /// A block reference: its definition's contents (or a resolved xref's model space) placed
         /// by its transform, its visible attributes on top, clipped by its spatial filter.
         /// </summary>
-        private void AddBlock(BlockReference br, Inh me, List<PaperPrim> into, int depth, Matrix3d outer)
+        private void AddBlock(BlockReference br, Inherited me, List<PaperPrim> into, int depth, Matrix3d outer)
         {
             if (depth > 16) return;
             BlockTableRecord btr = null;
@@ -1637,7 +1637,7 @@ namespace LandscapeSuite.Drawing.Laying
                         foreach (ObjectId aid in br.AttributeCollection)
                         {
                             AttributeReference ar = Get(aid) as AttributeReference;
-                            Inh ca;
+                            Inherited ca;
                             if (ar == null || ar.Invisible || !Resolve(ar, me, out ca) || ca.Hidden) continue;
                             int argb = Core.Laying.LensPrint.Transparent(Core.Laying.LensPrint.PaperRgb(_ctb, ca.Aci, ca.Rgb), ca.Transp);
                             int first = own.Count;
@@ -1659,7 +1659,7 @@ namespace LandscapeSuite.Drawing.Laying
             into.AddRange(clip != null ? Core.Laying.PaperClip.Inside(own, clip) : own);
         }
         /// <summary>Everything visible in a block definition, placed by xf.</summary>
-        private void Contents(BlockTableRecord btr, Matrix3d xf, Inh me, List<PaperPrim> into, int depth)
+        private void Contents(BlockTableRecord btr, Matrix3d xf, Inherited me, List<PaperPrim> into, int depth)
         {
             foreach (ObjectId id in btr)
             {
@@ -1679,7 +1679,7 @@ namespace LandscapeSuite.Drawing.Laying
                     BlockReference br = ent as BlockReference;
                     if (br != null)
                     {
-                        Inh bi;
+                        Inherited bi;
                         if (!Resolve(ent, me, out bi) || bi.Hidden) continue;
                         AddBlock(br, bi, into, depth + 1, xf);
                         continue;
@@ -1687,14 +1687,14 @@ namespace LandscapeSuite.Drawing.Laying
                     MLeader ml = ent as MLeader;
                     if (ml != null)
                     {
-                        Inh li;
+                        Inherited li;
                         if (Resolve(ent, me, out li) && !li.Hidden) AddLeader(ml, li, into, depth + 1, xf);
                         continue;
                     }
                     Dimension dim = ent as Dimension;
                     if (dim != null)
                     {
-                        Inh di;
+                        Inherited di;
                         if (!Resolve(ent, me, out di) || di.Hidden) continue;
                         BlockTableRecord dbt = Get(dim.DimBlockId) as BlockTableRecord;
                         if (dbt != null)
@@ -1709,7 +1709,7 @@ namespace LandscapeSuite.Drawing.Laying
                     DBText t = ent as DBText;
                     if (t != null)
                     {
-                        Inh ti;
+                        Inherited ti;
                         if (!Resolve(ent, me, out ti) || ti.Hidden) continue;
                         int trgb = Core.Laying.LensPrint.Transparent(Core.Laying.LensPrint.PaperRgb(_ctb, ti.Aci, ti.Rgb), ti.Transp);
                         if (def != null) AddAttribute(def, def.TextString, trgb, ti, xf, into);
@@ -1719,7 +1719,7 @@ namespace LandscapeSuite.Drawing.Laying
                     MText mt = ent as MText;
                     if (mt != null)
                     {
-                        Inh mi;
+                        Inherited mi;
                         if (!Resolve(ent, me, out mi) || mi.Hidden) continue;
                         AddMText(mt, into, Core.Laying.LensPrint.Transparent(Core.Laying.LensPrint.PaperRgb(_ctb, mi.Aci, mi.Rgb), mi.Transp), mi, xf);
                         continue;
