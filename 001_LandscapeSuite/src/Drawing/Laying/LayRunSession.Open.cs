@@ -15,7 +15,7 @@ using LandscapeSuite.UI;
 
 namespace LandscapeSuite.Drawing.Laying
 {
-    // LayStart セッション — state and the read. Per-run, never static.
+    // LayStart session — state and the read. Per-run, never static.
     internal sealed partial class LayRunSession
     {
         public static LayRunSession Open(Document doc, List<ObjectId> ids, LayDoorRoute route,
