@@ -5,9 +5,9 @@ using LandscapeSuite.Core.Lay;
 namespace LandscapeSuite.Core.Kerbs
 {
     // A kerb run drawn as an outline says which side its back is on by where its faces
-    // come to rest (FLOOR §14.2, OPEN #62): one whose faces both lie on its own outline
+    // come to rest: one whose faces both lie on its own outline
     // is a shape of its own, and which side that is follows the line, not anything
-    // anyone has to choose (TC-09/TC-10, FLOOR §1.1). The answer is the signed area of
+    // anyone has to choose. The answer is the signed area of
     // that outline, so it is one sum and pure Core.
     public static class KerbShapeSide
     {
@@ -17,8 +17,8 @@ namespace LandscapeSuite.Core.Kerbs
         public const string In  = "in";
         public const string Out = "out";
 
-        // Two ends of a way within this of one another are one way round, a shape
-        // (FLOOR §4.3): the wander of a traced line, not a chosen inch.
+        // Two ends of a way within this of one another are one way round, a shape:
+        // the wander of a traced line, not a chosen inch.
         public const double MeetMm = 0.5;
 
         // A way one side of which the back is decided on: an outline that closes on
@@ -46,7 +46,7 @@ namespace LandscapeSuite.Core.Kerbs
         // The signed area of the outline: counter-clockwise is positive. A shape is one
         // way round or the other, so the sign is the side the run was drawn on; a bulge
         // is a real arc and is taken into the area, not read as straight between its two
-        // corners (FLOOR §14.2, TC-09, TC-10, KDES-08).
+        // corners.
         public static double SignedArea(KerbLine l)
         {
             if (l == null || l.Pts == null || l.Pts.Count < 2) return 0.0;
@@ -83,7 +83,7 @@ namespace LandscapeSuite.Core.Kerbs
             return a;   // counter-clockwise is positive
         }
 
-        // Which side the back of a run is on, for the shape it is (#56): the faces
+        // Which side the back of a run is on, for the shape it is: the faces
         // come to rest on its own outline, the inside or the outside of it, whichever
         // way round the line was drawn. A way that is not a shape has no inside: 0.
         public static int SideFor(string shape, KerbLine l)

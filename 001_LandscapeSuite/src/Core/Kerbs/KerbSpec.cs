@@ -8,9 +8,9 @@ using LandscapeSuite.Core.Laying;
 namespace LandscapeSuite.Core.Kerbs
 {
     // The kerb fields a way carries in its Values, written back as registered names
-    // (OBJECT_MODEL §13: length, upstand, width, joint, curve_joint, radius, load,
-    // profile), with the words the line pickers give back, round-tripped (FLOOR
-    // §14.1). No SQLite and no AutoCAD in here: a kerb is a value with a size in a
+    // (length, upstand, width, joint, curve_joint, radius, load,
+    // profile), with the words the line pickers give back, round-tripped.
+    // No SQLite and no AutoCAD in here: a kerb is a value with a size in a
     // way's Values, and the page and the planner both read it the same way.
     public static class KerbVals
     {
@@ -27,17 +27,17 @@ namespace LandscapeSuite.Core.Kerbs
         public const string Stakes = "edge_stakes";   // how many stakes an edging line has
         public const string Load = "chan_load";
         public const string Profile = "kerb_profile";
-        // the piece a stick of the run is counted as (#18)
+        // the piece a stick of the run is counted as
         public const string Straight = "straight";
         public const string Half = "half";
-        public const string Quadrant = "quadrant";     // FLOOR OD-3
-        public const string RadiusUnit = "radius";     // a continuous radius run, FLOOR OD-6
+        public const string Quadrant = "quadrant";
+        public const string RadiusUnit = "radius";     // a continuous radius run
         public const string Drop = "drop";             // a straight with a dropped access
         public const string Dropped = "dropped";       // an opening of its own length
-        public const string Outlet = "outlet";         // a channel's outlet, FLOOR §14.1a
+        public const string Outlet = "outlet";         // a channel's outlet
         public const string EndCap = "endcap";
-        public const string Corner = "corner";         // a precast corner unit, OD-003
-        public const string StopEnd = "stopend";       // a stop that walls a channel's end, FLOOR OD-4
+        public const string Corner = "corner";         // a precast corner unit
+        public const string StopEnd = "stopend";       // a stop that walls a channel's end
         public const string External = "external";
         public const string Internal = "internal";
 
@@ -57,7 +57,7 @@ namespace LandscapeSuite.Core.Kerbs
                 default: return "Straight";
             }
         }
-        // FLOOR OD-3: any spelling may land on a curve.
+        // Any spelling may land on a curve.
         public static string PieceParse(string s)
         {
             // Case and spaces are dropped, so "Radius Unit", "radiusunit" and "RAD" all parse
@@ -84,7 +84,7 @@ namespace LandscapeSuite.Core.Kerbs
         { return (s ?? "").Trim().ToLowerInvariant().StartsWith("in", StringComparison.Ordinal) ? Internal : External; }
 
         // a kerb field's number from the variant or a way's own Values, NaN where
-        // there is none; 0 is a number (the owner's own value, FLOOR §5.2)
+        // there is none; 0 is a number (the owner's own value)
         public static double Num(IDictionary<string, string> vals, string field)
         {
             string s; double x;
@@ -99,7 +99,7 @@ namespace LandscapeSuite.Core.Kerbs
         /// </summary>
         public static string Text(double v) { return v.ToString("R", CultureInfo.InvariantCulture); }
 
-        // the fields a run's Values carry, so the planner reads one list (FRICTION §10)
+        // the fields a run's Values carry, so the planner reads one list
         public static readonly string[] Fields = new[] { Piece, Profile, SectionW, SectionH, Length, Joint, CurveJoint, Upstand,
             Radius, Bend, Matches, Stakes, Load };
 
@@ -109,7 +109,7 @@ namespace LandscapeSuite.Core.Kerbs
     }
 
     // A number with a place it came from: the variant's own value, the size the
-    // variant's name carries, or the kerb's own default (KERB DETAILS §1.1).
+    // variant's name carries, or the kerb's own default.
     public struct KerbNum
     {
         public double Value;
@@ -118,10 +118,10 @@ namespace LandscapeSuite.Core.Kerbs
         public KerbNum(double v, string whence) { Value = v; Whence = whence; }
     }
 
-    // What a kerb run carries, resolved: the owner's word before the kind's fallback
-    // (FLOOR §5.2, §16.4), the size read from the catalogue variant's name where it
+    // What a kerb run carries, resolved: the owner's word before the kind's fallback,
+    // the size read from the catalogue variant's name where it
     // gives one, and the kind's own start where the name gives nothing either. Where a
-    // number comes from is kept, so one sizing rule owns all of it (KERB DETAILS §1.1).
+    // number comes from is kept, so one sizing rule owns all of it.
     public sealed class KerbSpec
     {
         // the kerb's own start, where no size and no variant value says otherwise
@@ -138,9 +138,9 @@ namespace LandscapeSuite.Core.Kerbs
         public string Finish = "";
         public string Colours = "";
         public bool IsEdging { get { return string.Equals(Application, "Edging", StringComparison.OrdinalIgnoreCase); } }
-        // a channel laid from its own book, on one path and one unit (FLOOR §14.6, OD-4)
+        // a channel laid from its own book, on one path and one unit
         public bool IsChannel { get { return string.Equals(Application, "Channel", StringComparison.OrdinalIgnoreCase); } }
-        // one laid standing across a way's margin against the paving (FLOOR OD-1)
+        // one laid standing across a way's margin against the paving
         public bool IsCoping { get { return string.Equals(Application, "Coping", StringComparison.OrdinalIgnoreCase); } }
         public string Section { get { return SectionOf(W.Value, H.Value); } }
         // a section's name is a standard size, a round number
@@ -156,14 +156,14 @@ namespace LandscapeSuite.Core.Kerbs
         public string Profile = "hb";           // the section's face, a KerbProfile
         public bool ProfileOwn;                 // the owner or the probe set it
         public int Stakes;       // an edging line's stakes, 0 where none
-        public string Load = ""; // the channel's load class, if it has one, FLOOR §14.6
+        public string Load = ""; // the channel's load class, if it has one
         public double Pitch { get { return L.Value + Joint.Value; } }            // mm, straight run in
         /// <summary>
         /// For example, a pitch of 1005 mm gives about 0.995 pieces per metre. A pitch of zero or
         /// less gives 0 instead of dividing by it.
         /// </summary>
         public double PerMetre { get { return Pitch > 0.0 ? KerbSpec.StartLength / Pitch : 0.0; } } // pieces per metre of run, on site
-        // the radius down to which straights are laid round a curve, FLOOR §14.3 (TC-05);
+        // the radius down to which straights are laid round a curve;
         // infinite where the curve joint is nothing
         public double StraightsDownTo { get { return CurveJoint.Value > 0.0 ? L.Value * W.Value / CurveJoint.Value : double.PositiveInfinity; } }
         // the item is sorted as a run by its kind
@@ -175,7 +175,7 @@ namespace LandscapeSuite.Core.Kerbs
             // An empty item id skips the kind lookup, so the application comes from the variant
             // key alone.
             string hold = string.IsNullOrEmpty(itemId) ? "" : HardKind.RunSort(itemId, variantKey);
-            // a CTC wall under the same registered variant key stays a wall (#138)
+            // a CTC wall under the same registered variant key stays a wall
             KerbSpec s = Build(variantKey, vals, hold.Length > 0 ? hold : null);
             s.RunByKind = HardKind.OfVariant(itemId, variantKey) == "Runs";
             return s;
@@ -183,7 +183,7 @@ namespace LandscapeSuite.Core.Kerbs
         static KerbSpec Build(string variantKey, IDictionary<string, string> vals, string application)
         {
             // a field a way does not carry takes the size's words, then the kind's
-            // start (KERB DETAILS §1.1)
+            // start
             string size, application0, name, finish, colours;
             CountEngine.SplitVariantKey(variantKey ?? "", out size, out application0, out name, out finish, out colours);
             // An application passed in overrides the one in the variant key; otherwise the key's
@@ -205,7 +205,7 @@ namespace LandscapeSuite.Core.Kerbs
             s.L = KerbSpec.Pick(vals, KerbVals.Length, sectionLen, cop ? 600.0 : KerbSpec.StartLength);
             s.Joint = KerbSpec.Pick(vals, KerbVals.Joint, double.NaN, s.IsEdging ? 0.0 : cop ? KerbSpec.StartCurveJoint : KerbSpec.StartJoint);
             s.CurveJoint = KerbSpec.Pick(vals, KerbVals.CurveJoint, double.NaN, KerbSpec.StartCurveJoint);
-            // #127: a coping has no upstand
+            // a coping has no upstand
             s.Upstand = KerbSpec.Pick(vals, KerbVals.Upstand, double.NaN, s.IsEdging || cop ? 0.0 : KerbSpec.StartUpstand, true);
             // A coping's upstand is always 0, even when its Values carry one; the Pick above does
             // not decide it.
@@ -239,7 +239,7 @@ namespace LandscapeSuite.Core.Kerbs
             return new KerbNum(start, "start");
         }
 
-        // the size a name gives (KERB DETAILS §2): the longest of it is its length,
+        // the size a name gives: the longest of it is its length,
         // the shortest its width and the middle one its height
         public static void FromSize(string size, out double length, out double width, out double height)
         { FromSizeNums(size, out length, out width, out height); }
@@ -275,32 +275,32 @@ namespace LandscapeSuite.Core.Kerbs
             return got.Count;
         }
 
-        // a word for the identity card (KDES-13): the piece by name, its radius and
+        // a word for the identity card: the piece by name, its radius and
         // how a curve bends it, or its length
         public string PieceWords()
         {
             string p = KerbVals.PieceWord(Piece);
             if (KerbVals.HasRadius(Piece))
                 return p + (Radius.Value > 0 ? " · " + KerbUnits.Radius(Radius.Value) : " · its radius not set") + " · " + KerbVals.BendWord(Bend);
-            // a whole mm, so 1000 and never 1000.0001 (SIZ-02)
+            // a whole mm, so 1000 and never 1000.0001
             return p + " · " + Math.Round(L.Value).ToString("0", CultureInfo.InvariantCulture);
         }
     }
 
-    // What the hardscaping pages show of a kerb or channel (OD-6, KDES-13, FLOOR §14.1): each
+    // What the hardscaping pages show of a kerb or channel: each
     // field's key and tip, the panels and their rows, and the words a choice reads.
     public static class KerbTab
     {
-        // the tab's panels (KDES-13)
+        // the tab's panels
         public const string TheRun = "The Run";      // an endless way's own things
         public const string TheEdge = "The Edge";    // a boundary's own things
-        public const string Pieces = "Pieces";       // each way's own things (KDES-13 §B2)
-        public const string Parts = "Parts";         // the whole, one per group (KDES-13 Unit 9)
+        public const string Pieces = "Pieces";       // each way's own things
+        public const string Parts = "Parts";         // the whole, one per group
         public const string SideKey = "Side";
         public const string UpstandKey = "Upstand";
         public const string OffsetKey = "Offset";
         // fields only the edge dialog has: the ways its kerb runs along, and the
-        // offset that sets it off the line (FLOOR §14.2, KDES-01/09)
+        // offset that sets it off the line
         public const string EdgesKey = "Edges";
         /// <summary>
         /// This has the same text as OffsetKey, so the two keys cannot be told apart by their text
@@ -310,23 +310,23 @@ namespace LandscapeSuite.Core.Kerbs
         public const string CurvesKey = "Curves";
         public const string CornersKey = "Corners";
         public const string JointsKey = "Joints";
-        public const string PartsAct = "Properties…";      // same dialog as Options, KDES-13 Unit 7 (supersedes the separate Parts button)
+        public const string PartsAct = "Properties…";      // same dialog as Options (supersedes the separate Parts button)
         public const string PropertiesAct = "Properties…";
 
-        // the two sides of an open way, as drawn (DECISIONS 2026-04-08, KDES-01)
+        // the two sides of an open way, as drawn
         public static readonly string[] SideWords = new[] { "Left", "Right" };
-        // Inside/Outside on a closed way (FLOOR §14.2, #57): the drawn way never decides
+        // Inside/Outside on a closed way: the drawn way never decides
         public static readonly string[] ShapeSideWords = new[] { "Inside", "Outside" };
 
-        // the edge dialog's own two words (FLOOR §14.2): Outside is the kerb outside the
+        // the edge dialog's own two words: Outside is the kerb outside the
         // outline with its back on it, as always; Inside is the kerb inside the outline,
         // its back on it, and the paving not shrunk
         public static readonly string[] EdgeSideWords = new[] { "Outside", "Inside" };
         public static readonly string[] EdgesWords = new[] { "Click Them", "Every Edge" };
 
-        // what each choice of run along a curve means (FLOOR §14.3)
+        // what each choice of run along a curve means
         public static readonly string[] CurvesWords = LayingTab.CurvesWords;
-        // what a wall's ends are covered by (FLOOR §14.3.1, TCWALL-09)
+        // what a wall's ends are covered by
         public static readonly string[] CornersWords = new[] { "Mitre", "Butt" };
 
         public const string SideTip =
@@ -348,13 +348,13 @@ namespace LandscapeSuite.Core.Kerbs
         public const string CornersTip =
             "Mitre: both legs cut at the corner (both cuts on the Cutting List). Butt: the longer leg runs to the end; a click on a corner swaps it (LSRUNPIECE).";
         // a closed way asks Inside or Outside, an open one Left or Right; this picks
-        // which pair a row shows; side -1 is the right of the way the open way was drawn (KDES-01)
+        // which pair a row shows; side -1 is the right of the way the open way was drawn
         public static string[] SideRowWords(bool closed) { return closed ? ShapeSideWords : SideWords; }
         public static string SideRowTip(bool closed) { return closed ? ShapeSideTip : SideBothTip; }
         public static int SideCell(bool closed, int side, bool closedInside)
         { return closed ? (closedInside ? 0 : 1) : (side < 0 ? 1 : 0); }
 
-        // The panels a way's own tab asks for, in the tab's order, SP-DESIGN §2.1
+        // The panels a way's own tab asks for, in the tab's order
         public static List<string> OwnPanels(string wayId, bool parts = false, bool wall = false)
         {
             var list = new List<string> { string.Equals(wayId, "edge", StringComparison.OrdinalIgnoreCase) ? TheEdge : TheRun };
@@ -367,7 +367,7 @@ namespace LandscapeSuite.Core.Kerbs
         public static string JointWords(KerbSpec s)
         { return s == null ? "the variant's" : Math.Round(s.Joint.Value).ToString("0") + " · " + Math.Round(s.CurveJoint.Value).ToString("0") + " on a curve"; }
 
-        // The tab's panels and rows, as the shared model (#42, PD-01), in this order:
+        // The tab's panels and rows, as the shared model, in this order:
         // the variant's card, the way, the run's own panels, Live, then Finish.
         public static List<TabPanel> Model(string wayId, string unit, bool parts = false)
         {
@@ -411,7 +411,7 @@ namespace LandscapeSuite.Core.Kerbs
             space.Add(new TabPanel { Title = "Finish", FixedWidth = 144 });
             return space;
         }
-        // One width for the Edge tab's tail column (FLOOR §14.2): Side, Outside and
+        // One width for the Edge tab's tail column: Side, Outside and
         // Inside all take it, so the labels line up as one column
         public static double EdgeSideColumnW()
         { return EdgeSideWords.Concat(new[] { SideKey }).Max(w => LayingTab.CellWidth(w, Wider)); }

@@ -4,8 +4,7 @@ using LandscapeSuite.Core.Types;
 namespace LandscapeSuite.Core.Kerbs
 {
     // What the user sees for a section, a joint or a radius, and the conversions
-    // between the drawing's units and the millimetres the estimate adds up in
-    // (FLOOR 2026-04-13 §14.1; DECISIONS 2026-04-13).
+    // between the drawing's units and the millimetres the estimate adds up in.
     public static class KerbUnits
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -17,7 +16,7 @@ namespace LandscapeSuite.Core.Kerbs
         public static double ToUnits(double mm, double mmPerUnit) { return mm / (mmPerUnit > 0 ? mmPerUnit : 1.0); }
 
         // one length at a project's own unit: a metre to two places, a sub-metre unit
-        // to one, whole millimetres below that (SIZ-02)
+        // to one, whole millimetres below that
         public static string LenWords(double mm, double projectUnitMm, string unit)
         {
             // With no unit size, the project is taken to be in metres.
@@ -33,7 +32,7 @@ namespace LandscapeSuite.Core.Kerbs
         public static string Radius(double mm) { return "R " + MadeUnits.Said(mm); }
     }
 
-    // A paint colour with its hex, Unit 3 PAINT-04 / KC-PAINT-04
+    // A paint colour with its hex
     public sealed class PaintColour
     {
         public string Id = "", Name = "", Hex = "";
