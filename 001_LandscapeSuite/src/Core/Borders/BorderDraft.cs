@@ -33,7 +33,7 @@ namespace LandscapeSuite.Core.Borders
         public bool CutListOn;
         public Func<string, string> Short = n => n;
         public DraftPop Pop;
-        // FQ2: the band is drawn along a line: points picked on the field (snapped to 50 mm);
+        // The band is drawn along a line: points picked on the field (snapped to 50 mm);
         // null when not drawing. Double-click or Enter finishes it.
         public List<LayPt> Drawing;
         public string Flash;
@@ -91,7 +91,7 @@ namespace LandscapeSuite.Core.Borders
 
         private string KeyOfArea(string id) { DraftArea d; return id != null && Info.TryGetValue(id, out d) ? d.Key ?? "" : ""; }
         private bool LaidArea(string id) { DraftArea d; return id != null && Info.TryGetValue(id, out d) && d.Laid; }
-        // FK5: the normalised level an area’s floor plan is stacked at, or "" for plain ground
+        // The normalised level an area’s floor plan is stacked at, or "" for plain ground
         private string FloorOf(string id) { DraftArea d; return id != null && Info.TryGetValue(id, out d) ? d.Floor ?? "" : ""; }
         public BorderItem ItemOf(string key)
         {
@@ -143,7 +143,7 @@ namespace LandscapeSuite.Core.Borders
                     if (!sel.Contains(m)) { sel.Add(m); added.Add(m); }
             }
 
-            // FK5: one draft per existing border, taken as it was placed.
+            // One draft per existing border, taken as it was placed.
             var drafts = new List<DraftLay>();
             var seen = new HashSet<string>();
             foreach (var id in sel)
@@ -154,13 +154,13 @@ namespace LandscapeSuite.Core.Borders
                 if (p == null || !seen.Add(p.From)) continue;
                 var k = p.Clone();
                 k.Added.Clear();
-                drafts.Add(k); // FK26: From NOT dropped, so Place rewrites the border it opened instead of a duplicate
+                drafts.Add(k); // From NOT dropped, so Place rewrites the border it opened instead of a duplicate
             }
 
             foreach (var id in sel)
             {
                 if (PlacedOf(id) != null) continue;
-                // FQ4: one floor = one border round its whole perimeter: the touching areas of
+                // One floor = one border round its whole perimeter: the touching areas of
                 // one variant, or laid areas on the same floor, share one border.
                 var v = KeyOfArea(id);
                 var fl = FloorOf(id); var laid = LaidArea(id);
@@ -216,7 +216,7 @@ namespace LandscapeSuite.Core.Borders
         }
 
         public void Changed() { _live = null; }
-        // FQ4: every edit re-seats the whole scene, so the borders the draft is NOT editing show
+        // Every edit re-seats the whole scene, so the borders the draft is NOT editing show
         // where they are
         public PlanScene Live
         {
@@ -440,7 +440,7 @@ namespace LandscapeSuite.Core.Borders
         public void SetCutToSize(bool on) { CurLay.CutToSize = on; Lit = "own"; Changed(); }
         public void SetCornerUnit(bool on) { CurLay.CornerUnit = on; Lit = "own"; Changed(); }
 
-        // FQ1: this border’s own settings, else its item’s
+        // This border’s own settings, else its item’s
         public double EffJointMax(DraftLay L)
         {
             var it = ItemOf(L.Item);
@@ -903,7 +903,7 @@ namespace LandscapeSuite.Core.Borders
         public static double PathLen(IList<LayPt> pts)
         { double l = 0; for (int i = 1; i < pts.Count; i++) l += (pts[i] - pts[i - 1]).Length; return l; }
 
-        // FQ2: where two bands of different widths meet on one line, the field’s edge steps, and
+        // Where two bands of different widths meet on one line, the field’s edge steps, and
         // the draft asks what to do (keep it / match the widths / stop piece)
         public List<WidthStep> MySteps()
         {
@@ -977,7 +977,7 @@ namespace LandscapeSuite.Core.Borders
         /// </summary>
         private static string Sq(double mm2) { return (mm2 / 1000000.0).ToString("0.00", Inv); }
 
-        // -- PROG5 — the heading and the report --
+        // -- the heading and the report --
 
         public string Title()
         {
@@ -987,7 +987,7 @@ namespace LandscapeSuite.Core.Borders
                 : NameOf(L.Areas.FirstOrDefault()));
         }
 
-        // FQ9: an area’s field can carry its own named joint (rebate+gap, FQ8)
+        // An area’s field can carry its own named joint (rebate+gap)
         public string FieldJoint(DraftLay L)
         {
             DraftArea d;
@@ -1001,7 +1001,7 @@ namespace LandscapeSuite.Core.Borders
             return t - a.Holes.Sum(h => Math.Abs(LayMath.Area(h)));
         }
 
-        // FQ9: the border’s field includes its own island CUTS
+        // The border’s field includes its own island CUTS
         public BorderField FieldOf(string id, PlanGeo g)
         {
             // RegionCore is the field left inside the band. This border's island cuts are then
@@ -1035,9 +1035,9 @@ namespace LandscapeSuite.Core.Borders
             // Geo is expected here whenever the item exists.
             var tl = g.Tally;
             // The field ends where the band is, on the grid it had — so where its whole area is
-            // already laid, the hatch says so (B17).
+            // already laid, the hatch says so.
             var laid = L.Areas.All(LaidArea);
-            // PROG6: against the field AFTER the band
+            // Against the field AFTER the band
             var leftover = L.Areas.Sum(x => FieldArea(FieldOf(x, g)));
             var swapped = g.Corners.Count(c => c.Swapped);
             rows.Add(Names(L) + " · " + it.Name + " · " + LayWord(L) + " · " + L.Rows
@@ -1058,7 +1058,7 @@ namespace LandscapeSuite.Core.Borders
             if (!string.IsNullOrEmpty(g.Why)) rows.Add("!" + char.ToUpperInvariant(g.Why[0]) + g.Why.Substring(1));
             if (g.Narrow > 0) rows.Add("Narrow part filled: too narrow for a band all round, the band fills it"
                 + (g.NarrowArea > 0 ? " (" + Sq(g.NarrowArea) + " m² of cut rows)" : "") + " · no thin field left");
-            // PROG21/B11: a curve — how the joints opened whole and tapered (B13), and when the
+            // A curve — how the joints opened whole and tapered, and when the
             // unit’s joint is too wide for the arc
             if (g.CurveOpen > 0 || g.CurveTaperOpen > 0)
             {
@@ -1072,7 +1072,7 @@ namespace LandscapeSuite.Core.Borders
                 rows.Add((g.CurvePastLimit ? "!" : "") + "Round a curve (" + CurveWord(L.Curves) + "): "
                     + string.Join(" · ", msg));
             }
-            // PROG4: what the field becomes once the band is in
+            // What the field becomes once the band is in
             rows.Add("Field: " + (laid
                     ? "its laid tiles now stop at the band, on the grid they had (not laid again)"
                     : "its hatch now stops at the band")
@@ -1086,7 +1086,7 @@ namespace LandscapeSuite.Core.Borders
             return r == CurveRule.Tapered ? "Tapered" : r == CurveRule.Whole ? "Whole" : "By the Unit";
         }
 
-        // The foot strip: the last message, else the border’s shape (PROG7)
+        // The foot strip: the last message, else the border’s shape
         public string Foot()
         {
             var L = CurLay; var it = ItemOf(L.Item);
@@ -1098,7 +1098,7 @@ namespace LandscapeSuite.Core.Borders
             return Names(L) + " · " + it.Name + " · " + M2(g.Run) + " m · " + g.Pieces.Count + " pieces";
         }
 
-        // a band with a sliver in it: amber so the piece is not missed (PROG8)
+        // a band with a sliver in it: amber so the piece is not missed
         public bool FootAmber()
         {
             var L = CurLay;
@@ -1305,7 +1305,7 @@ namespace LandscapeSuite.Core.Borders
         public string CornersHint() { return CornerCode(CurLay) == "butt" ? "the longer leg runs to the end · click a corner in the preview and the other one does, there alone" : "where two legs meet; a shallow bend and a curve always mitre"; }
         public string BasHint() { return CurLay.TrueSize ? "the band laid at true size, like any area · the joint and the cut row follow the field" : "the band wears its variant’s Background Hatch, turned along each leg"; }
 
-        // The Round a Curve group’s read-outs (PROG4/PROG6): the joint, and what laying whole or
+        // The Round a Curve group’s read-outs: the joint, and what laying whole or
         // tapered would open — and, past the limit, a warning
         public List<KeyValuePair<string, string>> CurveRows(out string warning)
         {

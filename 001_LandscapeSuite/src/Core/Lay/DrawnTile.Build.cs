@@ -8,7 +8,7 @@ using System.Text;
 namespace LandscapeSuite.Core.Lay
 {
     /// <summary>
-    /// A pattern the architect draws (Slice 6). Two kinds and no third: pieces of a pattern — one tile the
+    /// A pattern the architect draws. Two kinds and no third: pieces of a pattern — one tile the
     /// hatch repeats; and a look of a pattern — the look the pattern gives the paving: the tile in the
     /// pattern's own lattice plus whatever the pattern carries into its joints (Patterns.md, "Two kinds of
     /// drawn work", the 25 June look). A look has no seam line and repeats by <see cref="RepeatRects"/>.

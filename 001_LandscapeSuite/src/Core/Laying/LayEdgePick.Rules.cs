@@ -6,7 +6,7 @@ using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.Laying
 {
-    // §18.4 — the lay canvas's section pick, but for an edge band. §18.2: LayCanvas.PickIn is the shared section
+    // The lay canvas's section pick, but for an edge band. LayCanvas.PickIn is the shared section
     // pick for Pick lines, a Block work surface and a Top block's bond-line edits; reused only if a pick there
     // becomes mode-agnostic, because the edge band's own repeat rules (the corner swap, the band collection,
     // the Piece/Mitre rule) are edge-specific and stay here as pure methods. Nothing WPF is allowed in here —
@@ -16,7 +16,7 @@ namespace LandscapeSuite.Core.Laying
         // The tolerance, in screen pixels.
         public const double TolPx = 8.0;
 
-        // G31a's reason words, matched by the /diag assert.
+        // The reason words, matched by the /diag assert.
         public const string Kr27Words = "the band does not hold this edge";
 
         // The corner-override key: a corner of a loop is the meeting of its two edges, so it is keyed by those
@@ -107,7 +107,7 @@ namespace LandscapeSuite.Core.Laying
             => Pick(ucs.ToWorld(clickInUcs), loops, unitsPerPx, tolPx);
 
         // The corner repeat rule, factored so the canvas's one-corner drag, the band-dimension dialog and the
-        // kr27 assert all call one method: true when the leg before "vertex" runs to the end — the longer of
+        // assert all call one method: true when the leg before "vertex" runs to the end — the longer of
         // the vertex's two legs (the one before on a tie), the other one when the corner is swapped.
         public static bool LegBeforeRuns(IList<LayPt> loop, int vertex, bool swapped)
         {
@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core.Laying
             return l < 1e-12 ? new LayPt(0, 0) : new LayPt(v.X / l, v.Y / l);
         }
 
-        // ----- the edge band collection — G31b, slice 1: §18.3's row 1 -------------------------------------
+        // ----- the edge band collection -------------------------------------
         // The record keeps only exceptions: when onByChips every edge has a band and Off lists the edges
         // without one; otherwise On lists the edges with one. A click toggles the edge's membership in that
         // set. Returns whether the edge has a band after the click.
@@ -183,20 +183,20 @@ namespace LandscapeSuite.Core.Laying
         public static bool HasBand(LayBandValues band, string edgeKey, bool onByChips)
             => onByChips ? !band.Off.Contains(edgeKey) : band.On.Contains(edgeKey);
 
-        // The cursor words by pick who (G20c's pattern): a band toggles, a kerb refuses in words.
+        // The cursor words by pick who: a band toggles, a kerb refuses in words.
         public static string CursorWords(EdgePickFor who, bool hasNow)
             => who == EdgePickFor.Band
                 ? (hasNow ? "band on this edge · click: off" : "no band here · click: on")
                 : "a kerb along this edge · outside, its back on it";
 
-        // §18.5 — the two pick whos read Inside/Holds, written in one place so an assert pins the inward pair.
+        // The two pick whos read Inside/Holds, written in one place so an assert pins the inward pair.
         public static bool Inside(EdgePickFor who) => who == EdgePickFor.Band;
 
-        // kr37's gate, written once: a line on an edge is a kerb along (M) or an edging past it (N). A band on
+        // The hold gate, written once: a line on an edge is a kerb along (M) or an edging past it (N). A band on
         // an edge is not a hold at all.
         public static bool Holds(EdgeHold h) => h == EdgeHold.Kerb || h == EdgeHold.Edging;
 
-        // G8's single test, OVER the whole list — any linework along the edge restrains whole-kind legs (kr37).
+        // The single test, OVER the whole list — any linework along the edge restrains whole-kind legs.
         // The caller passes the edge's hold across its line list.
         public static bool Restrained(System.Collections.Generic.IEnumerable<EdgeHold> along)
         {

@@ -5,7 +5,7 @@ using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.Laying
 {
-    // The attentive view's rule layer (PLAN §19). The screen-measured, screen-sized drawing MATERIAL of a
+    // The attentive view's rule layer. The screen-measured, screen-sized drawing MATERIAL of a
     // patch: the grain (a joint every N tiles) when a tile is small, every piece when a tile is big enough to
     // see, the outline→tint→numbers step when the load is past what can be drawn — and the segments
     // themselves, drawn in SCREEN space as 1 px hairlines. What YOU draw over the patch (a pick's rails, a
@@ -13,7 +13,7 @@ namespace LandscapeSuite.Core.Laying
     // GhostPlan it reads back (the tested seam). A LayGhostGate (below) makes the single last write true, so a
     // slider can't restart stale material after a patch's run ends.
 
-    // Restart-last-write-wins for the attentive view's drawing (PLAN §15): a generation counter + a gate. The
+    // Restart-last-write-wins for the attentive view's drawing: a generation counter + a gate. The
     // view calls End() when a patch's run ends (so a slider-drag can't draw anything after the run for it),
     // and Reset() to begin a fresh generation. A Redraw is DISCARDED when the run it is for has ended or it is
     // no longer the newest request — kept off LayCanvas (it can't run as a unit test). Shared.
@@ -32,7 +32,7 @@ namespace LandscapeSuite.Core.Laying
         // A fresh generation: requests made before it are no longer current.
         public void Reset() { Generation++; }
 
-        // R34/R46 — every drawing entry checks the view AND the canvas it is for, so a slider drag queued
+        // Every drawing entry checks the view AND the canvas it is for, so a slider drag queued
         // on a REPLACED canvas can't draw its patch onto the new one.
         public bool MayDraw(object runCanvas, object me) => !Dead && me != null && runCanvas == me;
         /// <summary>
@@ -87,7 +87,7 @@ namespace LandscapeSuite.Core.Laying
         public string Why; // the words it can say back
     }
 
-    // The attentive view's rule, one place (PLAN §15): Plan turns a slab's spec + its job-plane outline + the
+    // The attentive view's rule, one place: Plan turns a slab's spec + its job-plane outline + the
     // view + a screen stick into WHAT TO DRAW (outline / grain / every piece, clipped to the outline, capped with
     // a step down to the coarser readable); the canvas reads the GhostPlan back and draws it IN SCREEN SPACE as
     // 1 px hairlines. No WPF here. Pure.
@@ -131,7 +131,7 @@ namespace LandscapeSuite.Core.Laying
             return tilePx >= EveryJointFrom(s) ? GhostLevel.Tiles : GhostLevel.Grain;
         }
 
-        // G33: the part's drawn strip width in pixels — its true width, floored at StripMinPx. drawnWider = the
+        // The part's drawn strip width in pixels — its true width, floored at StripMinPx. drawnWider = the
         // true strip was under the floor ("shown wider than framed"). The same rule for the part's plan strip
         // (the canvas) and its section view.
         public static double StripPx(double trueWidthUnits, double pxPerUnit, out bool drawnWider)

@@ -7,7 +7,7 @@ using LandscapeSuite.Core.Types;
 
 namespace LandscapeSuite.Core.Laying
 {
-    /// <summary>Lays's live reading, the same words as a string: what's on the bench and what will happen (north D1). Text, nothing
+    /// <summary>Lays's live reading, the same words as a string: what's on the bench and what will happen. Text, nothing
     /// more: no WPF, no AutoCAD, so it is tested here, and LayingTab only shows it next to the buttons. What a drawn shape amounts
     /// to comes in as a number: the shapes stay behind Shapes in a Field. The figures are as of the last pick, Lay counts again.</summary>
     public static class LayingLive
@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core.Laying
             }
         }
 
-        /// <summary>The second line's first new area names the new one and its m² (north N2): never when the line carries
+        /// <summary>The second line's first new area names the new one and its m²: never when the line carries
         /// Best Cuts's Take It, the one words a button sits under.</summary>
         public static LiveLine[] NewSaid(LiveLine[] l, LayingFacts f)
         {
@@ -109,7 +109,7 @@ namespace LandscapeSuite.Core.Laying
             return Three(pieces, course, "click an edge: follow it or not");
         }
 
-        /// <summary>The line the courses follow, said in words (S2, and S3's picked course and working wait): the follower's own
+        /// <summary>The line the courses follow, said in words: the follower's own
         /// words, never the diagonal line it used to be labelled with.</summary>
         public static string FollowName(LayDirection d)
         {
@@ -123,14 +123,14 @@ namespace LandscapeSuite.Core.Laying
             }
         }
 
-        /// <summary>The working-it-out line, naming the course it's working for (S3). A ring count of 0 has no rings to count
-        /// yet, so the line says "the courses…" (S6).</summary>
+        /// <summary>The working-it-out line, naming the course it's working for. A ring count of 0 has no rings to count
+        /// yet, so the line says "the courses…".</summary>
         public static string FollowWorking(LayDirection d, int rings)
         {
             return FollowName(d) + ": working out " + (d == LayDirection.Circular && rings > 0 ? rings.ToString(System.Globalization.CultureInfo.InvariantCulture) + (rings == 1 ? " ring" : " rings") : "the courses") + "…";
         }
 
-        /// <summary>The count stops after a fixed interval (S5, the regular number S2 wants); the register says what it meant,
+        /// <summary>The count stops after a fixed interval; the register says what it meant,
         /// in the course's own words, never just an em dash for twenty seconds and then nothing.</summary>
         public static string FollowGaveUp(LayDirection d, int seconds)
         {
@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core.Laying
 
         /// <summary>A line the register can wear, not a whole RefusalReason: the refusal is said before it, so only its first
         /// sentence is kept. A set worn through a counted-off think of the modulus comes back in set words, not millimetres its
-        /// own think never made (S16).</summary>
+        /// own think never made.</summary>
         public static string ShortRefusal(LaySpec laid, string refusal)
         {
             // A set that doesn't fit is said in the set's own words before any millimetre sizes
@@ -196,12 +196,12 @@ namespace LandscapeSuite.Core.Laying
 
         static string Mm(double v) { return Math.Round(v, 1).ToString("0.#", Inv); }
 
-        /// <summary>A set keeps its own repeat, the directions mean another (S16): named back in the items' words.</summary>
+        /// <summary>A set keeps its own repeat, the directions mean another: named back in the items' words.</summary>
         public static bool SetCannotFollow(LaySpec laid, LayDirection dir) { return laid != null && laid.IsSet && LayFieldValues.IsFollow(dir); }
         public const string SetFollowFix = "Follow the Edges lays one size: 0°, 90°, 45° or Along an Edge";
         public static string SetFollowRefusal(LaySpec laid) { return LayPattern.BondName(laid.Bond) + " keeps its own repeat"; }
 
-        /// <summary>The fit settled in kind and metres, the one test every words are drawn from (S16).</summary>
+        /// <summary>The fit settled in kind and metres, the one test every words are drawn from.</summary>
         public static SetFit SetFitOf(LaySpec laid)
         {
             var kind = SizeSets.KindOf(laid.Bond);
@@ -209,7 +209,7 @@ namespace LandscapeSuite.Core.Laying
             return SizeSets.Fit(kind, laid.Sizes ?? SizeSets.SizesFromLead(kind, laid.L, laid.W), laid.EffGap);
         }
 
-        /// <summary>Follow the Edges found how many go: the count line in full (north N2). The three parts still add up to the
+        /// <summary>Follow the Edges found how many go: the count line in full. The three parts still add up to the
         /// pieces, the same parts the count gave are what stand.</summary>
         public static string FollowedPieces(long pieces, int cut, int thin)
         {
@@ -218,7 +218,7 @@ namespace LandscapeSuite.Core.Laying
             return N0(pieces) + " pieces · " + N0(cut) + " cut · " + (thin > 0 ? N0(thin) + " under a third" : "none under a third");
         }
 
-        /// <summary>How the pieces run when it follows the edges (north N6): reads EVERY area the way it lays them — nothing
+        /// <summary>How the pieces run when it follows the edges: reads EVERY area the way it lays them — nothing
         /// shown in advance is the sign it doesn't fit anywhere — and shown once the count settles on the whole run. Settled
         /// pieces and slivers go now, ≈ while a count still runs. FollowCounted stays false while an area refused, the field
         /// line saying so instead. A straight area keeps its own same-shape-same-count line.</summary>
@@ -282,7 +282,7 @@ namespace LandscapeSuite.Core.Laying
             return Three(PiecesLine(f), "Best Cuts · the smallest " + Pct(f.Smallest) + " %", "taken · Ctrl+Z after Lay undoes");
         }
 
-        /// <summary>The Band: its own piece count, full against cut — a thin full piece is read as cut too (D3) — and the area to
+        /// <summary>The Band: its own piece count, full against cut — a thin full piece is read as cut too — and the area to
         /// an inch. A held band says what it sits as; work reads as the part's own line: Band is no F3, and a circle is no band.</summary>
         public static LiveLine[] Band(LayingFacts f)
         {
@@ -293,7 +293,7 @@ namespace LandscapeSuite.Core.Laying
                     : (!string.IsNullOrEmpty(f.BandSits) ? f.BandSits : "an edge: band on or off"));
         }
 
-        /// <summary>Band names the band's own item first (S1), never the field's: a picture where no item is taken says that
+        /// <summary>Band names the band's own item first, never the field's: a picture where no item is taken says that
         /// instead of reading the field, the region's commonest mistake.</summary>
         public static LiveLine[] Band(LayingRun run, LayingFacts f)
         {
@@ -307,7 +307,7 @@ namespace LandscapeSuite.Core.Laying
             return Band(f);
         }
 
-        /// <summary>What the offer has on offer was a band on the last area laid (S2), through Laying's own path (B3).</summary>
+        /// <summary>What the offer has on offer was a band on the last area laid, through Laying's own path.</summary>
         public static string Offered(string item) { return "offered: the band " + ShortName(item) + " was laid with"; }
 
         /// <summary>What a Record's sameas names is words, not a pointer: "" for a band beside the first area laid, the area's
@@ -340,7 +340,7 @@ namespace LandscapeSuite.Core.Laying
             return "laid as " + (string.IsNullOrEmpty(name) ? "the picked item" : name) + size + " at Lay: " + areas.ToString(inv) + (areas == 1 ? " area takes it" : " areas take it") + ", one Ctrl+Z";
         }
 
-        /// <summary>What sits the band says: the drop-down's own words (BandSits.Centred), the claim the post fits to (S4).
+        /// <summary>What sits the band says: the drop-down's own words (BandSits.Centred), the claim the post fits to.
         /// 'border on the outside' is gone: the line names the band and its width beside it, from the picture.</summary>
         public static string SitsLine(BandSits s)
         {
@@ -353,7 +353,7 @@ namespace LandscapeSuite.Core.Laying
         }
 
         /// <summary>The one tile behind Piece ▸ Edit the Tile: the size from the frame, the bond behind it, the drawn look next to
-        /// the paving (north D1, D2).</summary>
+        /// the paving.</summary>
         public static LiveLine[] Piece(LayingFacts f)
         {
             return Three(f.LookLines > 0 ? Many(f.LookLines, "line", "lines") + " in the tile" : "a plain piece: no tile drawn",
@@ -369,7 +369,7 @@ namespace LandscapeSuite.Core.Laying
         }
 
         /// <summary>Shapes in a Field's register: the picked shape's own words, the cut at Lay said as a cost and a result, and
-        /// the refusal named with what to change, never a message box (north S1.2).</summary>
+        /// the refusal named with what to change, never a message box.</summary>
         public static LiveLine[] ShapeCut(LayingRun run, LayingFacts f)
         {
             var m = LayingMotifs.Live(run, f);
@@ -398,7 +398,7 @@ namespace LandscapeSuite.Core.Laying
             return new[] { ware, new LiveLine(cut, LiveTone.Plain), new LiveLine(left, f.ShapeNamed > 0 ? LiveTone.Delta : LiveTone.Hint) };
         }
 
-        /// <summary>The held drawing is none's, or none can lay it now: no claim it's built or cuts anything, at any size (N13.2).</summary>
+        /// <summary>The held drawing is none's, or none can lay it now: no claim it's built or cuts anything, at any size.</summary>
         public static LiveLine[] ShapeNotBuilt()
         {
             return new[]
@@ -431,7 +431,7 @@ namespace LandscapeSuite.Core.Laying
                 "click another area to set it");
         }
 
-        /// <summary>The piece drawing's three lines (D8.4): what it printed, worn by how many areas, what its own Save does.</summary>
+        /// <summary>The piece drawing's three lines: what it printed, worn by how many areas, what its own Save does.</summary>
         public static LiveLine[] DrawingThePiece(LayingFacts f)
         {
             return Three(Many(f.LinesRead, "line", "lines") + " read",
@@ -445,8 +445,8 @@ namespace LandscapeSuite.Core.Laying
         static string Clip(string s) { s = s ?? ""; const int MaxW = 42; return s.Length <= MaxW ? s : s.Substring(0, MaxW - 1).TrimEnd() + "…"; }
         static LiveLine[] Three(string a, string b, string c) { return new[] { new LiveLine(a, LiveTone.Live), new LiveLine(b, LiveTone.Plain), new LiveLine(c, LiveTone.Hint) }; }
 
-        /// <summary>The two lines the card opens with (N2, and N3: the number of areas), from the record, the ground left
-        /// how the area opened: nothing about the drawing behind, those are defaults (N5). Only the bottom line becomes a read
+        /// <summary>The two lines the card opens with (and the number of areas), from the record, the ground left
+        /// how the area opened: nothing about the drawing behind, those are defaults. Only the bottom line becomes a read
         /// when no true size is asked for.</summary>
         public static string[] What(LayingRun run, LayingFacts f)
         {
@@ -465,21 +465,21 @@ namespace LandscapeSuite.Core.Laying
         }
 
         /// <summary>When there is no bench card: Laying's own kind, over what's said about the loose tile, in a short card
-        /// above the tile (D8.5) — the tile says what it is, never which edition (N5), and a simply-drawn tile is its routine
+        /// above the tile — the tile says what it is, never which edition, and a simply-drawn tile is its routine
         /// reading, not a warning.</summary>
         public static string[] WhatDrawingThePiece(LayingFacts f) { return new[] { "The Tile", f.Item + " " + f.Size, "read from the frame" }; }
 
-        /// <summary>The no-true-size panel's own words, one source (D8.6, north DELIVERY-NOTE-3).</summary>
+        /// <summary>The no-true-size panel's own words, one source.</summary>
         public const string NoTrueSize = "its variant can't lay at true size";
 
-        /// <summary>What Run laid is on the bench now, not its plan in the state paragraph (D7).</summary>
+        /// <summary>What Run laid is on the bench now, not its plan in the state paragraph.</summary>
         public static string LaidLine(LayingRun run, out bool amber)
         {
             amber = false;
             return "field and band";
         }
 
-        /// <summary>One line against its width on the master sheet: the line and its button (north D11).</summary>
+        /// <summary>One line against its width on the master sheet: the line and its button.</summary>
         public static bool Fits(LiveLine line, Func<string, double> measure)
         {
             if (line == null) return true;

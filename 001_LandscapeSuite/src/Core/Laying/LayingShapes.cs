@@ -118,7 +118,7 @@ namespace LandscapeSuite.Core.Laying {
             Touch(s);
         }
 
-        /// <summary>What takes a second fill in the middle while the first is around the edge (S3).</summary>
+        /// <summary>What takes a second fill in the middle while the first is around the edge.</summary>
         public static bool SetWith(LayingRun r, string key, string name) {
             LayShapeValues s = Changeable(r);
             // An empty shape takes no second fill, and Rings takes one only when its middle is

@@ -1,5 +1,5 @@
 namespace LandscapeSuite.Core.Laying { using System; using System.Linq; using LandscapeSuite.Core.Lay;
-    // The plan looks' hatches, by the recorded slot (PLAN §7.10): each a picture behind the label — top to
+    // The plan looks' hatches, by the recorded slot: each a picture behind the label — top to
     // bottom H1, optionally H2. Solids are filled (no dash pattern), the rest render as pattern pictures.
         // One band of the hatch — slot 0 is H1 (the record), 1 H2. Everything is already the title the
         // caller resolved: Solid means Pattern is "SOLID" (or empty).
@@ -39,7 +39,7 @@ namespace LandscapeSuite.Core.Laying { using System; using System.Linq; using La
                     + "," + Origin.Value.Y.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        // The pure shaping of the plan-look hatch layers (R26). One place, so the drawing run and the gate's
+        // The pure shaping of the plan-look hatch layers. One place, so the drawing run and the gate's
         // checks share the base angle and the toward-the-top turn.
         public static class PlanHatchLooks
         {
