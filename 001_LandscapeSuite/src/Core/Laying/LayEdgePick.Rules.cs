@@ -17,7 +17,7 @@ namespace LandscapeSuite.Core.Laying
         public const double TolPx = 8.0;
 
         // The reason words, matched by the /diag assert.
-        public const string Kr27Words = "the band does not hold this edge";
+        public const string NotHeldWords = "the band does not hold this edge";
 
         // The corner-override key: a corner of a loop is the meeting of its two edges, so it is keyed by those
         // two edge keys in order, e{L}:{i-1}>e{L}:{i}.
