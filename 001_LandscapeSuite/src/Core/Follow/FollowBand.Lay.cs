@@ -9,7 +9,7 @@ namespace LandscapeSuite.Core.Follow
     /// <summary>道線に沿った帯状の割付。</summary>
     public static class FollowBand
     {
-        private sealed class Bnd { public double Lo, Hi; public bool Full; }
+        private sealed class CourseBand { public double Lo, Hi; public bool Full; }
 
         public static FollowBandResult Lay(FollowBandSpec S)
         {
@@ -80,7 +80,7 @@ namespace LandscapeSuite.Core.Follow
             // course and the remainder share (d + r) equally. Example: d = 300, w = 950 gives mn =
             // 3, r = 50, so courses 2 and 3 both span 625..950 split at 775. Returns null when the
             // band starts within 0.5 of the edge or is under 0.5 wide.
-            Func<int, int, Bnd> bnd = (i, k) =>
+            Func<int, int, CourseBand> bnd = (i, k) =>
             {
                 double w = W[i];
                 int mn = (int)Math.Floor(w / d + 1e-9);
@@ -95,7 +95,7 @@ namespace LandscapeSuite.Core.Follow
                 hi = Math.Min(hi, w);
                 if (lo >= w - 0.5 || hi - lo < 0.5) return null;
                 // A shared (merged) band is never Full, even when it is nearly d wide.
-                return new Bnd { Lo = lo, Hi = hi, Full = (hi - lo) > d - 0.5 && !mg };
+                return new CourseBand { Lo = lo, Hi = hi, Full = (hi - lo) > d - 0.5 && !mg };
             };
 
             // The 1e-9 keeps a width that is an exact multiple of d from gaining an extra empty
@@ -109,7 +109,7 @@ namespace LandscapeSuite.Core.Follow
             for (int k = 0; k < kMax; k++)
             {
                 FollowStop.Check();
-                var B = new Bnd[N];
+                var B = new CourseBand[N];
                 for (int i = 0; i < N; i++) B[i] = bnd(i, k);
                 double um = (k + 0.5) * d;
 
@@ -297,7 +297,7 @@ namespace LandscapeSuite.Core.Follow
                         double tm = tAt((m1 + m2) / 2);
                         // The band is taken at the vertex nearest the piece centre, then at its
                         // start, and finally defaults to a full course.
-                        var mbnd = At(B, FollowGeom.JsRound(tm)) ?? At(B, FollowGeom.JsRound(tb)) ?? new Bnd { Lo = k * d, Hi = (k + 1) * d, Full = true };
+                        var mbnd = At(B, FollowGeom.JsRound(tm)) ?? At(B, FollowGeom.JsRound(tb)) ?? new CourseBand { Lo = k * d, Hi = (k + 1) * d, Full = true };
                         var cen = tanAt(tm);
                         double th = Math.Atan2(cen.Y, cen.X);
                         List<LayPt> pc;
@@ -418,7 +418,7 @@ namespace LandscapeSuite.Core.Follow
             return res;
         }
 
-        private static Bnd At(Bnd[] B, int i)
+        private static CourseBand At(CourseBand[] B, int i)
         {
             if (i < 0 || i >= B.Length) return null;
             return B[i];
