@@ -174,12 +174,12 @@ namespace LandscapeSuite.Core.Follow
                 };
 
                 // ── 施工範囲 ──
-                var runs = new List<Rn>();
+                var runs = new List<Run>();
                 // Given runs replace the automatic ones only on course 0; later courses are found
                 // from the bands.
                 if (S.Runs != null && k == 0)
                 {
-                    foreach (var rr in S.Runs) runs.Add(new Rn { I0 = rr.I0, I1 = rr.I1, Fit = rr.Fit });
+                    foreach (var rr in S.Runs) runs.Add(new Run { I0 = rr.I0, I1 = rr.I1, Fit = rr.Fit });
                 }
                 else
                 {
@@ -195,11 +195,11 @@ namespace LandscapeSuite.Core.Follow
                         {
                             // With ShareHandover, a run ending next to another run includes the
                             // boundary vertex, so the two runs meet without a gap.
-                            if (prev != '\0') runs.Add(new Rn { I0 = start, I1 = (cur != '\0' && S.ShareHandover) ? i : i - 1, Part = prev == 'p' });
+                            if (prev != '\0') runs.Add(new Run { I0 = start, I1 = (cur != '\0' && S.ShareHandover) ? i : i - 1, Part = prev == 'p' });
                             start = i; prev = cur;
                         }
                     }
-                    if (prev != '\0') runs.Add(new Rn { I0 = start, I1 = N - 1, Part = prev == 'p' });
+                    if (prev != '\0') runs.Add(new Run { I0 = start, I1 = N - 1, Part = prev == 'p' });
                     if (half.Count > 0 && S.ReachOne)
                     {
                         foreach (var rn in runs)   // 隣に他の区間が無ければ端を1つずつ伸ばす
@@ -424,6 +424,6 @@ namespace LandscapeSuite.Core.Follow
             return B[i];
         }
 
-        private sealed class Rn { public int I0, I1; public bool Fit, Part, Loop; }
+        private sealed class Run { public int I0, I1; public bool Fit, Part, Loop; }
     }
 }
