@@ -56,13 +56,12 @@ namespace LandscapeSuite.Core.Follow
                 Jobs.RemoveAll(x => x.Key == key);
                 var t = new TaskCompletionSource<FollowLay>(); t.SetResult(fl);
                 Jobs.Add(new Job { Key = key, Task = t.Task, Stop = new CancellationTokenSource(), Done = fl, Finished = true });
-                while (Jobs.Count > 2) Jobs.RemoveAt(0);
+                while (Jobs.Count > Keep) Jobs.RemoveAt(0);
             }
         }
 
         /// <summary>
-        /// Start trims the list to this many jobs; Keep1 uses the literal 2, which holds the same
-        /// value.
+        /// Start and Keep1 trim the list to this many jobs.
         /// </summary>
         const int Keep = 2;
         sealed class Job
