@@ -45,24 +45,24 @@ namespace LandscapeSuite.Core.Borders
             Func<int, bool> on = i => mask == null || (i < mask.Count && mask[i]);
             for (int e0 = 0; e0 < n; e0++)
             {
-                string a = (string)arc[e0];
+                string a = arc[e0];
                 if (a == null) continue;
                 int p = (e0 - 1 + n) % n;
                 // Only the first edge of a run starts a search, so each run is collected once
                 // however long it is.
-                if ((string)arc[p] == a) continue;     // a run starts at its first edge
+                if (arc[p] == a) continue;     // a run starts at its first edge
                 var arcEdges = new List<int>();
                 int f = e0;
                 // The count cap stops the walk when every edge carries the same tag, which would
                 // otherwise loop forever.
-                while ((string)arc[f] == a && arcEdges.Count < n) { arcEdges.Add(f); f = (f + 1) % n; }
+                while (arc[f] == a && arcEdges.Count < n) { arcEdges.Add(f); f = (f + 1) % n; }
                 int q = f;
                 // A run covering all edges but one or none leaves no two distinct straight
                 // neighbours to meet at an apex.
                 if (arcEdges.Count < 2 || arcEdges.Count >= n - 1) continue;
                 if (p == q) continue;                // nothing else touches it
                 // Both neighbours straight and in the mask, and every edge of the run too.
-                if ((string)arc[p] != null || (string)arc[q] != null || !on(p) || !on(q)) continue;
+                if (arc[p] != null || arc[q] != null || !on(p) || !on(q)) continue;
                 if (arcEdges.Any(i => !on(i))) continue;
                 var pts = new List<P>();
                 foreach (int e in arcEdges) pts.Add(poly[e]);

@@ -182,10 +182,10 @@ namespace LandscapeSuite.Core.CarParks
                 var aisles = new System.Collections.Generic.List<System.Collections.Generic.IList<LayPt>>();
                 foreach (var bend in L.Bends)
                 {
-                    if (bend.Tip != null && bend.Tip.Count >= 3) aisles.Add((System.Collections.Generic.IList<LayPt>)F.ToWorld((System.Collections.Generic.IList<LayPt>)bend.Tip));
-                    if (bend.Region != null && bend.Region.Count >= 3) aisles.Add((System.Collections.Generic.IList<LayPt>)F.ToWorld((System.Collections.Generic.IList<LayPt>)bend.Region));
-                    if (bend.Fill != null && bend.Fill.Count >= 3) aisles.Add((System.Collections.Generic.IList<LayPt>)F.ToWorld((System.Collections.Generic.IList<LayPt>)bend.Fill));
-                    if (bend.Corner != null && bend.Corner.Count >= 3) aisles.Add((System.Collections.Generic.IList<LayPt>)F.ToWorld((System.Collections.Generic.IList<LayPt>)bend.Corner));
+                    if (bend.Tip != null && bend.Tip.Count >= 3) aisles.Add(F.ToWorld(bend.Tip));
+                    if (bend.Region != null && bend.Region.Count >= 3) aisles.Add(F.ToWorld(bend.Region));
+                    if (bend.Fill != null && bend.Fill.Count >= 3) aisles.Add(F.ToWorld(bend.Fill));
+                    if (bend.Corner != null && bend.Corner.Count >= 3) aisles.Add(F.ToWorld(bend.Corner));
                 }
                 CarParkIslands.SquareEnds(P, hits, aisles, 3000, 7000);
                 CarParkMerge.Noses(c, L, P);
@@ -270,10 +270,10 @@ namespace LandscapeSuite.Core.CarParks
         {
             var F = L.Frame; var P = L.Pieces;
             var isl = new System.Collections.Generic.List<System.Collections.Generic.IList<LayPt>>();
-            foreach (var q in L.Strips) isl.Add((System.Collections.Generic.IList<LayPt>)F.ToWorld((System.Collections.Generic.IList<LayPt>)q));
+            foreach (var q in L.Strips) isl.Add(F.ToWorld(q));
             foreach (var b in L.Bends)
                 if (b.Middle != null && b.Middle.Count >= 3 && b.MiddleKind == "Island")
-                    isl.Add((System.Collections.Generic.IList<LayPt>)F.ToWorld((System.Collections.Generic.IList<LayPt>)b.Middle));
+                    isl.Add(F.ToWorld(b.Middle));
             var bays = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(P, x =>
                 x.Q != null && x.Q.Count >= 3 && CarParkTypes.IsBay(x.Role)), x => (System.Collections.Generic.IList<LayPt>)x.Q));
             var others = CarParkPreview.Others(P);

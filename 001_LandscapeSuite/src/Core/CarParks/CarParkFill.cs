@@ -1756,7 +1756,7 @@ namespace LandscapeSuite.Core.CarParks
             public bool Near(LayPt pt, double tol)
             {
                 var box = new List<LayPt> { pt - new LayPt(tol, tol), pt + new LayPt(tol, tol), pt };
-                foreach (int i in Near((IList<LayPt>)box))
+                foreach (int i in Near(box))
                 {
                     var p = Polys[i];
                     if (!CarParkGeom.BoxesMeet(box, p, 0)) continue;

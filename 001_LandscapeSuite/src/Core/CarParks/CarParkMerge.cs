@@ -208,10 +208,10 @@ namespace LandscapeSuite.Core.CarParks
             foreach (var s in L.Strips) taken.Add(s);
             foreach (var b in L.Bends) { taken.Add(b.Region); taken.Add(b.Fill); taken.Add(b.Middle); taken.Add(b.Corner); }
             foreach (var x in L.Extra)
-                if (x != null && x.Count >= 3) taken.Add(frame.ToFrame((IList<LayPt>)x));
+                if (x != null && x.Count >= 3) taken.Add(frame.ToFrame(x));
             if (L.Throat != null) taken.Add(L.Throat);
             var ringIsl = new Grid();
-            foreach (var y in c.RingIslands ?? new List<List<LayPt>>()) ringIsl.Add(frame.ToFrame((IList<LayPt>)y));
+            foreach (var y in c.RingIslands ?? new List<List<LayPt>>()) ringIsl.Add(frame.ToFrame(y));
             var corner = new Grid();
             foreach (var b in L.Bends)
                 if (b.Corner != null) corner.Add(b.Corner);
@@ -444,7 +444,7 @@ namespace LandscapeSuite.Core.CarParks
             var solid = P.Where(x => x.Q != null && x.Q.Count >= 3 && (CarParkTypes.IsBay(x.Role) || x.Role == "zone" || CarParkIslands.Roles.Contains(x.Role))).ToList();
             var gores = new List<CarParkPiece>();
             var bays = P.Where(x => x.Q != null && x.Q.Count >= 3 && CarParkTypes.IsBay(x.Role)).Select(x => (IList<LayPt>)x.Q).ToList();
-            var lines = L != null && L.MergeLines != null ? L.MergeLines.Select(l => L.Frame.ToWorld((IList<LayPt>)l)).ToList() : new List<List<LayPt>>();
+            var lines = L != null && L.MergeLines != null ? L.MergeLines.Select(l => L.Frame.ToWorld(l)).ToList() : new List<List<LayPt>>();
             // Used when no profile is given.
             double reach = p != null ? 2 * p.BayL + p.Aisle(90) + least : 18500;
             foreach (var pc in P)
