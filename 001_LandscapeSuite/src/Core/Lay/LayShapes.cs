@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ClipperLib = Clipper2Lib;
 using LandscapeSuite.Core.Laying;
 
 namespace LandscapeSuite.Core.Lay
@@ -71,27 +70,27 @@ namespace LandscapeSuite.Core.Lay
                 && !LayCount.CountsFromArea(spec);
             var pl = place ?? new LayPlace(new LayPt(0, 0), 0);
 
-            var fld = new List<ClipperLib.PathsD>();
-            var fetch = new ClipperLib.PathsD();
+            var fld = new List<Clipper2Lib.PathsD>();
+            var fetch = new Clipper2Lib.PathsD();
             foreach (var a in areas)
             {
                 var ar = Paths(a.Loops);
                 // EvenOdd makes the inner loops of a field into holes, so the field's own area
                 // excludes them.
-                fld.Add(ClipperLib.Clipper.Union(ar, null, ClipperLib.FillRule.EvenOdd));
+                fld.Add(Clipper2Lib.Clipper.Union(ar, null, Clipper2Lib.FillRule.EvenOdd));
                 var outer = Outer(a.Loops);
                 if (outer != null) fetch.Add(Path(outer));
             }
             // S is every field's area taken together, and the cuts and counts below all clip
             // against it.
-            var S = ClipperLib.Clipper.Union(Join(fld), null, ClipperLib.FillRule.NonZero);
+            var S = Clipper2Lib.Clipper.Union(Join(fld), null, Clipper2Lib.FillRule.NonZero);
             // dug is what lies inside each field's outer loop but outside its area, which is the
             // field's holes.
-            var dug = ClipperLib.Clipper.Difference(ClipperLib.Clipper.Union(fetch, null, ClipperLib.FillRule.NonZero),
-                S, ClipperLib.FillRule.NonZero);
+            var dug = Clipper2Lib.Clipper.Difference(Clipper2Lib.Clipper.Union(fetch, null, Clipper2Lib.FillRule.NonZero),
+                S, Clipper2Lib.FillRule.NonZero);
 
-            var cut = new List<ClipperLib.PathsD>();
-            var W = new ClipperLib.PathsD();
+            var cut = new List<Clipper2Lib.PathsD>();
+            var W = new Clipper2Lib.PathsD();
             foreach (var s in shapes)
             {
                 var sc = new ShapeCut { Id = s.Id ?? "", Name = s.Name ?? "", Fill = s.Fill };
@@ -103,7 +102,7 @@ namespace LandscapeSuite.Core.Lay
                 // still added, so cut[i] stays aligned with plan.Shapes[i].
                 if (loop.Count < 3 || Math.Abs(LayMath.Area(loop)) < TouchMm2)
                 {
-                    sc.Refused = "it is not a closed shape"; cut.Add(new ClipperLib.PathsD()); continue;
+                    sc.Refused = "it is not a closed shape"; cut.Add(new Clipper2Lib.PathsD()); continue;
                 }
                 // a shape neither lifted whole nor kept as placed is moved onto the tile grid
                 if (fine && !s.LiftWhole && !s.AsPlaced)
@@ -113,49 +112,49 @@ namespace LandscapeSuite.Core.Lay
                     // curved edges.
                     foreach (var a in sc.Arcs) a.C += sc.Moved;
                 }
-                var P = new ClipperLib.PathsD(); P.Add(Path(loop));
-                var U = ClipperLib.Clipper.Union(P, null, ClipperLib.FillRule.NonZero);
+                var P = new Clipper2Lib.PathsD(); P.Add(Path(loop));
+                var U = Clipper2Lib.Clipper.Union(P, null, Clipper2Lib.FillRule.NonZero);
                 // A lifted-whole shape is grown to every full grid cell it touches, so no partial
                 // tile is left around it.
-                if (fine && s.LiftWhole) U = ClipperLib.Clipper.Union(U, Cells(U, spec, pl), ClipperLib.FillRule.NonZero);
-                var C = ClipperLib.Clipper.Intersect(U, S, ClipperLib.FillRule.NonZero);
+                if (fine && s.LiftWhole) U = Clipper2Lib.Clipper.Union(U, Cells(U, spec, pl), Clipper2Lib.FillRule.NonZero);
+                var C = Clipper2Lib.Clipper.Intersect(U, S, Clipper2Lib.FillRule.NonZero);
                 // The shape is refused when less than 1 mm² of it lies inside the fields.
-                if (AreaOf(C) < TouchMm2) { sc.Refused = OutsideRefusal; cut.Add(new ClipperLib.PathsD()); continue; }
-                if (AreaOf(ClipperLib.Clipper.Intersect(U, dug, ClipperLib.FillRule.NonZero)) > TouchMm2)
-                { sc.Refused = "it lies over a hole of the field"; cut.Add(new ClipperLib.PathsD()); continue; }
+                if (AreaOf(C) < TouchMm2) { sc.Refused = OutsideRefusal; cut.Add(new Clipper2Lib.PathsD()); continue; }
+                if (AreaOf(Clipper2Lib.Clipper.Intersect(U, dug, Clipper2Lib.FillRule.NonZero)) > TouchMm2)
+                { sc.Refused = "it lies over a hole of the field"; cut.Add(new Clipper2Lib.PathsD()); continue; }
                 // Only earlier shapes that were not refused are compared, so the first of two
                 // overlapping shapes wins and the later one is refused.
                 var covered = plan.Shapes.Take(plan.Shapes.Count - 1)
                     .Select((x, i) => new { x, i }).FirstOrDefault(p =>
-                        p.x.Refused == null && AreaOf(ClipperLib.Clipper.Intersect(C, cut[p.i], ClipperLib.FillRule.NonZero)) > TouchMm2);
+                        p.x.Refused == null && AreaOf(Clipper2Lib.Clipper.Intersect(C, cut[p.i], Clipper2Lib.FillRule.NonZero)) > TouchMm2);
                 if (covered != null)
-                { sc.Refused = "it lies over " + (string.IsNullOrEmpty(covered.x.Name) ? "another shape" : covered.x.Name); cut.Add(new ClipperLib.PathsD()); continue; }
+                { sc.Refused = "it lies over " + (string.IsNullOrEmpty(covered.x.Name) ? "another shape" : covered.x.Name); cut.Add(new Clipper2Lib.PathsD()); continue; }
                 cut.Add(C);
                 // W gathers the accepted cuts, and it is used only to tell whether any shape was
                 // accepted.
-                W = ClipperLib.Clipper.Union(W, C, ClipperLib.FillRule.NonZero);
+                W = Clipper2Lib.Clipper.Union(W, C, Clipper2Lib.FillRule.NonZero);
             }
 
-            var final = cut.Select(c => new ClipperLib.PathsD(c)).ToList(); // the shape's own cut
-            var judge = new List<ClipperLib.PathsD>();
-            var lifted = new List<ClipperLib.PathsD>();
-            var lift = new ClipperLib.PathsD();
+            var final = cut.Select(c => new Clipper2Lib.PathsD(c)).ToList(); // the shape's own cut
+            var judge = new List<Clipper2Lib.PathsD>();
+            var lifted = new List<Clipper2Lib.PathsD>();
+            var lift = new Clipper2Lib.PathsD();
             for (int i = 0; i < cut.Count; i++)
             {
                 // a shape is judged together with its ring, cut to the fields
                 var ring = i < shapes.Count && cut[i].Count > 0 ? shapes[i].Ring : null;
-                ClipperLib.PathsD j;
+                Clipper2Lib.PathsD j;
                 if (ring != null && ring.Count >= 3)
                 {
                     var ad = cut[i];
-                    var ship = new ClipperLib.PathsD(); ship.Add(Path(ring));
-                    j = ClipperLib.Clipper.Union(ad, ClipperLib.Clipper.Intersect(ship, S, ClipperLib.FillRule.NonZero),
-                        ClipperLib.FillRule.NonZero);
+                    var ship = new Clipper2Lib.PathsD(); ship.Add(Path(ring));
+                    j = Clipper2Lib.Clipper.Union(ad, Clipper2Lib.Clipper.Intersect(ship, S, Clipper2Lib.FillRule.NonZero),
+                        Clipper2Lib.FillRule.NonZero);
                 }
                 else j = cut[i];
                 // lift is the union of every judged shape with its ring. Whatever of a tile lies
                 // outside lift and inside the fields is what stays laid.
-                judge.Add(j); lifted.Add(new ClipperLib.PathsD()); lift = ClipperLib.Clipper.Union(lift, j, ClipperLib.FillRule.NonZero);
+                judge.Add(j); lifted.Add(new Clipper2Lib.PathsD()); lift = Clipper2Lib.Clipper.Union(lift, j, Clipper2Lib.FillRule.NonZero);
             }
             if (fine && W.Count > 0)
             {
@@ -180,28 +179,28 @@ namespace LandscapeSuite.Core.Lay
                     LayMath.Bounds(t, out double ntx0, out double nty0, out double ntx1, out double nty1);
                     // Tiles whose bounds miss the grown world box are skipped before any clipping.
                     if (ntx1 < qx0 || ntx0 > qx1 || nty1 < qy0 || nty0 > qy1) continue;
-                    var cp = new ClipperLib.PathsD(); cp.Add(Path(t));
+                    var cp = new Clipper2Lib.PathsD(); cp.Add(Path(t));
                     double tarea = Math.Abs(LayMath.Area(t));
                     if (tarea <= 0) continue;
                     var who = new List<int>(); double given = 0;
                     for (int i = 0; i < cut.Count; i++)
                     {
                         if (cut[i].Count == 0) continue;
-                        double wo = AreaOf(ClipperLib.Clipper.Intersect(cp, judge[i], ClipperLib.FillRule.NonZero));
+                        double wo = AreaOf(Clipper2Lib.Clipper.Intersect(cp, judge[i], Clipper2Lib.FillRule.NonZero));
                         // A shape takes part in a tile only if it covers more than a millionth of
                         // that tile.
                         if (wo > 1e-6 * tarea) { who.Add(i); given += wo; }
                     }
                     if (who.Count == 0) continue;
-                    var insideO = ClipperLib.Clipper.Difference(ClipperLib.Clipper.Intersect(cp, S, ClipperLib.FillRule.NonZero), lift, ClipperLib.FillRule.NonZero);
+                    var insideO = Clipper2Lib.Clipper.Difference(Clipper2Lib.Clipper.Intersect(cp, S, Clipper2Lib.FillRule.NonZero), lift, Clipper2Lib.FillRule.NonZero);
                     double op = AreaOf(insideO) / tarea;
                     // Less than 0.4% of the tile stays laid, so the tile is lifted. It is credited
                     // once, to the shape covering most of it, and only if the tile lies almost
                     // wholly (over 99.6%) inside the fields.
                     if (op < 0.004)
                     {
-                        int owner = who.OrderByDescending(i => AreaOf(ClipperLib.Clipper.Intersect(cp, judge[i], ClipperLib.FillRule.NonZero))).First();
-                        if (AreaOf(ClipperLib.Clipper.Intersect(cp, S, ClipperLib.FillRule.NonZero)) / tarea > 0.996)
+                        int owner = who.OrderByDescending(i => AreaOf(Clipper2Lib.Clipper.Intersect(cp, judge[i], Clipper2Lib.FillRule.NonZero))).First();
+                        if (AreaOf(Clipper2Lib.Clipper.Intersect(cp, S, Clipper2Lib.FillRule.NonZero)) / tarea > 0.996)
                             plan.Shapes[owner].Lifted++;
                         continue;
                     }
@@ -218,9 +217,9 @@ namespace LandscapeSuite.Core.Lay
                     { foreach (var i in who) plan.Shapes[i].Named.Add(t); continue; }
                     // The whole grid cell, gap included, clipped to the fields, is added to the
                     // owner, so the lifted tile leaves no strip of joint.
-                    var tp = new ClipperLib.PathsD(); tp.Add(Path(Cell(t, pl, hh)));
-                    var inside = ClipperLib.Clipper.Intersect(tp, S, ClipperLib.FillRule.NonZero);
-                    lifted[lead] = ClipperLib.Clipper.Union(lifted[lead], inside, ClipperLib.FillRule.NonZero);
+                    var tp = new Clipper2Lib.PathsD(); tp.Add(Path(Cell(t, pl, hh)));
+                    var inside = Clipper2Lib.Clipper.Intersect(tp, S, Clipper2Lib.FillRule.NonZero);
+                    lifted[lead] = Clipper2Lib.Clipper.Union(lifted[lead], inside, Clipper2Lib.FillRule.NonZero);
                     plan.Shapes[lead].Given++;
                     plan.Shapes[lead].GivenMm2 += AreaOf(insideO);
                     plan.Shapes[lead].Lifted++;
@@ -230,29 +229,29 @@ namespace LandscapeSuite.Core.Lay
             {
                 if (lifted[i].Count == 0) continue;
                 var ring = i < shapes.Count ? shapes[i].Ring : null;
-                if (ring == null || ring.Count < 3) { final[i] = ClipperLib.Clipper.Union(cut[i], lifted[i], ClipperLib.FillRule.NonZero); continue; }
+                if (ring == null || ring.Count < 3) { final[i] = Clipper2Lib.Clipper.Union(cut[i], lifted[i], Clipper2Lib.FillRule.NonZero); continue; }
                 // A ringed shape grows by the lifted tiles, and then the ring's width is taken
                 // back off. The kept outline is therefore the shape's part of judge plus lifted,
                 // shrunk by the ring.
                 double width = RingWidth(ring, cut[i]);
-                var grown = ClipperLib.Clipper.InflatePaths(
-                    ClipperLib.Clipper.Union(judge[i], lifted[i], ClipperLib.FillRule.NonZero),
-                    -width, ClipperLib.JoinType.Miter, ClipperLib.EndType.Polygon, 2.0, 2, 0.25);
-                final[i] = ClipperLib.Clipper.Union(cut[i], ClipperLib.Clipper.Intersect(grown, S, ClipperLib.FillRule.NonZero), ClipperLib.FillRule.NonZero);
+                var grown = Clipper2Lib.Clipper.InflatePaths(
+                    Clipper2Lib.Clipper.Union(judge[i], lifted[i], Clipper2Lib.FillRule.NonZero),
+                    -width, Clipper2Lib.JoinType.Miter, Clipper2Lib.EndType.Polygon, 2.0, 2, 0.25);
+                final[i] = Clipper2Lib.Clipper.Union(cut[i], Clipper2Lib.Clipper.Intersect(grown, S, Clipper2Lib.FillRule.NonZero), Clipper2Lib.FillRule.NonZero);
                 plan.Shapes[i].RingMm = width;
             }
 
             // the outline, minus what an earlier shape already took, so no square metre
             // of land counts twice
-            var W2 = new ClipperLib.PathsD();
+            var W2 = new Clipper2Lib.PathsD();
             for (int i = 0; i < plan.Shapes.Count; i++)
             {
                 var s = plan.Shapes[i];
                 if (s.Refused != null) continue;
                 // Each accepted shape takes only what earlier shapes have not taken, so AreaMm2
                 // values sum without double counting.
-                var mine = ClipperLib.Clipper.Difference(ClipperLib.Clipper.Intersect(final[i], S, ClipperLib.FillRule.NonZero), W2, ClipperLib.FillRule.NonZero);
-                W2 = ClipperLib.Clipper.Union(W2, mine, ClipperLib.FillRule.NonZero);
+                var mine = Clipper2Lib.Clipper.Difference(Clipper2Lib.Clipper.Intersect(final[i], S, Clipper2Lib.FillRule.NonZero), W2, Clipper2Lib.FillRule.NonZero);
+                W2 = Clipper2Lib.Clipper.Union(W2, mine, Clipper2Lib.FillRule.NonZero);
                 s.Outline = Loops(mine);
                 s.AreaMm2 = AreaOf(mine);
                 // the shape is a hole of every field it covers; it belongs to the field
@@ -260,12 +259,12 @@ namespace LandscapeSuite.Core.Lay
                 double overlap = -1;
                 for (int f = 0; f < fld.Count; f++)
                 {
-                    var w = ClipperLib.Clipper.Intersect(mine, fld[f], ClipperLib.FillRule.NonZero);
+                    var w = Clipper2Lib.Clipper.Intersect(mine, fld[f], Clipper2Lib.FillRule.NonZero);
                     if (AreaOf(w) < 1) continue;
                     // Each hole loop is turned to start at the vertex farthest from the field's
                     // own loops, away from any shared edge.
                     s.Holes[f] = Loops(w).Select(l => StartInside(l, areas[f].Loops)).ToList();
-                    double share = AreaOf(ClipperLib.Clipper.Intersect(cut[i], fld[f], ClipperLib.FillRule.NonZero));
+                    double share = AreaOf(Clipper2Lib.Clipper.Intersect(cut[i], fld[f], Clipper2Lib.FillRule.NonZero));
                     // The owner is chosen from the shape's own cut, without the ring or lifted
                     // tiles, so growing into a neighbouring field does not move the shape.
                     if (share > overlap) { overlap = share; s.Owner = f; }
@@ -383,9 +382,9 @@ namespace LandscapeSuite.Core.Lay
         /// <summary>
         /// The grid cells of every tile the shape touches.
         /// </summary>
-        private static ClipperLib.PathsD Cells(ClipperLib.PathsD S, LaySpec spec, LayPlace pl)
+        private static Clipper2Lib.PathsD Cells(Clipper2Lib.PathsD S, LaySpec spec, LayPlace pl)
         {
-            var cells = new ClipperLib.PathsD();
+            var cells = new Clipper2Lib.PathsD();
             Bounds(S, out double sx0, out double sy0, out double sx1, out double sy1);
             var box = new[] { new LayPt(sx0, sy0), new LayPt(sx1, sy0), new LayPt(sx1, sy1), new LayPt(sx0, sy1) };
             double bx0 = double.MaxValue, by0 = double.MaxValue, bx1 = double.MinValue, by1 = double.MinValue;
@@ -399,8 +398,8 @@ namespace LandscapeSuite.Core.Lay
             {
                 double full = Math.Abs(LayMath.Area(t));
                 if (full <= 0) continue;
-                var tp = new ClipperLib.PathsD(); tp.Add(Path(t));
-                double part = AreaOf(ClipperLib.Clipper.Intersect(tp, S, ClipperLib.FillRule.NonZero));
+                var tp = new Clipper2Lib.PathsD(); tp.Add(Path(t));
+                double part = AreaOf(Clipper2Lib.Clipper.Intersect(tp, S, Clipper2Lib.FillRule.NonZero));
                 // Tiles covered by a millionth of their area or less are not counted as touched.
                 if (part <= 1e-6 * full) continue;
                 cells.Add(Path(Cell(t, pl, hh)));
@@ -409,7 +408,7 @@ namespace LandscapeSuite.Core.Lay
         }
 
         /// <summary>The width of the kept part of a tile, as a share of the tile.</summary>
-        private static double Width(ClipperLib.PathsD kept, IList<LayPt> tile, LayPlace pl)
+        private static double Width(Clipper2Lib.PathsD kept, IList<LayPt> tile, LayPlace pl)
         {
             var f = new List<LayPt>();
             foreach (var p in kept) foreach (var v in p) f.Add(new LayPt(v.x, v.y));
@@ -439,18 +438,18 @@ namespace LandscapeSuite.Core.Lay
         public static double OutsideMm2(IList<LayPt> lineMm, IList<LayPt> fieldOuterMm)
         {
             if (lineMm == null || lineMm.Count < 3 || fieldOuterMm == null || fieldOuterMm.Count < 3) return 0;
-            var P = new ClipperLib.PathsD(); P.Add(Path(lineMm));
-            var F = new ClipperLib.PathsD(); F.Add(Path(fieldOuterMm));
-            return AreaOf(ClipperLib.Clipper.Difference(P, F, ClipperLib.FillRule.NonZero));
+            var P = new Clipper2Lib.PathsD(); P.Add(Path(lineMm));
+            var F = new Clipper2Lib.PathsD(); F.Add(Path(fieldOuterMm));
+            return AreaOf(Clipper2Lib.Clipper.Difference(P, F, Clipper2Lib.FillRule.NonZero));
         }
 
         /// <summary>How many tiles of the field a line's outline covers only partly.</summary>
         public static int TilesCut(IList<LayPt> lineMm, IList<IList<LayPt>> fieldMm, LaySpec spec, LayPlace place)
         {
             if (lineMm == null || lineMm.Count < 3 || fieldMm == null || fieldMm.Count == 0 || spec == null || !LayPattern.Module(spec).Fits) return 0;
-            var F = ClipperLib.Clipper.Union(Paths(fieldMm), null, ClipperLib.FillRule.EvenOdd);
-            var P = new ClipperLib.PathsD(); P.Add(Path(lineMm));
-            var C = ClipperLib.Clipper.Intersect(P, F, ClipperLib.FillRule.NonZero);
+            var F = Clipper2Lib.Clipper.Union(Paths(fieldMm), null, Clipper2Lib.FillRule.EvenOdd);
+            var P = new Clipper2Lib.PathsD(); P.Add(Path(lineMm));
+            var C = Clipper2Lib.Clipper.Intersect(P, F, Clipper2Lib.FillRule.NonZero);
             if (AreaOf(C) < TouchMm2) return 0;
             Bounds(C, out double x0, out double y0, out double x1, out double y1);
             var corners = new[] { new LayPt(x0, y0), new LayPt(x1, y0), new LayPt(x1, y1), new LayPt(x0, y1) };
@@ -465,11 +464,11 @@ namespace LandscapeSuite.Core.Lay
             {
                 double full = Math.Abs(LayMath.Area(t));
                 if (full <= 0) continue;
-                var tp = new ClipperLib.PathsD(); tp.Add(Path(t));
-                var inF = ClipperLib.Clipper.Intersect(tp, F, ClipperLib.FillRule.NonZero);
+                var tp = new Clipper2Lib.PathsD(); tp.Add(Path(t));
+                var inF = Clipper2Lib.Clipper.Intersect(tp, F, Clipper2Lib.FillRule.NonZero);
                 double part = AreaOf(inF);
                 if (part < 1e-6 * full) continue;
-                double shipPart = AreaOf(ClipperLib.Clipper.Intersect(tp, C, ClipperLib.FillRule.NonZero));
+                double shipPart = AreaOf(Clipper2Lib.Clipper.Intersect(tp, C, Clipper2Lib.FillRule.NonZero));
                 // part is above zero here, because tiles with less than a millionth inside the
                 // field were skipped.
                 double lapsed = shipPart / part;
@@ -807,15 +806,15 @@ namespace LandscapeSuite.Core.Lay
 
         // ---- mechanics ------------------------------------------------------
 
-        private static ClipperLib.PathD Path(IEnumerable<LayPt> l)
-        { var q = new ClipperLib.PathD(); foreach (var p in l) q.Add(new ClipperLib.PointD(p.X, p.Y)); return q; }
-        private static ClipperLib.PathsD Paths(IEnumerable<IList<LayPt>> ls)
-        { var r = new ClipperLib.PathsD(); foreach (var l in ls) if (l != null && l.Count >= 3) r.Add(Path(l)); return r; }
-        private static ClipperLib.PathsD Join(IEnumerable<ClipperLib.PathsD> ps)
-        { var r = new ClipperLib.PathsD(); foreach (var p in ps) r.AddRange(p); return r; }
-        private static double AreaOf(ClipperLib.PathsD p)
-        { double s = 0; foreach (var q in p) s += ClipperLib.Clipper.Area(q); return Math.Abs(s); }
-        private static List<List<LayPt>> Loops(ClipperLib.PathsD p)
+        private static Clipper2Lib.PathD Path(IEnumerable<LayPt> l)
+        { var q = new Clipper2Lib.PathD(); foreach (var p in l) q.Add(new Clipper2Lib.PointD(p.X, p.Y)); return q; }
+        private static Clipper2Lib.PathsD Paths(IEnumerable<IList<LayPt>> ls)
+        { var r = new Clipper2Lib.PathsD(); foreach (var l in ls) if (l != null && l.Count >= 3) r.Add(Path(l)); return r; }
+        private static Clipper2Lib.PathsD Join(IEnumerable<Clipper2Lib.PathsD> ps)
+        { var r = new Clipper2Lib.PathsD(); foreach (var p in ps) r.AddRange(p); return r; }
+        private static double AreaOf(Clipper2Lib.PathsD p)
+        { double s = 0; foreach (var q in p) s += Clipper2Lib.Clipper.Area(q); return Math.Abs(s); }
+        private static List<List<LayPt>> Loops(Clipper2Lib.PathsD p)
         {
             return p.Where(q => q.Count >= 3).Select(q => q.Select(v => new LayPt(v.x, v.y)).ToList()).ToList();
         }
@@ -844,7 +843,7 @@ namespace LandscapeSuite.Core.Lay
         }
 
         /// <summary>The mean distance from a ring's points to a shape's outline.</summary>
-        private static double RingWidth(IList<LayPt> ring, ClipperLib.PathsD shape)
+        private static double RingWidth(IList<LayPt> ring, Clipper2Lib.PathsD shape)
         {
             var outline = Loops(shape);
             if (outline.Count == 0) return 0;
@@ -883,7 +882,7 @@ namespace LandscapeSuite.Core.Lay
         }
 
         /// <summary>The bounding box of the paths; all zero when there are none.</summary>
-        private static void Bounds(ClipperLib.PathsD p, out double x0, out double y0, out double x1, out double y1)
+        private static void Bounds(Clipper2Lib.PathsD p, out double x0, out double y0, out double x1, out double y1)
         {
             x0 = y0 = double.MaxValue; x1 = y1 = double.MinValue;
             foreach (var s in p) foreach (var v in s) { x0 = Math.Min(x0, v.x); y0 = Math.Min(y0, v.y); x1 = Math.Max(x1, v.x); y1 = Math.Max(y1, v.y); }
