@@ -509,8 +509,8 @@ namespace LandscapeSuite.Core.Lay
             {
                 return null;
             }
-            // The estimate guards against classifying very large areas; the cap matches ColourCap.
-            if (LayCount.EstimatePieces(spec, LayCount.AreaMm2(loops)) > 200000)
+            // The estimate guards against classifying very large areas.
+            if (LayCount.EstimatePieces(spec, LayCount.AreaMm2(loops)) > ColourCap)
             {
                 return null;
             }
