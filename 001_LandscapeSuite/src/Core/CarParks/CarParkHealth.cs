@@ -303,7 +303,7 @@ namespace LandscapeSuite.Core.CarParks
                         if (wanted.Contains(hv)) byHandle[hv] = ent;
                         // Only untagged entities become Things, that is, obstacles. A car park's
                         // own pieces never block its own sight triangle.
-                        if (tag == null) Thing1(tr, ent, mmPerU, s.Things, names);
+                        if (tag == null) AddThing(tr, ent, mmPerU, s.Things, names);
                         // A placed plant of the project, read as a disc of its
                         // crown; a plant without a crown of its own takes the
                         // fallback crown.
@@ -932,7 +932,7 @@ namespace LandscapeSuite.Core.CarParks
             return CarParkShade.Share(bays, ring, spine, under, out unshaded, pav);
         }
 
-        static void Thing1(Transaction tr, Entity ent, double mmPerU, List<Thing> o, Dictionary<ObjectId, string> names)
+        static void AddThing(Transaction tr, Entity ent, double mmPerU, List<Thing> o, Dictionary<ObjectId, string> names)
         {
             // A block by its name; a wall or a kerb by its layer's name
             // (WALL, KERB or CURB), as its points and segments.
