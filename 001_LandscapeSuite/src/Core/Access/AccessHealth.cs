@@ -439,12 +439,12 @@ namespace LandscapeSuite.Core.Access
             foreach (var rec in k.Ramps)
             {
                 // One record that throws is noted and skipped; the others are still judged.
-                try { RampRows1(k, rec, now, reach, rows, path, len, lv); }
+                try { RampRowsFor(k, rec, now, reach, rows, path, len, lv); }
                 catch (Exception ex) { Fault.Note("AccessHealth — " + rec.Name + " was not judged", ex); }
             }
         }
 
-        static void RampRows1(Kept k, AccessRecord rec, AccessNumbers now, double reach, List<Problem> rows,
+        static void RampRowsFor(Kept k, AccessRecord rec, AccessNumbers now, double reach, List<Problem> rows,
                               string path, Func<double, string> len, Func<double, string> lv)
         {
             bool steps = rec.Kind == "steps";
