@@ -110,10 +110,10 @@ namespace LandscapeSuite.Core.Follow
                 // Stations run from len/6 to 5·len/6 in steps of len/9, measured from the start of
                 // the run.
                 double s = len / 6 + i * (len * 2 / 3) / 6; double f = 1;
-                if (hasStart) f = Math.Min(f, Share1(s, h0, s0, apex0));
+                if (hasStart) f = Math.Min(f, EndShare(s, h0, s0, apex0));
                 // The end share is measured back from the far end, so len - s is the distance from
                 // that end.
-                if (hasEnd) f = Math.Min(f, Share1(len - s, h1, s1, apex1));
+                if (hasEnd) f = Math.Min(f, EndShare(len - s, h1, s1, apex1));
                 // The small epsilon keeps a share of exactly one third from counting as a break.
                 if (f < Share - 1e-6) return true;
             }
@@ -121,7 +121,7 @@ namespace LandscapeSuite.Core.Follow
         }
 
         /// <summary>The share at t from a run end: t / s for an apex end, (t + h) / (h + s) otherwise, clamped to 0..1.</summary>
-        static double Share1(double t, double h, double s, bool apex)
+        static double EndShare(double t, double h, double s, bool apex)
         {
             // A near-zero span means the end imposes no taper, so the share is taken as full.
             if (apex) return (s) <= 0.01 ? 1 : Math.Max(0, Math.Min(1, t / s));
