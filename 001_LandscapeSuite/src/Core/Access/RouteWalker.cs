@@ -16,7 +16,7 @@ namespace LandscapeSuite.Core.Access {
         /// </summary>
         private const double Tie = 1.001;
         /// <summary>
-        /// The first four moves are straight and the last four diagonal. Walk1 relies on k &lt; 4
+        /// The first four moves are straight and the last four diagonal. WalkFrom relies on k &lt; 4
         /// meaning straight.
         /// </summary>
         private static readonly int[] DI = { 1, -1, 0, 0, 1, 1, -1, -1 }, DJ = { 0, 0, 1, -1, 1, -1, 1, -1 };
@@ -51,7 +51,7 @@ namespace LandscapeSuite.Core.Access {
                     double off; int src = g.Nearest(d.At, 2 * r.W, out off);
                     float[] dist = null; int[] prev = null;
                     t0 = sw.ElapsedMilliseconds;
-                    if (src >= 0) Walk1(g, r, src, goal, fac, out dist, out prev);
+                    if (src >= 0) WalkFrom(g, r, src, goal, fac, out dist, out prev);
                     w.MsWalk += sw.ElapsedMilliseconds - t0;
                     foreach (var p in starts) {
                         if (w.FromDoors && (object)p == (object)d) continue;
@@ -124,7 +124,7 @@ namespace LandscapeSuite.Core.Access {
         private static Targets TargetsOf(RouteGraph g, IList<RouteSite.End> starts, RouteRules r) {
             var t = new Targets { Is = new bool[g.Count] };
             Action<int> add = c => {
-                // The cell is counted once even when bays share it. Count then tells Walk1 how
+                // The cell is counted once even when bays share it. Count then tells WalkFrom how
                 // many cells to settle before it stops.
                 if (c < 0 || t.Is[c]) return;
                 t.Is[c] = true; t.Count++;
@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core.Access {
             return f;
         }
 
-        private static void Walk1(RouteGraph g, RouteRules r, int src, Targets tg, float[] fac, out float[] dist, out int[] prev) {
+        private static void WalkFrom(RouteGraph g, RouteRules r, int src, Targets tg, float[] fac, out float[] dist, out int[] prev) {
             int n = g.Count, nx = g.Nx, ny = g.Ny;
             dist = new float[n]; prev = new int[n];
             var done = new bool[n];
@@ -273,7 +273,7 @@ namespace LandscapeSuite.Core.Access {
                 _c[i] = c; _k[i] = k;
             }
             public int Pop(out float k) {
-                // Pop takes no check for an empty heap. Walk1 pops only while Count is above 0.
+                // Pop takes no check for an empty heap. WalkFrom pops only while Count is above 0.
                 int top = _c[0]; k = _k[0];
                 int last = _c[--_n]; float lk = _k[_n]; int i = 0;
                 for (;;) {
