@@ -42,11 +42,11 @@ namespace LandscapeSuite.Core.Follow
                 catch (Exception) { }
             // This runs outside the lock and without a FollowStop ask, so Check never stops it.
             var fresh = FollowEngine.Lay(input);
-            Keep1(key, fresh);
+            KeepFinished(key, fresh);
             return fresh;
         }
         /// <summary>Whatever this kind of lay kept last is what it keeps instead now.</summary>
-        static void Keep1(string key, FollowLay fl)
+        static void KeepFinished(string key, FollowLay fl)
         {
             if (fl == null) return;
             lock (Gate)
@@ -61,7 +61,7 @@ namespace LandscapeSuite.Core.Follow
         }
 
         /// <summary>
-        /// Start and Keep1 trim the list to this many jobs.
+        /// Start and KeepFinished trim the list to this many jobs.
         /// </summary>
         const int Keep = 2;
         sealed class Job
