@@ -4,7 +4,7 @@ using System.Windows.Shapes;
 
 namespace LandscapeSuite.UI
 {
-    /// <summary>The window's controls. InitializeComponent (TypePropertiesWindow.8.cs) makes them in
+    /// <summary>The window's controls. InitializeComponent (TypePropertiesWindow.Layout.cs) makes them in
     /// code, so the window has no XAML; they are declared here once.</summary>
     public partial class TypePropertiesWindow : Window
     {
