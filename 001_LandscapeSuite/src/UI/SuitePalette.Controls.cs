@@ -2,7 +2,7 @@ namespace LandscapeSuite.UI
 {
     /// <summary>The palette's named controls from SuitePalette.xaml. Its InitializeComponent and Connect are
     /// SuitePalette.Connector.cs, so the XAML compiler's own code for the file is not built and the fields it would
-    /// declare are here, once. (DepsOut is the palette's own, in SuitePalette_XAML_uiidx.cs.)</summary>
+    /// declare are here, once. (DepsOut is the palette's own, in SuitePalette.DepsOut.cs.)</summary>
     public partial class SuitePalette : System.Windows.Controls.UserControl
     {
         private bool _contentLoaded;
