@@ -233,7 +233,7 @@ namespace LandscapeSuite.UI
 
         CardFrame _frame;
 
-        /// <summary>The card's frame toolkit (head, stage tabs, group boxes, save-to-project), Cards.md PC-1.</summary>
+        /// <summary>The card's frame toolkit (head, stage tabs, group boxes, save-to-project).</summary>
         CardFrame Frame => _frame ?? (_frame = new CardFrame(this));
 
         /// <summary>The card's inner door (PlantCardLaw): Details, or this plant in a drawn hatch —
@@ -380,7 +380,7 @@ namespace LandscapeSuite.UI
         /// <summary>The head's Search ↗ — the house guide by the name on the card.</summary>
         void Search() { Search_Click(null, null); }
 
-        /// <summary>New Like This… (PlantCardLaw, Cards.md § Library door): the Plant Edit overlay opened
+        /// <summary>New Like This…: the Plant Edit overlay opened
         /// with what this window holds, on this window's shelf; its name lands in the library list
         /// through the save's fingerprint.</summary>
         void NewLikeThis()
@@ -486,7 +486,7 @@ namespace LandscapeSuite.UI
                 _litRow = Door == Core.PlantCardLaw.Door.Project ? "planting" : (DrawsHere ? "symbol" : "");
             Frame.OnLight = k => { _litRow = k; LeftNow(); };
             UnitWord.Text = MadeUnits.WordOf(_unit);
-            // Close is the crown's one Cancel (Cards.md PC-2).
+            // Close is the crown's one Cancel.
             CloseBtn.Content = DrawsHere ? "Close" : "Cancel";
             // The key handler is attached once, for the same reason as the Draw As hook.
             if (!_ledgerKeys) { _ledgerKeys = true; PreviewKeyDown += LedgerKeys; }

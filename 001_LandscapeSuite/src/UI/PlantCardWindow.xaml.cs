@@ -74,8 +74,8 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>The band under the stage: pattern, scale and angle on one line for the plant, the
-        /// transparency as well for the hatch — its ONLY settable property (MASTER; Site-survey
-        /// pin 23). Here, on the plant, it is read back only; the sister has no band at all.</summary>
+        /// transparency as well for the hatch — its ONLY settable property.
+        /// Here, on the plant, it is read back only; the sister has no band at all.</summary>
         FrameworkElement Under()
         {
             var col = new StackPanel();
@@ -198,7 +198,7 @@ namespace LandscapeSuite.UI
         /// Scale in DRAWING UNITS (the card speaks units end to end — the written distance is
         /// deceit at a professional window). Convert ONCE at the boundary, into a fresh array — the
         /// hatch library's array is shared, so a successful parse never writes through it; only
-        /// RevertTurn hands an object back whole (Site-survey pin 42).
+        /// RevertTurn hands an object back whole.
         /// </summary>
         void ScaleTyped()
         {
@@ -222,7 +222,7 @@ namespace LandscapeSuite.UI
             ScheduleLand();
         }
 
-        /// <summary>The transparency in whole percent refuses strays (site-survey pin 22/23).</summary>
+        /// <summary>The transparency in whole percent refuses strays.</summary>
         void TranspTyped()
         {
             if (_painting || _layer == null || _fTransp == null) return;
@@ -270,7 +270,7 @@ namespace LandscapeSuite.UI
 
         /// <summary>The stage's own redraw IS canon here — no DisplayOnly pass and no View.Tag change
         /// behind it. WorldUcsScope stays: CustomDef geometry sits at plan Z=0 while the editors run
-        /// in the elevation UCS (LANDSCAPE-SUITE-MASTER, Two-mode hatch stage).</summary>
+        /// in the elevation UCS.</summary>
         void RedrawStage()
         {
             if (_stage == null) return;
@@ -347,7 +347,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>The RECTANGLE, read back as the library says it — scale CONVERTED exactly once back to
-        /// drawing units at this boundary (Site-survey pin 42: a trip through ANY layout drifted, because
+        /// drawing units at this boundary (a trip through ANY layout drifted, because
         /// the renormalisation was guarded by a Math.IEEERemainder that does not live at origin-adjacent
         /// values — it parted the ratio's back to 1.44). Fresh array, never the _look through.</summary>
         AllocatedHatch LayerToHatch(HatchStage.Layer L)
@@ -366,8 +366,8 @@ namespace LandscapeSuite.UI
         /// a bare scale factor there ("only the scale changes")
         ///
         /// It does NOT touch the schedule's thumbs. A plant's shot is of its INDIVIDUAL — the symbol, the tile
-        /// photos, the siteplan underlay — and never of its type (2026-07-05;
-        /// MASTER §The thumbnail). A change reaches that shot only on an explicit Refresh Thumbnails.
+        /// photos, the siteplan underlay — and never of its type.
+        /// A change reaches that shot only on an explicit Refresh Thumbnails.
         ///
         /// The fan-out runs AFTER the instance attribute is written and is NOT undone on refusal: the library
         /// still names the old hatch, so a later Health read re-lands it on the placed plants.</summary>
@@ -402,7 +402,7 @@ namespace LandscapeSuite.UI
 
         /// <summary>
         /// Lands the hatch on the plants ALREADY placed — and the pixels that change in EVERY open copy
-        /// (§THE CARD IS ONE PLANT — ONE CARD, 2026-07-05 Pin 11). It used to scan DYNAMIC blocks for this
+        /// (THE CARD IS ONE PLANT — ONE CARD). It used to scan DYNAMIC blocks for this
         /// record's name through open databases LISTED BY DATABASE READER: exactly the pixels the Card is
         /// FORBIDDEN to read, in the case the pins forbid it hardest (a copy Landscape never opened). It asks
         /// the transaction instead, on the one copy the command holds — and reaches the copies the reader
@@ -419,12 +419,12 @@ namespace LandscapeSuite.UI
                 int n;
                 try { n = HatchPlacer.RestylePlantHatches(recordKey, ah); }
                 catch (System.Exception ex) { Fault.Note("PlantCardWindow — the placed plants kept their hatch", ex); n = -2; }
-                // THE SOURCE: the schedule's BLOCK OVERLAY carries the hatch in its top half (2026-07-09).
+                // THE SOURCE: the schedule's BLOCK OVERLAY carries the hatch in its top half.
                 // Landing a hatch CHANGES the source, not the instance — the overlay's bytes
                 // are its own and the sweeps only turn when a stored hash moves, so this must say so: it
                 // DELETES the overlay slot so the next sweep re-renders with the new look under one of the
                 // eight frozen keys (hatch geometry is already in every key). No force-relay, no
-                // RegenTag++, no per-copy edits — the card never twins (2026-07-05 Pin 11).
+                // RegenTag++, no per-copy edits — the card never twins.
                 try { ThumbnailService.RefreshOverlayThumb(recordKey, ""); }
                 catch (System.Exception ex) { Fault.Note("PlantCardWindow — the schedule picture of the hatch", ex); }
                 // The window may already be closing when the command finishes. A failure to queue
@@ -449,8 +449,8 @@ namespace LandscapeSuite.UI
 
         /// <summary>
         /// REVERT ON EDITOR EXIT, by the SHOT: what you saw when you sat down is what goes back at Esc —
-        /// the owner's change this session, made here (2026-07-05). The dwell threads the landing
-        /// callback (§INDEPENDENT EDITORS). A LINKED plant's editor has no hatch and nothing to give
+        /// the owner's change this session, made here. The dwell threads the landing
+        /// callback (INDEPENDENT EDITORS). A LINKED plant's editor has no hatch and nothing to give
         /// back: straightening the picture back would put a change of your own on a plant you never
         /// changed.
         /// </summary>
@@ -485,8 +485,8 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>
-        /// Out of MORE — land what the rectangle shows, then say it once (MASTER: "say aloud in the
-        /// other drawings once, when you leave"). ONE announce, after the land (Site-survey pin 31).
+        /// Out of MORE — land what the rectangle shows, then say it once ("say aloud in the
+        /// other drawings once, when you leave"). ONE announce, after the land.
         /// </summary>
         void EndHatchSession()
         {
@@ -502,7 +502,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>The same-world thumb beside the tile, and its name and sub — what the current hatch
-        /// fills, redrawn on every change (Site-survey pin 30/41: the card never shows a wrong picture).
+        /// fills, redrawn on every change (the card never shows a wrong picture).
         /// _look CACHED in a field here, not re-read in each caller — PaintDrawsFrom runs on every
         /// committed change, and a per-call SQL round-trip was measured O(n²) in the transaction frame
         /// (drift catch 275cb).</summary>
@@ -537,15 +537,14 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>THIS plant's own hatch sets the pixels — a plant in a drawing does NOT (the sister does,
-        /// everywhere; MASTER §THE HATCH TILE). THE TILE'S ALONE, not the window's: PutBack and
+        /// everywhere). THE TILE'S ALONE, not the window's: PutBack and
         /// BeginHatchSession guard on it, and when the PLAN window opens a plant it lets go of the tile's
-        /// brush — a reading the owner set must never be put back, nor announced as the owner's change
-        /// (PR #65).</summary>
+        /// brush — a reading the owner set must never be put back, nor announced as the owner's change.</summary>
         bool SetsHere { get { return DrawsHere; } }
 
         /// <summary>One reading of a Hatch Pattern — RECORDED, so the card can land the very thing the
-        /// library named (pin 25). Scale and origin compare at the precision Sheets store, with a guard
-        /// against the renormalised reading missing by a ulp; everything else exactly (donation P1, v0.10.22).</summary>
+        /// library named. Scale and origin compare at the precision Sheets store, with a guard
+        /// against the renormalised reading missing by a ulp; everything else exactly.</summary>
         internal static bool Same(AllocatedHatch a, AllocatedHatch b)
         {
             // Two nulls are equal; one null never equals a reading.
@@ -575,7 +574,7 @@ namespace LandscapeSuite.UI
 
         internal string DoorNow => _door;
 
-        /// <summary>Deepen into a facet — the one way a window gets a door (MASTER §The three doors).</summary>
+        /// <summary>Deepen into a facet — the one way a window gets a door.</summary>
         internal void OpenDoor(string door)
         {
             _door = door;
@@ -585,11 +584,11 @@ namespace LandscapeSuite.UI
             try { CardScroll.ScrollToTop(); } catch { }
         }
 
-        #region THE MORE LEDGER — the one stack (MASTER §The folded dock)
+        #region THE MORE LEDGER — the one stack
 
         /// <summary>
         /// The MORE tier: THIS PLANT (the one card under the frame) may open the DOORS into the Plant
-        /// Library and the Plant Type, never replace the card — STANDARDS §Inspector: one
+        /// Library and the Plant Type, never replace the card — one
         /// length/height/spread block, and the catalog numbers written once.
         ///
         /// The ledger is car-dash HONESTY about what the record carries: every value is the absence
@@ -605,12 +604,12 @@ namespace LandscapeSuite.UI
                 // card is built in its place.
                 _door = null;     // a broken door closes — the card under it still opens
             }
-            // The head changes what a group MEANS, never the two facets' shared content (MASTER §The
-            // facet sides): THIS PLANT (How It Draws, Its Sizes) fixes once at Pin 42; WHERE IT IS is
+            // The head changes what a group MEANS, never the two facets' shared content: THIS
+            // PLANT (How It Draws, Its Sizes) fixes once; WHERE IT IS is
             // shared. The THREE later sisters say so IN THE WORDS — identical naming conventions per
-            // tier (2026-07-06) — WHAT IT DRAWS AS over YOUR RECORD, WHERE IT IS over EVERY DRAWING.
+            // tier — WHAT IT DRAWS AS over YOUR RECORD, WHERE IT IS over EVERY DRAWING.
             if (DrawsHere) {
-                // THIS PLANT (Pin 42, 2026-07-06): the plant's own way of drawing, its own sizes, its places.
+                // THIS PLANT: the plant's own way of drawing, its own sizes, its places.
                 ThisOneFirst(Host);
                 // This branch returns early, so a placed plant never gets More About It or the
                 // custom properties.
@@ -623,12 +622,12 @@ namespace LandscapeSuite.UI
                     PlacedBody(), folded: true));
                 return;
             } else {
-                // THE INDIVIDUAL's foldable rows hold EXACTLY the TYPE's sizes (Pin 42): the plant's sizes open
+                // THE INDIVIDUAL's foldable rows hold EXACTLY the TYPE's sizes: the plant's sizes open
                 // in THIS plant; the folds carry the numbers the TYPE owns — written ONCE, here.
                 Host.Children.Add(LGroup("Sizes", "sizes in " + MadeUnits.WordOf(_unit), LSizes()));
                 Host.Children.Add(LGroup("Water · Wind · Sun", "", LWaterWindSun()));
                 // THE TYPE's law for the sister's own group — WHAT IT DRAWS AS over what the type
-                // LETS you choose: composition follows the TYPE, not the record (2026-07-06).
+                // LETS you choose: composition follows the TYPE, not the record.
                 // A bed never shows it: there is nothing to compose.
                 if (PlantCardLaw.ShowsWhatItDrawsAs(Door)) {
                     Host.Children.Add(LGroup("What It Draws As",
@@ -636,11 +635,11 @@ namespace LandscapeSuite.UI
                     Host.Children.Add(LGroup("Placed", OnJob() + " on the project", PlacedBody(), folded: true));
                 }
             }
-            // MORE ABOUT IT is the attach point of SHARED property sets — the TEXT only (pin 40,
-            // RULE v13). The PICTURES read top-down at the input edge (Site-survey pin 34); and the
+            // MORE ABOUT IT is the attach point of SHARED property sets — the TEXT only.
+            // The PICTURES read top-down at the input edge; and the
             // sizes/water/wind/sun/growth FoldRows are the ONE way into an individual's numbers — no
             // ledger rows beside them. A SEARCHED Plant Type's head is all rectangle, so the group is
-            // COLLAPSED there, recording the ledger's own split (donation P5, v0.10.22).
+            // COLLAPSED there, recording the ledger's own split.
             var more = LMoreRows();
             // On the project door the group starts collapsed, and its subtitle lists the labels of
             // the rows that had content.
@@ -651,7 +650,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>One ledger group inside a 10-pt card — the same frame the faces and the boxes wear,
-        /// with this window's own rows under it (MASTER §The window's own frame).</summary>
+        /// with this window's own rows under it.</summary>
         Border LGroup(string title, string sub, UIElement body, bool folded = false)
         {
             Border b = Frame.LedgerGroup(title, sub, body, folded);
@@ -686,7 +685,7 @@ namespace LandscapeSuite.UI
 
         /// <summary>
         /// THIS PLANT's mark at the end of a fixed sizes row — a low amber mark, the card's plant
-        /// signal (2026-07-06). Only under THIS PLANT at System level; it sets that tier apart at
+        /// signal. Only under THIS PLANT at System level; it sets that tier apart at
         /// a glance and it is never gold.
         /// </summary>
         UIElement LDot(string key)
@@ -742,8 +741,8 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>The SIZES group — the LEDGER: WHAT YOU PLANT over FULL GROWN over its doorway rows.
-        /// Behaviour (WATER · WIND · SUN) leaves for its own fold ABOVE this one (2026-07-06,
-        /// Site-survey pin 42 — THIS PLANT's "rearranged here, this group loses the WATER · WIND ·
+        /// Behaviour (WATER · WIND · SUN) leaves for its own fold ABOVE this one
+        /// (THIS PLANT's "rearranged here, this group loses the WATER · WIND ·
         /// SUN section and that data is placed into a new group labelled 'Water · Wind · Sun' above
         /// Sizes"); the range pairs are the LAW's — MIN at the LEFT in both fields (PlantCardLaw).</summary>
         UIElement LSizes()
@@ -786,8 +785,8 @@ namespace LandscapeSuite.UI
             return body;
         }
 
-        /// <summary>WATER · WIND · SUN — the behaviour group, its OWN (2026-07-06, Site-survey pin 42
-        /// THIS PLANT: rearranged here, "this group loses the WATER · WIND · SUN section and that data
+        /// <summary>WATER · WIND · SUN — the behaviour group, its OWN
+        /// (THIS PLANT: rearranged here, "this group loses the WATER · WIND · SUN section and that data
         /// is placed into a new group labelled 'Water · Wind · Sun' above Sizes"). The band wears CATALOG
         /// weight, never hatch weight — and the group renders once, serving both tiers.</summary>
         UIElement LWaterWindSun()
@@ -804,7 +803,7 @@ namespace LandscapeSuite.UI
 
         /// <summary>THE TYPE's law for the sister's own ledger: composition belongs to the TYPE, not
         /// the record — one row, the Planting the record's planting counts once, saying so in the
-        /// SUB (2026-07-06). Further sub-plantings would join as rows beside this one, under their
+        /// SUB. Further sub-plantings would join as rows beside this one, under their
         /// own fold; today there is exactly one and no Add Planting door exists yet.</summary>
         UIElement LWhatItDrawsAs()
         {
@@ -816,9 +815,9 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>The MORE ABOUT IT rows — names, design use, the habitat facets, remarks. Their values
-        /// are INERT here (donation—Leftovers #7); the dereference is the Plant Type Card's notation +
-        /// authority line, a MASTER ruling still awaited. "Names" is the one ledger door: it opens the
-        /// plant's name as its own small window from anywhere (2026-07-06, MASTER §The ledger door).</summary>
+        /// are INERT here; the dereference is the Plant Type Card's notation +
+        /// authority line, a ruling still awaited. "Names" is the one ledger door: it opens the
+        /// plant's name as its own small window from anywhere.</summary>
         static string[][] MoreRowList()
         {
             return new[] {
@@ -853,7 +852,7 @@ namespace LandscapeSuite.UI
                 // Amber is used for a project override or a typed value. Names never gets it,
                 // since its value is assembled by NamesLine.
                 if (key != "names" && (Over(key) || _typed.ContainsKey(key)))
-                    val.Foreground = B("HnAmber");   // this project's own words — the card's one plant signal, off THIS PLANT (2026-07-06 scope reversal)
+                    val.Foreground = B("HnAmber");   // this project's own words — the card's one plant signal, off THIS PLANT
                 // Names opens the rename window; every other row opens its text door.
                 Frame.LedgerRow(body, key, row[1], val, key == "names" ? new Action(Rename) : (() => OpenDoor("text:" + key)));
             }

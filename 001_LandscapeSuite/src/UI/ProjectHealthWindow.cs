@@ -19,7 +19,7 @@ namespace LandscapeSuite.UI
     /// <summary>PROJECT HEALTH: the findings grouped and read as lines, the Automatic Fixes board that switches each rule between Automatic and Ask First, and the ledger of what was put right on its own this week.</summary>
     public partial class ProjectHealthWindow : Window
     {
-        // === 0.16.0 — Automatic Fixes, one tab deeper =========================
+        // === Automatic Fixes, one tab deeper ================================
         // The switches for the automatic fixes sit on this window too. A press
         // only stages a value (_afPending); nothing is written until Save the
         // Switches, which asks AutoFix.SetAsks for each value that differs from

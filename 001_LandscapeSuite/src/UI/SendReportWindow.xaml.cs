@@ -28,7 +28,7 @@ namespace LandscapeSuite.UI
         public SendReportWindow()
         {
             InitializeComponent();
-            Hn.FitScreen(this);     // lands inside the screen, with the taskbar's room — 0.16.9
+            Hn.FitScreen(this);     // lands inside the screen, with the taskbar's room
             // When there is no AutoCAD main window to own it, the window still opens, just
             // unowned.
             try { new WindowInteropHelper(this).Owner = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle; }
@@ -237,7 +237,7 @@ namespace LandscapeSuite.UI
                 string subject = CrashSend.Subject();
                 string body = CrashSend.Body(note, _items);
 
-                // 0.16.7: Outlook is OPENED — the mail ready to read, with the zip
+                // Outlook is OPENED — the mail ready to read, with the zip
                 // already attached — and NOTHING is sent: the seat's own person
                 // reads it and presses Send (REQ18229-243).
                 string outlookErr = null;

@@ -198,7 +198,7 @@ namespace LandscapeSuite.UI
                 // A null list from the Δ pass is shown as empty, so the facts block never holds
                 // null here.
                 f.ReadFromSave = DeltaReadFromSave ?? new List<string>();
-                // TA1 3a — the quiet tally of the untagged grey lines, so
+                // The quiet tally of the untagged grey lines, so
                 // the palette can say how many don't show at all. Its own
                 // guard, so a fault here cannot blank the whole facts block
                 // (the same discipline as the Rev read below).
@@ -249,12 +249,12 @@ namespace LandscapeSuite.UI
         }
         // `forRun` marks a window a Place run is about to send clarifier
         // questions to: it is created without an activation, and picks the
-        // question's kind out of it (ON.29).
+        // question's kind out of it.
         internal void ShowProjectItems(LandscapeSuite.Data.BlockDef focus, bool forRun)
         {
             try
             {
-                // ON.28 — refresh the Δ findings BEFORE the window builds,
+                // Refresh the Δ findings BEFORE the window builds,
                 // so the warnings appear on the recipe the user just opened.
                 try { RefreshDeltaMap(force: true); }
                 catch (Exception ex) { LandscapeSuite.Core.Fault.Note("SuitePalette.ShowProjectItems — the Δ pass did not run", ex); }
@@ -264,7 +264,7 @@ namespace LandscapeSuite.UI
                 if (_items != null && _items.IsLoaded)
                 {
                     // A Place-for-it run must NOT steal the drawing the user
-                    // is working in, or pop a recipe over it (TA3 a6) — leave
+                    // is working in, or pop a recipe over it — leave
                     // the run's own window alone while the run is answering.
                     if (forRun) return;
                     _items.Activate();
@@ -278,8 +278,7 @@ namespace LandscapeSuite.UI
                 // Cleared only if the field still points at this window, so a window closing late
                 // cannot wipe out a newer one.
                 win.Closed += (a, b2) => { if (ReferenceEquals(_items, win)) _items = null; };
-                // One set of wiring for the Project Items recipe (ON.26 /
-                // TA3 phase A3).
+                // One set of wiring for the Project Items recipe.
                 win.ChangeLineStyleRequested = ChangeLightRunStyle;
                 win.DeltaFindings = () => DeltaFindings();
                 win.ShowHealthRequested = code => ShowHealthFor(code);
@@ -344,10 +343,10 @@ namespace LandscapeSuite.UI
                 // The run is ended only when the close goes ahead; a cancelled close leaves it
                 // running.
                 win.Closing += (s, e) => { if (!e.Cancel) LandscapeSuite.Drawing.PlacingRun.EndRun(); };
-                // ON.31, task 10 — a reply that never came back must not leave
+                // A reply that never came back must not leave
                 // the stream waiting forever: the window going is the fallback.
                 win.Closed += (a, b2) => { try { LandscapeSuite.Drawing.PlacingRun.Forget(win.Pane); } catch { } };
-                // ON.32 — a window for a run is created without activation,
+                // A window for a run is created without activation,
                 // the recipe is picked for it while it waits, then it is
                 // shown; a rolled-up one is hidden again straight away.
                 if (forRun)
@@ -483,7 +482,7 @@ namespace LandscapeSuite.UI
             }
             return LandscapeSuite.Core.Placing.PlacingKinds.OfDomain(cat, cat == "light" && IsLinearCat(def), hatchHard);
         }
-        // A Mix pick drives the Fill an Area run in mixes (ON.24): the first
+        // A Mix pick drives the Fill an Area run in mixes: the first
         // ticked article owns the one gesture and each later bay lands on
         // the next article's turn — an even split preset once a second is
         // ticked.
@@ -534,7 +533,7 @@ namespace LandscapeSuite.UI
         {
             if (verb == "wire") { LandscapeSuite.Drawing.WireRun.Start(linear: true); return; }
             if (StartPlacingPiece(def, verb, lightVariantId)) return;
-            // Item codes (ON.16): pick the code, go — no pre-picking step.
+            // Item codes: pick the code, go — no pre-picking step.
             // The article THIS click means: the shown one when the list
             // still has it; with none, and nothing to pick from, say what
             // to do instead.
@@ -623,7 +622,7 @@ namespace LandscapeSuite.UI
             }
             catch (Exception ex) { LandscapeSuite.Core.Fault.Note("SuitePalette — Project items was not refreshed", ex); }
         }
-        // The pill-row flow (Handoff.md ON.25 / §1.8): write a Handover
+        // The pill-row flow: write a Handover
         // export for the current job and open the written file. Returns the
         // file path on success, null when there is no project or the export
         // fails.
@@ -654,7 +653,7 @@ namespace LandscapeSuite.UI
             }
             catch (Exception ex) { Flash(ex.Message); return null; }
         }
-        // The pill-row "Delete" (Handoff.md ON.25): removes the current job.
+        // The pill-row "Delete": removes the current job.
         // Returns true when the job was removed.
         internal bool DeleteJob()
         {

@@ -21,8 +21,8 @@ using System.Diagnostics;
 public partial class SuitePalette : UserControl {
 
     /// <summary>
-    /// The Presentation Palette (spec §9.13.16): the colours the leaves, the canopies and
-    /// the stone are drawn in, and the size of the trees set aside (§9.8.1). When it is
+    /// The Presentation Palette: the colours the leaves, the canopies and
+    /// the stone are drawn in, and the size of the trees set aside. When it is
     /// saved while something in the drawing is dressed, the dressed species are redrawn
     /// in the new colours.
     /// </summary>
@@ -68,7 +68,7 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// The presentation appearance settings (spec §9.13) — the supplied-species
+    /// The presentation appearance settings — the supplied-species
     /// colour, the production brightness and the binding reference — in their own
     /// window.
     /// </summary>
@@ -88,8 +88,8 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>A command settled (OnCommandEnded): while the Presentation window is
-    /// open, look at what its drawing holds now, so a dress-up added — the §9.13.2
-    /// one keeps growing — joins the window and the Register without anyone asking.
+    /// open, look at what its drawing holds now, so a dress-up added — the
+    /// set keeps growing — joins the window and the Register without anyone asking.
     /// Nothing open, nothing to follow.</summary>
     private void PresFollowOnSettle() {
         try {
@@ -101,7 +101,7 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// A project-copy legacy door acting (spec §6.8.4):
+    /// A project-copy legacy door acting:
     /// <c>files:{id}</c> takes every missing item's file from the library,
     /// <c>file:{item}</c> takes ONE article's,
     /// <c>take:{id}</c> takes the copies the library holds for the members without one,
@@ -144,7 +144,7 @@ public partial class SuitePalette : UserControl {
                 if (took > 0) {
                     ReloadLibrary();
                     // The schedule keeps its last reading until the next read;
-                    // the items the copies free belong in it now (memory §129).
+                    // the items the copies free belong in it now.
                     try { RefreshSchedulesNow(); } catch (Exception e) {
                         Fault.Note("SuitePalette — the schedules were not read again after the copies",
                             e);
@@ -163,8 +163,8 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>A mixed shelf's variants each take their own kind (a kerb a Run,
-    /// a step a Flight), so each shelf can schedule the kind it asks for
-    /// (spec §6.8.1). Every variant keeps its printed value; each item
+    /// a step a Flight), so each shelf can schedule the kind it asks for.
+    /// Every variant keeps its printed value; each item
     /// stays one item.</summary>
     internal void MixedShelfDoor(string door) {
         string shelfId = MixedShelfHealth.ShelfOfDoor(door);
@@ -197,10 +197,10 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// The Drawn-as-its-old-kind doors (spec §4.10.5, "say it" floor): shelf/item/vkind
-    /// are locator keys, never file paths (spec §6.8.6). Become lays the runs of the
+    /// The Drawn-as-its-old-kind doors ("say it" floor): shelf/item/vkind
+    /// are locator keys, never file paths. Become lays the runs of the
     /// variant again as its current kind, as one undoable change; Keep records the
-    /// decision so the marker clears (memory §120).
+    /// decision so the marker clears.
     /// </summary>
     internal void OldKindDoor(string door) {
         string item, vk, path;
@@ -245,12 +245,12 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// The Drawn-with-old-properties doors (spec §4.11.5/§5.7, "say it" floor):
-    /// shelf/item are locator keys, never file paths (spec §6.8.6).
+    /// The Drawn-with-old-properties doors ("say it" floor):
+    /// shelf/item are locator keys, never file paths.
     /// Become redraws the type's runs with its CURRENT shapes via
     /// <see cref="LandscapeSuite.Drawing.Kerbs.KerbRun.RelayRunsOfInline"/>, its access
     /// variants and, for a planter, its planters; Keep records the decision so the
-    /// marker clears (memory §120).
+    /// marker clears.
     /// </summary>
     internal void TypePropsDoor(string door) {
         string item, path;
@@ -268,7 +268,7 @@ public partial class SuitePalette : UserControl {
             var note = LandscapeSuite.Core.Types.TypePropsHealth.Find(path, item);
             // The flag is gone from the register since the window was painted; the window is
             // simply refreshed.
-            if (note == null) { LoadHealth(); return; }            // a reading already stale (memory §185)
+            if (note == null) { LoadHealth(); return; }            // a reading already stale
             if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null) {
                 Log("drawn with old properties › open the drawing to redraw it.");
                 return;
@@ -296,10 +296,10 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// The Flight-as-paving doors (spec §4.15.4, "say it" floor, memory §189):
-    /// shelf/item are locator keys, never file paths (spec §6.8.6). Keep records
+    /// The Flight-as-paving doors ("say it" floor):
+    /// shelf/item are locator keys, never file paths. Keep records
     /// the decision so the marker clears — the flight stays drawn and counted as
-    /// paving (memory §120). Become remembers the flight for the tool the shelf
+    /// paving. Become remembers the flight for the tool the shelf
     /// names and starts LSSTEPS or LSRAMP on the active drawing; the paving it was
     /// laid as stays until it is erased.
     /// </summary>
@@ -355,7 +355,7 @@ public partial class SuitePalette : UserControl {
                 // The cached rules are dropped only after copying, so the next read sees the
                 // project's new rules.
                 LayerRules.Forget();                              // the ledger re-reads the copied rules
-                ToolLayers.Forget();                              // and the action layers (spec §4.12.5)
+                ToolLayers.Forget();                              // and the action layers
                 Log(copied == 0
                     ? "layer rules › the office has no rule this project lacks: nothing was copied."
                     : "layer rules › took the office's " + copied
@@ -379,7 +379,7 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// Pack the open project into one file to hand over (spec §9.15): its items, their
+    /// Pack the open project into one file to hand over: its items, their
     /// drawings, and the patterns they hatch with. A refused pack writes nothing and
     /// says why.
     /// </summary>
@@ -418,7 +418,7 @@ public partial class SuitePalette : UserControl {
 
     /// <summary>
     /// Open a project FILE — another session's or a contractor's — and read it as a project
-    /// AS IT IS, beside the copy on this computer (spec §9.15.2): its items are shown as its
+    /// AS IT IS, beside the copy on this computer: its items are shown as its
     /// own, never added into the library.
     /// </summary>
     internal void OpenProjectLib_Click(object sender, RoutedEventArgs e) {
@@ -439,7 +439,7 @@ public partial class SuitePalette : UserControl {
     internal void CloseProjectLib_Click(object sender, RoutedEventArgs e) => DisconnectProjectLib();
 
     /// <summary>
-    /// Leave a project file the person had OPENED to read (spec §9.15.2), with no dialog.
+    /// Leave a project file the person had OPENED to read, with no dialog.
     /// Closes it and refreshes what depends on the library, so the palette shows this
     /// computer's own again.
     /// </summary>
@@ -456,7 +456,7 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// Bring in from an opened project file (spec §9.15.2): a MERGE, never a load.
+    /// Bring in from an opened project file: a MERGE, never a load.
     /// Opens a project file first when none is, then shows the window to choose what
     /// to take.
     /// </summary>
@@ -491,8 +491,8 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// What the list window's take calls after it puts items IN the library
-    /// (spec §9.15.2): the same refreshes the merge's did, and the project's
+    /// What the list window's take calls after it puts items IN the library:
+    /// the same refreshes the merge's did, and the project's
     /// items re-listed behind the window.
     /// </summary>
     internal void AfterBringIn() {
@@ -503,7 +503,7 @@ public partial class SuitePalette : UserControl {
 
     /// <summary>
     /// The library's contents just changed under whatever the palette names: count the new
-    /// library instead of the one that has gone (spec §9.15.2), clear the schedule columns,
+    /// library instead of the one that has gone, clear the schedule columns,
     /// count again and refresh the schedules. Each step is tried on its own.
     /// </summary>
     private void AfterProjectLibChanged() {
@@ -534,7 +534,7 @@ public partial class SuitePalette : UserControl {
         } catch (Exception ex) { DepsOut.Text = ex.Message; }
     }
 
-    // ---- Project health (v0.15.4, spec §9.2.2) ----
+    // ---- Project health ----
 
     /// <summary>The open Project Health window, or null.</summary>
     internal ProjectHealthWindow HealthWindow { get { return _health; } }
@@ -554,7 +554,7 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>Ask the suite what is wrong. Rewalks every drawing's block list
-    /// into the analysis, then reads the registers (spec §9.2.2).</summary>
+    /// into the analysis, then reads the registers.</summary>
     internal void ShowProjectHealth() {
         try {
             // _health can still hold a window its user closed by its own ✕; it is dropped here so
@@ -570,13 +570,13 @@ public partial class SuitePalette : UserControl {
             // The slot clears with the window.
             LandscapeSuite.Core.CarParks.CarParkHealth.AskOwner = win;
             // Modeless: the health window stays open while the drawing opens
-            // behind it (spec §9.13.17).
+            // behind it.
             try {
                 new System.Windows.Interop.WindowInteropHelper(win).Owner
                     = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
             } catch { }
             win.Recheck = () => {
-                // One unit at a time (memory §35): while a batch is running, a
+                // One unit at a time: while a batch is running, a
                 // recheck would interleave drawings with it. Refused, and the
                 // window says when to come back.
                 if (UnitBatchRunning) {
@@ -595,11 +595,11 @@ public partial class SuitePalette : UserControl {
                 // the rescan, not the older reading.
                 HealthLive.Forget();
                 LoadHealth();
-                try { StartClosedRead(Db.GetCurrentProject(), false); }               // v0.15.5: a recheck picks up a changed drawing
+                try { StartClosedRead(Db.GetCurrentProject(), false); }               // a recheck picks up a changed drawing
                 catch (Exception ex) { Fault.Note("SuitePalette — recheck reads the closed drawings' checks", ex); }
             };
             win.SetBatch(UnitBatchRunning ? UnitBatchState : null);
-            win.ReadAll = () => {                                        // "Read all drawings again" (spec §3.1, memory §25)
+            win.ReadAll = () => {                                        // "Read all drawings again"
                 if (UnitBatchRunning) {
                     Flash("Δ › " + UnitBatchState + " — read them again when it ends."); return;
                 }
@@ -615,18 +615,18 @@ public partial class SuitePalette : UserControl {
                 try { StartClosedRead(Db.GetCurrentProject(), true); }              // every closed drawing's checks again
                 catch (Exception ex) { Fault.Note("SuitePalette — read every closed drawing's checks", ex); }
             };
-            // The door to write the pre-issue record on demand (spec §3.2).
+            // The door to write the pre-issue record on demand.
             win.WritePreIssue = () => {
                 try { WriteIssueRecord(null, true, null, null, null); } catch (Exception ex) { Fault.Note("SuitePalette — the Issue Record was not written", ex); }
             };
-            // The picture and the categories a check's pane shows for its block (spec §9.13.7).
+            // The picture and the categories a check's pane shows for its block.
             win.PictureOf = HealthPictureOf;
             win.CategoryOf = HealthCategoryOf;
 
-            // Forces the tag and table checks from the drill pane (spec §4.16.4).
+            // Forces the tag and table checks from the drill pane.
             win.HealNow = () => { TagHealthForce(); TablesForce(); };
 
-            // The pane's doors (spec §4.7.8): Δ doors act here, the others open
+            // The pane's doors: Δ doors act here, the others open
             // the way the needs rows do.
             win.OpenDoor = door => {
                 if (string.IsNullOrEmpty(door)) return;
@@ -642,7 +642,7 @@ public partial class SuitePalette : UserControl {
                 try { PjNeedGo_Click(new TextBlock { Tag = door }, null); }
                 catch (Exception ex) { Fault.Note("SuitePalette — the health door did not open", ex); }
             };
-            // The checks column's F button (spec §9.13.6): silence one problem the way
+            // The checks column's F button: silence one problem the way
             // an off switch silences a check, and bring it back from the pane.
             win.MuteCheck = (key, label) => { try { MuteProblemLabelled(key, label); AfterHealthChange(); }
                                               catch (Exception ex) { Fault.Note("SuitePalette — the check was not silenced", ex); } };
@@ -712,7 +712,7 @@ public partial class SuitePalette : UserControl {
             _healthIdleHooked = false;
             try {
                 // A turn the drawing is still mid-way through is not the settled one:
-                // push the read a beat on (memory §141).
+                // push the read a beat on.
                 if (Quiescence.Busy()) { HealthAfterIdle(); return; }
                 if (_health != null) LoadHealth();
             } catch (Exception ex) { Fault.Note("SuitePalette.HealthAfterIdle", ex); }
@@ -722,7 +722,7 @@ public partial class SuitePalette : UserControl {
     }
 
     /// <summary>
-    /// Something this suite REPAIRED while the window stayed open (spec §9.13.6, memory §67):
+    /// Something this suite REPAIRED while the window stayed open:
     /// the window is refilled and the rail's needs marker is re-read.
     /// </summary>
     private void AfterHealthChange() {
@@ -736,13 +736,13 @@ public partial class SuitePalette : UserControl {
     private void LoadHealth() { LoadHealth(true); }
 
     /// <summary>
-    /// Fill the window listing for the current project (spec §9.2.2). Nothing is done
+    /// Fill the window listing for the current project. Nothing is done
     /// while the window is closed.
     /// </summary>
     /// <param name="prep">
     /// False when the reading was just written by <see cref="HealthLive"/>: the problems
     /// are RECOLLECTED from the reading the machine already has instead of running the
-    /// health pass again (spec §9.13.23).
+    /// health pass again.
     /// </param>
     private void LoadHealth(bool prep) {
         // With the window closed, nothing is hooked or read.

@@ -94,7 +94,7 @@ namespace LandscapeSuite.UI
             catch (Exception ex) { Fault.Note("SuitePalette — after a register window", ex); }
         }
 
-        // ---------------------------------------- the sheet files (#359)
+        // ---------------------------------------- the sheet files
 
         /// The sheet-file problems of a job, as a list.
         internal List<Problem> SheetFileRows(Project p)
@@ -203,7 +203,7 @@ namespace LandscapeSuite.UI
             catch (Exception ex) { Fault.Note("SuitePalette.AskOpenWork", ex); return false; }
         }
 
-        /// <summary>Asks, once the drawing is idle, whether a drawing of the job is a sheet file (#233).</summary>
+        /// <summary>Asks, once the drawing is idle, whether a drawing of the job is a sheet file.</summary>
         private void AskRoleSoon(string path)
         {
             if (string.IsNullOrEmpty(path)) return;
@@ -266,7 +266,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>A Project Items cell that names a sheet file: brings that drawing to the front and runs its
-        /// fix there once it is active (#359). <paramref name="door"/> is what the cell carries.</summary>
+        /// fix there once it is active. <paramref name="door"/> is what the cell carries.</summary>
         internal bool SheetFileDoor(string door)
         {
             if (string.IsNullOrEmpty(door)) return false;
@@ -300,14 +300,14 @@ namespace LandscapeSuite.UI
             return true;
         }
 
-        /// Is this path the drawing in front of us right now (#359).
+        /// Is this path the drawing in front of us right now.
         private static bool IsActive(string path)
         {
             try { return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument is Document d && DrawingFactsReader.SamePath(DrawingPath.Saved(d.Name), path); }
             catch { return false; }
         }
 
-        /// <summary>The "This Sheet" view (#359): when the drawing in front of us is a sheet file, its rows are
+        /// <summary>The "This Sheet" view: when the drawing in front of us is a sheet file, its rows are
         /// read from the job's work files that its viewports show. Said once per state; null when the active
         /// drawing is not a sheet file.</summary>
         internal List<CountRow> SheetRowsHere()
@@ -339,7 +339,7 @@ namespace LandscapeSuite.UI
             catch (Exception ex) { Fault.Note("SuitePalette.SheetRowsHere", ex); return new List<CountRow>(); }
         }
 
-        /// True when the type is a site item (#296).
+        /// True when the type is a site item.
         internal bool IsSiteItem(BlockDef def)
         {
             if (def == null || string.IsNullOrEmpty(def.CategoryId)) return false;
@@ -369,11 +369,11 @@ namespace LandscapeSuite.UI
             catch (Exception ex) { Fault.Note("SuitePalette.SiteHeadOf", ex); return "Not Set Yet"; }
         }
 
-        /// <summary>Route the worklist's click on a type's start-size cell to that type's card in Site Elements
-        /// (#296): a declared type's, or a fresh start size for "+ New Type". True when the click was routed —
+        /// <summary>Route the worklist's click on a type's start-size cell to that type's card in Site Elements:
+        /// a declared type's, or a fresh start size for "+ New Type". True when the click was routed —
         /// or explained — false when the type is not a site item at all, so its own door still opens.
         /// When <paramref name="changeFact"/> is given it is a choice a different control made (Change Size's
-        /// "Add a type like this one"): the card opens for naming, said so, instead of as a fresh make (#352).</summary>
+        /// "Add a type like this one"): the card opens for naming, said so, instead of as a fresh make.</summary>
         internal bool RoutedToSiteCard(BlockDef def, string variantKey, bool makeNew, string changeFact = null)
         {
             // A click on an existing type needs its variant key; without one and without makeNew
@@ -386,7 +386,7 @@ namespace LandscapeSuite.UI
             // existing card.
             if (changeFact == TypePropsLikeThis)
             {
-                OpenNewSiteType(def, head, variantKey);     // asks straight away and carries its values over (#353)
+                OpenNewSiteType(def, head, variantKey);     // asks straight away and carries its values over
                 return true;
             }
             SiteElements.SiteDoors.Door door = changeFact != null
@@ -418,8 +418,8 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>Declare a fresh start size on a site-item type and open its card
-        /// for naming (#296). Returns the opened card, null when nothing was made.
-        /// <paramref name="likeKey"/> non-null is the Change Size family — that start size's own #353 values are
+        /// for naming. Returns the opened card, null when nothing was made.
+        /// <paramref name="likeKey"/> non-null is the Change Size family — that start size's own values are
         /// carried over, under whatever name the card takes.</summary>
         internal TypePropertiesWindow OpenNewSiteType(BlockDef def, string head = null, string likeKey = null)
         {
@@ -484,7 +484,7 @@ namespace LandscapeSuite.UI
             try { if (_items != null && _items.IsLoaded) _items.SayLine(line, true); } catch { }
         }
 
-        /// Ask once per session, on a drawing of the job, which site frame it sits in (#233).
+        /// Ask once per session, on a drawing of the job, which site frame it sits in.
         private void AskSiteSoon(string path)
         {
             if (string.IsNullOrEmpty(path)) return;
@@ -522,7 +522,7 @@ namespace LandscapeSuite.UI
 
         /// <summary>Say a palette message where it cannot be lost while a command is running: the command line.
         /// Best effort — never throws here; when no drawing is open yet the message waits and is said on the
-        /// first one (#227).</summary>
+        /// first one.</summary>
         private void Flash(string message)
         {
             try
