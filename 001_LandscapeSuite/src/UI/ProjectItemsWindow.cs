@@ -100,10 +100,10 @@ namespace LandscapeSuite.UI
         internal static Func<Rect, Rect> ScreenSeam = w => {
             // The screen is the one under the centre of the given rect; the trims then shrink it
             // on each side.
-            var s = P3.OnScreen(new System.Windows.Point(w.Left + w.Width / 2, w.Top + w.Height / 2));
-            return new Rect(s.Left + P3.ZoneTrim.Left, s.Top + P3.ZoneTrim.Top,
-                s.Width - P3.ZoneTrim.Left - P3.ZoneTrim.Right,
-                s.Height - P3.ZoneTrim.Top - P3.ZoneTrim.Bottom);
+            var s = PlacingZone.OnScreen(new System.Windows.Point(w.Left + w.Width / 2, w.Top + w.Height / 2));
+            return new Rect(s.Left + PlacingZone.ZoneTrim.Left, s.Top + PlacingZone.ZoneTrim.Top,
+                s.Width - PlacingZone.ZoneTrim.Left - PlacingZone.ZoneTrim.Right,
+                s.Height - PlacingZone.ZoneTrim.Top - PlacingZone.ZoneTrim.Bottom);
         };
         private WayPane _pane;
         private bool _shrunk;

@@ -8,7 +8,7 @@ namespace LandscapeSuite.UI
     /// taken off it so the window leaves AutoCAD's docked palettes strip on the right closed and
     /// keeps clear of the status bar's OSNAP tray at the foot.
     /// </summary>
-    internal static class P3
+    internal static class PlacingZone
     {
         /// <summary>Taken off the screen's work area, in WPF units.</summary>
         public static readonly Thickness ZoneTrim = new Thickness(0, 0, 24, 34);
