@@ -165,7 +165,7 @@ namespace LandscapeSuite.UI
             _isoPills.Clear();
 
             var grp = PwKit.Grp(Col, true);
-            grp.Children.Add(PwKit.Gh("content", "Tag", "what it says and how big it prints"));
+            grp.Children.Add(PwKit.GroupHeading("content", "Tag", "what it says and how big it prints"));
             CodePill = PwKit.Pill(this, "content", "Code", false);
             CodePill.Click += delegate { S.Qty = false; Changed("content"); };
             CodeQtyPill = PwKit.Pill(this, "content", "Code + Quantity", false);
@@ -235,7 +235,7 @@ namespace LandscapeSuite.UI
                 PwKit.Line(new UIElement[] { Stepper("dp", "Quantity Decimals"), PwKit.U("0 to 4 · this project’s") }), KeyW, false));
 
             grp = PwKit.Grp(Col, false);
-            grp.Children.Add(PwKit.Gh("wire", "Leader", "how the group line looks"));
+            grp.Children.Add(PwKit.GroupHeading("wire", "Leader", "how the group line looks"));
             WireBox = Select("wire", "Group Connector");
             foreach (var wire in TagLook.Wires)
                 WireBox.Items.Add(new ComboBoxItem { Content = wire[1], Tag = wire[0] });
@@ -258,7 +258,7 @@ namespace LandscapeSuite.UI
                 PwKit.Line(new UIElement[] { BedLeaderPill, BedBoxPill, PwKit.U("·"), BedPlantsPill }), KeyW, false));
 
             grp = PwKit.Grp(Col, false);
-            BuildKindGroup(grp, PwKit.Gh("bubble", "Bubble", "the default, or a kind’s own"));
+            BuildKindGroup(grp, PwKit.GroupHeading("bubble", "Bubble", "the default, or a kind’s own"));
             BuildCoordGroup();
             PaintSeg();
         }
@@ -564,7 +564,7 @@ namespace LandscapeSuite.UI
             _coIso.Clear();
             CoordCol.Children.Clear();
             var grp = PwKit.Grp(CoordCol, true);
-            grp.Children.Add(PwKit.Gh("coord", "Coordinate Tags", "points tagged with their numbers (LSCOORDTAG)"));
+            grp.Children.Add(PwKit.GroupHeading("coord", "Coordinate Tags", "points tagged with their numbers (LSCOORDTAG)"));
 
             _coReadsHead = new TextBlock { Foreground = PwKit.Ink, TextTrimming = TextTrimming.CharacterEllipsis };
             _coReadsSub = new TextBlock { FontSize = 11, Foreground = PwKit.UnitInk, TextTrimming = TextTrimming.CharacterEllipsis };

@@ -280,7 +280,7 @@ namespace LandscapeSuite.UI
             top.Children.Add(Row("quick", Annotation.PlacementSettings.Row("quick").Name, Switch("quick"), null));
 
             StackPanel lengths = Grp(false);
-            lengths.Children.Add(Gh("pref", "Leader Length", null));
+            lengths.Children.Add(GroupHeading("pref", "Leader Length", null));
             // The three-handle leader track and its From, Preferred and To figures share the
             // "pref" stamp for the stack. Each figure column carries its own key.
             lengths.Children.Add(Stack("pref", "Preferred · May Run Between", TrackOf("lead"), TVals("lead", true)));
@@ -288,11 +288,11 @@ namespace LandscapeSuite.UI
                 Line(Stepper("tries", "Lengths tried"), U(Annotation.PlacementSettings.UnitOf(Annotation.PlacementSettings.Row("tries"), S))), null));
 
             StackPanel landing = Grp(false);
-            landing.Children.Add(Gh("land", "Landing", "mm on paper"));
+            landing.Children.Add(GroupHeading("land", "Landing", "mm on paper"));
             landing.Children.Add(Stack("land", "Preferred · May Stretch Between", TrackOf("land"), TVals("land", true)));
 
             StackPanel angle = Grp(false);
-            angle.Children.Add(Gh("angle", "Angle", null));
+            angle.Children.Add(GroupHeading("angle", "Angle", null));
             var head = new DockPanel { LastChildFill = true };
             var never = new StackPanel { Orientation = Orientation.Horizontal };
             never.Children.Add(new TextBlock { Text = "Never Bend It", Foreground = Key, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
@@ -331,7 +331,7 @@ namespace LandscapeSuite.UI
                 Line(Stepper("coarse", "Round 3 sweep"), U("° then"), Stepper("fine", "Round 3 sweep, fine"), U("°")), "sweep"));
 
             StackPanel crowd = Grp(false);
-            crowd.Children.Add(Gh("crowd", "Crowded Spots", null));
+            crowd.Children.Add(GroupHeading("crowd", "Crowded Spots", null));
             crowd.Children.Add(Row("gather", "Gather Crowded Tags", Switch("gather"), null));
             // Keep Leaders Off Other Plants only acts while Gather Crowded Tags is on, so it is
             // gated on "gth".
@@ -342,7 +342,7 @@ namespace LandscapeSuite.UI
             // page switch rebuilds the whole column.
             if (!hatch)
             {
-                more.Children.Add(Gh("group", "Clumps", null));
+                more.Children.Add(GroupHeading("group", "Clumps", null));
                 more.Children.Add(Row("group", "Group the Same Plant", Switch("group"), null));
                 foreach (string id in new[] { "atLeast", "within", "unreadable", "split" })
                 {
@@ -354,7 +354,7 @@ namespace LandscapeSuite.UI
             }
             else
             {
-                more.Children.Add(Gh("repeat", "Areas", null));
+                more.Children.Add(GroupHeading("repeat", "Areas", null));
                 more.Children.Add(Row("repeat", "Repeat Across Big Areas", Switch("repeat"), null));
                 PlaceRow every = Annotation.PlacementSettings.Row("every");
                 // Every is gated on "rp" and is dimmed while Repeat Across Big Areas is off.
@@ -362,7 +362,7 @@ namespace LandscapeSuite.UI
             }
 
             StackPanel order = Grp(false);
-            order.Children.Add(Gh("tightest", "Order of Play", null));
+            order.Children.Add(GroupHeading("tightest", "Order of Play", null));
             var pills = new WrapPanel();
             pills.Children.Add(Pill("tightest", "Tightest First"));
             pills.Children.Add(Pill("mix", "Mix Directions"));
@@ -421,7 +421,7 @@ namespace LandscapeSuite.UI
         }
 
         /// <summary>A group heading, with an optional quieter note after it.</summary>
-        private FrameworkElement Gh(string g, string title, string note)
+        private FrameworkElement GroupHeading(string g, string title, string note)
         {
             var heading = new TextBlock
             {

@@ -101,7 +101,7 @@ namespace LandscapeSuite.UI
         }
 
         // The head of a group, saying what the group decides; the note trails, quieter.
-        public static TextBlock Gh(string g, string title, string note)
+        public static TextBlock GroupHeading(string g, string title, string note)
         {
             TextBlock t = new TextBlock { Foreground = Ink, FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(0, 0, 0, 6), TextWrapping = TextWrapping.Wrap };

@@ -257,7 +257,7 @@ namespace LandscapeSuite.UI
             switch (_way)
             {
                 case SetOutWay.Points:
-                    g.Children.Add(PwKit.Gh("pts", "Points and the Table", "numbers that are kept"));
+                    g.Children.Add(PwKit.GroupHeading("pts", "Points and the Table", "numbers that are kept"));
                     g.Children.Add(PwKit.Row("pts", "In This Drawing",
                         PwKit.U(_points + " numbered · " + _junctions + " where soft meets hard · "
                             + _centres + " arc centres"), KeyW, false));
@@ -288,13 +288,13 @@ namespace LandscapeSuite.UI
                         PwKit.Line(look, PwKit.U("a viewport: areas grey, the setting out in full ink")), KeyW, false));
                     break;
                 case SetOutWay.Datum:
-                    g.Children.Add(PwKit.Gh("datum", "Datum", "running dimensions from one point"));
+                    g.Children.Add(PwKit.GroupHeading("datum", "Datum", "running dimensions from one point"));
                     g.Children.Add(PwKit.Row("datum", "Measured Along",
                         PwKit.U("your UCS's X and Y, as it is when you draw"), KeyW, false));
                     g.Children.Add(PwKit.Row("datum", "Text", PwKit.U("2.5 mm on paper (Ink Law)"), KeyW, false));
                     break;
                 case SetOutWay.Curves:
-                    g.Children.Add(PwKit.Gh("curves", "Curves", "radius and centre; free-form by offsets"));
+                    g.Children.Add(PwKit.GroupHeading("curves", "Curves", "radius and centre; free-form by offsets"));
                     System.Windows.Controls.TextBox box = new System.Windows.Controls.TextBox
                     {
                         Style = (Style)FindResource("PwNum"), Width = 64,
@@ -314,12 +314,12 @@ namespace LandscapeSuite.UI
                     g.Children.Add(PwKit.Row("curves", "Offsets Every", line, KeyW, false));
                     break;
                 case SetOutWay.Tags:
-                    g.Children.Add(PwKit.Gh("tags", "Coordinate Tags", "the points' numbers where you look"));
+                    g.Children.Add(PwKit.GroupHeading("tags", "Coordinate Tags", "the points' numbers where you look"));
                     g.Children.Add(PwKit.Row("tags", "Without a Tag", PwKit.U(_untagged + " setting-out point" + (_untagged == 1 ? "" : "s")), KeyW, false));
                     g.Children.Add(PwKit.Row("tags", "Reads In", PwKit.U("this drawing's system (LSSETOUTBASE asks again)"), KeyW, false));
                     break;
                 default:
-                    g.Children.Add(PwKit.Gh("hard", "From the Hardscape", "hard is set out first, soft from it"));
+                    g.Children.Add(PwKit.GroupHeading("hard", "From the Hardscape", "hard is set out first, soft from it"));
                     System.Windows.Controls.StackPanel what = new System.Windows.Controls.StackPanel();
                     if (_what.Count == 0)
                         what.Children.Add(PwKit.U("Nothing soft in this drawing yet."));
