@@ -178,7 +178,7 @@ namespace LandscapeSuite.UI
         private static volatile bool _quickH, _quickB;
 
         public static bool FinishWasPressed { get { return _finish; } }
-        private static int _total, _drawn, _plants, _hatches, _ok, _am, _rd;
+        private static int _total, _drawn, _plants, _hatches, _ok, _amber, _red;
 
         // The Cancel button and Esc answer on the strip's thread while the
         // command reads this on its own.
@@ -270,7 +270,7 @@ namespace LandscapeSuite.UI
             _runName = string.IsNullOrEmpty(runName) ? "Tag All" : runName;
 
             _plants = plants; _hatches = hatches;
-            _rd = _am = _ok = 0;
+            _red = _amber = _ok = 0;
             _s.Ok = _s.Amber = _s.Red = "0";
             _s.PlantsFill = _s.HatchesFill = 0;
             _s.PlantsFinding = _s.HatchesFinding = false;
@@ -386,7 +386,7 @@ namespace LandscapeSuite.UI
             _drewAny = true;
             if (hatch) _hatches = Math.Max(_hatches, _total);
             else       _plants  = Math.Max(_plants,  _total);
-            _ok += ok; _am += amber; _rd += red;
+            _ok += ok; _amber += amber; _red += red;
             if (hatch) _s.HatchesFinding = false; else _s.PlantsFinding = false;
             Pump(now: true);
 
@@ -464,8 +464,8 @@ namespace LandscapeSuite.UI
                 bool fin = _finding;
                 // While finding, the tallies are not known yet and show as dashes.
                 _s.Ok = fin ? "—" : _ok.ToString();
-                _s.Amber = fin ? "—" : _am.ToString();
-                _s.Red = fin ? "—" : _rd.ToString();
+                _s.Amber = fin ? "—" : _amber.ToString();
+                _s.Red = fin ? "—" : _red.ToString();
                 _s.Plants = _plants; _s.Hatches = _hatches;
                 _s.WordP = _wordP; _s.WordH = _wordH;
                 _s.Single = _single;
