@@ -16,7 +16,7 @@ namespace LandscapeSuite.UI
         public Func<PresPalette, string> Saved;
 
         // what is on disk, and what is on the easel
-        private PresPalette _src, _ws;
+        private PresPalette _src, _working;
 
         // the species of the drawing — used to count who says each colour
         private readonly List<PresSpecies> _species;
@@ -41,7 +41,7 @@ namespace LandscapeSuite.UI
         public PresentationPaletteWindow(PresPalette palette, List<PresSpecies> species, int dressed, string wornKey)
         {
             _src = palette ?? PresPalette.Read();
-            _ws = _src.Clone();
+            _working = _src.Clone();
             _species = species ?? new List<PresSpecies>();
             _dressed = dressed; _worn = wornKey ?? "";
 
@@ -54,8 +54,8 @@ namespace LandscapeSuite.UI
 
             // Picks the first word and category so the easel opens on something; an empty palette
             // leaves them null and the easel shows its hint instead.
-            foreach (string w in _ws.Leaf.Keys)     { _pickWord = w; break; }
-            foreach (string c in _ws.Defaults.Keys) { _pickCat = c; break; }
+            foreach (string w in _working.Leaf.Keys)     { _pickWord = w; break; }
+            foreach (string c in _working.Defaults.Keys) { _pickCat = c; break; }
 
             // Building waits for Loaded so the theme brushes Hn.Br looks up are reachable; a fault
             // here is noted rather than thrown out of the load.
@@ -79,7 +79,7 @@ namespace LandscapeSuite.UI
         internal IList<string> ChangedNames()
         {
             List<string> o = new List<string>();
-            if (_ws == null || _src == null) return o;
+            if (_working == null || _src == null) return o;
             // A key that is new in the working copy counts as changed; a key dropped from it is
             // not listed, since only the working side is walked.
             Action<Dictionary<string, string>, Dictionary<string, string>, string> one = (now, was, tail) =>
@@ -92,10 +92,10 @@ namespace LandscapeSuite.UI
                     if (!was.TryGetValue(kv.Key, out v) || !string.Equals(v, kv.Value, StringComparison.OrdinalIgnoreCase)) o.Add(kv.Key + tail);
                 }
             };
-            one(_ws.Leaf, _src.Leaf, LeafTail);
-            one(_ws.Flower, _src.Flower, FlowerTail);
-            one(_ws.Finish, _src.Finish, FinishTail);
-            foreach (KeyValuePair<string, string[]> kv in _ws.Defaults)
+            one(_working.Leaf, _src.Leaf, LeafTail);
+            one(_working.Flower, _src.Flower, FlowerTail);
+            one(_working.Finish, _src.Finish, FinishTail);
+            foreach (KeyValuePair<string, string[]> kv in _working.Defaults)
             {
                 string[] was;
                 if (!_src.Defaults.TryGetValue(kv.Key, out was) || !Same(was, kv.Value)) o.Add(kv.Key + CatTail);
@@ -162,14 +162,14 @@ namespace LandscapeSuite.UI
             LeftPanel.Children.Clear(); RightPanel.Children.Clear();
             if (_mode == "words")
             {
-                LeftPanel.Children.Add(Hn.Group(this, "Leaf — Colour Growing Season", _ws.Leaf.Count.ToString(), null, WordList(_ws.Leaf, "Leaf")));
-                LeftPanel.Children.Add(Hn.Group(this, "Flower Colour", _ws.Flower.Count.ToString(), null, WordList(_ws.Flower, "Flower")));
+                LeftPanel.Children.Add(Hn.Group(this, "Leaf — Colour Growing Season", _working.Leaf.Count.ToString(), null, WordList(_working.Leaf, "Leaf")));
+                LeftPanel.Children.Add(Hn.Group(this, "Flower Colour", _working.Flower.Count.ToString(), null, WordList(_working.Flower, "Flower")));
                 PaintWord();
             }
             else
             {
                 StackPanel rows = new StackPanel();
-                foreach (KeyValuePair<string, string[]> kv in _ws.Defaults)
+                foreach (KeyValuePair<string, string[]> kv in _working.Defaults)
                 {
                     string cat = kv.Key;
                     bool on = string.Equals(cat, _pickCat, StringComparison.OrdinalIgnoreCase);
@@ -179,7 +179,7 @@ namespace LandscapeSuite.UI
                     row.MouseLeftButtonUp += (a, b) => { _pickCat = cat; Paint(); };
                     rows.Children.Add(row);
                 }
-                LeftPanel.Children.Add(Hn.Group(this, "Categories", _ws.Defaults.Count.ToString(), null, rows));
+                LeftPanel.Children.Add(Hn.Group(this, "Categories", _working.Defaults.Count.ToString(), null, rows));
                 PaintCategory();
             }
             LeftScroll.ScrollToVerticalOffset(scroll);
@@ -235,7 +235,7 @@ namespace LandscapeSuite.UI
         /// <summary>The easel: a word's colour, where it sits now, where it sat before, how many species say it — and every hand side by side.</summary>
         private void PaintWord()
         {
-            Dictionary<string, string> t = Table(_ws, _pickWhich);
+            Dictionary<string, string> t = Table(_working, _pickWhich);
             string hex;
             // The picked word may be gone after a switch of Leaf and Flower or a reset to the
             // shipped colours, so a missing word shows the hint instead of throwing.
@@ -276,7 +276,7 @@ namespace LandscapeSuite.UI
                 {
                     // Starts the dialog from the working colour, not the saved one, so a second
                     // pick opens where the last one left off.
-                    int[] rgb = PresPalette.Rgb(Table(_ws, which)[word]);
+                    int[] rgb = PresPalette.Rgb(Table(_working, which)[word]);
                     using (System.Windows.Forms.ColorDialog dialog = new System.Windows.Forms.ColorDialog
                         { FullOpen = true, Color = System.Drawing.Color.FromArgb(rgb[0], rgb[1], rgb[2]) })
                     {
@@ -323,7 +323,7 @@ namespace LandscapeSuite.UI
         /// <summary>A colour typed or picked: the well and the tiles move with it, then the lists repaint for the dots — so the eye can see every word the change has reached.</summary>
         private void SetWord(string which, string word, string hex, TextBox box)
         {
-            Dictionary<string, string> t = Table(_ws, which);
+            Dictionary<string, string> t = Table(_working, which);
             string was;
             // Without this return every keystroke that leaves the colour as it is would rebuild
             // the left lists and footer.
@@ -340,8 +340,8 @@ namespace LandscapeSuite.UI
             // the dot beside the changed word, and the count of changes
             double scroll = LeftScroll.VerticalOffset;
             LeftPanel.Children.Clear();
-            LeftPanel.Children.Add(Hn.Group(this, "Leaf — Colour Growing Season", _ws.Leaf.Count.ToString(), null, WordList(_ws.Leaf, "Leaf")));
-            LeftPanel.Children.Add(Hn.Group(this, "Flower Colour", _ws.Flower.Count.ToString(), null, WordList(_ws.Flower, "Flower")));
+            LeftPanel.Children.Add(Hn.Group(this, "Leaf — Colour Growing Season", _working.Leaf.Count.ToString(), null, WordList(_working.Leaf, "Leaf")));
+            LeftPanel.Children.Add(Hn.Group(this, "Flower Colour", _working.Flower.Count.ToString(), null, WordList(_working.Flower, "Flower")));
             LeftScroll.ScrollToVerticalOffset(scroll);
             Foot(word + " → " + hex);
         }
@@ -400,12 +400,12 @@ namespace LandscapeSuite.UI
         private void PaintCategory()
         {
             string[] k;
-            if (_pickCat == null || !_ws.Defaults.TryGetValue(_pickCat, out k)) { RightPanel.Children.Add(Hn.Hint(this, "Click a category on the left.")); return; }
+            if (_pickCat == null || !_working.Defaults.TryGetValue(_pickCat, out k)) { RightPanel.Children.Add(Hn.Hint(this, "Click a category on the left.")); return; }
             string cat = _pickCat;
             Grid rule = Hn.Table(this, 130);
             // The three slots line up with the category array: 0 is form, 1 is leaf colour, 2 is
             // persistence.
-            string[][] slots = { PresFormWords, new List<string>(_ws.Leaf.Keys).ToArray(), new[] { "Evergreen", "Semi-Evergreen", "Deciduous" } };
+            string[][] slots = { PresFormWords, new List<string>(_working.Leaf.Keys).ToArray(), new[] { "Evergreen", "Semi-Evergreen", "Deciduous" } };
             string[] head = { "Form", "Leaf Colour", "Leaf Persistence" };
             for (int i = 0; i < 3; i++)
             {
@@ -421,9 +421,9 @@ namespace LandscapeSuite.UI
                     if (cb.SelectedItem == null) return;
                     // Writes straight into the working copy's array; Paint then rebuilds the
                     // combos, which is why the handler is not left attached to an old box.
-                    _ws.Defaults[cat][col] = cb.SelectedItem.ToString();
+                    _working.Defaults[cat][col] = cb.SelectedItem.ToString();
                     Paint();
-                    Foot(cat + " → " + string.Join(" · ", _ws.Defaults[cat]));
+                    Foot(cat + " → " + string.Join(" · ", _working.Defaults[cat]));
                 };
                 Hn.RowCell(this, rule, head[i], cb);
             }
@@ -440,8 +440,8 @@ namespace LandscapeSuite.UI
         {
             // Defaults are counted here apart from the leaf, flower and finish differences
             // Differences returns, so each changed category adds one.
-            int n = _ws.Differences(_src);
-            foreach (KeyValuePair<string, string[]> kv in _ws.Defaults)
+            int n = _working.Differences(_src);
+            foreach (KeyValuePair<string, string[]> kv in _working.Defaults)
             {
                 string[] was;
                 if (!_src.Defaults.TryGetValue(kv.Key, out was) || !Same(was, kv.Value)) n++;
@@ -480,10 +480,10 @@ namespace LandscapeSuite.UI
             if (Changes() == 0) { Say("Nothing changed — nothing to save", false); return; }
             try
             {
-                _ws.Save();
+                _working.Save();
                 // The working copy becomes the saved state before the redraw runs, so a failing
                 // redraw still leaves nothing marked unsaved.
-                _src = _ws.Clone();                       // nothing is waiting any more
+                _src = _working.Clone();                       // nothing is waiting any more
                 string note = null;
                 if (Saved != null)
                 {
@@ -503,11 +503,11 @@ namespace LandscapeSuite.UI
         {
             // Resetting only changes the working copy; nothing is written until Save, and the
             // footer then counts the differences from disk.
-            _ws = PresPalette.Shipped();
+            _working = PresPalette.Shipped();
             // The finish is not part of the shipped reset, so its saved colours are copied back
             // over whatever the shipped palette holds.
-            _ws.Finish.Clear();
-            foreach (KeyValuePair<string, string> kv in _src.Finish) _ws.Finish[kv.Key] = kv.Value;   // the finish keeps its saved colours
+            _working.Finish.Clear();
+            foreach (KeyValuePair<string, string> kv in _src.Finish) _working.Finish[kv.Key] = kv.Value;   // the finish keeps its saved colours
             Paint(); Foot("the shipped colours");
         }
     }

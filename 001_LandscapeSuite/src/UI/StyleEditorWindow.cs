@@ -75,7 +75,7 @@ namespace LandscapeSuite.UI
         public Action<PresRecord> Saved;
 
         private PresRecord _src;
-        private PresRecord _ws;
+        private PresRecord _working;
         private bool _new;
         private string _tab = "plants";
         private string _guideRow;
@@ -108,16 +108,16 @@ namespace LandscapeSuite.UI
             NameBox.TextChanged += (a, b) =>
             {
                 // This guard is needed because TextChanged also fires when Open sets NameBox.Text,
-                // and that can happen before _ws exists.
-                if (_ws == null)
+                // and that can happen before _working exists.
+                if (_working == null)
                 {
                     return;
                 }
-                _ws.Name = NameBox.Text;
+                _working.Name = NameBox.Text;
                 Changed();
             };
             Hn.GuardClose(this, "Style Editor",
-                () => _ws == null || _src == null ? new List<string>() : ChangedRows(),
+                () => _working == null || _src == null ? new List<string>() : ChangedRows(),
                 () => { Save_Click(null, null); return !_new && !Dirty(); }, null)
               .Glow(() => GlowChanged());
             Loaded += (a, b) =>
@@ -212,26 +212,26 @@ namespace LandscapeSuite.UI
             // new office record and leaves the original untouched.
             _new = asNew || !r.Office;
             _src = r.Clone();
-            _ws = r.Clone();
+            _working = r.Clone();
             if (_new)
             {
-                _ws.Key = "";
-                _ws.Office = true;
+                _working.Key = "";
+                _working.Office = true;
                 // The copy remembers its shipped ancestor. For a copy of an office record this is
                 // that record's own From (or "pencil" when empty), so chains of copies all point
                 // back to the shipped hand.
-                _ws.From = r.Office ? (string.IsNullOrEmpty(r.From) ? "pencil" : r.From) : r.Key;
+                _working.From = r.Office ? (string.IsNullOrEmpty(r.From) ? "pencil" : r.From) : r.Key;
                 // Stripping "Project " first keeps repeated copies from growing "Project Project
                 // …" names.
-                _ws.Name = FreeName("Project " + (r.Office ? r.Name.Replace("Project ", "") : r.Name));
+                _working.Name = FreeName("Project " + (r.Office ? r.Name.Replace("Project ", "") : r.Name));
                 // For a new hand, _src is taken from the renamed working copy, so the new name
                 // does not count as a change until the user edits something.
-                _src = _ws.Clone();
+                _src = _working.Clone();
             }
-            NameBox.Text = _ws.Name;
-            var from = PresRecord.ShippedByKey(_ws.From);
+            NameBox.Text = _working.Name;
+            var from = PresRecord.ShippedByKey(_working.From);
             FromLine.Text = (from != null ? "from " + from.Name : "") + (_new ? (from != null ? " · " : "") + "new" : "");
-            Title = "Style Editor — " + _ws.Name;
+            Title = "Style Editor — " + _working.Name;
         }
 
         private static string FreeName(string want)
@@ -293,9 +293,9 @@ namespace LandscapeSuite.UI
             _guides.Clear();
             _keyOf.Clear();
             string firstRow = null;
-            // The handlers capture this instance. If Open later swaps _ws, Paint is run again, so
+            // The handlers capture this instance. If Open later swaps _working, Paint is run again, so
             // old closures are never left live in the window.
-            var st = _ws;
+            var st = _working;
             if (_tab == "inks")
             {
                 var inkRows = new List<UIElement>();
@@ -381,7 +381,7 @@ namespace LandscapeSuite.UI
         /// <summary>A segmented button group.</summary>
         private UIElement Opt(string row, string[] vals, string cur)
         {
-            var st = _ws;
+            var st = _working;
             // A value missing from the list gives -1, so no pill is checked. The guide's Cur is
             // still clamped to 0 so the strip can index its options.
             var ci = Math.Max(-1, Array.IndexOf(vals, cur));
@@ -421,7 +421,7 @@ namespace LandscapeSuite.UI
 
         private UIElement Tick(string row, bool on)
         {
-            var st = _ws;
+            var st = _working;
             _guides[row] = new Guide { Opts = new[] { "off", "on" }, Cur = on ? 1 : 0, Kind = ROWKIND[row], Word = ROWWORD[row] };
             var wrap = new WrapPanel { Orientation = Orientation.Horizontal };
             foreach (var w in new[] { "on", "off" })
@@ -465,7 +465,7 @@ namespace LandscapeSuite.UI
         /// <summary>An ink row: a colour well (Windows Forms dialog) beside the hex, and what the ink paints.</summary>
         private UIElement InkRow(string key)
         {
-            var st = _ws;
+            var st = _working;
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             var well = new Border
             {
@@ -637,13 +637,13 @@ namespace LandscapeSuite.UI
         {
             try
             {
-                PresSwatch.Scene(Prev, _ws, 294, 220);
+                PresSwatch.Scene(Prev, _working, 294, 220);
             }
             catch (Exception ex)
             {
                 Fault.Note("StyleEditorWindow preview", ex);
             }
-            DiaTitle.Text = _ws.Name;
+            DiaTitle.Text = _working.Name;
         }
 
         private void ShowGuide(string row)
@@ -664,12 +664,12 @@ namespace LandscapeSuite.UI
                 if (g.Knob)
                 {
                     RowTitle.Text = KNOB[row][0] + " — Low to High";
-                    PresSwatch.KnobStrip(GuideCv, _ws, row, g.Lo, g.Hi, _ws.Knob(row), 294, 96);
+                    PresSwatch.KnobStrip(GuideCv, _working, row, g.Lo, g.Hi, _working.Knob(row), 294, 96);
                 }
                 else
                 {
                     RowTitle.Text = RowName(row) + " — The Options";
-                    PresSwatch.RowStrip(GuideCv, _ws, row, g.Opts, g.Cur, g.Kind, 294, 96);
+                    PresSwatch.RowStrip(GuideCv, _working, row, g.Opts, g.Cur, g.Kind, 294, 96);
                 }
             }
             catch (Exception ex)
@@ -687,7 +687,7 @@ namespace LandscapeSuite.UI
         {
             var rows = new List<string>();
             var a = _src;
-            var b = _ws;
+            var b = _working;
             // Names are compared trimmed, because Save_Click trims before saving. Trailing spaces
             // alone never count as a change.
             if (!string.Equals((a.Name ?? "").Trim(), (b.Name ?? "").Trim(), StringComparison.Ordinal))
@@ -791,13 +791,13 @@ namespace LandscapeSuite.UI
         {
             // Changed can run from control events raised while the window is still being built,
             // before the record or the footnote exists.
-            if (_ws == null || FootLine == null)
+            if (_working == null || FootLine == null)
             {
                 return;
             }
             var ch = ChangedRows();
             MarkChanged();
-            Title = "Style Editor — " + _ws.Name;
+            Title = "Style Editor — " + _working.Name;
             if (_new)
             {
                 Say("New hand from " + FromName() + (ch.Count > 0 ? " · " + ch.Count + " row" + (ch.Count == 1 ? "" : "s") +
@@ -809,16 +809,16 @@ namespace LandscapeSuite.UI
             }
             else
             {
-                Say(_ws.Name + " · nothing changed", false);
+                Say(_working.Name + " · nothing changed", false);
             }
         }
 
         private string FromName()
         {
-            var f = PresRecord.ShippedByKey(_ws.From);
+            var f = PresRecord.ShippedByKey(_working.From);
             // A From that does not name a shipped record is shown raw. A null From falls back to
             // "Pencil".
-            return f == null ? (_ws.From ?? "Pencil") : f.Name;
+            return f == null ? (_working.From ?? "Pencil") : f.Name;
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)
@@ -835,7 +835,7 @@ namespace LandscapeSuite.UI
                 // The record being edited is skipped by key, so re-saving under its own name is
                 // not a clash. A new hand's key is empty at this point, so every existing record
                 // is checked against it.
-                if (!string.Equals(r.Key, _ws.Key, StringComparison.OrdinalIgnoreCase) &&
+                if (!string.Equals(r.Key, _working.Key, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))
                 {
                     Say("Another hand is called " + r.Name + " — give this one its own name", true);
@@ -845,19 +845,19 @@ namespace LandscapeSuite.UI
             }
             try
             {
-                _ws.Name = name;
-                _ws.Office = true;
+                _working.Name = name;
+                _working.Office = true;
                 if (_new)
                 {
-                    // A key is only issued at first save. Until then _ws.Key stays empty, which
+                    // A key is only issued at first save. Until then _working.Key stays empty, which
                     // the duplicate check above relies on.
-                    _ws.Key = PresRecord.FreeOfficeKey();
+                    _working.Key = PresRecord.FreeOfficeKey();
                 }
-                _ws.Save();
+                _working.Save();
                 // Clearing _new and re-cloning _src before Changed() makes the footnote and row
                 // marks read "nothing changed" against the saved state.
                 _new = false;
-                _src = _ws.Clone();
+                _src = _working.Clone();
                 FromLine.Text = "from " + FromName();
                 Changed();
                 Say(name + " · saved — the drawing is being dressed in it", false);
@@ -900,7 +900,7 @@ namespace LandscapeSuite.UI
             // "it" is used only for exactly one change to a saved hand. A new hand always says
             // "them", because the whole hand is at stake.
             return Ask.Act(this, "Before You Switch", "Throw " + (rows.Count == 1 && !_new ? "it" : "them") + " away and " + doing + "?",
-                (_new ? "The new hand " + _ws.Name + " is not saved" :
+                (_new ? "The new hand " + _working.Name + " is not saved" :
                     rows.Count + " change" + (rows.Count == 1 ? "" : "s") + " to " + _src.Name + " " + (rows.Count == 1 ? "is" : "are") + " not saved") +
                 (rows.Count > 0 ? " (" + string.Join(", ", rows.ToArray()) + ")" : "") + ".",
                 "Throw " + ((rows.Count == 1 && !_new) ? "It" : "Them") + " Away", "Keep Editing",
