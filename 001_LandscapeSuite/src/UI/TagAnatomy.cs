@@ -53,18 +53,18 @@ namespace LandscapeSuite.UI
         /// <summary>
         /// Bounds take only the listed points. Stroke width and the Dx/Dy offsets are not added.
         /// </summary>
-        private void Ad(double x, double y) { if (x < X0) X0 = x; if (x > X1) X1 = x; if (y < Y0) Y0 = y; if (y > Y1) Y1 = y; }
+        private void Grow(double x, double y) { if (x < X0) X0 = x; if (x > X1) X1 = x; if (y < Y0) Y0 = y; if (y > Y1) Y1 = y; }
 
-        public AnatOp L(Point a, Point b, Color? st, double w = 1.3, double[] dash = null, double op = 1d, bool cap = false, double dx = 0, double dy = 0) { var o = new AnatOp { Kind = AnatKind.Line, A = a, B = b, St = st, W = w, Dash = dash, Op = op, Cap = cap, Dx = dx, Dy = dy }; Ops.Add(o); Ad(a.X, a.Y); Ad(b.X, b.Y); return o; }
+        public AnatOp L(Point a, Point b, Color? st, double w = 1.3, double[] dash = null, double op = 1d, bool cap = false, double dx = 0, double dy = 0) { var o = new AnatOp { Kind = AnatKind.Line, A = a, B = b, St = st, W = w, Dash = dash, Op = op, Cap = cap, Dx = dx, Dy = dy }; Ops.Add(o); Grow(a.X, a.Y); Grow(b.X, b.Y); return o; }
         /// <summary>
         /// A radius in screen pixels has no size in mm, so only the centre widens the bounds.
         /// </summary>
-        public AnatOp C(Point c, double r, Color? st, double w = 1.3, Color? fill = null, bool px = false, double[] dash = null, double op = 1d, double dx = 0, double dy = 0) { var o = new AnatOp { Kind = AnatKind.Circle, A = c, R = r, St = st, W = w, Fill = fill, Px = px, Dash = dash, Op = op, Dx = dx, Dy = dy }; Ops.Add(o); double pad = px ? 0 : r; Ad(c.X - pad, c.Y - pad); Ad(c.X + pad, c.Y + pad); return o; }
-        public AnatOp P(Point[] pts, Color? st, double w = 1.3, Color? fill = null, bool closed = false, bool hatched = false, double wmm = 0, double op = 1d, bool cap = false) { var o = new AnatOp { Kind = AnatKind.Poly, Pts = pts, St = st, W = w, Fill = fill, Closed = closed, Hatched = hatched, Wmm = wmm, Op = op, Cap = cap }; Ops.Add(o); foreach (var p in pts) Ad(p.X, p.Y); return o; }
+        public AnatOp C(Point c, double r, Color? st, double w = 1.3, Color? fill = null, bool px = false, double[] dash = null, double op = 1d, double dx = 0, double dy = 0) { var o = new AnatOp { Kind = AnatKind.Circle, A = c, R = r, St = st, W = w, Fill = fill, Px = px, Dash = dash, Op = op, Dx = dx, Dy = dy }; Ops.Add(o); double pad = px ? 0 : r; Grow(c.X - pad, c.Y - pad); Grow(c.X + pad, c.Y + pad); return o; }
+        public AnatOp P(Point[] pts, Color? st, double w = 1.3, Color? fill = null, bool closed = false, bool hatched = false, double wmm = 0, double op = 1d, bool cap = false) { var o = new AnatOp { Kind = AnatKind.Poly, Pts = pts, St = st, W = w, Fill = fill, Closed = closed, Hatched = hatched, Wmm = wmm, Op = op, Cap = cap }; Ops.Add(o); foreach (var p in pts) Grow(p.X, p.Y); return o; }
         /// <summary>
         /// The whole circle is bounded, whatever the angles, so a short arc can leave empty margin.
         /// </summary>
-        public AnatOp Arc(Point c, double r, double a0, double a1, Color? st, double w = 1.3) { var o = new AnatOp { Kind = AnatKind.Arc, A = c, R = r, A0 = a0, A1 = a1, St = st, W = w }; Ops.Add(o); Ad(c.X - r, c.Y - r); Ad(c.X + r, c.Y + r); return o; }
+        public AnatOp Arc(Point c, double r, double a0, double a1, Color? st, double w = 1.3) { var o = new AnatOp { Kind = AnatKind.Arc, A = c, R = r, A0 = a0, A1 = a1, St = st, W = w }; Ops.Add(o); Grow(c.X - r, c.Y - r); Grow(c.X + r, c.Y + r); return o; }
         /// <summary>
         /// Text never widens the bounds, because its extent in mm is unknown here. Bound can
         /// reserve room for it by hand.
@@ -75,8 +75,8 @@ namespace LandscapeSuite.UI
         /// bounds just (1,2), so the remaining points of a command never count. Entries that are
         /// null or shorter than 3 are skipped.
         /// </summary>
-        public AnatOp D(List<double[]> cmds, Color? st, double w = 1.3, Color? fill = null, bool closed = false, bool roundJoin = false) { var o = new AnatOp { Kind = AnatKind.Path, Cmds = cmds, St = st, W = w, Fill = fill, Closed = closed, RoundJoin = roundJoin }; Ops.Add(o); foreach (var c in cmds) { if (c == null || c.Length < 3) continue; int k = (int)c[0]; if (k == 2 && c.Length >= 7) Ad(c[5], c[6]); else if (k == 3 && c.Length >= 5) { Ad(c[1], c[2]); Ad(c[3], c[4]); } else Ad(c[1], c[2]); } return o; }
-        public void Bound(double x, double y) { Ad(x, y); }
+        public AnatOp D(List<double[]> cmds, Color? st, double w = 1.3, Color? fill = null, bool closed = false, bool roundJoin = false) { var o = new AnatOp { Kind = AnatKind.Path, Cmds = cmds, St = st, W = w, Fill = fill, Closed = closed, RoundJoin = roundJoin }; Ops.Add(o); foreach (var c in cmds) { if (c == null || c.Length < 3) continue; int k = (int)c[0]; if (k == 2 && c.Length >= 7) Grow(c[5], c[6]); else if (k == 3 && c.Length >= 5) { Grow(c[1], c[2]); Grow(c[3], c[4]); } else Grow(c[1], c[2]); } return o; }
+        public void Bound(double x, double y) { Grow(x, y); }
 
         public readonly List<double[]> Marks = new List<double[]>();
 
