@@ -25,7 +25,7 @@ namespace LandscapeSuite.UI
 {
     public partial class SuitePalette
     {
-        private void StartSeats2()
+        private void StartSeats()
         {
             try
             {
@@ -88,7 +88,7 @@ namespace LandscapeSuite.UI
                             catch (Exception e) { Fault.Note("SuitePalette — the refusal note's ask", e); } });
                 StartKeepAsComment();
                 StartBindWait();
-                StartSeats4();
+                StartDrawingAsks();
                 // A tab's comment count leads to the project's comments.
                 TabPainter.CommentsDoor = path =>
                 {

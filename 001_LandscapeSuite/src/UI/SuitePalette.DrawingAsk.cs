@@ -253,13 +253,13 @@ namespace LandscapeSuite.UI
         }
 
         // =====================================================================
-        // SEATS 4 — asks at a drawing.
+        // Asks at a drawing.
         // =====================================================================
 
         /// <summary>Wire the drawing asks up: which drawings are held here, the
         /// refusal with an ask on it, the tabs' ◇, and the refresh when a document
         /// becomes current.</summary>
-        void StartSeats4()
+        void StartDrawingAsks()
         {
             try
             {

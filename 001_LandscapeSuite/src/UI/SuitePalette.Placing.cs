@@ -319,7 +319,7 @@ namespace LandscapeSuite.UI
             LandscapeSuite.Drawing.RunRecords.Ask = RunRelayAskWindow.Ask; // a worn set's pieces, asked before a way draws
             LandscapeSuite.Core.ActCommands.PlacingTyped = PlaceTyped;     // a typed way runs the remembered type
             InstallDrawAs();
-            InstallPlacing5();
+            InstallMakeSet();
 
             // A way's forms are hosted on Project Items, which opens from the tab and follows the counts.
             LandscapeSuite.Drawing.PlacingRun.Host = HostWay;

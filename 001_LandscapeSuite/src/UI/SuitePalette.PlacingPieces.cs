@@ -253,7 +253,7 @@ namespace LandscapeSuite.UI
             Log("place › " + n + " × " + t.Title + " — " + (w != null ? w.Name : wayId) + ", on " + t.Layer + ".");
         }
 
-        internal void InstallPlacing5()
+        internal void InstallMakeSet()
         {
             // Registers this palette's set maker as the command's handler.
             LandscapeSuite.Core.ActCommands.MakeSetTyped = MakeSetNow;

@@ -721,7 +721,7 @@ namespace LandscapeSuite.UI
                 // their callbacks and notes are wired, so their first reports have somewhere to
                 // go.
                 ProjectClaim.Start();
-                this.StartSeats2();
+                this.StartSeats();
                 // Every work-copy message reaches the log. Only warnings also raise a modal box,
                 // and a failure to show that box is ignored because the log already holds the
                 // text.
