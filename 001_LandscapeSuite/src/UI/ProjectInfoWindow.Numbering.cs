@@ -421,13 +421,13 @@ namespace LandscapeSuite.UI
             _parties0 = Core.TitleBlocks.TbPeople.PartiesJson(_parties);
             _image0 = _image;
             // A copy of every saved logo, keyed by its role's slug.
-            _logos0.Clear();
+            _savedLogos.Clear();
             foreach (Core.TitleBlocks.TbParty pr in _parties)
                 if (pr != null && !string.IsNullOrEmpty(pr.Logo))
                 {
                     string ck = Core.TitleBlocks.TbProjectWords.Slug(pr.Role);
                     // When two parties share a role slug, the first logo is kept.
-                    if (!_logos0.ContainsKey(ck)) _logos0[ck] = pr.Logo;
+                    if (!_savedLogos.ContainsKey(ck)) _savedLogos[ck] = pr.Logo;
                 }
         }
 

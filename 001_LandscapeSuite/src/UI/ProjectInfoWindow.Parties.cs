@@ -344,7 +344,7 @@ namespace LandscapeSuite.UI
             var notes = new List<string>();
             if (_p == null)
                 return notes;
-            // Case-insensitive keys, matching _logos0, so role slugs that differ only in case
+            // Case-insensitive keys, matching _savedLogos, so role slugs that differ only in case
             // share one entry.
             var now = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             bool copied = false;
@@ -391,7 +391,7 @@ namespace LandscapeSuite.UI
             foreach (KeyValuePair<string, string> kv in now)
             {
                 string before;
-                _logos0.TryGetValue(kv.Key, out before);
+                _savedLogos.TryGetValue(kv.Key, out before);
                 before = before ?? "";
                 // Paths are compared ignoring case, so a change of letter case alone is not logged
                 // as a change.
@@ -406,7 +406,7 @@ namespace LandscapeSuite.UI
                     : who + "'s logo changed");
             }
             // Roles whose parties are all gone get their saved logo setting blanked.
-            foreach (KeyValuePair<string, string> kv in _logos0)
+            foreach (KeyValuePair<string, string> kv in _savedLogos)
             {
                 if (!now.ContainsKey(kv.Key) && !string.IsNullOrEmpty(kv.Value))
                 {
@@ -419,11 +419,11 @@ namespace LandscapeSuite.UI
 
             // Only non-empty logos go into the new baseline, so an absent key and an empty value
             // mean the same.
-            _logos0 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _savedLogos = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, string> kv in now)
             {
                 if (kv.Value.Length > 0)
-                    _logos0[kv.Key] = kv.Value;
+                    _savedLogos[kv.Key] = kv.Value;
             }
 
             // Files are packed when a logo was copied or anything was noted, so a removed logo
@@ -475,7 +475,7 @@ namespace LandscapeSuite.UI
 
         // Each role's logo as it was last saved, keyed by the role's slug — so the log says
         // a logo was added, removed or changed.
-        private Dictionary<string, string> _logos0 = new Dictionary<string, string>(
+        private Dictionary<string, string> _savedLogos = new Dictionary<string, string>(
             StringComparer.OrdinalIgnoreCase);
 
         private readonly Dictionary<string, string> _names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

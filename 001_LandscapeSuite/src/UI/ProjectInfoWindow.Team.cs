@@ -291,7 +291,7 @@ namespace LandscapeSuite.UI
         {
             // Original logos are keyed by the role's slug. A party missing from that map counts as
             // having had no logo, so it turns amber only once one is set.
-            if (!_logos0.TryGetValue(LandscapeSuite.Core.TitleBlocks.TbProjectWords.Slug(q.Role), out string here))
+            if (!_savedLogos.TryGetValue(LandscapeSuite.Core.TitleBlocks.TbProjectWords.Slug(q.Role), out string here))
                 return "";
             return here;
         }
