@@ -29,11 +29,11 @@ public partial class SuitePalette : UserControl {
     internal void ShowPresentationPalette() {
         try {
             if (_presPal != null) { _presPal.Activate(); return; }
-            int _nr, _pg, _rl;
-            var pr = PresEngine.Peek(out _nr, out _pg, out _rl);
-            // nr counts the species not dressed, so this is the count of dressed ones; Math.Max
-            // keeps it at zero when nr reaches or passes the species count.
-            int unset = pr != null ? Math.Max(0, pr.Species.Count - _nr) : 0;
+            int undressed, rotated, stale;
+            var pr = PresEngine.Peek(out undressed, out rotated, out stale);
+            // undressed counts the species not dressed, so this is the count of dressed ones; Math.Max
+            // keeps it at zero when undressed reaches or passes the species count.
+            int unset = pr != null ? Math.Max(0, pr.Species.Count - undressed) : 0;
             var win = new PresentationPaletteWindow(PresPalette.Read(), SpeciesOf(pr),
                                                      unset, Core.Presentation.PresSettings.Read().Hand);
             _presPal = win;
