@@ -19,14 +19,14 @@ namespace LandscapeSuite.Core
         {
             // With no sheet id there is no key, so nothing is read or kept.
             if (string.IsNullOrEmpty(sheetId)) return "";
-            try { return Nrn.ReadChoice(Db.GetSetting(Prefix + sheetId) ?? "", nowRaw); }
+            try { return NumbersAndRevisions.ReadChoice(Db.GetSetting(Prefix + sheetId) ?? "", nowRaw); }
             catch (Exception ex) { Fault.Note("NextLetters.Choice", ex); return ""; }
         }
 
         public static void Keep(string sheetId, string nowRaw, string choice)
         {
             if (string.IsNullOrEmpty(sheetId)) return;
-            try { Db.SetSetting(Prefix + sheetId, Nrn.KeepChoice(nowRaw, choice)); }
+            try { Db.SetSetting(Prefix + sheetId, NumbersAndRevisions.KeepChoice(nowRaw, choice)); }
             catch (Exception ex) { Fault.Note("NextLetters.Keep", ex); }
         }
 
@@ -34,7 +34,7 @@ namespace LandscapeSuite.Core
         public static void Spend(IEnumerable<ProjectSheet> sheets)
         {
             // A null list does nothing, and sheets without an id are skipped; each kept entry is
-            // overwritten with Nrn.KeepChoice("", "").
+            // overwritten with NumbersAndRevisions.KeepChoice("", "").
             foreach (var sh in sheets ?? new List<ProjectSheet>())
                 if (sh != null && !string.IsNullOrEmpty(sh.Id))
                     Keep(sh.Id, "", "");

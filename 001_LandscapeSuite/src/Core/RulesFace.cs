@@ -346,7 +346,7 @@ namespace LandscapeSuite.Core
             if (changes.Count == 0) return "No Changes";
             // Lists at most four changes and folds the rest into a count: six changes give the
             // first four then ", +2".
-            string s = Nrn.Count(changes.Count) + " · " + string.Join(", ", changes.Take(4).ToArray())
+            string s = NumbersAndRevisions.Count(changes.Count) + " · " + string.Join(", ", changes.Take(4).ToArray())
                 + (changes.Count > 4 ? ", +" + (changes.Count - 4) : "");
             if (renumbers > 0) s += " · renumbers " + renumbers + (renumbers == 1 ? " sheet" : " sheets");
             if (newLetters > 0) s += " · a new next letter on " + newLetters + (newLetters == 1 ? " sheet" : " sheets");
@@ -408,8 +408,8 @@ namespace LandscapeSuite.Core
         /// read alike (the difference lies in what the words do not show), it says so.</summary>
         public static string ProjectWords(string row, SheetSet.Naming job, SheetSet.Naming office)
         {
-            string mine = Nrn.RowWords(row, job);
-            if (office != null && string.Equals(mine, Nrn.RowWords(row, office), StringComparison.Ordinal))
+            string mine = NumbersAndRevisions.RowWords(row, job);
+            if (office != null && string.Equals(mine, NumbersAndRevisions.RowWords(row, office), StringComparison.Ordinal))
                 return mine + " (set apart from the office's in its details)";
             return string.IsNullOrWhiteSpace(mine) ? "–" : mine;
         }

@@ -166,7 +166,7 @@ namespace LandscapeSuite.UI
             Render();
         }
 
-        /// <summary>The STATUS boxes — each purpose's words (Nrn.StatusWords), written the instant each edit lands. A word that
+        /// <summary>The STATUS boxes — each purpose's words (NumbersAndRevisions.StatusWords), written the instant each edit lands. A word that
         /// differs from the office's is edged amber.</summary>
         UIElement WordsPage()
         {
@@ -178,20 +178,20 @@ namespace LandscapeSuite.UI
             foreach (var pu in IssueName.Purposes)
             {
                 string purpose = pu[0];
-                string words = Nrn.StatusWords(rules, purpose);
+                string words = NumbersAndRevisions.StatusWords(rules, purpose);
                 // The amber edge needs both this project's own entry for the purpose and words
                 // that differ ordinally from the office's. An entry equal to the office's words is
                 // not flagged.
-                bool mine = _ctx.Nm.IssueStatus.ContainsKey(purpose) && !string.Equals(words, Nrn.StatusWords(office, purpose), StringComparison.Ordinal);
+                bool mine = _ctx.Nm.IssueStatus.ContainsKey(purpose) && !string.Equals(words, NumbersAndRevisions.StatusWords(office, purpose), StringComparison.Ordinal);
                 var tx = new TextBox
                 {
                     Text = words, Height = 28, Margin = new Thickness(0, 0, 6, 0), FontSize = 11.5, VerticalContentAlignment = VerticalAlignment.Center,
                     Background = Hn.Br(this, "HnSunken"), Foreground = Hn.Br(this, "HnInk"), BorderBrush = Hn.Br(this, mine ? "HnAmber" : "HnEdge"),
-                    ToolTip = "Office: " + Nrn.StatusWords(office, purpose)
+                    ToolTip = "Office: " + NumbersAndRevisions.StatusWords(office, purpose)
                 };
                 // Every keystroke is written straight into the naming entries. This handler does
                 // not re-render, so the box being typed in is not rebuilt.
-                tx.TextChanged += (_, __) => Nrn.KeepStatusWords(_ctx.Nm, purpose, tx.Text, office);
+                tx.TextChanged += (_, __) => NumbersAndRevisions.KeepStatusWords(_ctx.Nm, purpose, tx.Text, office);
                 grid.Children.Add(tx);
             }
             return grid;

@@ -166,12 +166,12 @@ namespace LandscapeSuite.UI
       byIt.Children.Add(new TextBlock { Text = "a box on each sheet", FontSize = 10.5, Foreground = Hn.Br(this, "HnInk3") });
 
       Section(sp, "Who Numbers the Sheets", null, Row(2,
-        Choice(Nrn.HowWords[0], eg, !_ctx.Nm.ByHand, (nm, kp) => { nm.ByHand = false; }, "who", "Hovering The Suite Numbers Them: the number and the tab light."),
-        Choice(Nrn.HowWords[1], byIt, _ctx.Nm.ByHand, (nm, kp) => { nm.ByHand = true; }, "who", "Hovering I Type Each One: each sheet keeps the number typed in its box (the Sheet Table).")));
+        Choice(NumbersAndRevisions.HowWords[0], eg, !_ctx.Nm.ByHand, (nm, kp) => { nm.ByHand = false; }, "who", "Hovering The Suite Numbers Them: the number and the tab light."),
+        Choice(NumbersAndRevisions.HowWords[1], byIt, _ctx.Nm.ByHand, (nm, kp) => { nm.ByHand = true; }, "who", "Hovering I Type Each One: each sheet keeps the number typed in its box (the Sheet Table).")));
       // Typed counts are checked against the starting naming, so the boxes left are the set size
       // minus those already typed: ten sheets with three typed gives seven.
       if (_ctx.Nm.ByHand) sp.Children.Add(Line(
-        $"{Nrn.HowWords[1]}: {_set.Count - _set.Count(x => SheetSet.IsTyped(x, _start))} boxes, filled with today's numbers · {_set.Count(x => SheetSet.IsTyped(x, _start))} typed by hand already",
+        $"{NumbersAndRevisions.HowWords[1]}: {_set.Count - _set.Count(x => SheetSet.IsTyped(x, _start))} boxes, filled with today's numbers · {_set.Count(x => SheetSet.IsTyped(x, _start))} typed by hand already",
         "HnInk2", 11.5));
 
       // ---- the title: pieces in order, with their own switches (SheetSet.PrintParts prints it) ----

@@ -39,7 +39,7 @@ namespace LandscapeSuite.UI
             }
             catch (Exception ex) { Fault.Note("NumbersRulesWindow — the foot's letters", ex); }
 
-            var next = Nrn.NextIssueChange(_purposeStart, _purpose);
+            var next = NumbersAndRevisions.NextIssueChange(_purposeStart, _purpose);
             if (HandPurpose != null && next.Length > 0)
             {
                 // The next issue change is added to the foot only when a purpose was fixed by hand
@@ -74,8 +74,8 @@ namespace LandscapeSuite.UI
                     {
                         string w;
                         if (Nm.IssueStatus.TryGetValue(p[0], out w)
-                            && string.Equals(Nrn.StatusWords(IssueName.RulesOf(Nm), p[0]),
-                                             Nrn.StatusWords(orr, p[0]), StringComparison.Ordinal))
+                            && string.Equals(NumbersAndRevisions.StatusWords(IssueName.RulesOf(Nm), p[0]),
+                                             NumbersAndRevisions.StatusWords(orr, p[0]), StringComparison.Ordinal))
                             Nm.IssueStatus.Remove(p[0]);
                     }
                     // The code is cleared when its "on" or "off" already matches the office's,

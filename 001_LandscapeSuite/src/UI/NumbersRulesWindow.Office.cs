@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using LandscapeSuite.Core;
 using static LandscapeSuite.Core.IssueName;
-using static LandscapeSuite.Core.Nrn;
+using static LandscapeSuite.Core.NumbersAndRevisions;
 using static LandscapeSuite.Core.SheetSet;
 using LandscapeSuite.Data;
 
@@ -39,7 +39,7 @@ namespace LandscapeSuite.UI
                 // The purpose being edited is matched without regard to case, so it is marked
                 // whatever casing Purposes uses.
                 bool mine = string.Equals(purpose, _purpose, StringComparison.OrdinalIgnoreCase);
-                string words = Nrn.StatusWords(c, purpose);
+                string words = NumbersAndRevisions.StatusWords(c, purpose);
 
                 Grid r = new Grid { MinHeight = 28, Background = System.Windows.Media.Brushes.Transparent };
                 r.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(128) });
@@ -49,7 +49,7 @@ namespace LandscapeSuite.UI
                     Background = System.Windows.Media.Brushes.Transparent, BorderBrush = System.Windows.Media.Brushes.Transparent,
                     Padding = new Thickness(2, 0, 2, 0), FontWeight = mine ? FontWeights.SemiBold : FontWeights.Normal,
                     Foreground = Hn.Br(this, mine ? "HnSelInk" : "HnInk2"), VerticalAlignment = VerticalAlignment.Center,
-                    ToolTip = Nrn.NextIssueHover(purpose) + (mine ? "" : " · press to make it so") };
+                    ToolTip = NumbersAndRevisions.NextIssueHover(purpose) + (mine ? "" : " · press to make it so") };
                 // A failure while taking a purpose is noted and swallowed, so a bad click cannot
                 // take down the window; Render runs only when TakePurpose reports a change.
                 key.Click += (a, b) => { try
@@ -63,13 +63,13 @@ namespace LandscapeSuite.UI
                 // A row is marked as differing only when this project holds its own status words
                 // for the purpose and they differ from the office's by exact, case-sensitive text;
                 // a purpose with no entry of its own is never marked.
-                bool unlike = hasOwn && !string.Equals(words, Nrn.StatusWords(office, purpose), StringComparison.Ordinal);
+                bool unlike = hasOwn && !string.Equals(words, NumbersAndRevisions.StatusWords(office, purpose), StringComparison.Ordinal);
                 Border word = new Border { Background = System.Windows.Media.Brushes.White,
                     BorderBrush = unlike ? Hn.Br(this, "HnAmber") : NumbersRulesPaper.Edge, BorderThickness = new Thickness(unlike ? 2 : 1),
                     Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 2, 6, 2),
                     Child = new TextBlock { Text = words, FontSize = 12, FontWeight = FontWeights.SemiBold,
                         Foreground = NumbersRulesPaper.Ink, TextTrimming = TextTrimming.CharacterEllipsis },
-                    ToolTip = "the office: " + Nrn.StatusWords(office, purpose) };
+                    ToolTip = "the office: " + NumbersAndRevisions.StatusWords(office, purpose) };
                 Grid.SetColumn(word, 1);
                 r.Children.Add(word);
 
@@ -77,7 +77,7 @@ namespace LandscapeSuite.UI
                 // purpose, with the office rules passed along for comparison.
                 var forms = RulesFace.StatusForms(purpose)
                     .Select(f => new KeyValuePair<string, Action<Naming>>(f,
-                        nm => Nrn.KeepStatusWords(nm, purpose, f, office))).ToList();
+                        nm => NumbersAndRevisions.KeepStatusWords(nm, purpose, f, office))).ToList();
                 Button arrow = Drop("", forms, "status"); arrow.Content = "▾"; arrow.Width = 24;
                 arrow.ToolTip = "Ready forms · Type My Own Words…";
                 Grid.SetColumn(arrow, 2);
@@ -121,8 +121,8 @@ namespace LandscapeSuite.UI
             // revision.
             Rules camOff = WithPattern(c, c.Pattern); camOff.Code = false;
             Rules camOn = WithPattern(c, c.Pattern); camOn.Code = true;
-            isoRow.Children.Add(new TextBlock { Text = "   off · prints " + Nrn.StatusExample(camOff, _purpose, _f.SetRev)
-                + " ;  on · " + Nrn.StatusExample(camOn, _purpose, _f.SetRev),
+            isoRow.Children.Add(new TextBlock { Text = "   off · prints " + NumbersAndRevisions.StatusExample(camOff, _purpose, _f.SetRev)
+                + " ;  on · " + NumbersAndRevisions.StatusExample(camOn, _purpose, _f.SetRev),
                 FontSize = 11, Foreground = Hn.Br(this, "HnInk3"), VerticalAlignment = VerticalAlignment.Center });
             Section(sp, "The ISO Code", Differs().Any(d => d.Row == "code") ? "code" : null, isoRow);
 

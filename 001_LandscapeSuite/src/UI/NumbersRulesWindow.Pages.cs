@@ -7,7 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
-using static LandscapeSuite.Core.Nrn;
+using static LandscapeSuite.Core.NumbersAndRevisions;
 using static LandscapeSuite.Core.SheetSet;
 using LandscapeSuite.Data;
 

@@ -249,7 +249,7 @@ namespace LandscapeSuite.UI
             }
             catch { }
             string status = "", scale = "", num = "", rev = "";
-            try { status = ru.Code ? Nrn.StatusExample(ru, _purpose, _f.SetRev) : Nrn.StatusWords(ru, _purpose); }
+            try { status = ru.Code ? NumbersAndRevisions.StatusExample(ru, _purpose, _f.SetRev) : NumbersAndRevisions.StatusWords(ru, _purpose); }
             catch { status = ""; }
             scale = "1:" + c.Kp.Scale.ToString("0") + " @ " + c.Kp.Paper;
             string under = NextUnder(s, c.Nm);

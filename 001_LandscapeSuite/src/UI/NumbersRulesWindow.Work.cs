@@ -183,9 +183,9 @@ namespace LandscapeSuite.UI
             var setMode = _ctx.Nm.Letters == "set";
             var body = new StackPanel();
             body.Children.Add(Row(2,
-                Choice(Nrn.LetterWords[0], strips(own), !setMode, (nm, kp) => nm.Letters = "own",
+                Choice(NumbersAndRevisions.LetterWords[0], strips(own), !setMode, (nm, kp) => nm.Letters = "own",
                     "letters", "Hovering Each Sheet Its Own: a sheet goes up only when it changed."),
-                Choice(Nrn.LetterWords[1] + " Letter", strips(setw), setMode, (nm, kp) => nm.Letters = "set",
+                Choice(NumbersAndRevisions.LetterWords[1] + " Letter", strips(setw), setMode, (nm, kp) => nm.Letters = "set",
                     "letters", "Hovering The Whole Set One Letter: every sheet goes up together.")));
             // While hovering, the line compares the hovered naming with the one open at the start;
             // otherwise it compares the start with the current one.
@@ -201,9 +201,9 @@ namespace LandscapeSuite.UI
             var cards = new List<UIElement>();
             // The card text and words are matched by position, so PrintedKeys is assumed to have
             // three entries in the order Beside, On the Tab Too, Inside.
-            for (int i = 0; i < Nrn.PrintedKeys.Length; i++)
+            for (int i = 0; i < NumbersAndRevisions.PrintedKeys.Length; i++)
             {
-                var key = Nrn.PrintedKeys[i];
+                var key = NumbersAndRevisions.PrintedKeys[i];
                 var card = new StackPanel();
                 // With key "C" the letter joins the number with a dash, for example "L-101-B",
                 // instead of sitting in its own box.
@@ -221,13 +221,13 @@ namespace LandscapeSuite.UI
             var bodyA = new StackPanel();
             bodyA.Children.Add(Row(3, cards.ToArray()));
             var issued = _set.Count(SheetSet.IsIssued);
-            bodyA.Children.Add(Line(Nrn.PrintedWords[1] + " renames " + issued + " " + (issued == 1 ? "tab" : "tabs") + " now (the issued), every other at its first issue", "HnInk3", 11));
+            bodyA.Children.Add(Line(NumbersAndRevisions.PrintedWords[1] + " renames " + issued + " " + (issued == 1 ? "tab" : "tabs") + " now (the issued), every other at its first issue", "HnInk3", 11));
             Section(sp, "Where the Letter Prints", "printed", bodyA);
 
             var cons = new List<UIElement>();
-            for (int i = 0; i < Nrn.ConKeys.Length; i++)
+            for (int i = 0; i < NumbersAndRevisions.ConKeys.Length; i++)
             {
-                var key = Nrn.ConKeys[i];
+                var key = NumbersAndRevisions.ConKeys[i];
                 var card = new StackPanel();
                 card.Children.Add(new TextBlock { Text = "first construction issue", FontSize = 9.5, Foreground = Hn.Br(this, "HnInk2") });
                 // Letters mode continues with the sheet's next letter, falling back to "A" when
@@ -236,8 +236,8 @@ namespace LandscapeSuite.UI
                 // Any stored value other than "letters" counts as the non-letter choice, so only
                 // one card is ever marked on.
                 var on = (_ctx.Nm.IssueFirstCon == "letters") == (key == "letters");
-                cons.Add(Choice(Nrn.ConWords[i] == "Carry On the Letters" ? "Carry On" : Nrn.ConWords[i], card, on,
-                    (nm, kp) => nm.IssueFirstCon = key, "construction", Nrn.ConSheets(key)));
+                cons.Add(Choice(NumbersAndRevisions.ConWords[i] == "Carry On the Letters" ? "Carry On" : NumbersAndRevisions.ConWords[i], card, on,
+                    (nm, kp) => nm.IssueFirstCon = key, "construction", NumbersAndRevisions.ConSheets(key)));
             }
             var bodyB = new StackPanel();
             bodyB.Children.Add(Row(2, cons.ToArray()));
@@ -265,9 +265,9 @@ namespace LandscapeSuite.UI
                     TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
                     Foreground = Brushes.White, MaxWidth = 130
                 };
-                cards.Add(Choice(Nrn.NameCards[k], word, ready == k,
+                cards.Add(Choice(NumbersAndRevisions.NameCards[k], word, ready == k,
                     (nm, kp) => nm.IssuePattern = IssueNamePicks.StoreFor(k), "name",
-                    "Hovering " + Nrn.NameCards[k] + ": the PDF's name."));
+                    "Hovering " + NumbersAndRevisions.NameCards[k] + ": the PDF's name."));
             }
             var body = new StackPanel();
             body.Children.Add(Row(3, cards.ToArray()));

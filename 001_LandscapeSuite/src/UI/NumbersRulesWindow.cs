@@ -253,11 +253,11 @@ namespace LandscapeSuite.UI
         // The rules as they stood when opened.
         private IssueName.Rules RulesStart() { return RulesOf(_start); }
         // every name-related NRN difference vs the office
-        private List<Nrn.Differ> Differs()
+        private List<NumbersAndRevisions.Differ> Differs()
         {
-            return _office == null ? new List<Nrn.Differ>() : Nrn.Differs(_ctx.Nm, _office.Nm);
+            return _office == null ? new List<NumbersAndRevisions.Differ>() : NumbersAndRevisions.Differs(_ctx.Nm, _office.Nm);
         }
-        private Nrn.Differ DifferOn(string row)
+        private NumbersAndRevisions.Differ DifferOn(string row)
         {
             // Null when the row matches the office or when there are no office rules.
             return Differs().FirstOrDefault(d => d.Row == row);
@@ -293,10 +293,10 @@ namespace LandscapeSuite.UI
             // the baseline for every later call.
             var sh = SheetSet.CopyNaming(_start);
             var n2 = SheetSet.CopyNaming(_ctx.Nm);
-            // Nrn.Changes always sees equal Typed values on both sides, so an edit to the manual
+            // NumbersAndRevisions.Changes always sees equal Typed values on both sides, so an edit to the manual
             // title-number box never lists as a change here.
-            n2.Typed = sh.Typed;               // Nrn never owns the manual title-number box
-            var ch = Nrn.Changes(sh, n2, RulesStart(), RulesNow());
+            n2.Typed = sh.Typed;               // NumbersAndRevisions never owns the manual title-number box
+            var ch = NumbersAndRevisions.Changes(sh, n2, RulesStart(), RulesNow());
             if (WordsChanged(_start, _ctx.Nm)) ch.Add("Each Sheet's Title");
             if (_kp.Paper != _kpSaved.Paper) ch.Add("Paper " + _kp.Paper);
             if (SetMade.Portrait(_kp) != SetMade.Portrait(_kpSaved)) ch.Add(SetMade.Portrait(_kp) ? "Portrait" : "Landscape");
@@ -310,7 +310,7 @@ namespace LandscapeSuite.UI
             // the next-issue change counts only on this page's own save
             if (HandPurpose == null)
             {
-                string np = Nrn.NextIssueChange(_purposeStart, _purpose);
+                string np = NumbersAndRevisions.NextIssueChange(_purposeStart, _purpose);
                 if (np.Length > 0) ch.Add(np);
             }
             return ch;

@@ -1449,7 +1449,7 @@ namespace LandscapeSuite.UI
             var rows = new StackPanel();
             string number = t.Number.Length > 0
                 ? t.Number + (t.Typed ? " · Typed by Hand" : "")
-                : (t.NoNumber.Length > 0 ? t.NoNumber : "No number yet") + (_nm != null && _nm.ByHand ? " · " + Nrn.HowWords[1] : "");
+                : (t.NoNumber.Length > 0 ? t.NoNumber : "No number yet") + (_nm != null && _nm.ByHand ? " · " + NumbersAndRevisions.HowWords[1] : "");
             rows.Children.Add(PageRow("Its Number", number, t.Number.Length == 0, true, a => NumberMenu(t, a)));
             string title = t.Title + (t.TitleTyped ? " · Title Typed by Hand" : " · from The Title");
             rows.Children.Add(PageRow("Its Title", title, t.TitleTyped, false, a => TitleMenu(t, a)));
@@ -1980,7 +1980,7 @@ namespace LandscapeSuite.UI
                 // the hand-typing words.
                 if (t.Number.Length > 0) { number = t.Number; break; }
             }
-            if (_nm != null && _nm.ByHand) number = Nrn.HowWords[1];
+            if (_nm != null && _nm.ByHand) number = NumbersAndRevisions.HowWords[1];
             rows.Add(new[] { "The Sheet Number", number.Length > 0 ? number : "No number yet", "num", "its own window" });
             string title = "";
             foreach (Tile t in _tiles)
@@ -2004,7 +2004,7 @@ namespace LandscapeSuite.UI
             rows.Add(new[] { "New Sheet Files Start From", template.Length > 0 ? Path.GetFileName(template) : "Not set yet", "tpl", "" });
             string letters = _nm != null && _nm.Letters == "set" ? "The Whole Set One Letter" : "Each Sheet Its Own";
             string called = "";
-            try { called = Nrn.CalledWords(_nm != null ? _nm.IssuePattern : ""); }
+            try { called = NumbersAndRevisions.CalledWords(_nm != null ? _nm.IssuePattern : ""); }
             catch { called = ""; }
             rows.Add(new[] { "Revisions and the Issue's Name", letters + (called.Length > 0 ? " · " + called : ""), "issue", "" });
             return rows;

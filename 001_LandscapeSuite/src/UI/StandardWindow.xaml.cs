@@ -1569,7 +1569,7 @@ namespace LandscapeSuite.UI
             _statusWordsStored = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Stored and edited copies start out the same, so nothing waits until a box is typed
             // in.
-            foreach (string[] p in IssueName.Purposes) _statusWordsStored[p[0]] = Nrn.StatusWords(rules, p[0]);
+            foreach (string[] p in IssueName.Purposes) _statusWordsStored[p[0]] = NumbersAndRevisions.StatusWords(rules, p[0]);
             _statusCodeStored = rules.Code;
             _statusWords = new Dictionary<string, string>(_statusWordsStored, StringComparer.OrdinalIgnoreCase);
             _statusCode = rules.Code;
@@ -1616,7 +1616,7 @@ namespace LandscapeSuite.UI
                 // A project only shows its words here; its own window is where they are edited.
                 if (_project && current != null)
                 {
-                    string words = Nrn.StatusWords(current, purpose);
+                    string words = NumbersAndRevisions.StatusWords(current, purpose);
                     string office;
                     _statusWordsStored.TryGetValue(purpose, out office);
                     bool differs = !string.Equals(words, office ?? "", StringComparison.Ordinal);

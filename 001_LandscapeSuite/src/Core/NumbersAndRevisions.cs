@@ -8,7 +8,7 @@ namespace LandscapeSuite.Core
     // The Numbers and Revisions page: the pure rules behind its pages, rows,
     // letter menu and table.
     // ════════════════════════════════════════════════════════════════════════════
-    public static class Nrn
+    public static class NumbersAndRevisions
     {
         // ── The window ──
         public const string Title = "Numbers and Revisions";
