@@ -75,7 +75,7 @@ namespace LandscapeSuite.Core
                 if (f.StartsWith("LandscapeSuite.UI.SuitePalette.<", StringComparison.Ordinal)) continue;
                 if (f.StartsWith("LandscapeSuite.UI.SuitePalette+<", StringComparison.Ordinal)) continue;
                 // Frames inside UndoGroup are the wrapper dressing every group — the guard's own
-                // Abort() lock (#010's) is its very next frame and it says nothing but that. Dropped
+                // Abort() lock is its very next frame and it says nothing but that. Dropped
                 // only from the head of a stack: once a real caller is named, the rest stays.
                 if (n == 0 && f.StartsWith("LandscapeSuite.Core.UndoGroup.", StringComparison.Ordinal)) continue;
                 if (sb.Length > 0) sb.Append(" < ");

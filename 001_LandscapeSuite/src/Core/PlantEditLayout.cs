@@ -11,7 +11,7 @@ namespace LandscapeSuite.Core
     /// What the Library plant card is MADE of, in one place — the one arrangement the
     /// editor shows and the editor edits.
     ///
-    /// THE RULE (ASK.md, 2026-08-12): five things make a plant — its SHELF, its BOTANICAL
+    /// THE RULE: five things make a plant — its SHELF, its BOTANICAL
     /// NAME, what PEOPLE CALL IT, its Arabic name, and its PHOTOGRAPH. They go FIRST, and
     /// they are never hidden. Everything else is useful but optional, and is permitted to
     /// be thorough: using the card should leave it MORE complete than it found it, not
@@ -21,12 +21,12 @@ namespace LandscapeSuite.Core
     /// BASIC = the section screens' `Basic_Rows` plus the whole Essentials screen.
     /// ADVANCED = the section detail screens.
     ///
-    /// NEVER change a value quietly (ASK.md rule 2026-06-05, S02 §2.5): a Field left
+    /// NEVER change a value quietly: a Field left
     /// untouched writes back exactly what `PlantFields` read.
     /// </summary>
     public static class PlantEditLayout
     {
-        // ---- the three doors the editor opens by (item 10) -------------
+        // ---- the three doors the editor opens by -------------
 
         // The two keys the store keeps a card's size and its planting density under, OUTSIDE
         // `PlantFields.All` — so here they are written down once, and the keyword rule in
@@ -49,9 +49,9 @@ namespace LandscapeSuite.Core
         // A screen is one place in the editor. Every screen's Fields are NOT editable
         // anywhere else: a Field has one place in the card. `Tiered` screens are the
         // ones the Basic/Advanced listing governs (The Essentials is not a tier of
-        // anything). `Subs` are the sections under a section (item 15): in Basic the
+        // anything). `Subs` are the sections under a section: in Basic the
         // door shows section by section with none of their contents — Basic is the
-        // section-level view (item 21). `Parent` is the other way round, set by the
+        // section-level view. `Parent` is the other way round, set by the
         // two lists below, so a ledger can be entered from anywhere.
         public sealed class Screen
         {
@@ -288,7 +288,7 @@ namespace LandscapeSuite.Core
         public const string TouchingNote = "Crowns just meet at the installation spread, else the mature spread. The count is what fits.";
         public const string ByNumberNote = "How many you plant per square metre: a bed drawn as plants, a fill and the schedule count by it.";
 
-        // ---- the data-entry rules in one place (item 10) ----------
+        // ---- the data-entry rules in one place ----------
 
         // A short list of words is checkable on one screen; past this a screen of toggles
         // loses its own place, and finding it is typing, not scrolling. A DETAIL, not a
@@ -306,7 +306,7 @@ namespace LandscapeSuite.Core
         // (NOTICE's last line): the door CANNOT save a plant without one.
         public const string NeedsAName = "A plant needs a genus and a species.";
 
-        // ---- The plant card, as its own pages (item 10) ----
+        // ---- The plant card, as its own pages ----
 
         // Where the editor lists its rows and tells each door's failures, held in one place: a
         // face that quietly kept its own list of the editor's rows would change when a row was
@@ -322,8 +322,8 @@ namespace LandscapeSuite.Core
             return f == null ? (id ?? "") : TitleCase.Of(f.Label);
         }
 
-        // The field a row id shows — Field_For_Row's one reader, shared (item 10). The two
-        // fields the library keeps OUTSIDE PlantFields.All answer first, by NAME (item 6): the
+        // The field a row id shows — Field_For_Row's one reader, shared. The two
+        // fields the library keeps OUTSIDE PlantFields.All answer first, by NAME: the
         // keyword classifier below neither finds one nor owns the rule for the other two, and
         // putting the decision there would be matching entry-room rows by keyword.
         public static PlantFields.Field FieldOf(string id)
@@ -363,7 +363,7 @@ namespace LandscapeSuite.Core
         // two words the card's reading and its editor use — what the field is SHOWN
         // in, and the small word after the number — so the figure beside them and
         // the field state the same unit. The unit still has to be NAMED: a figure in
-        // metres and one in feet look exactly alike. LP4 may not break; §B5.
+        // metres and one in feet look exactly alike.
         public static string UnitOf(string key, string unit)
         {
             if (string.Equals(key, PlantsPerM2.Key, StringComparison.Ordinal)) return "/m²";
@@ -385,13 +385,13 @@ namespace LandscapeSuite.Core
         public static string TouchingFigure(System.Collections.Generic.IDictionary<string, string> props)
         {
             PlantDensity.Reading r = PlantDensity.FromCrown(props);
-            // A number the card never had is NOT a density (item 24): claiming it as one is
+            // A number the card never had is NOT a density: claiming it as one is
             // the fabrication the item forbids.
             return r.Known ? PlantDensity.Approx(r.PerM2) + " /m² from the crown" : "No spread to work it out from";
         }
 
         // Whether a name is one the add/import path is yours to answer — the two a library
-        // plant is made of (ASK.md 2027-01-15): what one IS, and where one came from.
+        // plant is made of: what one IS, and where one came from.
         // (Extended 2026-08-12 to the four the catalogue's writer names: the shipped
         // library was published unsized, and a library file the writer cannot make merit
         // imports beside the bundled one, not instead of it.)
@@ -401,7 +401,7 @@ namespace LandscapeSuite.Core
         }
 
         // The words a row's control offers: the field's own vocab, or the two seasons
-        // the card's seasons row is restricted to (item 21). de62a37 wired this in as
+        // the card's seasons row is restricted to. de62a37 wired this in as
         // the Basic-screen filter; the tiering rewrite (c388cc4) rebuilt the screens
         // without it, so the card's season fields offered EVERY season word again.
         public static string[] VocabOf(PlantFields.Field f)
@@ -412,7 +412,7 @@ namespace LandscapeSuite.Core
             return f.Vocab ?? new string[0];
         }
 
-        // Which kinds take several words at once (S02 §1.3): a seasons row, and every
+        // Which kinds take several words at once: a seasons row, and every
         // multiword vocab.
         public static bool MultiOf(PlantFields.Field f)
         {
@@ -422,11 +422,11 @@ namespace LandscapeSuite.Core
             return f.Multi;
         }
 
-        // ---- the Library card's own fields (ASK.md 2027-01-15, S02 item 10) ----
+        // ---- the Library card's own fields ----
         public static PlantEditControl ControlOf(string id)
         {
             // The card's own rows, first: a Field's kind says what a COLUMN is, and the card
-            // reads several columns as one number, so only the id knows (item 10).
+            // reads several columns as one number, so only the id knows.
             if (id != null && RangeKeys.ContainsKey(id)) return PlantEditControl.Range;
             if (id == RowShelf) return PlantEditControl.Shelf;
             if (id == RowPhotos) return PlantEditControl.Photos;
@@ -443,7 +443,7 @@ namespace LandscapeSuite.Core
                 case PlantFields.Kind.Seasons: return PlantEditControl.Pills;
                 case PlantFields.Kind.Hidden: return PlantEditControl.None;
             }
-            // Water is its own control (item 20): four vocab words, but the LOOKUP beside
+            // Water is its own control: four vocab words, but the LOOKUP beside
             // the stored words — so a plant's water is one pick, not two.
             if (f.Key == "water_group") return PlantEditControl.WaterGroup;
             // A long list is a pick; among them the colours keep their swatch line.
@@ -459,10 +459,10 @@ namespace LandscapeSuite.Core
         // Past FindOver words, a list is found by typing rather than scrolled.
         public static bool TypeToFind(int words) { return words > PlantEditLayout.FindOver; }
 
-        // ---- the rail and the sub-rails (item 10) ----
+        // ---- the rail and the sub-rails ----
 
         // The screens in the order the rail lists them. The design never shows a ledger
-        // screen to someone looking from the Add door (ASK.md 2027-01-15), and an
+        // screen to someone looking from the Add door, and an
         // Add-room plant has no project for a Custom Property to be a column of — only
         // the Library and the Library Project doors get the five above.
         public static List<Screen> Rail(PlantEditDoor door)
@@ -488,7 +488,7 @@ namespace LandscapeSuite.Core
             return list;
         }
 
-        // The rows one picked section SCREEN shows (item 21): the rest is two doors
+        // The rows one picked section SCREEN shows: the rest is two doors
         // away, under the section and then under Advanced.
         public static List<string> RowsOf(Screen s, bool advanced, PlantEditDoor door)
         {
@@ -500,7 +500,7 @@ namespace LandscapeSuite.Core
         }
 
         // The screens the view can be on, left to right down the two rails, including
-        // the Add door's one (ASK.md 2027-01-15, item 10) — used by the tests to
+        // the Add door's one — used by the tests to
         // prove every screen is VIEWED.
         public static List<string> FlatOrder(PlantEditDoor door, bool advanced)
         {
@@ -525,8 +525,8 @@ namespace LandscapeSuite.Core
             return null;
         }
 
-        // The line that says what the Advanced door adds on a section (ASK.md 2027-01-15,
-        // item15): MORE rows and the DETAIL screens BELOW it — never a duplicate of a door
+        // The line that says what the Advanced door adds on a section:
+        // MORE rows and the DETAIL screens BELOW it — never a duplicate of a door
         // that is already open. "the leaf and the fruit" said double on a screen whose
         // leaf rows are already showing, and the same screen named what is one door away
         // ("spread, root, form, and so on"): one list, placed at one door.
@@ -549,7 +549,7 @@ namespace LandscapeSuite.Core
             return line + ".";
         }
 
-        // How many Fields there are in all, for the door's own count (item 10): the
+        // How many Fields there are in all, for the door's own count: the
         // section parts in full, the photo row counted as its four slots.
         public static int EveryFieldCount(PlantEditDoor door)
         {
@@ -565,14 +565,14 @@ namespace LandscapeSuite.Core
             return n;
         }
 
-        // The word the door shows for its own count (item 10).
+        // The word the door shows for its own count.
         public static string ShowLine(bool everyField, int count)
         {
             if (!everyField) return "Basics: the fields most plants need. Every Field adds the rest and four detail pages.";
             return "Every Field: all " + count + ", with The Leaf, Flowers, Fruit and Care under their sections.";
         }
 
-        // A ledger screen's title (S02 item 10). The five the card is tiered into
+        // A ledger screen's title. The five the card is tiered into
         // read better as the grouping the card always had; the rest keep their
         // own names.
         public static string LedgerTitle(string screenId)
@@ -595,15 +595,14 @@ namespace LandscapeSuite.Core
         }
 
         // The line under a section's title: how many rows it holds, and where the
-        // answers live — every Field is on The Essentials' rows until Advanced
-        // (S02 items 10 and 19).
+        // answers live — every Field is on The Essentials' rows until Advanced.
         public static string LedgerSub(int rows, bool allInBasics)
         {
             // For example, (1, false) gives "1 row" and (3, true) gives "3 rows · all in Basics".
             return rows + (rows == 1 ? " row" : " rows") + (allInBasics ? " · all in Basics" : "");
         }
 
-        // The footer placements (item 10): a sub is not in the tiers below it, so it
+        // The footer placements: a sub is not in the tiers below it, so it
         // reads against its PARENT's place — entered from the door it has a Back, and
         // an Advanced page a ‹ this section; neither means it changes anyone else.
         public static string LedgerNext(string prev, string next, bool doorOpen)
@@ -616,7 +615,7 @@ namespace LandscapeSuite.Core
             return "‹ " + prev + (tail.Length > 0 ? " · " + tail : "");
         }
 
-        // The per-door footer line for the open door's own page (item 10): every
+        // The per-door footer line for the open door's own page: every
         // screen of one door reads the same page in the same order, so the line
         // survives a Next from the last screen. Entering the page does not open the
         // control (2027-08-12); a miss on a door that leaves on a pick says so.
@@ -633,7 +632,7 @@ namespace LandscapeSuite.Core
 
         // The words the picker should tell a door that was shut without a value,
         // from the words the page would have offered — never a fixed list, so a
-        // vocabulary can change without this noticing (item 10).
+        // vocabulary can change without this noticing.
         public static string NonePicked(IList<string> words)
         {
             if (words == null || words.Count == 0) return "none picked";
@@ -645,7 +644,7 @@ namespace LandscapeSuite.Core
         }
 
         // The months a plant is in flower or fruit, said the way the plant's own label
-        // opens (item 22). The STORED string stays flowering regions (a Library plant
+        // opens. The STORED string stays flowering regions (a Library plant
         // carries none: PlantCardMonths), so this picks them up only where a card has
         // them — a plant WITH regions keeps the Bloom/Fruit rows among the ones above it.
         public static string MonthsWord(System.Collections.Generic.IEnumerable<int> months)
@@ -689,7 +688,7 @@ namespace LandscapeSuite.Core
             return f != null && (f.Kind == PlantFields.Kind.Long || id == "soil") ? "not set · a sentence or two" : "not set";
         }
 
-        // Two lines ahead of the wrap on a FULL screen (item 10): the prose fields a
+        // Two lines ahead of the wrap on a FULL screen: the prose fields a
         // card's essentials are made of as much as the photo is, read once a year and
         // cramped into one line there.
         public static bool TwoLines(string id)
@@ -706,7 +705,7 @@ namespace LandscapeSuite.Core
             }
         }
 
-        // ---- the editable fields (item 21) -------------
+        // ---- the editable fields -------------
         public static List<string> EditableKeys()
         {
             List<string> keys = new List<string>();
@@ -742,7 +741,7 @@ namespace LandscapeSuite.Core
 
         // The unit a range is FIELD-ENTERED in depends on which one: a dimension is
         // whatever the Library says (Settings → Units), but the root's depth is
-        // stored in METRES with nothing said about it, and stays there (item 14).
+        // stored in METRES with nothing said about it, and stays there.
         public static string RangeText(string min, string max, string word, string unit)
         {
             // A metric library shows the stored metres as they are. Any other unit converts both
@@ -756,7 +755,7 @@ namespace LandscapeSuite.Core
             return RangeText(r.Min, r.Max, r.Word, unit);
         }
 
-        // What the user wrote, stored in the ONE system (item 6): a figure drawn with
+        // What the user wrote, stored in the ONE system: a figure drawn with
         // the tape is NEVER written back over a card on its own.
         public static Range ParseRange(string text, string unit)
         {
@@ -825,7 +824,7 @@ namespace LandscapeSuite.Core
             return false;
         }
 
-        // ---- ONE system (item 6, and why the Settings' word is NOT this hint) ----
+        // ---- ONE system (and why the Settings' word is NOT this hint) ----
 
         // The same rule the vocabularies answer, and the same reason: a card saved
         // without one figure is the difference between a number that means something
@@ -838,7 +837,7 @@ namespace LandscapeSuite.Core
             return string.Equals(t, RangeText(stored).Trim(), StringComparison.Ordinal) ? stored : ParseRange(t);
         }
 
-        // "8", "96in–8ft", "1 1/2"–7": a FIGURE THE USER GAVE, in the unit they set (item 14).
+        // "8", "96in–8ft", "1 1/2"–7": a FIGURE THE USER GAVE, in the unit they set.
         // Only an imperial unit reaches here — in a metric library the field keeps its parse,
         // and a figure the card already holds is answered before this is asked (`WriteRange`),
         // so nothing is converted twice.
@@ -882,7 +881,7 @@ namespace LandscapeSuite.Core
             return RootDepthOk(text);
         }
 
-        // ---- THE rules, ONE place (item 10) -------------------------
+        // ---- THE rules, ONE place -------------------------
         public static bool RootDepthOk(string text)
         {
             string t = (text ?? "").Trim();
@@ -931,7 +930,7 @@ namespace LandscapeSuite.Core
         // ---- SPLIT/JOIN: the card's comma-joined text, the VOCABULARY'S words ----
 
         // A multiword card is stored as comma-joined TEXT carrying the vocabulary's own words,
-        // paired facets folded as "a/b" (ASK.md 2027-01-16 — the two are ONE improvement).
+        // paired facets folded as "a/b".
         public static List<string> SplitWords(string stored, IList<string> vocab)
         {
             List<string> words = new List<string>();
@@ -975,12 +974,11 @@ namespace LandscapeSuite.Core
             return PlantFields.Join((words ?? new string[0]).Where(w => onl.Any(x => string.Equals(x, w, StringComparison.OrdinalIgnoreCase))));
         }
 
-        // ---- WATER: the stored group or the rule (item 20) ----
+        // ---- WATER: the stored group or the rule ----
 
-        // The group the page SHOWS (item 20): the stored group, else the rule's. A rule the
+        // The group the page SHOWS: the stored group, else the rule's. A rule the
         // page cannot name answers the WORD THE PAGE NAMES (`Groups` and `ByWords`), never
-        // a string of its own that a vocabulary could change (§B17 bites where a second copy
-        // survives); and none at all names the OS's own checkbox ∪ rule, which says plainly
+        // a string of its own that a vocabulary could change; and none at all names the OS's own checkbox ∪ rule, which says plainly
         // that this plant's group is not chosen.
         public struct WaterState { public string Label; public bool ByRule, Yours; }
         public static WaterState Water(string stored, string ruleLabel)
@@ -1014,7 +1012,7 @@ namespace LandscapeSuite.Core
             return "From the shelf" + (byHeight ? " and the mature height" : "") + ", by the water group rule. Change it only when the rule is wrong for this plant.";
         }
 
-        // ---- THE GENUS AND THE PUBLIC NAME: THE NAME HOLDS THE UNIQUENESS (ASK.md 2027-08-12) ----
+        // ---- THE GENUS AND THE PUBLIC NAME: THE NAME HOLDS THE UNIQUENESS ----
 
         // Three answers, three colours: nothing yet, free, taken (the caller holds the lookup).
         public enum NameState { Off, Free, Taken }
@@ -1022,7 +1020,7 @@ namespace LandscapeSuite.Core
         // `exists` is the caller's lookup of a name on a shelf (`LibraryPlant.ExistsOnShelf`)
         // and may throw in a trial run, so a lookup that failed is treated as a name that
         // was never there: the Figure's drawing and the OS's record never take back a word
-        // they are wrong, and §B4 says which place failed.
+        // they are wrong.
         public static NameState CheckName(string genus, string species, string shelfId, Func<string, string, bool> exists)
         {
             string name = PlantFields.ComposeName(genus, species);
@@ -1046,7 +1044,7 @@ namespace LandscapeSuite.Core
         }
 
         // Three essentials the user has given, of four. The rule's own sentence: what is NOT
-        // set is said with the rule's own word, not as a hole in the arithmetic (item 15).
+        // set is said with the rule's own word, not as a hole in the arithmetic.
         public static int EssentialsFilled(bool shelf, string genus, string species, string commonName, bool photo)
         {
             int n = 0;
@@ -1097,7 +1095,7 @@ namespace LandscapeSuite.Core
             return null;
         }
 
-        // Every text these screens show, for the glossary test (S02 item 10). The
+        // Every text these screens show, for the glossary test. The
         // screens are clamped at their own line width, so the strings are the
         // contract: an unlisted line on a screen is a test failure, not a scar
         // somebody spots two windows away (rule 2026-06-05).
@@ -1147,8 +1145,8 @@ namespace LandscapeSuite.Core
         /// </summary>
         public static readonly string[] SpacingWords = new[] { "By Number", "Touching" };
 
-        // ----- no source in what the user is SHOWN (ASK.md 2027-08-12, 2027-01-16) -
-        // The bottom line's own four field names were §2.5's: it tells the user what a
+        // ----- no source in what the user is SHOWN -
+        // The bottom line's own four field names: it tells the user what a
         // selection IS, not what it came from.
         public static readonly string[][] WindScenes = new[]
         {
@@ -1159,9 +1157,8 @@ namespace LandscapeSuite.Core
 
         // ---- APPROVAL: THE SOURCE WORDS THE CARD NEVER SHOWS ----
 
-        // The words this card must never show (item 12): the book, the taxonomy, the
-        // catalogue column — which are GAMEKEEPING, not anything the card has to say
-        // (§2.5).
+        // The words this card must never show: the book, the taxonomy, the
+        // catalogue column — which are GAMEKEEPING, not anything the card has to say.
         public static readonly string[] SourceWords = new[] { "book", "AUB", "taxonomy", "Figure 6", "source", "guidebook", "Al-Azhar", "Ben-Salem", "landscapeplants" };
 
         // The distinct source words a piece of screen text mentions, in first-listed

@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace LandscapeSuite.Core
 {
-    /// <summary>The line the menu queued (§93.6) is not the line the document starts.</summary>
+    /// <summary>The line the menu queued is not the line the document starts.</summary>
     public static class QueuedCommand
     {
         /// <summary>Ticks with no further start after which the line is the document's.</summary>

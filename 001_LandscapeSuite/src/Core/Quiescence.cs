@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace LandscapeSuite.Core
 {
-    /// <summary>When the suite may act on a live AutoCAD — the one place that knows (§3.29.1).</summary>
+    /// <summary>When the suite may act on a live AutoCAD — the one place that knows.</summary>
     public static class Quiescence
     {
         /// <summary>True while the suite may not act on the active drawing: there is none, it cannot be read, a transaction is open, or a command not the suite's own is running.</summary>
@@ -23,7 +23,7 @@ namespace LandscapeSuite.Core
             catch { return true; /* no drawing to ask is no place to do it in */ }
         }
 
-        /// <summary>The door's clause over the gate's answer (§109.4), pure: not busy, or a door that opens drawings while there is no drawing.</summary>
+        /// <summary>The door's clause over the gate's answer, pure: not busy, or a door that opens drawings while there is no drawing.</summary>
         public static bool DoorMayRun(bool busy, bool noDocument, string door)
         {
             // A door is let through a busy gate only when there is no drawing and it begins with
@@ -48,10 +48,10 @@ namespace LandscapeSuite.Core
             catch { return true; }
         }
 
-        /// <summary>The one place that decides whether a drawing may be touched (§3.29.1, §85.8).</summary>
+        /// <summary>The one place that decides whether a drawing may be touched.</summary>
         public static bool Usable(Document d) { return WhyNotUsable(d) == null; }
 
-        /// <summary>Why a drawing may not be touched (§85.8), pure; null when it may.</summary>
+        /// <summary>Why a drawing may not be touched, pure; null when it may.</summary>
         public static string UsableFor(bool isNull, bool disposed, bool quitting, bool closing,
             bool inManager, bool dbNull, bool dbDisposed, bool isActive, bool workingIsOwn)
         {
@@ -70,7 +70,7 @@ namespace LandscapeSuite.Core
             return null;
         }
 
-        /// <summary>Reads the live drawing's answers (§84.2, §85.8) and hands them to <see cref="UsableFor"/>: the door is shut while
+        /// <summary>Reads the live drawing's answers and hands them to <see cref="UsableFor"/>: the door is shut while
         /// AutoCAD is quitting, the drawing is closing, or it is no longer among the open drawings.</summary>
         public static string WhyNotUsable(Document d)
         {
@@ -115,7 +115,7 @@ namespace LandscapeSuite.Core
 
         private static readonly List<Document> _closing = new List<Document>();
 
-        /// <summary>Hooks what the drawing knows of itself (§93.18): a document's own destroying signal, and AutoCAD's quit through the preview gate.</summary>
+        /// <summary>Hooks what the drawing knows of itself: a document's own destroying signal, and AutoCAD's quit through the preview gate.</summary>
         public static void Install()
         {
             // This runs once per process. The flag is set before the attempts, so a hook that
@@ -138,7 +138,7 @@ namespace LandscapeSuite.Core
             catch (Exception ex) { Fault.Note("Quiescence — closing drawings are not watched; the open-drawing test still stands", ex); }
         }
 
-        /// <summary>True when one of the suite's own runs is in progress (§98.9); true also when that cannot be told.</summary>
+        /// <summary>True when one of the suite's own runs is in progress; true also when that cannot be told.</summary>
         public static bool SuiteRunOn()
         {
             try
@@ -156,7 +156,7 @@ namespace LandscapeSuite.Core
         private static bool _closingHooked;
         private static bool _closingPrune;
 
-        /// <summary>Whether a running command may be cancelled for the suite's own work (§93.6): always when none runs, never for
+        /// <summary>Whether a running command may be cancelled for the suite's own work: always when none runs, never for
         /// automatic work, and otherwise only when the command is the suite's own.</summary>
         public static bool MayCancelFor(string commandInProgress, bool automatic)
         {
@@ -168,14 +168,14 @@ namespace LandscapeSuite.Core
             return Ours(cmd);
         }
 
-        /// <summary>True when the running command is the suite's own (LS…) (§93.4).</summary>
+        /// <summary>True when the running command is the suite's own (LS…).</summary>
         public static bool Ours(string cmd)
         {
             // Any command beginning "LS", in any letter case, counts as the suite's own.
             return !string.IsNullOrEmpty(cmd) && cmd.StartsWith("LS", StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>True when the drawing's own line will take orders from outside (§93.6): readable, and not busy.</summary>
+        /// <summary>True when the drawing's own line will take orders from outside: readable, and not busy.</summary>
         public static bool Quiet(Document d)
         {
             try
@@ -188,7 +188,7 @@ namespace LandscapeSuite.Core
             catch { return false; }
         }
 
-        /// <summary>Pure (§93.11): busy while a transaction is open or a command not the suite's own is running.</summary>
+        /// <summary>Pure: busy while a transaction is open or a command not the suite's own is running.</summary>
         public static bool BusyFor(string commandInProgress, bool transactionOpen)
         {
             // An open transaction makes it busy even while the suite's own command runs.

@@ -3,12 +3,12 @@ using LandscapeSuite.Data;
 
 namespace LandscapeSuite.Core
 {
-    /// <summary>The answer to "is this drawing read-only", in one place (§108.8, §38.3): the file may be read-only on the disk,
+    /// <summary>The answer to "is this drawing read-only", in one place: the file may be read-only on the disk,
     /// or the drawing may have been opened read-only here while another seat holds it, and both mean the same thing —
     /// nothing the suite may write here.</summary>
     public static class ReadOnlyDrawing
     {
-        /// <summary>Pure (§38.3): true when either the live drawing or the file behind it is read-only.</summary>
+        /// <summary>Pure: true when either the live drawing or the file behind it is read-only.</summary>
         public static bool Is(bool docReadOnly, string path)
         {
             // The drawing's own flag wins without touching the disk.
@@ -22,7 +22,7 @@ namespace LandscapeSuite.Core
             catch { return false; }
         }
 
-        /// <summary>The line said when a read-only drawing is Added (§3.2, §38.3), naming what to do. Pure.</summary>
+        /// <summary>The line said when a read-only drawing is Added, naming what to do. Pure.</summary>
         public static string AddedLine(string path, string projectCode)
         {
             string file;
@@ -34,7 +34,7 @@ namespace LandscapeSuite.Core
                 + "Nothing is written into it. If it moves, Add it again.";
         }
 
-        /// <summary>The line said when a read-only file carrying another project's stamp cannot be moved (§3.2). Pure.</summary>
+        /// <summary>The line said when a read-only file carrying another project's stamp cannot be moved. Pure.</summary>
         public static string CannotMoveLine(string path, string owner)
         {
             string file;

@@ -7,14 +7,14 @@ using LandscapeSuite.Data;
 
 namespace LandscapeSuite.Core
 {
-    /// <summary>The gate on writing INTO a drawing (§108.1, §38.3): a drawing open read-only here, or whose file is marked
+    /// <summary>The gate on writing INTO a drawing: a drawing open read-only here, or whose file is marked
     /// read-only, is never written by the suite's own wish, and the refusal is said once rather than silently.</summary>
     public static class ReadOnlyGate
     {
-        /// <summary>Pure (§108.4): a drawing open read-only or whose file is marked read-only is written nowhere here.</summary>
+        /// <summary>Pure: a drawing open read-only or whose file is marked read-only is written nowhere here.</summary>
         public static bool MayWrite(bool docReadOnly, bool fileReadOnly) { return !docReadOnly && !fileReadOnly; }
 
-        /// <summary>Pure: the named, copyable line for a held drawing (§108.1), or null when it may be written.</summary>
+        /// <summary>Pure: the named, copyable line for a held drawing, or null when it may be written.</summary>
         public static string HeldLine(string what, string path, bool docReadOnly, bool fileReadOnly)
         {
             // A writable drawing draws no line. Callers take null as "nothing to say".
@@ -29,7 +29,7 @@ namespace LandscapeSuite.Core
                 + "and nothing the suite does by itself writes into it.";
         }
 
-        /// <summary>The live drawing's own word (§108.2): neither open read-only nor with a read-only file. No drawing may not be written.</summary>
+        /// <summary>The live drawing's own word: neither open read-only nor with a read-only file. No drawing may not be written.</summary>
         public static bool MayWrite(Document doc)
         {
             // No drawing is never writable.
@@ -48,7 +48,7 @@ namespace LandscapeSuite.Core
             return MayWrite(false, FileReadOnly(path));
         }
 
-        /// <summary>MayWrite for the drawing the man is looking at (§3.19.2): refused when no drawing is open or it is read-only.</summary>
+        /// <summary>MayWrite for the drawing the man is looking at: refused when no drawing is open or it is read-only.</summary>
         public static bool MayWriteFront()
         {
             Document doc;
@@ -58,7 +58,7 @@ namespace LandscapeSuite.Core
             return MayWrite(doc);
         }
 
-        /// <summary>MayWriteFront with the line its refusal draws, named for the thing held (§108.1).</summary>
+        /// <summary>MayWriteFront with the line its refusal draws, named for the thing held.</summary>
         public static bool MayWriteFront(string what)
         {
             Document doc;
@@ -67,7 +67,7 @@ namespace LandscapeSuite.Core
             return MayWrite(doc, what);
         }
 
-        /// <summary>MayWrite with the line the fix answers with when it refuses (§108.1) — noted when the drawing is held.</summary>
+        /// <summary>MayWrite with the line the fix answers with when it refuses — noted when the drawing is held.</summary>
         public static bool MayWrite(Document doc, string what)
         {
             if (doc == null) return false;
@@ -83,7 +83,7 @@ namespace LandscapeSuite.Core
             return false;
         }
 
-        /// <summary>MayWrite for a database (§108.1): the open drawing owning it decides; a database no open drawing owns may be written.</summary>
+        /// <summary>MayWrite for a database: the open drawing owning it decides; a database no open drawing owns may be written.</summary>
         public static bool MayWrite(Database db)
         {
             if (db == null) return false;
@@ -95,10 +95,10 @@ namespace LandscapeSuite.Core
             return doc == null || MayWrite(doc);
         }
 
-        /// <summary>Pure (§108.5, §78.11): the project-level restatement of MayWrite — facts of a drawing the man may not write into are not recorded.</summary>
+        /// <summary>Pure: the project-level restatement of MayWrite — facts of a drawing the man may not write into are not recorded.</summary>
         public static bool MayRecordFacts(bool docReadOnly, bool fileReadOnly) { return MayWrite(docReadOnly, fileReadOnly); }
 
-        /// <summary>Pure (§108.5, §78.11): the refusal line for a resolver that must not record what it found into the project.
+        /// <summary>Pure: the refusal line for a resolver that must not record what it found into the project.
         /// Null when the record may be made.</summary>
         public static string FactsHeldLine(string what, string path, bool docReadOnly, bool fileReadOnly)
         {
@@ -112,7 +112,7 @@ namespace LandscapeSuite.Core
                 + "so a state it can never save is never written into the project file; the facts its holder recorded stand.";
         }
 
-        /// <summary>Whether a drawing's facts may be recorded in the project (§108.5, §78.11): the project must be writable and the
+        /// <summary>Whether a drawing's facts may be recorded in the project: the project must be writable and the
         /// drawing too; the refusal is noted. No drawing is refused.</summary>
         public static bool MayRecordFacts(Document doc, string what)
         {
@@ -139,7 +139,7 @@ namespace LandscapeSuite.Core
             return doc == null || MayRecordFacts(doc, what);
         }
 
-        /// <summary>By location (§108.5, §3.21): a drawing identified only by its path is judged by the open drawing at that path,
+        /// <summary>By location: a drawing identified only by its path is judged by the open drawing at that path,
         /// if any. No path to consult is not evidence against one.</summary>
         public static bool MayRecordFacts(string path, string what)
         {
@@ -152,7 +152,7 @@ namespace LandscapeSuite.Core
             catch { return true; /* a state it cannot read is not a fact against a file it can open */ }
         }
 
-        /// <summary>Behind the boundary (§6.6): the open-document lookup for a path.</summary>
+        /// <summary>Behind the boundary: the open-document lookup for a path.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static bool MayRecordFactsOpen(string path, string what)
         {
@@ -160,7 +160,7 @@ namespace LandscapeSuite.Core
             return doc == null || MayRecordFacts(doc, what);
         }
 
-        /// <summary>Boundary (§108.4): whether any open drawing is held read-only here — or, when paths are given, whether one of
+        /// <summary>Boundary: whether any open drawing is held read-only here — or, when paths are given, whether one of
         /// those paths is open and held. Never throws: any failure is false.</summary>
         public static bool AnyHeldOpen(System.Collections.Generic.IEnumerable<string> among = null)
         {
@@ -170,7 +170,7 @@ namespace LandscapeSuite.Core
             catch { return false; /* a host that cannot be asked holds nothing, and the job must go on */ }
         }
 
-        /// <summary>Behind the boundary (§6.6): the document walk.</summary>
+        /// <summary>Behind the boundary: the document walk.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static bool AnyHeldOpenCore(System.Collections.Generic.IEnumerable<string> among)
         {
@@ -193,7 +193,7 @@ namespace LandscapeSuite.Core
             return false;
         }
 
-        /// <summary>The open drawing for a stored path (§108.4), or null.</summary>
+        /// <summary>The open drawing for a stored path, or null.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Document OpenDocOf(string path)
         {
@@ -209,7 +209,7 @@ namespace LandscapeSuite.Core
             return null;
         }
 
-        /// <summary>FactsHeldLine written to the log (§108.5): once per drawing and fix, so a fix reaching the boundary more than
+        /// <summary>FactsHeldLine written to the log: once per drawing and fix, so a fix reaching the boundary more than
         /// once cannot repeat it.</summary>
         public static void NoteFacts(string what, string path, bool docReadOnly, bool fileReadOnly)
         {
@@ -235,7 +235,7 @@ namespace LandscapeSuite.Core
         private static readonly System.Collections.Generic.HashSet<string> _said
             = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>MayWrite's false leg said rather than silent (§108.1): once per drawing and fix, and only where MayWrite would refuse.</summary>
+        /// <summary>MayWrite's false leg said rather than silent: once per drawing and fix, and only where MayWrite would refuse.</summary>
         public static void Note(string what, string path, bool docReadOnly, bool fileReadOnly)
         {
             string line = HeldLine(what, path, docReadOnly, fileReadOnly);

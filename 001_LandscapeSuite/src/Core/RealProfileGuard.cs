@@ -3,7 +3,7 @@ using System.IO;
 
 namespace LandscapeSuite.Core
 {
-    /// <summary>The one thing under a test host that is never allowed to possess the owner's real files (§93.11, §69.1).</summary>
+    /// <summary>The one thing under a test host that is never allowed to possess the owner's real files.</summary>
     /// <remarks>Under any test host an access to the real profile, or to a path outside the test sandbox, FAILS HARD rather than proceeding.</remarks>
     public static class RealProfileGuard
     {
@@ -15,9 +15,9 @@ namespace LandscapeSuite.Core
         /// </summary>
         private static int _host;                        // 0 unknown, 1 host, 2 not a host (re-asked after 5s)
         private static DateTime _hostAt;
-        private static volatile string _okPath;          // memo (§94.5): the last path cleared
+        private static volatile string _okPath;          // memo: the last path cleared
 
-        /// <summary>True when a test host is driving (§101.1): the process is a named test runner, or one of its loaded assemblies
+        /// <summary>True when a test host is driving: the process is a named test runner, or one of its loaded assemblies
         /// is xunit or the suite's own test assembly. Re-asked after 5s while not a host so a runner that finishes loading after
         /// the first ask still counts.</summary>
         public static bool UnderTestHost {
@@ -56,7 +56,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>Whether a path lies under a real profile, against an EXPLICIT profile, temp and sandbox so the assertion is
-        /// testable without the host (§82.4). A path under the sandbox or the machine temp is never the owner's real files.</summary>
+        /// testable without the host. A path under the sandbox or the machine temp is never the owner's real files.</summary>
         public static bool IsRealProfilePath(string path, string profile, string temp, string sandbox)
         {
             // Without a profile to compare against, nothing is judged real.
@@ -66,7 +66,7 @@ namespace LandscapeSuite.Core
             catch { return false; }
             // Sandbox and temp are tested before the profile, so a temp folder lying under the
             // profile is still not real.
-            if (Under(full, sandbox) || Under(full, temp)) return false;   // the host's own sandbox and the machine temp are never the owner's real files (§101.4)
+            if (Under(full, sandbox) || Under(full, temp)) return false;   // the host's own sandbox and the machine temp are never the owner's real files
             return Under(full, profile);
         }
 
@@ -79,7 +79,7 @@ namespace LandscapeSuite.Core
             catch { return false; }
         }
 
-        /// <summary>Whether a path lies under the current user's profile or documents folder (§101.4), outside the sandbox and the machine temp.</summary>
+        /// <summary>Whether a path lies under the current user's profile or documents folder, outside the sandbox and the machine temp.</summary>
         public static bool IsRealProfilePath(string path)
         {
             string profile = null, temp = null;
@@ -91,8 +91,8 @@ namespace LandscapeSuite.Core
             return false;
         }
 
-        /// <summary>True when the path lies under neither the sandbox nor the machine temp (§3.31.2). A path over the local
-        /// administrative share is judged as its drive path (§3.33.7).</summary>
+        /// <summary>True when the path lies under neither the sandbox nor the machine temp. A path over the local
+        /// administrative share is judged as its drive path.</summary>
         public static bool IsOutsideSandbox(string path, string temp, string sandbox)
         {
             if (string.IsNullOrEmpty(path)) return false;
@@ -102,7 +102,7 @@ namespace LandscapeSuite.Core
             return !Under(full, LocalOf(sandbox)) && !Under(full, LocalOf(temp));
         }
 
-        /// <summary>A path expressed over the local administrative share (§3.32.3) as its drive path. Pure.</summary>
+        /// <summary>A path expressed over the local administrative share as its drive path. Pure.</summary>
         internal static string LocalOf(string path)
         {
             if (string.IsNullOrEmpty(path)) return path;
@@ -114,7 +114,7 @@ namespace LandscapeSuite.Core
             return path;
         }
 
-        /// <summary>Pure (§3.31.2): a path a test host may not touch — under a real profile, or outside the sandbox and the machine temp.</summary>
+        /// <summary>Pure: a path a test host may not touch — under a real profile, or outside the sandbox and the machine temp.</summary>
         public static bool RefusedUnderTestHost(string path, string profile, string temp, string sandbox)
         {
             if (string.IsNullOrEmpty(path)) return false;
@@ -122,7 +122,7 @@ namespace LandscapeSuite.Core
             return IsRealProfilePath(path, profile, temp, sandbox) || IsOutsideSandbox(path, temp, sandbox);
         }
 
-        /// <summary>The same question against the current user's folders and the process's sandbox root (§3.31.2).</summary>
+        /// <summary>The same question against the current user's folders and the process's sandbox root.</summary>
         public static bool RefusedUnderTestHost(string path)
         {
             string temp = null;
@@ -130,7 +130,7 @@ namespace LandscapeSuite.Core
             return IsRealProfilePath(path) || IsOutsideSandbox(path, temp, UserFolders.TestRoot);
         }
 
-        /// <summary>Throws under a test host when the path may not be touched (§94.5); the last cleared path is memoised unless the host answer is forced.</summary>
+        /// <summary>Throws under a test host when the path may not be touched; the last cleared path is memoised unless the host answer is forced.</summary>
         public static void Check(string path, string what)
         {
             if (string.IsNullOrEmpty(path)) return;
@@ -145,7 +145,7 @@ namespace LandscapeSuite.Core
             if (!TestForceHost.HasValue) _okPath = path;   // never cache a forced (test) answer as the real host's verdict
         }
 
-        /// <summary>Whether the path would be refused under the current host (§3.31.8); false when that cannot be told.</summary>
+        /// <summary>Whether the path would be refused under the current host; false when that cannot be told.</summary>
         public static bool Refuses(string path)
         {
             // Any failure while asking reads as not refused.
@@ -153,7 +153,7 @@ namespace LandscapeSuite.Core
             catch { return false; }
         }
 
-        /// <summary>The root is about to be resolved (§101.4, §3.31.8): under a test host with no sandbox root this fails hard.
+        /// <summary>The root is about to be resolved: under a test host with no sandbox root this fails hard.
         /// A host answer forced to false lets it pass.</summary>
         public static void CheckRootResolve()
         {

@@ -149,11 +149,11 @@ namespace LandscapeSuite.Core
             var part = SizeSets.IsSet(Size) ? SizeSets.Parts(Size).FirstOrDefault() : Size;
             if (!SizeSets.Chosen(part)) part = "";
             Size = after == SetKind.None ? (part ?? "") : (string.IsNullOrEmpty(part) ? "" : SizeSets.Join(new[] { part }));
-            Pack = null;   // a mix's shares go with the size they were for (v2 §6.8 B)
+            Pack = null;   // a mix's shares go with the size they were for
             AutoFill();
         }
 
-        // Random Length's mix (v2 §6.8 B) — shares are percentages, must sum 100. The summary row reads
+        // Random Length's mix — shares are percentages, must sum 100. The summary row reads
         // "4' 50% + 6' 50%".
         public int[] Pack;
         public void LoadPack(int[] shares)
@@ -178,8 +178,8 @@ namespace LandscapeSuite.Core
                 && (_origPack == null || !Pack.SequenceEqual(_origPack));
         }
 
-        // Random Length: a length reads as a list, so a part that already stands is taken off again
-        // (v1 Decision 11). The mix is one percentage per length (v1 Decision 5); a new length gets an
+        // Random Length: a length reads as a list, so a part that already stands is taken off again.
+        // The mix is one percentage per length; a new length gets an
         // even share and a removed one its share passes out.
         public string ToggleLength(string label)
         {
@@ -191,7 +191,7 @@ namespace LandscapeSuite.Core
             double packMin;
             List<double> others;
             bool range;
-            // A different thickness means different hatching (v1 §14.5): every length of the old list is
+            // A different thickness means different hatching: every length of the old list is
             // left out rather than quietly relabelled.
             if (chosen.Count > 0 && RandomLength.ReadPack(SizeSets.Join(chosen), out thk, out others, out packMin, out range) && Math.Abs(Math.Min(minA, maxA) - thk) > 2)
                 chosen.Clear();
@@ -232,7 +232,7 @@ namespace LandscapeSuite.Core
         public void SetPackShare(int i, int value)
         {
             if (Pack == null || i < 0 || i >= Pack.Length) return;
-            // The variant card has no lock of its own, so a slider is always free (v2 §6.8 B).
+            // The variant card has no lock of its own, so a slider is always free.
             var shares = Pack.Select((s, k) => new MixShare { Id = k.ToString(CultureInfo.InvariantCulture), Share = s }).ToList();
             LayMix.SetShare(shares, i, value);
             Pack = shares.Select(x => x.Share).ToArray();
@@ -365,7 +365,7 @@ namespace LandscapeSuite.Core
             return CountEngine.VariantKeyOf(Size, App, Pat, Fin, ColourSlot());
         }
 
-        // How its part name is written when the part is saved (v3 §14.23). The value read here is the
+        // How its part name is written when the part is saved. The value read here is the
         // field as it stands, never the count key.
         public string Value(string f)
         {
@@ -400,7 +400,7 @@ namespace LandscapeSuite.Core
             return m;
         }
 
-        // A colour pick is remembered by the draft and so is a typed size (v5 §20.4); the dialog is
+        // A colour pick is remembered by the draft and so is a typed size; the dialog is
         // short-lived and they are not. The pack's weights are checked only where the list is one.
         public List<string> Unsaved(IDictionary<string, string> start, bool sizeTyped) { return Unsaved(start, sizeTyped ? "" : null); }
         public List<string> Unsaved(IDictionary<string, string> start, string sizeTyped)
@@ -501,7 +501,7 @@ namespace LandscapeSuite.Core
             // A set size is compared as text with spaces removed, so "70x200" and "70 x 200" read
             // as the same.
             if (f == "size" && (SizeSets.IsSet(Size) || SizeSets.IsSet(orig.Size))) return !string.Equals((Size ?? "").Replace(" ", ""), (orig.Size ?? "").Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
-            // A size is a size of rock. Thickness 1.2cm and 12mm are the same slab (v5 §12, §4.8(a)),
+            // A size is a size of rock. Thickness 1.2cm and 12mm are the same slab,
             // so a taker who retypes it as he reads it has changed nothing.
             if (f == "size")
             {

@@ -6,7 +6,7 @@ using R = LandscapeSuite.Core.LuminaireRebuild;
 namespace LandscapeSuite.Core
 {
     /// <summary>
-    /// The We-ef rebuild (#54). Everything that actually rewrites the folders, re-aims the
+    /// The We-ef rebuild. Everything that actually rewrites the folders, re-aims the
     /// embeds and repeats the moves already on disk belongs to the guard; this is only the
     /// We-ef names for the five members of it that differ per brand. Shared between the
     /// palette and the console command, so the two cannot drift apart.
@@ -72,7 +72,7 @@ namespace LandscapeSuite.Core
     }
 
     /// <summary>
-    /// The Thorn rebuild (#56). The same shape We-ef has, with four things Thorn also needs that
+    /// The Thorn rebuild. The same shape We-ef has, with four things Thorn also needs that
     /// We-ef did not: the nest UNDER each category is read (the family alone cannot say what kind
     /// of thing a luminaire is); the family ROW is kept, because the shipped review depends on
     /// it; a code the chain cannot place is REFUSED rather than filed under whatever walked last;

@@ -8,7 +8,7 @@ namespace LandscapeSuite.Core
 {
     /// <summary>
     /// The Work-copy pulse — the things that keep a working copy a
-    /// working copy (issue 0073).
+    /// working copy.
     ///
     /// ONE TICK. A dispatcher timer does all of it: mark a moved copy's
     /// project "needs a restore" while the copy is OPEN
@@ -28,7 +28,7 @@ namespace LandscapeSuite.Core
     public static class WorkCopyPulse
     {
         /// Quiet minutes before unwritten working-copy changes leave for the
-        /// server file (0073 Decision 11: "five minutes or so").
+        /// server file ("five minutes or so").
         public const int QuietMinutes = 5;
 
         /// <summary>
@@ -332,7 +332,7 @@ namespace LandscapeSuite.Core
         internal static void Tick()
         {
             // 1. The source's moves now show while the copy is open, not only on
-            //    restart (Decision 5's "or on the next poll"). The check stats one file.
+            //    restart ("or on the next poll"). The check stats one file.
             LandscapeSuite.Data.Db.CheckProjectFile();
 
             // No quiet-wait bookkeeping while a write is in flight; the counter is read fresh on
@@ -460,7 +460,7 @@ namespace LandscapeSuite.Core
                 // The same tests run again with the claim check; only a thrown check is let
                 // through, a clean false still stops the write.
                 if (!LandscapeSuite.Data.Db.ClaimLetsWrite(project.Id)
-                    || LandscapeSuite.Data.Db.DeniesJobWrites(project.Id)            // 3.3-3 § 4.1
+                    || LandscapeSuite.Data.Db.DeniesJobWrites(project.Id)
                     || !LandscapeSuite.Data.Db.WorkHasUnsent(project.Id)) return false;
             }
             catch { }
