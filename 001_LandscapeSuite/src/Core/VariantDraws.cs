@@ -58,7 +58,7 @@ namespace LandscapeSuite.Core {
         /// Kept per block, per variant, per slot, the same as the hatch itself.</summary>
         private static void ReadOverlay(string itemId, string variantKey, AllocatedHatch h) {
             CultureInfo inv = CultureInfo.InvariantCulture;
-            string v = ThumbnailService.VSfx(variantKey);
+            string v = ThumbnailService.VariantSuffix(variantKey);
             // this slot's own setting first, then the variant's general one
             string raw = Db.GetSetting("ovl_shapes_" + itemId + v + "_" + h.Slot);
             if (string.IsNullOrEmpty(raw)) raw = Db.GetSetting("ovl_shapes_" + itemId + v);
@@ -73,7 +73,7 @@ namespace LandscapeSuite.Core {
 
         private static void WriteOverlay(string itemId, string key, AllocatedHatch a) {
             CultureInfo inv = CultureInfo.InvariantCulture;
-            string v = ThumbnailService.VSfx(key);
+            string v = ThumbnailService.VariantSuffix(key);
             // The count is always written to the slot-specific key, never the variant-wide one, so
             // it wins over any general setting when read back. "R" keeps the double exact across a
             // round trip.

@@ -214,7 +214,7 @@ namespace LandscapeSuite.Core {
                 // Prints As follows too
                 try { string pa = Db.GetVariantPrintsAs(blockId, oldKey); if (!string.IsNullOrEmpty(pa)) Db.SetVariantPrintsAs(blockId, newKey, pa); }
                 catch (Exception ex) { Fault.Note("VariantRename.MoveAllocation - Prints As did not follow the rename", ex); }
-                string oldSfx = ThumbnailService.VSfx(oldKey), newSfx = ThumbnailService.VSfx(newKey);
+                string oldSfx = ThumbnailService.VariantSuffix(oldKey), newSfx = ThumbnailService.VariantSuffix(newKey);
                 // The variant-wide shape count and the per-slot counts and offsets for slots 0–2
                 // are copied. They are copied, not moved, so the old key keeps its settings.
                 string ty = Db.GetSetting("ovl_shapes_" + blockId + oldSfx);

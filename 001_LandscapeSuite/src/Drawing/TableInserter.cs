@@ -1191,7 +1191,7 @@ namespace LandscapeSuite.Drawing {
       hatches.Sort((x, y) => x.Slot.CompareTo(y.Slot));
       if (hatches.Count == 0) return ACDB.ObjectId.Null;
       double mmPerUnit = LandscapeSuite.Core.ThumbnailService.HatchRenderMmPerUnit();
-      var key = new System.Text.StringBuilder(blockId + LandscapeSuite.Core.ThumbnailService.VSfx(variantKey));
+      var key = new System.Text.StringBuilder(blockId + LandscapeSuite.Core.ThumbnailService.VariantSuffix(variantKey));
       foreach (var ah in hatches)
         key.Append("_" + ah.Slot + ah.Pattern + "s" + ah.Scale.ToString("0.#####", ci) + ah.Angle.ToString(ci) + (ah.Color ?? "BL") + "o" + ah.OriginX.ToString("0.###", ci) + ";" + ah.OriginY.ToString("0.###", ci));
       key.Append("_u" + mmPerUnit.ToString("0.###", ci));

@@ -241,7 +241,7 @@ namespace LandscapeSuite.UI
                 return false;
             }
             try { Db.ClearBlockHatches(_def.Id, vk); } catch { }
-            try { ClearOverlaySettings(ThumbnailService.VSfx(vk)); } catch { }
+            try { ClearOverlaySettings(ThumbnailService.VariantSuffix(vk)); } catch { }
             // An empty string is what this call is given to drop the code override.
             try { Db.SetCodeOverride(_def.Id, vk, ""); } catch { }
             try { ThumbnailService.DeleteOverlayCache(_def.Id, vk); } catch { }
@@ -298,7 +298,7 @@ namespace LandscapeSuite.UI
             {
                 if (!AskClearHatches()) return;
                 Db.ClearBlockHatches(_def.Id, _variantKey);
-                ClearOverlaySettings(ThumbnailService.VSfx(_variantKey));
+                ClearOverlaySettings(ThumbnailService.VariantSuffix(_variantKey));
                 // The in-memory overlay offsets are zeroed alongside the stored ones, so a later
                 // save cannot write back offsets that were just cleared.
                 _offX[0] = _offY[0] = _offX[1] = _offY[1] = 0;
