@@ -14,8 +14,8 @@ namespace LandscapeSuite.Core
         public const string FamiliesFile = "ledflex-families.tsv";
         public const string CodesFile = "ledflex-codes.tsv";
 
-        public static Dictionary<string, LightVariant> FileRows() => _r.FileRows();
+        public static Dictionary<string, LightVariant> FileRows() => _rebuild.FileRows();
 
-        static readonly LuminaireRebuild _r = LuminaireRebuild.PlainTables(Brand, "ledflex");
+        static readonly LuminaireRebuild _rebuild = LuminaireRebuild.PlainTables(Brand, "ledflex");
     }
 }

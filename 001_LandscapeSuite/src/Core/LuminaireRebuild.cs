@@ -61,11 +61,11 @@ namespace LandscapeSuite.Core
             public bool HasWork { get { return Card != null && Rows.Count > 0; } }
         }
 
-        private readonly Maker _m;
+        private readonly Maker _maker;
 
         public LuminaireRebuild(Maker maker)
         {
-            _m = maker ?? new Maker();
+            _maker = maker ?? new Maker();
         }
 
         /// <summary>A maker whose tables carry the plain column names (key-families.tsv, key-codes.tsv):
@@ -102,8 +102,8 @@ namespace LandscapeSuite.Core
             });
         }
 
-        public string FamiliesPath { get { return ThisPc.InboxFind(Db.LibraryRoot, _m.FamiliesFile); } }
-        public string CodesPath { get { return ThisPc.InboxFind(Db.LibraryRoot, _m.CodesFile); } }
+        public string FamiliesPath { get { return ThisPc.InboxFind(Db.LibraryRoot, _maker.FamiliesFile); } }
+        public string CodesPath { get { return ThisPc.InboxFind(Db.LibraryRoot, _maker.CodesFile); } }
 
         /// <summary>A number with its unit: "12" and "W" give "12 W"; blank stays blank, and a
         /// value that already ends in the unit is kept.</summary>
@@ -146,10 +146,10 @@ namespace LandscapeSuite.Core
         private Dictionary<string, Fam> Families()
         {
             var fams = new Dictionary<string, Fam>(StringComparer.OrdinalIgnoreCase);
-            if (_m.ReadFamily == null) return fams;
+            if (_maker.ReadFamily == null) return fams;
             foreach (var at in Table(FamiliesPath))
             {
-                Fam f = _m.ReadFamily(at);
+                Fam f = _maker.ReadFamily(at);
                 if (f == null || string.IsNullOrEmpty(f.Slug) || fams.ContainsKey(f.Slug)) continue;
                 fams[f.Slug] = f;
             }
@@ -171,13 +171,13 @@ namespace LandscapeSuite.Core
         private List<KeyValuePair<string, LightVariant>> Codes(Dictionary<string, Fam> fams)
         {
             var list = new List<KeyValuePair<string, LightVariant>>();
-            if (_m.ReadCode == null) return list;
+            if (_maker.ReadCode == null) return list;
             foreach (var at in Table(CodesPath))
             {
                 string slug = FamilyOf(at);
                 Fam f;
                 fams.TryGetValue(slug, out f);
-                LightVariant lv = _m.ReadCode(at, f);
+                LightVariant lv = _maker.ReadCode(at, f);
                 if (lv == null || string.IsNullOrWhiteSpace(lv.Code)) continue;
                 list.Add(new KeyValuePair<string, LightVariant>(f != null ? f.Slug : slug, lv));
             }
@@ -202,14 +202,14 @@ namespace LandscapeSuite.Core
         {
             string g = (group ?? "").Trim();
             string best = null; int bestLen = -1;
-            if (_m.GroupCat != null && g.Length > 0)
-                for (int i = 0; i < _m.GroupCat.GetLength(0); i++)
+            if (_maker.GroupCat != null && g.Length > 0)
+                for (int i = 0; i < _maker.GroupCat.GetLength(0); i++)
                 {
-                    string key = _m.GroupCat[i, 0] ?? "";
+                    string key = _maker.GroupCat[i, 0] ?? "";
                     if (key.Length > bestLen && g.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
-                    { best = _m.GroupCat[i, 1]; bestLen = key.Length; }
+                    { best = _maker.GroupCat[i, 1]; bestLen = key.Length; }
                 }
-            return best ?? _m.FallbackCat ?? "";
+            return best ?? _maker.FallbackCat ?? "";
         }
 
         /// <summary>The library's cards of this brand, each with the family slug it carries.</summary>
@@ -223,9 +223,9 @@ namespace LandscapeSuite.Core
                 if (b == null || !specs.TryGetValue(b.Id ?? "", out f)) continue;
                 string brand;
                 if (!(f.TryGetValue("brand", out brand) || f.TryGetValue("manufacturer", out brand))) continue;
-                if (!string.Equals((brand ?? "").Trim(), _m.Brand, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals((brand ?? "").Trim(), _maker.Brand, StringComparison.OrdinalIgnoreCase)) continue;
                 List<LightVariant> rows = Db.GetLightVariants(b.Id) ?? new List<LightVariant>();
-                string slug = _m.CardSlug != null ? _m.CardSlug(b, rows) : null;
+                string slug = _maker.CardSlug != null ? _maker.CardSlug(b, rows) : null;
                 string fam;
                 if (string.IsNullOrEmpty(slug) && f.TryGetValue("family", out fam)) slug = (fam ?? "").Trim();
                 if (string.IsNullOrEmpty(slug)) slug = (b.Name ?? "").Trim();
@@ -255,15 +255,15 @@ namespace LandscapeSuite.Core
                     var now = new HashSet<string>(p.Before, StringComparer.OrdinalIgnoreCase);
                     int added = p.Rows.Count(r => !now.Contains(r.Code ?? ""));
                     p.Words = f.Name + " → " + p.Card.Name + ": " + p.Rows.Count + " code" + (p.Rows.Count == 1 ? "" : "s")
-                        + (added > 0 ? ", " + added + " new" : "") + (_m.KeepCategory ? "" : " · " + p.Category);
+                        + (added > 0 ? ", " + added + " new" : "") + (_maker.KeepCategory ? "" : " · " + p.Category);
                 }
                 else
-                    p.Words = f.Name + ": no " + _m.Brand + " card carries it (" + p.Rows.Count + " code" + (p.Rows.Count == 1 ? "" : "s") + ", " + p.Category + ")";
+                    p.Words = f.Name + ": no " + _maker.Brand + " card carries it (" + p.Rows.Count + " code" + (p.Rows.Count == 1 ? "" : "s") + ", " + p.Category + ")";
                 plan.Add(p);
             }
             // Codes whose family the families table does not hold are said, not filed.
             foreach (var kv in bySlug.Where(kv => !fams.ContainsKey(kv.Key)))
-                plan.Add(new Proposal { Family = new Fam { Slug = kv.Key, Name = kv.Key }, Rows = kv.Value, Category = _m.FallbackCat,
+                plan.Add(new Proposal { Family = new Fam { Slug = kv.Key, Name = kv.Key }, Rows = kv.Value, Category = _maker.FallbackCat,
                     Words = kv.Value.Count + " code" + (kv.Value.Count == 1 ? "" : "s") + " under \"" + kv.Key + "\", a family the file does not list: refused" });
             return plan;
         }
@@ -274,15 +274,15 @@ namespace LandscapeSuite.Core
         {
             var work = (plan ?? new List<Proposal>()).Where(p => p != null && p.HasWork).ToList();
             var sb = new StringBuilder();
-            sb.AppendLine(_m.ReportTitle);
-            if (work.Count == 0) { sb.AppendLine("Nothing to rebuild: no " + _m.Brand + " card carries a family in the file."); return sb.ToString(); }
+            sb.AppendLine(_maker.ReportTitle);
+            if (work.Count == 0) { sb.AppendLine("Nothing to rebuild: no " + _maker.Brand + " card carries a family in the file."); return sb.ToString(); }
             if (!confirmed)
             {
                 foreach (var p in work) sb.AppendLine("would rebuild " + p.Words);
                 return sb.ToString();
             }
-            string backup = Db.BackupBeforeCleanup(_m.BackupLabel);
-            if (backup == null) return _m.ReportTitle + ": no backup could be made, so nothing was changed.";
+            string backup = Db.BackupBeforeCleanup(_maker.BackupLabel);
+            if (backup == null) return _maker.ReportTitle + ": no backup could be made, so nothing was changed.";
             int updated = 0, added = 0, removed = 0;
             foreach (var p in work)
             {
@@ -293,7 +293,7 @@ namespace LandscapeSuite.Core
             }
             sb.AppendLine(work.Count + " card" + (work.Count == 1 ? "" : "s") + " rebuilt: " + updated + " codes updated, " + added + " added, " + removed + " removed. Backup: " + backup);
             string body = sb.ToString();
-            Db.WriteLightingCleanupReport(backup, _m.ReportTitle, body);
+            Db.WriteLightingCleanupReport(backup, _maker.ReportTitle, body);
             return body;
         }
     }

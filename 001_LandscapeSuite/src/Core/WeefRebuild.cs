@@ -17,12 +17,12 @@ namespace LandscapeSuite.Core
         public const string FamiliesFile = "weef-families.tsv";
         public const string CodesFile = "weef-codes.tsv";
 
-        public static string FamiliesPath => _r.FamiliesPath;
-        public static string CodesPath => _r.CodesPath;
+        public static string FamiliesPath => _rebuild.FamiliesPath;
+        public static string CodesPath => _rebuild.CodesPath;
 
-        public static List<R.Proposal> Plan() => _r.Plan();
-        public static Dictionary<string, LightVariant> FileRows() => _r.FileRows();
-        public static string Apply(List<R.Proposal> plan, bool confirmed) => _r.Apply(plan, confirmed);
+        public static List<R.Proposal> Plan() => _rebuild.Plan();
+        public static Dictionary<string, LightVariant> FileRows() => _rebuild.FileRows();
+        public static string Apply(List<R.Proposal> plan, bool confirmed) => _rebuild.Apply(plan, confirmed);
 
         // The maker's list sections → the white-paper's categories. Largest match first.
         static readonly string[,] GroupCat =
@@ -35,7 +35,7 @@ namespace LandscapeSuite.Core
             {"wall-recessed", "Wall-mounted"}, {"wall-surface", "Wall-mounted"},
         };
 
-        static readonly LuminaireRebuild _r = new LuminaireRebuild(new LuminaireRebuild.Maker
+        static readonly LuminaireRebuild _rebuild = new LuminaireRebuild(new LuminaireRebuild.Maker
         {
             Brand = Brand, TagKey = "weef",
             FamiliesFile = FamiliesFile, CodesFile = CodesFile,
@@ -109,12 +109,12 @@ namespace LandscapeSuite.Core
                    n.Contains("shield") || n.Contains("bracket");
         }
 
-        public static string FamiliesPath => _r.FamiliesPath;
-        public static string CodesPath => _r.CodesPath;
+        public static string FamiliesPath => _rebuild.FamiliesPath;
+        public static string CodesPath => _rebuild.CodesPath;
 
-        public static List<R.Proposal> Plan() => _r.Plan();
-        public static Dictionary<string, LightVariant> FileRows() => _r.FileRows();
-        public static string Apply(List<R.Proposal> plan, bool confirmed) => _r.Apply(plan, confirmed);
+        public static List<R.Proposal> Plan() => _rebuild.Plan();
+        public static Dictionary<string, LightVariant> FileRows() => _rebuild.FileRows();
+        public static string Apply(List<R.Proposal> plan, bool confirmed) => _rebuild.Apply(plan, confirmed);
 
         static readonly string[,] GroupCat =
         {
@@ -125,7 +125,7 @@ namespace LandscapeSuite.Core
             {"Road Lighting", "Pole Lights"}, {"Columns and Brackets", "Pole Lights"},
         };
 
-        static readonly LuminaireRebuild _r = new LuminaireRebuild(new LuminaireRebuild.Maker
+        static readonly LuminaireRebuild _rebuild = new LuminaireRebuild(new LuminaireRebuild.Maker
         {
             Brand = Brand, TagKey = "thorn",
             FamiliesFile = FamiliesFile, CodesFile = CodesFile,
