@@ -58,7 +58,7 @@ namespace LandscapeSuite.Core
         private static readonly Dictionary<string, Seen> _seen =
             new Dictionary<string, Seen>(StringComparer.Ordinal);
         // Only ever interlocked.
-        private static long _n = (Guid.NewGuid().GetHashCode() & 0x3fffffff) + 1;
+        private static long _counter = (Guid.NewGuid().GetHashCode() & 0x3fffffff) + 1;
         // What we last wrote, so an identical line is not restated every sweep —
         // restating an unchanged line is not news.
         private static string _lastText;
@@ -153,7 +153,7 @@ namespace LandscapeSuite.Core
             lock (_seen) { _seen.Clear(); _downSince = null; }
         }
 
-        internal static long NextCount() { return Interlocked.Increment(ref _n); }
+        internal static long NextCount() { return Interlocked.Increment(ref _counter); }
 
         public static string FullName
         {

@@ -297,13 +297,13 @@ namespace LandscapeSuite.Core
         static void Csv(string dir, string name, string[] heads, List<string[]> rows)
         {
             var sb = new StringBuilder();
-            sb.AppendLine(string.Join(",", Q(heads)));
-            foreach (var r in rows) sb.AppendLine(string.Join(",", Q(r)));
+            sb.AppendLine(string.Join(",", Quoted(heads)));
+            foreach (var r in rows) sb.AppendLine(string.Join(",", Quoted(r)));
             try { File.WriteAllText(Path.Combine(dir, name + ".csv"), sb.ToString(), Encoding.UTF8); }
             catch { }
         }
 
-        static string[] Q(string[] vals)
+        static string[] Quoted(string[] vals)
         {
             var o = new string[vals.Length];
             // Every cell is quoted and inner quotes doubled, after ExportSafe.Cell has treated the
