@@ -351,10 +351,10 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// Whether words already have the D15 shape, "HS-FL-StarFruitTree":
+        /// Whether words already have the taxonomy shape, "HS-FL-StarFruitTree":
         /// exactly 2 letters, then 1-4 letters or digits, then a readable tail.
         /// </summary>
-        public static bool LooksD15(string words)
+        public static bool LooksTaxonomyName(string words)
         {
             string[] f = (words ?? "").Split('-');
             // "HS-FL-StarFruitTree" splits into three fields: a two-letter head, a one-to-four
@@ -371,25 +371,25 @@ namespace LandscapeSuite.Core
         public static readonly HashSet<string> Reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "SS-PK", "SS-MK", "SS-AC" };
 
         /// <summary>
-        /// An item's D15 name, "HS-FL-StarFruitTree", then an optional suffix, cut at MaxName
+        /// An item's taxonomy name, "HS-FL-StarFruitTree", then an optional suffix, cut at MaxName
         /// on a word boundary.
         /// </summary>
-        public static string D15(string domainLetters, string shelfLetters, string itemName, string suffix = null)
+        public static string TaxonomyName(string domainLetters, string shelfLetters, string itemName, string suffix = null)
         {
             string item = Words(itemName); if (item.Length == 0) item = "Item";
             string shelf = string.IsNullOrEmpty(shelfLetters) ? "XX" : shelfLetters;
             string pair = (domainLetters ?? "HS") + "-" + shelf;
             // A reserved pair gets a "1" on its shelf, so "SS-PK" names become "SS-PK1-…".
             if (Reserved.Contains(pair)) shelf += "1";
-            bool d15 = LooksD15(item);
-            if (d15)
+            bool asItStands = LooksTaxonomyName(item);
+            if (asItStands)
             {
                 string[] f = item.Split('-');
-                // An item already in D15 shape is used as it stands, unless its own head is a
+                // An item already in taxonomy shape is used as it stands, unless its own head is a
                 // reserved pair; then it is prefixed like any other.
-                if (Reserved.Contains(f[0] + "-" + f[1])) d15 = false;
+                if (Reserved.Contains(f[0] + "-" + f[1])) asItStands = false;
             }
-            string name = d15 ? item : (domainLetters ?? "HS") + "-" + shelf + "-" + item;
+            string name = asItStands ? item : (domainLetters ?? "HS") + "-" + shelf + "-" + item;
             string sfx = Words(suffix);
             if (sfx.Length > 0) name = name + "-" + sfx;
             if (name.Length > MaxName)

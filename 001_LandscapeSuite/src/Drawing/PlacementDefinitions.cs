@@ -107,7 +107,7 @@ namespace LandscapeSuite.Drawing
                 }
                 catch { word = null; }
             }
-            string baseName = PlacementDefs.D15(PlacementDefs.DomainLetters(dom),
+            string baseName = PlacementDefs.TaxonomyName(PlacementDefs.DomainLetters(dom),
                 PlacementDefs.ShelfLetters(cat),
                 def != null && !string.IsNullOrEmpty(def.Name) ? def.Name : "Item", word);
             // UniqueName calls back into Use for each candidate, so a name held by one of our own
