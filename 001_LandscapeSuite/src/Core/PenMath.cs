@@ -118,7 +118,7 @@ namespace LandscapeSuite.Core
 
         /// <summary>True when the ink clears by at least <paramref name="limitMm"/>; false when it does not,
         /// or when there is no drawing scale to measure it at.</summary>
-        public static bool TwoLinesRead(double spacingGroundMm, double den, double penMm, double limitMm = 0.2)
+        public static bool TwoLinesRead(double spacingGroundMm, double den, double penMm, double limitMm = ClearLimitMm)
         {
             double cl = ClearMm(spacingGroundMm, den, penMm);
             // The 1e-9 allowance lets a clearance exactly at the limit pass despite floating
