@@ -136,7 +136,7 @@ namespace LandscapeSuite.Core
             if (d == null) return;
             // Rebinding is posted at background priority on the Start dispatcher, so
             // ProjectChanged may be raised from any thread.
-            try { d.BeginInvoke((System.Delegate)new Action(RebindWatchers),
+            try { d.BeginInvoke(new Action(RebindWatchers),
                 System.Windows.Threading.DispatcherPriority.Background); }
             catch {}
         }
