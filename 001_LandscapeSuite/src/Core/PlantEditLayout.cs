@@ -401,8 +401,8 @@ namespace LandscapeSuite.Core
         }
 
         // The words a row's control offers: the field's own vocab, or the two seasons
-        // the card's seasons row is restricted to. de62a37 wired this in as
-        // the Basic-screen filter; the tiering rewrite (c388cc4) rebuilt the screens
+        // the card's seasons row is restricted to. This was wired in as
+        // the Basic-screen filter; the tiering rewrite rebuilt the screens
         // without it, so the card's season fields offered EVERY season word again.
         public static string[] VocabOf(PlantFields.Field f)
         {
