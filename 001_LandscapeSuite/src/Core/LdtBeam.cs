@@ -35,20 +35,20 @@ public static class LdtBeam{
   if(l==null || l.Count<42)return 0.0;
   // Line 4 gives the number of C-planes, line 6 the gammas per plane, line 26 the lamp sets, by
   // zero-based index.
-  int numLa=(int)Num(l[3]), numLo=(int)Num(l[5]), geo=(int)Num(l[25]);
+  int planes=(int)Num(l[3]), gammas=(int)Num(l[5]), lampSets=(int)Num(l[25]);
   // A curve needs at least two gamma samples; more than 50 lamp sets is taken as an unreadable
   // file.
-  if(numLa<=0 || numLo<=1 || geo<0 || geo>50)return 0.0;
+  if(planes<=0 || gammas<=1 || lampSets<0 || lampSets>50)return 0.0;
 
-  // Each lamp set takes six lines. Example: geo 1 puts i at 26+6+10 = 42.
-  int i=26+6*geo+10;                                  // past the lamp sets and the ten further values
-  i+=numLa;                                           // …then the first angle list
+  // Each lamp set takes six lines. Example: lampSets 1 puts i at 26+6+10 = 42.
+  int i=26+6*lampSets+10;                                  // past the lamp sets and the ten further values
+  i+=planes;                                           // …then the first angle list
   // Only the gamma list and the first C-plane's curve are read, so only those must fit.
-  if(i+numLo+numLo>l.Count)return 0.0;                // the second angle list, then the first curve of intensities
-  double[] gamma=new double[numLo],I=new double[numLo];
-  for(int k=0;k<numLo;k++) gamma[k]=Num(l[i+k]);
-  i+=numLo;
-  for(int k=0;k<numLo;k++) I[k]=Num(l[i+k]);
+  if(i+gammas+gammas>l.Count)return 0.0;                // the second angle list, then the first curve of intensities
+  double[] gamma=new double[gammas],I=new double[gammas];
+  for(int k=0;k<gammas;k++) gamma[k]=Num(l[i+k]);
+  i+=gammas;
+  for(int k=0;k<gammas;k++) I[k]=Num(l[i+k]);
   if(gamma.Any(double.IsNaN) || I.Any(double.IsNaN))return 0.0;
   return FromCurve(gamma,I);
  }
