@@ -310,8 +310,7 @@ namespace LandscapeSuite.Core
 
         // Where the editor lists its rows and tells each door's failures, held in one place: a
         // face that quietly kept its own list of the editor's rows would change when a row was
-        // added, and bump white until the copy was found (the rule the Arabic list bought,
-        // 2026-08-12).
+        // added, and bump white until the copy was found (the rule the Arabic list bought).
         public static string LabelOf(string id)
         {
             string label;
@@ -392,7 +391,7 @@ namespace LandscapeSuite.Core
 
         // Whether a name is one the add/import path is yours to answer — the two a library
         // plant is made of: what one IS, and where one came from.
-        // (Extended 2026-08-12 to the four the catalogue's writer names: the shipped
+        // (Extended to the four the catalogue's writer names: the shipped
         // library was published unsized, and a library file the writer cannot make merit
         // imports beside the bundled one, not instead of it.)
         public static bool IsYoursToFill(string key)
@@ -618,7 +617,7 @@ namespace LandscapeSuite.Core
         // The per-door footer line for the open door's own page: every
         // screen of one door reads the same page in the same order, so the line
         // survives a Next from the last screen. Entering the page does not open the
-        // control (2027-08-12); a miss on a door that leaves on a pick says so.
+        // control; a miss on a door that leaves on a pick says so.
         public static string DoorFoot(string kind)
         {
             switch (kind)
@@ -1098,7 +1097,7 @@ namespace LandscapeSuite.Core
         // Every text these screens show, for the glossary test. The
         // screens are clamped at their own line width, so the strings are the
         // contract: an unlisted line on a screen is a test failure, not a scar
-        // somebody spots two windows away (rule 2026-06-05).
+        // somebody spots two windows away.
         public static System.Collections.Generic.IEnumerable<string> AllTexts()
         {
             foreach (var kv in Labels) yield return kv.Value;

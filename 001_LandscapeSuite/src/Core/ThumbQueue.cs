@@ -3,8 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace LandscapeSuite.Core
 {
-    // One thumbnail at a time, in AutoCAD's own idle moments
-    // (open-project-speed plan.md · 0.17 [1]).
+    // One thumbnail at a time, in AutoCAD's own idle moments.
     //
     // A thumbnail is a small model-space picture of a drawing or block,
     // rendered through AutoCAD's own engine into a temporary drawing.
@@ -125,8 +124,8 @@ namespace LandscapeSuite.Core
         }
 
         // Makes one thumbnail now, outside the idle pump — for a caller
-        // that has asked for the whole queue at once (open-project-speed
-        // plan.md · 0.17 [3] — the once-only library sweep). The caller is
+        // that has asked for the whole queue at once (the once-only
+        // library sweep). The caller is
         // itself on AutoCAD's idle moment, so the render happens where the
         // work gets done; awaiting the page's textures between jobs lets
         // the window paint what has arrived. False when nothing was waiting.

@@ -5,13 +5,13 @@ using System.Linq;
 namespace LandscapeSuite.Core
 {
     // THE LAYERS THE SUITE GIVES A DRAWING — and the name each of them
-    // answers to per office (layer-kinds.md · 2026-05-31).
+    // answers to per office.
     //
     // A layer is not named here. It is named by a ROW of the office's mapping,
     // and the row this class holds is only the suite's own FALLBACK: the name
     // the kind answers to on an office that has not set its own. A layer is
     // drawn from MANY classes, and each of those had written its own constant —
-    // the writer and the reader agreeing only by luck (2026-05-31.4).
+    // the writer and the reader agreeing only by luck.
     public sealed class ToolLayer
     {
         /// <summary>
@@ -32,7 +32,6 @@ namespace LandscapeSuite.Core
         /// Empty when the layer never had another name; Is skips empty candidates.
         /// </summary>
         public string Old { get; private set; }      // the name it carried before the CATALOGUE move
-                                                     //   (2026-05-31.6)
 
         public ToolLayer(string domain, string kind, string def,
                          string words, bool prefix = false, string old = "")
@@ -44,8 +43,7 @@ namespace LandscapeSuite.Core
         public override string ToString() => Domain + " · " + Kind;
     }
 
-    // THE TOOLS' LAYERS AS ONE CATALOGUE (layer_companion.md [3] · `the QA
-    // sprint`, 2026-06-09 — the layer-name audit). Every layer a class draws
+    // THE TOOLS' LAYERS AS ONE CATALOGUE. Every layer a class draws
     // its own geometry on, gathered into `All`; `Of` answers each through
     // LayerKinds → Resolve → the live-DB per-office override, falling back to
     // the entry's own `Default` — so the layer a print, a cut-sheet, the
@@ -59,7 +57,7 @@ namespace LandscapeSuite.Core
     // own fallback unchanged.
     public static class ToolLayers
     {
-        // ---- the domain words, named once (layer_companion.md [3]) --------
+        // ---- the domain words, named once --------
         private const string S = "Sheet";
         /// <summary>
         /// These words must equal what LayerKinds.Canon returns, or KindsOf and Find match nothing.
@@ -81,7 +79,7 @@ namespace LandscapeSuite.Core
         public static readonly ToolLayer UsageZones = new ToolLayer(S, "Usage Zones", "L-USAGE", "usage zones drawn on the plan");
         public static readonly ToolLayer UsageMarkers = new ToolLayer(S, "Usage Markers", "L-USAGE-MARK", "markers: entrances, gates, drop-offs");
         public static readonly ToolLayer PenTest = new ToolLayer(S, "Pen Test", "L-PEN-TEST", "the Pen Test Sheet");
-        // The cut line and the office's marker at each end (AN1, 2026-06-05).
+        // The cut line and the office's marker at each end.
         public static readonly ToolLayer SectionMarks = new ToolLayer(S, "Section Marks", "L-ANNO-SECT", "section marks: the cut line and the office's marker at each end (AN1)");
         // Only the SHEET kind means the key plan; Find keeps the word to
         // that domain.
@@ -117,7 +115,7 @@ namespace LandscapeSuite.Core
 
         // The Hardscape domain — details.
         public static readonly ToolLayer BuildUpSections = new ToolLayer(H, "Build-Up Sections", "L-DETL-SECTION", "a build-up drawn as a section");
-        // Old is the name a kerb section was drawn on before 2026-05-31.6;
+        // Old is the name a kerb section was drawn on before the catalogue move;
         // a drawing from before then still carries it.
         public static readonly ToolLayer KerbSections = new ToolLayer(H, "Kerb Sections", "L-DETL-KERB", "a kerb run's section", old: "L-DETAIL-KERB");
         /// <summary>
@@ -157,7 +155,7 @@ namespace LandscapeSuite.Core
         }
 
         // A tool's own layer by kind — how a tool states its layer as DATA
-        // (dwg-language.md's one reading engine): the Dwg.Rule a tool builds says
+        // (the one reading engine): the Dwg.Rule a tool builds says
         // `LayerKind: ToolLayers.SettingOut.Kind`, and the reader resolves through
         // THIS — the same catalogue Of serves, so the rules a tool gives agree
         // with the names a correction of its own drawing draws to. (null when the
@@ -193,11 +191,11 @@ namespace LandscapeSuite.Core
             return r == "0" ? (def ?? "0") : r;
         }
 
-        // One tool layer's effective name, per office (layer_companion.md [3]):
+        // One tool layer's effective name, per office:
         // the office's Plan row (and its Detail row in a detail drawing) →
         // Resolve → the suite's `t.Default` fallback.
         //
-        // THE MEMO (open-project-speed plan.md · 0.18). A sheet pass asks for
+        // THE MEMO. A sheet pass asks for
         // the same layers many times over, and each answer came to several
         // database reads. The answer is now kept for a moment, under the
         // library's stamp: a write leaves a new stamp, so a kept answer is
@@ -273,7 +271,7 @@ namespace LandscapeSuite.Core
             return v;
         }
 
-        // The layer's name with an ending added (XA3, 2026-06-05): joined
+        // The layer's name with an ending added: joined
         // by a hyphen unless the name already ends in one. An empty ending
         // gives the name itself.
         public static string Named(ToolLayer t, string end)
@@ -285,7 +283,7 @@ namespace LandscapeSuite.Core
                 : (v.EndsWith("-", System.StringComparison.Ordinal) ? v + end : v + "-" + end);
         }
 
-        // Name-agnostic ownership (2026-05-31.6): does tool layer t own
+        // Name-agnostic ownership: does tool layer t own
         // this drawn layer's NAME — under its resolved name (Of), its own
         // fallback default, or the name it carried before the catalogue
         // move. Case and a `|` xref prefix are ignored; the Prefix entries
@@ -326,8 +324,8 @@ namespace LandscapeSuite.Core
                 : "the suite's own name, " + t.Default;
         }
 
-        // The name a COPIED connection takes on the target office
-        // (layer connection.md · 2026-06-03.7): the source office's
+        // The name a COPIED connection takes on the target office:
+        // the source office's
         // row WORDS carry over — connected means connected — but the
         // source's own name must not land where the target office
         // left the layer blank. The same word as EmptyMeans's end,
