@@ -258,7 +258,7 @@ namespace LandscapeSuite.Core
             {
                 // A layer's answer that could not be read is not a failure of
                 // the work at hand — it draws on its own name, and the one
-                // that keeps recurring has a line in the log (XA3).
+                // that keeps recurring has a line in the log.
                 Fault.Note("ToolLayers.Of — " + t +
                     " was not read; its own name stands", ex);
                 // The fallback is memoised too, so a failing read is not retried within the same

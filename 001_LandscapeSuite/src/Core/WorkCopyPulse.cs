@@ -15,7 +15,7 @@ namespace LandscapeSuite.Core
     /// (`Db.CheckProjectFile`), and write back only when worth the tick — in
     /// a working copy, holding its project, unwritten changes quiet for five
     /// minutes. The write-back itself runs on a background task, as the
-    /// drawing save does (0064): the pulse never freezes AutoCAD.
+    /// drawing save does: the pulse never freezes AutoCAD.
     ///
     /// The quiet test reads the copy's own change counter: the pulse writes
     /// back quiet work on its own, five minutes or so since the count last
@@ -48,7 +48,7 @@ namespace LandscapeSuite.Core
         static volatile bool _busy;
 
         /// <summary>
-        /// The ear for messages that have no command row (0065 W6): raised
+        /// The ear for messages that have no command row: raised
         /// with a warning flag; the editor wires it to the log box and (for a
         /// warning) Home's banner — the same route as
         /// `Db.WorksPulse.SetupReport`.
@@ -78,7 +78,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// The blip's voice (0065 W6 shape, 0080 B1): raised with the product
+        /// The blip's voice: raised with the product
         /// name and the line; the editor wires it to Home's two-line banner foot.
         /// </summary>
         public static Action<string, string> BlipNote;
@@ -95,7 +95,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// The held pulse's own voice (0085 R7/G3): the same two raised lines
+        /// The held pulse's own voice: the same two raised lines
         /// as the answer note. Held is ordinary, never a warning.
         /// </summary>
         public static Action<string, string> HeldNote;
@@ -114,7 +114,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// The other half of the held pulse (0085 R8): a project this PC is
+        /// The other half of the held pulse: a project this PC is
         /// holding because its flag file was left on a reachable server. The
         /// flag is re-read off the UI thread — GONE clears the hold; PRESENT
         /// (or a look that failed) keeps it.
@@ -148,7 +148,7 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// The pulse's answer to a server that went away (0077): while a
+        /// The pulse's answer to a server that went away: while a
         /// project is recorded as server-away, the per-seven-second look is a
         /// Task that touches no state but the record, so a dead share costs
         /// no tick and leaves no pile of them. A reachable look is answered
@@ -190,10 +190,10 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// The server just answered (0077-P5 / 0080): clear the remembered
-        /// absence, beat this PC's claim (0.81-3), and say the line the
+        /// The server just answered: clear the remembered
+        /// absence, beat this PC's claim, and say the line the
         /// manner owes. A GONE look — the project's file is no longer under
-        /// the recorded home (0081 B3) — only checks the project file again.
+        /// the recorded home — only checks the project file again.
         /// </summary>
         internal static void Answered(LandscapeSuite.Data.Db.ServerAwayInfo a, LandscapeSuite.Data.Db.HomeLook look)
         {
@@ -223,7 +223,7 @@ namespace LandscapeSuite.Core
             string code = string.IsNullOrEmpty(p.Code) ? a.Code : p.Code;
             int unsent = LandscapeSuite.Data.Db.UnsentChanges(p.Id);
 
-            // untried work (0082 G2): the LOCAL truth of this copy's own counter
+            // untried work: the LOCAL truth of this copy's own counter
             // says there is work the server file was never offered — name it even
             // when the offer-row archive cannot, and carry it into the tries.
             bool localUnsent = unsent > 0;
@@ -237,10 +237,10 @@ namespace LandscapeSuite.Core
 
             // The claim is beaten before any write-back starts, so ClaimLetsWrite inside
             // WriteBackSoon sees this PC's fresh claim.
-            try { ProjectClaim.Pulse(p.Id); }          // 0.81-3: settle this PC's claim at once
+            try { ProjectClaim.Pulse(p.Id); }          // settle this PC's claim at once
             catch (Exception ex) { Fault.Note("WorkCopyPulse.Answered - the claim did not beat", ex); }
 
-            // R3 (0.87-9): the ANSWER refreshes the people line — `Forget`
+            // The ANSWER refreshes the people line — `Forget`
             // drops what was remembered, `SeatLook.Look` asks again.
             try
             {
@@ -255,7 +255,7 @@ namespace LandscapeSuite.Core
                 && WriteBackSoon("the server is back", o => Note(LandscapeSuite.Data.Db.BackLine(code, unsent, o))))
                 return;
 
-            // the try could not start (0082 G2): say the settled state — a
+            // the try could not start: say the settled state — a
             // deniable job is held, anything else already has, or nothing
             // is unsent after all.
             bool held = false;
@@ -280,17 +280,17 @@ namespace LandscapeSuite.Core
             if (_wired) return;
             _wired = true;
             // The command's and the ticket's own messages cross onto the UI
-            // thread; the warning flag reaches Home too (0068).
+            // thread; the warning flag reaches Home too.
             LandscapeSuite.Data.Db.WorkSaid += (t, warn) => Post(() => { var tell = Tell; if (tell != null) tell(t, warn); });
 
-            // P12: the answer lands as one note line — opening AND handover both.
+            // The answer lands as one note line — opening AND handover both.
             LandscapeSuite.Data.Db.ServerAwayFound += a => Post(() => Note(a.Line));
 
-            // 0085 R7/G3: the held answer lands on the ordinary blip rail with
+            // The held answer lands on the ordinary blip rail with
             // its own manner words.
             LandscapeSuite.Data.Db.HomeHeldFound += h => Post(() => HeldSay(h.Line));
 
-            // 0081 R1 (A29) & R3: the pulse has no command row to narrate a
+            // The pulse has no command row to narrate a
             // handover the claim protocol drives — it takes the copy afresh
             // (Take It Over's own comparison and sentences).
             ProjectClaim.TakenOver += pid =>
@@ -328,7 +328,7 @@ namespace LandscapeSuite.Core
         /// </summary>
         static DateTime _lastChange = DateTime.MinValue;
 
-        /// <summary>One pass — the ear and the quiet write-back (0073 P5).</summary>
+        /// <summary>One pass — the ear and the quiet write-back.</summary>
         internal static void Tick()
         {
             // 1. The source's moves now show while the copy is open, not only on
@@ -344,29 +344,29 @@ namespace LandscapeSuite.Core
             // quiet wait.
             if (current == null) { _watchPid = null; return; }
 
-            // 0077 P12: while the copy's server is remembered away the pulse
+            // While the copy's server is remembered away the pulse
             // owns the manner — the probe is the only engine that may answer.
             if (LandscapeSuite.Data.Db.ServerAway(current.Id)) return;
 
-            // 0084 P5: a project this PC has lost to another holder takes
+            // A project this PC has lost to another holder takes
             // nothing — not the handover rebuild, not the banner, not the
             // write-back.
             if (LandscapeSuite.Data.Db.StillHeld(current.Id)) return;
 
             // Runs only after the away and held checks, so a remembered-away or lost project is
             // never refreshed.
-            LandscapeSuite.Data.Db.RefreshIfOwed(current.Id);   // 3.2-3: missed edits land in the copy
+            LandscapeSuite.Data.Db.RefreshIfOwed(current.Id);   // missed edits land in the copy
 
             if (LandscapeSuite.Data.Db.DeniesJobWrites(current.Id))
             {
-                // 0.81-3 R1 (A29): HANDOVER. The holder wrote the project back
+                // HANDOVER. The holder wrote the project back
                 // when the home file is newer than this copy's base.
                 var hs = LandscapeSuite.Data.Db.WorkStateOf(current.Id);
                 // Refreshes only when the home file's version is past this copy's base; an equal
                 // version means the holder has written nothing new.
                 if (hs != null && LandscapeSuite.Data.Db.FileVersion(hs.Home) > hs.Base)
                 {
-                    // 0080-P9: a many-seat copy with its own unsent work takes
+                    // A many-seat copy with its own unsent work takes
                     // the fresh copy without the note.
                     bool heldWork = ManySeats.On && LandscapeSuite.Data.Db.WorkHasUnsent(current.Id);
                     LandscapeSuite.Data.Db.RefreshWorkCopy(current.Id, "the holder wrote it back");
@@ -379,7 +379,7 @@ namespace LandscapeSuite.Core
                 return;   // the holder edits the PROJECT — a copy edit would be thrown away
             }
 
-            // 0082 G1: THE WORKING COPY IS THE WORK. Read the copy's own words —
+            // THE WORKING COPY IS THE WORK. Read the copy's own words —
             // the counter is its records' count.
             var copy = LandscapeSuite.Data.Db.WorkCopyOf(current.Id);
             // No copy means no counter to watch; the watch is kept as it was.
@@ -407,7 +407,7 @@ namespace LandscapeSuite.Core
             }
 
             // Quiet for five-plus minutes — and the count moved since the accepted
-            // offer. `WorkHasUnsent` DECIDES (0082 G1).
+            // offer. `WorkHasUnsent` DECIDES.
             if ((SeatClock.Now - _lastChange).TotalMinutes >= QuietMinutes
                 && LandscapeSuite.Data.Db.WorkHasUnsent(current.Id))
                 WriteBackSoon(QuietMinutes.ToString() + " quiet minutes");
@@ -422,13 +422,13 @@ namespace LandscapeSuite.Core
         public static void AfterDrawingSave() => WriteBackSoon("a drawing was saved");
 
         /// <summary>
-        /// Write back now, in the background (0064's spine): the write runs
+        /// Write back now, in the background: the write runs
         /// on a task; the UI applies the outcome when it lands. Never freezes
         /// AutoCAD; `_busy` keeps ONE write in flight.
         /// </summary>
         public static void WriteBackSoon(string why) => WriteBackSoon(why, null);
 
-        /// <summary>As the above; `after` runs once the outcome has been applied (the 0068 benefit note).</summary>
+        /// <summary>As the above; `after` runs once the outcome has been applied.</summary>
         public static bool WriteBackSoon(string why, Action<LandscapeSuite.Data.Db.WriteBackOutcome> after)
         {
             // Single-flight guard: a second request while one write is in flight returns false
@@ -442,18 +442,18 @@ namespace LandscapeSuite.Core
             // These cheap refusals run before the claim check, so a project with nothing unsent
             // never reaches the claim or the pre-write step.
             if (project == null || !LandscapeSuite.Data.Db.WorkHasUnsent(project.Id)
-                // 0082 G2: a deniable (UNC) job's home is read; an offer could
+                // A deniable (UNC) job's home is read; an offer could
                 // only answer refused.
                 || LandscapeSuite.Data.Db.DeniesJobWrites(project.Id)) return false;
 
-            // 0077 P6: not even a probe behind a known-away server.
+            // Not even a probe behind a known-away server.
             if (LandscapeSuite.Data.Db.ServerAway(project.Id)) return false;
 
-            // 0084 P5: a project this PC has lost to another holder writes
+            // A project this PC has lost to another holder writes
             // nothing — no offer under another claim, no hold flag.
             if (LandscapeSuite.Data.Db.StillHeld(project.Id)) return false;
 
-            // 0081 B4 (A05): the claim must let this PC write, and the work
+            // The claim must let this PC write, and the work
             // must still be unsent; a failed check lets the write go on.
             try
             {
@@ -465,7 +465,7 @@ namespace LandscapeSuite.Core
             }
             catch { }
 
-            // 0082 G3/R1: the edit session is transient — hold (0068) or release,
+            // The edit session is transient — hold or release,
             // before the copy is read.
             LandscapeSuite.Data.Db.RunBeforeWriteBack(project.Id);
 
@@ -533,8 +533,8 @@ namespace LandscapeSuite.Core
 
                 var tell = Tell;
                 if (tell != null && p.O.Said != null && p.O.Result != LandscapeSuite.Data.Db.WriteBackResult.Nothing
-                    // 0081 B7: a server that went away under this write wrote
-                    // nothing and owns its line on the strip (P12's answer).
+                    // A server that went away under this write wrote
+                    // nothing and owns its line on the strip.
                     && p.O.Result != LandscapeSuite.Data.Db.WriteBackResult.ServerAway)
                     tell(p.O.Result == LandscapeSuite.Data.Db.WriteBackResult.Written
                         ? p.O.Said + " (" + p.Why + ")" : p.O.Said,

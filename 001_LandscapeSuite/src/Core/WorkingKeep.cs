@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace LandscapeSuite.Core
 {
     /// <summary>
-    /// Put the working database back where it was (0079 G3).
+    /// Put the working database back where it was.
     ///
     /// A command that changes the working database must put it back —
     /// AutoCAD does not change it back itself. Every spill and restore

@@ -4,7 +4,7 @@ using LandscapeSuite.Data;
 namespace LandscapeSuite.Core
 {
     /// <summary>
-    /// The 3.6-4/0081-A16 "a write was NAMED, not written" door: a refused
+    /// The "a write was NAMED, not written" door: a refused
     /// write-back of the current project becomes one row under the
     /// `Write back` producer, naming the project and the reason. Named here
     /// purely — the engine runs no AutoCAD work.

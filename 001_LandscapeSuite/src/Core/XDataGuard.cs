@@ -11,24 +11,23 @@ namespace LandscapeSuite.Core
     ///
     /// AutoCAD refuses an XData buffer over 16,383 bytes and does so
     /// quietly, mid-act. Tagging a big polyline with one fat string can
-    /// cross it, and every tag that would have followed it is lost
-    /// (0080 W1, A05).
+    /// cross it, and every tag that would have followed it is lost.
     ///
-    /// This is the one door XDATA is WRITTEN through (0080 S3): measure, and
+    /// This is the one door XDATA is WRITTEN through: measure, and
     /// refuse anything over <see cref="SafeBytes"/> — 12 KB — naming what
     /// was tagged and how big it would have been, in words that reach both
     /// the fault scroll and the command line.
     ///
     /// Measuring is additive over what is already on the object: the new
     /// set's estimate is added to the bytes the OBJECT currently holds,
-    /// less what it holds under the application being replaced (0081 A12).
+    /// less what it holds under the application being replaced.
     /// </summary>
     public static class XDataGuard
     {
-        /// <summary>Refuse anything over this — the 12 KB safe size (0080 S3: "12 KB and refuse").</summary>
+        /// <summary>Refuse anything over this — the 12 KB safe size.</summary>
         public const int SafeBytes = 12 * 1024;
 
-        /// <summary>AutoCAD's own ceiling (0080 W1).</summary>
+        /// <summary>AutoCAD's own ceiling.</summary>
         public const int AutoCadCap = 16383;
 
         /// <summary>
@@ -102,12 +101,12 @@ namespace LandscapeSuite.Core
         }
 
         /// <summary>
-        /// Write XData to an object — <b>the only door XData crosses now</b>
-        /// (0080 S3). The 1001 name at the head of the buffer locates the
+        /// Write XData to an object — <b>the only door XData crosses now</b>.
+        /// The 1001 name at the head of the buffer locates the
         /// application the set will live under; the object's current bytes,
         /// less that application's own, are added to the estimate, so
-        /// replacing a bigger set with a smaller one is never refused
-        /// (0081 A12). The count over the safe size is REFUSED and named —
+        /// replacing a bigger set with a smaller one is never refused.
+        /// The count over the safe size is REFUSED and named —
         /// into the fault file (with the bytes) and onto the command line
         /// (with what was tagged) — never written. AutoCAD's own refusal is
         /// caught, named, and returned as false: an act never dies on a tag.
