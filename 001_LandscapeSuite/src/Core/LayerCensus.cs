@@ -80,8 +80,7 @@ namespace LandscapeSuite.Core
             // The plot denominator; 0 when it cannot be read.
             try
             {
-                double den = Ink.PlotDenominatorOf(db, out _);
-                d.Den = den;
+                d.Den = Ink.PlotDenominatorOf(db, out _);
             }
             catch { d.Den = 0; }
 
