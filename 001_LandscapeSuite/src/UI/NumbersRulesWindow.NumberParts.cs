@@ -121,7 +121,7 @@ namespace LandscapeSuite.UI
                     var all = Db.GetSheets(_p.Id) ?? new List<ProjectSheet>();
                     SheetSet.FollowAndWrite(SheetSet.Frames(_kpSaved), SheetSet.Frames(kp), all);
                     SheetSet.SaveKeyPlan(kp);
-                    SetMade_Frames.Follow(kp);
+                    SetMadeFrames.Follow(kp);
                     parts.Add("the site is cut into " + SheetSet.CutCount(kp) + " pieces");
                     // The saved and working plans get separate copies, so later edits to the
                     // working plan don't also change the saved one.

@@ -731,7 +731,7 @@ namespace LandscapeSuite.UI
             if (DrawingLock.Refuse("Draw the Pieces on the Drawing")) return;
             // The saved plan is passed as a copy, so edits made while the draw runs don't reach
             // it.
-            SetMade_Frames.Follow(SheetSet.Copy(_saved), true, err =>
+            SetMadeFrames.Follow(SheetSet.Copy(_saved), true, err =>
             {
                 // The callback may come off the UI thread; all changes to the window go through
                 // the Dispatcher.
@@ -987,7 +987,7 @@ namespace LandscapeSuite.UI
             // draw; a plan never drawn stays off the drawing.
             bool drew = _saved.Drawn || _drawAtSave;
             Receipt = SiteCutRules.SavedWords(now.Count, drew, kept);
-            if (drew) SetMade_Frames.Follow(SheetSet.Copy(_edit), _drawAtSave, err =>
+            if (drew) SetMadeFrames.Follow(SheetSet.Copy(_edit), _drawAtSave, err =>
             {
                 //the Save is kept either way; a failed redraw says so
                 if (err == null) return;

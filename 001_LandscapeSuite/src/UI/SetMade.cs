@@ -219,7 +219,7 @@ namespace LandscapeSuite.UI
         }
     }
 
-    internal static class SetMade_Frames
+    internal static class SetMadeFrames
     {
         /// <summary>The plan's pieces, so the window can draw them a set of steps from the dialog.</summary>
         internal static void Follow(SheetSet.KeyPlan k)
