@@ -17,7 +17,7 @@ using LandscapeSuite.Drawing.CarParks;
 namespace LandscapeSuite.Core.Access
 {
     /// <summary>
-    /// Project Health for the step-free routes (ramps.md §14.1):
+    /// Project Health for the step-free routes:
     ///
     ///   Know    "No accessible entrance is marked" — where the building has accessible
     ///            bays but no accessible door, so the routes end at the building's edge.
@@ -65,7 +65,7 @@ namespace LandscapeSuite.Core.Access
             }
         }
 
-        /// <summary>The routes' word-for-letter facts (ramps.md §14.2): the Code Profile
+        /// <summary>The routes' word-for-letter facts: the Code Profile
         /// reached as through LSPROFILE — so a server's copy of the choice serves here too.</summary>
         public static RouteRules Rules()
         {
@@ -90,7 +90,7 @@ namespace LandscapeSuite.Core.Access
             // its old key, so an empty drawing is not walked again on every poll.
             var mine = _kept.Get(doc, d => NothingToJudge(d) ? d.Facts : Facts(its(), rl()), d => d == null ? "" : d.Facts,
                 (d => Read(d, its(), rl())), out bool again);
-            // Read-lock the reads (ed.md §18.24): these 600 ms poll paints scan model space and
+            // Read-lock the reads: these 600 ms poll paints scan model space and
             // read xrecords where the LSPLACE alert thread may be writing (gotcha 13).
             if (again) return null;       // the read could not lock: repaint what the chip carries, query later
             // A null read gives an empty list, not null, so the caller stores it and stops
@@ -202,7 +202,7 @@ namespace LandscapeSuite.Core.Access
             {
                 // Both the lock and the transaction cover every read below; the transaction is
                 // only read from, and commits at the end.
-                using (UndoGroup.ReadLock(doc))     // ed.md §18.24: the poll reads model space
+                using (UndoGroup.ReadLock(doc))     // the poll reads model space
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     // the drawing's access set first — the ramps the walk counts as
@@ -296,8 +296,8 @@ namespace LandscapeSuite.Core.Access
 
         // ---- the judging (pure: the walk's steps into Project pane rows) ---------
 
-        /// <summary>Three surface kinds, two grooves, every judgement's trigger and door named
-        /// (ramps.md §§2–4, §7; design-judgement.md §43.8.6). A fact whose
+        /// <summary>Three surface kinds, two grooves, every judgement's trigger and door named.
+        /// A fact whose
         /// record stood at the create and differs now tells its old and new value, with the one
         /// thing that brings it back; a label the user cleaned off the plan is told once, never
         /// confused with the drawing saying the levels are unknown.</summary>
@@ -392,8 +392,8 @@ namespace LandscapeSuite.Core.Access
 
         /// <summary>A row's three-slot line: the failing point's own words, with the word that
         /// brings it back and, where one exists, the word that shows it on the plan (picked
-        /// through), spelt with its inputs (design-judgement.md §32,
-        /// §35.4.2). A point no write fixes takes only its Show.</summary>
+        /// through), spelt with its inputs.
+        /// A point no write fixes takes only its Show.</summary>
         static ProblemLine RouteLine(AccessRoute rt, RoutePoint x)
         {
             // Show is the second slot by default; cases below fill the first slot with the fixing
@@ -423,7 +423,7 @@ namespace LandscapeSuite.Core.Access
             return line;
         }
 
-        /// <summary>Ramps, steps and landings, judged against the Code Profile (ramps.md §§8–9):
+        /// <summary>Ramps, steps and landings, judged against the Code Profile:
         /// a fact that changed since the laying tells the old slice and the new one; one whose
         /// level label the user removed is told once, plainly, with the re-lay that restores it.</summary>
         static void RampRows(Kept k, List<Problem> rows, string path, Func<double, string> len)
@@ -534,7 +534,7 @@ namespace LandscapeSuite.Core.Access
                          "its pieces selected and in view")));
             }
 
-            // a landing short of the size the profile asks (ramps.md §§6–7): a combined ramp's,
+            // a landing short of the size the profile asks: a combined ramp's,
             // or a steps' where a flight turns; telling the new size against the old starts the chain
             var lands = new List<string>();
             if (!steps)
@@ -563,7 +563,7 @@ namespace LandscapeSuite.Core.Access
                          "the same fit laid again with today's levels and numbers (LSACCRELAY) — one Ctrl+Z", "Show", show)));
             }
 
-            // rails where the rise needs them (ramps.md §6): the turn the profile asks, and
+            // rails where the rise needs them: the turn the profile asks, and
             // its own threshold — a rail under level flight passes the audit untouched
             string railsKey = steps ? "step_rails_from" : "ramp_rails_from";
             // Rails are judged on the recorded rise, not on changed labels, within 0.5 mm of the
@@ -583,7 +583,7 @@ namespace LandscapeSuite.Core.Access
                          "the same fit laid again with today's levels and numbers (LSACCRELAY) — one Ctrl+Z", "Show", show)));
             }
 
-            // a riser over the profile's biggest (steps.md §2)
+            // a riser over the profile's biggest
             if (steps && rec.RiserMm > 0 && now.RiserMax > 0 && rec.RiserMm > now.RiserMax + 0.5)
             {
                 told.Add("walk_step_rise");
@@ -597,8 +597,7 @@ namespace LandscapeSuite.Core.Access
                          "the same fit laid again with today's levels and numbers (LSACCRELAY) — one Ctrl+Z", "Show", show)));
             }
 
-            // a paired run's groove nothing goes down (design-judgement.md §23's second exclusion;
-            // lighting.md §12): the missing step of ones already done
+            // a paired run's groove nothing goes down: the missing step of ones already done
             if (!string.IsNullOrEmpty(rec.Groove) && rec.Groove != "none"
                 && k.Site.AccessDrawn.TryGetValue(rec.Id, out var drawn) && drawn.Contains("groove") && !drawn.Contains("led"))
             {
@@ -636,7 +635,7 @@ namespace LandscapeSuite.Core.Access
             foreach (var rec in k.Cuts)
             {
                 string name = string.IsNullOrEmpty(rec.Name) ? "a kerb cut" : rec.Name;
-                // steeper than the current Code Profile (kerbcuts.md §46.10): its ramp's slope is
+                // steeper than the current Code Profile: its ramp's slope is
                 // the profile's first number (cut_ramp_slope), not a tolerance
                 var over = new List<string>();
                 // Kerb cut slopes are ratios too, smaller being steeper; flares and lowered ends
@@ -657,7 +656,7 @@ namespace LandscapeSuite.Core.Access
                              "Show", Producer + ":kcshow:" + rec.Id)));
                 }
 
-                // a part under it (kerbcuts.md §46.5)
+                // a part under it
                 KerbCutResult res = null;
                 // The outline is worked out again from the record rather than read from the
                 // drawing; if this fails, only the standing check is skipped.
@@ -725,7 +724,7 @@ namespace LandscapeSuite.Core.Access
             return r;
         }
 
-        // ---- the doors, write the doctrine words (ramps.md §14.1) ---------------
+        // ---- the doors, write the doctrine words ---------------
 
         static string Cap(string s) => string.IsNullOrEmpty(s) ? "" : char.ToUpperInvariant(s[0]) + s.Substring(1);
         static string Low(string s) => string.IsNullOrEmpty(s) ? "" : char.ToLowerInvariant(s[0]) + s.Substring(1);
@@ -750,11 +749,11 @@ namespace LandscapeSuite.Core.Access
                         QueuedCommand.Mark(); doc.SendStringToExecute("\u0003\u0003_.LSROUTES ", true, false, true); break;
                     case "door":
                         QueuedCommand.Mark(); doc.SendStringToExecute("\u0003\u0003_.LSACCDOOR ", true, false, true); break;
-                    case "move":                      // the bay's own type dialog (ramps.md §42.2 region 4)
+                    case "move":                      // the bay's own type dialog
                         QueuedCommand.Mark(); doc.SendStringToExecute("\u0003\u0003_.LSCARPARKAPPLYTYPE ", true, false, true); break;
                     case "kerbcut":                   // the point in a fail row's reason names the cut that fixes it
                         KerbCutAt(doc, arg); break;
-                    case "kcshow":                    // one kerb cut, where it lies (kerbcuts.md §46.10)
+                    case "kcshow":                    // one kerb cut, where it lies
                         CutShow(doc, arg); break;
                     case "kcslope":                   // the PRODUCER-NAMED fix for "steeper than the profile":
                         CutAtProfileSlope(doc, arg); break;   // lay it again with the profile's slopes
@@ -762,7 +761,7 @@ namespace LandscapeSuite.Core.Access
                     // unknown acts are dropped silently.
                     default:
                         // an access record's own door: show the fit on the screen, or lay SAVED numbers
-                        // again (ramps.md §14.1 — design-judgement.md §43.8.6)
+                        // again
                         RampDoor(doc, act, arg); break;
                 }
             }
@@ -815,7 +814,7 @@ namespace LandscapeSuite.Core.Access
             doc.SendStringToExecute("\u0003\u0003_.LSKERBCUT ", true, false, true);
         }
 
-        /// <summary>One kerb cut's pieces, picked (kerbcuts.md §46.10): the ramp and flares it
+        /// <summary>One kerb cut's pieces, picked: the ramp and flares it
         /// draws, which is what marks the kerb.</summary>
         static void CutShow(Document doc, string id)
         {
@@ -840,7 +839,7 @@ namespace LandscapeSuite.Core.Access
             Lights.Show(doc, ids, LightCase.HealthShow, LightLook.ShowChip("Kerb Cut", ids.Count));
         }
 
-        /// <summary>The producer-named fix for "steeper than the profile" (kerbcuts.md §46.10):
+        /// <summary>The producer-named fix for "steeper than the profile":
         /// lay the cut again with the profile's slopes where the profile is HIGHER than the cut,
         /// the rest of its cells as they are.</summary>
         static void CutAtProfileSlope(Document doc, string id)
@@ -902,7 +901,7 @@ namespace LandscapeSuite.Core.Access
                         doc.SendStringToExecute("\u0003\u0003_.LSACCRELAY ", true, false, true);
                     break;
                 case "led":                           // the door next to a groove fact: the Lighting command
-                    if (PiecesShow(doc, id, "groove", true) && QueuedCommand.Marked())   // beneath WHERE it is (ramps.md §11.5)
+                    if (PiecesShow(doc, id, "groove", true) && QueuedCommand.Marked())   // beneath WHERE it is
                         doc.SendStringToExecute("\u0003\u0003_.LSACCLED ", true, false, true);
                     break;
                 case "ramp": QueuedCommand.Mark(); doc.SendStringToExecute("\u0003\u0003_.LSRAMP ", true, false, true); break;
@@ -915,7 +914,7 @@ namespace LandscapeSuite.Core.Access
         {
             var ids = new List<ObjectId>();
             Extents3d ext = new Extents3d(); bool any = false;
-            using (UndoGroup.ReadLock(doc))                    // read pass: ramps.md rule 28
+            using (UndoGroup.ReadLock(doc))                    // read pass
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
                 foreach (ObjectId id2 in (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead))
