@@ -10,8 +10,8 @@ namespace LandscapeSuite.Core.Lay
     /// <summary>
     /// A pattern the architect draws. Two kinds and no third: pieces of a pattern — one tile the
     /// hatch repeats; and a look of a pattern — the look the pattern gives the paving: the tile in the
-    /// pattern's own lattice plus whatever the pattern carries into its joints (Patterns.md, "Two kinds of
-    /// drawn work", the 25 June look). A look has no seam line and repeats by <see cref="RepeatRects"/>.
+    /// pattern's own lattice plus whatever the pattern carries into its joints.
+    /// A look has no seam line and repeats by <see cref="RepeatRects"/>.
     /// </summary>
     public static class DrawnTile
     {
@@ -136,7 +136,7 @@ namespace LandscapeSuite.Core.Lay
             return null;
         }
 
-        /// <summary>The repeat's own lattice in tile mm — grid, running bond or half-drop (Drafting.md §5).</summary>
+        /// <summary>The repeat's own lattice in tile mm — grid, running bond or half-drop.</summary>
         public static void Lattice(string latt, double w, double h, out LayPt A, out LayPt B)
         {
             // Running bond shifts the second row by half a length (B = (w/2, h)). Half-drop shifts
@@ -207,8 +207,8 @@ namespace LandscapeSuite.Core.Lay
         public static string TooRich(int lines) { return "Over " + MaxLines + " lines: " + lines + ". A tile this rich waits for tile cells (Slice 5)."; }
 
         /// <summary>A look of a pattern — the tile in the pattern's own lattice, carrying whatever the
-        /// pattern gives the paving into its joints (Patterns.md, "Two kinds of drawn work", the 25 June
-        /// look). Unlike a piece it has no seam line and usually no fit set: its .pat is stacked from
+        /// pattern gives the paving into its joints.
+        /// Unlike a piece it has no seam line and usually no fit set: its .pat is stacked from
         /// zero so the parallelogram being the shape of the pattern's repeat IS the tile's length and width
         /// (AutoCAD puts no seam line at y=0), and it repeats by <see cref="RepeatRects"/> — the bond's A-Rect.</summary>
         public static string BondRefusal(string rule, LayBond bond)
@@ -230,7 +230,7 @@ namespace LandscapeSuite.Core.Lay
             if (b.TileLines > MaxLines) { b.Error = TooRich(b.TileLines); return b; }
             b.Error = TurnRefusal(d.Rule, s.L, s.W) ?? BondRefusal(d.Rule, s.Bond);
             if (b.Error != null) return b;
-            // The look's size IS the bond's A-Rect (Patterns.md §5): the drawing is scaled to the tile's
+            // The look's size IS the bond's A-Rect: the drawing is scaled to the tile's
             // length and width, and the .pat is stacked from zero.
             double len = s.L, wid = s.W;
             // The drawing is stretched independently in x and y to the variant's length and width.
@@ -246,8 +246,7 @@ namespace LandscapeSuite.Core.Lay
             double g = s.EffGap, cellW = len + g, cellH = wid + g, jo = g / 2;
             int sx, sy; string[] how; Cells(d.Rule, out sx, out sy, out how);
             // the gap is the BODY's pencil square (a one-unit line outside every tile's boundary, so
-            // adjacent tiles draw TWO clear squares and leave the mortar between them; Drafting.md §5
-            // and §16)
+            // adjacent tiles draw TWO clear squares and leave the mortar between them)
             var scratch = new List<LayPt[]>();
             if (g > 0)
             {
@@ -362,7 +361,7 @@ namespace LandscapeSuite.Core.Lay
         /// when EXACTLY ONE size agrees with it by area; otherwise it stays a count.
         /// Sizes are {name, {w,h}} in any consistent unit.</summary>
         /// <param name="cell">How much bigger the repeat cell is than the tile, in the same units as a
-        /// dimension (ALGORITHMS.md §2.1); it widens the two-unit grace for the box match. 0 keeps the
+        /// dimension; it widens the two-unit grace for the box match. 0 keeps the
         /// flat grace.</param>
         public static string MatchSize(double[] dim, IEnumerable<KeyValuePair<string, double[]>> sizes, double cell = 1.0)
         {
@@ -508,7 +507,7 @@ namespace LandscapeSuite.Core.Lay
         }
 
         /// <summary>The families of the drawn pattern a hatch names — accurate lines the hatch follows so
-        /// the seams lie on the drawing (Drafting.md §6); empty where it is not.</summary>
+        /// the seams lie on the drawing; empty where it is not.</summary>
         public static List<PatFamily> Families(LaySpec s)
         {
             var b = For(s); return b != null && b.Ok ? b.Families : new List<PatFamily>();
@@ -633,7 +632,7 @@ namespace LandscapeSuite.Core.Lay
             return "LS_TILE_" + code;
         }
 
-        // ── Resize matching (ALGORITHMS.md §2) ───────────────────────────────
+        // ── Resize matching ───────────────────────────────
         /// <summary>The size's identity for each measured piece — by WHOLE SIZE agreement first, because a
         /// non-conforming tile's cut sliver can meet a known size by area within grace.</summary>
         public static List<string> MatchPieces(DrawnBuild b, IList<KeyValuePair<string, double[]>> sizes)
@@ -670,7 +669,7 @@ namespace LandscapeSuite.Core.Lay
                               (at(s[0].Y, 0) && at(s[1].Y, 0)) || (at(s[0].Y, h) && at(s[1].Y, h));
                 // Only lines running along a cell edge are dropped; lines that merely touch an
                 // edge stay.
-                if (look && onEdge) continue;   // a look is a solid: its tile is the cell, its mating sides butt (ALGORITHMS.md §2.2)
+                if (look && onEdge) continue;   // a look is a solid: its tile is the cell, its mating sides butt
                 string key = N(s[0].X) + "," + N(s[0].Y) + ">" + N(s[1].X) + "," + N(s[1].Y);
                 string back = N(s[1].X) + "," + N(s[1].Y) + ">" + N(s[0].X) + "," + N(s[0].Y);
                 // The first drawing of a line wins; its reverse counts as the same line.

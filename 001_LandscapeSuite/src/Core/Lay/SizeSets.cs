@@ -7,11 +7,11 @@ using LandscapeSuite.Core.Types;
 namespace LandscapeSuite.Core.Lay
 {
     /// <summary>
-    /// SIZE SETS (guide §32.7). A pattern's size now reads the way the chief reads it: a set;
+    /// SIZE SETS. A pattern's size now reads the way the chief reads it: a set;
     /// two squares, a rectangle with a square, four rectangles on one unit. This class owns
     /// the one model WITH its word: the kind, places, rules, fit, storage and saved pattern.
     /// Every surface ASKS it: the size box, a card, the limits line, Make a Variant, the
-    /// saved name. A set is the storage (Nm §7.1); a tile is the word.
+    /// saved name. A set is the storage; a tile is the word.
     /// </summary>
     public static class SizeSets
     {
@@ -141,7 +141,7 @@ namespace LandscapeSuite.Core.Lay
         public static bool IsSet(string label) =>
             !string.IsNullOrEmpty(label) && label.IndexOf('+') >= 0;
 
-        /// <summary>Its pieces, each as it stands: a size, or a question mark. Nothing is moved, chosen or corrected (§32.7.2).</summary>
+        /// <summary>Its pieces, each as it stands: a size, or a question mark. Nothing is moved, chosen or corrected.</summary>
         public static List<string> Parts(string label)
         {
             var parts = new List<string>();
@@ -256,11 +256,11 @@ namespace LandscapeSuite.Core.Lay
             }).ToArray());
         }
 
-        /// <summary>The card's on-cut words: just the pieces' sizes, one to a place, no badges and no sets (§32.7.3).</summary>
+        /// <summary>The card's on-cut words: just the pieces' sizes, one to a place, no badges and no sets.</summary>
         public static string ShortWords(double[][] sizes)
         {
             if (sizes == null) return "";
-            // A key past two is its own words: the card belongs to one screen wide (§32.7.3).
+            // A key past two is its own words: the card belongs to one screen wide.
             if (sizes.Length > 2)
                 return ShortWords(new[] { sizes[0] }) + Sep + (sizes.Length - 1) + " more";
             return string.Join(Sep, sizes.Select(s =>
@@ -295,7 +295,7 @@ namespace LandscapeSuite.Core.Lay
         /// <summary>
         /// Whether a place is the one that has been FIGURED out of a pattern's nature. A set
         /// figures its pieces out of the first and the project: a Pinwheel or Versailles is
-        /// one model beside its set, never its own (guide §32.7.5). A Hopscotch pattern's
+        /// one model beside its set, never its own. A Hopscotch pattern's
         /// two models are both its own, so every place of it is until a name says otherwise.
         /// </summary>
         public static bool Fixed(SetKind k, int role) =>
@@ -337,7 +337,7 @@ namespace LandscapeSuite.Core.Lay
 
         /// <summary>
         /// What is wrong with a place's size, in the chief's words: the click of a X by
-        /// Random Length naming two of the same length (guide §32.7.1).
+        /// Random Length naming two of the same length.
         /// </summary>
         public static string RoleProblem(SetKind k, int role, IList<string> parts)
         {
@@ -389,7 +389,7 @@ namespace LandscapeSuite.Core.Lay
 
         /// <summary>
         /// What is wrong with the candidate for a place, in one short word for the card: the
-        /// size by itself, to set out a slot's misfit four ways over (guide §32.5.1).
+        /// size by itself, to set out a slot's misfit four ways over.
         /// </summary>
         public static string RoleMisfit(SetKind k, int role, string candidate, IList<string> parts)
         {
@@ -413,7 +413,7 @@ namespace LandscapeSuite.Core.Lay
 
         // --------------------------------------------------------- example
 
-        /// <summary>One key full of an example, until the person chooses (§32.7.1): Hopscotch's large is the page's longer side and its small half of that.</summary>
+        /// <summary>One key full of an example, until the person chooses: Hopscotch's large is the page's longer side and its small half of that.</summary>
         public static double[][] Example(SetKind k, double l, double w)
         {
             // Returns L (the longer side) then W.
@@ -443,7 +443,7 @@ namespace LandscapeSuite.Core.Lay
         // --------------------------------------------------------- rules
 
         /// <summary>
-        /// A set's place RULES in the chief's order (guide §32.7.1), as rules so Make a
+        /// A set's place RULES in the chief's order, as rules so Make a
         /// Variant reads the same list as the card, at the size boxes and the saving line.
         /// </summary>
         public static List<VariantRule> Rules(SetKind k, IList<string> parts, Func<string, bool> onProject = null)
@@ -566,7 +566,7 @@ namespace LandscapeSuite.Core.Lay
 
         /// <summary>
         /// A Versailles set's u, the size on the twelfth of the module: from its A's width
-        /// and its C's length, either way about. The module is six u either way about (§32.7.2).
+        /// and its C's length, either way about. The module is six u either way about.
         /// </summary>
         public static double VersaillesPitch(double[] a, double j)
         {
@@ -736,7 +736,7 @@ namespace LandscapeSuite.Core.Lay
         }
 
         /// <summary>
-        /// TWO sizes laying a set STENCILLED (Progress §“stencillable”): a hopscotch tile is
+        /// TWO sizes laying a set STENCILLED: a hopscotch tile is
         /// its large and its small; a pinwheel's rectangle and the lead square the pattern
         /// names; a Versailles' A, from which its u and so B, C and D all come. Free sizes
         /// (Random Length): a shuffle of whatever sizes are there, and never the stencil corner.
@@ -793,7 +793,7 @@ namespace LandscapeSuite.Core.Lay
 
         /// <summary>
         /// A set's pieces back: NO piece may be missing its size, so a set is two sizes or
-        /// more or it is not one at all (§32.7.1). 1 × 1 is wrong in the storage as at a size
+        /// more or it is not one at all. 1 × 1 is wrong in the storage as at a size
         /// box: a one-by-one is a one-size pattern still waiting for its second number.
         /// </summary>
         public static double[][] ParseSizesText(string text)

@@ -11,8 +11,8 @@ namespace LandscapeSuite.Core.Lay
     /// the three devices that share a door can never drift apart, and so the words can be
     /// pinned word for word by tests that build on every machine, without a drawing.
     ///
-    /// THE FINDING this breed answers
-    /// (EVALUATION:GUIDE_PATTERN_TO_LAY_BREAKS_IN_TWO §227.37). A layout tile drawn in
+    /// THE FINDING this breed answers.
+    /// A layout tile drawn in
     /// MODEL SPACE left a rectangle where the tile stood and what had been drawn inside it
     /// beside it: the suite kept that geography, the scene it owns, but never the tile's
     /// own name, shape or settings, so a tile had no life of its own and every breaks set,
@@ -59,7 +59,7 @@ namespace LandscapeSuite.Core.Lay
         /// <summary>The door that SHOWS one frame (and takes its tile): a comma list of the drawing's handles (read in place; "Materialise:" is only the breed's own label for it).</summary>
         public static string ShowDoor(string handles) => "tframe:show:" + handles;
 
-        /// <summary>The house-style row (guide §35.1, the rung's own standard): the breed's place plainly, and how many are there.</summary>
+        /// <summary>The house-style row: the breed's place plainly, and how many are there.</summary>
         public static string Row(int n) =>
             "Old Tile Frames · " + n.ToString(Inv) + " in this drawing";
 
@@ -85,7 +85,7 @@ namespace LandscapeSuite.Core.Lay
             return nm + " " + N(w) + " × " + N(h) + " · " + how;
         }
 
-        /// <summary>Which offer set stands for a drawing (Marks §121): frames WITH something inside are taking work; empty ones are tidying.</summary>
+        /// <summary>Which offer set stands for a drawing: frames WITH something inside are taking work; empty ones are tidying.</summary>
         public static string Offer(int holding, int holdingKnown) =>
             holding > 0 && holdingKnown > 0 ? "take" : "tidy";
 
