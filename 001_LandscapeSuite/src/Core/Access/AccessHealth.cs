@@ -91,7 +91,7 @@ namespace LandscapeSuite.Core.Access
             var mine = _kept.Get(doc, d => NothingToJudge(d) ? d.Facts : Facts(its(), rl()), d => d == null ? "" : d.Facts,
                 (d => Read(d, its(), rl())), out bool again);
             // Read-lock the reads: these 600 ms poll paints scan model space and
-            // read xrecords where the LSPLACE alert thread may be writing (gotcha 13).
+            // read xrecords where the LSPLACE alert thread may be writing.
             if (again) return null;       // the read could not lock: repaint what the chip carries, query later
             // A null read gives an empty list, not null, so the caller stores it and stops
             // repainting stale rows.
