@@ -30,7 +30,6 @@ using WpfDock = System.Windows.Controls.Dock;
 using WpfMenu = System.Windows.Controls.MenuItem;
 using WpfPanel = System.Windows.Controls.StackPanel;
 using WpfRow = System.Windows.Controls.RowDefinition;
-using WpfSave = Microsoft.Win32.SaveFileDialog;
 using WpfSelection = System.Windows.Controls.SelectionChangedEventArgs;
 using WpfSeparator = System.Windows.Controls.Separator;
 using WpfText = System.Windows.Controls.TextBlock;

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
-using AcCore = Autodesk.AutoCAD.ApplicationServices;
 using AcGe = Autodesk.AutoCAD.Geometry;
 using WpfButton = System.Windows.Controls.Button;
 using WpfTextBox = System.Windows.Controls.TextBox;

@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using Window = System.Windows.Window;
 using TextBox = System.Windows.Controls.TextBox;
 
-using AForms = System.Windows.Forms;
 using WFForm = System.Windows.Forms.Form;
 using WFButton = System.Windows.Forms.Button;
 using WFLabel = System.Windows.Forms.Label;

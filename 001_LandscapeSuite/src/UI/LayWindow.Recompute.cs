@@ -10,7 +10,6 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Drawing;
 using Wf = System.Windows.Forms;
-using Gp = System.Drawing;
 
 namespace LandscapeSuite.UI
 {

@@ -16,7 +16,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.Windows;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Laying;
-using AcPoint = Autodesk.AutoCAD.Geometry.Point3d;
 using TabPanel = LandscapeSuite.Core.Laying.TabPanel;
 
 namespace LandscapeSuite.UI

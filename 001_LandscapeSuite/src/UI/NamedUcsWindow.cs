@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using SD = System.Drawing;
-using SG = Autodesk.AutoCAD.Geometry;
 
 namespace LandscapeSuite.UI
 {

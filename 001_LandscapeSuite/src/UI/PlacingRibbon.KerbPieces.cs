@@ -17,9 +17,6 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Kerbs;
 using LandscapeSuite.UI;
 using ms = System.Windows.Controls;
-using mi = System.Windows.Input;
-using wmi = System.Windows.Media.Imaging;
-using win = Autodesk.Windows;
 
 namespace LandscapeSuite.UI
 {

@@ -17,7 +17,6 @@ using WpfColor = System.Windows.Media.Color;
 using WpfEllipse = System.Windows.Shapes.Ellipse;
 using WpfLine = System.Windows.Shapes.Line;
 using WpfPath = System.Windows.Shapes.Path;
-using WpfRect = System.Windows.Shapes.Rectangle;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
 

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Comments;
 using LandscapeSuite.Core.Laying;
-using A = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LandscapeSuite.UI
 {

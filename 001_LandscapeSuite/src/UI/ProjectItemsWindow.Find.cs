@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using WpfApp = System.Windows.Application;
-using DrawColor = Autodesk.AutoCAD.Colors.Color;
 using WpfColor = System.Windows.Media.Color;
 using LandscapeSuite.Data;
 using Point = System.Windows.Point;

@@ -19,9 +19,6 @@ using Core = LandscapeSuite.Core;
 using Data = LandscapeSuite.Data;
 using Ac = Autodesk.AutoCAD.ApplicationServices.Application;
 using Win = System.Windows.Window;
-using Tb = System.Windows.Controls.TextBox;
-using Cb = System.Windows.Controls.ComboBox;
-using Cm = System.Windows.Controls.ContextMenu;
 namespace LandscapeSuite.UI
 {
     /// <summary>

@@ -16,7 +16,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using DialogResult = System.Windows.Forms.DialogResult;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using WinDialog = System.Windows.Forms.OpenFileDialog;
 
 namespace LandscapeSuite.UI
 {

@@ -12,7 +12,6 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Kerbs;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using DB = Autodesk.AutoCAD.DatabaseServices;
 
 namespace LandscapeSuite.UI
 {

@@ -9,7 +9,6 @@ using LandscapeSuite.Data;
 using Ad = Autodesk.AutoCAD.ApplicationServices.Core;
 using Acap = Autodesk.AutoCAD.ApplicationServices;
 using Adg = Autodesk.AutoCAD.DatabaseServices;
-using Adp = Autodesk.AutoCAD.Publishing;
 
 namespace LandscapeSuite.UI
 {

@@ -14,14 +14,12 @@ using System.Windows.Threading;
 using LandscapeSuite.Data;
 using LandscapeSuite.Core;
 using LandscapeSuite.Drawing;
-using DAColor = Autodesk.AutoCAD.Colors.Color;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using EditorEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 
 namespace LandscapeSuite.UI

@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using System.IO;
 using Autodesk.AutoCAD.Geometry;
-using AcDocProg = Autodesk.AutoCAD.Runtime.ProgressMeter;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
@@ -20,7 +19,6 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using WpfCheck = System.Windows.Controls.CheckBox;
 using WpfGroup = System.Windows.Controls.GroupBox;
 using WpfPanel = System.Windows.Controls.Panel;
-using WpfText = System.Windows.Controls.TextBox;
 
 namespace LandscapeSuite.UI
 {

@@ -13,7 +13,6 @@ using Colors = System.Windows.Media.Colors;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
-using Doc = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.UI
 {

@@ -14,7 +14,6 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using AcColor = Autodesk.AutoCAD.Colors.Color;
-using DWGColors = Autodesk.AutoCAD.Colors.ColorMethod;
 
 namespace LandscapeSuite.UI
 {

@@ -17,8 +17,6 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Presentation;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
-using WpfBrush = System.Windows.Media.Brushes;
-using WpfBrushType = System.Windows.Media.Brush;
 
 namespace LandscapeSuite.UI
 {
