@@ -9,7 +9,6 @@ using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
 using LandscapeSuite.Drawing.Laying;
-using DbDoc = Autodesk.AutoCAD.ApplicationServices.Document;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.UI
@@ -27,12 +26,12 @@ namespace LandscapeSuite.UI
         internal const long SlowMs = 250;
         /// <summary>The most read areas (and undo-touched ids) kept at once.</summary>
         internal const int MaxKnown = 2000;
-        private static readonly HashSet<DbDoc> _hooked = new HashSet<DbDoc>();
+        private static readonly HashSet<Document> _hooked = new HashSet<Document>();
         private static bool _owed;
         private static bool _installed;
         private static int _again;
         private static bool _undoing;
-        private static DbDoc _doc;
+        private static Document _doc;
         private static LaidAreaPick _pick;
         private static List<ObjectId> _ids = new List<ObjectId>();
         private static string _sig;
@@ -85,7 +84,7 @@ namespace LandscapeSuite.UI
                     if (ReferenceEquals(e.Document, _doc)) Hide();
                     _hooked.Remove(e.Document);
                 };
-                foreach (DbDoc d in docs) Hook(d);
+                foreach (Document d in docs) Hook(d);
                 PickFirst.Install();
             }
             catch (System.Exception ex)
@@ -94,7 +93,7 @@ namespace LandscapeSuite.UI
             }
         }
 
-        private static void Hook(DbDoc d)
+        private static void Hook(Document d)
         {
             // HashSet.Add returns false for a document already hooked, so each document's events
             // are subscribed only once however often it is activated.
@@ -180,7 +179,7 @@ namespace LandscapeSuite.UI
             Show(doc, pick, taken);
         }
 
-        private static LaidAreaPick ReadPick(DbDoc doc, ObjectId[] picked, out List<ObjectId> taken)
+        private static LaidAreaPick ReadPick(Document doc, ObjectId[] picked, out List<ObjectId> taken)
             => Assemble(Read(doc, picked, true), out taken);
 
         /// <summary>The pick from what earlier reads kept, or null when any picked id was not kept.</summary>
@@ -223,7 +222,7 @@ namespace LandscapeSuite.UI
             return pick;
         }
 
-        private static List<Known> Read(DbDoc doc, IEnumerable<ObjectId> picked, bool stopAtOther)
+        private static List<Known> Read(Document doc, IEnumerable<ObjectId> picked, bool stopAtOther)
         {
             var got = new List<Known>();
             var db = doc.Database;
@@ -352,7 +351,7 @@ namespace LandscapeSuite.UI
         /// <summary>Reads the laid areas a just-finished undo or redo touched so the Laid Area tab names what
         /// the drawing is of now, not of before it. An erased or foreign id is skipped, and nothing is read
         /// while the drawing is mid-command or its lock mode says not to.</summary>
-        private static void ReadTouched(DbDoc d)
+        private static void ReadTouched(Document d)
         {
             // The undo flag is cleared and the touched set copied before reading, so changes made
             // by the read itself are not gathered again.
@@ -432,7 +431,7 @@ namespace LandscapeSuite.UI
 
         #region Ribbon
 
-        private static void Show(DbDoc doc, LaidAreaPick pick, List<ObjectId> ids)
+        private static void Show(Document doc, LaidAreaPick pick, List<ObjectId> ids)
         {
             // The pick and its areas are stored here because Press reads them later, outside this
             // call.

@@ -3,21 +3,21 @@ using System.Linq;
 using Autodesk.AutoCAD.Windows;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
-using ACW = Autodesk.Windows;
+using Autodesk.Windows;
 
 namespace LandscapeSuite.UI
 {
     public static partial class PlacingRibbon
     {
-        static void BuildHowClose(ACW.RibbonPanelSource src, WayPane p)
+        static void BuildHowClose(RibbonPanelSource src, WayPane p)
         {
-            var row = new ACW.RibbonRowPanel();
+            var row = new RibbonRowPanel();
             var close = Segs(row, PlacingTab.HowCloseWords,
                 i => _pane.PickClose((FillClose)i));
             close.Cells[0].ToolTip =
                 "Crowns Touch: the spacing is the plant's spread — crowns just meet.";
             close.Cells[2].ToolTip = "I Type It: the box below takes your spacing.";
-            row.Items.Add(new ACW.RibbonRowBreak());
+            row.Items.Add(new RibbonRowBreak());
             row.Items.Add(Key("Apart", 46));
             var minus = Plain("−", 24, "Closer", () => _pane.StepFill(-1));
             row.Items.Add(minus);
@@ -29,7 +29,7 @@ namespace LandscapeSuite.UI
             var plus = Plain("+", 24, "Wider", () => _pane.StepFill(1));
             row.Items.Add(plus);
             row.Items.Add(Small(p.Unit));                         // the unit beside the box
-            row.Items.Add(new ACW.RibbonRowBreak());
+            row.Items.Add(new RibbonRowBreak());
             var line = new LsText { Text = "", Sized = true,
                 Width = PlacingLook.TextWidth(PathPanels.CloseLineSample(p.Unit)) };
             row.Items.Add(line);
@@ -62,7 +62,7 @@ namespace LandscapeSuite.UI
             });
         }
 
-        static void BuildPattern(ACW.RibbonPanelSource src, WayPane p)
+        static void BuildPattern(RibbonPanelSource src, WayPane p)
         {
             var grid = Chooser(PlacingTab.GridWords, new[] { "grid:tri", "grid:square", "grid:natural" },
                 3, 58,
@@ -71,15 +71,15 @@ namespace LandscapeSuite.UI
                 "Natural: at random by the seed, none nearer than 95 % of the spacing." };
             var drop = PlanButton(src, 96, "The grid, Rows Follow and the Edge Gap: press " +
                 "it, they drop down.");
-            src.Items.Add(new ACW.RibbonPanelBreak());
+            src.Items.Add(new RibbonPanelBreak());
             src.Items.Add(grid);
-            var row = new ACW.RibbonRowPanel();
+            var row = new RibbonRowPanel();
             var rowsKey = Key("Rows", 70);
             row.Items.Add(rowsKey);
-            row.Items.Add(new ACW.RibbonRowBreak());
+            row.Items.Add(new RibbonRowBreak());
             var rows = Segs(row, PlacingTab.RowsAlongWords, i => _pane.PickFillRows((FillRows)i));
             rows.Cells[2].ToolTip = "A Line…: click a line in the drawing; the rows run along it.";
-            row.Items.Add(new ACW.RibbonRowBreak());
+            row.Items.Add(new RibbonRowBreak());
             row.Items.Add(Key("Offset", 56));
             var back = TextBox(46, "No centre nearer the edge than this — the outline's and every " +
                 "hole's. Its own: a quarter crown, on every pattern.",
@@ -183,7 +183,7 @@ namespace LandscapeSuite.UI
 
         /// <summary>Build a named body panel for a container; false when the name
         /// is not one this builds.</summary>
-        static bool BuildOther(string name, ACW.RibbonPanelSource src, WayPane p, string kind)
+        static bool BuildOther(string name, RibbonPanelSource src, WayPane p, string kind)
         {
             // The kind names are crossed on purpose. A "fitting" sets piece and a "piece" sets
             // run, and the cases below test them under those names.
@@ -222,11 +222,11 @@ namespace LandscapeSuite.UI
             }
         }
 
-        static void BuildArea(ACW.RibbonPanelSource src, WayPane p)
+        static void BuildArea(RibbonPanelSource src, WayPane p)
         {
-            var row = new ACW.RibbonRowPanel();
+            var row = new RibbonRowPanel();
             var pick = Segs(row, PlacingTab.PickWords, i => _pane.PickFillPick((FillPick)i));
-            row.Items.Add(new ACW.RibbonRowBreak());
+            row.Items.Add(new RibbonRowBreak());
             var gapKey = Key("Gaps", 70);
             row.Items.Add(gapKey);
             var gap = TextBox(52, "Click Inside closes gaps in the outline up to this width (AutoCAD's " +
@@ -234,7 +234,7 @@ namespace LandscapeSuite.UI
             row.Items.Add(gap.Item);
             var gapCap = Small(p.Unit);
             row.Items.Add(gapCap);
-            row.Items.Add(new ACW.RibbonRowBreak());
+            row.Items.Add(new RibbonRowBreak());
             // The last line: how the area draws, or what its holes leave out.
             if (p.DrawsAsInTheArea)
             {
@@ -266,21 +266,21 @@ namespace LandscapeSuite.UI
                 gap.Say(FurnitureShapes.Show(f.GapMm, x.Unit));
                 // The gap controls show only under Click Inside. Visibility is set only when it
                 // differs, which avoids needless ribbon updates.
-                foreach (var o in new ACW.RibbonItem[] { gapKey, gap.Item, gapCap })
+                foreach (var o in new RibbonItem[] { gapKey, gap.Item, gapCap })
                     if (o.IsVisible != g) o.IsVisible = g;
             });
         }
 
         /// <summary>The Mix as a drop: one large button whose press pins its panel
         /// open or shut; the panel holds the mix's body (BuildMix).</summary>
-        static void BuildMixDrop(ACW.RibbonPanelSource src, WayPane p)
+        static void BuildMixDrop(RibbonPanelSource src, WayPane p)
         {
             var drop = new LsDrop
             {
                 Text = "",
                 ShowText = true,
                 ShowImage = false,
-                Size = ACW.RibbonItemSize.Large,
+                Size = RibbonItemSize.Large,
                 Width = 94,
                 Orientation = System.Windows.Controls.Orientation.Vertical,
                 ToolTip = "The Mix: its plants, their shares, the spread and the seed drop down under it."
@@ -306,20 +306,20 @@ namespace LandscapeSuite.UI
                     : "The Mix: its plants, their shares, the spread and the seed drop " +
                         "down under it.";
             });
-            src.Items.Add(new ACW.RibbonPanelBreak());
+            src.Items.Add(new RibbonPanelBreak());
             BuildMix(src, p);
         }
 
         /// <summary>Toggles the pin of the panel built from this source, like a
         /// panel's own pin.</summary>
-        static void OpenDrop(ACW.RibbonPanelSource src)
+        static void OpenDrop(RibbonPanelSource src)
         {
             try
             {
                 // Before the tab exists there is no panel to pin, and the press does nothing.
                 if (_tab == null) return;
                 // The panel is matched by its source reference. Only the first match toggles.
-                foreach (ACW.RibbonPanel pn in _tab.Panels)
+                foreach (RibbonPanel pn in _tab.Panels)
                     if (ReferenceEquals(pn.Source, src))
                     { pn.IsPinned = !pn.IsPinned; return; }            // toggle, like a panel's own pin
             }
@@ -329,10 +329,10 @@ namespace LandscapeSuite.UI
 
         /// <summary>The Mix's body — a line per plant with its share, lock and
         /// take-out, then Add a Plant…, the spread and the seed.</summary>
-        static void BuildMix(ACW.RibbonPanelSource src, WayPane p)
+        static void BuildMix(RibbonPanelSource src, WayPane p)
         {
             var lines = p.MixLines;                                 // three lines a row panel
-            ACW.RibbonRowPanel row = null;
+            RibbonRowPanel row = null;
             // Lines are packed three to a row panel: a new row starts at 0, 3, 6…, and the two
             // lines between are split by row breaks. Five lines give two rows, of three and two.
             // With no lines no row is made, and only the Add a Plant… row follows.
@@ -341,9 +341,9 @@ namespace LandscapeSuite.UI
                 if (i % 3 == 0)
                 {
                     if (row != null) src.Items.Add(row);
-                    row = new ACW.RibbonRowPanel();
+                    row = new RibbonRowPanel();
                 }
-                else row.Items.Add(new ACW.RibbonRowBreak());
+                else row.Items.Add(new RibbonRowBreak());
                 var t = lines[i];
                 // The key is copied to a local so each button and describer keeps this line's key,
                 // not the loop's.
@@ -369,7 +369,7 @@ namespace LandscapeSuite.UI
                 minus.IsEnabled = plus.IsEnabled = sh.Item.IsEnabled = m;
                 lk.IsEnabled = t.Lockable;
                 rm.IsEnabled = !t.First;
-                foreach (var b in new ACW.RibbonItem[] { minus, sh.Item, plus, lk, rm })
+                foreach (var b in new RibbonItem[] { minus, sh.Item, plus, lk, rm })
                     row.Items.Add(b);
                 // Refresh the share, the lock, and whether the share can move.
                 _later.Add(x =>
@@ -390,16 +390,16 @@ namespace LandscapeSuite.UI
             }
             // The last row is added here, since the loop only adds a row when the next one starts.
             if (row != null) src.Items.Add(row);
-            var row2 = new ACW.RibbonRowPanel();
+            var row2 = new RibbonRowPanel();
             var add = Plain("Add a Plant…", PlacingLook.CellWidth("Add a Plant…"), "Pick plants in Project Items: they join "
                 + "the fill at even shares.",
                 () => _pane.AskPlants("The Mix"));
             row2.Items.Add(add);
-            row2.Items.Add(new ACW.RibbonRowBreak());
+            row2.Items.Add(new RibbonRowBreak());
             var spreadKey = Key("Spread", 46);
             row2.Items.Add(spreadKey);
             var spread = Segs(row2, FillEngine.SpreadNames, i => _pane.PickSpread(i));
-            row2.Items.Add(new ACW.RibbonRowBreak());
+            row2.Items.Add(new RibbonRowBreak());
             var seedKey = Key("Seed", 46);
             row2.Items.Add(seedKey);
             var seed = TextBox(52, "The seed: the same bed lays the same drift (and a Natural grid the same " +

@@ -16,7 +16,6 @@ using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Kerbs;
 using LandscapeSuite.UI;
-using ms = System.Windows.Controls;
 
 namespace LandscapeSuite.UI
 {
@@ -133,7 +132,7 @@ namespace LandscapeSuite.UI
         }
         private static LsPlan PlanButton(RibbonPanelSource src, double width, string tip)
         {
-            LsPlan b = new LsPlan { Text = "", ShowText = true, ShowImage = false, Size = RibbonItemSize.Large, Width = width, Orientation = ms.Orientation.Vertical, ToolTip = tip };
+            LsPlan b = new LsPlan { Text = "", ShowText = true, ShowImage = false, Size = RibbonItemSize.Large, Width = width, Orientation = System.Windows.Controls.Orientation.Vertical, ToolTip = tip };
             b.CommandHandler = new Press(o => OpenDrop(src));
             src.Items.Add(b);
             return b;

@@ -11,8 +11,8 @@ using System.Windows.Threading;
 using LandscapeSuite.Core;
 using Wpf = System.Windows.Controls;
 using DColor = System.Drawing.Color;
-using Aut = Autodesk.AutoCAD.ApplicationServices.Core;
-using Edt = Autodesk.AutoCAD.EditorInput;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcEd = Autodesk.AutoCAD.EditorInput;
 
 namespace LandscapeSuite.UI
 {
@@ -426,7 +426,7 @@ namespace LandscapeSuite.UI
                 try
                 {
                     Fault.Act("automatic fixes › " + rule.Name + " — " + (kv.Value ? "Ask First" : "Automatic"));
-                    Edt.Editor ed = Aut.Application.DocumentManager.MdiActiveDocument?.Editor;
+                    AcEd.Editor ed = AcApp.DocumentManager.MdiActiveDocument?.Editor;
                     if (ed != null) ed.WriteMessage("\n" + Brand.LinePrefix + " " + rule.Name + ": "
                         + (kv.Value ? "asks first now — it shows in Project Health." : "automatic again.") + "\n");
                 }
@@ -452,13 +452,13 @@ namespace LandscapeSuite.UI
                 // it again, even if HealNow throws.
                 once = (_, __) =>
                 {
-                    try { Aut.Application.Idle -= once; } catch { }
+                    try { AcApp.Idle -= once; } catch { }
                     try { if (HealNow != null) HealNow(); }
                     catch (Exception ex) { Fault.Note("ProjectHealthWindow — heal now", ex); }
                 };
                 // Subscribing can fail outside a running AutoCAD session; the failure is noted,
                 // and the switches stay saved.
-                try { Aut.Application.Idle += once; }
+                try { AcApp.Idle += once; }
                 catch (Exception ex) { Fault.Note("ProjectHealthWindow — heal now (Idle)", ex); }
             }
         }

@@ -17,7 +17,7 @@ using System.Windows.Shapes;
 using LandscapeSuite.Data;
 using Core = LandscapeSuite.Core;
 using Data = LandscapeSuite.Data;
-using Ac = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Win = System.Windows.Window;
 namespace LandscapeSuite.UI
 {
@@ -607,7 +607,7 @@ namespace LandscapeSuite.UI
             MakeTheirFilesWindow.AskedCuts = cuts;
             try
             {
-                var doc = Ac.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc != null && Core.QueuedCommand.Marked())
                     doc.SendStringToExecute("\x03\x03_.LSMAKESHEETS ", true, false, true);
             }
@@ -636,7 +636,7 @@ namespace LandscapeSuite.UI
             }
             var w = new SheetsGuideWindow(p, done);
             // Owned by AutoCAD's frame.
-            try { new WindowInteropHelper(w).Owner = Ac.MainWindow.Handle; } catch { }
+            try { new WindowInteropHelper(w).Owner = AcApp.MainWindow.Handle; } catch { }
             _open = w;
             // _open is cleared only if it still refers to this window. A newer guide that replaced
             // it is left alone.

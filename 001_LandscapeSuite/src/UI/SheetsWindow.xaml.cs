@@ -18,7 +18,7 @@ using LandscapeSuite.Core.TitleBlocks;
 using LandscapeSuite.Data;
 using DbSheet = LandscapeSuite.Data.ProjectSheet;
 using DbReceipt = LandscapeSuite.Data.Db;
-using AC = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using SHC = LandscapeSuite.Core.SheetSet;
 using Tile = LandscapeSuite.Core.SheetsHome.Tile;
 using DrawingApi = LandscapeSuite.Drawing;
@@ -179,14 +179,14 @@ namespace LandscapeSuite.UI
             _cats = cats;
             // Owned by the AutoCAD main window so the window stays above it; failure leaves it
             // unowned.
-            try { new WindowInteropHelper(this).Owner = AC.MainWindow.Handle; } catch { }
+            try { new WindowInteropHelper(this).Owner = AcApp.MainWindow.Handle; } catch { }
             Title = "Sheets · " + (p != null ? p.Code ?? "" : "No Project");
             Refresh();
             ReadLayouts();
             try
             {
-                AC.DocumentManager.DocumentCreated += Doc_Changed;
-                AC.DocumentManager.DocumentDestroyed += Doc_Destroyed;
+                AcApp.DocumentManager.DocumentCreated += Doc_Changed;
+                AcApp.DocumentManager.DocumentDestroyed += Doc_Destroyed;
             }
             catch (System.Exception ex) { Fault.Note("SheetsWindow doc events", ex); }
             HistoryWindow.IssuesChanged += Issues_Changed;
@@ -203,8 +203,8 @@ namespace LandscapeSuite.UI
             _closed = true;
             try
             {
-                AC.DocumentManager.DocumentCreated -= Doc_Changed;
-                AC.DocumentManager.DocumentDestroyed -= Doc_Destroyed;
+                AcApp.DocumentManager.DocumentCreated -= Doc_Changed;
+                AcApp.DocumentManager.DocumentDestroyed -= Doc_Destroyed;
             }
             catch { }
             HistoryWindow.IssuesChanged -= Issues_Changed;
@@ -2272,7 +2272,7 @@ namespace LandscapeSuite.UI
             string active = null;
             try
             {
-                Autodesk.AutoCAD.ApplicationServices.Document doc = AC.DocumentManager.MdiActiveDocument;
+                Autodesk.AutoCAD.ApplicationServices.Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 active = doc != null ? DrawingPath.Saved(doc.Name) ?? doc.Name : null;
             }
             catch { active = null; }
@@ -2754,7 +2754,7 @@ namespace LandscapeSuite.UI
         {
             try
             {
-                Autodesk.AutoCAD.ApplicationServices.Document doc = AC.DocumentManager.MdiActiveDocument;
+                Autodesk.AutoCAD.ApplicationServices.Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null)
                 {
                     Say("Open a drawing of " + (_p.Code ?? "the project") + " first: " + what + " runs in it.");

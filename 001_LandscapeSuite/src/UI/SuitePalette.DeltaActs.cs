@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
-using Application2 = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.UI
 {
@@ -108,7 +108,7 @@ namespace LandscapeSuite.UI
             // block is stored for it.
             if (!string.IsNullOrEmpty(variantKey) && Domain.Of(def, _cats) == "furn" &&
                 !string.IsNullOrEmpty(Db.SizeBlockForKey(def.Id, variantKey)))
-                return RedrawPiecesHere(Application2.DocumentManager.MdiActiveDocument, def, variantKey, null, pulse);
+                return RedrawPiecesHere(AcApp.DocumentManager.MdiActiveDocument, def, variantKey, null, pulse);
             return BlockPlacer.ReplacePlantSymbolHere(def, sym, LayerFor(def), 0, pulse);
         }
 
@@ -128,7 +128,7 @@ namespace LandscapeSuite.UI
             var ids = InstancesOf(doc, pr, wantStyles);
             if (ids.Count == 0) { refused = "nothing of it is here any more"; return 0; }
             // A drawing in the back is refused because the write runs through the active document.
-            if (!ReferenceEquals(Application2.DocumentManager.MdiActiveDocument, doc))
+            if (!ReferenceEquals(AcApp.DocumentManager.MdiActiveDocument, doc))
             { refused = "that drawing is not in front"; return -1; }
             if (!CommandBridge.RunInDocument(delegate(Document d, Transaction tr)
             {
@@ -303,7 +303,7 @@ namespace LandscapeSuite.UI
             foreach (string s in lines) Log("Δ › LSLAY › " + s);
             Log("Δ › " + NameOf(pr) + ": " + n + " re-laid in " + System.IO.Path.GetFileName(doc.Name ?? "") + " — one undo.");
             // The dress follow-up runs only when the fixed drawing is still the one in front.
-            if (n > 0 && ReferenceEquals(doc, Application2.DocumentManager.MdiActiveDocument))
+            if (n > 0 && ReferenceEquals(doc, AcApp.DocumentManager.MdiActiveDocument))
                 DressFollows("re-lay");
             return n;
         }

@@ -6,9 +6,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using LandscapeSuite.Data;
-using Ad = Autodesk.AutoCAD.ApplicationServices.Core;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Acap = Autodesk.AutoCAD.ApplicationServices;
-using Adg = Autodesk.AutoCAD.DatabaseServices;
+using AcDb = Autodesk.AutoCAD.DatabaseServices;
 
 namespace LandscapeSuite.UI
 {
@@ -228,7 +228,7 @@ namespace LandscapeSuite.UI
                 }
 
                 // One document lock around the selection.
-                var doc = Ad.Application.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 // SetImpliedSelection runs under a document lock because the palette calls it from
                 // outside a command.
                 using (LandscapeSuite.Core.UndoGroup.ReadLock(doc))
@@ -377,7 +377,7 @@ namespace LandscapeSuite.UI
         // becomes another, wearing the symbol picked for it or the one the new
         // card already wears. Refuses objects carrying variants or hatch slots.
         private void ChangeSoftItem(BlockDef from, BlockDef to, bool? keep = null, bool sizeToSpread = false,
-            CategorySymbol picked = null, HashSet<Adg.ObjectId> only = null, Action<int> after = null,
+            CategorySymbol picked = null, HashSet<AcDb.ObjectId> only = null, Action<int> after = null,
             PlantHatchPick.Choice pickedLook = null)
         {
             try
@@ -455,11 +455,11 @@ namespace LandscapeSuite.UI
                 {
                     int changed;
                     string failed = "";
-                    var doc = Ad.Application.DocumentManager.MdiActiveDocument;
+                    var doc = AcApp.DocumentManager.MdiActiveDocument;
                     // The snapshot is taken before the lock opens and the change runs, so
                     // ShowChanged can compare the drawing before and after.
                     var before = LandscapeSuite.Drawing.ChangeGlow.Snapshot(doc, new[] { from.Id, to.Id });
-                    using (LandscapeSuite.Core.UndoGroup.ActLock(Ad.Application.DocumentManager.MdiActiveDocument))
+                    using (LandscapeSuite.Core.UndoGroup.ActLock(AcApp.DocumentManager.MdiActiveDocument))
                     {
                         LandscapeSuite.Drawing.BlockPlacer.ChangeOnly = only;
                         try

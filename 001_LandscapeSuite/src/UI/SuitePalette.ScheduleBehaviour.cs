@@ -2,7 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using CAD = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
@@ -156,7 +156,7 @@ namespace LandscapeSuite.UI
 
         private static string FrontDrawingName() {
             try {
-                var doc = CAD.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 return doc != null && !string.IsNullOrEmpty(doc.Name) ? Path.GetFileName(doc.Name) : "the drawing in front";
             } catch { return "the drawing in front"; }
         }
