@@ -19,26 +19,18 @@ using LandscapeSuite.Core.Xl;
 using LandscapeSuite.Data;
 using WpfApp = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
-using WpfBox = System.Windows.Controls.TextBox;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfColor = System.Windows.Media.Color;
-using WpfColumn = System.Windows.Controls.ColumnDefinition;
 using WpfCombo = System.Windows.Controls.ComboBox;
 using WpfContextMenu = System.Windows.Controls.ContextMenu;
-using WpfCursor = System.Windows.Input.Cursors;
 using WpfDock = System.Windows.Controls.Dock;
-using WpfMenu = System.Windows.Controls.MenuItem;
-using WpfPanel = System.Windows.Controls.StackPanel;
-using WpfRow = System.Windows.Controls.RowDefinition;
-using WpfSelection = System.Windows.Controls.SelectionChangedEventArgs;
 using WpfSeparator = System.Windows.Controls.Separator;
-using WpfText = System.Windows.Controls.TextBlock;
 
 namespace LandscapeSuite.UI
 {
     public partial class BoqWindow : Window
     {
-        private sealed class SectionWidgets { public WpfText Sum, Blank, SubLeft, SubRight; }
+        private sealed class SectionWidgets { public TextBlock Sum, Blank, SubLeft, SubRight; }
         private readonly Project _p;
         private List<CountRow> _counts;
 
@@ -338,7 +330,7 @@ namespace LandscapeSuite.UI
             foreach (BoqScope.Scope s in BoqScope.All)
             {
                 BoqScope.Scope pick = s;
-                var mi = new WpfMenu { Header = BoqScope.Word(s), IsCheckable = true, IsChecked = s == line.Scope };
+                var mi = new MenuItem { Header = BoqScope.Word(s), IsCheckable = true, IsChecked = s == line.Scope };
                 mi.Click += (o, e) => SetScope(line, pick);
                 menu.Items.Add(mi);
             }
@@ -354,7 +346,7 @@ namespace LandscapeSuite.UI
                 for (int i = 0; i < SiteBill.Ways.Length; i++)
                 {
                     string w = SiteBill.Ways[i];
-                    var mi = new WpfMenu { Header = SiteBill.WayWords[i], IsCheckable = true, IsChecked = w == way };
+                    var mi = new MenuItem { Header = SiteBill.WayWords[i], IsCheckable = true, IsChecked = w == way };
                     mi.Click += (o, e) => SetRunWay(line, w);
                     menu.Items.Add(mi);
                 }
@@ -573,11 +565,11 @@ namespace LandscapeSuite.UI
                 // A section worth zero gets no bar segment but keeps its legend entry.
                 if (v > 0 && grand > 0)
                 {
-                    Stack.ColumnDefinitions.Add(new WpfColumn { Width = new GridLength(v / grand, GridUnitType.Star) });
+                    Stack.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(v / grand, GridUnitType.Star) });
                     var seg = new Border
                     {
                         Background = SectionBrush(s), Margin = new Thickness(0, 0, 2, 0),
-                        Cursor = WpfCursor.Hand, ToolTip = s + " · " + BoqVm.Money(v), Tag = s
+                        Cursor = Cursors.Hand, ToolTip = s + " · " + BoqVm.Money(v), Tag = s
                     };
                     seg.MouseLeftButtonUp += Segment_Click;
                     Grid.SetColumn(seg, col++);
@@ -588,7 +580,7 @@ namespace LandscapeSuite.UI
             }
             if (blankValue > 0 && grand > 0)
             {
-                Stack.ColumnDefinitions.Add(new WpfColumn { Width = new GridLength(blankValue / grand, GridUnitType.Star) });
+                Stack.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(blankValue / grand, GridUnitType.Star) });
                 var ghost = new Border
                 {
                     Background = HatchBrush, BorderBrush = GhostEdge, BorderThickness = new Thickness(1),
@@ -601,7 +593,7 @@ namespace LandscapeSuite.UI
                 Legend.Children.Add(LegendEntry(HatchBrush, true, "unpriced", blank + " line" + (blank == 1 ? "" : "s"), true, null));
 
             // An empty band still needs one column for the Grid to lay out.
-            if (Stack.ColumnDefinitions.Count == 0) Stack.ColumnDefinitions.Add(new WpfColumn());
+            if (Stack.ColumnDefinitions.Count == 0) Stack.ColumnDefinitions.Add(new ColumnDefinition());
 
             int unread = _counts.Count(c => !c.Registered);
             string foot = _counts.Count == 0 ? "no count yet" : "quantities from " + (string.IsNullOrEmpty(_source) ? "the project's count" : _source) + " · " + _countedAt.ToString("HH:mm", CultureInfo.InvariantCulture);
@@ -621,19 +613,19 @@ namespace LandscapeSuite.UI
 
         private UIElement LegendEntry(Brush swatch, bool dashed, string name, string value, bool amber, string section)
         {
-            var p = new WpfPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0), Cursor = section != null ? WpfCursor.Hand : WpfCursor.Arrow, Tag = section };
+            var p = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0), Cursor = section != null ? Cursors.Hand : Cursors.Arrow, Tag = section };
             p.Children.Add(new Border
             {
                 Width = 9, Height = 9, Background = swatch, Margin = new Thickness(0, 0, 6, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 BorderBrush = dashed ? GhostEdge : null, BorderThickness = new Thickness(dashed ? 1 : 0)
             });
-            p.Children.Add(new WpfText
+            p.Children.Add(new TextBlock
             {
                 Text = name + " ", FontSize = 11, VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Foreground = Hn.Br(this, amber ? "HnAmber" : "HnInk3")
             });
-            p.Children.Add(new WpfText
+            p.Children.Add(new TextBlock
             {
                 Text = value, FontSize = 11, FontFamily = new FontFamily("Consolas"),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -754,7 +746,7 @@ namespace LandscapeSuite.UI
                 };
                 DockPanel.SetDock(swatch, WpfDock.Left);
                 head.Children.Add(swatch);
-                var sumBlock = Hn.Number(new WpfText
+                var sumBlock = Hn.Number(new TextBlock
                 {
                     FontSize = 11.5, Foreground = Hn.Br(this, "HnInk2"),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center
@@ -763,14 +755,14 @@ namespace LandscapeSuite.UI
                 head.Children.Add(sumBlock);
                 // 6d733d6473e6 — what is still blank, said on the head's own
                 // line, amber, the way the value column below already reads it.
-                var blankLine = new WpfText
+                var blankLine = new TextBlock
                 {
                     FontSize = 10.5, Foreground = Hn.Br(this, "HnAmber"),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0)
                 };
                 DockPanel.SetDock(blankLine, WpfDock.Right);
                 head.Children.Add(blankLine);
-                head.Children.Add(new WpfText
+                head.Children.Add(new TextBlock
                 {
                     Text = secKey, FontSize = 10.5, FontWeight = FontWeights.SemiBold, Foreground = Hn.Br(this, "HnInk3"),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center
@@ -780,7 +772,7 @@ namespace LandscapeSuite.UI
 
                 // One table per section, columns shared across tables.
                 var g = new Grid { Background = Hn.Br(this, "HnShot"), Margin = new Thickness(0, 0, 0, 4) };
-                foreach (Hn.Col cd in Cols()) g.ColumnDefinitions.Add(new WpfColumn { Width = ColLength(cd) });
+                foreach (Hn.Col cd in Cols()) g.ColumnDefinitions.Add(new ColumnDefinition { Width = ColLength(cd) });
                 _tables.Add(g);
 
                 // 6d733d6473e6 — the table's own outer edge, one line round it.
@@ -788,7 +780,7 @@ namespace LandscapeSuite.UI
 
                 int row = 0;
                 // Header row: the column names, each with a grip to drag or fit.
-                g.RowDefinitions.Add(new WpfRow { Height = new GridLength(24) });
+                g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(24) });
                 Hn.Col[] widths = Cols();
                 for (int i = 0; i < widths.Length; i++) {
                     var cell = new Grid();
@@ -803,7 +795,7 @@ namespace LandscapeSuite.UI
 
                 foreach (BoqVm li in lines)
                 {
-                    g.RowDefinitions.Add(new WpfRow { Height = GridLength.Auto, MinHeight = 30 });
+                    g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto, MinHeight = 30 });
                     BoqVm line = li;
                     bool ghost = line.Rate <= 0;
 
@@ -816,7 +808,7 @@ namespace LandscapeSuite.UI
                     // the scope lead rides within it, clicking through onto the
                     // bill's one scope menu; two lines set by the line height,
                     // trimmed past that.
-                    var second = new WpfText
+                    var second = new TextBlock
                     {
                         FontSize = 11.5, VerticalAlignment = System.Windows.VerticalAlignment.Center,
                         TextWrapping = TextWrapping.Wrap, MaxHeight = 32, LineHeight = 14,
@@ -826,7 +818,7 @@ namespace LandscapeSuite.UI
                     };
                     if (!string.IsNullOrEmpty(line.Lead))
                     {
-                        var lead = new Run(line.Lead + " ") { Foreground = Hn.Br(this, "HnSelEdge"), Cursor = WpfCursor.Hand };
+                        var lead = new Run(line.Lead + " ") { Foreground = Hn.Br(this, "HnSelEdge"), Cursor = Cursors.Hand };
                         lead.MouseLeftButtonUp += (s3, e3) => { OpenScopeMenu(line, second); e3.Handled = true; };
                         second.Inlines.Add(lead);
                     }
@@ -841,7 +833,7 @@ namespace LandscapeSuite.UI
                     Cell(g, row, 3, Mono(line.QtyText, "HnInk", true), null);
 
                     var rateCell = new Grid { Margin = new Thickness(4, 0, 4, 0) };
-                    var box = Hn.Number(new WpfBox
+                    var box = Hn.Number(new TextBox
                     {
                         Height = 24, FontSize = 11.5, TextAlignment = TextAlignment.Right,
                         Padding = new Thickness(6, 0, 6, 0), VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
@@ -859,11 +851,11 @@ namespace LandscapeSuite.UI
 
                     // 6d733d6473e6 — the last rate the item was given, taken by a
                     // click rather than the tab key.
-                    var ghostRate = new WpfText
+                    var ghostRate = new TextBlock
                     {
                         HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0),
-                        Cursor = WpfCursor.Hand, FontFamily = new FontFamily("Consolas"), FontSize = 11,
+                        Cursor = Cursors.Hand, FontFamily = new FontFamily("Consolas"), FontSize = 11,
                         Foreground = Hn.Br(this, "HnInkOff"), Tag = line,
                         Visibility = Visibility.Collapsed
                     };
@@ -872,12 +864,12 @@ namespace LandscapeSuite.UI
 
                     // 6d733d6473e6 — pinned to the rate cell's bottom edge; the
                     // one place an unchecked rate asks to be confirmed.
-                    var fromLine = new WpfText
+                    var fromLine = new TextBlock
                     {
                         HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                         VerticalAlignment = System.Windows.VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 6, -1),
                         FontSize = 9, Foreground = Hn.Br(this, "HnAmber"),
-                        Cursor = WpfCursor.Hand, Tag = line, Visibility = Visibility.Collapsed
+                        Cursor = Cursors.Hand, Tag = line, Visibility = Visibility.Collapsed
                     };
                     fromLine.MouseLeftButtonUp += Confirm_Click;
                     rateCell.Children.Add(fromLine);
@@ -893,7 +885,7 @@ namespace LandscapeSuite.UI
                 }
 
                 // Section subtotal
-                g.RowDefinitions.Add(new WpfRow { Height = new GridLength(26) });
+                g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(26) });
                 var subLeft = Plain("", "HnInk3");
                 // The subtotal label spans the first five columns, leaving Amount for the figure.
                 Cell(g, row, 0, subLeft, SubRow, 5);
@@ -939,9 +931,9 @@ namespace LandscapeSuite.UI
             return b;
         }
 
-        private WpfText HeadText(string t, bool right)
+        private TextBlock HeadText(string t, bool right)
         {
-            return new WpfText
+            return new TextBlock
             {
                 Text = t, FontSize = 10.5, FontWeight = FontWeights.SemiBold, Foreground = Hn.Br(this, "HnInk2"),
                 Margin = new Thickness(8, 0, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -949,9 +941,9 @@ namespace LandscapeSuite.UI
             };
         }
 
-        private WpfText Mono(string t, string brush, bool right)
+        private TextBlock Mono(string t, string brush, bool right)
         {
-            var tb = new WpfText
+            var tb = new TextBlock
             {
                 Text = t ?? "", FontFamily = Hn.CodeFont, FontSize = 11.5,
                 Foreground = Hn.Br(this, brush), Margin = new Thickness(8, 0, 8, 0),
@@ -962,9 +954,9 @@ namespace LandscapeSuite.UI
             return right ? Hn.Number(tb) : tb;
         }
 
-        private WpfText Plain(string t, string brush)
+        private TextBlock Plain(string t, string brush)
         {
-            return new WpfText
+            return new TextBlock
             {
                 Text = t ?? "", FontSize = 11, Foreground = Hn.Br(this, brush), Margin = new Thickness(8, 0, 8, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis
@@ -1083,7 +1075,7 @@ namespace LandscapeSuite.UI
             // Programmatic writes to the box (commit, escape, ghost take) raise this event too;
             // _loading keeps them from clearing a To Check mark or re-pricing the line.
             if (_loading) return;
-            var box = sender as WpfBox;
+            var box = sender as TextBox;
             var line = box != null ? box.Tag as BoqVm : null;
             if (line == null) return;
 
@@ -1106,7 +1098,7 @@ namespace LandscapeSuite.UI
 
         private void Rate_LostFocus(object sender, RoutedEventArgs e)
         {
-            var box = sender as WpfBox;
+            var box = sender as TextBox;
             var line = box != null ? box.Tag as BoqVm : null;
             if (line == null) return;
             Commit(line, Parse(box.Text));
@@ -1114,7 +1106,7 @@ namespace LandscapeSuite.UI
 
         private void Rate_KeyDown(object sender, KeyEventArgs e)
         {
-            var box = sender as WpfBox;
+            var box = sender as TextBox;
             var line = box != null ? box.Tag as BoqVm : null;
             if (line == null) return;
             if (e.Key == Key.Return)
@@ -1232,7 +1224,7 @@ namespace LandscapeSuite.UI
         // The single currency for the bill, kept per project; shown as its
         // code, never a symbol.
 
-        private void CurPick_Changed(object sender, WpfSelection e)
+        private void CurPick_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_loading) return;
             string v = CurPick.SelectedItem as string;
@@ -1287,7 +1279,7 @@ namespace LandscapeSuite.UI
                     {
                         // A rate is being typed right now: the count waits
                         // until the page is at rest.
-                        var focused = System.Windows.Input.Keyboard.FocusedElement as WpfBox;
+                        var focused = System.Windows.Input.Keyboard.FocusedElement as TextBox;
                         // While a rate box has focus the timer keeps ticking and retries every 1.5
                         // s; the recount runs only once focus leaves the rate boxes, because Build
                         // would discard the box being typed in.
@@ -1569,10 +1561,10 @@ namespace LandscapeSuite.UI
         public class BoqVm
         {
             public double Saved;
-            public WpfBox RateBox;
-            public WpfText GhostText;
-            public WpfText FromText;
-            public WpfText AmountText;
+            public TextBox RateBox;
+            public TextBlock GhostText;
+            public TextBlock FromText;
+            public TextBlock AmountText;
             public string RunItem { get; set; }
             public string Ref { get; set; }
             public string Code { get; set; }

@@ -5,9 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using PW = LandscapeSuite.UI.PwKit;
-using C = LandscapeSuite.Core.CalloutLibrary;
-using CP = LandscapeSuite.UI.CalloutPrefsWindow;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing;
@@ -74,7 +71,7 @@ namespace LandscapeSuite.UI
         string _find = "";
 
         Vm _cur;          // The selected bubble; null for none.
-        C.BubbleShape _shape; // The selected bubble's traced master.
+        CalloutLibrary.BubbleShape _shape; // The selected bubble's traced master.
         bool _ask;        // Removing needs a second look before anything is deleted
         string _pickAttr; // The attribute being asked about; null for none.
         string _shown;    // What the guide last said about, so the same place is not restated
@@ -87,7 +84,7 @@ namespace LandscapeSuite.UI
 
         // The master traced from each bubble's own dwg, so the preview shows the picture the
         // design holds. A bubble nobody can trace is kept as null and the preview says so.
-        readonly Dictionary<string, C.BubbleShape> _shapeOf = new Dictionary<string, C.BubbleShape>(StringComparer.Ordinal);
+        readonly Dictionary<string, CalloutLibrary.BubbleShape> _shapeOf = new Dictionary<string, CalloutLibrary.BubbleShape>(StringComparer.Ordinal);
 
         List<string> TagsOf(CalloutBlock cb)
         {
@@ -96,20 +93,20 @@ namespace LandscapeSuite.UI
             if (_tagsOf.TryGetValue(cb.Id, out tags)) return tags;
             // A tag read that throws or gives null is stored as an empty list, so a bad dwg is not
             // reopened on every pick and callers never get null.
-            try { tags = C.GetAttributeTags(cb.SourceRelPath); } catch { tags = null; }
+            try { tags = CalloutLibrary.GetAttributeTags(cb.SourceRelPath); } catch { tags = null; }
             if (tags == null) tags = new List<string>();
             _tagsOf[cb.Id] = tags;
             return tags;
         }
 
         // The picture of a bubble, read once per bubble until Forget clears it.
-        C.BubbleShape ShapeOf(Vm v)
+        CalloutLibrary.BubbleShape ShapeOf(Vm v)
         {
-            C.BubbleShape s;
+            CalloutLibrary.BubbleShape s;
             if (_shapeOf.TryGetValue(v.Id, out s)) return s;
             // A failed trace is cached as null too; the preview then says the master could not be
             // drawn rather than retrying each paint.
-            try { s = C.ReadShape(v.SourceRelPath, v.CodeAttr, v.QtyAttr); } catch { s = null; }
+            try { s = CalloutLibrary.ReadShape(v.SourceRelPath, v.CodeAttr, v.QtyAttr); } catch { s = null; }
             _shapeOf[v.Id] = s;
             return s;
         }
@@ -135,13 +132,13 @@ namespace LandscapeSuite.UI
             Hn.FitScreen(this);
 
             // Each control names its line in the guide.
-            PW.SetG(FindFrame, "bb-find"); PW.SetG(SuiteBtn, "bb-suite"); PW.SetG(FileBtn, "bb-file"); PW.SetG(DrawingBtn, "bb-drawing");
-            PW.SetG(ListPane, "bb-wall"); PW.SetG(Pic, "bb-pic"); PW.SetG(CloseBtn, "bb-close");
+            PwKit.SetG(FindFrame, "bb-find"); PwKit.SetG(SuiteBtn, "bb-suite"); PwKit.SetG(FileBtn, "bb-file"); PwKit.SetG(DrawingBtn, "bb-drawing");
+            PwKit.SetG(ListPane, "bb-wall"); PwKit.SetG(Pic, "bb-pic"); PwKit.SetG(CloseBtn, "bb-close");
             // Hovering names what is under the pointer; one already said about is not restated,
             // and leaving the window takes the guide back to its opening line.
             PreviewMouseMove += (s, e) =>
             {
-                string k = PW.KeyOf(e.OriginalSource as DependencyObject, this);
+                string k = PwKit.KeyOf(e.OriginalSource as DependencyObject, this);
                 // A key is restated only when it changes, so moving within one control does not
                 // rewrite the guide on every mouse move.
                 if (k != null && k != _shown) Guide(k);
@@ -149,7 +146,7 @@ namespace LandscapeSuite.UI
             MouseLeave += (s, e) => Guide(null);
             // Focus from the keyboard always restates the guide, so tabbing back to the same
             // control still names it.
-            PreviewGotKeyboardFocus += (s, e) => { string k = PW.KeyOf(e.NewFocus as DependencyObject, this); if (k != null) Guide(k); };
+            PreviewGotKeyboardFocus += (s, e) => { string k = PwKit.KeyOf(e.NewFocus as DependencyObject, this); if (k != null) Guide(k); };
 
             Loaded += (s, e) =>
             {
@@ -192,7 +189,7 @@ namespace LandscapeSuite.UI
         void Say(string text, bool amber)
         {
             FootLine.Text = text ?? "";
-            StateDot.Fill = amber ? PW.Amber : Ok;
+            StateDot.Fill = amber ? PwKit.Amber : Ok;
         }
         static bool Refusal(string s)
         {
@@ -290,7 +287,7 @@ namespace LandscapeSuite.UI
                 Wall.Children.Add(new TextBlock
                 {
                     Text = _all.Count == 0 ? "No bubbles yet: bring one in with ＋ From a File…" : "Nothing matches “" + _find + "”.",
-                    Foreground = PW.UnitInk, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 12, 2, 0)
+                    Foreground = PwKit.UnitInk, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 12, 2, 0)
                 });
             }
         }
@@ -298,18 +295,18 @@ namespace LandscapeSuite.UI
         static Border GroupHead(string title, int count, bool first, bool amber)
         {
             var row = new DockPanel { LastChildFill = true };
-            var n = new TextBlock { Text = count.ToString(Inv), FontFamily = Mono, FontSize = 11, Foreground = PW.UnitInk, VerticalAlignment = VerticalAlignment.Center };
+            var n = new TextBlock { Text = count.ToString(Inv), FontFamily = Mono, FontSize = 11, Foreground = PwKit.UnitInk, VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(n, Dock.Right);
             row.Children.Add(n);
-            row.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, Foreground = amber ? PW.Amber : PW.Ink, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, Foreground = amber ? PwKit.Amber : PwKit.Ink, VerticalAlignment = VerticalAlignment.Center });
             var b = new Border
             {
-                BorderBrush = PW.Rule,
+                BorderBrush = PwKit.Rule,
                 BorderThickness = new Thickness(0, first ? 0 : 1, 0, 0),
                 Padding = new Thickness(0, 10, 0, 5),
                 Child = row
             };
-            PW.SetG(b, "bb-wall");
+            PwKit.SetG(b, "bb-wall");
             return b;
         }
 
@@ -318,11 +315,11 @@ namespace LandscapeSuite.UI
             bool selected = _cur != null && string.Equals(_cur.Id, v.Id, StringComparison.Ordinal);
             bool amber = v.Group == 3;
             string sub = amber ? "map its CODE" : BubbleKinds.WornShort(v.Worn);
-            var tile = CP.TileOf(v.Name, sub, v.ThumbPath, false, false, 84, selected, amber);
+            var tile = CalloutPrefsWindow.TileOf(v.Name, sub, v.ThumbPath, false, false, 84, selected, amber);
             tile.Margin = new Thickness(0, 0, 6, 4);
             tile.ToolTip = v.Name + (v.Tags.Count > 0 ? " · " + string.Join(" · ", v.Tags.ToArray()) : " · no attributes");
             System.Windows.Automation.AutomationProperties.SetName(tile, "Bubble: " + v.Name);
-            PW.SetG(tile, "bb-wall");
+            PwKit.SetG(tile, "bb-wall");
             // Clicking a tile drops any pending remove question; on a bubble still needing mapping
             // it also opens straight on its first attribute.
             tile.MouseLeftButtonUp += (s, e) => { _ask = false; Select(v, amber && v.Tags.Count > 0 ? v.Tags[0] : null); Guide("bb-wall"); };
@@ -364,7 +361,7 @@ namespace LandscapeSuite.UI
             UIElement attrs;
             if (v.Tags.Count == 0)
             {
-                attrs = PW.U("no attributes: the suite adds a CODE the first time a tag is built from it");
+                attrs = PwKit.U("no attributes: the suite adds a CODE the first time a tag is built from it");
             }
             else
             {
@@ -373,7 +370,7 @@ namespace LandscapeSuite.UI
                 {
                     // A copy per pass, so each pill's click picks its own tag.
                     string t = nn;
-                    var pill = PW.Pill(this, "bb-attr", BubbleLook.Chip(nn, RoleOfTag(v, nn)), true);
+                    var pill = PwKit.Pill(this, "bb-attr", BubbleLook.Chip(nn, RoleOfTag(v, nn)), true);
                     // The pill is checked by comparing without case, matching how the picture
                     // lights its tag.
                     pill.IsChecked = string.Equals(_pickAttr, nn, StringComparison.OrdinalIgnoreCase);
@@ -381,9 +378,9 @@ namespace LandscapeSuite.UI
                     pill.Click += (s, e) => PickAttr(t);
                     pills.Add(pill);
                 }
-                attrs = PW.Line(pills.ToArray());
+                attrs = PwKit.Line(pills.ToArray());
             }
-            Detail.Children.Add(PW.Row("bb-attr", "Attributes", attrs, KeyW));
+            Detail.Children.Add(PwKit.Row("bb-attr", "Attributes", attrs, KeyW));
 
             // Who wears this bubble, read from the chosen bubble lists. Chips only: nothing is
             // changed from here.
@@ -391,11 +388,11 @@ namespace LandscapeSuite.UI
             foreach (var kind in new[] { "Default", "Softscape", "Hardscape", "Lighting", "Furniture", "Coordinates" })
                 wear.Children.Add(WornChip(kind, v.Worn.Contains(kind)));
             wear.ToolTip = "Read only: picked in Tag Settings ▸ Item Tags ▸ Bubble (Coordinates on its own page)";
-            Detail.Children.Add(PW.Row("bb-worn", "Worn By", wear, KeyW));
+            Detail.Children.Add(PwKit.Row("bb-worn", "Worn By", wear, KeyW));
 
             _nameBox = new TextBox { Style = (Style)FindResource("PwField"), Text = v.Name ?? "", Width = 180 };
             System.Windows.Automation.AutomationProperties.SetName(_nameBox, "Name");
-            PW.SetG(_nameBox, "bb-name");
+            PwKit.SetG(_nameBox, "bb-name");
             _nameBox.PreviewKeyDown += (s, e) =>
             {
                 // Enter renames from the box; Escape puts the stored name back and leaves the box
@@ -404,11 +401,11 @@ namespace LandscapeSuite.UI
                 if (e.Key == Key.Escape) { e.Handled = true; _nameBox.Text = v.Name ?? ""; Keyboard.ClearFocus(); }
             };
             var rename = new Button { Content = "Rename", Style = (Style)FindResource("PwSmall") };
-            PW.SetG(rename, "bb-name");
+            PwKit.SetG(rename, "bb-name");
             rename.Click += Rename_Click;
-            Detail.Children.Add(PW.Row("bb-name", "Name", PW.Line(_nameBox, rename), KeyW));
+            Detail.Children.Add(PwKit.Row("bb-name", "Name", PwKit.Line(_nameBox, rename), KeyW));
 
-            Detail.Children.Add(PW.Row("bb-filepath", "File", FileLine(v), KeyW));
+            Detail.Children.Add(PwKit.Row("bb-filepath", "File", FileLine(v), KeyW));
 
         }
 
@@ -429,29 +426,29 @@ namespace LandscapeSuite.UI
         FrameworkElement FileLine(Vm v)
         {
             var row = new DockPanel { LastChildFill = true, MinHeight = 28 };
-            PW.SetG(row, "bb-remove");
+            PwKit.SetG(row, "bb-remove");
             // The file row has two states: the path with a Remove button, or a question with Keep
             // and Remove while a removal waits for its second look.
             if (!_ask)
             {
                 var x = new Button { Content = "🗑 Remove\u2026", Style = (Style)FindResource("PwSmall"), Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                PW.SetG(x, "bb-remove");
+                PwKit.SetG(x, "bb-remove");
                 x.Click += Remove_Click;
                 DockPanel.SetDock(x, Dock.Right);
                 row.Children.Add(x);
-                var p = PW.U(v.SourceRelPath ?? "—");
+                var p = PwKit.U(v.SourceRelPath ?? "—");
                 p.FontFamily = Mono;
                 p.TextWrapping = TextWrapping.NoWrap;
                 p.TextTrimming = TextTrimming.CharacterEllipsis;
                 p.ToolTip = v.SourceRelPath;
-                PW.SetG(p, "bb-filepath");
+                PwKit.SetG(p, "bb-filepath");
                 row.Children.Add(p);
             }
             else
             {
                 var keep = new Button { Content = "Keep", Style = (Style)FindResource("PwSmall"), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
                 var yes = new Button { Content = "Remove", Style = (Style)FindResource("PwDanger"), Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                PW.SetG(keep, "bb-remove"); PW.SetG(yes, "bb-remove");
+                PwKit.SetG(keep, "bb-remove"); PwKit.SetG(yes, "bb-remove");
                 yes.Click += RemoveYes_Click;
                 // Keeping ends the question and rebuilds only the detail; nothing was changed.
                 keep.Click += (s, e) => { _ask = false; BuildDetail(); Guide("bb-remove", "Kept " + v.Name + "."); };
@@ -459,8 +456,8 @@ namespace LandscapeSuite.UI
                 DockPanel.SetDock(yes, Dock.Right);
                 row.Children.Add(keep);
                 row.Children.Add(yes);
-                var ask = PW.U(BubbleLook.RemoveAsk(v.Name, v.Worn.Count > 0));
-                ask.Foreground = PW.Ink;
+                var ask = PwKit.U(BubbleLook.RemoveAsk(v.Name, v.Worn.Count > 0));
+                ask.Foreground = PwKit.Ink;
                 row.Children.Add(ask);
             }
             return row;
@@ -597,7 +594,7 @@ namespace LandscapeSuite.UI
                     }
                 seg.Freeze();
                 var bub = new System.Windows.Shapes.Path { Data = seg, Stroke = PvBub, StrokeThickness = 1.4 };
-                PW.SetG(bub, "bb-pic");
+                PwKit.SetG(bub, "bb-pic");
                 _layer.Children.Add(bub);
 
                 // Each attribute, held at its own point and height. The name is what a click
@@ -614,7 +611,7 @@ namespace LandscapeSuite.UI
                     // A role is shown with a sample value of that role, and an attribute with none
                     // is shown by its tag, so the picture reads like a placed tag.
                     string show = role == "CODE" ? "TR-01" : role == "QTY" ? "3" : role == "Easting" ? "E-666306" : role == "Northing" ? "N-2760269" : tag;
-                    var att = Attr(show, px, py, Math.Max(6, slot.H * pp), slot.HA, slot.VA, slot.Wf, lit ? PvLit : (on ? PvCode : PW.Amber));
+                    var att = Attr(show, px, py, Math.Max(6, slot.H * pp), slot.HA, slot.VA, slot.Wf, lit ? PvLit : (on ? PvCode : PwKit.Amber));
                     Clickable(att, tag);
 
                     // The tag names the attribute beside it, alternating right and left of the bubble.
@@ -625,10 +622,10 @@ namespace LandscapeSuite.UI
                     _layer.Children.Add(new System.Windows.Shapes.Line
                     {
                         X1 = a, Y1 = py, X2 = b, Y2 = py,
-                        Stroke = lit ? PvLit : (on ? PvDim : PW.Amber), StrokeThickness = lit ? 1.6 : 1,
+                        Stroke = lit ? PvLit : (on ? PvDim : PwKit.Amber), StrokeThickness = lit ? 1.6 : 1,
                         StrokeDashArray = new DoubleCollection { 2, 2 }, IsHitTestVisible = false
                     });
-                    var lt = Text(tag + (on ? "" : " ?"), b + side * 4, py, 11, lit ? PvLitT : (on ? PvTxt : PW.Amber), false,
+                    var lt = Text(tag + (on ? "" : " ?"), b + side * 4, py, 11, lit ? PvLitT : (on ? PvTxt : PwKit.Amber), false,
                         side > 0 ? HorizontalAlignment.Left : HorizontalAlignment.Right, lit, "Attribute " + tag);
                     Clickable(lt, tag);
                     i++;
@@ -654,7 +651,7 @@ namespace LandscapeSuite.UI
                             Child = new TextBlock { Text = r, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = sel ? Brushes.White : SwInk, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                         };
                         System.Windows.Automation.AutomationProperties.SetName(o, _pickAttr + " carries " + r);
-                        PW.SetG(o, "bb-switch");
+                        PwKit.SetG(o, "bb-switch");
                         // The role is set for whatever attribute is picked when the click lands,
                         // read from the field then rather than captured now.
                         o.MouseLeftButtonUp += (s, e) => AssignRole(_pickAttr, r);
@@ -662,7 +659,7 @@ namespace LandscapeSuite.UI
                     }
                     var sw = new Border
                     { Background = SwBg, BorderBrush = SwEdge, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(7), Child = row };
-                    PW.SetG(sw, "bb-switch");
+                    PwKit.SetG(sw, "bb-switch");
                     Canvas.SetLeft(sw, 14);
                     Canvas.SetTop(sw, rcy + 40);
                     _layer.Children.Add(sw);
@@ -680,7 +677,7 @@ namespace LandscapeSuite.UI
                 }
                 dim.Freeze();
                 var dl = new System.Windows.Shapes.Path { Data = dim, Stroke = PvTxt, StrokeThickness = 1 };
-                PW.SetG(dl, "bb-size");
+                PwKit.SetG(dl, "bb-size");
                 _layer.Children.Add(dl);
                 Text(BubbleLook.WidthWords(rw), cx, ly + 11, 11, PvTxt, false, HorizontalAlignment.Center, false, null);
 
@@ -696,12 +693,12 @@ namespace LandscapeSuite.UI
                 }
                 scale.Freeze();
                 var sbar = new System.Windows.Shapes.Path { Data = scale, Stroke = PvTxt, StrokeThickness = 1.4 };
-                PW.SetG(sbar, "bb-size");
+                PwKit.SetG(sbar, "bb-size");
                 _layer.Children.Add(sbar);
                 Text("10 mm", sx + sl + 8, sy, 11, PvTxt, false, HorizontalAlignment.Left, false, null);
 
                 var bh = new TextBlock { Text = BubbleLook.SizeLine(shape, TextMm > 0 ? TextMm : 2.5, Paper) ?? "", FontFamily = Mono, FontSize = 11, Foreground = PvLitT };
-                PW.SetG(bh, "bb-size");
+                PwKit.SetG(bh, "bb-size");
                 bh.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 Canvas.SetLeft(bh, 14);
                 // The size line is measured first so its bottom sits 14 px above the canvas
@@ -717,7 +714,7 @@ namespace LandscapeSuite.UI
         {
             if (e == null) return;
             e.Cursor = Cursors.Hand;
-            PW.SetG(e, "bb-switch");
+            PwKit.SetG(e, "bb-switch");
             e.MouseLeftButtonUp += (s, ev) => { ev.Handled = true; PickAttr(tag); };
         }
 
@@ -784,7 +781,7 @@ namespace LandscapeSuite.UI
                 try
                 {
                     string nm = System.IO.Path.GetFileNameWithoutExtension(f);
-                    last = C.FileAndAdd(BlockHarvester.FromFile(f), nm);
+                    last = CalloutLibrary.FileAndAdd(BlockHarvester.FromFile(f), nm);
                     done++;
                 }
                 catch (System.Exception ex)

@@ -11,8 +11,6 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Types;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Types;
-using Cat  = LandscapeSuite.Data.Category;
-using Fld  = LandscapeSuite.Data.CategoryField;
 
 namespace LandscapeSuite.UI
 {
@@ -67,12 +65,12 @@ namespace LandscapeSuite.UI
             catch (Exception x) { Fault.Note("CardSheetWindow — the scroll restore was not queued", x); }
         }
 
-        List<Fld> CardFields()
+        List<CategoryField> CardFields()
         {
             // On failure the card gets an empty list, so no spec fields show. SaveJobCard then
             // writes only the description.
             try { return Db.GetCategoryFields(_def.CategoryId); }
-            catch (Exception x) { Fault.Note("CardSheetWindow — the card shows no spec fields", x); return new List<Fld>(); }
+            catch (Exception x) { Fault.Note("CardSheetWindow — the card shows no spec fields", x); return new List<CategoryField>(); }
         }
 
         internal void BuildCardBody()
@@ -321,7 +319,7 @@ namespace LandscapeSuite.UI
             var t = new StackPanel();
             var g = Hn.Table(this, 82);
 
-            var cats = new List<Cat>();
+            var cats = new List<Category>();
             try { cats.AddRange(Db.GetCategoriesFlat()); }
             catch (Exception x) { Fault.Note("CardSheetWindow — the category list is empty", x); }
             var combo = new ComboBox { FontSize = 11.5, Height = 20 };

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using LandscapeSuite.Core;
-using L = LandscapeSuite.Core.LightCardLaw;
 
 namespace LandscapeSuite.UI
 {
@@ -13,20 +12,20 @@ namespace LandscapeSuite.UI
     /// opening and the mounting height next to it.</summary>
     internal static class LightBeamPic
     {
-        internal static FrameworkElement Draw(FrameworkElement o, L.Scene scene, double beamDeg,
+        internal static FrameworkElement Draw(FrameworkElement o, LightCardLaw.Scene scene, double beamDeg,
                                             string cct, string lumen, string ip, bool run,
                                             double w, double h)
         {
             var box = new StackPanel();
             var title = new TextBlock
             {
-                Text = L.SceneTitle(scene, beamDeg, cct, ip), FontSize = 12, FontWeight = FontWeights.SemiBold,
+                Text = LightCardLaw.SceneTitle(scene, beamDeg, cct, ip), FontSize = 12, FontWeight = FontWeights.SemiBold,
                 Foreground = Hn.Br(o, "HnSelInk"), Margin = new Thickness(2, 4, 6, 0), TextTrimming = TextTrimming.CharacterEllipsis
             };
             box.Children.Add(title);
             box.Children.Add(new TextBlock
             {
-                Text = L.SceneNote(scene), FontSize = 11, Foreground = Hn.Br(o, "HnInk2"),
+                Text = LightCardLaw.SceneNote(scene), FontSize = 11, Foreground = Hn.Br(o, "HnInk2"),
                 Margin = new Thickness(2, 0, 6, 4), TextTrimming = TextTrimming.CharacterEllipsis
             });
             // The picture takes the height left after the title and note lines, reserving 34 units
@@ -35,11 +34,11 @@ namespace LandscapeSuite.UI
             return box;
         }
 
-        internal static Canvas Canvas(FrameworkElement o, L.Scene scene, double beamDeg,
+        internal static Canvas Canvas(FrameworkElement o, LightCardLaw.Scene scene, double beamDeg,
                                     string cct, string lumen, bool run, double w, double h)
         {
             var sv = new Canvas { Width = w, Height = h, ClipToBounds = true, Background = Hn.Br(o, "HnShot") };
-            int rgb = L.CctRgb(cct);
+            int rgb = LightCardLaw.CctRgb(cct);
             // The colour comes back packed as 0xRRGGBB and is split into three bytes here; for
             // example 0xFFB46B gives red 255, green 180, blue 107.
             Color light = Color.FromRgb((byte)((rgb >> 16) & 255), (byte)((rgb >> 8) & 255), (byte)(rgb & 255));
@@ -52,13 +51,13 @@ namespace LandscapeSuite.UI
             double gy = h - 26;                       // ground line
             // Only the first part of the lumen text is shown, and a continuous run is quoted per
             // metre; an empty first part writes no label at all.
-            string lum = string.IsNullOrEmpty(L.First(lumen)) ? "" : L.First(lumen) + (run ? " lm a metre" : " lm");
+            string lum = string.IsNullOrEmpty(LightCardLaw.First(lumen)) ? "" : LightCardLaw.First(lumen) + (run ? " lm a metre" : " lm");
             string beamW = beamDeg.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "°";
             double half = beamDeg / 2;
 
             switch (scene)
             {
-                case L.Scene.Uplight: {
+                case LightCardLaw.Scene.Uplight: {
                     Ground(sv, w, gy, soil);
                     double cx = w * 0.36;
                     Rect(sv, cx + 44, gy - 96, 8, 96, new SolidColorBrush(Color.FromRgb(107, 85, 64)));
@@ -70,11 +69,11 @@ namespace LandscapeSuite.UI
                     Rect(sv, cx - 8, gy - 3, 16, 5, pole);
                     Word(sv, beamW, cx + 8, gy - 70, o);
                     Word(sv, "the tree", cx + 58, gy - 40, o);
-                    Word(sv, L.SceneMount(scene), 6, gy + 6, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), 6, gy + 6, o);
                     Word(sv, lum, w - 70, 8, o);
                     break;
                 }
-                case L.Scene.Bollard: {
+                case LightCardLaw.Scene.Bollard: {
                     Ground(sv, w, gy, soil);
                     double cx = w / 2;
                     // A bollard throws light both ways, so each side gets half of the half-angle,
@@ -85,11 +84,11 @@ namespace LandscapeSuite.UI
                     Word(sv, "0.900", cx + 10, gy - 40, o);
                     Word(sv, "70°", 10, gy - 30, o);
                     Word(sv, "70°", w - 34, gy - 30, o);
-                    Word(sv, L.SceneMount(scene), 6, gy + 6, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), 6, gy + 6, o);
                     Word(sv, lum, w - 70, 8, o);
                     break;
                 }
-                case L.Scene.WallWasher: {
+                case LightCardLaw.Scene.WallWasher: {
                     Ground(sv, w, gy, soil);
                     double wall = w * 0.62;
                     Rect(sv, wall, 0, w - wall, gy, soil);                     // the wall
@@ -99,11 +98,11 @@ namespace LandscapeSuite.UI
                     Rect(sv, wall - 26, gy - 8, 18, 8, pole);
                     Word(sv, beamW, wall - 60, gy - 90, o);
                     Word(sv, "0.300", wall - 60, gy + 6, o);
-                    Word(sv, L.SceneMount(scene), wall + 6, 8, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), wall + 6, 8, o);
                     Word(sv, lum, 6, 8, o);
                     break;
                 }
-                case L.Scene.StepLight: {
+                case LightCardLaw.Scene.StepLight: {
                     var tier = new Polygon { Fill = soil, Points = new PointCollection {
                         new Point(0, gy), new Point(w * 0.35, gy), new Point(w * 0.35, gy - 34),
                         new Point(w * 0.65, gy - 34), new Point(w * 0.65, gy - 68), new Point(w, gy - 68), new Point(w, h), new Point(0, h) } };
@@ -115,11 +114,11 @@ namespace LandscapeSuite.UI
                     Rect(sv, cx - 8, hy - 4, 16, 6, pole);
                     Word(sv, beamW, cx + 12, hy - 2, o);
                     Word(sv, "0.250", cx - 46, hy - 2, o);
-                    Word(sv, L.SceneMount(scene), w * 0.36, gy - 30, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), w * 0.36, gy - 30, o);
                     Word(sv, lum, 6, 8, o);
                     break;
                 }
-                case L.Scene.Underwater: {
+                case LightCardLaw.Scene.Underwater: {
                     var wat = new System.Windows.Shapes.Rectangle { Width = w, Height = h * 0.62,
                         Fill = new SolidColorBrush(Color.FromArgb(85, 46, 110, 154)) };
                     System.Windows.Controls.Canvas.SetTop(wat, h * 0.38);
@@ -130,11 +129,11 @@ namespace LandscapeSuite.UI
                     Word(sv, beamW, 60, h * 0.6, o);
                     Word(sv, "water", w - 50, h * 0.42, o);
                     Word(sv, "0.900", 24, h * 0.86, o);
-                    Word(sv, L.SceneMount(scene), 24, h * 0.4, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), 24, h * 0.4, o);
                     Word(sv, lum, w - 70, 8, o);
                     break;
                 }
-                case L.Scene.Pole: {
+                case LightCardLaw.Scene.Pole: {
                     Ground(sv, w, gy, soil);
                     double cx = w / 2, top = 18;
                     // The cone reaches a quarter further than the pole is tall so the pool of
@@ -144,11 +143,11 @@ namespace LandscapeSuite.UI
                     Rect(sv, cx - 14, top, 28, 6, pole);
                     Word(sv, "4.000", cx + 6, gy - 60, o);
                     Word(sv, beamW, cx + 18, top + 10, o);
-                    Word(sv, L.SceneMount(scene), 6, gy + 6, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), 6, gy + 6, o);
                     Word(sv, lum, w - 70, gy + 6, o);
                     break;
                 }
-                case L.Scene.Linear: {
+                case LightCardLaw.Scene.Linear: {
                     Ground(sv, w, gy, soil);
                     double sx = w * 0.08, ex = w * 0.55, sy = gy - h * 0.48;
                     Rect(sv, sx, sy + 10, ex - sx, gy - sy - 10, soil);        // the run of stone
@@ -162,7 +161,7 @@ namespace LandscapeSuite.UI
                     Word(sv, "a step", sx + 6, sy + 18, o);                    // along the top of a step
                     // The lumen figure is split over two short lines here because the space to the
                     // right of the step is narrow; both lines vanish when there is no figure.
-                    Word(sv, string.IsNullOrEmpty(lum) ? "" : L.First(lumen) + " lm", w - 64, gy - 34, o);
+                    Word(sv, string.IsNullOrEmpty(lum) ? "" : LightCardLaw.First(lumen) + " lm", w - 64, gy - 34, o);
                     Word(sv, string.IsNullOrEmpty(lum) ? "" : "a metre", w - 64, gy - 22, o);
                     break;
                 }
@@ -178,14 +177,14 @@ namespace LandscapeSuite.UI
                     Word(sv, beamW, cx + 30, gy - 40, o);
                     Word(sv, "the facade", wall + 2, 8, o);
                     Word(sv, "3.300", wall - 40, 30, o);
-                    Word(sv, L.SceneMount(scene), 6, gy + 6, o);
+                    Word(sv, LightCardLaw.SceneMount(scene), 6, gy + 6, o);
                     Word(sv, lum, 6, 8, o);
                     break;
                 }
             }
 
             // the light colour as its own small mark
-            Word(sv, "light colour " + (L.First(cct).Length == 0 ? "3000" : L.First(cct)) + " K",
+            Word(sv, "light colour " + (LightCardLaw.First(cct).Length == 0 ? "3000" : LightCardLaw.First(cct)) + " K",
                  w - 118, h - 16, o);
             return sv;
         }
@@ -198,7 +197,7 @@ namespace LandscapeSuite.UI
             var box = new ComboBox { IsEditable = true, Height = 22, Width = 240,
                 HorizontalAlignment = HorizontalAlignment.Left, FontSize = 11.5 };
             // The list holds one word per scene, in the order the scene values are declared.
-            foreach (L.Scene s in System.Enum.GetValues(typeof(L.Scene))) box.Items.Add(L.SceneWord(s));
+            foreach (LightCardLaw.Scene s in System.Enum.GetValues(typeof(LightCardLaw.Scene))) box.Items.Add(LightCardLaw.SceneWord(s));
             box.Text = value ?? "";
             // The value is always trimmed and passed on, but only when a setter was given.
             Action keep = () => { if (set != null) set((box.Text ?? "").Trim()); };

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Autodesk.Windows;
 using LandscapeSuite.Core.Placing;
-using MC = LandscapeSuite.Core.Types.MadeUnits;
+using MadeUnits = LandscapeSuite.Core.Types.MadeUnits;
 
 namespace LandscapeSuite.UI
 {
@@ -29,7 +29,7 @@ namespace LandscapeSuite.UI
                 48, "Each post's concrete footing: square × deep, in the project's unit (counted in m³).",
                 (v, mm) => { if (mm > 0) v.FootDMm = mm; },
                 v => v.FootDMm);
-            fix.Items.Add(Small(MC.Word()));
+            fix.Items.Add(Small(MadeUnits.Word()));
             fix.Items.Add(new RibbonRowBreak());
             fix.Items.Add(Key("Side", GhostStepWidth));
             FenceDrop(fix, Core.SiteElements.FenceTab.LineSideWords, 76,
@@ -254,15 +254,15 @@ namespace LandscapeSuite.UI
                     double v;
                     // An entry that does not parse, or is below zero, is refused; zero itself is
                     // accepted as an upstand.
-                    if (!MC.Parse(t, out v) || v < 0) return false;
+                    if (!MadeUnits.Parse(t, out v) || v < 0) return false;
                     Drawing.Kerbs.KerbRun.Next.UpstandMm = v;
                     return true;
                 });
             col.Items.Add(up.Item);
-            col.Items.Add(Small(MC.Word()));
+            col.Items.Add(Small(MadeUnits.Word()));
             // NaN on the next run means it has no upstand of its own yet, so the box shows the
             // variant's upstand, or 150 when no kerb numbers could be read.
-            _later.Add(x => up.Say(MC.Box(double.IsNaN(
+            _later.Add(x => up.Say(MadeUnits.Box(double.IsNaN(
                 Drawing.Kerbs.KerbRun.Next.UpstandMm)
                     ? (spec != null ? spec.Upstand.Value : 150)
                     : Drawing.Kerbs.KerbRun.Next.UpstandMm)));

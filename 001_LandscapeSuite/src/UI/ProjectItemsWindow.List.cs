@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
-using DbItems = LandscapeSuite.Data.Db;
 using SiteElements = LandscapeSuite.Core.SiteElements;
 
 namespace LandscapeSuite.UI
@@ -25,7 +24,7 @@ namespace LandscapeSuite.UI
             // exception.
             try
             {
-                var p = DbItems.ItemProps(itemId);
+                var p = Db.ItemProps(itemId);
                 return p != null && p.TryGetValue("bloom_months", out var b) ? PlantFields.Months(b) : new HashSet<int>();
             }
             catch

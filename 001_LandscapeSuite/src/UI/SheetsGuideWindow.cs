@@ -18,7 +18,6 @@ using LandscapeSuite.Data;
 using Core = LandscapeSuite.Core;
 using Data = LandscapeSuite.Data;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using Win = System.Windows.Window;
 namespace LandscapeSuite.UI
 {
     /// <summary>
@@ -26,7 +25,7 @@ namespace LandscapeSuite.UI
     /// site is cut, the number and title, the title block, and a look at sheet 1.
     /// Every step can go back; nothing is kept until the sheets are made.
     /// </summary>
-    public sealed class SheetsGuideWindow : Win
+    public sealed class SheetsGuideWindow : Window
     {
         // The window's size.
         public const int W = 900, H = 640;

@@ -17,9 +17,7 @@ using LandscapeSuite.Core.Laying;
 using LandscapeSuite.Core.TitleBlocks;
 using LandscapeSuite.Data;
 using DbSheet = LandscapeSuite.Data.ProjectSheet;
-using DbReceipt = LandscapeSuite.Data.Db;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using SHC = LandscapeSuite.Core.SheetSet;
 using Tile = LandscapeSuite.Core.SheetsHome.Tile;
 using DrawingApi = LandscapeSuite.Drawing;
 using Rectangle = System.Windows.Shapes.Rectangle;
@@ -69,7 +67,7 @@ namespace LandscapeSuite.UI
             {
                 // A null sheet list counts as zero sheets.
                 int sheetCount = (Db.GetSheets(p.Id) ?? new List<DbSheet>()).Count;
-                if (SheetsGuideWindow.NoSetYet(sheetCount, SHC.SavedCutCount()))
+                if (SheetsGuideWindow.NoSetYet(sheetCount, SheetSet.SavedCutCount()))
                 { SheetsGuideWindow.Open(p, () => Open(p, onChanged, counts, blocks, cats)); return; }
             }
             catch (System.Exception ex) { Fault.Note("SheetsWindow.Open — the first-time check", ex); }
@@ -139,10 +137,10 @@ namespace LandscapeSuite.UI
         private readonly Func<List<CountRow>> _counts;
         private readonly Func<List<BlockDef>> _blocks;
         private readonly Func<List<Category>> _cats;
-        private SHC.Cats _sc;
-        private SHC.KeyPlan _kp;
-        private SHC.Naming _nm;
-        private SHC.Ctx _ctx;
+        private SheetSet.Cats _sc;
+        private SheetSet.KeyPlan _kp;
+        private SheetSet.Naming _nm;
+        private SheetSet.Ctx _ctx;
         private Dictionary<string, string> _dwgCat;
 
         // The project's sheet files' problems in Problem's shape, collected in Load.
@@ -319,7 +317,7 @@ namespace LandscapeSuite.UI
             if (_closed) { _reading = false; return; }
             try
             {
-                Project open = DbReceipt.GetCurrentProject();
+                Project open = Db.GetCurrentProject();
                 // If the user switched projects mid-chain the reads stop and the flag is released,
                 // so a later window can start its own chain.
                 if (open == null || !string.Equals(open.Id, _p.Id, StringComparison.Ordinal)) { _reading = false; return; }
@@ -357,7 +355,7 @@ namespace LandscapeSuite.UI
         private void Load()
         {
             // The open project is the truth.
-            Project open = DbReceipt.GetCurrentProject();
+            Project open = Db.GetCurrentProject();
             // Compared by Id with ordinal equality; a null current project counts as a change, and
             // the window closes itself rather than paint another job's sheets.
             if (open == null || !string.Equals(open.Id, _p.Id, StringComparison.Ordinal))
@@ -370,22 +368,22 @@ namespace LandscapeSuite.UI
             }
             // Settling the numbers is done before the sheets are read so the list shows the
             // settled values; a failure is noted and the load goes on with the numbers as stored.
-            try { SHC.SettleJob(_p); } catch (System.Exception sx) { Fault.Note("SheetsWindow.Load — the numbers were not settled", sx); }
-            _dwgs = DbReceipt.GetProjectDrawings(_p.Id);
-            _all = DbReceipt.GetSheetsAll(_p.Id);
+            try { SheetSet.SettleJob(_p); } catch (System.Exception sx) { Fault.Note("SheetsWindow.Load — the numbers were not settled", sx); }
+            _dwgs = Db.GetProjectDrawings(_p.Id);
+            _all = Db.GetSheetsAll(_p.Id);
             _set = new List<DbSheet>();
             // Status is compared case-insensitively against "out"; every other status, including
             // null, keeps the sheet in the set.
             foreach (DbSheet x in _all) if (!string.Equals(x.Status, OUT, StringComparison.OrdinalIgnoreCase)) _set.Add(x);
-            _sc = SHC.LoadCats();
-            _unknown = SHC.Unknown(_sc, _dwgs, _all);
-            _kp = SHC.LoadKeyPlan();
-            _nm = SHC.LoadNaming();
+            _sc = SheetSet.LoadCats();
+            _unknown = SheetSet.Unknown(_sc, _dwgs, _all);
+            _kp = SheetSet.LoadKeyPlan();
+            _nm = SheetSet.LoadNaming();
             // The drawings' own category, resolved once per reload.
-            _dwgCat = SHC.DrawingCats(_dwgs);
+            _dwgCat = SheetSet.DrawingCats(_dwgs);
             _ctx = new SheetSet.Ctx { P = _p, Cats = _sc, Kp = _kp, Nm = _nm, Sheets = _set, DwgCat = _dwgCat,
-                Stage = DbReceipt.CurrentStage(_p.Id), Serials = SHC.JobHasSerials() };
-            _revs = DbReceipt.GetRevisions(_p.Id);
+                Stage = Db.CurrentStage(_p.Id), Serials = SheetSet.JobHasSerials() };
+            _revs = Db.GetRevisions(_p.Id);
             // The issue's letter settings.
             try { _letters = SheetRevs.Load(_p.Id); }
             catch (System.Exception ex) { Fault.Note("SheetsWindow.Load — the letters", ex); _letters = new SheetRevs.Ctx(); }
@@ -413,7 +411,7 @@ namespace LandscapeSuite.UI
             try {
                 // The checks measure each number against how many characters the title block's
                 // number cell holds.
-                _numberRows = SheetNumberHealth.Rows(_set, _ctx, SHC.NumberCellChars());  // cell budget from the title block width
+                _numberRows = SheetNumberHealth.Rows(_set, _ctx, SheetSet.NumberCellChars());  // cell budget from the title block width
             }
             catch (System.Exception ex) { Fault.Note("SheetsWindow.Load — the number checks", ex); _numberRows = new List<LandscapeSuite.Core.Problem>(); }
             try { _sheetFileRows = PluginEntry.View != null ? PluginEntry.View.SheetFileRows(_p) : new List<LandscapeSuite.Core.Problem>(); }
@@ -446,12 +444,12 @@ namespace LandscapeSuite.UI
         private void BuildTiles()
         {
             _tiles = new List<Tile>();
-            int cuts = SHC.CutCount(_kp);
+            int cuts = SheetSet.CutCount(_kp);
             var ghosts = new HashSet<string>(StringComparer.Ordinal);
-            foreach (DbSheet g in SHC.Ghosts(_set, _dwgs)) ghosts.Add(g.Id ?? "");
+            foreach (DbSheet g in SheetSet.Ghosts(_set, _dwgs)) ghosts.Add(g.Id ?? "");
             foreach (DbSheet e in _set)
             {
-                SHC.SinceLine since = SHC.Since(e, SavedOf(e.Path));
+                SheetSet.SinceLine since = SheetSet.Since(e, SavedOf(e.Path));
                 bool missing = IsMissing(e.Path);
                 // A sheet whose piece number is above the current cut count stands on a piece that
                 // no longer exists, and its label shows the bare number instead of a piece label.
@@ -459,7 +457,7 @@ namespace LandscapeSuite.UI
                 // A sheet with no revision yet has an empty letter and the letter settings are not
                 // asked.
                 string letter = string.IsNullOrEmpty(e.Rev) ? "" : _letters.PrintNow(e);
-                bool lostPiece = SHC.LostPiece(e, _ctx);
+                bool lostPiece = SheetSet.LostPiece(e, _ctx);
                 // A sheet found among the ghosts shows "ghost" only while its file exists; a
                 // missing file always takes the state StateOf gives.
                 string state = missing || !ghosts.Contains(e.Id ?? "")
@@ -468,15 +466,15 @@ namespace LandscapeSuite.UI
                 var tile = new Tile
                 {
                     S = e,
-                    Number = SHC.NumberFor(e, _ctx),
-                    Title = SheetsHome.TitleCase(SHC.TitleFor(e, _ctx)),
-                    Plan = SHC.CatOf(e, _dwgCat),
+                    Number = SheetSet.NumberFor(e, _ctx),
+                    Title = SheetsHome.TitleCase(SheetSet.TitleFor(e, _ctx)),
+                    Plan = SheetSet.CatOf(e, _dwgCat),
                     State = state,
                     Letter = letter,
                     Chip = SheetsHome.ChipWords(state, letter, state == "chg" ? NextOf(e) : null),
-                    Cut = e.Cut > 0 ? (pastCut ? e.Cut.ToString() : SHC.CutLabel(_kp, e.Cut)) : "",
+                    Cut = e.Cut > 0 ? (pastCut ? e.Cut.ToString() : SheetSet.CutLabel(_kp, e.Cut)) : "",
                     HasFile = SafeIsSheet(e.Path),
-                    Typed = SHC.IsTyped(e, _nm)
+                    Typed = SheetSet.IsTyped(e, _nm)
                 };
                 // An empty title falls back to the layout name, so a tile always has some words to
                 // show.
@@ -491,7 +489,7 @@ namespace LandscapeSuite.UI
                 tile.NotesAll = all;
                 // A sheet without a number says which part of the recipe is missing, or the plain
                 // words when the recipe names none.
-                if (tile.Number.Length == 0) tile.NoNumber = SHC.MissingPart(e, _ctx) ?? "No number yet";
+                if (tile.Number.Length == 0) tile.NoNumber = SheetSet.MissingPart(e, _ctx) ?? "No number yet";
                 _tiles.Add(tile);
             }
         }
@@ -936,7 +934,7 @@ namespace LandscapeSuite.UI
             string typed;
             // Falls back to a fresh load of the naming when _nm is not loaded yet; a sheet with no
             // typed number starts empty.
-            if (!(_nm ?? SHC.LoadNaming()).Typed.TryGetValue(t.S.Id ?? "", out typed)) typed = "";
+            if (!(_nm ?? SheetSet.LoadNaming()).Typed.TryGetValue(t.S.Id ?? "", out typed)) typed = "";
             typedOrder.Add(typed);
             var box = new TextBox
             {
@@ -1009,14 +1007,14 @@ namespace LandscapeSuite.UI
             {
                 // The naming is re-read from storage each time so a change made elsewhere is not
                 // overwritten by a stale copy.
-                SHC.Naming naming = SHC.LoadNaming();
+                SheetSet.Naming naming = SheetSet.LoadNaming();
                 string was;
                 naming.Typed.TryGetValue(id, out was);
                 if ((was ?? "") != value)
                 {
                     if (value.Length == 0) naming.Typed.Remove(id);
                     else naming.Typed[id] = value;
-                    SHC.SaveNaming(naming);
+                    SheetSet.SaveNaming(naming);
                     _nm = naming;
                     // The shared context is pointed at the new naming so numbers worked out after
                     // this use the typed value.
@@ -1190,7 +1188,7 @@ namespace LandscapeSuite.UI
             {
                 // Lost sheets whose names match a free piece can be placed all at once; with no
                 // match only the first lost sheet is offered for picking by hand.
-                List<SHC.Rematch> matches = NameMatchesNow(lost);
+                List<SheetSet.Rematch> matches = NameMatchesNow(lost);
                 if (matches.Count > 0)
                 {
                     rows.Add(TodoRow(SheetsHome.LostHead(lost.Count), SheetsHome.LostLine(lost.Count, matches.Count),
@@ -1238,30 +1236,30 @@ namespace LandscapeSuite.UI
             return waiting;
         }
 
-        private List<SHC.Rematch> NameMatchesNow(List<Tile> lost)
+        private List<SheetSet.Rematch> NameMatchesNow(List<Tile> lost)
         {
             try
             {
-                return SHC.NameMatches(SHC.Frames(_kp), lost.Select(t => t.S), _set, x => SHC.CatOf(x, _dwgCat));
+                return SheetSet.NameMatches(SheetSet.Frames(_kp), lost.Select(t => t.S), _set, x => SheetSet.CatOf(x, _dwgCat));
             }
             catch (System.Exception ex)
             {
                 Fault.Note("SheetsWindow — Match by Name", ex);
-                return new List<SHC.Rematch>();
+                return new List<SheetSet.Rematch>();
             }
         }
 
         private void MatchByName(List<Tile> lost)
         {
-            List<SHC.Rematch> matches = NameMatchesNow(lost);
+            List<SheetSet.Rematch> matches = NameMatchesNow(lost);
             int done = 0;
             try
             {
                 // Each match is saved as it goes; a failure stops the run, reports how many were
                 // placed and still reloads so the saved ones show.
-                foreach (SHC.Rematch m in matches)
+                foreach (SheetSet.Rematch m in matches)
                 {
-                    SHC.PutOnPiece(m.S, m.Cut);
+                    SheetSet.PutOnPiece(m.S, m.Cut);
                     done++;
                 }
             }
@@ -1280,7 +1278,7 @@ namespace LandscapeSuite.UI
         private void PickItsPiece(Tile t)
         {
             if (t == null || t.S == null) return;
-            List<SHC.Frame> frames = SHC.Frames(_kp);
+            List<SheetSet.Frame> frames = SheetSet.Frames(_kp);
             if (frames.Count == 0)
             {
                 Say("The site is not cut yet · How the Site Is Cut first");
@@ -1288,13 +1286,13 @@ namespace LandscapeSuite.UI
                 return;
             }
             DbSheet s = t.S;
-            string plan = SHC.CatOf(s, _dwgCat);
+            string plan = SheetSet.CatOf(s, _dwgCat);
             // The sheet of the same plan already standing on a piece, if any.
-            Func<int, DbSheet> holder = i => _set.FirstOrDefault(o => o != null && o.Id != s.Id && o.Cut == i && !SHC.IsOut(o)
-                && string.Equals(SHC.CatOf(o, _dwgCat), plan, StringComparison.OrdinalIgnoreCase));
+            Func<int, DbSheet> holder = i => _set.FirstOrDefault(o => o != null && o.Id != s.Id && o.Cut == i && !SheetSet.IsOut(o)
+                && string.Equals(SheetSet.CatOf(o, _dwgCat), plan, StringComparison.OrdinalIgnoreCase));
             int sel = 0;
             // The piece the sheet's name points at is preselected when it is free.
-            SHC.Frame named = SHC.FrameLabelled(frames, SHC.PartNamed(s));
+            SheetSet.Frame named = SheetSet.FrameLabelled(frames, SheetSet.PartNamed(s));
             if (named != null && holder(named.I) == null)
             {
                 sel = named.I;
@@ -1303,10 +1301,10 @@ namespace LandscapeSuite.UI
             {
                 // Otherwise the first free frame containing the centre where the sheet last stood
                 // is preselected; with neither, nothing is.
-                SHC.Frame lostAt = SHC.LostFrameOf(s.Id);
-                foreach (SHC.Frame f in frames)
+                SheetSet.Frame lostAt = SheetSet.LostFrameOf(s.Id);
+                foreach (SheetSet.Frame f in frames)
                 {
-                    if (lostAt != null && SHC.InsideFrame(f, lostAt.Cx, lostAt.Cy) && holder(f.I) == null)
+                    if (lostAt != null && SheetSet.InsideFrame(f, lostAt.Cx, lostAt.Cy) && holder(f.I) == null)
                     {
                         sel = f.I;
                         break;
@@ -1341,7 +1339,7 @@ namespace LandscapeSuite.UI
                     Tip = i =>
                     {
                         DbSheet on = holder(i);
-                        return SHC.CutLabel(_kp, i) + (on != null ? " · " + Who(on) + " stands on it already" : " · free for " + (plan.Length > 0 ? plan : "this plan"));
+                        return SheetSet.CutLabel(_kp, i) + (on != null ? " · " + Who(on) + " stands on it already" : " · free for " + (plan.Length > 0 ? plan : "this plan"));
                     },
                     Click = i =>
                     {
@@ -1360,20 +1358,20 @@ namespace LandscapeSuite.UI
                 }
                 if (there != null)
                 {
-                    line.Text = SHC.CutLabel(_kp, sel) + " · " + Who(there) + " stands on it already";
-                    w.Gate(false, Who(there) + " stands on " + SHC.CutLabel(_kp, sel) + " already · take it out first or pick another piece");
+                    line.Text = SheetSet.CutLabel(_kp, sel) + " · " + Who(there) + " stands on it already";
+                    w.Gate(false, Who(there) + " stands on " + SheetSet.CutLabel(_kp, sel) + " already · take it out first or pick another piece");
                     return;
                 }
-                line.Text = SHC.CutLabel(_kp, sel) + " picked" + (named != null && named.I == sel ? " · the part its name says" : "");
+                line.Text = SheetSet.CutLabel(_kp, sel) + " picked" + (named != null && named.I == sel ? " · the part its name says" : "");
                 w.Gate(true, null);
-                w.Go.Content = "Put It on " + SHC.CutLabel(_kp, sel);
+                w.Go.Content = "Put It on " + SheetSet.CutLabel(_kp, sel);
             };
             paint();
             // A dialog closed with no piece changes nothing.
             if (w.ShowDialog() != true || sel <= 0) return;
             try
             {
-                SHC.PutOnPiece(s, sel);
+                SheetSet.PutOnPiece(s, sel);
             }
             catch (System.Exception ex)
             {
@@ -1382,7 +1380,7 @@ namespace LandscapeSuite.UI
                 Foot();
                 return;
             }
-            Say(Who(s) + " stands on " + SHC.CutLabel(_kp, sel) + " again · saved");
+            Say(Who(s) + " stands on " + SheetSet.CutLabel(_kp, sel) + " again · saved");
             AfterChange();
         }
 
@@ -1392,7 +1390,7 @@ namespace LandscapeSuite.UI
             var states = new List<string>();
             try
             {
-                foreach (SHC.Frame f in SHC.Frames(_kp))
+                foreach (SheetSet.Frame f in SheetSet.Frames(_kp))
                 {
                     Tile needy = SheetsHome.Neediest(TilesOn(f.I));
                     // One state per frame, null for an empty piece, so the key shows only the
@@ -1712,7 +1710,7 @@ namespace LandscapeSuite.UI
             if (t.Typed)
                 Item(menu, "Give It Back to the Recipe", true, () => GiveBack(s));
             else
-                Item(menu, "Change Its Number…", _nm != null && !_nm.ByHand && SHC.NumberOf(s) > 0, () => ChangeNumber(s));
+                Item(menu, "Change Its Number…", _nm != null && !_nm.ByHand && SheetSet.NumberOf(s) > 0, () => ChangeNumber(s));
             Item(menu, "Open Numbers and Revisions…", true, () => NumbersRulesWindow.Open(_p, "number", () => { if (!_closed) AfterChange(); }));
             Drop(menu, anchor);
         }
@@ -1885,7 +1883,7 @@ namespace LandscapeSuite.UI
                     Tile needy = SheetsHome.Neediest(TilesOn(i));
                     return needy != null ? needy.State : null;
                 },
-                Tip = i => SheetsPicked.PieceTip(SHC.CutLabel(_kp, i), TilesOn(i)),
+                Tip = i => SheetsPicked.PieceTip(SheetSet.CutLabel(_kp, i), TilesOn(i)),
                 Click = PressPiece
             });
             LeftPanel.Children.Add(new Border
@@ -1934,7 +1932,7 @@ namespace LandscapeSuite.UI
             }
             else if (_pick.Count > 1 && PickedCut() > 0)
             {
-                first = SHC.CutLabel(_kp, PickedCut()) + " picked · " + _pick.Count + " sheets";
+                first = SheetSet.CutLabel(_kp, PickedCut()) + " picked · " + _pick.Count + " sheets";
                 second = "Make Their Files… makes theirs · a press on a piece picks every sheet on it";
             }
             else if (_pick.Count > 1)
@@ -1944,7 +1942,7 @@ namespace LandscapeSuite.UI
             }
             else if (_mapPick > 0)
             {
-                first = SHC.CutLabel(_kp, _mapPick) + " has no " + (_plan.Length > 0 ? _plan + " " : "") + "sheet";
+                first = SheetSet.CutLabel(_kp, _mapPick) + " has no " + (_plan.Length > 0 ? _plan + " " : "") + "sheet";
                 second = "Make Their Files… puts one there";
             }
             else
@@ -1966,7 +1964,7 @@ namespace LandscapeSuite.UI
                 ? "Not set yet"
                 : _kp.Paper + (_kp.FrameW >= _kp.FrameH ? " landscape" : " portrait") + " · 1:" + _kp.Scale.ToString("0");
             rows.Add(new[] { "Paper and Scale", paper, "paper", "" });
-            int cuts = SHC.CutCount(_kp);
+            int cuts = SheetSet.CutCount(_kp);
             string cut = _kp == null || cuts == 0
                 ? "Not cut yet"
                 : cuts + " pieces · " + (_kp.Mode == "path" ? "along a path" : _kp.Rows + " rows × " + _kp.Cols)
@@ -1999,7 +1997,7 @@ namespace LandscapeSuite.UI
             catch { block = ""; }
             rows.Add(new[] { "The Title Block", block.Length > 0 ? block : "None yet", "tb", "Teach the Office Block" });
             string template = "";
-            try { template = DbReceipt.GetSetting("sheet_dwt") ?? ""; }
+            try { template = Db.GetSetting("sheet_dwt") ?? ""; }
             catch { template = ""; }
             rows.Add(new[] { "New Sheet Files Start From", template.Length > 0 ? Path.GetFileName(template) : "Not set yet", "tpl", "" });
             string letters = _nm != null && _nm.Letters == "set" ? "The Whole Set One Letter" : "Each Sheet Its Own";
@@ -2069,9 +2067,9 @@ namespace LandscapeSuite.UI
                 // A sheet needing a look is named first so the user learns why the piece is
                 // coloured.
                 if (look.Count > 0)
-                    Say(SHC.CutLabel(_kp, cut) + ": " + look[0].Title + " · " + look[0].Chip + " · it waits in Before the Issue");
+                    Say(SheetSet.CutLabel(_kp, cut) + ": " + look[0].Title + " · " + look[0].Chip + " · it waits in Before the Issue");
                 else if (onPiece.Count > 1)
-                    Say(SHC.CutLabel(_kp, cut) + " · " + onPiece.Count + " sheets picked");
+                    Say(SheetSet.CutLabel(_kp, cut) + " · " + onPiece.Count + " sheets picked");
                 RenderLeft();
                 RenderList();
                 RenderPage();
@@ -2083,7 +2081,7 @@ namespace LandscapeSuite.UI
             // line can name it.
             _pick.Clear();
             _mapPick = cut;
-            Say(SHC.CutLabel(_kp, cut) + " has no " + (_plan.Length > 0 ? _plan + " " : "") + "sheet · Make Their Files… puts one there");
+            Say(SheetSet.CutLabel(_kp, cut) + " has no " + (_plan.Length > 0 ? _plan + " " : "") + "sheet · Make Their Files… puts one there");
             RenderLeft();
             RenderList();
             RenderPage();
@@ -2141,7 +2139,7 @@ namespace LandscapeSuite.UI
                     Load();
                     // Titles that fell out of date with the reload are written back before
                     // painting.
-                    foreach (DbSheet s in SHC.StaleTitles(_set, _ctx)) DbReceipt.UpdateSheet(s);
+                    foreach (DbSheet s in SheetSet.StaleTitles(_set, _ctx)) Db.UpdateSheet(s);
                     _receipt = receipt;
                     Render();
                     Changed();
@@ -2173,7 +2171,7 @@ namespace LandscapeSuite.UI
                 + " · it is not on the office list · asked once") { FontSize = 10.5, Foreground = Hn.Br(this, "HnInk3") });
             panel.Children.Add(ask);
             var pills = new WrapPanel { Margin = new Thickness(10, 2, 10, 6) };
-            foreach (string[] office in SHC.OfficeList())
+            foreach (string[] office in SheetSet.OfficeList())
             {
                 string cat = office[0];
                 Button pill = Hn.Pill(this, cat, false, () => Answer(word, cat));
@@ -2195,7 +2193,7 @@ namespace LandscapeSuite.UI
         {
             try
             {
-                Say(SHC.AnswerUnknown(_p, _sc, word, cat));
+                Say(SheetSet.AnswerUnknown(_p, _sc, word, cat));
             }
             catch (System.Exception ex)
             {
@@ -2215,7 +2213,7 @@ namespace LandscapeSuite.UI
                 {
                     // A moved file with no known new place is skipped.
                     if (kv.Value == null) continue;
-                    pointed += DbReceipt.RepointSheets(_p.Id, kv.Key, kv.Value);
+                    pointed += Db.RepointSheets(_p.Id, kv.Key, kv.Value);
                     // The first new folder is reported in the receipt.
                     if (folder == null) folder = Path.GetDirectoryName(kv.Value);
                 }
@@ -2386,7 +2384,7 @@ namespace LandscapeSuite.UI
             if (t.Typed)
                 add("Give It Back to the Recipe", true, () => GiveBack(s));
             else
-                add("Change Its Number…", !_nm.ByHand && SHC.NumberOf(s) > 0, () => ChangeNumber(s));
+                add("Change Its Number…", !_nm.ByHand && SheetSet.NumberOf(s) > 0, () => ChangeNumber(s));
             m.Items.Add(new Separator());
             string code = _p == null ? "" : _p.Code ?? "";
             string titleOff = SheetTitles.WhyTitleOff(t.State, _hasBlock, code);
@@ -2406,37 +2404,37 @@ namespace LandscapeSuite.UI
 
         private void TypeOwnNumber(DbSheet s)
         {
-            string was = SHC.NumberFor(s, _ctx);
+            string was = SheetSet.NumberFor(s, _ctx);
             var prompt = new TextPromptWindow("Type Its Own Number",
-                "The number " + SheetsHome.TitleCase(SHC.TitleFor(s, _ctx)) + " prints", was,
+                "The number " + SheetsHome.TitleCase(SheetSet.TitleFor(s, _ctx)) + " prints", was,
                 "Typed by hand, it is kept as typed: the recipe never writes over it. Give It Back to the Recipe (its right-click) hands it back. The four checks still judge it.")
                 .Act("Keep This Number");
             prompt.Owner = this;
             if (prompt.ShowDialog() != true) return;
             string typed = (prompt.Value ?? "").Replace("\n", " ").Trim();
-            string refused = SHC.RefuseTyped(s, typed, _ctx);
+            string refused = SheetSet.RefuseTyped(s, typed, _ctx);
             if (refused != null)
             {
                 Say(refused + " · " + (was.Length > 0 ? was : "it") + " stays as it was");
                 Foot();
                 return;
             }
-            SHC.Naming naming = SHC.LoadNaming();
-            string said = SHC.TypeOwnNumber(naming, s, typed);
-            SHC.SaveNaming(naming);
+            SheetSet.Naming naming = SheetSet.LoadNaming();
+            string said = SheetSet.TypeOwnNumber(naming, s, typed);
+            SheetSet.SaveNaming(naming);
             Say(said);
             AfterChange();
         }
 
         private void GiveBack(DbSheet s)
         {
-            string was = SHC.NumberFor(s, _ctx);
-            SHC.Naming naming = SHC.LoadNaming();
-            if (!SHC.GiveBackToRecipe(naming, s)) return;
-            SHC.SaveNaming(naming);
+            string was = SheetSet.NumberFor(s, _ctx);
+            SheetSet.Naming naming = SheetSet.LoadNaming();
+            if (!SheetSet.GiveBackToRecipe(naming, s)) return;
+            SheetSet.SaveNaming(naming);
             _nm = naming;
             _ctx.Nm = naming;
-            string now = SHC.NumberFor(s, _ctx);
+            string now = SheetSet.NumberFor(s, _ctx);
             Say(was + " given back to the recipe · " + (now.Length > 0
                 ? "it prints " + now
                 : _nm.ByHand ? "I Type Each One is on (The Sheet Number): it has no number until one is typed" : "no number yet"));
@@ -2446,7 +2444,7 @@ namespace LandscapeSuite.UI
         // The sheet as the window names it: its number, else its layout.
         private string Who(DbSheet s)
         {
-            string number = SHC.NumberFor(s, _ctx);
+            string number = SheetSet.NumberFor(s, _ctx);
             if (number.Length > 0) return number;
             return s.Layout ?? "The sheet";
         }
@@ -2454,7 +2452,7 @@ namespace LandscapeSuite.UI
         private void TypeOwnTitle(Tile t)
         {
             DbSheet s = t.S;
-            string own = SHC.TitleFor(s, _ctx);
+            string own = SheetSet.TitleFor(s, _ctx);
             string now = SheetTitles.Typed(s.Id) ?? own;
             var prompt = new TextPromptWindow("Type Its Own Title", "The title " + Who(s) + "'s title block prints", now,
                 "Typed by hand, it prints as typed: the recipe never writes over it. Give the Title Back (its right-click) prints Sheets' own title again"
@@ -2480,7 +2478,7 @@ namespace LandscapeSuite.UI
                 Foot();
                 return;
             }
-            string title = SHC.TitleFor(s, _ctx);
+            string title = SheetSet.TitleFor(s, _ctx);
             Say(Who(s) + "'s title given back to Sheets · it prints “" + (title.Length > 0 ? SheetsHome.TitleCase(title) : "no title yet") + "” · saved");
             DrawingApi.TitleBlockFollow.WordsChanged(s);
             AfterChange();
@@ -2544,12 +2542,12 @@ namespace LandscapeSuite.UI
             // path.
             foreach (DbSheet g in SheetsHome.SameFile(_set, was))
             {
-                string number = SHC.NumberFor(g, _ctx);
+                string number = SheetSet.NumberFor(g, _ctx);
                 found.Add(number.Length > 0 ? number : g.Layout);
             }
             try
             {
-                DbReceipt.RelocateProjectDrawing(_p.Id, was, dialog.FileName);
+                Db.RelocateProjectDrawing(_p.Id, was, dialog.FileName);
                 string folder = Path.GetDirectoryName(dialog.FileName) ?? "";
                 foreach (string other in others ?? new List<string>())
                 {
@@ -2559,10 +2557,10 @@ namespace LandscapeSuite.UI
                     if (string.Equals(there, other, StringComparison.OrdinalIgnoreCase) || !File.Exists(there)) continue;
                     foreach (DbSheet m in SheetsHome.SameFile(_set, other))
                     {
-                        string number = SHC.NumberFor(m, _ctx);
+                        string number = SheetSet.NumberFor(m, _ctx);
                         found.Add(number.Length > 0 ? number : m.Layout);
                     }
-                    DbReceipt.RelocateProjectDrawing(_p.Id, other, there);
+                    Db.RelocateProjectDrawing(_p.Id, other, there);
                 }
             }
             catch (System.Exception ex)
@@ -2581,11 +2579,11 @@ namespace LandscapeSuite.UI
 
         private void RenameTitle(DbSheet s)
         {
-            string was = SHC.TitleFor(s, _ctx);
-            string number = SHC.NumberFor(s, _ctx);
+            string was = SheetSet.TitleFor(s, _ctx);
+            string number = SheetSet.NumberFor(s, _ctx);
             var prompt = new TextPromptWindow("Rename the Title",
                 "The words that print as " + (number.Length > 0 ? number : s.Layout) + "'s title", was,
-                _sc.IsCut(SHC.CatOf(s, _dwgCat))
+                _sc.IsCut(SheetSet.CatOf(s, _dwgCat))
                     ? "Empty takes the recipe's words again. Your words are yours, not the recipe's."
                     : "Its plan is not cut: its title is typed once.")
                 .Act("Keep This Title");
@@ -2593,9 +2591,9 @@ namespace LandscapeSuite.UI
             if (prompt.ShowDialog() != true) return;
             // Line breaks become spaces; an empty title on a cut plan takes the recipe's words
             // again.
-            SHC.SetTitle(s, (prompt.Value ?? "").Replace("\n", " "), _ctx);
-            DbReceipt.UpdateSheet(s);
-            string now = SHC.TitleFor(s, _ctx);
+            SheetSet.SetTitle(s, (prompt.Value ?? "").Replace("\n", " "), _ctx);
+            Db.UpdateSheet(s);
+            string now = SheetSet.TitleFor(s, _ctx);
             Say(string.Equals(was, now, StringComparison.Ordinal)
                 ? "The title stays " + now + "."
                 : (s.TitlePattern ? "The title follows the recipe again: " + now : "Your title: " + now)
@@ -2611,7 +2609,7 @@ namespace LandscapeSuite.UI
                 "Set the Category");
             var pick = new ComboBox { Height = 24, FontSize = 12, Margin = new Thickness(0, 4, 0, 4) };
             foreach (string cat in _sc.All()) pick.Items.Add(cat);
-            string now = SHC.CatOf(s, _dwgCat);
+            string now = SheetSet.CatOf(s, _dwgCat);
             // A category not on the office list is added so the current one can stay selected.
             if (!pick.Items.Contains(now)) pick.Items.Add(now);
             pick.SelectedItem = now;
@@ -2620,7 +2618,7 @@ namespace LandscapeSuite.UI
             string chosen = pick.SelectedItem as string;
             if (string.IsNullOrEmpty(chosen)) return;
             DbSheet other;
-            SHC.NumberAsk change = SHC.AskCategoryChange(s, chosen, _all, _ctx, out other);
+            SheetSet.NumberAsk change = SheetSet.AskCategoryChange(s, chosen, _all, _ctx, out other);
             if (change.Refused != null)
             {
                 Say(change.Refused);
@@ -2638,8 +2636,8 @@ namespace LandscapeSuite.UI
                     return;
                 }
             }
-            SHC.ApplyCategoryChange(s, other, _ctx);
-            DbReceipt.UpdateSheet(s);
+            SheetSet.ApplyCategoryChange(s, other, _ctx);
+            Db.UpdateSheet(s);
             Say(chosen + " · " + (string.Equals(change.From, change.To, StringComparison.Ordinal) ? "its number stays " + change.To : change.From + " → " + change.To)
                 + (change.NeedsAsk ? " · kept in its history" : ""));
             AfterChange();
@@ -2647,10 +2645,10 @@ namespace LandscapeSuite.UI
 
         private void ChangeNumber(DbSheet s)
         {
-            string number = SHC.NumberFor(s, _ctx);
-            bool issued = SHC.IsIssued(s);
+            string number = SheetSet.NumberFor(s, _ctx);
+            bool issued = SheetSet.IsIssued(s);
             var prompt = new TextPromptWindow(issued ? "Change an Issued Number" : "Change Its Number",
-                "The serial " + number + " should have", SHC.NumberOf(s).ToString(),
+                "The serial " + number + " should have", SheetSet.NumberOf(s).ToString(),
                 issued
                     ? number + " went out at Rev " + s.Rev + (string.IsNullOrEmpty(s.Issued) ? "" : " on " + Iso.Short(s.Issued))
                         + ". The client has it under that number: the change is kept in the sheet's history and the next issue lists it as renumbered. No other sheet moves."
@@ -2667,35 +2665,35 @@ namespace LandscapeSuite.UI
                 Foot();
                 return;
             }
-            SHC.NumberAsk change = SHC.AskNumberChange(s, serial, _all, _ctx);
+            SheetSet.NumberAsk change = SheetSet.AskNumberChange(s, serial, _all, _ctx);
             if (change.Refused != null)
             {
                 Say(change.Refused);
                 Foot();
                 return;
             }
-            SHC.ApplyNumberChange(s, serial, _ctx);
-            DbReceipt.UpdateSheet(s);
+            SheetSet.ApplyNumberChange(s, serial, _ctx);
+            Db.UpdateSheet(s);
             Say(change.From + " → " + change.To + (change.NeedsAsk ? " · kept in its history; the next issue lists it as renumbered" : "") + " · no other sheet moved.");
             AfterChange();
         }
 
         private void TakeOut(DbSheet s)
         {
-            string number = SHC.NumberFor(s, _ctx);
-            string name = (number.Length > 0 ? number + "  " : "") + SheetsHome.TitleCase(SHC.TitleFor(s, _ctx));
+            string number = SheetSet.NumberFor(s, _ctx);
+            string name = (number.Length > 0 ? number + "  " : "") + SheetsHome.TitleCase(SheetSet.TitleFor(s, _ctx));
             var ask = new AskWindow(this, "Take It Out",
                 "The set forgets it; its number is never given to another sheet; " + (s.FileName ?? "its drawing") + " is not touched. Bring Back a Sheet… puts it back.",
                 "Take It Out");
             ask.Para("Take *" + name.Trim() + "* out of the set?");
-            if (SHC.IsIssued(s)) ask.Para("It went out at Rev " + s.Rev + ": the issues it went out in keep it.");
+            if (SheetSet.IsIssued(s)) ask.Para("It went out at Rev " + s.Rev + ": the issues it went out in keep it.");
             ask.Danger();
             if (ask.ShowDialog() != true) return;
             // Out of the set and off its piece, so the piece is free for another sheet of its
             // plan.
             s.Status = OUT;
             s.Cut = 0;
-            DbReceipt.UpdateSheet(s);
+            Db.UpdateSheet(s);
             _pick.Remove(s.Id);
             Say("Took " + name.Trim() + " out of the set · " + (s.FileName ?? "its drawing") + " not touched · Bring Back a Sheet… puts it back");
             AfterChange();
@@ -2714,7 +2712,7 @@ namespace LandscapeSuite.UI
                     // A sheet brought back takes the "In progress" status, whatever it had before
                     // it went out.
                     back.Status = "In progress";
-                    DbReceipt.UpdateSheet(back);
+                    Db.UpdateSheet(back);
                     Say(back.Layout + " is a sheet again · its number as before where it is free, else the next");
                     AfterChange();
                 };

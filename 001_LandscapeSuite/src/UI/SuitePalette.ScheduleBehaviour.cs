@@ -23,7 +23,7 @@ using Wpf = System.Windows;
 using WpfButton = System.Windows.Controls.Button;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfGrid = System.Windows.Controls.DataGrid;
+using WpfDataGrid = System.Windows.Controls.DataGrid;
 using WpfPanel = System.Windows.Controls.Panel;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
@@ -388,7 +388,7 @@ namespace LandscapeSuite.UI
                 if(row == null) { SchedFoot(who + " is not in the list now — its schedule may be hidden by Showing ▾"); return; }
                 SelectRow(row);
                 if(_schedItems.Contains(row)) SchedList.ScrollIntoView(row);
-                KeyValuePair<Wpf.Window, WpfGrid> op;
+                KeyValuePair<Wpf.Window, WpfDataGrid> op;
                 if(_openTables.TryGetValue(vm.Type, out op) && op.Value != null)
                     foreach(var it in op.Value.Items) {
                         var d = it as IDictionary<string, object>; object s;
@@ -487,7 +487,7 @@ namespace LandscapeSuite.UI
 
         // Puts the chosen view in the pane's host; when it cannot be drawn, the grid stands in and the
         // footer says so once per failing view.
-        private void PaintPaneBody(WpfGrid grid, LandscapeSuite.Core.ScheduleBuilder.Schedule sch) {
+        private void PaintPaneBody(WpfDataGrid grid, LandscapeSuite.Core.ScheduleBuilder.Schedule sch) {
             ContentControl host;
             if(!_paneHost.TryGetValue(grid, out host) || host == null) return;
             try {
@@ -526,7 +526,7 @@ namespace LandscapeSuite.UI
         }
 
         // The view buttons: the current one is lit, the others are plain.
-        private void PaintPaneButtons(WpfGrid grid, PaneView view) {
+        private void PaintPaneButtons(WpfDataGrid grid, PaneView view) {
             Border frame;
             if(!_paneBtns.TryGetValue(grid, out frame) || frame == null) return;
             var stack = frame.Child as StackPanel;

@@ -18,7 +18,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core.CarParks;
 using static LandscapeSuite.Core.ScheduleBuilder;
-using ColumnKind = LandscapeSuite.Core.ScheduleBuilder.CellKind;
+using CellKind = LandscapeSuite.Core.ScheduleBuilder.CellKind;
 using Microsoft.Data.Sqlite;
 using Excel = ClosedXML.Excel;
 using IOPath = System.IO.Path;
@@ -328,7 +328,7 @@ namespace LandscapeSuite.UI
                 {
                     col = MakeComboColumn(c.Key, header);
                 }
-                else if (c.Kind != ColumnKind.Text)
+                else if (c.Kind != CellKind.Text)
                 {
                     var dt = new DataTemplate();
                     var brd = new FrameworkElementFactory(typeof(Border));
@@ -399,7 +399,7 @@ namespace LandscapeSuite.UI
                 {
                     // Band rows blank every column: "" for text, null for images. This keeps every
                     // binding path present, so none fails.
-                    foreach (var c in sch.Columns) d[c.Key] = c.Kind == ColumnKind.Text ? "" : (object)null;
+                    foreach (var c in sch.Columns) d[c.Key] = c.Kind == CellKind.Text ? "" : (object)null;
                     d["__block"] = ""; d["__struct"] = "1"; d["__sec"] = "1";
                     // The chevron shows the current fold state. The click handler trims it off
                     // again to get the fold key.
@@ -419,7 +419,7 @@ namespace LandscapeSuite.UI
                         cells.TryGetValue(c.Key, out var v);
                         // A subline only fills its text columns, and a missing cell becomes "".
                         // Images stay null, so no picture appears under a header.
-                        d[c.Key] = c.Kind == ColumnKind.Text ? (v == null ? "" : v.Text ?? "") : (object)null;
+                        d[c.Key] = c.Kind == CellKind.Text ? (v == null ? "" : v.Text ?? "") : (object)null;
                     }
                     d["__block"] = ""; d["__variant"] = ""; d["__struct"] = "1"; d["__sec"] = "0"; d["__mark"] = ""; d["__delta"] = ""; d["__deltavis"] = Visibility.Collapsed; d["__cmark"] = "";
                     if (comboable) HideRowCombos(d);
@@ -429,7 +429,7 @@ namespace LandscapeSuite.UI
                 if (cells.ContainsKey("__header"))
                 {
                     foreach (var c in sch.Columns)
-                        d[c.Key] = c.Kind == ColumnKind.Text ? LandscapeSuite.Core.ScheduleBuilder.Head(c.Header, _schedCase) : (object)null;
+                        d[c.Key] = c.Kind == CellKind.Text ? LandscapeSuite.Core.ScheduleBuilder.Head(c.Header, _schedCase) : (object)null;
                     d["__block"] = ""; d["__struct"] = "1";
                     if (comboable) HideRowCombos(d);
                     expandos.Add(ex);
