@@ -1,6 +1,6 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;          // the drawing, and Application's right-click door
-using WinMenu = Autodesk.AutoCAD.Windows.MenuItem;   // AutoCAD has a menu of its own
+using AcMenuItem = Autodesk.AutoCAD.Windows.MenuItem; // AutoCAD has a menu of its own
 
 namespace LandscapeSuite.Drawing
 {
@@ -20,10 +20,10 @@ namespace LandscapeSuite.Drawing
             try
             {
                 _menu = new Autodesk.AutoCAD.Windows.ContextMenuExtension { Title = Root };
-                var root = new WinMenu(Root);
+                var root = new AcMenuItem(Root);
                 // A missing icon is ignored; the menu still works without one.
                 try { root.Icon = UI.RibbonIcons.MenuIcon(UI.RibbonIcons.Id.SuiteMark); } catch { }
-                var item = new WinMenu(Snap);
+                var item = new AcMenuItem(Snap);
                 item.Click += (s, e) =>
                 {
                     try

@@ -15,8 +15,6 @@ using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using LC = LandscapeSuite.Core.Lay.LayCount;
 using LF = LandscapeSuite.Core.Lay.LayFrame;
-using LL = LandscapeSuite.Core.Lay.LayMath;
-using LM = LandscapeSuite.Core.Lay.LayPattern;
 using LP = LandscapeSuite.Core.Lay.LayPt;
 
 namespace LandscapeSuite.Drawing
@@ -568,7 +566,7 @@ namespace LandscapeSuite.Drawing
             if (estimate > 5e6 || LC.CountsFromArea(spec))
             {
                 report.Add(string.Format(Inv, "{0}: one floor of {1} areas laid at true size on one grid — {2} · ≈ {3:N0} pieces, from the area.",
-                    who, lay.Areas.Count, LM.PatName(spec), estimate));
+                    who, lay.Areas.Count, LayPattern.PatName(spec), estimate));
                 return report;
             }
             // In the counts, index 0 is the whole floor and index 1 + v is area v. This is why a
@@ -578,7 +576,7 @@ namespace LandscapeSuite.Drawing
             for (int v = 0; v < lay.Areas.Count; v++)
                 each.Add((lay.Areas[v].Name ?? "an area") + " " + counts[1 + v].Pieces.ToString("N0", Inv));
             report.Add(string.Format(Inv, "{0}: one floor of {1} areas laid at true size on one grid — {2} · {3:N0} pieces · {4:N0} full · {5:N0} cut · {6:N0} sliver{7} ({8}); a tile across a seam is counted once.",
-                who, lay.Areas.Count, LM.PatName(spec), counts[0].Pieces, counts[0].Full, counts[0].Cut, counts[0].Slivers,
+                who, lay.Areas.Count, LayPattern.PatName(spec), counts[0].Pieces, counts[0].Full, counts[0].Cut, counts[0].Slivers,
                 counts[0].Slivers == 1 ? "" : "s", string.Join(" · ", each)));
             return report;
         }
@@ -923,7 +921,7 @@ namespace LandscapeSuite.Drawing
             foreach (var l in loops)
             {
                 // Loops may wind either way, so the area's absolute value is compared.
-                var area = Math.Abs(LL.Area(l));
+                var area = Math.Abs(LayMath.Area(l));
                 if (area > best) { best = area; outer = l; }
             }
             return outer;
@@ -986,7 +984,7 @@ namespace LandscapeSuite.Drawing
             var lines = Lines(t.Loops, spec);
             var max = HpMaxLines();
             double area = 0;
-            foreach (var l in t.Loops) area += Math.Abs(LL.Area(l));
+            foreach (var l in t.Loops) area += Math.Abs(LayMath.Area(l));
             C("act lines " + lines.ToString("0", Inv) + " limit " + max.ToString("0", Inv) + " area " + area.ToString("0", Inv));
             // Refuse at 80 % of HPMAXLINES, before AutoCAD reaches its own limit and fills the
             // area solid. With HPMAXLINES at 1,000,000, anything over 800,000 estimated lines is
@@ -1028,19 +1026,19 @@ namespace LandscapeSuite.Drawing
             if (LC.CountsFromArea(spec))
                 return string.Format(Inv,
                     "{0}: laid at true size — {1} · ≈ {2:N0} pieces, from the area (a drawn laying pattern's pieces are its repeats × its pieces per repeat).",
-                    who, LM.PatName(spec), estimate);
+                    who, LayPattern.PatName(spec), estimate);
             // Past five million estimated tiles nothing is counted one by one. Best Cuts was
             // already skipped by PlaceFor's cap, and the line says so.
             if (estimate > 5e6)
                 return string.Format(Inv,
                     "{0}: laid at true size — {1} · ≈ {2:N0} pieces, from the area (past five million tiles are not counted one by one){3}{4}.",
-                    who, LM.PatName(spec), estimate,
+                    who, LayPattern.PatName(spec), estimate,
                     c.Start == "best" && !c.Place.HasValue ? " · Best Cuts is not run on a field this big: laid from its edge" : "",
                     prints);
             var count = LC.CountLoops(t.Loops, spec, place, false, null);
             return string.Format(Inv,
                 "{0}: laid at true size — {1} · {2:N0} pieces · {3:N0} full · {4:N0} cut · {5:N0} sliver{6}{7}.",
-                who, LM.PatName(spec), count.Pieces, count.Full, count.Cut, count.Slivers,
+                who, LayPattern.PatName(spec), count.Pieces, count.Full, count.Cut, count.Slivers,
                 count.Slivers == 1 ? "" : "s", prints);
         }
 
@@ -1227,7 +1225,7 @@ namespace LandscapeSuite.Drawing
             {
                 // With no joint or gap chosen, the variant's spec is used as it stands, but only
                 // if its module fits.
-                if (!LM.Module(s).Fits) return null;
+                if (!LayPattern.Module(s).Fits) return null;
                 return s;
             }
             var joint = c.Joint ?? (s.Joint == LayJoint.TwoLines ? "two" : "one");
@@ -1240,7 +1238,7 @@ namespace LandscapeSuite.Drawing
                 ? s.WithJoint(joint == "two" ? LayJoint.TwoLines : LayJoint.OneLine,
                               joint == "two" && !((c.Gap ?? s.Gap) > 0) ? 3 : (c.Gap ?? s.Gap))
                 // No picture: the spec is made from the bond's stock pattern.
-                : LaySource.SpecFromBondCode(LM.BondCode(s.Bond), s.L, s.W,
+                : LaySource.SpecFromBondCode(LayPattern.BondCode(s.Bond), s.L, s.W,
                       joint, c.Gap ?? s.Gap);
             var spec = home;
             // Drawn is carried onto the rebuilt spec, so the spec still knows whether its pattern
@@ -1248,7 +1246,7 @@ namespace LandscapeSuite.Drawing
             if (spec != null) spec.Drawn = s.Drawn;
             // A spec whose module does not fit is refused as null; every caller turns null into a
             // "Left as it was" line.
-            if (spec == null || !LM.Module(spec).Fits) return null;
+            if (spec == null || !LayPattern.Module(spec).Fits) return null;
             return spec;
         }
 
@@ -1256,9 +1254,9 @@ namespace LandscapeSuite.Drawing
         public static double Lines(IList<IList<LP>> loops, LaySpec spec)
         {
             double area = 0; var all = new List<LP>();
-            foreach (var l in loops) { all.AddRange(l); area += Math.Abs(LL.Area(l)); }
-            LL.Bounds(all, out double x0, out double y0, out double x1, out double y1);
-            return LM.EstimateLines(LM.Families(spec), area, x1 - x0, y1 - y0);
+            foreach (var l in loops) { all.AddRange(l); area += Math.Abs(LayMath.Area(l)); }
+            LayMath.Bounds(all, out double x0, out double y0, out double x1, out double y1);
+            return LayPattern.EstimateLines(LayPattern.Families(spec), area, x1 - x0, y1 - y0);
         }
 
         public static double LineShare(IList<IList<LP>> loops, LaySpec spec)

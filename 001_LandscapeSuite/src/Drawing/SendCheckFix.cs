@@ -6,8 +6,7 @@ namespace LandscapeSuite.Drawing
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.AutoCAD.EditorInput;
     using LandscapeSuite.Core;
-    using PE = Autodesk.AutoCAD.EditorInput.PromptStatus;
-    using SendOut = LandscapeSuite.Core.SendOut.SendCheck;
+    using SendCheck = LandscapeSuite.Core.SendOut.SendCheck;
 
     // Repointing a file the package contains to one picked from disk: the one
     // repair the drawing can be asked to fix for itself.
@@ -110,7 +109,7 @@ namespace LandscapeSuite.Drawing
 
         // Their own xref is never written here: the picked file is kept on
         // the Send against the row's key, for the Send to use.
-        public static void RepointTheirs(SendOut.Send send, SendOut.Row row, string picked)
+        public static void RepointTheirs(SendCheck.Send send, SendCheck.Row row, string picked)
         {
             if (send == null || row == null || string.IsNullOrEmpty(picked)) return;
             // A later pick for the same row replaces the earlier one.

@@ -8,8 +8,7 @@ namespace LandscapeSuite.Drawing
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.AutoCAD.EditorInput;
     using LandscapeSuite.Core;
-    using PE = Autodesk.AutoCAD.EditorInput.PromptStatus;
-    using SendOut = LandscapeSuite.Core.SendOut.SendCheck;
+    using SendCheck = LandscapeSuite.Core.SendOut.SendCheck;
 
     // Reading the drawings of a package the Send check inspects (the Core
     // does the working out - SendOut/SendCheck).
@@ -17,8 +16,8 @@ namespace LandscapeSuite.Drawing
     {
         // The readings kept by path (at most Most, then all cleared), so a
         // repeated check re-reads only the drawings that changed.
-        static readonly Dictionary<string, KeyValuePair<string, SendOut.DwgRead>> _kept =
-            new Dictionary<string, KeyValuePair<string, SendOut.DwgRead>>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, KeyValuePair<string, SendCheck.DwgRead>> _kept =
+            new Dictionary<string, KeyValuePair<string, SendCheck.DwgRead>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Past this count the whole cache is cleared rather than trimmed, so memory stays bounded
@@ -29,7 +28,7 @@ namespace LandscapeSuite.Drawing
         // Cached by the drawing's own last-write date and size (one stat, no
         // open): a drawing unchanged since the last look hands over its
         // reading kept; only what changed is re-opened.
-        public static SendOut.Result Check(IList<SendOut.SheetIn> sheets, ICollection<string> listed, SendOut.Send send)
+        public static SendCheck.Result Check(IList<SendCheck.SheetIn> sheets, ICollection<string> listed, SendCheck.Send send)
         {
             var ours = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // A null listed gives an empty set, so no drawing counts as ours.
@@ -42,15 +41,15 @@ namespace LandscapeSuite.Drawing
             // When the plot-style folder cannot be found the style check answers null (unknown)
             // rather than false.
             try { ctbDir = OfficePlotStyle.AcadDir(); } catch { ctbDir = null; }
-            return SendOut.Run(sheets, Read, p => ours.Contains(Key(p)),
+            return SendCheck.Run(sheets, Read, p => ours.Contains(Key(p)),
                 ctb => ctbDir == null ? (bool?)null : File.Exists(Path.Combine(ctbDir, ctb)),
                 File.Exists, send);
         }
 
-        public static SendOut.DwgRead Read(string path)
+        public static SendCheck.DwgRead Read(string path)
         {
-            if (string.IsNullOrWhiteSpace(path)) return new SendOut.DwgRead { Path = path ?? "", Exists = false };
-            if (!File.Exists(path)) return new SendOut.DwgRead { Path = path, Exists = false };
+            if (string.IsNullOrWhiteSpace(path)) return new SendCheck.DwgRead { Path = path ?? "", Exists = false };
+            if (!File.Exists(path)) return new SendCheck.DwgRead { Path = path, Exists = false };
             var stamp = "";
             // The stamp joins ticks and size, e.g. "638000000000000000|52480"; an empty stamp when
             // the stat fails turns caching off for that call.
@@ -59,23 +58,23 @@ namespace LandscapeSuite.Drawing
             var key = Key(path);
             // A hit needs the same key and an identical stamp; any change in time or size re-reads
             // the drawing.
-            lock (_kept) { KeyValuePair<string, SendOut.DwgRead> was; if (stamp.Length > 0 && _kept.TryGetValue(key, out was) && was.Key == stamp) return was.Value; }
+            lock (_kept) { KeyValuePair<string, SendCheck.DwgRead> was; if (stamp.Length > 0 && _kept.TryGetValue(key, out was) && was.Key == stamp) return was.Value; }
             var d = ReadNow(path);
             // Failed reads are never kept, so the next check tries that drawing again.
             if (stamp.Length > 0 && d.Error == null)
                 lock (_kept)
                 {
                     if (_kept.Count >= Most) _kept.Clear();
-                    _kept[key] = new KeyValuePair<string, SendOut.DwgRead>(stamp, d);
+                    _kept[key] = new KeyValuePair<string, SendCheck.DwgRead>(stamp, d);
                 }
             return d;
         }
 
         public static void Forget() { lock (_kept) _kept.Clear(); }
 
-        static SendOut.DwgRead ReadNow(string path)
+        static SendCheck.DwgRead ReadNow(string path)
         {
-            var d = new SendOut.DwgRead { Path = path };
+            var d = new SendCheck.DwgRead { Path = path };
             if (!SafeDwg.LooksLikeDwg(path)) { d.Error = "it does not read as a DWG"; return d; }
             try
             {
@@ -92,7 +91,7 @@ namespace LandscapeSuite.Drawing
             return d;
         }
 
-        static void Fill(SendOut.DwgRead d, Database db)
+        static void Fill(SendCheck.DwgRead d, Database db)
         {
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             {
@@ -111,7 +110,7 @@ namespace LandscapeSuite.Drawing
                             if (btr.IsDependent || NestedOnly(btr, tr)) continue;
                             // IsUnloaded can throw on some records; it then counts as loaded.
                             var unloaded = false; try { unloaded = btr.IsUnloaded; } catch { unloaded = false; }
-                            d.Xrefs.Add(new SendOut.XrefIn
+                            d.Xrefs.Add(new SendCheck.XrefIn
                             {
                                 Name = btr.Name ?? "",
                                 SavedPath = btr.PathName ?? "",
@@ -123,7 +122,7 @@ namespace LandscapeSuite.Drawing
                         // Layout blocks, anonymous blocks and those from xrefs are not user blocks
                         // and are left out.
                         if (btr.IsLayout || btr.IsAnonymous || btr.IsDependent) continue;
-                        d.Blocks.Add(new SendOut.NamedIn(btr.Name, BlockLike(btr, tr)));
+                        d.Blocks.Add(new SendCheck.NamedIn(btr.Name, BlockLike(btr, tr)));
                     }
                     catch { }
                 }
@@ -137,7 +136,7 @@ namespace LandscapeSuite.Drawing
                         // The layer fingerprint is colour index/ARGB|linetype|lineweight|plot
                         // flag, e.g. "1/-65536|DASHED|25|p", so two layers of one name compare
                         // field by field.
-                        d.Layers.Add(new SendOut.NamedIn(lr.Name,
+                        d.Layers.Add(new SendCheck.NamedIn(lr.Name,
                             lr.Color.ColorIndex + "/" + lr.Color.ColorValue.ToArgb() + "|" + lt + "|" + (int)lr.LineWeight + "|" + (lr.IsPlottable ? "p" : "np")));
                     }
                     catch { }
@@ -158,13 +157,13 @@ namespace LandscapeSuite.Drawing
                             || file.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase)
                             || file.EndsWith(".ttc", StringComparison.OrdinalIgnoreCase)
                             || file.EndsWith(".otf", StringComparison.OrdinalIgnoreCase);
-                        var f = new SendOut.FontIn { Style = tsr.Name ?? "" };
+                        var f = new SendCheck.FontIn { Style = tsr.Name ?? "" };
                         if (trueType) f.TrueType = face.Length > 0 ? face : Path.GetFileNameWithoutExtension(file);
                         else if (file.Length > 0) { f.File = file; f.BigFont = big; f.Found = Finds(file, db) && (big.Length == 0 || Finds(big, db)); }
                         if (trueType || file.Length > 0) d.Fonts.Add(f);
                         // Sizes are rounded to four places so tiny float noise does not read as a
                         // difference.
-                        d.TextStyles.Add(new SendOut.NamedIn(tsr.Name,
+                        d.TextStyles.Add(new SendCheck.NamedIn(tsr.Name,
                             ((trueType ? "tt:" + f.TrueType : "shx:" + file + "+" + big)).ToLowerInvariant()
                             + "|" + Math.Round(tsr.TextSize, 4) + "|" + Math.Round(tsr.XScale, 4) + "|" + Math.Round(tsr.ObliquingAngle, 4)));
                     }
@@ -179,7 +178,7 @@ namespace LandscapeSuite.Drawing
                             var lo = tr.GetObject(e.Value, OpenMode.ForRead) as Layout;
                             // The model layout is skipped; only paper layouts are listed.
                             if (lo == null || lo.ModelType) continue;
-                            d.Layouts.Add(new SendOut.LayoutIn { Name = lo.LayoutName ?? "", StyleSheet = lo.CurrentStyleSheet ?? "" });
+                            d.Layouts.Add(new SendCheck.LayoutIn { Name = lo.LayoutName ?? "", StyleSheet = lo.CurrentStyleSheet ?? "" });
                         }
                         catch { }
                     }

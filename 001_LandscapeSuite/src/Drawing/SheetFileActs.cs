@@ -6,8 +6,7 @@ namespace LandscapeSuite.Drawing
     using Autodesk.AutoCAD.EditorInput;
     using Autodesk.AutoCAD.Runtime;
     using LandscapeSuite.Core;
-    using PE = Autodesk.AutoCAD.EditorInput.PromptStatus;
-    using SendOut = LandscapeSuite.Core.SendOut.SendCheck;
+    using SendCheck = LandscapeSuite.Core.SendOut.SendCheck;
 
     public static class SheetFileActs
     {

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Data;
-using LC = LandscapeSuite.Core.Lay;
+using Lay = LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Drawing
 {
@@ -133,7 +133,7 @@ namespace LandscapeSuite.Drawing
             if (!Axes(db, out x, out z, out f)) return null;
             double h, v;
             // A missing normal is taken as world Z.
-            LC.LayFrame.UcsIn(normal ?? new[] { 0.0, 0.0, 1.0 },
+            Lay.LayFrame.UcsIn(normal ?? new[] { 0.0, 0.0, 1.0 },
                               new[] { x.X, x.Y, x.Z }, new[] { z.X, z.Y, z.Z }, out h, out v);
             return h;
         }

@@ -7,7 +7,6 @@ using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.Laying
 {
-    using Lay = LandscapeSuite.Core.Lay.LayMix;
 
     // The Mix on the tab. One row per share (the colour's name, a lock once
     // there are three, its share) and the spread, direction and seed under it.
@@ -60,12 +59,12 @@ namespace LandscapeSuite.Core.Laying
         // set has a size bar.
         public static string[] SetSpreadNames
         {
-            get { return Lay.SpreadNames.Concat(new[] { "By Size" }).ToArray(); }
+            get { return LayMix.SpreadNames.Concat(new[] { "By Size" }).ToArray(); }
         }
 
         public static string[] SetSpreadLines
         {
-            get { return Lay.SpreadLines.Concat(new[] { "one colour for each size" }).ToArray(); }
+            get { return LayMix.SpreadLines.Concat(new[] { "one colour for each size" }).ToArray(); }
         }
 
         public const string SizePrefix = "MixSz";
@@ -104,7 +103,7 @@ namespace LandscapeSuite.Core.Laying
             // Picking a size colour switches the spread to By Size, so the swatch press takes
             // effect on its own.
             m.Spread = "bysize";
-            Lay.SetSizeColour(m, size, colour, size + 1);
+            LayMix.SetSizeColour(m, size, colour, size + 1);
         }
 
         // Noting one colour's share writes that share into the run's mix.
@@ -115,7 +114,7 @@ namespace LandscapeSuite.Core.Laying
             if (m == null || i < 0 || i >= m.Shares.Count) return;
             // The slider value is rounded to a whole percent before LayMix spreads the rest over
             // the other shares.
-            Lay.SetShare(m.Shares, i, (int)Math.Round(v));
+            LayMix.SetShare(m.Shares, i, (int)Math.Round(v));
         }
 
         // A locked share stays put while the others move round it; the Even press
@@ -135,13 +134,13 @@ namespace LandscapeSuite.Core.Laying
             if (m == null) return;
             // One past the last LayMix spread means By Size, which is how the MixBySize act calls
             // this. Any other index leaves the spread unchanged.
-            if (i >= 0 && i < Lay.Spreads.Length) m.Spread = Lay.Spreads[i];
-            else if (i == Lay.Spreads.Length) m.Spread = "bysize";
+            if (i >= 0 && i < LayMix.Spreads.Length) m.Spread = LayMix.Spreads[i];
+            else if (i == LayMix.Spreads.Length) m.Spread = "bysize";
         }
         public static void SetDir(LayingRun r, int i)
         {
             var m = r == null ? null : r.Field.Mix;
-            if (m != null && i >= 0 && i < Lay.Dirs.Length) m.Dir = Lay.Dirs[i];
+            if (m != null && i >= 0 && i < LayMix.Dirs.Length) m.Dir = LayMix.Dirs[i];
         }
         public static void SetBand(LayingRun r, double v)
         {
@@ -152,14 +151,14 @@ namespace LandscapeSuite.Core.Laying
         public static void ShuffleSeed(LayingRun r)
         {
             var m = r == null ? null : r.Field.Mix;
-            if (m != null) m.Seed = Lay.NextSeed(m.Seed);
+            if (m != null) m.Seed = LayMix.NextSeed(m.Seed);
         }
         public static void EvenShares(LayingRun r)
         {
             var m = r == null ? null : r.Field.Mix;
             // The shares are rebuilt from their ids alone, so every lock is dropped, as the Even
             // tip says.
-            if (m != null) m.Shares = Lay.Start(m.Shares.Select(x => x.Id).ToList(), null);
+            if (m != null) m.Shares = LayMix.Start(m.Shares.Select(x => x.Id).ToList(), null);
         }
 
         // The number a press's slider drags.
@@ -184,10 +183,10 @@ namespace LandscapeSuite.Core.Laying
             yield return A("TheMix", "The Mix", LayActKind.Opens, null, false);
             // The loop index is copied into k so that each lambda keeps its own spread, not the
             // index's last value.
-            for (int i = 0; i < SpreadActs.Length; i++) { int k = i; yield return A(SpreadActs[i], Lay.SpreadNames[i], LayActKind.Value, (r, c) => SetSpread(r, k), true); }
+            for (int i = 0; i < SpreadActs.Length; i++) { int k = i; yield return A(SpreadActs[i], LayMix.SpreadNames[i], LayActKind.Value, (r, c) => SetSpread(r, k), true); }
             // This act passes Spreads.Length, the index SetSpread takes as By Size.
-            yield return A("MixBySize", "By Size", LayActKind.Value, (r, c) => SetSpread(r, Lay.Spreads.Length), true);
-            for (int i = 0; i < DirActs.Length; i++) { int k = i; yield return A(DirActs[i], Lay.DirNames[i], LayActKind.Value, (r, c) => SetDir(r, k), true); }
+            yield return A("MixBySize", "By Size", LayActKind.Value, (r, c) => SetSpread(r, LayMix.Spreads.Length), true);
+            for (int i = 0; i < DirActs.Length; i++) { int k = i; yield return A(DirActs[i], LayMix.DirNames[i], LayActKind.Value, (r, c) => SetDir(r, k), true); }
             yield return A("MixBand", "Band", LayActKind.Number, (r, c) => SetBand(r, c.Number), true);
             yield return A("MixShuffle", Shuffle, LayActKind.Value, (r, c) => ShuffleSeed(r), true);
             yield return A("MixEven", Even, LayActKind.Value, (r, c) => EvenShares(r), true);
@@ -239,7 +238,7 @@ namespace LandscapeSuite.Core.Laying
             // Fewer than two colours gives no mix at all, and the colour ids are just "1", "2",
             // and so on.
             return n < 2 ? null
-                : Lay.StartFor(Enumerable.Range(1, n).Select(i => i.ToString(Inv)).ToList(), null);
+                : LayMix.StartFor(Enumerable.Range(1, n).Select(i => i.ToString(Inv)).ToList(), null);
         }
 
         // "41/34/25": the mix's shares, the note the circles carry; past four
@@ -269,11 +268,11 @@ namespace LandscapeSuite.Core.Laying
             if (m != null && m.Spread == "bysize") return "By Size";
             // No mix shows the second spread name. An unknown spread gets -1, which is then held
             // at the first name.
-            int i = m == null ? 1 : Array.IndexOf(Lay.Spreads, Lay.NormSpread(m.Spread));
-            string w = Lay.SpreadNames[Math.Max(0, i)];
+            int i = m == null ? 1 : Array.IndexOf(LayMix.Spreads, LayMix.NormSpread(m.Spread));
+            string w = LayMix.SpreadNames[Math.Max(0, i)];
             // Only Fade and Bands have a direction, so only they append one.
             if (m != null && (m.Spread == "fade" || m.Spread == "bands"))
-                w += " " + Lay.DirNames[Math.Max(0, Array.IndexOf(Lay.Dirs, Lay.NormDir(m.Dir)))];
+                w += " " + LayMix.DirNames[Math.Max(0, Array.IndexOf(LayMix.Dirs, LayMix.NormDir(m.Dir)))];
             return w;
         }
 
@@ -285,7 +284,7 @@ namespace LandscapeSuite.Core.Laying
             var notes = new List<string>();
             // Only the first two sizes are named. Four sizes end in "+ 2".
             for (int i = 0; i < f.SetSizes.Count && i < 2; i++)
-                notes.Add(f.SetSizes[i] + " " + ColourName(f, Lay.SizeColourIndex(m, i)));
+                notes.Add(f.SetSizes[i] + " " + ColourName(f, LayMix.SizeColourIndex(m, i)));
             return "By Size: " + string.Join(" · ", notes.ToArray())
                 + (f.SetSizes.Count > 2 ? " + " + (f.SetSizes.Count - 2).ToString(Inv) : "");
         }
@@ -380,7 +379,7 @@ namespace LandscapeSuite.Core.Laying
                 for (int si = 0; si < f.SetSizes.Count && si < 4; si++)
                 {
                     var bar = TabCell.Seg(shorts,
-                        m.Spread == "bysize" ? Lay.SizeColourIndex(m, si) : -1);
+                        m.Spread == "bysize" ? LayMix.SizeColourIndex(m, si) : -1);
                     // The bar index is copied so each bar's keys name its own size.
                     int bsi = si;
                     bar.Acts = Enumerable.Range(0, m.Shares.Count).Select(k => SizeColourKey(bsi, k)).ToArray();
@@ -388,21 +387,21 @@ namespace LandscapeSuite.Core.Laying
                     rows.Add(new List<TabCell> { Named(f.SetSizes[si]), bar });
                 }
             }
-            int sp = Math.Max(0, Array.IndexOf(Lay.Spreads, Lay.NormSpread(m.Spread)));
+            int sp = Math.Max(0, Array.IndexOf(LayMix.Spreads, LayMix.NormSpread(m.Spread)));
             bool sized = f != null && f.SetSizes != null && f.SetSizes.Count >= 2;
             // The By Size choice appears only when the set has at least two sizes.
-            string[] spNames = sized ? SetSpreadNames : Lay.SpreadNames;
-            string[] spLines = sized ? SetSpreadLines : Lay.SpreadLines;
+            string[] spNames = sized ? SetSpreadNames : LayMix.SpreadNames;
+            string[] spLines = sized ? SetSpreadLines : LayMix.SpreadLines;
             // A By Size mix on a set without a size bar lights No Clumps, the second LayMix
             // spread.
-            if (m.Spread == "bysize") sp = sized ? Lay.Spreads.Length : 1;   // With a size bar: By Size; else No Clumps
+            if (m.Spread == "bysize") sp = sized ? LayMix.Spreads.Length : 1;   // With a size bar: By Size; else No Clumps
             var spread = TabCell.Seg(spNames, sp);
             spread.Acts = sized ? SetSpreadActs : SpreadActs;
             spread.Tip = string.Join(" · ", spNames.Select((n, k) => n + ": " + spLines[k]).ToArray());
             rows.Add(new List<TabCell> { TabCell.Key("Spread", 76), spread });
             bool fade = m.Spread == "fade" || m.Spread == "bands";
             bool bands = m.Spread == "bands";
-            var dir = TabCell.Seg(Lay.DirNames, Math.Max(0, Array.IndexOf(Lay.Dirs, Lay.NormDir(m.Dir))));
+            var dir = TabCell.Seg(LayMix.DirNames, Math.Max(0, Array.IndexOf(LayMix.Dirs, LayMix.NormDir(m.Dir))));
             dir.Acts = DirActs;
             // Direction is greyed out unless the spread is Fade or Bands.
             dir.Disabled = !fade;

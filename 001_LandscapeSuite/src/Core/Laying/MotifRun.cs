@@ -6,7 +6,6 @@ using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.Laying
 {
-    using Lay = LandscapeSuite.Core.Lay.LayMotif;
 
     // The fields of one Motif run: where it sits, its turn, the block, reference
     // and file it came from, its pieces, the file's layers and their map.
@@ -32,7 +31,7 @@ namespace LandscapeSuite.Core.Laying
             r.At = At != null ? (double[])At.Clone() : null;
             return r;
         }
-        public List<MotifStone> Stones { get { return Lay.Stones(Pieces, Map); } }
+        public List<MotifStone> Stones { get { return LayMotif.Stones(Pieces, Map); } }
         public List<string> Unmapped { get { return Map.Unmapped(Layers); } }
 
         // The distinct layers the pieces carry, in first-seen order.

@@ -10,7 +10,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.CarParks;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Data;
-using PolyCore = Autodesk.AutoCAD.DatabaseServices.Polyline;
+using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 
 namespace LandscapeSuite.Drawing.CarParks
 {
@@ -404,7 +404,7 @@ namespace LandscapeSuite.Drawing.CarParks
             }
             var peo = new PromptEntityOptions("\nSelect the kerb (a polyline, line or arc), on the side the bays go: ");
             peo.SetRejectMessage("\nThat is not a line — the kerb is a polyline, line, arc or spline.");
-            peo.AddAllowedClass(typeof(PolyCore), false);
+            peo.AddAllowedClass(typeof(Polyline), false);
             peo.AddAllowedClass(typeof(Line), false);
             peo.AddAllowedClass(typeof(Arc), false);
             peo.AddAllowedClass(typeof(Spline), false);
@@ -425,7 +425,7 @@ namespace LandscapeSuite.Drawing.CarParks
             if (cv == null) { why = "the kerb is not a line."; return null; }
             try
             {
-                var pl = cv as PolyCore;
+                var pl = cv as Polyline;
                 if (pl != null)
                 {
                     var v = pl.Normal;

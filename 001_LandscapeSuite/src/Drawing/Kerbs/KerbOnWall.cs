@@ -6,9 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AutoCad = Autodesk.AutoCAD.Internal;
-using Edge = LandscapeSuite.Core.Kerbs.KerbRule;
-using Entity = Autodesk.AutoCAD.DatabaseServices.DBObject;
+using KerbRule = LandscapeSuite.Core.Kerbs.KerbRule;
 using Line = Autodesk.AutoCAD.DatabaseServices.Line;
 
 namespace LandscapeSuite.Drawing.Kerbs
@@ -30,7 +28,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             if (doc == null || ask == null || ask.Item == null)
             { onDone?.Invoke(0, 0); return; }
             // Failing to focus the drawing view is ignored; the pick still runs.
-            try { AutoCad.Utils.SetFocusToDwgView(); } catch { }
+            try { Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView(); } catch { }
             _ = AcApp.DocumentManager.ExecuteInCommandContextAsync(async _ =>
             {
                 // IsBusy is set inside the command context and cleared in its finally, so it spans
@@ -80,7 +78,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             if (res.Status != PromptStatus.OK) return false;   // Enter ends it, the usual pick loop
 
             LandscapeSuite.Core.Placing.RunRecord wall = null;
-            Edge wallRule = null;
+            KerbRule wallRule = null;
             string rejected = null;
             using (LandscapeSuite.Core.UndoGroup.ReadLock(doc))
             using (var tr = db.TransactionManager.StartTransaction())
@@ -142,9 +140,9 @@ namespace LandscapeSuite.Drawing.Kerbs
                 line.SetDatabaseDefaults(d.Database);
                 space.AppendEntity(line); tr.AddNewlyCreatedDBObject(line, true);
                 var host = LandscapeSuite.Core.Kerbs.RunHost.ForWall(
-                    ((Entity)face).Handle.ToString(),
+                    ((DBObject)face).Handle.ToString(),
                     RunHostStamp.Print(d.Database, face), sideNow, centreMm);
-                if (ff != null) ff.WallHandle = ((Entity)face).Handle.ToString();
+                if (ff != null) ff.WallHandle = ((DBObject)face).Handle.ToString();
                 // The host stamp is written only for a fence that follows the wall; a fence that
                 // stays put carries none.
                 if (follows) RunHostStamp.Write(d.Database, tr, line, host);
@@ -223,7 +221,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         /// fence's own values on its record. False when the face is not a wall
         /// run or no line can be set off it.</summary>
         internal static bool Restand(Autodesk.AutoCAD.DatabaseServices.Database db,
-            Transaction tr, Polyline fence, Edge rule, Curve wallFace)
+            Transaction tr, Polyline fence, KerbRule rule, Curve wallFace)
         {
             if (fence == null || rule == null || wallFace == null) return false;
             var wallRun = KerbRun.RunIdOf(wallFace);
@@ -245,10 +243,10 @@ namespace LandscapeSuite.Drawing.Kerbs
                 if (middle == null) return false;
                 // The fence may arrive opened for read; it is opened for write before its geometry
                 // is rewritten.
-                if (!((Entity)fence).IsWriteEnabled) ((Entity)fence).UpgradeOpen();
+                if (!((DBObject)fence).IsWriteEnabled) ((DBObject)fence).UpgradeOpen();
                 HostedRuns.Rewrite(fence, middle);
             }
-            ff.WallHandle = ((Entity)wallFace).Handle.ToString();
+            ff.WallHandle = ((DBObject)wallFace).Handle.ToString();
             rule.Way = "onwall";   // the line has been rebuilt off the face: say so on the record
             rule.OffsetMm = 0;
             // Side 0 is stored as 1, matching the lay in OneNow.
@@ -256,7 +254,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             // A fence that follows its wall is hosted by it again; one told to
             // stay put loses its host stamp.
             if (ff.FollowsWall) RunHostStamp.Write(db, tr, fence, LandscapeSuite.Core.Kerbs.RunHost.ForWall(
-                ((Entity)wallFace).Handle.ToString(), RunHostStamp.Print(db, wallFace), side, System.Math.Abs(offMm)));
+                ((DBObject)wallFace).Handle.ToString(), RunHostStamp.Print(db, wallFace), side, System.Math.Abs(offMm)));
             else RunHostStamp.Clear(db, tr, fence);
             return true;
         }

@@ -19,7 +19,6 @@ using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using BillLine = LandscapeSuite.Core.SiteElements.SiteBillLine;
 using Bill = LandscapeSuite.Core.SiteElements.SiteBill;
-using Fence = LandscapeSuite.Core.SiteElements.FenceTab;
 
 namespace LandscapeSuite.Drawing.Kerbs
 {
@@ -256,7 +255,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             rule.SetUpstand(0, double.IsNaN(v.UpstandMm) ? spec.Upstand.Value : v.UpstandMm);
             // the fence's bay stance rides the rule when the held values are this fence's;
             // an unhosted run takes its side and offset from the fence's line side.
-            if (v.Fence != null && string.Equals(v.FenceKey, Fence.KeyOf(ask.Item.Id, ask.VariantKey), System.StringComparison.Ordinal)
+            if (v.Fence != null && string.Equals(v.FenceKey, FenceTab.KeyOf(ask.Item.Id, ask.VariantKey), System.StringComparison.Ordinal)
                 && string.Equals(HardKind.RunSort(ask.Item.Id, ask.VariantKey), "Fence", System.StringComparison.OrdinalIgnoreCase))
             {
                 rule.Fence = v.Fence.Clone();
@@ -264,7 +263,7 @@ namespace LandscapeSuite.Drawing.Kerbs
                 // side and post spacing. This overrides what the held values set above, and runs
                 // laid on a wall are left as they are.
                 if (host == null && side == 0 && rule.Way != "onwall")
-                    { int fs; double fo; Fence.LineSideOf(rule.Fence.LineSide, PostMmOf(ask.Item.Id, ask.VariantKey), out fs, out fo); rule.Side = fs; rule.OffsetMm = fo; }
+                    { int fs; double fo; FenceTab.LineSideOf(rule.Fence.LineSide, PostMmOf(ask.Item.Id, ask.VariantKey), out fs, out fo); rule.Side = fs; rule.OffsetMm = fo; }
             }
             LastSide = "";
             // The closed-round test applies only to an unhosted path run. Hosted and sided runs
@@ -317,13 +316,13 @@ namespace LandscapeSuite.Drawing.Kerbs
             // A non-fence pick clears the stance, its key and the gates flag, so the next fence
             // pick starts from its own card.
             if (!fence) { v.Fence = null; v.FenceKey = ""; v.GatesAfter = false; return null; }
-            string key = Fence.KeyOf(itemId, variantKey);
+            string key = FenceTab.KeyOf(itemId, variantKey);
             // Picking the same fence again keeps the stance the person last set.
             if (v.Fence != null && System.String.Equals(v.FenceKey, key, System.StringComparison.Ordinal)) return v.Fence;
             FenceCard card = null;
             try { string vid; card = FenceCard.Of(variantKey, Db.VariantValsOf(itemId, variantKey, out vid)); }
             catch (System.Exception ex) { Fault.Note("KerbRun.FenceStart — the fence's card was not read (the start values stand)", ex); }
-            v.Fence = Fence.For(key, card);
+            v.Fence = FenceTab.For(key, card);
             v.FenceKey = key;
             // A new fence always starts without gates after the run.
             v.GatesAfter = false;
@@ -403,7 +402,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             if ((rule != null && rule.Fence != null)
                 || (rule != null && System.String.Equals(HardKind.RunSort(rule.ItemId, rule.PickedKey), "Fence", System.StringComparison.OrdinalIgnoreCase)))
             {
-                var fence = Fence.LiveWords(laid.Bill);   // picket room + posts + set-out
+                var fence = FenceTab.LiveWords(laid.Bill);   // picket room + posts + set-out
                 // A fence reply that starts with "0 " counts no bays, so it falls back to the laid
                 // run's general words.
                 if (fence[0].Length > 0 && !fence[0].StartsWith("0 ", System.StringComparison.Ordinal))
