@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.UI;
@@ -371,7 +371,7 @@ namespace LandscapeSuite.Drawing
                     }
                     catch { }
                 };
-                ApplicationServices.PreTranslateMessage += tabWatch;
+                AcApp.PreTranslateMessage += tabWatch;
                 Focus();
                 while (true)
                 {
@@ -491,7 +491,7 @@ namespace LandscapeSuite.Drawing
                 }
                 if (tabWatch != null)
                 {
-                    try { ApplicationServices.PreTranslateMessage -= tabWatch; }
+                    try { AcApp.PreTranslateMessage -= tabWatch; }
                     catch { }
                 }
                 try { ghost.Clear(); }

@@ -8,7 +8,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using static LandscapeSuite.Core.Placing.KeepClear;
 using LandscapeSuite.UI;
-using acadApp = Autodesk.AutoCAD.ApplicationServices;
+using AcAp = Autodesk.AutoCAD.ApplicationServices;
 
 namespace LandscapeSuite.Drawing
 {
@@ -21,7 +21,7 @@ namespace LandscapeSuite.Drawing
         /// click drops one there. Say “Point” to click a new point. No picture — the ghost is
         /// the block's outline.
         /// </summary>
-        static PlacingOutcome SetFromPoint(acadApp.Document doc, WayPane panel,
+        static PlacingOutcome SetFromPoint(AcAp.Document doc, WayPane panel,
             PlacingSet set, List<SetKit> kits, string unit, List<ThereNow> there, Rule rule)
         {
             var outcome = new PlacingOutcome();
@@ -156,7 +156,7 @@ namespace LandscapeSuite.Drawing
         /// a drawing already marks the spots with, and each spot gets the set.
         /// One act, one Ctrl+Z.
         /// </summary>
-        static PlacingOutcome SetAtPoints(acadApp.Document doc, WayPane panel,
+        static PlacingOutcome SetAtPoints(AcAp.Document doc, WayPane panel,
             PlacingSet set, List<SetKit> kits, string unit, List<ThereNow> there, Rule rule)
         {
             var outcome = new PlacingOutcome();

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 using AcGeom = Autodesk.AutoCAD.Geometry;
-using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.Windows;
 using WinForms = System.Windows.Forms;
 using LandscapeSuite.Core;
@@ -88,7 +88,7 @@ namespace LandscapeSuite.Drawing
             int put = 0;
             try
             {
-                var doc = ApplicationServices.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return 0;
                 var left = new List<ObjectId>();
                 using (LandscapeSuite.Core.UndoGroup.ReadLock(doc))
@@ -144,13 +144,13 @@ namespace LandscapeSuite.Drawing
             if (_escHooked) return;
             // If the hook cannot be added, _escHooked stays false, and Esc is then noticed only
             // through the 150 ms poll.
-            try { ApplicationServices.PreTranslateMessage += EscKey; _escHooked = true; }
+            try { AcApp.PreTranslateMessage += EscKey; _escHooked = true; }
             catch (System.Exception ex) { Fault.Note("CalloutPlacer.HookEscKey — Esc is watched by the poll only", ex); }
         }
         private static void UnhookEscKey()
         {
             if (!_escHooked) return;
-            try { ApplicationServices.PreTranslateMessage -= EscKey; } catch { }
+            try { AcApp.PreTranslateMessage -= EscKey; } catch { }
             // The flag is reset even when the removal throws, so a later HookEscKey can try again.
             _escHooked = false;
         }
@@ -177,7 +177,7 @@ namespace LandscapeSuite.Drawing
             {
                 // The handler detaches itself first, so it runs at most once for each ClearOnIdle
                 // call, even on the early return below.
-                try { ApplicationServices.Idle -= h; } catch { }
+                try { AcApp.Idle -= h; } catch { }
                 // While the host is busy the clear is put off. It is marked as owed and the poll
                 // is restarted, so a later tick queues another Idle attempt.
                 if (Quiescence.Busy()) { _escClearOwed = true; try { if (_escWatch != null) _escWatch.Start(); } catch { } return; }
@@ -191,7 +191,7 @@ namespace LandscapeSuite.Drawing
             };
             // If Idle cannot be hooked, only ClearHighlights runs. The Esc state in Lights and the
             // spacing state are left as they are.
-            try { ApplicationServices.Idle += h; } catch { ClearHighlights(); }   // no idle to wait for — sweep now
+            try { AcApp.Idle += h; } catch { ClearHighlights(); }   // no idle to wait for — sweep now
         }
 
         // ─────────────────────────────────────────────────────────────────────────

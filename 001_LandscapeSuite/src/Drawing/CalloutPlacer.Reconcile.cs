@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Annotation;
-using MwApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 
 namespace LandscapeSuite.Drawing
@@ -254,12 +254,12 @@ namespace LandscapeSuite.Drawing
             bool open = false;
             try
             {
-                foreach (Document d in MwApp.DocumentManager)
+                foreach (Document d in AcApp.DocumentManager)
                     if (ReferenceEquals(d, f.Doc)) { open = true; break; }
             }
             catch { open = false; }
             Document cur = null;
-            try { cur = MwApp.DocumentManager.MdiActiveDocument; }
+            try { cur = AcApp.DocumentManager.MdiActiveDocument; }
             catch { }
             // Erasing is tried only when the flag's document is both still open and the active
             // one, since the current transient manager serves the active drawing.
@@ -308,7 +308,7 @@ namespace LandscapeSuite.Drawing
                 string name = "";
                 try
                 {
-                    Document d = MwApp.DocumentManager.MdiActiveDocument;
+                    Document d = AcApp.DocumentManager.MdiActiveDocument;
                     if (d != null) name = System.IO.Path.GetFileName(d.Name);
                 }
                 catch { }
@@ -325,7 +325,7 @@ namespace LandscapeSuite.Drawing
         {
             if (e == null) return;
             Flag f = new Flag { Obj = e };
-            try { f.Doc = MwApp.DocumentManager.MdiActiveDocument; }
+            try { f.Doc = AcApp.DocumentManager.MdiActiveDocument; }
             catch { }
             _flags.Add(f);
         }
@@ -355,7 +355,7 @@ namespace LandscapeSuite.Drawing
         {
             try
             {
-                Document doc = MwApp.DocumentManager.MdiActiveDocument;
+                Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return Matrix3d.Identity;
                 return doc.Editor.CurrentUserCoordinateSystem;
             }
@@ -376,7 +376,7 @@ namespace LandscapeSuite.Drawing
                 // collection allows.
                 tm.AddTransient(e, TransientDrawingMode.Main, 128, ints);
                 Flag f = new Flag { Obj = e };
-                try { f.Doc = MwApp.DocumentManager.MdiActiveDocument; }
+                try { f.Doc = AcApp.DocumentManager.MdiActiveDocument; }
                 catch { }
                 _flags.Add(f);
             }
@@ -388,7 +388,7 @@ namespace LandscapeSuite.Drawing
         {
             if (marks == null) return;
             foreach (Entity e in marks) KeepTransient(e);
-            try { MwApp.UpdateScreen(); }
+            try { AcApp.UpdateScreen(); }
             catch { }
             WatchEscToClear();
         }
@@ -401,7 +401,7 @@ namespace LandscapeSuite.Drawing
                 TransientManager tm = TransientManager.CurrentTransientManager;
                 IntegerCollection ints = new IntegerCollection();
                 Sweep(_flags, tm, ints);
-                try { MwApp.UpdateScreen(); }
+                try { AcApp.UpdateScreen(); }
                 catch { }
             }
             catch { }
@@ -452,7 +452,7 @@ namespace LandscapeSuite.Drawing
             try
             {
                 if (h == null || h.Faults == null || h.Faults.Count == 0) return h;
-                Document doc = MwApp.DocumentManager.MdiActiveDocument;
+                Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return h;
 
                 // Tags whose hatch is bad are gathered first so every fault on them is skipped,

@@ -8,7 +8,7 @@ using LandscapeSuite.Core.TitleBlocks;
 using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using MDoc = Autodesk.AutoCAD.ApplicationServices.Document;
-using DocMgr = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing
 {
@@ -183,7 +183,7 @@ namespace LandscapeSuite.Drawing
         private static void PutOn(Project p, TbTemplate t, ProblemList list)
         {
             MDoc doc;
-            try { doc = DocMgr.DocumentManager.MdiActiveDocument; }
+            try { doc = AcApp.DocumentManager.MdiActiveDocument; }
             catch { return; }
             if (doc == null) return;
             List<Problem> rows = null;
@@ -342,7 +342,7 @@ namespace LandscapeSuite.Drawing
         {
             try
             {
-                MDoc doc = DocMgr.DocumentManager.MdiActiveDocument;
+                MDoc doc = AcApp.DocumentManager.MdiActiveDocument;
                 TbTemplate t = TbStore.Current();
                 if (doc == null || t == null || t.Teach == null || t.Teach.Boxes.Count == 0) return false;
                 using (UndoGroup.ReadLock(doc))
@@ -371,7 +371,7 @@ namespace LandscapeSuite.Drawing
         {
             try
             {
-                MDoc doc = DocMgr.DocumentManager.MdiActiveDocument;
+                MDoc doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc != null) doc.Editor.WriteMessage("\n" + Brand.LinePrefix + " " + s + "\n");
             }
             catch { }

@@ -11,7 +11,7 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Placing;
-using AE = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing
 {
@@ -244,7 +244,7 @@ namespace LandscapeSuite.Drawing
         // ----- ACTIONS -----
         public static void RelayAct(string id)
         {
-            ActCommands.Run("LSRELAYRUN", () => Relay(AE.DocumentManager.MdiActiveDocument, id));
+            ActCommands.Run("LSRELAYRUN", () => Relay(AcApp.DocumentManager.MdiActiveDocument, id));
         }
 
         // Your hand edits are counted back against the run, and the question is asked before the
@@ -506,7 +506,7 @@ namespace LandscapeSuite.Drawing
         {
             try
             {
-                var doc = AE.DocumentManager.MdiActiveDocument; if (doc == null) return;
+                var doc = AcApp.DocumentManager.MdiActiveDocument; if (doc == null) return;
                 var ids = new List<ObjectId>();
                 string name = "";
                 // Showing is done under a read lock and changes nothing in the drawing.
@@ -539,7 +539,7 @@ namespace LandscapeSuite.Drawing
         {
             ActCommands.Run("LSRELAYRUN", () =>
             {
-                var doc = AE.DocumentManager.MdiActiveDocument; if (doc == null) return;
+                var doc = AcApp.DocumentManager.MdiActiveDocument; if (doc == null) return;
                 using (var tr = doc.Database.TransactionManager.StartTransaction())
                 {
                     Delete(doc.Database, tr, id);
@@ -552,7 +552,7 @@ namespace LandscapeSuite.Drawing
         // ----- the Re-Lay Run command: pick a piece of the run, saying why to a piece of none -----
         public static void Typed()
         {
-            var doc = AE.DocumentManager.MdiActiveDocument; if (doc == null) return;
+            var doc = AcApp.DocumentManager.MdiActiveDocument; if (doc == null) return;
             var ed = doc.Editor;
             var p = new PromptEntityOptions("\n" + Brand.LinePrefix + " Re-Lay a Run — select a piece of the run: ");
             p.SetRejectMessage("\nPick a block placed along a path.");

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
-using AcApp = Autodesk.AutoCAD.ApplicationServices;
+using AcAp = Autodesk.AutoCAD.ApplicationServices;
 using AcGe = Autodesk.AutoCAD.Geometry;
 
 namespace LandscapeSuite.Drawing
@@ -15,7 +15,7 @@ namespace LandscapeSuite.Drawing
         public const string AppName = "LSUITE_ROOM";
 
         /// <summary>Stamp each handed-out tag with ITS watermark. Returns how many were stamped.</summary>
-        internal static int Stamp(AcApp.Document doc, IList<ObjectId> ids)
+        internal static int Stamp(AcAp.Document doc, IList<ObjectId> ids)
         {
             if (doc == null || ids == null || ids.Count == 0) return 0;
             int stamped = 0;

@@ -13,7 +13,7 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.CarParks;
 using LandscapeSuite.UI;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Cp = LandscapeSuite.Core.CarParks;
 
 namespace LandscapeSuite.Drawing.Access
@@ -380,7 +380,7 @@ namespace LandscapeSuite.Drawing.Access
         {
             ActCommands.Run("LSCROSSING", () =>
             {
-                var doc = Ap.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null || string.IsNullOrEmpty(id)) return;
                 string said = null;
                 CommandBridge.RunInDocument((d, tr) =>
@@ -418,7 +418,7 @@ namespace LandscapeSuite.Drawing.Access
         {
             ActCommands.Run("LSCROSSING", () =>
             {
-                var doc = Ap.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 var ids = new List<ObjectId>();
                 using (UndoGroup.ReadLock(doc))
@@ -440,7 +440,7 @@ namespace LandscapeSuite.Drawing.Access
         {
             try
             {
-                var doc = Ap.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 var implied = new ObjectId[0];
                 try
@@ -473,7 +473,7 @@ namespace LandscapeSuite.Drawing.Access
         /// </summary>
         public static void Typed()
         {
-            var doc = Ap.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var ed = doc.Editor; var db = doc.Database;
             if (DrawingLock.Refuse("LSCROSSING")) return;
@@ -589,7 +589,7 @@ namespace LandscapeSuite.Drawing.Access
             var win = new CrossingWindow(rec, profile, unit, mmPerU, again, t => TypeCells(t, profile));
             win.LayIt = r => { r.Own = true; Lay(doc, r, mmPerU, unit); win.Laid(); };
             win.EditType = t => OpenType(doc, t, profile, unit, mmPerU);
-            Ap.ShowModalWindow(win);
+            AcApp.ShowModalWindow(win);
         }
 
         /// <summary>The type's window: Apply to Every keeps the type's cells and lays again every crossing that follows it.</summary>
@@ -617,7 +617,7 @@ namespace LandscapeSuite.Drawing.Access
                 foreach (var id in ids) RelayAsTypeAct(id);
                 win.Laid();
             };
-            Ap.ShowModalWindow(win);
+            AcApp.ShowModalWindow(win);
         }
     }
 }

@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LandscapeSuite.Drawing.Access
 {
@@ -116,7 +116,7 @@ namespace LandscapeSuite.Drawing.Access
         /// <summary>LSACCDOOR: one entrance marked where the door is clicked.</summary>
         public static void Typed()
         {
-            var doc = Ap.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var ed = doc.Editor; var db = doc.Database;
             if (DrawingLock.Refuse(Cmd)) return;
@@ -157,7 +157,7 @@ namespace LandscapeSuite.Drawing.Access
         /// <summary>"Not an Entrance": the entrance marks among the things picked are taken off, one Ctrl+Z.</summary>
         public static void AskRemove()
         {
-            var doc = Ap.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var ed = doc.Editor;
             ObjectId[] ids = null;

@@ -16,7 +16,7 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Walkways;
 using LandscapeSuite.UI;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Cp = LandscapeSuite.Core.CarParks;
 
 namespace LandscapeSuite.Drawing.Access
@@ -58,7 +58,7 @@ namespace LandscapeSuite.Drawing.Access
         {
             try
             {
-                Document doc = Ap.DocumentManager.MdiActiveDocument;
+                Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 ObjectId[] implied = new ObjectId[0];
                 try
@@ -110,7 +110,7 @@ namespace LandscapeSuite.Drawing.Access
         /// </summary>
         public static void Typed()
         {
-            Document doc = Ap.DocumentManager.MdiActiveDocument;
+            Document doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             Editor ed = doc.Editor;
             Database db = doc.Database;
@@ -340,12 +340,12 @@ namespace LandscapeSuite.Drawing.Access
             {
                 // The window belongs to the drawing it opened on — laid anywhere else it would be a
                 // kerb cut made in a drawing nobody chose it for.
-                Document now = Ap.DocumentManager.MdiActiveDocument;
+                Document now = AcApp.DocumentManager.MdiActiveDocument;
                 // The window captured the document it was opened on; if another drawing is active
                 // now, nothing is laid.
                 if (!ReferenceEquals(now, doc))
                 {
-                    Document alt = Ap.DocumentManager.MdiActiveDocument;
+                    Document alt = AcApp.DocumentManager.MdiActiveDocument;
                     if (alt != null) Say(alt.Editor, "the Kerb Cut window belongs to "
                         + System.IO.Path.GetFileName(doc.Name) + " — switch back to it and press Lay the Kerb Cut again.");
                     return;

@@ -10,7 +10,7 @@ using LandscapeSuite.Core.CarParks;
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Walkways;
 using LandscapeSuite.UI;
-using A = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing.CarParks
 {
@@ -24,7 +24,7 @@ namespace LandscapeSuite.Drawing.CarParks
 
         public static void Typed()
         {
-            var doc = A.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var ed = doc.Editor;
             var db = doc.Database;
@@ -117,13 +117,13 @@ namespace LandscapeSuite.Drawing.CarParks
             {
                 LayIt = (res, ed2) => ActCommands.Run("LSCARPARK", () =>
                 {
-                    var now = A.DocumentManager.MdiActiveDocument;
+                    var now = AcApp.DocumentManager.MdiActiveDocument;
                     // Lay may be pressed after another drawing became active; the records and
                     // outline belong to the drawing the window was opened on, so nothing is laid
                     // into the wrong one.
                     if (now != doc)
                     {
-                        var n = A.DocumentManager.MdiActiveDocument;
+                        var n = AcApp.DocumentManager.MdiActiveDocument;
                         if (n != null) Say(n.Editor,
                             "the Car Park window belongs to " + System.IO.Path.GetFileName(doc.Name)
                             + " — switch back to it and press Lay the Car Park again.");
@@ -191,7 +191,7 @@ namespace LandscapeSuite.Drawing.CarParks
         /// <summary>The window of the record the balloon named, on the active drawing.</summary>
         public static void OpenWindowFor(string id)
         {
-            var doc = A.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null || string.IsNullOrEmpty(id)) return;
             double mmPerU = ThumbnailService.MmPerUnitOf(doc.Database);
             // A unit that is zero, negative or NaN falls back to 1, so OpenExisting never divides

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Kerbs;
 using LandscapeSuite.Data;
-using DbApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing.Kerbs
 {
@@ -65,7 +65,7 @@ namespace LandscapeSuite.Drawing.Kerbs
             {
                 // Only the active document is read; with no document open nothing is added, not
                 // even a fault row.
-                var doc = DbApp.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 List<Problem> stage;
                 if (RedoGuard.Holds())
@@ -314,7 +314,7 @@ namespace LandscapeSuite.Drawing.Kerbs
         // the given runs stand alone, lit and in view
         internal static void Show(string handle)
         {
-            var doc = DbApp.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             var one = new List<ObjectId>();
             // first records whether box holds real extents yet; a default Extents3d must not be

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using AcDbApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Placing = LandscapeSuite.Core.Placing;
 using Borders = LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core;
@@ -644,7 +644,7 @@ namespace LandscapeSuite.Drawing.Laying
         {
             try
             {
-                foreach (Autodesk.AutoCAD.ApplicationServices.Document d in AcDbApp.DocumentManager)
+                foreach (Autodesk.AutoCAD.ApplicationServices.Document d in AcApp.DocumentManager)
                     if (SameDrawing.Is(d.Database, db)) return d;
             }
             catch { }

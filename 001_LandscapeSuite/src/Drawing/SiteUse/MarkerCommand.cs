@@ -10,7 +10,7 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.SetOut;
 using LandscapeSuite.Core.SiteUse;
 using LandscapeSuite.Data;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LandscapeSuite.Drawing.SiteUse
 {
@@ -200,7 +200,7 @@ namespace LandscapeSuite.Drawing.SiteUse
         /// </summary>
         public static void Typed()
         {
-            var doc = Ap.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (DrawingLock.Refuse(ActCommands.Mark)) return;
             var ed = doc.Editor; var db = doc.Database;

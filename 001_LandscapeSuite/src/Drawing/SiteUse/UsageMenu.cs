@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Windows;
 using LandscapeSuite.Core;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LandscapeSuite.Drawing.SiteUse
 {
@@ -80,7 +80,7 @@ namespace LandscapeSuite.Drawing.SiteUse
         /// <summary>The right-click's pick, handed to the command.</summary>
         private static void FromPick(string command)
         {
-            var doc = Ap.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             ObjectId[] ids = null;
             try

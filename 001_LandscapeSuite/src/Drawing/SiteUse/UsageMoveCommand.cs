@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.SiteUse;
 using LandscapeSuite.Data;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LandscapeSuite.Drawing.SiteUse
 {
@@ -93,7 +93,7 @@ namespace LandscapeSuite.Drawing.SiteUse
         /// <summary>LSUSAGEMOVE: every thing wearing a moved usage takes the one it moved to; a zone takes its new first usage's colour. One Ctrl+Z.</summary>
         public static void Typed()
         {
-            var doc = Ap.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             if (DrawingLock.Refuse(Command)) return;
             var ed = doc.Editor;

@@ -16,7 +16,7 @@ using LandscapeSuite.Data;
 using LandscapeSuite.Drawing.Parts;
 using LandscapeSuite.Drawing.Types;
 using LandscapeSuite.UI;
-using WinApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LandscapeSuite.Drawing.Types
 {
@@ -200,7 +200,7 @@ namespace LandscapeSuite.Drawing.Types
             if (p == null || list == null) return;
             try
             {
-                Document doc = WinApp.DocumentManager.MdiActiveDocument;
+                Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 List<Problem> rows;
                 // While the redo guard holds, no new read may start, so the rows last made for
@@ -246,7 +246,7 @@ namespace LandscapeSuite.Drawing.Types
             if (string.IsNullOrEmpty(door) || !door.StartsWith("sizes:", StringComparison.Ordinal)) return;
             string[] d = door.Split(new[] { ':' }, 3);
             string arg = d.Length > 2 ? d[2] : null;
-            Document doc = WinApp.DocumentManager.MdiActiveDocument;
+            Document doc = AcApp.DocumentManager.MdiActiveDocument;
             try
             {
                 switch (d[1])
@@ -255,10 +255,10 @@ namespace LandscapeSuite.Drawing.Types
                         // Commands fetch the active document again when they run rather than
                         // capturing doc, because the run may happen later, against whichever
                         // drawing is in front then.
-                        ActCommands.Run("LSSIZEFOLLOW", () => SizeFollow.Follow(WinApp.DocumentManager.MdiActiveDocument, arg));
+                        ActCommands.Run("LSSIZEFOLLOW", () => SizeFollow.Follow(AcApp.DocumentManager.MdiActiveDocument, arg));
                         break;
                     case "keep":
-                        ActCommands.Run("LSSIZEKEEP", () => SizeFollow.Keep(WinApp.DocumentManager.MdiActiveDocument, arg));
+                        ActCommands.Run("LSSIZEKEEP", () => SizeFollow.Keep(AcApp.DocumentManager.MdiActiveDocument, arg));
                         break;
                     case "show":
                         SizeFollow.Show(doc, arg);
@@ -273,37 +273,37 @@ namespace LandscapeSuite.Drawing.Types
                         SizeFollow.Leave(doc, (arg ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
                         break;
                     case "stamp":
-                        ActCommands.Run("LSSIZESTAMP", () => SizePieces.StampDrawing(WinApp.DocumentManager.MdiActiveDocument));
+                        ActCommands.Run("LSSIZESTAMP", () => SizePieces.StampDrawing(AcApp.DocumentManager.MdiActiveDocument));
                         break;
                     case "stampshow":
                         ShowHandles(doc, (arg ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), "Known by Their Words Only");
                         break;
                     case "detail":
-                        ActCommands.Run("LSDETAIL", () => FurnLevelAct.Redraw(WinApp.DocumentManager.MdiActiveDocument));
+                        ActCommands.Run("LSDETAIL", () => FurnLevelAct.Redraw(AcApp.DocumentManager.MdiActiveDocument));
                         break;
                     case "detailshow":
                         ShowHandles(doc, (arg ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), "Detail Level Out of Date");
                         break;
                     case "fixext":
-                        ActCommands.Run("LSFIXEXTEND", () => FurnFixAct.Extend(WinApp.DocumentManager.MdiActiveDocument, arg ?? ""));
+                        ActCommands.Run("LSFIXEXTEND", () => FurnFixAct.Extend(AcApp.DocumentManager.MdiActiveDocument, arg ?? ""));
                         break;
                     case "fixkeep":
-                        ActCommands.Run("LSFIXKEEP", () => FurnFixAct.Keep(WinApp.DocumentManager.MdiActiveDocument, arg));
+                        ActCommands.Run("LSFIXKEEP", () => FurnFixAct.Keep(AcApp.DocumentManager.MdiActiveDocument, arg));
                         break;
                     case "fixchange":
-                        ActCommands.Run("LSFIXCHANGE", () => FurnFixAct.Change(WinApp.DocumentManager.MdiActiveDocument, arg ?? ""));
+                        ActCommands.Run("LSFIXCHANGE", () => FurnFixAct.Change(AcApp.DocumentManager.MdiActiveDocument, arg ?? ""));
                         break;
                     case "fixshow":
                         ShowHandles(doc, (arg ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), "Footing From the Ground Under It");
                         break;
                     case "lightscale":
-                        ActCommands.Run("LSLIGHTSCALE", () => LightInkDefs.Redraw(WinApp.DocumentManager.MdiActiveDocument));
+                        ActCommands.Run("LSLIGHTSCALE", () => LightInkDefs.Redraw(AcApp.DocumentManager.MdiActiveDocument));
                         break;
                     case "lightscaleshow":
                         ShowHandles(doc, (arg ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), "Light Sizes Out of Date");
                         break;
                     case "trunkmove":
-                        ActCommands.Run("LSTRUNKMOVE", () => FurnPlazaAct.Move(WinApp.DocumentManager.MdiActiveDocument, arg ?? ""));
+                        ActCommands.Run("LSTRUNKMOVE", () => FurnPlazaAct.Move(AcApp.DocumentManager.MdiActiveDocument, arg ?? ""));
                         break;
                     case "changesize":
                         ChangeSize(doc, (arg ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
@@ -414,7 +414,7 @@ namespace LandscapeSuite.Drawing.Types
                 // may not be written to.
                 if (Quiescence.Busy() || Quiescence.SuiteRunOn() || RedoGuard.Holds()
                     || DrawingLock.LockedHere() || !ReadOnlyGate.MayWriteFront("Pieces Follow Their Size")) return;
-                Document doc = WinApp.DocumentManager.MdiActiveDocument;
+                Document doc = AcApp.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 string path = Saved(doc);
                 using (ActCommands.AutomaticActs())
@@ -428,7 +428,7 @@ namespace LandscapeSuite.Drawing.Types
                     {
                         ActCommands.Run("LSSIZEFOLLOW", () =>
                         {
-                            foreach (string it in pend) SizeFollow.FollowItem(WinApp.DocumentManager.MdiActiveDocument, it);
+                            foreach (string it in pend) SizeFollow.FollowItem(AcApp.DocumentManager.MdiActiveDocument, it);
                         });
                         return;
                     }
@@ -458,7 +458,7 @@ namespace LandscapeSuite.Drawing.Types
                         if (!_tried.Add(key)) return;
                         ActCommands.Run("LSSIZESTAMP", () =>
                         {
-                            int done = SizePieces.StampDrawing(WinApp.DocumentManager.MdiActiveDocument);
+                            int done = SizePieces.StampDrawing(AcApp.DocumentManager.MdiActiveDocument);
                             if (done > 0)
                                 AutoFix.Record("sizefollow", path,
                                     done + (done == 1 ? " piece drawn before is" : " pieces drawn before are")
@@ -474,7 +474,7 @@ namespace LandscapeSuite.Drawing.Types
                     ActCommands.Run("LSSIZEFOLLOW", () =>
                     {
                         // Null here means every stale piece is followed, not any particular one.
-                        int done = SizeFollow.Follow(WinApp.DocumentManager.MdiActiveDocument, null);
+                        int done = SizeFollow.Follow(AcApp.DocumentManager.MdiActiveDocument, null);
                         if (done > 0)
                             AutoFix.Record("sizefollow", path, done + (done == 1 ? " piece follows" : " pieces follow") + " its size as the project has it now", null);
                     });
