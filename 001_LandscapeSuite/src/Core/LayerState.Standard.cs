@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using ASD = Autodesk.AutoCAD.DatabaseServices;
+using AcDb = Autodesk.AutoCAD.DatabaseServices;
 using APP = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using LandscapeSuite.Data;
 using LandscapeSuite.Core.Tables;
@@ -103,7 +103,7 @@ namespace LandscapeSuite.Core
                 // file needs to be loaded for it.
                 if (!string.IsNullOrEmpty(ltn) && !ltn.Equals("Continuous", StringComparison.OrdinalIgnoreCase))
                 {
-                    ASD.ObjectId lt = EnsureLinetype(db, tr, ltn);
+                    AcDb.ObjectId lt = EnsureLinetype(db, tr, ltn);
                     // A linetype found in neither .lin file leaves the layer on Continuous.
                     if (!lt.IsNull) ltr.LinetypeObjectId = lt;
                 }

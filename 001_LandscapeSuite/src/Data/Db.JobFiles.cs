@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Microsoft.Data.Sqlite;
 using LandscapeSuite.Core;
-using DbG = System.Data.Common.DbCommand;
 using DbR = System.Data.Common.DbDataReader;
 using DbT = System.Data.Common.DbTransaction;
 

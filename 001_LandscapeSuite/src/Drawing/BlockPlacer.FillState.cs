@@ -18,7 +18,7 @@ using LandscapeSuite.Core.Placing;
 using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using DA = Autodesk.AutoCAD.DatabaseServices;
+using AcDb = Autodesk.AutoCAD.DatabaseServices;
 
 namespace LandscapeSuite.Drawing
 {
@@ -254,13 +254,13 @@ namespace LandscapeSuite.Drawing
                 Database db = _doc.Database;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    DA.ObjectId close = picked.OutlineId;
+                    AcDb.ObjectId close = picked.OutlineId;
                     // A drawn boundary of three or more points becomes a real closed polyline so
                     // the fill record has an outline to follow.
                     if (picked.Drawn != null && picked.Drawn.Count >= 3)
                     {
                         BlockTableRecord btr = (BlockTableRecord)tr.GetObject(
-                            db.CurrentSpaceId, DA.OpenMode.ForWrite);
+                            db.CurrentSpaceId, AcDb.OpenMode.ForWrite);
                         Polyline pl = new Polyline();
                         for (int i = 0; i < picked.Drawn.Count; i++)
                             pl.AddVertexAt(i, new Point2d(picked.Drawn[i].X, picked.Drawn[i].Y), 0, 0, 0);
@@ -324,7 +324,7 @@ namespace LandscapeSuite.Drawing
                         string text = rule.ToText() + ";fillrec=" + rec.Name +
                                       (hasArea ? ";gapmm=" + RunKinds.N(picked.GapMm) + ";sx=" + RunKinds.N(picked.Seed.X) + ";sy=" + RunKinds.N(picked.Seed.Y) : "");
                         RunRecords.WriteKind(db, tr, null, "fill", _t, text,
-                            hasArea ? picked.Lines[0] : close, DA.ObjectId.Null,
+                            hasArea ? picked.Lines[0] : close, AcDb.ObjectId.Null,
                             1, _pr.MPerU * 1000.0, where,
                             part, _live.Select(x => x.T.Key).ToList(),
                             hasArea ? picked.Lines : null, _rotDeg);
@@ -404,7 +404,7 @@ namespace LandscapeSuite.Drawing
                 public IList<double[]> stations;
                 public List<SetKit> kits;
                 public double mmPerU;
-                public List<List<DA.ObjectId>> byMember;
+                public List<List<AcDb.ObjectId>> byMember;
                 public int n;
                 public List<ThereNow> there;
                 public KeepClear.Rule rule;

@@ -9,8 +9,6 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Placing;
 using LandscapeSuite.UI;
-using A = Autodesk.AutoCAD.ApplicationServices.Application;
-using Aecolors = Autodesk.AutoCAD.Colors;
 using G = Autodesk.AutoCAD.GraphicsInterface;
 
 namespace LandscapeSuite.Drawing

@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using Ap = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LandscapeSuite.Drawing
 {

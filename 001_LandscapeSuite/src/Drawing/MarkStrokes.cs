@@ -5,8 +5,6 @@ using Autodesk.AutoCAD.Geometry;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Lighting;
 using LandscapeSuite.Data;
-using OCm = LandscapeSuite.Core.Lighting.MarkShape;
-using OCs = LandscapeSuite.Core.Lighting.MarkStroke;
 
 namespace LandscapeSuite.Drawing
 {
@@ -16,21 +14,21 @@ namespace LandscapeSuite.Drawing
     /// </summary>
     internal static class MarkStrokes
     {
-        internal static OCm OfSymbol(CategorySymbol sym)
+        internal static MarkShape OfSymbol(CategorySymbol sym)
         {
             if (sym == null) return null;
             return Read(BlockPlacer.SourcePathOf(new BlockDef { SourceRelPath = sym.SourceRelPath }));
         }
 
         // keyed by path + last-write time, so an edited symbol re-reads
-        private static readonly Dictionary<string, KeyValuePair<DateTime, OCm>>
-            _cache = new Dictionary<string, KeyValuePair<DateTime, OCm>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, KeyValuePair<DateTime, MarkShape>>
+            _cache = new Dictionary<string, KeyValuePair<DateTime, MarkShape>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Returns null for a missing path, an unreadable file, or a file that was read before and
         /// failed with the same write time.
         /// </summary>
-        internal static OCm Read(string path)
+        internal static MarkShape Read(string path)
         {
             if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return null;
             DateTime stamp;
@@ -40,7 +38,7 @@ namespace LandscapeSuite.Drawing
             catch { stamp = DateTime.MinValue; }
             lock (_cache)
             {
-                KeyValuePair<DateTime, OCm> hit;
+                KeyValuePair<DateTime, MarkShape> hit;
                 // A cache hit needs the stamp to match exactly. Any change to the write time
                 // forces a fresh read and replaces the entry.
                 if (_cache.TryGetValue(path, out hit) && hit.Key == stamp) return hit.Value;
@@ -48,7 +46,7 @@ namespace LandscapeSuite.Drawing
 
             // The file is read outside the lock, so two callers may read the same file at once.
             // The last one to finish writes the cache entry.
-            OCm shape = null;
+            MarkShape shape = null;
             try
             {
                 using (Database wdb = new Database(false, true)) // no initial drawing
@@ -59,7 +57,7 @@ namespace LandscapeSuite.Drawing
                         SafeRead.Read(wdb, path, FileOpenMode.OpenForReadAndAllShare, true, null);
                     using (OpenCloseTransaction tr = wdb.TransactionManager.StartOpenCloseTransaction())
                     {
-                        shape = new OCm();
+                        shape = new MarkShape();
                         BlockTableRecord ms = (BlockTableRecord)tr.GetObject(
                             SymbolUtilityServices.GetBlockModelSpaceId(wdb), OpenMode.ForRead);
                         foreach (ObjectId id in ms)
@@ -68,7 +66,7 @@ namespace LandscapeSuite.Drawing
                             // Invisible entities are skipped so the preview shows only what the
                             // symbol shows.
                             if (e == null || !e.Visible) continue;
-                            OCs s = StrokeOf(e);
+                            MarkStroke s = StrokeOf(e);
                             // Strokes with no points are dropped, so a shape may come back with an
                             // empty Strokes list rather than null.
                             if (s != null && s.Pts.Count > 0) shape.Strokes.Add(s);
@@ -83,29 +81,29 @@ namespace LandscapeSuite.Drawing
             // A null shape is cached too, so a file that fails is not opened again until its write
             // time changes.
             lock (_cache) _cache[path] =
-                new KeyValuePair<DateTime, OCm>(stamp, shape);
+                new KeyValuePair<DateTime, MarkShape>(stamp, shape);
             return shape;
         }
 
         // One child entity as points — curves become chains of short segments.
-        private static OCs StrokeOf(Entity e)
+        private static MarkStroke StrokeOf(Entity e)
         {
             Circle ci = e as Circle;
             // A circle becomes a 48-point chain and an arc a 32-point chain. The counts set how
             // smooth curves look on a card.
-            if (ci != null) return OCs.Circle(ci.Center.X, ci.Center.Y, ci.Radius, 48);
+            if (ci != null) return MarkStroke.Circle(ci.Center.X, ci.Center.Y, ci.Radius, 48);
             Arc ar = e as Arc;
             if (ar != null)
-                return OCs.Arc(ar.Center.X, ar.Center.Y, ar.Radius, ar.StartAngle, ar.EndAngle, 32);
+                return MarkStroke.Arc(ar.Center.X, ar.Center.Y, ar.Radius, ar.StartAngle, ar.EndAngle, 32);
             Line ln = e as Line;
-            if (ln != null) return OCs.Line(ln.StartPoint.X, ln.StartPoint.Y,
+            if (ln != null) return MarkStroke.Line(ln.StartPoint.X, ln.StartPoint.Y,
                                             ln.EndPoint.X, ln.EndPoint.Y);
             Polyline pl = e as Polyline;
             if (pl != null)
             {
                 // Constant width above zero is what marks a polyline stroke as filled. Per-segment
                 // widths do not count.
-                OCs s = new OCs { Closed = pl.Closed, Filled = pl.ConstantWidth > 0 };
+                MarkStroke s = new MarkStroke { Closed = pl.Closed, Filled = pl.ConstantWidth > 0 };
                 for (int i = 0; i < pl.NumberOfVertices; i++)
                 {
                     var p = pl.GetPoint2dAt(i);
@@ -140,7 +138,7 @@ namespace LandscapeSuite.Drawing
             {
                 try
                 {
-                    OCs s = new OCs { Closed = cv.Closed };
+                    MarkStroke s = new MarkStroke { Closed = cv.Closed };
                     double a = cv.StartParam, b = cv.EndParam;
                     // Samples 33 points, i = 0..32, including both ends of the curve's parameter
                     // range.

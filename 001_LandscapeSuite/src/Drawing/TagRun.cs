@@ -11,8 +11,8 @@ using LandscapeSuite.Annotation;
 using LandscapeSuite.Annotation.Tidy;
 using LandscapeSuite.Core;
 using LandscapeSuite.UI;
-using WfSeconds = System.Windows.Threading.DispatcherPriority;
-using WfSchedule = System.Windows.Threading.Dispatcher;
+using WpfDispatcherPriority = System.Windows.Threading.DispatcherPriority;
+using WpfDispatcher = System.Windows.Threading.Dispatcher;
 
 namespace LandscapeSuite.Drawing
 {
@@ -485,7 +485,7 @@ namespace LandscapeSuite.Drawing
             if (doors.Count == 0 || sp == null || sp.Verdict == null) { TagProgress.DismissEnded(); return; }
             // The dispatcher is captured on the thread that builds the doors. A press is queued
             // back onto that dispatcher rather than run inside the window's click.
-            WfSchedule main = WfSchedule.CurrentDispatcher;
+            WpfDispatcher main = WpfDispatcher.CurrentDispatcher;
             List<TagProgress.EndDoor> made = new List<TagProgress.EndDoor>();
             foreach (TagRuns.ReportDoor d in doors)
             {
@@ -495,7 +495,7 @@ namespace LandscapeSuite.Drawing
                 {
                     Words = door.Words,
                     Tip = door.Tip,
-                    Press = delegate { main.BeginInvoke(WfSeconds.Normal, (Action)delegate
+                    Press = delegate { main.BeginInvoke(WpfDispatcherPriority.Normal, (Action)delegate
                     {
                         try { PressDoor(path, door, sp); }
                         catch (Exception ex) { Fault.Note("TagRun — a report door", ex); }

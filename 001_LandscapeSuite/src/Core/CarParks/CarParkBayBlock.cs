@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using DbException = Autodesk.AutoCAD.Runtime.Exception;
 using LandscapeSuite.Core.Lay;
 
 namespace LandscapeSuite.Core.CarParks

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using DbException = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.AutoCAD.Runtime;
 using LandscapeSuite.Core.Lay;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media.Effects;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
-using ACad = Autodesk.AutoCAD.Runtime;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
 

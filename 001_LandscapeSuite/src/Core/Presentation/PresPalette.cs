@@ -8,7 +8,6 @@ using System.IO;
 using System.Text;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
-using ACad = Autodesk.AutoCAD.Runtime;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
 

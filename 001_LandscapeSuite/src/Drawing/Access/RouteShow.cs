@@ -11,7 +11,6 @@ namespace LandscapeSuite.Drawing.Access
     using Autodesk.AutoCAD.GraphicsInterface;
     using Autodesk.AutoCAD.Geometry;
     using Autodesk.AutoCAD.Runtime;
-    using Dispatch = Autodesk.AutoCAD.Runtime.DisposableWrapper;
     using LandscapeSuite.Core;
     using LandscapeSuite.Core.Access;
     using LandscapeSuite.Core.Lay;

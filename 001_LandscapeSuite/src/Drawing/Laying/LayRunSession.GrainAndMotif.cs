@@ -12,7 +12,6 @@ using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Data;
 using LandscapeSuite.UI;
 using Autodesk.AutoCAD.ApplicationServices;
-using Keys = System.Windows.Input.Key;
 using Input = System.Windows.Input;
 using Media = System.Windows.Media;
 

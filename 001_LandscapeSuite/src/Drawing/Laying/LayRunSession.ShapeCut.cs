@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Input;
-using A = Autodesk.AutoCAD.ApplicationServices.Application;
 
 using LandscapeSuite.Core.Lay;
 using LandscapeSuite.Core.Laying;

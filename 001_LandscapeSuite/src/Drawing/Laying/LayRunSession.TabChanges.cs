@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.ApplicationServices;
-using Aop = Autodesk.AutoCAD.DatabaseServices.OpenMode;
 using LandscapeSuite.Core;
 using LandscapeSuite.Core.Borders;
 using LandscapeSuite.Core.Follow;

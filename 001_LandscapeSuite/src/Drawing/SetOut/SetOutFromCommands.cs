@@ -5,7 +5,6 @@ using LandscapeSuite.Core;
 using LandscapeSuite.Core.SetOut;
 using System.Collections.Generic;
 using System.Linq;
-using A = Autodesk.AutoCAD.DatabaseServices;
 
 namespace LandscapeSuite.Drawing.SetOut
 {
