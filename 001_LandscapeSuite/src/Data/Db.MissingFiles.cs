@@ -280,7 +280,7 @@ namespace LandscapeSuite.Data
 
         internal static void ForgetHomeSeen() { _homeSeen = null; }
 
-        // --- project-only data that must reach back to the library (PIO1) ----
+        // --- project-only data that must reach back to the library ----
 
         /// <summary>Lays the library's project-only data into the open project's own copy, once per
         /// set: each set is seeded while its marker is not set in the project, and the marker is set
@@ -350,7 +350,7 @@ namespace LandscapeSuite.Data
             return layer != null;
         }
 
-        /// <summary>PIO1 — lay the library's drawings shelf words, prefixes and office defaults into
+        /// <summary>Lays the library's drawings shelf words, prefixes and office defaults into
         /// the project once: fills each project item's missing category path and domain, copies the
         /// library's prefixes, deposits the insert layers of every shelf the project's items use and
         /// their ancestors, and seeds the office defaults. Returns a short report for the Fault
@@ -496,7 +496,7 @@ namespace LandscapeSuite.Data
             catch (Exception ex) { Fault.Note("Db.SeedShelfOf — the shelf's line types were not copied into the project", ex); }
         }
 
-        /// <summary>PIO1 — copy the library's Draw As fields of every project item into the project's
+        /// <summary>Copies the library's Draw As fields of every project item into the project's
         /// own copy where they differ, then carry each symbol the copies reference into the job.
         /// Returns how many items were changed.</summary>
         internal static int SeedDrawAsIntoCopies()
@@ -616,7 +616,7 @@ namespace LandscapeSuite.Data
             catch { return false; }
         }
 
-        /// <summary>A symbol the open project has no copy of — say it once (PIO1).</summary>
+        /// <summary>A symbol the open project has no copy of — say it once.</summary>
         private static void NoteMissingSymbol(string symbolId)
         {
             // Once per symbol id until the set is cleared.

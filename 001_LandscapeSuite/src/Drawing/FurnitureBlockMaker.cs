@@ -8,7 +8,7 @@ using LandscapeSuite.Core.Parts;
 namespace LandscapeSuite.Drawing
 {
     /// <summary>
-    /// One outline shape (SF12) as a block: one polyline per loop (a
+    /// One outline shape as a block: one polyline per loop (a
     /// loop's bulges kept), the joints and seat, a small cross at the
     /// origin and, where given, the parts' plan. No attributes. Pure DB
     /// work: the transaction belongs to the caller.

@@ -31,7 +31,6 @@ namespace LandscapeSuite.UI
                 var after = ChangeGlow.Snapshot(doc, new[] { fromId, to.Id });
                 // The COUNT, never the objects (glossary 4b): a glow has only ever
                 // lit the objects that CHANGED, and a repeat changes none of them.
-                // GPT13 P2.3.
                 ChangeGlow.Show(doc, ChangeGlow.Changed(before, after, to.Id),
                     AssignRules.ChangedWords(n, to.Name, null, true),
                     LightLook.ChangedChip(n, to.Name));
@@ -126,7 +125,7 @@ namespace LandscapeSuite.UI
             string label = b.Name + VariantSuffixForLog(vk);
             try
             {
-                // Taken (GPT18): this dialog EDITS — this item's own code is allowed.
+                // Taken: this dialog EDITS — this item's own code is allowed.
                 string self = PlantCode.CodeKey(b.Id, vk);
                 CodeOverrideWindow w = new CodeOverrideWindow(label, auto,
                     Db.GetCodeOverride(b.Id, vk))
@@ -208,9 +207,9 @@ namespace LandscapeSuite.UI
                         if (names.TryGetValue(key, out named)) return named;
                         BlockDef def = CountBlocks().FirstOrDefault(x => x != null
                             && x.Id == CodeRules.KeyItemId(key));
-                        if (def == null) return null;   // nothing to name it by (GPT28 P2.3)
+                        if (def == null) return null;   // nothing to name it by
                         string keyVariant = CodeRules.KeyVariant(key);
-                        // GPT30 D1.8: skip the override marker; name a variant only
+                        // Skip the override marker; name a variant only
                         // when it has one (no arrow, nothing garbled).
                         return def.Name + (keyVariant.Length > 0 && keyVariant[0] != '\x3'
                             ? VariantSuffixForLog(keyVariant) : "");
@@ -273,7 +272,7 @@ namespace LandscapeSuite.UI
                 // This read is distinct from GetProjectCodes: null here is a failed read, while an
                 // empty list means no codes.
                 var stored = Db.GetProjectCodesOrNull();
-                // null = THE READ FAILED (GPT19): pressing on would save the rule
+                // null = THE READ FAILED: pressing on would save the rule
                 // against codes that were never seen.
                 if (stored == null)
                 {
@@ -391,7 +390,7 @@ namespace LandscapeSuite.UI
             }
         }
 
-        // GPT18 WRITE-FIRST: the rule, then — and only then — memory/markers,
+        // WRITE-FIRST: the rule, then — and only then — memory/markers,
         // then the repaint. Every "the rule is not saved" must be behind every
         // cleared/armed, or an exception strands cleared or armed state with no rule.
         private bool WriteRule(LandscapeSuite.Core.CodeScope scope)
@@ -471,7 +470,7 @@ namespace LandscapeSuite.UI
                 // The log directory is made before the append. Any failure writing the log is
                 // swallowed, so the message box below is still shown.
                 Directory.CreateDirectory(ThisPc.Logs);
-                // The name troubleshoot.html gives (GPT13 P6.3).
+                // The name troubleshoot.html gives.
                 crashPath = ThisPc.Log("export.log");
                 // Each failure is appended with a timestamp and the full exception, stack
                 // included, followed by a blank line.

@@ -612,7 +612,7 @@ namespace LandscapeSuite.UI
                 {
                     // A window busy with a run is left alone; the flag is already cleared, so it
                     // waits for the next marking.
-                    try { if (_items.RunWaiting || _items.Pane.HandedOff || LandscapeSuite.Drawing.PlacingRun.Active) return; // the window keeps still while the run answers (TA3 a10)
+                    try { if (_items.RunWaiting || _items.Pane.HandedOff || LandscapeSuite.Drawing.PlacingRun.Active) return; // the window keeps still while the run answers
                     // Checked again because the guard may have started between the idle and this
                     // queued call; the flag is set again so the change is not lost.
                     if (LandscapeSuite.Core.RedoGuard.Holds()) { _itemsDirty = true; LandscapeSuite.Core.LiveCount.SettleAfterTheGuard(); return; } // a drawing made under the Undo is again not one

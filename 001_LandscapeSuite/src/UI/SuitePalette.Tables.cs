@@ -351,7 +351,7 @@ namespace LandscapeSuite.UI
             return spec;
         }
 
-        // The schedules' columns, looked up once per reading of a drawing's tables (C23), not once per table.
+        // The schedules' columns, looked up once per reading of a drawing's tables, not once per table.
         private SchedInfoLookup LookupNow()
         {
             var lk = new SchedInfoLookup();

@@ -76,7 +76,7 @@ namespace LandscapeSuite.Core.SiteElements
         static double[] _seat;
         public static double[] SeatHeights()
         {
-            // A few times a second at most — never a Code Profile read per repaint (STT60-E).
+            // A few times a second at most — never a Code Profile read per repaint.
             int now = Environment.TickCount;
             // The cached pair is reused for under a second; Math.Abs keeps this working when
             // TickCount wraps past its maximum.

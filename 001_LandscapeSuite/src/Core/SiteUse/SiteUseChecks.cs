@@ -162,7 +162,7 @@ namespace LandscapeSuite.Core.SiteUse
         /// Quietest wins - apply the book's test, no density rule.
         /// "Bollard" in the furnishing shelf's name is the whole test:
         /// SITEFURN is the only thing in the suite that takes a furnishing
-        /// shelf's name, and it takes it with the shelf (JK6 J.5)
+        /// shelf's name, and it takes it with the shelf
         /// </summary>
         public static bool IsBollard(CheckPiece p)
         {
@@ -200,7 +200,7 @@ namespace LandscapeSuite.Core.SiteUse
 
         static void Bollards(List<SiteUseFinding> o, SiteUseRules r, SiteCheckFacts facts, CheckWords w)
         {
-            // Only fixed bollards count: ticked removable clears the row (JK6 J.6)
+            // Only fixed bollards count: ticked removable clears the row
             var bol = facts.Pieces.Where(p => IsBollard(p)
                 && !p.Usages.Contains(Ids.Removable)).ToList();
             // Without fixed bollards no route can raise a row, so the routes are not walked.

@@ -15,7 +15,7 @@ using LandscapeSuite.UI;
 
 namespace LandscapeSuite.Drawing.Access
 {
-    /// <summary>AP6 — a lighting run laid along a ramp's (or its flight of steps') GROOVE.
+    /// <summary>A lighting run laid along a ramp's (or its flight of steps') GROOVE.
     /// Items have no pick prompt, so the two-step reads: select the linework that is the
     /// groove, then the Lighting item to run along it; Enter takes the last-run style.
     /// The run is stamped with the groove's id and counted in metres under Lighting.</summary>
@@ -148,7 +148,7 @@ namespace LandscapeSuite.Drawing.Access
         }
 
         /// <summary>Grooves in the selection — a direct polyline is the groove itself; a
-        /// hardscape Variant block draws it inside the block (read only, AP5), and the run is
+        /// hardscape Variant block draws it inside the block (read only), and the run is
         /// then laid from the groove moved by the block's transform.</summary>
         private static readonly List<Matrix3d?> _xf = new List<Matrix3d?>();
         private static List<ObjectId> Grooves(Database db, IEnumerable<ObjectId> ids)

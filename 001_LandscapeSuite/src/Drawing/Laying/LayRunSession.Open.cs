@@ -540,7 +540,7 @@ namespace LandscapeSuite.Drawing.Laying
 
         // Keeps an existing picture whose two ids still name the same build-ups — a
         // new build-up the shape gained since the pair was stamped is read as a change,
-        // never abbreviated past (CLI05: "a redraw abbreviates the picture").
+        // never abbreviated past: a redraw abbreviates the picture.
         private void FitMix(LayPlacer.Target t)
         {
             var ids = t != null && t.Colours != null

@@ -12,7 +12,7 @@ namespace LandscapeSuite.Drawing.Presentation
 {
     // ============================================================
     // PresFurnDraw — draws the furniture the designer placed, cased
-    // from its own shape, on the presentation page (PP3-15).
+    // from its own shape, on the presentation page.
     // ============================================================
     public static class PresFurnDraw
     {

@@ -14,7 +14,7 @@ using LandscapeSuite.Core.SetOut;
 
 namespace LandscapeSuite.Drawing.SetOut
 {
-    /// <summary>The things in the drawing, named where possible (SO7).</summary>
+    /// <summary>The things in the drawing, named where possible.</summary>
     public sealed class SetOutThing
     {
         public ObjectId Id;
@@ -27,22 +27,22 @@ namespace LandscapeSuite.Drawing.SetOut
         public string From;
         public char Kind = 'T';
         public string Xref = "";
-        /// <summary>Not ours (SO3).</summary>
+        /// <summary>Not ours.</summary>
         public bool Theirs;
     }
 
-    /// <summary>One marker, whether ours or theirs (SO9).</summary>
+    /// <summary>One marker, whether ours or theirs.</summary>
     public sealed class SetOutMarker
     {
         public ObjectId Id;
         public string Handle = "";
         public double X, Y;
         public SetOutMark Mark;
-        public bool Hidden;       // its number is left out (SO9)
+        public bool Hidden;       // its number is left out
         public string Shown = ""; // the number on it
     }
 
-    /// <summary>What the drawing holds now (SO12).</summary>
+    /// <summary>What the drawing holds now.</summary>
     public sealed class SetOutReading
     {
         public int HighWater;
@@ -64,7 +64,7 @@ namespace LandscapeSuite.Drawing.SetOut
             return all.Where(n => n > 0).ToList();
         }
 
-        /// <summary>The marker carrying a point's words, if it has one (SO9).</summary>
+        /// <summary>The marker carrying a point's words, if it has one.</summary>
         public SetOutMarker MarkerOf(string thingHandle)
         {
             // Only markers of kind 'M' carry a point's words; handles match regardless of case and

@@ -10,7 +10,7 @@ using LandscapeSuite.Core.SetOut;
 
 namespace LandscapeSuite.Drawing.SetOut
 {
-    /// <summary>The on-screen mark of a setting-out point (SO9).</summary>
+    /// <summary>The on-screen mark of a setting-out point.</summary>
     public static class SetOutMarks
     {
         public const string Block = "LS_SETOUT_POINT";
@@ -64,7 +64,7 @@ namespace LandscapeSuite.Drawing.SetOut
         }
 
         /// <summary>The turn of the current screen, so the mark's number reads the way
-        /// the surveyor sits (SO9).</summary>
+        /// the surveyor sits.</summary>
         internal static double UcsTurn(Editor ed)
         {
             // The angle of the current UCS X axis, e.g. an X axis of (0,1) gives pi/2; any failure
@@ -81,7 +81,7 @@ namespace LandscapeSuite.Drawing.SetOut
             var ms = (BlockTableRecord)tr.GetObject(
                 SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
 
-            // SO10: a marker follows the drawing's unit.
+            // A marker follows the drawing's unit.
             double factor = 1.0;
             // A failing unit lookup, or a zero, negative or NaN factor, leaves the marker at scale
             // 1.
@@ -117,7 +117,7 @@ namespace LandscapeSuite.Drawing.SetOut
             return br.ObjectId;
         }
 
-        /// <summary>Whether the marker shows, and where (SO9).</summary>
+        /// <summary>Whether the marker shows, and where.</summary>
         internal static bool SetShown(Transaction tr, BlockReference br, string number, bool hidden)
         {
             bool done = false;
