@@ -345,6 +345,18 @@ namespace LandscapeSuite.Tests
             }));
         }
 
+        // A listed drawing whose file holds no id yet is recognised by its path: the file takes the row's id.
+        [Fact]
+        public void FileWithoutIdTakesItsRowsId()
+        {
+            InProjectDrawing("ri", "Row Id", "ri.dwg", "Plan", (p, path, doc) =>
+            {
+                var rec = DrawingRecognise.Of(path, null, Db.ListedDrawings(p.Id), File.Exists, null);
+                Assert.Equal(Recognised.TakeRowId, rec.Kind);
+                Assert.NotNull(rec.Row.Id);
+            });
+        }
+
         /// <summary>The first tree of the library (one is made when the library has none, and taken out again after
         /// the job).</summary>
         static void WithTree(Action<string> job)

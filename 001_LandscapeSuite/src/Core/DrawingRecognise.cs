@@ -46,7 +46,7 @@ namespace LandscapeSuite.Core
                 string rowId = DrawingId.Clean(byPath.Id);
                 // With no id in the file the path row's own id, if it has one, is carried into the
                 // file; a row with no id either is adopted.
-                if (r.FileId == null) r.Kind = rowId == null ? Recognised.Adopt : Recognised.RowTakesFileId;
+                if (r.FileId == null) r.Kind = rowId == null ? Recognised.Adopt : Recognised.TakeRowId;
                 else if (string.Equals(rowId, r.FileId, StringComparison.Ordinal)) r.Kind = Recognised.Same;
                 else if (byId == null) r.Kind = Recognised.RowTakesFileId;
                 else { r.Row = byId; r.Kind = Recognised.Twin; }
