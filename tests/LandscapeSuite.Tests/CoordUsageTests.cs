@@ -161,6 +161,25 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSUCSHEAL after the project's "Grid A" was renamed "Grid B" and then "Grid C": the drawing still holding
+        // "Grid A" has it renamed "Grid C", not a second record beside it.
+        [Fact]
+        public void UcsHealFollowsChainedRenames()
+        {
+            WithProjectUcs("ur", true, (path, doc) =>
+            {
+                string why;
+                var u = Db.NamedUcsByName("Grid A");
+                u.Name = "Grid C";
+                Assert.True(Db.NamedUcsSave(u, out why), why);
+                NamedUcsHealth.RememberRename("Grid A", "Grid B");
+                NamedUcsHealth.RememberRename("Grid B", "Grid C");
+                NamedUcsHealth.OnSettle();
+                Assert.Equal(CommandOutcome.Ended, Suite.RunLicensed("LSUCSHEAL"));
+                Assert.Equal(new[] { "Grid C" }, UcsTable(doc).Keys.ToArray());
+            });
+        }
+
         // LSUCSTAKE (typed): the drawing's own "Grid A" standing elsewhere takes the project's numbers.
         [Fact]
         public void UcsTakeWritesTheProjectsNumbers()

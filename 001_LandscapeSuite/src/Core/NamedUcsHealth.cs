@@ -88,20 +88,25 @@ namespace LandscapeSuite.Core
         {
             var f = new Finding();
             var drawn = new HashSet<string>(own.Keys, StringComparer.OrdinalIgnoreCase);
-            foreach (var r in renames ?? new List<KeyValuePair<string, string>>())
+            var all = renames ?? new List<KeyValuePair<string, string>>();
+            int at = 0;
+            foreach (var r in all)
             {
-                var u = project.FirstOrDefault(x => string.Equals(x.Name, r.Value, StringComparison.OrdinalIgnoreCase));
+                // The new name is followed through the renames made after this one, so A→B then
+                // B→C takes a drawing still holding A straight to C.
+                string to = r.Value;
+                foreach (var n in all.Skip(++at)) if (string.Equals(n.Key, to, StringComparison.OrdinalIgnoreCase)) to = n.Value;
+                var u = project.FirstOrDefault(x => string.Equals(x.Name, to, StringComparison.OrdinalIgnoreCase));
                 // A rename is skipped when the project no longer holds the new name. It is also
                 // skipped when the project still holds the old name, since then the old name is a
                 // live system of its own and not a leftover.
                 if (u == null || project.Any(x => string.Equals(x.Name, r.Key, StringComparison.OrdinalIgnoreCase))) continue;
-                if (NamedUcsMath.PlanRename(drawn.Contains(r.Key), drawn.Contains(r.Value)) != NamedUcsMath.RenameAct.Rename) continue;
+                if (NamedUcsMath.PlanRename(drawn.Contains(r.Key), drawn.Contains(to)) != NamedUcsMath.RenameAct.Rename) continue;
                 f.Renames.Add(new KeyValuePair<string, NamedUcs>(r.Key, u));
                 // The working set follows each applied rename. A later rename then sees the
-                // drawing's names as they will stand, and chained renames such as A→B then B→C
-                // carry through.
+                // drawing's names as they will stand.
                 drawn.Remove(r.Key);
-                drawn.Add(r.Value);
+                drawn.Add(to);
             }
             foreach (var u in project)
             {
