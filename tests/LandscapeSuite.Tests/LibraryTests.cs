@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using LandscapeSuite.Data;
 using Xunit;
 
@@ -23,6 +24,23 @@ namespace LandscapeSuite.Tests
 
             Db.SetSetting("pj_unit", "m");
             Assert.Equal("m", Db.GetSetting("pj_unit"));
+        }
+
+        // A project's own laying pattern promoted into the library keeps its bond, bond angle and joint maximum.
+        [Fact]
+        public void PromotedLayingPatternKeepsItsBondAndJointMax()
+        {
+            Drawings.ProjectOpen("lp", "Laying Patterns");
+            string id = Db.AddJobLayingPattern("Promoted Bond", null);
+            Db.SetLayingPatternBond(id, "herringbone", 45);
+            Db.SetLayingPatternJointMax(id, 6);
+            Db.PromoteLayingPattern(id);
+
+            Assert.False(Db.IsJobLayingPattern(id));
+            LayingPattern p = Db.GetLayingPatterns().Single(x => x.Id == id);
+            Assert.Equal("HERRINGBONE", p.Bond);
+            Assert.Equal(45.0, p.BondAngle);
+            Assert.Equal((double?)6, p.JointMax);
         }
     }
 }

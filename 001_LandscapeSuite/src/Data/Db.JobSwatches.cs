@@ -387,11 +387,14 @@ namespace LandscapeSuite.Data
                 // duplicated. The new sort is one past the highest, so the entry goes last; on an
                 // empty table it gets 0.
                 cmd.CommandText =
-                    @"INSERT OR REPLACE INTO laying_patterns(id,name,thumb_path,sort)
-                    VALUES($id,$n,$t,(SELECT COALESCE(MAX(sort),-1)+1 FROM laying_patterns));";
+                    @"INSERT OR REPLACE INTO laying_patterns(id,name,thumb_path,sort,bond,bond_angle,joint_max)
+                    VALUES($id,$n,$t,(SELECT COALESCE(MAX(sort),-1)+1 FROM laying_patterns),$b,$a,$j);";
                 cmd.Parameters.AddWithValue("$id", s.Id);
                 cmd.Parameters.AddWithValue("$n", s.Name ?? "");
                 cmd.Parameters.AddWithValue("$t", (object)s.Thumb ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("$b", (object)s.Bond ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("$a", s.Angle);
+                cmd.Parameters.AddWithValue("$j", s.JointMax.HasValue ? (object)s.JointMax.Value : DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
             // The entry leaves the project only after the insert succeeds; a throw above keeps it
