@@ -92,6 +92,30 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // Health's Show lights a text note and a dimension by their boxes, as it lights a tag.
+        [Fact]
+        public void ShowLightsATextNoteAndADimension()
+        {
+            InDrawing("shownote.dwg", doc =>
+            {
+                ObjectId note, dim;
+                using (doc.LockDocument())
+                using (var tr = doc.Database.TransactionManager.StartTransaction())
+                {
+                    var ml = Add(doc.Database, tr, new MLeader());
+                    ml.ContentType = ContentType.MTextContent;
+                    ml.MText = new MText { Contents = "Oak", TextHeight = 250, Location = new Point3d(0, 0, 0) };
+                    ml.AddLeaderLine(new Point3d(-1000, -1500, 0));
+                    note = ml.ObjectId;
+                    dim = Add(doc.Database, tr, new RotatedDimension(0, new Point3d(5000, 0, 0), new Point3d(8000, 0, 0),
+                        new Point3d(6500, 1000, 0), "", doc.Database.Dimstyle)).ObjectId;
+                    tr.Commit();
+                }
+                Assert.Equal(2, Lights.Show(doc, new[] { note, dim }, LightCase.HealthShow, "show"));
+                Lights.ClearEsc();
+            });
+        }
+
         // LSTAGCHECK (Check All Tags) lights the tag brought in from another project, not the ones this project
         // laid; Health's Remove Them All (LSTAGORIGINREMOVE) erases it and leaves the suite's own.
         [Fact]

@@ -149,8 +149,8 @@ namespace LandscapeSuite.Core
                 var br = e as BlockReference;
                 // Depth starts at 0 here; DefinitionBox follows nested blocks up to depth 3.
                 if (br != null) return OfBlockRef(br, 0, out ext);
-                if (IsText(e)) return OfText(e, out ext);
-                // Anything neither a block nor an annotation kind is left to AutoCAD's own
+                if (IsText(e) && OfText(e, out ext)) return true;
+                // Anything neither a block nor a text is left to AutoCAD's own
                 // extents.
                 ext = e.GeometricExtents;
                 return true;
