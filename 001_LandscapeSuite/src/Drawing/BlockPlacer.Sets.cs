@@ -182,7 +182,7 @@ namespace LandscapeSuite.Drawing
                         k.Layer = k.Pr.Layer;
                         // A member that names no size (zero or less) takes the ghost size of the
                         // prepared definition, so the clearance check has a size to work with.
-                        if (k.RU <= 0) k.RU = k.Pr.GhostR;        // the prepared ghost's size, if none is named
+                        if (k.RU <= 0) k.Piece.R = k.RU = k.Pr.GhostR;        // the prepared ghost's size, if none is named
                         continue;
                     }
                 }
