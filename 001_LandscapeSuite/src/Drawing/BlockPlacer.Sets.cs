@@ -275,12 +275,14 @@ namespace LandscapeSuite.Drawing
                         // Clearance is checked one spot at a time as each block is laid, against
                         // the items read before the run; blocks laid earlier in this same call are
                         // not in that list.
-                        clashes.AddRange(KeepClear.Find(new List<double[]> { new[] { at[0], at[1] } }, kit.Piece, there, rule, mmPerU));
+                        List<Clash> hit = KeepClear.Find(new List<double[]> { new[] { at[0], at[1] } }, kit.Piece, there, rule, mmPerU);
+                        clashes.AddRange(hit);
+                        if (hit.Count > 0) rings.Add(new Circle(new Point3d(at[0], at[1], 0), Vector3d.ZAxis, Math.Max(kit.RU, 1e-6) * 1.15) { ColorIndex = 1 });
                     }
                 tr.Commit();
             });
-            // The rings list is never filled in this method, so this block, including the clash
-            // message, does not run from here.
+            // A ring is kept for each block laid too close to what was there; with none, no clash
+            // message is given.
             if (rings.Count > 0)                                         // the red rings stay where this stood —
             {                                                            // what it just dropped is under a red ring
                 try { CalloutPlacer.KeepUntilEsc(rings); }
