@@ -266,7 +266,7 @@ namespace LandscapeSuite.Drawing
                         // A member made from a prepared definition is tagged "set:" plus its item
                         // id; a member copied from a drawing template gets a fresh run id for each
                         // block.
-                        br.XData = PieceXData(kit.Pr != null ? "set:" + kit.Pr.ItemId : PieceTag.NewRunId(), at[2], "",
+                        br.XData = PieceXData(kit.Pr != null ? "set:" + kit.Pr.ItemId : PieceTag.NewRunId(), at[2] * 180.0 / Math.PI, "",
                             0, 0, 0, 0, 0, kit.M.Size ?? "");
                         new AppliedSize(kit.M.Size ?? "", "", "", "", "", "", "", "").Write(br, tr);
                         Normalize(br, tr, new AppliedSize(kit.M.Size ?? "", "", "", "", "", "", "", ""));
