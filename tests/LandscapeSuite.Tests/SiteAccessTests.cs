@@ -73,6 +73,27 @@ namespace LandscapeSuite.Tests
             });
         }
 
+        // LSCARPARK: the accessible bay's own zone is striped in the zone's paint (yellow), not the bay's white line.
+        [Fact]
+        public void AccessibleBayZoneIsStripedInItsPaint()
+        {
+            OnNewProject("nc-paint", false, (pid, home) =>
+            {
+                CarParkType acc = CarParkTypes.ForJob().Single(t => t.Id == CarParkTypes.Accessible);
+                acc.ZonePaint = "Yellow";
+                Assert.True(CarParkTypes.Save(acc));
+                Drawings.InDrawing("nc-paint.dwg", null, doc =>
+                {
+                    using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                    {
+                        var bay = (BlockTableRecord)tr.GetObject(Lot(doc).Cast<BlockReference>()
+                            .Single(b => b.Name.Contains("Accessible")).BlockTableRecord, OpenMode.ForRead);
+                        Assert.Contains(bay.Cast<ObjectId>(), id => ((Entity)tr.GetObject(id, OpenMode.ForRead)).ColorIndex == 2);
+                    }
+                });
+            });
+        }
+
         // LSCARPARKBAYTYPE: a picked bay made EV; its row is laid again with one EV bay more and as many bays.
         [Fact]
         public void BayTypeMakesThePickedBayEv()

@@ -754,8 +754,8 @@ namespace LandscapeSuite.Drawing.CarParks
             {
                 Polyline lp = Pl(bit, false, 1);
                 if (t.StripeMm > 0) lp.ConstantWidth = t.StripeMm;
-                lp.ColorIndex = (int)ColourOf(t.ZonePaint);
                 Add(tr, btr, lp);
+                lp.ColorIndex = (int)ColourOf(t.ZonePaint);
             }
         }
 
