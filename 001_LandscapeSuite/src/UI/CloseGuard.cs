@@ -124,12 +124,12 @@ namespace LandscapeSuite.UI
         /// would be lost, put the question up, and return the answer.</summary>
         public CloseChoice AskInPlace(IList<string> changes)
         {
-            // AskInPlace may be called straight after a close was refused. Holding here refuses
-            // any close still queued while this sheet is up.
-            HoldKept();                                      // the queue below must be empty first
             // With nothing to lose there is nothing to ask, and Throw tells the caller it may go
             // ahead.
             if (changes == null || changes.Count == 0) return CloseChoice.Throw;
+            // AskInPlace may be called straight after a close was refused. Holding here refuses
+            // any close still queued while this sheet is up.
+            HoldKept();                                      // the queue below must be empty first
             // Keep is the safe answer for a second caller: it changes nothing while the first
             // sheet decides.
             if (_asking) return CloseChoice.Keep;            // one sheet only; the first answer is it
