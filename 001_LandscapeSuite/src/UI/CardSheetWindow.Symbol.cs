@@ -78,17 +78,17 @@ namespace LandscapeSuite.UI
                 SsColorBox.Text = string.IsNullOrEmpty(sym.HatchColor) ? "ByLayer" : sym.HatchColor;
                 _ssSync = false;
 
-                // A new timer is created on every load of the tabs. The Tick handler captures the
-                // field, not this instance, so it always stops and restarts whichever timer the
-                // field holds.
+                // A new timer is created on every load of the tabs. The Tick handler stops and
+                // restarts the timer that ticked (its sender), not whichever timer the field holds,
+                // so a timer left running by an earlier load still stops itself.
                 _ssDebounce = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
                 _ssDebounce.Tick += (a, b) =>
                 {
                     // The timer is stopped first so a render fires once per pause rather than on
                     // every interval.
-                    _ssDebounce.Stop();
+                    ((System.Windows.Threading.DispatcherTimer)a).Stop();
                     // While the application is busy, try again on the next tick.
-                    if (Quiescence.Busy()) { _ssDebounce.Start(); return; }
+                    if (Quiescence.Busy()) { ((System.Windows.Threading.DispatcherTimer)a).Start(); return; }
                     SsRenderPreviewNow();
                 };
                 // The preview is rendered once the window has loaded.
