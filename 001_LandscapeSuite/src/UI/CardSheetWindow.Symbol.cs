@@ -606,10 +606,11 @@ namespace LandscapeSuite.UI
                     });
 
                 // Drawings that are not open still show the old symbol: queue them for a fix
-                // when they are next opened, and name the files.
+                // when they are next opened, and name the files. The symbol keeps its id, so no
+                // id is passed and every closed drawing that names a symbol for this item counts.
                 try
                 {
-                    string fixes = ClosedDrawingsWithOtherSymbol(_ssym.Id);
+                    string fixes = ClosedDrawingsWithOtherSymbol(null);
                     if (!string.IsNullOrEmpty(fixes))
                     {
                         DrawGuard.QueueFixOnOpen?.Invoke(_def.Id);
