@@ -1685,9 +1685,6 @@ public partial class SymbolPickerWindow : Window
             if (ScopeLabel == null) return;
             if (ManageScopeLabel())
             {
-                // This overrides the enabled state ManageScopeLabel just set, so the scope button
-                // stays disabled in the manager after every render.
-                if (ScopeBtn != null) ScopeBtn.IsEnabled = false;
                 return;
             }
             ScopeLabel.Text = _scopeAll ? "All Categories" : _scope == null ? OwnCatName() : _scope.Name;
