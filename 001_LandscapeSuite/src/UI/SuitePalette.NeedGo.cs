@@ -905,8 +905,8 @@ namespace LandscapeSuite.UI
                     PjOut.Text = "that unit note was about \"" + Path.GetFileName(dpath) + "\" — open that drawing and press it again.";
                     return;
                 }
-                // The key is cut down to "unit" or "unitovr" for the switch below. Neither has a
-                // case there, so past this check the door does nothing further.
+                // The key is cut down to "unit" or "unitovr" for the switch below. "unit" writes
+                // the project's unit into the active drawing; "unitovr" has no case there.
                 key = key.Substring(0, cut);
             }
             // Anything that reaches this point, including a null key, is matched only on the exact
@@ -998,6 +998,7 @@ namespace LandscapeSuite.UI
                     if (!ProjectInfoWindow.Open(null, 3)) break;
                     AfterProjectInfoChanged();
                     break;
+                case "unit":
                 case "unitmix":
                 {
                     UnitMixDoor();
